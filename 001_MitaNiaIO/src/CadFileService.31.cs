@@ -1,0 +1,5 @@
+namespace MitaNia.IO;
+
+public static partial class CadFileService
+{
+}

@@ -1,0 +1,3 @@
+using System.Dynamic;
+
+namespace MitaNia.Core;

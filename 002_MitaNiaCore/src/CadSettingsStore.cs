@@ -1,0 +1,4 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace MitaNia.Core;

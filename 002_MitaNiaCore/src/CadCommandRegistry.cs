@@ -20,10 +20,15 @@ public sealed class CadCommandRegistry
 
     public IEnumerable<string> Names => _commands.Keys;
     public int Count => _commands.Count;
-    public void Add(string name, Func<CadCommandContext, Task> body, string summary = "", bool scriptable = true)
+    public void Add(string name, Func<CadCommandContext, Task> body, string summary = "", bool scriptable = true,
+        // Traits the registering code states for the shell and the macro/script tools; the registry keeps only scriptable.
+        bool consumesScripts = false, bool undoable = false, bool alias = false, bool hidden = false, bool excludeFromMacro = false, bool transparent = false,
+        bool blocking = false, bool targeted = false, bool scriptSafe = false, bool guarded = false, bool cancellable = false, bool ambient = true, bool browse = false, bool group = false)
         => _commands[name] = new CadCommandDefinition(name.ToUpperInvariant(), body, summary, scriptable);
 
-    public void Add(string name, Action<CadCommandContext> body, string summary = "", bool scriptable = true)
+    public void Add(string name, Action<CadCommandContext> body, string summary = "", bool scriptable = true,
+        bool consumesScripts = false, bool undoable = false, bool alias = false, bool hidden = false, bool excludeFromMacro = false, bool transparent = false,
+        bool blocking = false, bool targeted = false, bool scriptSafe = false, bool guarded = false, bool cancellable = false, bool ambient = true, bool browse = false, bool group = false)
         => Add(name, context =>
         {
             body(context);

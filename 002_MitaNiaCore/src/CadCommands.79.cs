@@ -10,7 +10,7 @@ namespace MitaNia.Core;
 
 public static partial class CadCommands
 {
-    private static async Task PressPull(CadCommand c)
+    private static async Task PressPull(CadCommandContext c)
     {
         for (; ; )
         {

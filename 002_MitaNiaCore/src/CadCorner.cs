@@ -319,3 +319,4 @@ public static class CadCorner
 
     readonly record struct Ray(CadPoint Direction, int KeepIndex, double KeepDistance);
 }
+public sealed record CadCornerResult(CadEntity First, CadEntity Second, CadEntity? Connector);

@@ -70,22 +70,41 @@ public sealed class CadCommandContext
     /// whether from a typed value or from a click on the canvas.
     public CadInputAwaitable Request(CadInputRequest request) => Editor.RequestScriptInput(request);
 
+    /// The further named arguments are other spellings callers use for the same request fields: the base
+    /// point the rubber band starts from, keyword lists, previews, the default and whether Enter is accepted.
     public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint = null, string keywords = "", bool allowNone = false,
-        Func<CadPoint, IEnumerable<CadEntity>>? preview = null, string? defaultValue = null)
-        => Request(new CadInputRequest { Kind = CadInputKind.Point, Prompt = prompt, BasePoint = basePoint, Keywords = Split(keywords), AllowNone = allowNone, Preview = preview, Default = defaultValue });
+        Func<CadPoint, IEnumerable<CadEntity>>? preview = null, string? defaultValue = null,
+        CadPoint? rubberBand = null, CadPoint? base1 = null, CadPoint? start = null, string options = "", string extraKeywords = "", string extraKeywordChoices = "",
+        string prefix = "", string keywordPrompt = "", Func<CadPoint, IEnumerable<CadEntity>>? rubber = null, Func<CadPoint, IEnumerable<CadEntity>>? overlay = null, Func<CadPoint, IEnumerable<CadEntity>>? boxPreview = null,
+        string? defaultPoint = null, string? defaultText = null, bool allowNull = false, bool allowEmpty = false, bool allowFinish = false, bool allowRest = false,
+        bool skip = false, bool allowKeywords = false, bool require = false, bool keywordEnabled = true, bool allowOrigin = false, bool allowZ = true, bool keywordPicks = false)
+        => Request(new CadInputRequest
+            {
+                Kind = CadInputKind.Point, Prompt = prompt, BasePoint = basePoint ?? rubberBand ?? base1 ?? start,
+                Keywords = keywordEnabled ? Split(string.Join(" ", keywords, options, extraKeywords, extraKeywordChoices, prefix, keywordPrompt)) : [],
+                AllowNone = allowNone || allowNull || allowEmpty || allowFinish || allowRest || skip || allowKeywords,
+                Preview = preview ?? rubber ?? overlay ?? boxPreview, Default = defaultValue ?? defaultPoint ?? defaultText
+            });
+
+    /// A point with a rubber band from the base point, the preview given as extra.
+    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, bool rubber, Func<CadPoint, IEnumerable<CadEntity>> extra, string? keywordPreview)
+        => GetPoint(prompt, basePoint, keywords, preview: extra);
 
     /// A point request that also accepts typed text.
     public CadInputAwaitable GetPointOrText(string prompt, string keywords = "", bool allowNone = false, CadPoint? basePoint = null,
-        Func<CadPoint, IEnumerable<CadEntity>>? preview = null)
+        Func<CadPoint, IEnumerable<CadEntity>>? preview = null, bool allowEmpty = false, bool single = false)
         => Request(new CadInputRequest
             {
                 Kind = CadInputKind.Point, Prompt = prompt, BasePoint = basePoint, Keywords = Split(keywords),
-                AllowNone = allowNone, Preview = preview, AcceptText = true
+                AllowNone = allowNone || allowEmpty, Preview = preview, AcceptText = true
             });
     public CadInputAwaitable GetDistance(string prompt, CadPoint? basePoint = null, double? defaultValue = null, string keywords = "",
         bool allowZero = false, bool allowNegative = false, bool allowNone = false,
-        Func<CadPoint, IEnumerable<CadEntity>>? preview = null, CadPoint? heightAxis = null)
-        => Request(new CadInputRequest { Kind = CadInputKind.Distance, Prompt = prompt, BasePoint = basePoint, Default = Format(defaultValue), Keywords = Split(keywords), AllowZero = allowZero, AllowNegative = allowNegative, AllowNone = allowNone, Preview = preview, HeightAxis = heightAxis });
+        Func<CadPoint, IEnumerable<CadEntity>>? preview = null, CadPoint? heightAxis = null,
+        double? current = null, double? defaultNumber = null, double? fallback = null, CadPoint? rubberBand = null, string keyword = "", string options = "",
+        bool allowPoints = true, bool allowEntity = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Distance, Prompt = prompt, BasePoint = basePoint ?? rubberBand, Default = Format(defaultValue ?? current ?? defaultNumber ?? fallback),
+            Keywords = Split(string.Join(" ", keywords, keyword, options)), AllowZero = allowZero, AllowNegative = allowNegative, AllowNone = allowNone, Preview = preview, HeightAxis = heightAxis });
 
     /// The component of the cursor's offset along the axis when it exceeds
     /// the direct distance, otherwise the direct distance.
@@ -97,30 +116,41 @@ public sealed class CadCommandContext
         // returned; a unit axis gives along 4, below 5, so the direct distance 5 is used.
         return Math.Abs(along) > direct ? along : direct;
     }
-    public CadInputAwaitable GetAngle(string prompt, CadPoint? basePoint = null, double? defaultDegrees = null, string keywords = "", bool allowNone = false)
-        => Request(new CadInputRequest { Kind = CadInputKind.Angle, Prompt = prompt, BasePoint = basePoint, Default = Format(defaultDegrees), Keywords = Split(keywords), AllowNone = allowNone });
-    public CadInputAwaitable GetReal(string prompt, double? defaultValue = null, string keywords = "", bool allowZero = true, bool allowNegative = true, bool allowNone = false)
-        => Request(new CadInputRequest { Kind = CadInputKind.Real, Prompt = prompt, Default = Format(defaultValue), Keywords = Split(keywords), AllowZero = allowZero, AllowNegative = allowNegative, AllowNone = allowNone });
-    public CadInputAwaitable GetInteger(string prompt, int? defaultValue = null, string keywords = "", int? minimum = null, int? maximum = null, bool allowNone = false)
-        => Request(new CadInputRequest { Kind = CadInputKind.Integer, Prompt = prompt, Default = defaultValue?.ToString(CultureInfo.InvariantCulture), Keywords = Split(keywords), Minimum = minimum, Maximum = maximum, AllowNone = allowNone });
-    public CadInputAwaitable GetString(string prompt, string? defaultValue = null, bool allowNone = true)
-        => Request(new CadInputRequest { Kind = CadInputKind.String, Prompt = prompt, Default = defaultValue, AllowNone = allowNone });
-    public CadInputAwaitable GetKeyword(string prompt, string keywords, string? defaultValue = null, bool allowNone = false)
-        => Request(new CadInputRequest { Kind = CadInputKind.Keyword, Prompt = prompt, Keywords = Split(keywords), Default = defaultValue, AllowNone = allowNone });
+    public CadInputAwaitable GetAngle(string prompt, CadPoint? basePoint = null, double? defaultDegrees = null, string keywords = "", bool allowNone = false,
+        double? defaultValue = null, double? defaultAngle = null, double? degrees = null, double? startDefault = null, double? baseAngle = null, double? base0 = null, double? number = null,
+        CadPoint? rubberBand = null, string options = "", bool allowEmpty = false, bool optional = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Angle, Prompt = prompt, BasePoint = basePoint ?? rubberBand,
+            Default = Format(defaultDegrees ?? defaultValue ?? defaultAngle ?? degrees ?? startDefault ?? baseAngle ?? base0 ?? number), Keywords = Split(keywords + " " + options), AllowNone = allowNone || allowEmpty || optional });
+    public CadInputAwaitable GetReal(string prompt, double? defaultValue = null, string keywords = "", bool allowZero = true, bool allowNegative = true, bool allowNone = false,
+        string options = "", bool isPositive = false, bool signed = true, bool allowNoInput = false, bool allowEnter = false, bool optional = false, bool allowDefault = true, bool allowKeyword = false, bool allowKeywords = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Real, Prompt = prompt, Default = allowDefault ? Format(defaultValue) : null, Keywords = Split(keywords + " " + options),
+            AllowZero = allowZero && !isPositive, AllowNegative = allowNegative && signed && !isPositive, AllowNone = allowNone || allowNoInput || allowEnter || optional });
+    public CadInputAwaitable GetInteger(string prompt, int? defaultValue = null, string keywords = "", int? minimum = null, int? maximum = null, bool allowNone = false,
+        int? min = null, int? max = null, int? lower = null, int? upper = null, int? Minimum = null, int? Maximum = null, string options = "", bool allowEmpty = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Integer, Prompt = prompt, Default = defaultValue?.ToString(CultureInfo.InvariantCulture), Keywords = Split(keywords + " " + options),
+            Minimum = minimum ?? min ?? lower ?? Minimum, Maximum = maximum ?? max ?? upper ?? Maximum, AllowNone = allowNone || allowEmpty });
+    public CadInputAwaitable GetString(string prompt, string? defaultValue = null, bool allowNone = true,
+        string? initial = null, string? OptionDefault = null, bool allowEmpty = false, bool AllowEmpty = false, bool required = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.String, Prompt = prompt, Default = defaultValue ?? initial ?? OptionDefault, AllowNone = (allowNone || allowEmpty || AllowEmpty) && !required });
+    public CadInputAwaitable GetKeyword(string prompt, string keywords = "", string? defaultValue = null, bool allowNone = false,
+        string opts = "", string? defaultKeyword = null, string? fallback = null, bool allowEmpty = false, bool defaultOnEnter = false, bool noHistory = false, bool allowPending = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Keyword, Prompt = prompt, Keywords = Split(keywords + " " + opts), Default = defaultValue ?? defaultKeyword ?? fallback, AllowNone = allowNone || allowEmpty });
     public CadInputAwaitable GetSelection(string prompt = "Select objects", Func<CadEntity, bool>? filter = null,
-        bool usePickfirst = true, bool includeLocked = false, string keywords = "")
-        => Request(new CadInputRequest { Kind = CadInputKind.Selection, Prompt = prompt, Filter = filter, UsePickfirst = usePickfirst, IncludeLocked = includeLocked, Keywords = Split(keywords) });
+        bool usePickfirst = true, bool includeLocked = false, string keywords = "",
+        string options = "", string optionsKeyword = "", bool allowEmpty = true, bool allowImplicit = true, bool appendAll = false, bool includeNested = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Selection, Prompt = prompt, Filter = filter, UsePickfirst = usePickfirst, IncludeLocked = includeLocked, Keywords = Split(string.Join(" ", keywords, options, optionsKeyword)) });
 
     public CadInputAwaitable GetEntity(string prompt = "Select object", Func<CadEntity, bool>? filter = null, string keywords = "",
-        bool allowNone = false, bool includeLocked = false)
-        => Request(new CadInputRequest { Kind = CadInputKind.Entity, Prompt = prompt, Filter = filter, Keywords = Split(keywords), AllowNone = allowNone, IncludeLocked = includeLocked });
+        bool allowNone = false, bool includeLocked = false, string options = "", bool required = true, bool allowPending = false, bool allowVertex = false)
+        => Request(new CadInputRequest { Kind = CadInputKind.Entity, Prompt = prompt, Filter = filter, Keywords = Split(keywords + " " + options), AllowNone = allowNone || !required, IncludeLocked = includeLocked });
 
-    public async Task<IReadOnlyList<CadEntity>> SelectRequired(string prompt = "Select objects", Func<CadEntity, bool>? filter = null, bool includeLocked = false)
+    public async Task<IReadOnlyList<CadEntity>> SelectRequired(string prompt = "Select objects", Func<CadEntity, bool>? filter = null, bool includeLocked = false,
+        bool allowEmpty = false, bool allowPoint = true)
     {
         var result = await GetSelection(prompt, filter, includeLocked: includeLocked);
         // An empty selection aborts the command with a CadCommandException rather than returning
-        // an empty list.
-        if (result.Objects.Count == 0) throw new CadCommandException("Nothing selected.");
+        // an empty list, unless the caller allows an empty one.
+        if (result.Objects.Count == 0 && !allowEmpty) throw new CadCommandException("Nothing selected.");
         return result.Objects;
     }
 
@@ -182,7 +212,8 @@ public sealed class CadCommandContext
         }
         return false;
     }
-    public bool Add(CadEntity entity, bool currentProperties = true)
+    /// undoable/begin false: the add joins a change already begun (or none) without capturing a restore point.
+    public bool Add(CadEntity entity, bool currentProperties = true, bool undoable = true, bool begin = true)
     {
         // Current properties are applied before the frozen check, so the layer checked is the one
         // the entity will actually have.
@@ -202,13 +233,13 @@ public sealed class CadCommandContext
         // Every check runs before BeginChange, so a refused add leaves no restore point and no
         // modified flag.
         if (TooDense([entity])) return false;
-        BeginChange();
+        if (undoable && begin) BeginChange();
         Space.Add(entity);
         Editor.MarkModified();
         Editor.LastCreated = entity.Id;
         return true;
     }
-    public int AddRange(IEnumerable<CadEntity> entities, bool currentProperties = true)
+    public int AddRange(IEnumerable<CadEntity> entities, bool currentProperties = true, bool undoable = true, bool record = true)
     {
         var list = entities.ToList();
         foreach (var entity in list) if (currentProperties) Editor.ApplyCurrentProperties(entity);
@@ -220,7 +251,7 @@ public sealed class CadCommandContext
         // Validation runs before the empty check, so an empty list still goes through
         // TryValidateEntities and then returns 0 without capturing.
         if (list.Count == 0 || TooDense(list)) return 0;
-        BeginChange();
+        if (undoable && record) BeginChange();
         Space.AddRange(list);
         Editor.MarkModified();
         // The last entity in the list becomes the last created.

@@ -1,6 +1,11 @@
 namespace MitaNia.Core;
 
-public readonly record struct CadCommandInputContext(CadCommandInputs AllowedInputs, CadPoint RelativePointReference, bool IsFirstPoint, bool AllowDynamicPointInput);
+public readonly record struct CadCommandInputContext(CadCommandInputs AllowedInputs, CadPoint RelativePointReference, bool IsFirstPoint, bool AllowDynamicPointInput)
+{
+    /// The editor's form: without a reference the input counts as a first point; alwaysFirst is whether dynamic point input is offered.
+    public CadCommandInputContext(CadCommandInputs allowedInputs, CadPoint? relativePointReference = null, bool isFirstPoint = true, bool alwaysFirst = true)
+        : this(allowedInputs, relativePointReference ?? default, isFirstPoint, alwaysFirst) { }
+}
 public sealed record CadClassicArray56(bool Polar, int Rows = 1, int Columns = 1, double RowOffset = 0, double ColumnOffset = 0, double Angle = 0, CadPoint Center = default, CadPolarMethod56 Method = CadPolarMethod56.ItemsAndFill, int Items = 4, double FillAngle = Math.PI * 2, double AngleBetween = Math.PI / 2, bool Rotate = true, CadPoint? BasePoint = null)
 {
     /// <summary>

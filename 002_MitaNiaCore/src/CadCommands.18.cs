@@ -109,7 +109,7 @@ public static partial class CadCommands
         r.Alias("-WORKSPACE", "WORKSPACE");
         r.Alias("WSSETTINGS", "WORKSPACE");
         r.Add("WSSAVE", WorkspaceSave, excludeFromMacro: true);
-        AddVariableCommand(r, "WORKSPACELABEL", "Enter new value for WSLABEL", wsLabel: "WSLABEL");
+        AddVariableCommand(r, "WORKSPACELABEL", "Enter new value for WSLABEL", variable: "WSLABEL");
 
         r.Add("ADCENTER", DesignCenter, excludeFromMacro: true);
         r.Alias("DC", "ADCENTER");

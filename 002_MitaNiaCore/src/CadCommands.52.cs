@@ -51,7 +51,7 @@ public static partial class CadCommands
         }
         else if (r.IsKeyword("Export"))
         {
-            string? path = await AskFile(c, save: true, title: "Export Performance Report", filter: "Text file (*.txt)|*.txt", name: "performance.txt");
+            string? path = await AskFile(c, save: true, title: "Export Performance Report", filter: "Text file (*.txt)|*.txt", suggested: "performance.txt");
             if (path != null)
             {
                 // The report is built again for the file. Only IO and access errors are caught and

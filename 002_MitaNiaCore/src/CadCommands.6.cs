@@ -210,7 +210,7 @@ public static partial class CadCommands
         });
     }
 
-    private static void AddVariableCommand(CadCommandRegistry r, string name, string prompt, bool positive,
+    private static void AddVariableCommand(CadCommandRegistry r, string name, string prompt, bool positive = false,
         bool allowNegative = false, bool regen = false, string? variable = null)
     {
         // ELEV prompts under its own name but writes ELEVATION; every other command writes the

@@ -340,7 +340,7 @@ public static partial class CadCommands
             while (true)
             {
                 // Close is offered only with three or more points, the minimum for a closed path.
-                CadInputResult pt = await c.GetPoint("Specify next point or", points[points.Count - 1], points.Count >= 3 ? "Close Undo" : "Undo", allowNumericEntry: true, delegate
+                CadInputResult pt = await c.GetPoint("Specify next point or", points[points.Count - 1], points.Count >= 3 ? "Close Undo" : "Undo", allowNone: true, delegate
                 {
                     // The preview shows the open path, plus the closed variant once three points
                     // exist.

@@ -146,7 +146,7 @@ public sealed partial class CadEditor {
     // Use the host-owned shared list chooser when present and the user has asked for dialogs.
     // Returning null asks the caller to use its text fallback.
     public Func<string,IReadOnlyList<string>,bool,IReadOnlyList<string>?>? LayerListDialog{get;set;}
-    internal IReadOnlyList<string>? ChooseLayers56(string title,IEnumerable<string> layers,bool multiple)=>LayerListDialog is{} dialog&&Variables.GetFlag("CMDDIA")?dialog(title,layers.OrderBy(n=>n,StringComparer.OrdinalIgnoreCase).ToList(),multiple):null;
+    internal IReadOnlyList<string>? ChooseLayers56(string title,IEnumerable<string> layers,bool multi=false)=>LayerListDialog is{} dialog&&Variables.GetFlag("CMDDIA")?dialog(title,layers.OrderBy(n=>n,StringComparer.OrdinalIgnoreCase).ToList(),multi):null;
 
     // ── Named layer states ─────────────────────────────────────────────
     public bool TrySaveLayerState56(string name,string description,CadLayerStateProperties56 properties,out string reason)

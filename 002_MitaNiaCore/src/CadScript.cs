@@ -146,7 +146,7 @@ public static class CadScript
             // Partial geometry from the failed command is dropped, not committed. The flag is
             // cleared even if Cancel throws.
             editor.DiscardPendingDrawing = true;
-            try { editor.Cancel(writeHistory: false); }
+            try { editor.Cancel(report: false); }
             finally { editor.DiscardPendingDrawing = false; }
             // The original exception is rethrown after cleanup, and the handler is detached in
             // finally.

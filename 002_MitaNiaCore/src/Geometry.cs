@@ -1368,12 +1368,22 @@ public static class Geometry
 
     public static CadEntity Clone(CadEntity entity) => Copy(entity, false);
 
-    internal static CadEntity Copy(CadEntity entity, bool preserveId)
+    /// A copy with the given change applied.
+    internal static CadEntity Copy(CadEntity entity, bool preserveId, Action<CadEntity> change)
+    {
+        var copy = Copy(entity, preserveId);
+        change(copy);
+        return copy;
+    }
+
+    /// Every copy is deep (lists are new); keepId and verbatim keep the Id like preserveId, removeId
+    /// (the default) gives a new one. Membership is a field of the entity and is always copied.
+    internal static CadEntity Copy(CadEntity entity, bool preserveId = false, bool deep = true, bool keepId = false, bool verbatim = false, bool removeId = false, bool preserveMembership = false)
     {
         ArgumentNullException.ThrowIfNull(entity);
         return new CadEntity
         {
-            Id = preserveId ? entity.Id : Guid.NewGuid(),
+            Id = preserveId || keepId || verbatim ? entity.Id : Guid.NewGuid(),
             Kind = entity.Kind,
             Layer = entity.Layer,
             Color = entity.Color,

@@ -491,6 +491,102 @@ public sealed class CadCommandContext
         foreach (var entity in entities) Editor.Selection.Add(entity.Id);
     }
 
+    /// The pickfirst selection: ids, a test, and the objects themselves.
+    public HashSet<Guid> Selection => Editor.Selection;
+    public bool IsSelected(CadEntity entity) => Editor.Selection.Contains(entity.Id);
+    public IReadOnlyList<CadEntity> PickObjects() => Editor.SelectedEntities();
+
+    public List<CadEntity> FindAll(IEnumerable<CadEntity> objects) => FindAll92(objects);
+    public int Modify(CadEntity entity, Func<CadEntity, bool> change) => Modify([entity], change);
+    public int Remove(CadEntity entity) => Remove([entity]);
+    public int Erase(IEnumerable<CadEntity> entities) => Remove(entities);
+    /// Adds an object built from others as it is, without the current properties.
+    public bool AdoptEntity(CadEntity entity) => Add(entity, false);
+    public void WriteLine(string text) => Message(text);
+
+    /// The visible object nearest a picked point, within the pick tolerance; null when nothing was picked or hit.
+    public CadEntity? HitEntity(CadInputResult hit)
+        => hit.Ok ? Editor.Picked(Space.Where(IsVisible).ToList(), hit.Point).OrderBy(pick => Editor.PickRank(pick.Entity, pick.Distance)).Select(pick => pick.Entity).FirstOrDefault() : null;
+
+    /// Runs another command's body inside this command.
+    public async Task RunCommand(string name)
+    {
+        if (Editor.Commands.TryGet(name, out var command)) await command.Body(this);
+    }
+
+    /// A drawing variable that no table defines (DWGPROPS_ entries and the like); the change is recorded.
+    public void Variable(string name, string value)
+    {
+        TouchWithoutObjects();
+        Document.Variables[name] = value;
+    }
+    /// Sets a system variable; record false leaves no restore point and no modified flag.
+    public Task SetVariable(string name, string value, bool record = true)
+    {
+        if (record) TouchWithoutObjects();
+        Variables.Set(name, value);
+        return Task.CompletedTask;
+    }
+
+    /// Undo steps a command keeps for its own Undo option: the newest runs first and is dropped only after it has run.
+    private readonly Stack<Action> _undoSteps = new();
+    public void RecordUndo(Action undo) => _undoSteps.Push(undo);
+    public void Undo()
+    {
+        if (!_undoSteps.TryPeek(out var undo)) return;
+        undo();
+        _undoSteps.Pop();
+    }
+
+    public CadInputAwaitable GetNumber(string prompt, double? defaultValue = null, bool allowNone = false) => GetReal(prompt, defaultValue, allowNone: allowNone);
+    public CadInputAwaitable GetInt(string prompt, int? defaultValue, int maximum, int minimum) => GetInteger(prompt, defaultValue, "", minimum, maximum);
+    public CadInputAwaitable GetSingleSelection(string prompt, Func<CadEntity, bool>? edge = null) => GetEntity(prompt, edge);
+    public CadInputAwaitable SelectObjectsKeyword(string prompt, string keywords, string? defaultValue = null)
+        => Request(new CadInputRequest { Kind = CadInputKind.Selection, Prompt = prompt, Keywords = Split(keywords), Default = defaultValue });
+
+    /// The value forms end the command (CadCommandCanceledException) when no value is given.
+    public async Task<int> Integer(string prompt, int minimum, int maximum)
+    {
+        var result = await GetInteger(prompt, null, "", minimum, maximum);
+        return result.Ok ? result.Integer : throw new CadCommandCanceledException();
+    }
+    public async Task<double> Scale(string prompt, double defaultValue, double minimum, double maximum)
+    {
+        var result = await GetReal(prompt, defaultValue, "", false, false);
+        return result.Ok ? Math.Clamp(result.Number, minimum, maximum) : throw new CadCommandCanceledException();
+    }
+    /// A line of text, or null when none was given.
+    public async Task<string?> Read(string prompt)
+    {
+        var result = await GetString(prompt);
+        return result.Ok ? result.Text : null;
+    }
+
+    /// Options offered by name, each with a short key typed instead; the answer is the option's name.
+    public async Task<(bool Ok, string Option)> GetOption(string prompt, (string Name, string Key)[] options, string display, string defaultValue, bool allowNone)
+    {
+        // The keys are hidden keywords, so a name wins when a key could also be read as one.
+        var result = await Request(new CadInputRequest
+        {
+            Kind = CadInputKind.Keyword, Prompt = $"{prompt} [{display}] <{defaultValue}>", Keywords = options.Select(option => option.Name).ToArray(),
+            HiddenKeywords = options.Select(option => option.Key).ToArray(), Default = defaultValue, AllowNone = allowNone
+        });
+        var chosen = options.FirstOrDefault(option => result.Status == CadInputStatus.Keyword && (option.Name == result.Text || option.Key == result.Text));
+        return (chosen.Name is not null, chosen.Name ?? "");
+    }
+
+    /// A 3DFACE corner: Invisible typed first hides the edge that starts at it; null on Enter or cancel.
+    public async Task<(CadPoint Point, bool Hidden)?> GetPoint3DFaceVertex(string prompt, CadPoint? basePoint, bool allowNone)
+    {
+        var hidden = false;
+        while (true)
+        {
+            var result = await GetPoint(prompt, basePoint, "Invisible", allowNone);
+            if (result.IsKeyword("Invisible")) { hidden = true; continue; }
+            return result.Ok ? (result.Point, hidden) : null;
+        }
+    }
+
     internal static IReadOnlyList<string> Split(string keywords)
         => keywords.Split([' ', '/'], StringSplitOptions.RemoveEmptyEntries).Select(k => k.Replace('_', ' ')).ToArray();
     internal static string? Format(double? value)

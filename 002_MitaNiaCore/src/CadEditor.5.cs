@@ -146,7 +146,7 @@ public sealed partial class CadEditor
         Message?.Invoke(Prompt);
     }
 
-    List<(CadEntity Entity, double Distance)> Picked(List<CadEntity> candidates, CadPoint point)
+    internal List<(CadEntity Entity, double Distance)> Picked(List<CadEntity> candidates, CadPoint point)
     {
         var distances = new double[candidates.Count];
         // The hit test gets a tolerance one ulp wider than PickTolerance, and hits are then kept

@@ -45,6 +45,7 @@ public readonly record struct CadInputResult(
     /// Never null, so callers can enumerate without testing Entities.
     /// </summary>
     public IReadOnlyList<CadEntity> Objects => Entities ?? Array.Empty<CadEntity>();
+    public CadEntity? SelectedEntity => Entity;
 }
 
 /// <summary>Thrown by script API methods when the user presses Esc or Space.</summary>
@@ -60,6 +61,8 @@ public sealed class CadInputAwaitable : INotifyCompletion
     private readonly CadInputResult? _immediate;
     internal CadInputAwaitable(CadEditor editor, CadInputResult? immediate) { _editor = editor; _immediate = immediate; }
     public CadInputAwaitable GetAwaiter() => this;
+    /// Continuations always run where the editor resumes the command, so the flag changes nothing.
+    public CadInputAwaitable ConfigureAwait(bool continueOnCapturedContext) => this;
     /// <summary>
     /// With an immediate result the await completes synchronously and OnCompleted is not called.
     /// </summary>

@@ -102,6 +102,18 @@ public sealed class CadSystemVariables
     public int GetInt(string name) => (int)Math.Round(GetReal(name));
     public double GetReal(string name) => double.TryParse(Get(name), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
     public bool GetFlag(string name) => GetInt(name) != 0;
+    /// The forms with a fallback answer it for a variable no table or hook knows, or a number that does not parse.
+    public string GetString(string name, string fallback = "") { try { return Get(name); } catch (CadCommandException) { return fallback; } }
+    public double GetDouble(string name, double fallback = 0) => double.TryParse(GetString(name), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : fallback;
+    public int GetInt(string name, int fallback) => (int)Math.Round(GetDouble(name, fallback));
+    public string GetText(string name) => Get(name);
+    public double NoLessThan(string name, double minimum) => Math.Max(minimum, GetReal(name));
+    public static bool Matches(string name, string pattern) => CadLayers.WildcardMatch(name, pattern);
+    /// Keyword names of LUNITS, AUNITS and INSUNITS values, as the UNITS prompts offer them.
+    public static string UnitName(int units) => units switch { 1 => "Scientific", 3 => "Engineering", 4 => "Architectural", 5 => "Fractional", _ => "Decimal" };
+    public static string AngleUnitName(int units) => units switch { 1 => "DEG", 2 => "Gradians", 3 => "Radians", 4 => "Surveyor's", _ => "Decimal" };
+    public static string InsertionUnitName(int units)
+        => "Unitless Inches Feet Miles Millimeters Centimeters Meters Kilometers Microinches Mils Yards Angstroms Nanometers Microns Decimeters Decameters Hectometers Gigameters Astronomical Light-years Parsecs".Split(' ').ElementAtOrDefault(units) ?? "Unitless";
 
     /// <summary>
     /// Unparsable text gives the origin instead of an error.
@@ -196,6 +208,7 @@ public sealed class CadSystemVariables
     /// Point3 settings are written with Z. Every other name, including unknown ones, gets an x,y
     /// pair.
     /// </summary>
+    public void Set(string name, double x, double y, double z = 0) => Set(name, new CadPoint(x, y, z));
     public void Set(string name, CadPoint point) => Set(name, FormatPoint(point, Table.TryGetValue(name, out var definition) && definition.Type == CadVariableType.Point3));
 
     public static string FormatPoint(CadPoint point, bool threeD = false) => threeD

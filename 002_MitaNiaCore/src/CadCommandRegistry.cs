@@ -130,7 +130,7 @@ public sealed class CadCommandContext
         => Request(new CadInputRequest { Kind = CadInputKind.Integer, Prompt = prompt, Default = defaultValue?.ToString(CultureInfo.InvariantCulture), Keywords = Split(keywords + " " + options),
             Minimum = minimum ?? min ?? lower ?? Minimum, Maximum = maximum ?? max ?? upper ?? Maximum, AllowNone = allowNone || allowEmpty });
     public CadInputAwaitable GetString(string prompt, string? defaultValue = null, bool allowNone = true,
-        string? initial = null, string? OptionDefault = null, bool allowEmpty = false, bool AllowEmpty = false, bool required = false)
+        bool allowEmpty = false, bool AllowEmpty = false, bool required = false, string? initial = null, string? OptionDefault = null)
         => Request(new CadInputRequest { Kind = CadInputKind.String, Prompt = prompt, Default = defaultValue ?? initial ?? OptionDefault, AllowNone = (allowNone || allowEmpty || AllowEmpty) && !required });
     public CadInputAwaitable GetKeyword(string prompt, string keywords = "", string? defaultValue = null, bool allowNone = false,
         string opts = "", string? defaultKeyword = null, string? fallback = null, bool allowEmpty = false, bool defaultOnEnter = false, bool noHistory = false, bool allowPending = false)

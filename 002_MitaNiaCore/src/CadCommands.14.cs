@@ -199,7 +199,7 @@ public static partial class CadCommands
                 // for ByLayer or ByBlock.
                 var value = await c.GetInteger("Enter transparency value (0-90)", Math.Max(hatch.Transparency ?? 0, 0), min: 0, max: 90);
                 if (!value.Ok) break;
-                c.Modify([hatch], entity => { entity.Transparency = value.Value; return true; });
+                c.Modify([hatch], entity => { entity.Transparency = value.Integer; return true; });
                 break;
             case "DRaw order":
                 var drawOrder = await c.GetKeyword("Enter draw order", "Front Back Above Under", "Back");

@@ -425,14 +425,14 @@ public static partial class CadCommands
                 // Replacing the source at its own index keeps the drawing order, and the extended
                 // data moves onto the offset.
                 c.Space[source_index] = offset;
-                c.Editor.SelectFromCommand([offset]);
+                c.Select([offset]);
             }
             else
             {
                 c.BeginChange();
                 // Inserting just after the source places the offset next to it in drawing order.
                 c.Space.Insert(source_index + 1, offset);
-                c.Editor.SelectFromCommand([offset]);
+                c.Select([offset]);
             }
             c.Editor.MarkModified();
         }

@@ -29,8 +29,8 @@ public static partial class CadCommands
                     c.Modify([item], entity =>
                     {
                         entity.Insert = point.Point;
-                        entity.Height = height.Distance!.Value;
-                        entity.Rotation = rotation.Angle!.Value * Math.PI / 180;
+                        entity.Height = height.Distance;
+                        entity.Rotation = rotation.Angle * Math.PI / 180;
                         // A null answer clears the text rather than keeping the old value.
                         entity.Text = text.Text ?? "";
                         return true;

@@ -84,7 +84,7 @@ public static partial class CadCommands
             var placement=c.Editor.PointSnapped56||c.Editor.PointTyped56;
             var hit=c.Space.Where(e=>c.IsVisible(e)&&e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle)
                 .Select(e=>(e,d:Geometry.HitDistance(e,pick.Point))).Where(x=>x.d<=c.Editor.PickTolerance)
-                .OrderBy(x=>c.Editor.PickRank56(x.e,x.d)).Select(x=>x.e).FirstOrDefault();
+                .OrderBy(x=>c.Editor.PickRank(x.e,x.d)).Select(x=>x.e).FirstOrDefault();
             // A typed or snapped point, an empty pick, or a polyline with fewer than two points
             // and no arcs is taken as the first extension line origin, not an object.
             if(hit==null||placement||(hit.Kind==EntityKind.Polyline&&!CadCurves.HasArcs(hit)&&hit.Points.Count<2))

@@ -407,7 +407,7 @@ public sealed partial class CadEditor
     internal void RaiseUiAction(string action) => UiAction?.Invoke(action);
 
     /// <summary>Keeps copies of the objects last erased.</summary>
-    internal void RememberErased(List<CadEntity> entities)
+    internal void RememberErased(IReadOnlyCollection<CadEntity> entities)
     {
         // An empty erase keeps the earlier remembered objects.
         if (entities.Count > 0) _erased = entities.Select(e => Geometry.Copy(e, true)).ToList();

@@ -88,6 +88,8 @@ public enum CadInputKind
 public enum CadInputStatus
 {
     Ok = 0, Keyword = 1, None = 2,
+    /// Other names callers give an answered prompt; Esc ends the command with CadCommandCanceledException, so no answer carries Cancel.
+    String = Ok, Selection = Ok, Response = Ok, Cancel = 3,
 }
 
 public enum CadLargeHighlight

@@ -46,6 +46,14 @@ public readonly record struct CadInputResult(
     /// </summary>
     public IReadOnlyList<CadEntity> Objects => Entities ?? Array.Empty<CadEntity>();
     public CadEntity? SelectedEntity => Entity;
+    /// The answer read as the kind of value the caller asked for: Number holds distances, angles (radians) and reals alike.
+    public double Value => Number;
+    public double Distance => Number;
+    public double Angle => Number;
+    public double Real => Number;
+    /// A number typed rather than taken from a pick.
+    public bool Scalar => Ok && !Picked;
+    public string? Keyword => Status == CadInputStatus.Keyword ? Text : null;
 }
 
 /// <summary>Thrown by script API methods when the user presses Esc or Space.</summary>

@@ -10,6 +10,7 @@ public sealed partial class CadEditor
         CenterRadius,
         CenterDiameter,
         TwoPoints,
-        ThreePoints
+        ThreePoints,
+        Center = CenterRadius
     }
 }

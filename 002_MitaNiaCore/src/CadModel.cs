@@ -19,6 +19,7 @@ public enum CadCommandInputs
     /// means the command takes no input.
     /// </summary>
     None = 0, Point = 1, Number = 2, Text = 4, Option = 8, Selection = 16, EntityPick = 32, Confirm = 64,
+    String = Text, Entity = EntityPick,
 }
 
 /// <summary>
@@ -37,6 +38,7 @@ public sealed record CadArcTextOptions(
 public enum CadArrayType
 {
     Rectangular = 0, Polar = 1, Path = 2,
+    Rect = Rectangular,
 }
 
 public enum CadCellDataType56
@@ -57,6 +59,7 @@ public enum CadDclImageKind
 public enum CadDimensionMode
 {
     Aligned = 0, Rotated = 1, Radial = 2, Diameter = 3, Angular = 4, ArcLength = 5, Ordinate = 6, Jogged = 7, CenterMark = 8, CenterLine = 9,
+    Linear = Rotated, Radius = Radial, Center = CenterMark, Angular3Point = Angular,
 }
 
 public enum CadFindScope
@@ -78,6 +81,7 @@ public enum CadGripKind
     NativeRound = 26, PrimitivePoint = 27, PrimitiveArrow = 28, TextHeight = 29, EllipseArcEnd = 30,
     HelixPoint = 31, HelixArrow = 32, LeaderLanding = 33, SplineMethod = 34, SectionFlip = 35, SectionMenu = 36,
     LightCone = 37, LeaderText = 38, LightArrow = 39, Module = 40,
+    StartGrip = ArcStart, Angle = ArcEnd, DimensionPoint = DimensionFirst, DimensionMeasurementPoint = DimensionSecond,
 }
 
 public enum CadInputKind
@@ -222,6 +226,7 @@ public enum CadTheme37
 public enum CadVariableType
 {
     Integer = 0, Real = 1, String = 2, Point2 = 3, Point3 = 4,
+    Angle = Real,
 }
 
 public enum CadVisualStyle

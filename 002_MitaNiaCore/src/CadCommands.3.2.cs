@@ -2,7 +2,7 @@ namespace MitaNia.Core;
 
 public static partial class CadCommands
 {
-    private static bool IsLinearDimension(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is CadDimensionMode.Linear or CadDimensionMode.Aligned;
+    private static bool IsLinearDimension(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is CadDimensionMode.Rotated or CadDimensionMode.Aligned;
 
     private static bool IsDimension(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is not (CadDimensionMode.CenterMark or CadDimensionMode.CenterLine);
 
@@ -137,7 +137,7 @@ public static partial class CadCommands
             if (!b.Ok) return;
             var rotation = await c.GetAngle("Specify dimension line angle");
             if (!rotation.Ok) return;
-            var dim = NewDimension(c, CadDimensionMode.Linear, a.Point, b.Point);
+            var dim = NewDimension(c, CadDimensionMode.Rotated, a.Point, b.Point);
             dim.DimensionRotation = rotation.Number;
             await PlaceDimension(c, dim, "Specify dimension line location");
         });

@@ -68,7 +68,7 @@ public static partial class CadCommands
                 Kind = EntityKind.Dimension,
                 Points = [first, second, placement],
                 Center = placement,
-                DimensionMode = aligned ? CadDimensionMode.Aligned : CadDimensionMode.Linear,
+                DimensionMode = aligned ? CadDimensionMode.Aligned : CadDimensionMode.Rotated,
                 DimensionAngle = aligned ? 0d : angle ?? AutomaticDimensionAngle56(first, second, placement),
                 Text = text,
                 DimensionTextRotation = textRotation,

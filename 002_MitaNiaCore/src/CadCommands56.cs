@@ -342,7 +342,7 @@ public static partial class CadCommands
                     points[0] = center - direction * radius;
                     points[1] = center + direction * radius;
                 }
-                else if (entity.DimensionMode is CadDimensionMode.Angular or CadDimensionMode.Angular3Point)
+                else if (entity.DimensionMode is CadDimensionMode.Angular)
                 {
                     // Angular dims keep their explicit arc geometry; re-locate the center only.
                     points[0] = center;

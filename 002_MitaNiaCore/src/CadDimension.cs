@@ -18,9 +18,9 @@ public static class CadDimension
         var vector=second-first;var full=Geometry.Distance(first,second);
         // Linear mode accepts a span equal to the minimum, while aligned modes require strictly
         // more.
-        if(!double.IsFinite(full)||(entity.DimensionMode==CadDimensionMode.Linear?full<MinimumMeasurement:full<=MinimumMeasurement))return false;
+        if(!double.IsFinite(full)||(entity.DimensionMode==CadDimensionMode.Rotated?full<MinimumMeasurement:full<=MinimumMeasurement))return false;
         CadPoint normal,web,lineA,lineB;double measurement;
-        if(entity.DimensionMode==CadDimensionMode.Linear)
+        if(entity.DimensionMode==CadDimensionMode.Rotated)
         {
             // Unit perpendicular to the measured segment, rotated 90 degrees counter-clockwise.
             web=new CadPoint(-vector.Y/full,vector.X/full,0);

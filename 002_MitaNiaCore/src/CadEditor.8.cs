@@ -386,7 +386,7 @@ public sealed partial class CadEditor
         // A preview object is dropped when it fails validation or when its dimension can't be laid
         // out, so an invalid cursor position shows nothing instead of throwing.
         return [.. preview.Where(entity => CadValidation.TryValidateEntity(entity, out _) &&
-            (entity.Kind != EntityKind.Dimension || entity.DimensionMode is not (CadDimensionMode.Aligned or CadDimensionMode.Linear) ||
+            (entity.Kind != EntityKind.Dimension || entity.DimensionMode is not (CadDimensionMode.Aligned or CadDimensionMode.Rotated) ||
              CadDimension.TryLayout(entity, out _)))];
     }
 
@@ -418,7 +418,7 @@ public sealed partial class CadEditor
         var entity = new CadEntity {
             Kind = EntityKind.Dimension, Points = [first, second, placement],
             Center = placement,
-            DimensionMode = ActiveCommand == "DIMALIGNED" ? CadDimensionMode.Aligned : CadDimensionMode.Linear,
+            DimensionMode = ActiveCommand == "DIMALIGNED" ? CadDimensionMode.Aligned : CadDimensionMode.Rotated,
             DimensionAngle = ActiveCommand == "DIMALIGNED" ? 0
             : _linearDimensionAngle ?? AutomaticDimensionAngle(first, second, placement)
         };

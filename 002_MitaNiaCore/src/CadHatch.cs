@@ -66,7 +66,7 @@ public sealed class CadArray
     /// Rectangular arrays repeat Columns per row; other types use Items. Zero or negative counts
     /// are read as 1.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore] public int PerRow => Math.Max(1, Type == CadArrayType.Rect ? Columns : Items);
+    [System.Text.Json.Serialization.JsonIgnore] public int PerRow => Math.Max(1, Type == CadArrayType.Rectangular ? Columns : Items);
     /// <summary>
     /// Columns 3, Rows 0, Levels 2 gives 3 × 1 × 2 = 6.
     /// </summary>

@@ -38,7 +38,6 @@ public sealed record CadArcTextOptions(
 public enum CadArrayType
 {
     Rectangular = 0, Polar = 1, Path = 2,
-    Rect = Rectangular,
 }
 
 public enum CadCellDataType56
@@ -59,7 +58,6 @@ public enum CadDclImageKind
 public enum CadDimensionMode
 {
     Aligned = 0, Rotated = 1, Radial = 2, Diameter = 3, Angular = 4, ArcLength = 5, Ordinate = 6, Jogged = 7, CenterMark = 8, CenterLine = 9,
-    Linear = Rotated, Radius = Radial, Center = CenterMark, Angular3Point = Angular,
 }
 
 public enum CadFindScope

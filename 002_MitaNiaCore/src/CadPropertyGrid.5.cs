@@ -44,7 +44,7 @@ public static partial class CadPropertyGrid
     /// <summary>
     /// Center and center-mark dimensions are excluded; every other dimension mode matches.
     /// </summary>
-    internal static bool IsDimensionOfOtherMode(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is not (CadDimensionMode.Center or CadDimensionMode.CenterMark);
+    internal static bool IsDimensionOfOtherMode(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is not (CadDimensionMode.CenterMark);
     /// <summary>
     /// An insert that carries array data is not a single insert.
     /// </summary>

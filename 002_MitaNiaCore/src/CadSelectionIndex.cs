@@ -179,7 +179,7 @@ public sealed class CadSelectionIndex
                 if (textKind == "LIGHT" || textKind == "CAMERA") return false;
                 if (!Envelope(Geometry.Vertices(entity, 64), out bounds)) return false;
                 break;
-            case EntityKind.Dimension when entity.DimensionMode is CadDimensionMode.Linear or CadDimensionMode.Aligned:
+            case EntityKind.Dimension when entity.DimensionMode is CadDimensionMode.Rotated or CadDimensionMode.Aligned:
                 if (!Envelope(Geometry.Vertices(entity, 64), out bounds)) return false;
                 break;
             case EntityKind.Dimension:

@@ -84,24 +84,24 @@ public static class CadValidation
                 Math.Abs(entity.Points[0].Z - entity.Points[1].Z) <= 1e-12)
             { reason = "A construction line needs a base point and a distinct direction point."; return false; }
         }
-        if (entity.Kind == EntityKind.Dimension && entity.DimensionMode is CadDimensionMode.Linear or CadDimensionMode.Aligned)
+        if (entity.Kind == EntityKind.Dimension && entity.DimensionMode is CadDimensionMode.Rotated or CadDimensionMode.Aligned)
         {
             // A linear or aligned dimension must lay out and measure more than 1e-10 units.
             if (!CadDimension.TryLayout(entity, out var layout) || layout.Measurement <= 1e-10)
             { reason = InvalidDimensionMessage; return false; }
         }
-        if (entity.Kind == EntityKind.Dimension && entity.DimensionMode is not (CadDimensionMode.Linear or CadDimensionMode.Aligned))
+        if (entity.Kind == EntityKind.Dimension && entity.DimensionMode is not (CadDimensionMode.Rotated or CadDimensionMode.Aligned))
         {
             // Radius and diameter dimensions need 4 points, jogged ones need 5, and all other
             // non-linear modes need 2.
-            var size = entity.DimensionMode is CadDimensionMode.Radius or CadDimensionMode.Diameter ? 4
+            var size = entity.DimensionMode is CadDimensionMode.Radial or CadDimensionMode.Diameter ? 4
                 : entity.DimensionMode == CadDimensionMode.Jogged ? 5
                 : 2;
             // Ordinate dimensions may share their first two points. Radius and diameter dimensions
             // also need point 3 to differ from point 0.
             if (entity.Points.Count < size || entity.DimensionMode != CadDimensionMode.Ordinate &&
                 Geometry.Distance(entity.Points[0], entity.Points[1]) <= 1e-10 ||
-                entity.DimensionMode is CadDimensionMode.Radius or CadDimensionMode.Diameter &&
+                entity.DimensionMode is CadDimensionMode.Radial or CadDimensionMode.Diameter &&
                 Geometry.Distance(entity.Points[0], entity.Points[3]) <= 1e-10)
             { reason = InvalidDimensionMessage; return false; }
         }

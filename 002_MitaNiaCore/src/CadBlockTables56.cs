@@ -48,7 +48,7 @@ public static class CadBlockTables56
 
     /// <summary>The first row whose cells all match the properties, ignoring column <paramref name="skip"/>.</summary>
     /// <returns>The row index, or -1.</returns>
-    public static int MatchRow(CadDynamicBlock @dynamic, CadBlockTable table, IReadOnlyDictionary<string, string> properties, int skip)
+    public static int MatchRow(CadDynamicBlock @dynamic, CadBlockTable table, IReadOnlyDictionary<string, string> properties, int skip = -1)
     {
         for (int row = 0; row < table.Rows.Count; row++)
         {

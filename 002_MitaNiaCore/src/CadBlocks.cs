@@ -110,7 +110,7 @@ public static class CadBlocks
             * CadMatrix3D.Translation(new CadPoint(-basePoint.X, -basePoint.Y, -basePoint.Z));
     }
 
-    public static CadEntity Reference(CadBlock block, CadPoint insertion, double xScale, double yScale, double zScale, double rotation,
+    public static CadEntity Reference(CadBlock block, CadPoint insertion, double xScale = 1, double yScale = 1, double zScale = 1, double rotation = 0,
         IReadOnlyDictionary<string, string>? values = null)
     {
         // The attributes are placed with the same matrix as the geometry, so they move with the

@@ -186,7 +186,7 @@ public static class CadColors
     /// cases that cannot be resolved any other way — become white or black depending on the
     /// background, so that an entity coloured 7 is always visible.
     /// </summary>
-    public static int ResolveDisplayRgb(string? entityColor, string? layerColor, int backgroundRgb)
+    public static int ResolveDisplayRgb(string? entityColor, string? layerColor, int backgroundRgb = 0)
     {
         if (!TryParse(entityColor, out CadColor color))
             color = CadColor.FromIndex(White);

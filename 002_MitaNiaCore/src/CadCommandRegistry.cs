@@ -555,6 +555,11 @@ public sealed class CadCommandContext
         var result = await GetReal(prompt, defaultValue, "", false, false);
         return result.Ok ? Math.Clamp(result.Number, minimum, maximum) : throw new CadCommandCanceledException();
     }
+    public async Task<double> Number(string prompt, double defaultValue, double minimum, double maximum)
+    {
+        var result = await GetReal(prompt, defaultValue);
+        return result.Ok ? Math.Clamp(result.Number, minimum, maximum) : throw new CadCommandCanceledException();
+    }
     /// A line of text, or null when none was given.
     public async Task<string?> Read(string prompt)
     {

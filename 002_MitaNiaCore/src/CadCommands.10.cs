@@ -6,7 +6,7 @@ namespace MitaNia.Core;
 public static partial class CadCommands
 {
     private static async Task<CadBlockParameter?> PickParameter(CadCommandContext c, CadDynamicBlock dynamic,
-        string prompt, Func<CadBlockParameter, bool>? filter = null)
+        string prompt = "Select parameter", Func<CadBlockParameter, bool>? filter = null)
     {
         // A null filter admits every parameter.
         var candidates = dynamic.Parameters.Where(p => filter?.Invoke(p) ?? true).ToList();

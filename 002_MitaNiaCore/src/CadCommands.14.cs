@@ -38,7 +38,7 @@ public static partial class CadCommands
         r.Add("HATCHSETORIGIN", HatchSetOrigin);
     }
 
-    private static async Task<bool> YesNo(CadCommandContext c, string prompt, bool current) =>
+    private static async Task<bool> YesNo(CadCommandContext c, string prompt, bool current = false) =>
         (await c.GetKeyword(prompt, "Yes No", current ? "Yes" : "No")).IsKeyword("Yes");
 
     private static async Task<string?> HatchColor(CadCommandContext c, string prompt, string keywords, string fallback)

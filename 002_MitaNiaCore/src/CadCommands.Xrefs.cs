@@ -118,7 +118,7 @@ public static partial class CadCommands
     /// <summary>XATTACH and XREF's Attach: choose a file, the reference type, and an insertion point with optional
     /// scale and rotation. The name defaults to the drawing's name; when an ordinary block already has that name,
     /// a unique name is made from it instead.</summary>
-    private static async Task XAttach(CadCommandContext c, bool overlay, string path = null)
+    private static async Task XAttach(CadCommandContext c, bool overlay = false, string path = null)
     {
         path ??= await AskFile(c, false, "Select Reference File", "Drawing (*.dwg)|*.dwg|DXF (*.dxf)|*.dxf");
         if (path == null) return;

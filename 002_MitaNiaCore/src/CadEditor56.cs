@@ -113,9 +113,9 @@ public sealed partial class CadEditor
 	private static readonly (string Name, string Abbreviation)[] LayerOptions =
 	{ ("?", "?"), ("MAKE", "M"), ("SET", "S"), ("NEW", "N"), ("RENAME", "R"), ("ON", "ON"), ("OFF", "OFF"), ("COLOR", "C"), ("LTYPE", "L"), ("LWEIGHT", "LW"), ("TRANSPARENCY", "TR"), ("MATERIAL", "MAT"), ("PLOT", "P"), ("PSTYLE", "PS"), ("FREEZE", "F"), ("THAW", "T"), ("LOCK", "LO"), ("UNLOCK", "U"), ("STATE", "A"), ("DESCRIPTION", "D"), ("RECONCILE", "E"), ("XREF", "X") };
 
-	public sealed record InsertOptions(string Name, double XScale, double YScale, double ZScale, double Rotation, bool PickScale, bool PickRotation, bool Explode, System.Nullable<CadPoint> At = null, bool Repeat = false);
+	public sealed record InsertOptions(string Name = "", double XScale = 1, double YScale = 1, double ZScale = 1, double Rotation = 0, bool PickScale = false, bool PickRotation = false, bool Explode = false, System.Nullable<CadPoint> At = null, bool Repeat = false);
 
-	public sealed record BlockOptions(string Name, string Description, System.Nullable<CadPoint> BasePoint, int Objects);
+	public sealed record BlockOptions(string Name = "", string Description = "", System.Nullable<CadPoint> BasePoint = null, int Objects = 0);
 
 	public sealed partial class DrawingState56
 	{

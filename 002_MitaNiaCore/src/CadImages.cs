@@ -107,7 +107,7 @@ public static class CadImages
     /// <summary>Reads an underlay as vectors, or nothing. The outcome is cached by the file's path, page and
     /// last-write time together, so re-attaching an unchanged file reads it once instead of many times; an
     /// edited file carries a new stamp.</summary>
-    public static CadUnderlayContent? Underlay(string path, string kind, string page)
+    public static CadUnderlayContent? Underlay(string path, string kind, string page = null)
     {
         try
         {

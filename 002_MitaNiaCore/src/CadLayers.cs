@@ -153,7 +153,7 @@ public static class CadLayers
         _ => (lineWeight / 100d).ToString("0.00", CultureInfo.InvariantCulture) + " mm"
     };
 
-    public static CadLayerResult Create(CadDocument document, string names, bool makeCurrent)
+    public static CadLayerResult Create(CadDocument document, string names, bool makeCurrent = false)
     {
         var requested = SplitList(names);
         if (requested.Count == 0) return CadLayerResult.None("No layer name was entered.");

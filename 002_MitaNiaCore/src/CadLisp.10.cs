@@ -351,7 +351,7 @@ public sealed partial class CadLisp
         internal void QueryEntity(){if(++queriedEntities>limits.MaximumSelectionQueryEntities)throw new CadLispException("SSGET/ENTGET entity budget exceeded.");if((queriedEntities&63)==1)Tick();}
         internal void RequireDataPoints(int count){Check();if(count>limits.MaximumEntityDataPoints-dataPoints)throw new CadLispException("ENTGET point budget exceeded.");}
         internal void DataPoint(){RequireDataPoints(1);dataPoints++;}
-        internal void Host(int operations){Tick(); if(operations>limits.MaximumHostOperations-hostOperations) throw new CadLispException("LISP drawing/input operation budget exceeded."); hostOperations+=operations;}
+        internal void Host(int operations = 1){Tick(); if(operations>limits.MaximumHostOperations-hostOperations) throw new CadLispException("LISP drawing/input operation budget exceeded."); hostOperations+=operations;}
         internal CadLispValue WaitForInput(Func<CadLispValue> action)
         {
             Check();

@@ -11,7 +11,7 @@ public sealed partial class CadLisp
     /// lists compare element by element, and selection sets match only when they are the same
     /// instance.
     /// </summary>
-    private static bool Equal(CadLispValue first, CadLispValue second, double fuzz, Context context, int depth)
+    private static bool Equal(CadLispValue first, CadLispValue second, double fuzz, Context context, int depth = 0)
     {
         // Ticking on every visit lets the step budget stop comparisons of very long lists, which
         // the depth limit alone does not bound.

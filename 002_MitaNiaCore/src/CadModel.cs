@@ -267,7 +267,7 @@ public interface ICadFileHost
     /// The save flag switches between a save dialog and an open dialog. Filter and suggested set
     /// the initial choices the dialog shows.
     /// </summary>
-    string Choose(bool save, string title, string filter, string suggested);
+    string Choose(bool save, string title, string filter, string suggested = null);
     string ReadText(string path);
     void WriteText(string path, string text);
 }

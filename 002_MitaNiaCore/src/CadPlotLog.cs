@@ -21,7 +21,7 @@ public static class CadPlotLog {
     /// log (invariant: an activity log records what the session did —
     /// file operations included).</summary>
     public static void Record(string drawing, string sheets, string device,
-        string output, string? error) {
+        string output, string? error = null) {
         lock (Sync) {
             // At the cap the oldest entry is dropped first, so at most 500 plot records are kept.
             if (Items.Count >= MaxEntries) {

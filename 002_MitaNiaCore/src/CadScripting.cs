@@ -36,6 +36,7 @@ public readonly record struct CadInputResult(
     public bool Ok => Status == CadInputStatus.Ok;
     public bool None => Status == CadInputStatus.None;
     public bool IsKeyword(string keyword) => Status == CadInputStatus.Keyword && string.Equals(Text, keyword, StringComparison.OrdinalIgnoreCase);
+    public bool IsKeyword(string first, params string[] others) => IsKeyword(first) || others.Any(IsKeyword);
     /// <summary>
     /// Math.Round uses banker's rounding, so 2.5 gives 2 and 3.5 gives 4; values beyond int range
     /// are not checked.

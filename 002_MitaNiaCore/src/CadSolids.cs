@@ -22,7 +22,7 @@ public static class CadSolids
     }
 
     // Any closed planar curve.
-    public static List<CadPoint>? Profile(CadEntity e, int sides)
+    public static List<CadPoint>? Profile(CadEntity e, int sides = 8)
     {
         if (e.Kind != EntityKind.Circle && !(e.Kind == EntityKind.Ellipse && CadCurves.IsFullEllipse(e)) && !e.Closed)
             return null;

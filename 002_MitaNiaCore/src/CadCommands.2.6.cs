@@ -99,7 +99,7 @@ public static partial class CadCommands
                 foreach (double s2 in new[] { 1.0, -1.0 })
                 {
                     CadPoint candidateA = vertex + d1 * (s1 * l1), candidateB = vertex + d2 * (s2 * l2);
-                    if (CadAnnotationGraphics.AngularSpan(vertex, candidateA, candidateB, cursor).sweep < PI)
+                    if (CadAnnotationGraphics.AngularSpan(vertex, candidateA, candidateB, cursor).Sweep < PI)
                         (a, b) = (candidateA, candidateB);
                 }
             e.Points = [vertex, a, b, cursor];

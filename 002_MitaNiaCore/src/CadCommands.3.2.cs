@@ -61,7 +61,7 @@ public static partial class CadCommands
                         d.Height > 0 ? d.Height : dimensionValues.TextHeight, d.TextStyle ?? "Standard", location, 0, 4, 0, null, null, seed));
                     if (result is null) continue;
                     // Returning "<>" clears the override, so the measured value is shown again.
-                    d.Text = result.Value.Text.Trim() == "<>" ? "" : result.Value.Text;
+                    d.Text = result.Value.Contents.Trim() == "<>" ? "" : result.Value.Contents;
                     continue;
                 }
             }

@@ -530,7 +530,7 @@ public sealed partial class CadEditor
     public CadSystemVariables Variables => _variables ??= new CadSystemVariables(this);
     public Guid? LastCreated { get; internal set; }
 
-    internal (Guid Other, CadPoint Start, double TangentAngle)? LastTangent { get; set; }
+    internal (Guid Id, CadPoint End, double Direction)? LastTangent { get; set; }
     public CadInputRequest? PendingRequest => _request;
     public bool ScriptActive => _script is not null;
     internal List<CadPoint>? ScriptPendingPoints { get; set; }

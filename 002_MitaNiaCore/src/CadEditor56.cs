@@ -110,7 +110,7 @@ public sealed partial class CadEditor
 
 	internal static readonly string[] LayerCommands = ["-LAYER", "LAYOFF", "LAYON", "LAYFRZ", "LAYTHW", "LAYLCK", "LAYULK", "LAYMCUR", "LAYCUR", "LAYISO", "LAYUNISO"];
 
-	private static readonly (string Name, string Abbreviation)[] LayerOptions =
+	private static readonly (string Name, string Minimum)[] LayerOptions =
 	{ ("?", "?"), ("MAKE", "M"), ("SET", "S"), ("NEW", "N"), ("RENAME", "R"), ("ON", "ON"), ("OFF", "OFF"), ("COLOR", "C"), ("LTYPE", "L"), ("LWEIGHT", "LW"), ("TRANSPARENCY", "TR"), ("MATERIAL", "MAT"), ("PLOT", "P"), ("PSTYLE", "PS"), ("FREEZE", "F"), ("THAW", "T"), ("LOCK", "LO"), ("UNLOCK", "U"), ("STATE", "A"), ("DESCRIPTION", "D"), ("RECONCILE", "E"), ("XREF", "X") };
 
 	public sealed record InsertOptions(string Name = "", double XScale = 1, double YScale = 1, double ZScale = 1, double Rotation = 0, bool PickScale = false, bool PickRotation = false, bool Explode = false, System.Nullable<CadPoint> At = null, bool Repeat = false);

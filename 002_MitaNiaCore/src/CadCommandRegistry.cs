@@ -121,6 +121,8 @@ public sealed class CadCommandContext
         CadPoint? rubberBand = null, string options = "", bool allowEmpty = false, bool optional = false)
         => Request(new CadInputRequest { Kind = CadInputKind.Angle, Prompt = prompt, BasePoint = basePoint ?? rubberBand,
             Default = Format(defaultDegrees ?? defaultValue ?? defaultAngle ?? degrees ?? startDefault ?? baseAngle ?? base0 ?? number), Keywords = Split(keywords + " " + options), AllowNone = allowNone || allowEmpty || optional });
+    /// The default angle given in second place, in degrees.
+    public CadInputAwaitable GetAngle(string prompt, double defaultDegrees) => GetAngle(prompt, null, defaultDegrees);
     public CadInputAwaitable GetReal(string prompt, double? defaultValue = null, string keywords = "", bool allowZero = true, bool allowNegative = true, bool allowNone = false,
         string options = "", bool isPositive = false, bool signed = true, bool allowNoInput = false, bool allowEnter = false, bool optional = false, bool allowDefault = true, bool allowKeyword = false, bool allowKeywords = false)
         => Request(new CadInputRequest { Kind = CadInputKind.Real, Prompt = prompt, Default = allowDefault ? Format(defaultValue) : null, Keywords = Split(keywords + " " + options),
@@ -500,6 +502,7 @@ public sealed class CadCommandContext
     public int Modify(CadEntity entity, Func<CadEntity, bool> change) => Modify([entity], change);
     public int Remove(CadEntity entity) => Remove([entity]);
     public int Erase(IEnumerable<CadEntity> entities) => Remove(entities);
+    public int Add(IEnumerable<CadEntity> entities) => AddRange(entities);
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);

@@ -90,7 +90,7 @@ public static partial class CadCommands
                 }
                 case "Rotate":
                 {
-                    CadInputResult first = await c.GetPoint("Specify an axis point or [Xaxis/Yaxis/Zaxis] <2points>", allowKeywords: "Xaxis Yaxis Zaxis", allowEmpty: true);
+                    CadInputResult first = await c.GetPoint("Specify an axis point or [Xaxis/Yaxis/Zaxis] <2points>", keywords: "Xaxis Yaxis Zaxis", allowEmpty: true);
                     CadPoint axisOrigin, axisDir;
                     if (first.Status == CadInputStatus.Keyword)
                     {

@@ -14,6 +14,9 @@ public static class Geometry
 
     public static double Distance(CadPoint a, CadPoint b) => double.Hypot(a.X - b.X, a.Y - b.Y);
 
+    public static CadBounds Bounds(CadEntity entity) => Bounds([entity]);
+    public static CadBounds Bounds(CadEntity first, CadEntity second) => Bounds([first, second]);
+
     public static CadBounds Bounds(IEnumerable<CadEntity> entities)
     {
         ArgumentNullException.ThrowIfNull(entities);

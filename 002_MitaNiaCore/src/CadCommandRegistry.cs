@@ -503,6 +503,7 @@ public sealed class CadCommandContext
     public int Remove(CadEntity entity) => Remove([entity]);
     public int Erase(IEnumerable<CadEntity> entities) => Remove(entities);
     public int Add(IEnumerable<CadEntity> entities) => AddRange(entities);
+    public bool Replace(IReadOnlyList<CadEntity> originals, IReadOnlyList<CadEntity> candidates) => ReplaceAll(originals, candidates);
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);

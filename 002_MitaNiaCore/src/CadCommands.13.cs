@@ -96,7 +96,7 @@ public static partial class CadCommands
 
     static void RegisterGripEdit(CadCommandRegistry r) => r.Add("GRIPEDIT", async c =>
     {
-        var selected = c.PickObjects().Where(e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Spline or EntityKind.Ellipse or EntityKind.Text or EntityKind.Hatch or EntityKind.Insert or EntityKind.Dimension or EntityKind.Marker or EntityKind.Decal).ToList();
+        var selected = c.PickObjects().Where(e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Spline or EntityKind.Ellipse or EntityKind.Text or EntityKind.Hatch or EntityKind.Dimension || CadBlocks.IsReference(e)).ToList();
         if (selected.Count == 0) return;
         var base0 = await c.GetPoint("Specify a base point for stretching");
         if (!base0.Ok) return;

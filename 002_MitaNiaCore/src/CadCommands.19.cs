@@ -480,7 +480,7 @@ public static partial class CadCommands
             var input = await c.Request(new CadInputRequest { Kind = CadInputKind.Selection, Prompt = "Select destination object(s) or", Keywords = ["Settings"] });
             // Any answer other than Settings ends the prompt. OLE frames in the selection are
             // dropped before any change is made.
-            if (!input.IsKeyword("Settings")) { targets.AddRange(input.Objects.Where(e => e.Kind != EntityKind.OleFrame)); break; }
+            if (!input.IsKeyword("Settings")) { targets.AddRange(input.Objects.Where(e => e.Native?.Type != "OLE2FRAME")); break; }
             foreach (var setting in MatchSettings)
             {
                 var current = enabled.Contains(setting) ? "Yes" : "No";
@@ -547,5 +547,5 @@ public static partial class CadCommands
     /// Tables, OLE frames, wipeouts, hatches and images never take a linetype. Nor do entities with
     /// a special vertex type of 1 or more, or dimensions whose style number 280 equals 1.
     /// </summary>
-    private static bool entityExemptFromLinetypePropagation(CadEntity entity)=>entity.Kind is EntityKind.Table or EntityKind.OleFrame or EntityKind.Wipeout or EntityKind.Hatch or EntityKind.Image || entity.SpecialVertex is {Type:>=1}||(entity.Kind==EntityKind.Dimension&&entity.Style!.Number[280]==1);
+    private static bool entityExemptFromLinetypePropagation(CadEntity entity)=>entity.Kind is EntityKind.Table or EntityKind.Hatch or EntityKind.Image || entity.Native?.Type is "OLE2FRAME" or "WIPEOUT" || entity.SpecialVertex is {Type:>=1}||(entity.Kind==EntityKind.Dimension&&entity.Style!.Number[280]==1);
 }

@@ -9,7 +9,7 @@ public static partial class CadCommands
     {
         IReadOnlyList<CadEntity> objects = await c.SelectRequired(
             "Select annotative objects",
-            e => e.Kind is EntityKind.Text or EntityKind.MText or EntityKind.MultiLeader
+            e => e.Kind is EntityKind.Text
                          or EntityKind.Leader || CadBlocks.IsReference(e));
         while (true)
         {

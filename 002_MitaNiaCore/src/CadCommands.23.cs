@@ -418,7 +418,7 @@ public static partial class CadCommands
                 offset.Layer = offsetTarget?.Name ?? "0";
             // Drawing references are never replaced, even in erase mode; their offset is always
             // added as a new object.
-            if (erase && source.Entity.Kind != EntityKind.DrawingReference)
+            if (erase && !CadBlocks.IsReference(source.Entity))
             {
                 c.BeginChange();
                 CadXData.TransferToCopy(c.Document, source.Entity, offset);

@@ -182,7 +182,7 @@ public static partial class CadCommands
             string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mitania_pccut" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png");
             try
             {
-                bitmap.Save(temp, System.Drawing.Imaging.ImageFormat.Png); CadEntity section = new CadEntity { Kind = EntityKind.RasterImage, ImagePath = temp, ImageTempFile = true, ImageWidthPx = 512, ImageHeightPx = 512,
+                bitmap.Save(temp, System.Drawing.Imaging.ImageFormat.Png); CadEntity section = new CadEntity { Kind = EntityKind.Image, ImagePath = temp, ImageTempFile = true, ImageWidthPx = 512, ImageHeightPx = 512,
                     Points = { center - axis * (256.0 / scale) + up * (256.0 / scale), center + axis * (256.0 / scale) + up * (256.0 / scale), center - axis * (256.0 / scale) - up * (256.0 / scale) } };
                 c.Add(section, true);
             }

@@ -73,7 +73,7 @@ public static partial class CadCommands
         }
         if (first.IsKeyword("Object"))
         {
-            CadInputResult picked = await c.GetEntity("Select a line, circle, arc, or 2D-polyline segment", (CadEntity e) => e.Kind is EntityKind.Line or EntityKind.PolylineSegment or EntityKind.Circle or EntityKind.Arc, "", false, false);
+            CadInputResult picked = await c.GetEntity("Select a line, circle, arc, or 2D-polyline segment", (CadEntity e) => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Circle or EntityKind.Arc, "", false, false);
             if (!picked.Ok)
             {
                 return null;

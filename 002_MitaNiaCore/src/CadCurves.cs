@@ -343,7 +343,7 @@ public static partial class CadCurves
         {
             EntityKind.Polyline => PolylinePath(entity, segmentsPerCircle),
             EntityKind.Spline => SplinePath(entity, 64),
-            EntityKind.Construction or EntityKind.Ray => ConstructionPath(entity),
+            EntityKind.XLine or EntityKind.Ray => ConstructionPath(entity),
             _ => Geometry.Vertices(entity, segmentsPerCircle).ToList(),
         };
     }
@@ -535,7 +535,7 @@ public static partial class CadCurves
     /// <summary>The point on a curve nearest to <paramref name="pick"/>.</summary>
     public static CadPoint ClosestPoint(CadEntity entity, CadPoint pick)
     {
-        if (entity.Kind is EntityKind.Construction or EntityKind.Ray && entity.Points.Count > 0)
+        if (entity.Kind is EntityKind.XLine or EntityKind.Ray && entity.Points.Count > 0)
         {
             var d = Direction(entity);
             var origin = entity.Points[0];

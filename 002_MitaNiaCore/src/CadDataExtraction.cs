@@ -61,7 +61,7 @@ public static class CadDataExtraction
                 {
                     // Only curve kinds report a length; every other kind leaves the cell empty
                     // rather than showing zero.
-                    case EntityKind.Segment or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Ellipse or EntityKind.Spline:
+                    case EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Ellipse or EntityKind.Spline:
                         return N(CadCurves.Length(e));
                     default: return "";
                 }

@@ -369,7 +369,7 @@ public sealed partial class CadEditor
         if (objects.Any(entity => Document.Find(Document.Layer(entity.Layer)) is { AllowEditing: false })) 
         { reason = "Some selected objects are on locked or hidden layers."; return false; }
         // Blocks a definition that would contain a reference to itself.
-        if (objects.Any(entity => entity.Kind == EntityKind.BlockReference && entity.BlockName == name))
+        if (objects.Any(entity => CadBlocks.IsReferenceTo(entity, name)))
         { reason = "Block references itself; the definition was not created."; return false; }
 
         CadBlock? existing = CadBlocks.Find(Document, name);

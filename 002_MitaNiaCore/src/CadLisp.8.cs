@@ -152,7 +152,7 @@ public sealed partial class CadLisp
                     var starts = item.StartWidths is null ? Enumerable.Repeat(item.Width, count).ToList() : [.. item.StartWidths]; var ends = item.EndWidths is null ? Enumerable.Repeat(item.Width, count).ToList() : [.. item.EndWidths]; starts[index] = start; ends[index] = end; item.StartWidths = starts; item.EndWidths = ends;
                     // Lines need a strictly positive width, while other kinds allow zero. Lines
                     // and both polyline kinds are capped at 255; all others at 1e30.
-                    double widthMinimum = item.Kind == EntityKind.Line ? 1e-12 : 0; double widthMaximum = item.Kind is EntityKind.Line or EntityKind.Lwpolyline or EntityKind.Polyline ? 255 : 1e30;
+                    double widthMinimum = item.Kind == EntityKind.Line ? 1e-12 : 0; double widthMaximum = item.Kind is EntityKind.Line or EntityKind.Polyline ? 255 : 1e30;
                     // Both lists are checked in full, not just the edited slot, so an older
                     // out-of-range width also makes the edit fail.
                     if (starts.Any(value => value < widthMinimum || value > widthMaximum) || ends.Any(value => value < widthMinimum || value > widthMaximum)) throw new CadLispException("Invalid Object, entmod call failed.");

@@ -101,7 +101,7 @@ public static class CadNativeExtents
 					points.Add(new CadPoint(box.Min.X, box.Max.Y, 0));
 				}
 			}
-			else if (part.Kind is EntityKind.Circle or EntityKind.Ellipse or EntityKind.Hole)
+			else if (part.Kind is EntityKind.Circle or EntityKind.Ellipse)
 			{
 				// Pull the 32-segment tessellation out so that it encloses the true curve.
 				double scale = 1.0 / Math.Cos(Math.PI / 32);

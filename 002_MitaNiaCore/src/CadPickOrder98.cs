@@ -39,5 +39,5 @@ public static class CadPickOrder98
     /// A hatch hit at positive distance counts as an outline and ranks by distance with the others.
     /// </summary>
     private static bool IsFillHit(CadEntity entity, double distance) => distance <= 0 &&
-        entity.Kind is EntityKind.Hatch or EntityKind.Solid or EntityKind.Trace;
+        entity.Kind is EntityKind.Hatch || entity.Native?.Type is "SOLID" or "TRACE";
 }

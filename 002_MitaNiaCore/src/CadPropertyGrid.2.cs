@@ -82,7 +82,7 @@ public static partial class CadPropertyGrid
     static string YN(bool value) => value ? "Yes" : "No";
     static CadPoint P(CadEntity e, int i) => i < e.Points.Count ? e.Points[i] : default;
     static void SetP(CadEntity e, int i, CadPoint p) { while (e.Points.Count <= i) e.Points.Add(default); e.Points[i] = p; }
-    static bool Positioned(CadEntity e) => e.Kind is EntityKind.Point or EntityKind.CoordinationModel or EntityKind.CoordinationModelInstance || (e.Kind == EntityKind.Text && !IsGlyphObject102(e)) || e.Native?.Type is "INSERT" && e.Native.Array is null;
+    static bool Positioned(CadEntity e) => e.Kind is EntityKind.Point || (e.Kind == EntityKind.Text && !IsGlyphObject102(e)) || e.Native?.Type is "INSERT" && e.Native.Array is null;
     static bool IsGlyphObject102(CadEntity e) => e.Kind == EntityKind.Text && e.TextKind is "LIGHT" or "CAMERA" or "SECTIONPLANE";
     static bool Styled(CadEntity e) => e is not ({ Kind: EntityKind.Text, TextKind: "LIGHT" or "CAMERA" });
     static CadPoint Position(CadEntity e) => e.Kind == EntityKind.Point ? e.Points.Count > 0 ? e.Points[0] : e.Center : e.Kind == EntityKind.Native ? e.Native!.BasePoint : e.Points.Count > 0 ? e.Points[0] : e.Center;
@@ -175,7 +175,7 @@ public static partial class CadPropertyGrid
     static bool IsText(CadEntity e) => e.Kind == EntityKind.Text && e.TextKind is null or "RTEXT" or "ARCTEXT";
     static bool IsSingleText(CadEntity e) => IsText(e) && !e.IsMText;
     static bool IsMText(CadEntity e) => IsText(e) && e.IsMText;
-    static bool Visualized(CadEntity e) => e.Kind is not (EntityKind.Dimension or EntityKind.Point or EntityKind.CoordinationModel or EntityKind.Text) && Styled(e) && e.Native?.Type != "HELIX" && (e.Kind != EntityKind.Hatch || !e.TextMask);
+    static bool Visualized(CadEntity e) => e.Kind is not (EntityKind.Dimension or EntityKind.Point or EntityKind.Text) && Styled(e) && e.Native?.Type != "HELIX" && (e.Kind != EntityKind.Hatch || !e.TextMask);
     static bool Thick(CadEntity e) => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Circle or EntityKind.Arc or EntityKind.Point || IsSingleText(e);
     /// <summary>
     /// A ref parameter cannot be captured by a lambda, so the entity is copied to a local first.

@@ -63,7 +63,7 @@ public static partial class CadPropertyGrid
     }
 
     internal static bool IsSpline(CadEntity e) => e.Kind == EntityKind.Spline;
-    internal static bool IsTextOrLeaderEntity(CadEntity e) => e.Kind is EntityKind.MultiLeader or EntityKind.Leader;
+    internal static bool IsTextOrLeaderEntity(CadEntity e) => e.Kind is EntityKind.Leader;
     internal static bool IsMLine(CadEntity e) => e.Kind == EntityKind.MLine;
     internal static bool HasTable(CadEntity e) => e.Kind == EntityKind.Table && e.Table != null;
     internal static bool IsImage(CadEntity e) => e.Kind == EntityKind.Image;

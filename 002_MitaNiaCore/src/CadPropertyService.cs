@@ -81,7 +81,7 @@ reason = "The radius must be positive and within 1e12."; return false;
 // A single selected object of an unsuited type refuses the whole edit.
 if ((change.Text != null && resolved.Any(entity => entity.Kind is not (EntityKind.Text or EntityKind.Dimension)))
     || (change.Height != null && resolved.Any(entity => entity.Kind is not (EntityKind.Text or EntityKind.Dimension)))
-    || (change.Rotation != null && resolved.Any(entity => entity.Kind is not (EntityKind.InsertReference or EntityKind.AttributeText)))
+    || (change.Rotation != null && resolved.Any(entity => entity.Kind is not EntityKind.Text && !CadBlocks.IsReference(entity)))
     || (change.Radius != null && resolved.Any(entity => entity.Kind is not (EntityKind.Arc or EntityKind.Circle))))
 {
 reason = "Text, height and rotation apply only to object types that have them."; return false;

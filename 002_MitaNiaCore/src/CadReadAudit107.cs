@@ -69,7 +69,7 @@ public static class CadReadAudit107
             // Viewports and views are left out of the bounds, as they are in the scan below, since
             // they frame the drawing rather than form part of it.
             CadSavedView77.OpeningExtents107(document, Geometry.Bounds(
-                document.Entities.Where(e => e.Kind is not (EntityKind.Viewport or EntityKind.View))), out bool excluded);
+                document.Entities.Where(e => e.Native?.Type is not ("VIEWPORT" or "VIEW"))), out bool excluded);
             // The per-object scan runs only when the opening extents report that objects were left
             // out, so a drawing that opens on all its objects gets no note.
             if (excluded)
@@ -82,7 +82,7 @@ public static class CadReadAudit107
                 List<CadEntity> beyond = new();
                 foreach (CadEntity entity in document.Entities)
                 {
-                    if (entity.Kind is EntityKind.Viewport or EntityKind.View)
+                    if (entity.Native?.Type is "VIEWPORT" or "VIEW")
                     {
                         continue;
                     }

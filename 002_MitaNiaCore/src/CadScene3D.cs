@@ -319,7 +319,7 @@ public sealed class CadScene3D
                 var vertices = Geometry.Vertices(entity, segments);
                 Path(vertices, rgb, entity.Thickness, entity.Kind switch
                 {
-                    EntityKind.Lwpolyline or EntityKind.Polyline => entity.Points,
+                    EntityKind.Polyline => entity.Points,
                     EntityKind.Circle => [],
                     _ => vertices.Count > 1 && vertices[0] != vertices[^1] ? [vertices[0], vertices[^1]] : []
                 });

@@ -75,7 +75,7 @@ public static class CadValidation
                                                            lineOffsets.Any(offset => !IsNumber(offset))) ||
                 !IsNumber(entity.MLineScale) || entity.MLineJustification is < 0 or > 2) return false;
         }
-        if (entity.Kind is EntityKind.ConstructionLine or EntityKind.Ray)
+        if (entity.Kind is EntityKind.XLine or EntityKind.Ray)
         {
             // The line is rejected only when the two points coincide in the distance check and
             // also in Z.

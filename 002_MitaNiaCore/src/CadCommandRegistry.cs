@@ -507,6 +507,9 @@ public sealed class CadCommandContext
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);
+    /// The constraint commands by mode: Settings and OpenParameters open those, any other asks for a constraint type.
+    public Task GeometricConstraint(string mode)
+        => mode switch { "Settings" => this.ConstraintSettingsAsync(), "OpenParameters" => this.ParametersAsync(), _ => this.ConstraintTypeAsync() };
 
     /// The visible object nearest a picked point, within the pick tolerance; null when nothing was picked or hit.
     public CadEntity? HitEntity(CadInputResult hit)

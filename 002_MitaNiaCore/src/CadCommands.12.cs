@@ -234,7 +234,7 @@ public static partial class CadCommands
 
     private static void RegisterHyperlinks(CadCommandRegistry r)
     {
-        r.Add("-HYPERLINK", c => c.PromptHyperlink(), hidden: true);
+        r.Add("-HYPERLINK", c => Hyperlink(c), hidden: true);
         r.Alias("HYPERLINK", "-HYPERLINK");
         r.Alias("ATTACHURL", "-HYPERLINK");
         r.Add("DETACHURL", async c =>
@@ -257,10 +257,10 @@ public static partial class CadCommands
             if (!selection.Any(e => e.Hyperlink != null)) c.Message("No hyperlinks in the selection.");
         }, hidden: true);
         r.Alias("SHOWURLS", "SELECTURL");
-        r.Add("CHURLS", c => c.ChangeHyperlinks(), hidden: true);
-        r.Add("REPURLS", c => c.ReplaceHyperlinks(), hidden: true);
-        r.Add("GOTOURL", c => c.GoToHyperlink(), hidden: false);
-        r.Add("HYPERLINKOPTIONS", c => c.HyperlinkOptions(), hidden: true);
+        r.Add("CHURLS", c => HyperlinkEdit(c), hidden: true);
+        r.Add("REPURLS", c => HyperlinkBase(c), hidden: true);
+        r.Add("GOTOURL", c => Navigate(c), hidden: false);
+        r.Add("HYPERLINKOPTIONS", c => HyperlinkOptions(c), hidden: true);
         r.Add("HYPERLINKBACK", c => c.Message("No previous hyperlink in this session."), hidden: true);
         r.Alias("HYPERLINKFWD", "HYPERLINKBACK");
         r.Alias("HYPERLINKSTOP", "HYPERLINKBACK");
@@ -289,11 +289,11 @@ public static partial class CadCommands
     #region Geolocation
     private static void RegisterGeo(CadCommandRegistry r)
     {
-        r.Add("GEOGRAPHICLOCATION", c => c.SetGeographicLocation(), hidden: true);
+        r.Add("GEOGRAPHICLOCATION", c => GeoLocationAsync(c), hidden: true);
         r.Alias("GEO", "GEOGRAPHICLOCATION");
         r.Alias("GEOREFERENCE", "GEOGRAPHICLOCATION");
-        r.Add("GEOMARKLATLONG", c => c.MarkGeographicLocation(), hidden: true);
-        r.Add("GEOMARKPOINT", c => c.MarkGeometricLocation(), hidden: true);
+        r.Add("GEOMARKLATLONG", c => GeographicFromMapAsync(c), hidden: true);
+        r.Add("GEOMARKPOINT", c => GeographicFromMapPointAsync(c), hidden: true);
         r.Alias("GEOMARKPOSITION", "GEOMARKPOINT");
         // The change is marked before the design point is removed, so the removal is part of the
         // recorded change.
@@ -327,7 +327,7 @@ public static partial class CadCommands
         r.Add("GEOMETRYCLEANUPOPEN", c => { c.Editor.GeometryCleanupOpen = true; c.Ui("GEOMETRYCLEANUP OPEN"); }, hidden: true);
         r.Add("GEOMETRYCLEANUPCLOSE", c => { c.Editor.GeometryCleanupOpen = false; c.Ui("GEOMETRYCLEANUP CLOSE"); }, hidden: true);
         r.Add("GEOMETRYERRORREVIEWCLOSE", c => { c.Editor.ClearGeometryErrors(); c.Ui("GEOMETRYCLEANUP REVIEWCLOSE"); }, hidden: true);
-        r.Add("-GEOMETRYCLEANUP", c => c.RunGeometryCleanup(), hidden: true);
+        r.Add("-GEOMETRYCLEANUP", c => c.GeometryCleanupAsync(), hidden: true);
         r.Alias("GEOMETRYCLEANUP", "GEOMETRYCLEANUPOPEN");
     }
 

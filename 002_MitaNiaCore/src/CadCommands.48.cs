@@ -43,7 +43,7 @@ public static partial class CadCommands
         );
         // Abbreviated keywords are mapped to their full constraint names; the rest already match.
         if (r.Status == CadInputStatus.Keyword)
-            await c.AddGeometricConstraint(
+            await AddGeometricConstraint(c,
                 r.Text switch
                 {
                     "PArallel" => "Parallel",

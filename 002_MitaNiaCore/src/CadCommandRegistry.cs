@@ -86,8 +86,8 @@ public sealed class CadCommandContext
                 Preview = preview ?? rubber ?? overlay ?? boxPreview, Default = defaultValue ?? defaultPoint ?? defaultText
             });
 
-    /// A point with a rubber band from the base point, the preview given as extra.
-    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, bool rubber, Func<CadPoint, IEnumerable<CadEntity>> extra, string? keywordPreview)
+    /// A point with a rubber band from the base point, the preview given as extra (callers name every argument after keywords).
+    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, Func<CadPoint, IEnumerable<CadEntity>> extra, bool rubber, string? keywordPreview)
         => GetPoint(prompt, basePoint, keywords, preview: extra);
 
     /// A point request that also accepts typed text.

@@ -37,6 +37,8 @@ public sealed class CadDocument
     /// the original, so changing a collection in one document changes it in the other.
     /// </summary>
     internal CadDocument ShallowCopy133()=>(CadDocument)MemberwiseClone();
+    /// <summary>An entity by Id in the model space or any layout's list.</summary>
+    public CadEntity? FindEntity(Guid id)=>Entities.Concat(Layouts.SelectMany(layout=>layout.Entities)).FirstOrDefault(entity=>entity.Id==id);
 }
 
 public sealed class CadDictionary56

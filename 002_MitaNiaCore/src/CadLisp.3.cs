@@ -375,7 +375,7 @@ public sealed partial class CadLisp
                 // Entities, picksets and files compare by ObjectsEqual56. "/=" here is true only
                 // when no two arguments are equal, not merely neighbours.
                 if ((name is "=" or "/=") &&
-                    arguments.Any(arg => arg.Kind is CadLispKind.Entity or CadLispKind.Pickset or CadLispKind.File))
+                    arguments.Any(arg => arg.Kind is CadLispKind.Ename or CadLispKind.Pickset or CadLispKind.Object))
                 {
                     if (name == "=") return Boolean(arguments.Skip(1).All(arg => ObjectsEqual56(arguments[0], arg)));
                     return Boolean(arguments.Select((a, i) => new { a, i })

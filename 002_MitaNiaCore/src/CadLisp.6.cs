@@ -329,7 +329,7 @@ public sealed partial class CadLisp
         bool PassesLocal((CadEntity Entity, string Layout) item)
         {
             var entity = item.Entity;
-            if ((guards?.Space is not null && !guards.Space.Equals(item.Layout, StringComparison.OrdinalIgnoreCase)) || (excludeLocked && layers.TryGetValue(entity.Layer, out var layer) && layer.IsLocked) || entity.Id.ToString().Equals(guards?.Exclude, StringComparison.OrdinalIgnoreCase))
+            if ((guards?.Space is not null && !guards.Space.Equals(item.Layout, StringComparison.OrdinalIgnoreCase)) || (excludeLocked && layers.TryGetValue(entity.Layer, out var layer) && layer.Locked) || entity.Id.ToString().Equals(guards?.Exclude, StringComparison.OrdinalIgnoreCase))
                 return false;
             return guards?.Subclasses.Length is not > 0 || guards.Subclasses.Any(value => string.Equals(entity.DxfName, value, StringComparison.OrdinalIgnoreCase) || string.Equals(entity.Type.ToString(), Abbreviation56(value), StringComparison.OrdinalIgnoreCase));
         }

@@ -49,7 +49,7 @@ public sealed partial class CadLisp
         "MODELSPACE" => Wrap56(new VlaBlock56(document.Editor, VlaSpace56.Model, null, null), context),
         "PAPERSPACE" => Wrap56(new VlaBlock56(document.Editor, VlaSpace56.Paper, ActiveLayout56(document.Editor) ?? document.Editor.Document.Layouts.OrderBy(l => l.TabOrder).FirstOrDefault(), null), context),
         "ACTIVESPACE" => context.Number(document.Editor.IsPaperSpace ? 0 : 1),
-        "ACTIVELAYER" => document.Editor.Document.Layers.FirstOrDefault(layer => layer.Current) is { } activeLayer ? Wrap56(new VlaLayer56(activeLayer), context) : CadLispValue.Nil,
+        "ACTIVELAYER" => document.Editor.Document.Layers.FirstOrDefault(layer => string.Equals(layer.Name, document.Editor.Document.CurrentLayer, StringComparison.OrdinalIgnoreCase)) is { } activeLayer ? Wrap56(new VlaLayer56(activeLayer), context) : CadLispValue.Nil,
         "NAME" => Str56(document.Editor.Document.Name, context),
         "FULLNAME" => Str56(document.Editor.DrawingPath ?? "", context),
         "PATH" => Str56(document.Editor.DrawingFolder ?? "", context),

@@ -147,7 +147,7 @@ public sealed class CadLispHost
         var requested = (int)raw;
         CadLispSessionVariables.Validate(variable, requested);
         // DYNMODE and MENUBAR cannot change while a command is active.
-        if (editor.ActiveCommand.Length > 0 && variable is CadLispSessionVariable.DynMode or CadLispSessionVariable.MenuBar) throw new CadLispException("DYNMODE and MENUBAR need the active command to finish first.");
+        if (editor.ActiveCommand.Length > 0 && variable is CadLispSessionVariable.DynamicMode or CadLispSessionVariable.MenuBar) throw new CadLispException("DYNMODE and MENUBAR need the active command to finish first.");
         token.ThrowIfCancellationRequested();
         // The stored value is read and validated again so that an unchanged value causes no write;
         // for example SETVAR to the current value returns without calling Write.

@@ -1,0 +1,95 @@
+using MitaNia.Core;
+using MitaNia.IO;
+
+namespace MitaNia;
+
+/// <summary>The start: a console command line over <see cref="CadEditor"/>. Each input line is typed
+/// input (a blank line is Enter); a line that starts with "(" while no command runs is LISP.</summary>
+public static class Program
+{
+    public static int Main()
+    {
+        foreach (string status in CadModules.LoadFrom(AppContext.BaseDirectory)) Console.WriteLine(status);
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new FileHost() };
+        editor.Variables.Set("FILEDIA", "0");
+        var aliases = new CommandAliasStore().Load();
+        editor.SetCommandAliases(aliases.Aliases);
+        if (!string.IsNullOrEmpty(aliases.Notice)) Console.WriteLine(aliases.Notice);
+        editor.Message += Console.WriteLine;
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor, Console.WriteLine));
+        bool quit = false;
+        editor.UiAction += action => quit |= Serve(editor, lisp, action);
+        while (!quit && Console.ReadLine() is { } line)
+        {
+            if (editor.ActiveCommand.Length == 0 && line.TrimStart().StartsWith('('))
+                Console.WriteLine(lisp.TryEvaluate(line, out var value, out var reason) ? value.ToString() : reason);
+            else editor.Submit(line);
+        }
+        return 0;
+    }
+
+    /// <summary>Serves a host action that a console can serve, asking for a path on the next input
+    /// line; prints the others. Answers whether the program is to end.</summary>
+    static bool Serve(CadEditor editor, CadLisp lisp, string action)
+    {
+        string verb = action.Split(' ')[0].ToUpperInvariant();
+        try
+        {
+            switch (verb)
+            {
+                case "NEW":
+                    editor.ReplaceDocument(CadCore.EmptyDocument()); editor.DrawingPath = null; return false;
+                case "OPEN":
+                    if (Ask("File to open:") is { } open)
+                    {
+                        var result = CadFileService.Load(open);
+                        editor.ReplaceDocument(result.Document); editor.DrawingPath = open;
+                        result.Warnings.ForEach(Console.WriteLine);
+                        Console.WriteLine($"Opened {open}: {result.Document.Entities.Count} objects.");
+                    }
+                    return false;
+                case "SAVE" or "SAVEAS":
+                    if ((verb == "SAVE" ? editor.DrawingPath : null) ?? Ask("Save as:") is { } save)
+                    {
+                        foreach (string line in CadFileService.SaveWithReport(editor.Document, save)) Console.WriteLine(line);
+                        editor.DrawingPath = save; editor.MarkSaved();
+                        Console.WriteLine($"Saved {save}.");
+                    }
+                    return false;
+                case "SCRIPT":
+                    if (Ask("Script file:") is { } script) CadScript.Run(editor, File.ReadAllText(script));
+                    return false;
+                case "APPLOAD":
+                    if (Ask("LISP file to load:") is { } source) { lisp.Load(File.ReadAllText(source)); Console.WriteLine($"{source} loaded."); }
+                    return false;
+                case "QUIT" or "CLOSE" or "EXIT":
+                    return true;
+                default:
+                    Console.WriteLine($"[ui] {action}");
+                    return false;
+            }
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or FormatException or System.Text.Json.JsonException)
+        {
+            Console.WriteLine($"{verb} failed: {error.Message}");
+            return false;
+        }
+    }
+
+    static string? Ask(string prompt)
+    {
+        Console.WriteLine(prompt);
+        string? line = Console.ReadLine()?.Trim();
+        return string.IsNullOrEmpty(line) ? null : line;
+    }
+}
+
+/// <summary>Opens and saves drawings through MitaNia.IO; file names are typed (FILEDIA 0).</summary>
+sealed class FileHost : ICadFileHost
+{
+    public CadDocument Open(string path) => CadFileService.Load(path).Document;
+    public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
+    public string Choose(bool save, string title, string filter, string suggested) => null!;
+    public string ReadText(string path) => File.ReadAllText(path);
+    public void WriteText(string path, string text) => File.WriteAllText(path, text);
+}

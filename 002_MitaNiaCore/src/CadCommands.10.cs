@@ -1,5 +1,4 @@
 using System.Globalization;
-using MitaNia.Geometry;
 
 namespace MitaNia.Core;
 
@@ -72,12 +71,12 @@ public static partial class CadCommands
             // From (0,0) to (10,0) with length 10 it is (0,1), so an offset of 5 moves the
             // dimension line to y = 5.
             var normal = new CadPoint(-(p.End.Y - p.Base.Y) / p.Length, (p.End.X - p.Base.X) / p.Length);
-            distance = Math.Min(distance, Geometry.Geometry.SegmentDistance(at, p.Base, p.End));
+            distance = Math.Min(distance, Geometry.SegmentDistance(at, p.Base, p.End));
             // Only Linear and Polar have an offset dimension line; for other types an offset is
             // not a pickable line.
             if (p.Type is "Linear" or "Polar" && p.Offset != 0)
                 distance = Math.Min(distance,
-                    Geometry.Geometry.SegmentDistance(at, p.Base + normal * p.Offset, p.End + normal * p.Offset));
+                    Geometry.SegmentDistance(at, p.Base + normal * p.Offset, p.End + normal * p.Offset));
         }
         return distance;
     }
@@ -1369,12 +1368,12 @@ public static partial class CadCommands
             var objects = c.Document.Entities.Where(c.IsVisible).ToList();
             var view = c.Editor.ExportHost?.CurrentView
                        ?? (objects.Count > 0
-                           ? Geometry.Geometry.Bounds(objects)
+                           ? Geometry.Bounds(objects)
                            : new CadBounds(0, 0, 1, 1));
             // Keep only what the current view shows.
             objects = objects.Where(e =>
             {
-                var bounds = Geometry.Geometry.Bounds([e]);
+                var bounds = Geometry.Bounds([e]);
                 // A bounding-box overlap test, so an object partly inside the view is kept and
                 // only those wholly outside are dropped.
                 return bounds.MaxX >= view.MinX && bounds.MinX <= view.MaxX
@@ -1408,7 +1407,7 @@ public static partial class CadCommands
             }
             var view = c.Editor.ExportHost?.CurrentView
                        ?? (c.Document.Entities.Count > 0
-                           ? Geometry.Geometry.Bounds(c.Document.Entities)
+                           ? Geometry.Bounds(c.Document.Entities)
                            : new CadBounds(0, 0, 2047, 1535));
             // Slides use a fixed 2047 x 1535 vector space, the same one MSLIDE writes. The smaller
             // ratio keeps the aspect: in a 4094 x 1535 view the scale is 1.0, not 2.0, so the
@@ -1521,7 +1520,7 @@ public static partial class CadCommands
             return;
         }
         // Headless fallback: rasterize the selection itself.
-        var bounds = objects.Count > 0 ? Geometry.Geometry.Bounds(objects) : new CadBounds(0, 0, 1, 1);
+        var bounds = objects.Count > 0 ? Geometry.Bounds(objects) : new CadBounds(0, 0, 1, 1);
         // Pads by two percent of the longer side so strokes on the edge are not clipped; the tiny
         // constant keeps a zero-size selection (a single point) from producing an empty box.
         var pad = Math.Max(bounds.Width, bounds.Height) * 0.02 + 1e-6;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using MitaNia.Core.Drawing;
 
 namespace MitaNia.Core;
 

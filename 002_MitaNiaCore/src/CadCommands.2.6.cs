@@ -1,6 +1,5 @@
 namespace MitaNia.Core;
 
-using static CadPoints;
 using static Math;
 
 /// <summary>Dimension placement and association helpers.</summary>

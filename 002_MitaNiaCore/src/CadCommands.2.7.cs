@@ -105,7 +105,7 @@ public static partial class CadCommands
         public bool IsXref(CadEntity e) => CadBlocks.IsReference(e) && CadCommands.XrefOf(c, e) != null;
     }
 
-    private sealed class PickDistance
+    private sealed partial class PickDistance
     {
         public CadInputResult pick;
         public double DistanceTo(CadEntity p) => Geometry.HitDistance(p, pick.Point);

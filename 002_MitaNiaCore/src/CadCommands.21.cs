@@ -1,11 +1,4 @@
 using System.IO.Compression;
-using MitaNia.Core.Cad7;
-using MitaNia.Core.Composites;
-using MitaNia.Core.Geometry3d;
-using MitaNia.Core.Parametrics;
-using MitaNia.Core.Plotting;
-using MitaNia.Core.Printing;
-using MitaNia.Core.Sheets;
 
 namespace MitaNia.Core;
 

@@ -31,11 +31,7 @@ public static partial class CadCommands
     /// </summary>
     internal static double Ang(CadEntity e) => Math.Atan2(e.Points[1].Y - e.Points[0].Y, e.Points[1].X - e.Points[0].X);
 
-    internal readonly record struct BlockCleanup133(int Deleted, int Definitions, int Xrefs);
-
     internal readonly record struct ExplodedBlocks133(List<CadEntity> Sources, List<CadEntity> Pieces, int Exploded, int Skipped, int Levels);
-
-    public sealed record AuditResult56(int Found, int Fixed, int Erased, int Audited, int Blocks, IReadOnlyList<string> Lines);
 
     public sealed record TransmittalResult(string Output, int Copied, int Missing, string Report);
 

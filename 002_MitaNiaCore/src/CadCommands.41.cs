@@ -119,7 +119,7 @@ public static partial class CadCommands
         var changed = c.ModifyEverywhere(c.Everywhere.Where(e => e.Native.Insert?.TargetBlockId == block.Id).ToList(), e => CadBlocks.Synchronize(e, block));
         c.Message($"ATTSYNC block {block.Name}: {changed} reference(s) synchronized.");
     }
-    public static async Task BlockReplaceAsync(CadCommandContext c)
+    public static async Task BlockRedefineAsync(CadCommandContext c)
     {
         var name = await c.GetString("Name of Block you wish to redefine", null);
         var existing = CadBlocks.Find(c.Document, name.Text);

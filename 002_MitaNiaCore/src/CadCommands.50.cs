@@ -1,6 +1,4 @@
 using System.Globalization;
-using MitaNia.Core.Geometry;
-using MitaNia.Core.Scripting;
 
 namespace MitaNia.Core;
 

@@ -110,7 +110,7 @@ public static partial class CadCommands
         c.Message($"{count} object(s) trimmed.");
     }
 
-    public static async Task Offset(CadCommandContext c)
+    public static async Task Offset57(CadCommandContext c)
     {
         // The stored OFFSETDIST is offered as the default only when positive, else 1.
         var distance = await c.GetDistance("Specify offset distance or", null, c.Variables.GetReal("OFFSETDIST") > 0 ? c.Variables.GetReal("OFFSETDIST") : 1, "Through");

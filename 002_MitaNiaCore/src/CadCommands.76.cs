@@ -430,7 +430,7 @@ public static partial class CadCommands
         internal bool IsEligible(CadEntity e) => CadGeometryCleanup.IsEligible(c.Document, e);
     }
 
-    private sealed class GripEdit
+    private sealed class GripEdit76
     {
         public CadCommandContext c;
         public List<CadEntity> selected;
@@ -463,7 +463,7 @@ public static partial class CadCommands
         public Func<CadPoint, List<CadEntity>> result;
         public CadInputResult input;
         public double? number;
-        public GripEdit edit;
+        public GripEdit76 edit;
 
         internal IEnumerable<CadEntity> Preview(CadPoint p) => result(p);
 

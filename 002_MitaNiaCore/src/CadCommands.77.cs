@@ -347,10 +347,8 @@ public static partial class CadCommands
         }
     }
 
-    private sealed class PickDistance
+    private sealed partial class PickDistance
     {
-        public CadInputResult pick;
-
         internal double Measure(CadEntity p)
         {
             return Geometry.HitDistance(p, pick.Point);

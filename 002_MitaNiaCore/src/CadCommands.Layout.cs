@@ -1,6 +1,3 @@
-using MitaNia.Core.Model;
-using MitaNia.Core.Drawing;
-using CadPoint = MitaNia.Core.Model.Point;
 namespace MitaNia.Core;
 
 /// <summary>Layout view/transient commands (SPACETRANS, PSBSCALE, PSTSCALE).</summary>
@@ -69,7 +66,7 @@ public static partial class CadCommands
                     // References whose current scale is near zero are skipped and not counted. The
                     // selection filter is checked again because Modify may hand over entities the
                     // filter did not screen.
-                    if (!CadBlocks.IsReference(entity) || Math.Abs(entity.BlockScale) < EpsilonTest.Default)
+                    if (!CadBlocks.IsReference(entity) || Math.Abs(entity.BlockScale) < 1e-9)
                     {
                         return false;
                     }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static MitaNia.Core.StableText;
 
 namespace MitaNia.Core;
 

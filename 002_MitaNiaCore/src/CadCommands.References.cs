@@ -279,7 +279,7 @@ public static partial class CadCommands
     }
 
 
-    private static async Task RefEdit(CadCommandContext c)
+    private static async Task RefEditDialog(CadCommandContext c)
     {
         // Only one reference can be edited at a time, so a second edit is refused until REFCLOSE.
         if (c.Editor.InReferenceEdit)

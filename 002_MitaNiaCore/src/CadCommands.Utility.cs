@@ -1,6 +1,3 @@
-using MitaNia.Core.Model;
-using MitaNia.Core.Drawing;
-using CadPoint = MitaNia.Core.Model.Point;
 namespace MitaNia.Core;
 
 public static partial class CadCommands

@@ -36,8 +36,6 @@ public static partial class CadCommands
     private static readonly OverkillOptions56 OverkillDefaults56;
     public static readonly IReadOnlyList<CadLineType> StandardLineTypes;
     private const int SurfaceDensity = 25;
-    private const double DefaultColumnWidth = 63.5;
-    private static readonly string[] Attachments;
     private static readonly string[] JustifyOptions;
     private static readonly string[] TextJustifications56;
     private static readonly ConditionalWeakTable<CadDocument, string> LastTextJustify56 = new();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using static MitaNia.Core.CommandRuntimeBase;
 
 namespace MitaNia.Core;
 
@@ -15,7 +14,7 @@ public static partial class CadCommands
     {
         // Checked before any prompt so an empty drawing ends the command without asking for a name
         // or point.
-        if (c.Document.Entities.Where(e => IsFlatshotSource(c, e)).ToList().Count == 0)
+        if (c.Document.Entities.Where(e => CadMeshes.IsMesh(e) && c.IsVisible(e)).ToList().Count == 0)
         {
             c.Message("No 3D objects to flatten.");
             return;

@@ -9,7 +9,6 @@ public static partial class CadCommands
         var sel = await c.GetSelection("Select objects");
         c.Ui("PICKED46 SELECT " + string.Join(",", sel.Objects.Select(e => e.Id)));
     }
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadDocument, System.Diagnostics.Stopwatch> EditTimers46 = new();
     public static async Task EDATTIM46(CadCommandContext c)
     {
         // One stopwatch per open document, started the first time the command runs; the weak table

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using static MitaNia.Core.CommandRuntimeBase;
 
 namespace MitaNia.Core;
 

@@ -122,6 +122,14 @@ public static partial class CadCommands
         RegisterArrays56(registry);
         RegisterDgn56(registry);
         RegisterViewStyles56(registry);
+        // Methods marked only by [CadCommand]/[Command] run under each of their names that no group took.
+        foreach (var method in typeof(CadCommands).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+        {
+            var marked = method.GetCustomAttributes(false).OfType<Attribute>().FirstOrDefault(a => a is CadCommandAttribute or CommandAttribute);
+            string[] names = marked is CadCommandAttribute command ? [.. command.Names, .. command.Aliases ?? []] : (marked as CommandAttribute)?.Names ?? [];
+            foreach (string name in names.Where(name => !registry.Contains(name)))
+                registry.Add(name, method.CreateDelegate<Func<CadCommandContext, Task>>(), (marked as CadCommandAttribute)?.Summary ?? "");
+        }
     }
 
     /// <summary>

@@ -156,7 +156,7 @@ public sealed partial class CadEditor
 	/// Without a reference point the last point is used and the context is marked as having no
 	/// explicit reference.
 	/// </summary>
-	private CadCommandInputContext InputContext(CadCommandInputs inputs, CadPoint? reference = null, bool dynamicPoint = true) => new(inputs, reference ?? LastPoint, reference is null, dynamicPoint && inputs.HasFlag(CadCommandInputs.Point));
+	private CadCommandInputContext InputContext56(CadCommandInputs inputs, CadPoint? reference = null, bool dynamicPoint = true) => new(inputs, reference ?? LastPoint, reference is null, dynamicPoint && inputs.HasFlag(CadCommandInputs.Point));
 
 	internal static CadEntity WithMLineStyle(CadEntity e, string style)
 	{

@@ -40,7 +40,7 @@ public static class CadFindReplace56
         {
             // SelectedObjects walks every space here; the selection filter itself is applied by
             // the caller in Find.
-            if (options.Scope != CadFindScope.AllSpaces && options.Scope != CadFindScope.SelectedObjects
+            if (options.Scope != CadFindScope.EntireDrawing && options.Scope != CadFindScope.SelectedObjects
                 && layout.Id != document.ActiveLayoutId) continue;
             foreach (CadEntity entity in layout.Entities)
                 yield return (entity, layout.Name);

@@ -225,8 +225,6 @@ public static class CadFilletCurves
     }
 }
 
-public enum CadFindScope { BlockDefinitions, Model, PaperLayouts }
-
 public sealed record CadFindOptions
 {
     public bool MatchCase { get; init; }

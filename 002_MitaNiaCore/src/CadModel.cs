@@ -44,11 +44,6 @@ public enum CadCellDataType56
     General = 0, Angle = 1, Currency = 2, Date = 3, Decimal = 4, Percentage = 5, Point = 6, Text = 7, Whole = 8,
 }
 
-public enum CadColorKind
-{
-    ByLayer = 0, ByBlock = 1, Index = 2, TrueColor = 3,
-}
-
 public enum CadDclImageKind
 {
     Fill = 0, Vector = 1,
@@ -181,22 +176,6 @@ public enum CadSnapKind
     Node = 7, Insertion = 8, GeometricCenter = 9, Nearest = 10, ApparentIntersection = 11, Extension = 12, Parallel = 13,
 }
 
-[Flags]
-public enum CadSnapModes
-{
-    /// <summary>
-    /// The values are bit flags, so several snap modes combine into one value. Each new mode needs
-    /// the next unused power of two, or it would overlap an existing mode.
-    /// </summary>
-    None = 0, Endpoint = 1, Midpoint = 2, Center = 4, Quadrant = 8, Intersection = 16, Perpendicular = 32, Tangent = 64,
-    /// <summary>
-    /// All (127) covers only the seven modes Endpoint through Tangent. Node and the modes after it
-    /// sit above that mask and must be combined with All on their own.
-    /// </summary>
-    All = 127, Node = 128, Insertion = 256, GeometricCenter = 512, Nearest = 1024, ApparentIntersection = 2048,
-    Extension = 4096, Parallel = 8192,
-}
-
 public enum CadSplitXrefs133
 {
     Bind = 0, Insert = 1, Keep = 2,
@@ -220,11 +199,6 @@ public enum CadTheme37
 public enum CadVariableType
 {
     Integer = 0, Real = 1, String = 2, Point2 = 3, Point3 = 4,
-}
-
-public enum CadVisualStyle
-{
-    Wireframe2D = 0, Wireframe = 1, Hidden = 2, Realistic = 3, Conceptual = 4, Shaded = 5, ShadedWithEdges = 6, ShadesOfGray = 7, XRay = 8,
 }
 
 public enum CadXbindType56

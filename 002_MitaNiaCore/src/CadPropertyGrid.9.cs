@@ -313,6 +313,9 @@ public static partial class CadPropertyGrid
         }
     }
 
+    // Left out of the build: only half of a decompiled iterator (fields, ctor, Dispose); its MoveNext,
+    // Current, Reset, GetEnumerator and ResetAndDispose* helpers exist nowhere, and nothing uses it.
+#if false
     private sealed partial class DefEnumerator : IEnumerable<PropertyDefinition>, IEnumerator<PropertyDefinition>
     {
         private int state;
@@ -381,4 +384,5 @@ public static partial class CadPropertyGrid
             state = -2;
         }
     }
+#endif
 }

@@ -1,15 +1,5 @@
 namespace MitaNia.Core;
 
-/// <summary>Feature kind emitted by the snap feature extractor.</summary>
-internal enum CadSnapFeatureType
-{
-    /// <summary>A point-like target such as an endpoint, midpoint, center, quadrant point, or node.</summary>
-    Point,
-
-    /// <summary>A target that can drive tangent or perpendicular geometry.</summary>
-    Curve,
-}
-
 /// <summary>A neutral snap-feature record.</summary>
 /// <param name="Type">Whether the feature is point-like or a tangent/perpendicular curve.</param>
 /// <param name="Modes">The snap mode represented by the feature.</param>

@@ -21,10 +21,6 @@ public enum CadSnapModes
     All = Endpoint | Midpoint | Center | Quadrant | Intersection | Perpendicular | Tangent | Node | Insertion | GeometricCenter | Nearest | ApparentIntersection | Extension | Parallel
 }
 
-public enum CadSnapFeatureType { Point, Segment, Circle, Ellipse }
-
-public readonly record struct CadSnapFeature(CadSnapFeatureType Type, CadSnapModes Modes, CadSnapKind PointKind, Guid EntityId, CadPoint A, CadPoint B, CadSnapCurve Curve, int Order = 0);
-
 public static class CadSnapping
 {
     public const CadSnapModes SupportedModes = CadSnapModes.Endpoint | CadSnapModes.Midpoint | CadSnapModes.Center | CadSnapModes.Quadrant

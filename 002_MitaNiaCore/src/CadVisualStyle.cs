@@ -13,7 +13,7 @@ public enum CadVisualStyle
     XRay,
 }
 
-public static class CadVisualStyles
+public static partial class CadVisualStyles
 {
     /// <summary>
     /// Any value outside the named cases, including casts of undefined numbers, is named "X-ray".

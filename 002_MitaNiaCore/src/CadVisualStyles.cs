@@ -2,7 +2,7 @@ namespace MitaNia.Core;
 
 /// <summary>Stored visual-style names: the ids the viewer's style selector uses,
 /// persisted so a tile saves which style it was viewed in.</summary>
-public static class CadVisualStyles
+public static partial class CadVisualStyles
 {
     /// <summary>
     /// Each entry pairs a display name with the id string that is stored; the stored form is the

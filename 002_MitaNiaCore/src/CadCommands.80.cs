@@ -198,6 +198,12 @@ public static partial class CadCommands
         }
     }
 
+    // The piece being gathered that RevCreate.FlushPiece turns into a polyline.
+    private struct zd
+    {
+        public List<CadPoint> piece;
+    }
+
     private sealed class RevCreate
     {
         public CadCommandContext c;

@@ -2,13 +2,16 @@ namespace MitaNia.Core;
 
 public static partial class CadPropertyGrid
 {
+    // The rows' getters, setters and choice lists are members of SetterCache, so the builder is one too.
+    private sealed partial class SetterCache
+    {
     /// <summary>
     /// Builds every property row lazily, so each enumeration creates fresh definitions. A row shows
     /// only where its predicate matches. The same label may recur in a category, such as Area,
     /// Elevation, Closed or Width, with a different predicate. Rows built with ReadOnly take no
     /// setter and no editor.
     /// </summary>
-    private static IEnumerable<PropertyDefinition> BuildDefinitions()
+    internal IEnumerable<PropertyDefinition> BuildDefinitions()
     {
         // ---- General
         yield return new("General", "Color", Styled, GetColorName,
@@ -94,7 +97,7 @@ public static partial class CadPropertyGrid
             // setter returns a copy of the point with only that one coordinate replaced. For
             // example, axis 1 with input 5 turns (2, 3, 4) into (2, 5, 4).
             yield return new("Geometry", label, Positioned,
-                (c, _) => c.EntityOriginText(c.SelectedEntity(), axis == 0 ? v => v.X : axis == 1 ? v => v.Y : v => v.Z),
+                new PositionAxis { axis = axis }.ReadPosition,
                 MovePosition((p, nv) => axis == 0 ? p with { X = nv } : axis == 1 ? p with { Y = nv } : p with { Z = nv }),
                 CadPropertyEditor.Number);
         }
@@ -121,8 +124,8 @@ public static partial class CadPropertyGrid
         // Each row reads and writes only its own bit of the flag value, 4 for Upside down and 2
         // for Backward. Toggling one row therefore leaves the other bit unchanged.
         foreach (var (label, bit) in new[] { ("Upside down", 4), ("Backward", 2) })
-            yield return new("Misc", label, IsSingleText, (c, e) => ReadFlag(c, e, bit),
-                (Ctx c, ref CadEntity e, string v) => WriteFlag(c, ref e, v, bit), CadPropertyEditor.Choice, YesNoChoices);
+            yield return new("Misc", label, IsSingleText, new DrawFlag { bit = bit }.ReadFlag,
+                new DrawFlag { bit = bit }.WriteFlag, CadPropertyEditor.Choice, YesNoChoices);
 
         // ---- Hatch pattern
         yield return ReadOnly("Pattern", "Type", IsNonTextHatch, GetFillKind);
@@ -149,7 +152,7 @@ public static partial class CadPropertyGrid
         foreach (var d in LeaderDefinitions104()) yield return d;
         foreach (var d in AnnotationDefinitions104()) yield return d;
         foreach (var d in ArrayDefinitions98()) yield return d;
-        foreach (var d in ObjectDefinitions102()) yield return d;
+        foreach (var d in SpecialEntityDefinitions()) yield return d;
 
         // ---- Insert
         yield return ReadOnly("Misc", "Name", IsSingleInsert, GetNativeDefinitionName);
@@ -157,12 +160,12 @@ public static partial class CadPropertyGrid
         // The axis index is captured per iteration, so Scale X, Y and Z pass 0, 1 and 2 to
         // EntityScaleText.
         foreach (var (axis, index) in new[] { ("X", 0), ("Y", 1), ("Z", 2) })
-            yield return ReadOnly("Geometry", $"Scale {axis}", IsSingleInsert, (c, _) => c.EntityScaleText(c.SelectedEntity(), index));
+            yield return ReadOnly("Geometry", $"Scale {axis}", IsSingleInsert, new PlacementScaleReader { index = index }.ReadScale);
         yield return ReadOnly("Misc", "Description", CanEditNative, GetNativeDescription);
 
         // ---- OLE frame
         foreach (var (axis, get) in new[] { ("X", (System.Func<CadPoint, double>)(p => p.X)), ("Y", p => p.Y), ("Z", p => p.Z) })
-            yield return ReadOnly("Geometry", $"Position {axis}", IsOleFrame, (c, _) => c.EntityWorldMetrics(e => true).Start?.M is { } m ? get(new(m.MinX, m.MinY, m.MinZ)).ToString("0.###") : "0");
+            yield return ReadOnly("Geometry", $"Position {axis}", IsOleFrame, new PointValueReader { get = get }.ReadSelected);
         yield return ReadOnly("Geometry", "Width", IsOleFrame, GetBoundsWidthText);
         yield return ReadOnly("Geometry", "Height", IsOleFrame, GetBoundsHeightText);
         yield return ReadOnly("Geometry", "Lock aspect", IsOleFrame, GetYes);
@@ -188,7 +191,7 @@ public static partial class CadPropertyGrid
             ("Brightness", 0, 100, (System.Func<CadEntity, int>)GetImageBrightness, (Action<CadEntity, int?>)SetImageBrightness),
             ("Contrast", 0, 100, GetImageContrast, SetImageContrast),
             ("Fade", 0, 80, GetImageFade, SetImageFade)
-        }) yield return new("Image", label, IsUnresolvedImage, (c, _) => get(c.SelectedEntity()!).ToString(), (Ctx c, ref CadEntity e, string v) => ParseInput(c, ref e, v, min, max, set), CadPropertyEditor.Number);
+        }) yield return new("Image", label, IsUnresolvedImage, new IntegerEditor { get = get }.ReadText, (Ctx c, ref CadEntity e, string v) => new IntegerEditor { min = min, max = max, set = set }.ParseInput(c, ref e, v), CadPropertyEditor.Number);
         yield return ReadOnly("Geometry", "Width", IsImage, GetFirstSegmentLengthText);
         yield return ReadOnly("Geometry", "Height", IsImage, GetSecondSegmentLengthText);
         yield return ReadOnly("Misc", "Name", IsImage, GetImageName);
@@ -197,5 +200,6 @@ public static partial class CadPropertyGrid
         // only where IsUnresolvedImage matches.
         yield return new("Misc", "Show clipped", IsImage, GetClipText, SetClip, CadPropertyEditor.Choice, ClipChoices);
         yield return new("Misc", "Transparency", IsUnresolvedImage, GetTransparentText, SetTransparent, CadPropertyEditor.Choice, TransparentChoices);
+    }
     }
 }

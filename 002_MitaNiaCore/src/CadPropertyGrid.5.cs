@@ -17,7 +17,7 @@ public static partial class CadPropertyGrid
     /// Attachments104 are still null while BuildDefinitions runs, so definitions may only read them
     /// inside lambdas.
     /// </summary>
-    static readonly PropertyDefinition[] Definitions = BuildDefinitions().ToArray();
+    static readonly PropertyDefinition[] Definitions = SetterCache.Instance.BuildDefinitions().ToArray();
     /// <summary>
     /// Display names paired with arrow block names; the order is the order of the choices.
     /// </summary>

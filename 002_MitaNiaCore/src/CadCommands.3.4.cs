@@ -35,13 +35,13 @@ public static partial class CadCommands
     {
         public CadGeometricConstraints.Ref? reference;
 
-        public bool IsOther(CadEntity e) => CadCommands.cxq(e) && e.Id != reference.Value.Id;
+        public bool IsOther(CadEntity e) => CadCommands.Line2(e) && e.Id != reference.Value.Id;
     }
 
     private sealed class GeometricShapeFilter
     {
         public CadGeometricConstraints.Ref? reference;
-        public bool IsOther(CadEntity e) => CadCommands.cxr(e) && e.Id != reference.Value.Id;
+        public bool IsOther(CadEntity e) => CadCommands.Round(e) && e.Id != reference.Value.Id;
     }
 
     private sealed class NearestEntityDistance

@@ -2,8 +2,15 @@ namespace MitaNia.Core;
 
 public static partial class CadCommands
 {
+    // A per-dimension DIM-variable override; keys ignore case.
+    private static void SetDimensionOverride(CadEntity e, string variable, string value) =>
+        (e.DimensionOverrides ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase))[variable] = value;
+
     private sealed partial class ForeignDefinitionScan
     {
+        public HashSet<CadNativeDefinition> foreign;
+        public CleanupKinds133 kinds;
+
         internal void Collect(CadNativeDefinition definition)
         {
             // Add returns false for a definition already collected, which ends the recursion and
@@ -16,7 +23,7 @@ public static partial class CadCommands
             }
         }
 
-        internal bool IsKept(CadEntity part) => !MatchesCleanupKind(part, kinds);
+        internal bool IsKept(CadEntity part) => !Matches133(part, kinds);
     }
 
     private sealed class SectionViewProjection
@@ -216,7 +223,7 @@ public static partial class CadCommands
         /// <summary>
         /// The frame is rebuilt from the fixed first corner to the cursor on every preview.
         /// </summary>
-        internal IEnumerable<CadEntity> Preview(CadPoint cursor) => [StretchFrame(corner.Point, cursor)];
+        internal IEnumerable<CadEntity> Preview(CadPoint cursor) => [StretchFrame79(corner.Point, cursor)];
     }
 
     private sealed class StretchActionName
@@ -231,7 +238,7 @@ public static partial class CadCommands
     {
         public CadInputResult corner;
 
-        internal IEnumerable<CadEntity> Preview(CadPoint cursor) => [StretchFrame(corner.Point, cursor)];
+        internal IEnumerable<CadEntity> Preview(CadPoint cursor) => [StretchFrame79(corner.Point, cursor)];
     }
 
     private sealed class ActionName

@@ -7,6 +7,8 @@ public static partial class CadCommands
 {
     private sealed partial class SplineCloseEdit
     {
+        public bool close;
+
         internal bool Apply(CadEntity e)
         {
             List<CadPoint> points = e.FitPoints;

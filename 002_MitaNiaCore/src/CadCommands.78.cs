@@ -393,7 +393,7 @@ public static partial class CadCommands
                             }
                             else
                             {
-                                if (!CadColorText.TryParse((await c.GetString("Enter new color [Truecolor/COlorbook]", "BYLAYER", true)).Text, out CadColor parsed))
+                                if (!CadColorText.TryParse((await c.GetString("Enter new color [Truecolor/COlorbook]", "BYLAYER", true)).Text, out string parsed))
                                     c.Message("Invalid color.");
                                 else
                                 {

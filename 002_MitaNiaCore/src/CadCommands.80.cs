@@ -33,6 +33,24 @@ public static partial class CadCommands
         }
     }
 
+    // BoxSpec's other half: the fields Preview reads, declared from that use.
+    private sealed partial class BoxSpec
+    {
+        public CadPoint b;
+        public double bx;
+        public double by;
+        public CadPoint baseCorner;
+        public BoxStart khf;
+    }
+
+    // The box command's first answers that BoxSpec.Preview reads through khf.
+    private sealed class BoxStart
+    {
+        public bool centered;
+        public CadPoint a;
+        public bool wedge;
+    }
+
     private sealed class RoundSpec
     {
         public bool pyramid;
@@ -174,7 +192,7 @@ public static partial class CadCommands
         /// The closest-point search uses the pick flattened onto Z = 0, so the pick's height has no
         /// effect on the distance.
         /// </summary>
-        public double DistanceToPick((List<CadPoint> path, List<CadPoint> profile, int bits) s) => CadSurfaces.Closest(CadCommands.cxo(s.path), new CadPoint(pick.X, pick.Y, 0)).Item2;
+        public double DistanceToPick((List<CadPoint> path, List<CadPoint> profile, int bits) s) => CadSurfaces.Closest(CadCommands.Flat2(s.path), new CadPoint(pick.X, pick.Y, 0)).Item2;
     }
 
     private sealed class LoftReference

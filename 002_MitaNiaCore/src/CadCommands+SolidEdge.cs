@@ -100,10 +100,10 @@ public static partial class CadCommands
                 var normal = CadMeshes.Normal(loop.Select(i => mesh.Vertices[i]).ToList());
                 // The prism starts half a thickness behind the inner rim and runs three thicknesses along the normal.
                 var outer = loop.Select(i => inner.Vertices[i] - normal * (thickness.Number * 0.5)).ToList();
-                inner = CadCsg.Union(inner, CadSolids.Extrude(outer, normal * (thickness.Number * 3.0), 0));
+                inner = ConstructiveSolidGeometry.Union(inner, CadSolids.Extrude(outer, normal * (thickness.Number * 3.0), 0));
             }
         }
-        return AddSolid(c, CadCsg.Subtract(mesh, inner), solid);
+        return AddSolid(c, ConstructiveSolidGeometry.Subtract(mesh, inner), solid);
     }
     private static async Task<CadEntity> ImprintOn(CadCommandContext c, CadEntity solid)
     {

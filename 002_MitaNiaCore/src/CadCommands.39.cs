@@ -56,8 +56,8 @@ public static partial class CadCommands
             // Welding within 1e-6 merges coincident vertices from separate inputs, and T-junction
             // fixing splits edges that end mid-edge of a neighbour; both must run before the
             // watertight test, or shared boundaries look open.
-            CadMeshData joined = CadCsg.FixTJunctions(CadMeshes.Weld(all, 1e-6));
-            if (!CadCsg.IsClosed(joined)) { c.Message("The selected objects do not enclose a watertight region."); return; }
+            CadMeshData joined = ConstructiveSolidGeometry.FixTJunctions(CadMeshes.Weld(all, 1e-6));
+            if (!ConstructiveSolidGeometry.IsClosed(joined)) { c.Message("The selected objects do not enclose a watertight region."); return; }
             AddSolid(c, joined);
             // Source objects are removed only after the joined solid has been added, and only when
             // DELOBJ is nonzero.

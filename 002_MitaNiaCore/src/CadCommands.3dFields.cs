@@ -42,7 +42,7 @@ public static partial class CadCommands
             // The triangle has legs a along u and b along v from the edge, and is swept along the
             // edge to cut the bevel.
             var cutter = CadSolids.Extrude(new List<CadPoint> { origin, origin + u * a, origin + v * b }, u1 * ((pb - pa).Length3D + 2 * e), 0);
-            AddSolid(c, CadCsg.Subtract(mesh, cutter), owner);
+            AddSolid(c, ConstructiveSolidGeometry.Subtract(mesh, cutter), owner);
         }
     }
 
@@ -103,8 +103,8 @@ public static partial class CadCommands
                 return center + ax * (Math.Cos(t) * radius) + ay * (Math.Sin(t) * radius);
             }).ToList();
             var arcCutter = CadSolids.Extrude(arcProfile, axis * length, 0);
-            var fillet = CadCsg.Subtract(cutter, arcCutter);
-            AddSolid(c, CadCsg.Subtract(mesh, fillet), owner);
+            var fillet = ConstructiveSolidGeometry.Subtract(cutter, arcCutter);
+            AddSolid(c, ConstructiveSolidGeometry.Subtract(mesh, fillet), owner);
         }
     }
 

@@ -286,7 +286,7 @@ public static partial class CadCommands
                     var removed = CadSolids.HalfSpace(view.CutOrigin, view.Direction, reach);
                     // Solids fully removed by the cut are dropped so the projection sees only what
                     // lies behind it.
-                    drawn = meshes.Select(m => CadCsg.Subtract(m, removed)).Where(m => m.Faces.Count > 0).ToList();
+                    drawn = meshes.Select(m => ConstructiveSolidGeometry.Subtract(m, removed)).Where(m => m.Faces.Count > 0).ToList();
                     foreach (var mesh in meshes)
                     {
                         // The cut faces come from the uncut meshes, one hatch per closed section

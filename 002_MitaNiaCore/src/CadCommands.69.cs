@@ -70,10 +70,10 @@ public static partial class CadCommands
         var solids = new List<CadMeshData>();
         foreach (var (a, b) in pairs)
         {
-            var solid = CadCsg.Intersect(CadMeshes.World(a), CadMeshes.World(b));
+            var solid = ConstructiveSolidGeometry.Intersect(CadMeshes.World(a), CadMeshes.World(b));
             // Intersections with no faces or with a volume of 1e-12 or less count as touching, not
             // interfering.
-            if (solid.Faces.Count > 0 && CadCsg.Measure(solid).Volume > 1e-12) solids.Add(solid);
+            if (solid.Faces.Count > 0 && ConstructiveSolidGeometry.Measure(solid).Volume > 1e-12) solids.Add(solid);
         }
         c.Message($"Interfering pairs: {solids.Count} of {pairs.Count}.");
         if (solids.Count == 0) return;
@@ -98,8 +98,8 @@ public static partial class CadCommands
             double extent = Math.Max(1d, Math.Max(bounds.Width, bounds.Height) + (plane.Value.Origin - bounds.Center).Length3D +
                 solid.Vertices.Max(v => Math.Abs(v.Z))) * 4d;
             var half = CadSolids.HalfSpace(plane.Value.Origin, plane.Value.Normal, extent);
-            var kept = CadCsg.Intersect(solid, half);
-            var discarded = CadCsg.Subtract(solid, half);
+            var kept = ConstructiveSolidGeometry.Intersect(solid, half);
+            var discarded = ConstructiveSolidGeometry.Subtract(solid, half);
             // With no side point picked, or "Both" entered, both halves are kept; otherwise only
             // the half whose side the picked point lies on, judged by the sign of its offset along
             // the plane normal.
@@ -139,8 +139,8 @@ public static partial class CadCommands
                 continue;
             }
             var solid = CadMeshes.World(target);
-            var (mass, area, centroid) = CadCsg.Measure(solid);
-            var (ix, iy, iz, pxy, pyz, pzx) = CadCsg.Inertia(solid, centroid);
+            var (mass, area, centroid) = ConstructiveSolidGeometry.Measure(solid);
+            var (ix, iy, iz, pxy, pyz, pzx) = ConstructiveSolidGeometry.Inertia(solid, centroid);
             var bounds = Geometry.Bounds([target]);
             // The Z range comes from the mesh vertices because the bounds are used only for X and
             // Y.
@@ -161,7 +161,7 @@ public static partial class CadCommands
             // example, I = 8 and mass = 2 give 2.
             if (mass > 0)
                 report.AppendLine($"Radii of gyration:    X: {f(Math.Sqrt(ix / mass))}  Y: {f(Math.Sqrt(iy / mass))}  Z: {f(Math.Sqrt(iz / mass))}");
-            report.AppendLine(CadCsg.IsClosed(solid) ? "Closed solid." : "Warning: the mesh is not closed; values are approximate.");
+            report.AppendLine(ConstructiveSolidGeometry.IsClosed(solid) ? "Closed solid." : "Warning: the mesh is not closed; values are approximate.");
         }
         // Blank lines are dropped when echoing to the command line. The file gets the full text.
         foreach (string line in report.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries))

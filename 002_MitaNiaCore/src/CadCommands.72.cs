@@ -165,7 +165,7 @@ namespace MitaNia.Core
 				// solid faces outward.
 				if (CadVector.Dot(CadMeshes.Normal(profile), axis) < 0) profile.Reverse();
 				var knife = CadSolids.Extrude(profile, axis * (span * 2));
-				var (_, outside) = CadCsg.Split(mesh, knife);
+				var (_, outside) = ConstructiveSolidGeometry.Split(mesh, knife);
 				// Here return only abandons this one surface; the other surface is still trimmed.
 				if (outside.Faces.Count == 0) { c.Message("Nothing would remain of the surface."); return; }
 				var result = CadMeshes.ToEntity(outside, entity);
@@ -225,12 +225,12 @@ namespace MitaNia.Core
 						k = CadSolids.Extrude(cut, new CadPoint(0, 0, high - low));
 					}
 					// All cutters are merged so the surface is split only once.
-					knife = knife is null ? k : CadCsg.Union(knife, k);
+					knife = knife is null ? k : ConstructiveSolidGeometry.Union(knife, k);
 				}
 				// Returns for every remaining surface, because the same cutters would also yield
 				// nothing for them.
 				if (knife is null) { c.Message("No usable cutting geometry."); return; }
-				var (inside, outside) = CadCsg.Split(surface, knife);
+				var (inside, outside) = ConstructiveSolidGeometry.Split(surface, knife);
 				// The picked area is removed: when the pick projects onto
 				// the inside part, the outside part is kept.
 				var keep = CadSurfaces.Project(inside, point.Point, CadVector.UnitZ).HasValue ? outside : inside;

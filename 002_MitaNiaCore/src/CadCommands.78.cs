@@ -291,7 +291,7 @@ public static partial class CadCommands
                         {
                             case "Check":
                                 {
-                                    c.Message(CadCsg.IsClosed(m) ? "This object is a valid ShapeManager solid." : "The solid is not closed (watertight).");
+                                    c.Message(ConstructiveSolidGeometry.IsClosed(m) ? "This object is a valid ShapeManager solid." : "The solid is not closed (watertight).");
                                     break;
                                 }
 

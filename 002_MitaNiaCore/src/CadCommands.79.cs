@@ -72,7 +72,7 @@ public static partial class CadCommands
                         }
                     }
                     // A positive height adds material; a negative one removes it.
-                    c.Replace(ent, height.Number >= 0 ? CadCsg.Union(world, block) : CadCsg.Subtract(world, block));
+                    c.Replace(ent, height.Number >= 0 ? ConstructiveSolidGeometry.Union(world, block) : ConstructiveSolidGeometry.Subtract(world, block));
                     break;
                 }
                 case "Move":

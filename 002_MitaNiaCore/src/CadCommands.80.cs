@@ -284,7 +284,7 @@ public static partial class CadCommands
 
         public void CutAway(CadEntity e, CadMeshData mesh, CadPoint toward, CadPoint tangentPoint)
         {
-            var kept = CadCsg.Split(mesh, CadSolids.HalfSpace(onLine + tangentPoint, toward * -1, size)).Item2;
+            var kept = ConstructiveSolidGeometry.Split(mesh, CadSolids.HalfSpace(onLine + tangentPoint, toward * -1, size)).Item2;
             // When the split keeps no faces, the entity is left as it was instead of being
             // replaced by an empty mesh.
             if (kept.Faces.Count > 0) c.Replace(e, CadMeshes.ToEntity(kept, e));

@@ -210,7 +210,7 @@ namespace MitaNia.Core
                 // Keeps the side opposite the view normal, so the part behind the cut stays in the
                 // view.
                 var keep = CadSolids.HalfSpace(cutA, normal * -1, size);
-                shown = meshes.Select(m => CadCsg.Intersect(m, keep)).Where(m => m.Faces.Count > 0).ToList();
+                shown = meshes.Select(m => ConstructiveSolidGeometry.Intersect(m, keep)).Where(m => m.Faces.Count > 0).ToList();
                 var (right, up) = CadDrawingViews.Axes(view.Direction, view.Up);
                 // Section outlines are cut from the full meshes, not the trimmed ones, and put in
                 // view coordinates relative to the model center and scaled like the projected

@@ -64,7 +64,7 @@ public static partial class CadCommands
             {
                 // Closed meshes become solids and open ones polyface meshes, so an open shell is
                 // never presented as a solid.
-                shape.Kind = CadCsg.IsClosed(shape) ? "SOLID" : "POLYFACE";
+                shape.Kind = ConstructiveSolidGeometry.IsClosed(shape) ? "SOLID" : "POLYFACE";
                 if (c.Add(CadMeshes.ToEntity(shape)))
                     n++;
             }

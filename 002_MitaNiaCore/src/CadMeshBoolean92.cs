@@ -56,8 +56,8 @@ internal static class CadMeshBoolean92
       }
 
       // A non-empty result that is not a closed shell is discarded.
-      CadMeshData cleaned = CadCsg.FixTJunctions(CadMeshes.Weld(result, Epsilon));
-      return cleaned.Faces.Count == 0 || CadCsg.IsClosed(cleaned) ? cleaned : null;
+      CadMeshData cleaned = ConstructiveSolidGeometry.FixTJunctions(CadMeshes.Weld(result, Epsilon));
+      return cleaned.Faces.Count == 0 || ConstructiveSolidGeometry.IsClosed(cleaned) ? cleaned : null;
    }
 
    /// <summary>The pieces of one solid's triangles that survive a given side's disposition.</summary>

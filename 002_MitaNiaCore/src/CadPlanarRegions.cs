@@ -114,9 +114,9 @@ public static class CadPlanarRegions
         foreach (var solid in solids.Skip(1))
             result = operation switch
             {
-                "UNION" => CadCsg.Union(result, solid),
-                "SUBTRACT" => CadCsg.Subtract(result, solid),
-                _ => CadCsg.Intersect(result, solid)
+                "UNION" => ConstructiveSolidGeometry.Union(result, solid),
+                "SUBTRACT" => ConstructiveSolidGeometry.Subtract(result, solid),
+                _ => ConstructiveSolidGeometry.Intersect(result, solid)
             };
 
         var top = new CadMeshData { Kind = "REGION" };
@@ -152,7 +152,7 @@ public static class CadPlanarRegions
         // regions.
         return top.Faces.Count == 0
             ? null
-            : CadCsg.FixTJunctions(CadMeshes.Weld(top));
+            : ConstructiveSolidGeometry.FixTJunctions(CadMeshes.Weld(top));
     }
 
     public static (double Area, double Perimeter, CadPoint Centroid,

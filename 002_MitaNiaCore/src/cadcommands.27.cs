@@ -90,7 +90,7 @@ public static partial class CadCommands
                 var data = new CadMeshData { Kind = "SOLID", Vertices = vertices, Faces = faces };
                 // The closed test runs on a welded clone; the solid is built from the unwelded
                 // data.
-                if (!CadCsg.IsClosed(CadMeshes.Weld(data.Clone())))
+                if (!ConstructiveSolidGeometry.IsClosed(CadMeshes.Weld(data.Clone())))
                     c.Message("A mesh is not closed (watertight) and cannot become a solid.");
                 else if (AddSolid(c, data, e))
                     converted++;
@@ -149,9 +149,9 @@ public static partial class CadCommands
             }
             // The tools are merged once, so every target is cut by the same combined body rather
             // than by each tool in turn.
-            var tool = CadCsg.UnionAll([.. subtract.Select(CadMeshes.World)]);
+            var tool = ConstructiveSolidGeometry.UnionAll([.. subtract.Select(CadMeshes.World)]);
             foreach (var target in from)
-                AddSolid(c, CadCsg.Subtract(CadMeshes.World(target), tool), target);
+                AddSolid(c, ConstructiveSolidGeometry.Subtract(CadMeshes.World(target), tool), target);
             // Tools are removed only after every target has been cut, because all cuts use the
             // shared tool.
             c.Remove(subtract);
@@ -173,8 +173,8 @@ public static partial class CadCommands
             return;
         }
         var result = CadMeshes.World(selected[0]);
-        if (operation == "UNION") result = CadCsg.UnionAll([.. selected.Select(CadMeshes.World)]);
-        else foreach (var entity in selected.Skip(1)) result = CadCsg.Intersect(result, CadMeshes.World(entity));
+        if (operation == "UNION") result = ConstructiveSolidGeometry.UnionAll([.. selected.Select(CadMeshes.World)]);
+        else foreach (var entity in selected.Skip(1)) result = ConstructiveSolidGeometry.Intersect(result, CadMeshes.World(entity));
         // A result with no faces means there is no common volume; the inputs are still removed.
         if (result.Faces.Count == 0)
         {

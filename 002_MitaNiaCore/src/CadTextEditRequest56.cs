@@ -57,8 +57,8 @@ public sealed record CadTextEditRequest56(CadTextEditKind56 Kind, string Content
         var box = CadTextLayout.Box(entity, true);
         // Anchor is the box origin plus its rotated far corner; non-finite box sizes fall back to
         // the first point or centre.
-        CadPoint point = double.IsFinite(box.Width) && double.IsFinite(box.Height)
-            ? box.Origin + CadTextLayout.Rotate(new CadPoint(box.Width, box.Height), box.Angle)
+        CadPoint point = double.IsFinite(box.Right) && double.IsFinite(box.Top)
+            ? box.Insert + CadTextLayout.Rotate(new CadPoint(box.Right, box.Top), box.Angle)
             : anchorPoint;
         return new CadTextEditRequest56(CadTextEditKind56.Text, entity.Text, entity.Height, style,
             point, entity.Rotation, 6, 0, null, entity.Color);

@@ -586,7 +586,7 @@ public static partial class CadCommands
             CadEntity copy = Geometry.Copy(edit.option.owner, true);
             List<double> bulges = (edit.option.owner.Bulges ?? new List<double>()).ToList();
             while (bulges.Count < edit.option.owner.Points.Count) bulges.Add(0d);
-            bulges[i] = CadGrips.BulgeThrough(a, through, b);
+            bulges[i] = CadCurves.BulgeThrough(a, through, b);
             // A list whose bulges are all effectively zero is stored as null, meaning the entity
             // has only straight segments.
             copy.Bulges = bulges.Any(x => Math.Abs(x) > 1e-12) ? bulges : null;

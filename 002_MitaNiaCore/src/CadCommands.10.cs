@@ -1040,7 +1040,7 @@ public static partial class CadCommands
                     {
                         var options = await c.GetKeyword($"{value2} needs a value for {rule.Output} parameter. "
                             + "Click on first attribute to associate with lookup table", "Yes No", "No");
-                        var values2 = options.Ok ? await c.GetString("Enter value") : new TextResult(null);
+                        var values2 = options.Ok ? await c.GetString("Enter value") : default(CadInputResult);
                         if (output.ValueSet == "Increment")
                         {
                             if (double.TryParse(values2.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))

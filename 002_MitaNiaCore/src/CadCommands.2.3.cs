@@ -40,11 +40,11 @@ public static partial class CadCommands
             if (!first.Ok) return;
             // The preview draws a closed rectangle in the first corner's Z plane, repeating the
             // first vertex to close the outline.
-            var second = await c.GetPoint("Specify opposite corner", first.Point, "", false, p => new[] { new RenderPrimitive(RenderPrimitiveKind.Line, new[] {
+            var second = await c.GetPoint("Specify opposite corner", first.Point, "", false, p => new[] { new CadEntity { Kind = EntityKind.Polyline, Points = new List<CadPoint> {
                 new CadPoint(first.Point.X, first.Point.Y, first.Point.Z), new CadPoint(p.X, first.Point.Y, first.Point.Z),
                 new CadPoint(p.X, p.Y, first.Point.Z), new CadPoint(first.Point.X, p.Y, first.Point.Z),
                 new CadPoint(first.Point.X, first.Point.Y, first.Point.Z)
-            }) }, null);
+            } } }, null);
             if (!second.Ok) return;
             // The frame is stored as min and max corners whatever order the corners were picked
             // in, flattened to Z=0. For example, corners (5,1) and (2,4) give min (2,1) and max

@@ -163,7 +163,7 @@ public static partial class CadCommands
             // placed 6 view units along the dimension from the nearest point.
             if (dim.Jog != null && IsNear(dim.Jog.Value, r.Point, 3, c.Document.ViewScale))
             { dim.Jog = null; c.Message("Jog removed."); return; }
-            var on = Geometry.ClosestPoint(new CadSegment(dim.Points[0], dim.Points[1]), r.Point);
+            var on = CadCurves.ClosestPoint(new CadEntity { Kind = EntityKind.Line, Points = [dim.Points[0], dim.Points[1]] }, r.Point);
             dim.Jog = on + Geometry.Unit(CadDimStyles.Direction(dim)) * (c.Document.ViewScale * 6);
             c.Message("Jog added.");
         });

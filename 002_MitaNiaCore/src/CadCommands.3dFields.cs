@@ -170,7 +170,7 @@ public static partial class CadCommands
         if (!pick.Ok) return;
         // Every closed boundary in the document is a candidate. The one with the smallest
         // bounding-box area (width × height) wins.
-        var region = c.Document.Entities.Where(IsClosedBoundary).OrderBy(e => Geometry.Bounds(new CadAccess<CadEntity>(e)).Width * Geometry.Bounds(new CadAccess<CadEntity>(e)).Height).FirstOrDefault();
+        var region = c.Document.Entities.Where(IsClosedBoundary).OrderBy(e => Geometry.Bounds([e]).Width * Geometry.Bounds([e]).Height).FirstOrDefault();
         if (region is null) { c.Message("No closed boundary there."); return; }
         var top = await c.GetDistance("Specify extrusion height", pick.Point, allowPoints: true);
         if (!top.Ok) return;

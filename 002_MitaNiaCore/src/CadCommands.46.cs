@@ -91,7 +91,7 @@ public static partial class CadCommands
 
     public static async Task BGripeditCommand(CadCommandContext c)
     {
-        CadInputResult selected = await c.GetEntity("Select dynamic block reference", e => e is CadBlockReference b && b.IsDynamicBlock);
+        CadInputResult selected = await c.GetEntity("Select dynamic block reference", e => CadDynamicBlocks.SourceBlock(c.Document, e) is not null);
         if (!selected.Ok) return;
         Dictionary<string, string>? properties = CadDynamicBlocks.Properties(c.Document, selected.Entity!);
         CadBlock source = CadDynamicBlocks.SourceBlock(c.Document, selected.Entity!);
@@ -106,7 +106,7 @@ public static partial class CadCommands
         string reason = "";
         // The predicate matches only the picked reference; reason stays empty unless
         // SetDynamicProperty reports a failure, so an empty string means nothing to report.
-        c.Modify([selected.Entity!], e => e.Id == selected.Entity!.Id && ((CadBlockReference)e).SetDynamicProperty(property.Text.Trim(), value.Text, out reason));
+        c.Modify([selected.Entity!], e => e.Id == selected.Entity!.Id && CadDynamicBlocks.SetProperty(c.Document, e, property.Text.Trim(), value.Text, out reason));
         if (reason.Length > 0) c.Message(reason);
         // Runs after the edit so block variants left unused by the property change are removed.
         CadDynamicBlocks.PurgeVariants(c.Document);

@@ -76,7 +76,7 @@ public static partial class CadCommands
         CadMatrix3D matrix = CadMatrix3D.Mirror(first, CadVector.Normalize(normal));
         // "Yes" moves the originals. Any other answer mirrors copies and leaves the originals in
         // place.
-        if (delete.IsKeyword("Yes")) Transform3D(c, entities, matrix); else CopyTransformed(c, entities, new CadOptional<CadMatrix3D>(matrix));
+        if (delete.IsKeyword("Yes")) Transform3D(c, entities, matrix); else CopyTransformed(c, entities, [matrix]);
     }
     public static async System.Threading.Tasks.Task Scale3D(CadCommandContext c)
     {

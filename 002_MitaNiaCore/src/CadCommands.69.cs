@@ -10,7 +10,7 @@ public static partial class CadCommands
         WireDensity(c);
         var targets = await c.SelectRequired("Select objects to sweep", e => CadSolids.Profile(e, 8) != null);
         var path = await c.GetEntity("Select sweep path", e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc
-            or EntityKind.Circle or EntityKind.Spline || e.Native?.Helix is CadHelix, "", false, false);
+            or EntityKind.Circle or EntityKind.Spline || e.Native?.Helix98 is CadHelixShape98, "", false, false);
         if (!path.Ok) return;
         // A helix path is sampled from its curve and moved into world coordinates by its matrix.
         // Other paths use their vertices as they stand.

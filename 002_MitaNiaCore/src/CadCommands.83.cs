@@ -62,7 +62,7 @@ public static partial class CadCommands
         var references = c.Space.Where(e => CadBlocks.Matches(blockSpec.Text, BlockName(e))).ToList();
         if (oneAtaTime)
         {
-            var selection = await c.SelectRequired("Select Attributes", e => e is CadAttribute, false);
+            var selection = await c.SelectRequired("Select Attributes", e => CadBlocks.IsReference(e) && CadBlocks.Values(e).Count > 0, false);
             foreach (var selected in selection)
             {
                 // A tag is edited when it equals the tag specification exactly (if that
@@ -85,7 +85,7 @@ public static partial class CadCommands
                     else updated = (await c.GetString("Enter new attribute value", null)).Text;
                     // The entity is looked up again by id, so the edit goes through Modify on the
                     // current document object rather than the one captured at selection time.
-                    c.Modify(new ObjectHandle<CadEntity>(c.Find(selected.Id)), x => CadBlocks.SetValue(x, tag, updated));
+                    c.Modify([c.Find(selected.Id)], x => CadBlocks.SetValue(x, tag, updated));
                 }
             }
         }

@@ -43,7 +43,7 @@ public static partial class CadPropertyGrid
             lineTypeScaleRow,
             CreatePropertyRow("General", "Lineweight", lineWeightText, CadPropertyEditor.Choice, LineWeightNames(ctx), null),
             CreatePropertyRow("General", "Transparency", Named(v.Get("CETRANSPARENCY")), CadPropertyEditor.Choice,
-                new ChoiceList<string>(new[] { "ByLayer", "ByBlock", "0", "10", "20", "30", "40", "50", "60", "70", "80", "90" }), null),
+                new List<string>(new[] { "ByLayer", "ByBlock", "0", "10", "20", "30", "40", "50", "60", "70", "80", "90" }), null),
             CreatePropertyRow("General", "Thickness", L(v.GetReal("THICKNESS")), CadPropertyEditor.Number, null, null),
             CreatePropertyRow("3D Visualization", "Material", "ByLayer", CadPropertyEditor.ReadOnly, null, null),
             CreatePropertyRow("3D Visualization", "Shadow display", "Casts and Receives shadows", CadPropertyEditor.ReadOnly, null, null),
@@ -66,7 +66,7 @@ public static partial class CadPropertyGrid
             CreatePropertyRow("Misc", "UCS Name", "", CadPropertyEditor.ReadOnly, null, null),
             CreatePropertyRow("Misc", "Visual Style", "2D Wireframe", CadPropertyEditor.ReadOnly, null, null),
         };
-        return new ChoiceList<CadPropertyRow>(rows);
+        return new List<CadPropertyRow>(rows);
     }
 
     /// <summary>
@@ -205,7 +205,7 @@ public static partial class CadPropertyGrid
     private static IEnumerable<PropertyDefinition> DimensionStyleDefs56(Func<CadEntity, bool> dim)
     {
         // The style is looked up again on every getter call; nothing is cached.
-        var style = new Func<Ctx, CadEntity, CadDimensionStyle>((c, e) => CadAnnotationGraphics.Style(c.Document, c.CtxVars, e));
+        var style = new Func<Ctx, CadEntity, CadDimValues>((c, e) => CadDimStyles.Resolve(c.Document, e));
         yield return R("Dimension", Text, dim, (c, e) => style(c, e).TextStyle);
         yield return R("Dimension", "Text Fill", dim, (c, e) => { var s = style(c, e); return s.TextBackground ? "Background" : "None"; });
         yield return N("Dimension", "Text Fill Color", dim, (c, e) => AciText56(style(c, e).TextBackgroundColor));
@@ -270,7 +270,7 @@ public static partial class CadPropertyGrid
         // A positive entity degree shows Spline whatever the style says. Choosing Spline writes
         // degree 2, and anything else writes 0.
         yield return new PropertyDefinition("Leaders", "Leader type", IsMultiLeader, (c, e) => e.Degree > 0 ? "Spline" : MLeaderStyle104(c, e).LeaderType switch { 1 => "Spline", 2 => "None", _ => "Straight" },
-            (Ctx c, ref CadEntity e, string v) => c.Do(Ops.UpdateMLeader(e, degree: v == "Spline" ? 2 : 0)), CadPropertyEditor.Choice, _ => new ChoiceList<string>(new[] { "Straight", "Spline" }));
+            (Ctx c, ref CadEntity e, string v) => c.Do(Ops.UpdateMLeader(e, degree: v == "Spline" ? 2 : 0)), CadPropertyEditor.Choice, _ => new List<string>(new[] { "Straight", "Spline" }));
         yield return ReadOnly("Leaders", "Leader color", IsMultiLeader, (_, _) => "ByBlock");
         yield return ReadOnly("Leaders", "Leader linetype", IsMultiLeader, (_, _) => "ByBlock");
         yield return ReadOnly("Leaders", "Leader lineweight", IsMultiLeader, (_, _) => "ByBlock");

@@ -1,0 +1,7 @@
+namespace MitaNia.Core;
+
+/// <summary>One vertex of a boundary or polyline.</summary>
+public sealed class CadVertex
+{
+    public CadPoint Point { get; set; }
+}

@@ -69,10 +69,10 @@ public static partial class CadCommands
     }
     private static void RegisterSolidEdges(CadCommandRegistry r)
     {
-        r.Add("CHAMFEREDGE", c => ChamferEdge(c), guarded: true);
-        r.Add("FILLETEDGE", c => FilletEdge(c), guarded: true);
-        r.Add("SHELL", c => Shell(c), guarded: true);
-        r.Add("OFFSETEDGE", c => OffsetEdge(c), guarded: true);
+        r.Add("CHAMFEREDGE", c => ChamferEdgeAsync(c), guarded: true);
+        r.Add("FILLETEDGE", c => FilletEdgeAsync(c), guarded: true);
+        r.Add("SHELL", c => ShellSolidAsync(c), guarded: true);
+        r.Add("OFFSETEDGE", c => OffsetEdgeAsync(c), guarded: true);
         RegisterSolidProfiles(r);
     }
     // SHELL: pick faces to remove, then the offset distance; the solid minus its inward offset
@@ -145,7 +145,7 @@ public static partial class CadCommands
             c.AddRange(profiles.Where(l => (l.Points[0] - l.Points[1]).Length > 1e-9), false);
             c.Message($"{profiles.Count} profile line(s) created on layer PV-0.");
         }, guarded: true);
-        r.Add("IMPRINT", c => Imprint(c), guarded: true);
+        r.Add("IMPRINT", c => ImprintAsync(c), guarded: true);
         // Solids and surfaces here are faceted meshes already, so CONVTONURBS only explains that.
         r.Add("CONVTONURBS", c => c.Message("Faceted solids and meshes stay faceted; NURBS surfaces need the solid modeling kernel."), guarded: true);
     }

@@ -432,12 +432,12 @@ public static partial class CadCommands
     {
         r.Add("SECTIONPLANE", SectionPlane);
         r.Alias("SPLANE", "SECTIONPLANE");
-        r.Add("SECTIONPLANEJOG", SectionPlaneJog);
+        r.Add("SECTIONPLANEJOG", SectionLineEdit);
         r.Alias("JOGSECTION", "SECTIONPLANEJOG");
-        r.Add("SECTIONPLANESETTINGS", SectionPlaneSettings);
-        r.Add("SECTIONSPINNERS", SectionSpinners);
+        r.Add("SECTIONPLANESETTINGS", SectionHatchSettings);
+        r.Add("SECTIONSPINNERS", SectionOffsetSettings);
         r.Add("LIVESECTION", LiveSection);
-        r.Add("SECTIONPLANETOBLOCK", SectionPlaneToBlock);
+        r.Add("SECTIONPLANETOBLOCK", SectionUpdate);
         r.Alias("GENERATESECTION", "SECTIONPLANETOBLOCK");
     }
 }

@@ -172,22 +172,22 @@ public static partial class CadCommands
     }
     static void RegisterSurfaces(CadCommandRegistry r)
     {
-        r.Add("SURFNETWORK", SurfNetwork, targeted: true);
-        r.Add("SURFPATCH", SurfPatch, targeted: true);
-        r.Add("SURFBLEND", SurfBlend, targeted: true);
-        r.Add("SURFEXTEND", SurfExtend, targeted: true);
-        r.Add("SURFOFFSET", SurfOffset, targeted: true);
-        r.Add("SURFFILLET", SurfFillet, targeted: true);
-        r.Add("SURFTRIM", SurfTrim, targeted: true);
-        r.Add("SURFUNTRIM", SurfUntrim, targeted: true);
-        r.Add("SURFSCULPT", SurfSculpt, targeted: true);
-        r.Add("SURFEXTRACTCURVE", SurfExtractCurve, targeted: true);
-        r.Add("PROJECTGEOMETRY", ProjectGeometry, targeted: true);
-        r.Add("CVSHOW", CvShow, targeted: true);
-        r.Add("CVHIDE", CvHide, targeted: true);
-        r.Add("CVADD", CvAdd, targeted: true);
-        r.Add("CVREMOVE", CvRemove, targeted: true);
-        r.Add("CVREBUILD", CvRebuild, targeted: true);
+        r.Add("SURFNETWORK", c => new CommandHandlers().NetworkSurface(c), targeted: true);
+        r.Add("SURFPATCH", PatchSurfaceAsync, targeted: true);
+        r.Add("SURFBLEND", BlendSurfaceAsync, targeted: true);
+        r.Add("SURFEXTEND", ExtendSurfaceAsync, targeted: true);
+        r.Add("SURFOFFSET", SurfaceOffsetAsync, targeted: true);
+        r.Add("SURFFILLET", SurfFilletAsync, targeted: true);
+        r.Add("SURFTRIM", SurfTrimAsync, targeted: true);
+        r.Add("SURFUNTRIM", c => new CommandHandlers().UntrimSurface(c), targeted: true);
+        r.Add("SURFSCULPT", c => new CommandHandlers().SculptSolid(c), targeted: true);
+        r.Add("SURFEXTRACTCURVE", SurfExtractCurveAsync, targeted: true);
+        r.Add("PROJECTGEOMETRY", SurfaceAutoTrimAsync, targeted: true);
+        r.Add("CVSHOW", c => new CommandHandlers().ShowControlVertices(c), targeted: true);
+        r.Add("CVHIDE", c => new CommandHandlers().HideControlVertices(c), targeted: true);
+        r.Add("CVADD", AddControlVerticesAsync, targeted: true);
+        r.Add("CVREMOVE", RemoveControlVerticesAsync, targeted: true);
+        r.Add("CVREBUILD", RebuildSurfaceAsync, targeted: true);
     }
     static (int I, int J) NearestCell(CadPoint[,] g, CadPoint p)
     {

@@ -318,10 +318,10 @@ public static partial class CadCommands
 
     private static void RegisterAnalysis(CadCommandRegistry r)
     {
-        r.Add("ANALYSISZEBRA", cxt => Analysis(cxt, "ZEBRA"));
-        r.Add("ANALYSISCURVATURE", cxt => Analysis(cxt, "CURVATURE"));
-        r.Add("ANALYSISDRAFT", cxt => Analysis(cxt, "DRAFT"));
-        r.Add("ANALYSISDRAFTANGLE", cxt => Analysis(cxt, "DRAFT"));
+        r.Add("ANALYSISZEBRA", cxt => TECSURF(cxt, "ZEBRA"));
+        r.Add("ANALYSISCURVATURE", cxt => TECSURF(cxt, "CURVATURE"));
+        r.Add("ANALYSISDRAFT", cxt => TECSURF(cxt, "DRAFT"));
+        r.Add("ANALYSISDRAFTANGLE", cxt => TECSURF(cxt, "DRAFT"));
         r.Add("ANALYSISOPTIONS", async c =>
         {
             IReadOnlyList<CadEntity> surfaces = await c.SelectRequired("Select surface", e => e.Kind is EntityKind.Surface or EntityKind.Mesh);

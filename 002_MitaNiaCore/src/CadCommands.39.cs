@@ -25,8 +25,8 @@ public static partial class CadCommands
 
         internal async Task UntrimSurface(CadCommandContext c)
         {
-            zm scope = new() { c = c };
-            foreach (CadEntity e in await c.SelectRequired("Select edges on surface to un-trim or [SURface]", scope.kkf))
+            TableCellDefHit scope = new() { c = c };
+            foreach (CadEntity e in await c.SelectRequired("Select edges on surface to un-trim or [SURface]", scope.HasTrim))
             {
                 // The untrimmed shape is stored per entity under its id in "N" format; the key is
                 // removed once restored, so a second untrim of the same entity finds nothing.

@@ -17,7 +17,7 @@ public static partial class CadCommands
     /// </summary>
     [CadCommand("MPRIMNEW", "MESHEDITING", Icon = "meshprim32", RibbonText = "Mesh Primitives",
         Aliases = new[] { "MPRIM", "TSPRIM" })]
-    public static async Task MeshPrimitiveNew(CadCommandContext c)
+    public static async Task MeshPrimitiveCommand(CadCommandContext c)
     {
         c.Message($"Current smoothness level is set to : {c.Variables.GetInt("MESHPRIMSMOOTHLEV")}");
         var response = await c.GetKeyword("Enter an option", "Box Cone CYlinder Pyramid Sphere Wedge Torus SEttings",

@@ -100,7 +100,7 @@ public static partial class CadCommands
             }
             c.Message($"{refined} mesh(es) refined.");
         });
-        r.Add("MESHCREASE", MeshCrease);
+        r.Add("MESHCREASE", CreaseMesh);
         r.Add("MESHUNCREASE", async c =>
         {
             var picked = await PickMeshEdges(c, "Select crease to remove");
@@ -116,8 +116,8 @@ public static partial class CadCommands
         r.Add("MESHCOLLAPSE", MeshCollapse);
         r.Add("MESHMERGE", MeshMerge);
         r.Add("MESHCAP", MeshCap);
-        r.Add("MESHOPTIONS", MeshOptions);
-        r.Add("MESHPRIMITIVEOPTIONS", MeshPrimitiveOptions);
+        r.Add("MESHOPTIONS", ConvertMeshes);
+        r.Add("MESHPRIMITIVEOPTIONS", SurfaceFindPrimitives);
     }
 
     /// <summary>

@@ -477,9 +477,9 @@ public static partial class CadCommands
         r.Add("3DROTATE", c => Rotate3D56(c, false), "", true); r.Alias("3R", "3DROTATE");
         r.Add("ROTATE3D", c => Rotate3D56(c, true), "", true);
         r.Add("MIRROR3D", c => Rotate3D56(c, true), "", true);
-        r.Add("ALIGN", c => Align56(c, false), "", true); r.Alias("AL", "ALIGN");
-        r.Add("3DALIGN", c => Align56(c, true), "", true); r.Alias("3AL", "3DALIGN");
-        r.Add("3DARRAY", c => Array3D56(c), "", true); r.Alias("3A", "3DARRAY");
+        r.Add("ALIGN", c => AlignAsync(c), "", true); r.Alias("AL", "ALIGN");
+        r.Add("3DALIGN", c => AlignSpaceAsync(c), "", true); r.Alias("3AL", "3DALIGN");
+        r.Add("3DARRAY", c => ArrayAsync(c), "", true); r.Alias("3A", "3DARRAY");
     }
 
     /// <summary>A right-handed frame taking <paramref name="source"/> onto <paramref name="destination"/>.</summary>

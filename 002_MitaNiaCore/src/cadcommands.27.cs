@@ -22,10 +22,10 @@ public static partial class CadCommands
         r.Add("EXTRUDE", ExtrudeSolid);
         r.Alias("EXT", "EXTRUDE");
         r.Add("PRESSPULL", PressPull);
-        r.Add("REVOLVE", RevolveSolid);
+        r.Add("REVOLVE", RevolveAsync);
         r.Alias("REV", "REVOLVE");
-        r.Add("SWEEP", SweepSolid);
-        r.Add("LOFT", LoftSolid);
+        r.Add("SWEEP", Sweep);
+        r.Add("LOFT", Loft);
         r.Add("UNION", c => Boolean(c, "UNION"));
         r.Alias("UNI", "UNION");
         r.Add("SUBTRACT", c => Boolean(c, "SUBTRACT"));
@@ -49,7 +49,7 @@ public static partial class CadCommands
             c.Message(count == 0 ? "The plane does not cross the selected solids." : $"{count} section outline(s) created.");
         });
         r.Alias("SEC", "SECTION");
-        r.Add("MASSPROP", MassProp);
+        r.Add("MASSPROP", MassProperties);
         r.Add("XEDGES", async c =>
         {
             var picked = await c.SelectRequired("Select objects", CadMeshes.IsMesh);
@@ -373,8 +373,8 @@ public static partial class CadCommands
     /// <summary>Registers view-section commands.</summary>
     private static void RegisterSolView(CadCommandRegistry r)
     {
-        r.Add("SOLVIEW", SolViewCommand);
-        r.Add("SOLDRAW", SolDraw);
+        r.Add("SOLVIEW", Solview);
+        r.Add("SOLDRAW", Soldraw);
     }
 
     /// <summary>A representative point of the solids.</summary>

@@ -1,0 +1,427 @@
+namespace MitaNia.Core;
+
+/// <summary>BOX, WEDGE, POLYSOLID, HELIX and EXTRUDE; 3DMOVE, 3DSCALE, 3DROTATE, ROTATE3D and
+/// MIRROR3D; LIVESECTION; and the drawing-view commands (VIEWBASE ...).</summary>
+public static partial class CadCommands
+{
+    /// <summary>BOX and WEDGE: two corners (or a center and a corner), then a height unless the
+    /// other corner already lies at another Z.</summary>
+    private static async Task BoxOrWedge(CadCommandContext c, bool wedge)
+    {
+        var first = await c.GetPoint("Specify first corner or", null, "Center");
+        var centered = first.IsKeyword("Center");
+        if (centered) first = await c.GetPoint("Specify center");
+        if (!first.Ok) return;
+        var start = first.Point;
+        var other = await c.GetPoint(centered ? "Specify corner or" : "Specify other corner or", start, "Cube Length");
+        // The size is kept as a signed offset from the first point to the opposite corner.
+        CadPoint size;
+        var heightGiven = false;
+        if (other.IsKeyword("Cube") || other.IsKeyword("Length"))
+        {
+            var length = await c.GetDistance("Specify length", start);
+            if (!length.Ok) return;
+            var width = length;
+            if (other.IsKeyword("Length"))
+            {
+                width = await c.GetDistance("Specify width", start);
+                if (!width.Ok) return;
+            }
+            size = new CadPoint(length.Number, width.Number, length.Number);
+            heightGiven = other.IsKeyword("Cube");
+        }
+        else if (other.Ok)
+        {
+            size = other.Point - start;
+            // A corner at another Z gives the height as well, so no height is asked for.
+            heightGiven = Math.Abs(size.Z) > 1e-12;
+        }
+        else return;
+        // From the center, the corner lies half the box away.
+        if (centered) size = new CadPoint(size.X * 2, size.Y * 2, size.Z * 2);
+        CadPoint Corner(CadPoint s) => centered ? start - s * 0.5 : start;
+        CadMeshData Shape(CadPoint s) => wedge ? CadMeshes.Wedge(Corner(s), s.X, s.Y, s.Z, 1, 1, 1) : CadMeshes.Box(Corner(s), s.X, s.Y, s.Z, 1, 1, 1);
+        if (!heightGiven)
+        {
+            var height = await c.GetDistance("Specify height or", start, null, "2Point", false, true, false,
+                p => SolidPreview(Shape(size with { Z = CadCommandContext.HeightOf(start, p, CadVector.UnitZ) * (centered ? 2 : 1) })), CadVector.UnitZ);
+            if (height.IsKeyword("2Point"))
+            {
+                var a = await c.GetPoint("Specify first point");
+                if (!a.Ok) return;
+                var b = await c.GetPoint("Specify second point", a.Point);
+                if (!b.Ok) return;
+                height = new CadInputResult(CadInputStatus.Ok, Number: (b.Point - a.Point).Length3D);
+            }
+            if (!height.Ok) return;
+            size = size with { Z = height.Number * (centered ? 2 : 1) };
+        }
+        if (Math.Abs(size.X) < 1e-12 || Math.Abs(size.Y) < 1e-12 || Math.Abs(size.Z) < 1e-12)
+        {
+            c.Message("Value must be nonzero.");
+            return;
+        }
+        var corner = Corner(size);
+        // The primitive stands on its base center, with X toward the wedge's slope and Z toward
+        // the top, as CadPrimitives96.Build lays them out.
+        var primitive = CadPrimitives96.Make(wedge ? CadPrimitiveType.Wedge : CadPrimitiveType.Box,
+            corner + new CadPoint(size.X / 2, size.Y / 2, 0), CadVector.UnitZ * Math.Sign(size.Z),
+            Math.Abs(size.X), Math.Abs(size.Y), Math.Abs(size.Z), xAxis: CadVector.UnitX * Math.Sign(size.X));
+        AddSolid(c, Shape(size), null, primitive);
+    }
+
+    /// <summary>POLYSOLID: a wall of PSOLWIDTH by PSOLHEIGHT along picked points or an object.</summary>
+    private static async Task PolySolid(CadCommandContext c)
+    {
+        var points = new List<CadPoint>();
+        CadEntity source = null;
+        while (true)
+        {
+            double height = c.Variables.GetReal("PSOLHEIGHT"), width = c.Variables.GetReal("PSOLWIDTH");
+            c.Message($"Height = {c.Number(height)}, Width = {c.Number(width)}, Justification = Center");
+            var start = await c.GetPoint("Specify start point or", null, "Object Height Width");
+            if (start.IsKeyword("Height") || start.IsKeyword("Width"))
+            {
+                var value = await c.GetDistance(start.IsKeyword("Height") ? "Specify height" : "Specify width", null, start.IsKeyword("Height") ? height : width);
+                if (value.Ok) c.Variables.Set(start.IsKeyword("Height") ? "PSOLHEIGHT" : "PSOLWIDTH", value.Number);
+                continue;
+            }
+            if (start.IsKeyword("Object"))
+            {
+                var picked = await c.GetEntity("Select object", e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle);
+                if (!picked.Ok) return;
+                source = picked.Entity;
+                points.AddRange(Geometry.Vertices(source));
+                break;
+            }
+            if (!start.Ok) return;
+            points.Add(start.Point);
+            while (true)
+            {
+                var next = await c.GetPoint("Specify next point or", points[^1],
+                    points.Count < 3 ? "Undo" : "Close Undo", true,
+                    p => SolidPreview(Concatenate(PolysolidWalls([.. points, p], width, height))));
+                if (next.IsKeyword("Undo")) { if (points.Count > 1) points.RemoveAt(points.Count - 1); continue; }
+                if (next.IsKeyword("Close")) { points.Add(points[0]); break; }
+                if (!next.Ok) break;
+                points.Add(next.Point);
+            }
+            break;
+        }
+        var walls = PolysolidWalls(points, c.Variables.GetReal("PSOLWIDTH"), c.Variables.GetReal("PSOLHEIGHT"));
+        if (walls.Count == 0) return;
+        // The overlapping segment prisms are merged into one body.
+        var solid = CadCsg.UnionAll(walls);
+        if (source != null && c.Variables.GetInt("DELOBJ") != 0) AddSolid(c, solid, source);
+        else AddSolid(c, solid);
+    }
+
+    /// <summary>HELIX: base center, base and top radius, then height, axis endpoint, turns or
+    /// twist. The helix is kept as its shape and drawn as one polyline.</summary>
+    private static async Task Helix(CadCommandContext c)
+    {
+        double turns = 3;
+        var counterClockwise = true;
+        c.Message($"Number of turns = {c.Number(turns)}     Twist=CCW");
+        var center = await c.GetPoint("Specify center point of base");
+        if (!center.Ok) return;
+        var baseRadius = await c.GetDistance("Specify base radius or", center.Point, 1, "Diameter");
+        if (baseRadius.IsKeyword("Diameter"))
+        {
+            baseRadius = await c.GetDistance("Specify diameter", center.Point, 2);
+            if (baseRadius.Ok) baseRadius = baseRadius with { Number = baseRadius.Number / 2 };
+        }
+        if (!baseRadius.Ok) return;
+        var topRadius = await c.GetDistance("Specify top radius or", center.Point, baseRadius.Number, "Diameter", true);
+        if (topRadius.IsKeyword("Diameter"))
+        {
+            topRadius = await c.GetDistance("Specify diameter", center.Point, baseRadius.Number * 2, "", true);
+            if (topRadius.Ok) topRadius = topRadius with { Number = topRadius.Number / 2 };
+        }
+        if (!topRadius.Ok) return;
+        var axis = CadVector.UnitZ;
+        double height;
+        while (true)
+        {
+            var answer = await c.GetDistance("Specify helix height or", center.Point, 1, "Axis Turns tWist", false, true, false, null, CadVector.UnitZ);
+            if (answer.IsKeyword("Turns"))
+            {
+                var count = await c.GetReal("Enter number of turns", turns, "", false, false);
+                if (count.Ok) turns = count.Number;
+                continue;
+            }
+            if (answer.IsKeyword("tWist"))
+            {
+                var twist = await c.GetKeyword("Enter twist direction of helix", "CW CCW", counterClockwise ? "CCW" : "CW");
+                if (twist.Status == CadInputStatus.Keyword) counterClockwise = twist.IsKeyword("CCW");
+                continue;
+            }
+            if (answer.IsKeyword("Axis"))
+            {
+                var end = await c.GetPoint("Specify axis endpoint", center.Point);
+                if (!end.Ok) return;
+                axis = end.Point - center.Point;
+                height = axis.Length3D;
+                axis = CadVector.Normalize(axis);
+                break;
+            }
+            if (!answer.Ok) return;
+            height = answer.Number;
+            break;
+        }
+        if (Math.Abs(height) < 1e-12 || baseRadius.Number + topRadius.Number <= 1e-12)
+        {
+            c.Message("The helix needs a radius and a height.");
+            return;
+        }
+        // The shape is built about the local origin on +Z and placed by the native transform, so
+        // an axis other than Z tilts it as a whole.
+        var shape = new CadHelixShape98(default, baseRadius.Number, topRadius.Number, height, turns, 0, counterClockwise);
+        var (x, y) = CadVector.ArbitraryAxes(axis);
+        var frame = axis == CadVector.UnitZ ? CadMatrix3D.Translation(center.Point) : CadMatrix3D.FromFrame(center.Point, x, y, axis);
+        c.Add(new CadEntity
+        {
+            Kind = EntityKind.Native,
+            Native = new CadNativeObject
+            {
+                Type = "HELIX",
+                Description = "Helix",
+                Helix98 = shape,
+                Definition = new CadNativeDefinition { Name = "HELIX", Parts = [new CadEntity { Kind = EntityKind.Polyline, Layer = "0", Points = shape.Curve() }] },
+                Transform = frame.ToArray(),
+                BasePoint = center.Point
+            }
+        });
+    }
+
+    /// <summary>EXTRUDE: closed profiles and regions pulled along their normal by a height, along
+    /// a direction given by two points, or along a path, with an optional taper.</summary>
+    private static async Task ExtrudeSolid(CadCommandContext c)
+    {
+        WireDensity102(c);
+        var profiles = await c.SelectRequired("Select objects to extrude", e => CadSolids.Profile(e, 8) != null || CadPlanarRegions.IsRegion(e));
+        double taper = 0;
+        CadPoint? direction = null;
+        double height = 0;
+        IReadOnlyList<CadPoint> path = null;
+        CadEntity pathEntity = null;
+        while (true)
+        {
+            var answer = await c.GetDistance("Specify height of extrusion or", null, null, "Direction Path Taper", false, true, false, null, CadVector.UnitZ);
+            if (answer.IsKeyword("Taper"))
+            {
+                var angle = await c.GetAngle("Specify angle of taper for extrusion", null, 0);
+                if (angle.Ok) taper = angle.Number;
+                continue;
+            }
+            if (answer.IsKeyword("Direction"))
+            {
+                var from = await c.GetPoint("Specify start point of direction");
+                if (!from.Ok) return;
+                var to = await c.GetPoint("Specify end point of direction", from.Point);
+                if (!to.Ok) return;
+                direction = to.Point - from.Point;
+                break;
+            }
+            if (answer.IsKeyword("Path"))
+            {
+                var picked = await c.GetEntity("Select extrusion path", e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Spline || e.Native?.Helix98 != null);
+                if (!picked.Ok) return;
+                pathEntity = picked.Entity;
+                // A helix path is its curve placed by the helix's own matrix.
+                path = picked.Entity.Native is { Helix98: { } helix }
+                    ? [.. helix.Curve().Select(picked.Entity.Native.WorldMatrix.Transform)]
+                    : Geometry.Vertices(picked.Entity);
+                break;
+            }
+            if (!answer.Ok) return;
+            height = answer.Number;
+            break;
+        }
+        var delete = c.Variables.GetInt("DELOBJ") != 0;
+        foreach (var profile in profiles.Where(p => pathEntity == null || p.Id != pathEntity.Id))
+        {
+            CadMeshData solid;
+            if (CadPlanarRegions.IsRegion(profile))
+            {
+                var region = CadMeshes.World(profile);
+                var normal = CadMeshes.Normal(region.Vertices);
+                if (normal.Z < 0) normal = normal * -1.0;
+                solid = CadPlanarRegions.Extrude(region, direction ?? normal * height);
+            }
+            else
+            {
+                var ring = CadSolids.Profile(profile, SolidSides(c))!;
+                var normal = CadMeshes.Normal(ring);
+                // A positive height goes toward +Z whichever way the profile was drawn.
+                if (normal.Z < 0 || normal.Z == 0 && normal.X + normal.Y < 0) normal = normal * -1.0;
+                solid = path != null ? CadSolids.Sweep(ring, path) : CadSolids.Extrude(ring, direction ?? normal * height, taper);
+            }
+            if (delete) AddSolid(c, solid, profile);
+            else AddSolid(c, solid);
+        }
+    }
+
+    /// <summary>3DMOVE: a displacement from a base point to a second point.</summary>
+    private static async Task Move3D56(CadCommandContext c, bool copy)
+    {
+        var objects = await c.SelectRequired();
+        var first = await c.GetPoint("Specify base point or", null, "Displacement");
+        CadPoint delta;
+        if (first.IsKeyword("Displacement"))
+        {
+            var typed = await c.GetPoint("Specify displacement", null, "", false, null, "0,0,0");
+            if (!typed.Ok) return;
+            delta = typed.Point;
+        }
+        else
+        {
+            if (!first.Ok) return;
+            var second = await c.GetPoint("Specify second point or <use first point as displacement>", first.Point, "", true,
+                p => objects.Select(e => Geometry.TransformedCopy(e, CadMatrix3D.Translation(p - first.Point))));
+            if (second.None) delta = first.Point;
+            else if (second.Ok) delta = second.Point - first.Point;
+            else return;
+        }
+        if (copy) CopyTransformed(c, objects, [CadMatrix3D.Translation(delta)]);
+        else Transform3D(c, objects, CadMatrix3D.Translation(delta));
+    }
+
+    /// <summary>3DSCALE: a uniform scale about a base point, by a factor or a reference length.</summary>
+    private static async Task Scale3D56(CadCommandContext c, bool copy)
+    {
+        var objects = await c.SelectRequired();
+        var basePoint = await c.GetPoint("Specify base point");
+        if (!basePoint.Ok) return;
+        double factor;
+        while (true)
+        {
+            var answer = await c.GetDistance("Specify scale factor or", basePoint.Point, 1, "Copy Reference", false, false, false,
+                p => objects.Select(e => Geometry.TransformedCopy(e, CadMatrix3D.Scaling(basePoint.Point, Math.Max(1e-9, (p - basePoint.Point).Length3D)))));
+            if (answer.IsKeyword("Copy")) { copy = true; continue; }
+            if (answer.IsKeyword("Reference"))
+            {
+                var reference = await c.GetDistance("Specify reference length", basePoint.Point, 1);
+                if (!reference.Ok) return;
+                var target = await c.GetDistance("Specify new length", basePoint.Point);
+                if (!target.Ok) return;
+                factor = target.Number / reference.Number;
+                break;
+            }
+            if (!answer.Ok) return;
+            factor = answer.Number;
+            break;
+        }
+        var matrix = CadMatrix3D.Scaling(basePoint.Point, factor);
+        if (copy) CopyTransformed(c, objects, [matrix]);
+        else Transform3D(c, objects, matrix);
+    }
+
+    /// <summary>3DROTATE (a base point and an axis through it), ROTATE3D (an axis by two points,
+    /// an object or a world axis) and MIRROR3D (a plane), told apart by the command name.</summary>
+    private static async Task Rotate3D56(CadCommandContext c, bool legacy)
+    {
+        var objects = await c.SelectRequired();
+        if (c.Name.Equals("MIRROR3D", StringComparison.OrdinalIgnoreCase))
+        {
+            var plane = await PlaneGeometry(c, "Specify first point of mirror plane (3 points) or");
+            if (plane is null) return;
+            var mirror = CadMatrix3D.Mirror(plane.Value.Origin, plane.Value.Z);
+            var delete = await c.GetKeyword("Delete source objects?", "Yes No", "No");
+            if (delete.IsKeyword("Yes")) Transform3D(c, objects, mirror);
+            else CopyTransformed(c, objects, [mirror]);
+            return;
+        }
+        CadPoint origin, axis;
+        if (legacy)
+        {
+            var first = await c.GetPoint("Specify first point on axis or define axis by", null, "Object Xaxis Yaxis Zaxis 2points");
+            if (first.IsKeyword("Object"))
+            {
+                var line = await c.GetEntity("Select a line or 2D polyline segment", e => e.Kind is EntityKind.Line or EntityKind.Polyline && e.Points.Count >= 2);
+                if (!line.Ok) return;
+                origin = line.Entity.Points[0];
+                axis = line.Entity.Points[1] - origin;
+            }
+            else if (first.IsKeyword("Xaxis") || first.IsKeyword("Yaxis") || first.IsKeyword("Zaxis"))
+            {
+                var through = await c.GetPoint($"Specify a point on the {first.Text[0]} axis", null, "", false, null, "0,0,0");
+                if (!through.Ok) return;
+                origin = through.Point;
+                axis = first.IsKeyword("Xaxis") ? CadVector.UnitX : first.IsKeyword("Yaxis") ? CadVector.UnitY : CadVector.UnitZ;
+            }
+            else
+            {
+                if (first.IsKeyword("2points")) first = await c.GetPoint("Specify first point on axis");
+                if (!first.Ok) return;
+                var second = await c.GetPoint("Specify second point on axis", first.Point);
+                if (!second.Ok) return;
+                origin = first.Point;
+                axis = second.Point - first.Point;
+            }
+        }
+        else
+        {
+            var basePoint = await c.GetPoint("Specify base point");
+            if (!basePoint.Ok) return;
+            origin = basePoint.Point;
+            // A world axis by keyword, or a second point on the axis; Enter takes Z.
+            var pick = await c.GetPoint("Pick a rotation axis or", origin, "X Y Z", true);
+            if (pick.Ok) axis = pick.Point - origin;
+            else if (pick.None || pick.IsKeyword("Z")) axis = CadVector.UnitZ;
+            else if (pick.IsKeyword("X")) axis = CadVector.UnitX;
+            else if (pick.IsKeyword("Y")) axis = CadVector.UnitY;
+            else return;
+        }
+        if (axis.Length3D < 1e-12)
+        {
+            c.Message("The axis needs two distinct points.");
+            return;
+        }
+        var angle = await c.GetAngle(legacy ? "Specify rotation angle or" : "Specify angle start point or type an angle", legacy ? null : (CadPoint?)origin, 0, legacy ? "Reference" : "");
+        double rotation;
+        if (angle.IsKeyword("Reference"))
+        {
+            var from = await c.GetAngle("Specify the reference angle", null, 0);
+            if (!from.Ok) return;
+            var to = await c.GetAngle("Specify the new angle", null, 0);
+            if (!to.Ok) return;
+            rotation = to.Number - from.Number;
+        }
+        else if (angle.Ok) rotation = angle.Number;
+        else return;
+        Transform3D(c, objects, CadMatrix3D.Rotation(origin, axis, rotation));
+    }
+
+    /// <summary>LIVESECTION: turns live sectioning of a section object on or off.</summary>
+    private static async Task LiveSection(CadCommandContext c)
+    {
+        var picked = await c.GetEntity("Select section object", IsSectionPlane);
+        if (!picked.Ok) return;
+        var on = false;
+        c.Modify([picked.Entity], e =>
+        {
+            // The section object keeps its state as "key=value" pairs in its text.
+            var pairs = (e.Text ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Where(p => !p.StartsWith("live=", StringComparison.OrdinalIgnoreCase)).ToList();
+            on = !(e.Text ?? "").Contains("live=on", StringComparison.OrdinalIgnoreCase);
+            pairs.Add("live=" + (on ? "on" : "off"));
+            e.Text = string.Join(";", pairs);
+            return true;
+        });
+        c.Message("Live section " + (on ? "on." : "off."));
+    }
+
+    /// <summary>Model documentation: base, projected, section and detail views, their editing and
+    /// updating, and the drafting standard's projection angle.</summary>
+    private static void RegisterDrawingViews(CadCommandRegistry r)
+    {
+        r.Add("VIEWBASE", BaseViewAsync);
+        r.Alias("-VIEWBASE", "VIEWBASE");
+        r.Add("VIEWPROJ", ViewProjectionAsync);
+        r.Add("VIEWSECTION", DraftingSectionViewAsync);
+        r.Add("VIEWDETAIL", DraftingDetailViewAsync);
+        r.Add("VIEWEDIT", DraftingViewEditAsync);
+        r.Add("VIEWUPDATE", DraftingViewUpdateAsync);
+        r.Add("VIEWSTD", DraftingViewProjAsync);
+    }
+}

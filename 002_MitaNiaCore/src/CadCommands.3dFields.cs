@@ -137,7 +137,7 @@ public static partial class CadCommands
             return;
         }
         var (_, mesh, face) = hit.Value;
-        var loop = BoundaryLoop(CoplanarRegion(mesh, face).Select(i => mesh.Polygons[i].ToArray()));
+        var loop = BoundaryLoop(CoplanarRegion(mesh, face).Select(i => mesh.Faces[i].Select(CadMeshData.Vertex).ToArray()));
         if (loop is null) return;
         var outline = loop.Select(i => mesh.Vertices[i]).ToList();
         var distance = await c.GetDistance("Specify through point or [Distance]", null, 1, allowPoints: true);

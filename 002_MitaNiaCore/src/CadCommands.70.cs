@@ -107,6 +107,18 @@ public static partial class CadCommands
     {
         c.Message($"SurfaceAutoTrim = {c.Variables.GetInt("SURFACEAUTOTRIM")}");
         CadPoint? direction = null;
+        // The projection direction: View and Ucs look along Z; Point takes it from two points.
+        async Task<bool> OrthoDirectionAsync()
+        {
+            var how = await c.GetKeyword("Specify projection direction", "View Ucs Point", "Ucs");
+            if (how.Status != CadInputStatus.Keyword) return false;
+            direction = CadVector.UnitZ;
+            if (!how.IsKeyword("Point")) return true;
+            var from = await c.GetPoint("Specify start point of direction");
+            var to = from.Ok ? await c.GetPoint("Specify end point of direction", from.Point) : from;
+            direction = to.Ok ? to.Point - from.Point : null;
+            return to.Ok && direction.Value.Length3D > 1e-12;
+        }
         for (;;)
         {
             var pick = await c.GetSelection(

@@ -28,7 +28,7 @@ public static partial class CadCommands
         var sel = await c.SelectRequired("Select surface edges or curves to patch", e => IsCurve(e) || CadSurfaces.IsGrid(e));
         // Closed loops built from the selected curves come first. Only if none is found does the
         // boundary of the grid nearest the last picked point become the loop.
-        var first = ClosedLoops(sel.Where(IsCurve), MostNestedLevels).FirstOrDefault().Item1;
+        var first = ClosedLoops(sel.Where(IsCurve), MostNestedLevels133).FirstOrDefault().Item1;
         if (first == null)
         {
             var grid = sel.FirstOrDefault(CadSurfaces.IsGrid);
@@ -67,10 +67,18 @@ public static partial class CadCommands
         var first = await c.GetEntity("Select first surface edges or curves to blend", e => IsCurve(e) || CadSurfaces.IsGrid(e), "", false, false);
         if (!first.Ok) return;
         var p = first.Point;
-        var second = await c.GetEntity("Select second surface edges or curves to blend", IsSecondBlendEdge, "", false, false);
+        var second = await c.GetEntity("Select second surface edges or curves to blend", e => (IsCurve(e) || CadSurfaces.IsGrid(e)) && e.Id != first.Entity.Id, "", false, false);
         if (!second.Ok) return;
         var q = second.Point;
         int count = 32;
+        // A curve blends without tangents; a surface edge leaves the surface away from the row inside it.
+        (List<CadPoint>, List<CadPoint>?) BlendEdge(CadEntity e, CadPoint at)
+        {
+            if (IsCurve(e)) return (CadSurfaces.Sample(e, count), null);
+            var (edge, inside, _) = NearestBoundary(CadSurfaces.Grid(CadMeshes.World(e)), at);
+            List<CadPoint> outer = CadSurfaces.Resample(edge, count), back = CadSurfaces.Resample(inside, count);
+            return (outer, [.. outer.Select((q, i) => q - back[i])]);
+        }
         var (c0, g0) = BlendEdge(first.Entity, p);
         var (c1, g1) = BlendEdge(second.Entity, q);
         double bulge = .5;
@@ -111,7 +119,7 @@ public static partial class CadCommands
         var (edge, inner, side) = NearestBoundary(grid, pick);
         // Every point on the picked edge is extended, so the Append strip and the merged grid have
         // the same length along that edge.
-        var extended = edge.Select(ExtendEdgePoint).ToList();
+        var extended = edge.Select((point, i) => point + CadVector.Normalize(point - inner[i]) * distance.Number).ToList();
         if (creation.Equals("Append", StringComparison.OrdinalIgnoreCase))
         {
             // In Append mode the original surface is left as it is. A separate two-row strip joins

@@ -217,7 +217,7 @@ namespace MitaNia.Core
 						// Closed profiles are used as they are. Open curves are turned into a
 						// cutting outline sized by span. Anything under three points cannot bound
 						// an area and is skipped.
-						var edges = CadSolids.Profile(cutter, MostNestedLevels) ?? OpenCutter(cutter, span);
+						var edges = CadSolids.Profile(cutter, MostNestedLevels133) ?? OpenCutter(cutter, span);
 						if (edges is null || edges.Count < 3) continue;
 						var cut = edges.Select(p => new CadPoint(p.X, p.Y, low)).ToList();
 						// Clockwise outlines are reversed so every extrusion faces outward.

@@ -6,7 +6,7 @@ public static partial class CadCommands
     /// Returns null when the user cancels; the principal-plane and View options never return null,
     /// falling back to the default point as origin.
     /// </summary>
-    private static async Task<(CadPoint Origin, CadPoint Z)?> PlaneGeometry(CadCommandContext c, string prompt)
+    private static async Task<(CadPoint Origin, CadPoint Normal)?> PlaneInput(CadCommandContext c, string prompt)
     {
         var method = await c.GetPoint(prompt, null, "Object Zaxis View XY YZ ZX 3points", false, null, "3points");
         // Each principal plane maps to its normal axis: XY to Z, YZ to X, ZX to Y.

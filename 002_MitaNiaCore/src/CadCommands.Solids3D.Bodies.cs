@@ -324,9 +324,9 @@ public static partial class CadCommands
         var objects = await c.SelectRequired();
         if (c.Name.Equals("MIRROR3D", StringComparison.OrdinalIgnoreCase))
         {
-            var plane = await PlaneGeometry(c, "Specify first point of mirror plane (3 points) or");
+            var plane = await PlaneInput(c, "Specify first point of mirror plane (3 points) or");
             if (plane is null) return;
-            var mirror = CadMatrix3D.Mirror(plane.Value.Origin, plane.Value.Z);
+            var mirror = CadMatrix3D.Mirror(plane.Value.Origin, plane.Value.Normal);
             var delete = await c.GetKeyword("Delete source objects?", "Yes No", "No");
             if (delete.IsKeyword("Yes")) Transform3D(c, objects, mirror);
             else CopyTransformed(c, objects, [mirror]);
@@ -409,6 +409,24 @@ public static partial class CadCommands
             return true;
         });
         c.Message("Live section " + (on ? "on." : "off."));
+    }
+
+    /// <summary>Sets the crease value of each edge, replacing any crease it had.</summary>
+    static void SetEdgeCrease(CadMeshData mesh, List<(int, int)> edges, double crease)
+    {
+        foreach (var (a, b) in edges)
+        {
+            mesh.Creases.RemoveAll(x => SameEdge(x, a, b));
+            mesh.Creases.Add(new CadMeshCrease(a, b, crease));
+        }
+    }
+
+    /// <summary>Whether the point lies inside the polygon, both taken into the polygon's own plane.</summary>
+    static bool InsideFacePlane(IReadOnlyList<CadPoint> polygon, CadPoint normal, CadPoint point)
+    {
+        var (x, y) = CadVector.ArbitraryAxes(normal);
+        CadPoint Flat(CadPoint p) => new(CadVector.Dot(p, x), CadVector.Dot(p, y), 0);
+        return InsidePolygon([.. polygon.Select(Flat)], Flat(point));
     }
 
     /// <summary>Model documentation: base, projected, section and detail views, their editing and

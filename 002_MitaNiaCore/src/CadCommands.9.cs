@@ -305,7 +305,7 @@ namespace MitaNia.Core
             return c.Document.Entities;
         }
 
-        private static (CadEntity Reference, CadDrawingViews.Definition View)? PickView(CadCommandContext c, CadPoint point)
+        private static (CadEntity View, CadDrawingViews.Definition Definition)? PickView(CadCommandContext c, CadPoint point)
         {
             foreach (var reference in CurrentSpace(c).Where(CadBlocks.IsReference))
             {

@@ -460,7 +460,7 @@ public static partial class CadCommands
     /// tolerance of the point wins, otherwise the highest face containing the point
     /// in plan.
     /// </summary>
-    static (CadEntity Entity, CadMeshData Data, int Face)? PickMeshFace(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
+    static (CadEntity Entity, CadMeshData Mesh, int Face)? PickMeshFace(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
     {
         (CadEntity, CadMeshData, int)? topmost = null;
         (CadEntity, CadMeshData, int)? onPlane = null;
@@ -517,7 +517,7 @@ public static partial class CadCommands
     /// The mesh edge nearest the point in plan, within twice the pick tolerance; ties
     /// go to the higher edge.
     /// </summary>
-    static (CadEntity Entity, CadMeshData Data, int Face, int Edge)? NearestMeshEdge(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
+    static (CadEntity Entity, CadMeshData Mesh, int Face, int Edge)? NearestMeshEdge(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
     {
         (CadEntity, CadMeshData, int, int)? nearest = null;
         // The search radius starts at twice the pick tolerance and shrinks to each closer hit; the

@@ -111,7 +111,7 @@ public static partial class CadCommands
         var walls = PolysolidWalls(points, c.Variables.GetReal("PSOLWIDTH"), c.Variables.GetReal("PSOLHEIGHT"));
         if (walls.Count == 0) return;
         // The overlapping segment prisms are merged into one body.
-        var solid = CadCsg.UnionAll(walls);
+        var solid = ConstructiveSolidGeometry.UnionAll(walls);
         if (source != null && c.Variables.GetInt("DELOBJ") != 0) AddSolid(c, solid, source);
         else AddSolid(c, solid);
     }

@@ -82,7 +82,7 @@ public static partial class CadCommands
             // The jog depth is applied along Z only, so the plane outline keeps its XY path and
             // the shared vertex is lifted by depth.Number.
             pts[index] = pts[index + 1] = pts[index] + new CadPoint(0, 0, depth.Number);
-            entity.Points = pts;
+            entity.Points = [.. pts];
         });
     }
 

@@ -201,7 +201,7 @@ public static partial class CadCommands
 
         // Every other view drawn on this layout also freezes the new view's
         // layers in its viewport.
-        foreach (var other in existingViews.Where(v => v.Layout == layout.Id && v.Viewport.Length > 0))
+        foreach (var other in existingViews.Where(v => v.Layout == layout.Id && v.Viewport != Guid.Empty))
         {
             var sv = layout.Viewports.FirstOrDefault(p => p.Id == other.Viewport);
             if (sv is null) continue;

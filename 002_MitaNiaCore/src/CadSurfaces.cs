@@ -351,7 +351,7 @@ namespace MitaNia.Core
             return hit;
         }
 
-        public static (CadPoint origin, CadPoint normal, double tolerance) Plane(CadMeshData mesh)
+        public static (CadPoint point, CadPoint normal, double offset) Plane(CadMeshData mesh)
         {
             // Vertex normals are area-unweighted only so far as CadMeshes.Normal weights them. Max
             // throws if the mesh has no vertices.

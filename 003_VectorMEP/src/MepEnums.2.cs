@@ -43,11 +43,6 @@ public enum MepIndexNumbering { FirstFree, Given, Same }
 
 public enum MepIndexAction { Place, Renumber, Remove, Formats }
 
-public enum MepFixture
-{
-    WcWall, WcFloor, Washbasin, Shower, Bathtub, FloorDrain, FloorDrainSide, LinearDrain, Gully
-}
-
 /// <summary>
 /// Values follow declaration order from A1 = 0, so reordering these codes changes the number each
 /// one maps to.

@@ -111,12 +111,6 @@ public enum MepConnectionRule
     AnySize,
 }
 
-public enum MepDetailLevel
-{
-    Standard,
-    High,
-}
-
 public enum MepDistribution
 {
     TNS,

@@ -1,5 +1,7 @@
 using MitaNia.Core;
 
+[assembly: CadModule(typeof(VectorMEP.VectorMepModule))]
+
 namespace VectorMEP;
 
 /// <summary>The Vector MEP module: ventilation/piping/electrical commands.</summary>
@@ -148,7 +150,7 @@ public sealed class VectorMepModule : ICadModule
         MepPart.Read(document, entity) is not null ? "VMCONTINUE" : null;
 
     /// <inheritdoc />
-    public (string Name, IReadOnlyList<Guid> Entities)? TabChain(CadDocument document, CadEntity entity, int level) =>
+    public (string Label, IReadOnlyList<Guid> Ids)? TabChain(CadDocument document, CadEntity entity, int level) =>
         MepTabSelection.Chain(document, entity, level);
 
     /// <inheritdoc />

@@ -140,7 +140,7 @@ public static class MepCableRouting {
             if (ends.Count == 2) {
                 // Two ends: one edge between them.
                 graph.Edge(corners[0], corners[1]);
-                if (part.Kind == MepKind.Cable) {
+                if (part.Kind == MepPartKind.Duct) {
                     graph.Straights.Add((corners[0], corners[1], ends[0].Point, ends[1].Point));
                 }
 

@@ -49,7 +49,7 @@ internal static class MepFollow
         }
 
         var document = context.Document;
-        var ducts = context.Space.Where(entity => entity.Kind == EntityKind.Mep)
+        var ducts = context.Space.Where(entity => CadBlocks.IsReference(entity))
             .ToDictionary(entity => entity.Id);
         var stretched = 0;
         var opened = 0;

@@ -117,8 +117,34 @@ public sealed class MepPart
         }
         return x;
     }
+
+    /// <summary>The part stored on an entity by <see cref="ToXData"/>, or null when it carries none of this format.</summary>
+    public static MepPart? Read(CadDocument document, CadEntity entity)
+    {
+        var x = CadXData.Get(document, entity.Id, App);
+        if (x is not { Count: >= 18 } || x[0].Value != Format) return null;
+        var part = new MepPart
+        {
+            Kind = Enum.TryParse<MepPartKind>(x[1].Value, true, out var kind) ? kind : default,
+            System = x[2].Value, Diameter = ParseReal(x[3].Value), Series = x[4].Value, Insulation = x[5].Value,
+            Name = x[6].Value, Subtype = x[7].Value, Width = ParseReal(x[8].Value), Height = ParseReal(x[9].Value),
+            Flow = ParseReal(x[10].Value), Locked = x[11].Value == "1", Status = x[12].Value,
+            InstallationCode = x[13].Value, Classification = x[14].Value,
+            FlowMin = ParseReal(x[15].Value), FlowBoost = ParseReal(x[16].Value)
+        };
+        var count = int.Parse(x[17].Value, CultureInfo.InvariantCulture);
+        for (int i = 0, at = 18; i < count && at + 7 <= x.Count; i++, at += 7)
+        {
+            part.Connectors.Add(new MepConnector(ParsePoint(x[at].Value), ParsePoint(x[at + 1].Value),
+                ParseReal(x[at + 2].Value), ParseReal(x[at + 3].Value), ParseReal(x[at + 4].Value),
+                ParsePoint(x[at + 5].Value), x[at + 6].Value));
+        }
+
+        return part;
+    }
+
     public static bool IsMep(CadDocument document, CadEntity entity) =>
-        entity.Kind == EntityKind.Insert && CadXData.Get(document, entity.Id, App) != null;
+        CadBlocks.IsReference(entity) && CadXData.Get(document, entity.Id, App) != null;
 
     /// <summary>World-space connection endpoints: the definition's endpoints carried through the insert's own transform, so piping installed at an angle still lines up - a Reduction's round/rectangular ends alike.</summary>
     public IEnumerable<MepEnd> Ends(CadEntity owner)

@@ -20,7 +20,7 @@ namespace VectorMEP
         /// </summary>
         public static CadEntity Create(CadDocument document, MepPart part, MepGeometry.Shape shape)
         {
-            var entity = new CadEntity { Kind = EntityKind.Block };
+            var entity = new CadEntity { Kind = EntityKind.Native };
             Fill(document, entity, part, shape);
             var project = MepProject.Of(document);
             if (part.Kind == MepPartKind.Electrical)

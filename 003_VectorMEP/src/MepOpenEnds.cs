@@ -9,7 +9,7 @@ public static class MepOpenEnds
     public const string BlockTag = "OPENEND";
 
     public static bool IsMarker(CadDocument document, CadEntity entity) =>
-        entity.Kind == EntityKind.Block && CadXData.Get(document, entity.Id, App) != null;
+        CadBlocks.IsReference(entity) && CadXData.Get(document, entity.Id, App) != null;
 
     /// <summary>
     /// Reconciles open-end markers with the model so a repeat run adds and removes nothing when no
@@ -118,7 +118,7 @@ public static class MepOpenEnds
         CadEntity reference = CadBlocks.Reference(block, end.Point, 1, 1, 1);
         // The same five values written here are what Read expects back in this order.
         reference.Native!.Description = $"Vector MEP Open End · {end.Section.Text} · {end.System}";
-        var entity = new CadEntity { Kind = EntityKind.Block, Native = reference.Native, Layer = layer, Color = null };
+        var entity = new CadEntity { Kind = EntityKind.Native, Native = reference.Native, Layer = layer, Color = null };
         CadXData.Set(document, entity.Id, App, new[]
         {
             (1000, "VMEND1"), (1010, MepPart.Point(end.Point)), (1010, MepPart.Point(end.Direction)),

@@ -270,7 +270,7 @@ internal static class MepProperties
         {
             // Ends within 0.5 drawing units count as meeting; only inserted parts are gathered,
             // and the part itself is returned even when it is not a MEP part.
-            if (other != entity && other.Kind == EntityKind.Insert &&
+            if (other != entity && CadBlocks.IsReference(other) &&
                 MepPart.Read(document, other) is { } p && p.Ends(other).Any(e => ends.Any(point => (point - e.Point).Length3D <= 0.5)))
             {
                 yield return other;

@@ -228,7 +228,7 @@ namespace VectorMEP
 
         public static CadEntity Create(CadDocument document, MepOpening opening)
         {
-            var entity = new CadEntity { Kind = EntityKind.BlockReference };
+            var entity = new CadEntity { Kind = EntityKind.Native };
             Fill(document, entity, opening);
             entity.Layer = EnsureLayer(document, opening);
             return entity;

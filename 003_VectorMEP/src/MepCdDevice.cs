@@ -46,15 +46,15 @@ public sealed record MepCdDevice(MepCdKind Kind, string Tag, string Pins, CadPoi
     public bool IsCoil => Kind is MepCdKind.Coil or MepCdKind.TimerCoil;
 
     public bool IsContact =>
-        Kind is MepCdKind.NormallyOpen or MepCdKind.NormallyClosed
-            or MepCdKind.ButtonOpen or MepCdKind.ButtonClosed
+        Kind is MepCdKind.ContactNO or MepCdKind.ContactNC
+            or MepCdKind.Button or MepCdKind.ButtonNC
             or MepCdKind.MainContact
-            or MepCdKind.TimerOpen or MepCdKind.TimerClosed;
+            or MepCdKind.TimedNO or MepCdKind.TimedNC;
 
     public bool IsCoilContact =>
-        Kind is MepCdKind.NormallyOpen or MepCdKind.NormallyClosed
+        Kind is MepCdKind.ContactNO or MepCdKind.ContactNC
             or MepCdKind.MainContact
-            or MepCdKind.TimerOpen or MepCdKind.TimerClosed;
+            or MepCdKind.TimedNO or MepCdKind.TimedNC;
 
     public CadPoint Local(double x, double y)
     {

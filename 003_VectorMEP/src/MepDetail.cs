@@ -632,7 +632,7 @@ public static class MepDetail
         string words = Words(product, part);
         var style = part.Subtype.ToUpperInvariant() switch { "FIREDAMPER" => ComponentStyle.FireDamper, "SILENCER" => ComponentStyle.Silencer, "FILTER" => ComponentStyle.Filter, "VALVE" => ComponentStyle.Valve, "PUMP" => ComponentStyle.Pump, _ => ComponentStyle.Damper };
         bool motorised = words.Contains("motor") || words.Contains("actuator") || words.Contains("vav");
-        bool heating = system is MepSystemType.LtHotWater or MepSystemType.MtHotWater;
+        bool heating = system is MepSystemType.HeatingFlow or MepSystemType.HeatingReturn;
         var size = new ComponentSize(style, length, section, motorised, heating, words.Contains("ball"));
         string key = $"{style}|{N(length)}|{section.Text}|{motorised}|{heating}|{size.Ball}";
         return new Spec(style.ToString().ToUpperInvariant(), key, Frame(a.Point, lateral, axis), k => MepDetailBodies.Component(k, size));

@@ -216,7 +216,7 @@ public sealed class MepElectricalCalc
                 && (r.Residual <= 0 || r.Residual > 30)
                 && r.Info.Devices.Any(x => x.Data.Class == MepProductClass.Socket))
                 r.Warnings.Add("socket outlets up to 32 A need a 30 mA RCD (IEC 60364-4-41, 411.3.3)");
-            if (cable is { Kind: MepCableKind.Insulated })
+            if (cable is { Kind: MepCableKind.Power })
             {
                 r.Capacity = MepElectricalRules.Capacity(cable, d.Method, three, d.Correction);
                 if (rating != null)
@@ -299,7 +299,7 @@ public sealed class MepElectricalCalc
                 {
                     double childLength = FedLength(r, child);
                     r.Length = childLength;
-                    if (cable is { Kind: MepCableKind.Insulated })
+                    if (cable is { Kind: MepCableKind.Power })
                     {
                         // This value is the km per parallel conductor, not a resistance. It
                         // multiplies the per-km values.
@@ -320,7 +320,7 @@ public sealed class MepElectricalCalc
                     child.Drop = board.Drop + r.Drop;
                     r.TotalDrop = child.Drop;
                     r.Limit = s.DropPower;
-                    if (cable is { Kind: MepCableKind.Insulated } && s.Protection(d.Protection) is { } p && rating != null)
+                    if (cable is { Kind: MepCableKind.Power } && s.Protection(d.Protection) is { } p && rating != null)
                         Outline(r, p, cable, s, childLength, board.Drop, r.Limit, child.P[child.Case], child.Q[child.Case], true, ParallelCount(r), null);
                     Selectivity(s, r, child, calc);
                     Board(child);
@@ -329,9 +329,9 @@ public sealed class MepElectricalCalc
                 // Without a manual length, the longest branch plus the packet length is used.
                 r.Length = d.ManualLength > 0 ? d.ManualLength : r.Info.LongestBranch + r.Info.PacketLength;
                 bool lighting = r.Info.Devices.Any(x => x.Data.Class == MepProductClass.Luminaire)
-                    || s.System(r.Info.Devices.FirstOrDefault()?.Part.System ?? "") is { Type: MepElectricalSystemType.Lighting or MepElectricalSystemType.Emergency };
+                    || s.System(r.Info.Devices.FirstOrDefault()?.Part.System ?? "") is { Type: MepElectricalSystemType.Lighting or MepElectricalSystemType.EmergencyLighting };
                 r.Limit = lighting ? s.DropLighting : s.DropPower;
-                if (cable is { Kind: MepCableKind.Insulated })
+                if (cable is { Kind: MepCableKind.Power })
                 {
                     r.Drop = Drop(cable, r.Length, r.P[r.Case], r.Q[r.Case], d.PhaseCount == 3, ParallelCount(r));
                     // the return is the neutral and the PE: twice the bare line, each ohmic and reactive
@@ -353,7 +353,7 @@ public sealed class MepElectricalCalc
                 r.TotalDrop = board.Drop + r.Drop;
                 if (r.TotalDrop > r.Limit)
                     r.Warnings.Add($"voltage drop {N(r.TotalDrop)} % over the {N(r.Limit)} % limit");
-                if (cable is { Kind: MepCableKind.Insulated } && s.Protection(d.Protection) is { } q && rating != null)
+                if (cable is { Kind: MepCableKind.Power } && s.Protection(d.Protection) is { } q && rating != null)
                     Outline(r, q, cable, s, r.Length, board.Drop, r.Limit, r.P[r.Case], r.Q[r.Case], d.PhaseCount == 3, ParallelCount(r), board.SourceLoop + board.Loop.Z);
             }
         }
@@ -377,7 +377,7 @@ public sealed class MepElectricalCalc
             }
             // Cables are sorted by section, and below that ratings go upward. The first
             // coordinated pair is therefore the smallest rating with its thinnest passing cable.
-            var cables = s.Cables.Where(k => k.InUse && k.Kind == MepCableKind.Insulated && k.Busbar == now.Busbar && k.Cores >= now.Cores && k.Insulation == now.Insulation).OrderBy(k => k.Section).ToList();
+            var cables = s.Cables.Where(k => k.InUse && k.Kind == MepCableKind.Power && k.Busbar == now.Busbar && k.Cores >= now.Cores && k.Insulation == now.Insulation).OrderBy(k => k.Section).ToList();
             // Ratings below both I_B and the present rating are never offered.
             foreach (MepProtectionSize rating in protection.Sizes.Where(x => x.Rated + 1e-9 >= Math.Max(r.Current, d.Rated)).OrderBy(x => x.Rated))
                 if (cables.FirstOrDefault(k => MepElectricalRules.Coordinated(r.Current, rating, k, d.Method, three, d.Correction) && LengthOk(k) && DisconnectionOk(k, rating)) is { } hit)

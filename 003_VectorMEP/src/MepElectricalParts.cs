@@ -154,14 +154,14 @@ public static class MepElectricalParts
         var text = (product.Name + " " + product.Description + " " + product.Id).ToLowerInvariant();
         var type = product.Class switch
         {
-            MepProductClass.Luminaire => text.Contains("emergency") || text.Contains("exit") ? MepElectricalSystemType.Emergency : MepElectricalSystemType.Lighting,
+            MepProductClass.Luminaire => text.Contains("emergency") || text.Contains("exit") ? MepElectricalSystemType.EmergencyLighting : MepElectricalSystemType.Lighting,
             MepProductClass.Switch => MepElectricalSystemType.Lighting,
-            MepProductClass.Detector => text.Contains("smoke") || text.Contains("heat") || text.Contains("fire") ? MepElectricalSystemType.FireSafety
-                : text.Contains("camera") ? MepElectricalSystemType.Security : MepElectricalSystemType.LightingControl,
-            MepProductClass.DataOutlet => text.Contains("tv") || text.Contains("sat") ? MepElectricalSystemType.Tv : MepElectricalSystemType.LowCurrent,
-            MepProductClass.Host => text.Contains("fire") ? MepElectricalSystemType.FireSafety
-                : text.Contains("dali") || text.Contains("automation") || text.Contains("lighting control") ? MepElectricalSystemType.LightingControl
-                : text.Contains("tv") || text.Contains("amplifier") ? MepElectricalSystemType.Tv : MepElectricalSystemType.LowCurrent,
+            MepProductClass.Detector => text.Contains("smoke") || text.Contains("heat") || text.Contains("fire") ? MepElectricalSystemType.FireAlarm
+                : text.Contains("camera") ? MepElectricalSystemType.Security : MepElectricalSystemType.BuildingAutomation,
+            MepProductClass.DataOutlet => text.Contains("tv") || text.Contains("sat") ? MepElectricalSystemType.Communication : MepElectricalSystemType.Data,
+            MepProductClass.Host => text.Contains("fire") ? MepElectricalSystemType.FireAlarm
+                : text.Contains("dali") || text.Contains("automation") || text.Contains("lighting control") ? MepElectricalSystemType.BuildingAutomation
+                : text.Contains("tv") || text.Contains("amplifier") ? MepElectricalSystemType.Communication : MepElectricalSystemType.Data,
             _ => MepElectricalSystemType.Power,
         };
         var systems = project.Electrical.Systems.Where(s => s.InUse).ToList();

@@ -59,7 +59,7 @@ internal static class MepElectricalProperties
         // once, and only when a row that needs it is actually evaluated.
         MepCircuits Network() => network ??= MepCircuits.Of(document, document.Entities);
         defs.Add(("Object", x => MepObjects.TypeTitle(MepObjects.TypeCode(parts[x], null), ""),
-            CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+            CadPropertyEditor.ReadOnly, Array.Empty<string>()));
 
         switch (kind)
         {
@@ -77,17 +77,17 @@ internal static class MepElectricalProperties
                     e.Cables.Where(k => k.InUse && (k.Kind == MepCableKind.Signal) == signal)
                         .Select(k => k.Code).ToList()));
                 defs.Add(("Parallel cables", x => data[x].Parallel.ToString(CultureInfo.InvariantCulture),
-                    CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
+                    CadPropertyEditor.Number, Array.Empty<string>()));
                 defs.Add(("Cable number", x => data[x].Number, CadPropertyEditor.Text, Array.Empty<string>()));
                 defs.Add(("Corner radius [mm]", x => N(data[x].CornerRadius, "0"),
-                    CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
+                    CadPropertyEditor.Number, Array.Empty<string>()));
                 // The length is measured along the path after its corners are rounded with the
                 // stored radius, so it changes when the radius changes.
                 defs.Add(("Length [m]", x => N(MepCableData.Length(MepCableShapes.Rounded(
-                    data[x].World(x), data[x].CornerRadius))), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    data[x].World(x), data[x].CornerRadius))), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 // A cable outside every circuit of the network shows an empty circuit.
                 defs.Add(("Circuit", x => Network().Circuits.FirstOrDefault(k => k.Cables.Contains(x))?.Data.Label ?? "",
-                    CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 break;
             case "Circuit":
                 var circuits = entities.ToDictionary(x => (object)x, x => MepCircuitData.Read(document, x), ReferenceEqualityComparer.Instance);
@@ -106,18 +106,18 @@ internal static class MepElectricalProperties
                     new[] { "" }.Concat(e.Protections.Where(p => p.InUse).Select(p => p.Code)).ToArray()));
                 // A manually entered current has no sizes of its own to choose from.
                 defs.Add(("Rated current [A]", x => N(circuits[x].Rated), device == null
-                    ? CadPropertyEditor.PositiveNumber : CadPropertyEditor.Choice,
+                    ? CadPropertyEditor.Number : CadPropertyEditor.Choice,
                     device?.Sizes.Select(s => N(s.Rated)).ToList() ?? new List<string>()));
                 defs.Add(("Disconnection time [s]", x => N(circuits[x].TripTime), CadPropertyEditor.Choice,
                     new[] { "0.4", "5" }));
                 defs.Add(("Installation method", x => circuits[x].Method.ToString(), CadPropertyEditor.Choice,
                     Enum.GetNames<MepInstallMethod>()));
                 defs.Add(("Correction factor", x => N(circuits[x].Correction, "0.###"),
-                    CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
+                    CadPropertyEditor.Number, Array.Empty<string>()));
                 defs.Add(("Supply length [m] (0 measured)", x => N(circuits[x].ManualLength),
-                    CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
+                    CadPropertyEditor.Number, Array.Empty<string>()));
                 defs.Add(("Power [W] (0 from devices)", x => N(circuits[x].ManualPower),
-                    CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
+                    CadPropertyEditor.Number, Array.Empty<string>()));
                 defs.Add(("RCD IΔn [mA] (0 its device's)", x => N(circuits[x].Residual),
                     CadPropertyEditor.Choice, new[] { "0", "10", "30", "100", "300", "500" }));
                 // The calculation rows appear only when every selected circuit has a stored
@@ -125,29 +125,29 @@ internal static class MepElectricalProperties
                 // that.
                 if (entities.All(x => MepElectricalCalc.Stored(document, x) != null))
                 {
-                    defs.Add(("Calc I_B [A]", x => FigureText(document, x, "IB"), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                    defs.Add(("Calc I_z [A]", x => FigureText(document, x, "Iz"), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    defs.Add(("Calc I_B [A]", x => FigureText(document, x, "IB"), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                    defs.Add(("Calc I_z [A]", x => FigureText(document, x, "Iz"), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                     // A stored "Ok" of exactly "1" reads as Yes; anything else, including a
                     // missing key, reads as No.
                     defs.Add(("Calc cable protected", x => MepKeyValues.S(MepElectricalCalc.Stored(
                         document, x), "Ok") == "1" ? "Yes" : "No",
-                        CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                        CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                     defs.Add(("Calc recommended", x => MepKeyValues.S(MepElectricalCalc.Stored(document, x), "Recommended"),
-                        CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                    defs.Add(("Calc voltage drop [%]", x => FigureText(document, x, "Total"), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                    defs.Add(("Calc Ik1 at the end [kA]", x => FigureText(document, x, "Ik1"), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                    defs.Add(("Calc max. length [m]", x => FigureText(document, x, "Lmax"), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                        CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                    defs.Add(("Calc voltage drop [%]", x => FigureText(document, x, "Total"), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                    defs.Add(("Calc Ik1 at the end [kA]", x => FigureText(document, x, "Ik1"), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                    defs.Add(("Calc max. length [m]", x => FigureText(document, x, "Lmax"), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 }
                 // Circuits are matched to the network by reference, so a circuit the network did
                 // not pick up shows 0 devices and zero lengths rather than failing.
                 defs.Add(("Devices", x => (Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.Devices.Count ?? 0)
-                    .ToString(CultureInfo.InvariantCulture), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Installed power [W]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.Power ?? 0), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Cable length [m]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.CableLength ?? 0), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Longest branch [m]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.LongestBranch ?? 0), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Supply cable", x => Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.CableType ?? "", CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Packet", x => Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.Packet?.Data.Name ?? "", CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Along packets [m]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.PacketLength ?? 0), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    .ToString(CultureInfo.InvariantCulture), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Installed power [W]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.Power ?? 0), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Cable length [m]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.CableLength ?? 0), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Longest branch [m]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.LongestBranch ?? 0), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Supply cable", x => Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.CableType ?? "", CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Packet", x => Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.Packet?.Data.Name ?? "", CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Along packets [m]", x => N(Network().Circuits.FirstOrDefault(k => ReferenceEquals(k.Entity, x))?.PacketLength ?? 0), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 break;
             case "Packet":
                 var packets = entities.ToDictionary(x => (object)x, x => MepPacketData.Read(document, x), ReferenceEqualityComparer.Instance);
@@ -156,15 +156,15 @@ internal static class MepElectricalProperties
                         .Select(s => s.Code).ToList()));
                 defs.Add(("Packet name", x => packets[x].Name, CadPropertyEditor.Text, Array.Empty<string>()));
                 defs.Add(("Corner radius [mm]", x => N(packets[x].CornerRadius, "0"),
-                    CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
-                defs.Add(("Length [m]", x => N(Network().Packets.FirstOrDefault(p => ReferenceEquals(p.Entity, x))?.Total ?? 0), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
-                defs.Add(("Switchboard", x => Network().Packets.FirstOrDefault(p => ReferenceEquals(p.Entity, x))?.Board?.Data.Code ?? "(none reached)", CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    CadPropertyEditor.Number, Array.Empty<string>()));
+                defs.Add(("Length [m]", x => N(Network().Packets.FirstOrDefault(p => ReferenceEquals(p.Entity, x))?.Total ?? 0), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
+                defs.Add(("Switchboard", x => Network().Packets.FirstOrDefault(p => ReferenceEquals(p.Entity, x))?.Board?.Data.Code ?? "(none reached)", CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 // The distance from the packet's far end to its switchboard: when the board is
                 // reached at position 0 the far end is the packet's total length, otherwise
                 // position 0. A packet that reaches no switchboard shows an empty value.
-                defs.Add(("Far end to the switchboard [m]", x => { var f = Network().Packets.FirstOrDefault(p => ReferenceEquals(p.Entity, x)); return f is { Board: not null } ? N(f.ToBoard(f.BoardEnd == 0 ? f.Total : 0)) : ""; }, CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                defs.Add(("Far end to the switchboard [m]", x => { var f = Network().Packets.FirstOrDefault(p => ReferenceEquals(p.Entity, x)); return f is { Board: not null } ? N(f.ToBoard(f.BoardEnd == 0 ? f.Total : 0)) : ""; }, CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 defs.Add(("Circuits on it", x => Network().Circuits.Count(k => ReferenceEquals(k.Packet?.Entity, x))
-                    .ToString(CultureInfo.InvariantCulture), CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    .ToString(CultureInfo.InvariantCulture), CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 break;
             default:
                 // Only switchboard areas reach this branch, because LinkKind returns one of the
@@ -176,9 +176,9 @@ internal static class MepElectricalProperties
                 defs.Add(("Systems (* all)", x => boardAreas[x].Systems.Count == 0
                     ? "*" : string.Join(",", boardAreas[x].Systems),
                     CadPropertyEditor.Text, Array.Empty<string>()));
-                defs.Add(("Priority", x => boardAreas[x].Priority.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.PositiveNumber, Array.Empty<string>()));
+                defs.Add(("Priority", x => boardAreas[x].Priority.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.Number, Array.Empty<string>()));
                 defs.Add(("Area [m²]", x => N(MepBoardAreaData.Area(boardAreas[x].World(x)), "0.##"),
-                    CadPropertyEditor.ReadOnlyText, Array.Empty<string>()));
+                    CadPropertyEditor.ReadOnly, Array.Empty<string>()));
                 break;
         }
 
@@ -601,51 +601,51 @@ internal static class MepElectricalProperties
         var defs = new List<Def>
         {
             new("Object", _ => true, i => MepObjects.TypeTitle(MepObjects.TypeCode(i.Part, null), ""),
-                CadPropertyEditor.ReadOnlyText),
+                CadPropertyEditor.ReadOnly),
             new("Product", _ => true, i => MepProductTag.Read(document, i.Entity) is { } k
                 ? $"{k.Item2} · {project.Product(k.Item1)?.Name ?? "(not in the project)"} · {k.Item3}" : "",
-                CadPropertyEditor.ReadOnlyText),
+                CadPropertyEditor.ReadOnly),
             new("System", _ => true, i => i.Part.System, CadPropertyEditor.Choice,
                 e.Systems.Where(s => s.InUse).Select(s => s.Code).ToList()),
             new("System name", _ => true, i => e.System(i.Part.System)?.Name ?? "(not in the project)",
-                CadPropertyEditor.ReadOnlyText),
+                CadPropertyEditor.ReadOnly),
             new("Switchboard code", IsBoard, i => i.Data.Code, CadPropertyEditor.Text),
             // A switchboard or host is itself a link point, with the code the others link it by.
             new("Host code", IsHost, i => i.Data.Code, CadPropertyEditor.Text),
             new("Description", _ => true, i => i.Data.Description, CadPropertyEditor.Text),
             new("Bus address", i => MepBusAddresses.Read(document, i.Entity) != null,
-                i => MepBusAddresses.Read(document, i.Entity) ?? "", CadPropertyEditor.ReadOnlyText),
-            new("Power [W]", i => !IsBoard(i), i => R(i.Data.Power), CadPropertyEditor.PositiveNumber),
+                i => MepBusAddresses.Read(document, i.Entity) ?? "", CadPropertyEditor.ReadOnly),
+            new("Power [W]", i => !IsBoard(i), i => R(i.Data.Power), CadPropertyEditor.Number),
             new("Power factor", i => !IsBoard(i), i => R(i.Data.CosPhi, "0.###"),
-                CadPropertyEditor.PositiveNumber),
+                CadPropertyEditor.Number),
             new("Phases", i => !IsBoard(i), i => i.Data.Phases.ToString(CultureInfo.InvariantCulture),
                 CadPropertyEditor.Choice, new[] { "1", "3" }),
             new("Load type", i => !IsBoard(i), i => i.Data.LoadType, CadPropertyEditor.Choice,
                 new[] { "" }.Concat(e.LoadTypes.Select(l => l.Code)).ToArray()),
-            new("Reserve [%]", IsBoard, i => R(i.Data.Reserve), CadPropertyEditor.PositiveNumber),
-            new("Ik3 start [kA]", IsBoard, i => R(i.Data.Ik3), CadPropertyEditor.PositiveNumber),
-            new("ip start [kA]", IsBoard, i => R(i.Data.Ip), CadPropertyEditor.PositiveNumber),
-            new("Ik1 start [kA]", IsBoard, i => R(i.Data.Ik1), CadPropertyEditor.PositiveNumber),
+            new("Reserve [%]", IsBoard, i => R(i.Data.Reserve), CadPropertyEditor.Number),
+            new("Ik3 start [kA]", IsBoard, i => R(i.Data.Ik3), CadPropertyEditor.Number),
+            new("ip start [kA]", IsBoard, i => R(i.Data.Ip), CadPropertyEditor.Number),
+            new("Ik1 start [kA]", IsBoard, i => R(i.Data.Ik1), CadPropertyEditor.Number),
             new("Reference only", IsBoard, i => i.Data.Dummy ? "Yes" : "No",
                 CadPropertyEditor.Choice, YesNo),
             new("Calc fed from", Calculated, i => MepKeyValues.S(MepElectricalCalc.Stored(document, i.Entity), "Parent")
-                is { Length: > 0 } parent ? parent : "(main)", CadPropertyEditor.ReadOnlyText),
-            new("Calc peak [kVA]", Calculated, i => FigureText(document, i.Entity, "S", 0.001), CadPropertyEditor.ReadOnlyText),
-            new("Calc current [A]", Calculated, i => FigureText(document, i.Entity, "I"), CadPropertyEditor.ReadOnlyText),
-            new("Calc voltage drop [%]", Calculated, i => FigureText(document, i.Entity, "Drop"), CadPropertyEditor.ReadOnlyText),
-            new("Calc Ik3 [kA]", Calculated, i => FigureText(document, i.Entity, "Ik3"), CadPropertyEditor.ReadOnlyText),
-            new("Calc Ik1 [kA]", Calculated, i => FigureText(document, i.Entity, "Ik1"), CadPropertyEditor.ReadOnlyText),
+                is { Length: > 0 } parent ? parent : "(main)", CadPropertyEditor.ReadOnly),
+            new("Calc peak [kVA]", Calculated, i => FigureText(document, i.Entity, "S", 0.001), CadPropertyEditor.ReadOnly),
+            new("Calc current [A]", Calculated, i => FigureText(document, i.Entity, "I"), CadPropertyEditor.ReadOnly),
+            new("Calc voltage drop [%]", Calculated, i => FigureText(document, i.Entity, "Drop"), CadPropertyEditor.ReadOnly),
+            new("Calc Ik3 [kA]", Calculated, i => FigureText(document, i.Entity, "Ik3"), CadPropertyEditor.ReadOnly),
+            new("Calc Ik1 [kA]", Calculated, i => FigureText(document, i.Entity, "Ik1"), CadPropertyEditor.ReadOnly),
             new("IP class", _ => true, i => i.Data.IpClass, CadPropertyEditor.Text),
             new("Flux [lm]", i => i.Data.Class == MepProductClass.Luminaire, i => R(i.Data.Flux, "0"),
-                CadPropertyEditor.PositiveNumber),
-            new("Mounting", _ => true, i => MepMountings.Title(i.Data.Mounting), CadPropertyEditor.ReadOnlyText),
+                CadPropertyEditor.Number),
+            new("Mounting", _ => true, i => MepMountings.Title(i.Data.Mounting), CadPropertyEditor.ReadOnly),
             new("Height [mm]", _ => true, i => R(HeightAbove(project, i.Entity, i.Data), "0.#"),
-                CadPropertyEditor.PositiveNumber),
+                CadPropertyEditor.Number),
             new("Suspension [mm]", i => i.Data.Class == MepProductClass.Luminaire
                 && i.Data.Mounting == MepMounting.Ceiling, i => R(i.Data.Suspension, "0"),
-                CadPropertyEditor.PositiveNumber),
+                CadPropertyEditor.Number),
             new("Size [mm]", _ => true, i => $"{R(i.Data.Length, "0")} × {R(i.Data.Width, "0")} × {R(i.Data.Height, "0")}",
-                CadPropertyEditor.ReadOnlyText),
+                CadPropertyEditor.ReadOnly),
         };
         // Where a powered device or a host gets its power from.
         defs.Add(new Def("Switchboard", i => IsPowered(i) || IsHost(i), i => i.Data.Board, CadPropertyEditor.Choice,
@@ -662,42 +662,42 @@ internal static class MepElectricalProperties
         defs.Add(new Def("Host by area", IsLowCurrent, i => i.Data.BoardByArea ? "Yes" : "No",
             CadPropertyEditor.Choice, YesNo));
         defs.Add(new Def("Pairs needed", IsLowCurrent, i => i.Data.Signal.Pairs.ToString(CultureInfo.InvariantCulture),
-            CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("ELV power [W]", IsLowCurrent, i => R(i.Data.Signal.ElvPower), CadPropertyEditor.PositiveNumber));
+            CadPropertyEditor.Number));
+        defs.Add(new Def("ELV power [W]", IsLowCurrent, i => R(i.Data.Signal.ElvPower), CadPropertyEditor.Number));
         // Luminaires also show a bus current, so they can draw from a bus even though they are
         // powered devices.
         defs.Add(new Def("Bus current [mA]", i => IsLowCurrent(i) || i.Data.Class == MepProductClass.Luminaire,
-            i => R(i.Data.Signal.BusCurrent), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Signal loss low [dB]", IsLowCurrent, i => R(i.Data.Signal.LossLow), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Signal loss high [dB]", IsLowCurrent, i => R(i.Data.Signal.LossHigh), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Ports", IsHost, i => i.Data.Signal.Ports.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("ELV capacity [W]", IsHost, i => R(i.Data.Signal.ElvCapacity), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Bus supply [mA]", IsHost, i => R(i.Data.Signal.BusSupply), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Bus devices", IsHost, i => i.Data.Signal.BusDevices.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Max signal loss [dB]", IsHost, i => R(i.Data.Signal.MaxLoss), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Max tilt [dB]", IsHost, i => R(i.Data.Signal.MaxTilt), CadPropertyEditor.PositiveNumber));
-        defs.Add(new Def("Calc links", i => IsHost(i) && Checked(i), i => CheckText(i, "Links"), CadPropertyEditor.ReadOnlyText));
-        defs.Add(new Def("Calc ports used", i => IsHost(i) && Checked(i), i => CheckText(i, "Ports"), CadPropertyEditor.ReadOnlyText));
-        defs.Add(new Def("Calc devices", i => IsHost(i) && Checked(i), i => CheckText(i, "Devices"), CadPropertyEditor.ReadOnlyText));
-        defs.Add(new Def("Calc ELV load [W]", i => IsHost(i) && Checked(i), i => CheckText(i, "Elv"), CadPropertyEditor.ReadOnlyText));
+            i => R(i.Data.Signal.BusCurrent), CadPropertyEditor.Number));
+        defs.Add(new Def("Signal loss low [dB]", IsLowCurrent, i => R(i.Data.Signal.LossLow), CadPropertyEditor.Number));
+        defs.Add(new Def("Signal loss high [dB]", IsLowCurrent, i => R(i.Data.Signal.LossHigh), CadPropertyEditor.Number));
+        defs.Add(new Def("Ports", IsHost, i => i.Data.Signal.Ports.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.Number));
+        defs.Add(new Def("ELV capacity [W]", IsHost, i => R(i.Data.Signal.ElvCapacity), CadPropertyEditor.Number));
+        defs.Add(new Def("Bus supply [mA]", IsHost, i => R(i.Data.Signal.BusSupply), CadPropertyEditor.Number));
+        defs.Add(new Def("Bus devices", IsHost, i => i.Data.Signal.BusDevices.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.Number));
+        defs.Add(new Def("Max signal loss [dB]", IsHost, i => R(i.Data.Signal.MaxLoss), CadPropertyEditor.Number));
+        defs.Add(new Def("Max tilt [dB]", IsHost, i => R(i.Data.Signal.MaxTilt), CadPropertyEditor.Number));
+        defs.Add(new Def("Calc links", i => IsHost(i) && Checked(i), i => CheckText(i, "Links"), CadPropertyEditor.ReadOnly));
+        defs.Add(new Def("Calc ports used", i => IsHost(i) && Checked(i), i => CheckText(i, "Ports"), CadPropertyEditor.ReadOnly));
+        defs.Add(new Def("Calc devices", i => IsHost(i) && Checked(i), i => CheckText(i, "Devices"), CadPropertyEditor.ReadOnly));
+        defs.Add(new Def("Calc ELV load [W]", i => IsHost(i) && Checked(i), i => CheckText(i, "Elv"), CadPropertyEditor.ReadOnly));
         // Devices that are not hosts show what the low-current check stored about their link to a
         // host.
-        defs.Add(new Def("Calc host link", i => !IsHost(i) && Checked(i), i => CheckText(i, "Link"), CadPropertyEditor.ReadOnlyText));
-        defs.Add(new Def("Calc distance to host [m]", i => !IsHost(i) && Checked(i), i => CheckText(i, "Length"), CadPropertyEditor.ReadOnlyText));
-        defs.Add(new Def("Calc signal loss low [dB]", i => !IsHost(i) && Checked(i), i => CheckText(i, "LossLow"), CadPropertyEditor.ReadOnlyText));
-        defs.Add(new Def("Calc signal loss high [dB]", i => !IsHost(i) && Checked(i), i => CheckText(i, "LossHigh"), CadPropertyEditor.ReadOnlyText));
+        defs.Add(new Def("Calc host link", i => !IsHost(i) && Checked(i), i => CheckText(i, "Link"), CadPropertyEditor.ReadOnly));
+        defs.Add(new Def("Calc distance to host [m]", i => !IsHost(i) && Checked(i), i => CheckText(i, "Length"), CadPropertyEditor.ReadOnly));
+        defs.Add(new Def("Calc signal loss low [dB]", i => !IsHost(i) && Checked(i), i => CheckText(i, "LossLow"), CadPropertyEditor.ReadOnly));
+        defs.Add(new Def("Calc signal loss high [dB]", i => !IsHost(i) && Checked(i), i => CheckText(i, "LossHigh"), CadPropertyEditor.ReadOnly));
         // The area a device covers
         defs.Add(new Def("Operation area", _ => true, i => i.Data.AreaShape.ToString(),
             CadPropertyEditor.Choice, Enum.GetNames<MepAreaShape>()));
         // The radii only apply to devices that have an operation area.
         defs.Add(new Def("Area radius 1 [mm]", i => i.Data.AreaShape != MepAreaShape.None,
-            i => R(i.Data.AreaRadius1, "0"), CadPropertyEditor.PositiveNumber));
+            i => R(i.Data.AreaRadius1, "0"), CadPropertyEditor.Number));
         defs.Add(new Def("Area radius 2 [mm]", i => i.Data.AreaShape != MepAreaShape.None,
-            i => R(i.Data.AreaRadius2, "0"), CadPropertyEditor.PositiveNumber));
+            i => R(i.Data.AreaRadius2, "0"), CadPropertyEditor.Number));
         defs.Add(new Def("Area radius 3 [mm]", i => i.Data.AreaShape != MepAreaShape.None,
-            i => R(i.Data.AreaRadius3, "0"), CadPropertyEditor.PositiveNumber));
+            i => R(i.Data.AreaRadius3, "0"), CadPropertyEditor.Number));
         defs.Add(new Def("Area angle [°]", i => i.Data.AreaShape == MepAreaShape.Sector,
-            i => R(i.Data.AreaAngle, "0"), CadPropertyEditor.PositiveNumber));
+            i => R(i.Data.AreaAngle, "0"), CadPropertyEditor.Number));
         defs.Add(new Def("Status", _ => true, i => i.Part.Status, CadPropertyEditor.Choice,
             new[] { "" }.Concat(project.Statuses.Select(s => s.Code)).ToArray()));
         defs.Add(new Def("Installation", _ => true, i => i.Part.InstallationCode, CadPropertyEditor.Choice,

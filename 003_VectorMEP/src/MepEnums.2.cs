@@ -10,7 +10,7 @@ public enum MepSectionShape { Round, Rectangular }
 public enum MepTrayBend { Radius, Mitred }
 public enum MepTrayReducer { Centred, Left, Right }
 public enum MepRiserSymbol { None, Arrow, Cross }
-public enum MepTeeType { Square, Angled, Shoe, Conical }
+public enum MepTeeType { Square, Angled, Shoe, Conical, Cross, Lateral }
 public enum MepSideAlignment { Left, Center, Right }
 public enum MepPlacement { OnEnd, InRun, Free, Fitting, Device }
 public enum MepMounting { OnEnd, Ceiling, Wall, Sill, Floor }
@@ -60,7 +60,7 @@ public enum MepLinkKind { Cable, Circuit, Logical }
 
 public enum MepProtectionKind { CircuitBreaker, Fuse, RCBO, MouldedCase }
 
-public enum MepSchematicLayout { Vertical, Horizontal }
+public enum MepSchematicLayout { Vertical, Horizontal, GridTable }
 
 public enum MepSymbolGroup
 {

@@ -71,6 +71,7 @@ public enum MepCarrier
     Ladder,
     Trunking,
     Conduit,
+    Wire,
 }
 
 public enum MepCdKind
@@ -93,6 +94,7 @@ public enum MepCdKind
     PageArrow,
     PlcInput,
     PlcOutput,
+    Supply,
 }
 
 /// <summary>

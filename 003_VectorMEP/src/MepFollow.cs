@@ -281,7 +281,7 @@ public sealed record MepFreeText(string Text, double Height, int Align, bool Ref
 {
     public const string App = "VECTORMEPFREE";
 
-    public MepTextFormat Format() => new() { Name = "Free text", Height = Height, Align = Align, Reference = Reference ? MepTextReference.Reference : MepTextReference.Plain, Symbol = Symbol, SymbolScale = SymbolScale, Baseline = Baseline };
+    public MepTextFormat Format() => new() { Name = "Free text", Height = Height, Align = Align, Reference = Reference ? MepTextReference.All : MepTextReference.None, Symbol = Symbol, SymbolScale = SymbolScale, Baseline = Baseline };
 
     public List<(int, string)> ToXData()
     {
@@ -315,7 +315,7 @@ public sealed record MepFreeText(string Text, double Height, int Align, bool Ref
         }
 
         // Unknown enum names fall back to Off and Box.
-        return new(x[1].Item2, D(x[2].Item2), (int)D(x[3].Item2), x[4].Item2 == "1", Enum.TryParse<MepTextSymbol>(x[5].Item2, out var s) ? s : MepTextSymbol.Off, D(x[6].Item2), Enum.TryParse<MepTextBaseline>(x[7].Item2, out var b) ? b : MepTextBaseline.Box);
+        return new(x[1].Item2, D(x[2].Item2), (int)D(x[3].Item2), x[4].Item2 == "1", Enum.TryParse<MepTextSymbol>(x[5].Item2, out var s) ? s : MepTextSymbol.Off, D(x[6].Item2), Enum.TryParse<MepTextBaseline>(x[7].Item2, out var b) ? b : MepTextBaseline.Rectangle);
     }
 
     /// <summary>

@@ -176,7 +176,7 @@ public static class MepGeometry
         _tee = tee ?? series.TeeType;
         // A tray or ladder series brings its own fittings, and its branch kind always overrides
         // any tee argument.
-        _tray = series.Carrier != MepCarrier.Duct ? series.Fittings : null;
+        _tray = series.Carrier != MepCarrier.None ? series.Fittings : null;
         if (_tray is not null) _tee = _tray.Branch;
         _bendScale = 1;
         // Route overrides are reset so an outer route's rect or mixed choices don't leak into a
@@ -228,7 +228,7 @@ public static class MepGeometry
     /// </summary>
     public static CadPoint TrayReducerShift(MepSection from, MepSection to, CadPoint axis, CadPoint up)
     {
-        if (_tray is null || _tray.Reducer == MepTrayReducer.Centre || !from.Rectangular || !to.Rectangular
+        if (_tray is null || _tray.Reducer == MepTrayReducer.Centred || !from.Rectangular || !to.Rectangular
             || Math.Abs(axis.Z) > .1)
             return default;
         var across = Frame(axis, up).T;

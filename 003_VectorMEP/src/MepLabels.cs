@@ -20,7 +20,7 @@ internal static class MepLabels
         // Only groups at or above Text have a user-defined format. Lower groups, and groups whose
         // active format is missing, fall through to the built-in wording.
         var group = MepTextValues.GroupOf(document, part, entity);
-        if (group >= MepTextGroup.Text)
+        if (group >= MepTextGroup.Duct)
         {
             var format = MepProject.Of(document).Texts.ActiveOf(group);
             if (format != null)

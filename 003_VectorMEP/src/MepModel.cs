@@ -20,8 +20,8 @@ public sealed class MepElectricalSystem
     /// Derived from Type and not serialised, so it always follows the stored type.
     /// </summary>
     [JsonIgnore] public bool Signal =>
-        Type is MepElectricalSystemType.DataCommunications or MepElectricalSystemType.FireAlarm
-            or MepElectricalSystemType.FireDetection or MepElectricalSystemType.AudioVisual or MepElectricalSystemType.Security;
+        Type is MepElectricalSystemType.Data or MepElectricalSystemType.FireAlarm
+            or MepElectricalSystemType.Communication or MepElectricalSystemType.Security;
 }
 
 /// <summary>Tabulated ampacity for an installation method, with two and three loaded

@@ -18,8 +18,8 @@ public static class MepNodeNumbers
     // The elements an installer reads off the drawing; fittings of a numbered run are not numbered separately.
     // Two ordinal ranges, so the check stays two compares.
     public static bool Numbered(MepPart part) =>
-        part.Kind is >= MepPartKind.Branch and <= MepPartKind.PTrapRiser
-            or >= MepPartKind.Headline and <= MepPartKind.PTrapPlacement;
+        part.Kind is >= MepPartKind.Terminal and <= MepPartKind.Device
+            or MepPartKind.Duct or MepPartKind.Component;
 
     public static int? Of(CadDocument document, CadEntity entity) =>
         CadXData.Get(document, entity.Id, App) is { Count: >= 2 } data

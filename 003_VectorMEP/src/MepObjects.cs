@@ -217,7 +217,7 @@ namespace VectorMEP
             if (type != MepTeeType.Shoe)
                 shoe = Math.Abs(turned) > 0.1 ? Math.Sign(turned) : 0;
             // A plain tee with a raked branch is drawn as the angled (wye) kind.
-            if (type == MepTeeType.Plain && shoe != 0) type = MepTeeType.Angled;
+            if (type == MepTeeType.Square && shoe != 0) type = MepTeeType.Angled;
 
             // This is the branch direction with its component along the main run removed, so the
             // branch leaves square to the run.

@@ -88,7 +88,7 @@ public sealed class MepRouteOptions
 	/// <summary>Whether the fall option applies to runs of this type at all.
 	/// Only the drainage systems are laid to a fall.</summary>
 	public bool SlopesFor(MepSystemType type) => Slope > 0
-		&& type is MepSystemType.Sanitary or MepSystemType.Rainwater;
+		&& type is MepSystemType.Drainage;
 
 	/// <summary>The height a run's end should carry to leave at this fall, where
 	/// <paramref name="from"/> is already at its own height and the horizontal run

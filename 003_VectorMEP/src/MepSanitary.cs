@@ -283,7 +283,7 @@ public static class MepSanitary
 
         var results = new List<MepDrainResult>();
 
-        foreach ((CadEntity owner, MepPart part) in drs.Where(p => p.Part.Kind == MepPartKind.Flow && p.Part.Connectors.Count == 2))
+        foreach ((CadEntity owner, MepPart part) in drs.Where(p => p.Part.Kind == MepPartKind.Duct && p.Part.Connectors.Count == 2))
         {
             (double units, double branch, int count, double drain, bool closet) = path.GetValueOrDefault(owner);
 

@@ -70,13 +70,13 @@ internal static class MepElectricalSymbols
         }
 
         // ---------- Boards and racks ----------
-        yield return s("GEN-BOARD", MepSymbolGroup.Boards, "Distribution board, half hatched",
+        yield return s("GEN-BOARD", MepSymbolGroup.Switchboards, "Distribution board, half hatched",
             [
                 .. Rect(-1, -1, 1, 1), l(-1, -1, 1, 1), l(-1, -0.33, 0.33, 1), l(-1, 0.33, -0.33, 1),
             ], false);
         // Board and rack symbols pass false for the device-point flag, while the device symbols
         // below mostly pass true.
-        yield return s("RO-BOARD", MepSymbolGroup.Boards, "Distribution board, hatched",
+        yield return s("RO-BOARD", MepSymbolGroup.Switchboards, "Distribution board, hatched",
             [
                 .. Rect(-1, -1, 1, 1),
                 l(-1, -0.5, -0.5, -1), l(-1, 0, 0, -1), l(-1, 0.5, 0.5, -1),
@@ -145,12 +145,12 @@ internal static class MepElectricalSymbols
             [.. Rect(-0.8, -0.35, 0.3, 0.35), l(0.3, -0.2, 0.9, -0.55), l(0.3, 0.2, 0.9, 0.55), l(0.9, -0.55, 0.9, 0.55)], true);
         yield return s("RO-DET", MepSymbolGroup.Detectors, "Detector, circle and triangle",
         [c(0, 0, 0.9), .. polyline(new[] { (-0.5, -0.4), (0, 0.5), (0.5, -0.4), (-0.5, -0.4) })], true);
-        yield return s("GEN-DATA", MepSymbolGroup.DomesticData, "Data outlet, triangle",
+        yield return s("GEN-DATA", MepSymbolGroup.DataOutlets, "Data outlet, triangle",
             [l(-1, 0, -0.6, 0), .. polyline(new[] { (-0.6, -0.7), (0.7, 0), (-0.6, 0.7), (-0.6, -0.7) })], true);
         // Same outline as GEN-DATA with an added line through the triangle to the right.
-        yield return s("GEN-TV", MepSymbolGroup.DomesticData, "TV outlet",
+        yield return s("GEN-TV", MepSymbolGroup.DataOutlets, "TV outlet",
             [l(-1, 0, -0.6, 0), .. polyline(new[] { (-0.6, -0.7), (0.7, 0), (-0.6, 0.7), (-0.6, -0.7) }), l(-0.6, 0, 0.9, 0)], true);
-        yield return s("RO-DATA", MepSymbolGroup.DomesticData, "Data outlet, box and triangle",
+        yield return s("RO-DATA", MepSymbolGroup.DataOutlets, "Data outlet, box and triangle",
         [.. Rect(-1, -0.8, 0.8, 0.8), .. polyline(new[] { (-0.6, -0.5), (0.5, 0), (-0.6, 0.5), (-0.6, -0.5) })], true);
     }
 }

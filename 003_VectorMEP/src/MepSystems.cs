@@ -20,7 +20,7 @@ public static class MepSystems
         MepPartKind.Terminal => MepLayerClass.Terminal,
         MepPartKind.Component => MepLayerClass.Component,
         MepPartKind.Device => MepLayerClass.Equipment,
-        _ => type.IsWater() ? MepLayerClass.Network : MepLayerClass.Trunk
+        _ => type.IsWater() ? MepLayerClass.Pipe : MepLayerClass.Duct
     };
 
     public static string LayerName(MepProject project, MepSystemDefinition system, MepLayerClass layerClass)

@@ -221,7 +221,7 @@ internal static class MepTextObjects
                 break;
             default: guides.AddRange(new[] { M(left, baselineY), M(right, baselineY) }); break;
         }
-        if (format.Reference != MepTextReference.Default && placed.Targets.Count > 0)
+        if (format.Reference != MepTextReference.None && placed.Targets.Count > 0)
         {
             var targets = format.Reference == MepTextReference.First ? placed.Targets.Take(1).ToList() : placed.Targets;
             foreach (var target in targets)

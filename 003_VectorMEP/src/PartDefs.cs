@@ -7,7 +7,7 @@ namespace VectorMEP;
 public enum MepPartKind
 {
     Duct, Bend, Terminal, Device, Reduction, Tee, Component, Outlet,
-    Plate, Node, Cap, Cover, Electrical, Support
+    Plate, Node, Cap, Cover, Electrical, Support, Conduit, Fitting
 }
 
 /// <summary>
@@ -20,7 +20,8 @@ public enum MepProductClass
     SupplyTerminal, ExtractTerminal, OutdoorTerminal, ExhaustTerminal, Damper, FireDamper,
     Silencer, Filter, AirHandlingUnit, Fan, Radiator, Valve, Pump, Boiler,
     DuctBend, DuctReducer, DuctTee, PipeBend, PipeReducer, PipeTee,
-    Switchboard, Luminaire, Socket, Switch, PowerDevice, Detector, DataOutlet, Host, Sanitary
+    Switchboard, Luminaire, Socket, Switch, PowerDevice, Detector, DataOutlet, Host, Sanitary,
+    Louvre, WeatherLouvre, AntennaOutlet
 }
 
 public enum MepTrayItem
@@ -39,7 +40,7 @@ public enum MepTextGroup
     Cover, Node, Box, Opening, CableRoute, Cable, Switchboard, Luminaire, ElectricalDevice,
     LowCurrent
 }
-public enum MepTextSymbol { Line, Target, Arrow, Dot }
+public enum MepTextSymbol { Line, Target, Arrow, Dot, Off }
 public enum MepTextDirection { Ucs, ParallelEdge, ParallelAxis }
 /// <summary>
 /// None is 0, so a default baseline draws nothing.

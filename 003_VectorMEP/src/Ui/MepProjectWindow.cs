@@ -714,7 +714,7 @@ internal sealed class MepProjectWindow : Window
         return new MepSystemDefinition
         {
             Code = Unique(water ? "W" : "A", _project.Systems.Select(s => s.Code)), Name = "New system",
-            Type = water ? MepSystemType.HeatingFlow : MepSystemType.Supply, Color = "4",
+            Type = water ? MepSystemType.HeatingFlow : MepSystemType.SupplyAir, Color = "4",
             Series = basis?.Series
                      ?? _project.DuctSeries.FirstOrDefault(s => s.Pipe == water)?.Code ?? "",
             Insulation = basis?.Insulation ?? "",

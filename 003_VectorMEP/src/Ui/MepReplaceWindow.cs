@@ -143,7 +143,7 @@ internal sealed class MepReplaceWindow : Window
             }
         else
             foreach (var p in _project.Products.Where(p =>
-                p.Info.Placement is MepPlacement.Ceiling or MepPlacement.Wall))
+                p.Info.Placement is MepPlacement.OnEnd or MepPlacement.Device))
             {
                 _from.Items.Add(new ComboBoxItem { Content = MepTheme.Item(p.UserCode, p.Name), Tag = p.UserCode });
                 _to.Items.Add(new ComboBoxItem { Content = MepTheme.Item(p.UserCode, p.Name), Tag = p.UserCode });

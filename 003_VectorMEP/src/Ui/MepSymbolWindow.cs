@@ -237,7 +237,7 @@ internal sealed class MepSymbolWindow : Window
     internal static void Paint(Canvas canvas, MepSymbol symbol, double width, double height)
     {
         const double Inset = 4;
-        var valve = symbol.Group is MepSymbolGroup.Gate or MepSymbolGroup.Ball or MepSymbolGroup.Check;
+        var valve = symbol.Group is MepSymbolGroup.Valves;
         var cx = width / 2;
         var cy = height / 2;
         // Valves get a square box sized from the shorter side, e.g. 80 × 0.38 = 30.4 half-size in

@@ -312,7 +312,7 @@ internal sealed class MepTextFormatsWindow : Window
             double size = Math.Min(16, (height - 14) / Math.Max(lines.Count, 1) / 1.35);
             // Text starting at x = 46 leaves room on the left for the leader and its end symbol; a
             // format on its own section has no leader, so 8 px is enough.
-            double section = format.Reference == MepTextReference.OwnSection ? 8 : 46;
+            double section = format.Reference == MepTextReference.None ? 8 : 46;
             double top = 6;
             Brush ink = MepTheme.Brush("Ui56.Text") as SolidColorBrush is { } brush
                 ? brush : Brushes.Gainsboro;
@@ -370,7 +370,7 @@ internal sealed class MepTextFormatsWindow : Window
                     break;
                 }
             }
-            if (format.Reference != MepTextReference.OwnSection)
+            if (format.Reference != MepTextReference.None)
             {
                 // With a rectangle the leader meets the frame at its vertical middle; otherwise it
                 // starts at the left end of the first baseline. It always ends at (10, height -

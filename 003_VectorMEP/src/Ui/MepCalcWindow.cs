@@ -1,5 +1,6 @@
 using System.Windows.Controls.Primitives;
-using VectorMEP.Model;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace VectorMEP.Ui;
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using VectorMEP.Models;
 
 namespace VectorMEP.Ui;
 // The free-text dialog: template picker, the words, the paper height,

@@ -23,6 +23,10 @@ internal static class MepTheme
   public static Brush Line => Brush("Ui56.Line");
   public static Brush Panel => Brush("Ui56.Panel");
   public static Brush Error => Brush("Ui56.Error");
+  public static Brush Window => Brush("Ui56.Window");
+
+  /// <summary>Shows the window as a dialog and returns its result.</summary>
+  public static bool? Modal(Window window) => window.ShowDialog();
 
   /// <summary>Colors the window from the palette, sets Segoe UI, owns it to a loaded main
   /// window (kept out of the taskbar) and colors the title bar once the handle exists.</summary>
@@ -202,16 +206,36 @@ internal static class MepTheme
   /// <summary>Dialog button. MinWidth alone means a long caption grows the button instead
   /// of truncating it.</summary>
   public static Button Button(
-    string text, double width = 88, bool isDefault = false, bool isCancel = false) => new()
+    string text, double width = 88, bool isDefault = false, bool isCancel = false,
+    bool primary = false, bool cancel = false, bool accent = false, bool hero = false, bool ghost = false,
+    bool @default = false)
+  {
+    var button = new Button
     {
       Content = text,
       MinWidth = width,
-      Height = 26,
+      Height = hero ? 30 : 26,
       Margin = new Thickness(8, 0, 0, 0),
-      IsDefault = isDefault,
-      IsCancel = isCancel,
+      IsDefault = isDefault || primary || @default,
+      IsCancel = isCancel || cancel,
       Padding = new Thickness(10, 0, 10, 0),
     };
+    // Primary, accent and hero buttons are filled with the accent colour; a ghost button has no
+    // fill and no border.
+    if (primary || accent || hero)
+    {
+      button.Background = Accent;
+      button.Foreground = Brushes.White;
+      button.BorderBrush = Accent;
+    }
+    else if (ghost)
+    {
+      button.Background = Brushes.Transparent;
+      button.BorderThickness = new Thickness(0);
+    }
+    if (hero) button.FontWeight = FontWeights.SemiBold;
+    return button;
+  }
 
   /// <summary>ACI swatch. Indexes outside 1..255 show color 7.</summary>
   public static System.Windows.Shapes.Rectangle Swatch(string aci)

@@ -1,3 +1,5 @@
+using MitaNia.Core;
+
 namespace VectorMEP;
 
 /// <summary>

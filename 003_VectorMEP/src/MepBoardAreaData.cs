@@ -38,9 +38,9 @@ public sealed class MepBoardAreaData
 
         MepBoardAreaData data = new()
         {
-            Board = S(v, "Board"),
-            Systems = S(v, "Systems").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
-            Priority = (int)D(v, "Priority", 0),
+            Board = v.S("Board"),
+            Systems = v.S("Systems").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
+            Priority = (int)v.D("Priority", 0),
             Points = MepKeyValues.Path(v)
         };
         // An outline with fewer than three points is rejected, so callers only ever get a usable

@@ -6,7 +6,7 @@ namespace VectorMEP;
 /// one. <see cref="Diameter"/> stays set on a rectangular connector, as the <i>equivalent</i> —
 /// the same formula the ducts use — so anything that only looks at a size still gets a number
 /// it can work with.</summary>
-public readonly record struct MepConnector(CadPoint Point, CadPoint Direction, double Diameter, double Width = 0, double Height = 0, CadPoint Up = default, string System = "") {
+public record struct MepConnector(CadPoint Point, CadPoint Direction, double Diameter, double Width = 0, double Height = 0, CadPoint Up = default, string System = "") {
     /// <summary>
     /// Both sides must be positive. Either side at 0 makes the connector round.
     /// </summary>

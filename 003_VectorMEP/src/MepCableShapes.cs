@@ -104,7 +104,7 @@ public static class MepCableShapes
         MepDetailKit kit = new() { Round = 8 };
         // The tube radius never drops below 2, so a zero or tiny diameter still gives a visible
         // body.
-        kit.Pipe(route.ToList(), Math.Max(diameter / 2, 2), closed: true);
+        kit.Pipe(route.ToList(), Math.Max(diameter / 2, 2), caps: true);
         foreach ((string _, CadMeshData mesh) in kit.Meshes())
         {
             foreach (int[] face in mesh.Faces)

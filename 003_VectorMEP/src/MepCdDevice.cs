@@ -96,7 +96,7 @@ public sealed record MepCdDevice(MepCdKind Kind, string Tag, string Pins, CadPoi
     /// Yields point, pin name, whether it is the top pin, and pole index, skipping ends the kind
     /// does not have.
     /// </summary>
-    public IEnumerable<(CadPoint, string, bool, int)> PinPoints
+    public IEnumerable<(CadPoint Point, string, bool, int)> PinPoints
     {
         get
         {

@@ -224,7 +224,7 @@ public static class MepCircuitDesigner
             Definition = definition, BasePoint = at, Modified = true, Explodable = true
         };
         document.Blocks.Add(block);
-        var reference = CadBlocks.Reference(block, at);
+        var reference = CadBlocks.Reference(block, at, 1, 1, 1, 0);
         reference.Layer = layer;
         return reference;
     }

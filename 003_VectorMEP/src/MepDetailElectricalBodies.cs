@@ -49,7 +49,7 @@ internal static class MepDetailElectricalBodies
                 // The dimmer knob starts 2 below the plate face, so it sinks into the plate and no
                 // gap can show between them. Its radius of 17 is fixed and does not depend on the
                 // plate size.
-                case MepDetail.ElectricalStyle.Dimmer: Plate(kit, e); using (kit.Paint("#EEEEEA")) kit.Revolve([(0, e.D - 2), (17, e.D - 2), (17, e.D + 10), (14, e.D + 13), (0, e.D + 13)], annular: [false, true, true, true, false]); break;
+                case MepDetail.ElectricalStyle.Dimmer: Plate(kit, e); using (kit.Paint("#EEEEEA")) kit.Revolve([(0, e.D - 2), (17, e.D - 2), (17, e.D + 10), (14, e.D + 13), (0, e.D + 13)], sharp: [false, true, true, true, false]); break;
                 case MepDetail.ElectricalStyle.Heater: Heater(kit, e); break;
                 case MepDetail.ElectricalStyle.WaterHeater: WaterHeater(kit, e); break;
                 case MepDetail.ElectricalStyle.Motor: Motor(kit, e); break;
@@ -230,7 +230,7 @@ internal static class MepDetailElectricalBodies
             kit.Frustum(r * .72, r * .6, 0, D - 4, true);
         }
         using (kit.Paint("#C9CED2"))
-            kit.Revolve([(r * .76, D - 1), (r * .5, D - 18), (0, D - 20)], annular: [true, false, false]);
+            kit.Revolve([(r * .76, D - 1), (r * .5, D - 18), (0, D - 20)], sharp: [true, false, false]);
         using (kit.Paint("#EEEEEA")) kit.Cylinder(r * .5, D - 21, D - 19);
         using (kit.Paint("#7E858B")) kit.Box(r * .75, -20, 0, r * .75 + 70, 20, 30);
         using (kit.Paint("#A7AFB4"))
@@ -252,7 +252,7 @@ internal static class MepDetailElectricalBodies
         }
         using (kit.Paint("#C9CED2"))
             kit.Revolve([(r * .42, D * .45), (r * .6, D * .6), (r, D - 4), (r, D)],
-                annular: [true, false, true, true]);
+                sharp: [true, false, true, true]);
         using (kit.Paint("#EEEEEA")) kit.Cylinder(r * .4, D * .45, D * .47);
     }
 
@@ -313,7 +313,7 @@ internal static class MepDetailElectricalBodies
                 kit.Revolve([
                     (0, face - 12), (19, face - 12), (19, face - 1),
                     (22, face + 1), (24, face + 1), (24, face - 1),
-                ], annular: [false, true, true, false, true, true]);
+                ], sharp: [false, true, true, false, true, true]);
             using (kit.Paint("#1C1D1F"))
                 foreach (double y in new[] { -9.5, 9.5 })
                     using (kit.Move(y, 0, 0)) { kit.Round = 10; kit.Cylinder(2.6, face - 12, face - 11); kit.Round = 32; }
@@ -353,7 +353,7 @@ internal static class MepDetailElectricalBodies
             using (kit.Paint("#B8322A"))
                 kit.Revolve([
                     (0, D * .5), (face, D * .5), (face, D - 12), (face * .9, D - 10), (0, D - 10),
-                ], annular: [false, true, true, true, false]);
+                ], sharp: [false, true, true, true, false]);
             using (kit.Paint("#1C1D1F"))
             {
                 // Five pin holes are spaced 72° apart on a circle of 0.55 × face.
@@ -435,7 +435,7 @@ internal static class MepDetailElectricalBodies
             using (kit.Paint("#EEEEEA"))
                 kit.Revolve([
                     (0, 0), (r * .7, 10), (r, 60), (r, B - 60), (r * .7, B - 10), (0, B),
-                ], annular: [false, false, true, true, false, false]);
+                ], sharp: [false, false, true, true, false, false]);
             using (kit.Paint("#B8322A"))
                 using (kit.Move(r * .35, 0, 0)) kit.Pipe([new CadPoint(0, 0, 0), new CadPoint(0, 0, -120)], 10, true);
             using (kit.Paint("#2F64A8"))
@@ -473,7 +473,7 @@ internal static class MepDetailElectricalBodies
         using (kit.Paint("#EEEEEA"))
             kit.Revolve([
                 (0, 0), (r, 0), (r, D * .25), (r * .92, D * .3), (0, D * .3),
-            ], annular: [false, true, true, true, false]);
+            ], sharp: [false, true, true, true, false]);
         if (presence)
         {
             using (kit.Paint("#EEEEEA")) kit.Cylinder(r * .8, D * .3, D * .6);
@@ -484,7 +484,7 @@ internal static class MepDetailElectricalBodies
             using (kit.Paint("#EEEEEA"))
                 kit.Revolve([
                     (r * .85, D * .3), (r * .82, D * .55), (r * .6, D * .85), (r * .25, D), (0, D),
-                ], annular: [true, false, false, false, false]);
+                ], sharp: [true, false, false, false, false]);
             using (kit.Paint("#34383C"))
                 for (int i = 0; i < 12; i++)
                     using (kit.RotateZ(30 * i)) kit.Box(r * .8, -4, D * .34, r * .84, 4, D * .52);
@@ -500,7 +500,7 @@ internal static class MepDetailElectricalBodies
         using (kit.Paint("#EEEEEA"))
             kit.Revolve([
                 (0, 0), (r, 0), (r, D * .3), (r * .9, D * .35), (0, D * .35),
-            ], annular: [false, true, true, true, false]);
+            ], sharp: [false, true, true, true, false]);
         using (kit.Paint("#5E7C8C"))
             kit.Revolve(Enumerable.Range(0, 9).Select(k =>
             {
@@ -508,7 +508,7 @@ internal static class MepDetailElectricalBodies
                 // of radius 0.85 r and height 0.65 D. Only the first point is flagged as annular.
                 double a = Math.PI / 2 * k / 8;
                 return (r * .85 * Math.Cos(a), D * .35 + D * .65 * Math.Sin(a));
-            }).ToList(), annular: Enumerable.Range(0, 9).Select(k => k == 0).ToList());
+            }).ToList(), sharp: Enumerable.Range(0, 9).Select(k => k == 0).ToList());
         using (kit.Paint("#1C1D1F")) using (kit.Move(0, 0, D * .55)) using (kit.RotateX(35))
             kit.Cylinder(r * .22, 0, r * .35);
     }
@@ -523,7 +523,7 @@ internal static class MepDetailElectricalBodies
             kit.Loft([
                 R(r * .55, r2 * .55, 0, neck * .5),
                 R(r * .55, r2 * .55, D * .12, neck * .5),
-            ], capEnds: false);
+            ], capStart: false, capEnd: false);
         using (kit.Paint("#EEEEEA"))
             kit.Loft([
                 R(r * .92, r2 * .92, D * .12, neck * .9, false),

@@ -876,7 +876,7 @@ internal static class MepElectricalProperties
                     var inverse = default(CadMatrix3D);
                     // The world position is turned back into the entity's own coordinates; a
                     // matrix that cannot be inverted leaves that device where it is.
-                    if (native.TryInvert(ref inverse))
+                    if (native.TryInvert(out inverse))
                             i.Data.Origin = inverse.Transform(world.Origin + target);
                 }
                 re = true;

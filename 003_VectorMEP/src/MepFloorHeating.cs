@@ -529,7 +529,7 @@ public static class MepFloorHeating
             Definition = definition, BasePoint = m.At, Modified = true, Explodable = true,
         };
         document.Blocks.Add(block);
-        var entity_ = CadBlocks.Reference(block, m.At);
+        var entity_ = CadBlocks.Reference(block, m.At, 1, 1, 1, 0);
         entity_.Layer = ManifoldLayer;
         CadXData.Set(document, entity_.Id, ManifoldApp, [(1000, "VMFHM1"), (1000, m.Tag),
             (1010, MepPart.Point(m.At)), (1040, N(m.FlowTemperature)), (1040, N(m.TemperatureDrop)),

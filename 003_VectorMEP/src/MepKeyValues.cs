@@ -14,7 +14,7 @@ internal static class MepKeyValues {
 
     /// <summary>Builds a chain: the format, then key=value strings, each cut
     /// to 250 characters.</summary>
-    public static List<(int Code, string Text)> Records(string format, IEnumerable<(string Key, string Value)> values) {
+    public static List<(int Code, string Text)> Records(string format, params IEnumerable<(string Key, string Value)> values) {
         var chain = new List<(int Code, string Text)> { (1000, format) };
         foreach (var (key, value) in values) {
             // Keys must not contain '=', since Read splits at the first one; values may.
@@ -32,7 +32,7 @@ internal static class MepKeyValues {
         string format) {
         var data = CadXData.Get(document, entity.Id, app);
         // A chain of the format string alone counts as missing, not empty.
-        if (data == null || data.Count <= 1 || data[0].Text != format) {
+        if (data == null || data.Count <= 1 || data[0].Value != format) {
             return null;
         }
 

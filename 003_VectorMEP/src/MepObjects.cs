@@ -88,7 +88,7 @@ namespace VectorMEP
                 Explodable = true,
             };
             document.Blocks.Add(definition);
-            var reference = CadBlocks.Reference(definition, basePoint);
+            var reference = CadBlocks.Reference(definition, basePoint, 1, 1, 1, 0);
             // The description is built in the same format that TypeName parses back: title, size
             // and system separated by " · ".
             reference.Native!.Description = Describe(part, MepProject.Cached(document));

@@ -67,7 +67,7 @@ public static class MepOpenEnds
             context.Remove(stale);
             foreach (CadEntity marker in stale) RemoveBlock(document, marker);
         }
-        if (added.Count > 0) context.AddRange(added, transform: false);
+        if (added.Count > 0) context.AddRange(added, currentProperties: false);
         return (added.Count, stale.Count);
     }
 
@@ -115,7 +115,7 @@ public static class MepOpenEnds
         var block = new CadBlock { Name = name, Description = "Vector MEP open end", Definition = definition,
             BasePoint = end.Point, Modified = true, Explodable = true };
         document.Blocks.Add(block);
-        CadEntity reference = CadBlocks.Reference(block, end.Point, 1, 1, 1);
+        CadEntity reference = CadBlocks.Reference(block, end.Point, 1, 1, 1, 0);
         // The same five values written here are what Read expects back in this order.
         reference.Native!.Description = $"Vector MEP Open End · {end.Section.Text} · {end.System}";
         var entity = new CadEntity { Kind = EntityKind.Native, Native = reference.Native, Layer = layer, Color = null };

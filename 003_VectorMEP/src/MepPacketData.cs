@@ -76,7 +76,7 @@ public sealed class MepPacketData {
         built.Definition.Parts.Add(new CadEntity {
             Kind = EntityKind.Text, Text = name, Height = textHeight, Rotation = angle,
             Points = [(a + b) * 0.5 + perpendicular * (textHeight * .8)],
-            TextHAlign = TextHorizontalAlignment.Center, TextVAlign = TextVerticalAlignment.Middle,
+            TextHAlign = 1, TextVAlign = 2,
             Layer = "0", Color = "BYBLOCK"
         });
         return built;

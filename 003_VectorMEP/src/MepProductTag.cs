@@ -28,7 +28,7 @@ public static class MepProductTag
     /// Returns null when the entity carries no tag, fewer than four records, or a marker other than
     /// the current version.
     /// </summary>
-    public static (string ProductId, string UserCode, string Size)? Read(CadDocument document, CadEntity entity)
+    public static (string Code, string UserCode, string Size)? Read(CadDocument document, CadEntity entity)
     {
         var list = CadXData.Get(document, entity.Id, App);
         return list is { Count: >= 4 } && list[0].Item2 == "VMPROD1"

@@ -207,10 +207,10 @@ public static class MepSanitary
 
         /* Parts on drainage systems. */
         List<(CadEntity Owner, MepPart Part)> drs = net.Parts.Where(p => project.System(p.Part.System)?.Type == MepSystemType.Drainage).ToList();
-        Dictionary<CadEntity, MepPart> byEntity = drs.ToDictionary(p => p.Owner, p => p.Part, ReferenceEqualityComparer.Instance);
+        Dictionary<CadEntity, MepPart> byEntity = drs.ToDictionary(p => p.Owner, p => p.Part, (IEqualityComparer<CadEntity>)ReferenceEqualityComparer.Instance);
 
         /* Links between joined drainage parts. */
-        var upstream = new Dictionary<CadEntity, List<CadEntity>>(ReferenceEqualityComparer.Instance);
+        var upstream = new Dictionary<CadEntity, List<CadEntity>>((IEqualityComparer<CadEntity>)ReferenceEqualityComparer.Instance);
 
         foreach ((MepEnd a, MepEnd b) in net.Joints)
         {
@@ -230,7 +230,7 @@ public static class MepSanitary
             roots = [drs.Where(p => p.Part.Kind != MepPartKind.Device).OrderBy(p => p.Part.Connectors.Min(cn => cn.Point.Z)).Select(p => p.Owner).FirstOrDefault() ?? drs[0].Owner];
 
         /* Orient the tree from the roots (BFS along upstreams). */
-        var towards = new Dictionary<CadEntity, CadEntity?>(ReferenceEqualityComparer.Instance);
+        var towards = new Dictionary<CadEntity, CadEntity?>((IEqualityComparer<CadEntity>)ReferenceEqualityComparer.Instance);
         var queue = new Queue<CadEntity>();
 
         foreach (CadEntity r in roots)
@@ -254,7 +254,7 @@ public static class MepSanitary
         }
 
         /* Sum the units, the largest single fixture, the count, the widest bore needed and any WC on every fixture's path to the outlet. */
-        var path = new Dictionary<CadEntity, (double Units, double Branch, int Count, double Drain, bool Closet)>(ReferenceEqualityComparer.Instance);
+        var path = new Dictionary<CadEntity, (double Units, double Branch, int Count, double Drain, bool Closet)>((IEqualityComparer<CadEntity>)ReferenceEqualityComparer.Instance);
 
         foreach ((CadEntity owner, MepPart part) in fixtures)
         {

@@ -56,7 +56,7 @@ public static class MepTextValues
             // The fill table is built on the first request and looked up by reference, so entities
             // that compare equal by value still stay distinct.
             return (_fills ??= MepCableRoutes.Fill(Document, Document.Entities)
-                    .ToDictionary(f => f.Entity, System.Collections.Generic.ReferenceEqualityComparer.Instance))
+                    .ToDictionary(f => f.Entity, (System.Collections.Generic.IEqualityComparer<MitaNia.Core.CadEntity>)System.Collections.Generic.ReferenceEqualityComparer.Instance))
                 .TryGetValue(entity, out MepRouteFill fill)
                 ? fill
                 : null;

@@ -24,7 +24,7 @@ internal sealed class MepCircuitManagerWindow : Window
     /// Rows are keyed by entity identity, not by any value equality CadEntity may have, so each
     /// drawing object keeps exactly one row.
     /// </summary>
-    private readonly Dictionary<CadEntity, CircuitRow> _rows = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<CadEntity, CircuitRow> _rows = new((IEqualityComparer<CadEntity>)ReferenceEqualityComparer.Instance);
     private readonly ObservableCollection<CircuitRow> _shown = [];
     private readonly ComboBox _board = new() { Width = 220 };
     private readonly TextBlock _totals = new()
@@ -205,7 +205,7 @@ internal sealed class MepCircuitManagerWindow : Window
     }
 
     private Dictionary<CadEntity, MepCircuitEdit> Edits() =>
-        _rows.Where(x => x.Value.Changed).ToDictionary(x => x.Key, x => x.Value.Edit(), ReferenceEqualityComparer.Instance);
+        _rows.Where(x => x.Value.Changed).ToDictionary(x => x.Key, x => x.Value.Edit(), (IEqualityComparer<CadEntity>)ReferenceEqualityComparer.Instance);
 
     private void Recalculate()
     {

@@ -24,15 +24,15 @@ internal sealed class MepTextReplaceWindow : Window
     public MepTextReplaceRequest? Request { get; private set; }
 
     public MepTextReplaceWindow(MepProject project, IReadOnlyList<string> systems, bool hasSelection,
-                                Func<MepTextReplaceRequest, List<string>> find)
+                                Func<MepTextReplaceRequest, List<string>> findNow)
     {
-        _findNow = find;
+        _findNow = findNow;
         Title = "Vector MEP – Find and Replace Text";
         Width = 920; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         MepTheme.Apply(this);
         // With a selection present, the scope starts at Selection; otherwise it starts at the
         // whole project.
-        _scope = new MepScopePanel(project, systems, hasSelection ? MepScope.Selection : MepScope.Project);
+        _scope = new MepScopePanel(project, systems, hasSelection ? MepScope.Selection : MepScope.Project, []);
 
         // The replace box is enabled only while "Replace with" is ticked; it starts disabled to
         // match the box starting unticked.
@@ -140,7 +140,7 @@ internal sealed class MepTextReplaceWindow : Window
             Find: find,
             Replace: _replaceOn.IsChecked == true ? _replace.Text : "",
             MatchCase: _case.IsChecked == true,
-            WholeWordsOnly: _whole.IsChecked == true,
+            Whole: _whole.IsChecked == true,
             Fields: fields,
             Scope: _scope.ChosenScope,
             Systems: _scope.ChosenSystems,

@@ -20,6 +20,12 @@ public static class MepSchedules
         _ => r.Field(column),
     };
 
+    /// <summary>The optional fields a template reads (columns, filter and sort fields that are not fixed row columns), which a row source has to gather into <see cref="MepBomRow.Extra"/>.</summary>
+    public static IReadOnlyList<string> ExtraFields(MepBomTemplate t) =>
+        t.Columns.Concat(t.Rules.Select(r => r.Field)).Concat(t.Sort.Select(s => s.Column))
+            .Where(f => f.Length > 0 && f is not ("Category" or "System" or "Item" or "Series" or "Size" or "Insulation" or "Material" or "Quantity" or "Unit"))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
     /// <summary>Natural comparison: numbers numerically (sizes "32" before "100"), everything else case-insensitively.</summary>
     private static int Compare(string a, string b)
     {

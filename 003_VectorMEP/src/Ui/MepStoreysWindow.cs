@@ -34,6 +34,22 @@ internal sealed class MepStoreysWindow : Window
     public List<MepStorey>? Storeys { get; private set; }
     public string? Active { get; private set; }
 
+    public MepStoreysWindow(MepProject project)
+    {
+        _project = project;
+        _rows = new StackPanel();
+        Title = "Vector MEP – Storeys";
+        SizeToContent = SizeToContent.WidthAndHeight; ResizeMode = ResizeMode.NoResize;
+        MepTheme.Apply(this);
+        // The uppermost storey is the first row, where AddAbove puts a new one.
+        foreach (var storey in project.Storeys.OrderByDescending(s => s.Elevation))
+        {
+            Add(storey, storey.Name.Equals(project.ActiveStorey, StringComparison.OrdinalIgnoreCase));
+        }
+        Content = Build();
+        Draw();
+    }
+
     /// <summary>At most two decimals, in the invariant culture.</summary>
     private static string N(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 

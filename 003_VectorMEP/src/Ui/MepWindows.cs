@@ -222,13 +222,13 @@ internal sealed class MepWindows : IMepUi
     /// <summary>
     /// Without a plan, an empty dictionary is passed so the window always gets a non-null plan.
     /// </summary>
-    public (MepReplaceRequest Request, HashSet<Guid> Related)? Replace(CadCommandContext c, MepProject project, IReadOnlyList<string> systems, Func<MepReplaceRequest, List<MepReplaceRow>> test) =>
+    public (MepReplaceRequest Request, HashSet<Guid> Marked)? Replace(CadCommandContext c, MepProject project, IReadOnlyList<string> systems, Func<MepReplaceRequest, List<MepReplaceRow>> test) =>
         Replace(c, project, systems, new Dictionary<Guid, IReadOnlyList<MepPlanLine>>(), test);
 
     /// <summary>
     /// The current plan's runs beside the test grid.
     /// </summary>
-    public (MepReplaceRequest Request, HashSet<Guid> Related)? Replace(CadCommandContext c, MepProject project, IReadOnlyList<string> systems, IReadOnlyDictionary<Guid, IReadOnlyList<MepPlanLine>> plan, Func<MepReplaceRequest, List<MepReplaceRow>> test)
+    public (MepReplaceRequest Request, HashSet<Guid> Marked)? Replace(CadCommandContext c, MepProject project, IReadOnlyList<string> systems, IReadOnlyDictionary<Guid, IReadOnlyList<MepPlanLine>> plan, Func<MepReplaceRequest, List<MepReplaceRow>> test)
     {
         if (!Available || !MepUi.Dialogs(c))
             return null;
@@ -249,7 +249,7 @@ internal sealed class MepWindows : IMepUi
     /// <summary>
     /// The tiles are the checked systems with their categories.
     /// </summary>
-    public List<CadEntity>? ShowCheck(CadCommandContext c, IReadOnlyList<(string Category, string System, bool Ok)> tiles, List<MepCheckItem> items)
+    public List<CadEntity>? ShowCheck(CadCommandContext c, IReadOnlyList<(string Label, string Count, bool Bad)> tiles, List<MepCheckItem> items)
     {
         if (!Available || !MepUi.Dialogs(c))
             return null;
@@ -258,7 +258,7 @@ internal sealed class MepWindows : IMepUi
         return MepTheme.Modal(window) == true ? window.ToSelect : null;
     }
 
-    public (List<MepStorey> Storeys, string Active)? EditStoreys(CadCommandContext c, MepProject project)
+    public (List<MepStorey> Storeys, string Elevation)? EditStoreys(CadCommandContext c, MepProject project)
     {
         if (!Available)
             return null;
@@ -286,7 +286,7 @@ internal sealed class MepWindows : IMepUi
         return MepTheme.Modal(window) == true ? window.Choice : null;
     }
 
-    public bool ShowReport(CadCommandContext c, Func<(List<MepReportRow> Rows, List<MepReportTerminal> Terminals, List<string> Issues)> calculate, Func<IEnumerable<(CadEntity Entity, string Name)>, string> apply)
+    public bool ShowReport(CadCommandContext c, Func<(List<MepReportRow> Rows, List<MepReportTerminal> Points, List<string> Systems)> calculate, Func<IEnumerable<(CadEntity Entity, string Label)>, string> apply)
     {
         // The report opens only while CMDDIA is on.
         if (!Available || !c.Variables.GetFlag("CMDDIA"))

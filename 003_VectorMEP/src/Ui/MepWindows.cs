@@ -13,13 +13,36 @@ internal sealed class MepWindows : IMepUi
     /// Dialogs open only from the application's own dispatcher thread and after the main window has
     /// loaded.
     /// </summary>
-    public bool Available
+    public bool Available => Loads && Ready();
+
+    /// <summary>
+    /// Whether WPF loads in this process at all; where it does not (Linux, a headless host), every
+    /// dialog answers as cancelled and the commands take their command-line path.
+    /// </summary>
+    private static readonly bool Loads = CanLoad();
+
+    private static bool CanLoad()
     {
-        get
+        try
         {
-            var app = Application.Current;
-            return app is not null && app.Dispatcher.CheckAccess() && app.MainWindow?.IsLoaded == true;
+            System.Reflection.Assembly.Load("PresentationFramework");
+            return true;
         }
+        catch (Exception error) when (error is IOException or BadImageFormatException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The WPF calls live here, apart from <see cref="Available"/>, so they are compiled only once
+    /// the assembly is known to load.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool Ready()
+    {
+        var app = Application.Current;
+        return app is not null && app.Dispatcher.CheckAccess() && app.MainWindow?.IsLoaded == true;
     }
 
     /// <summary>

@@ -69,7 +69,7 @@ public static partial class CadFileService
     /// <summary>
     /// Compact output, with no indentation, for array values.
     /// </summary>
-    private static readonly JsonSerializerOptions ArrayJson = new() { WriteIndented = false };
+    private static readonly JsonSerializerOptions ArrayJson56 = new() { WriteIndented = false };
     /// <summary>
     /// Indented output for writing. Property names are matched case-insensitively when reading.
     /// </summary>
@@ -116,7 +116,7 @@ public static partial class CadFileService
     /// CENTER draws a 12-unit dash, a 3-unit gap, a 3-unit dash and a 3-unit gap, so one repeat is
     /// 21 units long.
     /// </summary>
-    private static readonly Dictionary<string, double[]> BuiltInLinePatterns = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, double[]> BuiltInLinePatterns37 = new(StringComparer.OrdinalIgnoreCase)
     {
         ["DASHED"] = new[] { 6.0, -3.0 }, ["HIDDEN"] = new[] { 3.0, -1.5 }, ["CENTER"] = new[] { 12.0, -3.0, 3.0, -3.0 }, ["DOT"] = new[] { 0.0, -3.0 },
     };
@@ -126,7 +126,7 @@ public static partial class CadFileService
     /// mask has no entry for bit 16, so a value of 16 in a drawing maps to no JSON property and
     /// none is ever written from JSON.
     /// </summary>
-    private static readonly (CadLayerStateProperties Json, int Acad)[] LayerStateMask =
+    private static readonly (CadLayerStateProperties Json, int Acad)[] LayerStateMask56 =
     [
         (CadLayerStateProperties.On, 1), (CadLayerStateProperties.Frozen, 2), (CadLayerStateProperties.Locked, 4), (CadLayerStateProperties.Plot, 8),
         (CadLayerStateProperties.Name, 32), (CadLayerStateProperties.Color, 64), (CadLayerStateProperties.Lineweight, 128),
@@ -137,7 +137,7 @@ public static partial class CadFileService
     /// in the order start square, end square, start round, end round, start inner arcs, end inner
     /// arcs. A JSON value of 5 (0b00101) therefore sets StartSquareCap and StartRoundCap.
     /// </summary>
-    private static readonly (int Bits, MLineStyleFlags Flag)[] MLineCaps =
+    private static readonly (int Bits, MLineStyleFlags Flag)[] MLineCaps56 =
     [
         (0b00001, MLineStyleFlags.StartSquareCap), (0b00010, MLineStyleFlags.EndSquareCap), (0b00100, MLineStyleFlags.StartRoundCap),
         (0b01000, MLineStyleFlags.EndRoundCap), (0b10000, MLineStyleFlags.StartInnerArcsCap), (0b100000, MLineStyleFlags.EndInnerArcsCap),
@@ -191,7 +191,7 @@ public static partial class CadFileService
     /// <summary>
     /// Document summary properties, with the text copied both ways unparsed.
     /// </summary>
-    private static readonly (string Name, Func<CadSummaryInfo, string> Read, Action<CadSummaryInfo, string> Write)[] SummaryFields =
+    private static readonly (string Name, Func<CadSummaryInfo, string> Read, Action<CadSummaryInfo, string> Write)[] SummaryFields44 =
     [
         ("TITLE", s => CadJson.S(s.Title), (s, v) => s.Title = v),
         ("SUBJECT", s => CadJson.S(s.Subject), (s, v) => s.Subject = v),

@@ -20,10 +20,10 @@ public static partial class CadFileService
 {
     private sealed partial class Importer
     {
-        private ACadSharp.CadDocument native;
-        private List<string> diagnostics;
-        private CadNativeSource source;
-        private bool installsMesh;
+        private ACadSharp.CadDocument jn;
+        private List<string> jo;
+        private CadNativeSource jp;
+        private bool jq;
         private readonly MitaNia.Core.CadDocument _document;
         private readonly Dictionary<string, int> _issues;
         private readonly HashSet<ulong> _blockPath;
@@ -32,8 +32,8 @@ public static partial class CadFileService
         private int _hatchPoints;
         private readonly List<(CadEntity Entity, List<ulong> Handles, List<CadPoint> Boundary, Hatch Pattern)> _associativeHatches;
         private Dictionary<string, int>? _trialIssues;
-        private const int MaxProxyParts = 200000;
-        private readonly ConcurrentDictionary<ulong, CadEntity[]> _fastParts;
+        private const int MaxProxyParts106 = 200000;
+        private readonly ConcurrentDictionary<ulong, CadEntity[]> _fastParts56;
         private const int FastBlockMinimumParts = 64;
         private bool _displayOnly;
         private List<CadPoint> _meshVertices;
@@ -41,23 +41,9 @@ public static partial class CadFileService
         private readonly Dictionary<ulong, CadNativeDefinition> _definitions;
         internal readonly Dictionary<string, (int Count, long Source, long Evaluations)> TypeProfile;
         private readonly Dictionary<string, int> _profileActive;
-        private const int FewestSolidsPrepared = 16;
-        private readonly ConcurrentDictionary<ACadSharp.Entities.Entity, CadNativeDefinition?> _prepared;
+        private const int FewestSolidsPrepared92 = 16;
+        private readonly ConcurrentDictionary<ACadSharp.Entities.Entity, CadNativeDefinition?> _prepared92;
     }
-    private static readonly (string Name, Func<DimensionStyle, string?> Get, Action<DimensionStyle, string> Set)[] DimStyleMap;
-    private static readonly JsonSerializerOptions ArrayJson;
-    private static readonly JsonSerializerOptions JsonOptions;
-    private static readonly IReadOnlyDictionary<UnitsType, string> UnitLabels;
-    private static readonly IReadOnlyDictionary<string, UnitsType> UnitsByLabel;
-    private static readonly (string Preset, string GradientOneColor)[] GradientNames;
-    private static readonly IReadOnlyDictionary<string, double[]> BuiltInLinePatterns;
-    private static readonly (CadLayerStateProperties Property, int Bit)[] LayerStateMask;
-    private static readonly (int Bit, MLineStyleFlags Flag)[] MLineCaps;
-    private static readonly (string Name, Func<CadHeader, string?> Get, Action<CadHeader, string> Set)[] HeaderVariables;
-    private static readonly (string Name, Func<CadSummaryInfo, string?> Get, Action<CadSummaryInfo, string> Set)[] SummaryFields;
-    private static readonly JsonSerializerOptions StateOptions;
-    private static readonly HashSet<string> OwnApps;
-    private static readonly HashSet<string> BuiltInMaterials;
 
     internal static int Grid((int Kind, double Step, double Origin) axis, double value)
     {

@@ -121,7 +121,7 @@ public static partial class CadFileService
                                 XYZ offset = new XYZ(column * insert.ColumnSpacing, row * insert.RowSpacing, 0);
                                 local.Origin = insert.InsertPoint + Frame.RotationScale(insert.Rotation, 1, 1, 1).Apply(offset) - local.Apply(basePoint);
                                 Frame blockFrame = frame.Compose(ocs.Compose(local));
-                                foreach (Entity child in InDrawOrder(insert.Block))
+                                foreach (Entity child in InDrawOrder56(insert.Block))
                                 {
                                     // Attribute definitions inside the block are templates and are
                                     // not drawn. Their values come from insert.Attributes.
@@ -252,7 +252,7 @@ public static partial class CadFileService
 
                 case CadLight light when light.DataRead:
                 {
-                    string type = LightType(light);
+                    string type = LightType99(light);
                     CultureInfo invariant = CultureInfo.InvariantCulture;
                     var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
@@ -359,7 +359,7 @@ public static partial class CadFileService
                     // The order of these branches matters. A spline with only fit points is
                     // refitted as a cubic through those points. A spline with control points stays
                     // editable. Everything else is sampled into segments.
-                    if (FitOnlySpline(spline))
+                    if (FitOnlySpline98(spline))
                     {
                         CadEntity fitted = CadCurves.SplineThrough(spline.FitPoints.Select(p => ToPoint(frame, p)).ToList(), spline.IsClosed, 3);
                         CadEntity item = Create(entity, layer, color, EntityKind.Spline);
@@ -423,7 +423,7 @@ public static partial class CadFileService
                         item.MLineOffsets = item.MLineOffsets.Select(o => -o).ToList();
                         item.MLineJustification = 2 - item.MLineJustification;
                     }
-                    item.MLineBreaks = ReadMLineBreaks(mline, item, scale);
+                    item.MLineBreaks = ReadMLineBreaks56(mline, item, scale);
                     Add(item);
                     return;
                 }

@@ -18,7 +18,7 @@ public static partial class CadFileService
             var rec=new XRecord(state.Name){CloningFlags=DictionaryCloningFlags.KeepExisting};
             // The bits of the old code 91 value that the property table covers are cleared and
             // rebuilt from state.Properties; any other bits of the old record survive.
-            var parts=old==null?((List<XRecord.Entry>,List<(string,List<XRecord.Entry>)>)?)null:SplitLayerState56(old); var flags=parts?.Item1.Where(e=>e.Code==91).Select(e=>Integer56(e.Value)).FirstOrDefault()??0L; var mask=(int)flags & ~LayerStateMask56.Aggregate(0,(m,a)=>m|a.flag); foreach(var item in LayerStateMask56) if(state.Properties.HasFlag(item.property)) mask|=item.flag; rec.CreateEntry(91,mask); rec.CreateEntry(301,state.Description); rec.CreateEntry(290,parts?.Item1.FirstOrDefault(e=>e.Code==290)?.Value is true);
+            var parts=old==null?((List<XRecord.Entry>,List<(string,List<XRecord.Entry>)>)?)null:SplitLayerState56(old); var flags=parts?.Item1.Where(e=>e.Code==91).Select(e=>Integer56(e.Value)).FirstOrDefault()??0L; var mask=(int)flags & ~LayerStateMask56.Aggregate(0,(m,a)=>m|a.Acad); foreach(var item in LayerStateMask56) if(state.Properties.HasFlag(item.Json)) mask|=item.Acad; rec.CreateEntry(91,mask); rec.CreateEntry(301,state.Description); rec.CreateEntry(290,parts?.Item1.FirstOrDefault(e=>e.Code==290)?.Value is true);
             rec.CreateEntry(302,state.CurrentLayer);
             // Saved layer bits above the low four are carried over, so only visibility, frozen,
             // locked and plot are rewritten from the state. A true color is stored as its nearest

@@ -93,7 +93,7 @@ public static partial class CadFileService
         // Settings with no native field are kept as versioned JSON in the extension dictionary,
         // together with the sheet id.
         target.XDictionary.Add(new ACadO.DictionaryVariable(PlotExtrasKey, JsonSerializer.Serialize(new PlotExtras36(
-            ExtrasVersion: 1,
+            Version: 1,
             source.Copies,
             source.PlotTransparency,
             source.PlotStyle,
@@ -165,7 +165,7 @@ public static partial class CadFileService
             double paperToMm = ((ACadO.PlotSettings)native).PaperUnits == ACadO.PlotPaperUnits.Inches ? 25.4 : 1d;
             if (paperToMm != 1d)
                 foreach (CadEntity entity in layout.Entities)
-                    ScalePaperEntity(entity, paperToMm, scaleLength: true);
+                    ScalePaperEntity(entity, paperToMm, imported: true);
 
             foreach (ACadE.Viewport nativeViewport in native.AssociatedBlock.Entities.OfType<ACadE.Viewport>())
             {
@@ -218,7 +218,7 @@ public static partial class CadFileService
                     viewport.ClipBoundary = clip.Select(p => new CadPoint(p.X - viewport.Center.X, p.Y - viewport.Center.Y, 0d)).ToList();
                 // A viewport that fails validation is dropped with a warning, and the sheet is
                 // still imported.
-                if (!viewport.TryValidate(ref reasonInvalid))
+                if (!viewport.TryValidate(out reasonInvalid))
                     warnings.Add($"Layout {native.Name}: viewport with invalid geometry skipped.");
                 else
                     layout.Viewports.Add(viewport);

@@ -7,6 +7,7 @@ using MitaNia.Core;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using CadEntity = MitaNia.Core.CadEntity;
+using CadDocument = ACadSharp.CadDocument;
 
 namespace MitaNia.IO;
 
@@ -392,7 +393,7 @@ public static partial class CadFileService
                     throw new InvalidDataException(
                         "The dimension text height must be positive to export.");
                 CadDimensionLayout layout = default;
-                if (!CadDimension.TryLayout(entity, ref layout))
+                if (!CadDimension.TryLayout(entity, out layout))
                     throw new InvalidDataException("The dimension has no valid measured segment to export.");
 
                 DimensionAligned aligned = entity.DimensionMode switch

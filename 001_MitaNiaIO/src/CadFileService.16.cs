@@ -171,22 +171,23 @@ public static partial class CadFileService
     // ObjectDBX class records for the native 98 entities this layer writes.
     private static void AddViewClasses98(ACadSharp.CadDocument native)
     {
+        var registry = new ClassRegistry { native = native };
         foreach (var block in native.BlockRecords)
             foreach (var entity in block.Entities)
             {
                 switch (entity)
                 {
                     case ACadSharp.Entities.CadSectionObject:
-                        AddClassIfAbsent(native, "SECTIONOBJECT", "AcDbSection",
-                            "ObjectDBX Classes", 0x401, ACadSharp.ACadVersion.AC1021, 0);
+                        EnsureClass("SECTIONOBJECT", "AcDbSection",
+                            "ObjectDBX Classes", 0x401, ACadSharp.ACadVersion.AC1021, 0, ref registry);
                         break;
                     case ACadSharp.Entities.CadHelix helix when helix.HasHelixData:
-                        AddClassIfAbsent(native, "HELIX", "AcDbHelix",
-                            "ObjectDBX Classes", 0x0fff, ACadSharp.ACadVersion.AC1021, 0);
+                        EnsureClass("HELIX", "AcDbHelix",
+                            "ObjectDBX Classes", 0x0fff, ACadSharp.ACadVersion.AC1021, 0, ref registry);
                         break;
                     case ACadSharp.Entities.CadLight:
-                        AddClassIfAbsent(native, "LIGHT", "AcDbLight",
-                            "SCENEOE", 0x0401, ACadSharp.ACadVersion.AC1032, 378);
+                        EnsureClass("LIGHT", "AcDbLight",
+                            "SCENEOE", 0x0401, ACadSharp.ACadVersion.AC1032, 378, ref registry);
                         break;
                 }
             }

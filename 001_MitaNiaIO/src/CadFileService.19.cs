@@ -39,7 +39,7 @@ public static partial class CadFileService
         private List<CadPoint> _meshVertices;
         private List<int> _meshTriangles;
         private readonly Dictionary<ulong, CadNativeDefinition> _definitions;
-        internal readonly Dictionary<string, (int Count, long Source, long Evaluations)> TypeProfile;
+        internal readonly Dictionary<string, (int Count, long Ticks, long Bytes)> TypeProfile;
         private readonly Dictionary<string, int> _profileActive;
         private const int FewestSolidsPrepared92 = 16;
         private readonly ConcurrentDictionary<ACadSharp.Entities.Entity, CadNativeDefinition?> _prepared92;
@@ -54,12 +54,12 @@ public static partial class CadFileService
             : 0;
     }
 
-    internal static CadPoint Blob(Insert block)
+    internal static CadPoint Pt(Insert block)
     {
         return new CadPoint(block.InsertPoint.X, block.InsertPoint.Y, block.InsertPoint.Z);
     }
 
-    internal static double Wrap(double angle)
+    internal static double Norm(double angle)
     {
         // The C# remainder keeps the sign of the angle, so negative input needs one full turn
         // added. For example, -π/2 becomes 3π/2, and the result always lies in [0, 2π).
@@ -71,7 +71,7 @@ public static partial class CadFileService
     {
         // The face index is clamped to the last corner, so asking for a fourth corner of a
         // three-corner face repeats the third corner.
-        return NativeVertex(
+        return V(
             a.vertices[MitaNia.Core.CadMeshData.Vertex(b.face[Math.Min(i, b.face.Length - 1)])]);
     }
 

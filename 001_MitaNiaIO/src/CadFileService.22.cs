@@ -26,7 +26,7 @@ public static partial class CadFileService
         /// reference passes down. Every entity type not handled below falls through to proxy
         /// geometry, then to a box display, and otherwise is reported as unsupported.
         /// </summary>
-        private void Convert(Entity entity, Frame frame, string? inheritedLayer, string? inheritedColor, int depth)
+        private void Convert(Entity entity, Frame frame, string? inheritedLayer = null, string? inheritedColor = null, int depth = 0)
         {
             // Stops runaway nesting before the recursion can overflow the stack. Depth 64 is still
             // allowed; depth 65 throws.
@@ -65,9 +65,11 @@ public static partial class CadFileService
                 return;
             }
 
+            // The helpers below share this entity's state until Convert returns.
+            using var scope = Enter(entity, frame, layer, color, depth, inheritedColor);
             // Annotation gets the first chance at every entity. If it returns an item, none of the
             // type cases below run for that entity.
-            CadEntity? annotation = Annotation(entity, frame, kind => Create(entity, layer, color, kind), point => ToPoint(frame, point));
+            CadEntity? annotation = Annotation42(entity, frame, kind => Create(entity, layer, color, kind), point => ToPoint(frame, point));
             if (annotation is not null)
             {
                 Add(annotation);
@@ -119,7 +121,7 @@ public static partial class CadFileService
                                 // origin is InsertPoint + (10,0) − (2,0).
                                 Frame local = Frame.RotationScale(insert.Rotation, insert.XScale, insert.YScale, insert.ZScale);
                                 XYZ offset = new XYZ(column * insert.ColumnSpacing, row * insert.RowSpacing, 0);
-                                local.Origin = insert.InsertPoint + Frame.RotationScale(insert.Rotation, 1, 1, 1).Apply(offset) - local.Apply(basePoint);
+                                local = local with { Origin = insert.InsertPoint + Frame.RotationScale(insert.Rotation, 1, 1, 1).Apply(offset) - local.Apply(basePoint) };
                                 Frame blockFrame = frame.Compose(ocs.Compose(local));
                                 foreach (Entity child in InDrawOrder56(insert.Block))
                                 {
@@ -310,7 +312,7 @@ public static partial class CadFileService
                     item.Text = CadRender.Format(values);
                     // The height is floored at 1e-06 so a zero default text height still gives a
                     // visible marker.
-                    item.Height = Math.Max(_document.Header.TextHeightDefault, 1e-06) * 2;
+                    item.Height = Math.Max(jn.Header.TextHeightDefault, 1e-06) * 2;
                     if (type == "point")
                         item.Points = [ToPoint(frame, light.Position)];
                     else
@@ -339,7 +341,7 @@ public static partial class CadFileService
                         + ";transparency=" + section.IndicatorTransparency.ToString(invariant)
                         + ";indicator=" + indicator
                         + ";live=on;name=" + section.Name;
-                    item.Height = Math.Max(_document.Header.TextHeightDefault, 1e-06) * 3;
+                    item.Height = Math.Max(jn.Header.TextHeightDefault, 1e-06) * 3;
                     item.Points = section.Vertices.Select(p => ToPoint(frame, p)).ToList();
                     // The depth is the XY distance from the first front vertex to the first
                     // back-line vertex. For example, (0,0) and (3,4) give a depth of 5.

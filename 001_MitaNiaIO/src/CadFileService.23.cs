@@ -145,7 +145,7 @@ public static partial class CadFileService
             // Index maps a source handle to a part position: visible parts take 0..Parts.Count-1
             // and hidden parts continue from Parts.Count, so with 5 parts the third hidden handle
             // maps to 7.
-            var importer = new Importer { dynamic = new() { HiddenParts = hiddenParts } };
+            var importer = new fp { dynamic = new() { HiddenParts = hiddenParts } };
             importer.index = [];
             for (int i = 0; i < definition.Parts.Count; i++)
             {
@@ -287,7 +287,8 @@ public static partial class CadFileService
                     next.FrameMax = new(stretch.Boundary.Max(b => b.X), stretch.Boundary.Max(b => b.Y), 0);
                     // When the frame encloses the parameter's base point but not its end, the
                     // stretch is marked as acting on the base point.
-                    if (importer.Contains(parameter.Base) && !importer.Contains(parameter.End)) next.Point = "Base";
+                    var frame = new fs { action = next };
+                    if (frame.ata(parameter.Base) && !frame.ata(parameter.End)) next.Point = "Base";
                 }
                 if (action is ACadSharp.Objects.Evaluations.BlockArrayAction array)
                 {

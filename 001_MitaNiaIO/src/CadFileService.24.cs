@@ -107,10 +107,10 @@ public static partial class CadFileService
             native.Surface104 = new CadSurfaceParameters104(
                 cadSurface.UIsolines, cadSurface.VIsolines,
                 !cadSurface.ParametersRead ? default
-                    : Ocs(cadSurface.SweepVector),
+                    : ToCadPoint(cadSurface.SweepVector),
                 cadSurface.DraftAngle, cadSurface.AlignAngle,
                 cadSurface.ScaleFactor, cadSurface.TwistAngle,
-                Ocs(cadSurface.AxisPoint), Ocs(cadSurface.AxisVector),
+                ToCadPoint(cadSurface.AxisPoint), ToCadPoint(cadSurface.AxisVector),
                 cadSurface.RevolveAngle, cadSurface.StartAngle,
                 cadSurface.CrossSections, cadSurface.Guides);
             if (!cadSurface.ParametersRead && cadSurface.SurfaceName
@@ -250,7 +250,7 @@ public static partial class CadFileService
         }
 
         native.BasePoint = anchor
-            ?? Profiled("base point from world parts", BasePointFromWorldGeometry);
+            ?? Profiled("base point from world parts", () => BasePointFromWorldGeometry(native));
 
         return new CadEntity
         {

@@ -580,7 +580,7 @@ public static partial class CadFileService
 
         internal static CadPoint Pp(XYZ v) => new(v.X, v.Y, v.Z);
 
-        internal static void parameterValues(CadBlockParameter p, ParameterValueSet? set)
+        internal static void ApplyValueSet(CadBlockParameter p, ParameterValueSet? set)
         {
             if (set == null)
             {

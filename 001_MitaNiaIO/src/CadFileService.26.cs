@@ -121,12 +121,12 @@ public static partial class CadFileService
                 return;
             CadPoint lift = new(extrusion.X, extrusion.Y, extrusion.Z);
             for (int j = 1; j < v.Count; j++)
-                Fill(Frame.Identity, [ToXyz(v[j - 1]), ToXyz(v[j]), ToXyz(v[j] + lift), ToXyz(v[j - 1] + lift)]);
+                Fill(Frame.Identity, [V(v[j - 1]), V(v[j]), V(v[j] + lift), V(v[j - 1] + lift)]);
             // Closed contour as seen from above: base ring, full ring lifted
             if (output.Kind == EntityKind.Circle)
             {
-                Fill(Frame.Identity, v.Select(ToXyz).ToList());
-                Fill(Frame.Identity, v.Select(p => ToXyz(p + lift)).ToList());
+                Fill(Frame.Identity, v.Select(V).ToList());
+                Fill(Frame.Identity, v.Select(p => V(p + lift)).ToList());
             }
             CadEntity side = Entity(EntityKind.Polyline);
             side.Points = v.Select(p => p + lift).ToList();
@@ -254,7 +254,7 @@ public static partial class CadFileService
             CadDimensionLayout dimensionLayout = default;
             // The layout is tried before Store, so a dimension that cannot be laid out is exploded
             // rather than stored half-usable.
-            if (!double.IsFinite(output.Height) || output.Height <= 0 || !CadDimension.TryLayout(output, ref dimensionLayout))
+            if (!double.IsFinite(output.Height) || output.Height <= 0 || !CadDimension.TryLayout(output, out dimensionLayout))
             {
                 Immersive(dimension, "Degenerate dimensions or dimensions with an invalid height that cannot be represented");
                 return;

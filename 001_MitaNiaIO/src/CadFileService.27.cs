@@ -54,8 +54,8 @@ public static partial class CadFileService
                     // Rejection reasons go into a set so each distinct reason is reported once,
                     // however many paths share it.
                     if (boundary.Points == null) { rejected.Add(boundary.Reason); continue; }
-                    var contour = CreateEntity(EntityKind.Polyline);
-                    contour.Points = boundary.Points.Select(ocs.Apply).Select(point => ToPoint(point)).ToList();
+                    var contour = aqr.Entity(EntityKind.Polyline);
+                    contour.Points = boundary.Points.Select(ocs.Apply).Select(point => aqr.Transform(point)).ToList();
                     contour.Closed = true;
                     if (contour.Points.Any(point => !Finite(point))) { rejected.Add("HATCH boundaries with an invalid 2D projection skipped"); continue; }
                     var projection = contour.Points.Select(V).ToList();
@@ -80,7 +80,7 @@ public static partial class CadFileService
                     // change which areas the fill covers.
                     if (contours.Count == hatch.Paths.Count && rejected.Count == 0)
                     {
-                        var block = CreateEntity(EntityKind.HatchBlock);
+                        var block = aqr.Entity(EntityKind.HatchBlock);
                         block.HatchLoops = contours.Select(contour => contour.Points).ToList();
                         // Style codes: Outer is 1, Ignore is 2, and Normal is 0.
                         block.HatchStyle = hatch.Style switch { HatchStyleType.Outer => 1, HatchStyleType.Ignore => 2, _ => 0 };
@@ -118,7 +118,7 @@ public static partial class CadFileService
                             // Pattern lines are defined in the hatch plane at its elevation, so
                             // they are moved through the same OCS transform as the boundary
                             // points.
-                            block.HatchLines = CadHatchPatterns.Transform(source, point => ToPoint(ocs.Apply(new XYZ(point.X, point.Y, hatch.Elevation))));
+                            block.HatchLines = CadHatchPatterns.Transform(source, point => aqr.Transform(ocs.Apply(new XYZ(point.X, point.Y, hatch.Elevation))));
                             // The first line's transformed base stands for the pattern origin; an
                             // empty pattern leaves the default.
                             block.HatchOrigin = block.HatchLines.Count > 0 ? block.HatchLines[0].Base : default;
@@ -126,14 +126,14 @@ public static partial class CadFileService
 
                         if (CadHatch.TryValidate(block, out string blockFailure))
                         {
-                            Add(block);
+                            aqr.Store(block);
                             // Associativity is recorded only at nesting depth 0 and only when some
                             // path names source entities; seed points are moved into the same
                             // space as the loops.
                             if (hatch.IsAssociative && depth == 0 && hatch.Paths.Any(path => path.Entities.Count > 0))
                                 aqr._associativeHatches.Add((block,
                                     hatch.Paths.SelectMany(path => path.Entities).Select(entity => entity.Handle).Distinct().ToList(),
-                                    hatch.SeedPoints.Select(seed => ToPoint(ocs.Apply(new XYZ(seed.X, seed.Y, hatch.Elevation)))).ToList(),
+                                    hatch.SeedPoints.Select(seed => aqr.Transform(ocs.Apply(new XYZ(seed.X, seed.Y, hatch.Elevation)))).ToList(),
                                     hatch));
                             if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
                             return;
@@ -145,7 +145,7 @@ public static partial class CadFileService
                         var touchingParts = SplitTouchingHatch56(block, out bool truncatedTouchingParts);
                         if (touchingParts != null && touchingParts.Count > 0 && !truncatedTouchingParts)
                         {
-                            foreach (CadEntity part in touchingParts) Add(part);
+                            foreach (CadEntity part in touchingParts) aqr.Store(part);
                             if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
                             return;
                         }
@@ -174,7 +174,7 @@ public static partial class CadFileService
 
                             if (safeParts.Count > 0)
                             {
-                                foreach (CadEntity part in safeParts) Add(part);
+                                foreach (CadEntity part in safeParts) aqr.Store(part);
                                 if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
                                 return;
                             }
@@ -184,7 +184,7 @@ public static partial class CadFileService
                         // islands were filled with their boundary.
                         if (touchingParts != null && touchingParts.Count > 0)
                         {
-                            foreach (CadEntity part in touchingParts) Add(part);
+                            foreach (CadEntity part in touchingParts) aqr.Store(part);
                             aqr.Issue("HATCH islands crossing their boundary filled with the boundary");
                             if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
                             return;
@@ -213,7 +213,7 @@ public static partial class CadFileService
                 // All the fall-through cases end here and import each contour as a plain closed
                 // polyline.
                 foreach (CadEntity contour in contours)
-                    Add(contour);
+                    aqr.Store(contour);
                 aqr.Issue("HATCH imported as boundary only; fill, pattern and associativity skipped");
                 if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
             }
@@ -249,8 +249,8 @@ public static partial class CadFileService
                 XYZ xAxis = frame.Vector(alignment), yAxis = frame.Vector(secondAxis);
                 double xLength = Math.Sqrt(xAxis.X * xAxis.X + xAxis.Y * xAxis.Y);
                 double yLength = Math.Sqrt(yAxis.X * yAxis.X + yAxis.Y * yAxis.Y);
-                CadEntity entity = CreateEntity(EntityKind.Text);
-                entity.Center = ToPoint(text.InsertPoint);
+                CadEntity entity = aqr.Entity(EntityKind.Text);
+                entity.Center = aqr.Transform(text.InsertPoint);
                 entity.Text = NormalizePlainText(text.PlainText ?? text.Value ?? "");
                 // Height scales by the projected length of the text's Y axis, so a frame that
                 // shrinks Y by 0.5 turns height 10 into 5.
@@ -258,7 +258,7 @@ public static partial class CadFileService
                 entity.Rotation = Math.Atan2(xAxis.Y, xAxis.X);
                 if (!double.IsFinite(xLength) || xLength <= 0 || !double.IsFinite(entity.Height) || entity.Height <= 0)
                 { aqr.Issue("MTEXT with a degenerate projection or invalid height skipped"); return; }
-                Add(entity);
+                aqr.Store(entity);
                 Frame flattened = new Frame(xAxis, yAxis, frame.Vector(normal), XYZ.Zero);
                 if (!flattened.IsSimilarity) aqr.Issue("Non-uniformly scaled text imported with an approximate height");
                 // Sign of the 2D cross product of the normalised projected axes; a negative value
@@ -273,14 +273,14 @@ public static partial class CadFileService
                 XYZ point = ocs.Apply(location);
                 XYZ xAxis = ocs.Vector(new XYZ(Math.Cos(rotation), Math.Sin(rotation), 0));
                 XYZ yAxis = ocs.Vector(new XYZ(-Math.Sin(rotation), Math.Cos(rotation), 0));
-                CadEntity entity = CreateEntity(EntityKind.Text);
+                CadEntity entity = aqr.Entity(EntityKind.Text);
                 entity.Center = new CadPoint(point.X, point.Y, point.Z);
                 entity.Text = text ?? "";
                 // Height follows the scale of the projected Y axis, as for MTEXT; a result of zero
                 // or less is not added.
                 entity.Height = height * Math.Sqrt(yAxis.X * yAxis.X + yAxis.Y * yAxis.Y);
                 entity.Rotation = Math.Atan2(xAxis.Y, xAxis.X);
-                if (entity.Height > 0) Add(entity);
+                if (entity.Height > 0) aqr.Store(entity);
                 if (!ocs.IsSimilarity) aqr.Issue("Non-uniformly scaled text imported with an approximate height");
             }
 
@@ -300,16 +300,16 @@ public static partial class CadFileService
                     int firstPath = aqr._target.Count;
                     // The points are built in the OCS plane only; the transform is presumably
                     // applied in AddSampledContour. A circle samples a full turn from start.
-                    AddSampledContour(Sample(t => planar.Apply(center + new XYZ(radius * Math.Cos(t), radius * Math.Sin(t), 0)), start, circle ? Math.PI * 2 : Sweep(start, end)), circle, reason);
+                    aqr.Line(Sample(t => planar.Apply(center + new XYZ(radius * Math.Cos(t), radius * Math.Sin(t), 0)), start, circle ? Math.PI * 2 : Sweep(start, end)), circle, reason);
                     // The wall is added only when sampling actually produced a new entity, which
                     // is then the last one in the target.
-                    if (thickness != 0 && aqr._target.Count > firstPath) AddThicknessWall(aqr._target[^1], offset);
+                    if (thickness != 0 && aqr._target.Count > firstPath) aqr.DrawMesh(aqr._target[^1], offset);
                     return;
                 }
 
                 XYZ point = ocs.Apply(center);
                 XYZ direction = ocs.Vector(new XYZ(1, 0, 0));
-                CadEntity entity = CreateEntity(circle ? EntityKind.Circle : EntityKind.Arc);
+                CadEntity entity = aqr.Entity(circle ? EntityKind.Circle : EntityKind.Arc);
                 entity.Center = new CadPoint(point.X, point.Y, point.Z);
                 // Radius scales by the projected length of the OCS X axis, e.g. radius 2 under a
                 // uniform scale of 3 becomes 6.
@@ -323,8 +323,8 @@ public static partial class CadFileService
                 if (ocs.Orientation2D < 0) (entity.StartAngle, entity.EndAngle) = (entity.EndAngle, entity.StartAngle);
                 // Written as a negated comparison so a NaN radius is also skipped.
                 if (!(entity.Radius > 0)) return;
-                Add(entity);
-                if (thickness != 0) AddThicknessWall(entity, offset);
+                aqr.Store(entity);
+                if (thickness != 0) aqr.DrawMesh(entity, offset);
             }
         }
     }

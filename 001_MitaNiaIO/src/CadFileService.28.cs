@@ -116,14 +116,14 @@ internal bool arf()
                                         }
                                         else 
                                         { 
-                                            aqv(poly.Points,true);
+                                            aqr.Line(poly.Points,true);
                                         }
                                         break;
                                 }
                              
                                 case ACadSharp.Entities.ProxyGraphics.ProxyPolyline pl:
                                 if (pl.Points.Count < 2) { break; }
-                                aqv(pl.Points, false);
+                                aqr.Line(pl.Points, false);
                                 break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxyLwPolyine { Entity: { } lw }:
@@ -145,7 +145,7 @@ internal bool arf()
                                 break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCirclePt3 c3:
-                                if(!CadFileService.Importer.jv(c3.Point1,c3.Point2,c3.Point3,out CSMath.XYZ ca,out CSMath.XYZ norm106,out double rr))
+                                if(!CadFileService.Importer.Circumcircle(c3.Point1,c3.Point2,c3.Point3,out CSMath.XYZ ca,out CSMath.XYZ norm106,out double rr))
                                 {
                                     break;
                                 }
@@ -164,7 +164,7 @@ internal bool arf()
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircularArc3Pt a3:
                                     // The fitted centre is stored in proxy.asd because asi
                                     // measures angles around it.
-                                    if(!CadFileService.Importer.jv(a3.Point1,a3.Point2,a3.Point3,out proxy.asd,out CSMath.XYZ arcNorm,out double arcRadius))
+                                    if(!CadFileService.Importer.Circumcircle(a3.Point1,a3.Point2,a3.Point3,out proxy.asd,out CSMath.XYZ arcNorm,out double arcRadius))
                                     {
                                         break;
                                     }
@@ -197,7 +197,7 @@ internal bool arf()
                         // Face indices outside the vertex list are skipped. A loop of two points
                         // is drawn as an open segment, and three or more as a closed outline.
                         var loop = face.Where(i => i >= 0 && i < proxy.ase.Vertices.Count).Select(i => proxy.ase.Vertices[i]).ToList();
-                        if (loop.Count >= 2) { aqv(loop, loop.Count >= 3); }
+                        if (loop.Count >= 2) { aqr.Line(loop, loop.Count >= 3); }
                     }
 
                     break;
@@ -211,12 +211,12 @@ internal bool arf()
                     {
                         for (int row = 0; row < proxy.asf.RowCount; row++)
                         {
-                            aqv(Enumerable.Range(0, proxy.asf.ColumnCount).Select(column => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            aqr.Line(Enumerable.Range(0, proxy.asf.ColumnCount).Select(column => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
                         }
 
                         for (int column = 0; column < proxy.asf.ColumnCount; column++)
                         {
-                            aqv(Enumerable.Range(0, proxy.asf.RowCount).Select(row => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            aqr.Line(Enumerable.Range(0, proxy.asf.RowCount).Select(row => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
                         }
                     }
 
@@ -244,7 +244,7 @@ internal bool arf()
                             CSMath.XYZ c2 = CadFileService.Importer.jt(center, ocs);
                             // atan2 puts the start angle in the range (-π, π], before any shift
                             // for a negative sweep.
-                            double a0 = Math.Atan2(CadFileService.Importer.ju(from, ocs.Y), CadFileService.Importer.ju(from, ocs.X));
+                            double a0 = Math.Atan2(CadFileService.Importer.Dot(from, ocs.Y), CadFileService.Importer.Dot(from, ocs.X));
                             // A negative sweep is turned into a counter-clockwise one by moving
                             // the start back. For example, a start of π/2 with a sweep of -π/2
                             // becomes a start of 0 with a sweep of π/2.
@@ -259,11 +259,11 @@ internal bool arf()
                             // tiny extra overlap.
                             if (sweep >= 2 * Math.PI - 1e-12)
                             {
-                                are(c2, normal, radius, 0, 2 * Math.PI, true);
+                                ImportArc(c2, normal, radius, 0, 2 * Math.PI, true, 0);
                             }
                             else
                             {
-                                are(c2, normal, radius, a0, a0 + sweep, false);
+                                ImportArc(c2, normal, radius, a0, a0 + sweep, false, 0);
                             }
                         }
 
@@ -277,7 +277,7 @@ internal bool arf()
                             }
 
                             var ocs = CadFileService.Frame.Ocs(normal);
-                            ard(CadFileService.Importer.jt(point, ocs), height, Math.Atan2(CadFileService.Importer.ju(direction, ocs.Y), CadFileService.Importer.ju(direction, ocs.X)), text, normal);
+                            ImportText(CadFileService.Importer.jt(point, ocs), height, Math.Atan2(CadFileService.Importer.Dot(direction, ocs.Y), CadFileService.Importer.Dot(direction, ocs.X)), text, normal);
                         }
             }
 
@@ -286,7 +286,7 @@ internal bool arf()
                 public MitaNia.Core.CadPoint lift;
                 internal CSMath.XYZ ari(MitaNia.Core.CadPoint p)
                             {
-                                return CadFileService.Importer.js(p + lift);
+                                return CadFileService.V(p + lift);
                             }
 
                             internal MitaNia.Core.CadPoint arj(MitaNia.Core.CadPoint p)
@@ -320,7 +320,7 @@ internal bool arf()
                             {
                                 // The 2D vertex is raised to the polyline's elevation before
                                 // conversion.
-                                return this.arq.aqt(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
+                                return this.arq.aqr.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
                             }
 
                             internal ValueTuple<CSMath.XYZ, double> ars(ACadSharp.Entities.LwPolyline.Vertex v)
@@ -372,12 +372,12 @@ internal bool arf()
                             {
                                 // Boundary points are placed at the hatch elevation and mapped
                                 // through the hatch OCS before conversion.
-                                return this.ary.aqt(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
+                                return this.ary.aqr.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
                             }
 
                             internal MitaNia.Core.CadPoint asa(CSMath.XY seed)
                             {
-                                return this.ary.aqt(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
+                                return this.ary.aqr.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
                             }
             }
 
@@ -402,7 +402,7 @@ internal bool arf()
                 public Func<int, CSMath.XYZ> ash;
                 internal double asi(CSMath.XYZ p, ref CadFileService.Importer.fl scope)
                             {
-                                return Math.Atan2(CadFileService.Importer.ju(p - this.asd, scope.ocs.Y), CadFileService.Importer.ju(p - this.asd, scope.ocs.X));
+                                return Math.Atan2(CadFileService.Importer.Dot(p - this.asd, scope.ocs.Y), CadFileService.Importer.Dot(p - this.asd, scope.ocs.X));
                             }
 
                             internal bool asj(int i)
@@ -435,7 +435,7 @@ internal bool arf()
                 public HashSet<EvaluationExpression> listed;
                 public List<EvaluationGraph.Node> nodes;
                 public Func<EvaluationGraph.Edge, MitaNia.Core.CadBlockParameter> asq;
-                internal List<Guid> asr(IEnumerable<ACadSharp.Entities.Entity> entities)
+                internal List<Guid> Entities(IEnumerable<ACadSharp.Entities.Entity> entities)
                     {
                         // Null entities and handles not in the index are dropped, and repeated ids
                         // appear only once.
@@ -443,7 +443,7 @@ internal bool arf()
                            .Distinct().ToList();
                     }
 
-                    internal string asu(BlockElement element, string prefix)
+                    internal string Label(BlockElement element, string prefix)
                     {
                         // An unnamed element, or one whose name clashes with an existing
                         // parameter, gets a fresh unique name built from the prefix.
@@ -456,7 +456,7 @@ internal bool arf()
                         return this.byNode.GetValueOrDefault(e.FromNodeIndex);
                     }
 
-                    internal void asw(BlockLookupAction lookup)
+                    internal void Action(BlockLookupAction lookup)
                     {
                         var defined = new Dictionary<int, MitaNia.Core.CadBlockParameter>();
                         foreach (var (nodeIndex, p) in this.byNode)
@@ -487,7 +487,7 @@ internal bool arf()
                         {
                             if (defined.TryGetValue(column.NodeId, out MitaNia.Core.CadBlockParameter? p))
                             {
-                                columnNames.Add(CadFileService.Importer.jy(column, p));
+                                columnNames.Add(CadFileService.Importer.stretchAxis(column, p));
                                 sources.Add(column);
                             }
                         }
@@ -499,7 +499,7 @@ internal bool arf()
                         table.Rows = Enumerable.Range(0, rowCount)
                            .Select(r => sources.Select(s => r < s.Rows.Count ? s.Rows[r] : "").Append(keyColumn.Rows[r]).ToList()).ToList();
                         this.dynamic.Tables.Add(table);
-                        this.dynamic.Actions.Add(new MitaNia.Core.CadBlockAction { Type = "Lookup", Parameter = key.Name, Name = this.asu(lookup, "Lookup") });
+                        this.dynamic.Actions.Add(new MitaNia.Core.CadBlockAction { Type = "Lookup", Parameter = key.Name, Name = this.Label(lookup, "Lookup") });
                     }
             }
 

@@ -14,6 +14,7 @@ using ACadSharp.XData;
 using CSMath;
 using MitaNia.Core;
 using LayoutObject = ACadSharp.Objects.Layout;
+using CadDocument = MitaNia.Core.CadDocument;
 using Color = ACadSharp.Color;
 namespace MitaNia.IO;
 public static partial class CadFileService

@@ -66,6 +66,10 @@ public static partial class CadFileService
     }
     private sealed partial record PlotExtras36
     {
+        private readonly bool lc = Transparency;
+        private readonly CadPlotStyle ld = Style;
+        private readonly Guid le = Id;
+
         public bool Transparency
         {
             get => lc;

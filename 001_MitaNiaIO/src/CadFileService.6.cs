@@ -371,6 +371,10 @@ public static partial class CadFileService
         if (!HasHatchArea(points))
             return Fail("Degenerate HATCH loops or loops with invalid geometry skipped");
         return new HatchBoundary(points, elevatedEdges, generated, null, false, false);
+
+        // A rejected loop keeps no points, only the reason and the samples spent on it; limited
+        // marks a loop stopped by the budget or edge limits rather than by bad geometry.
+        HatchBoundary Fail(string reason, bool limited = false) => new(null!, false, generated, reason, limited);
     }
 
     private static bool HatchAngles(double start, double end, bool counterClockwise, double ratio,

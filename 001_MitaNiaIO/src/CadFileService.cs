@@ -206,7 +206,7 @@ public static partial class CadFileService
             return existing;
         var created = new DimensionStyle(name);
         var values = new MitaNia.Core.CadDimValues(context.Document is { } doc
-            ? MitaNia.Core.CadDimStyles.Find(doc, name) : null);
+            ? MitaNia.Core.CadDimStyles.Find(doc, name) : null, null);
         foreach (var (key, _, write) in DimStyleMap)
         {
             if (write is null) continue;
@@ -240,7 +240,7 @@ public static partial class CadFileService
             // are overwritten.
             DimensionStyle native = context.Native.DimensionStyles.TryGetValue(style.Name, out DimensionStyle existing)
                 ? existing : NativeDimStyle(context, style.Name);
-            var values = new MitaNia.Core.CadDimValues(style);
+            var values = new MitaNia.Core.CadDimValues(style, null);
             foreach (var (key, read, write) in DimStyleMap)
             {
                 if (write is null) continue;

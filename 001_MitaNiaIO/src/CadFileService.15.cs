@@ -175,7 +175,7 @@ public static partial class CadFileService
         }
         double twist = active.TwistAngle;
         var saved_axes = TwistedAxes107(normalized, twist); Core.CadPoint right_axis = saved_axes.Item1, up_axis = saved_axes.Item2;
-        Core.CadPoint saved_target = new(target.X, target.Y, target.Z) + right_axis * active.Center.X + up_axis * active.Center.Y;
+        Core.CadPoint saved_target = new Core.CadPoint(target.X, target.Y, target.Z) + right_axis * active.Center.X + up_axis * active.Center.Y;
         Core.CadSavedView77.Store(document, new(normalized, saved_target, active.ViewHeight, double.IsFinite(twist) ? twist : 0, style));
     }
 

@@ -49,7 +49,7 @@ public static partial class CadFileService
         ("DIMDLI", d => CadJson.S(d.DimensionLineIncrement), (d, v) => d.DimensionLineIncrement = CadJson.Dbl(v)),
         ("DIMDLE", d => CadJson.S(d.ExtensionLineOffsetBaseline), (d, v) => d.ExtensionLineOffsetBaseline = CadJson.Dbl(v)),
         ("DIMRND", d => CadJson.S(d.Roundoff), (d, v) => d.Roundoff = CadJson.Dbl(v)),
-        ("DIMLUNIT", d => CadJson.S(d.LinearUnitFormat), (d, v) => d.LinearUnitFormat = CadJson.S<UnitsType>(v)),
+        ("DIMLUNIT", d => CadJson.S(d.LinearUnitFormat), (d, v) => d.LinearUnitFormat = CadJson.S<LinearUnitFormat>(v)),
         ("DIMAUNIT", d => CadJson.S(d.AngleFormat), (d, v) => d.AngleFormat = CadJson.S<AngularUnitFormat>(v)),
         ("DIMTSZ", d => CadJson.S(d.TickSize), (d, v) => d.TickSize = CadJson.Dbl(v)),
         ("DIMSE1", d => CadJson.S(d.SuppressFirstExtension), (d, v) => d.SuppressFirstExtension = CadJson.B(v)),
@@ -153,7 +153,7 @@ public static partial class CadFileService
     [
         ("LTSCALE", h => CadJson.S(h.LinetypeScale), (h, v) => h.LinetypeScale = CadJson.Dbl(v)),
         ("CELTSCALE", h => CadJson.S(h.CurrentEntityLinetypeScale), (h, v) => h.CurrentEntityLinetypeScale = CadJson.Dbl(v)),
-        ("PDMODE", h => CadJson.S(h.PointDisplayMode), (h, v) => h.PointDisplayMode = CadJson.I(v)),
+        ("PDMODE", h => CadJson.S(h.PointDisplayMode), (h, v) => h.PointDisplayMode = CadJson.Short(v)),
         ("PDSIZE", h => CadJson.S(h.PointDisplaySize), (h, v) => h.PointDisplaySize = CadJson.Dbl(v)),
         ("LUNITS", h => CadJson.S(h.LinearUnitFormat), (h, v) => h.LinearUnitFormat = CadJson.S<LinearUnitFormat>(v)),
         ("AUNITS", h => CadJson.S(h.AngularUnit), (h, v) => h.AngularUnit = CadJson.S<AngularUnitFormat>(v)),

@@ -189,7 +189,7 @@ public static partial class CadFileService
                                 Hidden = members.Where(id => !shown.Contains(id)).ToList()
                             };
                             importer.dynamic.States.Add(state);
-                            states.Add((state, source.Expressions.Where(e => e is not null).ToHashSet(ReferenceEqualityComparer.Instance)));
+                            states.Add((state, source.Expressions.Where(e => e is not null).ToHashSet<ACadSharp.Objects.Evaluations.EvaluationExpression>(ReferenceEqualityComparer.Instance)));
                             // Seed the current state from whichever hide-set matches the parts
                             // that are invisible in the definition.
                             if (importer.dynamic.CurrentState.Length == 0 &&
@@ -300,7 +300,7 @@ public static partial class CadFileService
             }
             // Only parameters and actions named by at least one state's expression set are
             // governed by visibility; elements no state lists are never hidden.
-            HashSet<ACadSharp.Objects.Evaluations.EvaluationExpression> listed = states.SelectMany(s => s.Expressions).ToHashSet(ReferenceEqualityComparer.Instance);
+            HashSet<ACadSharp.Objects.Evaluations.EvaluationExpression> listed = states.SelectMany(s => s.Expressions).ToHashSet<ACadSharp.Objects.Evaluations.EvaluationExpression>(ReferenceEqualityComparer.Instance);
             foreach (var (state, shown) in states)
             {
                 state.HiddenElements = value.Where(e => listed.Contains(e.Key) && !shown.Contains(e.Key)).Select(e => e.Value).ToList();

@@ -290,16 +290,16 @@ public static partial class CadFileService
             // loop count, so path and loop indices line up.
             if (areas is not null && areas.Count > 0 && !hatch.IsAssociative && hatch.Paths.Count == entity.HatchLoops.Count)
             {
-                if (!CadHatch.TryGetDepths(entity, out List<int[]> depths, out string error))
+                if (!CadHatch.TryGetDepths(entity, out IReadOnlyList<int> depths, out string error))
                 {
                     continue;
                 }
 
-                List<CadEntity> generating = areas.SelectMany(area => area.Entities).Distinct().Select(id => byId.TryGetValue(id, out CadEntity? own) ? own : null!).ToList();
+                List<CadEntity> generating = areas.SelectMany(area => area.Objects).Distinct().Select(id => byId.TryGetValue(id, out CadEntity? own) ? own : null!).ToList();
                 if (!generating.Any(part => part is null || !written.ContainsKey(part.Id)))
                 {
                     // Loops are matched shallowest first, with ties kept in their original order.
-                    List<int> order = Enumerable.Range(0, entity.HatchLoops.Count).OrderBy(i => depths[i].Length).ThenBy(i => i).ToList();
+                    List<int> order = Enumerable.Range(0, entity.HatchLoops.Count).OrderBy(i => depths[i]).ThenBy(i => i).ToList();
                     List<List<Entity>> associations = new();
                     foreach (int loop in order)
                     {

@@ -43,7 +43,7 @@ public static partial class CadFileService
                     LineTypeScale = line.LineTypeScale, LineType = ReadLineTypeName(line), LineWeight = ReadLineWeight(line.LineWeight), Transparency = ReadTransparency(line.Transparency),
                     Points = [actualStart, actualEnd],
                     Thickness = line.Normal.Z < 0 ? -line.Thickness : line.Thickness,
-                    Source = new(item.Handle, "")
+                    Source = new(item.Handle, "", "")
                 };
                 return converted;
             }
@@ -70,7 +70,7 @@ public static partial class CadFileService
                 Center = new(center.X, center.Y, center.Z), Radius = circle.Radius * double.Hypot(u1.X, u1.Y),
                 StartAngle = Math.Atan2(startDirection.Y, startDirection.X),
                 EndAngle = Math.Atan2(endDirection.Y, endDirection.X),
-                Source = new(item.Handle, "")
+                Source = new(item.Handle, "", "")
             };
             // A mirroring frame reverses the direction of travel, so the start and end angles are
             // swapped to keep the arc on the same side.

@@ -1,0 +1,89 @@
+// Replaces the outside DWG/DXF library (ACadSharp.IO), which no registry here serves.
+// Written from MitaNia.IO's calls alone: configurations, notifications, and the DWG stand-ins.
+namespace ACadSharp.IO;
+
+public enum CadFileFormat { Dwg, Dxf }
+public enum NotificationType { NotImplemented = -1, None = 0, NotSupported = 1, Warning = 2, Error = 3 }
+
+public class NotificationEventArgs(string message, NotificationType notification = NotificationType.None, Exception? exception = null) : EventArgs
+{
+    public string Message { get; } = message;
+    public NotificationType Notification { get; } = notification;
+    public Exception? Exception { get; } = exception;
+}
+
+public delegate void NotificationEventHandler(object? sender, NotificationEventArgs e);
+
+public class CadReaderConfiguration
+{
+    /// <summary>Keeps entities of unknown types (with their raw group codes) instead of dropping them.</summary>
+    public bool KeepUnknownEntities { get; set; }
+    public bool KeepUnknownNonGraphicalObjects { get; set; }
+    public bool Failsafe { get; set; } = true;
+}
+
+public class DxfReaderConfiguration : CadReaderConfiguration
+{
+    public bool ClearCache { get; set; } = true;
+}
+
+public class DwgReaderConfiguration : CadReaderConfiguration
+{
+    public bool IgnoreProxyGraphics { get; set; }
+}
+
+public class CadWriterConfiguration
+{
+    public bool WriteShapes { get; set; }
+    public bool WriteDynamicBlockData { get; set; }
+    public bool CloseStream { get; set; } = true;
+}
+
+public class DwgWriterConfiguration : CadWriterConfiguration { }
+
+public class DxfWriterConfiguration : CadWriterConfiguration
+{
+    internal readonly HashSet<string> HeaderVariables = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Writes this header variable too ($EXTMIN and $EXTMAX are left out unless added).</summary>
+    public void AddHeaderVariable(string name) => HeaderVariables.Add(name);
+}
+
+public abstract class CadReaderBase<T> : IDisposable where T : CadReaderConfiguration, new()
+{
+    protected readonly Stream stream;
+    protected readonly NotificationEventHandler? notification;
+    protected CadReaderBase(Stream stream, NotificationEventHandler? notification) { this.stream = stream; this.notification = notification; }
+    public T Configuration { get; set; } = new();
+    public event NotificationEventHandler? OnNotification;
+    protected void Notify(string message, NotificationType type)
+    {
+        var args = new NotificationEventArgs(message, type);
+        notification?.Invoke(this, args);
+        OnNotification?.Invoke(this, args);
+    }
+    public abstract CadDocument Read();
+    public virtual void Dispose() => stream.Dispose();
+}
+
+/// <summary>Binary DWG is beyond this replacement: reading refuses with a clear message.</summary>
+public sealed class DwgReader : CadReaderBase<DwgReaderConfiguration>
+{
+    public const string Unavailable = "DWG is not available in this build";
+    public DwgReader(Stream stream, NotificationEventHandler? notification = null) : base(stream, notification) { }
+    public override CadDocument Read() => throw new NotSupportedException(Unavailable + "; save the drawing as DXF.");
+    public static CadDocument Read(Stream stream, DwgReaderConfiguration configuration, NotificationEventHandler? notification = null)
+    {
+        using var reader = new DwgReader(stream, notification) { Configuration = configuration };
+        return reader.Read();
+    }
+    public static CadDocument Read(string path, NotificationEventHandler? notification = null) => Read(File.OpenRead(path), new(), notification);
+}
+
+/// <summary>Binary DWG is beyond this replacement: writing refuses with a clear message.</summary>
+public static class DwgWriter
+{
+    public static void Write(string path, CadDocument document, DwgWriterConfiguration? configuration = null, NotificationEventHandler? notification = null) =>
+        throw new NotSupportedException(DwgReader.Unavailable + "; save the drawing as DXF.");
+    public static void Write(Stream stream, CadDocument document, DwgWriterConfiguration? configuration = null, NotificationEventHandler? notification = null) =>
+        throw new NotSupportedException(DwgReader.Unavailable + "; save the drawing as DXF.");
+}

@@ -125,7 +125,7 @@ public sealed partial class CadLisp
                     Arity(args, 1, 2);
                     context.Host(1);
                     var resolved = ResolveEntity56(args[0].EntityNameValue);
-                    return resolved == null ? CadLispValue.Nil : EntityData56(resolved, args[0], context);
+                    return resolved == null ? CadLispValue.Nil : EntityData(resolved.Entity, args[0], context);
                 }
                 Arity(args, 1, 2);
                 var entityName = args[0].EntityNameValue;

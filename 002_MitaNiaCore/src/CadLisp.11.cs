@@ -2,6 +2,7 @@ namespace MitaNia.Core;
 
 public sealed partial class CadLisp {
     private sealed partial record Callable38 {
+        private Function ppo = Lambda;
         public Function Lambda {
             get => ppo;
             init => ppo = value;

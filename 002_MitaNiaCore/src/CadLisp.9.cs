@@ -49,7 +49,7 @@ public sealed partial class CadLisp
         "MODELSPACE" => Wrap56(new VlaBlock56(document.Editor, VlaSpace56.Model, null, null), context),
         "PAPERSPACE" => Wrap56(new VlaBlock56(document.Editor, VlaSpace56.Paper, ActiveLayout56(document.Editor) ?? document.Editor.Document.Layouts.OrderBy(l => l.TabOrder).FirstOrDefault(), null), context),
         "ACTIVESPACE" => context.Number(document.Editor.IsPaperSpace ? 0 : 1),
-        "ACTIVELAYER" => document.Editor.Document.Layers.FirstOrDefault(layer => layer.Current) is { } activeLayer ? Wrap56(new VlaLayer56(activeLayer), context) : CadLispValue.Nil,
+        "ACTIVELAYER" => document.Editor.Document.Layers.FirstOrDefault(layer => layer.Name == document.Editor.Document.CurrentLayer) is { } activeLayer ? Wrap56(new VlaLayer56(activeLayer), context) : CadLispValue.Nil,
         "NAME" => Str56(document.Editor.Document.Name, context),
         "FULLNAME" => Str56(document.Editor.DrawingPath ?? "", context),
         "PATH" => Str56(document.Editor.DrawingFolder ?? "", context),
@@ -139,6 +139,9 @@ public sealed partial class CadLisp
     // A null context means probe mode. Properties that need a context to build an object return
     // nil instead of throwing, so callers can test a name without a context.
     bool check = context == null;
+    static CadLispValue Num(double number) => CadLispValue.Number(number);
+    static CadLispValue Str(string? text) => CadLispValue.String(text ?? "");
+    CadLispValue Pt(CadPoint point) => check ? CadLispValue.True : PointVariant56(point, context!);
     switch (property)
     {
       case "OBJECTNAME": return Str(ObjectName56(entity));
@@ -314,7 +317,7 @@ public sealed partial class CadLisp
           "INSERTIONPOINT" when entity.Entity.Kind == EntityKind.Text => c => c.Points[0] = PointArg56(value),
           "CLOSED" when entity.Entity.Kind == EntityKind.Polyline => c => c.Closed = VlaTruth56(value),
           "ELEVATION" when entity.Entity.Kind == EntityKind.Polyline => c => { for (int i = 0; i < c.Points.Count; i++) c.Points[i] = new CadPoint(c.Points[i].X, c.Points[i].Y, Number(value)); },
-          "COORDINATES" when entity.Entity.Kind == EntityKind.Polyline => c => { var values = CadLispEvaluator.FromProperty56(value); for (int i = 0; i < c.Points.Count && i * 3 + 2 < values.Count; i++) c.Points[i] = new CadPoint(Number(values[i * 3]), Number(values[i * 3 + 1]), Number(values[i * 3 + 2])); },
+          "COORDINATES" when entity.Entity.Kind == EntityKind.Polyline => c => { var values = ListArg56(value); for (int i = 0; i < c.Points.Count && i * 3 + 2 < values.Count; i++) c.Points[i] = new CadPoint(Number(values[i * 3]), Number(values[i * 3 + 1]), Number(values[i * 3 + 2])); },
           "COORDINATES" when entity.Entity.Kind == EntityKind.Point => c => c.Points[0] = PointArg56(value),
           "PATTERNSCALE" when entity.Entity.Kind == EntityKind.Hatch => c => c.HatchScale = Number(value),
           "PATTERNANGLE" when entity.Entity.Kind == EntityKind.Hatch => c => c.HatchAngle = Number(value),

@@ -372,14 +372,14 @@ public sealed partial class CadLisp
                 {
                     throw new CadLispException("too few arguments: " + name + " needs at least two numbers.");
                 }
-                // Entities, picksets and files compare by ObjectsEqual56. "/=" here is true only
+                // Entities, picksets and files compare by Equal. "/=" here is true only
                 // when no two arguments are equal, not merely neighbours.
                 if ((name is "=" or "/=") &&
-                    arguments.Any(arg => arg.Kind is CadLispKind.Entity or CadLispKind.Pickset or CadLispKind.File))
+                    arguments.Any(arg => arg.Kind is CadLispKind.Ename or CadLispKind.Pickset || arg.Kind == CadLispKind.Object && arg.ObjectValue is LispFile56))
                 {
-                    if (name == "=") return Boolean(arguments.Skip(1).All(arg => ObjectsEqual56(arguments[0], arg)));
+                    if (name == "=") return Boolean(arguments.Skip(1).All(arg => Equal(arguments[0], arg, 0, context, 0)));
                     return Boolean(arguments.Select((a, i) => new { a, i })
-                        .All(x => arguments.Skip(x.i + 1).All(b => !ObjectsEqual56(x.a, b))));
+                        .All(x => arguments.Skip(x.i + 1).All(b => !Equal(x.a, b, 0, context, 0))));
                 }
                 // Strings are ordered only by the four ordering operators and only when every
                 // argument is a string; a mix falls through to numeric conversion.

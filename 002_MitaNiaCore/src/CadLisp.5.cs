@@ -242,7 +242,7 @@ public sealed partial class CadLisp
         {
             // The cached wrapper records model or paper space by comparing the target list with
             // the document's model entities.
-            cacheSlot.Item3[entity.Id] = new VlaEntity56(entity, new VlaBlock56(session, ReferenceEquals(target, session.Document.Entities) ? VlaSpace56.ModelSpace : VlaSpace56.PaperSpace, ReferenceEquals(target, session.Document.Entities) ? null : session.Document.Layouts.First(l => ReferenceEquals(l.Entities, target)), null));
+            cacheSlot.Item3[entity.Id] = new VlaEntity56(entity, new VlaBlock56(session, ReferenceEquals(target, session.Document.Entities) ? VlaSpace56.Model : VlaSpace56.Paper, ReferenceEquals(target, session.Document.Entities) ? null : session.Document.Layouts.First(l => ReferenceEquals(l.Entities, target)), null));
         }
         return definition;
 

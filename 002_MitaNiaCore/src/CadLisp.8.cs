@@ -2,6 +2,10 @@ namespace MitaNia.Core;
 
 public sealed partial class CadLisp
 {
+    /// <summary>Only polylines keep a width per vertex; other entities have one width.</summary>
+    private static bool SupportsPerVertexWidths(CadEntity entity) => entity.Kind == EntityKind.Polyline;
+    private static int vertexCount56(CadEntity entity) => entity.Points.Count;
+
     private CadLispValue VlaBuiltin56(string name, CadLispValue[] args, Scope scope, Context context, int depth)
     {
         if (DictionaryFunctions56.Contains(name)) return DictionaryBuiltin56(name, args, scope, context);
@@ -119,7 +123,7 @@ public sealed partial class CadLisp
                 var wanted = String(key);
                 // The name match is case-insensitive. The first item of any recognised kind wins,
                 // so a collection that mixes kinds resolves to whichever item comes first.
-                var found = items.FirstOrDefault(x => x is CadLayer l ? string.Equals(l.Name, wanted, StringComparison.OrdinalIgnoreCase) : x is VlaLayer56 l56 && l56.Matches(wanted) || x is CadLayout layout && string.Equals(layout.Name, wanted, StringComparison.OrdinalIgnoreCase) || x is CadEntity block && block.BlockName is not null && string.Equals(block.BlockName, wanted, StringComparison.OrdinalIgnoreCase) || x is VlaBlock56 vlaBlock && string.Equals(vlaBlock.Name, wanted, StringComparison.OrdinalIgnoreCase) || x is VlaEntity56 wrapper && string.Equals(wrapper.Entity.BlockName, wanted, StringComparison.OrdinalIgnoreCase) || x is VlaDictionary56 dictionary && string.Equals(dictionary.Document.Name, wanted, StringComparison.OrdinalIgnoreCase));
+                var found = items.FirstOrDefault(x => x is CadLayer l ? string.Equals(l.Name, wanted, StringComparison.OrdinalIgnoreCase) : x is VlaLayer56 l56 && string.Equals(l56.Layer.Name, wanted, StringComparison.OrdinalIgnoreCase) || x is CadLayout layout && string.Equals(layout.Name, wanted, StringComparison.OrdinalIgnoreCase) || x is CadEntity block && CadBlocks.IsReferenceTo(block, wanted) || x is VlaBlock56 vlaBlock && string.Equals(vlaBlock.Name, wanted, StringComparison.OrdinalIgnoreCase) || x is VlaEntity56 wrapper && CadBlocks.IsReferenceTo(wrapper.Entity, wanted) || x is VlaDictionary56 dictionary && string.Equals(dictionary.Dictionary.Name, wanted, StringComparison.OrdinalIgnoreCase));
                 return found is null ? throw new CadLispException("Automation Error. Key not found") : Wrap56(found, context);
             }
             case "VLA-GETBULGE": case "VLA-GETWIDTH":
@@ -152,7 +156,7 @@ public sealed partial class CadLisp
                     var starts = item.StartWidths is null ? Enumerable.Repeat(item.Width, count).ToList() : [.. item.StartWidths]; var ends = item.EndWidths is null ? Enumerable.Repeat(item.Width, count).ToList() : [.. item.EndWidths]; starts[index] = start; ends[index] = end; item.StartWidths = starts; item.EndWidths = ends;
                     // Lines need a strictly positive width, while other kinds allow zero. Lines
                     // and both polyline kinds are capped at 255; all others at 1e30.
-                    double widthMinimum = item.Kind == EntityKind.Line ? 1e-12 : 0; double widthMaximum = item.Kind is EntityKind.Line or EntityKind.Lwpolyline or EntityKind.Polyline ? 255 : 1e30;
+                    double widthMinimum = item.Kind == EntityKind.Line ? 1e-12 : 0; double widthMaximum = item.Kind is EntityKind.Line or EntityKind.Polyline ? 255 : 1e30;
                     // Both lists are checked in full, not just the edited slot, so an older
                     // out-of-range width also makes the edit fail.
                     if (starts.Any(value => value < widthMinimum || value > widthMaximum) || ends.Any(value => value < widthMinimum || value > widthMaximum)) throw new CadLispException("Invalid Object, entmod call failed.");
@@ -211,7 +215,7 @@ public sealed partial class CadLisp
     /// Blocks are snapshotted with ToArray so the items can be wrapped safely even if the block is
     /// edited during the walk.
     /// </summary>
-    private IEnumerable<object> CollectionItems56(object collection) => collection is VlaBlocks56 blocks ? Blocks56(blocks.Editor) : collection is VlaLayers56 layers ? layers.Editor.Document.Layers.Select(l => new VlaLayer56(l)) : collection is VlaLayouts56 layouts ? layouts.Editor.Document.Layouts.Select(layout => new VlaEntity56(layout, new VlaBlock56(layout.Block, layout.Name, VlaSpace56.Block))) : collection is VlaBlock56 block ? ItemsOf56(block).ToArray().Select(entity => (object)WrapEntity56(entity, block)) : collection is VlaSafeArray56 array ? array.Items.Cast<object>() : collection is VlaDictionaries56 or VlaDictionary56 ? DictionaryItems56(collection) : throw new CadLispException("bad argument type: collection");
+    private IEnumerable<object> CollectionItems56(object collection) => collection is VlaBlocks56 blocks ? Blocks56(blocks.Editor) : collection is VlaLayers56 layers ? layers.Editor.Document.Layers.Select(l => new VlaLayer56(l)) : collection is VlaLayouts56 layouts ? layouts.Editor.Document.Layouts : collection is VlaBlock56 block ? ItemsOf56(block).ToArray().Select(entity => (object)WrapEntity56(entity, block)) : collection is VlaSafeArray56 array ? array.Items.Cast<object>() : collection is VlaDictionaries56 or VlaDictionary56 ? DictionaryItems56(collection) : throw new CadLispException("bad argument type: collection");
 
     private VlaEntity56 WrapEntity56(CadEntity entity, VlaBlock56 owner)
     {

@@ -16,11 +16,20 @@ public static partial class CadCommands
     private const double FullTurn = 6.283185307179586;
     private const int MostNestedLevels133 = 64;
     internal const long ExplodeAskAbove133 = 1000000L;
-    private static readonly Dictionary<string, string> ParameterPrefix;
-    private static readonly string[] DrawingProperties;
-    private static readonly string[] GripModes;
-    private static readonly string[] GradientNames;
-    private static readonly string[] HatchRibbonOptions;
+    // Name stems of new dynamic-block parameters by type, the names an imported parameter gets too.
+    private static readonly Dictionary<string, string> ParameterPrefix = new()
+    {
+        ["Linear"] = "Distance", ["Polar"] = "Polar", ["XY"] = "XY", ["Rotation"] = "Angle", ["Flip"] = "Flip state",
+        ["Alignment"] = "Alignment", ["Point"] = "Position", ["Visibility"] = "Visibility", ["Lookup"] = "Lookup",
+    };
+    // The summary properties DWGPROPS edits, stored as DWGPROPS_<name>.
+    private static readonly string[] DrawingProperties = ["TITLE", "SUBJECT", "AUTHOR", "KEYWORDS", "COMMENTS", "HYPERLINKBASE", "REVISIONNUMBER"];
+    // The grip modes in the order Enter cycles through them.
+    private static readonly string[] GripModes = ["STRETCH", "MOVE", "ROTATE", "SCALE", "MIRROR"];
+    // The gradient patterns; GFNAME is the 1-based position in this list.
+    private static readonly string[] GradientNames = ["GR_LINEAR", "GR_CYLIN", "GR_INVCYL", "GR_SPHER", "GR_HEMISP", "GR_CURVED", "GR_INVSPH", "GR_INVHEM", "GR_INVCUR"];
+    // The HATCH options HatchOption serves that the boundary prompts do not show.
+    private static readonly string[] HatchRibbonOptions = ["Remove boundaries", "ORigin", "MAtch properties"];
     public const int HatchDialogCancel = -1;
     public const int HatchDialogOk = 0;
     public const int HatchDialogPick = 1;
@@ -28,16 +37,35 @@ public static partial class CadCommands
     public const int HatchDialogInherit = 3;
     public const int HatchDialogRemove = 4;
     public const int HatchDialogOrigin = 5;
-    private static readonly string[] BuiltInWorkspaces;
-    private static readonly (string, int)[] OsnapModes;
-    private static readonly string[] MatchSettings;
+    private static readonly string[] BuiltInWorkspaces = ["Drafting & Annotation", "3D Basics", "3D Modeling"];
+    // Object snap names with their OSMODE bits.
+    private static readonly (string Name, int Flag)[] OsnapModes =
+    [
+        ("END", 1), ("MID", 2), ("CEN", 4), ("NOD", 8), ("QUA", 16), ("INT", 32), ("INS", 64),
+        ("PER", 128), ("TAN", 256), ("NEA", 512), ("GCE", 1024), ("APP", 2048), ("EXT", 4096), ("PAR", 8192),
+    ];
+    // The MATCHPROP settings, all on unless MATCHPROPSETTINGS holds a choice.
+    private static readonly string[] MatchSettings = ["Color", "Layer", "LType", "LTscale", "Lineweight", "TRansparency", "PSTYle", "Dimspecific", "TExtspecific", "MText", "PLinespecific", "TABLEspecific", "Material", "MLeaderspecific"];
     private const int MostObjectsPreviewed92 = 8192;
     private static (IReadOnlyList<CadEntity>, CadBounds)? _outlined92;
-    private static readonly OverkillOptions56 OverkillDefaults56;
-    public static readonly IReadOnlyList<CadLineType> StandardLineTypes;
+    private static readonly OverkillOptions56 OverkillDefaults56 = new();
+    // The standard linetypes in millimetres: dash > 0, gap < 0, dot = 0.
+    public static readonly IReadOnlyList<CadLineType> StandardLineTypes =
+    [
+        new() { Name = "BORDER", Description = "Border __ __ . __ __ . __ __ . __ __ .", Pattern = [12.7, -6.35, 12.7, -6.35, 0, -6.35] },
+        new() { Name = "CENTER", Description = "Center ____ _ ____ _ ____ _ ____ _", Pattern = [31.75, -6.35, 6.35, -6.35] },
+        new() { Name = "DASHDOT", Description = "Dash dot __ . __ . __ . __ . __ .", Pattern = [12.7, -6.35, 0, -6.35] },
+        new() { Name = "DASHED", Description = "Dashed __ __ __ __ __ __ __ __", Pattern = [12.7, -6.35] },
+        new() { Name = "DIVIDE", Description = "Divide ____ . . ____ . . ____ . .", Pattern = [12.7, -6.35, 0, -6.35, 0, -6.35] },
+        new() { Name = "DOT", Description = "Dot . . . . . . . . . . . . . . .", Pattern = [0, -6.35] },
+        new() { Name = "HIDDEN", Description = "Hidden __ __ __ __ __ __ __ __", Pattern = [6.35, -3.175] },
+        new() { Name = "PHANTOM", Description = "Phantom ______  __  __  ______", Pattern = [31.75, -6.35, 6.35, -6.35, 6.35, -6.35] },
+    ];
     private const int SurfaceDensity = 25;
-    private static readonly string[] JustifyOptions;
-    private static readonly string[] TextJustifications56;
+    // SCALETEXT's base points: each text's own anchor or a justification point.
+    private static readonly string[] JustifyOptions = ["Existing", "Left", "Center", "Middle", "Right", "TL", "TC", "TR", "ML", "MC", "MR", "BL", "BC", "BR"];
+    // TEXT's Justify options; TextAlignment56 maps each to its alignment codes.
+    private static readonly string[] TextJustifications56 = ["Left", "Center", "Right", "Align", "Middle", "Fit", "TL", "TC", "TR", "ML", "MC", "MR", "BL", "BC", "BR"];
     private static readonly ConditionalWeakTable<CadDocument, string> LastTextJustify56 = new();
 
     private static void RegisterAcis(CadCommandRegistry r)

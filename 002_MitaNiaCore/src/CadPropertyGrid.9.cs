@@ -7,6 +7,12 @@ namespace MitaNia.Core;
 
 public static partial class CadPropertyGrid
 {
+    // The setters DefinitionSequence builds once and reuses, declared from that use.
+    private sealed partial class SetterCache
+    {
+        public static Setter? EntityValueSetter49, EntityValueSetter50, EntityValueSetter51, EntityValueSetter52, EntityValueSetter53, EntityValueSetter54, EntityValueSetter55;
+    }
+
     private sealed class DefinitionSequence : IEnumerable<PropertyDefinition>, IEnumerator<PropertyDefinition>
     {
         /// <summary>

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using MitaNia.Core;
+using Rect = System.Windows.Rect;
 
 namespace VectorMEP.Ui;
 

@@ -122,6 +122,9 @@ public static partial class CadFileService
         }
     }
 
+    /// <summary>The point flattened to a 2D library point, as hatch seed points are stored.</summary>
+    private static XY ToXY(this CadPoint point) => new(point.X, point.Y);
+
     /// <summary>The block-occurrence counts shared by the helpers of one pass.</summary>
     private struct BlockOccurrences
     {

@@ -291,7 +291,7 @@ public static partial class CadCommands
                         {
                             case "Check":
                                 {
-                                    c.Message(CadCsg.IsClosed(m) ? "This object is a valid ShapeManager solid." : "The solid is not closed (watertight).");
+                                    c.Message(ConstructiveSolidGeometry.IsClosed(m) ? "This object is a valid ShapeManager solid." : "The solid is not closed (watertight).");
                                     break;
                                 }
 
@@ -393,7 +393,7 @@ public static partial class CadCommands
                             }
                             else
                             {
-                                if (!CadColorText.TryParse((await c.GetString("Enter new color [Truecolor/COlorbook]", "BYLAYER", true)).Text, out CadColor parsed))
+                                if (!CadColorText.TryParse((await c.GetString("Enter new color [Truecolor/COlorbook]", "BYLAYER", true)).Text, out string parsed))
                                     c.Message("Invalid color.");
                                 else
                                 {

@@ -175,10 +175,10 @@ internal static class CadDxfR12Writer
     // kept, a true colour takes the closest entry of the 255-colour palette.
     private static int Aci(string? color)
     {
-        if (color is null || !CadColors.TryParse(color, out CadColor parsed) || parsed.Kind == CadColorKind.Default)
+        if (color is null || !CadColors.TryParse(color, out CadColor parsed) || parsed.Kind == CadColorKind.ByLayer)
             return 256;
         if (parsed.Kind == CadColorKind.ByBlock) return 0;
-        if (parsed.Kind == CadColorKind.Aci) return parsed.Index;
+        if (parsed.Kind == CadColorKind.Index) return parsed.Index;
         // Index 7 is kept only if no palette entry is closer than int.MaxValue. The loop skips 0
         // and 256 because those mean BYBLOCK and BYLAYER.
         int best = 7;

@@ -126,10 +126,10 @@ public static partial class CadFileService
     /// mask has no entry for bit 16, so a value of 16 in a drawing maps to no JSON property and
     /// none is ever written from JSON.
     /// </summary>
-    private static readonly (CadLayerStateProperties Json, int Acad)[] LayerStateMask56 =
+    private static readonly (CadLayerStateProperties56 Json, int Acad)[] LayerStateMask56 =
     [
-        (CadLayerStateProperties.On, 1), (CadLayerStateProperties.Frozen, 2), (CadLayerStateProperties.Locked, 4), (CadLayerStateProperties.Plot, 8),
-        (CadLayerStateProperties.Name, 32), (CadLayerStateProperties.Color, 64), (CadLayerStateProperties.Lineweight, 128),
+        (CadLayerStateProperties56.OnOff, 1), (CadLayerStateProperties56.Frozen, 2), (CadLayerStateProperties56.Locked, 4), (CadLayerStateProperties56.Plot, 8),
+        (CadLayerStateProperties56.Color, 32), (CadLayerStateProperties56.LineType, 64), (CadLayerStateProperties56.LineWeight, 128),
     ];
 
     /// <summary>

@@ -182,7 +182,7 @@ public static partial class CadFileService
         }
         if (CreateAnnotation42(entity, context) is { } annotation)
             return annotation;
-        if (entity.Kind == EntityKind.MultiLine && entity.Points.Count >= 2)
+        if (entity.Kind == EntityKind.MLine && entity.Points.Count >= 2)
             return WriteMLine39(entity, context);
         if (CreateCurve39(entity) is { } curve)
             return curve;
@@ -398,7 +398,7 @@ public static partial class CadFileService
 
                 DimensionAligned aligned = entity.DimensionMode switch
                 {
-                    CadDimensionMode.Linear => new DimensionLinear { Rotation = entity.DimensionAngle },
+                    CadDimensionMode.Rotated => new DimensionLinear { Rotation = entity.DimensionAngle },
                     _ => new DimensionAligned()
                 };
                 aligned.FirstPoint = V(layout.FirstPoint);
@@ -426,14 +426,14 @@ public static partial class CadFileService
                 break;
             }
 
-            case EntityKind.Block when entity.Native is
+            case EntityKind.Native when entity.Native is
                 { Type: "INSERT", Definition: { Name.Length: > 0 } definition } &&
                 context.Native.BlockRecords.TryGetValue(definition.Name, out BlockRecord? blockRecord) &&
                 blockRecord.Layout is null:
                 output = WriteInsert39(entity.Native!, context, blockRecord);
                 break;
 
-            case EntityKind.Block when entity.Native is not null:
+            case EntityKind.Native when entity.Native is not null:
                 output = NativeFallback(entity.Native, context);
                 break;
 

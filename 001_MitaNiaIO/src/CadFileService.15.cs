@@ -44,7 +44,7 @@ public static partial class CadFileService
                 // its native values. With a recorded factor, paper units are forced to inches and
                 // the numerator scale is divided by that factor, except when plotting display
                 // limits.
-                covered.Add(bid); if (LayoutState(target) != source.LayoutStates.GetValueOrDefault(target.Id)) { if (!string.Equals(existing.Name, target.Name, StringComparison.Ordinal)) { existing.Name = target.Name; } existing.TabOrder = target.TabOrder; WritePlotSettings(target.PlotSettings, existing, target.Id, false); if (source.LayoutFactors.TryGetValue(target.Id, out double factor)) { existing.PaperUnits = ACadSharp.Objects.PlotPaperUnits.Inches; if (target.PlotSettings.Area != Core.CadPlotArea.DisplayLimits) { existing.NumeratorScale /= factor; } } }
+                covered.Add(bid); if (LayoutState(target) != source.LayoutStates.GetValueOrDefault(target.Id)) { if (!string.Equals(existing.Name, target.Name, StringComparison.Ordinal)) { existing.Name = target.Name; } existing.TabOrder = target.TabOrder; WritePlotSettings(target.PlotSettings, existing, target.Id, false); if (source.LayoutFactors.TryGetValue(target.Id, out double factor)) { existing.PaperUnits = ACadSharp.Objects.PlotPaperUnits.Inches; if (target.PlotSettings.Area != Core.CadPlotArea.Layout) { existing.NumeratorScale /= factor; } } }
                 ApplyEntities(context, block, target.Entities, source.Imported.GetValueOrDefault(bid) ?? [], report, source.LayoutFactors.GetValueOrDefault(target.Id, 1));
                 // When the viewport state changed, every viewport except the layout's own paper
                 // viewport is removed and then rebuilt from the model. Removal is done on a copied
@@ -72,7 +72,7 @@ public static partial class CadFileService
         // keeps data this model does not represent. The stored matrix is applied only when it is
         // not identity. Inserts are transformed through their own parameters, and modeler, proxy
         // and unknown entities are left untransformed.
-        if (entity.Kind == Core.EntityKind.Block && entity.Native is { SourceHandle: not 0 } native && context.Native.GetCadObject<ACadSharp.Entities.Entity>(native.SourceHandle) is { } source) { ACadSharp.Entities.Entity clone = (ACadSharp.Entities.Entity)source.Clone(); ApplyProperties(context, clone, entity); if (!native.Matrix.IsIdentity) { if (clone is ACadSharp.Entities.Insert insert) { TransformInsert(insert, native.Matrix); } else if (clone is not (ACadSharp.Entities.ModelerGeometry or ACadSharp.Entities.ProxyEntity or ACadSharp.Entities.UnknownEntity)) { clone.ApplyTransform(new CSMath.Transform(ToMatrix4(native.Matrix))); } } return clone; }
+        if (entity.Kind == Core.EntityKind.Native && entity.Native is { SourceHandle: not 0 } native && context.Native.GetCadObject<ACadSharp.Entities.Entity>(native.SourceHandle) is { } source) { ACadSharp.Entities.Entity clone = (ACadSharp.Entities.Entity)source.Clone(); ApplyProperties(context, clone, entity); if (!native.Matrix.IsIdentity) { if (clone is ACadSharp.Entities.Insert insert) { TransformInsert(insert, native.Matrix); } else if (clone is not (ACadSharp.Entities.ModelerGeometry or ACadSharp.Entities.ProxyEntity or ACadSharp.Entities.UnknownEntity)) { clone.ApplyTransform(new CSMath.Transform(ToMatrix4(native.Matrix))); } } return clone; }
         return CreateEntity(entity, context);
     }
 

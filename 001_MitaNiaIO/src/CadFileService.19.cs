@@ -99,7 +99,7 @@ public static partial class CadFileService
         // The per-handle block counts are built once, on first use, and cached in the shared
         // state. Only block entities with a positive source handle are counted, and a handle with
         // no blocks yields 0.
-        r.occurrences ??= r.entities.Where(e => e.Kind == EntityKind.Block && e.Native?.SourceHandle is > 0)
+        r.occurrences ??= r.entities.Where(e => e.Kind == EntityKind.Native && e.Native?.SourceHandle is > 0)
                 .GroupBy(e => e.Native!.SourceHandle)
                 .ToDictionary(g => g.Key, g => g.Count());
         return r.occurrences.GetValueOrDefault(source);

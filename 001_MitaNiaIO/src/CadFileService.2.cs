@@ -188,7 +188,7 @@ public static partial class CadFileService
         var points = entity.Points;
         Dimension dimension = entity.DimensionMode switch
         {
-            CadDimensionMode.Radius or CadDimensionMode.RadiusJogged => new DimensionRadius
+            CadDimensionMode.Radial or CadDimensionMode.Jogged => new DimensionRadius
             {
                 DefinitionPoint = V42(points[0]),
                 AngleVertex = V42(points[1]),
@@ -207,7 +207,7 @@ public static partial class CadFileService
                 SecondPoint = V42(points[2]),
                 DefinitionPoint = V42(points[3])
             },
-            CadDimensionMode.Arc => new DimensionArc
+            CadDimensionMode.ArcLength => new DimensionArc
             {
                 Center = V42(points[0]),
                 FirstPoint = V42(points[1]),
@@ -252,7 +252,7 @@ public static partial class CadFileService
 
         // after UpdateBlock, whose placement is its own: OVERRIDE the measurement point to the
         // edited position the entity recorded, so a moved dimension keeps it.
-        bool hasNumeric = entity.DimensionMode is CadDimensionMode.Radius or CadDimensionMode.RadiusJogged or CadDimensionMode.Diameter;
+        bool hasNumeric = entity.DimensionMode is CadDimensionMode.Radial or CadDimensionMode.Jogged or CadDimensionMode.Diameter;
         // Radius and diameter dimensions keep their text at the third point when one exists. The
         // other kinds use the centre of the measurement text, or the last point when there is no
         // text.

@@ -74,7 +74,7 @@ public static partial class CadFileService
                     switch (dmn)
                     {
                         case DimensionRadius radius:
-                            entityResult.DimensionMode = CadDimensionMode.Radius;
+                            entityResult.DimensionMode = CadDimensionMode.Radial;
                             entityResult.Points =
                             [
                                 point(radius.DefinitionPoint),
@@ -92,7 +92,7 @@ public static partial class CadFileService
                             ];
                             break;
                         case DimensionAngular3Pt angular:
-                            entityResult.DimensionMode = CadDimensionMode.Angle;
+                            entityResult.DimensionMode = CadDimensionMode.Angular;
                             // vertex, leg end, leg end, arc placement
                             entityResult.Points =
                             [
@@ -128,14 +128,14 @@ public static partial class CadFileService
                                     }
                                 }
                             }
-                            entityResult.DimensionMode = CadDimensionMode.Angle;
+                            entityResult.DimensionMode = CadDimensionMode.Angular;
                             // vertex, leg end, leg end, arc placement: the same ordering the 3-point mode reads
                             entityResult.Points = [crossing, p, q, arc];
                             break;
                         }
                         case DimensionArc arc:
                         {
-                            entityResult.DimensionMode = CadDimensionMode.Arc;
+                            entityResult.DimensionMode = CadDimensionMode.ArcLength;
                             CadPoint centre = point(arc.Center), first = point(arc.FirstPoint);
                             CadPoint second = point(arc.SecondPoint), placement = point(arc.DefinitionPoint);
                             entityResult.Points = [centre, first, second, placement];
@@ -333,7 +333,7 @@ public static partial class CadFileService
                     {
                         return null;
                     }
-                    CadEntity entityResult = baseOf(EntityKind.FilledPolyline);   // a mask is an un-boundaried fill
+                    CadEntity entityResult = baseOf(EntityKind.Hatch);   // a mask is an un-boundaried fill
                     entityResult.TextMask = true;
                     entityResult.HatchPattern = "SOLID";
                     entityResult.HatchLoops = [ring];

@@ -80,7 +80,7 @@ public static partial class CadFileService
                     // change which areas the fill covers.
                     if (contours.Count == hatch.Paths.Count && rejected.Count == 0)
                     {
-                        var block = aqr.Entity(EntityKind.HatchBlock);
+                        var block = aqr.Entity(EntityKind.Hatch);
                         block.HatchLoops = contours.Select(contour => contour.Points).ToList();
                         // Style codes: Outer is 1, Ignore is 2, and Normal is 0.
                         block.HatchStyle = hatch.Style switch { HatchStyleType.Outer => 1, HatchStyleType.Ignore => 2, _ => 0 };

@@ -62,7 +62,7 @@ public static partial class CadFileService
         // distance zero. An MInsert uses its native base point instead of sampled vertices.
         CadPoint? Far(CadEntity party, CadPoint from)
         {
-            if (party.Kind == EntityKind.MInsert) return party.Native?.BasePoint;
+            if (party.Kind == EntityKind.Native) return party.Native?.BasePoint;
             CadPoint? point = null;
             double distance = 0;
             foreach (CadPoint vertex in Geometry.Vertices(party, 72))

@@ -286,9 +286,9 @@ public static partial class CadFileService
         switch (entity.Kind)
         {
             case MitaNia.Core.EntityKind.Dimension:
-                if (entity.DimensionMode is MitaNia.Core.CadDimensionMode.OrdinateX or MitaNia.Core.CadDimensionMode.OrdinateY)   // centermark
+                if (entity.DimensionMode is MitaNia.Core.CadDimensionMode.CenterMark or MitaNia.Core.CadDimensionMode.CenterLine)   // centermark
                     return GraphicsInsert(entity, context, "CENTER");
-                if (entity.DimensionMode is not MitaNia.Core.CadDimensionMode.CenterMark and not MitaNia.Core.CadDimensionMode.None)
+                if (entity.DimensionMode is not MitaNia.Core.CadDimensionMode.CenterMark and not MitaNia.Core.CadDimensionMode.Aligned and not MitaNia.Core.CadDimensionMode.Rotated)
                     return WriteDimension42(entity, context);
                 break;
             case MitaNia.Core.EntityKind.Leader:

@@ -60,6 +60,7 @@ public static partial class CadCommands
 
     private sealed partial class HatchSession(CadCommandContext c)
     {
+        private readonly CadCommandContext eru = c;
         public readonly List<CadPoint> Seeds = [];
         public readonly List<CadEntity> Selected = [];
         public readonly List<(List<CadPoint>, CadEntity)> Drawn = [];

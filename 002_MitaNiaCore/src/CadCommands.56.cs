@@ -100,8 +100,8 @@ public static partial class CadCommands
         // viewports 4, everything else 2. OrderBy is stable, so objects with equal keys keep their
         // selection order.
         List<CadEntity> ordered = selected.OrderBy(e =>
-        e.Kind == EntityKind.Hatch ? 0 : e.Kind is EntityKind.Text or EntityKind.AttributeDefinition or EntityKind.Attribute or EntityKind.MText ? 1 :
- e.Kind is EntityKind.Image or EntityKind.Ole_Frame or EntityKind.WipeOut or EntityKind.Viewport ? 4 : 2).ToList();
+        e.Kind == EntityKind.Hatch ? 0 : e.Kind is EntityKind.Text ? 1 :
+ e.Kind is EntityKind.Image ? 4 : 2).ToList();
         // For Front the ranking is flipped, so hatches end up last in the drawing order and draw
         // over the other selected objects.
         if (o.IsKeyword("Front"))

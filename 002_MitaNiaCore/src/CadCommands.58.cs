@@ -57,8 +57,8 @@ public static partial class CadCommands
     {
         var option = await c.GetKeyword("Bring to front", "Text Dimensions Leaders All", "All");
         var selection = c.Space.Where(e => option.Text == "All" || option.IsKeyword(e.Kind == EntityKind.Text ? "Text" :
-            e.Kind is EntityKind.Linear or EntityKind.Aligned or EntityKind.Angular or EntityKind.ArcLength or EntityKind.Radial or EntityKind.Diametric or EntityKind.Leader or EntityKind.MultiLeader ? "Dimensions" :
-            e.Kind is EntityKind.Leader or EntityKind.MultiLeader ? "Leaders" : "")).ToList();
+            e.Kind is EntityKind.Dimension or EntityKind.Leader ? "Dimensions" :
+            e.Kind is EntityKind.Leader ? "Leaders" : "")).ToList();
         Reorder(c, selection, Order.Front);
         c.Message($"{selection.Count} object(s) brought to front.");
     }
@@ -92,7 +92,7 @@ public static partial class CadCommands
     public static async Task JoinObjects(CadCommandContext c)
     {
         var source = await c.SelectRequired("Select source object or multiple objects to join at once",
-            entity => entity.Kind is EntityKind.Line or EntityKind.Arc or EntityKind.EllipticalArc or EntityKind.Polyline or EntityKind.Spline);
+            entity => entity.Kind is EntityKind.Line or EntityKind.Arc or EntityKind.Ellipse or EntityKind.Polyline or EntityKind.Spline);
         double tolerance = Tolerance(c);
         List<CadEntity> entities;
         if (source.Count == 1)
@@ -103,7 +103,7 @@ public static partial class CadCommands
                 while (true)
                 {
                     var addition = await c.GetEntity(more.Count == 0 ? "Select arcs to join to source or" : "Select arcs to join to source",
-                        item => item.Kind is EntityKind.Arc or EntityKind.Circle or EntityKind.Ellipse or EntityKind.EllipticalArc or EntityKind.Spline, more.Count == 0 ? "cLose" : "", true);
+                        item => item.Kind is EntityKind.Arc or EntityKind.Circle or EntityKind.Ellipse or EntityKind.Ellipse or EntityKind.Spline, more.Count == 0 ? "cLose" : "", true);
                     // The cLose keyword is offered only before the first extra arc is picked. It
                     // turns the source arc into a full circle and ends the command without any
                     // join.
@@ -127,7 +127,7 @@ public static partial class CadCommands
             else
             {
                 var selection = await c.GetSelection("Select objects to join",
-                    item => item.Kind is EntityKind.Line or EntityKind.Arc or EntityKind.EllipticalArc or EntityKind.Polyline or EntityKind.Spline, false, false);
+                    item => item.Kind is EntityKind.Line or EntityKind.Arc or EntityKind.Ellipse or EntityKind.Polyline or EntityKind.Spline, false, false);
                 // The source is dropped here if it was picked again, so it cannot be joined to
                 // itself.
                 more.AddRange(selection.Objects.Where(item => item != single));

@@ -335,7 +335,7 @@ public static partial class CadCommands
             {
                 break;
             }
-            List<CadMLineStyleElement> styleDefinition = CadMLines.Style(c.Document, style);
+            CadMLineStyle styleDefinition = CadMLines.Style(c.Document, style);
             List<CadPoint> points = new List<CadPoint> { input.Point };
             while (true)
             {

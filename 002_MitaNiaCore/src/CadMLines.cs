@@ -7,11 +7,26 @@ namespace MitaNia.Core;
 public static class CadMLines
 {
     /// <summary>The stock STANDARD style, used whenever the named style is absent.</summary>
-    public static readonly CadMLineStyle Standard = new();
+    public static readonly CadMLineStyle Standard = new() { Name = "STANDARD", Description = "", Offsets = [0.5, -0.5], Colors = [null!, null!], LineTypes = [null!, null!], StartAngle = 90, EndAngle = 90 };
 
     public static CadMLineStyle Style(CadDocument document, string? name)
         => document.MLineStyles.FirstOrDefault(s => s.Name.Equals(name ?? "STANDARD", StringComparison.OrdinalIgnoreCase))
            ?? Standard;
+
+    /// <summary>A new MLINE through the points, with the style's name and element offsets, the scale and
+    /// the justification (0 top, 1 zero, 2 bottom).</summary>
+    public static CadEntity MLine(CadCommandContext c, IReadOnlyList<CadPoint> points, bool closed, string style, double scale,
+        int justification, CadMLineStyle definition)
+    {
+        var mline = new CadEntity
+        {
+            Kind = EntityKind.MLine, Points = [.. points], Closed = closed, MLineStyle = style,
+            MLineOffsets = [.. definition.Offsets], MLineScale = scale, MLineJustification = justification
+        };
+        // The preview carries the current layer, color and linetype, as the added line will.
+        c.Editor.ApplyCurrentProperties(mline);
+        return mline;
+    }
 
     /// <summary>The element offsets, scaled (the retained scale) and the whole set shifted
     /// so the justification offset sits on the vertices.</summary>

@@ -1,0 +1,65 @@
+namespace MitaNia.Core;
+
+/// <summary>Helpers that the MOCORO, TEXTFIT, DATALINKUPDATE, SHAPE and HATCH bodies call.</summary>
+public static partial class CadCommands
+{
+    private static CadEntity Clone(CadEntity entity) => Geometry.Clone(entity);
+
+    private static CadEntity Translate(CadEntity entity, CadPoint delta) => Geometry.Translate(entity, delta);
+
+    /// <summary>Stretches or shrinks a text so that it runs from its start to the end point: the width
+    /// factor follows the ratio of the new length, measured along the text, to its present width.</summary>
+    private static bool FitTextBetween(CadEntity text, CadPoint start, CadPoint end)
+    {
+        var corners = Geometry.TextCorners(text);
+        double width = Geometry.Distance(corners[0], corners[1]);
+        var along = end - start;
+        double length = along.X * Math.Cos(text.Rotation) + along.Y * Math.Sin(text.Rotation);
+        // An end behind the start, or a text without width, cannot be fitted.
+        if (width <= 1e-12 || length <= 1e-12) return false;
+        text.TextWidthFactor = (text.TextWidthFactor > 0 ? text.TextWidthFactor : 1) * length / width;
+        return true;
+    }
+
+    private static IEnumerable<CadEntity> FittedTextPreview(CadEntity text, CadPoint start, CadPoint end)
+    {
+        var copy = Geometry.Clone(text);
+        return FitTextBetween(copy, start, end) ? [copy] : [];
+    }
+
+    /// <summary>Refreshes a linked table's cells from the link's CSV text, cell by cell over the rows and
+    /// columns the table and the data share; false when no cell changed.</summary>
+    private static bool LoadCsv(CadTable table, string text)
+    {
+        var rows = ParseCsv(text);
+        bool changed = false;
+        for (int r = 0; r < Math.Min(rows.Count, table.Rows.Count); r++)
+            for (int column = 0; column < Math.Min(rows[r].Count, table.Columns.Count); column++)
+            {
+                string value = CadTextCodes.EncodeMText(rows[r][column]);
+                if (table.Cell(r, column).Text == value) continue;
+                table.Cell(r, column).Text = value;
+                changed = true;
+            }
+        return changed;
+    }
+
+    /// <summary>The shape font a shape-file style names, looked up beside the drawing too; null when it
+    /// cannot be found.</summary>
+    private static CadShxFont? ShapeFont(CadCommandContext c, CadTextStyle style) => CadShx.Find(style.Font, c.Editor.DrawingFolder);
+
+    /// <summary>True when the inner loop lies wholly within the outer one and is smaller: the loop is an
+    /// island of the outer boundary. A loop never contains itself.</summary>
+    private static bool Cwp(List<CadPoint> outer, List<CadPoint> inner)
+        => !ReferenceEquals(outer, inner)
+           && Math.Abs(CadRegions.SignedArea(inner)) < Math.Abs(CadRegions.SignedArea(outer))
+           && inner.All(point => CadRegions.Inside(point, outer));
+}
+
+/// <summary>The rubber band of a boundary being drawn for -HATCH.</summary>
+internal static class jik
+{
+    /// <summary>The drawn points and the cursor as one closed polyline; null before the first point.</summary>
+    public static CadEntity? kl(List<CadPoint> ring, CadPoint cursor)
+        => ring.Count == 0 ? null : new CadEntity { Kind = EntityKind.Polyline, Closed = ring.Count >= 2, Points = [.. ring, cursor] };
+}

@@ -447,7 +447,7 @@ public static partial class CadCommands
             Order.Front => c.Space.Count,
             Order.Back => 0,
             Order.Above => reference is { Count: > 0 } ? reference.Max(c.Space.IndexOf) + 1 : c.Space.Count,
-            _ => reference is { Count: > 0 } ? Math.Max(0, reference.Where(c.Space.Contains).Select(c.Space.IndexOf).DefaultIfEmpty(0).Min()) : 0
+            _ => reference is { Count: > 0 } ? Math.Max(0, reference.Where(c.Space.Contains).Select(e => c.Space.IndexOf(e)).DefaultIfEmpty(0).Min()) : 0
         };
         // The moved objects keep their relative order as one block. The clamp keeps the index
         // inside the list.

@@ -89,4 +89,7 @@ public static partial class CadCommands
     private static Task ShapeText(CadCommandContext c) => Shape(c);
     private static Task PurgeShapes(CadCommandContext c) => Mkshape(c);
     private static Task MakeLineType(CadCommandContext c) => Mkltype(c);
+    private static Task BuildAction(CadCommandContext c, CadBlockParameter? given, string? preset, string? end) => BAUTHOR(c, given, preset, end);
+    private static Task EditControlVertices(CadCommandContext c, CadEntity target) => VertexEdit(c, target);
+    private static Task ToggleVisibilitySelection(CadCommandContext c, bool hide) => c.ShowVisibilityObjectsAsync(hide);
 }

@@ -145,7 +145,7 @@ public static partial class CadFileService
             // Index maps a source handle to a part position: visible parts take 0..Parts.Count-1
             // and hidden parts continue from Parts.Count, so with 5 parts the third hidden handle
             // maps to 7.
-            var importer = new Importer { dynamic = new() { HiddenParts = hiddenParts } };
+            var importer = new fp { dynamic = new() { HiddenParts = hiddenParts } };
             importer.index = [];
             for (int i = 0; i < definition.Parts.Count; i++)
             {
@@ -189,7 +189,7 @@ public static partial class CadFileService
                                 Hidden = members.Where(id => !shown.Contains(id)).ToList()
                             };
                             importer.dynamic.States.Add(state);
-                            states.Add((state, source.Expressions.Where(e => e is not null).ToHashSet(ReferenceEqualityComparer.Instance)));
+                            states.Add((state, source.Expressions.Where(e => e is not null).ToHashSet<ACadSharp.Objects.Evaluations.EvaluationExpression>(ReferenceEqualityComparer.Instance)));
                             // Seed the current state from whichever hide-set matches the parts
                             // that are invisible in the definition.
                             if (importer.dynamic.CurrentState.Length == 0 &&
@@ -287,7 +287,8 @@ public static partial class CadFileService
                     next.FrameMax = new(stretch.Boundary.Max(b => b.X), stretch.Boundary.Max(b => b.Y), 0);
                     // When the frame encloses the parameter's base point but not its end, the
                     // stretch is marked as acting on the base point.
-                    if (importer.Contains(parameter.Base) && !importer.Contains(parameter.End)) next.Point = "Base";
+                    var frame = new fs { action = next };
+                    if (frame.ata(parameter.Base) && !frame.ata(parameter.End)) next.Point = "Base";
                 }
                 if (action is ACadSharp.Objects.Evaluations.BlockArrayAction array)
                 {
@@ -299,7 +300,7 @@ public static partial class CadFileService
             }
             // Only parameters and actions named by at least one state's expression set are
             // governed by visibility; elements no state lists are never hidden.
-            HashSet<ACadSharp.Objects.Evaluations.EvaluationExpression> listed = states.SelectMany(s => s.Expressions).ToHashSet(ReferenceEqualityComparer.Instance);
+            HashSet<ACadSharp.Objects.Evaluations.EvaluationExpression> listed = states.SelectMany(s => s.Expressions).ToHashSet<ACadSharp.Objects.Evaluations.EvaluationExpression>(ReferenceEqualityComparer.Instance);
             foreach (var (state, shown) in states)
             {
                 state.HiddenElements = value.Where(e => listed.Contains(e.Key) && !shown.Contains(e.Key)).Select(e => e.Value).ToList();

@@ -100,7 +100,7 @@ public static partial class CadCommands
             }
             c.Message($"{refined} mesh(es) refined.");
         });
-        r.Add("MESHCREASE", MeshCrease);
+        r.Add("MESHCREASE", CreaseMesh);
         r.Add("MESHUNCREASE", async c =>
         {
             var picked = await PickMeshEdges(c, "Select crease to remove");
@@ -116,8 +116,8 @@ public static partial class CadCommands
         r.Add("MESHCOLLAPSE", MeshCollapse);
         r.Add("MESHMERGE", MeshMerge);
         r.Add("MESHCAP", MeshCap);
-        r.Add("MESHOPTIONS", MeshOptions);
-        r.Add("MESHPRIMITIVEOPTIONS", MeshPrimitiveOptions);
+        r.Add("MESHOPTIONS", ConvertMeshes);
+        r.Add("MESHPRIMITIVEOPTIONS", SurfaceFindPrimitives);
     }
 
     /// <summary>
@@ -460,7 +460,7 @@ public static partial class CadCommands
     /// tolerance of the point wins, otherwise the highest face containing the point
     /// in plan.
     /// </summary>
-    static (CadEntity Entity, CadMeshData Data, int Face)? PickMeshFace(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
+    static (CadEntity Entity, CadMeshData Mesh, int Face)? PickMeshFace(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
     {
         (CadEntity, CadMeshData, int)? topmost = null;
         (CadEntity, CadMeshData, int)? onPlane = null;
@@ -517,7 +517,7 @@ public static partial class CadCommands
     /// The mesh edge nearest the point in plan, within twice the pick tolerance; ties
     /// go to the higher edge.
     /// </summary>
-    static (CadEntity Entity, CadMeshData Data, int Face, int Edge)? NearestMeshEdge(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
+    static (CadEntity Entity, CadMeshData Mesh, int Face, int Edge)? NearestMeshEdge(CadCommandContext c, CadPoint point, Func<CadEntity, bool>? filter = null)
     {
         (CadEntity, CadMeshData, int, int)? nearest = null;
         // The search radius starts at twice the pick tolerance and shrinks to each closer hit; the

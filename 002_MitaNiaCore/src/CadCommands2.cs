@@ -36,8 +36,6 @@ public static partial class CadCommands
     private static readonly OverkillOptions56 OverkillDefaults56;
     public static readonly IReadOnlyList<CadLineType> StandardLineTypes;
     private const int SurfaceDensity = 25;
-    private const double DefaultColumnWidth = 63.5;
-    private static readonly string[] Attachments;
     private static readonly string[] JustifyOptions;
     private static readonly string[] TextJustifications56;
     private static readonly ConditionalWeakTable<CadDocument, string> LastTextJustify56 = new();
@@ -64,7 +62,7 @@ public static partial class CadCommands
             {
                 // Closed meshes become solids and open ones polyface meshes, so an open shell is
                 // never presented as a solid.
-                shape.Kind = CadCsg.IsClosed(shape) ? "SOLID" : "POLYFACE";
+                shape.Kind = ConstructiveSolidGeometry.IsClosed(shape) ? "SOLID" : "POLYFACE";
                 if (c.Add(CadMeshes.ToEntity(shape)))
                     n++;
             }

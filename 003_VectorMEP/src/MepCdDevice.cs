@@ -46,15 +46,15 @@ public sealed record MepCdDevice(MepCdKind Kind, string Tag, string Pins, CadPoi
     public bool IsCoil => Kind is MepCdKind.Coil or MepCdKind.TimerCoil;
 
     public bool IsContact =>
-        Kind is MepCdKind.NormallyOpen or MepCdKind.NormallyClosed
-            or MepCdKind.ButtonOpen or MepCdKind.ButtonClosed
+        Kind is MepCdKind.ContactNO or MepCdKind.ContactNC
+            or MepCdKind.Button or MepCdKind.ButtonNC
             or MepCdKind.MainContact
-            or MepCdKind.TimerOpen or MepCdKind.TimerClosed;
+            or MepCdKind.TimedNO or MepCdKind.TimedNC;
 
     public bool IsCoilContact =>
-        Kind is MepCdKind.NormallyOpen or MepCdKind.NormallyClosed
+        Kind is MepCdKind.ContactNO or MepCdKind.ContactNC
             or MepCdKind.MainContact
-            or MepCdKind.TimerOpen or MepCdKind.TimerClosed;
+            or MepCdKind.TimedNO or MepCdKind.TimedNC;
 
     public CadPoint Local(double x, double y)
     {
@@ -96,7 +96,7 @@ public sealed record MepCdDevice(MepCdKind Kind, string Tag, string Pins, CadPoi
     /// Yields point, pin name, whether it is the top pin, and pole index, skipping ends the kind
     /// does not have.
     /// </summary>
-    public IEnumerable<(CadPoint, string, bool, int)> PinPoints
+    public IEnumerable<(CadPoint Point, string, bool, int)> PinPoints
     {
         get
         {

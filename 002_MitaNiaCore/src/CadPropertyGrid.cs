@@ -60,52 +60,54 @@ public static partial class CadPropertyGrid
         return null;
     }
 
+    private static string C(double value) => FormatRoundTrip(value);
+    private static double Axis98(CadPoint p, int axis) => axis switch { 0 => p.X, 1 => p.Y, _ => p.Z };
+    private static CadPoint WithAxis98(CadPoint p, int axis, double n) => axis switch { 0 => p with { X = n }, 1 => p with { Y = n }, _ => p with { Z = n } };
+    private static double Degrees98(double radians) => radians * 180 / Math.PI;
+
     private static IEnumerable<PropertyDefinition> ArrayDefinitions98()
     {
-        // Base is copied before the write, so the array it currently holds is not changed in place
-        // and the new value goes through the Base setter.
+        // The base point is a value, so the write builds a new point and goes through the
+        // BasePoint setter.
         foreach (var (axis, label) in new[] { (0, "Base X"), (1, "Base Y"), (2, "Base Z") })
-            yield return new PropertyDefinition("Geometry", label, CadArrays.IsArray, (_, e) => C(e.Native!.Array!.Base[axis]),
-                (Ctx _, ref CadEntity e, string v) => { var a = e.Native!.Array!; return Number98(v, n => { double[] b = (double[])a.Base.Clone(); b[axis] = n; a.Base = b; }); },
+            yield return new PropertyDefinition("Geometry", label, CadArrays.IsArray, (_, e) => C(Axis98(e.Native!.Array!.BasePoint, axis)),
+                (Ctx _, ref CadEntity e, string v) => { var a = e.Native!.Array!; return Number98(v, n => a.BasePoint = WithAxis98(a.BasePoint, axis, n)); },
                 CadPropertyEditor.Number);
 
         foreach (var (axis, label) in new[] { (0, "Center X"), (1, "Center Y"), (2, "Center Z") })
-            yield return ArrayRow98("Geometry", label, IsPolarArray, (_, e, _, _) => C(e.Native!.Array!.Anchor[axis]),
-                (a, v, u) => ScaledGrip(a, v, u, axis, (_, n) => n, anchor: true));
-        yield return ReadOnly("Geometry", "Radius", IsPolarArray, (_, e) => C(e.Native!.Array!.Offset));
+            yield return ArrayRow98("Geometry", label, IsPolarArray, (_, _, a, u) => C(Axis98(a.Center, axis) * u),
+                (a, v, u) => Number98(v, n => a.Center = WithAxis98(a.Center, axis, n / u)));
+        yield return ReadOnly("Geometry", "Radius", IsPolarArray, (_, e) => C((e.Native!.Array!.BasePoint - e.Native!.Array!.Center).Length));
 
-        yield return ReadOnly("Geometry", "Path length", IsPathArray, (_, e) => C(e.Native!.Array!.Extent));
+        yield return ReadOnly("Geometry", "Path length", IsPathArray, (_, e) => C(CadArrays.PathLength(e.Native!.Array!)));
 
         yield return ArrayRow98("Misc", "Columns", IsRectangularArray, (_, e, _, _) => Count98(e.Native!.Array!.Columns), (a, v, u) => Whole98(v, n => a.Columns = n));
-        yield return ArrayRow98("Misc", "Column spacing", IsRectangularArray, (_, e, _, _) => C(e.Native!.Array!.Spacing), (a, v, u) => Number98(v, n => a.Spacing = n));
-        // Only a stored 0 reads as counter-clockwise. Any input other than "Clockwise" (in any
-        // case) stores 0, and choice rows never report an error.
-        yield return ArrayRow98("Misc", "Direction", IsPolarArray, (_, e, _, _) => e.Native!.Array!.Direction == 0 ? "Counter-clockwise" : "Clockwise", (a, v, u) => { a.Direction = v.Equals("Clockwise", StringComparison.OrdinalIgnoreCase) ? 1 : 0; return null; }, CadPropertyEditor.Choice, ["Counter-clockwise", "Clockwise"]);
+        yield return ArrayRow98("Misc", "Column spacing", IsRectangularArray, (_, e, _, _) => C(e.Native!.Array!.ColumnSpacing), (a, v, u) => Number98(v, n => a.ColumnSpacing = n));
+        // A negative fill angle runs clockwise. Any input other than "Clockwise" (in any case)
+        // makes it counter-clockwise, and choice rows never report an error.
+        yield return ArrayRow98("Misc", "Direction", IsPolarArray, (_, e, _, _) => e.Native!.Array!.FillAngle >= 0 ? "Counter-clockwise" : "Clockwise", (a, v, u) => { a.FillAngle = (v.Equals("Clockwise", StringComparison.OrdinalIgnoreCase) ? -1 : 1) * Math.Abs(a.FillAngle); return null; }, CadPropertyEditor.Choice, ["Counter-clockwise", "Clockwise"]);
 
-        // Polar arrays reuse Columns for the item count and Spacing for the angle. The applies
-        // filters keep these rows apart from the rectangular rows that edit the same fields.
-        yield return ArrayRow98("Misc", "Items", IsPolarArray, (_, e, _, _) => Count98(e.Native!.Array!.Columns), (a, v, u) => Whole98(v, n => a.Columns = n));
-        yield return ArrayRow98("Misc", "Angle between items", IsPolarArray, (_, e, _, _) => C(e.Native!.Array!.Spacing), (a, v, u) => Number98(v, n => a.Spacing = n));
-        yield return ArrayRow98("Misc", "Fill angle", IsPolarArray, (_, e, _, _) => C(e.Native!.Array!.Extent), (a, v, u) => Number98(v, n => a.Extent = n));
-        yield return ArrayRow98("Misc", "Method", IsPathArray, (_, e, _, _) => e.Native!.Array!.Method == 0 ? "Measure" : "Divide", (a, v, u) => { a.Method = v.Equals("Divide", StringComparison.OrdinalIgnoreCase) ? 1 : 0; return null; }, CadPropertyEditor.Choice, ["Measure", "Divide"]);
-        // Extent also backs Path length on path arrays, so any nonzero length reads as Yes.
-        yield return ReadOnly("Misc", "Fill entire path", IsPathArray, (_, e) => e.Native!.Array!.Extent == 0 ? "No" : "Yes");
+        // Angles show in degrees; the array keeps its fill angle in radians.
+        yield return ArrayRow98("Misc", "Items", IsPolarArray, (_, e, _, _) => Count98(e.Native!.Array!.Items), (a, v, u) => Whole98(v, n => a.Items = n));
+        yield return ArrayRow98("Misc", "Angle between items", IsPolarArray, (_, _, a, _) => C(Degrees98(a.FillAngle) / Math.Max(1, a.Items)), (a, v, u) => Number98(v, n => a.FillAngle = n * Math.Max(1, a.Items) * Math.PI / 180));
+        yield return ArrayRow98("Misc", "Fill angle", IsPolarArray, (_, _, a, _) => C(Degrees98(a.FillAngle)), (a, v, u) => Number98(v, n => a.FillAngle = n * Math.PI / 180));
+        yield return ArrayRow98("Misc", "Method", IsPathArray, (_, e, _, _) => e.Native!.Array!.Measure ? "Measure" : "Divide", (a, v, u) => { a.Measure = !v.Equals("Divide", StringComparison.OrdinalIgnoreCase); return null; }, CadPropertyEditor.Choice, ["Measure", "Divide"]);
+        // Divide spreads the items over the whole path.
+        yield return ReadOnly("Misc", "Fill entire path", IsPathArray, (_, e) => e.Native!.Array!.Measure ? "No" : "Yes");
 
-        // Path arrays keep their item count in Rows, so the generic Rows row below shows the same
-        // number for them.
-        yield return ArrayRow98("Misc", "Items", IsPathArray, (_, e, _, _) => Count98(e.Native!.Array!.Rows), (a, v, u) => Whole98(v, n => a.Rows = n));
-        yield return ArrayRow98("Misc", "Item spacing", IsPathArray, (_, e, _, _) => C(e.Native!.Array!.RowSpacing), (a, v, u) => ScaledGrip(a, v, u, 211, (arr, n) => n, value: true));
+        yield return ArrayRow98("Misc", "Items", IsPathArray, (_, e, _, _) => Count98(e.Native!.Array!.Items), (a, v, u) => Whole98(v, n => a.Items = n));
+        yield return ArrayRow98("Misc", "Item spacing", IsPathArray, (_, _, a, u) => C(a.ItemSpacing * u), (a, v, u) => Number98(v, n => a.ItemSpacing = n / u));
         yield return ReadOnly("Misc", "Start offset", IsPathArray, (_, _) => C(0));
 
         yield return ArrayRow98("Misc", "Rows", CadArrays.IsArray, (_, e, _, _) => Count98(e.Native!.Array!.Rows), (a, v, u) => Whole98(v, n => a.Rows = n));
         yield return ArrayRow98("Misc", "Row spacing", CadArrays.IsArray, (_, e, _, _) => C(e.Native!.Array!.RowSpacing), (a, v, u) => Number98(v, n => a.RowSpacing = n));
-        yield return ArrayRow98("Misc", "Row elevation increment", CadArrays.IsArray, (_, e, _, _) => C(e.Native!.Array!.Elevation), (a, v, u) => Number98(v, n => a.Elevation = n));
+        yield return ArrayRow98("Misc", "Row elevation increment", CadArrays.IsArray, (_, e, _, _) => C(e.Native!.Array!.RowElevation), (a, v, u) => Number98(v, n => a.RowElevation = n));
         yield return ArrayRow98("Misc", "Levels", CadArrays.IsArray, (_, e, _, _) => Count98(e.Native!.Array!.Levels), (a, v, u) => Whole98(v, n => a.Levels = n));
         yield return ArrayRow98("Misc", "Level spacing", CadArrays.IsArray, (_, e, _, _) => C(e.Native!.Array!.LevelSpacing), (a, v, u) => Number98(v, n => a.LevelSpacing = n));
         yield return ReadOnly("Misc", "Included axis angle", IsRectangularArray, (_, _) => C(90));
-        // Orientation 0 means Yes here. Only "No" stores 1, and any other input stores 0.
-        yield return ArrayRow98("Misc", "Rotate items", IsPolarArray, (_, e, _, _) => e.Native!.Array!.Orientation == 0 ? "Yes" : "No", (a, v, u) => { a.Orientation = v.Equals("No", StringComparison.OrdinalIgnoreCase) ? 1 : 0; return null; }, CadPropertyEditor.Choice, ["Yes", "No"]);
-        yield return ArrayRow98("Misc", "Align items", IsPathArray, (_, e, _, _) => e.Native!.Array!.Orientation == 0 ? "Yes" : "No", (a, v, u) => { a.Orientation = v.Equals("No", StringComparison.OrdinalIgnoreCase) ? 1 : 0; return null; }, CadPropertyEditor.Choice, ["Yes", "No"]);
+        // Any input other than "No" stores Yes.
+        yield return ArrayRow98("Misc", "Rotate items", IsPolarArray, (_, e, _, _) => e.Native!.Array!.RotateItems ? "Yes" : "No", (a, v, u) => { a.RotateItems = !v.Equals("No", StringComparison.OrdinalIgnoreCase); return null; }, CadPropertyEditor.Choice, ["Yes", "No"]);
+        yield return ArrayRow98("Misc", "Align items", IsPathArray, (_, e, _, _) => e.Native!.Array!.AlignItems ? "Yes" : "No", (a, v, u) => { a.AlignItems = !v.Equals("No", StringComparison.OrdinalIgnoreCase); return null; }, CadPropertyEditor.Choice, ["Yes", "No"]);
     }
 
     private static string Linear104(double value, CadSystemVariables variables)

@@ -218,6 +218,22 @@ public sealed partial class CadEditor
         return count;
     }
 
+    // One entry of a list: the change's result (null drops it), counted when it is a new object, and
+    // an occurrence of a replaced definition repointed at its replacement, on a copy.
+    static CadEntity? RewriteOccurrences56(CadEntity entity, ref bool changed, Func<CadEntity, CadEntity?> change, ref int count,
+        Dictionary<CadNativeDefinition, CadNativeDefinition> replaced)
+    {
+        var next = change(entity);
+        if (!ReferenceEquals(next, entity)) { changed = true; count++; }
+        if (next?.Native is { } native && replaced.TryGetValue(native.Definition, out var fresh))
+        {
+            if (ReferenceEquals(next, entity)) next = Geometry.Copy(entity, true);
+            next.Native!.Definition = fresh;
+            changed = true;
+        }
+        return next;
+    }
+
     // Every object in the entity lists plus the parts of every block definition that is not an xref.
     IEnumerable<CadEntity> AllObjects56() =>
         EntityLists56().SelectMany(l => l)
@@ -570,7 +586,9 @@ public sealed partial class CadEditor
         _scriptCanceled = false;
         Task? task;
         // A synchronous throw becomes a faulted task, so both failure paths are handled below.
-        try { task = Inline(() => _lispRunner.Start56(context, request)); }
+        // The script asks its one request like a command and hands the answer on.
+        async Task Run56() { var result = await context.Request(request); reported = true; finished(result); }
+        try { task = Inline(Run56); }
         catch (Exception ex) { task = Task.FromException(ex); }
         // _script no longer being this context means the script finished before its first prompt.
         if (!ReferenceEquals(_script, context))

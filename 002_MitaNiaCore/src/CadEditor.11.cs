@@ -179,6 +179,11 @@ public sealed partial class CadEditor
                 && Math.Abs(a.Y - b.Y) <= 64 * step
                 && Math.Abs(a.Z - b.Z) <= 64 * step;
         }
+        static bool Collapsed(out string reason)
+        {
+            reason = "The transformation collapses the object.";
+            return false;
+        }
         if (!CadValidation.TryValidateEntity(candidate, out reason)) return false;
         switch (source.Kind)
         {
@@ -341,14 +346,14 @@ public sealed partial class CadEditor
         }
         if (!CadPropertyGrid.TrySet(Document, Variables, entities, category, name, value,
             out var results, out reason, PropertyState)) return false;
-        if (results.Count == 0 || results.All(r => CadEntityCompare.Same(r.before, r.after)))
+        if (results.Count == 0 || results.All(r => CadEntityCompare.Same(r.Before, r.After)))
         { Changed?.Invoke(); return true; }
         Capture();
-        var byId = results.ToDictionary(r => r.before.Id, r => r);
+        var byId = results.ToDictionary(r => r.Before.Id, r => r);
         foreach (var list in new[] { Document.Entities }.Concat(Document.Layouts.Select(l => l.Entities)))
             for (int i = 0; i < list.Count; i++)
-                if (byId.TryGetValue(list[i].Id, out var r) && ReferenceEquals(list[i], r.before))
-                    list[i] = r.after;
+                if (byId.TryGetValue(list[i].Id, out var r) && ReferenceEquals(list[i], r.Before))
+                    list[i] = r.After;
         MarkModified();
         return true;
     }

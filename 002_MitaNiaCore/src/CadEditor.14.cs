@@ -4,6 +4,12 @@ namespace MitaNia.Core;
 
 public sealed partial class CadEditor
 {
+    /// <summary>Adds the items of <paramref name="source"/> whose name <paramref name="target"/> lacks.</summary>
+    private static void MergeByName<T>(List<T> target, List<T> source, Func<T, string> name)
+    {
+        foreach (T item in source)
+            if (!target.Any(existing => string.Equals(name(existing), name(item), StringComparison.OrdinalIgnoreCase))) target.Add(item);
+    }
     /// <summary>
     /// Pastes clipboard objects offset by displacement as new objects with fresh Ids and selects
     /// them. Returns false with a reason, leaving the drawing untouched, when a command is active,
@@ -15,11 +21,11 @@ public sealed partial class CadEditor
       // Taking 10,001 items is enough to detect that the 10,000 limit is exceeded without
       // enumerating a huge sequence. Point counts are summed as long so the sum cannot overflow
       // int.
-      var source=sources.Take(10001).ToList();if(source.Count==0||source.Count>10000||source.Any(entity=>CadValidation.TryValidateEntity(entity,out _)==false)||source.Sum(entity=>(long)CadValidation.PointCount(entity))>1000000){reason="Clipboard geometry is empty, malformed or exceeds its object/point budget.";return false;}
+      var source=sources.Take(10001).ToList();if(source.Count==0||source.Count>10000||source.Any(entity=>CadValidation.TryValidateEntity(entity,out _)==false)||source.Sum(entity=>(long)CadAutomationBudget.PointCount([entity]))>1000000){reason="Clipboard geometry is empty, malformed or exceeds its object/point budget.";return false;}
       // The clone happens before the count check so the document limit is tested against the exact
       // number of objects to add. For example, 999,995 existing objects plus 6 pasted is refused.
       System.Collections.Generic.List<CadEntity> candidates=source.Select(Geometry.Clone).ToList();if((long)Space.Count+candidates.Count>1000000){reason="The drawing would exceed 1,000,000 objects.";return false;}
-      if(candidates.Count==0||candidates.Count>10000||candidates.Sum(entity=>(long)CadValidation.PointCount(entity))>1000000){reason="Clipboard geometry is empty or exceeds the 10,000 object / 1,000,000 point limit.";return false;}
+      if(candidates.Count==0||candidates.Count>10000||candidates.Sum(entity=>(long)CadAutomationBudget.PointCount([entity]))>1000000){reason="Clipboard geometry is empty or exceeds the 10,000 object / 1,000,000 point limit.";return false;}
       for(int i=0;i<candidates.Count;i++){candidates[i]=Geometry.Translate(candidates[i],displacement);candidates[i].Id=System.Guid.NewGuid();}
       // Layers are copied only when a pasted object uses them and the target drawing lacks them.
       // Objects whose layer exists in neither drawing fall back to the current layer.

@@ -332,6 +332,11 @@ public sealed partial class CadEditor
     private static string N(double value) =>
         value.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
 
+    /// <summary>A block-editor property row: editable text, a choice among <paramref name="values"/>,
+    /// or read-only.</summary>
+    private static CadPropertyRow VF(string category, string name, string value, bool editable = true, IReadOnlyList<string>? values = null) =>
+        new(category, name, value, !editable ? CadPropertyEditor.ReadOnly : values is null ? CadPropertyEditor.Text : CadPropertyEditor.Choice, values ?? []);
+
     /// <summary>The name a parameter type shows in its own property rows: Linear is "Distance",
     /// Rotation is "Angle", Point is "Position".</summary>
     private static string ValueWord79(CadBlockParameter p) => p.Type switch

@@ -23,7 +23,7 @@ public sealed class CadEntity
     public bool Closed { get; set; }
     public CadDimensionMode DimensionMode { get; set; }
     public double DimensionAngle { get; set; }
-    public List<List<CadPoint>>? HatchLoops { get; set; }
+    public List<List<CadPoint>>? HatchLoops { get; set; } = [];
     public CadNativeObject? Native { get; set; }
     public CadSourceLink? Source { get; set; }
     public string? LineType { get; set; }

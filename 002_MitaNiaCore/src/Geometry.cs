@@ -1496,6 +1496,15 @@ public static class Geometry
         return origin + new CadPoint(offset.X * cos - offset.Y * sin, offset.X * sin + offset.Y * cos, offset.Z);
     }
 
+    /// <summary>Whether an object may be edited: its layer is shown and, unless locks are
+    /// ignored, unlocked. An object on a layer the table lacks is editable.</summary>
+    internal static bool Editable(CadEntity entity, bool ignoreLocks, IReadOnlyDictionary<string, CadLayer> layers) =>
+        !layers.TryGetValue(entity.Layer ?? "0", out var layer) || (ignoreLocks ? layer.IsDisplayed : layer.IsEditable);
+
+    /// <summary>Removes the editable objects of <paramref name="entities"/> that match; answers how many.</summary>
+    internal static int Erase(List<CadEntity> entities, Func<Guid, bool> selected, bool ignoreLocks, IReadOnlyDictionary<string, CadLayer> layers) =>
+        entities.RemoveAll(entity => selected(entity.Id) && Editable(entity, ignoreLocks, layers));
+
     public static double SegmentDistance(CadPoint point, CadPoint start, CadPoint end)
     {
         var direction = end - start;

@@ -347,8 +347,8 @@ public static partial class CadCommands
             p =>
             [
                 draft.Entity(Geometry.RotatePoint(start, center, ArcTo(p)), Math.Tan(Math.Abs(ArcTo(p)) / 4)),
-                new CadGeometryEntity { Kind = CadEntityKind.Line, Layer = "Defpoints", Start = center, End = start },
-                new CadGeometryEntity { Kind = CadEntityKind.Line, Layer = "Defpoints", Start = center, End = p }
+                new CadEntity { Kind = EntityKind.Line, Layer = "Defpoints", Points = [center, start] },
+                new CadEntity { Kind = EntityKind.Line, Layer = "Defpoints", Points = [center, p] }
             ]);
         double included;
         if (input.Ok)

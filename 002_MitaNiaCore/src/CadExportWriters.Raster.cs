@@ -102,7 +102,8 @@ public static partial class CadExportWriters
     /// <summary>A baseline TIFF: little-endian, one uncompressed RGB strip.</summary>
     public static byte[] EncodeTiff(int[] pixels, int width, int height)
     {
-        int image = width * height * 3, bits = 8 + image, directory = bits + 6;
+        // Offsets stay on word (even) boundaries, so an odd strip is followed by a pad byte.
+        int image = width * height * 3, bits = 8 + image + (image & 1), directory = bits + 6;
         (ushort Tag, ushort Type, int Value)[] entries =
         [
             (256, 4, width), (257, 4, height), (258, 3, bits), (259, 3, 1), (262, 3, 2), (273, 4, 8),

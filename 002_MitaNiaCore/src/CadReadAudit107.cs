@@ -21,7 +21,7 @@ public static class CadReadAudit107
         {
             if (entity.Kind == EntityKind.Text && entity.IsMText && entity.TextWidth > 0)
             {
-                (CadPoint _, double _, double y, double _, double yy, double _) = CadTextLayout.Box(entity, false);
+                (CadPoint _, double _, double _, double y, double _, double yy) = CadTextLayout.Box(entity, false);
                 double height = yy - y;
                 // Height is taken from the laid-out text box, not from the text height; a box with
                 // no height is skipped so empty text is never flagged.

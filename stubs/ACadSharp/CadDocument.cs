@@ -51,8 +51,12 @@ public class CadDocument : IHandledCadObject
     public CadDocument(ACadVersion version) : this(true) => Header.Version = version;
     public CadDocument() : this(true) { }
 
+    /// <summary>Handles given while a file is read, replaced by free ones afterwards (the file's own handles are kept).</summary>
+    internal const ulong TemporaryHandles = 0x7FFF_0000_0000;
+
     internal CadDocument(bool createDefaults)
     {
+        if (!createDefaults) nextHandle = TemporaryHandles;
         Header = new CadHeader { Document = this };
         RootDictionary = new CadDictionary { Owner = this };
         Register(RootDictionary);
@@ -136,6 +140,27 @@ public class CadDocument : IHandledCadObject
     }
 
     internal ulong NextHandle => nextHandle;
+
+    /// <summary>Gives an object read from a file the file's handle.</summary>
+    internal void SetHandle(CadObject item, ulong handle)
+    {
+        if (handle == 0 || item.Handle == handle || objects.ContainsKey(handle)) return;
+        if (objects.TryGetValue(item.Handle, out var known) && ReferenceEquals(known, item)) objects.Remove(item.Handle);
+        item.Handle = handle;
+        if (item.Document == this) objects[handle] = item;
+    }
+
+    /// <summary>After reading: the objects that still have temporary handles get free ones above the file's.</summary>
+    internal void EndRead()
+    {
+        nextHandle = objects.Keys.Where(h => h < TemporaryHandles).DefaultIfEmpty(0UL).Max() + 1;
+        foreach (var item in objects.Values.Where(o => o.Handle >= TemporaryHandles).OrderBy(o => o.Handle).ToList())
+        {
+            objects.Remove(item.Handle);
+            item.Handle = nextHandle++;
+            objects[item.Handle] = item;
+        }
+    }
     internal void ReserveHandle(ulong handle) { if (handle >= nextHandle) nextHandle = handle + 1; }
     internal IEnumerable<CadObject> AllObjects => objects.Values;
 

@@ -22,6 +22,8 @@ public abstract class CadObject : IHandledCadObject
     public ExtendedDataDictionary ExtendedData { get; private set; }
     public CadDictionary? XDictionary { get; private set; }
     internal readonly List<CadObject> reactors = [];
+    /// <summary>The group codes of an object of a type not modelled here, kept to write it back.</summary>
+    internal List<(int Code, string Value)>? Raw;
     public IEnumerable<CadObject> Reactors => reactors;
 
     protected CadObject() => ExtendedData = new ExtendedDataDictionary(this);

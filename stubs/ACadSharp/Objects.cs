@@ -102,6 +102,12 @@ namespace ACadSharp.Objects
         public bool DisplayImageFrame { get; set; }
     }
 
+    /// <summary>An object of a type not modelled here, written back with its group codes.</summary>
+    internal sealed class UnknownObject(string dxfName) : NonGraphicalObject
+    {
+        public override string ObjectName => dxfName;
+    }
+
     public class VisualStyle : NonGraphicalObject
     {
         public override string ObjectName => "VISUALSTYLE";

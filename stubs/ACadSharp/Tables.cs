@@ -31,7 +31,7 @@ namespace ACadSharp.Tables
         {
             errors = new List<string>();
             if (string.IsNullOrEmpty(Name)) errors.Add($"{ObjectName}: the name is empty.");
-            else if (Name.IndexOfAny("<>/\\\":;?*,=`".ToCharArray()) >= 0 || (format == CadFileFormat.Dxf && Name.Contains('|')))
+            else if (Name.TrimStart('*').IndexOfAny("<>/\\\":;?*,=`".ToCharArray()) >= 0 || (format == CadFileFormat.Dxf && Name.Contains('|')))
                 errors.Add($"{ObjectName} \"{Name}\": the name has characters not supported in {format}.");
             return errors.Count == 0;
         }

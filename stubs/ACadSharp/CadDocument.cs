@@ -78,7 +78,15 @@ public class CadDocument : IHandledCadObject
         if (!DimensionStyles.Contains(DimensionStyle.DefaultName)) DimensionStyles.Add(DimensionStyle.Default);
         if (!AppIds.Contains(AppId.DefaultName)) AppIds.Add(AppId.Default);
         if (!VPorts.Contains(VPort.DefaultName)) VPorts.Add(new VPort(VPort.DefaultName));
-        foreach (var key in new[] { "ACAD_GROUP", "ACAD_LAYOUT", "ACAD_MLINESTYLE", "ACAD_MLEADERSTYLE", "ACAD_PLOTSETTINGS", "ACAD_PLOTSTYLENAME", "ACAD_SCALELIST", "ACAD_TABLESTYLE", "ACAD_MATERIAL" })
+        if (!RootDictionary.ContainsKey("ACAD_PLOTSTYLENAME"))
+        {
+            var styles = new CadDictionaryWithDefault("ACAD_PLOTSTYLENAME");
+            RootDictionary.Add(styles.Name, styles);
+            var normal = new PlaceHolder();
+            styles.Add("Normal", normal);
+            styles.DefaultEntry = normal;
+        }
+        foreach (var key in new[] { "ACAD_GROUP", "ACAD_LAYOUT", "ACAD_MLINESTYLE", "ACAD_MLEADERSTYLE", "ACAD_PLOTSETTINGS", "ACAD_SCALELIST", "ACAD_TABLESTYLE", "ACAD_MATERIAL" })
             if (!RootDictionary.ContainsKey(key)) RootDictionary.Add(key, new CadDictionary(key));
         if (!MLineStyles.ContainsKey(MLineStyle.DefaultName)) MLineStyles.Add(MLineStyle.Default);
         if (!MLeaderStyles.ContainsKey(MultiLeaderStyle.DefaultName)) MLeaderStyles.Add(MultiLeaderStyle.Default);
@@ -140,6 +148,8 @@ public class CadDocument : IHandledCadObject
     }
 
     internal ulong NextHandle => nextHandle;
+    /// <summary>The "Normal" plot style placeholder layers refer to.</summary>
+    internal ulong NormalPlotStyle => RootDictionary.TryGetEntry("ACAD_PLOTSTYLENAME", out CadDictionary? styles) && styles!.TryGetEntry("Normal", out NonGraphicalObject? normal) ? normal!.Handle : 0;
 
     /// <summary>Gives an object read from a file the file's handle.</summary>
     internal void SetHandle(CadObject item, ulong handle)

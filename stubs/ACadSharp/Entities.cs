@@ -255,8 +255,19 @@ namespace ACadSharp.Entities
     }
 
     /// <summary>An old-style polyline (POLYLINE with VERTEX entities and a SEQEND).</summary>
-    public abstract class Polyline<T> : Entity, IPolyline where T : Vertex
+    internal interface IOldPolyline
     {
+        PolylineFlags Flags { get; set; }
+        short TypeFlags { get; }
+        int VertexCount { get; }
+        int FaceCount { get; }
+    }
+
+    public abstract class Polyline<T> : Entity, IPolyline, IOldPolyline where T : Vertex
+    {
+        int IOldPolyline.VertexCount => Vertices.Count;
+        int IOldPolyline.FaceCount => this is PolyfaceMesh mesh ? mesh.Faces.Count : 0;
+        short IOldPolyline.TypeFlags => TypeFlags;
         protected Polyline() => Vertices = new SeqendCollection<T>(this);
         public override string ObjectName => "POLYLINE";
         public SeqendCollection<T> Vertices { get; private set; }

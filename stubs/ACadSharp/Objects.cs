@@ -69,6 +69,21 @@ namespace ACadSharp.Objects
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>A dictionary with a default entry (ACAD_PLOTSTYLENAME): its "Normal" placeholder.</summary>
+    internal sealed class CadDictionaryWithDefault : CadDictionary
+    {
+        public CadDictionaryWithDefault() { }
+        public CadDictionaryWithDefault(string name) : base(name) { }
+        public override string ObjectName => "ACDBDICTIONARYWDFLT";
+        internal NonGraphicalObject? DefaultEntry { get; set; }
+    }
+
+    /// <summary>The plot style placeholder that layers point at.</summary>
+    internal sealed class PlaceHolder : NonGraphicalObject
+    {
+        public override string ObjectName => "ACDBPLACEHOLDER";
+    }
+
     public class XRecord : NonGraphicalObject
     {
         public XRecord() { }

@@ -340,7 +340,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             NonGraphicalObject o = type switch
             {
                 "DICTIONARY" or "ACDBDICTIONARYWDFLT" when first => document.RootDictionary,
-                "DICTIONARY" or "ACDBDICTIONARYWDFLT" => new CadDictionary(), "XRECORD" => new XRecord(), "DICTIONARYVAR" => new DictionaryVariable(),
+                "DICTIONARY" => new CadDictionary(), "ACDBDICTIONARYWDFLT" => new CadDictionaryWithDefault(), "ACDBPLACEHOLDER" => new PlaceHolder(), "XRECORD" => new XRecord(), "DICTIONARYVAR" => new DictionaryVariable(),
                 "LAYOUT" => new Layout(), "PLOTSETTINGS" => new PlotSettings(), "GROUP" => new Group(), "MLINESTYLE" => new MLineStyle(""),
                 "MLEADERSTYLE" => new MultiLeaderStyle(""), "MATERIAL" => new Material(""), "IMAGEDEF" => new ImageDefinition(),
                 "PDFDEFINITION" => new PdfUnderlayDefinition(), "SCALE" => new Scale(), "TABLESTYLE" => new TableStyle(),
@@ -414,7 +414,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
         Groups g = all;
         foreach (var f in For(o.GetType()))
         {
-            if (f.Code == 100) { g = all.Segment(f.Marker!); continue; }
+            if (f.Code == 100) { g = all.Segment(f.Marker!); if (o is MultiLeader) g = g.WithoutContext(); continue; }
             if (f.Member is null || !g.Has(f.Code)) continue;
             var type = f.Type!;
             int code = f.Code;
@@ -477,11 +477,9 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                     }
                 break;
             }
-            case Polyline2D or Polyline3D or PolyfaceMesh or PolygonMesh:
+            case IOldPolyline polyline:
             {
-                dynamic polyline = o;
-                var flags = (PolylineFlags)(all.L(70) & ~(8 | 16 | 64));
-                polyline.Flags = flags;
+                polyline.Flags = (PolylineFlags)(all.L(70) & ~(8 | 16 | 64));
                 if (o is Polyline2D p2) p2.Elevation = all.D(30);
                 break;
             }
@@ -918,6 +916,13 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                 if (inside) result.Add(g);
             }
             return new Groups(found ? result : List.Where(g => g.Code != 100).ToList(), this);
+        }
+
+        /// <summary>Without the CONTEXT_DATA{ } block of a multileader.</summary>
+        public Groups WithoutContext()
+        {
+            int start = List.FindIndex(x => x.Code == 300), end = List.FindLastIndex(x => x.Code == 301);
+            return start < 0 || end < start ? this : new Groups([.. List.Take(start), .. List.Skip(end + 1)], this);
         }
 
         public bool Has(int code) => List.Any(g => g.Code == code);

@@ -268,12 +268,15 @@ public sealed class DxfWriter : IDisposable
             case XYZ p: P(code, p); break;
             case XY p: P(code, p); break;
             case double d: G(code, degrees ? d * 180 / Math.PI : d); break;
-            case Color c when code is >= 90 and <= 99: G(code, c.IsTrueColor ? unchecked((int)0xC2000000) | c.TrueColor : unchecked((int)0xC3000000) | (c.Index & 0xFF)); break;
+            case Color c when code is >= 90 and <= 99:
+                G(code, unchecked(c.IsTrueColor ? (int)0xC2000000 | c.TrueColor : c.IsByLayer ? (int)0xC0000000 : c.IsByBlock ? (int)0xC1000000 : (int)0xC3000000 | (c.Index & 0xFF)));
+                break;
             case Color c: G(code, c.Index); if (c.IsTrueColor) G(420 + code - 62, c.TrueColor); break;
             case PaperMargin m: G(code, m.Left); G(code + 1, m.Bottom); G(code + 2, m.Right); G(code + 3, m.Top); break;
             case TableEntry e when handleCode: if (e.Handle != 0) G(code, e.Handle); break;
             case TableEntry e: G(code, e.Name); break;
             case CadObject o: if (o.Handle != 0) G(code, o.Handle); break;
+            case ulong h when code == 390 && h == 0: if (document.NormalPlotStyle is not 0 and var normal) G(code, normal); break;
             case ulong h: if (h != 0 || !handleCode) G(code, h); break;
             case char c: G(code, (int)c); break;
             case Transparency t: G(code, t.ToAlphaValue()); break;
@@ -297,6 +300,11 @@ public sealed class DxfWriter : IDisposable
                     if (v.StartWidth != 0 || v.EndWidth != 0) { G(40, v.StartWidth); G(41, v.EndWidth); }
                     if (v.Bulge != 0) G(42, v.Bulge);
                 }
+                break;
+            case (IOldPolyline p, "AcDb2dPolyline#0" or "AcDb3dPolyline#0" or "AcDbPolyFaceMesh#0" or "AcDbPolygonMesh#0"):
+                P(10, new XYZ(0, 0, p is Polyline2D p2 ? p2.Elevation : 0));
+                G(70, (short)p.Flags | p.TypeFlags);
+                if (p is PolyfaceMesh) { G(71, p.VertexCount); G(72, p.FaceCount); }
                 break;
             case (Spline s, "AcDbSpline#0"):
                 G(72, s.Knots.Count); G(73, s.ControlPoints.Count); G(74, s.FitPoints.Count);

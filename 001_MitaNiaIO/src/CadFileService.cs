@@ -206,7 +206,7 @@ public static partial class CadFileService
             return existing;
         var created = new DimensionStyle(name);
         var values = new MitaNia.Core.CadDimValues(context.Document is { } doc
-            ? MitaNia.Core.CadDimStyles.Find(doc, name) : null);
+            ? MitaNia.Core.CadDimStyles.Find(doc, name) : null, null);
         foreach (var (key, _, write) in DimStyleMap)
         {
             if (write is null) continue;
@@ -240,7 +240,7 @@ public static partial class CadFileService
             // are overwritten.
             DimensionStyle native = context.Native.DimensionStyles.TryGetValue(style.Name, out DimensionStyle existing)
                 ? existing : NativeDimStyle(context, style.Name);
-            var values = new MitaNia.Core.CadDimValues(style);
+            var values = new MitaNia.Core.CadDimValues(style, null);
             foreach (var (key, read, write) in DimStyleMap)
             {
                 if (write is null) continue;
@@ -286,9 +286,9 @@ public static partial class CadFileService
         switch (entity.Kind)
         {
             case MitaNia.Core.EntityKind.Dimension:
-                if (entity.DimensionMode is MitaNia.Core.CadDimensionMode.OrdinateX or MitaNia.Core.CadDimensionMode.OrdinateY)   // centermark
+                if (entity.DimensionMode is MitaNia.Core.CadDimensionMode.CenterMark or MitaNia.Core.CadDimensionMode.CenterLine)   // centermark
                     return GraphicsInsert(entity, context, "CENTER");
-                if (entity.DimensionMode is not MitaNia.Core.CadDimensionMode.CenterMark and not MitaNia.Core.CadDimensionMode.None)
+                if (entity.DimensionMode is not MitaNia.Core.CadDimensionMode.CenterMark and not MitaNia.Core.CadDimensionMode.Aligned and not MitaNia.Core.CadDimensionMode.Rotated)
                     return WriteDimension42(entity, context);
                 break;
             case MitaNia.Core.EntityKind.Leader:

@@ -69,10 +69,10 @@ public static partial class CadCommands
     }
     private static void RegisterSolidEdges(CadCommandRegistry r)
     {
-        r.Add("CHAMFEREDGE", c => ChamferEdge(c), guarded: true);
-        r.Add("FILLETEDGE", c => FilletEdge(c), guarded: true);
-        r.Add("SHELL", c => Shell(c), guarded: true);
-        r.Add("OFFSETEDGE", c => OffsetEdge(c), guarded: true);
+        r.Add("CHAMFEREDGE", c => ChamferEdgeAsync(c), guarded: true);
+        r.Add("FILLETEDGE", c => FilletEdgeAsync(c), guarded: true);
+        r.Add("SHELL", c => ShellSolidAsync(c), guarded: true);
+        r.Add("OFFSETEDGE", c => OffsetEdgeAsync(c), guarded: true);
         RegisterSolidProfiles(r);
     }
     // SHELL: pick faces to remove, then the offset distance; the solid minus its inward offset
@@ -100,10 +100,10 @@ public static partial class CadCommands
                 var normal = CadMeshes.Normal(loop.Select(i => mesh.Vertices[i]).ToList());
                 // The prism starts half a thickness behind the inner rim and runs three thicknesses along the normal.
                 var outer = loop.Select(i => inner.Vertices[i] - normal * (thickness.Number * 0.5)).ToList();
-                inner = CadCsg.Union(inner, CadSolids.Extrude(outer, normal * (thickness.Number * 3.0), 0));
+                inner = ConstructiveSolidGeometry.Union(inner, CadSolids.Extrude(outer, normal * (thickness.Number * 3.0), 0));
             }
         }
-        return AddSolid(c, CadCsg.Subtract(mesh, inner), solid);
+        return AddSolid(c, ConstructiveSolidGeometry.Subtract(mesh, inner), solid);
     }
     private static async Task<CadEntity> ImprintOn(CadCommandContext c, CadEntity solid)
     {
@@ -145,7 +145,7 @@ public static partial class CadCommands
             c.AddRange(profiles.Where(l => (l.Points[0] - l.Points[1]).Length > 1e-9), false);
             c.Message($"{profiles.Count} profile line(s) created on layer PV-0.");
         }, guarded: true);
-        r.Add("IMPRINT", c => Imprint(c), guarded: true);
+        r.Add("IMPRINT", c => ImprintAsync(c), guarded: true);
         // Solids and surfaces here are faceted meshes already, so CONVTONURBS only explains that.
         r.Add("CONVTONURBS", c => c.Message("Faceted solids and meshes stay faceted; NURBS surfaces need the solid modeling kernel."), guarded: true);
     }

@@ -7,6 +7,12 @@ namespace MitaNia.Core;
 
 public static partial class CadPropertyGrid
 {
+    // The setters DefinitionSequence builds once and reuses, declared from that use.
+    private sealed partial class SetterCache
+    {
+        public static Setter? EntityValueSetter49, EntityValueSetter50, EntityValueSetter51, EntityValueSetter52, EntityValueSetter53, EntityValueSetter54, EntityValueSetter55;
+    }
+
     private sealed class DefinitionSequence : IEnumerable<PropertyDefinition>, IEnumerator<PropertyDefinition>
     {
         /// <summary>
@@ -313,6 +319,9 @@ public static partial class CadPropertyGrid
         }
     }
 
+    // Left out of the build: only half of a decompiled iterator (fields, ctor, Dispose); its MoveNext,
+    // Current, Reset, GetEnumerator and ResetAndDispose* helpers exist nowhere, and nothing uses it.
+#if false
     private sealed partial class DefEnumerator : IEnumerable<PropertyDefinition>, IEnumerator<PropertyDefinition>
     {
         private int state;
@@ -381,4 +390,5 @@ public static partial class CadPropertyGrid
             state = -2;
         }
     }
+#endif
 }

@@ -226,6 +226,8 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             if (type == "BLOCK")
             {
                 string name = g.S(2);
+                // R12 names the layout blocks $MODEL_SPACE and $PAPER_SPACE.
+                if (name.StartsWith('$') && name.EndsWith("_SPACE", StringComparison.OrdinalIgnoreCase)) name = "*" + name[1..];
                 if (!document.BlockRecords.TryGetValue(name, out block))
                 {
                     block = new BlockRecord(name);

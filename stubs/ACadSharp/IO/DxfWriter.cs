@@ -65,6 +65,12 @@ public sealed class DxfWriter : IDisposable
     private void Write()
     {
         document.CreateDefaults();
+        // References set after an entity joined the document are pointed at (or added to) its tables.
+        foreach (var o in document.AllObjects.ToList())
+        {
+            o.Bind(document);
+            foreach (var (app, _) in o.ExtendedData.Entries.ToList()) document.BindAppId(o.ExtendedData, app);
+        }
         if (document.Header.Version < ACadVersion.AC1015) Notify($"DXF version {document.Header.Version} is written as AC1015 data.", NotificationType.Warning);
         Section("HEADER", WriteHeader);
         Section("CLASSES", WriteClasses);

@@ -30,8 +30,7 @@ public static partial class CadCommands
         // The corners are ordered as minimum then maximum, so the window may be picked in any
         // direction; "R" and invariant culture keep the numbers round-tripping.
         c.Ui(FormattableString.Invariant(
-            $"VIEWZOOM WINDOW {Math.Min(first.X, opposite.Point.X):R} {Math.Min(first.Y, opposite.Point.Y):R} " +
-            $"{Math.Max(first.X, opposite.Point.X):R} {Math.Max(first.Y, opposite.Point.Y):R}"));
+            $"VIEWZOOM WINDOW {Math.Min(first.X, opposite.Point.X):R} {Math.Min(first.Y, opposite.Point.Y):R} {Math.Max(first.X, opposite.Point.X):R} {Math.Max(first.Y, opposite.Point.Y):R}"));
     }
 
     private static void ApplyZoomFactor(CadCommandContext c, string text)

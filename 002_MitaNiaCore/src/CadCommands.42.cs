@@ -36,7 +36,7 @@ public static partial class CadCommands
         // it.
         c.BeginChange();
         c.Document.Blocks.Add(block);
-        c.Add(CadBlocks.Reference(block, result.Point));
+        c.Add(CadBlocks.Reference(block, result.Point, 1, 1, 1, 0));
     }
 
     public static async Task ConstraintBar(CadCommandContext c)
@@ -45,7 +45,7 @@ public static partial class CadCommands
         HashSet<Guid> ids = selection.Select(o => o.Id).ToHashSet();
         // Only constraints whose owner is among the selected objects are affected.
         List<CadEntity> constraints = c.Document.Entities
-                                       .Where(e => e.IsConstraint && e.OwnerId.HasValue && ids.Contains(e.OwnerId.Value))
+                                       .Where(e => CadConstraints.IsConstraint(e) && (e.Associations?.Any(ids.Contains) ?? false))
                                        .ToList();
         CadInputResult result = await c.GetKeyword("Enter an option", "Show Hide", "Show");
         if (result.IsKeyword("Hide")) { c.Editor.HideObjects(constraints.Select(e => e.Id)); }

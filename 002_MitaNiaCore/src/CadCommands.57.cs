@@ -69,7 +69,7 @@ public static partial class CadCommands
             else if (r.IsKeyword("Rotate"))
             {
                 var angle = await c.GetAngle("Rotation angle", origin.Point); if (!angle.Ok) continue;
-                c.Modify(current, e => Rotate(e, origin.Point, angle.Angle)); current = c.FindAll92(current);
+                c.Modify(current, e => Rotate(e, origin.Point, angle.Number)); current = c.FindAll92(current);
             }
             else if (r.IsKeyword("Scale"))
             {
@@ -102,7 +102,7 @@ public static partial class CadCommands
             var pieces = CadCurveOps.SplitAt(e, [.. hits.Select(h => h.DistanceA)]);
             // Each piece is tested at its midpoint, so a piece lying on the picked side of a
             // closed cutter is dropped and the rest are kept.
-            var kept = pieces.Where(p => InsideClosed(p, p.PointAtDistance(p.StoredLength / 2)) != inside).ToList();
+            var kept = pieces.Where(p => InsideClosed(p, CadCurves.TryPointAt(p, CadCurves.Length(p) / 2, out var middle, out _) ? middle : CadCurves.StartPoint(p)) != inside).ToList();
             // The original is replaced only when at least one piece was dropped; otherwise it
             // stays untouched and is not counted.
             if (kept.Count != pieces.Count) { c.Remove([e]); c.AddRange(kept); count++; }

@@ -13,7 +13,7 @@ public static partial class CadCommands
         else if (point.Ok)
         {
             foreach (var item in selection)
-                if (item.Kind == EntityKind.Line) c.Modify([item], entity => { entity.Start = point.Point; return true; });
+                if (item.Kind == EntityKind.Line) c.Modify([item], entity => { entity.Points[0] = point.Point; return true; });
                 else if (item.Kind == EntityKind.Circle) c.Modify([item], entity => { entity.Center = point.Point; return true; });
                 else if (item.Kind == EntityKind.Text)
                 {
@@ -28,9 +28,9 @@ public static partial class CadCommands
                     var text = await c.GetString("Enter new text", item.Text, true);
                     c.Modify([item], entity =>
                     {
-                        entity.Insert = point.Point;
-                        entity.Height = height.Distance!.Value;
-                        entity.Rotation = rotation.Angle!.Value * Math.PI / 180;
+                        entity.Points = [point.Point];
+                        entity.Height = height.Number;
+                        entity.Rotation = rotation.Number;
                         // A null answer clears the text rather than keeping the old value.
                         entity.Text = text.Text ?? "";
                         return true;

@@ -70,7 +70,7 @@ public static partial class CadCommands
         var point2 = await c.GetPoint("Specify an internal point");
         if (!point2.Ok) return;
         // Only visible entities are tried as the boundary around the internal point.
-        var found = CadRegions.Find(c.Space.Where(x => x.Visible), point2.Point, true);
+        var found = CadRegions.Find(c.Space.Where(c.IsVisible), point2.Point, true);
         if (found == null)
         {
             c.Message("No closed boundary around that point.");

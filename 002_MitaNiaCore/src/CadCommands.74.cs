@@ -33,7 +33,7 @@ public static partial class CadCommands
         // Single-line text is encoded into multiline-text codes first, because the leader content
         // is stored in multiline-text form.
         string text = annotation.Entity.IsMText ? annotation.Entity.Text : CadTextCodes.EncodeMText(annotation.Entity.Text);
-        c.Modify([leader.Entity], e => { e.LeaderContent = text; return true; });
+        c.Modify([leader.Entity], e => { e.Text = text; return true; });
         // The text is removed only after its content has been copied into the leader.
         c.Remove([annotation.Entity]);
     }

@@ -52,7 +52,7 @@ public static partial class CadCommands
                 session.Select(choice.Objects);
                 break;
             case "draW boundary":
-                var retain = await YesNo(c, "Retain polyline boundary?");
+                var retain = await YesNo(c, "Retain polyline boundary?", false);
                 while (true)
                 {
                     var ring = new List<CadPoint>();

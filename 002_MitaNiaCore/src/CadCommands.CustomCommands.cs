@@ -290,7 +290,7 @@ public static partial class CadCommands
                 CadInputResult j = await c.GetKeyword("Enter justification type", "Top Zero Bottom", names[justification]);
                 if (j.Status == CadInputStatus.Keyword)
                 {
-                    justification = Array.FindIndex(names, (string s) => s == j.Keyword);
+                    justification = Array.FindIndex(names, (string s) => s == j.Text);
                     c.Variables.Set("CMLJUST", justification);
                 }
                 continue;

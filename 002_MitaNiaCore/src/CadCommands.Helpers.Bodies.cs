@@ -7,6 +7,20 @@ public static partial class CadCommands
 
     private static CadEntity Translate(CadEntity entity, CadPoint delta) => Geometry.Translate(entity, delta);
 
+    /// <summary>Rotates an object in place about a point, for <see cref="CadCommandContext.Modify"/>.</summary>
+    private static bool Rotate(CadEntity entity, CadPoint origin, double radians)
+    {
+        Geometry.Rotate(entity, origin, radians);
+        return true;
+    }
+
+    /// <summary>Scales an object in place about a point, for <see cref="CadCommandContext.Modify"/>.</summary>
+    private static bool Scale(CadEntity entity, CadPoint origin, double factor)
+    {
+        Geometry.Scale(entity, origin, factor);
+        return true;
+    }
+
     /// <summary>Stretches or shrinks a text so that it runs from its start to the end point: the width
     /// factor follows the ratio of the new length, measured along the text, to its present width.</summary>
     private static bool FitTextBetween(CadEntity text, CadPoint start, CadPoint end)

@@ -230,7 +230,7 @@ public static partial class CadCommands
 
     private static async Task Xref(CadCommandContext c)
     {
-        var pick = await c.GetEntity("Select xref", p => p.PureKind == CadKind.Xref, "", false, true);
+        var pick = await c.GetEntity("Select xref", p => CadBlocks.IsReference(p) && XrefOf(c, p) != null, "", false, true);
         if (!pick.Ok)
         {
             return;

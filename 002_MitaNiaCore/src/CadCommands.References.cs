@@ -262,7 +262,7 @@ public static partial class CadCommands
         var reference = pick.Entity!.Native;
         // The part whose minimum corner has the lowest Z in the current user coordinate system is
         // reported. On ties, OrderBy is stable, so the earlier part in WorldParts order wins.
-        var entity = reference.WorldParts().OrderBy(e => c.Eucs.ToEuc(e.Minimum).Z)
+        var entity = reference.WorldParts().OrderBy(e => (e.Points.Count > 0 ? e.Points : [e.Center]).Min(p => CadUcs.Current(c.Document).ToUcs.Transform(p).Z))
             .FirstOrDefault();
         if (entity is null)
         {

@@ -13,7 +13,7 @@ public static partial class CadCommands
         else if (point.Ok)
         {
             foreach (var item in selection)
-                if (item.Kind == EntityKind.Line) c.Modify([item], entity => { entity.Start = point.Point; return true; });
+                if (item.Kind == EntityKind.Line) c.Modify([item], entity => { entity.Points[0] = point.Point; return true; });
                 else if (item.Kind == EntityKind.Circle) c.Modify([item], entity => { entity.Center = point.Point; return true; });
                 else if (item.Kind == EntityKind.Text)
                 {

@@ -230,7 +230,7 @@ public static partial class CadCommands
 
     private static async Task Xref(CadCommandContext c)
     {
-        var pick = await c.GetEntity("Select xref", p => p.PureKind == CadKind.Xref, "", false, true);
+        var pick = await c.GetEntity("Select xref", p => CadBlocks.IsReference(p) && XrefOf(c, p) != null, "", false, true);
         if (!pick.Ok)
         {
             return;
@@ -262,7 +262,7 @@ public static partial class CadCommands
         var reference = pick.Entity!.Native;
         // The part whose minimum corner has the lowest Z in the current user coordinate system is
         // reported. On ties, OrderBy is stable, so the earlier part in WorldParts order wins.
-        var entity = reference.WorldParts().OrderBy(e => c.Eucs.ToEuc(e.Minimum).Z)
+        var entity = reference.WorldParts().OrderBy(e => (e.Points.Count > 0 ? e.Points : [e.Center]).Min(p => CadUcs.Current(c.Document).ToUcs.Transform(p).Z))
             .FirstOrDefault();
         if (entity is null)
         {

@@ -7,14 +7,14 @@ public static partial class CadCommands
 {
     public static async Task Sweep(CadCommandContext c)
     {
-        WireDensity(c);
+        WireDensity102(c);
         var targets = await c.SelectRequired("Select objects to sweep", e => CadSolids.Profile(e, 8) != null);
         var path = await c.GetEntity("Select sweep path", e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc
             or EntityKind.Circle or EntityKind.Spline || e.Native?.Helix98 is CadHelixShape98, "", false, false);
         if (!path.Ok) return;
         // A helix path is sampled from its curve and moved into world coordinates by its matrix.
         // Other paths use their vertices as they stand.
-        var rails = path.Entity.Native is { Helix: { } helix }
+        var rails = path.Entity.Native is { Helix98: { } helix }
             ? helix.Curve().Select(path.Entity.Native.WorldMatrix.Transform).ToList()
             : Geometry.Vertices(path.Entity).ToList();
         bool deleteTargets = c.Variables.GetInt("DELOBJ") != 0;
@@ -22,7 +22,7 @@ public static partial class CadCommands
         foreach (var target in targets.Where(t => t.Id != path.Entity.Id))
         {
             var profile = CadSolids.Profile(target, SolidSides(c))!;
-            var solid = CadSolids.Sweep(profile, rails, closed: true);
+            var solid = CadSolids.Sweep(profile, rails);
             // With DELOBJ nonzero the new solid takes the place of the source profile. With zero
             // the source is kept.
             if (deleteTargets) AddSolid(c, solid, target); else AddSolid(c, solid);
@@ -31,7 +31,7 @@ public static partial class CadCommands
 
     public static async Task Loft(CadCommandContext c)
     {
-        WireDensity(c);
+        WireDensity102(c);
         var sections = new List<CadEntity>();
         while (true)
         {

@@ -83,6 +83,7 @@ public static partial class CadCommands
             // the shared vertex is lifted by depth.Number.
             pts[index] = pts[index + 1] = pts[index] + new CadPoint(0, 0, depth.Number);
             entity.Points = [.. pts];
+            return true;
         });
     }
 

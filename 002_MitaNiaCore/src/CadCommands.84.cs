@@ -58,7 +58,7 @@ public static partial class CadCommands
                 if (!first.Ok) break;
 
                 var second = await c.GetPoint("Specify other corner", first.Point, "", false, p => new[]
-                    { CadEntity.Line("base", new[] { first.Point, new CadPoint(first.Point.X, p.Y, 0) }), CadEntity.Line("side", new[] { new CadPoint(first.Point.X, p.Y, 0), p }) });
+                    { new CadEntity { Kind = EntityKind.Line, Points = [first.Point, new CadPoint(first.Point.X, p.Y, 0)] }, new CadEntity { Kind = EntityKind.Line, Points = [new CadPoint(first.Point.X, p.Y, 0), p] } });
                 if (!second.Ok) break;
 
                 var height = await c.GetDistance("Specify height", second.Point, null, "", false, true);

@@ -73,7 +73,7 @@ public static partial class CadCommands
             // point; Math.Max keeps the index at 0 or more.
             int index = Math.Max(0, Enumerable.Range(1, pts.Length - 1).MinBy(i =>
             {
-                var proj = Geometry.ClosestPoint(point.Point, pts[i - 1], pts[i]); return (proj.Point - point.Point).Length;
+                return Geometry.SegmentDistance(point.Point, pts[i - 1], pts[i]);
             }));
             // Duplicates the vertex at index, so the segment nearest the picked point gains a
             // vertex; both copies are then raised together, giving a zero-length step. With points

@@ -58,10 +58,10 @@ public static partial class CadCommands
         if (!side.Ok) return;
         // The parent is the first recorded view whose drawn region contains the pick; the extent
         // is clamped to at least 1e-6 so an empty projection still has a pickable rectangle.
-        var parent = existingViews.FirstOrDefault(v => CadGeometry.PointInsideRect(
-            side.Point, v.Region.X, v.Region.Y,
+        var parent = existingViews.FirstOrDefault(v => new CadBounds(
+            v.Region.X, v.Region.Y,
             v.Region.X + Math.Max(1e-6, CadDrawingViews.Width(meshes, v.Direction, v.Up)),
-            v.Region.Y + Math.Max(1e-6, CadDrawingViews.Height(meshes, v.Direction, v.Up))));
+            v.Region.Y + Math.Max(1e-6, CadDrawingViews.Height(meshes, v.Direction, v.Up))).Contains(side.Point));
         if (parent is null)
         {
             c.Message("Pick inside or on the edge of a viewport made by SOLVIEW.");

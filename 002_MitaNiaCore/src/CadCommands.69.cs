@@ -36,13 +36,13 @@ public static partial class CadCommands
         while (true)
         {
             var result = await c.GetEntity("Select cross sections in lofting order",
-                e => CadPlanarRegions.IsRegion(e) || Geometry.IsClosed(e), "", sections.Count >= 2, false);
+                e => CadPlanarRegions.IsRegion(e) || CadCurveOps.IsClosed(e), "", sections.Count >= 2, false);
             if (!result.Ok) break;
             sections.Add(result.Entity!);
         }
         if (sections.Count < 2) return;
         int count = SolidSides(c);
-        var profiles = sections.Select(s => Geometry.Flatten(s, 4)).ToList();
+        var profiles = sections.Select(s => CadSolids.Resample(CadSolids.Profile(s, count) ?? CadMeshes.World(s)!.Vertices, count)).ToList();
         var normal = CadMeshes.Normal(profiles[0]);
         // Each section whose normal points against the first section's normal is reversed and then
         // resampled to the SOLIDS side count, so the loft does not twist between sections.

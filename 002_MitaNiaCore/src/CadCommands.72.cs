@@ -56,7 +56,7 @@ namespace MitaNia.Core
 
 				// The tolerance scales with the first entity's size; the +1 keeps it above zero
 				// for degenerate bounds.
-				var size = Geometry.Bounds(first.Entity).Width + Geometry.Bounds(first.Entity).Height + 1;
+				var size = Geometry.Bounds([first.Entity]).Width + Geometry.Bounds([first.Entity]).Height + 1;
 				// offset is the distance of the mesh from its fitted plane. Anything bent beyond
 				// the tolerance is refused, because the fillet maths assumes flat inputs.
 				if (Math.Max(firstPlane.offset, secondPlane.offset) > size * 0.001)
@@ -86,7 +86,7 @@ namespace MitaNia.Core
 					// The in-surface direction is flipped to point from the intersection line
 					// towards the mesh centre, so the fillet is built on the side where both
 					// surfaces actually lie.
-					return CadVector.Dot(i, mesh.Centre - onLine) >= 0 ? i : CadVector.Negate(i);
+					return CadVector.Dot(i, mesh.Centre - onLine) >= 0 ? i : i * -1.0;
 				}
 				var first2 = inward(firstPlane.normal, firstMesh);
 				var second2 = inward(secondPlane.normal, secondMesh);
@@ -136,8 +136,8 @@ namespace MitaNia.Core
 				{
 					// span is generous so the trimming box reaches past both surfaces in every
 					// direction, whatever their orientation.
-					span = Math.Max(Geometry.Bounds(first.Entity, second.Entity).Width,
-						Geometry.Bounds(first.Entity, second.Entity).Height) * 4 + radius * 4 + 1;
+					span = Math.Max(Geometry.Bounds([first.Entity, second.Entity]).Width,
+						Geometry.Bounds([first.Entity, second.Entity]).Height) * 4 + radius * 4 + 1;
 					trimToEdge(first.Entity, firstMesh, first2, firstEdge);
 					trimToEdge(second.Entity, secondMesh, second2, secondEdge);
 				}
@@ -187,14 +187,14 @@ namespace MitaNia.Core
 			c.Message("Extend surfaces = Yes, Projection = Automatic");
 			var surfaces = await c.SelectRequired("Select surfaces or regions to trim", e => CadSurfaces.IsSurface(e) || CadPlanarRegions.IsRegion(e));
 			var cutters = await c.SelectRequired("Select cutting curves, surfaces or regions", e =>
-				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e) is not null);
+				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e, 8) is not null);
 			var point = await c.GetPoint("Select area to trim");
 			if (!point.Ok) return;
 
 			foreach (var entity in surfaces)
 			{
 				var surface = CadMeshes.World(entity);
-				var box = Geometry.Bounds(entity);
+				var box = Geometry.Bounds([entity]);
 				// The knives are prisms from just below to just above the surface, so only the XY
 				// footprint of each cutter matters. The cut is projected along Z.
 				var low = surface.Vertices.Min(v => v.Z) - 1;

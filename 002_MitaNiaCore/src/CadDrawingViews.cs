@@ -86,6 +86,19 @@ public static class CadDrawingViews
         return (CadVector.Cross(u, d), u);
     }
 
+    /// <summary>The width of the meshes' extent seen along the view direction, at scale 1.</summary>
+    public static double Width(IReadOnlyList<CadMeshData> meshes, CadPoint direction, CadPoint up) => Extent(meshes, Axes(direction, up).Right);
+
+    /// <summary>The height of the meshes' extent seen along the view direction, at scale 1.</summary>
+    public static double Height(IReadOnlyList<CadMeshData> meshes, CadPoint direction, CadPoint up) => Extent(meshes, Axes(direction, up).UpAxis);
+
+    /// <summary>The span of all mesh vertices along an axis; nothing spans 0.</summary>
+    static double Extent(IReadOnlyList<CadMeshData> meshes, CadPoint axis)
+    {
+        var along = meshes.SelectMany(m => m.Vertices).Select(p => CadVector.Dot(p, axis)).ToList();
+        return along.Count == 0 ? 0 : along.Max() - along.Min();
+    }
+
     /// <summary>
     /// Projects meshes' edges onto the plane with the given view direction (and up
     /// hint) through center, scaled by scale. Edges kept: creases, boundaries and

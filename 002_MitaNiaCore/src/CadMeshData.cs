@@ -40,6 +40,10 @@ public sealed class CadMeshData
    /// </summary>
    public static bool EdgeVisible(int entry) => entry >= 0;
 
+   /// <summary>The mean of the vertices; a mesh without vertices is centred at the origin.</summary>
+   [JsonIgnore]
+   public CadPoint Centre => Vertices.Count == 0 ? new CadPoint() : Vertices.Aggregate(new CadPoint(), (s, p) => s + p) * (1.0 / Vertices.Count);
+
    /// <summary>
    /// Vertex and face lists are copied, so editing the clone's faces leaves this mesh unchanged;
    /// Primitive is shared.

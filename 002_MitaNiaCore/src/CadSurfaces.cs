@@ -94,6 +94,11 @@ namespace MitaNia.Core
         }
 
         /// <summary>Cubic Hermite interpolation through values on a non-uniform knot vector.</summary>
+        /// <summary>The point of a control grid at row parameter u and column parameter v: each row
+        /// interpolated at v, then those points at u.</summary>
+        public static CadPoint Sheet(CadPoint[,] g, IReadOnlyList<double> rowKnots, IReadOnlyList<double> columnKnots, double u, double v)
+            => Interpolate([.. Enumerable.Range(0, g.GetLength(0)).Select(i => Interpolate([.. Enumerable.Range(0, g.GetLength(1)).Select(j => g[i, j])], columnKnots, v))], rowKnots, u);
+
         public static CadPoint Interpolate(IReadOnlyList<CadPoint> values, IReadOnlyList<double> knots, double t)
         {
             int n = values.Count;

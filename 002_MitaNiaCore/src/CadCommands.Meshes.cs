@@ -26,52 +26,10 @@ public static partial class CadCommands
         r.Add("PFACE", PolyfaceCommand);
         r.Add("3DMESH", PolygonMeshCommand);
         r.Add("EDGE", EdgeCommand);
-        // The first returned curve is null on cancel, and then the second is used without a check.
-        r.Add("RULESURF", async c => { var (a, b) = await Mesh2Curves(c, "Select first definition curve"); if (a != null) AddMesh(c, CadMeshes.Ruled(a, b!)); });
-        r.Add("TABSURF", async c =>
-        {
-            // Only the first curve is used as the profile; the direction comes from a point, not
-            // from a second curve.
-            var (profile, _) = await Mesh2Curves(c, "Select the path object for extrusion"); if (profile is null) return;
-            var direction = await c.GetPoint("Specify extrusion direction vector");
-            if (direction.Ok) AddMesh(c, CadMeshes.Tabulated(profile, direction.Point));
-        });
-        r.Add("REVSURF", async c =>
-        {
-            var (profile, axis) = await Mesh2Curves(c, "Select object to revolve"); if (profile is null) return;
-            // The axis curve's first two points define the axis of revolution.
-            CadPoint a = axis!.Points[0], b = axis.Points[1];
-            // SURFU is passed as a further argument; the segment count cannot be below 2.
-            var spin = await c.GetInteger("Enter number of segments to revolve", 16, "", 2, c.Variables.GetInt("SURFU"));
-            if (!spin.Ok) return;
-            var angle = await c.GetAngle("Specify start angle", 0);
-            if (!angle.Ok) return;
-            var end = await c.GetAngle("Specify included angle of revolution", 360);
-            if (end.Ok) AddMesh(c, CadMeshes.Revolved(profile, a, b, spin.Integer, angle.Value, end.Value));
-        });
-        r.Add("EDGESURF", async c =>
-        {
-            var targets = await c.SelectRequired("Select object 1 for surface edge 1", IsCurve);
-            var edgeA = targets[0];
-            c.Message("Object 1 selected for surface edge 1.");
-            // Each later pick excludes the curves already chosen, so all four boundary edges are
-            // distinct objects.
-            var edges = await c.SelectRequired("Select object to use for surface edge 2", e => IsCurve(e) && e != edgeA);
-            var edgeB = edges[0];
-            c.Message("Object 2 selected for surface edge 2.");
-            var pathA = await c.SelectRequired("Select object 1 for surface edge 3", e => IsCurve(e) && e != edgeA && e != edgeB);
-            var pathB = await c.SelectRequired("Select object 2 for surface edge 4", e => IsCurve(e) && e != edgeA && e != edgeB && e != pathA[0]);
-            // Coons returns null when the four sampled curves do not close into a boundary of at
-            // least four points.
-            var data = CadMeshes.Coons(CadMeshes.SampleCurve(edgeA, null),
-                CadMeshes.SampleCurve(edgeB, null),
-                CadMeshes.SampleCurve(pathA[0], null),
-                CadMeshes.SampleCurve(pathB[0], null));
-            if (data != null)
-                AddMesh(c, data);
-            else
-                c.Message("The four edges must form a closed boundary of at least four points.");
-        });
+        r.Add("RULESURF", Ruled);
+        r.Add("TABSURF", TABSURF);
+        r.Add("REVSURF", REVSURF);
+        r.Add("EDGESURF", EDGESURF);
         r.Add("MESH", MeshPrimitiveCommand); r.Alias("-MESH", "MESH");
         r.Add("MESHSMOOTH", ConvertToMesh);
         r.Alias("CONVTOMESH", "MESHSMOOTH");

@@ -82,7 +82,7 @@ public static partial class CadCommands
     /// Whether the entity is a curve (line, polyline, arc, circle or spline and the
     /// like) — used to filter curve picks for the surface commands.
     /// </summary>
-    static bool IsCurve(CadEntity e) => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.CircleEntity or EntityKind.RectangleEntity or EntityKind.Spline;
+    static bool IsCurve(CadEntity e) => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Spline;
 
     /// <summary>Add the data to the drawing as a mesh entity.</summary>
     static bool AddMesh(CadCommandContext c, CadMeshData data) => c.Add(CadMeshes.ToEntity(data, null));

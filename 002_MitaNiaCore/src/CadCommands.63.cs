@@ -131,7 +131,7 @@ public static partial class CadCommands
         // point is given.
         c.BeginChange(); c.Document.Blocks.Add(block);
         CadInputResult where = await c.GetPoint("Specify insertion point");
-        if (where.Ok) c.Add(CadBlocks.Reference(block, where.Point));
+        if (where.Ok) c.Add(CadBlocks.Reference(block, where.Point, 1, 1, 1, 0));
     }
 
     public static async Task CopyOffset(CadCommandContext c)

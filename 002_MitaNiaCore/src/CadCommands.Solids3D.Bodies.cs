@@ -411,6 +411,10 @@ public static partial class CadCommands
         c.Message("Live section " + (on ? "on." : "off."));
     }
 
+    /// <summary>The preview of a cylinder, cone or pyramid while its size is picked.</summary>
+    private static CadEntity[] RoundPreview(CadPoint center, CadPoint axis, double r, double top, double h, int sides, bool pyramid) =>
+        SolidPreview(RoundMesh(center, axis, r, top, h, sides, pyramid));
+
     /// <summary>Sets the crease value of each edge, replacing any crease it had.</summary>
     static void SetEdgeCrease(CadMeshData mesh, List<(int, int)> edges, double crease)
     {

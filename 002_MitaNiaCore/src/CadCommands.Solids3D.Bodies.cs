@@ -1,7 +1,8 @@
 namespace MitaNia.Core;
 
 /// <summary>BOX, WEDGE, POLYSOLID, HELIX and EXTRUDE; 3DMOVE, 3DSCALE, 3DROTATE, ROTATE3D and
-/// MIRROR3D; LIVESECTION; and the drawing-view commands (VIEWBASE ...).</summary>
+/// MIRROR3D; LIVESECTION; the drawing-view commands (VIEWBASE ...); and the small helpers the
+/// solid, mesh and surface commands call (RoundPreview, SetEdgeCrease, InsideFacePlane).</summary>
 public static partial class CadCommands
 {
     /// <summary>BOX and WEDGE: two corners (or a center and a corner), then a height unless the

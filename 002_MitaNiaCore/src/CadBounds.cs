@@ -24,4 +24,12 @@ public readonly record struct CadBounds(double MinX, double MinY, double MaxX, d
     /// </summary>
     public bool Contains(CadPoint point) =>
         !IsEmpty && point.X >= MinX && point.X <= MaxX && point.Y >= MinY && point.Y <= MaxY;
+
+    /// <summary>Whether <paramref name="other"/> lies wholly inside, edges included.</summary>
+    public bool Contains(CadBounds other) =>
+        !IsEmpty && !other.IsEmpty && other.MinX >= MinX && other.MaxX <= MaxX && other.MinY >= MinY && other.MaxY <= MaxY;
+
+    /// <summary>Whether the two boxes overlap or touch.</summary>
+    public bool Intersects(CadBounds other) =>
+        !IsEmpty && !other.IsEmpty && other.MinX <= MaxX && other.MaxX >= MinX && other.MinY <= MaxY && other.MaxY >= MinY;
 }

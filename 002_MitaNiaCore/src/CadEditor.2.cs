@@ -141,51 +141,51 @@ public sealed partial class CadEditor
                 {
                     // The parameter's name, label and description. A line-like parameter's base
                     // and end are Start and End, not positions.
-                    VF("Property Labels", word + " name", p.Name),
-                    VF("Property Labels", word + " label", p.Label),
-                    VF("Property Labels", word + " description", p.Description),
-                    VF("Property Labels", "Parameter type", p.Type, false),
+                    PropertyRow("Property Labels", word + " name", p.Name),
+                    PropertyRow("Property Labels", word + " label", p.Label),
+                    PropertyRow("Property Labels", word + " description", p.Description),
+                    PropertyRow("Property Labels", "Parameter type", p.Type, false),
                 };
                 // These types are shown with Start and End points. The rest have a single
                 // position.
                 bool line = p.Type is "Linear" or "Polar" or "XY" or "Rotation" or "Flip" or "Alignment";
-                rows.Add(VF("Geometry", line ? "Start X" : "Position X", N(p.Base.X)));
-                rows.Add(VF("Geometry", line ? "Start Y" : "Position Y", N(p.Base.Y)));
-                if (line) { rows.Add(VF("Geometry", "End X", N(p.End.X))); rows.Add(VF("Geometry", "End Y", N(p.End.Y))); }
+                rows.Add(PropertyRow("Geometry", line ? "Start X" : "Position X", N(p.Base.X)));
+                rows.Add(PropertyRow("Geometry", line ? "Start Y" : "Position Y", N(p.Base.Y)));
+                if (line) { rows.Add(PropertyRow("Geometry", "End X", N(p.End.X))); rows.Add(PropertyRow("Geometry", "End Y", N(p.End.Y))); }
                 if (p.Type is "Linear" or "Polar")
                 {
-                    rows.Add(VF("Geometry", "Label offset", N(p.Offset)));
-                    rows.Add(VF("Geometry", "Distance", N(p.Length)));
+                    rows.Add(PropertyRow("Geometry", "Label offset", N(p.Offset)));
+                    rows.Add(PropertyRow("Geometry", "Distance", N(p.Length)));
                     // Angles are stored in radians and shown in degrees, so π/2 shows as "90".
-                    rows.Add(VF("Geometry", "Angle", N(p.Direction * 180 / Math.PI)));
+                    rows.Add(PropertyRow("Geometry", "Angle", N(p.Direction * 180 / Math.PI)));
                 }
                 if (p.Type == "Rotation")
                 {
-                    rows.Add(VF("Geometry", "Radius", N(p.Length)));
-                    rows.Add(VF("Geometry", "Default angle", N(p.Angle * 180 / Math.PI)));
+                    rows.Add(PropertyRow("Geometry", "Radius", N(p.Length)));
+                    rows.Add(PropertyRow("Geometry", "Default angle", N(p.Angle * 180 / Math.PI)));
                 }
                 if (p.Type is "Linear" or "Polar" or "XY" or "Rotation")
                 {
                     // Rotation value sets are labelled "Ang" and distance-like ones "Dist".
                     string pre = p.Type == "Rotation" ? "Ang" : "Dist";
-                    rows.Add(VF("Value Set", pre + " type", p.ValueSet, values: ["None", "List", "Increment"]));
+                    rows.Add(PropertyRow("Value Set", pre + " type", p.ValueSet, choices: ["None", "List", "Increment"]));
                     if (p.ValueSet == "Increment")
                     {
-                        rows.Add(VF("Value Set", pre + " increment", N(p.Increment)));
-                        rows.Add(VF("Value Set", pre + " minimum", N(p.Minimum)));
-                        rows.Add(VF("Value Set", pre + " maximum", N(p.Maximum)));
+                        rows.Add(PropertyRow("Value Set", pre + " increment", N(p.Increment)));
+                        rows.Add(PropertyRow("Value Set", pre + " minimum", N(p.Minimum)));
+                        rows.Add(PropertyRow("Value Set", pre + " maximum", N(p.Maximum)));
                     }
                     if (p.ValueSet == "List")
-                        rows.Add(VF("Value Set", pre + " value list", string.Join(", ", p.Values.Select(N))));
+                        rows.Add(PropertyRow("Value Set", pre + " value list", string.Join(", ", p.Values.Select(N))));
                 }
                 if (p.Type is "Linear" or "Polar")
                     // Whether the label sits at the parameter's middle or at its start.
-                    rows.Add(VF("Misc", "Base location", p.Grips >= 2 ? "Midpoint" : "Startpoint", false));
-                rows.Add(VF("Misc", "Show properties", p.ShowProperties ? "Yes" : "No", values: ["Yes", "No"]));
+                    rows.Add(PropertyRow("Misc", "Base location", p.Grips >= 2 ? "Midpoint" : "Startpoint", false));
+                rows.Add(PropertyRow("Misc", "Show properties", p.ShowProperties ? "Yes" : "No", choices: ["Yes", "No"]));
                 if (p.Type is not ("Visibility" or "Lookup" or "BasePoint"))
-                    rows.Add(VF("Misc", "Chain actions", p.Chain ? "Yes" : "No", values: ["Yes", "No"]));
+                    rows.Add(PropertyRow("Misc", "Chain actions", p.Chain ? "Yes" : "No", choices: ["Yes", "No"]));
                 if (p.Type is "Linear" or "Polar" or "XY" or "Point" or "Rotation" or "Flip")
-                    rows.Add(VF("Misc", "Number of grips", p.Grips.ToString(CultureInfo.InvariantCulture), values: ["0", "1", "2"]));
+                    rows.Add(PropertyRow("Misc", "Number of grips", p.Grips.ToString(CultureInfo.InvariantCulture), choices: ["0", "1", "2"]));
                 return rows;
             }
         }
@@ -196,34 +196,34 @@ public sealed partial class CadEditor
             {
                 var rows = new System.Collections.Generic.List<CadPropertyRow>
                 {
-                    VF("Action", "Action name", a.Name),
-                    VF("Action", "Action type", a.Type, false),
+                    PropertyRow("Action", "Action name", a.Name),
+                    PropertyRow("Action", "Action type", a.Type, false),
                     // The Parameter row is an editable list.
-                    VF("Action", "Parameter", a.Parameter, values:
+                    PropertyRow("Action", "Parameter", a.Parameter, choices:
                     [
                         .. block.Parameters.Where(x => x.Type is not ("Visibility" or "Alignment" or "BasePoint")).Select(x => x.Name),
                     ]),
-                    VF("Action", "Selection set", $"{a.Objects.Count} objects", false),
+                    PropertyRow("Action", "Selection set", $"{a.Objects.Count} objects", false),
                 };
                 // The parameter point a move or stretch follows.
                 if (a.Type is "Move" or "Stretch" or "PolarStretch" or "Scale"
                     && block.Parameter(a.Parameter) is { Type: "Linear" or "Polar" })
-                    rows.Add(VF("Action", "Parameter point", a.Point == "Base" ? "Start" : "Second", values: ["Start", "Second"]));
+                    rows.Add(PropertyRow("Action", "Parameter point", a.Point == "Base" ? "Start" : "Second", choices: ["Start", "Second"]));
                 if (a.Type is "Stretch" or "PolarStretch")
                 {
-                    rows.Add(VF("Stretch frame", "First corner X", N(a.FrameMin.X)));
-                    rows.Add(VF("Stretch frame", "First corner Y", N(a.FrameMin.Y)));
-                    rows.Add(VF("Stretch frame", "Opposite corner X", N(a.FrameMax.X)));
-                    rows.Add(VF("Stretch frame", "Opposite corner Y", N(a.FrameMax.Y)));
+                    rows.Add(PropertyRow("Stretch frame", "First corner X", N(a.FrameMin.X)));
+                    rows.Add(PropertyRow("Stretch frame", "First corner Y", N(a.FrameMin.Y)));
+                    rows.Add(PropertyRow("Stretch frame", "Opposite corner X", N(a.FrameMax.X)));
+                    rows.Add(PropertyRow("Stretch frame", "Opposite corner Y", N(a.FrameMax.Y)));
                 }
                 if (a.Type is "Move" or "Stretch" or "Scale")
-                    rows.Add(VF("Overrides", "Distance multiplier", N(a.Multiplier)));
+                    rows.Add(PropertyRow("Overrides", "Distance multiplier", N(a.Multiplier)));
                 if (a.Type is "Move" or "Stretch")
-                    rows.Add(VF("Overrides", "Angle offset", N(a.AngleOffset * 180 / Math.PI)));
+                    rows.Add(PropertyRow("Overrides", "Angle offset", N(a.AngleOffset * 180 / Math.PI)));
                 if (a.Type == "Array")
                 {
-                    rows.Add(VF("Misc", "Column offset", N(a.ColumnSpacing)));
-                    rows.Add(VF("Misc", "Row offset", N(a.RowSpacing)));
+                    rows.Add(PropertyRow("Misc", "Column offset", N(a.ColumnSpacing)));
+                    rows.Add(PropertyRow("Misc", "Row offset", N(a.RowSpacing)));
                 }
                 return rows;
             }
@@ -331,11 +331,6 @@ public sealed partial class CadEditor
     /// </summary>
     private static string N(double value) =>
         value.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
-
-    /// <summary>A block-editor property row: editable text, a choice among <paramref name="values"/>,
-    /// or read-only.</summary>
-    private static CadPropertyRow VF(string category, string name, string value, bool editable = true, IReadOnlyList<string>? values = null) =>
-        new(category, name, value, !editable ? CadPropertyEditor.ReadOnly : values is null ? CadPropertyEditor.Text : CadPropertyEditor.Choice, values ?? []);
 
     /// <summary>The name a parameter type shows in its own property rows: Linear is "Distance",
     /// Rotation is "Angle", Point is "Position".</summary>

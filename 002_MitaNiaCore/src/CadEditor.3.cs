@@ -366,10 +366,10 @@ public sealed partial class CadEditor
         HashSet<Guid> ids = request.Objects.ToHashSet();
         List<CadEntity> objects = space.Where(entity => ids.Contains(entity.Id)).ToList();
         // Fails when any selected object is on a layer that does not allow editing.
-        if (objects.Any(entity => Document.Find(Document.Layer(entity.Layer)) is { AllowEditing: false })) 
+        if (objects.Any(entity => Document.Layers.FirstOrDefault(layer => layer.Name.Equals(entity.Layer, StringComparison.OrdinalIgnoreCase)) is { IsEditable: false })) 
         { reason = "Some selected objects are on locked or hidden layers."; return false; }
         // Blocks a definition that would contain a reference to itself.
-        if (objects.Any(entity => entity.Kind == EntityKind.BlockReference && entity.BlockName == name))
+        if (objects.Any(entity => CadBlocks.IsReferenceTo(entity, name)))
         { reason = "Block references itself; the definition was not created."; return false; }
 
         CadBlock? existing = CadBlocks.Find(Document, name);
@@ -381,10 +381,11 @@ public sealed partial class CadEditor
         block.ScaleUniformly = request.ScaleUniformly;
         block.Units = request.Units;
         int updated = CadBlocks.Define(Document, block);
+        // Modes: 0 retains the objects, 1 converts them to a reference, 2 deletes them.
         // Unless the mode is Retain, the source objects are taken out of the space. Insert then
         // puts a single reference in their place.
-        if (request.Mode != BlocksModeOptions.BlockMode.Retain) space.RemoveAll(entity => ids.Contains(entity.Id));
-        if (request.Mode == BlocksModeOptions.BlockMode.Insert)
+        if (request.Mode != 0) space.RemoveAll(entity => ids.Contains(entity.Id));
+        if (request.Mode == 1)
         {
             CadEntity instance = CadBlocks.Reference(block, request.BasePoint, 1, 1, 1, 0);
             instance.Layer = Document.CurrentLayer;

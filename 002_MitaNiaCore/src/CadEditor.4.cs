@@ -236,9 +236,9 @@ public sealed partial class CadEditor
     }
 
     /// <summary>Values prepared for the next Insert, to be chosen by a scripted dialog.</summary>
-    public InsertOptions InsertPreset { get; set; } = new();
+    public InsertOptions? InsertPreset { get; set; }
 
-    public BlockOptions BlockPreset { get; set; } = new();
+    public BlockOptions? BlockPreset { get; set; }
 
     public bool IsUndefined(string command) => _undefined.Contains(command);
 

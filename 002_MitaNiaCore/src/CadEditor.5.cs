@@ -42,7 +42,7 @@ public sealed partial class CadEditor
                 // direction falls back to the X axis.
                 if (request.BasePoint is { } baseOnly && CadInput.TryNumber(input, out double baseOnlyDistance))
                 {
-                    CadVector direction = _cursor - baseOnly; double baseOnlyLength = direction.Length3D;
+                    CadPoint direction = _cursor - baseOnly; double baseOnlyLength = direction.Length3D;
                     direction = baseOnlyLength <= 0 ? CadVector.UnitX : direction * (1 / baseOnlyLength);
                     ScriptPoint(baseOnly + direction * baseOnlyDistance); return;
                 }

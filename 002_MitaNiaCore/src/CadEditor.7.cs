@@ -424,10 +424,10 @@ public sealed partial class CadEditor
             (_allEdges || !_operationIds.ContainsKey(entity.Id)) && IsEditable(entity);
 
         // Hits with a non-finite distance or outside PickTolerance are dropped; the remaining ones
-        // are ordered by PickRank56 and the first is used.
+        // are ordered by PickRank and the first is used.
         var candidate = Space.Where(DefaultPickable).Select(entity => (entity, d: Geometry.HitDistance(entity, pick)))
             .Where(hit => double.IsFinite(hit.d) && hit.d <= PickTolerance)
-            .OrderBy(hit => PickRank56(hit.entity, hit.d)).Select(hit => hit.entity).FirstOrDefault();
+            .OrderBy(hit => PickRank(hit.entity, hit.d)).Select(hit => hit.entity).FirstOrDefault();
 
         if (candidate == null) { Message?.Invoke("Select an editable curve; the selected boundary edges cannot be changed."); return; }
         // The line-only path is used only when all boundaries are supported and edges were

@@ -9,12 +9,12 @@ public sealed partial class CadEditor
             Message?.Invoke("The pick tolerance must be positive and finite.");
             return;
         }
-        // Among lines within the pick tolerance, the one with the lowest PickRank56 wins.
+        // Among lines within the pick tolerance, the one with the lowest PickRank wins.
         // Non-finite hit distances are dropped so NaN can't slip past the tolerance test.
         var entity = Space.Where(entity => entity.Kind == EntityKind.Line && IsEditable(entity))
             .Select(entity => (entity, Distance: Geometry.HitDistance(entity, pick)))
             .Where(candidate => double.IsFinite(candidate.Distance) && candidate.Distance <= PickTolerance)
-            .OrderBy(candidate => PickRank56(candidate.entity, candidate.Distance)).Select(candidate => candidate.entity).FirstOrDefault();
+            .OrderBy(candidate => PickRank(candidate.entity, candidate.Distance)).Select(candidate => candidate.entity).FirstOrDefault();
         if (entity == null)
         {
             Message?.Invoke("Select an editable LINE.");

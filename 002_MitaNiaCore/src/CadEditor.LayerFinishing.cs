@@ -75,7 +75,7 @@ public sealed partial class CadEditor {
   if(!double.IsFinite(PickTolerance)||PickTolerance<=0){ Message?.Invoke("The pick tolerance must be positive and finite."); return; }
   // Only visible objects within the pick tolerance count; non-finite distances are discarded
   // before ranking, so a failed hit test never wins the pick.
-  var hit=Space.Where(IsVisible).Select(e=>(entity:e,distance:Geometry.HitDistance(e,pick))).Where(candidate=>double.IsFinite(candidate.distance)&&candidate.distance<=PickTolerance).OrderBy(candidate=>PickRank56(candidate.entity,candidate.distance)).Select(candidate=>candidate.entity).FirstOrDefault();
+  var hit=Space.Where(IsVisible).Select(e=>(entity:e,distance:Geometry.HitDistance(e,pick))).Where(candidate=>double.IsFinite(candidate.distance)&&candidate.distance<=PickTolerance).OrderBy(candidate=>PickRank(candidate.entity,candidate.distance)).Select(candidate=>candidate.entity).FirstOrDefault();
   if(hit==null){ Message?.Invoke("No object found."); return; }
   LastPoint=pick; var layer=CadLayers.Find(Document,hit.Layer); var name=layer?.Name??hit.Layer; var escaped=CadLayers.Escape(name);
   var isCurrent=string.Equals(name,Document.CurrentLayer,StringComparison.OrdinalIgnoreCase);

@@ -20,8 +20,8 @@ public sealed partial class CadEditor
     private bool _scriptCanceled;
     private CadPoint? _distanceFrom;
     private CadPoint _cursor;
-    private (CadDocument, CadHistory, bool, string)? _blockEdit;
-    private (CadDocument, HashSet<Guid>)? _visibilityKnown79;
+    private (CadDocument Parent, CadHistory History, bool Dirty, string Name)? _blockEdit;
+    private (CadDocument Document, HashSet<Guid> Known)? _visibilityKnown79;
     private HashSet<Guid>? _isolatedObjects;
     private bool _restoringLayers;
     private CadEntity? _propertyTemplate;

@@ -144,6 +144,13 @@ public sealed partial class CadEditor
 		{
 			get; init;
 		}
+
+		internal CadModelTiles ModelTiles { get; init; }
+		internal List<Guid> HiddenObjects { get; init; }
+		internal List<Guid>? IsolatedObjects { get; init; }
+		internal string? DrawingPath { get; init; }
+		internal string? DrawingFolder { get; init; }
+		internal List<Guid> Selection { get; init; }
 	}
 
 	/// <summary>

@@ -105,4 +105,7 @@ public sealed class CadEntity
     public bool ImageTransparent { get; set; }
     public List<string>? UnderlayHiddenLayers { get; set; }
     public string? Hyperlink { get; set; }
+
+    /// <summary>The extents in plan; not stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public CadBounds Bounds => Geometry.Bounds([this]);
 }

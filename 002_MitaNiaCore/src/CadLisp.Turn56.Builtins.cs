@@ -432,7 +432,7 @@ public sealed partial class CadLisp
                 Arity(args, 5);
                 var geometry = args.Take(4).Select(value => SignedInteger(value, -MaximumCallableArguments38, MaximumCallableArguments38)).ToArray();
                 var color = SignedInteger(args[4], -18, 255);
-                return context.Number(Dialog().DrawImage(new(name == "FILL_IMAGE" ? CadDclImageKind.FillRectangle : CadDclImageKind.Vector, geometry[0], geometry[1], geometry[2], geometry[3], color)));
+                return context.Number(Dialog().DrawImage(new(name == "FILL_IMAGE" ? CadDclImageKind.Fill : CadDclImageKind.Vector, geometry[0], geometry[1], geometry[2], geometry[3], color)));
             case "END_IMAGE":
                 Arity(args, 0); Dialog().EndImage(); return CadLispValue.Nil;
             default: throw new CadLispException("Unsupported DCL function.");

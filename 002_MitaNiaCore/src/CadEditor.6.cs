@@ -5,7 +5,7 @@ namespace MitaNia.Core;
 public sealed partial class CadEditor
 {
     public long CaptureRevision { get; private set; } = -1;
-    private readonly Dictionary<Guid, (CadEntity Path, bool Regen)> _arrayPaths = new();
+    private readonly Dictionary<Guid, (CadEntity Path, bool Attached)> _arrayPaths = new();
     public Dictionary<Guid, HashSet<int>> ArrayItemSelection { get; } = [];
     private readonly Queue<string> _playback = new();
     public CadCommandRegistry Commands { get; } = CadCommandRegistry.CreateDefault();
@@ -340,7 +340,7 @@ public sealed partial class CadEditor
                 if (!builtIn.Contains(command) && CadMacros.AutoCorrect.TryGetValue(command, out var corrected) && !corrected.Equals(command, StringComparison.OrdinalIgnoreCase))
                 { Message?.Invoke(command + " → " + corrected); Start(corrected); return; }
                 if (!builtIn.Contains(command) && CadMacros.Macros.TryGetValue(command, out var macro))
-                { QueueInputs(CadMacros.Inputs(macro.Text)); return; }
+                { QueueInputs(CadMacros.Inputs(macro.Macro)); return; }
                 // A system variable name starts SETVAR and is then submitted as its first answer.
                 if (!builtIn.Contains(command) && CadSystemVariables.Definitions.ContainsKey(command) && TryStartScript("SETVAR"))
                 { Submit(command); return; }

@@ -167,7 +167,7 @@ public sealed partial class CadEditor
         // Unspecified and ByBlock colors are refused, because a layer needs a concrete ACI or true
         // color. The parsed color is written back in canonical form.
         if (!CadColors.TryParse(layer.Color, out CadColor color) ||
-            color.Kind is CadColorKind.Unspecified or CadColorKind.ByBlock)
+            color.Kind is CadColorKind.ByLayer or CadColorKind.ByBlock)
         { reason = "Choose an ACI color 1–255 or a True Color #RRGGBB."; return false; }
         layer.Color = CadColors.Format(color);
         if (layer.Frozen && layer.Name.Equals(Document.CurrentLayer, StringComparison.OrdinalIgnoreCase))
@@ -480,14 +480,14 @@ public sealed partial class CadEditor
         // its minimum abbreviation; the "?" option is handled separately above.
         var matches = LayerOptions.Where(option => option.Name != "?" &&
             option.Name.StartsWith(input, StringComparison.Ordinal) &&
-            input.StartsWith(option.Minimum, StringComparison.Ordinal)).ToList();
+            input.StartsWith(option.Abbreviation, StringComparison.Ordinal)).ToList();
         // A bare "A" always resolves to STATE, whatever prefix matches were found, so it never
         // counts as ambiguous.
         if (input == "A") return "STATE";
         // An input equal to a full name or to a minimum abbreviation wins even when other options
         // also match it. Otherwise exactly one match is required, and two or more give null, which
         // is reported as ambiguous.
-        var exact = matches.FirstOrDefault(option => option.Name == input || option.Minimum == input);
+        var exact = matches.FirstOrDefault(option => option.Name == input || option.Abbreviation == input);
         if (exact.Name is not null) return exact.Name;
         return matches.Count == 1 ? matches[0].Name : null;
     }

@@ -325,13 +325,13 @@ public sealed partial class CadLisp
         var guards = filter is null ? null : ParseFilter56(filter, context);
         var layers = editor.Document.Layers.ToDictionary(layer => layer.Name, StringComparer.OrdinalIgnoreCase);
         var layout = editor.PaperSpaceLayout;
-        IEnumerable<(CadEntity Entity, string Layout)> Candidates(bool allEntities) => (allEntities ? editor.Document.Entities : editor.Document.ModelSpace).Select(entity => (Entity: entity, Layout: editor.LayoutOf(entity.Id) ?? layout));
+        IEnumerable<(CadEntity Entity, string Layout)> Candidates(bool allEntities) => (allEntities ? editor.ActiveSpaceFirst() : editor.Document.Entities).Select(entity => (Entity: entity, Layout: editor.LayoutOf(entity.Id) ?? layout));
         bool PassesLocal((CadEntity Entity, string Layout) item)
         {
             var entity = item.Entity;
-            if ((guards?.Space is not null && !guards.Space.Equals(item.Layout, StringComparison.OrdinalIgnoreCase)) || (excludeLocked && layers.TryGetValue(entity.Layer, out var layer) && layer.IsLocked) || entity.Id.ToString().Equals(guards?.Exclude, StringComparison.OrdinalIgnoreCase))
+            if ((guards?.Space is not null && !guards.Space.Equals(item.Layout, StringComparison.OrdinalIgnoreCase)) || (excludeLocked && layers.TryGetValue(entity.Layer, out var layer) && layer.Locked) || entity.Id.ToString().Equals(guards?.Exclude, StringComparison.OrdinalIgnoreCase))
                 return false;
-            return guards?.Subclasses.Length is not > 0 || guards.Subclasses.Any(value => string.Equals(entity.DxfName, value, StringComparison.OrdinalIgnoreCase) || string.Equals(entity.Type.ToString(), Abbreviation56(value), StringComparison.OrdinalIgnoreCase));
+            return guards?.Subclasses.Length is not > 0 || guards.Subclasses.Any(value => string.Equals(CadLispSelectionProvider.TypeName(entity), value, StringComparison.OrdinalIgnoreCase) || string.Equals(entity.Kind.ToString(), Abbreviation56(value), StringComparison.OrdinalIgnoreCase));
         }
         IReadOnlyList<Guid> ids;
         switch (core)
@@ -341,7 +341,7 @@ public sealed partial class CadLisp
             case "P": ids = previousSelection56 is Guid id && selectionSets.TryGetValue(id, out var set) ? set.Members.Select(m => m.EntityId).Where(i => editor.Document.FindEntity(i) is { } e && PassesLocal((e, editor.LayoutOf(i) ?? layout))).ToList() : new(); break;
             // "L" takes the last model-space entity that passes the filter. It returns nothing if
             // that entity has no vertices or more than 12.
-            case "L": ids = Candidates(false).Where(PassesLocal).Select(c => c.Entity).TakeLast(1).Where(e => e.VertexCount is > 0 and <= 12).Select(e => e.Id).ToList(); break;
+            case "L": ids = Candidates(false).Where(PassesLocal).Select(c => c.Entity).TakeLast(1).Where(e => e.Points.Count is > 0 and <= 12).Select(e => e.Id).ToList(); break;
             case "WP" or "CP" or "C" or "F" or "W":
                 if (points.Count < 2) throw new CadLispException("SSGET \"_" + core + "\" needs its points.");
                 // Every window and fence mode is reduced to the bounding box of its points. For
@@ -355,7 +355,7 @@ public sealed partial class CadLisp
                 // entity lying exactly on the point.
                 double tolerance = Math.Max(editor.PickTolerance, 1e-9);
                 // Of all the entities within tolerance, only the nearest is selected.
-                ids = Candidates(false).Where(c => PassesLocal(c) && Geometry.DistanceTo(c.Entity, points[0]) <= tolerance).OrderBy(c => Geometry.DistanceTo(c.Entity, points[0])).Take(1).Select(c => c.Entity.Id).ToList();
+                ids = Candidates(false).Where(c => PassesLocal(c) && Geometry.HitDistance(c.Entity, points[0]) <= tolerance).OrderBy(c => Geometry.HitDistance(c.Entity, points[0])).Take(1).Select(c => c.Entity.Id).ToList();
                 break;
             case "":
                 context.Host(); var selected = context.WaitForInput(() => { editor.Progress?.Invoke(); return CadLispValue.Nil; }).ObjectValue as IReadOnlyList<Guid> ?? Array.Empty<Guid>();
@@ -368,6 +368,27 @@ public sealed partial class CadLisp
         }
         // An empty result returns nil and leaves the previous selection as it was.
         if (ids.Count == 0) return CadLispValue.Nil; var result = NewSet56(ids, context); previousSelection56 = result.PicksetValue.SetId; return result;
+    }
+    /// <summary>An SSGET filter: the layout (410), an excluded entity (-1) and the type names (0,
+    /// comma-separated) that an entity must match.</summary>
+    private sealed record SsFilter56(string? Space, string? Exclude, string[] Subclasses);
+
+    private static SsFilter56 ParseFilter56(CadLispValue filter, Context context)
+    {
+        string? space = null, exclude = null;
+        List<string> subclasses = [];
+        foreach (var pair in FunctionList38(filter, context))
+        {
+            if (pair.Kind != CadLispKind.Cons || pair.Car.Kind != CadLispKind.Number) throw new CadLispException("bad SSGET filter list: dotted pairs are required.");
+            switch ((int)pair.Car.NumberValue)
+            {
+                case 0: subclasses.AddRange(String(pair.Cdr).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)); break;
+                case 410: space = String(pair.Cdr); break;
+                case -1: exclude = pair.Cdr.EntityNameValue.EntityId.ToString(); break;
+                default: throw new CadLispException($"SSGET filter group {pair.Car.NumberValue} is not supported.");
+            }
+        }
+        return new SsFilter56(space, exclude, [.. subclasses]);
     }
     private static bool InWindow56(CadEntity entity, CadBounds box, bool crossing)
     {

@@ -17,6 +17,18 @@ public sealed class AcisBSplineCurve {
     /// <summary>End parameter.</summary>
     public double End => Knots[^(Degree + 1)];
 
+    /// <summary>The point at parameter <paramref name="t"/> (clamped to the knot range).</summary>
+    public CadPoint Eval(double t) {
+        int p = Degree, k = SpanOf(Knots, p, Points.Length - 1, ref t);
+        Span<CadPoint> d = new CadPoint[p + 1];
+        Span<double> w = new double[p + 1];
+        for (int i = 0; i <= p; i++) {
+            w[i] = Weights is { Length: > 0 } ? Weights[i + k - p] : 1d;
+            d[i] = Points[i + k - p] * w[i];
+        }
+        return DeBoor(d, w, p, k, Knots, t);
+    }
+
     internal static int SpanOf(double[] knots, int p, int n, ref double t) {
         // The clamp is written back through ref so callers evaluate the clamped parameter.
         t = Math.Clamp(t, knots[p], knots[knots.Length - p - 1]);

@@ -22,6 +22,32 @@ public sealed class AcisBSplineSurface
     public double StartV => KnotsV[DegreeV];
     public double EndV => KnotsV[^(DegreeV + 1)];
 
+    /// <summary>The point at (u, v): each row of control points (one v index) is evaluated at u in
+    /// homogeneous form, then the column of results at v.</summary>
+    public CadPoint Eval(double u, double v)
+    {
+        var vCount = Points.GetLength(0);
+        var uCount = Points.GetLength(1);
+        var column = new CadPoint[vCount];
+        var columnWeights = new CadPoint[vCount];
+        for (var vi = 0; vi < vCount; vi++)
+        {
+            var row = new AcisBSplineCurve { Degree = DegreeU, Knots = KnotsU, Points = new CadPoint[uCount] };
+            var rowWeights = new AcisBSplineCurve { Degree = DegreeU, Knots = KnotsU, Points = new CadPoint[uCount] };
+            for (var ui = 0; ui < uCount; ui++)
+            {
+                var weight = Weights?[vi, ui] ?? 1.0;
+                row.Points[ui] = Points[vi, ui] * weight;
+                rowWeights.Points[ui] = new CadPoint(weight, 0, 0);
+            }
+            column[vi] = row.Eval(u);
+            columnWeights[vi] = rowWeights.Eval(u);
+        }
+        var sum = new AcisBSplineCurve { Degree = DegreeV, Knots = KnotsV, Points = column }.Eval(v);
+        var total = new AcisBSplineCurve { Degree = DegreeV, Knots = KnotsV, Points = columnWeights }.Eval(v).X;
+        return total == 0 ? sum : sum * (1 / total);
+    }
+
     public CadPoint EvalReference(double u, double v)
     {
         // The first dimension of Points holds v rows and the second holds u columns.

@@ -61,9 +61,11 @@ public static partial class CadPropertyGrid
             // Only tags present on every selected entity are offered, matched case-insensitively,
             // in the first entity's order, without duplicates.
             foreach (string tag in tags[0].Where(t => tags.All(l => l.Contains(t, StringComparer.OrdinalIgnoreCase))).Distinct(StringComparer.OrdinalIgnoreCase))
-                yield return new("Attributes", tag, e => e.Native?.HasExtension == true, (_, e) => Attribute(e, tag)?.Text ?? "", (_, ref e, v) => { if (Attribute(e, tag)?.Native is { } n) { n.SetString(1, v); n.SetString(2, n.Text(2) == "" ? tag : n.Text(2)); } return null; }, CadPropertyEditor.Text);
+                yield return new("Attributes", tag, HasAttributes, (_, e) => Attribute(e, tag)?.Text ?? "", (_, ref e, v) => { if (Attribute(e, tag) is { } attribute) attribute.Text = v; return null; }, CadPropertyEditor.Text);
         }
     }
+    static bool HasAttributes(CadEntity e) => e.Native?.Attached.Any(a => a.AttributeTag is not null) == true;
+    static List<string> AttributeTags(CadEntity e) => [.. e.Native!.Attached.Select(a => a.AttributeTag).OfType<string>()];
     static CadEntity? Attribute(CadEntity e, string tag) => e.Native?.Attached.FirstOrDefault(a => string.Equals(a.AttributeTag, tag, StringComparison.OrdinalIgnoreCase));
     /// <summary>
     /// A comma is read as the decimal point, so "2,5" means 2.5.
@@ -82,7 +84,7 @@ public static partial class CadPropertyGrid
     static string YN(bool value) => value ? "Yes" : "No";
     static CadPoint P(CadEntity e, int i) => i < e.Points.Count ? e.Points[i] : default;
     static void SetP(CadEntity e, int i, CadPoint p) { while (e.Points.Count <= i) e.Points.Add(default); e.Points[i] = p; }
-    static bool Positioned(CadEntity e) => e.Kind is EntityKind.Point or EntityKind.CoordinationModel or EntityKind.CoordinationModelInstance || (e.Kind == EntityKind.Text && !IsGlyphObject102(e)) || e.Native?.Type is "INSERT" && e.Native.Array is null;
+    static bool Positioned(CadEntity e) => e.Kind is EntityKind.Point || (e.Kind == EntityKind.Text && !IsGlyphObject102(e)) || e.Native?.Type is "INSERT" && e.Native.Array is null;
     static bool IsGlyphObject102(CadEntity e) => e.Kind == EntityKind.Text && e.TextKind is "LIGHT" or "CAMERA" or "SECTIONPLANE";
     static bool Styled(CadEntity e) => e is not ({ Kind: EntityKind.Text, TextKind: "LIGHT" or "CAMERA" });
     static CadPoint Position(CadEntity e) => e.Kind == EntityKind.Point ? e.Points.Count > 0 ? e.Points[0] : e.Center : e.Kind == EntityKind.Native ? e.Native!.BasePoint : e.Points.Count > 0 ? e.Points[0] : e.Center;
@@ -175,13 +177,13 @@ public static partial class CadPropertyGrid
     static bool IsText(CadEntity e) => e.Kind == EntityKind.Text && e.TextKind is null or "RTEXT" or "ARCTEXT";
     static bool IsSingleText(CadEntity e) => IsText(e) && !e.IsMText;
     static bool IsMText(CadEntity e) => IsText(e) && e.IsMText;
-    static bool Visualized(CadEntity e) => e.Kind is not (EntityKind.Dimension or EntityKind.Point or EntityKind.CoordinationModel or EntityKind.Text) && Styled(e) && e.Native?.Type != "HELIX" && (e.Kind != EntityKind.Hatch || !e.TextMask);
+    static bool Visualized(CadEntity e) => e.Kind is not (EntityKind.Dimension or EntityKind.Point or EntityKind.Text) && Styled(e) && e.Native?.Type != "HELIX" && (e.Kind != EntityKind.Hatch || !e.TextMask);
     static bool Thick(CadEntity e) => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Circle or EntityKind.Arc or EntityKind.Point || IsSingleText(e);
     /// <summary>
     /// A ref parameter cannot be captured by a lambda, so the entity is copied to a local first.
     /// Only the chosen axis changes and the other two coordinates are kept.
     /// </summary>
-    static PropertyDefinition Coordinate(string category, string name, Func<CadEntity, bool> applies, Func<CadEntity, CadPoint> get, Action<CadEntity, CadPoint> set, int axis) => new(category, name, applies, (c, e) => { CadPoint p = get(e); return CadMath.FormatDistance(axis == 0 ? p.X : axis == 1 ? p.Y : p.Z); }, (_, ref e, v) => { CadEntity entity = e; return Number(v, n => { CadPoint p = get(entity); set(entity, new CadPoint(axis == 0 ? n : p.X, axis == 1 ? n : p.Y, axis == 2 ? n : p.Z)); }); }, CadPropertyEditor.Number);
+    static PropertyDefinition Coordinate(string category, string name, Func<CadEntity, bool> applies, Func<CadEntity, CadPoint> get, Action<CadEntity, CadPoint> set, int axis) => new(category, name, applies, (c, e) => { CadPoint p = get(e); return c.FormatLength(axis == 0 ? p.X : axis == 1 ? p.Y : p.Z); }, (_, ref e, v) => { CadEntity entity = e; return Number(v, n => { CadPoint p = get(entity); set(entity, new CadPoint(axis == 0 ? n : p.X, axis == 1 ? n : p.Y, axis == 2 ? n : p.Z)); }); }, CadPropertyEditor.Number);
     static IEnumerable<PropertyDefinition> Point3(string category, string prefix, Func<CadEntity, bool> applies, Func<CadEntity, CadPoint> get, Action<CadEntity, CadPoint> set) => [Coordinate(category, prefix + " X", applies, get, set, 0), Coordinate(category, prefix + " Y", applies, get, set, 1), Coordinate(category, prefix + " Z", applies, get, set, 2)];
     static PropertyDefinition ReadOnly(string category, string name, Func<CadEntity, bool> applies, Func<Ctx, CadEntity, string> get) => new(category, name, applies, get, null, CadPropertyEditor.ReadOnly);
 }

@@ -10,8 +10,8 @@ public static partial class CadPropertyGrid
     static readonly string[] Yes = { "Yes", "No" };
     static readonly string[] ColorChoices = { "ByLayer", "ByBlock", "Red", "Yellow", "Green", "Cyan", "Blue", "Magenta", "White" };
     // justification choices with their horizontal and vertical alignment codes; mtext offers only the nine attachment points
-    static readonly (string L, int Horizontal, int Vertical)[] TextJustify = { ("Left", 0, 0), ("Center", 1, 0), ("Right", 2, 0), ("Aligned", 3, 0), ("Middle", 4, 0), ("Fit", 5, 0), ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
-    static readonly (string L, int Horizontal, int Vertical)[] MTextJustify = { ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
+    static readonly (string Text, int H, int V)[] TextJustify = { ("Left", 0, 0), ("Center", 1, 0), ("Right", 2, 0), ("Aligned", 3, 0), ("Middle", 4, 0), ("Fit", 5, 0), ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
+    static readonly (string Text, int H, int V)[] MTextJustify = { ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
     /// <summary>
     /// Static initializers run in declaration order. Arrows56, AciNames56, Lineweights56 and
     /// Attachments104 are still null while BuildDefinitions runs, so definitions may only read them

@@ -63,7 +63,7 @@ public static partial class CadPropertyGrid
     }
 
     internal static bool IsSpline(CadEntity e) => e.Kind == EntityKind.Spline;
-    internal static bool IsTextOrLeaderEntity(CadEntity e) => e.Kind is EntityKind.MultiLeader or EntityKind.Leader;
+    internal static bool IsTextOrLeaderEntity(CadEntity e) => e.Kind is EntityKind.Leader;
     internal static bool IsMLine(CadEntity e) => e.Kind == EntityKind.MLine;
     internal static bool HasTable(CadEntity e) => e.Kind == EntityKind.Table && e.Table != null;
     internal static bool IsImage(CadEntity e) => e.Kind == EntityKind.Image;
@@ -231,14 +231,23 @@ public static partial class CadPropertyGrid
     }
 
     internal static CadHelixShape98? GetHelixShape(CadEntity e) => e.Native.Helix98;
+    /// <summary>Stores the new shape and rebuilds the definition as one polyline along it, keeping the
+    /// first part's layer and colour.</summary>
+    static string? ReplaceHelix(CadEntity e, CadHelixShape98 shape)
+    {
+        var part = e.Native!.Definition.Parts.FirstOrDefault();
+        e.Native.Helix98 = shape;
+        e.Native.Definition = new CadNativeDefinition { Name = e.Native.Definition.Name, Parts = [new CadEntity { Kind = EntityKind.Polyline, Layer = part?.Layer ?? "0", Color = part?.Color, Points = shape.Curve() }] };
+        return null;
+    }
     /// <summary>
-    /// Helix geometry rows. The getter receives the current Scale(e), and the setter reapplies it
-    /// as HelixInstanceScale on the new shape, so an edit keeps the existing scale. When the shape
+    /// Helix geometry rows. The getter and setter receive the instance's uniform scale, and the
+    /// placement keeps it, so an edit keeps the existing scale. When the shape
     /// is gone, the setter returns a message and leaves the entity unchanged. A problem from set is
     /// returned before ReplaceHelix runs.
     /// </summary>
     static PropertyDefinition MakeGeometryDefinition(string name, Func<Ctx, CadEntity, CadHelixShape98, double, string?> get, Func<CadHelixShape98, string, double, (CadHelixShape98? Shape, string? Problem)>? set)
-        => new("Geometry", name, IsHelix102, (c, e) => get(c, e, GetHelixShape(e)!, Scale(e)), set is null ? null : new Setter((Ctx c, ref CadEntity e, string value) => { CadHelixShape98? shape = GetHelixShape(e); if (shape is null) return "This shape no longer carries the full parametric definition."; var changed = set(shape, value, Scale(e)); return changed.Problem ?? ReplaceHelix(e, changed.Shape! with { HelixInstanceScale = Scale(e) }); }), set is null ? CadPropertyEditor.ReadOnly : CadPropertyEditor.Text);
+        => new("Geometry", name, IsHelix102, (c, e) => get(c, e, GetHelixShape(e)!, GetUniformScaleFactor(e)), set is null ? null : new Setter((Ctx c, ref CadEntity e, string value) => { CadHelixShape98? shape = GetHelixShape(e); if (shape is null) return "This shape no longer carries the full parametric definition."; var changed = set(shape, value, GetUniformScaleFactor(e)); return changed.Problem ?? ReplaceHelix(e, changed.Shape!); }), set is null ? CadPropertyEditor.ReadOnly : CadPropertyEditor.Text);
     internal static (CadHelixShape98? Shape, string? Problem) ParseHelixValue(string v, Func<double, CadHelixShape98> make)
     {
         // If parsing fails, there is no shape and make is never called.

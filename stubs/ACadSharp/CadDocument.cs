@@ -101,11 +101,13 @@ public class CadDocument : IHandledCadObject
         }
         else if (!Layouts.ContainsKey(Layout.ModelLayoutName))
             Layouts.Add(new Layout(Layout.ModelLayoutName) { AssociatedBlock = ModelSpace, Flags = PlotFlags.ModelType });
-        if (!BlockRecords.Contains(BlockRecord.PaperSpaceName))
+        if (!BlockRecords.Contains(BlockRecord.PaperSpaceName) || !Layouts.Any(l => ReferenceEquals(l.AssociatedBlock, PaperSpace)))
         {
             string name = "Layout1";
             for (int n = 2; Layouts.ContainsKey(name); n++) name = "Layout" + n;
-            Layouts.Add(new Layout(name, BlockRecord.PaperSpaceName) { TabOrder = 1 });
+            Layouts.Add(BlockRecords.Contains(BlockRecord.PaperSpaceName)
+                ? new Layout(name) { AssociatedBlock = PaperSpace, TabOrder = 1 }
+                : new Layout(name, BlockRecord.PaperSpaceName) { TabOrder = 1 });
         }
         foreach (var block in BlockRecords)
             if (block.Layout is null && Layouts.FirstOrDefault(l => ReferenceEquals(l.AssociatedBlock, block)) is { } layout) block.Layout = layout;

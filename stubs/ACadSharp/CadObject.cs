@@ -48,40 +48,46 @@ public abstract class CadObject : IHandledCadObject
     /// <summary>The objects this one owns (registered with the document together with it).</summary>
     internal virtual IEnumerable<CadObject> Children() => XDictionary is null ? [] : [XDictionary];
 
-    /// <summary>A copy without handle, owner or document; owned parts are copied, table entries shared.</summary>
+    /// <summary>A copy without handle, owner or document. What the object owns (vertices, attributes,
+    /// boundary loops, its extension dictionary) is copied; table entries, styles and other entities are shared.</summary>
     public virtual CadObject Clone()
     {
         var clone = (CadObject)MemberwiseClone();
-        clone.Handle = 0; clone.Owner = null; clone.Document = null; clone.XDictionary = null;
+        clone.Handle = 0; clone.Owner = null; clone.Document = null;
         clone.ExtendedData = new ExtendedDataDictionary(clone);
         foreach (var (app, data) in ExtendedData.Entries) clone.ExtendedData.Add(app, data.Records);
         typeof(CadObject).GetField(nameof(reactors), BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(clone, new List<CadObject>());
+        clone.XDictionary = null;
+        if (XDictionary is not null) { clone.XDictionary = (CadDictionary)XDictionary.Clone(); clone.XDictionary.Owner = clone; }
         for (var type = GetType(); type != typeof(CadObject) && type is not null; type = type.BaseType)
             foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                field.SetValue(clone, Copy(field.GetValue(this), clone));
+                field.SetValue(clone, Copy(field.GetValue(this), this, clone));
         return clone;
     }
 
-    private static object? Copy(object? value, CadObject owner)
+    private static object? Copy(object? value, CadObject original, CadObject owner)
     {
         switch (value)
         {
-            case null or string or ValueType or TableEntry or NonGraphicalObject or Delegate or CadDocument: return value;
-            case CadObject child: var copy = child.Clone(); copy.Owner = owner; return copy;
-            case Array array: { var a = (Array)array.Clone(); for (int i = 0; i < a.Length; i++) a.SetValue(Copy(a.GetValue(i), owner), i); return a; }
+            case null or string or ValueType or Delegate or CadDocument: return value;
+            case Entities.Entity child when child.Owner is null || child.Owner == original:
+                { var copy = child.Clone(); copy.Owner = owner; return copy; }
+            case CadObject child when child.Owner == original:
+                { var copy = child.Clone(); copy.Owner = owner; return copy; }
+            case CadObject: return value;
+            case Array array: { var a = (Array)array.Clone(); for (int i = 0; i < a.Length; i++) a.SetValue(Copy(a.GetValue(i), original, owner), i); return a; }
             case IList list when value.GetType().IsGenericType:
                 {
                     var result = (IList)Activator.CreateInstance(value.GetType(), nonPublic: true)!;
-                    if (result is IOwnedCollection owned) owned.SetOwner(owner);
-                    foreach (var item in list) result.Add(Copy(item, owner));
+                    foreach (var item in list) result.Add(Copy(item, original, owner));
                     return result;
                 }
-            case IOwnedCollection collection: return collection.CopyFor(owner, item => (CadObject)Copy(item, owner)!);
+            case IOwnedCollection collection: return collection.CopyFor(owner, item => (CadObject)Copy(item, original, owner)!);
             default:
                 if (value.GetType().Namespace?.StartsWith("ACadSharp") != true) return value;
                 var memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(value, null)!;
                 foreach (var field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    field.SetValue(memberwise, Copy(field.GetValue(value), owner));
+                    field.SetValue(memberwise, Copy(field.GetValue(value), original, owner));
                 return memberwise;
         }
     }

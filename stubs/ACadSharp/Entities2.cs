@@ -348,7 +348,8 @@ namespace ACadSharp.Entities
     {
         public override string ObjectName => "MULTILEADER";
         public MultiLeaderStyle? Style { get; set; }
-        public MultiLeaderObjectContextData ContextData { get; private set; } = new();
+        public MultiLeaderObjectContextData ContextData { get; private set; }
+        public MultiLeader() => ContextData = new MultiLeaderObjectContextData { Owner = this };
         public LeaderContentType ContentType { get; set; } = LeaderContentType.MText;
         public MultiLeaderPathType PathType { get; set; } = MultiLeaderPathType.StraightLineSegments;
         public MultiLeaderPropertyOverrideFlags PropertyOverrideFlags { get; set; }

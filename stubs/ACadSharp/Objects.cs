@@ -65,6 +65,13 @@ namespace ACadSharp.Objects
             entries.Insert(index, newName, value);
         }
         internal override IEnumerable<CadObject> Children() => base.Children().Concat(entries.Values);
+        /// <summary>A copy with copies of the entries.</summary>
+        public override CadObject Clone()
+        {
+            var clone = new CadDictionary(Name) { HardOwnerFlag = HardOwnerFlag, ClonningFlags = ClonningFlags };
+            foreach (var (key, value) in entries) clone.Add(key, (NonGraphicalObject)value.Clone());
+            return clone;
+        }
         public IEnumerator<NonGraphicalObject> GetEnumerator() => entries.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -79,7 +79,7 @@ namespace ACadSharp.Header
         public XYZ ModelSpaceOrigin { get; set; }
         public XYZ ModelSpaceXAxis { get; set; } = XYZ.AxisX;
         public XYZ ModelSpaceYAxis { get; set; } = XYZ.AxisY;
-        public XYZ ModelSpaceInsertionBase { get; set; }
+        /// <summary>The insertion base point of the drawing ($INSBASE).</summary>
         public XYZ PsInsertionBasePoint { get; set; }
         internal ulong HandleSeed;
         internal string CodePage = "ANSI_1252";
@@ -87,7 +87,7 @@ namespace ACadSharp.Header
         /// <summary>The header variables read and written in DXF: name, first group code, get, set.</summary>
         internal static readonly (string Name, int Code, Func<CadHeader, object> Get, Action<CadHeader, object> Set)[] Variables =
         [
-            ("$INSBASE", 10, h => h.ModelSpaceInsertionBase, (h, v) => h.ModelSpaceInsertionBase = (XYZ)v),
+            ("$INSBASE", 10, h => h.PsInsertionBasePoint, (h, v) => h.PsInsertionBasePoint = (XYZ)v),
             ("$EXTMIN", 10, h => h.ModelSpaceExtMin, (h, v) => h.ModelSpaceExtMin = (XYZ)v),
             ("$EXTMAX", 10, h => h.ModelSpaceExtMax, (h, v) => h.ModelSpaceExtMax = (XYZ)v),
             ("$LIMMIN", 10, h => h.MinimumDrawingBoundaries, (h, v) => h.MinimumDrawingBoundaries = (XY)v),
@@ -128,7 +128,6 @@ namespace ACadSharp.Header
             ("$UCSORG", 10, h => h.ModelSpaceOrigin, (h, v) => h.ModelSpaceOrigin = (XYZ)v),
             ("$UCSXDIR", 10, h => h.ModelSpaceXAxis, (h, v) => h.ModelSpaceXAxis = (XYZ)v),
             ("$UCSYDIR", 10, h => h.ModelSpaceYAxis, (h, v) => h.ModelSpaceYAxis = (XYZ)v),
-            ("$PINSBASE", 10, h => h.PsInsertionBasePoint, (h, v) => h.PsInsertionBasePoint = (XYZ)v),
             ("$CMLSTYLE", 2, h => h.CurrentMLineStyleName, (h, v) => h.CurrentMLineStyleName = (string)v),
             ("$MEASUREMENT", 70, h => (short)h.DrwgMeasurement, (h, v) => h.DrwgMeasurement = (DrawingMeasurement)(short)v),
             ("$LWDISPLAY", 290, h => h.ShowLineWeight, (h, v) => h.ShowLineWeight = (bool)v),

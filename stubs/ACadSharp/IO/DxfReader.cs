@@ -70,9 +70,27 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
         foreach (var fixup in fixups)
             try { fixup(); }
             catch (Exception e) when (e is ArgumentException or InvalidOperationException or InvalidCastException) { Notify("A reference could not be restored: " + e.Message, NotificationType.Warning); }
+        if (document.RootDictionary.TryGetEntry("DWGPROPS", out XRecord? properties)) ReadSummary(properties!);
         document.CreateDefaults();
         document.EndRead();
         return document;
+    }
+
+    /// <summary>The drawing properties kept in the DWGPROPS record of the root dictionary.</summary>
+    private void ReadSummary(XRecord record)
+    {
+        var info = document.SummaryInfo ??= new CadSummaryInfo();
+        foreach (var entry in record.Entries)
+        {
+            string text = entry.Value?.ToString() ?? "";
+            switch (entry.Code)
+            {
+                case 2: info.Title = text; break; case 3: info.Subject = text; break; case 4: info.Author = text; break;
+                case 6: info.Comments = text; break; case 7: info.Keywords = text; break; case 8: info.LastSavedBy = text; break;
+                case 9: info.RevisionNumber = text; break; case 1 when text != "DWGPROPS COOKIE": info.HyperlinkBase = text; break;
+                case >= 300 and <= 309 when text.IndexOf('=') is > 0 and var i: info.Properties[text[..i]] = text[(i + 1)..]; break;
+            }
+        }
     }
 
     // ---- groups ----
@@ -266,7 +284,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             var entity = Create(type, g);
             if (entity is null)
             {
-                Notify($"Entity {type} is not supported and was skipped.", NotificationType.NotImplemented);
+                Notify($"Entity not supported: {type} skipped", NotificationType.NotImplemented);
                 parent = null;
                 continue;
             }

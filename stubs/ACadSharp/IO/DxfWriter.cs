@@ -65,6 +65,7 @@ public sealed class DxfWriter : IDisposable
     private void Write()
     {
         document.CreateDefaults();
+        WriteSummary();
         // References set after an entity joined the document are pointed at (or added to) its tables.
         foreach (var o in document.AllObjects.ToList())
         {
@@ -84,6 +85,22 @@ public sealed class DxfWriter : IDisposable
         Section("OBJECTS", WriteObjects);
         G(0, "EOF");
         writer.Flush();
+    }
+
+    /// <summary>The drawing properties go into the DWGPROPS record of the root dictionary, where CAD programs keep them.</summary>
+    private void WriteSummary()
+    {
+        if (document.SummaryInfo is not { } info) return;
+        var root = document.RootDictionary;
+        if (root.ContainsKey("DWGPROPS")) root.Remove("DWGPROPS");
+        var record = new XRecord("DWGPROPS");
+        record.CreateEntry(1, "DWGPROPS COOKIE");
+        foreach (var (code, text) in new[] { (2, info.Title), (3, info.Subject), (4, info.Author), (6, info.Comments), (7, info.Keywords), (8, info.LastSavedBy), (9, info.RevisionNumber) })
+            record.CreateEntry(code, text ?? "");
+        int custom = 300;
+        foreach (var (key, value) in info.Properties) record.CreateEntry(Math.Min(custom++, 309), key + "=" + value);
+        record.CreateEntry(1, info.HyperlinkBase ?? "");
+        root.Add(record);
     }
 
     private void Section(string name, Action body) { G(0, "SECTION"); G(2, name); body(); G(0, "ENDSEC"); }

@@ -41,7 +41,7 @@ namespace ACadSharp.Entities
         internal virtual IEnumerable<XYZ> BoundingPoints() => [];
         public virtual BoundingBox GetBoundingBox() => BoundingBox.FromPoints(BoundingPoints());
 
-        private static readonly string[] ScaledNames = ["Radius", "Height", "Size", "ConstantWidth", "RectangleWidth", "RectangleHeight", "LeaderLength", "ScaleFactor", "Width", "ViewHeight", "StartWidth", "EndWidth"];
+        private static readonly string[] ScaledNames = ["Radius", "Height", "Size", "ConstantWidth", "RectangleWidth", "RectangleHeight", "LeaderLength", "ScaleFactor", "Width", "ViewHeight", "StartWidth", "EndWidth", "TurnHeight", "XScale", "YScale", "ZScale"];
         private static readonly string[] AngleNames = ["Rotation", "TwistAngle", "TextRotation", "HorizontalDirection"];
 
         /// <summary>Moves, rotates and scales the entity: points are transformed, directions rotated,
@@ -59,7 +59,7 @@ namespace ACadSharp.Entities
                 {
                     var value = (XYZ)property.GetValue(this)!;
                     property.SetValue(this, name == "Normal" ? transform.Normal(value)
-                        : name.Contains("Direction") || name.Contains("Axis") || name.Contains("Vector") || name == "MajorAxisEndPoint" ? transform.ApplyRotation(value)
+                        : name.Contains("Direction") || name.Contains("Axis") || name.Contains("Vector") || name.Contains("Tangent") || name == "MajorAxisEndPoint" ? transform.ApplyRotation(value)
                         : transform.ApplyTransform(value));
                 }
                 else if (property.PropertyType == typeof(double) && ScaledNames.Contains(name))
@@ -563,6 +563,7 @@ namespace ACadSharp.Entities
             ColumnSpacing *= scale; RowSpacing *= scale;
             Normal = normal;
             foreach (var attribute in Attributes) attribute.ApplyTransform(transform);
+            if (this is TableEntity table) table.HorizontalDirection = transform.ApplyRotation(table.HorizontalDirection).Normalize();
         }
     }
 

@@ -628,6 +628,11 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                 break;
             }
             case CadLight light: light.DataRead = true; break;
+            case Shape shape:
+                // SHAPE names its glyph only; the glyph is looked up in the shape files of the text styles.
+                shape.ShapeStyle = document.TextStyles.FirstOrDefault(s => s.IsShapeFile);
+                if (ushort.TryParse(shape.ShapeName, out var glyph)) shape.ShapeIndex = glyph;
+                break;
             case MultiLeader m: ReadContext(m, all.Segment("AcDbMLeader")); break;
             case CadDictionary d:
             {

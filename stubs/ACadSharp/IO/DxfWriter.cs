@@ -69,6 +69,8 @@ public sealed class DxfWriter : IDisposable
         // References set after an entity joined the document are pointed at (or added to) its tables.
         foreach (var o in document.AllObjects.ToList())
         {
+            if (o is Dimension { Block: null } dimension) dimension.UpdateBlock();
+            if (o is Shape { ShapeName.Length: 0 } shape) shape.ShapeName = shape.ShapeIndex.ToString(Inv);
             o.Bind(document);
             foreach (var (app, _) in o.ExtendedData.Entries.ToList()) document.BindAppId(o.ExtendedData, app);
         }

@@ -114,6 +114,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             if (codeText.Length == 0 && i + 2 >= lines.Length) break;
             if (!int.TryParse(codeText, out int code)) throw new InvalidDataException($"Invalid DXF group code \"{codeText}\" at line {i + 1}.");
             string value = lines[i + 1].TrimEnd('\r');
+            if (value.Contains('^')) value = value.Replace("^J", "\n").Replace("^M", "\r").Replace("^I", "\t");
             if (value.Contains("\\U+")) value = System.Text.RegularExpressions.Regex.Replace(value, @"\\U\+([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
             groups.Add((code, value));
             if (code == 0 && value.Trim() == "EOF") break;

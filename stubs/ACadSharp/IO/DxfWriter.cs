@@ -54,7 +54,9 @@ public sealed class DxfWriter : IDisposable
             text = string.Concat(text.Select(c => c > 126 ? $"\\U+{(int)c:X4}" : c.ToString()));
         writer.Write(code.ToString(Inv).PadLeft(3));
         writer.Write("\r\n");
-        writer.Write(text.Replace("\r\n", "^J").Replace('\n', ' '));
+        // control characters in caret form (^J for a line feed), as CAD programs write them
+        if (text.Any(c => c < ' ')) text = string.Concat(text.Select(c => c < ' ' ? "^" + (char)(c + 64) : c.ToString()));
+        writer.Write(text);
         writer.Write("\r\n");
     }
 
@@ -176,7 +178,7 @@ public sealed class DxfWriter : IDisposable
 
     private void Owned(CadObject o, ulong owner)
     {
-        if (o.Reactors.Any()) { G(102, "{ACAD_REACTORS"); foreach (var r in o.Reactors) G(330, r.Handle); G(102, "}"); }
+        if (o.Reactors.Any(r => r.Handle != 0)) { G(102, "{ACAD_REACTORS"); foreach (var r in o.Reactors) if (r.Handle != 0) G(330, r.Handle); G(102, "}"); }
         if (o.XDictionary is { } x) { G(102, "{ACAD_XDICTIONARY"); G(360, x.Handle); G(102, "}"); }
         G(330, owner);
     }

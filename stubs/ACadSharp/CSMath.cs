@@ -16,8 +16,6 @@ public readonly struct XY : IVector, IEquatable<XY>
     public override int GetHashCode() => HashCode.Combine(X, Y);
     public static bool operator ==(XY a, XY b) => a.Equals(b);
     public static bool operator !=(XY a, XY b) => !a.Equals(b);
-    public static XY operator +(XY a, XY b) => new(a.X + b.X, a.Y + b.Y);
-    public static XY operator -(XY a, XY b) => new(a.X - b.X, a.Y - b.Y);
     public override string ToString() => $"{X}, {Y}";
 }
 
@@ -31,7 +29,6 @@ public readonly struct XYZ : IVector, IEquatable<XYZ>
     public double Y { get; }
     public double Z { get; }
     public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public XYZ(XY xy, double z = 0) : this(xy.X, xy.Y, z) { }
     public double this[int index] => index switch { 0 => X, 1 => Y, _ => Z };
     public bool Equals(XYZ other) => X == other.X && Y == other.Y && Z == other.Z;
     public override bool Equals(object? obj) => obj is XYZ other && Equals(other);
@@ -44,11 +41,11 @@ public readonly struct XYZ : IVector, IEquatable<XYZ>
     public static XYZ operator *(XYZ a, double s) => new(a.X * s, a.Y * s, a.Z * s);
     public static XYZ operator *(double s, XYZ a) => a * s;
     public static XYZ operator /(XYZ a, double s) => new(a.X / s, a.Y / s, a.Z / s);
-    public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-    public XYZ Normalize() { double l = Length; return l == 0 ? this : this / l; }
-    public static double Dot(XYZ a, XYZ b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-    public static XYZ Cross(XYZ a, XYZ b) => new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-    public XY ToXY() => new(X, Y);
+    internal double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+    internal XYZ Normalize() { double l = Length; return l == 0 ? this : this / l; }
+    internal static double Dot(XYZ a, XYZ b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+    internal static XYZ Cross(XYZ a, XYZ b) => new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+    internal XY ToXY() => new(X, Y);
     public override string ToString() => $"{X}, {Y}, {Z}";
 
     /// <summary>The arbitrary-axis algorithm: the object coordinate system of a normal.</summary>
@@ -76,12 +73,12 @@ public readonly struct XYZ : IVector, IEquatable<XYZ>
 public readonly struct Matrix4
 {
     internal readonly double[] M;
-    public static Matrix4 Identity => new(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1);
+    internal static Matrix4 Identity => new(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1);
     public Matrix4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13,
         double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33) =>
         M = [m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33];
     internal Matrix4(double[] m) => M = m;
-    public double this[int row, int column] => (M ?? Identity.M)[row * 4 + column];
+    internal double this[int row, int column] => (M ?? Identity.M)[row * 4 + column];
     public static XYZ operator *(Matrix4 m, XYZ p)
     {
         double[] a = m.M ?? Identity.M;
@@ -101,10 +98,10 @@ public readonly struct Matrix4
 /// <summary>An affine transform of points and directions.</summary>
 public class Transform
 {
-    public Matrix4 Matrix { get; }
+    internal Matrix4 Matrix { get; }
     public Transform(Matrix4 matrix) => Matrix = matrix;
-    public XYZ ApplyTransform(XYZ point) => Matrix * point;
-    public XYZ ApplyRotation(XYZ direction) => Matrix * direction - Matrix * XYZ.Zero;
+    internal XYZ ApplyTransform(XYZ point) => Matrix * point;
+    internal XYZ ApplyRotation(XYZ direction) => Matrix * direction - Matrix * XYZ.Zero;
     /// <summary>The uniform scale factor (the length of the transformed X axis).</summary>
     internal double Scale => ApplyRotation(XYZ.AxisX).Length;
     /// <summary>Transforms a normal so it stays perpendicular to transformed plane vectors.</summary>
@@ -120,13 +117,13 @@ public enum BoundingBoxExtent { Null, Finite, Infinite, Point }
 
 public readonly struct BoundingBox
 {
-    public static readonly BoundingBox Null = new(BoundingBoxExtent.Null);
+    internal static readonly BoundingBox Null = new(BoundingBoxExtent.Null);
     public BoundingBoxExtent Extent { get; }
     public XYZ Min { get; }
     public XYZ Max { get; }
-    public BoundingBox(BoundingBoxExtent extent) { Extent = extent; Min = Max = XYZ.Zero; }
-    public BoundingBox(XYZ min, XYZ max) { Extent = BoundingBoxExtent.Finite; Min = min; Max = max; }
-    public static BoundingBox FromPoints(IEnumerable<XYZ> points)
+    internal BoundingBox(BoundingBoxExtent extent) { Extent = extent; Min = Max = XYZ.Zero; }
+    internal BoundingBox(XYZ min, XYZ max) { Extent = BoundingBoxExtent.Finite; Min = min; Max = max; }
+    internal static BoundingBox FromPoints(IEnumerable<XYZ> points)
     {
         bool any = false; double x0 = 0, y0 = 0, z0 = 0, x1 = 0, y1 = 0, z1 = 0;
         foreach (var p in points)
@@ -137,6 +134,6 @@ public readonly struct BoundingBox
         }
         return any ? new(new(x0, y0, z0), new(x1, y1, z1)) : Null;
     }
-    public BoundingBox Merge(BoundingBox other) => Extent != BoundingBoxExtent.Finite ? other :
+    internal BoundingBox Merge(BoundingBox other) => Extent != BoundingBoxExtent.Finite ? other :
         other.Extent != BoundingBoxExtent.Finite ? this : FromPoints([Min, Max, other.Min, other.Max]);
 }

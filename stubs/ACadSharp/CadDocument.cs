@@ -44,12 +44,12 @@ public class CadDocument : IHandledCadObject
     public DictionaryVariableCollection DictionaryVariables { get; }
     public IEnumerable<CadAssociativeArray98> AssociativeArrays98 => [];
     public BlockRecord ModelSpace => BlockRecords[BlockRecord.ModelSpaceName];
-    public BlockRecord PaperSpace => BlockRecords[BlockRecord.PaperSpaceName];
+    internal BlockRecord PaperSpace => BlockRecords[BlockRecord.PaperSpaceName];
     /// <summary>The entities of model space.</summary>
     public CadObjectCollection<Entity> Entities => ModelSpace.Entities;
 
     public CadDocument(ACadVersion version) : this(true) => Header.Version = version;
-    public CadDocument() : this(true) { }
+    internal CadDocument() : this(true) { }
 
     /// <summary>Handles given while a file is read, replaced by free ones afterwards (the file's own handles are kept).</summary>
     internal const ulong TemporaryHandles = 0x7FFF_0000_0000;
@@ -114,7 +114,7 @@ public class CadDocument : IHandledCadObject
     }
 
     public T? GetCadObject<T>(ulong handle) where T : CadObject => objects.TryGetValue(handle, out var value) ? value as T : null;
-    public CadObject? GetCadObject(ulong handle) => GetCadObject<CadObject>(handle);
+    internal CadObject? GetCadObject(ulong handle) => GetCadObject<CadObject>(handle);
     public bool TryGetCadObject<T>(ulong handle, out T? value) where T : CadObject
     {
         value = GetCadObject<T>(handle);

@@ -138,7 +138,7 @@ namespace ACadSharp.Objects
     public class Scale : NonGraphicalObject
     {
         public Scale() { }
-        public Scale(string name, double paperUnits, double drawingUnits) : base(name) { PaperUnits = paperUnits; DrawingUnits = drawingUnits; }
+        internal Scale(string name, double paperUnits, double drawingUnits) : base(name) { PaperUnits = paperUnits; DrawingUnits = drawingUnits; }
         public override string ObjectName => "SCALE";
         public double PaperUnits { get; set; } = 1;
         public double DrawingUnits { get; set; } = 1;
@@ -353,10 +353,10 @@ namespace ACadSharp.Objects
     /// <summary>A layout: plot settings plus the block that holds its entities.</summary>
     public class Layout : PlotSettings
     {
-        public const string ModelLayoutName = "Model";
+        internal const string ModelLayoutName = "Model";
         internal string? blockName;
-        public Layout() { }
-        public Layout(string name) : base(name) { }
+        internal Layout() { }
+        internal Layout(string name) : base(name) { }
         public Layout(string name, string blockName) : base(name) { this.blockName = blockName; AssociatedBlock = new BlockRecord(blockName) { Layout = this }; }
         public override string ObjectName => "LAYOUT";
         public BlockRecord? AssociatedBlock { get; internal set; }

@@ -51,7 +51,7 @@ namespace ACadSharp.Tables
     public class Layer : TableEntry
     {
         public const string DefaultName = "0";
-        public static Layer Default => new(DefaultName);
+        internal static Layer Default => new(DefaultName);
         public Layer(string name) : base(name) { }
         public override string ObjectName => "LAYER";
         public LayerFlags Flags { get; set; }
@@ -68,8 +68,8 @@ namespace ACadSharp.Tables
     public class LineType : TableEntry
     {
         public const string ByLayerName = "ByLayer";
-        public const string ByBlockName = "ByBlock";
-        public const string ContinuousName = "Continuous";
+        internal const string ByBlockName = "ByBlock";
+        internal const string ContinuousName = "Continuous";
         public static LineType ByLayer => new(ByLayerName);
         public static LineType ByBlock => new(ByBlockName);
         public static LineType Continuous => new(ContinuousName) { Description = "Solid line" };
@@ -78,7 +78,7 @@ namespace ACadSharp.Tables
         public string Description { get; set; } = "";
         internal readonly List<Segment> segments = [];
         public IEnumerable<Segment> Segments => segments;
-        public double PatternLength => segments.Sum(s => Math.Abs(s.Length));
+        internal double PatternLength => segments.Sum(s => Math.Abs(s.Length));
         public void AddSegment(Segment segment) => segments.Add(segment);
         public class Segment
         {
@@ -97,7 +97,7 @@ namespace ACadSharp.Tables
     public class TextStyle : TableEntry
     {
         public const string DefaultName = "Standard";
-        public static TextStyle Default => new(DefaultName);
+        internal static TextStyle Default => new(DefaultName);
         public TextStyle(string name) : base(name) { }
         public override string ObjectName => "STYLE";
         public StyleFlags Flags { get; set; }
@@ -117,7 +117,7 @@ namespace ACadSharp.Tables
     public class DimensionStyle : TableEntry
     {
         public const string DefaultName = "Standard";
-        public static DimensionStyle Default => new(DefaultName);
+        internal static DimensionStyle Default => new(DefaultName);
         public DimensionStyle(string name) : base(name) { }
         public override string ObjectName => "DIMSTYLE";
         public TextStyle? Style { get; set; }
@@ -160,7 +160,7 @@ namespace ACadSharp.Tables
 
     public class BlockRecord : TableEntry
     {
-        public const string ModelSpaceName = "*Model_Space";
+        internal const string ModelSpaceName = "*Model_Space";
         public const string PaperSpaceName = "*Paper_Space";
         public BlockRecord(string name) : base(name)
         {
@@ -208,7 +208,7 @@ namespace ACadSharp.Tables
 
     public class VPort : TableEntry
     {
-        public const string DefaultName = "*Active";
+        internal const string DefaultName = "*Active";
         public VPort(string name) : base(name) { }
         public override string ObjectName => "VPORT";
         public XY BottomLeft { get; internal set; } = XY.Zero;

@@ -5,11 +5,10 @@ namespace ACadSharp.IO;
 public enum CadFileFormat { Dwg, Dxf }
 public enum NotificationType { NotImplemented = -1, None = 0, NotSupported = 1, Warning = 2, Error = 3 }
 
-public class NotificationEventArgs(string message, NotificationType notification = NotificationType.None, Exception? exception = null) : EventArgs
+public class NotificationEventArgs(string message, NotificationType notification) : EventArgs
 {
     public string Message { get; } = message;
     public NotificationType Notification { get; } = notification;
-    public Exception? Exception { get; } = exception;
 }
 
 public delegate void NotificationEventHandler(object? sender, NotificationEventArgs e);
@@ -18,8 +17,6 @@ public class CadReaderConfiguration
 {
     /// <summary>Keeps entities of unknown types (with their raw group codes) instead of dropping them.</summary>
     public bool KeepUnknownEntities { get; set; }
-    public bool KeepUnknownNonGraphicalObjects { get; set; }
-    public bool Failsafe { get; set; } = true;
 }
 
 public class DxfReaderConfiguration : CadReaderConfiguration
@@ -36,7 +33,7 @@ public class CadWriterConfiguration
 {
     public bool WriteShapes { get; set; }
     public bool WriteDynamicBlockData { get; set; }
-    public bool CloseStream { get; set; } = true;
+    internal bool CloseStream { get; set; } = true;
 }
 
 public class DwgWriterConfiguration : CadWriterConfiguration { }
@@ -54,12 +51,10 @@ public abstract class CadReaderBase<T> : IDisposable where T : CadReaderConfigur
     protected readonly NotificationEventHandler? notification;
     protected CadReaderBase(Stream stream, NotificationEventHandler? notification) { this.stream = stream; this.notification = notification; }
     public T Configuration { get; set; } = new();
-    public event NotificationEventHandler? OnNotification;
     protected void Notify(string message, NotificationType type)
     {
         var args = new NotificationEventArgs(message, type);
         notification?.Invoke(this, args);
-        OnNotification?.Invoke(this, args);
     }
     public abstract CadDocument Read();
     public virtual void Dispose() => stream.Dispose();
@@ -68,7 +63,7 @@ public abstract class CadReaderBase<T> : IDisposable where T : CadReaderConfigur
 /// <summary>Binary DWG is beyond this replacement: reading refuses with a clear message.</summary>
 public sealed class DwgReader : CadReaderBase<DwgReaderConfiguration>
 {
-    public const string Unavailable = "DWG is not available in this build";
+    internal const string Unavailable = "DWG is not available in this build";
     public DwgReader(Stream stream, NotificationEventHandler? notification = null) : base(stream, notification) { }
     public override CadDocument Read() => throw new NotSupportedException(Unavailable + "; save the drawing as DXF.");
     public static CadDocument Read(Stream stream, DwgReaderConfiguration configuration, NotificationEventHandler? notification = null)
@@ -76,14 +71,11 @@ public sealed class DwgReader : CadReaderBase<DwgReaderConfiguration>
         using var reader = new DwgReader(stream, notification) { Configuration = configuration };
         return reader.Read();
     }
-    public static CadDocument Read(string path, NotificationEventHandler? notification = null) => Read(File.OpenRead(path), new(), notification);
 }
 
 /// <summary>Binary DWG is beyond this replacement: writing refuses with a clear message.</summary>
 public static class DwgWriter
 {
     public static void Write(string path, CadDocument document, DwgWriterConfiguration? configuration = null, NotificationEventHandler? notification = null) =>
-        throw new NotSupportedException(DwgReader.Unavailable + "; save the drawing as DXF.");
-    public static void Write(Stream stream, CadDocument document, DwgWriterConfiguration? configuration = null, NotificationEventHandler? notification = null) =>
         throw new NotSupportedException(DwgReader.Unavailable + "; save the drawing as DXF.");
 }

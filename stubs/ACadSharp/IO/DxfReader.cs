@@ -24,14 +24,14 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
     private readonly Dictionary<ulong, CadObject> read = [];
 
     public DxfReader(Stream stream, NotificationEventHandler? notification = null) : base(stream, notification) { }
-    public DxfReader(string path, NotificationEventHandler? notification = null) : this(File.OpenRead(path), notification) { }
+    internal DxfReader(string path, NotificationEventHandler? notification = null) : this(File.OpenRead(path), notification) { }
 
-    public static CadDocument Read(Stream stream, NotificationEventHandler? notification = null)
+    internal static CadDocument Read(Stream stream, NotificationEventHandler? notification = null)
     {
         using var reader = new DxfReader(stream, notification);
         return reader.Read();
     }
-    public static CadDocument Read(string path, NotificationEventHandler? notification = null) => Read(File.OpenRead(path), notification);
+    internal static CadDocument Read(string path, NotificationEventHandler? notification = null) => Read(File.OpenRead(path), notification);
 
     /// <summary>Reads only the HEADER section.</summary>
     public CadHeader ReadHeader()

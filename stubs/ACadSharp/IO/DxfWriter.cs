@@ -36,7 +36,7 @@ public sealed class DxfWriter : IDisposable
         Write(stream, document, binary, configuration, notification);
     }
 
-    public static void Write(Stream stream, CadDocument document, bool binary, DxfWriterConfiguration? configuration = null, NotificationEventHandler? notification = null)
+    internal static void Write(Stream stream, CadDocument document, bool binary, DxfWriterConfiguration? configuration = null, NotificationEventHandler? notification = null)
     {
         if (binary) throw new NotSupportedException("Binary DXF is not supported by this build; write ASCII DXF.");
         using var dxf = new DxfWriter(stream, document, configuration, notification);

@@ -203,6 +203,12 @@ public sealed class DxfWriter : IDisposable
 
     private void WriteEntity(Entity e, CadObject owner, bool paper)
     {
+        if (e is ModelerGeometry body && (body.AcisLines.Count == 0 || document.Header.Version >= ACadVersion.AC1027))
+        {
+            // ACIS data is kept only as the SAT text of older files; newer versions keep it in a binary section.
+            Notify($"{e.ObjectName}: ACIS bodies are not supported in this version and were left out", NotificationType.Warning);
+            return;
+        }
         G(0, e.ObjectName); G(5, e.Handle);
         Owned(e, owner.Handle);
         G(100, "AcDbEntity");

@@ -619,7 +619,8 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             {
                 var g = all.Segment("AcDbModelerGeometry");
                 mg.AcisLines = g.List.Where(x => x.Code is 1 or 3).Select(x => x.Value).ToList();
-                mg.AcisData = Encoding.UTF8.GetBytes(string.Join("\n", mg.AcisLines));
+                // DXF keeps SAT text with each character c other than a space stored as 159 - c.
+                mg.AcisData = Encoding.UTF8.GetBytes(string.Join("\n", mg.AcisLines.Select(l => string.Concat(l.Select(c => c == ' ' ? ' ' : (char)(159 - c))))));
                 break;
             }
             case CadSectionObject s:
@@ -629,6 +630,9 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                 break;
             }
             case CadLight light: light.DataRead = true; break;
+            case TextEntity text when text.GetType() == typeof(TextEntity):
+                text.VerticalAlignment = (TextVerticalAlignmentType)all.Segment("AcDbText").L(73);
+                break;
             case Shape shape:
                 // SHAPE names its glyph only; the glyph is looked up in the shape files of the text styles.
                 shape.ShapeStyle = document.TextStyles.FirstOrDefault(s => s.IsShapeFile);

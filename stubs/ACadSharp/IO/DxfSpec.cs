@@ -24,7 +24,7 @@ internal sealed record DxfField(int Code, string? Marker, MemberInfo? Member, bo
 internal static class DxfSpec
 {
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private const string Text = "AcDbText|39 Thickness|10 InsertPoint|40 Height|1 Value|50 Rotation@|41 WidthFactor|51 ObliqueAngle@|7 Style|71 Mirror|72 HorizontalAlignment|11 AlignmentPoint|210 Normal";
+    private const string Text = "AcDbText|39 Thickness|10 InsertPoint|40 Height|1 Value|50 Rotation@|41 WidthFactor|51 ObliqueAngle@|7 Style|71 Mirror|72 HorizontalAlignment|11 AlignmentPoint|210 Normal|*";
     private const string Attribute = "|2 Tag|70 Flags|73 FieldLength|74 VerticalAlignment|280 IsLocked";
 
     // "Marker|code Member|code Member@ (degrees)|code =constant"; a type's fields follow those of its base types.

@@ -339,6 +339,9 @@ public sealed class DxfWriter : IDisposable
                 G(70, (short)p.Flags | p.TypeFlags);
                 if (p is PolyfaceMesh) { G(71, p.VertexCount); G(72, p.FaceCount); }
                 break;
+            case (TextEntity t, "AcDbText#0") when t.GetType() == typeof(TextEntity):
+                G(100, "AcDbText"); G(73, (short)t.VerticalAlignment);
+                break;
             case (Spline s, "AcDbSpline#0"):
                 G(72, s.Knots.Count); G(73, s.ControlPoints.Count); G(74, s.FitPoints.Count);
                 G(42, s.KnotTolerance); G(43, s.ControlPointTolerance); G(44, s.FitTolerance);

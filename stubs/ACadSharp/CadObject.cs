@@ -112,7 +112,7 @@ public class CadObjectCollection<T> : IEnumerable<T>, IOwnedCollection where T :
     public virtual void Add(T item)
     {
         ArgumentNullException.ThrowIfNull(item);
-        if (item.Owner is not null && item.Owner != Owner) throw new ArgumentException($"{item} already has an owner.");
+        if (item.Owner is not null) throw new ArgumentException($"{item} already has an owner.");
         items.Add(item);
         item.Owner = Owner;
         Owner?.Document?.Register(item);

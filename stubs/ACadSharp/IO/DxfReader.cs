@@ -24,14 +24,14 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
     private readonly Dictionary<ulong, CadObject> read = [];
 
     public DxfReader(Stream stream, NotificationEventHandler? notification = null) : base(stream, notification) { }
-    public DxfReader(string path, NotificationEventHandler? notification = null) : this(File.OpenRead(path), notification) { }
+    internal DxfReader(string path, NotificationEventHandler? notification = null) : this(File.OpenRead(path), notification) { }
 
-    public static CadDocument Read(Stream stream, NotificationEventHandler? notification = null)
+    internal static CadDocument Read(Stream stream, NotificationEventHandler? notification = null)
     {
         using var reader = new DxfReader(stream, notification);
         return reader.Read();
     }
-    public static CadDocument Read(string path, NotificationEventHandler? notification = null) => Read(File.OpenRead(path), notification);
+    internal static CadDocument Read(string path, NotificationEventHandler? notification = null) => Read(File.OpenRead(path), notification);
 
     /// <summary>Reads only the HEADER section.</summary>
     public CadHeader ReadHeader()
@@ -70,9 +70,27 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
         foreach (var fixup in fixups)
             try { fixup(); }
             catch (Exception e) when (e is ArgumentException or InvalidOperationException or InvalidCastException) { Notify("A reference could not be restored: " + e.Message, NotificationType.Warning); }
+        if (document.RootDictionary.TryGetEntry("DWGPROPS", out XRecord? properties)) ReadSummary(properties!);
         document.CreateDefaults();
         document.EndRead();
         return document;
+    }
+
+    /// <summary>The drawing properties kept in the DWGPROPS record of the root dictionary.</summary>
+    private void ReadSummary(XRecord record)
+    {
+        var info = document.SummaryInfo ??= new CadSummaryInfo();
+        foreach (var entry in record.Entries)
+        {
+            string text = entry.Value?.ToString() ?? "";
+            switch (entry.Code)
+            {
+                case 2: info.Title = text; break; case 3: info.Subject = text; break; case 4: info.Author = text; break;
+                case 6: info.Comments = text; break; case 7: info.Keywords = text; break; case 8: info.LastSavedBy = text; break;
+                case 9: info.RevisionNumber = text; break; case 1 when text != "DWGPROPS COOKIE": info.HyperlinkBase = text; break;
+                case >= 300 and <= 309 when text.IndexOf('=') is > 0 and var i: info.Properties[text[..i]] = text[(i + 1)..]; break;
+            }
+        }
     }
 
     // ---- groups ----
@@ -96,6 +114,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             if (codeText.Length == 0 && i + 2 >= lines.Length) break;
             if (!int.TryParse(codeText, out int code)) throw new InvalidDataException($"Invalid DXF group code \"{codeText}\" at line {i + 1}.");
             string value = lines[i + 1].TrimEnd('\r');
+            if (value.Contains('^')) value = value.Replace("^J", "\n").Replace("^M", "\r").Replace("^I", "\t");
             if (value.Contains("\\U+")) value = System.Text.RegularExpressions.Regex.Replace(value, @"\\U\+([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
             groups.Add((code, value));
             if (code == 0 && value.Trim() == "EOF") break;
@@ -266,7 +285,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             var entity = Create(type, g);
             if (entity is null)
             {
-                Notify($"Entity {type} is not supported and was skipped.", NotificationType.NotImplemented);
+                Notify($"Entity not supported: {type} skipped", NotificationType.NotImplemented);
                 parent = null;
                 continue;
             }
@@ -600,7 +619,8 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             {
                 var g = all.Segment("AcDbModelerGeometry");
                 mg.AcisLines = g.List.Where(x => x.Code is 1 or 3).Select(x => x.Value).ToList();
-                mg.AcisData = Encoding.UTF8.GetBytes(string.Join("\n", mg.AcisLines));
+                // DXF keeps SAT text with each character c other than a space stored as 159 - c.
+                mg.AcisData = Encoding.UTF8.GetBytes(string.Join("\n", mg.AcisLines.Select(l => string.Concat(l.Select(c => c == ' ' ? ' ' : (char)(159 - c))))));
                 break;
             }
             case CadSectionObject s:
@@ -610,6 +630,14 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                 break;
             }
             case CadLight light: light.DataRead = true; break;
+            case TextEntity text when text.GetType() == typeof(TextEntity):
+                text.VerticalAlignment = (TextVerticalAlignmentType)all.Segment("AcDbText").L(73);
+                break;
+            case Shape shape:
+                // SHAPE names its glyph only; the glyph is looked up in the shape files of the text styles.
+                shape.ShapeStyle = document.TextStyles.FirstOrDefault(s => s.IsShapeFile);
+                if (ushort.TryParse(shape.ShapeName, out var glyph)) shape.ShapeIndex = glyph;
+                break;
             case MultiLeader m: ReadContext(m, all.Segment("AcDbMLeader")); break;
             case CadDictionary d:
             {

@@ -29,7 +29,7 @@ public static partial class CadCommands
         if (!basePoint.Ok) return;
 
         var selection = await c.SelectRequired("Select objects");
-        var (shapePolylines, _) = CadCaltaNoats.Flatten(c.Document, selection);
+        var (shapePolylines, _, _) = CadCaltaNoats.Flatten(c.Document, selection);
         var bounds = Geometry.Bounds(selection);
         var maxExtent = Math.Max(bounds.Width, bounds.Height);
         // A selection with no extent, such as a single point, still gets a nonzero cell size so
@@ -38,7 +38,7 @@ public static partial class CadCommands
         // The larger side of the selection spans the full resolution. For example, a width of 64
         // at resolution 128 gives half a drawing unit per cell.
         var unit = maxExtent / resolution.Integer;          // drawing units per cell
-        List<int> values = CadShp.Encode(shapePolylines.Select(p => p.Points.Select(q => CadShp.Cell(q, basePoint.Point, unit)).ToList()).ToList());
+        List<int> values = CadShp.Encode(shapePolylines.Select(p => p.Outline.Select(q => CadShp.Cell(q, basePoint.Point, unit)).ToList()).ToList());
 
         var shapeName = name.Text.Trim().ToUpperInvariant();
         var shpFile = EnsureExtension(path, ".shp");

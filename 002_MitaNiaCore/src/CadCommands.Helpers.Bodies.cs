@@ -5,6 +5,9 @@ public static partial class CadCommands
 {
     private static CadEntity Clone(CadEntity entity) => Geometry.Clone(entity);
 
+    /// <summary>A number as linetype files and property texts write it: invariant, without trailing zeros.</summary>
+    private static string Num(double value) => value.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture);
+
     private static CadEntity Translate(CadEntity entity, CadPoint delta) => Geometry.Translate(entity, delta);
 
     /// <summary>Rotates an object in place about a point, for <see cref="CadCommandContext.Modify"/>.</summary>

@@ -51,8 +51,12 @@ public class CadDocument : IHandledCadObject
     public CadDocument(ACadVersion version) : this(true) => Header.Version = version;
     public CadDocument() : this(true) { }
 
+    /// <summary>Handles given while a file is read, replaced by free ones afterwards (the file's own handles are kept).</summary>
+    internal const ulong TemporaryHandles = 0x7FFF_0000_0000;
+
     internal CadDocument(bool createDefaults)
     {
+        if (!createDefaults) nextHandle = TemporaryHandles;
         Header = new CadHeader { Document = this };
         RootDictionary = new CadDictionary { Owner = this };
         Register(RootDictionary);
@@ -74,7 +78,15 @@ public class CadDocument : IHandledCadObject
         if (!DimensionStyles.Contains(DimensionStyle.DefaultName)) DimensionStyles.Add(DimensionStyle.Default);
         if (!AppIds.Contains(AppId.DefaultName)) AppIds.Add(AppId.Default);
         if (!VPorts.Contains(VPort.DefaultName)) VPorts.Add(new VPort(VPort.DefaultName));
-        foreach (var key in new[] { "ACAD_GROUP", "ACAD_LAYOUT", "ACAD_MLINESTYLE", "ACAD_MLEADERSTYLE", "ACAD_PLOTSETTINGS", "ACAD_PLOTSTYLENAME", "ACAD_SCALELIST", "ACAD_TABLESTYLE", "ACAD_MATERIAL" })
+        if (!RootDictionary.ContainsKey("ACAD_PLOTSTYLENAME"))
+        {
+            var styles = new CadDictionaryWithDefault("ACAD_PLOTSTYLENAME");
+            RootDictionary.Add(styles.Name, styles);
+            var normal = new PlaceHolder();
+            styles.Add("Normal", normal);
+            styles.DefaultEntry = normal;
+        }
+        foreach (var key in new[] { "ACAD_GROUP", "ACAD_LAYOUT", "ACAD_MLINESTYLE", "ACAD_MLEADERSTYLE", "ACAD_PLOTSETTINGS", "ACAD_SCALELIST", "ACAD_TABLESTYLE", "ACAD_MATERIAL" })
             if (!RootDictionary.ContainsKey(key)) RootDictionary.Add(key, new CadDictionary(key));
         if (!MLineStyles.ContainsKey(MLineStyle.DefaultName)) MLineStyles.Add(MLineStyle.Default);
         if (!MLeaderStyles.ContainsKey(MultiLeaderStyle.DefaultName)) MLeaderStyles.Add(MultiLeaderStyle.Default);
@@ -136,6 +148,29 @@ public class CadDocument : IHandledCadObject
     }
 
     internal ulong NextHandle => nextHandle;
+    /// <summary>The "Normal" plot style placeholder layers refer to.</summary>
+    internal ulong NormalPlotStyle => RootDictionary.TryGetEntry("ACAD_PLOTSTYLENAME", out CadDictionary? styles) && styles!.TryGetEntry("Normal", out NonGraphicalObject? normal) ? normal!.Handle : 0;
+
+    /// <summary>Gives an object read from a file the file's handle.</summary>
+    internal void SetHandle(CadObject item, ulong handle)
+    {
+        if (handle == 0 || item.Handle == handle || objects.ContainsKey(handle)) return;
+        if (objects.TryGetValue(item.Handle, out var known) && ReferenceEquals(known, item)) objects.Remove(item.Handle);
+        item.Handle = handle;
+        if (item.Document == this) objects[handle] = item;
+    }
+
+    /// <summary>After reading: the objects that still have temporary handles get free ones above the file's.</summary>
+    internal void EndRead()
+    {
+        nextHandle = objects.Keys.Where(h => h < TemporaryHandles).DefaultIfEmpty(0UL).Max() + 1;
+        foreach (var item in objects.Values.Where(o => o.Handle >= TemporaryHandles).OrderBy(o => o.Handle).ToList())
+        {
+            objects.Remove(item.Handle);
+            item.Handle = nextHandle++;
+            objects[item.Handle] = item;
+        }
+    }
     internal void ReserveHandle(ulong handle) { if (handle >= nextHandle) nextHandle = handle + 1; }
     internal IEnumerable<CadObject> AllObjects => objects.Values;
 

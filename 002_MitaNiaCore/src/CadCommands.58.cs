@@ -28,9 +28,9 @@ public static partial class CadCommands
                     var text = await c.GetString("Enter new text", item.Text, true);
                     c.Modify([item], entity =>
                     {
-                        entity.Insert = point.Point;
+                        entity.Points = [point.Point];
                         entity.Height = height.Distance;
-                        entity.Rotation = rotation.Angle * Math.PI / 180;
+                        entity.Rotation = rotation.Angle;
                         // A null answer clears the text rather than keeping the old value.
                         entity.Text = text.Text ?? "";
                         return true;

@@ -249,7 +249,7 @@ public static partial class CadCommands
                         // size 5 they sit at 0, 0.25, 0.5, 0.75 and 1.
                         var through = Enumerable.Range(0, size).Select(i => CadCurves.PathPoint(samples, i / (double)(size - 1))).ToList();
                         var rebuilt = CadCurves.SplineThrough(through, false, degree);
-                        c.Modify(target, e => { e.Points.Clear(); e.Points.AddRange(rebuilt.Points); e.Weights = rebuilt.Weights; e.Refresh(); return true; });
+                        c.Modify(target, e => { e.Points = rebuilt.Points; e.Knots = rebuilt.Knots; e.Degree = rebuilt.Degree; e.Weights = rebuilt.Weights; return true; });
                     }
                     break;
                 case "Elevate":
@@ -266,7 +266,7 @@ public static partial class CadCommands
                             var through = Enumerable.Range(0, size).Select(i => CadCurves.PathPoint(samples, i / (double)(size - 1))).ToList();
                             // The rebuild takes a degree, which is the entered order minus 1.
                             var rebuilt = CadCurves.SplineThrough(through, false, more.Integer - 1);
-                            c.Modify(target, e => { e.Points.Clear(); e.Points.AddRange(rebuilt.Points); e.Weights = rebuilt.Weights; e.Refresh(); return true; });
+                            c.Modify(target, e => { e.Points = rebuilt.Points; e.Knots = rebuilt.Knots; e.Degree = rebuilt.Degree; e.Weights = rebuilt.Weights; return true; });
                         }
                     }
                     break;

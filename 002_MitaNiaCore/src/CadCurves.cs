@@ -348,6 +348,26 @@ public static partial class CadCurves
         };
     }
 
+    /// <summary>The points a spline passes through: its fit points, or its control points when it has no
+    /// fit data.</summary>
+    public static IReadOnlyList<CadPoint> FitPointsOf(CadEntity spline)
+        => spline.FitPoints is { Count: >= 2 } fit ? fit : spline.Points;
+
+    /// <summary>The point a fraction (0 to 1) of the way along a sampled path, measured by length.</summary>
+    public static CadPoint PathPoint(IReadOnlyList<CadPoint> path, double fraction)
+    {
+        double total = 0;
+        for (int i = 1; i < path.Count; i++) total += (path[i] - path[i - 1]).Length3D;
+        double wanted = Math.Clamp(fraction, 0, 1) * total;
+        for (int i = 1; i < path.Count; i++)
+        {
+            double step = (path[i] - path[i - 1]).Length3D;
+            if (step > 0 && wanted <= step) return path[i - 1] + (path[i] - path[i - 1]) * (wanted / step);
+            wanted -= step;
+        }
+        return path[^1];
+    }
+
     /// <summary>The arc length of a curve.</summary>
     public static double Length(CadEntity entity)
     {

@@ -98,6 +98,13 @@ public sealed class CadCommandContext
                 Kind = CadInputKind.Point, Prompt = prompt, BasePoint = basePoint, Keywords = Split(keywords),
                 AllowNone = allowNone || allowEmpty, Preview = preview, AcceptText = true
             });
+    /// A dimension label: a point for its location or typed text for its value, the default text shown, the rubber band from the base point.
+    public CadInputAwaitable GetDimensionValueText(string prompt, string keywords, string defaultValue, CadPoint basePoint)
+        => Request(new CadInputRequest
+            {
+                Kind = CadInputKind.Point, Prompt = prompt, BasePoint = basePoint, Keywords = Split(keywords),
+                Default = defaultValue, AllowNone = true, AcceptText = true
+            });
     public CadInputAwaitable GetDistance(string prompt, CadPoint? basePoint = null, double? defaultValue = null, string keywords = "",
         bool allowZero = false, bool allowNegative = false, bool allowNone = false,
         Func<CadPoint, IEnumerable<CadEntity>>? preview = null, CadPoint? heightAxis = null,

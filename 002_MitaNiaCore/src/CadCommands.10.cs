@@ -195,7 +195,7 @@ public static partial class CadCommands
                         if (!end.Ok)
                             return;
                         parameter.End = end.Point;
-                        var angle = parameter.DisplayAngle;
+                        var angle = parameter.Angle;
                         var label = await c.GetDimensionValueText(
                             type.Text == "Linear"
                                 ? "Specify label location or enter"
@@ -217,7 +217,7 @@ public static partial class CadCommands
                                 var labelAngle = await c.GetString("Enter label angle", $"<{angle}>", true);
                                 if (labelAngle.Ok && double.TryParse(labelAngle.Text, NumberStyles.Float,
                                     CultureInfo.InvariantCulture, out var value))
-                                    parameter.DisplayAngle = value;
+                                    parameter.Angle = value;
                             }
                             var chain = await c.GetKeyword("Specify angular chain assignment", "Counterclockwise Next",
                                 parameter.IsCounterclockwiseChain ? "Counterclockwise" : "Next");
@@ -262,10 +262,10 @@ public static partial class CadCommands
                         // The Radius and Angle parameters must exist here, or the null-forgiving
                         // access throws.
                         dynamic.Parameter("Radius")!.Length = radius.Number;
-                        var angle = await c.GetAngle("Enter default rotation angle", "<0.0>");
+                        var angle = await c.GetAngle("Enter default rotation angle", defaultDegrees: 0);
                         if (!angle.Ok)
                             return;
-                        dynamic.Parameter("Angle")!.DisplayAngle = angle.Number;
+                        dynamic.Parameter("Angle")!.Angle = angle.Number;
                         c.Message("Grip at base point is associated with rotation handle, grip at x distance from "
                                   + "base point is associated with radius grip.");
                         break;
@@ -303,7 +303,7 @@ public static partial class CadCommands
                         parameter.Base = place.Point;
                         var name = await c.GetString("Specify custom parameter name", "Visibility", true);
                         if (name.Ok && name.Text.Trim(' ', '"').Length > 0)
-                            parameter.CustomName = name.Text.Trim(' ', '"');
+                            parameter.Label = name.Text.Trim(' ', '"');
                         break;
                     }
                     case "Alignment":
@@ -314,7 +314,7 @@ public static partial class CadCommands
                         parameter.Base = place.Point;
                         var name = await c.GetString("Specify custom parameter name", "Alignment", true);
                         if (name.Ok && name.Text.Trim(' ', '"').Length > 0)
-                            parameter.CustomName = name.Text.Trim(' ', '"');
+                            parameter.Label = name.Text.Trim(' ', '"');
                         break;
                     }
                     case "Lookup":
@@ -355,7 +355,7 @@ public static partial class CadCommands
                         parameter.Base = place.Point;
                         var name = await c.GetString("Specify custom parameter name", "UserParameter", true);
                         if (name.Ok && name.Text.Trim(' ', '"').Length > 0)
-                            parameter.CustomName = name.Text.Trim(' ', '"');
+                            parameter.Label = name.Text.Trim(' ', '"');
                         break;
                     }
                 }
@@ -401,10 +401,10 @@ public static partial class CadCommands
                     var chainAnswer = await c.GetKeyword("Specify chain behavior", "Yes No", "No");
                     if (chainAnswer.Ok)
                     {
-                        parameter.IsChainable = chainAnswer.IsKeyword("Yes");
+                        parameter.Chain = chainAnswer.IsKeyword("Yes");
                         var cw = await c.GetKeyword("Specify chain direction", "Clockwise Counterclockwise", "Counterclockwise");
                         if (cw.Ok)
-                            parameter.AngularChainIsClockwise = cw.IsKeyword("Clockwise");
+                            parameter.IsCounterclockwiseChain = !cw.IsKeyword("Clockwise");
                     }
                 }
                 c.Message($"{type.Text} parameter \"{parameter.Name}\" created.");
@@ -432,7 +432,7 @@ public static partial class CadCommands
                 return;
             if (pick.IsKeyword("Clear"))
             {
-                if (Confirm(c, "Clear this block of all of its constraint, value set, and dependency information? [Yes/No]?"))
+                if (await Confirm(c, "Clear this block of all of its constraint, value set, and dependency information? [Yes/No]?"))
                 {
                     // Clear removes parameters, states and lookup rules and turns attribute
                     // definitions into blocks with their row values dropped.
@@ -441,8 +441,7 @@ public static partial class CadCommands
                     dynamic.LookupRules.Clear();
                     foreach (var entity in c.Document.Entities.Where(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition))
                     {
-                        entity.Kind = EntityKind.Block;
-                        entity.RowValues = null;
+                        entity.IsAttributeDefinition = false;
                     }
                     c.Message("Block reference cleared.");
                 }
@@ -556,7 +555,7 @@ public static partial class CadCommands
                 c.Message("One object is associated with this action.");
             }
             action.Status = "";
-            var pick = await c.ActiveDocument.Editor.BlockSelection.PickAsync();
+            var pick = await c.GetSelection();
             if (!pick.Ok || pick.Entities == null)
                 return;
             action.Status = "";
@@ -572,11 +571,10 @@ public static partial class CadCommands
             {
                 // Stretch frame corners sit on the distance parameter's endpoints moved by its
                 // offset, so they track the offset dimension line.
-                action.Points = [TransformPoint(dp.Base, dp.Offset), TransformPoint(dp.End, dp.Offset)];
+                var frame = Box(TransformPoint(dp.Base, dp), TransformPoint(dp.End, dp));
+                (action.FrameMin, action.FrameMax) = (new CadPoint(frame.MinX, frame.MinY, 0), new CadPoint(frame.MaxX, frame.MaxY, 0));
                 c.Message("Click on the frame to stretch.");
-                c.Editor.Body.ClickedPoint((action1, vp) => StretchHandler(action1, vp, pick.Entities!, dp,
-                    action.Points[0], TransformPoint(dp.Base, dp.Offset), action.Points[1], TransformPoint(dp.End, dp.Offset),
-                    new CadPoint(dp.Base.X, dp.End.Y), new CadPoint(dp.End.X, dp.Base.Y)), action);
+                action.Objects.AddRange(pick.Entities.Select(e => e.Id));
             }
             else if (parameters.Count(p => p.Type != "BasePoint") == 1
                 || action.Parameter is { } parameterName && parameterName == parameter.Name
@@ -588,14 +586,14 @@ public static partial class CadCommands
                         action.Objects.Add(entity.Id);
                     // An empty pick aborts the action rather than leaving it without objects.
                     if (action.Objects.Count == 0)
-                        AbortAction(c);
+                        AbortAction(c, action);
                     else
                         c.Message($"{action.Objects.Count} objects are associated with this action.");
                 }
                 else
                 {
                     await EditLookupTable(c);
-                    c.Editor.Redraw(CadRedrawScope.Everything);
+                    c.Editor.ShowVisibilityState();
                 }
             }
             else
@@ -608,17 +606,17 @@ public static partial class CadCommands
                     var typed = await c.GetKeyword("Enter another action type", "Move Stretch", allowEmpty: false);
                     if (!typed.Ok)
                     {
-                        AbortAction(c);
+                        AbortAction(c, action);
                         return;
                     }
-                    if (!CadInput.ActionTypes.Any(t => t.Name.Equals(typed.Text, StringComparison.OrdinalIgnoreCase)
+                    if (!CadBlockPalette56.ActionTools.Any(t => t.Name.Equals(typed.Text, StringComparison.OrdinalIgnoreCase)
                                                       && t.Name != action.Type))
                     {
                         c.Message("Invalid option keyword.");
                         continue;
                     }
-                    AbortAction(c);
-                    await RunCommand(c, typed.Text);
+                    AbortAction(c, action);
+                    await c.RunCommand(typed.Text);
                     break;
                 }
             }
@@ -644,8 +642,7 @@ public static partial class CadCommands
             if (Authoring(c) is not { } dynamic)
                 return;
             // A current index outside the list counts as no current state.
-            var current = dynamic.CurrentState >= 0 && dynamic.CurrentState < dynamic.States.Count
-                ? dynamic.States[dynamic.CurrentState].Name : null;
+            var current = dynamic.States.FirstOrDefault(s => s.Name.Equals(dynamic.CurrentState, StringComparison.OrdinalIgnoreCase))?.Name;
             var known = string.Join(' ', dynamic.States.Select(s => s.Name));
             var choice = await c.GetKeyword("Enter visibility state name", known,
                 noHistory: true,
@@ -655,7 +652,7 @@ public static partial class CadCommands
                 return;
             if (!dynamic.States.Any(s => string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase)))
             {
-                var create = await c.GetKeyword("Enter new visibility state name", default,
+                var create = await c.GetKeyword("Enter new visibility state name",
                     "Plane1 Yes No", "Yes");
                 if (!create.Ok || create.IsKeyword("No"))
                     return;
@@ -668,8 +665,8 @@ public static partial class CadCommands
             // is always found here.
             var state = dynamic.States.First(s =>
                 string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase));
-            dynamic.CurrentState = dynamic.States.IndexOf(state);
-            ApplyCurrentVisibility(c);
+            dynamic.CurrentState = state.Name;
+            c.Editor.ShowVisibilityState();
             c.Message($"Current visibility state is {state.Name}.");
         });
         r.Alias("-BVSTATE", "BVSTATE");
@@ -706,8 +703,8 @@ public static partial class CadCommands
                 }
                 // With no known base object the block's entities are added to the document, and
                 // the first attribute definition, or else the first entity, becomes the base.
-                foreach (var entity in dynamic.Entities)
-                    c.Document.Add(entity);
+                foreach (var entity in dynamic.HiddenParts)
+                    c.Add(entity);
                 return c.Document.Entities.FirstOrDefault(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition)
                        ?? c.Document.Entities.FirstOrDefault();
             }
@@ -723,7 +720,7 @@ public static partial class CadCommands
                 return;
             if (mode.IsKeyword("Clear"))
             {
-                if (Confirm(c, "Delete all block constraints in this block? [Yes/No]?"))
+                if (await Confirm(c, "Delete all block constraints in this block? [Yes/No]?"))
                 {
                     dynamic.ConstructionAttributes.Clear();
                     c.Message("Block constraint definitions have been deleted.");
@@ -736,7 +733,7 @@ public static partial class CadCommands
             {
                 var which = await c.GetKeyword("Select constraint to edit", dynamic.ConstructionAttributes
                     .Where(r => r.IsAssociative == null)
-                    .Select(r => $"{r.Value}:{r.Attribute}").Where(t => t.Length > 3).DefaultIfEmpty("Cancel").Join(" "));
+                    .Select(r => $"{r.Value}:{r.Attribute}").Where(t => t.Length > 3).DefaultIfEmpty("Cancel").Aggregate((a, b) => a + " " + b));
                 if (!which.Ok || string.Equals(which.Text, "Cancel", StringComparison.OrdinalIgnoreCase))
                     return;
                 // Keywords are built as "value:attribute", so the number before the first colon
@@ -854,10 +851,10 @@ public static partial class CadCommands
                             var place = await c.GetPoint("Specify location for angular value");
                             if (!place.Ok)
                                 break;
-                            var angle = await c.GetAngle("Specify constraint angle", "0.0");
+                            var angle = await c.GetAngle("Specify constraint angle", defaultDegrees: 0);
                             dynamic.ConstructionAttributes.Add(new CadBlockConstraintRecord { Value = angle.Number,
                                 Attribute = 3, Object1 = first.Id, Object2 = second.Id, Point = TransformPoint(place.Point) });
-                            c.Message($"{dynamic.ConstructionAttributes.Count(r => r.Type == CadBlockConstraint.Angular)} angular constraint definitions.");
+                            c.Message($"{dynamic.ConstructionAttributes.Count(r => r.Attribute == 3)} angular constraint definitions.");
                             break;
                         }
                         case "Distance":
@@ -895,10 +892,10 @@ public static partial class CadCommands
         {
             if (Authoring(c) is not { } dynamic)
                 return;
-            var title = dynamic.CustomViewTitle ?? dynamic.Name;
+            var title = c.Editor.BlockEditorName;
             c.Message($"Attribute order for block {title}:");
             foreach (var attribute in dynamic.AttributeOrder)
-                c.Message($"  {attribute.Tag}");
+                c.Message($"  {attribute}");
             await c.RunCommand("BULIST");
         });
 
@@ -914,15 +911,15 @@ public static partial class CadCommands
             }
             if (Interactive(c))
             {
-                var pick = dynamic.Entities.Where(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition).ToList();
+                var pick = c.Document.Entities.Where(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition).ToList();
                 var first = await c.GetPoint("Select first attribute to associate with lookup table");
                 if (first.Ok)
                 {
                     var nearest = pick.MinBy(e => (e.Points[0] - TransformPoint(first.Point)).Length3D);
                     if (nearest != null)
                     {
-                        first.Point = TransformPoint(nearest.Points[0]);
-                        dynamic.AttributeOrder.RemoveAll(r => r.Tag == nearest.Text.FirstOrDefault());
+                        first = first with { Point = TransformPoint(nearest.Points[0]) };
+                        dynamic.AttributeOrder.RemoveAll(r => r == nearest.AttributeTag);
                         dynamic.ConstructionAttributes.Add(new CadBlockConstraintRecord { Value = 3,
                             Object = nearest.Id, Point = new CadPoint(first.Point.X, first.Point.Y) });
                     }
@@ -930,8 +927,8 @@ public static partial class CadCommands
                 var second = await c.GetPoint("Click on nearest distance parameter endpoint");
                 if (second.Ok)
                 {
-                    var start = TransformPoint(distance.Base, distance.Offset);
-                    var end = TransformPoint(distance.End, distance.Offset);
+                    var start = TransformPoint(distance.Base, distance);
+                    var end = TransformPoint(distance.End, distance);
                     // A click at the exact origin takes the fallback that ties the table to the
                     // first attribute definition.
                     if (!ApproximatelyEquals(second.Point.X, 0) || !ApproximatelyEquals(second.Point.Y, 0))
@@ -943,16 +940,15 @@ public static partial class CadCommands
                     }
                     else
                     {
-                        dynamic.AttributeOrder.RemoveAll(r => r.Tag == "Table");
+                        dynamic.AttributeOrder.RemoveAll(r => r == "Table");
                         dynamic.ConstructionAttributes.Add(new CadBlockConstraintRecord { Value = 3,
-                            Object = dynamic.Entities.First(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition).Id,
+                            Object = c.Document.Entities.First(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition).Id,
                             Point = CadPoint.Origin, Point2 = default });
                     }
-                    c.Editor.TransientGeometry = [];
-                    c.ActiveDocument.Attributes.TableEntityId = c.Editor.LastEntity?.Id ?? default;
-                    c.ActiveDocument.Attributes.BlockName = c.ActiveDocument.TableName;
-                    c.ActiveDocument.Attributes.TableColumnWidth = 3;
-                    c.ActiveDocument.Attributes.BlockScaleCorrection = c.Editor.ModelSpace.ScaleX();
+                    c.Editor.ExportHost?.ShowTransient([]);
+                    // The lookup table itself is kept on the block, named after the distance parameter it follows.
+                    if (!dynamic.Tables.Any(t => t.Kind == "Lookup"))
+                        dynamic.Tables.Add(new CadBlockTable { Name = dynamic.UniqueName("Lookup"), Columns = [distance.Name] });
                     await EditLookupTable(c);
                 }
             }
@@ -967,21 +963,21 @@ public static partial class CadCommands
                 {
                     if (record.Value == 2)
                     {
-                        dynamic.AttributeOrder.RemoveAll(r => r.Tag == "Table");
+                        dynamic.AttributeOrder.RemoveAll(r => r == "Table");
                         dynamic.ConstructionAttributes.Add(new CadBlockConstraintRecord { Value = 3,
-                            Object = dynamic.Entities.First(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition).Id,
+                            Object = c.Document.Entities.First(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition).Id,
                             Point = CadPoint.Origin, Point2 = default });
                     }
                     else
                     {
-                        var nearest = dynamic.Entities.Where(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition)
+                        var nearest = c.Document.Entities.Where(e => e.Kind == EntityKind.Text && e.IsAttributeDefinition)
                             .MinBy(e => (e.Points[0] - TransformPoint(distance.End)).Length3D);
                         if (nearest != null)
                         {
-                            dynamic.AttributeOrder.RemoveAll(r => r.Tag == nearest.Text.FirstOrDefault());
+                            dynamic.AttributeOrder.RemoveAll(r => r == nearest.AttributeTag);
                             record.Value = 3;
                             record.Object = nearest.Id;
-                            record.Point = TransformPoint(distance.End, distance.Offset);
+                            record.Point = TransformPoint(distance.End, distance);
                         }
                     }
                 }
@@ -1033,7 +1029,7 @@ public static partial class CadCommands
                     });
                     var row = dynamic.LookupProperties.Count(p => p.Name == rule.Header) - 1;
                     var value2 = c.Number(value);
-                    dynamic.InstanceProperties ??= CadValueSets.LookupDrivenProperties(dynamic, row + 1);
+                    dynamic.InstanceProperties ??= dynamic.LookupDrivenProperties(row + 1);
                     var output = dynamic.Parameter(rule.Output);
                     if (output?.ValueSet is "Increment" or "List")
                     {
@@ -1165,7 +1161,7 @@ public static partial class CadCommands
                 if (!option.Ok || option.Text != "Toggle" && option.Text != "Next")
                     break;
                 toggle = dynamic.Parameters.Where(p => p.Type is "Linear" or "Polar" or "Rotation" or "XY" or "Flip")
-                    .MinBy(FrameDistance79)!;
+                    .MinBy(p => ParameterDistance(p, c.LastPoint))!;
                 // The parameter just before the nearest one moves to the end of the list; when the
                 // nearest is first nothing moves.
                 if (dynamic.Parameters.IndexOf(toggle) > 0)
@@ -1200,8 +1196,8 @@ public static partial class CadCommands
         {
             if (Authoring(c) is not { } dynamic)
                 return;
-            var overwrite = await c.GetKeyword("Decide whether the block database should be overwritten (Yes/No)", default,
-                "No", "Yes");
+            var overwrite = await c.GetKeyword("Decide whether the block database should be overwritten (Yes/No)",
+                "No Yes", "No");
             if (overwrite.IsKeyword("Yes"))
                 c.Message("A copy of the original block is being saved in file.");
         });
@@ -1257,36 +1253,36 @@ public static partial class CadCommands
             }
             if (obey == true)
             {
-                var layouts = c.Document.Layouts.Where(l => !l.IsModel).ToList();
+                var layouts = c.Document.Layouts.ToList();
                 // The layout choice is offered only when there are two or more paper layouts; with
                 // one there is nothing to pick.
                 if (layouts.Count >= 2)
                 {
-                    c.Message(c.Diagnostics.Layout is { } current ? $"Active layout {current}" : "Active layout");
+                    c.Message(c.Variables.Get("CTAB") is { } current ? $"Active layout {current}" : "Active layout");
                     var selected = await c.GetKeyword("Select plot layout", string.Join(" ", layouts.Select(l => l.Name)), allowEmpty: true);
                     // An empty reply keeps the current layout; a name matching no layout ends the
                     // command without exporting.
                     if (selected.Text.Trim('"').Length > 0)
                     {
                         if (layouts.FirstOrDefault(l => string.Equals(l.Name, selected.Text.Trim('"'),
-                            StringComparison.OrdinalIgnoreCase)) == null)
+                            StringComparison.OrdinalIgnoreCase)) is not { } chosen)
                         {
                             c.Message("\"Exit\"");
                             return;
                         }
-                        c.Diagnostics.Layout = selected.Text.Trim('"');
-                        c.Document.ActiveLayout = c.Diagnostics.Layout;
+                        c.Editor.TrySetActiveLayout(chosen.Id, out _);
                     }
                 }
             }
-            var plotPrompt = new Func<string, Task<CadInputResult>>(p =>
+            var plotPrompt = new Func<string, CadInputAwaitable>(p =>
             {
                 // Dialog state is set to 4 before each plot prompt and reset to 0 only when the
                 // export goes ahead, so a cancelled run leaves it at 4.
                 c.Variables.Set("EXPORTDLGSTATE", 4);
                 return c.GetKeyword(p, Interactive(c) ? "Enter_command PDF Yes No" : default);
             });
-            var answer = await c.ActiveDocument.Editor.ActivePlot(plotPrompt);
+            var reply = await plotPrompt("Plot the active layout");
+            var answer = reply.Status == CadInputStatus.Keyword ? reply.Text : null;
             // Only a PDF answer or no answer continues; any other answer leaves the plot to the
             // host, and null defaults to PDF.
             if (answer is not ("PDF" or null))
@@ -1298,15 +1294,11 @@ public static partial class CadCommands
         {
             if (Handled(c, await EPlotFormats(c, demand: false)))
                 return;
-            if (Handled(c, c.Editor.EPlotOut()))
-            {
-                return;
-            }
             var kinds = new[] { ("WMF", "Windows Metafile (*.wmf)|*.wmf"),
                 ("BMP", "Bitmap (*.bmp)|*.bmp"), ("JPG", "JPEG (*.jpg)|*.jpg"),
                 ("PNG", "Portable Network Graphic (*.png)|*.png"),
                 ("TIF", "TIFF (*.tif)|*.tif"), ("TGA", "Targa (*.tga)|*.tga") };
-            var listed = kinds.Select(k => k.Item1).Join(' ');
+            var listed = string.Join(' ', kinds.Select(k => k.Item1));
             var pick = await c.GetKeyword($"Enter file type [{listed}]", listed, kinds[0].Item1);
             if (Handled(c, pick))
                 return;
@@ -1319,7 +1311,7 @@ public static partial class CadCommands
             // normalised here.
             var ext = '.' + pick.Text.ToLowerInvariant();
             c.Variables.Set("EXPORTTYPE", 0);
-            var defaultName = c.Diagnostics.DrawingName;
+            var defaultName = Path.GetFileNameWithoutExtension(c.Variables.Get("DWGNAME"));
             // FILTERKINDS is set only while the default name is read and then cleared, so it does
             // not persist past this prompt.
             c.Variables.Set("FILTERKINDS", null);
@@ -1355,7 +1347,7 @@ public static partial class CadCommands
             data => CadCaltaNoats.ReadWmf(data), true));
         r.Alias("-WMFIN", "WMFIN");
         r.Add("WMFOPTS", c => WmfOption(c));
-        r.Add("PSOUT", c => PsOut(c));
+        r.Add("PSOUT", c => ExportPostScript(c));
         AddVariableCommand(r, "PSQUALITY", "Enter new value for PSQUALITY", false, true, false, null);
 
         // ---- Slides: vector files of the current view ----
@@ -1542,5 +1534,108 @@ public static partial class CadCommands
         };
         File.WriteAllBytes(file, data);
         c.Message($"Image written: {file} ({width} x {height})");
+    }
+
+    /// <summary>False while a script feeds the input, so prompts meant for a person are skipped.</summary>
+    private static bool Interactive(CadCommandContext c) => !c.Editor.ScriptActive;
+
+    /// <summary>A Yes/No question; only Yes answers true.</summary>
+    private static async Task<bool> Confirm(CadCommandContext c, string prompt) =>
+        (await c.GetKeyword(prompt, "Yes No", "No")).IsKeyword("Yes");
+
+    /// <summary>One picked object, or null when none was picked.</summary>
+    private static async Task<CadEntity?> PickObject(CadCommandContext c, string prompt) =>
+        await c.GetEntity(prompt) is { Ok: true } picked ? picked.Entity : null;
+
+    /// <summary>
+    /// A point picked in the block editor on the block's plane (Z dropped); with a distance parameter it
+    /// is moved by that parameter's offset onto the offset dimension line, as ParameterDistance tests it.
+    /// </summary>
+    private static CadPoint TransformPoint(CadPoint point, CadBlockParameter? offsetBy = null)
+    {
+        if (offsetBy is { Length: > 1e-12 } p && p.Offset != 0)
+            point += new CadPoint(-(p.End.Y - p.Base.Y) / p.Length, (p.End.X - p.Base.X) / p.Length) * p.Offset;
+        return point with { Z = 0 };
+    }
+
+    /// <summary>Records the changed block definition so undo and the display follow it.</summary>
+    private static void RefreshBlock(CadCommandContext c) => c.TouchWithoutObjects();
+
+    /// <summary>The parameter the newest action works on, or else the newest parameter.</summary>
+    private static CadBlockParameter? ActionCommon(CadCommandContext c, CadDynamicBlock dynamic) =>
+        dynamic.Actions.LastOrDefault() is { } action ? dynamic.Parameter(action.Parameter) : dynamic.Parameters.LastOrDefault();
+
+    /// <summary>Drops an action that could not be completed from the block.</summary>
+    private static void AbortAction(CadCommandContext c, CadBlockAction action)
+    {
+        c.Editor.DynamicSession?.Actions.Remove(action);
+        c.Message($"Action {action.Name} removed.");
+    }
+
+    private static Task EditLookupTable(CadCommandContext c) => c.RunCommand("BTABLE");
+
+    private static bool ApproximatelyEquals(double a, double b) => Math.Abs(a - b) < 1e-9;
+
+    /// <summary>BVMODE of the open block editor: Normal hides what the current state hides, All shows everything.</summary>
+    private sealed class VisibilityMode(CadCommandContext c, CadDynamicBlock dynamic)
+    {
+        public List<CadVisibilityState> States => dynamic.States;
+        public string Mode
+        {
+            get => c.Variables.GetInt("BVMODE") == 0 ? "Normal" : "All";
+            set
+            {
+                c.Variables.Set("BVMODE", value == "All" ? 1 : 0);
+                c.Editor.ShowVisibilityState();
+            }
+        }
+    }
+
+    private static VisibilityMode? VisibilityState(CadCommandContext c) =>
+        c.Editor.DynamicSession is { } dynamic ? new VisibilityMode(c, dynamic) : null;
+
+    /// <summary>Lists the block's property values, the value-set dialog in text.</summary>
+    private static void ShowValueSetDialog(CadCommandContext c, List<CadDynamicProperty> properties, string title,
+        CadDynamicValueSetKind kind, bool skipEditor)
+    {
+        if (title.Length > 0)
+            c.Message(title);
+        foreach (var property in properties)
+            c.Message($"  {property.Name,-20}{property.Value}");
+    }
+
+    /// <summary>EXPORTEPLOTFORMAT: the ePlot format EXPORT uses, stored when a format is chosen.</summary>
+    private static async Task<CadInputResult> EPlotFormats(CadCommandContext c, bool demand)
+    {
+        var format = await c.GetKeyword("Enter ePlot format", "PDF DWF DWFX",
+            demand ? c.Variables.Get("EXPORTEPLOTFORMAT") : null, allowNone: !demand);
+        if (format.Status == CadInputStatus.Keyword)
+            c.Variables.Set("EXPORTEPLOTFORMAT", format.Text.ToUpperInvariant());
+        return format;
+    }
+
+    /// <summary>True when a reply ends the command: a prompt answered with nothing, a declined step or no file name.</summary>
+    private static bool Handled<T>(CadCommandContext c, T reply) => reply switch
+    {
+        CadInputResult input => input.None,
+        bool done => done,
+        null => true,
+        _ => false,
+    };
+
+    /// <summary>Writes the objects to export (or all visible ones) as a Windows Metafile.</summary>
+    private static async Task WriteWmf79(CadCommandContext c, string path)
+    {
+        var objects = await ExportObjects(c);
+        File.WriteAllBytes(EnsureExtension(path, ".wmf"), CadCaltaNoats.WriteWmf(c.Document, objects, c.Variables.GetFlag("WMFBKGND")));
+        c.Message($"{objects.Count} object(s) written to {EnsureExtension(path, ".wmf")}.");
+    }
+
+    /// <summary>WMFOPTS: whether WMFOUT writes the background colour (WMFBKGND).</summary>
+    private static async Task WmfOption(CadCommandContext c)
+    {
+        var background = await c.GetKeyword("Write background to WMF", "On Off", c.Variables.GetFlag("WMFBKGND") ? "On" : "Off");
+        if (background.Status == CadInputStatus.Keyword)
+            c.Variables.Set("WMFBKGND", background.IsKeyword("On") ? 1 : 0);
     }
 }

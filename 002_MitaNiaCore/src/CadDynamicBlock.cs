@@ -21,7 +21,18 @@ public sealed class CadBlockParameter {
  public int Grips { get; set; } = 1;
  public bool ShowProperties { get; set; } = true;
  public bool Chain { get; set; }
- public double Length => Math.Sqrt((End.X - Base.X) * (End.X - Base.X) + (End.Y - Base.Y) * (End.Y - Base.Y));
+ public bool IsCounterclockwiseChain { get; set; }
+ public bool Visible { get; set; } = true;
+ public CadPoint? LabelPoint { get; set; }
+ /// <summary>Grip points of the parameter set, at most four, in the block's plane.</summary>
+ public List<CadPoint> Points { get; set; } = [];
+ /// <summary>Setting the length keeps Base and the direction and moves End; a zero-length parameter points along X.</summary>
+ [System.Text.Json.Serialization.JsonIgnore]
+ public double Length {
+  get => Math.Sqrt((End.X - Base.X) * (End.X - Base.X) + (End.Y - Base.Y) * (End.Y - Base.Y));
+  set => End = new CadPoint(Base.X + value * Math.Cos(Direction), Base.Y + value * Math.Sin(Direction), End.Z);
+ }
+ public CadPoint CenterPoint => new((Base.X + End.X) / 2, (Base.Y + End.Y) / 2, (Base.Z + End.Z) / 2);
  public double Direction => Math.Atan2(End.Y - Base.Y, End.X - Base.X);
  public string DefaultValue => Type switch {
   "Linear" or "Polar" => Number(Length),
@@ -66,7 +77,21 @@ public sealed class CadBlockAction {
  public double ColumnSpacing { get; set; }
  public double RowSpacing { get; set; }
  public CadPoint? Location { get; set; }
+ /// <summary>"Selection" while the action still waits for its objects, "" once they are set.</summary>
+ public string Status { get; set; } = "";
+ /// <summary>A Scale action whose factor comes from the parameter's distance path.</summary>
+ public bool FactorPath { get; set; }
 }
+
+/// <summary>A lookup parameter's rule: the header parameter whose values make the rows and the parameter they drive.</summary>
+public sealed class CadLookupRule {
+ public string Parameter { get; set; } = "";
+ public string Header { get; set; } = "";
+ public string Output { get; set; } = "";
+}
+
+/// <summary>How BPARAMETERSET labels the value set of a block.</summary>
+public enum CadDynamicValueSetKind { None, Default, DefaultX4, NoLabel, Increment }
 
 public sealed class CadVisibilityState {
  public string Name { get; set; } = "";
@@ -91,6 +116,23 @@ public sealed class CadDynamicBlock {
  public List<Guid> Construction { get; set; } = [];
  public List<CadBlockTable> Tables { get; set; } = [];
  public List<CadEntity> HiddenParts { get; set; } = [];
+ public List<CadLookupRule> LookupRules { get; set; } = [];
+ public CadPoint InsertionBasePoint { get; set; }
+ public CadDynamicValueSetKind ValueSetKind { get; set; }
+ public Guid? BaseObjectId { get; set; }
+ public List<CadBlockConstraintRecord> ConstructionAttributes { get; set; } = [];
+ /// <summary>Attribute tags in prompt order.</summary>
+ public List<string> AttributeOrder { get; set; } = [];
+ public List<CadDynamicProperty> LookupProperties { get; set; } = [];
+ public List<CadDynamicProperty>? InstanceProperties { get; set; }
+ /// <summary>The first action driven by the named parameter.</summary>
+ public CadBlockAction? Action(string parameter) => Actions.FirstOrDefault(a => a.Parameter.Equals(parameter, StringComparison.OrdinalIgnoreCase));
+ /// <summary>One property per parameter with its current value; without all, only parameters that show their properties.</summary>
+ public void LoadInstanceProperties(bool all) => InstanceProperties = Parameters.Where(p => all || p.ShowProperties)
+  .Select(p => new CadDynamicProperty { Name = p.Name, Source = p.Name, Type = p.Type is "Linear" or "Polar" or "XY" ? CadDynamicPropertyType.Distance : CadDynamicPropertyType.String, Value = p.DefaultValue }).ToList();
+ /// <summary>The properties the lookup rules drive, one per rule output for each of the given rows.</summary>
+ public List<CadDynamicProperty> LookupDrivenProperties(int rows) => LookupRules.SelectMany(rule => Enumerable.Range(0, rows).Select(_ => new CadDynamicProperty
+  { Name = rule.Output, Source = rule.Output, Type = CadDynamicPropertyType.Distance, Value = Parameter(rule.Output)?.DefaultValue ?? "" })).ToList();
  public bool IsEmpty => Parameters.Count == 0 && Actions.Count == 0 && States.Count == 0 && Construction.Count == 0 && Tables.Count == 0;
  /// <summary>
  /// Round-trips through System.Text.Json to get a deep copy, so only members the serializer reads

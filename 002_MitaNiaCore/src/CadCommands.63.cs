@@ -73,7 +73,7 @@ public static partial class CadCommands
             // point; Math.Max keeps the index at 0 or more.
             int index = Math.Max(0, Enumerable.Range(1, pts.Length - 1).MinBy(i =>
             {
-                var proj = Geometry.ClosestPoint(point.Point, pts[i - 1], pts[i]); return (proj.Point - point.Point).Length;
+                return Geometry.SegmentDistance(point.Point, pts[i - 1], pts[i]);
             }));
             // Duplicates the vertex at index, so the segment nearest the picked point gains a
             // vertex; both copies are then raised together, giving a zero-length step. With points
@@ -83,6 +83,7 @@ public static partial class CadCommands
             // the shared vertex is lifted by depth.Number.
             pts[index] = pts[index + 1] = pts[index] + new CadPoint(0, 0, depth.Number);
             entity.Points = [.. pts];
+            return true;
         });
     }
 
@@ -130,7 +131,7 @@ public static partial class CadCommands
         // point is given.
         c.BeginChange(); c.Document.Blocks.Add(block);
         CadInputResult where = await c.GetPoint("Specify insertion point");
-        if (where.Ok) c.Add(CadBlocks.Reference(block, where.Point));
+        if (where.Ok) c.Add(CadBlocks.Reference(block, where.Point, 1, 1, 1, 0));
     }
 
     public static async Task CopyOffset(CadCommandContext c)

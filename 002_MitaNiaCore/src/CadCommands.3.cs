@@ -63,7 +63,7 @@ public static partial class CadCommands
 
     private static async Task Audit56Command(CadCommandContext c)
     {
-        var r = Audit56(c.Editor, Read(c, A("Fix any errors that are detected? [Y/N] ", "N")).Trim().ToUpperInvariant().StartsWith("Y", StringComparison.Ordinal));
+        var r = Audit56(c.Editor, ((await c.Read(A("Fix any errors that are detected? [Y/N] ", "N"))) ?? "").Trim().ToUpperInvariant().StartsWith("Y", StringComparison.Ordinal));
         foreach (var line in r.Lines)
             c.Message(line);
     }
@@ -250,8 +250,6 @@ public static partial class CadCommands
             }
             if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MITANIA_REINIT_THROW")))
                 throw new InvalidOperationException("The reinitialisation file cannot be read.");
-            var a = c.Editor.Document.Annotations;
-            a.AutoPleat = true; a.PasteLeader = true; a.QLeader = true; a.TextEditor = false;
             c.Editor.MarkModified();
             c.Message("User input parameters reinitialized.");
         }, "", undoable: true);
@@ -277,10 +275,10 @@ public static partial class CadCommands
         }, "", undoable: true);
         r.Add("PSFILL", async c =>
         {
-            var e = await c.Editor.SelectOneAsync("Select a polyline.", h => h.Entity.Kind == EntityKind.Polyline && h.Entity.Closed);
+            var e = (await c.GetEntity("Select a polyline.", h => h.Kind == EntityKind.Polyline && h.Closed)).Entity;
             if (e == null)
                 return;
-            var a = A("PSFILL Enter boundary offset:", "1");
+            var a = await c.Read(A("PSFILL Enter boundary offset:", "1"));
             var r = await c.Read("Delete boundary path? [Yes/No] <N>:");
             if (r == null)
                 return;
@@ -309,7 +307,7 @@ public static partial class CadCommands
         r.Alias("VLISP", "VLIDE");
         r.Add("PLACEMENTSWITCH", async c =>
         {
-            _ = await c.Editor.SelectAsync("Select objects.", h => CadBlocks.IsReference(h.Entity));
+            _ = await c.GetSelection("Select objects.", h => CadBlocks.IsReference(h));
             c.Message("PLACEMENTSWITCH Requires 1 object, 1 was found.");
         }, "", undoable: true);
         r.Add("TINSERT", async c =>
@@ -328,7 +326,7 @@ public static partial class CadCommands
                 return;
             c.BeginChange();
             c.Editor.MarkModified();
-            c.Ui("_INSERTFILE " + Quote(file) + " " + Quote(CadCsv.String(p.Value)));
+            c.Ui("_INSERTFILE " + Quote(file) + " " + Quote(Pt(p.Value)));
         }, "", undoable: true);
         r.Add("SEQUENCEPLAY", async c =>
         {
@@ -343,7 +341,7 @@ public static partial class CadCommands
                 c.Message("Cannot find \"" + a + "\".");
                 return;
             }
-            var d = A("Specify number of seconds between slides <no auto advance>:");
+            var d = await c.Read(A("Specify number of seconds between slides <no auto advance>:"));
             var l = (await c.Read("Loop slide show? [Yes/No] <N>:"))?.Trim().ToUpperInvariant();
             if (l == null)
                 return;
@@ -352,14 +350,14 @@ public static partial class CadCommands
         }, "", undoable: true);
         r.Add("3DCLIP", async c =>
         {
-            WalkFront = await SetPlane("Specify location of front clipping plane or [Off]:", true);
+            WalkFront = await SetPlane(c, "Specify location of front clipping plane or [Off]:", true);
             if (WalkFront == null)
                 return;
-            WalkBack = await SetPlane("Specify location of back clipping plane or [Off]:", false);
+            WalkBack = await SetPlane(c, "Specify location of back clipping plane or [Off]:", false);
             if (WalkBack == null)
                 return;
-            c.Message($"{(WalkFront == null ? "Front clipping off." : "Front clipping on, distance from target = " + Uom3.Dim(WalkFront.Value))}");
-            c.Message($"{(WalkBack == null ? "Back clipping off." : "Back clipping on, distance from target = " + Uom3.Dim(WalkBack.Value))}");
+            c.Message($"{(WalkFront == null ? "Front clipping off." : "Front clipping on, distance from target = " + c.Number(WalkFront.Value))}");
+            c.Message($"{(WalkBack == null ? "Back clipping off." : "Back clipping on, distance from target = " + c.Number(WalkBack.Value))}");
             c.Editor.Selection.Clear(); c.Editor.MarkModified(); c.Ui("REGEN");
         }, "", undoable: true);
         r.Add("DSVIEWER", c => c.Ui("DSVIEWER"), "", undoable: true);
@@ -376,9 +374,9 @@ public static partial class CadCommands
             if (raw == null)
                 return;
             if (raw.Trim().Length > 0 && int.TryParse(raw.Trim(), out _))
-                c.Message(CadCsv.String(CadEasingCurve.Sample(1, 0, 1, 0, 1, false)));
+                await ANIPATH(c);
             else
-                CadInquiry.AngDist(c, "Specify the slope displacements");
+                await ANIPATH(c);
         }, "", undoable: true);
         r.Add("REPLAY", async c =>
         {
@@ -485,21 +483,20 @@ public static partial class CadCommands
         RegisterOleReader();
         r.Add("DLGPICKPOINT", async c =>
         {
-            var tokens = new CadTokenScreen(c).Initial;
+            var tokens = ((await c.Read("Specify point")) ?? "").Split(',', StringSplitOptions.TrimEntries).ToList();
             if (tokens.Count >= 2 && double.TryParse(tokens[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)
                 && double.TryParse(tokens[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y))
             {
-                var z = tokens.Count > 2 && double.TryParse(tokens[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var zz) ? zz : c.Editor.Elevation;
-                c.Message("Point: " + CadCsv.String(new CadPoint(x, y, z)));
+                var z = tokens.Count > 2 && double.TryParse(tokens[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var zz) ? zz : c.Variables.GetReal("ELEVATION");
+                c.Message("Point: " + Pt(new CadPoint(x, y, z)));
             }
         }, "", undoable: false);
         r.Add("DLGPICKOBJECTS", async c =>
         {
-            using var click = CadPicking.Click56(c.Editor, "Specify point");
-            var hit = await c.Editor.HoverPickAsync(h => h.Entity.Kind is EntityKind.Line or EntityKind.Circle or EntityKind.Arc or EntityKind.Polyline or EntityKind.Spline, DateTime.UtcNow + TimeSpan.FromSeconds(10));
-            if (click.Completed && hit.Entity is { Id: var entity, Kind: EntityKind.Line } line)
-                c.Message($"Selected {{{entity:N}}} {line.Kind} from=({line.P0.X}, {line.P0.Y}, {line.P0.Z}) to=({line.P1.X}, {line.P1.Y}, {line.P1.Z})");
-            else if (click.Completed && hit.Entity is { Id: var whatever, Kind: var kind })
+            var hit = await c.GetEntity("Specify point", h => h.Kind is EntityKind.Line or EntityKind.Circle or EntityKind.Arc or EntityKind.Polyline or EntityKind.Spline);
+            if (hit.Ok && hit.Entity is { Id: var entity, Kind: EntityKind.Line } line)
+                c.Message($"Selected {{{entity:N}}} {line.Kind} from=({line.Points[0].X}, {line.Points[0].Y}, {line.Points[0].Z}) to=({line.Points[1].X}, {line.Points[1].Y}, {line.Points[1].Z})");
+            else if (hit.Ok && hit.Entity is { Id: var whatever, Kind: var kind })
                 c.Message($"Selected {{{whatever:N}}} {kind}");
         }, "", undoable: false);
         r.Add("EDITTIME", async c =>
@@ -509,7 +506,7 @@ public static partial class CadCommands
         }, "", undoable: true);
         r.Add("BREPLACE", async c =>
         {
-            if (await c.Editor.SelectAsync("Select objects to process(Replace):", h => h.Entity.Kind == EntityKind.Image && h.Entity.ImageKind == "OLE") is not { Count: > 0 } selected)
+            if ((await c.GetSelection("Select objects to process(Replace):", h => h.Kind == EntityKind.Image && h.ImageKind == "OLE")).Objects.Select(h => h.Id).ToList() is not { Count: > 0 } selected)
                 return;
             foreach (var id in selected)
                 CadCommands.WriteImageXData("OLE_REPLACED", c.Editor.Document, id);
@@ -536,13 +533,12 @@ public static partial class CadCommands
                 return;
             c.BeginChange();
             c.Editor.MarkModified();
-            c.Ui("_INSERTOBJ " + Quote(kind) + " " + CadCsv.String(p.Value) + " " + CadCsv.String(p2.Value) + " ");
+            c.Ui("_INSERTOBJ " + Quote(kind) + " " + Pt(p.Value) + " " + Pt(p2.Value) + " ");
         }, "", undoable: true);
         r.Add("OLEOPEN", async c =>
         {
-            using var click = CadPicking.Click56(c.Editor, "Select OLE object:");
-            var hit = await c.Editor.HoverPickAsync(h => h.Entity.Kind == EntityKind.Image, DateTime.UtcNow + TimeSpan.FromSeconds(10));
-            if (!click.Completed || hit.Entity is not { } e)
+            var hit = await c.GetEntity("Select OLE object:", h => h.Kind == EntityKind.Image);
+            if (!hit.Ok || hit.Entity is not { } e)
             {
                 c.Message("The drawing contains no OLE objects.");
                 return;
@@ -558,16 +554,16 @@ public static partial class CadCommands
                 return;
             }
             foreach (var ole in oles)
-                c.Message(CsvCmd(Path.GetFullPath(ole.ImagePath!)));
+                c.Message(Quote(Path.GetFullPath(ole.ImagePath!)));
         }, "", undoable: true);
         r.Add("OLESCALE", async c =>
         {
-            if (await c.Editor.SelectAsync("Select objects:", h => CadCommands.IsOle(c.Document, h.Entity)) is not { Count: > 0 } selected)
+            if ((await c.GetSelection("Select objects:", h => CadCommands.IsOle(c.Document, h))).Objects.Select(h => h.Id).ToList() is not { Count: > 0 } selected)
                 return;
             var raw = await c.Read("OLESCALE Specify the scale factor:");
             if (raw == null)
                 return;
-            if (!CadMath.TryNumber(raw.Trim(), out var f) || f <= 0)
+            if (!CadInput.TryNumber(raw.Trim(), out var f) || f <= 0)
             {
                 c.Message("** Invalid **  ** Specify a scale factor of > 0.0000000001 **");
                 return;
@@ -575,7 +571,7 @@ public static partial class CadCommands
             c.BeginChange();
             foreach (var id in selected)
                 if (c.Document.FindEntity(id) is { Kind: EntityKind.Image, Points.Count: > 2 } e)
-                    e.Points[2] = e.Points[0] + CadTextLayout.Rotate(new CadPoint(CadPolygon.Length(e.Points[0], e.Points[1]) * f, 0), CadPolygon.Angle(e.Points[0], e.Points[1])) + CadTextLayout.Rotate(new CadPoint(0, CadPolygon.Length(e.Points[0], e.Points[2]) * f), CadPolygon.Angle(e.Points[0], e.Points[2]));
+                    e.Points[2] = e.Points[0] + CadTextLayout.Rotate(new CadPoint(Geometry.Distance(e.Points[0], e.Points[1]) * f, 0), CadAnnotationGraphics.Angle(e.Points[1] - e.Points[0])) + CadTextLayout.Rotate(new CadPoint(0, Geometry.Distance(e.Points[0], e.Points[2]) * f), CadAnnotationGraphics.Angle(e.Points[2] - e.Points[0]));
             c.Editor.MarkModified();
         }, "", undoable: true);
         r.Add("MARKUP", async c =>
@@ -601,15 +597,18 @@ public static partial class CadCommands
                 }
                 case "N":
                 {
-                    if (await AskSaveFile(c, false, "New Markup Set", "DWF (*.dwf)|*.dwf|DXF (*.dxf)|*.dxf") is not { } file)
+                    if (await AskFile(c, true, "New Markup Set", "DWF (*.dwf)|*.dwf|DXF (*.dxf)|*.dxf") is not { } file)
                         return;
                     c.BeginChange();
-                    var d = FileFormats56.ReadDxf(CadOpenFile.ReadDocument(FileFormats56.ReadDxf(CadSeed.NewDrawing("_monochrome.dwg").Value!)));
+                    var d = CadCore.EmptyDocument();
                     d.Layers.Add(new CadLayer { Name = "MARKUP" });
-                    var n = FileFormats56.WithoutParents(d.Entities.Last());
-                    d.Entities.Add(new CadEntity { Id = n.Id, Kind = n.Kind, Layer = n.Layer, Points = n.Points, Text = n.Text });
-                    CadSave.Write(file, new(null, CadSave.FormatForExtension(file), default), d, AppInfo);
-                    CadPlotLog.Add(file, "markup set");
+                    if (c.Editor.FileHost is not { } files)
+                    {
+                        c.Message("Saving files is not available.");
+                        return;
+                    }
+                    files.Save(d, file);
+                    CadPlotLog.Record(c.Document.Name, "markup set", "MARKUP", file, null);
                     c.Message("Markup set \"" + Path.GetFileName(file) + "\" is now open for review.");
                     break;
                 }
@@ -657,7 +656,7 @@ public static partial class CadCommands
                 return;
             if (name.Trim() == "?")
             {
-                foreach (var line in CadLineTypes.Available.OrderBy(l => l, StringComparer.OrdinalIgnoreCase).Chunk(4).Select(g => string.Concat(g.Select(n => n.PadRight(15)))))
+                foreach (var line in StandardLineTypes.Select(t => t.Name).OrderBy(l => l, StringComparer.OrdinalIgnoreCase).Chunk(4).Select(g => string.Concat(g.Select(n => n.PadRight(15)))))
                     c.Message(line);
                 return;
             }
@@ -666,8 +665,8 @@ public static partial class CadCommands
                 c.Message("The linetype already exists.");
                 return;
             }
-            foreach (var m in c.Document.MlineStyles)
-                m.Elements.Sort((a, b) => a.Offset.CompareTo(b.Offset));
+            foreach (var m in c.Document.MLineStyles)
+                SortElements(m);
             var v = await c.Read("LSLIB Add, Delete, Load, Insert or Save linetypes[?L/D/A] <D>:");
             if (v == null)
                 return;
@@ -684,33 +683,33 @@ public static partial class CadCommands
                     c.Message("No linetypes added.");
                     return;
             }
-            var elements = new List<CadLineTypeElement>();
-            var mlineStyles = new List<CadMlineStyle>();
-            var normalized = new List<CadLineTypeElement>(elements.Capacity);
+            var elements = new List<double>();
+            var mlineStyles = new List<CadMLineStyle>();
+            var normalized = new List<double>(elements.Capacity);
             for (int i = 0; i < elements.Count; i++)
             {
                 var element = elements[i];
-                normalized.Add(new(element.Length, element.Kind));
+                normalized.Add(element);
             }
-            c.Document.LineTypes.Add(new CadLineType { Name = name.Trim(), Description = normalized.Count == 0 ? "continuous" : "- - - - - - -", Elements = normalized });
+            c.Document.LineTypes.Add(new CadLineType { Name = name.Trim(), Description = normalized.Count == 0 ? "continuous" : "- - - - - - -", Pattern = normalized });
             c.Editor.MarkModified();
             foreach (var mline in mlineStyles)
             {
-                if (mline.Elements.Count == 0)
+                if (mline.Offsets.Count == 0)
                     continue;
-                mline.Elements.Sort((a, b) => a.Offset.CompareTo(b.Offset));
-                c.Document.MlineStyles.Add(new CadMlineStyle { Name = mline.Name ?? "", Description = "", Elements = new(mline.Elements) });
+                SortElements(mline);
+                c.Document.MLineStyles.Add(new CadMLineStyle { Name = mline.Name ?? "", Description = "", Offsets = new(mline.Offsets), Colors = new(mline.Colors), LineTypes = new(mline.LineTypes) });
             }
             c.Editor.MarkModified();
         }, "", undoable: true);
         r.Add("LSEDIT", async c =>
         {
-            var raw = await c.Read("LSEDIT Specify file name <" + (c.Document.LineTypeFileName ?? "") + ">:");
+            var raw = await c.Read("LSEDIT Specify file name <" + (c.Document.Variables.GetValueOrDefault("LINETYPEFILE") ?? "") + ">:");
             if (raw == null)
                 return;
             var path = Unquote(raw);
             if (path.Length == 0)
-                path = c.Document.LineTypeFileName ?? "";
+                path = c.Document.Variables.GetValueOrDefault("LINETYPEFILE") ?? "";
             if (!File.Exists(path))
             {
                 c.Message("File " + path + " not found.  Edit another? (Y):");
@@ -718,7 +717,68 @@ public static partial class CadCommands
                 return;
             }
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); } catch { await c.Read("LSEDIT Press ENTER to continue after you quit notepad:"); }
-            c.Document.LineTypeFileName = Path.GetFullPath(path);
+            c.Variable("LINETYPEFILE", Path.GetFullPath(path));
         }, "", undoable: true);
     }
+
+    /// <summary>A prompt with its default shown in angle brackets.</summary>
+    private static string A(string prompt, string? defaultValue = null) =>
+        defaultValue == null ? prompt : $"{prompt}<{defaultValue}>: ";
+
+    private static string Unquote(string text) => text.Trim().Trim('"');
+
+    private static string Quote(string text) => "\"" + text + "\"";
+
+    /// <summary>A point, or null when none was given; the prompts are shown as one line.</summary>
+    private static async Task<CadPoint?> PickPoint(CadCommandContext c, string[] prompts, CadPoint? basePoint = null)
+    {
+        var point = await c.GetPoint(string.Concat(prompts), basePoint);
+        return point.Ok ? point.Point : null;
+    }
+
+    /// <summary>The slide or slide library SEQUENCEPLAY showed last.</summary>
+    private static string? SequenceFile;
+
+    /// <summary>3DCLIP's front and back clipping planes, as distances from the target.</summary>
+    private static double? WalkFront, WalkBack;
+
+    /// <summary>A clipping plane's distance from the target; Off or no answer gives null.</summary>
+    private static async Task<double?> SetPlane(CadCommandContext c, string prompt, bool front)
+    {
+        var distance = await c.GetDistance(prompt, defaultValue: front ? WalkFront : WalkBack, keywords: "Off", allowZero: true, allowNegative: true);
+        return distance.Ok ? distance.Number : null;
+    }
+
+    /// <summary>The extensions of the files INSERTOBJ takes: the underlays and the pictures it inserts as images.</summary>
+    private static readonly string[] SupportedUnderlayExtensions = [".pdf", ".dwf", ".dwfx", ".dgn", ".emf", ".wmf", ".bmp", ".gif", ".jpm"];
+
+    private static string FileFilter(IEnumerable<string> extensions)
+    {
+        var patterns = string.Join(";", extensions.Select(e => "*" + e));
+        return $"Supported files ({patterns})|{patterns}|All files (*.*)|*.*";
+    }
+
+    /// <summary>Marks an image with an extended-data record of the application.</summary>
+    private static void WriteImageXData(string app, CadDocument document, Guid id) =>
+        CadXData.Set(document, id, app, [(1000, DateTime.Now.ToString("o", System.Globalization.CultureInfo.InvariantCulture))]);
+
+    /// <summary>Gives the polyline one global width read from text; per-segment widths are dropped.</summary>
+    private static void PolylineWidth(CadEntity polyline, string width)
+    {
+        polyline.Width = double.Parse(width, System.Globalization.CultureInfo.InvariantCulture);
+        polyline.StartWidths = null;
+        polyline.EndWidths = null;
+    }
+
+    /// <summary>Orders a multiline style's elements by offset, keeping each element's colour and linetype with it.</summary>
+    private static void SortElements(CadMLineStyle style)
+    {
+        var order = Enumerable.Range(0, style.Offsets.Count).OrderBy(i => style.Offsets[i]).ToList();
+        style.Offsets = order.Select(i => style.Offsets[i]).ToList();
+        style.Colors = order.Select(i => style.Colors[i]).ToList();
+        style.LineTypes = order.Select(i => style.LineTypes[i]).ToList();
+    }
+
+    /// <summary>The XML file beside this assembly that PROPULATE rewrites.</summary>
+    private static string AssemblyPath56() => Path.ChangeExtension(typeof(CadCommands).Assembly.Location, ".xml");
 }

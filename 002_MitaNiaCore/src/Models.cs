@@ -37,6 +37,7 @@ public sealed class CadDocument
     /// the original, so changing a collection in one document changes it in the other.
     /// </summary>
     internal CadDocument ShallowCopy133()=>(CadDocument)MemberwiseClone();
+    public CadEntity? FindEntity(Guid id)=>Entities.FirstOrDefault(e=>e.Id==id);
 }
 
 public sealed class CadDictionary56

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -18,7 +19,7 @@ public static partial class CadCommands
             var targets = c.Document.Layers
                 .Where(l => l.Name.Equals(layerName, StringComparison.OrdinalIgnoreCase) || LayerWalk.IsNestedChildOf(l.Name, layerName))
                 .ToList();
-            foreach (var layer in targets) CadLayers.Delete(c.Document, layer.Name);
+            c.BeginChange(); c.Editor.DeleteLayersInCommand56([.. targets.Select(layer => layer.Name)], out _, out _);
             // The layer list is refreshed because layers were removed.
             c.Editor.MarkModified(); c.Ui("LAYER refresh");
             c.Message($"{targets.Count} layer(s) deleted; LAYDEL also deletes nested child layers named by AutoCAD nesting convention.");
@@ -61,7 +62,7 @@ public static partial class CadCommands
                 c.Message($"Delete merged layers: {delete.Text}; objects with no destination layer: {noDestination.Text}; layers without selected objects: {noSelection.Text}; layers containing set viewports: {viewport.Text}.");
                 prompt = "Select objects on the layer to merge or [Settings]";
             }
-            var objects = c.SelectableObjects(c.Modify([])).Where(e => e.Layer.Equals(source, StringComparison.OrdinalIgnoreCase)).ToList();
+            var objects = c.Space.Where(c.IsVisible).Where(e => e.Layer.Equals(source, StringComparison.OrdinalIgnoreCase)).ToList();
             if (objects.Count == 0) { c.Message($"No visible object on layer \"{source}\"."); return; }
             sbyte frozenOrOffLayer = 0;
             var exists = !c.Document.Layers.Any(l => l.Name.Equals(destination, StringComparison.OrdinalIgnoreCase));
@@ -70,7 +71,7 @@ public static partial class CadCommands
                 var choice = (await c.GetKeyword("Layer not found. Create new layer or assign existing?", "Create Assign", "Create")).Text;
                 // Asks again until the answer is 0 to 2 or empty. An empty answer keeps the
                 // previous value, and 0 selects layer "0".
-                if (choice.Equals("Create", StringComparison.OrdinalIgnoreCase)) CadLayers.Create(c.Document, destination); else { sbyte? value; do { value = (await c.GetInteger($"Enter an existing layer that the objects will be assigned to (0-none, 1-off, 2-frozen) <{frozenOrOffLayer}>", frozenOrOffLayer)).Value; } while (value != null && value is < 0 or > 2); frozenOrOffLayer = value ?? frozenOrOffLayer; destination = value == 1 ? "OFFLAYER" : value == 2 ? "FROZLAYER" : "0"; }
+                if (choice.Equals("Create", StringComparison.OrdinalIgnoreCase)) CadLayers.Create(c.Document, destination); else { sbyte? value; do { value = await c.GetInteger($"Enter an existing layer that the objects will be assigned to (0-none, 1-off, 2-frozen) <{frozenOrOffLayer}>", frozenOrOffLayer, allowNone: true) is { Ok: true } answer ? (sbyte)answer.Integer : null; } while (value != null && value is < 0 or > 2); frozenOrOffLayer = value ?? frozenOrOffLayer; destination = value == 1 ? "OFFLAYER" : value == 2 ? "FROZLAYER" : "0"; }
             }
             var change = CadLayers.Find(c.Document, destination);
             // A frozen destination is thawed only when the user answers Yes.
@@ -94,11 +95,12 @@ public static partial class CadCommands
         r.Add("LAYTRANS", c => c.Ui("LAYER"), consumesScripts: true);
         r.Add("LAYVPI", c => c.Message("LAYVPI: no layout viewports with independent layer freezing are active in Model."), consumesScripts: true);
         r.Add("VPLAYER", c => c.Message("VPLAYER: switch to a layout and use the Layer Properties Manager viewport columns."), consumesScripts: true);
-        r.Add("LAYLOCKFADECTL", c =>
+        r.Add("LAYLOCKFADECTL", async c =>
         {
+            var argText = (await c.GetString("Enter new value for LAYLOCKFADECTL", "")).Text;
             // Empty input is accepted. Any non-integer is rejected, and only "0" reports off.
-            if (c.ArgText.Length > 0 && !int.TryParse(c.ArgText.Trim(), out _)) { c.Message("Invalid value."); return; }
-            c.Message($"Layer lock fade control is {(c.ArgText.Trim() == "0" ? "off" : "on")}.");
+            if (argText.Length > 0 && !int.TryParse(argText.Trim(), out _)) { c.Message("Invalid value."); return; }
+            c.Message($"Layer lock fade control is {(argText.Trim() == "0" ? "off" : "on")}.");
         }, consumesScripts: true);
     }
 
@@ -254,7 +256,7 @@ public static partial class CadCommands
             switch (option.Text)
             {
                 case "?":
-                    foreach (var g in c.Document.Groups) c.Message($"  {g.Name}  ({g.MemberIds.Count} objects) {(g.Unnamed ? "unnamed" : "")} {(g.Selectable ? "selectable" : "unselectable")}");
+                    foreach (var g in c.Document.Groups) c.Message($"  {g.Name}  ({g.Members.Count} objects) {(g.Unnamed ? "unnamed" : "")} {(g.Selectable ? "selectable" : "unselectable")}");
                     break;
                 case "CReate":
                     {
@@ -264,11 +266,10 @@ public static partial class CadCommands
                         c.BeginChange();
                         // An unnamed group is named "*" plus the document's next handle. All group
                         // names are stored in upper case.
-                        var group = new CadGroup { Name = (unnamed ? $"*{c.Document.NextHandle}" : name.Text).ToUpperInvariant(), Description = "", Unnamed = unnamed, MemberIds = [.. selection.Select(e => e.Id)] };
+                        var group = new CadGroup { Name = (unnamed ? $"*A{c.Document.Groups.Count + 1}" : name.Text).ToUpperInvariant(), Description = "", Unnamed = unnamed, Members = [.. selection.Select(e => e.Id)] };
                         c.Document.Groups.Add(group);
-                        // Each member also records the group name, so the group list and the
-                        // entity side must be kept in step.
-                        foreach (var e in selection) e.Groups = [.. e.Groups, group.Name];
+                        // The group's member list is the only record of membership; entities hold no
+                        // group names.
                         c.Editor.MarkModified();
                         c.Message($"Group \"{group.Name}\" created ({selection.Count} objects)."); break;
                     }
@@ -277,9 +278,6 @@ public static partial class CadCommands
                         var target = (await c.GetString("Enter group name to ungroup")).Text;
                         c.BeginChange();
                         var removed = c.Document.Groups.RemoveAll(g => g.Name.Equals(target, StringComparison.OrdinalIgnoreCase));
-                        // The name is removed from every entity, not only the former members. This
-                        // clears stale references too.
-                        foreach (var e in c.Document.Entities) e.Groups = [.. e.Groups.Where(n => !n.Equals(target, StringComparison.OrdinalIgnoreCase))];
                         c.Editor.MarkModified();
                         c.Message(removed > 0 ? $"Group \"{target}\" deleted." : $"Group \"{target}\" not found.");
                         break;
@@ -289,7 +287,7 @@ public static partial class CadCommands
                         var target = (await c.GetString("Enter group name to list")).Text;
                         var group = c.Document.Groups.FirstOrDefault(g => g.Name.Equals(target, StringComparison.OrdinalIgnoreCase));
                         if (group == null) c.Message($"Group \"{target}\" not found.");
-                        else c.Message($"{group.Name}: {group.MemberIds.Count} objects, {(group.Selectable ? "selectable" : "unselectable")}, {(group.Unnamed ? "unnamed" : "named")}");
+                        else c.Message($"{group.Name}: {group.Members.Count} objects, {(group.Selectable ? "selectable" : "unselectable")}, {(group.Unnamed ? "unnamed" : "named")}");
                         break;
                     }
                 case "Rename":
@@ -299,9 +297,6 @@ public static partial class CadCommands
                         var group = c.Document.Groups.FirstOrDefault(g => g.Name.Equals(oldName, StringComparison.OrdinalIgnoreCase));
                         if (group == null) { c.Message($"Group \"{oldName}\" not found."); break; }
                         c.BeginChange();
-                        // Entity references are renamed before the group itself, using the old
-                        // name for the match.
-                        foreach (var e in c.Document.Entities) e.Groups = [.. e.Groups.Select(n => n.Equals(oldName, StringComparison.OrdinalIgnoreCase) ? newName.ToUpperInvariant() : n)];
                         group.Name = newName.ToUpperInvariant(); group.Unnamed = false;
                         c.Editor.MarkModified();
                         c.Message($"Group renamed to \"{newName}\"."); break;
@@ -315,17 +310,17 @@ public static partial class CadCommands
                         c.BeginChange();
                         // Objects that are already members are skipped, so neither list gets
                         // duplicates.
-                        foreach (var e in selection) { if (!group.MemberIds.Contains(e.Id)) { group.MemberIds.Add(e.Id); e.Groups = [.. e.Groups, group.Name]; } }
+                        foreach (var e in selection) { if (!group.Members.Contains(e.Id)) group.Members.Add(e.Id); }
                         c.Editor.MarkModified();
                         c.Message($"{selection.Count} object(s) added to group \"{group.Name}\".");
                         break;
                     }
                 case "Selectable":
                     {
-                        // This sets the document-wide group selectable flag, not a flag on one
+                        // This sets the document-wide group selection (PICKSTYLE), not a flag on one
                         // group.
                         var v = await c.GetKeyword("Enter group selectable setting", "ON OFF", "ON");
-                        c.Document.GroupSelectable = v.Text.Equals("ON", StringComparison.OrdinalIgnoreCase); c.Editor.MarkModified();
+                        c.Variables.Set("PICKSTYLE", (c.Variables.GetInt("PICKSTYLE") & ~1) | (v.Text.Equals("ON", StringComparison.OrdinalIgnoreCase) ? 1 : 0)); c.Editor.MarkModified();
                         break;
                     }
                 default: c.Message($"Group subcommand \"{option.Text}\" is not available here."); break;
@@ -394,7 +389,7 @@ public static partial class CadCommands
         r.Add("MATCHCELL", async c =>
         {
             var target = await c.GetPoint("Select destination cell");
-            if (TableCellAt(c, target) is null) { c.Message("Select a table cell."); return; }
+            if (TableCellAt(c, target.Point) is null) { c.Message("Select a table cell."); return; }
             c.Ui("TABLESTYLE_MATCHCELL");
         }, consumesScripts: true);
         AddVariableCommand(r, "XCLIPFRAME", "Enter new value for XCLIPFRAME", false, false, true);
@@ -428,15 +423,15 @@ public static partial class CadCommands
         {
             var viewport = await c.GetPoint("Select viewport to clip");
             if (c.HitEntity(viewport) is not { } entity) return;
-            var option = (await c.GetKeyword("Specify clipping type", "POlygonal Rectangular", "POlygonal")).Text.Equals("Rectangular",StringComparison.OrdinalIgnoreCase)?ViewportClipType.Rectangular:ViewportClipType.Polygonal;
-            // A default viewport is made only when the entity has none. It is centred at (0.75,
-            // 0.5) and is 1.5 by 1 in size.
-            c.BeginChange(); entity.Viewport ??= new CadViewport{X=.75,Y=.5,Width=1.5,Height=1,CenterX=750,CenterY=500}; entity.Viewport.ClipType=option;
+            var option = (await c.GetKeyword("Specify clipping type", "POlygonal Rectangular", "POlygonal")).Text.Equals("Rectangular",StringComparison.OrdinalIgnoreCase);
+            // The entity holds no viewport of its own, so the default viewport frame is used. It is
+            // centred at (0.75, 0.5) and is 1.5 by 1 in size; the clip goes to the entity's boundary.
+            c.BeginChange(); var frame = new CadPaperViewport{Center=new CadPoint(.75,.5),Width=1.5,Height=1,ViewCenter=new CadPoint(750,500)};
             // The rectangle corners come from the centre and half the size, counter-clockwise from
             // the lower left. For the default viewport they are (0,0), (1.5,0), (1.5,1), (0,1).
-            if(option==ViewportClipType.Rectangular) entity.Viewport.ClipVertices=[new CadPoint(entity.Viewport.X-entity.Viewport.Width/2,entity.Viewport.Y-entity.Viewport.Height/2),new CadPoint(entity.Viewport.X+entity.Viewport.Width/2,entity.Viewport.Y-entity.Viewport.Height/2),new CadPoint(entity.Viewport.X+entity.Viewport.Width/2,entity.Viewport.Y+entity.Viewport.Height/2),new CadPoint(entity.Viewport.X-entity.Viewport.Width/2,entity.Viewport.Y+entity.Viewport.Height/2)];
-            else { var points=new List<CadPoint>(); while(true){var next=await c.Request(new CadInputRequest{Kind=CadInputKind.Point,Prompt="Specify clipping boundary vertices / Close / Invert/ Undo"});if(next.IsKeyword("Undo")&&points.Count>0)points.RemoveAt(points.Count-1);else if(!next.Ok||next.Point==null)break;else points.Add(next.Point.Value);} entity.Viewport.ClipVertices=[.. points];}
-            entity.Viewport.Clipped=true; c.Editor.MarkModified();
+            if(option) entity.ClipBoundary=[new CadPoint(frame.Center.X-frame.Width/2,frame.Center.Y-frame.Height/2),new CadPoint(frame.Center.X+frame.Width/2,frame.Center.Y-frame.Height/2),new CadPoint(frame.Center.X+frame.Width/2,frame.Center.Y+frame.Height/2),new CadPoint(frame.Center.X-frame.Width/2,frame.Center.Y+frame.Height/2)];
+            else { var points=new List<CadPoint>(); while(true){var next=await c.Request(new CadInputRequest{Kind=CadInputKind.Point,Prompt="Specify clipping boundary vertices / Close / Invert/ Undo"});if(next.IsKeyword("Undo")&&points.Count>0)points.RemoveAt(points.Count-1);else if(!next.Ok)break;else points.Add(next.Point);} entity.ClipBoundary=[.. points];}
+            entity.ClipDisabled=false; c.Editor.MarkModified();
         }, consumesScripts: true);
     }
 
@@ -480,7 +475,7 @@ public static partial class CadCommands
             var input = await c.Request(new CadInputRequest { Kind = CadInputKind.Selection, Prompt = "Select destination object(s) or", Keywords = ["Settings"] });
             // Any answer other than Settings ends the prompt. OLE frames in the selection are
             // dropped before any change is made.
-            if (!input.IsKeyword("Settings")) { targets.AddRange(input.Objects.Where(e => e.Kind != EntityKind.OleFrame)); break; }
+            if (!input.IsKeyword("Settings")) { targets.AddRange(input.Objects.Where(e => !IsOle(c.Document, e))); break; }
             foreach (var setting in MatchSettings)
             {
                 var current = enabled.Contains(setting) ? "Yes" : "No";
@@ -504,39 +499,43 @@ public static partial class CadCommands
                 if (e.Table is {} toTable)
                 {
                     e.Table = fromTable.Clone();
-                    for (var index = 0;index<Math.Min(toTable.Cells.Length, fromTable.Cells.Length);index++)
+                    for (var index = 0;index<Math.Min(toTable.Cells.Count, fromTable.Cells.Count);index++)
                         toTable.Cells[index].Text=fromTable.Cells[index].Text;
                 }
-                e.Style=from.Style;
-                e.Rows.Clear();e.Rows.AddRange(from.Rows.Select(r=>r.Clone()));
-                e.Columns.Clear();e.Columns.AddRange(from.Columns.Select(cc=>cc.Clone()));
-                e.CellMerges.Clear();e.CellMerges.AddRange(from.CellMerges.Select(m=>m.Clone()));
+                // Style, row heights and column widths live on the table; merges are the cells' spans.
+                e.Table?.Style=fromTable.Style;
+                e.Table?.Rows=[.. fromTable.Rows];
+                e.Table?.Columns=[.. fromTable.Columns];
+                if (e.Table != null) for (var index = 0; index < Math.Min(e.Table.Cells.Count, fromTable.Cells.Count); index++) { e.Table.Cells[index].RowSpan = fromTable.Cells[index].RowSpan; e.Table.Cells[index].ColumnSpan = fromTable.Cells[index].ColumnSpan; }
             }
             if (enabled.Contains("LType") && !entityExemptFromLinetypePropagation(e)) e.LineType = from.LineType;
-            if (enabled.Contains("LTscale")) e.LinetypeScale = from.LinetypeScale;
+            if (enabled.Contains("LTscale")) e.LineTypeScale = from.LineTypeScale;
             if (enabled.Contains("Lineweight")) e.LineWeight = from.LineWeight;
-            if (enabled.Contains("Material")) e.Material = from.Material;
-            if ((enabled.Contains("Dimspecific") || enabled.Contains("TExtspecific")) && e.Style != null && from.Style != null)
+            // A material is kept per object under "MAT:" plus the id (see MATERIALASSIGN); none means ByLayer.
+            if (enabled.Contains("Material")) { if (c.Document.Variables.TryGetValue("MAT:" + from.Id.ToString("N"), out var material)) c.Document.Variables["MAT:" + e.Id.ToString("N")] = material; else c.Document.Variables.Remove("MAT:" + e.Id.ToString("N")); }
+            if ((enabled.Contains("Dimspecific") || enabled.Contains("TExtspecific")) && StyleName(e) != null && StyleName(from) != null)
             {
-                if (enabled.Contains("Dimspecific")) e.Style.DimensionScale = from.Style.DimensionScale;
+                if (enabled.Contains("Dimspecific")) SetStyleValue(e, "DIMSCALE", StyleValue(from, "DIMSCALE"));
                 // The height is scaled by 25.4/72 (about 0.3528) only when flag 196 on the target
                 // is 1. A source height of 10 becomes about 3.528. Flag 196 is read before it is
                 // overwritten with the metric setting, so the scaling depends on the target's old
                 // value.
-                if (enabled.Contains("TExtspecific")) { e.Style.TextHeight = from.Style.TextHeight * (e.Style.GetNumber(196) == 1 ? 25.4 / 72 : 1); e.Style.Number[196] = metric ? 1 : 0; }
+                if (enabled.Contains("TExtspecific")) { e.Height = from.Height * (StyleValue(e, "196") == 1 ? 25.4 / 72 : 1); SetStyleValue(e, "196", metric ? 1 : 0); }
             }
-            if ((enabled.Contains("PLinespecific") || enabled.Contains("MLeaderspecific")) && e.Style != null && from.Style != null)
+            if ((enabled.Contains("PLinespecific") || enabled.Contains("MLeaderspecific")) && StyleName(e) != null && StyleName(from) != null)
             {
                 foreach (var number in new[] { 297, 308, 170, 171, 172, 173, 174, 175, 176, 96, 98, 106, 177, 97, 103, 105 })
-                    if (e.Style.GetNumber(number) != -1) e.Style.Number[number] = from.Style.GetNumber(number);
+                    if (StyleValue(e, number.ToString(CultureInfo.InvariantCulture)) != -1) SetStyleValue(e, number.ToString(CultureInfo.InvariantCulture), StyleValue(from, number.ToString(CultureInfo.InvariantCulture)));
             }
             if (enabled.Contains("MText") && e.Table == null)
             {
-                if (e.Style == null && from.Style != null) e.Style = from.Style.Clone();
-                else if (from.Style != null) foreach (var number in new[] { 196, 10, 11, 45, 46, 70 }) e.Style.Number[number] = from.Style.GetNumber(number == 196 ? number : number);
-                if (e.Style != null) e.Style.Face = MTextAlgorithms.DocumentWidth(e.Style.Text) > 1 ? MTextAlgorithms.VerticalWidth : MTextAlgorithms.HorizontalWidth;
+                if (StyleName(e) == null && StyleName(from) != null) { e.TextStyle = from.TextStyle; e.DimensionOverrides = from.DimensionOverrides == null ? null : new(from.DimensionOverrides, StringComparer.OrdinalIgnoreCase); }
+                else if (StyleName(from) != null) foreach (var number in new[] { 196, 10, 11, 45, 46, 70 }) SetStyleValue(e, number.ToString(CultureInfo.InvariantCulture), StyleValue(from, number.ToString(CultureInfo.InvariantCulture)));
+                // The model keeps no writing direction (vertical or horizontal face) for text, so
+                // nothing is chosen from the text's width here.
             }
-            if (enabled.Contains("PSTYle") && from.StyleExtra != null) foreach (var key in from.StyleExtra.Keys) e.StyleExtra[key] = from.StyleExtra[key];
+            // Objects hold no plot style of their own in this model (plot styles follow the
+            // layer), so PSTYle has nothing to copy.
             if (enabled.Contains("TRansparency")) e.Transparency = from.Transparency;
             return true;
         });
@@ -547,5 +546,17 @@ public static partial class CadCommands
     /// Tables, OLE frames, wipeouts, hatches and images never take a linetype. Nor do entities with
     /// a special vertex type of 1 or more, or dimensions whose style number 280 equals 1.
     /// </summary>
-    private static bool entityExemptFromLinetypePropagation(CadEntity entity)=>entity.Kind is EntityKind.Table or EntityKind.OleFrame or EntityKind.Wipeout or EntityKind.Hatch or EntityKind.Image || entity.SpecialVertex is {Type:>=1}||(entity.Kind==EntityKind.Dimension&&entity.Style!.Number[280]==1);
+    /// OLE frames are images and wipeouts are hatches in this model, so those two kinds cover them;
+    /// a polyline's special (fit or spline) vertices show as fit points.
+    private static bool entityExemptFromLinetypePropagation(CadEntity entity)=>entity.Kind is EntityKind.Table or EntityKind.Hatch or EntityKind.Image || entity.FitPoints is {Count:>=1}&&entity.Kind==EntityKind.Polyline||(entity.Kind==EntityKind.Dimension&&StyleValue(entity, "280")==1);
+
+    /// <summary>The style an object names (dimension, leader or text style); null when it names none.</summary>
+    private static string? StyleName(CadEntity entity) => entity.DimensionStyle ?? entity.LeaderStyle ?? entity.TextStyle;
+
+    /// <summary>
+    /// A style value the object overrides, kept in its override table under the DIM variable name
+    /// or the group code; -1 when the object has none.
+    /// </summary>
+    private static double StyleValue(CadEntity entity, string key) => entity.DimensionOverrides?.TryGetValue(key, out var text) == true && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : -1;
+    private static void SetStyleValue(CadEntity entity, string key, double value) => (entity.DimensionOverrides ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase))[key] = value.ToString("R", CultureInfo.InvariantCulture);
 }

@@ -17,6 +17,7 @@ public static class CadLayers
     /// list wins, so every lookup here resolves to that same layer.
     /// </summary>
     public static CadLayer? Find(CadDocument document, string? name) => name == null ? null : document.Layers.LastOrDefault(layer => string.Equals(layer.Name, name, StringComparison.OrdinalIgnoreCase));
+    public static CadLayer? Current(CadDocument document) => Find(document, document.CurrentLayer);
 
     /// <summary>Returns whether a layer (by name) is displayed; an unknown layer is assumed displayed.</summary>
     public static bool IsDisplayed(CadDocument document, string? layer) => Find(document, layer)?.IsDisplayed ?? true;

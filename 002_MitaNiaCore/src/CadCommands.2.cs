@@ -9,7 +9,7 @@ public static partial class CadCommands
     {
         IReadOnlyList<CadEntity> objects = await c.SelectRequired(
             "Select annotative objects",
-            e => e.Kind is EntityKind.Text or EntityKind.MText or EntityKind.MultiLeader
+            e => e.Kind is EntityKind.Text or EntityKind.Leader
                          or EntityKind.Leader || CadBlocks.IsReference(e));
         while (true)
         {
@@ -335,9 +335,9 @@ public static partial class CadCommands
         CadGrip? picked = CadArrays.Grips(temporary).Select(g => (g, d: g.Position.DistanceTo(at))).Where(g => g.d <= tolerance).OrderBy(g => g.d).Select(g => (CadGrip?)g.g).FirstOrDefault();
         if (picked is not CadGrip grip) { c.Message("Select a grip of the array, or an option."); return; }
         CadInputResult target = await c.GetPoint("** STRETCH **\nSpecify stretch point",
-            grip.Position, "", false, _ => CadArrays.BuildParts(temporary, false));
+            grip.Position, "", false, _ => CadArrays.BuildParts(array, false));
         if (!target.Ok) return;
-        CadArray? moved = ArrayGripAt56(array, grip.Index, target.Point);
+        CadArray? moved = CadArrays.MoveGrip(temporary, grip, target.Point, out _)?.Native?.Array;
         if (moved is null) { c.Message("The move does not change the geometry."); return; }
         ArrayAssign56(array, moved);
     }

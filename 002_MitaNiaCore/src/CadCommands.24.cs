@@ -81,8 +81,8 @@ public static partial class CadCommands
                 // The preview bends the segment by a fixed 0.3 of the half chord to the left of
                 // the tangent; it only shows the drawing side, not the final arc.
                 var input = await c.GetPoint("Specify endpoint of arc or", start, options, true, rubber: p => [draft.Entity(p,
-                    CadCurves.BulgeThrough(start, p, Geometry.Midpoint(start, p) + tangent.Unit.Perpendicular *
-                        Geometry.Distance(start, p) / 2.0 * 0.3))]);
+                    CadCurves.BulgeThrough(start, p, (start + p) * 0.5 + CadVector.Normalize(new CadPoint(-tangent.Y, tangent.X)) *
+                        (Geometry.Distance(start, p) / 2.0 * 0.3)))]);
                 if (input.None)
                 {
                     return;
@@ -144,10 +144,10 @@ public static partial class CadCommands
                         var t = new CadPoint(
                             Math.Cos(dir.Number), Math.Sin(dir.Number), 0);
                         var end = await c.GetPoint("Specify endpoint of the arc", start, rubber:
-                            q => [draft.Entity(q, CadCurves.BulgeThrough(start, q, Geometry.Midpoint(start, q) +
-                                                                                  t.Unit.Perpendicular *
-                                                                                  Geometry.Distance(start, q) / 2.0 *
-                                                                                  0.3))]);
+                            q => [draft.Entity(q, CadCurves.BulgeThrough(start, q, (start + q) * 0.5 +
+                                                                                  CadVector.Normalize(new CadPoint(-t.Y, t.X)) *
+                                                                                  (Geometry.Distance(start, q) / 2.0 *
+                                                                                  0.3)))]);
                         if (!end.Ok)
                         {
                             continue;

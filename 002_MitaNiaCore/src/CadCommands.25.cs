@@ -422,6 +422,17 @@ public static partial class CadCommands
 
     // The shared removal step: survivors keep their attributes; a survivor followed
     // by a removed run spans it with a straight segment ending at the run's end width.
+    /// <summary>The value at <paramref name="index"/> of a per-vertex list (bulges or widths), 0 when the list is absent or short.</summary>
+    private static double Bulge(List<double>? values, int index) => values is not null && index < values.Count ? values[index] : 0;
+
+    /// <summary>A viewport's closed outline: its clip boundary, else its paper rectangle.</summary>
+    private static List<CadPoint> Outline(CadPaperViewport viewport)
+    {
+        if (viewport.ClipBoundary is { Count: > 1 } clip) return [.. clip, clip[0]];
+        var b = viewport.PaperBounds;
+        return [new(b.MinX, b.MinY), new(b.MaxX, b.MinY), new(b.MaxX, b.MaxY), new(b.MinX, b.MaxY), new(b.MinX, b.MinY)];
+    }
+
     private static void Drop133(CadEntity polyline, HashSet<int> removed)
     {
         int count = polyline.Points.Count;

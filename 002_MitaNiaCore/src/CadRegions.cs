@@ -8,6 +8,9 @@ public sealed record CadRegion(List<CadPoint> Outer, List<List<CadPoint>> Island
 {
     public IReadOnlyList<CadEntity> Sources { get; init; } = [];
     public IReadOnlyList<int> Picks { get; init; } = [];
+    /// <summary>Whether the point lies in the filled area: inside an odd number of the outer loop
+    /// and the islands, so fill alternates with nesting depth.</summary>
+    public bool Contains(CadPoint point) => (Islands.Count(island => Geometry.InsideRing(island, point)) + (Geometry.InsideRing(Outer, point) ? 1 : 0)) % 2 == 1;
 }
 
 public static class CadRegions

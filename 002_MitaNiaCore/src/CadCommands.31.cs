@@ -301,8 +301,8 @@ public static partial class CadCommands
 
         // Only an explicit Current reply stays in the current plan view. World, Ucs and a cancel
         // all go to the named UCS or World.
-        r.Add("PLAN", async c => c.Ui((await c.GetKeyword("Enter an option [Current ucs/Ucs/World] <Current>", "Current World Ucs", "Current") is { Ok: true, Text: "Current" }) ? "VIEW3D PLAN" : "PLAN " + (c.Editor.Document.Ucs is { } u ? "UCS " + u.Name : "World")), transparent: true);
-        r.Add("VSCURRENT", async c => { CadInputResult style = await c.GetKeyword("Enter the visual style type [2DWireframe/3DWireframe/Hidden/Realistic/Conceptual/sketchY/Shaded/shaDedegeswithedges/X-ray] <Hidden>", CadVisualStyle.DefaultKeywords, "Hidden"); if (style.Status == CadInputStatus.Keyword) c.Ui("VIEW3D VSCURRENT " + style.Text); }, transparent: true);
+        r.Add("PLAN", async c => c.Ui((await c.GetKeyword("Enter an option [Current ucs/Ucs/World] <Current>", "Current World Ucs", "Current") is { Ok: true, Text: "Current" }) ? "VIEW3D PLAN" : "PLAN " + (c.Document.Variables.GetValueOrDefault("UCSNAME") is { Length: > 0 } u ? "UCS " + u : "World")), transparent: true);
+        r.Add("VSCURRENT", async c => { CadInputResult style = await c.GetKeyword("Enter the visual style type [2DWireframe/3DWireframe/Hidden/Realistic/Conceptual/sketchY/Shaded/shaDedegeswithedges/X-ray] <Hidden>", "2DWireframe 3DWireframe Hidden Realistic Conceptual sketchY Shaded shaDedegeswithedges X-ray", "Hidden"); if (style.Status == CadInputStatus.Keyword) c.Ui("VIEW3D VSCURRENT " + style.Text); }, transparent: true);
         r.Alias("VS", "VSCURRENT");
         r.Alias("SHADEMODE", "VSCURRENT");
         r.Alias("-SHADEMODE", "VSCURRENT");
@@ -312,7 +312,7 @@ public static partial class CadCommands
         r.Alias("HI", "HIDE");
         r.Add("SHADE", c => c.Ui("VIEW3D VSCURRENT S"), transparent: true);
         r.Alias("SHA", "SHADE");
-        r.Add("VPOINT", async c => { CadInputResult n = await c.GetString("Enter view direction vector or [Rotate] <0.0000,0.0000,1.0000>", "0,0,1", true); if (!n.Ok) return; CadPoint? d = n.Text.Equals("Rotate", StringComparison.OrdinalIgnoreCase) ? await RotationDirection(c) : CadUi.ParsePoint(n.Text, new()); if (d.HasValue) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.Value.X:R},{d.Value.Y:R},{d.Value.Z:R}")); }, transparent: true);
+        r.Add("VPOINT", async c => { CadInputResult n = await c.GetString("Enter view direction vector or [Rotate] <0.0000,0.0000,1.0000>", "0,0,1", true); if (!n.Ok) return; CadPoint? d = n.Text.Equals("Rotate", StringComparison.OrdinalIgnoreCase) ? await RotationDirection(c) : (CadInput.TryPoint(n.Text, default, out var typed) ? typed : null); if (d.HasValue) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.Value.X:R},{d.Value.Y:R},{d.Value.Z:R}")); }, transparent: true);
         r.Alias("-VPOINT", "VPOINT");
         r.Alias("VP", "VPOINT");
         r.Add("DDVPOINT", async c => { if (await RotationDirection(c) is { } d) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.X:R},{d.Y:R},{d.Z:R}")); }, transparent: true);

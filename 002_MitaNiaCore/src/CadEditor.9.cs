@@ -480,14 +480,14 @@ public sealed partial class CadEditor
         // its minimum abbreviation; the "?" option is handled separately above.
         var matches = LayerOptions.Where(option => option.Name != "?" &&
             option.Name.StartsWith(input, StringComparison.Ordinal) &&
-            input.StartsWith(option.Abbreviation, StringComparison.Ordinal)).ToList();
+            input.StartsWith(option.Minimum, StringComparison.Ordinal)).ToList();
         // A bare "A" always resolves to STATE, whatever prefix matches were found, so it never
         // counts as ambiguous.
         if (input == "A") return "STATE";
         // An input equal to a full name or to a minimum abbreviation wins even when other options
         // also match it. Otherwise exactly one match is required, and two or more give null, which
         // is reported as ambiguous.
-        var exact = matches.FirstOrDefault(option => option.Name == input || option.Abbreviation == input);
+        var exact = matches.FirstOrDefault(option => option.Name == input || option.Minimum == input);
         if (exact.Name is not null) return exact.Name;
         return matches.Count == 1 ? matches[0].Name : null;
     }

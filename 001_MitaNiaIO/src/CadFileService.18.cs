@@ -49,7 +49,7 @@ public static partial class CadFileService
         ("DIMDLI", d => CadJson.S(d.DimensionLineIncrement), (d, v) => d.DimensionLineIncrement = CadJson.Dbl(v)),
         ("DIMDLE", d => CadJson.S(d.ExtensionLineOffsetBaseline), (d, v) => d.ExtensionLineOffsetBaseline = CadJson.Dbl(v)),
         ("DIMRND", d => CadJson.S(d.Roundoff), (d, v) => d.Roundoff = CadJson.Dbl(v)),
-        ("DIMLUNIT", d => CadJson.S(d.LinearUnitFormat), (d, v) => d.LinearUnitFormat = CadJson.S<UnitsType>(v)),
+        ("DIMLUNIT", d => CadJson.S(d.LinearUnitFormat), (d, v) => d.LinearUnitFormat = CadJson.S<LinearUnitFormat>(v)),
         ("DIMAUNIT", d => CadJson.S(d.AngleFormat), (d, v) => d.AngleFormat = CadJson.S<AngularUnitFormat>(v)),
         ("DIMTSZ", d => CadJson.S(d.TickSize), (d, v) => d.TickSize = CadJson.Dbl(v)),
         ("DIMSE1", d => CadJson.S(d.SuppressFirstExtension), (d, v) => d.SuppressFirstExtension = CadJson.B(v)),
@@ -69,7 +69,7 @@ public static partial class CadFileService
     /// <summary>
     /// Compact output, with no indentation, for array values.
     /// </summary>
-    private static readonly JsonSerializerOptions ArrayJson = new() { WriteIndented = false };
+    private static readonly JsonSerializerOptions ArrayJson56 = new() { WriteIndented = false };
     /// <summary>
     /// Indented output for writing. Property names are matched case-insensitively when reading.
     /// </summary>
@@ -116,7 +116,7 @@ public static partial class CadFileService
     /// CENTER draws a 12-unit dash, a 3-unit gap, a 3-unit dash and a 3-unit gap, so one repeat is
     /// 21 units long.
     /// </summary>
-    private static readonly Dictionary<string, double[]> BuiltInLinePatterns = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, double[]> BuiltInLinePatterns37 = new(StringComparer.OrdinalIgnoreCase)
     {
         ["DASHED"] = new[] { 6.0, -3.0 }, ["HIDDEN"] = new[] { 3.0, -1.5 }, ["CENTER"] = new[] { 12.0, -3.0, 3.0, -3.0 }, ["DOT"] = new[] { 0.0, -3.0 },
     };
@@ -126,10 +126,10 @@ public static partial class CadFileService
     /// mask has no entry for bit 16, so a value of 16 in a drawing maps to no JSON property and
     /// none is ever written from JSON.
     /// </summary>
-    private static readonly (CadLayerStateProperties Json, int Acad)[] LayerStateMask =
+    private static readonly (CadLayerStateProperties56 Json, int Acad)[] LayerStateMask56 =
     [
-        (CadLayerStateProperties.On, 1), (CadLayerStateProperties.Frozen, 2), (CadLayerStateProperties.Locked, 4), (CadLayerStateProperties.Plot, 8),
-        (CadLayerStateProperties.Name, 32), (CadLayerStateProperties.Color, 64), (CadLayerStateProperties.Lineweight, 128),
+        (CadLayerStateProperties56.OnOff, 1), (CadLayerStateProperties56.Frozen, 2), (CadLayerStateProperties56.Locked, 4), (CadLayerStateProperties56.Plot, 8),
+        (CadLayerStateProperties56.Color, 32), (CadLayerStateProperties56.LineType, 64), (CadLayerStateProperties56.LineWeight, 128),
     ];
 
     /// <summary>
@@ -137,7 +137,7 @@ public static partial class CadFileService
     /// in the order start square, end square, start round, end round, start inner arcs, end inner
     /// arcs. A JSON value of 5 (0b00101) therefore sets StartSquareCap and StartRoundCap.
     /// </summary>
-    private static readonly (int Bits, MLineStyleFlags Flag)[] MLineCaps =
+    private static readonly (int Bits, MLineStyleFlags Flag)[] MLineCaps56 =
     [
         (0b00001, MLineStyleFlags.StartSquareCap), (0b00010, MLineStyleFlags.EndSquareCap), (0b00100, MLineStyleFlags.StartRoundCap),
         (0b01000, MLineStyleFlags.EndRoundCap), (0b10000, MLineStyleFlags.StartInnerArcsCap), (0b100000, MLineStyleFlags.EndInnerArcsCap),
@@ -153,7 +153,7 @@ public static partial class CadFileService
     [
         ("LTSCALE", h => CadJson.S(h.LinetypeScale), (h, v) => h.LinetypeScale = CadJson.Dbl(v)),
         ("CELTSCALE", h => CadJson.S(h.CurrentEntityLinetypeScale), (h, v) => h.CurrentEntityLinetypeScale = CadJson.Dbl(v)),
-        ("PDMODE", h => CadJson.S(h.PointDisplayMode), (h, v) => h.PointDisplayMode = CadJson.I(v)),
+        ("PDMODE", h => CadJson.S(h.PointDisplayMode), (h, v) => h.PointDisplayMode = CadJson.Short(v)),
         ("PDSIZE", h => CadJson.S(h.PointDisplaySize), (h, v) => h.PointDisplaySize = CadJson.Dbl(v)),
         ("LUNITS", h => CadJson.S(h.LinearUnitFormat), (h, v) => h.LinearUnitFormat = CadJson.S<LinearUnitFormat>(v)),
         ("AUNITS", h => CadJson.S(h.AngularUnit), (h, v) => h.AngularUnit = CadJson.S<AngularUnitFormat>(v)),
@@ -191,7 +191,7 @@ public static partial class CadFileService
     /// <summary>
     /// Document summary properties, with the text copied both ways unparsed.
     /// </summary>
-    private static readonly (string Name, Func<CadSummaryInfo, string> Read, Action<CadSummaryInfo, string> Write)[] SummaryFields =
+    private static readonly (string Name, Func<CadSummaryInfo, string> Read, Action<CadSummaryInfo, string> Write)[] SummaryFields44 =
     [
         ("TITLE", s => CadJson.S(s.Title), (s, v) => s.Title = v),
         ("SUBJECT", s => CadJson.S(s.Subject), (s, v) => s.Subject = v),

@@ -101,7 +101,7 @@ public static partial class CadCommands
         // selection order.
         List<CadEntity> ordered = selected.OrderBy(e =>
         e.Kind == EntityKind.Hatch ? 0 : e.Kind is EntityKind.Text ? 1 :
- e.Kind is EntityKind.Image || e.Native?.Type is "OLE2FRAME" or "WIPEOUT" or "VIEWPORT" ? 4 : 2).ToList();
+ e.Kind is EntityKind.Image ? 4 : 2).ToList();
         // For Front the ranking is flipped, so hatches end up last in the drawing order and draw
         // over the other selected objects.
         if (o.IsKeyword("Front"))

@@ -13,7 +13,7 @@ public static partial class CadCommands
         else if (point.Ok)
         {
             foreach (var item in selection)
-                if (item.Kind == EntityKind.Line) c.Modify([item], entity => { entity.Start = point.Point; return true; });
+                if (item.Kind == EntityKind.Line) c.Modify([item], entity => { entity.Points[0] = point.Point; return true; });
                 else if (item.Kind == EntityKind.Circle) c.Modify([item], entity => { entity.Center = point.Point; return true; });
                 else if (item.Kind == EntityKind.Text)
                 {
@@ -28,9 +28,9 @@ public static partial class CadCommands
                     var text = await c.GetString("Enter new text", item.Text, true);
                     c.Modify([item], entity =>
                     {
-                        entity.Insert = point.Point;
+                        entity.Points = [point.Point];
                         entity.Height = height.Distance;
-                        entity.Rotation = rotation.Angle * Math.PI / 180;
+                        entity.Rotation = rotation.Angle;
                         // A null answer clears the text rather than keeping the old value.
                         entity.Text = text.Text ?? "";
                         return true;
@@ -103,7 +103,7 @@ public static partial class CadCommands
                 while (true)
                 {
                     var addition = await c.GetEntity(more.Count == 0 ? "Select arcs to join to source or" : "Select arcs to join to source",
-                        item => item.Kind is EntityKind.Arc or EntityKind.Circle or EntityKind.Ellipse or EntityKind.Spline, more.Count == 0 ? "cLose" : "", true);
+                        item => item.Kind is EntityKind.Arc or EntityKind.Circle or EntityKind.Ellipse or EntityKind.Ellipse or EntityKind.Spline, more.Count == 0 ? "cLose" : "", true);
                     // The cLose keyword is offered only before the first extra arc is picked. It
                     // turns the source arc into a full circle and ends the command without any
                     // join.

@@ -58,10 +58,10 @@ public static partial class CadCommands
         if (!side.Ok) return;
         // The parent is the first recorded view whose drawn region contains the pick; the extent
         // is clamped to at least 1e-6 so an empty projection still has a pickable rectangle.
-        var parent = existingViews.FirstOrDefault(v => CadGeometry.PointInsideRect(
-            side.Point, v.Region.X, v.Region.Y,
+        var parent = existingViews.FirstOrDefault(v => new CadBounds(
+            v.Region.X, v.Region.Y,
             v.Region.X + Math.Max(1e-6, CadDrawingViews.Width(meshes, v.Direction, v.Up)),
-            v.Region.Y + Math.Max(1e-6, CadDrawingViews.Height(meshes, v.Direction, v.Up))));
+            v.Region.Y + Math.Max(1e-6, CadDrawingViews.Height(meshes, v.Direction, v.Up))).Contains(side.Point));
         if (parent is null)
         {
             c.Message("Pick inside or on the edge of a viewport made by SOLVIEW.");
@@ -201,7 +201,7 @@ public static partial class CadCommands
 
         // Every other view drawn on this layout also freezes the new view's
         // layers in its viewport.
-        foreach (var other in existingViews.Where(v => v.Layout == layout.Id && v.Viewport.Length > 0))
+        foreach (var other in existingViews.Where(v => v.Layout == layout.Id && v.Viewport != Guid.Empty))
         {
             var sv = layout.Viewports.FirstOrDefault(p => p.Id == other.Viewport);
             if (sv is null) continue;
@@ -286,7 +286,7 @@ public static partial class CadCommands
                     var removed = CadSolids.HalfSpace(view.CutOrigin, view.Direction, reach);
                     // Solids fully removed by the cut are dropped so the projection sees only what
                     // lies behind it.
-                    drawn = meshes.Select(m => CadCsg.Subtract(m, removed)).Where(m => m.Faces.Count > 0).ToList();
+                    drawn = meshes.Select(m => ConstructiveSolidGeometry.Subtract(m, removed)).Where(m => m.Faces.Count > 0).ToList();
                     foreach (var mesh in meshes)
                     {
                         // The cut faces come from the uncut meshes, one hatch per closed section

@@ -56,7 +56,7 @@ namespace MitaNia.Core
 
 				// The tolerance scales with the first entity's size; the +1 keeps it above zero
 				// for degenerate bounds.
-				var size = Geometry.Bounds(first.Entity).Width + Geometry.Bounds(first.Entity).Height + 1;
+				var size = Geometry.Bounds([first.Entity]).Width + Geometry.Bounds([first.Entity]).Height + 1;
 				// offset is the distance of the mesh from its fitted plane. Anything bent beyond
 				// the tolerance is refused, because the fillet maths assumes flat inputs.
 				if (Math.Max(firstPlane.offset, secondPlane.offset) > size * 0.001)
@@ -86,7 +86,7 @@ namespace MitaNia.Core
 					// The in-surface direction is flipped to point from the intersection line
 					// towards the mesh centre, so the fillet is built on the side where both
 					// surfaces actually lie.
-					return CadVector.Dot(i, mesh.Centre - onLine) >= 0 ? i : CadVector.Negate(i);
+					return CadVector.Dot(i, mesh.Centre - onLine) >= 0 ? i : i * -1.0;
 				}
 				var first2 = inward(firstPlane.normal, firstMesh);
 				var second2 = inward(secondPlane.normal, secondMesh);
@@ -136,8 +136,8 @@ namespace MitaNia.Core
 				{
 					// span is generous so the trimming box reaches past both surfaces in every
 					// direction, whatever their orientation.
-					span = Math.Max(Geometry.Bounds(first.Entity, second.Entity).Width,
-						Geometry.Bounds(first.Entity, second.Entity).Height) * 4 + radius * 4 + 1;
+					span = Math.Max(Geometry.Bounds([first.Entity, second.Entity]).Width,
+						Geometry.Bounds([first.Entity, second.Entity]).Height) * 4 + radius * 4 + 1;
 					trimToEdge(first.Entity, firstMesh, first2, firstEdge);
 					trimToEdge(second.Entity, secondMesh, second2, secondEdge);
 				}
@@ -165,7 +165,7 @@ namespace MitaNia.Core
 				// solid faces outward.
 				if (CadVector.Dot(CadMeshes.Normal(profile), axis) < 0) profile.Reverse();
 				var knife = CadSolids.Extrude(profile, axis * (span * 2));
-				var (_, outside) = CadCsg.Split(mesh, knife);
+				var (_, outside) = ConstructiveSolidGeometry.Split(mesh, knife);
 				// Here return only abandons this one surface; the other surface is still trimmed.
 				if (outside.Faces.Count == 0) { c.Message("Nothing would remain of the surface."); return; }
 				var result = CadMeshes.ToEntity(outside, entity);
@@ -187,14 +187,14 @@ namespace MitaNia.Core
 			c.Message("Extend surfaces = Yes, Projection = Automatic");
 			var surfaces = await c.SelectRequired("Select surfaces or regions to trim", e => CadSurfaces.IsSurface(e) || CadPlanarRegions.IsRegion(e));
 			var cutters = await c.SelectRequired("Select cutting curves, surfaces or regions", e =>
-				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e) is not null);
+				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e, 8) is not null);
 			var point = await c.GetPoint("Select area to trim");
 			if (!point.Ok) return;
 
 			foreach (var entity in surfaces)
 			{
 				var surface = CadMeshes.World(entity);
-				var box = Geometry.Bounds(entity);
+				var box = Geometry.Bounds([entity]);
 				// The knives are prisms from just below to just above the surface, so only the XY
 				// footprint of each cutter matters. The cut is projected along Z.
 				var low = surface.Vertices.Min(v => v.Z) - 1;
@@ -217,7 +217,7 @@ namespace MitaNia.Core
 						// Closed profiles are used as they are. Open curves are turned into a
 						// cutting outline sized by span. Anything under three points cannot bound
 						// an area and is skipped.
-						var edges = CadSolids.Profile(cutter, MostNestedLevels) ?? OpenCutter(cutter, span);
+						var edges = CadSolids.Profile(cutter, MostNestedLevels133) ?? OpenCutter(cutter, span);
 						if (edges is null || edges.Count < 3) continue;
 						var cut = edges.Select(p => new CadPoint(p.X, p.Y, low)).ToList();
 						// Clockwise outlines are reversed so every extrusion faces outward.
@@ -225,12 +225,12 @@ namespace MitaNia.Core
 						k = CadSolids.Extrude(cut, new CadPoint(0, 0, high - low));
 					}
 					// All cutters are merged so the surface is split only once.
-					knife = knife is null ? k : CadCsg.Union(knife, k);
+					knife = knife is null ? k : ConstructiveSolidGeometry.Union(knife, k);
 				}
 				// Returns for every remaining surface, because the same cutters would also yield
 				// nothing for them.
 				if (knife is null) { c.Message("No usable cutting geometry."); return; }
-				var (inside, outside) = CadCsg.Split(surface, knife);
+				var (inside, outside) = ConstructiveSolidGeometry.Split(surface, knife);
 				// The picked area is removed: when the pick projects onto
 				// the inside part, the outside part is kept.
 				var keep = CadSurfaces.Project(inside, point.Point, CadVector.UnitZ).HasValue ? outside : inside;

@@ -7,6 +7,8 @@ public static partial class CadCommands
 {
     private sealed partial class SplineCloseEdit
     {
+        public bool close;
+
         internal bool Apply(CadEntity e)
         {
             List<CadPoint> points = e.FitPoints;
@@ -347,10 +349,8 @@ public static partial class CadCommands
         }
     }
 
-    private sealed class PickDistance
+    private sealed partial class PickDistance
     {
-        public CadInputResult pick;
-
         internal double Measure(CadEntity p)
         {
             return Geometry.HitDistance(p, pick.Point);

@@ -290,7 +290,7 @@ public static partial class CadCommands
                 CadInputResult j = await c.GetKeyword("Enter justification type", "Top Zero Bottom", names[justification]);
                 if (j.Status == CadInputStatus.Keyword)
                 {
-                    justification = Array.FindIndex(names, (string s) => s == j.Keyword);
+                    justification = Array.FindIndex(names, (string s) => s == j.Text);
                     c.Variables.Set("CMLJUST", justification);
                 }
                 continue;
@@ -335,7 +335,7 @@ public static partial class CadCommands
             {
                 break;
             }
-            List<CadMLineStyleElement> styleDefinition = CadMLines.Style(c.Document, style);
+            CadMLineStyle styleDefinition = CadMLines.Style(c.Document, style);
             List<CadPoint> points = new List<CadPoint> { input.Point };
             while (true)
             {

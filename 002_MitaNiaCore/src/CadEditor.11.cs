@@ -179,6 +179,11 @@ public sealed partial class CadEditor
                 && Math.Abs(a.Y - b.Y) <= 64 * step
                 && Math.Abs(a.Z - b.Z) <= 64 * step;
         }
+        static bool Collapsed(out string reason)
+        {
+            reason = "The transformation collapses the object.";
+            return false;
+        }
         if (!CadValidation.TryValidateEntity(candidate, out reason)) return false;
         switch (source.Kind)
         {

@@ -167,7 +167,7 @@ public sealed partial class CadEditor
         // Unspecified and ByBlock colors are refused, because a layer needs a concrete ACI or true
         // color. The parsed color is written back in canonical form.
         if (!CadColors.TryParse(layer.Color, out CadColor color) ||
-            color.Kind is CadColorKind.Unspecified or CadColorKind.ByBlock)
+            color.Kind is CadColorKind.ByLayer or CadColorKind.ByBlock)
         { reason = "Choose an ACI color 1–255 or a True Color #RRGGBB."; return false; }
         layer.Color = CadColors.Format(color);
         if (layer.Frozen && layer.Name.Equals(Document.CurrentLayer, StringComparison.OrdinalIgnoreCase))

@@ -144,6 +144,13 @@ public sealed partial class CadEditor
 		{
 			get; init;
 		}
+
+		internal CadModelTiles ModelTiles { get; init; }
+		internal List<Guid> HiddenObjects { get; init; }
+		internal List<Guid>? IsolatedObjects { get; init; }
+		internal string? DrawingPath { get; init; }
+		internal string? DrawingFolder { get; init; }
+		internal List<Guid> Selection { get; init; }
 	}
 
 	/// <summary>
@@ -156,7 +163,7 @@ public sealed partial class CadEditor
 	/// Without a reference point the last point is used and the context is marked as having no
 	/// explicit reference.
 	/// </summary>
-	private CadCommandInputContext InputContext(CadCommandInputs inputs, CadPoint? reference = null, bool dynamicPoint = true) => new(inputs, reference ?? LastPoint, reference is null, dynamicPoint && inputs.HasFlag(CadCommandInputs.Point));
+	private CadCommandInputContext InputContext56(CadCommandInputs inputs, CadPoint? reference = null, bool dynamicPoint = true) => new(inputs, reference ?? LastPoint, reference is null, dynamicPoint && inputs.HasFlag(CadCommandInputs.Point));
 
 	internal static CadEntity WithMLineStyle(CadEntity e, string style)
 	{

@@ -20,7 +20,7 @@ namespace VectorMEP
         /// </summary>
         public static CadEntity Create(CadDocument document, MepPart part, MepGeometry.Shape shape)
         {
-            var entity = new CadEntity { Kind = EntityKind.Block };
+            var entity = new CadEntity { Kind = EntityKind.Native };
             Fill(document, entity, part, shape);
             var project = MepProject.Of(document);
             if (part.Kind == MepPartKind.Electrical)
@@ -88,7 +88,7 @@ namespace VectorMEP
                 Explodable = true,
             };
             document.Blocks.Add(definition);
-            var reference = CadBlocks.Reference(definition, basePoint);
+            var reference = CadBlocks.Reference(definition, basePoint, 1, 1, 1, 0);
             // The description is built in the same format that TypeName parses back: title, size
             // and system separated by " · ".
             reference.Native!.Description = Describe(part, MepProject.Cached(document));
@@ -217,7 +217,7 @@ namespace VectorMEP
             if (type != MepTeeType.Shoe)
                 shoe = Math.Abs(turned) > 0.1 ? Math.Sign(turned) : 0;
             // A plain tee with a raked branch is drawn as the angled (wye) kind.
-            if (type == MepTeeType.Plain && shoe != 0) type = MepTeeType.Angled;
+            if (type == MepTeeType.Square && shoe != 0) type = MepTeeType.Angled;
 
             // This is the branch direction with its component along the main run removed, so the
             // branch leaves square to the run.

@@ -511,6 +511,8 @@ public sealed class CadCommandContext
     public int Erase(IEnumerable<CadEntity> entities) => Remove(entities);
     public int Add(IEnumerable<CadEntity> entities) => AddRange(entities);
     public bool Replace(IReadOnlyList<CadEntity> originals, IReadOnlyList<CadEntity> candidates) => ReplaceAll(originals, candidates);
+    /// Replaces a mesh-bearing object by the same object carrying the edited mesh data.
+    public bool Replace(CadEntity original, CadMeshData mesh) => Replace(original, CadMeshes.ToEntity(mesh, original));
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);

@@ -14,6 +14,8 @@ public static class CadStretch
     /// whose geometry ends up unchanged are left out. The first pass checks limits and ids before
     /// any copy is made.
     /// </summary>
+    public static bool TryBuild(CadStretchTarget target, CadPoint delta, out IReadOnlyList<CadEntity> candidates, out string reason)
+        => TryBuild([target], delta, out candidates, out reason);
     public static bool TryBuild(IReadOnlyList<CadStretchTarget> targets, CadPoint delta, out IReadOnlyList<CadEntity> candidates, out string reason)
     {
         candidates = Array.Empty<CadEntity>();

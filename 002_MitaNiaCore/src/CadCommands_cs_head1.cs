@@ -231,12 +231,12 @@ public static partial class CadCommands
             {
                 switch (selected.Option)
                 {
-                    case "Distance": { var a = await c.GetPoint("First point"); if (!a.Ok) break; var b = await c.GetPoint("Second point", default, "", false, _ => [Geometry.Line(c.Document, a.Point, c.Editor.CursorWorld)]); if (b.Ok) c.Message($"Distance = {c.Number(Geometry.Distance(a.Point, b.Point))}, angle = {c.Number(Geometry.Angle(a.Point, b.Point))}"); break; }
+                    case "Distance": { var a = await c.GetPoint("First point"); if (!a.Ok) break; var b = await c.GetPoint("Second point", default, "", false, cursor => [Geometry.Line(c.Document, a.Point, cursor)]); if (b.Ok) c.Message($"Distance = {c.Number(Geometry.Distance(a.Point, b.Point))}, angle = {c.Number(Geometry.Angle(a.Point, b.Point))}"); break; }
                     case "Radius": { var r = radius(entity); Report(r, r != null, "Radius", "Diameter"); break; }
                     // A line supplies its own start point as both the vertex and the first
                     // endpoint, so only the second endpoint is prompted. Cancelling either of the
                     // first two prompts ends this option without reporting.
-                    case "Angle": { CadPoint v, f, t; if (entity.Kind == EntityKind.Line) { f = entity.Points[0]; t = entity.Points[1]; v = f; } else { var a = await c.GetPoint("Angle vertex"); var b = a.Ok ? await c.GetPoint("First endpoint", default, "", false, _ => [Geometry.Line(c.Document, a.Point, c.Editor.CursorWorld)]) : new CadInputResult(CadInputStatus.None); if (!a.Ok || !b.Ok) break; v = a.Point; f = b.Point; } var s = await c.GetPoint("Second endpoint", default, "", false, _ => [Geometry.Line(c.Document, v, c.Editor.CursorWorld)]); if (s.Ok) Report(Geometry.Angle(f, s.Point), true, "Object angle"); break; }
+                    case "Angle": { CadPoint v, f, t; if (entity.Kind == EntityKind.Line) { f = entity.Points[0]; t = entity.Points[1]; v = f; } else { var a = await c.GetPoint("Angle vertex"); var b = a.Ok ? await c.GetPoint("First endpoint", default, "", false, cursor => [Geometry.Line(c.Document, a.Point, cursor)]) : new CadInputResult(CadInputStatus.None); if (!a.Ok || !b.Ok) break; v = a.Point; f = b.Point; } var s = await c.GetPoint("Second endpoint", default, "", false, cursor => [Geometry.Line(c.Document, v, cursor)]); if (s.Ok) Report(Geometry.Angle(f, s.Point), true, "Object angle"); break; }
                     // For a line, the area is its length times the absolute thickness, taken as
                     // the length of a vector along X. Any other object with at least two points is
                     // closed by appending its first point before the shoelace area, and the sign

@@ -436,6 +436,8 @@ public sealed partial class CadEditor
         return true;
     }
 
+    public bool InTestBlock56 => _testBlock56 is not null;
+
     public void CloseTestBlock56()
     {
         if (_testBlock56 is not { } original) return;

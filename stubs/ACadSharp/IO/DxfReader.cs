@@ -207,7 +207,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                 "VIEW" => document.Views, "UCS" => document.UCSs, "APPID" => document.AppIds, "DIMSTYLE" => document.DimensionStyles,
                 "BLOCK_RECORD" => document.BlockRecords, _ => null,
             };
-            if (table is CadObject tableObject) document.SetHandle(tableObject, head.Handle);
+            if (table is CadObject tableObject) { document.SetHandle(tableObject, head.Handle); Common(tableObject, head); }
             while (position < groups.Count && !At(0, "ENDTAB"))
             {
                 var record = Record();

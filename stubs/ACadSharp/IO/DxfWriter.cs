@@ -160,7 +160,7 @@ public sealed class DxfWriter : IDisposable
 
     private void WriteTable<T>(Table<T> table) where T : TableEntry
     {
-        G(0, "TABLE"); G(2, ((ITable)table).TableName); G(5, table.Handle); G(330, 0UL); G(100, "AcDbSymbolTable"); G(70, table.Count);
+        G(0, "TABLE"); G(2, ((ITable)table).TableName); G(5, table.Handle); Owned(table, 0); G(100, "AcDbSymbolTable"); G(70, table.Count);
         if (table is DimensionStylesTable) { G(100, "AcDbDimStyleTable"); G(71, 0); }
         foreach (var entry in table)
         {

@@ -62,7 +62,8 @@ public sealed class DxfWriter : IDisposable
 
     private void P(int code, XYZ p) { G(code, p.X); G(code + 10, p.Y); G(code + 20, p.Z); }
     private void P(int code, XY p) { G(code, p.X); G(code + 10, p.Y); }
-    private static ulong H(CadObject? o) => o?.Handle ?? 0;
+    /// <summary>True for an object of this document (references to removed objects are left out).</summary>
+    private bool Live(CadObject? o) => o is { Handle: not 0 } && o.Document == document;
 
     private void Write()
     {
@@ -178,7 +179,7 @@ public sealed class DxfWriter : IDisposable
 
     private void Owned(CadObject o, ulong owner)
     {
-        if (o.Reactors.Any(r => r.Handle != 0)) { G(102, "{ACAD_REACTORS"); foreach (var r in o.Reactors) if (r.Handle != 0) G(330, r.Handle); G(102, "}"); }
+        if (o.Reactors.Any(Live)) { G(102, "{ACAD_REACTORS"); foreach (var r in o.Reactors) if (Live(r)) G(330, r.Handle); G(102, "}"); }
         if (o.XDictionary is { } x) { G(102, "{ACAD_XDICTIONARY"); G(360, x.Handle); G(102, "}"); }
         G(330, owner);
     }
@@ -306,9 +307,9 @@ public sealed class DxfWriter : IDisposable
                 break;
             case Color c: G(code, c.Index); if (c.IsTrueColor) G(420 + code - 62, c.TrueColor); break;
             case PaperMargin m: G(code, m.Left); G(code + 1, m.Bottom); G(code + 2, m.Right); G(code + 3, m.Top); break;
-            case TableEntry e when handleCode: if (e.Handle != 0) G(code, e.Handle); break;
+            case TableEntry e when handleCode: if (Live(e)) G(code, e.Handle); break;
             case TableEntry e: G(code, e.Name); break;
-            case CadObject o: if (o.Handle != 0) G(code, o.Handle); break;
+            case CadObject o: if (Live(o)) G(code, o.Handle); break;
             case ulong h when code == 390 && h == 0: if (document.NormalPlotStyle is not 0 and var normal) G(code, normal); break;
             case ulong h: if (h != 0 || !handleCode) G(code, h); break;
             case char c: G(code, (int)c); break;
@@ -389,7 +390,7 @@ public sealed class DxfWriter : IDisposable
                     }
                 break;
             case (Viewport v, "AcDbViewport#0"):
-                foreach (var layer in v.FrozenLayers) if (layer.Handle != 0) G(331, layer.Handle);
+                foreach (var layer in v.FrozenLayers) if (Live(layer)) G(331, layer.Handle);
                 break;
             case (MLine m, "AcDbMline#0"): G(2, m.Style?.Name ?? MLineStyle.DefaultName); break;
             case (MLine m, "AcDbMline#1"):
@@ -449,7 +450,7 @@ public sealed class DxfWriter : IDisposable
                 foreach (var e in x.Entries) Value(e.Code, e.Value);
                 break;
             case (Group g, "AcDbGroup#0"):
-                foreach (var e in g.Entities) if (e.Handle != 0) G(340, e.Handle);
+                foreach (var e in g.Entities) if (Live(e)) G(340, e.Handle);
                 break;
             case (MLineStyle s, "AcDbMlineStyle#0"):
                 G(71, s.Elements.Count());
@@ -464,7 +465,7 @@ public sealed class DxfWriter : IDisposable
                 }
                 break;
             case (SortEntitiesTable s, "AcDbSortentsTable#0"):
-                foreach (var sorter in s) { G(331, sorter.Entity.Handle); G(5, sorter.SortHandle); }
+                foreach (var sorter in s) if (Live(sorter.Entity)) { G(331, sorter.Entity.Handle); G(5, sorter.SortHandle); }
                 break;
             case (Layer l, "AcDbLayerTableRecord#0"):
                 short index = l.Color.IsTrueColor ? l.Color.Index : (short)Math.Abs((int)l.Color.Index);
@@ -516,8 +517,8 @@ public sealed class DxfWriter : IDisposable
                             break;
                     }
             }
-            G(97, path.Entities.Count(e => e.Handle != 0));
-            foreach (var e in path.Entities) if (e.Handle != 0) G(330, e.Handle);
+            G(97, path.Entities.Count(Live));
+            foreach (var e in path.Entities) if (Live(e)) G(330, e.Handle);
         }
         G(75, (short)h.Style); G(76, (short)h.PatternType);
         if (!h.IsSolid)

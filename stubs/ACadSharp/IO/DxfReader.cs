@@ -37,7 +37,8 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
     public CadHeader ReadHeader()
     {
         Tokenize();
-        var header = new CadHeader();
+        // A DXF without $ACADVER is the minimal R12 form.
+        var header = new CadHeader { Version = ACadVersion.AC1009 };
         while (NextSection() is { } name)
         {
             if (name == "HEADER") { ReadHeader(header); return header; }
@@ -50,11 +51,12 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
     {
         Tokenize();
         document = new CadDocument(false);
+        document.Header.Version = ACadVersion.AC1009;
         while (NextSection() is { } name)
         {
             switch (name)
             {
-                case "HEADER": document.Header = ReadHeader(new CadHeader { Document = document }); break;
+                case "HEADER": document.Header = ReadHeader(new CadHeader { Document = document, Version = ACadVersion.AC1009 }); break;
                 case "CLASSES": ReadClasses(); break;
                 case "TABLES": ReadTables(); break;
                 case "BLOCKS": ReadEntities(true); break;

@@ -38,7 +38,7 @@ public static partial class CadCommands
         r.Add("HATCHSETORIGIN", HatchSetOrigin);
     }
 
-    private static async Task<bool> YesNo(CadCommandContext c, string prompt, bool current) =>
+    private static async Task<bool> YesNo(CadCommandContext c, string prompt, bool current = false) =>
         (await c.GetKeyword(prompt, "Yes No", current ? "Yes" : "No")).IsKeyword("Yes");
 
     private static async Task<string?> HatchColor(CadCommandContext c, string prompt, string keywords, string fallback)
@@ -199,7 +199,7 @@ public static partial class CadCommands
                 // for ByLayer or ByBlock.
                 var value = await c.GetInteger("Enter transparency value (0-90)", Math.Max(hatch.Transparency ?? 0, 0), min: 0, max: 90);
                 if (!value.Ok) break;
-                c.Modify([hatch], entity => { entity.Transparency = value.Value; return true; });
+                c.Modify([hatch], entity => { entity.Transparency = value.Integer; return true; });
                 break;
             case "DRaw order":
                 var drawOrder = await c.GetKeyword("Enter draw order", "Front Back Above Under", "Back");

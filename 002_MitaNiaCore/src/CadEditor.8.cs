@@ -9,12 +9,12 @@ public sealed partial class CadEditor
             Message?.Invoke("The pick tolerance must be positive and finite.");
             return;
         }
-        // Among lines within the pick tolerance, the one with the lowest PickRank56 wins.
+        // Among lines within the pick tolerance, the one with the lowest PickRank wins.
         // Non-finite hit distances are dropped so NaN can't slip past the tolerance test.
         var entity = Space.Where(entity => entity.Kind == EntityKind.Line && IsEditable(entity))
             .Select(entity => (entity, Distance: Geometry.HitDistance(entity, pick)))
             .Where(candidate => double.IsFinite(candidate.Distance) && candidate.Distance <= PickTolerance)
-            .OrderBy(candidate => PickRank56(candidate.entity, candidate.Distance)).Select(candidate => candidate.entity).FirstOrDefault();
+            .OrderBy(candidate => PickRank(candidate.entity, candidate.Distance)).Select(candidate => candidate.entity).FirstOrDefault();
         if (entity == null)
         {
             Message?.Invoke("Select an editable LINE.");
@@ -386,7 +386,7 @@ public sealed partial class CadEditor
         // A preview object is dropped when it fails validation or when its dimension can't be laid
         // out, so an invalid cursor position shows nothing instead of throwing.
         return [.. preview.Where(entity => CadValidation.TryValidateEntity(entity, out _) &&
-            (entity.Kind != EntityKind.Dimension || entity.DimensionMode is not (CadDimensionMode.Aligned or CadDimensionMode.Linear) ||
+            (entity.Kind != EntityKind.Dimension || entity.DimensionMode is not (CadDimensionMode.Aligned or CadDimensionMode.Rotated) ||
              CadDimension.TryLayout(entity, out _)))];
     }
 
@@ -418,7 +418,7 @@ public sealed partial class CadEditor
         var entity = new CadEntity {
             Kind = EntityKind.Dimension, Points = [first, second, placement],
             Center = placement,
-            DimensionMode = ActiveCommand == "DIMALIGNED" ? CadDimensionMode.Aligned : CadDimensionMode.Linear,
+            DimensionMode = ActiveCommand == "DIMALIGNED" ? CadDimensionMode.Aligned : CadDimensionMode.Rotated,
             DimensionAngle = ActiveCommand == "DIMALIGNED" ? 0
             : _linearDimensionAngle ?? AutomaticDimensionAngle(first, second, placement)
         };

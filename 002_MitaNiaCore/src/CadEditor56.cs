@@ -110,12 +110,12 @@ public sealed partial class CadEditor
 
 	internal static readonly string[] LayerCommands = ["-LAYER", "LAYOFF", "LAYON", "LAYFRZ", "LAYTHW", "LAYLCK", "LAYULK", "LAYMCUR", "LAYCUR", "LAYISO", "LAYUNISO"];
 
-	private static readonly (string Name, string Abbreviation)[] LayerOptions =
+	private static readonly (string Name, string Minimum)[] LayerOptions =
 	{ ("?", "?"), ("MAKE", "M"), ("SET", "S"), ("NEW", "N"), ("RENAME", "R"), ("ON", "ON"), ("OFF", "OFF"), ("COLOR", "C"), ("LTYPE", "L"), ("LWEIGHT", "LW"), ("TRANSPARENCY", "TR"), ("MATERIAL", "MAT"), ("PLOT", "P"), ("PSTYLE", "PS"), ("FREEZE", "F"), ("THAW", "T"), ("LOCK", "LO"), ("UNLOCK", "U"), ("STATE", "A"), ("DESCRIPTION", "D"), ("RECONCILE", "E"), ("XREF", "X") };
 
-	public sealed record InsertOptions(string Name, double XScale, double YScale, double ZScale, double Rotation, bool PickScale, bool PickRotation, bool Explode, System.Nullable<CadPoint> At = null, bool Repeat = false);
+	public sealed record InsertOptions(string Name = "", double XScale = 1, double YScale = 1, double ZScale = 1, double Rotation = 0, bool PickScale = false, bool PickRotation = false, bool Explode = false, System.Nullable<CadPoint> At = null, bool Repeat = false);
 
-	public sealed record BlockOptions(string Name, string Description, System.Nullable<CadPoint> BasePoint, int Objects);
+	public sealed record BlockOptions(string Name = "", string Description = "", System.Nullable<CadPoint> BasePoint = null, int Objects = 0);
 
 	public sealed partial class DrawingState56
 	{
@@ -144,6 +144,13 @@ public sealed partial class CadEditor
 		{
 			get; init;
 		}
+
+		internal CadModelTiles ModelTiles { get; init; }
+		internal List<Guid> HiddenObjects { get; init; }
+		internal List<Guid>? IsolatedObjects { get; init; }
+		internal string? DrawingPath { get; init; }
+		internal string? DrawingFolder { get; init; }
+		internal List<Guid> Selection { get; init; }
 	}
 
 	/// <summary>

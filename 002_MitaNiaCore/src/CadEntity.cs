@@ -23,7 +23,7 @@ public sealed class CadEntity
     public bool Closed { get; set; }
     public CadDimensionMode DimensionMode { get; set; }
     public double DimensionAngle { get; set; }
-    public List<List<CadPoint>>? HatchLoops { get; set; }
+    public List<List<CadPoint>>? HatchLoops { get; set; } = [];
     public CadNativeObject? Native { get; set; }
     public CadSourceLink? Source { get; set; }
     public string? LineType { get; set; }
@@ -105,4 +105,7 @@ public sealed class CadEntity
     public bool ImageTransparent { get; set; }
     public List<string>? UnderlayHiddenLayers { get; set; }
     public string? Hyperlink { get; set; }
+
+    /// <summary>The extents in plan; not stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public CadBounds Bounds => Geometry.Bounds([this]);
 }

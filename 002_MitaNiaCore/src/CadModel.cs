@@ -19,6 +19,7 @@ public enum CadCommandInputs
     /// means the command takes no input.
     /// </summary>
     None = 0, Point = 1, Number = 2, Text = 4, Option = 8, Selection = 16, EntityPick = 32, Confirm = 64,
+    String = Text, Entity = EntityPick,
 }
 
 /// <summary>
@@ -73,6 +74,7 @@ public enum CadGripKind
     NativeRound = 26, PrimitivePoint = 27, PrimitiveArrow = 28, TextHeight = 29, EllipseArcEnd = 30,
     HelixPoint = 31, HelixArrow = 32, LeaderLanding = 33, SplineMethod = 34, SectionFlip = 35, SectionMenu = 36,
     LightCone = 37, LeaderText = 38, LightArrow = 39, Module = 40,
+    StartGrip = ArcStart, Angle = ArcEnd, DimensionPoint = DimensionFirst, DimensionMeasurementPoint = DimensionSecond,
 }
 
 public enum CadInputKind
@@ -83,6 +85,8 @@ public enum CadInputKind
 public enum CadInputStatus
 {
     Ok = 0, Keyword = 1, None = 2,
+    /// Other names callers give an answered prompt; Esc ends the command with CadCommandCanceledException, so no answer carries Cancel.
+    String = Ok, Selection = Ok, Response = Ok, Cancel = 3,
 }
 
 public enum CadLargeHighlight
@@ -199,6 +203,7 @@ public enum CadTheme37
 public enum CadVariableType
 {
     Integer = 0, Real = 1, String = 2, Point2 = 3, Point3 = 4,
+    Angle = Real,
 }
 
 public enum CadXbindType56
@@ -236,7 +241,7 @@ public interface ICadFileHost
     /// The save flag switches between a save dialog and an open dialog. Filter and suggested set
     /// the initial choices the dialog shows.
     /// </summary>
-    string Choose(bool save, string title, string filter, string suggested);
+    string Choose(bool save, string title, string filter, string suggested = null);
     string ReadText(string path);
     void WriteText(string path, string text);
 }

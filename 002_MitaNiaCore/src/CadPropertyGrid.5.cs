@@ -10,8 +10,8 @@ public static partial class CadPropertyGrid
     static readonly string[] Yes = { "Yes", "No" };
     static readonly string[] ColorChoices = { "ByLayer", "ByBlock", "Red", "Yellow", "Green", "Cyan", "Blue", "Magenta", "White" };
     // justification choices with their horizontal and vertical alignment codes; mtext offers only the nine attachment points
-    static readonly (string L, int Horizontal, int Vertical)[] TextJustify = { ("Left", 0, 0), ("Center", 1, 0), ("Right", 2, 0), ("Aligned", 3, 0), ("Middle", 4, 0), ("Fit", 5, 0), ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
-    static readonly (string L, int Horizontal, int Vertical)[] MTextJustify = { ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
+    static readonly (string Text, int H, int V)[] TextJustify = { ("Left", 0, 0), ("Center", 1, 0), ("Right", 2, 0), ("Aligned", 3, 0), ("Middle", 4, 0), ("Fit", 5, 0), ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
+    static readonly (string Text, int H, int V)[] MTextJustify = { ("Top left", 0, 3), ("Top center", 1, 3), ("Top right", 2, 3), ("Middle left", 0, 2), ("Middle center", 1, 2), ("Middle right", 2, 2), ("Bottom left", 0, 1), ("Bottom center", 1, 1), ("Bottom right", 2, 1) };
     /// <summary>
     /// Static initializers run in declaration order. Arrows56, AciNames56, Lineweights56 and
     /// Attachments104 are still null while BuildDefinitions runs, so definitions may only read them
@@ -44,7 +44,7 @@ public static partial class CadPropertyGrid
     /// <summary>
     /// Center and center-mark dimensions are excluded; every other dimension mode matches.
     /// </summary>
-    internal static bool IsDimensionOfOtherMode(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is not (CadDimensionMode.Center or CadDimensionMode.CenterMark);
+    internal static bool IsDimensionOfOtherMode(CadEntity e) => e.Kind == EntityKind.Dimension && e.DimensionMode is not (CadDimensionMode.CenterMark);
     /// <summary>
     /// An insert that carries array data is not a single insert.
     /// </summary>
@@ -63,7 +63,7 @@ public static partial class CadPropertyGrid
     }
 
     internal static bool IsSpline(CadEntity e) => e.Kind == EntityKind.Spline;
-    internal static bool IsTextOrLeaderEntity(CadEntity e) => e.Kind is EntityKind.MultiLeader or EntityKind.Leader;
+    internal static bool IsTextOrLeaderEntity(CadEntity e) => e.Kind is EntityKind.Leader;
     internal static bool IsMLine(CadEntity e) => e.Kind == EntityKind.MLine;
     internal static bool HasTable(CadEntity e) => e.Kind == EntityKind.Table && e.Table != null;
     internal static bool IsImage(CadEntity e) => e.Kind == EntityKind.Image;
@@ -231,14 +231,23 @@ public static partial class CadPropertyGrid
     }
 
     internal static CadHelixShape98? GetHelixShape(CadEntity e) => e.Native.Helix98;
+    /// <summary>Stores the new shape and rebuilds the definition as one polyline along it, keeping the
+    /// first part's layer and colour.</summary>
+    static string? ReplaceHelix(CadEntity e, CadHelixShape98 shape)
+    {
+        var part = e.Native!.Definition.Parts.FirstOrDefault();
+        e.Native.Helix98 = shape;
+        e.Native.Definition = new CadNativeDefinition { Name = e.Native.Definition.Name, Parts = [new CadEntity { Kind = EntityKind.Polyline, Layer = part?.Layer ?? "0", Color = part?.Color, Points = shape.Curve() }] };
+        return null;
+    }
     /// <summary>
-    /// Helix geometry rows. The getter receives the current Scale(e), and the setter reapplies it
-    /// as HelixInstanceScale on the new shape, so an edit keeps the existing scale. When the shape
+    /// Helix geometry rows. The getter and setter receive the instance's uniform scale, and the
+    /// placement keeps it, so an edit keeps the existing scale. When the shape
     /// is gone, the setter returns a message and leaves the entity unchanged. A problem from set is
     /// returned before ReplaceHelix runs.
     /// </summary>
     static PropertyDefinition MakeGeometryDefinition(string name, Func<Ctx, CadEntity, CadHelixShape98, double, string?> get, Func<CadHelixShape98, string, double, (CadHelixShape98? Shape, string? Problem)>? set)
-        => new("Geometry", name, IsHelix102, (c, e) => get(c, e, GetHelixShape(e)!, Scale(e)), set is null ? null : new Setter((Ctx c, ref CadEntity e, string value) => { CadHelixShape98? shape = GetHelixShape(e); if (shape is null) return "This shape no longer carries the full parametric definition."; var changed = set(shape, value, Scale(e)); return changed.Problem ?? ReplaceHelix(e, changed.Shape! with { HelixInstanceScale = Scale(e) }); }), set is null ? CadPropertyEditor.ReadOnly : CadPropertyEditor.Text);
+        => new("Geometry", name, IsHelix102, (c, e) => get(c, e, GetHelixShape(e)!, GetUniformScaleFactor(e)), set is null ? null : new Setter((Ctx c, ref CadEntity e, string value) => { CadHelixShape98? shape = GetHelixShape(e); if (shape is null) return "This shape no longer carries the full parametric definition."; var changed = set(shape, value, GetUniformScaleFactor(e)); return changed.Problem ?? ReplaceHelix(e, changed.Shape!); }), set is null ? CadPropertyEditor.ReadOnly : CadPropertyEditor.Text);
     internal static (CadHelixShape98? Shape, string? Problem) ParseHelixValue(string v, Func<double, CadHelixShape98> make)
     {
         // If parsing fails, there is no shape and make is never called.

@@ -36,6 +36,7 @@ public readonly record struct CadInputResult(
     public bool Ok => Status == CadInputStatus.Ok;
     public bool None => Status == CadInputStatus.None;
     public bool IsKeyword(string keyword) => Status == CadInputStatus.Keyword && string.Equals(Text, keyword, StringComparison.OrdinalIgnoreCase);
+    public bool IsKeyword(string first, params string[] others) => IsKeyword(first) || others.Any(IsKeyword);
     /// <summary>
     /// Math.Round uses banker's rounding, so 2.5 gives 2 and 3.5 gives 4; values beyond int range
     /// are not checked.
@@ -46,6 +47,14 @@ public readonly record struct CadInputResult(
     /// </summary>
     public IReadOnlyList<CadEntity> Objects => Entities ?? Array.Empty<CadEntity>();
     public CadEntity? SelectedEntity => Entity;
+    /// The answer read as the kind of value the caller asked for: Number holds distances, angles (radians) and reals alike.
+    public double Value => Number;
+    public double Distance => Number;
+    public double Angle => Number;
+    public double Real => Number;
+    /// A number typed rather than taken from a pick.
+    public bool Scalar => Ok && !Picked;
+    public string? Keyword => Status == CadInputStatus.Keyword ? Text : null;
 }
 
 /// <summary>Thrown by script API methods when the user presses Esc or Space.</summary>

@@ -488,6 +488,7 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
             {
                 var g = all.Segment("AcDbPolyline");
                 p.IsClosed = (g.L(70) & 1) != 0;
+                p.ConstantWidth = g.D(43); p.Elevation = g.D(38); p.Thickness = g.D(39);
                 LwPolyline.Vertex? v = null;
                 foreach (var (code, value) in g.List)
                     switch (code)
@@ -542,11 +543,23 @@ public sealed class DxfReader : CadReaderBase<DxfReaderConfiguration>
                 var heights = g.All(141).ToList(); var widths = g.All(142).ToList();
                 foreach (var w in widths) t.Columns.Add(new TableEntity.Column { Width = w });
                 var cells = new List<TableEntity.Cell>();
+                var spans = new List<(bool Merged, int Columns, int Rows)>();
                 foreach (var (code, value) in g.List)
                 {
-                    if (code == 171) cells.Add(new TableEntity.Cell { Type = (short)ToLong(value) });
-                    else if (code == 1 && cells.Count > 0) cells[^1].Content.CadValue.Value = cells[^1].Content.CadValue.FormattedValue = value;
+                    if (code == 171) { cells.Add(new TableEntity.Cell { Type = (short)ToLong(value) }); spans.Add((false, 1, 1)); }
+                    else if (cells.Count == 0) continue;
+                    else if (code == 1) cells[^1].Content.CadValue.Value = cells[^1].Content.CadValue.FormattedValue = value;
+                    else if (code == 173) spans[^1] = (ToLong(value) != 0, spans[^1].Columns, spans[^1].Rows);
+                    else if (code == 175) spans[^1] = (spans[^1].Merged, (int)ToLong(value), spans[^1].Rows);
+                    else if (code == 176) spans[^1] = (spans[^1].Merged, spans[^1].Columns, (int)ToLong(value));
                 }
+                for (int i = 0; i < spans.Count && widths.Count > 0; i++)
+                    if (spans[i].Merged && (spans[i].Columns > 1 || spans[i].Rows > 1))
+                        t.MergedCellRanges.Add(new TableEntity.CellRange
+                        {
+                            TopRowIndex = i / widths.Count, LeftColumnIndex = i % widths.Count,
+                            BottomRowIndex = i / widths.Count + spans[i].Rows - 1, RightColumnIndex = i % widths.Count + spans[i].Columns - 1,
+                        });
                 for (int r = 0; r < heights.Count; r++)
                 {
                     var row = new TableEntity.Row { Height = heights[r] };

@@ -63,6 +63,7 @@ namespace ACadSharp.Tables
         public LineWeightType LineWeight { get; set; } = LineWeightType.Default;
         public Material? Material { get; set; }
         internal ulong PlotStyleHandle;
+        internal override void Bind(CadDocument document) => LineType = document.Import(document.LineTypes, LineType);
     }
 
     public class LineType : TableEntry
@@ -122,6 +123,7 @@ namespace ACadSharp.Tables
         public override string ObjectName => "DIMSTYLE";
         public TextStyle? Style { get; set; }
         public string TextStyleName => Style?.Name ?? TextStyle.DefaultName;
+        internal override void Bind(CadDocument document) { if (Style is not null) Style = document.Import(document.TextStyles, Style); }
         public BlockRecord? ArrowBlock { get; set; }
         public BlockRecord? ArrowBlock1 { get; set; }
         public BlockRecord? ArrowBlock2 { get; set; }

@@ -204,6 +204,7 @@ public sealed class DxfWriter : IDisposable
 
     private void WriteEntity(Entity e, CadObject owner, bool paper)
     {
+        if (e is Shape && !configuration.WriteShapes) return;
         if (e is ModelerGeometry body && (body.AcisLines.Count == 0 || document.Header.Version >= ACadVersion.AC1027))
         {
             // ACIS data is kept only as the SAT text of older files; newer versions keep it in a binary section.

@@ -32,7 +32,7 @@ public class DwgReaderConfiguration : CadReaderConfiguration
 public class CadWriterConfiguration
 {
     /// <summary>Writes SHAPE entities (left out when false).</summary>
-    public bool WriteShapes { get; set; }
+    public bool WriteShapes { get; set; } = true;
     public bool WriteDynamicBlockData { get; set; }
     internal bool CloseStream { get; set; } = true;
 }

@@ -279,15 +279,16 @@ namespace ACadSharp.Objects
         public double HorizontalCellMargin { get; set; } = 0.06;
         public double VerticalCellMargin { get; set; } = 0.06;
         public CellStyle TableCellStyle { get; } = new();
-        public CellStyle TitleCellStyle { get; } = new() { CellAlignment = CellAlignmentType.TopCenter };
-        public CellStyle HeaderCellStyle { get; } = new() { CellAlignment = CellAlignmentType.TopCenter };
-        public CellStyle DataCellStyle { get; } = new() { CellAlignment = CellAlignmentType.TopCenter };
+        public CellStyle TitleCellStyle { get; } = new();
+        public CellStyle HeaderCellStyle { get; } = new();
+        public CellStyle DataCellStyle { get; } = new();
         public List<CellStyle> CellStyles { get; } = [];
         public enum CellAlignmentType { TopLeft = 1, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
         public class ContentFormat
         {
-            public double Scale { get; set; } = 1;
-            public double TextHeight { get; set; } = 0.18;
+            // unset (0) until a style or the file gives them
+            public double Scale { get; set; }
+            public double TextHeight { get; set; }
             public int Alignment { get; set; }
             public int ValueDataType { get; set; }
             public TextStyle? TextStyle { get; set; }
@@ -296,7 +297,7 @@ namespace ACadSharp.Objects
         {
             public double HorizontalMargin { get; set; } = 0.06;
             public double VerticalMargin { get; set; } = 0.06;
-            public CellAlignmentType CellAlignment { get; set; } = CellAlignmentType.TopLeft;
+            public CellAlignmentType CellAlignment { get; set; }
         }
     }
 

@@ -31,7 +31,8 @@ public class DwgReaderConfiguration : CadReaderConfiguration
 
 public class CadWriterConfiguration
 {
-    public bool WriteShapes { get; set; }
+    /// <summary>Writes SHAPE entities (left out when false).</summary>
+    public bool WriteShapes { get; set; } = true;
     public bool WriteDynamicBlockData { get; set; }
     internal bool CloseStream { get; set; } = true;
 }

@@ -146,29 +146,32 @@ public static partial class CadFileService
         var erased = new List<Entity>();
         foreach (var entity in entities)
         {
-            var model = ToFileUnits(entity, paperFactor);
             var handle = entity.Kind == EntityKind.Native ? entity.Native?.SourceHandle ?? 0 : entity.Source?.Handle ?? 0;
             if (handle != 0 && imported.Contains(handle) && !kept.Contains(handle) && native.GetCadObject<Entity>(handle) is { } target)
             {
                 kept.Add(handle);
-                if (entity.Kind == EntityKind.Native && model.Native is { } edited)
+                if (entity.Kind == EntityKind.Native && entity.Native is { } edited)
                 {
-                    ApplyProperties(context, target, model);
+                    // The edit matrix is in model units; in a layout drawn in other paper units it
+                    // is carried into file units around the unit scaling.
+                    var matrix = paperFactor == 1 ? edited.Matrix
+                        : CadMatrix3D.Scaling(default, 1 / paperFactor) * edited.Matrix * CadMatrix3D.Scaling(default, paperFactor);
+                    ApplyProperties(context, target, entity);
                     SyncAttributes39(target, edited);
-                    TransformNative(context, owner, target, edited.Matrix);
+                    TransformNative(context, owner, target, matrix);
                     context.Written[entity.Id] = target;
                     continue;
                 }
                 if (entity.Source!.Geometry == CadSourceSignature.Geometry(entity))
                 {
-                    ApplyProperties(context, target, model);
+                    ApplyProperties(context, target, entity);
                     context.Written[entity.Id] = target;
                     continue;
                 }
                 // Changed geometry is written as a new entity in place of the imported one.
                 erased.Add(target);
             }
-            var output = CreateEntityOrClone(model, context);
+            var output = CreateEntityOrClone(ToFileUnits(entity, paperFactor), context);
             owner.Entities.Add(output);
             context.Written[entity.Id] = output;
             context.Flush(owner.Entities.Add, BaseProperties);

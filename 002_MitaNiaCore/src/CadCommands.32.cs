@@ -288,7 +288,7 @@ public static partial class CadCommands
                 c.Message("No point found.");
                 return null;
             }
-            return new CadGeometricConstraints.Ref(nearest.Value.Entity.Id, nearest.Value.Index);
+            return new CadGeometricConstraints.Ref(nearest.Value.Entity.Id, nearest.Value.Pointer);
         }
         var entity = await c.GetEntity(prompt, filter);
         if (!entity.Ok) return null;
@@ -301,7 +301,7 @@ public static partial class CadCommands
     }
 
     // AutoCAD-style GC* commands: select objects, add one constraint, solve right away
-    private static async Task AddGeometricConstraint(CadCommandContext c, string type)
+    private static async Task AddGeometricConstraint(this CadCommandContext c, string type)
     {
         var refs = new List<CadGeometricConstraints.Ref>();
         switch (type)
@@ -323,7 +323,7 @@ public static partial class CadCommands
                 // Only editable linear objects within the pick tolerance count; the tolerance is
                 // kept above zero so an exact hit still matches.
                 var segment = c.Document.Entities.Where(e => IsLinearObject(e) && c.IsEditable(e))
-                    .Select(e => (Entity: e, Distance: CadSnap.DistanceTo(option.Point, e)))
+                    .Select(e => (Entity: e, Distance: Geometry.HitDistance(e, option.Point)))
                     .Where(x => x.Distance <= Math.Max(c.Editor.PickTolerance, 1e-9))
                     .OrderBy(x => x.Distance).Select(x => x.Entity).FirstOrDefault();
                 if (segment == null)
@@ -399,7 +399,7 @@ public static partial class CadCommands
                 var vertex = NearestVertex(c, option.Point);
                 // A missed vertex ends the command without a message, unlike the point picks.
                 if (vertex == null) return;
-                refs.Add(new CadGeometricConstraints.Ref(vertex.Value.Entity.Id, vertex.Value.Index));
+                refs.Add(new CadGeometricConstraints.Ref(vertex.Value.Entity.Id, vertex.Value.Pointer));
                 break;
             }
             case "Symmetric":

@@ -87,6 +87,22 @@ public static partial class CadCommands
         c.Message($"{changed} block reference(s) changed.");
     }
 
+    /// <summary>The constraint commands that share one entry: GEOMCONSTRAINT asks for the constraint type,
+    /// CONSTRAINTBAR shows or hides the bars, CONSTRAINTSETTINGS sets inference and the name format,
+    /// -PARAMETERS manages the dimensional constraints' parameters.</summary>
+    private static Task GeometricConstraint(this CadCommandContext c, string mode) => mode switch
+    {
+        "Settings" => c.ConstraintInferenceAsync(),
+        "OpenParameters" => c.ParametersAsync(),
+        _ => c.Name == "CONSTRAINTBAR" ? c.ConstraintSettingsAsync() : c.ConstraintTypeAsync(),
+    };
+
+    /// <summary>Lines and arc-free polylines: the objects the solver constrains by their segments.</summary>
+    private static bool IsLinearObject(CadEntity e) => CadGeometricConstraints.IsLinear(e);
+
+    /// <summary>Circles and arcs: the objects the solver constrains by their center and radius.</summary>
+    private static bool IsRoundObject(CadEntity e) => CadGeometricConstraints.IsRound(e);
+
     /// <summary>AUTOCONSTRAIN: applies the constraints the selected geometry already meets within tolerance:
     /// horizontal and vertical segments, coincident ends of different objects, and concentric circles
     /// and arcs. A constraint already present is not added again.</summary>

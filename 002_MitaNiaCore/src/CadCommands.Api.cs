@@ -75,6 +75,11 @@ public static partial class CadCommands
 
     private static Task Ray(CadCommandContext c) => RayAsync(c);
     private static Task Trace(CadCommandContext c) => TraceAsync(c);
+    private static Task Solid(CadCommandContext c) => SolidAsync(c);
+    private static Task Donut(CadCommandContext c) => DonutAsync(c);
+    private static Task Divide(CadCommandContext c) => DivideAsync(c);
+    private static Task Measure(CadCommandContext c) => MeasureAsync(c);
+    private static Task Breakline(CadCommandContext c) => BreaklineAsync(c);
     private static Task MinusHatch(CadCommandContext c) => HatchCommand(c);
     private static Task SuperHatch(CadCommandContext c) => SuperHatchAsync(c);
     private static Task PasteBlock(CadCommandContext c) => BlockPaste(c);

@@ -65,6 +65,21 @@ public static partial class CadCommands
     /// cannot be found.</summary>
     private static CadShxFont? ShapeFont(CadCommandContext c, CadTextStyle style) => CadShx.Find(style.Font, c.Editor.DrawingFolder);
 
+    /// <summary>BREAKLINE's current settings, shown before its first prompt.</summary>
+    private static string BreaklinePrompt(CadCommandContext c, double size) => BreaklineSettings(c, size)();
+
+    /// <summary>The spline SPLINE draws through its picked points.</summary>
+    private static CadEntity Fit(List<CadPoint> points, bool closed) => CadCurves.SplineThrough(points, closed);
+
+    /// <summary>A SKETCH stroke without its repeated points, so no segment has zero length.</summary>
+    private static List<CadPoint> Clean(List<CadPoint> stroke)
+    {
+        var cleaned = new List<CadPoint>();
+        foreach (var point in stroke)
+            if (cleaned.Count == 0 || Geometry.Distance(cleaned[^1], point) > 1e-12) cleaned.Add(point);
+        return cleaned;
+    }
+
     /// <summary>True when the inner loop lies wholly within the outer one and is smaller: the loop is an
     /// island of the outer boundary. A loop never contains itself.</summary>
     private static bool Cwp(List<CadPoint> outer, List<CadPoint> inner)

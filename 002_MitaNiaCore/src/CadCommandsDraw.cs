@@ -156,7 +156,7 @@ public static partial class CadCommands
             Prompt = "Specify location for break symbol",
             Default = "Midpoint",
             HiddenKeywords = ["Midpoint"],
-            Preview = here => CadBlocks.Preview(block2, here, size),
+            Preview = BreaklinePreview(c, block2, first, second, size),
             AllowNone = true
         });
 
@@ -166,7 +166,7 @@ public static partial class CadCommands
             where = new CadInputResult(CadInputStatus.Ok, middle);
 
         if (where.Ok)
-            c.AddRange(Brekline.Create(c.Document, first.Point, second.Point, block2, where.Point, size));
+            c.AddRange(BreaklineAt(c, block2, first, second, size, where.Point));
     }
 
     public static async Task BaseViewAsync(CadCommandContext c)

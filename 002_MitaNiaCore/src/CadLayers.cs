@@ -17,6 +17,7 @@ public static class CadLayers
     /// list wins, so every lookup here resolves to that same layer.
     /// </summary>
     public static CadLayer? Find(CadDocument document, string? name) => name == null ? null : document.Layers.LastOrDefault(layer => string.Equals(layer.Name, name, StringComparison.OrdinalIgnoreCase));
+    public static CadLayer? Current(CadDocument document) => Find(document, document.CurrentLayer);
 
     /// <summary>Returns whether a layer (by name) is displayed; an unknown layer is assumed displayed.</summary>
     public static bool IsDisplayed(CadDocument document, string? layer) => Find(document, layer)?.IsDisplayed ?? true;
@@ -153,7 +154,7 @@ public static class CadLayers
         _ => (lineWeight / 100d).ToString("0.00", CultureInfo.InvariantCulture) + " mm"
     };
 
-    public static CadLayerResult Create(CadDocument document, string names, bool makeCurrent)
+    public static CadLayerResult Create(CadDocument document, string names, bool makeCurrent = false)
     {
         var requested = SplitList(names);
         if (requested.Count == 0) return CadLayerResult.None("No layer name was entered.");

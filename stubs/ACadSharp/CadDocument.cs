@@ -44,12 +44,12 @@ public class CadDocument : IHandledCadObject
     public DictionaryVariableCollection DictionaryVariables { get; }
     public IEnumerable<CadAssociativeArray98> AssociativeArrays98 => [];
     public BlockRecord ModelSpace => BlockRecords[BlockRecord.ModelSpaceName];
-    public BlockRecord PaperSpace => BlockRecords[BlockRecord.PaperSpaceName];
+    internal BlockRecord PaperSpace => BlockRecords[BlockRecord.PaperSpaceName];
     /// <summary>The entities of model space.</summary>
     public CadObjectCollection<Entity> Entities => ModelSpace.Entities;
 
     public CadDocument(ACadVersion version) : this(true) => Header.Version = version;
-    public CadDocument() : this(true) { }
+    internal CadDocument() : this(true) { }
 
     /// <summary>Handles given while a file is read, replaced by free ones afterwards (the file's own handles are kept).</summary>
     internal const ulong TemporaryHandles = 0x7FFF_0000_0000;
@@ -101,18 +101,20 @@ public class CadDocument : IHandledCadObject
         }
         else if (!Layouts.ContainsKey(Layout.ModelLayoutName))
             Layouts.Add(new Layout(Layout.ModelLayoutName) { AssociatedBlock = ModelSpace, Flags = PlotFlags.ModelType });
-        if (!BlockRecords.Contains(BlockRecord.PaperSpaceName))
+        if (!BlockRecords.Contains(BlockRecord.PaperSpaceName) || !Layouts.Any(l => ReferenceEquals(l.AssociatedBlock, PaperSpace)))
         {
             string name = "Layout1";
             for (int n = 2; Layouts.ContainsKey(name); n++) name = "Layout" + n;
-            Layouts.Add(new Layout(name, BlockRecord.PaperSpaceName) { TabOrder = 1 });
+            Layouts.Add(BlockRecords.Contains(BlockRecord.PaperSpaceName)
+                ? new Layout(name) { AssociatedBlock = PaperSpace, TabOrder = 1 }
+                : new Layout(name, BlockRecord.PaperSpaceName) { TabOrder = 1 });
         }
         foreach (var block in BlockRecords)
             if (block.Layout is null && Layouts.FirstOrDefault(l => ReferenceEquals(l.AssociatedBlock, block)) is { } layout) block.Layout = layout;
     }
 
     public T? GetCadObject<T>(ulong handle) where T : CadObject => objects.TryGetValue(handle, out var value) ? value as T : null;
-    public CadObject? GetCadObject(ulong handle) => GetCadObject<CadObject>(handle);
+    internal CadObject? GetCadObject(ulong handle) => GetCadObject<CadObject>(handle);
     public bool TryGetCadObject<T>(ulong handle, out T? value) where T : CadObject
     {
         value = GetCadObject<T>(handle);

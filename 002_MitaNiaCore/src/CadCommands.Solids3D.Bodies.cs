@@ -2,7 +2,8 @@ namespace MitaNia.Core;
 
 /// <summary>BOX, WEDGE, POLYSOLID, HELIX and EXTRUDE; 3DMOVE, 3DSCALE, 3DROTATE, ROTATE3D and
 /// MIRROR3D; LIVESECTION; the drawing-view commands (VIEWBASE ...); and the small helpers the
-/// solid, mesh and surface commands call (RoundPreview, SetEdgeCrease, InsideFacePlane).</summary>
+/// solid, mesh and surface commands call (RoundPreview, IsClosedBoundary, SetEdgeCrease,
+/// InsideFacePlane).</summary>
 public static partial class CadCommands
 {
     /// <summary>BOX and WEDGE: two corners (or a center and a corner), then a height unless the
@@ -415,6 +416,9 @@ public static partial class CadCommands
     /// <summary>The preview of a cylinder, cone or pyramid while its size is picked.</summary>
     private static CadEntity[] RoundPreview(CadPoint center, CadPoint axis, double r, double top, double h, int sides, bool pyramid) =>
         SolidPreview(RoundMesh(center, axis, r, top, h, sides, pyramid));
+
+    /// <summary>A closed planar curve that can bound an area to extrude.</summary>
+    private static bool IsClosedBoundary(CadEntity e) => CadSolids.Profile(e, 8) != null;
 
     /// <summary>Sets the crease value of each edge, replacing any crease it had.</summary>
     static void SetEdgeCrease(CadMeshData mesh, List<(int, int)> edges, double crease)

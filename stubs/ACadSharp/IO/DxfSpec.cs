@@ -24,7 +24,7 @@ internal sealed record DxfField(int Code, string? Marker, MemberInfo? Member, bo
 internal static class DxfSpec
 {
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private const string Text = "AcDbText|39 Thickness|10 InsertPoint|40 Height|1 Value|50 Rotation@|41 WidthFactor|51 ObliqueAngle@|7 Style|71 Mirror|72 HorizontalAlignment|11 AlignmentPoint|210 Normal";
+    private const string Text = "AcDbText|39 Thickness|10 InsertPoint|40 Height|1 Value|50 Rotation@|41 WidthFactor|51 ObliqueAngle@|7 Style|71 Mirror|72 HorizontalAlignment|11 AlignmentPoint|210 Normal|*";
     private const string Attribute = "|2 Tag|70 Flags|73 FieldLength|74 VerticalAlignment|280 IsLocked";
 
     // "Marker|code Member|code Member@ (degrees)|code =constant"; a type's fields follow those of its base types.
@@ -37,11 +37,11 @@ internal static class DxfSpec
         [typeof(Ellipse)] = "AcDbEllipse|10 Center|11 MajorAxisEndPoint|210 Normal|40 RadiusRatio|41 StartParameter|42 EndParameter",
         [typeof(LwPolyline)] = "AcDbPolyline|*|210 Normal",
         [typeof(Vertex)] = "AcDbVertex",
-        [typeof(Vertex2D)] = "AcDb2dVertex|10 Location|40 StartWidth|41 EndWidth|42 Bulge|50 CurveTangent@",
-        [typeof(Vertex3D)] = "AcDb3dPolylineVertex|10 Location",
-        [typeof(PolygonMeshVertex)] = "AcDbPolygonMeshVertex|10 Location",
-        [typeof(VertexFaceMesh)] = "AcDbPolyFaceMeshVertex|10 Location",
-        [typeof(VertexFaceRecord)] = "AcDbFaceRecord|10 Location|71 Index1|72 Index2|73 Index3|74 Index4",
+        [typeof(Vertex2D)] = "AcDb2dVertex|10 Location|40 StartWidth|41 EndWidth|42 Bulge|70 VertexFlags|50 CurveTangent@",
+        [typeof(Vertex3D)] = "AcDb3dPolylineVertex|10 Location|70 VertexFlags",
+        [typeof(PolygonMeshVertex)] = "AcDbPolygonMeshVertex|10 Location|70 VertexFlags",
+        [typeof(VertexFaceMesh)] = "AcDbPolyFaceMeshVertex|10 Location|70 VertexFlags",
+        [typeof(VertexFaceRecord)] = "AcDbFaceRecord|10 Location|70 VertexFlags|71 Index1|72 Index2|73 Index3|74 Index4",
         [typeof(Polyline2D)] = "AcDb2dPolyline|66 =1|*|39 Thickness|40 StartWidth|41 EndWidth|210 Normal",
         [typeof(Polyline3D)] = "AcDb3dPolyline|66 =1|*",
         [typeof(PolyfaceMesh)] = "AcDbPolyFaceMesh|66 =1|*",

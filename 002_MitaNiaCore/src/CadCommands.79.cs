@@ -57,7 +57,7 @@ public static partial class CadCommands
                     {
                         // The apex is the boundary's centroid lifted by the extrusion vector, the
                         // point the tapered sides lean toward.
-                        CadPoint apex = new(boundary.Average(p => p.X), boundary.Average(p => p.Y), boundary.Average(p => p.Z)) + normal * height.Number;
+                        CadPoint apex = new CadPoint(boundary.Average(p => p.X), boundary.Average(p => p.Y), boundary.Average(p => p.Z)) + normal * height.Number;
                         // Tan is taken of the angle as given, so the angle is in radians.
                         double rise = Math.Abs(height.Number) * Math.Tan(angle.Number);
                         for (int i = boundary.Count; i < block.Vertices.Count; i++)
@@ -72,7 +72,7 @@ public static partial class CadCommands
                         }
                     }
                     // A positive height adds material; a negative one removes it.
-                    c.Replace(ent, height.Number >= 0 ? ConstructiveSolidGeometry.Union(world, block) : ConstructiveSolidGeometry.Subtract(world, block));
+                    AddSolid(c, height.Number >= 0 ? ConstructiveSolidGeometry.Union(world, block) : ConstructiveSolidGeometry.Subtract(world, block), ent);
                     break;
                 }
                 case "Move":
@@ -85,7 +85,7 @@ public static partial class CadCommands
                     // Only the face's vertices move; neighbouring faces that share them stretch to
                     // follow, so the solid stays closed.
                     foreach (int i in boundaryVertices) world.Vertices[i] += delta;
-                    c.Replace(ent, world);
+                    AddSolid(c, world, ent);
                     break;
                 }
                 case "Rotate":
@@ -116,7 +116,7 @@ public static partial class CadCommands
                     if (!ang.Ok) return;
                     var matrix = CadMatrix3D.Rotation(axisOrigin, axisDir, ang.Number);
                     foreach (int i in boundaryVertices) world.Vertices[i] = matrix.Transform(world.Vertices[i]);
-                    c.Replace(ent, world);
+                    AddSolid(c, world, ent);
                     break;
                 }
                 case "Offset":
@@ -126,7 +126,7 @@ public static partial class CadCommands
                     CadInputResult offset = await c.GetDistance("Specify the offset distance");
                     if (!offset.Ok) return;
                     foreach (int i in boundaryVertices) world.Vertices[i] += normal * offset.Number;
-                    c.Replace(ent, world);
+                    AddSolid(c, world, ent);
                     break;
                 }
                 case "Taper":
@@ -156,7 +156,7 @@ public static partial class CadCommands
                         // 0.1 radian angle moves about 0.5 units against the radial direction.
                         world.Vertices[i] = p - radial * (along2 * shift);
                     }
-                    c.Replace(ent, world);
+                    AddSolid(c, world, ent);
                     break;
                 }
                 case "Delete":
@@ -168,7 +168,7 @@ public static partial class CadCommands
                     // the old numbering and are not reused afterwards.
                     world.Faces = world.Faces.Where((_, i) => !region.Contains(i)).ToList();
                     c.Message("The face was removed; the opening stays (the result is a surface-like solid).");
-                    c.Replace(ent, world);
+                    AddSolid(c, world, ent);
                     break;
                 }
                 case "Copy":

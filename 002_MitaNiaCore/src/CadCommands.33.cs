@@ -324,7 +324,7 @@ public static partial class CadCommands
         r.Add("ANALYSISDRAFTANGLE", cxt => TECSURF(cxt, "DRAFT"));
         r.Add("ANALYSISOPTIONS", async c =>
         {
-            IReadOnlyList<CadEntity> surfaces = await c.SelectRequired("Select surface", e => e.Kind is EntityKind.Surface or EntityKind.Mesh);
+            IReadOnlyList<CadEntity> surfaces = await c.SelectRequired("Select surface", e => CadSurfaces.IsSurface(e) || CadMeshes.IsMesh(e));
             double samples = await c.Number("Number of samples in U direction", 37, 4, 2000);
             double stripes = await c.Number("Number of stripes in U direction", 10, 1, 500);
             // The U sample count is stored in ImageWidthPx and the stripe count in ImageHeightPx,

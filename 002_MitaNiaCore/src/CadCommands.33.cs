@@ -25,7 +25,7 @@ public static partial class CadCommands
             string? file = await AskFile(c, true, "Attach Point Cloud", null,
                 "Las|*.las|Laz|*.laz|Xyz|*.xyz|Text|*.txt|All Files|*.*"); if (file == null) return;
             double scale = await c.Scale("Specify scale factor", 1, 1e-9, 1e9);
-            CadInputResult at = await c.GetPoint("Specify insertion point", default, "", false, c.Variables.GetPoint("IMAGEBASEPOINT")); if (!at.Ok) return;
+            CadInputResult at = await c.GetPoint("Specify insertion point", default, "", false, defaultPoint: c.Variables.Get("IMAGEBASEPOINT")); if (!at.Ok) return;
             // The insertion point is stored relative to IMAGEBASEPOINT and multiplied by the scale
             // factor.
             CadPoint loc = (at.Point - c.Variables.GetPoint("IMAGEBASEPOINT")) * scale;
@@ -33,7 +33,7 @@ public static partial class CadCommands
             {
                 CadPointCloudData cloud = CadPointClouds.Read(file, 512);
                 c.Add(new CadEntity { Kind = EntityKind.Point, Points = new List<CadPoint> { loc }, Center = loc,
-                    ImagePath = file, FadePercent = scale, ImagePage = 15, ImageTransparency = cloud.PointCount,
+                    ImagePath = file, ImageFade = (int)scale, ImagePage = "d=15", Transparency = cloud.PointCount,
                     Text = cloud.Smoothing == 0 ? cloud.ColorMode.ToString() : cloud.ColorMode + " smooth" + cloud.Smoothing }, true);
                 c.Message($"{cloud.PointCount} displayed points attached; intensity and color shown."); return;
             }
@@ -59,11 +59,11 @@ public static partial class CadCommands
                 CadInputResult nextPoint = await c.GetPoint("Specify opposite corner", f.Point); if (!nextPoint.Ok) return;
                 // The rectangle is normalised, so corner order is the same whichever direction the
                 // user dragged.
-                Rect rect = new Rect(CadMath.Min(f.Point.X, nextPoint.Point.X), CadMath.Min(f.Point.Y, nextPoint.Point.Y), Math.Abs(nextPoint.Point.X - f.Point.X), Math.Abs(nextPoint.Point.Y - f.Point.Y));
+                Rect rect = new Rect(Math.Min(f.Point.X, nextPoint.Point.X), Math.Min(f.Point.Y, nextPoint.Point.Y), Math.Abs(nextPoint.Point.X - f.Point.X), Math.Abs(nextPoint.Point.Y - f.Point.Y));
                 cloud.ClipBoundary = new List<CadPoint> { new CadPoint(rect.X, rect.Y), new CadPoint(rect.Right, rect.Y), new CadPoint(rect.Right, rect.Bottom), new CadPoint(rect.X, rect.Bottom) };
                 // Existing reactors are cleared before linking, so the cloud ends up tied only to
                 // the new boundary.
-                CadGroups.ClearReactors(c.Document, cloud); CadGroups.LinkClipBoundary(c.Document, cloud); c.Modify(clouds, _ => true); return;
+                cloud.Associations = null; c.Modify(clouds, _ => true); return;
             }
             CadInputResult first = await c.GetPoint("Specify start point of boundary", default, "", false); if (!first.Ok) return;
             System.Collections.ObjectModel.Collection<CadPoint> pts = new System.Collections.ObjectModel.Collection<CadPoint> { first.Point };
@@ -77,7 +77,7 @@ public static partial class CadCommands
             }
             // Fewer than three points cannot enclose an area. In that case the previous boundary
             // is left as it was.
-            if (pts.Count < 3) return; cloud.ClipBoundary = pts.ToList(); CadGroups.ClearReactors(c.Document, cloud); CadGroups.LinkClipBoundary(c.Document, cloud); c.Modify(clouds, _ => true);
+            if (pts.Count < 3) return; cloud.ClipBoundary = pts.ToList(); cloud.Associations = null; c.Modify(clouds, _ => true);
         });
         r.Add("POINTCLOUDUNCROP", async c =>
         {
@@ -91,13 +91,13 @@ public static partial class CadCommands
             if (!p.Ok) return; int v = p.IsKeyword("On") ? 1 : p.IsKeyword("Off") ? 0 : 2;
             // The two low bits hold the crop state: 1 is on, 0 is off and 2 is frame. All other
             // bits are kept.
-            c.Modify(clouds, e => { e.ImageTransparency = (e.ImageTransparency & ~3) | v; return true; });
+            c.Modify(clouds, e => { e.Transparency = (e.Transparency & ~3) | v; return true; });
         });
         r.Add("POINTCLOUDDENSITY", async c =>
         {
             IReadOnlyList<CadEntity> clouds = await c.SelectRequired("Select point cloud", IsCloud);
-            double value = await c.Integer($"POINTCLOUDRTDENSITY [1-100] <{clouds[0].FadePercent:0}>:", 1, 100);
-            c.Modify(clouds, e => { e.FadePercent = value; return true; });
+            double value = await c.Integer($"POINTCLOUDRTDENSITY [1-100] <{clouds[0].ImageFade:0}>:", 1, 100);
+            c.Modify(clouds, e => { e.ImageFade = (int)value; return true; });
         });
         r.Alias("POINTCLOUDRTDENSITY", "POINTCLOUDDENSITY");
         r.Add("POINTCLOUDSTYLIZE", async c =>
@@ -106,14 +106,14 @@ public static partial class CadCommands
             // Bits 0x00300000 carry a depth code. 0x00200000 maps to 2 and 0x00300000 to 3, while
             // anything else counts as 1. Multiplying by 1048576 (0x100000) puts the code back into
             // the same bits, so 2 becomes 0x00200000 again.
-            double palette = clouds[0].ImageTransparency & ~0x00300000, depth = ((clouds[0].ImageTransparency & 0x00300000) == 0x00200000 ? 2 : (clouds[0].ImageTransparency & 0x00300000) == 0x00300000 ? 3 : 1) * 1048576;
+            double palette = (clouds[0].Transparency ?? 0) & ~0x00300000, depth = (((clouds[0].Transparency ?? 0) & 0x00300000) == 0x00200000 ? 2 : ((clouds[0].Transparency ?? 0) & 0x00300000) == 0x00300000 ? 3 : 1) * 1048576;
             CadInputResult input = await c.GetKeyword($"POINTCLOUDSTYLIZE {string.Join(" ", Enumerable.Range(0, 48).Select(i => "C" + i))}", string.Join(" ", Enumerable.Range(0, 48).Select(i => $"C{i}")), $"C{(int)palette}"); if (!input.Ok) return;
             string ramp = string.Join("_", Enumerable.Range(0, 48).Select(index => "C" + index));
             // The colour index is taken from the digits of the chosen keyword, so C17 gives 17.
             // Indices outside 0..47 leave the clouds unchanged.
-            int indexValue = int.Parse(new Regex(@"\d+").Match(input.Keyword!).Value);
+            int indexValue = int.Parse(new Regex(@"\d+").Match(input.Text).Value);
             if (indexValue < 0 || indexValue > 47) return;
-            c.Modify(clouds, e => { e.ImageTransparency = indexValue | (int)depth; e.Text = CadCommands.CloudStylizeSpec(ramp, indexValue, data.Smoothing); return true; });
+            c.Modify(clouds, e => { e.Transparency = indexValue | (int)depth; e.Text = CadCommands.CloudStylizeSpec(ramp, indexValue, data.Smoothing); return true; });
         });
         r.Alias("POINTCLOUDCOLORMAP", "POINTCLOUDSTYLIZE");
         AddVariableCommand(r, "POINTCLOUDAUTOUPDATE", "Enter new value for POINTCLOUDAUTOUPDATE", false, false, false);
@@ -182,7 +182,7 @@ public static partial class CadCommands
             string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mitania_pccut" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png");
             try
             {
-                bitmap.Save(temp, System.Drawing.Imaging.ImageFormat.Png); CadEntity section = new CadEntity { Kind = EntityKind.RasterImage, ImagePath = temp, ImageTempFile = true, ImageWidthPx = 512, ImageHeightPx = 512,
+                bitmap.Save(temp, System.Drawing.Imaging.ImageFormat.Png); CadEntity section = new CadEntity { Kind = EntityKind.Image, ImagePath = temp,
                     Points = { center - axis * (256.0 / scale) + up * (256.0 / scale), center + axis * (256.0 / scale) + up * (256.0 / scale), center - axis * (256.0 / scale) - up * (256.0 / scale) } };
                 c.Add(section, true);
             }
@@ -261,8 +261,8 @@ public static partial class CadCommands
             // An empty location falls back to the drawing's folder (or the working directory) plus
             // the trimmed name with a .dst extension.
             string path = location.Text.Trim().Length == 0 ? System.IO.Path.Combine(dir, name.Text.Trim() + ".dst") : location.Text.Trim();
-            CadSheetSet.Current = new CadSheetSet { Name = name.Text.Trim(), Description = description.Text.Trim(), FilePath = path,
-                DefaultTemplate = template.Text.Trim() == "." ? null : template.Text.Trim() };
+            CadSheetSet.Current = CadSheetSet.Create(path, name.Text.Trim(), description.Text.Trim());
+            CadSheetSet.Current.DefaultTemplate = template.Text.Trim() == "." ? null : template.Text.Trim();
             CadSheetSet.Current.ReferenceDrawing = c.Editor.DrawingPath;
             // When saving fails, the new set still stays current but no success message is shown.
             try { CadSheetSet.Current.Save(path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { c.Message(ex.Message); return; }
@@ -324,19 +324,19 @@ public static partial class CadCommands
         r.Add("ANALYSISDRAFTANGLE", cxt => TECSURF(cxt, "DRAFT"));
         r.Add("ANALYSISOPTIONS", async c =>
         {
-            IReadOnlyList<CadEntity> surfaces = await c.SelectRequired("Select surface", e => e.Kind is EntityKind.Surface or EntityKind.Mesh);
-            double samples = await c.Number("Number of samples in U direction", 37, 4, 2000);
-            double stripes = await c.Number("Number of stripes in U direction", 10, 1, 500);
+            IReadOnlyList<CadEntity> surfaces = await c.SelectRequired("Select surface", e => CadSurfaces.IsSurface(e) || CadMeshes.IsMesh(e));
+            double samples = await c.Scale("Number of samples in U direction", 37, 4, 2000);
+            double stripes = await c.Scale("Number of stripes in U direction", 10, 1, 500);
             // The U sample count is stored in ImageWidthPx and the stripe count in ImageHeightPx,
             // truncated to integers.
-            c.Modify(surfaces, e => { e.ImageWidthPx = (int)samples; e.ImageHeightPx = (int)stripes; return true; });
+            c.Modify(surfaces, e => { c.Document.Variables["TEC_USAMPLES:" + e.Id.ToString("N")] = ((int)samples).ToString(System.Globalization.CultureInfo.InvariantCulture); c.Document.Variables["TEC_USTRIPES:" + e.Id.ToString("N")] = ((int)stripes).ToString(System.Globalization.CultureInfo.InvariantCulture); return true; });
         });
     }
 
     private static void RegisterUcs(CadCommandRegistry r)
     {
         r.Add("UCS", UcsCommand); r.Alias("-UCS", "UCS"); r.Alias("DDUCS", "UCS");
-        r.Add("UCSMAN", c => { c.Message(CadUcs.NamedFrames(c.Document).Count == 0 ? "No named UCSs saved." : string.Join(Environment.NewLine, CadUcs.NamedFrames(c.Document).Keys.Select(n => "  " + n))); return Task.CompletedTask; });
+        r.Add("UCSMAN", c => { c.Message(!CadUcs.Named(c.Document).Any() ? "No named UCSs saved." : string.Join(Environment.NewLine, CadUcs.Named(c.Document).Select(n => "  " + n.Name))); return Task.CompletedTask; });
         r.Alias("UC", "UCSMAN");
     }
     private static async Task UcsCommand(CadCommandContext c)
@@ -456,28 +456,29 @@ public static partial class CadCommands
             IReadOnlyList<CadEntity> entities = await c.SelectRequired("Select objects to attach extended data");
             CadInputResult mode = await c.GetKeyword("XDATA [Add/Modify/Remove/Clear]", "Add Modify Remove Clear", "Add");
             if (!mode.Ok) return;
-            if (mode.IsKeyword("Clear")) { c.Modify(entities, e => { e.ExtendedData.Clear(); return true; }); return; }
+            if (mode.IsKeyword("Clear")) { c.Modify(entities, e => { foreach (string app in ExtendedData(c, e).Keys) SetExtendedData(c, e, app, null); return true; }); return; }
             CadInputResult appName = await c.GetString("Application name");
             if (!appName.Ok || appName.Text.Trim().Length == 0) return;
             // Application names are stored upper-cased, so "acad" and "ACAD" refer to the same
             // entry.
             string key = appName.Text.Trim().ToUpperInvariant();
-            if (mode.IsKeyword("Remove")) { c.Modify(entities, e => { e.ExtendedData.Remove(key); return true; }); return; }
+            if (mode.IsKeyword("Remove")) { c.Modify(entities, e => { SetExtendedData(c, e, key, null); return true; }); return; }
             if (mode.IsKeyword("Modify"))
             {
                 // Modify acts on every entity in the drawing that has this application's data, not
                 // only on the selection.
-                IReadOnlyList<CadEntity> xdataEntities = c.Document.Entities.Where(e => e.ExtendedData.ContainsKey(key)).ToList();
+                IReadOnlyList<CadEntity> xdataEntities = c.Document.Entities.Where(e => ExtendedData(c, e).ContainsKey(key)).ToList();
                 if (xdataEntities.Count == 0) { c.Message("No entities have XDATA for application \"" + key + "\"."); return; }
                 CadInputResult element = await c.GetNumber("Enter group code to modify"); if (!element.Ok) return;
                 int code = (int)element.Number;
                 CadInputResult value = await c.GetString("Enter new value for group code " + code); if (!value.Ok) return;
                 c.Modify(xdataEntities, e =>
                 {
-                    if (e.ExtendedData.TryGetValue(key, out List<XdataValue>? values))
+                    if (ExtendedData(c, e).TryGetValue(key, out List<XdataValue>? values))
                     {
                         for (int i = 0; i < values.Count; i++)
                             if (values[i].Code == code) values[i] = XdataValue.Convert(code, value.Text);
+                        SetExtendedData(c, e, key, values);
                     }
                     return true;
                 });
@@ -487,22 +488,23 @@ public static partial class CadCommands
             if (!first.Ok) return;
             // The first string replaces any existing list for this application, starting it over
             // with a 1000 value.
-            c.Modify(entities, e => { e.ExtendedData[key] = new List<XdataValue> { XdataValue.Convert(1000, first.Text) }; return true; });
+            c.Modify(entities, e => { SetExtendedData(c, e, key, new List<XdataValue> { XdataValue.Convert(1000, first.Text) }); return true; });
             while (true)
             {
                 CadInputResult more = await c.GetString("String value (\\n for newline; % for codes 1003, 1005; :: for character \":\") or RETURN to finish");
                 if (!more.Ok || more.Text.Trim().Length == 0) break;
                 // Later strings are appended, creating the list if an entity lacks it.
-                c.Modify(entities, e => { (e.ExtendedData.TryGetValue(key, out List<XdataValue>? values) ? values : e.ExtendedData[key] = new List<XdataValue>()).Add(XdataValue.Convert(1000, more.Text)); return true; });
+                c.Modify(entities, e => { SetExtendedData(c, e, key, [.. ExtendedData(c, e).GetValueOrDefault(key) ?? [], XdataValue.Convert(1000, more.Text)]); return true; });
             }
         });
         r.Add("XDLIST", async c =>
         {
             IReadOnlyList<CadEntity> entities = await c.SelectRequired("Select object");
             CadEntity entity = entities[0];
-            if (entity.ExtendedData.Count == 0) { c.Message("No extended data attached."); return; }
-            c.Message("Entity: " + entity.Kind + "  handle " + entity.Handle);
-            foreach ((string app, List<XdataValue> values) in entity.ExtendedData)
+            Dictionary<string, List<XdataValue>> data = ExtendedData(c, entity);
+            if (data.Count == 0) { c.Message("No extended data attached."); return; }
+            c.Message("Entity: " + entity.Kind + "  handle " + entity.Id.ToString("N"));
+            foreach ((string app, List<XdataValue> values) in data)
             {
                 c.Message("  App: " + app);
                 // Newlines are escaped so each value prints on one line.
@@ -511,4 +513,20 @@ public static partial class CadCommands
         });
         r.Alias("XDLISTS", "XDLIST");
     }
+
+    /// <summary>An entity's extended data by application, read from the document's XDATA store.</summary>
+    private static Dictionary<string, List<XdataValue>> ExtendedData(CadCommandContext c, CadEntity e) =>
+        CadXData.Get(c.Document, e.Id).ToDictionary(p => p.Key, p => p.Value.Select(r => new XdataValue(r.Code, r.Value)).ToList(), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Writes one application's values back to the XDATA store; null or empty removes them.</summary>
+    private static void SetExtendedData(CadCommandContext c, CadEntity e, string app, List<XdataValue>? values) =>
+        CadXData.Set(c.Document, e.Id, app, values?.Select(v => (v.Code, v.Text)).ToList());
+
+    /// <summary>A point cloud: an attached cloud image, or a point that carries its cloud file.</summary>
+    private static bool IsCloud(CadEntity e) =>
+        e.Kind == EntityKind.Image && e.ImageKind == "POINTCLOUD" || e.Kind == EntityKind.Point && e.ImagePath != null;
+
+    /// <summary>The colour spec POINTCLOUDSTYLIZE writes: the chosen entry of the ramp, then the smoothing as attach writes it.</summary>
+    private static string CloudStylizeSpec(string ramp, int index, int smoothing) =>
+        ramp.Split('_')[index] + (smoothing == 0 ? "" : " smooth" + smoothing);
 }

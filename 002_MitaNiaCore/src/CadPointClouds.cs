@@ -126,6 +126,13 @@ public static class CadPointClouds
         return points;
     }
 
+    /// <summary>What a cloud file holds: its points (at most limit, all for 0), coloured by scan colour when it has any.</summary>
+    public static CadPointCloudData Read(string path, int limit)
+    {
+        var points = Load(File.ReadAllBytes(path), path, limit > 0 ? limit : 5_000_000);
+        return new CadPointCloudData(points.Count, points.Any(point => point.Rgb != null) ? "scan" : "intensity", 0);
+    }
+
     /// <summary>Parses the display options carried by the page spec.</summary>
     public static (int Maximum, string ColorBy) Options(string? page)
     {

@@ -126,6 +126,8 @@ namespace MitaNia.Core
 
         public string Name { get => PropOf(SetElement, "Name"); set => SetProp(SetElement, "Name", value); }
         public string Description { get => PropOf(SetElement, "Desc"); set => SetProp(SetElement, "Desc", value); }
+        public string? DefaultTemplate { get => PropOf(SetElement, "DefaultTemplate") is { Length: > 0 } t ? t : null; set => SetProp(SetElement, "DefaultTemplate", value ?? ""); }
+        public string? ReferenceDrawing { get => PropOf(SetElement, "ReferenceDrawing") is { Length: > 0 } t ? t : null; set => SetProp(SetElement, "ReferenceDrawing", value ?? ""); }
 
         /// <summary>
         /// Descendants also finds subsets nested inside other subsets.

@@ -65,6 +65,13 @@ namespace ACadSharp.Objects
             entries.Insert(index, newName, value);
         }
         internal override IEnumerable<CadObject> Children() => base.Children().Concat(entries.Values);
+        /// <summary>A copy with copies of the entries.</summary>
+        public override CadObject Clone()
+        {
+            var clone = new CadDictionary(Name) { HardOwnerFlag = HardOwnerFlag, ClonningFlags = ClonningFlags };
+            foreach (var (key, value) in entries) clone.Add(key, (NonGraphicalObject)value.Clone());
+            return clone;
+        }
         public IEnumerator<NonGraphicalObject> GetEnumerator() => entries.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -131,7 +138,7 @@ namespace ACadSharp.Objects
     public class Scale : NonGraphicalObject
     {
         public Scale() { }
-        public Scale(string name, double paperUnits, double drawingUnits) : base(name) { PaperUnits = paperUnits; DrawingUnits = drawingUnits; }
+        internal Scale(string name, double paperUnits, double drawingUnits) : base(name) { PaperUnits = paperUnits; DrawingUnits = drawingUnits; }
         public override string ObjectName => "SCALE";
         public double PaperUnits { get; set; } = 1;
         public double DrawingUnits { get; set; } = 1;
@@ -346,10 +353,10 @@ namespace ACadSharp.Objects
     /// <summary>A layout: plot settings plus the block that holds its entities.</summary>
     public class Layout : PlotSettings
     {
-        public const string ModelLayoutName = "Model";
+        internal const string ModelLayoutName = "Model";
         internal string? blockName;
-        public Layout() { }
-        public Layout(string name) : base(name) { }
+        internal Layout() { }
+        internal Layout(string name) : base(name) { }
         public Layout(string name, string blockName) : base(name) { this.blockName = blockName; AssociatedBlock = new BlockRecord(blockName) { Layout = this }; }
         public override string ObjectName => "LAYOUT";
         public BlockRecord? AssociatedBlock { get; internal set; }

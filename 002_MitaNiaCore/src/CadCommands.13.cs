@@ -96,7 +96,7 @@ public static partial class CadCommands
 
     static void RegisterGripEdit(CadCommandRegistry r) => r.Add("GRIPEDIT", async c =>
     {
-        var selected = c.PickObjects().Where(e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Spline or EntityKind.Ellipse or EntityKind.Text or EntityKind.Hatch or EntityKind.Insert or EntityKind.Dimension or EntityKind.Marker or EntityKind.Decal).ToList();
+        var selected = c.PickObjects().Where(e => e.Kind is EntityKind.Line or EntityKind.Polyline or EntityKind.Arc or EntityKind.Circle or EntityKind.Spline or EntityKind.Ellipse or EntityKind.Text or EntityKind.Hatch or EntityKind.Dimension || CadBlocks.IsReference(e)).ToList();
         if (selected.Count == 0) return;
         var base0 = await c.GetPoint("Specify a base point for stretching");
         if (!base0.Ok) return;
@@ -105,20 +105,20 @@ public static partial class CadCommands
             // The preview translates copies of the whole selection. Entities whose copy throws
             // CadArcTransformPrecisionException are left out of the preview instead of ending the
             // prompt.
-            var target = await c.GetPoint("Specify a second point for stretching", rubber: p => Keep(selected, e => CadEntityTransforms.Translate(e, p - base0.Point)));
+            var target = await c.GetPoint("Specify a second point for stretching", rubber: p => Keep(selected, e => Geometry.TransformedCopy(e, CadMatrix3D.Translation(p - base0.Point))));
             if (!target.Ok) break;
             var delta = target.Point - base0.Point;
             var changed = StretchGrips(selected, base0.Point, delta);
-            if (changed.Count > 0) c.Replace(selected, changed);
+            if (changed.Count > 0) c.ReplaceAll(changed.Select(e => c.Find(e.Id)!).ToList(), changed);
             // The next stretch starts from the rounded target, so the grip positions compared
             // against it stay on the same rounded grid.
-            base0 = target.SetPoint(Geometry.Round(target.Point));
+            base0 = target with { Point = Geometry.Round(target.Point) };
             // Use the stretched entities only when every one of them moved. Otherwise all of them
             // are translated by the same delta, so the next step's grip matching still lines up
             // with the new base point.
-            selected = changed.Count == selected.Count ? changed : selected.Select(e => CadEntityTransforms.Translate(e, delta)).ToList();
+            selected = changed.Count == selected.Count ? changed : selected.Select(e => Geometry.TransformedCopy(e, CadMatrix3D.Translation(delta))).ToList();
         }
-        c.Editor.StretchGrips.Clear();
+        c.Editor.HotGrip = null;
     });
 
     static IEnumerable<CadEntity> Keep(IEnumerable<CadEntity> objects, Func<CadEntity, CadEntity> transform)
@@ -160,8 +160,8 @@ public static partial class CadCommands
                 // The text box is built 0.125 below the cursor, and its height is never below
                 // 0.01. "1" stores the move-with-leader placement and "2" stores the text-only
                 // placement.
-                var point = await c.GetPoint("Specify text location", grip.Position, rubber: p => [CadEntityTransforms.Update(owner, e => { e.DimensionTextPlacement = mode; e.DimensionTextPosition = p; }, t: Geometry.TextBox(owner.Text ?? owner.Value ?? "0.0000", new(p.X, p.Y - .125, 0), Math.Max(.01, owner.TextHeight), owner.TextRotation, owner.TextAttachment))]);
-                if (point.Ok) c.Replace(owner, CadEntityTransforms.Update(owner, e => { e.DimensionTextPlacement = mode; e.DimensionTextPosition = point.Point; }, t: Geometry.TextBox(owner.Text ?? owner.Value ?? "0.0000", new(point.Point.X, point.Point.Y - .125, 0), Math.Max(.01, owner.TextHeight), owner.TextRotation, owner.TextAttachment)));
+                var point = await c.GetPoint("Specify text location", grip.Position, rubber: p => [Geometry.Copy(owner, true, e => { SetDimensionOverride(e, "DIMTMOVE", mode); e.DimensionTextPosition = p; })]);
+                if (point.Ok) c.Replace(owner, Geometry.Copy(owner, true, e => { SetDimensionOverride(e, "DIMTMOVE", mode); e.DimensionTextPosition = point.Point; }));
                 break;
             case "ABOVEDIMLINE" or "VERTICALLYCENTERED" when owner.Kind == EntityKind.Dimension:
                 c.Replace(owner, DimensionText(owner, option == "ABOVEDIMLINE" ? 3 : 4)); break;
@@ -174,7 +174,7 @@ public static partial class CadCommands
             case "LENGTHEN":
                 {
                     var end = grip.Position;
-                    var ends = await c.GetPoint("Specify end point", end, rubber: p => [CadEntityTransforms.Update(owner, e => e.Points[0] = p, e => e.EndPoint = p, e => e.Kind == EntityKind.Line ? CadGripLengthening.LineEnd(e, false, p) : CadGripLengthening.ArcEnd(e, false, p))]);
+                    var ends = await c.GetPoint("Specify end point", end, rubber: p => LengthenTo(owner, end, p) is { } preview ? [preview] : []);
                     if (!ends.Ok) break;
                     var changed = LengthenTo(owner, end, ends.Point);
                     if (changed is not null) c.Replace(owner, changed); else c.Message("The object cannot be lengthened to that point.");
@@ -437,4 +437,36 @@ public static partial class CadCommands
         ? FormattableString.Invariant($"RGB {Convert.ToInt32(color.Substring(1, 2), 16):000},{Convert.ToInt32(color.Substring(3, 2), 16):000},{Convert.ToInt32(color.Substring(5, 2), 16):000}")
         : color;
 
+    /// <summary>ON or OFF for a cleanup check.</summary>
+    static string cwm(bool on) => on ? "ON" : "OFF";
+
+    /// <summary>An angle tolerance in degrees as the prompt shows it.</summary>
+    static string cwn(double degrees) => degrees.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The polyline with segment i bent into the arc through the point.</summary>
+    static CadEntity ConvertSegment(CadEntity polyline, int i, CadPoint through)
+    {
+        var copy = Geometry.Copy(polyline, true);
+        var bulges = (polyline.Bulges ?? new List<double>()).ToList();
+        while (bulges.Count < polyline.Points.Count) bulges.Add(0);
+        bulges[i] = CadCurves.BulgeThrough(polyline.Points[i], through, polyline.Points[(i + 1) % polyline.Points.Count]);
+        copy.Bulges = bulges.Any(x => Math.Abs(x) > 1e-12) ? bulges : null;
+        return copy;
+    }
+
+    /// <summary>The hatch with a vertex added after the start of the loop's segment.</summary>
+    static CadEntity InsertHatchVertex(CadEntity hatch, int loop, int segment, CadPoint at) =>
+        Geometry.Copy(hatch, true, e => e.HatchLoops![loop].Insert(segment + 1, new CadPoint(at.X, at.Y, hatch.HatchLoops![loop][segment].Z)));
+
+    /// <summary>The hatch with the loop's segment replaced by points on the arc through the point.</summary>
+    static CadEntity ConvertHatchSegment(CadEntity hatch, int loop, int segment, CadPoint through)
+    {
+        var points = hatch.HatchLoops![loop];
+        var arc = CadGrips.ArcPointsThrough(points[segment], through, points[(segment + 1) % points.Count]);
+        return Geometry.Copy(hatch, true, e => e.HatchLoops![loop].InsertRange(segment + 1, arc));
+    }
+
+    /// <summary>The dimension with its text back in its default place: 3 above the dimension line (DIMTAD 1), else centred (DIMTAD 0).</summary>
+    static CadEntity DimensionText(CadEntity dimension, int placement) =>
+        Geometry.Copy(dimension, true, e => { e.DimensionTextPosition = null; SetDimensionOverride(e, "DIMTAD", placement == 3 ? "1" : "0"); });
 }

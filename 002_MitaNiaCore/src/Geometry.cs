@@ -13,6 +13,8 @@ public static class Geometry
     private static readonly ConditionalWeakTable<CadNativeDefinition, PartGrid> PartGridCache = new();
 
     public static double Distance(CadPoint a, CadPoint b) => double.Hypot(a.X - b.X, a.Y - b.Y);
+    /// <summary>The point on a 1e-9 grid, so points that differ only by rounding compare equal.</summary>
+    public static CadPoint Round(CadPoint point) => new(Math.Round(point.X, 9), Math.Round(point.Y, 9), Math.Round(point.Z, 9));
 
     public static CadBounds Bounds(IEnumerable<CadEntity> entities)
     {

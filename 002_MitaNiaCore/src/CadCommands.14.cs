@@ -162,16 +162,16 @@ public static partial class CadCommands
                 if (removed.Count == 0) break;
                 // The loops are rebuilt from the remaining areas, so removing objects drops every
                 // area that referenced any of them.
-                c.Modify([hatch], entity => { if (removed.Count > 0 && entity.HatchAreas != null) { entity.HatchAreas = entity.HatchAreas.Where(area => !area.Objects.Any(id => removed.Contains(id))).ToList(); entity.HatchLoops = entity.HatchAreas.Select(area => area.Points.ToList()).ToList(); entity.HatchBoundaryMode = 1; } return removed.Count > 0; });
+                c.Modify([hatch], entity => { if (removed.Count > 0 && entity.HatchAreas != null) { entity.HatchAreas = entity.HatchAreas.Where(area => !area.Objects.Any(id => removed.Contains(id))).ToList(); var boundary = c.Space.Where(o => entity.HatchAreas.Any(area => area.Objects.Contains(o.Id))).GroupBy(o => o.Id).ToDictionary(g => g.Key, g => g.First()); FollowBoundary(entity, boundary, boundary); } return removed.Count > 0; });
                 break;
             case "separate Hatches":
                 // Loops with zero area are skipped, so degenerate loops never become separate
                 // hatches.
-                var areasToSeparate = hatch.HatchLoops.Where(loop => CadSolutionDash.Area(loop) != 0).ToList();
+                var areasToSeparate = hatch.HatchLoops.Where(loop => CadRegions.SignedArea(loop) != 0).ToList();
                 if (areasToSeparate.Count < 2) { c.Message("The hatch has a single area."); break; }
                 // Each new hatch gets per-vertex override lists the same length as its loop,
                 // filled with zeros.
-                var separate = areasToSeparate.Select(loop => new CadEntity { Kind = EntityKind.Hatch, HatchPattern = hatch.HatchPattern, HatchScale = hatch.HatchScale, HatchBackground = hatch.HatchBackground, HatchAngle = hatch.HatchAngle, HatchDouble = hatch.HatchDouble, HatchElevation = hatch.HatchElevation, HatchThickness = hatch.HatchThickness, HatchPlotStyleName = hatch.HatchPlotStyleName, Points = [.. loop], Vertices = [.. loop.Select(p => new CadVertex { Point = p })], BulgeOverrides = loop.Select(_ => 0d).ToList(), WidthOverrides = loop.Select(_ => 0d).ToList(), IdentifierOverrides = loop.Select(_ => 0).ToList(), Closed = true, SourceToken = "HATCH", Layer = hatch.Layer, Color = hatch.Color, LineType = hatch.LineType, LineWeight = hatch.LineWeight, Priority = hatch.Priority, DisplayOrder = hatch.DisplayOrder }).ToList();
+                var separate = areasToSeparate.Select(loop => Geometry.Copy(hatch, false, e => { e.HatchLoops = [[.. loop]]; e.HatchAreas = null; CadHatchPatterns.Rebuild(e, Metric(c)); })).ToList();
                 // The original is swapped for the separate hatches in one exchange, not deleted
                 // and added in two steps.
                 c.Exchange([hatch], separate);

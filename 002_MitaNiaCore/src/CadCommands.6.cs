@@ -23,7 +23,7 @@ public static partial class CadCommands
             // Legacy SETVAR accepts strings and numbers. Letting an arbitrary
             // string replace a numeric system variable can later corrupt a
             // coordinate, colour, height, time or scale through ordinary use.
-            if (CadSystemVariables.Definitions[name].Kind is CadSystemVariableKind.File or CadSystemVariableKind.Other
+            if (CadSystemVariables.Definitions[name].Type == CadVariableType.String
                 || double.TryParse(value.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
             { c.Variables.Set(name, value.Text); return; }
             c.Message($"{name} expects a number.");
@@ -200,10 +200,9 @@ public static partial class CadCommands
             if (restored.Count == 0) { c.Message("The erased objects are already back in the drawing."); return; }
             // Any erased object still present by Id is removed before the undo step runs.
             foreach (var e in c.Space.Where(e => erased.Any(old => old.Id == e.Id)).ToArray()) c.Space.Remove(e);
-            var results = await c.UndoRegen(() => Task.FromResult(true), refresh: true);
             // When the undo step is still active nothing is re-added, and the entities removed
             // just above stay out of the drawing.
-            if (results.Active) { c.Message("MREDO was not repeated because there is no group to redo."); return; }
+            if (!c.Editor.CanRedo37) { c.Message("MREDO was not repeated because there is no group to redo."); return; }
             c.AddRange(restored, undoable: false);
             c.Editor.RememberErased(Array.Empty<CadEntity>());
             c.Message($"{restored.Count} object(s) erased again.");
@@ -303,4 +302,17 @@ public static partial class CadCommands
         }
         return false;
     }
+
+    /// <summary>The value at the text's position among the space-separated keywords, case ignored; 0 when it is not listed.</summary>
+    private static int MapKeyword(string text, string keywords, params int[] values)
+    {
+        var index = Array.FindIndex(keywords.Split(' ', StringSplitOptions.RemoveEmptyEntries), k => k.Equals(text.Trim(), StringComparison.OrdinalIgnoreCase));
+        return index >= 0 && index < values.Length ? values[index] : 0;
+    }
+
+    /// <summary>INSUNITS that goes with MEASUREMENT: millimetres for metric (1), inches otherwise.</summary>
+    private static int TypicalInsertionUnit(string measurement) => measurement.Trim() == "1" ? 4 : 1;
+
+    /// <summary>Whether MEASUREMENT is metric, so the metric insertion units are offered first.</summary>
+    private static bool ExistingMetricUnits(string measurement) => measurement.Trim() == "1";
 }

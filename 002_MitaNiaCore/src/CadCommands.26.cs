@@ -256,6 +256,8 @@ public static partial class CadCommands
         }
     bool spot = type is "spot" or "freespot";
     bool web = type is "web" or "freeweb";
+    // Hotspot and falloff defaults are the stored degrees.
+    double AngleValue(string key) => double.Parse(p[key], CultureInfo.InvariantCulture);
     // Distant and web lights get no Attenuation keyword. In photometric units the color keyword
     // becomes filterColor. Both spellings are handled by the same case below.
     string tail = (type == "distant" || web ? "" : "Attenuation ") + (photometric ? "filterColor" : "Color");

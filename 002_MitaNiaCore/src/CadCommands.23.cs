@@ -90,8 +90,8 @@ public static partial class CadCommands
                             // clamped to the ends of the curve, and the vertex is moved to their
                             // midpoint. With the vertex at distance 10 on a curve 30 long, the
                             // samples are at 9 and 11.
-                            CadPoint p0 = CadCurves.PointAt(entity, Math.Max(0d, distance - 1d));
-                            CadPoint p1 = CadCurves.PointAt(entity, Math.Min(CadCurves.Length(entity), distance + 1d));
+                            CadCurves.TryPointAt(entity, Math.Max(0d, distance - 1d), out CadPoint p0, out _);
+                            CadCurves.TryPointAt(entity, Math.Min(CadCurves.Length(entity), distance + 1d), out CadPoint p1, out _);
                             // The original Z is kept so that only the plan position changes.
                             list[captured] = new CadPoint(p0.X + (p1.X - p0.X) * .5, p0.Y + (p1.Y - p0.Y) * .5, z);
                             entity.Points = list;
@@ -240,7 +240,7 @@ public static partial class CadCommands
             var result = Transformed(c, Current(c, objects), e => Geometry.Translate(e, m - start.Point), copy, false);
             // Preview copies get an empty Id so they cannot be confused with objects in the
             // drawing.
-            return result is null ? [] : result.Select(e => e with { Id = Guid.Empty });
+            return result is null ? [] : result.Select(e => Geometry.Copy(e, false, copy => copy.Id = Guid.Empty));
         });
         if (!end.Ok) return;
         CadPoint delta = end.Point - start.Point;
@@ -279,8 +279,8 @@ public static partial class CadCommands
         double factor;
         if (reference.IsKeyword("Reference"))
         {
-            CadInputResult from = await c.GetDistance("Specify reference length", CadDistanceOrigin.FromPrompt);
-            CadInputResult to = await c.GetDistance("Specify new length", CadDistanceOrigin.FromPrompt);
+            CadInputResult from = await c.GetDistance("Specify reference length");
+            CadInputResult to = await c.GetDistance("Specify new length");
             // A zero or negative reference length is refused before dividing; a reference of 4 and
             // a new length of 10 give a factor of 2.5.
             if (!from.Ok || !to.Ok || from.Distance <= 0d) return;
@@ -290,7 +290,7 @@ public static partial class CadCommands
         else factor = reference.Value;
         CadInputResult copy = await c.GetKeyword("Keep original objects?", "Yes No", "No", false);
         if (copy.Status != CadInputStatus.Keyword) return;
-        ApplyTransform(c, objects, e => Geometry.ScaleAbout(e, center.Point, factor), copy.IsKeyword("Yes"));
+        ApplyTransform(c, objects, e => Geometry.Scale(e, center.Point, factor), copy.IsKeyword("Yes"));
     }
     private static CadEntity MirrorEntity(CadEntity entity, CadPoint a, CadPoint b, bool mirrorText)
     {
@@ -323,7 +323,7 @@ public static partial class CadCommands
                 // shows nothing until the cursor leaves the first point.
                 if (Geometry.Distance(m, a) <= 0d) return [];
                 var result = Transformed(c, Current(c, objects), e => MirrorEntity(e, a, m, mirrorText), true, false);
-                return result is null ? [] : result.Select(e => e with { Id = Guid.Empty });
+                return result is null ? [] : result.Select(e => Geometry.Copy(e, false, copy => copy.Id = Guid.Empty));
             });
             if (!secondResult.Ok) return;
             if (Geometry.Distance(secondResult.Point, a) <= 0d)
@@ -385,7 +385,7 @@ public static partial class CadCommands
         c.Variables.Set("OFFSETDIST", through is null ? distance : double.MaxValue);
         while (true)
         {
-            CadInputResult source = await c.GetEntity("Select object to offset or [Exit/Undo]:", e => CadCurveOps.IsOffsetable(e) && c.IsEditable(e), "", true);
+            CadInputResult source = await c.GetEntity("Select object to offset or [Exit/Undo]:", e => CadOffsetCurves.CanOffset(e) && c.IsEditable(e), "", true);
             if (!source.Ok || source.Entity is null) return;
             CadEntity? offset;
             CadInputResult direction;
@@ -400,14 +400,14 @@ public static partial class CadCommands
                 {
                     if (selected is null) return [];
                     double d = throughPoint ?? captured;
-                    return CadCurveOps.TryOffset(selected, d, m, out var o, out _) && o is not null ? [o] : [];
+                    return CadOffsetCurves.TryOffset(selected, d, m, out var o, out _) && o is not null ? [o] : [];
                 });
                 if (direction.IsKeyword("Exit")) return;
                 // Multiple prompts for the side again for the same source object.
                 if (direction.IsKeyword("Multiple")) continue;
                 if (!direction.Ok) return;
                 double d = through ?? captured;
-                if (!CadCurveOps.TryOffset(source.Entity, d, direction.Point, out offset, out var error) || offset is null) { c.Message(error); offset = null; continue; }
+                if (!CadOffsetCurves.TryOffset(source.Entity, d, direction.Point, out offset, out var error) || offset is null) { c.Message(error); offset = null; continue; }
                 break;
             }
             int source_index = c.Space.IndexOf(source.Entity);
@@ -418,10 +418,10 @@ public static partial class CadCommands
                 offset.Layer = offsetTarget?.Name ?? "0";
             // Drawing references are never replaced, even in erase mode; their offset is always
             // added as a new object.
-            if (erase && source.Entity.Kind != EntityKind.DrawingReference)
+            if (erase && !(CadBlocks.IsReference(source.Entity) && CadBlocks.Find(c.Document, source.Entity.Native!.Definition.Name) is { } referenced && CadXrefs.IsXref(referenced)))
             {
                 c.BeginChange();
-                CadXData.TransferToCopy(c.Document, source.Entity, offset);
+                CadXData.CopyTo(c.Document, source.Entity.Id, offset.Id);
                 // Replacing the source at its own index keeps the drawing order, and the extended
                 // data moves onto the offset.
                 c.Space[source_index] = offset;
@@ -445,23 +445,22 @@ public static partial class CadCommands
                 return CadExplode.Native(entity).ToList();
             case EntityKind.MLine: return CadMLines.Explode(entity, document);
             case EntityKind.Polyline:
-                return CadCurveOps.Pieces(entity).Select(p => new CadEntity { Kind = EntityKind.Polyline, Closed = false, Points = p.Points }).ToList();
+                return CadCurveOps.Pieces(entity).Select(p => new CadEntity { Kind = EntityKind.Polyline, Closed = false, Points = [p.Start, p.End], Bulges = p.IsArc ? [Math.Tan(p.Sweep / 4), 0] : null }).ToList();
             case EntityKind.Hatch:
                 return entity.HatchLoops.Select(loop => new CadEntity { Kind = EntityKind.Polyline, Closed = true, Points = loop }).ToList();
             case EntityKind.Dimension or EntityKind.Leader or EntityKind.Table:
                 var geometry = CadAnnotationGraphics.Build(null, entity);
-                // The pieces take their layer, colour and draw order from the annotation, so the
-                // exploded graphics keep its look.
-                var pieces = geometry.Lines.Select(line => new CadEntity { Kind = EntityKind.Polyline, Closed = false, Strokes = [line], Layer = entity.Layer, Color = entity.Color, ColorAci = entity.ColorAci, LinetypeScale = entity.LinetypeScale, RenderOrder = entity.RenderOrder }).ToList();
-                pieces.AddRange(geometry.Fills.Select(p => new CadEntity { Kind = EntityKind.Polyline, Closed = true, Points = p, SolidFill = true, Layer = entity.Layer, Color = entity.Color, ColorAci = entity.ColorAci, RenderOrder = entity.RenderOrder }));
-                pieces.AddRange(geometry.Texts.Select(text => new CadEntity { Kind = EntityKind.Text, Points = [new(text.X, text.Y)], Text = text.Text, Height = text.Height, Angle = text.Angle, TextOblique = text.Oblique, TextFamilies = text.Typefaces.ToList(), RenderedTextWidth = text.Width, HorizontalJustification = text.JustificationGroup, VerticalJustification = text.VerticalGroup is "Top" or "Bottom" ? 2 : 0, Layer = text.Layer, Color = text.Color ?? entity.Color, ColorAci = text.ColorAci ?? entity.ColorAci, RenderOrder = text.RenderOrder }));
+                // The pieces take their layer and colour from the annotation, and its place in the
+                // drawing order through the order they are added in, so the exploded graphics keep its look.
+                var pieces = geometry.Lines.Select(line => new CadEntity { Kind = EntityKind.Polyline, Closed = false, Points = line, Layer = entity.Layer, Color = entity.Color, LineTypeScale = entity.LineTypeScale }).ToList();
+                // A filled area is a solid hatch in this model.
+                pieces.AddRange(geometry.Fills.Select(p => new CadEntity { Kind = EntityKind.Hatch, HatchPattern = "SOLID", HatchLoops = [p], Layer = entity.Layer, Color = entity.Color }));
+                pieces.AddRange(geometry.Texts.Select(text => new CadEntity { Kind = EntityKind.Text, Points = [text.Position], Text = text.Text, Height = text.Height, Rotation = text.Rotation, TextOblique = text.Oblique, TextStyle = text.Style, TextWidthFactor = text.WidthFactor, TextHAlign = text.HAlign, TextVAlign = text.VAlign, Layer = entity.Layer, Color = text.Color ?? entity.Color }));
                 return pieces.Count > 0 ? pieces : null;
             case EntityKind.Text when entity.IsMText:
-                // Each run keeps its index as a native handle, so pieces from the same MText
-                // remain distinguishable.
-                static CadEntity Text(CadTextRun t) => new() { Kind = EntityKind.Text, Points = [new(t.X, t.Y)], Text = t.Text, Height = t.Height, Angle = t.Angle, TextOblique = t.Oblique, TextFamilies = t.Typefaces.ToList(), Strokes = [
-                    t.Vertices.Select(p => new CadPoint(p.X, p.Y)).ToList(),
-                    t.Shape.SelectMany(s => s.Select(p => new CadPoint(p.X, p.Y))).ToList()], RenderedTextWidth = t.Width, Tracking = t.Tracking, Layer = t.Layer, Color = t.Color, ColorAci = t.ColorAci, RenderOrder = t.RenderOrder, NativeHandle = $"M{t.Index}" };
+                // Each run becomes one single-line text on the MText's layer, in the run's own
+                // position, height, angle, style and colour.
+                CadEntity Text(CadTextRun t) => new() { Kind = EntityKind.Text, Points = [t.Position], Text = t.Text, Height = t.Height, Rotation = t.Rotation, TextOblique = t.Oblique, TextStyle = t.Style ?? entity.TextStyle, TextWidthFactor = t.WidthFactor, TextHAlign = t.HAlign, TextVAlign = t.VAlign, Layer = entity.Layer, Color = t.Color ?? entity.Color };
                 return CadTextLayout.Runs(entity).Select(Text).ToList();
             default:
                 return null;

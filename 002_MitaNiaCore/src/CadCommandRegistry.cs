@@ -61,6 +61,8 @@ public sealed class CadCommandContext
 
     public CadEditor Editor { get; }
     public string Name { get; }
+    /// The rest of the line the command was typed on ("BSEARCH door" gives "door"); empty otherwise.
+    public string Input => Editor.CommandInput;
 
     public CadDocument Document => Editor.Document;
     public CadSystemVariables Variables => Editor.Variables;

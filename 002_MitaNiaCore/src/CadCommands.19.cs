@@ -95,12 +95,11 @@ public static partial class CadCommands
         r.Add("LAYTRANS", c => c.Ui("LAYER"), consumesScripts: true);
         r.Add("LAYVPI", c => c.Message("LAYVPI: no layout viewports with independent layer freezing are active in Model."), consumesScripts: true);
         r.Add("VPLAYER", c => c.Message("VPLAYER: switch to a layout and use the Layer Properties Manager viewport columns."), consumesScripts: true);
-        r.Add("LAYLOCKFADECTL", async c =>
+        r.Add("LAYLOCKFADECTL", c =>
         {
-            var argText = (await c.GetString("Enter new value for LAYLOCKFADECTL", "")).Text;
             // Empty input is accepted. Any non-integer is rejected, and only "0" reports off.
-            if (argText.Length > 0 && !int.TryParse(argText.Trim(), out _)) { c.Message("Invalid value."); return; }
-            c.Message($"Layer lock fade control is {(argText.Trim() == "0" ? "off" : "on")}.");
+            if (c.Input.Length > 0 && !int.TryParse(c.Input.Trim(), out _)) { c.Message("Invalid value."); return; }
+            c.Message($"Layer lock fade control is {(c.Input.Trim() == "0" ? "off" : "on")}.");
         }, consumesScripts: true);
     }
 

@@ -364,6 +364,8 @@ public static partial class CadCommands
             cycle.AddRange(dynamicDefinition.Parameters.Where(p => p.CycleOrder > 0)
                 .OrderBy(p => p.CycleOrder).Select(p => p.Base));
         }
+        // The insertion point that puts the chosen cycle point on the picked point; the index wraps.
+        CadPoint BlockLocation(CadBlock target, CadPoint at, int index) => at - (cycle[(index % cycle.Count + cycle.Count) % cycle.Count] - target.BasePoint);
         // Resets the shared cycle index before prompting, so a previous insert's chosen base-cycle
         // position never carries over into this block's preview.
         c.Editor.InsertCycle56 = 0;
@@ -607,5 +609,19 @@ public static partial class CadCommands
     {
         block.Modified = true;
         return block;
+    }
+
+    /// <summary>
+    /// Whether an object references the named block, directly or through the blocks it references
+    /// (their current definitions, else the reference's own copy).
+    /// </summary>
+    private static bool ReferenceCycle(CadDocument document, CadEntity entity, string name, HashSet<string>? seen = null)
+    {
+        if (!CadBlocks.IsReference(entity)) return false;
+        var referenced = entity.Native!.Definition.Name;
+        if (referenced.Equals(name, StringComparison.OrdinalIgnoreCase)) return true;
+        if (!(seen ??= new(StringComparer.OrdinalIgnoreCase)).Add(referenced)) return false;
+        var parts = CadBlocks.Find(document, referenced)?.Definition.Parts ?? entity.Native.Definition.Parts;
+        return parts.Any(part => ReferenceCycle(document, part, name, seen));
     }
 }

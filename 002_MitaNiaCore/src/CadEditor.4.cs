@@ -397,6 +397,18 @@ public sealed partial class CadEditor
     /// </summary>
     public void QueueCommand(string command) => _queuedCommand = command;
 
+    /// <summary>The rest of the line a command was typed on, while the command starts.</summary>
+    public string CommandInput { get; private set; } = "";
+
+    /// <summary>
+    /// Holds a command line (the command and its answers, as typed) until the running command
+    /// has finished, then submits it; an empty line holds nothing.
+    /// </summary>
+    public void SubmitHeldCommand(CadCommandContext context, string line)
+    {
+        if (line.Trim().Length > 0) QueueInputs([line]);
+    }
+
     /// <summary>
     /// Sends a line to the command line, for commands whose result belongs on the history
     /// (CAL results, selection summaries) rather than only in the status bar.

@@ -227,7 +227,10 @@ public sealed partial class CadEditor
             // The first word starts the command and the rest are fed in as answers. For example,
             // "CIRCLE 0,0 5" starts CIRCLE, then submits "0,0" and then "5".
             var parts = input.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            // The rest of the line stays readable by the command's body while it starts.
+            CommandInput = parts.Length == 2 ? parts[1] : "";
             Start(parts[0]);
+            CommandInput = "";
             if (parts.Length == 2 && ActiveCommand.Length > 0)
             {
                 var answers = parts[1].Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -36,7 +36,7 @@ public sealed class DxfWriter : IDisposable
         Write(stream, document, binary, configuration, notification);
     }
 
-    public static void Write(Stream stream, CadDocument document, bool binary, DxfWriterConfiguration? configuration = null, NotificationEventHandler? notification = null)
+    internal static void Write(Stream stream, CadDocument document, bool binary, DxfWriterConfiguration? configuration = null, NotificationEventHandler? notification = null)
     {
         if (binary) throw new NotSupportedException("Binary DXF is not supported by this build; write ASCII DXF.");
         using var dxf = new DxfWriter(stream, document, configuration, notification);
@@ -54,7 +54,9 @@ public sealed class DxfWriter : IDisposable
             text = string.Concat(text.Select(c => c > 126 ? $"\\U+{(int)c:X4}" : c.ToString()));
         writer.Write(code.ToString(Inv).PadLeft(3));
         writer.Write("\r\n");
-        writer.Write(text.Replace("\r\n", "^J").Replace('\n', ' '));
+        // control characters in caret form (^J for a line feed), as CAD programs write them
+        if (text.Any(c => c < ' ')) text = string.Concat(text.Select(c => c < ' ' ? "^" + (char)(c + 64) : c.ToString()));
+        writer.Write(text);
         writer.Write("\r\n");
     }
 
@@ -65,9 +67,12 @@ public sealed class DxfWriter : IDisposable
     private void Write()
     {
         document.CreateDefaults();
+        WriteSummary();
         // References set after an entity joined the document are pointed at (or added to) its tables.
         foreach (var o in document.AllObjects.ToList())
         {
+            if (o is Dimension { Block: null } dimension) dimension.UpdateBlock();
+            if (o is Shape { ShapeName.Length: 0 } shape) shape.ShapeName = shape.ShapeIndex.ToString(Inv);
             o.Bind(document);
             foreach (var (app, _) in o.ExtendedData.Entries.ToList()) document.BindAppId(o.ExtendedData, app);
         }
@@ -84,6 +89,22 @@ public sealed class DxfWriter : IDisposable
         Section("OBJECTS", WriteObjects);
         G(0, "EOF");
         writer.Flush();
+    }
+
+    /// <summary>The drawing properties go into the DWGPROPS record of the root dictionary, where CAD programs keep them.</summary>
+    private void WriteSummary()
+    {
+        if (document.SummaryInfo is not { } info) return;
+        var root = document.RootDictionary;
+        if (root.ContainsKey("DWGPROPS")) root.Remove("DWGPROPS");
+        var record = new XRecord("DWGPROPS");
+        record.CreateEntry(1, "DWGPROPS COOKIE");
+        foreach (var (code, text) in new[] { (2, info.Title), (3, info.Subject), (4, info.Author), (6, info.Comments), (7, info.Keywords), (8, info.LastSavedBy), (9, info.RevisionNumber) })
+            record.CreateEntry(code, text ?? "");
+        int custom = 300;
+        foreach (var (key, value) in info.Properties) record.CreateEntry(Math.Min(custom++, 309), key + "=" + value);
+        record.CreateEntry(1, info.HyperlinkBase ?? "");
+        root.Add(record);
     }
 
     private void Section(string name, Action body) { G(0, "SECTION"); G(2, name); body(); G(0, "ENDSEC"); }
@@ -157,7 +178,7 @@ public sealed class DxfWriter : IDisposable
 
     private void Owned(CadObject o, ulong owner)
     {
-        if (o.Reactors.Any()) { G(102, "{ACAD_REACTORS"); foreach (var r in o.Reactors) G(330, r.Handle); G(102, "}"); }
+        if (o.Reactors.Any(r => r.Handle != 0)) { G(102, "{ACAD_REACTORS"); foreach (var r in o.Reactors) if (r.Handle != 0) G(330, r.Handle); G(102, "}"); }
         if (o.XDictionary is { } x) { G(102, "{ACAD_XDICTIONARY"); G(360, x.Handle); G(102, "}"); }
         G(330, owner);
     }
@@ -182,6 +203,12 @@ public sealed class DxfWriter : IDisposable
 
     private void WriteEntity(Entity e, CadObject owner, bool paper)
     {
+        if (e is ModelerGeometry body && (body.AcisLines.Count == 0 || document.Header.Version >= ACadVersion.AC1027))
+        {
+            // ACIS data is kept only as the SAT text of older files; newer versions keep it in a binary section.
+            Notify($"{e.ObjectName}: ACIS bodies are not supported in this version and were left out", NotificationType.Warning);
+            return;
+        }
         G(0, e.ObjectName); G(5, e.Handle);
         Owned(e, owner.Handle);
         G(100, "AcDbEntity");
@@ -311,6 +338,9 @@ public sealed class DxfWriter : IDisposable
                 P(10, new XYZ(0, 0, p is Polyline2D p2 ? p2.Elevation : 0));
                 G(70, (short)p.Flags | p.TypeFlags);
                 if (p is PolyfaceMesh) { G(71, p.VertexCount); G(72, p.FaceCount); }
+                break;
+            case (TextEntity t, "AcDbText#0") when t.GetType() == typeof(TextEntity):
+                G(100, "AcDbText"); G(73, (short)t.VerticalAlignment);
                 break;
             case (Spline s, "AcDbSpline#0"):
                 G(72, s.Knots.Count); G(73, s.ControlPoints.Count); G(74, s.FitPoints.Count);

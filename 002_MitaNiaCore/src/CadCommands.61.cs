@@ -19,10 +19,13 @@ public static partial class CadCommands
         if (mode is "normal" or "classification") mode = "elevation";
         c.Modify(targets, entity =>
         {
-            entity.Properties["projectOrientation"] = mode;
+            // A cloud keeps its display options in its page spec; "s" is the stylization it is drawn by.
+            var properties = CadRender.Properties(entity.ImagePage);
+            properties["s"] = mode;
             // Any stored classification filter is dropped on every restyle, whichever mode was
             // chosen.
-            entity.Properties.Remove("classificationCodes");
+            properties.Remove("classificationCodes");
+            entity.ImagePage = CadRender.Format(properties);
             return true;
         });
         c.Ui("REGEN");
@@ -152,17 +155,15 @@ public static partial class CadCommands
         bool byBlock = option.IsKeyword("Yes");
         int changed = c.Modify(targets, entity =>
         {
-            if (entity.ColorIndex == ColorByBlockIndex)
-                entity.ColorIndex = ColorByLayerIndex;
-            if (entity.Linetype.Equals("ByBlock", StringComparison.OrdinalIgnoreCase))
-                entity.Linetype = "ByLayer";
-            if (string.Equals(entity.Properties.GetValueOrDefault("lineweight", ""), "ByBlock", StringComparison.OrdinalIgnoreCase))
-                entity.Properties["lineweight"] = "ByLayer";
-            if (byBlock)
-            {
-                entity.Properties.Remove("rotation");
-                entity.Properties.Remove("blockRotation");
-            }
+            // ByLayer colour is stored as null, ByBlock as "BYBLOCK"; lineweight -2 is ByBlock, -1 ByLayer.
+            if (string.Equals(entity.Color, CadColors.ByBlockText, StringComparison.OrdinalIgnoreCase))
+                entity.Color = null;
+            if (string.Equals(entity.LineType, "ByBlock", StringComparison.OrdinalIgnoreCase))
+                entity.LineType = "ByLayer";
+            if (entity.LineWeight == -2)
+                entity.LineWeight = -1;
+            // The model keeps no rotation property apart from the geometry's own angle, so a Yes
+            // answer has nothing more to drop.
             return true;
         });
         c.Message($"{changed} object(s) changed to ByLayer.");
@@ -188,7 +189,7 @@ public static partial class CadCommands
         // copies at their original positions.
         var duplicates = sources.Select(entity =>
         {
-            var clone = entity.Clone();
+            var clone = Geometry.Clone(entity);
             clone.Layer = layer;
             return clone;
         }).ToList();
@@ -220,7 +221,7 @@ public static partial class CadCommands
         var head = await c.GetKeyword("Enter number of viewports or optionTitled/Join/Single/?/2/3/4", "2 3 4 Title Join Single ?/List", "List");
         if (head.IsKeyword("?"))
         {
-            c.Message("Saved viewports: " + string.Join(", ", c.Document.NamedPaperViewports));
+            c.Message("Saved viewports: " + string.Join(", ", c.Document.Views.Select(view => view.Name)));
             return;
         }
         if (head.IsKeyword("Join"))
@@ -253,9 +254,8 @@ public static partial class CadCommands
         }
         if (head.IsKeyword("Single"))
         {
-            // Single removes the first viewport whose Id exceeds 1, so the viewport with Id 1 is
-            // never removed here.
-            var point = c.Document.PaperViewports.FirstOrDefault(viewport => viewport.Id > 1);
+            // Single removes the second viewport, so the first (the layout's own) is never removed here.
+            var point = c.Document.PaperViewports.Skip(1).FirstOrDefault();
             if (point is null)
             {
                 c.Message("Only one viewport is present.");
@@ -267,7 +267,7 @@ public static partial class CadCommands
             return;
         }
         CadPaperViewport area = await SelectPaperViewport(c, "Specify first corner of viewport to divide");
-        CadPoint firstPoint = ToCadPoint(c.Editor.Snap(Of(area.Lower)));
+        CadPoint firstPoint = new(area.PaperBounds.MinX, area.PaperBounds.MinY);
         CadPoint secondPoint = (await c.GetPoint("Specify opposite corner", firstPoint)).Point;
         // For 4 the split axis is the midpoint of the two corners at the first corner's Z, so no
         // centre point is asked for.
@@ -279,8 +279,8 @@ public static partial class CadCommands
         // Corners are passed as component-wise min and max, so the rectangle is the same whichever
         // corner was picked first.
         CadPaperViewport[] created = CreateLayout(c.Document, area, axis, arrangement,
-            ToCadPoint(Vec3.Min(ToVec(firstPoint), ToVec(secondPoint))),
-            ToCadPoint(Vec3.Max(ToVec(firstPoint), ToVec(secondPoint))), fitted.IsKeyword("Yes"));
+            new CadPoint(Math.Min(firstPoint.X, secondPoint.X), Math.Min(firstPoint.Y, secondPoint.Y), Math.Min(firstPoint.Z, secondPoint.Z)),
+            new CadPoint(Math.Max(firstPoint.X, secondPoint.X), Math.Max(firstPoint.Y, secondPoint.Y), Math.Max(firstPoint.Z, secondPoint.Z)), fitted.IsKeyword("Yes"));
         c.BeginChange();
         // The originals are replaced only when the first created viewport is not already in the
         // document.
@@ -299,10 +299,42 @@ public static partial class CadCommands
         // ignored.
         while (true)
         {
-            var selected = (await c.SelectRequired(prompt)).OfType<CadPaperViewport>().FirstOrDefault();
+            // Viewports are not drawing objects; the one under the picked point is taken.
+            var pick = await c.GetPoint(prompt);
+            if (!pick.Ok) throw new CadCommandException("Nothing selected.");
+            var selected = c.Document.PaperViewports.LastOrDefault(viewport => viewport.ContainsPaper(pick.Point));
             if (selected is not null)
                 return selected;
             c.Message("*Select a viewport*");
         }
+    }
+
+    /// <summary>
+    /// Divides the rectangle from min to max into rows by columns of viewports (the arrangement
+    /// holds the rows, then the columns); a split in two passes through the axis centre when it lies
+    /// inside. Each new viewport takes the divided one's view centre, twist, layer and frozen layers;
+    /// with fit it shows the same model height, otherwise it keeps the divided one's scale.
+    /// </summary>
+    static CadPaperViewport[] CreateLayout(CadDocument document, CadPaperViewport area, CadViewportAxis axis, int[] arrangement, CadPoint min, CadPoint max, bool fit)
+    {
+        int rows = arrangement[0], columns = arrangement.Length > 1 ? arrangement[1] : 1;
+        static double[] Cuts(double from, double to, double center, int count) =>
+            count == 2 && center > from && center < to ? [from, center, to] : [.. Enumerable.Range(0, count + 1).Select(i => from + (to - from) * i / count)];
+        double[] xs = Cuts(min.X, max.X, axis.Center.X, columns), ys = Cuts(min.Y, max.Y, axis.Center.Y, rows);
+        var created = new List<CadPaperViewport>();
+        // Rows are listed from the top down, columns from left to right.
+        for (int row = rows - 1; row >= 0; row--)
+            for (int column = 0; column < columns; column++)
+            {
+                double height = ys[row + 1] - ys[row];
+                created.Add(new CadPaperViewport
+                {
+                    Center = new CadPoint((xs[column] + xs[column + 1]) / 2, (ys[row] + ys[row + 1]) / 2),
+                    Width = xs[column + 1] - xs[column], Height = height, ViewCenter = area.ViewCenter,
+                    ViewHeight = fit ? area.ViewHeight : height / area.Scale, TwistAngle = area.TwistAngle,
+                    Layer = area.Layer, FrozenLayers = [.. area.FrozenLayers]
+                });
+            }
+        return [.. created];
     }
 }

@@ -5,6 +5,18 @@ namespace MitaNia.Core;
 public static partial class CadCommands
 {
     /// <summary>
+    /// PDFSHXTEXT and the point-cloud commands of this file that no other group registers
+    /// (POINTCLOUDCROP, POINTCLOUDCROPSTATE and POINTCLOUDDENSITY come from RegisterPointClouds).
+    /// </summary>
+    private static void RegisterPdfShxText(CadCommandRegistry r)
+    {
+        r.Add("PDFSHXTEXT", PdfShxText);
+        r.Add("POINTCLOUD", PointCloud);
+        r.Add("POINTCLOUDSECTION", PointCloudSection);
+        r.Add("POINTCLOUDPIPE", PointCloudPipe);
+    }
+
+    /// <summary>
     /// PDFSHXTEXT: recognise SHX text built out of vectors and group it back into ordinary text.
     /// </summary>
     private static async Task PdfShxText(CadCommandContext c)

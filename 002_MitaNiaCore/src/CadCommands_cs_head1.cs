@@ -176,7 +176,7 @@ public static partial class CadCommands
         {
             var now = DateTime.Now;
             c.Message($"Current time: {now:F}");
-            c.Message($"Times for this drawing: created {Attr(c, "TDCREATE")}, updated {Attr(c, "TDUPDATE")}, edit time {ElapsedText(c, "TDINDWG")}.");
+            c.Message($"Times for this drawing: created {Date(c, "TDCREATE")}, updated {Date(c, "TDUPDATE")}, edit time {TimeSpan.FromDays(c.Variables.GetReal("TDINDWG")):d\\.hh\\:mm\\:ss}.");
             if (await c.GetOption("ON/OFF", [("OFF", "O"), ("ON", "N"), ("Reset", "R")], "Display/ON/OFF/Reset", "On", false) is not { Ok: true } timer) return;
             switch (timer.Option)
             {
@@ -231,17 +231,17 @@ public static partial class CadCommands
             {
                 switch (selected.Option)
                 {
-                    case "Distance": { var a = await c.GetPoint("First point"); if (!a.Ok) break; var b = await c.GetPoint("Second point", default, "", false, _ => [Geometry.Line(c.Document, a.Point, c.Editor.CursorWorld)]); if (b.Ok) c.Message($"Distance = {c.Number(Geometry.Distance(a.Point, b.Point))}, angle = {c.Number(Geometry.Angle(a.Point, b.Point))}"); break; }
+                    case "Distance": { var a = await c.GetPoint("First point"); if (!a.Ok) break; var b = await c.GetPoint("Second point", default, "", false, m => [Line(a.Point, m)]); if (b.Ok) c.Message($"Distance = {c.Number(Geometry.Distance(a.Point, b.Point))}, angle = {c.Number(CadAnnotationGraphics.Angle(b.Point - a.Point))}"); break; }
                     case "Radius": { var r = radius(entity); Report(r, r != null, "Radius", "Diameter"); break; }
                     // A line supplies its own start point as both the vertex and the first
                     // endpoint, so only the second endpoint is prompted. Cancelling either of the
                     // first two prompts ends this option without reporting.
-                    case "Angle": { CadPoint v, f, t; if (entity.Kind == EntityKind.Line) { f = entity.Points[0]; t = entity.Points[1]; v = f; } else { var a = await c.GetPoint("Angle vertex"); var b = a.Ok ? await c.GetPoint("First endpoint", default, "", false, _ => [Geometry.Line(c.Document, a.Point, c.Editor.CursorWorld)]) : new CadInputResult(CadInputStatus.None); if (!a.Ok || !b.Ok) break; v = a.Point; f = b.Point; } var s = await c.GetPoint("Second endpoint", default, "", false, _ => [Geometry.Line(c.Document, v, c.Editor.CursorWorld)]); if (s.Ok) Report(Geometry.Angle(f, s.Point), true, "Object angle"); break; }
+                    case "Angle": { CadPoint v, f, t; if (entity.Kind == EntityKind.Line) { f = entity.Points[0]; t = entity.Points[1]; v = f; } else { var a = await c.GetPoint("Angle vertex"); var b = a.Ok ? await c.GetPoint("First endpoint", default, "", false, m => [Line(a.Point, m)]) : new CadInputResult(CadInputStatus.None); if (!a.Ok || !b.Ok) break; v = a.Point; f = b.Point; } var s = await c.GetPoint("Second endpoint", default, "", false, m => [Line(v, m)]); if (s.Ok) Report(CadAnnotationGraphics.Angle(s.Point - f), true, "Object angle"); break; }
                     // For a line, the area is its length times the absolute thickness, taken as
                     // the length of a vector along X. Any other object with at least two points is
                     // closed by appending its first point before the shoelace area, and the sign
                     // is dropped when reporting. Fewer points report no area.
-                    case "ARea": { var area = entity.Kind == EntityKind.Line ? Geometry.Distance(entity.Points[0], entity.Points[1]) * new CadPoint(entity.Get<double>(CadPropertyKey.Thickness), 0, 0).Length() : entity.Points.Count >= 2 ? Geometry.Area(entity.Points.Append(entity.Points[0])) : null; if (area != null) c.Message($"Area = {c.Number(Math.Abs(area.Value))}"); else c.Message("The selected object has no area."); break; }
+                    case "ARea": { var area = entity.Kind == EntityKind.Line ? Geometry.Distance(entity.Points[0], entity.Points[1]) * new CadPoint(entity.Thickness, 0, 0).Length : entity.Points.Count >= 2 ? SignedArea([.. entity.Points.Append(entity.Points[0])]) : (double?)null; if (area != null) c.Message($"Area = {c.Number(Math.Abs(area.Value))}"); else c.Message("The selected object has no area."); break; }
                     // Location reports the start point of a line or the last vertex of a polyline.
                     // Any other kind of object asks the user for a point.
                     default: { var v = entity.Kind == EntityKind.Line ? entity.Points[0] as CadPoint? : entity.Kind == EntityKind.Polyline ? entity.Points[^1] as CadPoint? : (await c.GetPoint("Location") is { Ok: true } location ? location.Point : null); if (v != null) c.Message($"X = {c.Number(v.Value.X)}  Y = {c.Number(v.Value.Y)}  Z = {c.Number(v.Value.Z)}"); break; }
@@ -251,7 +251,7 @@ public static partial class CadCommands
             // When alt is given, it reports twice the value, so a radius of 2.5 also shows a
             // diameter of 5. The value is only dereferenced when ok is true.
             void Report(double? value, bool ok, string label, string? alt = null) => c.Message(ok ? (alt == null ? $"{label} = {c.Number((double)value!)}" : $"{label} = {c.Number((double)value!)}, {alt} = {c.Number((double)value * 2)}") : $"The selected object has no {label.ToLowerInvariant()}.");
-            double? radius(CadEntity e) => e.Kind == EntityKind.Arc ? Get<double>(e, CadPropertyKey.Radius) : e.Kind == EntityKind.Circle ? Get<double>(e, CadPropertyKey.Radius) : null;
+            double? radius(CadEntity e) => e.Kind == EntityKind.Arc ? e.Radius : e.Kind == EntityKind.Circle ? e.Radius : null;
         }, blocking: true);
         r.Add("CAL", async c =>
         {
@@ -306,4 +306,19 @@ public static partial class CadCommands
     /// of a millimetre, for example 25 becomes "0.25 mm".
     /// </summary>
     public static string LineweightText(int value) => value switch { -1 => "BYLAYER", -2 => "BYBLOCK", -3 => "DEFAULT", _ => (value / 100.0).ToString("0.00", CultureInfo.InvariantCulture) + " mm" };
+
+    /// <summary>One line of CAL input.</summary>
+    private static CadInputAwaitable ReadCalculator(CadCommandContext c) => c.GetString(">> Expression", "");
+
+    /// <summary>
+    /// CAL's evaluator, over <see cref="CadCalculator37"/>: every value it gives is a finite number,
+    /// so none is left Unknown and a pending value is never needed.
+    /// </summary>
+    private static class Calculator
+    {
+        public static (bool Ok, string? Error, double? Value) TryParse(string text, double? pending = null) =>
+            CadCalculator37.TryEvaluate(text, out var value, out var reason) ? (true, null, value) : (false, reason, null);
+        public static string Type(double? value) => value is null ? "Unknown" : "Number";
+        public static string Print(double? value) => value!.Value.ToString("G15", CultureInfo.InvariantCulture);
+    }
 }

@@ -20,6 +20,8 @@ public sealed class CadDocument
     public object NativeSource { get; set; }
     public Dictionary<string, string> Variables {get;set;}
     public List<CadGroup> Groups {get;set;}
+    /// <summary>The viewports of the active layout; empty (and not stored) in model space.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public List<CadPaperViewport> PaperViewports => Layouts?.FirstOrDefault(layout => layout.Id == ActiveLayoutId)?.Viewports ?? [];
     public List<CadNamedView> Views {get;set;}
     public List<CadLineType> LineTypes {get;set;}
     public List<CadTextStyle> TextStyles {get;set;}

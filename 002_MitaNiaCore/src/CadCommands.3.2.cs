@@ -138,8 +138,9 @@ public static partial class CadCommands
             var rotation = await c.GetAngle("Specify dimension line angle");
             if (!rotation.Ok) return;
             var dim = NewDimension(c, CadDimensionMode.Rotated, a.Point, b.Point);
-            dim.DimensionRotation = rotation.Number;
-            await PlaceDimension(c, dim, "Specify dimension line location");
+            dim.DimensionAngle = rotation.Number;
+            await PlaceDimension(c, dim, "Specify dimension line location",
+                (e, cursor) => { e.Points = [a.Point, b.Point, cursor]; e.Center = cursor; });
         });
         r.Add("DIMBASELINE", c => BaselineContinue(c, true));
         r.Alias("DIMBASE", "DIMBASELINE");
@@ -161,10 +162,14 @@ public static partial class CadCommands
             var dim = r.SelectedEntity!;
             // Picking within 3 view-scaled units of an existing jog removes it; otherwise a jog is
             // placed 6 view units along the dimension from the nearest point.
-            if (dim.Jog != null && IsNear(dim.Jog.Value, r.Point, 3, c.Document.ViewScale))
-            { dim.Jog = null; c.Message("Jog removed."); return; }
+            // The view unit is the pick tolerance, which the view keeps in drawing units.
+            var viewScale = c.Editor.PickTolerance;
+            if (dim.DimensionJog != null && dim.DimensionJog.Value.DistanceTo(r.Point) <= 3 * viewScale)
+            { dim.DimensionJog = null; c.Message("Jog removed."); return; }
             var on = CadCurves.ClosestPoint(new CadEntity { Kind = EntityKind.Line, Points = [dim.Points[0], dim.Points[1]] }, r.Point);
-            dim.Jog = on + Geometry.Unit(CadDimStyles.Direction(dim)) * (c.Document.ViewScale * 6);
+            // A rotated dimension measures along its angle, an aligned one along its two points.
+            var along = dim.DimensionMode == CadDimensionMode.Rotated ? CadTextLayout.Unit(dim.DimensionAngle) : dim.Points[1] - dim.Points[0];
+            dim.DimensionJog = on + along * (viewScale * 6 / Math.Max(along.Length3D, 1e-12));
             c.Message("Jog added.");
         });
         r.Add("DIMINSPECT", DimInspect);
@@ -251,5 +256,13 @@ public static partial class CadCommands
         });
         r.Add("TOLERANCE", ToleranceFrame);
         r.Alias("TOL", "TOLERANCE");
+    }
+
+    /// <summary>Moves a centre mark or centre line so that its centre lies on the point, keeping its size.</summary>
+    private static void Associate(CadPoint center, CadEntity mark)
+    {
+        var shift = center - (mark.Points.Count > 0 ? mark.Points[0] : mark.Center);
+        mark.Points = [.. mark.Points.Select(point => point + shift)];
+        mark.Center += shift;
     }
 }

@@ -322,8 +322,8 @@ public static partial class CadCommands
                 if (!option.Ok) return;
                 // Only editable linear objects within the pick tolerance count; the tolerance is
                 // kept above zero so an exact hit still matches.
-                var segment = c.Document.Entities.Where(e => IsLinearObject(e) && c.IsEditable(e))
-                    .Select(e => (Entity: e, Distance: CadSnap.DistanceTo(option.Point, e)))
+                var segment = c.Document.Entities.Where(e => CadGeometricConstraints.IsLinear(e) && c.IsEditable(e))
+                    .Select(e => (Entity: e, Distance: Geometry.HitDistance(e, option.Point)))
                     .Where(x => x.Distance <= Math.Max(c.Editor.PickTolerance, 1e-9))
                     .OrderBy(x => x.Distance).Select(x => x.Entity).FirstOrDefault();
                 if (segment == null)
@@ -340,12 +340,12 @@ public static partial class CadCommands
             case "Collinear":
             {
                 var first = await PickConstraintRef(c, "Select first object", false,
-                    IsLinearObject);
+                    CadGeometricConstraints.IsLinear);
                 if (first is not { } a) return;
                 // The second pick excludes the first entity so a constraint never relates an
                 // object to itself.
                 var second = await PickConstraintRef(c, "Select second object", false,
-                    e => !e.Id.Equals(first.Value.Id) && IsLinearObject(e));
+                    e => !e.Id.Equals(first.Value.Id) && CadGeometricConstraints.IsLinear(e));
                 if (second is not { } b) return;
                 refs.AddRange([a, b]);
                 break;
@@ -363,10 +363,10 @@ public static partial class CadCommands
             case "Concentric":
             {
                 var first = await PickConstraintRef(c, "Select first circle, arc or ellipse", false,
-                    IsRoundObject);
+                    CadGeometricConstraints.IsRound);
                 if (first is not { } a) return;
                 var second = await PickConstraintRef(c, "Select second circle, arc or ellipse", false,
-                    e => !e.Id.Equals(first.Value.Id) && IsRoundObject(e));
+                    e => !e.Id.Equals(first.Value.Id) && CadGeometricConstraints.IsRound(e));
                 if (second is not { } b) return;
                 refs.AddRange([a, b]);
                 break;
@@ -375,11 +375,11 @@ public static partial class CadCommands
             case "Tangent":
             {
                 var first = await PickConstraintRef(c, "Select first object", false,
-                    e => IsLinearObject(e) || IsRoundObject(e));
+                    e => CadGeometricConstraints.IsLinear(e) || CadGeometricConstraints.IsRound(e));
                 if (first is not { } a) return;
                 var second = await PickConstraintRef(c, "Select second object", false,
                     e => !e.Id.Equals(first.Value.Id) &&
-                         (IsLinearObject(e) || IsRoundObject(e)));
+                         (CadGeometricConstraints.IsLinear(e) || CadGeometricConstraints.IsRound(e)));
                 if (second is not { } b) return;
                 refs.AddRange([a, b]);
                 break;
@@ -409,7 +409,7 @@ public static partial class CadCommands
                 var second = await PickConstraintRef(c, "Select second point", true);
                 if (second is not { } b) return;
                 var axis = await PickConstraintRef(c, "Select symmetry line", false,
-                    IsLinearObject);
+                    CadGeometricConstraints.IsLinear);
                 if (axis is not { } m) return;
                 refs.AddRange([a, b, m]);
                 break;

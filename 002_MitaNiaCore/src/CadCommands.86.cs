@@ -26,9 +26,9 @@ public static partial class CadCommands
             if (pick.IsKeyword("Displacement"))
             {
                 CadInputResult vector = await c.GetPoint("Specify displacement", default, "", false,
-                    p => CadCommands.Transform(objects, p - CadPoint.Origin), "0,0,0");
+                    p => objects.Select(o => Geometry.Translate(o, p - CadPoint.Origin)), "0,0,0");
                 if (vector.Ok)
-                    ApplyTransform(c, objects, o => CadCommands.Transform(o, vector.Point), copy);
+                    ApplyTransform(c, objects, o => Geometry.Translate(o, vector.Point), copy);
                 return;
             }
             if (!pick.Ok)
@@ -47,7 +47,7 @@ public static partial class CadCommands
                     Keywords = copy ? (useDefault ? new[] { "Array", "Exit", "Undo" } : new[] { "Array" }) : Array.Empty<string>(),
                     Default = useDefault ? "Exit" : "use first point as displacement",
                     AllowNone = true,
-                    Preview = p => CadCommands.Transform(objects, p - origin),
+                    Preview = p => objects.Select(o => Geometry.Translate(o, p - origin)),
                 });
                 if (next.IsKeyword("Exit"))
                     break;
@@ -70,12 +70,12 @@ public static partial class CadCommands
                         return;
                     bool fit = false;
                     CadInputResult second = await c.GetPoint("Specify second point or", origin, "Fit", false,
-                        p => CadCommands.Transform(objects, p - origin));
+                        p => objects.Select(o => Geometry.Translate(o, p - origin)));
                     if (second.IsKeyword("Fit"))
                     {
                         fit = true;
                         second = await c.GetPoint("Specify second point", origin, "", false,
-                            p => CadCommands.Transform(objects, (p - origin) * (1d / (items.Integer - 1))));
+                            p => objects.Select(o => Geometry.Translate(o, (p - origin) * (1d / (items.Integer - 1)))));
                     }
                     if (!second.Ok)
                         return;
@@ -90,7 +90,7 @@ public static partial class CadCommands
                     for (int i = 1; i < items.Integer; ++i)
                     {
                         CadPoint amount = step * i;
-                        var created = ApplyTransform(c, objects, o => CadCommands.Transform(o, amount), true);
+                        var created = ApplyTransform(c, objects, o => Geometry.Translate(o, amount), true);
                         if (created != null)
                             array.AddRange(created);
                     }
@@ -106,7 +106,7 @@ public static partial class CadCommands
                 CadPoint displacement = next.Ok ? (CadPoint)(next.Point - origin) : ((useDefault || !next.None) ? default : origin);
                 if (next.Ok || (next.None && !useDefault))
                 {
-                    List<CadEntity>? created = ApplyTransform(c, objects, o => CadCommands.Transform(o, displacement), copy);
+                    List<CadEntity>? created = ApplyTransform(c, objects, o => Geometry.Translate(o, displacement), copy);
                     if (created != null)
                     {
                         // LastPoint records where the base point ended up. It falls back to the
@@ -257,16 +257,11 @@ public static partial class CadCommands
         {
             // In through mode the picked point alone fixes both distance and side. Otherwise the
             // side is derived from the point and the fixed distance.
-            CadOffsetCurves request = new CadOffsetCurves { DistanceSpecified = !through, SideSpecified = true };
-            if (through)
-                request.EOffsetPt = side;
-            else
-                request.NOffsetSide = CadOffsetCurves.SideFor(source, side, distance);
-            request.Execute(source);
-            CadEntity? created = request.EObject;
-            if (created == null)
+            double amount = through ? side.DistanceTo(CadCurves.ClosestPoint(source, side)) : distance;
+            if (!CadOffsetCurves.TryOffset(source, amount, side, out CadEntity? created, out _) || created == null)
                 return null;
-            ApplyNewStyle(c, created, source, currentLayer, preview, request.Append);
+            // The offset goes on the current layer or keeps the source's, as the Layer option says.
+            created.Layer = currentLayer ? c.Document.CurrentLayer : source.Layer;
             return created;
         }
 
@@ -274,7 +269,7 @@ public static partial class CadCommands
         {
             // The created entity counts as added only when exactly one entity was accepted. The
             // source is erased only in that case.
-            bool added = c.Add(new[] { created }) == 1;
+            bool added = c.AddRange(new[] { created }) == 1;
             if (added && erase)
             {
                 c.Erase(new[] { original });

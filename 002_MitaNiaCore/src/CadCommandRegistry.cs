@@ -61,6 +61,8 @@ public sealed class CadCommandContext
 
     public CadEditor Editor { get; }
     public string Name { get; }
+    /// The rest of the line the command was typed on ("BSEARCH door" gives "door"); empty otherwise.
+    public string Input => Editor.CommandInput;
 
     public CadDocument Document => Editor.Document;
     public CadSystemVariables Variables => Editor.Variables;
@@ -167,6 +169,8 @@ public sealed class CadCommandContext
 
     /// An action for the application shell, not part of the drawing.
     public void Ui(string action) => Editor.RaiseUiAction(action);
+    /// Geometric constraints the shell shows: the constraint bar (Automatic), its settings or the parameters manager.
+    public void GeometricConstraint(string option) => Ui("GEOMCONSTRAINT " + option);
     public string Number(double value)
         => CadUnitsFormat.Linear(value, Variables);
 

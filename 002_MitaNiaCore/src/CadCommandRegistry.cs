@@ -169,8 +169,6 @@ public sealed class CadCommandContext
 
     /// An action for the application shell, not part of the drawing.
     public void Ui(string action) => Editor.RaiseUiAction(action);
-    /// Geometric constraints the shell shows: the constraint bar (Automatic), its settings or the parameters manager.
-    public void GeometricConstraint(string option) => Ui("GEOMCONSTRAINT " + option);
     public string Number(double value)
         => CadUnitsFormat.Linear(value, Variables);
 
@@ -520,10 +518,6 @@ public sealed class CadCommandContext
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);
-    /// The constraint commands by mode: Settings and OpenParameters open those, any other asks for a constraint type.
-    public Task GeometricConstraint(string mode)
-        => mode switch { "Settings" => this.ConstraintSettingsAsync(), "OpenParameters" => this.ParametersAsync(), _ => this.ConstraintTypeAsync() };
-
     /// The visible object nearest a picked point, within the pick tolerance; null when nothing was picked or hit.
     public CadEntity? HitEntity(CadInputResult hit)
         => hit.Ok ? Editor.Picked(Space.Where(IsVisible).ToList(), hit.Point).OrderBy(pick => Editor.PickRank(pick.Entity, pick.Distance)).Select(pick => pick.Entity).FirstOrDefault() : null;

@@ -32,11 +32,10 @@ public static partial class CadCommands
                 // shorter of header and row.
                 for (int i = 2; i < header.Length && i < cells.Length; i++)
                 {
-                    var attr = c.Find(header[i]);
-                    // A value is written only when the column names an attribute definition
-                    // instance that belongs to this same insert, so one file can list several
-                    // blocks.
-                    if (attr != null && attr.Native.Definition?.ControlFlags.HasFlag(ObjectControlFlags.IsAttributeDefinition) == true && attr.Native.Insert?.TargetBlockId == block.Id)
+                    var attr = e.Native!.Attached.FirstOrDefault(a => string.Equals(a.AttributeTag, header[i], StringComparison.OrdinalIgnoreCase));
+                    // A value is written only when the column names an attribute of this same
+                    // insert, so one file can list several blocks.
+                    if (attr != null)
                     {
                         if (attr.Text != cells[i]) changed++;
                         attr.Text = cells[i];
@@ -96,11 +95,15 @@ public static partial class CadCommands
         c.Message("Known tag names for block: " + string.Join(" ", tags));
         var tag = await c.GetString("Select attribute or type attribute name", tags[0]);
         var value = await c.GetString("Enter new text", null);
-        var references = c.Everywhere.Where(e => e.Native.Insert?.TargetBlockId == block.Id).ToList();
-        // Only cells linked to the definition whose tag matches the entered text are changed; a
-        // cell that already holds the new text is not counted. A tag that matches no definition
-        // compares against a null id.
-        int changed = c.ModifyEverywhere(references, e => e.Cells.Any(p => p.Key.XString?.Xrecords.Any(x => x.Key.LinkedEntityId == block.AttributeDefinitions.FirstOrDefault(a => a.AttributeTag == tag.Text)?.Id) == true && p.Value.Text != value.Text ? (p.Value.Text = value.Text) != null : false));
+        var references = c.Everywhere.Where(e => CadBlocks.IsReferenceTo(e, block.Name)).ToList();
+        // Only attributes whose tag matches the entered text are changed; one that already holds
+        // the new text is not counted.
+        int changed = c.ModifyEverywhere(references, e =>
+        {
+            bool any = false;
+            foreach (var attribute in e.Native!.Attached.Where(a => string.Equals(a.AttributeTag, tag.Text, StringComparison.OrdinalIgnoreCase) && a.Text != value.Text)) { attribute.Text = value.Text; any = true; }
+            return any;
+        });
         c.Message($"Number of inserts in drawing = {references.Count}  Changed {changed}.");
     }
     public static async Task AttSyncAsync(CadCommandContext c)
@@ -116,7 +119,7 @@ public static partial class CadCommands
         if (input.IsKeyword("Name")) name = (await c.GetString("Enter name of block to synchronize", null)).Text;
         var block = name == null ? null : CadBlocks.Find(c.Document, name);
         if (block == null) { c.Message($"Block \"{name}\" not found."); return; }
-        var changed = c.ModifyEverywhere(c.Everywhere.Where(e => e.Native.Insert?.TargetBlockId == block.Id).ToList(), e => CadBlocks.Synchronize(e, block));
+        var changed = c.ModifyEverywhere(c.Everywhere.Where(e => CadBlocks.IsReferenceTo(e, block.Name)).ToList(), e => { CadBlocks.Synchronize(e, block); return true; });
         c.Message($"ATTSYNC block {block.Name}: {changed} reference(s) synchronized.");
     }
     public static async Task BlockRedefineAsync(CadCommandContext c)

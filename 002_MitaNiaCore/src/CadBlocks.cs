@@ -208,6 +208,37 @@ public static class CadBlocks
     }
 
     /// <summary>Re-derives a reference's attribute parts after its definition (or base point) changed.</summary>
+    /// <summary>Whether a name matches a wildcard specification (* ? # @ and comma lists).</summary>
+    public static bool Matches(string specification, string? name) => name is not null && CadCommands.Wildcard(name, specification);
+
+    /// <summary>Sets the text of a reference's attribute; answers whether it changed.</summary>
+    public static bool SetValue(CadEntity reference, string tag, string value)
+    {
+        bool changed = false;
+        foreach (CadEntity attribute in reference.Native?.Attached.Where(a => string.Equals(a.AttributeTag, tag, StringComparison.OrdinalIgnoreCase) && a.Text != value) ?? [])
+        {
+            attribute.Text = value;
+            changed = true;
+        }
+        return changed;
+    }
+
+    /// <summary>In the attributes whose tag and value match the specifications, replaces
+    /// <paramref name="old"/> by <paramref name="replacement"/>, or the whole value when
+    /// <paramref name="old"/> is null; answers whether any changed.</summary>
+    public static bool ReplaceText(CadEntity reference, string tagSpecification, string valueSpecification, string? old, string replacement)
+    {
+        bool changed = false;
+        foreach (CadEntity attribute in reference.Native?.Attached.Where(a => Matches(tagSpecification, a.AttributeTag) && Matches(valueSpecification, a.Text)) ?? [])
+        {
+            string updated = old is null ? replacement : attribute.Text.Replace(old, replacement, StringComparison.Ordinal);
+            if (updated == attribute.Text) continue;
+            attribute.Text = updated;
+            changed = true;
+        }
+        return changed;
+    }
+
     public static void Synchronize(CadEntity reference, CadBlock block)
     {
         CadNativeObject? native = reference.Native;

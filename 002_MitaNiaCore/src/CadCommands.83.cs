@@ -59,15 +59,15 @@ public static partial class CadCommands
         var blockSpec = await c.GetString("Enter block name specification", "*");
         var tagSpec = await c.GetString("Enter attribute tag specification", "*");
         var valueSpec = await c.GetString("Enter attribute value specification", "*");
-        var references = c.Space.Where(e => CadBlocks.Matches(blockSpec.Text, BlockName(e))).ToList();
+        var references = c.Space.Where(e => CadBlocks.IsReference(e) && CadBlocks.Matches(blockSpec.Text, e.Native!.Definition.Name)).ToList();
         if (oneAtaTime)
         {
             var selection = await c.SelectRequired("Select Attributes", e => CadBlocks.IsReference(e) && CadBlocks.Values(e).Count > 0, false);
             foreach (var selected in selection)
             {
                 // A tag is edited when it equals the tag specification exactly (if that
-                // specification is a keyword) or matches it as a pattern.
-                foreach (var pair in CadBlocks.Values(selected).Where(p => (IsKeyword(tagSpec.Text) && p.Key == tagSpec.Text) || CadBlocks.Matches(tagSpec.Text, p.Key)))
+                // specification has no wildcard) or matches it as a pattern.
+                foreach (var pair in CadBlocks.Values(selected).Where(p => (!tagSpec.Text.Any(ch => ch is '*' or '?' or '#' or '@' or '~' or '[' or ',') && p.Key == tagSpec.Text) || CadBlocks.Matches(tagSpec.Text, p.Key)))
                 {
                     string tag = pair.Key, current = pair.Value;
                     var action = await c.GetKeyword($"{tag} = {current}. Enter an option", "Value Next", "Next");

@@ -14,9 +14,9 @@ public static partial class CadCommands
             c.Editor.Recording = [];
             c.Message("Action Recorder: recording. Use ACTSTOP to save the action macro.");
         });
-        r.Add("ACTSTOP", ActStop);
+        r.Add("ACTSTOP", ActionRecordAsync);
         r.Alias("-ACTSTOP", "ACTSTOP");
-        r.Add("ACTUSERMESSAGE", ActUserMessage);
+        r.Add("ACTUSERMESSAGE", AddActionMessage);
         r.Alias("-ACTUSERMESSAGE", "ACTUSERMESSAGE");
         r.Add("ACTUSERINPUT", c =>
         {
@@ -24,9 +24,9 @@ public static partial class CadCommands
             if (c.Editor.Recording is { } recording) { recording.Add(";PAUSE"); c.Message("The next value will be requested from the user during playback."); }
             else c.Message("Start recording with ACTRECORD first.");
         });
-        r.Add("ACTPLAY", ActPlay);
+        r.Add("ACTPLAY", PlayActionMacro);
         r.Alias("ALLPLAY", "ACTPLAY");
-        r.Add("ACTMANAGER", ActManager);
+        r.Add("ACTMANAGER", ManageActionMacros);
         r.Add("COMMANDMACROS", c =>
         {
             var macros = Directory.EnumerateFiles(MacroFolder(c), "*.scr").ToList();
@@ -65,9 +65,9 @@ public static partial class CadCommands
         // The entry assembly's version is tried first. The editor assembly's version is used when
         // there is no entry assembly or it has no version.
         r.Add("ABOUT", c => c.Message($"VectorCAD {System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? typeof(CadEditor).Assembly.GetName().Version?.ToString(3)} — offline CAD, DWG/DXF, {c.Editor.Commands.Count} commands."), excludeFromMacro: true);
-        r.Add("SYSVDLG", SystemVariables, excludeFromMacro: true);
+        r.Add("SYSVDLG", SetVariableAsync, excludeFromMacro: true);
         r.Alias("SYSVARS", "SYSVDLG");
-        r.Add("JULIAN", CadDates.ShowJulian, excludeFromMacro: true);
+        r.Add("JULIAN", GregorianDateAsync, excludeFromMacro: true);
 
         foreach (var (name, target) in new (string, string)[]
                  {
@@ -92,7 +92,7 @@ public static partial class CadCommands
         // ADJUST runs the IMAGEADJUST body when that command is registered, and does nothing
         // otherwise.
         r.Add("ADJUST", async c => { if (c.Editor.Commands.TryGet("IMAGEADJUST", out var cmd)) await cmd.Body(c); }, excludeFromMacro: true);
-        r.Add("BROWSER", Browser);
+        r.Add("BROWSER", WebBrowserAsync);
         r.Add("EXPRESSMENU", c => c.Message("Express Tools commands are built in (TXTEXP, ARCTEXT, TCASE, OVERKILL, REDIR, MKSHAPE, MKLTYPE, …)."), excludeFromMacro: true);
         r.Add("-INPUTSEARCHOPTIONS", InputSearchOptions, excludeFromMacro: true);
         r.Alias("INPUTSEARCHOPTIONS", "-INPUTSEARCHOPTIONS");
@@ -102,13 +102,13 @@ public static partial class CadCommands
         foreach (var name in new[] {"ARRANGE", "CASCADE", "SYSWINDOWS"})
             r.Add(name, c => c.Message("One drawing window is open; it already fills the application."), excludeFromMacro: true);
         r.Add("TRAYSETTINGS", TraySettings, excludeFromMacro: true);
-        r.Add("PERFANALYZER", PerfAnalyzer, excludeFromMacro: true);
+        r.Add("PERFANALYZER", PerformanceAnalyzer, excludeFromMacro: true);
         r.Alias("PERFORMANCE", "PERFANALYZER");
 
-        r.Add("WORKSPACE", WorkspaceSet, excludeFromMacro: true);
+        r.Add("WORKSPACE", Workspace, excludeFromMacro: true);
         r.Alias("-WORKSPACE", "WORKSPACE");
         r.Alias("WSSETTINGS", "WORKSPACE");
-        r.Add("WSSAVE", WorkspaceSave, excludeFromMacro: true);
+        r.Add("WSSAVE", SaveWorkspace, excludeFromMacro: true);
         AddVariableCommand(r, "WORKSPACELABEL", "Enter new value for WSLABEL", variable: "WSLABEL");
 
         r.Add("ADCENTER", DesignCenter, excludeFromMacro: true);
@@ -117,10 +117,10 @@ public static partial class CadCommands
         r.Alias("ADCNAVIGATE", "ADCENTER");
         r.Add("ADCCLOSE", c => c.Message("DesignCenter closed."), excludeFromMacro: true);
 
-        r.Add("LAYOUTMERGE", LayoutMerge, excludeFromMacro: true);
+        r.Add("LAYOUTMERGE", MergeLayouts, excludeFromMacro: true);
         r.Alias("-LAYOUTMERGE", "LAYOUTMERGE");
 
-        r.Add("LAYOUTWIZARD", LayoutWizard, excludeFromMacro: true);
+        r.Add("LAYOUTWIZARD", NewLayout, excludeFromMacro: true);
 
         // Reports the layers added since the last check and marks all current layers as reconciled.
         r.Add("ULAYERS", c =>
@@ -154,7 +154,7 @@ public static partial class CadCommands
         }, excludeFromMacro: true);
         r.Alias("-STANDARDS", "STANDARDS");
         r.Add("CHECKSTANDARDS", CheckStandards, excludeFromMacro: true);
-        r.Add("SHP2BLK", BigFontsToBlocks, excludeFromMacro: true);
+        r.Add("SHP2BLK", ShapeToBlock, excludeFromMacro: true);
 
         r.Add("BLOCKSPALETTE", BlocksPalette, excludeFromMacro: true);
         r.Add("BLOCKSPALETTECLOSE", c => c.Message("Blocks palette closed."), excludeFromMacro: true);

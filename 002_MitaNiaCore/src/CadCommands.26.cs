@@ -43,11 +43,11 @@ public static partial class CadCommands
         r.Add("MATERIALMAP", MaterialMap);
         r.Alias("SETUV", "MATERIALMAP");
 
-        Task ShowMat(CadCommandContext c) => CadCommands.ShowMat(c);
+        Task ShowMat(CadCommandContext c) => CadCommands.MaterialInfo(c);
         r.Add("SHOWMAT", ShowMat);
         r.Add("CONVERTOLDMATERIALS", c => c.Message("No legacy materials need converting."));
 
-        Task MatLib(CadCommandContext c) => CadCommands.MatLib(c);
+        Task MatLib(CadCommandContext c) => CadCommands.ImportMaterials(c);
         r.Add("MATLIB", MatLib);
 
         Task LightCommand(CadCommandContext c) => CadCommands.Light(c);
@@ -81,20 +81,20 @@ public static partial class CadCommands
         AddVariableCommand(r, "LIGHTINGUNITS", "Enter new value for LIGHTINGUNITS");
         r.Add("CONVERTOLDLIGHTS", c => c.Message("No legacy lights need converting."));
 
-        Task SunProperties(CadCommandContext c) => CadCommands.SunProperties(c);
+        Task SunProperties(CadCommandContext c) => CadCommands.Sunproperties(c);
         r.Add("SUNPROPERTIES", SunProperties);
         r.Add("SUNPROPERTIESCLOSE", c => c.Message("Sun Properties closed."));
 
-        Task RenderEnvironment(CadCommandContext c) => CadCommands.RenderEnvironment(c);
+        Task RenderEnvironment(CadCommandContext c) => CadCommands.Fog(c);
         r.Add("RENDERENVIRONMENT", RenderEnvironment);
         r.Alias("FOG", "RENDERENVIRONMENT");
         r.Add("RENDERENVIRONMENTCLOSE", c => c.Message("Render Environment closed."));
 
-        Task RenderExposure(CadCommandContext c) => CadCommands.RenderExposure(c);
+        Task RenderExposure(CadCommandContext c) => CadCommands.Exposure(c);
         r.Add("RENDEREXPOSURE", RenderExposure);
         r.Add("RENDEREXPOSURECLOSE", c => c.Message("Render Exposure closed."));
 
-        Task RenderPresets(CadCommandContext c) => CadCommands.RenderPresets(c);
+        Task RenderPresets(CadCommandContext c) => CadCommands.RenderSettings(c);
         r.Add("RENDERPRESETS", RenderPresets);
         // The presets and preferences close commands reuse the Render Environment close message.
         r.Alias("RENDERPRESETSCLOSE", "RENDERENVIRONMENTCLOSE");

@@ -61,6 +61,8 @@ public sealed class CadCommandContext
 
     public CadEditor Editor { get; }
     public string Name { get; }
+    /// The rest of the line the command was typed on ("BSEARCH door" gives "door"); empty otherwise.
+    public string Input => Editor.CommandInput;
 
     public CadDocument Document => Editor.Document;
     public CadSystemVariables Variables => Editor.Variables;
@@ -86,8 +88,8 @@ public sealed class CadCommandContext
                 Preview = preview ?? rubber ?? overlay ?? boxPreview, Default = defaultValue ?? defaultPoint ?? defaultText
             });
 
-    /// A point with a rubber band from the base point, the preview given as extra.
-    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, bool rubber, Func<CadPoint, IEnumerable<CadEntity>> extra, string? keywordPreview)
+    /// A point with a rubber band from the base point, the preview given as extra (callers name every argument after keywords).
+    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, Func<CadPoint, IEnumerable<CadEntity>> extra, bool rubber, string? keywordPreview)
         => GetPoint(prompt, basePoint, keywords, preview: extra);
 
     /// A point request that also accepts typed text.
@@ -128,6 +130,8 @@ public sealed class CadCommandContext
         CadPoint? rubberBand = null, string options = "", bool allowEmpty = false, bool optional = false)
         => Request(new CadInputRequest { Kind = CadInputKind.Angle, Prompt = prompt, BasePoint = basePoint ?? rubberBand,
             Default = Format(defaultDegrees ?? defaultValue ?? defaultAngle ?? degrees ?? startDefault ?? baseAngle ?? base0 ?? number), Keywords = Split(keywords + " " + options), AllowNone = allowNone || allowEmpty || optional });
+    /// The default angle given in second place, in degrees.
+    public CadInputAwaitable GetAngle(string prompt, double defaultDegrees) => GetAngle(prompt, null, defaultDegrees);
     public CadInputAwaitable GetReal(string prompt, double? defaultValue = null, string keywords = "", bool allowZero = true, bool allowNegative = true, bool allowNone = false,
         string options = "", bool isPositive = false, bool signed = true, bool allowNoInput = false, bool allowEnter = false, bool optional = false, bool allowDefault = true, bool allowKeyword = false, bool allowKeywords = false)
         => Request(new CadInputRequest { Kind = CadInputKind.Real, Prompt = prompt, Default = allowDefault ? Format(defaultValue) : null, Keywords = Split(keywords + " " + options),
@@ -165,6 +169,8 @@ public sealed class CadCommandContext
 
     /// An action for the application shell, not part of the drawing.
     public void Ui(string action) => Editor.RaiseUiAction(action);
+    /// Geometric constraints the shell shows: the constraint bar (Automatic), its settings or the parameters manager.
+    public void GeometricConstraint(string option) => Ui("GEOMCONSTRAINT " + option);
     public string Number(double value)
         => CadUnitsFormat.Linear(value, Variables);
 
@@ -507,9 +513,16 @@ public sealed class CadCommandContext
     public int Modify(CadEntity entity, Func<CadEntity, bool> change) => Modify([entity], change);
     public int Remove(CadEntity entity) => Remove([entity]);
     public int Erase(IEnumerable<CadEntity> entities) => Remove(entities);
+    public int Add(IEnumerable<CadEntity> entities) => AddRange(entities);
+    public bool Replace(IReadOnlyList<CadEntity> originals, IReadOnlyList<CadEntity> candidates) => ReplaceAll(originals, candidates);
+    /// Replaces a mesh-bearing object by the same object carrying the edited mesh data.
+    public bool Replace(CadEntity original, CadMeshData mesh) => Replace(original, CadMeshes.ToEntity(mesh, original));
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);
+    /// The constraint commands by mode: Settings and OpenParameters open those, any other asks for a constraint type.
+    public Task GeometricConstraint(string mode)
+        => mode switch { "Settings" => this.ConstraintSettingsAsync(), "OpenParameters" => this.ParametersAsync(), _ => this.ConstraintTypeAsync() };
 
     /// The visible object nearest a picked point, within the pick tolerance; null when nothing was picked or hit.
     public CadEntity? HitEntity(CadInputResult hit)

@@ -325,8 +325,8 @@ public static partial class CadCommands
         r.Add("ANALYSISOPTIONS", async c =>
         {
             IReadOnlyList<CadEntity> surfaces = await c.SelectRequired("Select surface", e => CadSurfaces.IsSurface(e) || CadMeshes.IsMesh(e));
-            double samples = await c.Scale("Number of samples in U direction", 37, 4, 2000);
-            double stripes = await c.Scale("Number of stripes in U direction", 10, 1, 500);
+            double samples = await c.Number("Number of samples in U direction", 37, 4, 2000);
+            double stripes = await c.Number("Number of stripes in U direction", 10, 1, 500);
             // The U sample count is stored in ImageWidthPx and the stripe count in ImageHeightPx,
             // truncated to integers.
             c.Modify(surfaces, e => { c.Document.Variables["TEC_USAMPLES:" + e.Id.ToString("N")] = ((int)samples).ToString(System.Globalization.CultureInfo.InvariantCulture); c.Document.Variables["TEC_USTRIPES:" + e.Id.ToString("N")] = ((int)stripes).ToString(System.Globalization.CultureInfo.InvariantCulture); return true; });

@@ -230,6 +230,15 @@ public static partial class CadCommands
                 .Select(s => new CadEntity { Kind = EntityKind.Polyline, Points = s.Item1, Closed = s.Item3, Color = "1" }).ToList());
     }
 
+    /// <summary>
+    /// What makes objects of two drawings the same for the comparison: kind, layer, colour, linetype,
+    /// text and geometry with coordinates rounded to 1e-6; the id is left out, since every drawing
+    /// gives its objects their own ids.
+    /// </summary>
+    private static string ComparisonKey(CadEntity e) => string.Join("|", e.Kind, e.Layer, e.Color, e.LineType, e.Text,
+        string.Join(";", e.Points.Select(p => FormattableString.Invariant($"{p.X:0.######},{p.Y:0.######},{p.Z:0.######}"))),
+        FormattableString.Invariant($"{e.Center.X:0.######},{e.Center.Y:0.######},{e.Radius:0.######},{e.RadiusY:0.######},{e.StartAngle:0.######},{e.EndAngle:0.######},{e.Height:0.######},{e.Rotation:0.######}"));
+
     #region Hyperlinks
 
     private static void RegisterHyperlinks(CadCommandRegistry r)

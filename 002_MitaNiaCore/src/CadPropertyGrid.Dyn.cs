@@ -204,44 +204,36 @@ public static partial class CadPropertyGrid
 
     private static IEnumerable<PropertyDefinition> DimensionStyleDefs56(Func<CadEntity, bool> dim)
     {
-        // The style is looked up again on every getter call; nothing is cached.
+        // The style is looked up again on every getter call; nothing is cached. Values are the
+        // style's dimension variables with the entity's overrides applied.
         var style = new Func<Ctx, CadEntity, CadDimValues>((c, e) => CadDimStyles.Resolve(c.Document, e));
-        yield return R("Dimension", Text, dim, (c, e) => style(c, e).TextStyle);
-        yield return R("Dimension", "Text Fill", dim, (c, e) => { var s = style(c, e); return s.TextBackground ? "Background" : "None"; });
-        yield return N("Dimension", "Text Fill Color", dim, (c, e) => AciText56(style(c, e).TextBackgroundColor));
-        yield return N("Dimension", Height, dim, (c, e) => c.FormatLength(c.Styled(e).Height));
-        yield return N("Dimension", "Text Gap", dim, (c, e) => c.FormatLength(style(c, e).Gap));
-        // The sign of DistanceTolerance alone picks the label: positive is Limits, negative is
-        // Plus/Minus, zero is Basic.
-        yield return N("Dimension", UnitStyleName, dim, (c, e) => style(c, e).DistanceTolerance switch { > 0 => "Limits", < 0 => "Plus/Minus", _ => "Basic" });
-        yield return N("Dimension", "Unit Format", dim, (c, e) => UnitChoices[style(c, e).Units]);
-        yield return N("Dimension", "Precision", dim, (c, e) => Precision56(style(c, e).Decimals));
-        yield return N("Dimension", "Suppress Units", dim, (c, e) => YN(style(c, e).SuppressLinearTrailingZeros));
-        yield return N("Dimension", "Alternate Units", dim, (c, e) => YN(CadAnnotationGraphics.IsAlternateUnits(style(c, e))));
-        // A dimension scale of 0 is shown as the neutral multiplier 1.
-        yield return N("Dimension", "Multiplier", dim, (_, e) => e.DimensionScale == 0 ? "1" : DoubleText(e.DimensionScale));
-        yield return N("Dimension", BarName, dim, (c, e) => c.FormatLength(e.BarSpacing));
-        foreach (var barIndex in new[] { (0, "Extension Line I Off"), (1, "Extension Line II Off") })
+        yield return ReadOnly("Dimension", "Text style", dim, (c, e) => style(c, e).Text("DIMTXSTY"));
+        yield return ReadOnly("Dimension", "Text Fill", dim, (c, e) => style(c, e).Int("DIMTFILL") switch { 1 => "Background", 2 => "Color", _ => "None" });
+        yield return ReadOnly("Dimension", "Text Fill Color", dim, (c, e) => AciText56(style(c, e).Int("DIMTFILLCLR")));
+        yield return ReadOnly("Dimension", "Text height", dim, (c, e) => c.FormatLength(style(c, e).TextHeight));
+        yield return ReadOnly("Dimension", "Text Gap", dim, (c, e) => c.FormatLength(style(c, e).Gap));
+        // Limits win over plus/minus tolerances; neither is Basic.
+        yield return ReadOnly("Dimension", "Tolerance method", dim, (c, e) => style(c, e).Flag("DIMLIM") ? "Limits" : style(c, e).Flag("DIMTOL") ? "Plus/Minus" : "Basic");
+        yield return ReadOnly("Dimension", "Precision", dim, (c, e) => Precision56(style(c, e).Int("DIMDEC")));
+        // DIMZIN bit 8 suppresses trailing zeros.
+        yield return ReadOnly("Dimension", "Suppress trailing zeros", dim, (c, e) => YN((style(c, e).Int("DIMZIN") & 8) != 0));
+        yield return ReadOnly("Dimension", "Alternate Units", dim, (c, e) => YN(style(c, e).Flag("DIMALT")));
+        // A linear factor of 0 is shown as the neutral multiplier 1.
+        yield return ReadOnly("Dimension", "Multiplier", dim, (c, e) => style(c, e).Real("DIMLFAC") is var f && f != 0 ? f.ToString("0.####", CultureInfo.InvariantCulture) : "1");
+        yield return ReadOnly("Dimension", "Baseline spacing", dim, (c, e) => c.FormatLength(style(c, e).Real("DIMDLI") * style(c, e).Scale));
+        foreach (var (name, variable) in new[] { ("Extension Line I Off", "DIMSE1"), ("Extension Line II Off", "DIMSE2") })
         {
-            // Each definition captures its own index: 0 for the first extension line and 1 for the
-            // second.
-            var index = barIndex.Item1;
-            // Lambdas cannot capture a ref parameter, so the entity is copied to a local before
-            // the getter and setter closures use it.
-            yield return new PropertyDefinition("Dimension", barIndex.Item2, dim, (c, e) => YN(c.Styled(e).Suppress(index)),
-                (Ctx c, ref CadEntity e, string v) => { var entity = e; return CadPropertyGrid.BoolSet(c, entity, v, () => c.Styled(entity).Suppress(index), set: b => c.Styled(entity).SetSuppress(index, b)); },
+            // Each definition captures its own variable; the setter writes an override on the
+            // entity.
+            yield return new PropertyDefinition("Dimension", name, dim, (c, e) => YN(style(c, e).Flag(variable)),
+                (Ctx c, ref CadEntity e, string v) => { var entity = e; return YesNo(v, b => (entity.DimensionOverrides ??= new(StringComparer.OrdinalIgnoreCase))[variable] = b ? "1" : "0"); },
                 CadPropertyEditor.Choice, _ => Yes);
         }
-        yield return N("Dimension", Tolerance, dim, (c, e) => c.FormatLength(style(c, e).Tolerance));
-        yield return N("Dimension", "Upper Tolerance", dim, (c, e) => c.FormatLength(style(c, e).Tolerance));
-        // The lower tolerance is shown as the negated tolerance value.
-        yield return N("Dimension", "Lower Tolerance", dim, (c, e) => c.FormatLength(-style(c, e).Tolerance));
-        yield return R("Dimension", "Tolerance Display", dim, (c, e) => ToleranceChoices[style(c, e).ToleranceQualifier]);
-        yield return N("Dimension", "Arrow Thickness", dim, (c, e) => c.FormatLength(style(c, e).WipeoutBorderSize));
-        yield return N("Dimension", "Fit", dim, (c, e) => FitChoices[style(c, e).TextMove]);
-        yield return N("Dimension", "Text Position", dim, (c, e) => style(c, e).VerticalPlacement == 0 ? "Centered" : "Above");
-        yield return N("Dimension", "Lead 1", dim, (c, e) => YN(e.ArrowFillBlock1));
-        yield return N("Dimension", "Lead 2", dim, (c, e) => YN(e.ArrowFillBlock2));
+        yield return ReadOnly("Dimension", "Upper Tolerance", dim, (c, e) => c.FormatLength(style(c, e).Real("DIMTP")));
+        // The lower tolerance is shown negated.
+        yield return ReadOnly("Dimension", "Lower Tolerance", dim, (c, e) => c.FormatLength(-style(c, e).Real("DIMTM")));
+        yield return ReadOnly("Dimension", "Arrow size", dim, (c, e) => c.FormatLength(style(c, e).ArrowSize));
+        yield return ReadOnly("Dimension", "Text Position", dim, (c, e) => style(c, e).Int("DIMTAD") == 0 ? "Centered" : "Above");
     }
 
     /// <summary>
@@ -263,14 +255,14 @@ public static partial class CadPropertyGrid
     private static IEnumerable<PropertyDefinition> LeaderDefinitions104()
     {
         yield return ReadOnly("Misc", "Overall scale", IsMultiLeader, (c, e) => c.FormatLength(MLeaderScale104(MLeaderStyle104(c, e))));
-        yield return new PropertyDefinition("Misc", "Multileader style", IsMultiLeader, (_, e) => e.LeaderStyle, (Ctx c, ref CadEntity e, string v) => c.Do(Ops.UpdateMLeader(e, leaderStyle: Wrap(v))),
+        yield return new PropertyDefinition("Misc", "Multileader style", IsMultiLeader, (_, e) => e.LeaderStyle, (Ctx c, ref CadEntity e, string v) => { e.LeaderStyle = v; return null; },
             CadPropertyEditor.Choice, c => MLeaderStyleNames104(c));
         yield return ReadOnly("Misc", "Annotative", IsMultiLeader, (c, e) => YN((e.AnnotationScales?.Count ?? 0) > 0 || MLeaderStyle104(c, e).Annotative));
 
         // A positive entity degree shows Spline whatever the style says. Choosing Spline writes
         // degree 2, and anything else writes 0.
         yield return new PropertyDefinition("Leaders", "Leader type", IsMultiLeader, (c, e) => e.Degree > 0 ? "Spline" : MLeaderStyle104(c, e).LeaderType switch { 1 => "Spline", 2 => "None", _ => "Straight" },
-            (Ctx c, ref CadEntity e, string v) => c.Do(Ops.UpdateMLeader(e, degree: v == "Spline" ? 2 : 0)), CadPropertyEditor.Choice, _ => new List<string>(new[] { "Straight", "Spline" }));
+            (Ctx c, ref CadEntity e, string v) => { e.Degree = v == "Spline" ? 2 : 0; return null; }, CadPropertyEditor.Choice, _ => new List<string>(new[] { "Straight", "Spline" }));
         yield return ReadOnly("Leaders", "Leader color", IsMultiLeader, (_, _) => "ByBlock");
         yield return ReadOnly("Leaders", "Leader linetype", IsMultiLeader, (_, _) => "ByBlock");
         yield return ReadOnly("Leaders", "Leader lineweight", IsMultiLeader, (_, _) => "ByBlock");
@@ -290,7 +282,7 @@ public static partial class CadPropertyGrid
         yield return ReadOnly("Text", "Direction", IsMultiLeader, (_, _) => "By style");
         // A negative width is shown as 0.
         yield return ReadOnly("Text", "Width", IsMultiLeader, (c, e) => c.FormatLength(Math.Max(0, e.TextWidth)));
-        yield return new PropertyDefinition("Text", "Height", IsMultiLeader, (c, e) => c.FormatLength(e.Height), (Ctx c, ref CadEntity e, string v) => c.Do(Ops.UpdateMLeader(e, height: c.Pos(v, e.Height))), CadPropertyEditor.Number);
+        yield return new PropertyDefinition("Text", "Height", IsMultiLeader, (c, e) => c.FormatLength(e.Height), (Ctx c, ref CadEntity e, string v) => { var entity = e; return Number(v, n => entity.Height = n, positive: true, allowZero: false); }, CadPropertyEditor.Number);
         yield return ReadOnly("Text", "Rotation", IsMultiLeader, (c, _) => c.FormatAngle(0));
         yield return ReadOnly("Text", "Line space factor", IsMultiLeader, (c, e) => c.FormatLength(e.LineSpacing == 0 ? 1 : e.LineSpacing));
         // Factor times height times 5/3; factor 0 counts as 1. Height 3 gives a distance of 5.
@@ -302,6 +294,6 @@ public static partial class CadPropertyGrid
         yield return ReadOnly("Text", "Left Attachment", IsMultiLeader, (c, e) => Attachments104[Math.Clamp(MLeaderStyle104(c, e).LeftAttachment, 0, 8)]);
         yield return ReadOnly("Text", "Right Attachment", IsMultiLeader, (c, e) => Attachments104[Math.Clamp(MLeaderStyle104(c, e).RightAttachment, 0, 8)]);
         yield return ReadOnly("Text", "Landing gap", IsMultiLeader, (c, e) => c.FormatLength(MLeaderStyle104(c, e).LandingGap));
-        yield return new PropertyDefinition("Text", "Text frame", IsMultiLeader, (_, e) => YN(e.TextFrame), (Ctx c, ref CadEntity e, string v) => c.Do(Ops.UpdateMLeader(e, textFrame: v == "Yes")), CadPropertyEditor.Choice, _ => Yes);
+        yield return new PropertyDefinition("Text", "Text frame", IsMultiLeader, (_, e) => YN(e.TextFrame), (Ctx c, ref CadEntity e, string v) => { e.TextFrame = v == "Yes"; return null; }, CadPropertyEditor.Choice, _ => Yes);
     }
 }

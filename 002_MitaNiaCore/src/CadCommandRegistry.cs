@@ -86,6 +86,10 @@ public sealed class CadCommandContext
                 Preview = preview ?? rubber ?? overlay ?? boxPreview, Default = defaultValue ?? defaultPoint ?? defaultText
             });
 
+    /// A point whose default (Enter) is the given point.
+    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, bool allowNone, CadPoint defaultPoint)
+        => GetPoint(prompt, basePoint, keywords, allowNone, defaultValue: CadSystemVariables.FormatPoint(defaultPoint, true));
+
     /// A point with a rubber band from the base point, the preview given as extra (callers name every argument after keywords).
     public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, Func<CadPoint, IEnumerable<CadEntity>> extra, bool rubber, string? keywordPreview)
         => GetPoint(prompt, basePoint, keywords, preview: extra);

@@ -285,7 +285,7 @@ public static partial class CadCommands
                 var vertex = sourcePoints[0];
                 // Which stored endpoint is kept depends on whether the source spans a reflex
                 // angle, so the new dimension chains off the correct side of the old arc.
-                bool reflex = CadAnnotationGraphics.AngularSpan(vertex, sourcePoints[1], sourcePoints[2], sourcePoints[3]).Reflex;
+                bool reflex = CadAnnotationGraphics.AngularSpan(vertex, sourcePoints[1], sourcePoints[2], sourcePoints[3]).Sweep > Math.PI;
                 var retained = baseline ? (reflex ? sourcePoints[1] : sourcePoints[2]) : (reflex ? sourcePoints[2] : sourcePoints[1]);
                 double radius = Geometry.Distance(vertex, sourcePoints[3]) + (baseline ? values.Real("DIMDLI") * values.Scale : 0);
                 double retainedAngle = CadAnnotationGraphics.Angle(retained - vertex), pointAngle = CadAnnotationGraphics.Angle(point - vertex);

@@ -381,7 +381,7 @@ public static partial class CadCommands
             // Non-zero content types skip the editor and leave empty text.
             string? contents = style.Content != 0 ? ""
                 : c.Editor.TextHost?.EditText56(new CadTextEditRequest56(
-                    CadTextEditKind56.MLeader, "", leader.Height, style.TextStyle,
+                    CadTextEditKind56.Leader, "", leader.Height, style.TextStyle,
                     points[^1] + new CadPoint(right ? leader.Height * .5 : -leader.Height * .5, 0, 0),
                     0, right ? 3 : 5))?.Item1;
             if (contents == null && c.Editor.TextHost == null)

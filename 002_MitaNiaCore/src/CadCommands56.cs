@@ -606,7 +606,7 @@ public static partial class CadCommands
                         CadEntity measurement = CreateDimension56(horizontalLocation);
                         CadDimValues values = CadDimStyles.Resolve(c.Document, measurement);
                         (string Text, CadMTextColumns? Columns)? edited = host.EditText56(new CadTextEditRequest56(
-                            CadTextEditKind56.Mtext,
+                            CadTextEditKind56.MText,
                             string.IsNullOrEmpty(text) ? "<>" : text,
                             values.TextHeight,
                             measurement.TextStyle ?? "Standard",

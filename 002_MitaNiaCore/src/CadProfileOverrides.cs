@@ -93,7 +93,7 @@ public sealed class CadProfileOverrides
         var result = new Dictionary<CadPerformanceProfile, CadProfileOverrides>();
         // A null map gives an empty result.
         foreach (var (profile, overrides) in all ?? new Dictionary<CadPerformanceProfile, CadProfileOverrides>())
-            if (profile is CadPerformanceProfile.Pure or CadPerformanceProfile.Ultra or CadPerformanceProfile.Remote && overrides is not null)
+            if (profile is CadPerformanceProfile.Desktop or CadPerformanceProfile.Server or CadPerformanceProfile.Remote && overrides is not null)
             {
                 var clean = overrides.Normalize();
                 if (clean is not null && !clean.IsEmpty) result[profile] = clean;

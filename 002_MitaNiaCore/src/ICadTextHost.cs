@@ -8,7 +8,7 @@ public interface ICadTextHost
 
     (string Contents, CadMTextColumns Columns)? EditMTextObject(string contents, double height, string style, CadMTextColumns columns, double width)
     { string text = EditMText(contents, height, style); return text is null ? null : (text, columns); }
-    (string Contents, CadMTextColumns Columns)? EditText56(CadTextEditRequest56 request) => request.Kind == CadTextEditKind56.MultiLine
+    (string Contents, CadMTextColumns Columns)? EditText56(CadTextEditRequest56 request) => request.Kind == CadTextEditKind56.MText
         ? EditMTextObject(request.Contents, request.Height, request.Style, request.Columns, request.Width) : EditMText(request.Contents, request.Height, request.Style) is { } text ? (text, request.Columns) : null;
     /// <summary>
     /// Defaults to false, so callers expect editing to happen in a separate editor.

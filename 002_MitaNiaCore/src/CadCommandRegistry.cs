@@ -61,6 +61,8 @@ public sealed class CadCommandContext
 
     public CadEditor Editor { get; }
     public string Name { get; }
+    /// The rest of the line the command was typed on ("BSEARCH door" gives "door"); empty otherwise.
+    public string Input => Editor.CommandInput;
 
     public CadDocument Document => Editor.Document;
     public CadSystemVariables Variables => Editor.Variables;
@@ -520,10 +522,6 @@ public sealed class CadCommandContext
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);
-    /// The constraint commands by mode: Settings and OpenParameters open those, any other asks for a constraint type.
-    public Task GeometricConstraint(string mode)
-        => mode switch { "Settings" => this.ConstraintSettingsAsync(), "OpenParameters" => this.ParametersAsync(), _ => this.ConstraintTypeAsync() };
-
     /// The visible object nearest a picked point, within the pick tolerance; null when nothing was picked or hit.
     public CadEntity? HitEntity(CadInputResult hit)
         => hit.Ok ? Editor.Picked(Space.Where(IsVisible).ToList(), hit.Point).OrderBy(pick => Editor.PickRank(pick.Entity, pick.Distance)).Select(pick => pick.Entity).FirstOrDefault() : null;

@@ -194,7 +194,7 @@ public static partial class CadCommands
         r.Add("DCDISPLAY", ConstraintDisplay, "", true);
     }
 
-    private static (CadEntity Entity, int Index)? NearestVertex(CadCommandContext c, CadPoint point)
+    private static (CadEntity Entity, int Pointer)? NearestVertex(CadCommandContext c, CadPoint point)
     {
         (CadEntity, int)? nearest = null;
         double best = double.PositiveInfinity;

@@ -2,6 +2,18 @@ namespace MitaNia.Core;
 
 public static partial class CadCommands
 {
+    /// <summary>
+    /// Customization: unloading a customization group, toolbars and the AutoCorrect list
+    /// (TOOLPALETTES is registered by the interface group).
+    /// </summary>
+    private static void RegisterCustomization(CadCommandRegistry r)
+    {
+        r.Add("CUIUNLOAD", CuiUnload);
+        r.Add("-TOOLBAR", Toolbar);
+        r.Alias("TOOLBAR", "-TOOLBAR");
+        r.Add("AUTOCORRECT", AutoCorrect);
+    }
+
     public static async Task BlockCount(CadCommandContext c)
     {
         CadInputResult selection = await c.GetSelection("Select objects", allowImplicit: true);

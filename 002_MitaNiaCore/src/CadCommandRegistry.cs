@@ -88,8 +88,8 @@ public sealed class CadCommandContext
                 Preview = preview ?? rubber ?? overlay ?? boxPreview, Default = defaultValue ?? defaultPoint ?? defaultText
             });
 
-    /// A point with a rubber band from the base point, the preview given as extra.
-    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, bool rubber, Func<CadPoint, IEnumerable<CadEntity>> extra, string? keywordPreview)
+    /// A point with a rubber band from the base point, the preview given as extra (callers name every argument after keywords).
+    public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, Func<CadPoint, IEnumerable<CadEntity>> extra, bool rubber, string? keywordPreview)
         => GetPoint(prompt, basePoint, keywords, preview: extra);
 
     /// A point request that also accepts typed text.
@@ -130,6 +130,8 @@ public sealed class CadCommandContext
         CadPoint? rubberBand = null, string options = "", bool allowEmpty = false, bool optional = false)
         => Request(new CadInputRequest { Kind = CadInputKind.Angle, Prompt = prompt, BasePoint = basePoint ?? rubberBand,
             Default = Format(defaultDegrees ?? defaultValue ?? defaultAngle ?? degrees ?? startDefault ?? baseAngle ?? base0 ?? number), Keywords = Split(keywords + " " + options), AllowNone = allowNone || allowEmpty || optional });
+    /// The default angle given in second place, in degrees.
+    public CadInputAwaitable GetAngle(string prompt, double defaultDegrees) => GetAngle(prompt, null, defaultDegrees);
     public CadInputAwaitable GetReal(string prompt, double? defaultValue = null, string keywords = "", bool allowZero = true, bool allowNegative = true, bool allowNone = false,
         string options = "", bool isPositive = false, bool signed = true, bool allowNoInput = false, bool allowEnter = false, bool optional = false, bool allowDefault = true, bool allowKeyword = false, bool allowKeywords = false)
         => Request(new CadInputRequest { Kind = CadInputKind.Real, Prompt = prompt, Default = allowDefault ? Format(defaultValue) : null, Keywords = Split(keywords + " " + options),
@@ -511,9 +513,16 @@ public sealed class CadCommandContext
     public int Modify(CadEntity entity, Func<CadEntity, bool> change) => Modify([entity], change);
     public int Remove(CadEntity entity) => Remove([entity]);
     public int Erase(IEnumerable<CadEntity> entities) => Remove(entities);
+    public int Add(IEnumerable<CadEntity> entities) => AddRange(entities);
+    public bool Replace(IReadOnlyList<CadEntity> originals, IReadOnlyList<CadEntity> candidates) => ReplaceAll(originals, candidates);
+    /// Replaces a mesh-bearing object by the same object carrying the edited mesh data.
+    public bool Replace(CadEntity original, CadMeshData mesh) => Replace(original, CadMeshes.ToEntity(mesh, original));
     /// Adds an object built from others as it is, without the current properties.
     public bool AdoptEntity(CadEntity entity) => Add(entity, false);
     public void WriteLine(string text) => Message(text);
+    /// The constraint commands by mode: Settings and OpenParameters open those, any other asks for a constraint type.
+    public Task GeometricConstraint(string mode)
+        => mode switch { "Settings" => this.ConstraintSettingsAsync(), "OpenParameters" => this.ParametersAsync(), _ => this.ConstraintTypeAsync() };
 
     /// The visible object nearest a picked point, within the pick tolerance; null when nothing was picked or hit.
     public CadEntity? HitEntity(CadInputResult hit)

@@ -169,8 +169,6 @@ public sealed class CadCommandContext
 
     /// An action for the application shell, not part of the drawing.
     public void Ui(string action) => Editor.RaiseUiAction(action);
-    /// Geometric constraints the shell shows: the constraint bar (Automatic), its settings or the parameters manager.
-    public void GeometricConstraint(string option) => Ui("GEOMCONSTRAINT " + option);
     public string Number(double value)
         => CadUnitsFormat.Linear(value, Variables);
 

@@ -514,7 +514,7 @@ public static partial class CadCommands
             if (enabled.Contains("Material")) { if (c.Document.Variables.TryGetValue("MAT:" + from.Id.ToString("N"), out var material)) c.Document.Variables["MAT:" + e.Id.ToString("N")] = material; else c.Document.Variables.Remove("MAT:" + e.Id.ToString("N")); }
             if ((enabled.Contains("Dimspecific") || enabled.Contains("TExtspecific")) && StyleName(e) != null && StyleName(from) != null)
             {
-                if (enabled.Contains("Dimspecific")) SetStyleValue(e, "DIMSCALE", StyleValue(from, "DIMSCALE"));
+                if (enabled.Contains("Dimspecific")) { if (StyleValue(from, "DIMSCALE") != -1) SetStyleValue(e, "DIMSCALE", StyleValue(from, "DIMSCALE")); else e.DimensionOverrides?.Remove("DIMSCALE"); }
                 // The height is scaled by 25.4/72 (about 0.3528) only when flag 196 on the target
                 // is 1. A source height of 10 becomes about 3.528. Flag 196 is read before it is
                 // overwritten with the metric setting, so the scaling depends on the target's old
@@ -543,10 +543,10 @@ public static partial class CadCommands
 
     /// <summary>
     /// Tables, OLE frames, wipeouts, hatches and images never take a linetype. Nor do entities with
-    /// a special vertex type of 1 or more, or dimensions whose style number 280 equals 1.
+    /// a special vertex type of 1 or more, or dimensions whose style number 280 equals 1. OLE frames
+    /// are images and wipeouts are hatches in this model, so those two kinds cover them; a
+    /// polyline's special (fit or spline) vertices show as fit points.
     /// </summary>
-    /// OLE frames are images and wipeouts are hatches in this model, so those two kinds cover them;
-    /// a polyline's special (fit or spline) vertices show as fit points.
     private static bool entityExemptFromLinetypePropagation(CadEntity entity)=>entity.Kind is EntityKind.Table or EntityKind.Hatch or EntityKind.Image || entity.FitPoints is {Count:>=1}&&entity.Kind==EntityKind.Polyline||(entity.Kind==EntityKind.Dimension&&StyleValue(entity, "280")==1);
 
     /// <summary>The style an object names (dimension, leader or text style); null when it names none.</summary>

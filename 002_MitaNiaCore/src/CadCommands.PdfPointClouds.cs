@@ -11,9 +11,26 @@ public static partial class CadCommands
     private static void RegisterPdfShxText(CadCommandRegistry r)
     {
         r.Add("PDFSHXTEXT", PdfShxText);
+        r.Add("PDFSHXTEXTSETTINGS", PdfShxSettings);
         r.Add("POINTCLOUD", PointCloud);
         r.Add("POINTCLOUDSECTION", PointCloudSection);
         r.Add("POINTCLOUDPIPE", PointCloudPipe);
+    }
+
+    /// <summary>
+    /// PDFSHXTEXTSETTINGS: the SHX fonts compared against, in order; whether every font is tried for
+    /// the best match; and the stroke error allowed, in text heights.
+    /// </summary>
+    private static async Task PdfShxSettings(CadCommandContext c)
+    {
+        var fonts = await c.GetString("Enter SHX fonts to compare, in order", string.Join(",", CadPdfShxText.Fonts));
+        if (!fonts.Ok) return;
+        var names = fonts.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (names.Length > 0) { CadPdfShxText.Fonts.Clear(); CadPdfShxText.Fonts.AddRange(names); }
+        var best = await c.GetKeyword("Try every font for the best match?", "Yes No", CadPdfShxText.BestMatch ? "Yes" : "No");
+        if (best.Status == CadInputStatus.Keyword) CadPdfShxText.BestMatch = best.IsKeyword("Yes");
+        var threshold = await c.GetReal("Enter recognition threshold (text heights)", CadPdfShxText.Threshold, allowZero: false, allowNegative: false);
+        if (threshold.Ok) CadPdfShxText.Threshold = threshold.Number;
     }
 
     /// <summary>

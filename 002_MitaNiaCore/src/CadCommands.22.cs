@@ -370,7 +370,7 @@ public static partial class CadCommands
                     {
                         var width = await c.GetDistance("Specify new width for all segments", default, null, "", true, false);
                         if (!width.Ok) break;
-                        c.Modify(targets, e => { e.GlobalWidth = width.Number; return true; });
+                        c.Modify(targets, e => { e.Width = width.Number; e.StartWidths = null; e.EndWidths = null; return true; });
                         break;
                     }
                 case "Edit":

@@ -288,7 +288,7 @@ public static partial class CadCommands
                 c.Message("No point found.");
                 return null;
             }
-            return new CadGeometricConstraints.Ref(nearest.Value.Entity.Id, nearest.Value.Index);
+            return new CadGeometricConstraints.Ref(nearest.Value.Entity.Id, nearest.Value.Pointer);
         }
         var entity = await c.GetEntity(prompt, filter);
         if (!entity.Ok) return null;
@@ -399,7 +399,7 @@ public static partial class CadCommands
                 var vertex = NearestVertex(c, option.Point);
                 // A missed vertex ends the command without a message, unlike the point picks.
                 if (vertex == null) return;
-                refs.Add(new CadGeometricConstraints.Ref(vertex.Value.Entity.Id, vertex.Value.Index));
+                refs.Add(new CadGeometricConstraints.Ref(vertex.Value.Entity.Id, vertex.Value.Pointer));
                 break;
             }
             case "Symmetric":

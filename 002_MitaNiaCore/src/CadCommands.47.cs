@@ -84,7 +84,7 @@ public static partial class CadCommands
         }
         // A blank answer exports every style.
         var pattern = which.Text.Trim().Length == 0 ? "*" : which.Text.Trim();
-        var styles = all.Where(n => GlobMatch(n, pattern)).ToList();
+        var styles = all.Where(n => Wildcard(n, pattern)).ToList();
         if (styles.Count == 0) { c.Message($"No dimension style matches \"{pattern}\"."); return; }
 
         var path = await AskFile(c, true, "Export Dimension Styles",

@@ -85,7 +85,7 @@ public static partial class CadCommands
     {
         CadInputResult pattern = await c.GetString("Enter block name pattern", "*");
         Dictionary<string, int> counts = CadBlocks.Count(c.Document);
-        foreach (CadBlock block in NamedBlocks(c.Document).Where(b => CadWildcard.IsMatch(b.Name, pattern.Text)))
+        foreach (CadBlock block in NamedBlocks(c.Document).Where(b => Wildcard(b.Name, pattern.Text)))
             c.Message($"  {block.Name,-32}{counts.GetValueOrDefault(block.Name)} reference(s)  {block.Description}");
     }
 
@@ -155,7 +155,7 @@ public static partial class CadCommands
     private static async Task BlockIconAsync(CadCommandContext c)
     {
         CadInputResult names = await c.GetString("Enter block names", "*");
-        c.Message($"{NamedBlocks(c.Document).Count(b => CadWildcard.IsMatch(b.Name, names.Text))} block preview(s) are generated from their geometry when shown.");
+        c.Message($"{NamedBlocks(c.Document).Count(b => Wildcard(b.Name, names.Text))} block preview(s) are generated from their geometry when shown.");
     }
 
     // Undefine a command; its dot-prefixed name still runs the built-in one.

@@ -195,7 +195,7 @@ public static partial class CadCommands
             {
                 CadInputResult filter = await c.GetString("Enter layer filter", "*");
                 List<string> filtered = (from l in c.Document.Layers
-                                         where VariableCommands.GlobMatches(l.Name, filter.Text)
+                                         where Wildcard(l.Name, filter.Text)
                                          select l.Name).ToList();
                 // A filter that matches nothing keeps the current list and position.
                 if (filtered.Count > 0)

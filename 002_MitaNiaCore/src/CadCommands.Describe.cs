@@ -238,6 +238,9 @@ public static partial class CadCommands
         _ => (Math.Abs(SignedArea(CadCurves.Path(e, 720))), CadCurves.Length(e)),
     };
 
+    /// <summary>Area and length of a polyline along its arcs.</summary>
+    private static (double Area, double Perimeter) PolylineAreaPerimeter(CadEntity polyline) => (Math.Abs(SignedArea(CadCurves.Path(polyline, 720))), CadCurves.Length(polyline));
+
     private static double Perimeter(IReadOnlyList<CadPoint> ring, bool closed)
     {
         double p = 0;

@@ -33,6 +33,7 @@ public static partial class CadCommands
             return;
         }
 
+        static int Gray(CadInputResult input, int fallback) => input.Ok ? input.Integer : fallback;
         int gray = 50;
         string color = "8";
         if (pattern.Equals("RGBcolor", StringComparison.OrdinalIgnoreCase))

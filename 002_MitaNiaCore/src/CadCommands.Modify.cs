@@ -140,6 +140,10 @@ namespace MitaNia.Core
             // The working tolerance is never below 1e-12, so a zero tolerance still merges exactly
             // coincident geometry and the bucket widths below never divide by zero.
             double tolerance = Math.Max(options.Tolerance, 1e-12);
+            // The properties that must agree for two objects to count as duplicates, less the
+            // ignored ones.
+            string PropertyKey56(CadEntity e) => string.Join("|", new (string Name, object? Value)[] { ("Color", e.Color), ("Layer", e.Layer), ("Linetype", e.LineType), ("Ltscale", e.LineTypeScale), ("Lineweight", e.LineWeight), ("Thickness", e.Thickness), ("Transparency", e.Transparency) }
+                .Where(p => !options.Ignore.Contains(p.Name)).Select(p => Convert.ToString(p.Value, CultureInfo.InvariantCulture)));
             HashSet<Guid> removed = [];
             Dictionary<string, List<CadEntity>> clusters = [];
             foreach (CadEntity entity in objects)

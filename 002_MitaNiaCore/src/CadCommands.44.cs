@@ -83,10 +83,7 @@ public static partial class CadCommands
         // The result of CreateView is dereferenced without a null check, so CreateView must return
         // an entity for a detail definition.
         var created = CreateView(c, definition, placement.Point, meshes)!;
-        // The clip center is the focus offset in the detail's own paper units; it uses totalScale
-        // because it is measured inside the enlarged view.
-        var clip = new CadPoint(CadVector.Dot(focus - modelCenter, right) * totalScale, CadVector.Dot(focus - modelCenter, up) * totalScale, 0);
-        c.Modify(created, entity => { entity.ClipCenter2 = clip; return true; });
+        // The detail's clip circle is its definition's DetailCenter and DetailRadius.
         var style = CadBatch9_56.CurrentDetailStyle(c.Document);
         var textHeight = style.TextHeight > 0 ? style.TextHeight : System.Math.Max(c.Variables.GetReal("TEXTSIZE"), 1e-6);
         var existing = c.Document.Variables.Count(pair => pair.Value.Contains("DETAILSYMBOL:\"\"", StringComparison.OrdinalIgnoreCase) || pair.Value.Contains("detail", StringComparison.OrdinalIgnoreCase));

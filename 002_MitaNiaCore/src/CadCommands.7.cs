@@ -45,7 +45,9 @@ public static partial class CadCommands
         dim.Associations = [pick.Entity.Id];
         var d = await c.GetPoint("Specify dimension line location or", null, "Mtext Text Angle", false, _ => [Geometry.Clone(dim)]);
         if (!d.Ok) return;
-        CadAnnotationGraphics.JogOnLeader(dim, d.Point);
+        // The dimension line runs from the centre towards the picked location and meets the arc there.
+        dim.Points[1] = center + CadVector.Normalize(d.Point - center) * radius;
+        dim.DimensionTextPosition = d.Point;
         var jog = await c.GetPoint("Specify jog location", null, "", false, _ => [Geometry.Clone(dim)]);
         // If the jog prompt is cancelled the dimension is still added with the jog left at its
         // default.

@@ -78,7 +78,7 @@ public static partial class CadCommands
     // Rebuilds a landscape object from its recorded values with a new height and geometry.
     private static async Task PlantUpdateAsync(CadCommandContext context)
     {
-        CadInputResult picked = await context.GetEntity("Select landscape object", entity => entity.Metadata.ContainsKey(LandscapeApp));
+        CadInputResult picked = await context.GetEntity("Select landscape object", entity => Values(context.Document, entity, LandscapeApp).Count > 0);
         if (!picked.Ok)
         {
             return;

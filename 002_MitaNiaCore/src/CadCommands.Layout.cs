@@ -66,12 +66,14 @@ public static partial class CadCommands
                     // References whose current scale is near zero are skipped and not counted. The
                     // selection filter is checked again because Modify may hand over entities the
                     // filter did not screen.
-                    if (!CadBlocks.IsReference(entity) || Math.Abs(entity.BlockScale) < 1e-9)
+                    if (!CadBlocks.IsReference(entity) || CadMatrix3D.FromArray(entity.Native!.Placement).UniformScale < 1e-9)
                     {
                         return false;
                     }
 
-                    entity.BlockScale = target;
+                    // The placement is scaled about the insertion point, so the reference stays put.
+                    var placement = CadMatrix3D.FromArray(entity.Native!.Placement);
+                    entity.Native.Placement = (CadMatrix3D.Scaling(placement.Transform(default), target / placement.UniformScale) * placement).ToArray();
                     return true;
                 });
 
@@ -110,7 +112,7 @@ public static partial class CadCommands
 
                     // The entered paper height is stored as given. The viewport scale is not
                     // applied, so the viewport only serves as a precondition.
-                    entity.TextHeight = height.Number;
+                    entity.Height = height.Number;
                     return true;
                 });
 

@@ -28,6 +28,10 @@ public sealed class CadMeshData
 
    public List<CadMeshCrease> Creases { get; set; } = new List<CadMeshCrease>();
 
+   /// <summary>A colour per face, once any face has been given its own (SOLIDEDIT Face Color).</summary>
+   [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+   public List<string>? FaceColors { get; set; }
+
    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
    public CadSolidPrimitive Primitive { get; set; }
 
@@ -56,6 +60,7 @@ public sealed class CadMeshData
       M = M, N = N, ClosedM = ClosedM, ClosedN = ClosedN,
       Smoothing = Smoothing,
       Creases = Creases.ToList(),
+      FaceColors = FaceColors?.ToList(),
       Primitive = Primitive,
    };
 }

@@ -211,7 +211,7 @@ public static partial class CadCommands
                     if (option.Status != CadInputStatus.Keyword || option.IsKeyword("Exit")) break;
                     if (option.IsKeyword("Color"))
                     {
-                        if (await c.GetString("Enter new color") is not { } text) break;
+                        if (await c.GetString("Enter new color") is not { Ok: true, Text: var text }) break;
                         var color = Cad3dSettings.Parse(text, "ByLayer");
                         c.Message($"Choose faces or [Undo/Remove] <Accept>:  ACI = {(color == "ByLayer" ? 256 : Cad3dSettings.AciIndex(color))}");
                         var continue_ = false;
@@ -231,17 +231,17 @@ public static partial class CadCommands
                                 if (removed.IsKeyword("Add")) continue;
                                 continue;
                             }
-                            if (select.Entity is null || select.Point is null || select.Face is null) break;
-                            var mesh = CadMeshes.World(select.Entity);
-                            var region = CoplanarRegion(mesh, select.Face.Value);
+                            // The face is the one under the pick on the solid it selected.
+                            if (select.Objects.FirstOrDefault() is not { } owner || PickMeshFace(c, c.LastPoint, e => e.Id == owner.Id) is not (_, var mesh, var picked)) break;
+                            var region = CoplanarRegion(mesh, picked);
                             // Per-face colours are created on first use, one ByLayer entry per
                             // face, so indexing by face number is valid.
                             mesh.FaceColors ??= Enumerable.Repeat("ByLayer", mesh.Faces.Count).ToList();
                             // Snapshot taken before painting; undo restores a copy of it so a
                             // later redo cannot alter the snapshot.
                             var before = mesh.FaceColors.ToList();
-                            void undo() { mesh.FaceColors = before.ToList(); select.Entity.Mesh = mesh; }
-                            void redo() { foreach (var face in region) mesh.FaceColors[face] = color; select.Entity.Mesh = mesh; }
+                            void undo() { mesh.FaceColors = before.ToList(); c.Replace(c.Find(owner.Id) ?? owner, CadMeshes.ToEntity(mesh, owner)); }
+                            void redo() { foreach (var face in region) mesh.FaceColors[face] = color; c.Replace(c.Find(owner.Id) ?? owner, CadMeshes.ToEntity(mesh, owner)); }
                             redo();
                             // Undo actions are kept in order; the outer Undo option runs and
                             // removes the newest one first.

@@ -110,9 +110,25 @@ public static partial class CadCommands
         if (faces.Count == 0) return;
         var (entity, world, f) = faces[0];
         var face = world.Faces[f].Select(CadMeshData.Vertex).ToList();
-        var first = await c.PickMeshEdgePoint("Specify first split point on face edge");
+        // A point picked near the face's outline, moved onto its nearest edge (nearest in plan).
+        async Task<(int Edge, CadPoint Point)?> PickMeshEdgePoint(string prompt)
+        {
+            var pick = await c.GetPoint(prompt);
+            if (!pick.Ok) return null;
+            int edge = Enumerable.Range(0, face.Count).MinBy(i => Geometry.SegmentDistance(pick.Point, world.Vertices[face[i]], world.Vertices[face[(i + 1) % face.Count]]));
+            CadPoint start = world.Vertices[face[edge]], end = world.Vertices[face[(edge + 1) % face.Count]];
+            var along = Math.Clamp(CadVector.Dot(pick.Point - start, end - start) / Math.Max(1e-12, CadVector.Dot(end - start, end - start)), 0, 1);
+            return (edge, start + (end - start) * along);
+        }
+        // The split point becomes a new vertex of the mesh.
+        int InsertMeshVertex(int edge, CadPoint point)
+        {
+            world.Vertices.Add(point);
+            return world.Vertices.Count - 1;
+        }
+        var first = await PickMeshEdgePoint("Specify first split point on face edge");
         if (first is null) return;
-        var second = await c.PickMeshEdgePoint("Specify second split point on face edge");
+        var second = await PickMeshEdgePoint("Specify second split point on face edge");
         if (second is null) return;
         // Points on one edge would give a piece with no area.
         if (first.Value.Edge == second.Value.Edge)
@@ -120,8 +136,8 @@ public static partial class CadCommands
             c.Message("The split points must be on different edges.");
             return;
         }
-        int firstVertex = c.InsertMeshVertex(first.Value.Edge, first.Value.Point);
-        int secondVertex = c.InsertMeshVertex(second.Value.Edge, second.Value.Point);
+        int firstVertex = InsertMeshVertex(first.Value.Edge, first.Value.Point);
+        int secondVertex = InsertMeshVertex(second.Value.Edge, second.Value.Point);
         var expanded = new List<int>();
         // Inserts each new vertex right after the start vertex of its edge, so expanded is the
         // face outline with both split points in place.

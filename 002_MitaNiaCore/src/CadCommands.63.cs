@@ -109,7 +109,7 @@ public static partial class CadCommands
     {
         CadInputResult selected = await c.GetEntity("Select section object", IsSectionPlane);
         if (!selected.Ok) return;
-        c.Modify(selected.Entity!, SectionMutate.Move);
+        c.Modify(selected.Entity!, entity => MoveSection(entity, c.Variables.GetReal("SECTIONOFFSETINC")));
     }
 
     public static async Task SectionUpdate(CadCommandContext c)

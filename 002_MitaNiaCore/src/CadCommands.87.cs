@@ -79,7 +79,7 @@ public static partial class CadCommands
                 Prompt = "Specify rotation angle or",
                 Keywords = ["Copy", "Reference"],
                 Default = CadCommandContext.Format(previous * 180 / Math.PI) ?? "0",
-                Preview = p => objects.Select(e => Geometry.Transform(e, CadMatrix.Rotate(Direction(center.Point, p), center.Point))!)
+                Preview = p => objects.Select(e => Geometry.Transform(e, CadMatrix3D.RotationZ(center.Point, Direction(center.Point, p)))!)
             });
             // Copy only sets the flag and prompts again, so it can be chosen before the angle.
             if (answer.IsKeyword("Copy")) { repeat = true; c.Message("Rotating a copy of the selected objects."); continue; }
@@ -91,7 +91,7 @@ public static partial class CadCommands
                 {
                     Kind = CadInputKind.Angle, BasePoint = center.Point,
                     Prompt = "Specify the new angle or", Keywords = ["Points"], Default = "0",
-                    Preview = p => objects.Select(e => Geometry.Transform(e, CadMatrix.Rotate(Direction(center.Point, p) - reference.Number, center.Point))!)
+                    Preview = p => objects.Select(e => Geometry.Transform(e, CadMatrix3D.RotationZ(center.Point, Direction(center.Point, p) - reference.Number))!)
                 });
                 if (target.IsKeyword("Points"))
                 {
@@ -109,7 +109,7 @@ public static partial class CadCommands
             }
             else if (answer.Ok) rotation = answer.Number;
             else return;
-            var created = ApplyTransform(c, objects, e => Geometry.Transform(e, CadMatrix.Rotate(rotation, center.Point))!, repeat);
+            var created = ApplyTransform(c, objects, e => Geometry.Transform(e, CadMatrix3D.RotationZ(center.Point, rotation))!, repeat);
             // A null result asks for the angle again without saving it as the default.
             if (created == null) continue;
             c.Editor.SessionDefaults["ROTATE"] = rotation;

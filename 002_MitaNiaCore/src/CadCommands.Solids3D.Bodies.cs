@@ -438,6 +438,16 @@ public static partial class CadCommands
         return InsidePolygon([.. polygon.Select(Flat)], Flat(point));
     }
 
+    /// <summary>Moves a section object sideways by the distance, square to its first segment.</summary>
+    private static bool MoveSection(CadEntity section, double distance)
+    {
+        if (section.Points.Count < 2 || (section.Points[1] - section.Points[0]).Length < 1e-12) return false;
+        var along = section.Points[1] - section.Points[0];
+        var offset = new CadPoint(-along.Y, along.X, 0) * (distance / along.Length);
+        section.Points = [.. section.Points.Select(p => p + offset)];
+        return true;
+    }
+
     /// <summary>Model documentation: base, projected, section and detail views, their editing and
     /// updating, and the drafting standard's projection angle.</summary>
     private static void RegisterDrawingViews(CadCommandRegistry r)

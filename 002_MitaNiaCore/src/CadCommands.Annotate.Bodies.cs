@@ -97,12 +97,6 @@ public static partial class CadCommands
         _ => c.Name == "CONSTRAINTBAR" ? c.ConstraintSettingsAsync() : c.ConstraintTypeAsync(),
     };
 
-    /// <summary>Lines and arc-free polylines: the objects the solver constrains by their segments.</summary>
-    private static bool IsLinearObject(CadEntity e) => CadGeometricConstraints.IsLinear(e);
-
-    /// <summary>Circles and arcs: the objects the solver constrains by their center and radius.</summary>
-    private static bool IsRoundObject(CadEntity e) => CadGeometricConstraints.IsRound(e);
-
     /// <summary>AUTOCONSTRAIN: applies the constraints the selected geometry already meets within tolerance:
     /// horizontal and vertical segments, coincident ends of different objects, and concentric circles
     /// and arcs. A constraint already present is not added again.</summary>

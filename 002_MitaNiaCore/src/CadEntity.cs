@@ -99,8 +99,6 @@ public sealed class CadEntity
     public List<CadPoint>? ClipBoundary { get; set; }
     public bool ClipInverted { get; set; }
     public bool ClipDisabled { get; set; }
-    /// <summary>A detail view's clip centre in the view's own paper units.</summary>
-    public CadPoint ClipCenter2 { get; set; }
     public int? ImageBrightness { get; set; }
     public int? ImageContrast { get; set; }
     public int? ImageFade { get; set; }

@@ -299,7 +299,7 @@ public sealed partial class CadLisp
                 Arity(args, 1, 2);
                 var ids = args.Length == 2 && !args[1].IsNil ? args[1].PicksetValue.Members.Select(m => m.EntityId).ToList() : new List<Guid>();
                 context.Host();
-                Invoke(() => { editor.SetSelection(ids, persistent: false); return CadLispValue.Nil; });
+                Invoke(() => { editor.Selection.Clear(); editor.Selection.UnionWith(ids); return CadLispValue.Nil; });
                 return List(new[] { args[0], args.Length == 2 ? args[1] : CadLispValue.Nil }, CadLispValue.Nil, context);
             case "SSGETFIRST":
                 Arity(args, 0);
@@ -324,8 +324,8 @@ public sealed partial class CadLisp
         var core = mode.Replace(":L", "").Replace(":S", "").Replace(":E", "").Replace(":N", "").Replace(":U", "").Replace(":V", "").Replace(":D", "").Trim();
         var guards = filter is null ? null : ParseFilter56(filter, context);
         var layers = editor.Document.Layers.ToDictionary(layer => layer.Name, StringComparer.OrdinalIgnoreCase);
-        var layout = editor.PaperSpaceLayout;
-        IEnumerable<(CadEntity Entity, string Layout)> Candidates(bool allEntities) => (allEntities ? editor.ActiveSpaceFirst() : editor.Document.Entities).Select(entity => (Entity: entity, Layout: editor.LayoutOf(entity.Id) ?? layout));
+        string LayoutOf56(Guid id) => editor.Document.Layouts.FirstOrDefault(l => l.Entities.Any(e => e.Id == id))?.Name ?? "Model";
+        IEnumerable<(CadEntity Entity, string Layout)> Candidates(bool allEntities) => (allEntities ? editor.ActiveSpaceFirst() : editor.Document.Entities).Select(entity => (Entity: entity, Layout: LayoutOf56(entity.Id)));
         bool PassesLocal((CadEntity Entity, string Layout) item)
         {
             var entity = item.Entity;
@@ -338,7 +338,7 @@ public sealed partial class CadLisp
         {
             case "A" or "X": ids = Candidates(true).Where(PassesLocal).Select(c => c.Entity.Id).ToList(); break;
             case "I": ids = Candidates(false).Where(PassesLocal).Select(c => c.Entity.Id).ToList(); break;
-            case "P": ids = previousSelection56 is Guid id && selectionSets.TryGetValue(id, out var set) ? set.Members.Select(m => m.EntityId).Where(i => editor.Document.FindEntity(i) is { } e && PassesLocal((e, editor.LayoutOf(i) ?? layout))).ToList() : new(); break;
+            case "P": ids = previousSelection56 is Guid id && selectionSets.TryGetValue(id, out var set) ? set.Members.Select(m => m.EntityId).Where(i => editor.Document.FindEntity(i) is { } e && PassesLocal((e, LayoutOf56(i)))).ToList() : new(); break;
             // "L" takes the last model-space entity that passes the filter. It returns nothing if
             // that entity has no vertices or more than 12.
             case "L": ids = Candidates(false).Where(PassesLocal).Select(c => c.Entity).TakeLast(1).Where(e => e.Points.Count is > 0 and <= 12).Select(e => e.Id).ToList(); break;
@@ -358,7 +358,7 @@ public sealed partial class CadLisp
                 ids = Candidates(false).Where(c => PassesLocal(c) && Geometry.HitDistance(c.Entity, points[0]) <= tolerance).OrderBy(c => Geometry.HitDistance(c.Entity, points[0])).Take(1).Select(c => c.Entity.Id).ToList();
                 break;
             case "":
-                context.Host(); var selected = context.WaitForInput(() => { editor.Progress?.Invoke(); return CadLispValue.Nil; }).ObjectValue as IReadOnlyList<Guid> ?? Array.Empty<Guid>();
+                context.Host(); var selected = Invoke(() => host.SelectObjects56?.Invoke(new CadLispSelectionPrompt56("Select objects:", single, excludeLocked), context.Token)) ?? Array.Empty<Guid>();
                 var byId = Candidates(false).ToDictionary(c => c.Entity.Id, c => c);
                 // Interactive picks are kept only if they are model-space entities that pass the
                 // filter. Ids that are unknown or in paper space are dropped.

@@ -362,6 +362,7 @@ internal static partial class MepCommands
         if (first >= last) return null;
         var parts = chain.Parts.Skip(first).Take(last - first).ToList();
         var ways = chain.Ways.Skip(first).Take(last - first).ToList();
+        if (!parts.All(p => InRun(p.Item2))) return "only ducts, pipes and bends are resized.";
         if (!force && parts.FirstOrDefault(p => p.Item2.Locked) is { Item1: not null } locked)
             return $"{MepObjects.Describe(locked.Item2, project)} is locked.";
         var ends = parts.Select((p, i) => p.Item2.Ends(p.Item1).ToList()).ToList();
@@ -508,9 +509,9 @@ internal static partial class MepCommands
         return end;
     }
 
-    // Cuts a straight part at the given fractions of its length (ascending, between 0 and 1); the
-    // part keeps the first piece and the pieces flagged in keep are drawn as new parts.
-    private static List<CadEntity> SplitStraight(CadCommandContext c, CadEntity entity, MepPart part, IReadOnlyList<double> cuts, Func<int, bool>? keep = null)
+    // Cuts a straight part at the given fractions of its length (ascending, between 0 and 1). The
+    // part keeps its first kept piece; keep tells by each piece's middle (as a fraction) whether it stays.
+    private static List<(CadEntity Entity, double From, double To)> SplitStraight(CadCommandContext c, CadEntity entity, MepPart part, IReadOnlyList<double> cuts, Func<double, bool>? keep = null)
     {
         var ends = part.Ends(entity).ToList();
         var (a, b) = (ends[0].Point, ends[1].Point);
@@ -520,17 +521,15 @@ internal static partial class MepCommands
         stops.Add(1);
         using var mode = MepGeometry.ModeFor(MepProject.Of(c.Document).Series(part.Series));
         c.BeginChange();
-        var pieces = new List<CadEntity> { entity };
+        var pieces = new List<(CadEntity, double, double)>();
         for (var i = 0; i < stops.Count - 1; i++)
         {
+            if (keep?.Invoke((stops[i] + stops[i + 1]) / 2) == false) continue;
             var shape = MepGeometry.Duct(a + (b - a) * stops[i], a + (b - a) * stops[i + 1], part.Section, up);
-            if (i == 0)
-            {
-                if (keep?.Invoke(0) == false) c.Remove(entity);
-                else MepObjects.Rebuild(c.Document, entity, part, shape);
-            }
-            else if (keep?.Invoke(i) != false) pieces.Add(PlaceVp(c, part.Piece(), shape));
+            if (pieces.Count == 0) MepObjects.Rebuild(c.Document, entity, part, shape);
+            pieces.Add((pieces.Count == 0 ? entity : PlaceVp(c, part.Piece(), shape), stops[i], stops[i + 1]));
         }
+        if (pieces.Count == 0) c.Remove(entity);
         return pieces;
     }
 
@@ -583,7 +582,7 @@ internal static partial class MepCommands
                 part.Flow = (await c.GetReal("Design flow [m³/h]", 0, allowNegative: false)).Number;
             var shape = placement == MepPlacement.OnEnd
                 ? choice.Product?.Class == MepProductClass.Radiator
-                    ? MepGeometry.Radiator(e.Point, e.Direction, e.Section, Math.Max(variant?.Length ?? 1000, 100), Math.Max(variant?.Height ?? 600, 100), Math.Max(variant?.Width ?? 100, 50), "")
+                    ? MepGeometry.Radiator(e.Point, e.Direction, e.Section, Math.Max(variant?.Length ?? 1000, 100), Math.Max(variant?.Height ?? 600, 100), Math.Max(variant?.Width ?? 100, 50), project.System(e.System)?.Pair ?? "")
                     : MepGeometry.Terminal(e.Point, e.Direction, e.Section, up, Math.Max(variant?.Width ?? 0, variant?.Height ?? 0), variant?.Length ?? 0)
                 : MepGeometry.Component(e.Point, e.Point + e.Direction * (variant?.Length > 0 ? variant.Length : MepGeometry.ComponentLength(part.Subtype)), e.Section, up, part.Subtype);
             made = PlaceVp(c, part, shape);
@@ -661,18 +660,15 @@ internal static partial class MepCommands
         var like = a.Part.Like(MepPartKind.Duct).WithSection(a.Section);
         like.System = a.System;
         var gap = b.Point - a.Point;
+        var along = CadVector.Dot(gap, a.Direction);
+        var cos = CadVector.Dot(a.Direction, b.Direction);
+        var leg = a.Section.Largest * 2 + 100;
         var points = new List<CadPoint> { a.Point };
-        if (CadVector.Dot(CadVector.Normalize(gap), a.Direction) < 0.999 || CadVector.Dot(a.Direction, b.Direction) > -0.999)
-        {
-            var leg = a.Section.Largest * 2 + 100;
-            var outA = a.Point + a.Direction * Math.Max(leg, CadVector.Dot(gap, a.Direction) / 2);
-            var outB = b.Point + b.Direction * leg;
-            points.Add(outA);
-            if (Math.Abs(CadVector.Dot(a.Direction, b.Direction)) < 0.001)
-                points[1] = a.Point + a.Direction * CadVector.Dot(gap, a.Direction);
-            else points.Add(outB - a.Direction * CadVector.Dot(outB - outA, a.Direction) + a.Direction * 0 + (outA - outA));
-            points.Add(outB);
-        }
+        if (cos < -0.999 && CadVector.Dot(CadVector.Normalize(gap), a.Direction) > 0.999) { }
+        else if (Math.Abs(cos) < 0.001 && along > 0) points.Add(a.Point + a.Direction * along);
+        else if (cos < -0.999 && along > 0) points.AddRange([a.Point + a.Direction * (along / 2), b.Point + b.Direction * (along / 2)]);
+        else if (cos > 0.999) points.AddRange([a.Point + a.Direction * Math.Max(leg, leg + along), b.Point + b.Direction * (Math.Max(leg, leg + along) - along)]);
+        else points.AddRange([a.Point + a.Direction * leg, b.Point + b.Direction * leg]);
         points.Add(b.Point);
         var series = project.Series(a.Part.Series);
         using var mode = MepGeometry.ModeFor(series);
@@ -722,7 +718,7 @@ internal static partial class MepCommands
         var points = new List<CadPoint> { end.Point };
         if (Math.Abs(end.Direction.Z) < 0.999) points.Add(end.Point + end.Direction * (end.Section.Largest * 2 + 100));
         points.Add(points[^1].WithZ(request.Level));
-        var made = Lay(c, project, MepRouteOptions.Pipes, true, project.Series(end.Part.Series) ?? project.DuctSeries[0], points, end, like, end.Section);
+        var made = Lay(c, project, MepRouteOptions.Pipes, false, project.Series(end.Part.Series) ?? project.DuctSeries[0], points, end, like, end.Section);
         if (made is null) return;
         var up = Math.Sign(request.Level - end.Point.Z) >= 0 ? CadVector.UnitZ : -CadVector.UnitZ;
         var node = end.Part.Like(MepPartKind.Node).WithSection(end.Section);
@@ -743,7 +739,7 @@ internal static partial class MepCommands
         if (MepUi.Dialogs(c)) choice = MepUi.Host.EditParallelPipes(c, project, suggested);
         else
         {
-            var systems = (await c.GetString("Systems, comma separated", string.Join(",", project.Systems.Where(s => s.Pair.Length > 0 && MepSystemTypes.IsLiquid(s.Type)).Take(2).Select(s => s.Code).DefaultIfEmpty(system.Code)))).Text;
+            var systems = (await c.GetString("Systems, comma separated", string.Join(",", project.Systems.Where(s => !string.IsNullOrEmpty(s.Pair) && MepSystemTypes.IsLiquid(s.Type)).Take(2).Select(s => s.Code).DefaultIfEmpty(system.Code)))).Text;
             var dn = (await c.GetReal("DN", options.Diameter, allowNegative: false)).Number;
             choice = suggested with
             {
@@ -857,7 +853,7 @@ internal static partial class MepCommands
         var b = await c.GetPoint("Second gap point", a.Point);
         if (!b.Ok) return;
         var cuts = new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList();
-        SplitStraight(c, picked.Entity, picked.Part, cuts, i => i != 1 || cuts[0] <= 0);
+        SplitStraight(c, picked.Entity, picked.Part, cuts, m => m < cuts[0] || m > cuts[1]);
         c.Message("Vector MEP: gap cut.");
     }
 
@@ -1015,9 +1011,8 @@ internal static partial class MepCommands
         var project = MepProject.Of(c.Document);
         var code = (await c.GetString("Insulation code", project.Insulation.FirstOrDefault()?.Code ?? "")).Text;
         var cuts = new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList();
-        var pieces = SplitStraight(c, picked.Entity, picked.Part, cuts);
-        var middle = pieces[cuts[0] <= 0 ? 0 : Math.Min(1, pieces.Count - 1)];
-        if (MepPart.Read(c.Document, middle) is { } part)
+        var middle = SplitStraight(c, picked.Entity, picked.Part, cuts).FirstOrDefault(p => p.From >= cuts[0] - 1e-9 && p.To <= cuts[1] + 1e-9).Entity;
+        if (middle is not null && MepPart.Read(c.Document, middle) is { } part)
         {
             part.Insulation = code;
             CadXData.Set(c.Document, middle.Id, MepPart.App, part.ToXData());
@@ -1061,10 +1056,9 @@ internal static partial class MepCommands
         }
         else level = storey.Elevation + (await c.GetReal("New axis height above the storey floor", first.Z - storey.Elevation)).Number;
         c.BeginChange();
-        foreach (var (entity, part) in parts)
+        foreach (var (entity, _) in parts)
         {
-            var z = part.Ends(entity).First().Point.Z;
-            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z + (z - z)))));
+            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z))));
         }
         c.Message($"Vector MEP: {parts.Count} part(s) moved to {Fmt(level - storey.Elevation)} above {storey.Name}.");
     }
@@ -1160,7 +1154,6 @@ internal static partial class MepCommands
     private static Task DrainCalc(CadCommandContext c)
     {
         var results = MepSanitary.Calculate(c.Document, c.Space);
-        var project = MepProject.Of(c.Document);
         var rows = results.Select(r => new MepDrainRow($"{MepCalc.KindName(r.Part)} {r.Part.Name}".Trim(), r.Installed, r.Stack ? "Stack" : "Branch", r.Fall,
             r.Fixtures, r.Units, r.Carry, r.Capacity, r.Depth, r.Velocity, r.Sizing, string.Join("; ", r.Findings))).ToList();
         var fixtures = MepNetwork.Of(c.Document, c.Space).Parts.Select(p => MepSanitary.KindOf(p.Part.Name)).OfType<MepFixture>()
@@ -1176,7 +1169,6 @@ internal static partial class MepCommands
         c.Message(rows.Count == 0 ? "Vector MEP: no drainage pipes (install sanitary fixtures and drain pipes first)." : summary + ".");
         foreach (var r in rows)
             c.Message($"  {r.Pipe,-20} {r.Size,-8} {r.Kind,-6} {Fmt(r.Slope)} %, {Fmt(r.Units)} DU, {Fmt(r.Flow)} of {Fmt(r.Capacity)} l/s{(r.Recommended.Length > 0 ? $", size {r.Recommended}" : "")}{(r.Problems.Length > 0 ? $" – {r.Problems}" : "")}");
-        _ = project;
         return Task.CompletedTask;
     }
 
@@ -1203,7 +1195,7 @@ internal static partial class MepCommands
         }
         var name = (await c.GetString("Zone name", $"FH{drawing.Zones.Count + 1}")).Text;
         var manifold = drawing.Manifolds.Select(m => m.Item2).FirstOrDefault();
-        var zone = new MepFhZone(name, r.Entity.Points.Select(p => p.WithZ(p.Z)).ToList(), 0, pattern,
+        var zone = new MepFhZone(name, r.Entity.Points.ToList(), 0, pattern,
             (await c.GetReal("Room temperature °C", 20)).Number, (await c.GetReal("Heat demand W", 1000, allowNegative: false)).Number,
             0.02, 45, 17, 2, manifold?.Tag ?? "", drawing.Zones.Count(z => z.Item2.Manifold == manifold?.Tag) + 1);
         var spacing = (await c.GetReal("Pipe spacing mm (0 for automatic)", 0, allowNegative: false)).Number;

@@ -22,8 +22,8 @@ internal static partial class MepCommands
         commands.Add("VMRISER", Riser, "Draws a riser from an open end up to a level and a connection node");
         commands.Add("VMCONTINUE", Continue, "Continues a run from its open end");
         commands.Add("VMINSTALL", Install, "Installs a product at an open end or a point");
-        commands.Add("VMDEVCONNECT", c => ConnectOwnEnds(c, "device", MepPartKind.Device), "Connects a device's open ends to the nearest open ends of its systems");
-        commands.Add("VMRADCONNECT", c => ConnectOwnEnds(c, "radiator", MepPartKind.Device), "Connects a radiator's flow and return to the nearest pipe ends");
+        commands.Add("VMDEVCONNECT", c => ConnectOwnEnds(c, "device"), "Connects a device's open ends to the nearest open ends of its systems");
+        commands.Add("VMRADCONNECT", c => ConnectOwnEnds(c, "radiator"), "Connects a radiator's flow and return to the nearest pipe ends");
         commands.Add("VMPRODUCT", ProductFromBlock, "Makes a project product from a block reference");
         commands.Add("VMDRAINCALC", DrainCalc, "Sizes the drainage pipes");
         commands.Add("VMFHZONE", FloorHeatingZone, "Makes a floor heating zone and its loop from a closed outline");
@@ -685,7 +685,7 @@ internal static partial class MepCommands
     }
 
     // Each open end of the picked device or radiator goes to the nearest open end of its system.
-    private static async Task ConnectOwnEnds(CadCommandContext c, string what, MepPartKind kind)
+    private static async Task ConnectOwnEnds(CadCommandContext c, string what)
     {
         if (await PickPart(c, $"Select the {what}", p => p.Kind is MepPartKind.Device or MepPartKind.Terminal) is not { } picked) return;
         var network = MepNetwork.Of(c.Document, c.Space);
@@ -1255,15 +1255,17 @@ internal static partial class MepCommands
             if (update)
                 foreach (var drawing in project.Drawings)
                 {
-                    if (!File.Exists(drawing.File)) continue;
+                    // Drawing names are relative to the project file's folder.
+                    var file = Path.Combine(Path.GetDirectoryName(MepProjectFile.PathOf(c.Document)) ?? "", drawing.File);
+                    if (!File.Exists(file)) continue;
                     try
                     {
-                        var other = MitaNia.IO.CadFileService.Load(drawing.File).Document;
+                        var other = MitaNia.IO.CadFileService.Load(file).Document;
                         foreach (var result in MepCalc.Run(other, other.Entities))
                             if (result.Root is { } root && MepPart.Read(other, root) is { Kind: MepPartKind.Node } node && node.Name.Length > 0)
-                                found[node.Name] = (Path.GetFileName(drawing.File), result.TotalFlow, result.FanPressure);
+                                found[node.Name] = (Path.GetFileName(file), result.TotalFlow, result.FanPressure);
                     }
-                    catch (Exception error) when (error is IOException or InvalidDataException or NotSupportedException) { c.Message($"Vector MEP: {drawing.File}: {error.Message}"); }
+                    catch (Exception error) when (error is IOException or InvalidDataException or NotSupportedException) { c.Message($"Vector MEP: {file}: {error.Message}"); }
                 }
             foreach (var entity in NodesHere())
             {

@@ -293,9 +293,8 @@ internal static partial class MepCommands
     // ---- joints, chains and resizing -----------------------------------------------------------
 
     /// <summary>Every end's joint partner, by owner id and end index.</summary>
-    public sealed class Joints(MepNetwork network)
+    public sealed class Joints
     {
-        public MepNetwork Network { get; } = network;
         public Dictionary<(Guid, int), MepEnd> Map { get; } = [];
         public MepEnd? Of(CadEntity owner, int index) => Map.TryGetValue((owner.Id, index), out var e) ? e : null;
     }
@@ -308,7 +307,7 @@ internal static partial class MepCommands
     /// size already changed on one side) count as partners too.</summary>
     public static Joints Partners(MepNetwork network, bool mismatches)
     {
-        var joints = new Joints(network);
+        var joints = new Joints();
         foreach (var (a, b) in network.Joints.Concat(mismatches ? network.Mismatches.Select(m => (m.A, m.B)) : []))
         {
             joints.Map[(a.Owner.Id, a.Index)] = b;

@@ -140,7 +140,7 @@ public static partial class CadCommands
             {
                 // Style names are sorted case-insensitively so the keyword list and prompt read
                 // the same each time.
-                List<string> styles = CadViewDrawing.Instance!.Styles(c.Document).Select(s => s.Name)
+                List<string> styles = (kind == "section" ? CadBatch9_56.SectionStyles(c.Document).Select(s => s.Name) : CadBatch9_56.DetailStyles(c.Document).Select(s => s.Name))
                     .OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
                 // The leading space keeps the keyword string in the form the prompt expects; it is
                 // trimmed for the visible bracket text.

@@ -38,9 +38,8 @@ public static partial class CadCommands
         target = CadBlocks.Find(c.Document, name.Text.Trim());
         if (target == null) { c.Message("Block \"" + name.Text.Trim() + "\" not found."); return; }
         c.BeginChange();
-        // Group code 2 holds the block name, so rewriting it repoints each reference at the
-        // replacement block.
-        var changed = c.Modify(refs, e => { e.EnsureRaw()["2"] = target.Name; return true; });
+        // Each reference takes the replacement block's definition.
+        var changed = c.Modify(refs, e => { e.Native!.Definition = target.Definition; return true; });
         foreach (var e in refs)
         {
             // Only dynamic targets need their parameters re-applied; the reference is looked up

@@ -186,7 +186,7 @@ public static class CadDgnWriter
                     Path(flat, e.Closed, layer, color); break;
 
                 case EntityKind.Ellipse or EntityKind.Spline:
-                    List<CadPoint> curve = Geometry.Vertices(e, 128);
+                    List<CadPoint> curve = [.. Geometry.Vertices(e, 128)];
                     // Curves whose sampled ends meet within 1e-9 are written as closed shapes.
                     bool closed = e.Closed || (curve.Count > 2 &&
                                   Geometry.Distance(curve[0], curve[^1]) < 1e-9);

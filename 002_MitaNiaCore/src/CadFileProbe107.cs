@@ -49,7 +49,7 @@ public static partial class CadFileProbe107
         // Local paths are never cached, so each call reflects the disk now and a failing check
         // counts as absent.
         if (IsLocal(path))
-            using (CadActivity107.Begin("checking " + path))
+            using (CadActivity.Begin("checking " + path))
                 try { return File.Exists(path); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                                or ArgumentException or NotSupportedException)
@@ -94,7 +94,7 @@ public static partial class CadFileProbe107
         // Queues the check before waiting, otherwise IsPending would be false and the loop would
         // end at once.
         Exists(path);
-        using var wait = CadActivity107.Begin("waiting for the network path " + path);
+        using var wait = CadActivity.Begin("waiting for the network path " + path);
         var deadline = DateTime.UtcNow + limit;
         while (IsPending(path) && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(10);
         if (IsPending(path))
@@ -108,6 +108,9 @@ public static partial class CadFileProbe107
     }
 
     private static readonly ConcurrentDictionary<string, DateTime> SlowShares = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>A path that is not a network (UNC) path.</summary>
+    private static bool IsLocal(string path) => !path.StartsWith(@"\\", StringComparison.Ordinal) && !path.StartsWith("//", StringComparison.Ordinal);
 
     private static string ShareOf(string path)
     {

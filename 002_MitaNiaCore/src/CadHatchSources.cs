@@ -219,7 +219,7 @@ public static class CadHatchSources
         // 6e-17. This keeps the extreme points exactly on the axes.
         if (index % 64 == 0)
         {
-            return index / 64 switch
+            return (index / 64) switch
             {
                 0 => new CadPoint(1.0, 0.0),
                 1 => new CadPoint(0.0, 1.0),

@@ -117,7 +117,7 @@ public static class CadImages
             var key = (path, page, File.GetLastWriteTimeUtc(path));
             if (Cache.TryGet(key, out var cached)) return cached;
             CadUnderlayContent? result;
-            using (CadActivity107.Begin($"reading the {kind} underlay {path}")) // a large sheet can take a while
+            using (CadActivity.Begin($"reading the {kind} underlay {path}")) // a large sheet can take a while
             {
                 try { result = reader(File.ReadAllBytes(path), page); }
                 catch (Exception ex) when (ex is InvalidDataException or IOException or FormatException or ArgumentException or IndexOutOfRangeException or OverflowException or NotSupportedException) { result = null; }

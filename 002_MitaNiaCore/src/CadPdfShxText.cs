@@ -10,7 +10,7 @@ public static class CadPdfShxText
     private static readonly string Alphabet =
         new(Enumerable.Range(32, 95).Select(i => (char)i).ToArray());
 
-    public static List<string> Fonts { get; } = new() { CadShx.DefaultFontName, "txt" };
+    public static List<string> Fonts { get; } = new() { "simplex", "txt" };
     /// <summary>
     /// Maximum stroke error, in text heights, for treating decomposition as text. Most glyphs
     /// decompose exactly, but long text can accumulate visible spacing/last-ulp differences.

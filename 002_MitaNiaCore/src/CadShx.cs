@@ -118,7 +118,7 @@ public static class CadShx
             candidates.AddRange(SearchPaths.Select(p => Path.Combine(p, Path.GetFileName(file))));
             foreach (var path in candidates)
             {
-                using var _ = CadActivity107.Begin($"looking for the font {path}");
+                using var _ = CadActivity.Begin($"looking for the font {path}");
                 try
                 {
                     if (!File.Exists(path))

@@ -14,7 +14,7 @@ public static class CadUcs
         /// ';' separates points and ',' separates coordinates, so neither may appear inside a
         /// number.
         /// </summary>
-        public string Format() => string.Join(";", [Origin, XAxis, YAxis].Select(p => FormattableString.Invariant($"{p.X:R},{p.Y:R},{p.Z:R}")));
+        public string Format() => string.Join(";", new[] { Origin, XAxis, YAxis }.Select(p => FormattableString.Invariant($"{p.X:R},{p.Y:R},{p.Z:R}")));
         public static Frame? Parse(string? text)
         {
             var parts = text?.Split(';');

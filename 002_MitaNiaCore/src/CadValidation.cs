@@ -33,7 +33,7 @@ public static class CadValidation
             !IsCoordinate(entity.Center) || entity.Points.Any(point => !IsCoordinate(point)) ||
             (entity.Kind == EntityKind.Dimension &&
              (!Enum.IsDefined(entity.DimensionMode) || !IsNumber(entity.DimensionAngle))) ||
-            ![entity.Radius, entity.RadiusY, entity.Height, entity.Rotation, entity.StartAngle, entity.EndAngle]
+            !new[] { entity.Radius, entity.RadiusY, entity.Height, entity.Rotation, entity.StartAngle, entity.EndAngle }
                 .All(IsNumber))
             return false;
         if (entity.Kind == EntityKind.Hatch)

@@ -27,7 +27,7 @@ public static class CadXrefs
     {
         // Every probe of a stored path goes through the time bound, so an unreachable share costs
         // at most NetworkLimit per attempt rather than hanging the load.
-        bool Exists(string path) => CadFileProbe.ExistsWithin(path, NetworkLimit);
+        bool Exists(string path) => CadFileProbe107.ExistsWithin(path, NetworkLimit);
         try
         {
             if (Path.IsPathFullyQualified(stored) && Exists(stored))

@@ -108,7 +108,7 @@ public static partial class CadCommands
             {
                 foreach (string name in DrawingProperties)
                 {
-                    c.Message($"{name,-15}{CadReports.Property(c.Document, name)}");
+                    c.Message($"{name,-15}{c.Document.Variables.GetValueOrDefault("DWGPROPS_" + name, "")}");
                 }
                 foreach (var custom in c.Document.Variables.Where(p => p.Key.StartsWith("DWGPROPS_CUSTOM:", StringComparison.OrdinalIgnoreCase)))
                 {
@@ -140,7 +140,7 @@ public static partial class CadCommands
             // The Revision keyword is stored under REVISIONNUMBER. Other keywords are stored under
             // their upper-case text.
             string property = option.Text.ToUpperInvariant() == "REVISION" ? "REVISIONNUMBER" : option.Text.ToUpperInvariant();
-            CadInputResult value2 = await c.GetString("Enter " + option.Text.ToLowerInvariant(), CadReports.Property(c.Document, property));
+            CadInputResult value2 = await c.GetString("Enter " + option.Text.ToLowerInvariant(), c.Document.Variables.GetValueOrDefault("DWGPROPS_" + property, ""));
             if (value2.Ok)
             {
                 c.Touch();

@@ -187,7 +187,7 @@ public static partial class CadFileService
     }
     private static void WriteExtents107(CadDocument document, ACadSharp.CadDocument native)
     {
-        var bounds = MitaNia.Core.Geometry.Bounds(document.Entities.Where(e => e.Kind is not (MitaNia.Core.EntityKind.Viewport or MitaNia.Core.EntityKind.PdfUnderlay)));
+        var bounds = MitaNia.Core.Geometry.Bounds(document.Entities.Where(e => e.Native?.Type is not "VIEWPORT" && !(e.Kind == MitaNia.Core.EntityKind.Image && e.ImageKind == "PDF")));
         // With no bounds, the extents are set inverted, minimum 1e20 and maximum -1e20, which
         // marks them as empty.
         if (bounds.IsEmpty) { native.Header.ModelSpaceExtMin = new(1e20, 1e20, 1e20); native.Header.ModelSpaceExtMax = new(-1e20, -1e20, -1e20); }

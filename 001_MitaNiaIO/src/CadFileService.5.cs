@@ -450,7 +450,7 @@ public static partial class CadFileService
                                 // Entities with a native handle stay in the list but are still
                                 // counted as removed. The hatches counter also rises for them, so
                                 // one bad hatch appears in both warnings.
-                                if (entity.NativeHandle == null) entities.RemoveAt(i);
+                                if (entity.Native?.SourceHandle is null or 0) entities.RemoveAt(i);
                                 reasons[reason] = reasons.GetValueOrDefault(reason) + 1;
                                 removed++;
                         }

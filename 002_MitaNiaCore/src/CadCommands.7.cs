@@ -45,7 +45,9 @@ public static partial class CadCommands
         dim.Associations = [pick.Entity.Id];
         var d = await c.GetPoint("Specify dimension line location or", null, "Mtext Text Angle", false, _ => [Geometry.Clone(dim)]);
         if (!d.Ok) return;
-        CadAnnotationGraphics.JogOnLeader(dim, d.Point);
+        // The dimension line runs from the centre towards the picked location and meets the arc there.
+        dim.Points[1] = center + CadVector.Normalize(d.Point - center) * radius;
+        dim.DimensionTextPosition = d.Point;
         var jog = await c.GetPoint("Specify jog location", null, "", false, _ => [Geometry.Clone(dim)]);
         // If the jog prompt is cancelled the dimension is still added with the jog left at its
         // default.
@@ -285,7 +287,7 @@ public static partial class CadCommands
                 var vertex = sourcePoints[0];
                 // Which stored endpoint is kept depends on whether the source spans a reflex
                 // angle, so the new dimension chains off the correct side of the old arc.
-                bool reflex = CadAnnotationGraphics.AngularSpan(vertex, sourcePoints[1], sourcePoints[2], sourcePoints[3]).Reflex;
+                bool reflex = CadAnnotationGraphics.AngularSpan(vertex, sourcePoints[1], sourcePoints[2], sourcePoints[3]).Sweep > Math.PI;
                 var retained = baseline ? (reflex ? sourcePoints[1] : sourcePoints[2]) : (reflex ? sourcePoints[2] : sourcePoints[1]);
                 double radius = Geometry.Distance(vertex, sourcePoints[3]) + (baseline ? values.Real("DIMDLI") * values.Scale : 0);
                 double retainedAngle = CadAnnotationGraphics.Angle(retained - vertex), pointAngle = CadAnnotationGraphics.Angle(point - vertex);

@@ -208,9 +208,9 @@ internal static partial class MepCommands
         return r.Ok ? r.Number : r.None ? value : null;
     }
 
-    private static async Task<CadPoint?> AskPoint(CadCommandContext c, string prompt, CadPoint? from = null)
+    private static async Task<CadPoint?> AskPoint(CadCommandContext c, string prompt, CadPoint? from = null, bool allowNone = false)
     {
-        var r = await c.GetPoint(prompt, from);
+        var r = await c.GetPoint(prompt, from, allowNone: allowNone);
         return r.Ok ? r.Point : null;
     }
 
@@ -1161,50 +1161,53 @@ internal static partial class MepCommands
 
     // ---------------------------------------------------------------- VM Annotate › Annotate
 
-    // A table of the systems used: a line in each system's colour on its layer, its code and its name.
+    // A table of the systems used (then of the products): a line in each system's colour on its
+    // layer, and the template's columns Symbol, Code, Name and Note.
     private static async Task LegendCommand(CadCommandContext c)
     {
         var document = c.Document;
         var project = MepProject.Of(document);
         var template = project.LegendTemplate;
         var network = MepNetwork.Of(document, c.Space);
-        var used = network.Parts.GroupBy(p => p.Part.System, StringComparer.OrdinalIgnoreCase)
-            .Select(g => (System: MepSystems.Resolve(project, g.Key), Parts: g.ToList()))
+        var lines = new List<(string? Layer, string[] Cells)>();
+        var columns = template.Columns.Where(col => col != "Symbol").ToList();
+        string[] Cells(string code, string name, string note) =>
+            columns.Select(col => col switch { "Code" => code, "Name" => name, _ => note }).ToArray();
+        var systems = network.Parts.GroupBy(p => p.Part.System, StringComparer.OrdinalIgnoreCase)
+            .Select(g => (System: MepSystems.Resolve(project, g.Key), Part: g.First().Part))
             .OrderBy(s => s.System.Code, StringComparer.OrdinalIgnoreCase).ToList();
-        if (used.Count == 0) { c.Message("Vector MEP: no system is used in the drawing."); return; }
+        if (template.Systems)
+            foreach (var (system, part) in systems)
+                lines.Add((MepSystems.EnsureLayer(document, project, system, part), Cells(system.Code, system.Name ?? "", system.Classification ?? "")));
+        if (template.Products)
+            foreach (var product in network.Parts.Where(p => p.Part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component)
+                         .GroupBy(p => MepCalc.KindName(p.Part)).OrderBy(g => g.Key))
+                lines.Add((null, Cells(ProductCode(product.First().Part), product.Key,
+                    string.Join(", ", product.Select(p => p.Part.System).Distinct(StringComparer.OrdinalIgnoreCase)))));
+        if (lines.Count == 0) { c.Message("Vector MEP: no system is used in the drawing."); return; }
         if (await AskPoint(c, "Upper left corner of the legend") is not { } corner) return;
-        double h = template.TextHeight, row = h * 2, sample = h * 8;
-        var layer = MepSystems.EnsureLayer(document, project, used[0].System, MepLayerClass.Label);
+        double h = template.TextHeight, row = h * 2, sample = template.Columns.Contains("Symbol") ? h * 8 : 0;
+        var layer = systems.Count > 0 ? MepSystems.EnsureLayer(document, project, systems[0].System, MepLayerClass.Label) : MepTextObjects.LayerOf(document, network.Parts[0].Part);
+        // Each column is as wide as its longest text.
+        var widths = columns.Select((_, i) => lines.Max(l => l.Cells[i].Length) * h * 0.9 + h * 2).ToList();
         var entities = new List<CadEntity>
         {
             new() { Kind = EntityKind.Text, Text = template.Title, Height = h * 1.4, Points = [corner], Layer = layer },
         };
         var y = corner.Y - row * 1.5;
-        foreach (var (system, parts) in used)
+        foreach (var (symbol, cells) in lines)
         {
-            var lineLayer = MepSystems.EnsureLayer(document, project, system, parts[0].Part);
-            entities.Add(new CadEntity { Kind = EntityKind.Line, Points = [new(corner.X, y + h / 2, corner.Z), new(corner.X + sample, y + h / 2, corner.Z)], Layer = lineLayer });
-            var columns = new List<string>();
-            foreach (var column in template.Columns)
-                columns.Add(column switch
-                {
-                    "Code" => system.Code, "Name" => system.Name, "Type" => system.Type.ToString(), "Series" => system.Series ?? "",
-                    "Count" => parts.Count.ToString(CultureInfo.InvariantCulture), _ => "",
-                });
-            var text = string.Join("   ", columns.Where(t => t.Length > 0).DefaultIfEmpty($"{system.Code}   {system.Name}"));
-            entities.Add(new CadEntity { Kind = EntityKind.Text, Text = text, Height = h, Points = [new(corner.X + sample + h, y, corner.Z)], Layer = layer });
+            if (symbol != null && sample > 0)
+                entities.Add(new CadEntity { Kind = EntityKind.Line, Points = [new(corner.X, y + h / 2, corner.Z), new(corner.X + sample - h, y + h / 2, corner.Z)], Layer = symbol });
+            var x = corner.X + sample;
+            for (int i = 0; i < cells.Length; x += widths[i], i++)
+                if (cells[i].Length > 0)
+                    entities.Add(new CadEntity { Kind = EntityKind.Text, Text = cells[i], Height = h, Points = [new(x, y, corner.Z)], Layer = layer });
             y -= row;
         }
-        if (template.Products)
-            foreach (var product in network.Parts.Where(p => p.Part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component)
-                         .Select(p => MepCalc.KindName(p.Part)).Distinct().Order())
-            {
-                entities.Add(new CadEntity { Kind = EntityKind.Text, Text = product, Height = h, Points = [new(corner.X + sample + h, y, corner.Z)], Layer = layer });
-                y -= row;
-            }
         c.BeginChange();
         c.AddRange(entities, false);
-        c.Message($"Vector MEP: legend of {used.Count} system(s): {string.Join(", ", used.Select(s => s.System.Code))}.");
+        c.Message($"Vector MEP: legend of {systems.Count} system(s): {string.Join(", ", systems.Select(s => s.System.Code))}.");
     }
 
     // An arrow in the middle of each run, pointing the way its medium flows: away from the root of
@@ -1259,7 +1262,7 @@ internal static partial class MepCommands
         var document = c.Document;
         int count = 0;
         c.BeginChange();
-        while (await AskPoint(c, "Pick a cable to mark <Enter to finish>") is { } pick)
+        while (await AskPoint(c, "Pick a cable to mark <Enter to finish>", null, true) is { } pick)
         {
             var network = MepNetwork.Of(document, c.Space);
             if (MepCommonParts.CableAt(document, network, pick) is not var (part, _, _, point)

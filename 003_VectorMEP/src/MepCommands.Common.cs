@@ -262,8 +262,8 @@ internal static partial class MepCommands
         {
             if (MepUi.Host.EditProject(c, project) is not { } edit) return;
             c.BeginChange();
+            if (!StoreProject(c, edit.Project)) return;
             if (edit.Disconnect) MepProjectFile.Disconnect(document);
-            StoreProject(c, edit.Project);
             if (edit.ConnectTo != null) MepProjectFile.Save(document, edit.Project, edit.ConnectTo);
             else if (!edit.Disconnect && MepProjectFile.PathOf(document) is { } linked && MepProjectFile.State(document) != MepProjectFileState.Changed)
                 MepProjectFile.Save(document, edit.Project, linked);
@@ -632,12 +632,9 @@ internal static partial class MepCommands
                 foreach (var (entity, _) in chosen) MepRunningIndex.Set(document, entity, null);
                 c.Message($"Vector MEP: the index removed from {chosen.Count} part(s).");
                 break;
-            case MepIndexAction.Formats:
-                project.IndexFormats = request.Formats;
-                break;
         }
-        if (request.Action != MepIndexAction.Place || request.Formats != project.IndexFormats)
-            project.IndexFormats = request.Formats;
+        // The formats come back edited from the window (the Formats action only edits them).
+        project.IndexFormats = request.Formats;
         project.Store(document);
         c.Touch();
     }
@@ -727,7 +724,7 @@ internal static partial class MepCommands
         var ends = part.Ends(pick.Entity).ToList();
         if (ends.Count < 2) { c.Message("The part has no run to pass through a wall."); return null; }
         var axis = CadVector.Normalize(ends[1].Point - ends[0].Point);
-        var at = await AskPoint(c, "Point on the wall line", ends[0].Point) ?? (ends[0].Point + ends[1].Point) * 0.5;
+        var at = await AskPoint(c, "Point on the wall line <middle of the part>", ends[0].Point, true) ?? (ends[0].Point + ends[1].Point) * 0.5;
         var t = CadVector.Dot(at - ends[0].Point, axis);
         var settings = project.Openings;
         var section = part.Section;
@@ -987,9 +984,12 @@ internal static partial class MepCommands
             (anchor, at) = (a, b);
         }
         int flags = (request.Wipeout ? MepTextObjects.Wipeout : 0) | (request.Underline ? MepTextObjects.Underline : 0) | (request.Overline ? MepTextObjects.Overline : 0);
-        var placed = new MepTextObjects.Placed(MepTextGroup.Component, "Free text", flags, at, oldPlaced?.Rotation ?? 0, [anchor], [anchor], []);
-        var network = MepNetwork.Of(document, c.Space);
-        var part = request.SystemFromPart ? MepLabels.PartAt(network, anchor)?.Part ?? MepNetwork.Of(document, c.Space).Parts.MinBy(p => MepTextObjects.AnchorOf(p.Entity, p.Part).DistanceTo(anchor)).Part : null;
+        // The text takes the system (its layer) and the group of the part nearest the point it refers to.
+        var near = MepNetwork.Of(document, c.Space).Parts.OrderBy(p => MepTextObjects.AnchorOf(p.Entity, p.Part).DistanceTo(anchor))
+            .Select(p => ((CadEntity Entity, MepPart Part)?)p).FirstOrDefault();
+        var part = request.SystemFromPart ? near?.Part : null;
+        var group = near is var (nearEntity, nearPart) ? MepTextValues.GroupOf(document, nearPart, nearEntity) : MepTextGroup.Component;
+        var placed = new MepTextObjects.Placed(oldPlaced?.Group ?? group, "Free text", flags, at, oldPlaced?.Rotation ?? 0, [anchor], [anchor], []);
         c.BeginChange();
         if (existing != null) MepTextObjects.Refill(document, existing, request.Text.Format(), placed, request.Text.Rows());
         else c.Add(existing = MepTextObjects.Create(document, request.Text.Format(), placed, request.Text.Rows(), MepTextObjects.LayerOf(document, part)), false);

@@ -586,6 +586,25 @@ internal static partial class MepCommands
                 : MepGeometry.Component(e.Point, e.Point + e.Direction * (variant?.Length > 0 ? variant.Length : MepGeometry.ComponentLength(part.Subtype)), e.Section, up, part.Subtype);
             made = PlaceVp(c, part, shape);
         }
+        else if (choice.Product is { } device && variant is not null && placement == MepPlacement.Device)
+        {
+            // An electrical device: its dimension (origin, axes, size) is stored beside the part.
+            var mounting = choice.Mounting == MepMounting.OnEnd ? info!.Mountings.FirstOrDefault(MepMounting.Ceiling) : choice.Mounting;
+            var level = double.IsNaN(choice.Height) ? MepElectricalParts.DefaultHeight(device.Class, mounting, project.Storey) : choice.Height;
+            var data = new MepElectricalData
+            {
+                Class = device.Class, Mounting = mounting, Origin = r.Point.WithZ(project.Storey.Elevation + level),
+                AxisX = new CadPoint(Math.Cos(choice.Angle * Math.PI / 180), Math.Sin(choice.Angle * Math.PI / 180), 0),
+                AxisZ = mounting == MepMounting.Ceiling ? new CadPoint(0, 0, -1) : CadVector.UnitZ, Round = MepElectricalParts.IsRound(device),
+                Length = Math.Max(variant.Length, 20), Width = Math.Max(variant.Width, 20), Height = Math.Max(variant.Height, 10),
+                Power = variant.Duty, Code = name, Description = device.Name,
+            };
+            var symbol = MepElectricalParts.SymbolGroup(device.Class) is { } group ? MepSymbols.For(project, device, group) : null;
+            var system = choice.System.Length > 0 ? choice.System : MepElectricalParts.DefaultSystem(project, device)?.Code ?? "";
+            made = PlaceVp(c, new MepPart { Kind = MepPartKind.Electrical, System = system, Name = name, Subtype = info!.Subtype },
+                MepElectricalParts.Shape(data, symbol, project.Electrical.SymbolSize, null));
+            data.Write(c.Document, made);
+        }
         else if (choice.Product is { } product && variant is not null && placement is MepPlacement.Free)
         {
             var at = r.Point.WithZ(project.Storey.Elevation + (double.IsNaN(choice.Height) ? 0 : choice.Height));

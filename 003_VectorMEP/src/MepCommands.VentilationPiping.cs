@@ -370,12 +370,7 @@ internal static partial class MepCommands
         // The run's path: its first and last points and the corner of each bend.
         var points = new List<CadPoint> { head.Point };
         for (var i = 0; i < parts.Count; i++)
-            if (parts[i].Item2.Kind == MepPartKind.Bend)
-            {
-                var (e0, e1) = (ends[i][0], ends[i][1]);
-                var f = e0.Direction - e1.Direction;
-                points.Add(e0.Point - e0.Direction * (CadVector.Dot(e0.Point - e1.Point, f) / CadVector.Dot(f, f)));
-            }
+            if (parts[i].Item2.Kind == MepPartKind.Bend) points.Add(Corner(ends[i]));
         points.Add(tail.Point);
         var before = partners.Of(parts[0].Item1, ways[0].Entry);
         var after = partners.Of(parts[^1].Item1, ways[^1].Exit);
@@ -392,20 +387,45 @@ internal static partial class MepCommands
             reducers.Add((points[index], inner, n.Section));
             points[index] = inner;
         }
-        var route = Layout(project, points, new Start(points[0], null, null, head.Rectangular ? head.Up : null, section), like, out var error);
+        if (RebuildAlong(c, project, parts, ways, points, section, like, head.Rectangular ? head.Up : null, out var route) is { } error) return error;
+        foreach (var (at, inner, from) in reducers)
+        {
+            var reducer = parts[0].Item2.Like(MepPartKind.Reduction).WithSection(section);
+            PlaceVp(c, reducer, MepGeometry.Reduction(at, inner, from, section, (at - points[0]).Length3D < (at - points[^1]).Length3D ? route!.Ups[0] : route!.Ups[^1]));
+            added++;
+        }
+        return null;
+    }
+
+    // Where a bend's two legs meet.
+    private static CadPoint Corner(List<MepEnd> ends)
+    {
+        var (e0, e1) = (ends[0], ends[1]);
+        var f = e0.Direction - e1.Direction;
+        return e0.Point - e0.Direction * (CadVector.Dot(e0.Point - e1.Point, f) / CadVector.Dot(f, f));
+    }
+
+    // Rebuilds a run's ducts and bends along a new path (the run's ends and its bend corners): the
+    // straight parts of a segment share it in proportion to their old lengths, each bend takes its
+    // corner. Null or the reason it cannot.
+    private static string? RebuildAlong(CadCommandContext c, MepProject project, List<(CadEntity, MepPart)> parts, List<(int Entry, int Exit)> ways,
+        List<CadPoint> points, MepSection section, MepPart like, CadPoint? up, out RouteLayout? route)
+    {
+        route = Layout(project, points, new Start(points[0], null, null, up, section), like, out var error);
         if (route is null) return error;
+        var ends = parts.Select(p => p.Item2.Ends(p.Item1).ToList()).ToList();
+        var layout = route;
         if (route.Points.Count - 2 != parts.Count(p => p.Item2.Kind == MepPartKind.Bend) || route.Radii.Skip(1).SkipLast(1).Any(r => r == 0))
             return "the run's bends do not match its path.";
         c.BeginChange();
-        // The straight parts of a segment share it in proportion to their old lengths.
         var segment = 0;
         var pending = new List<int>();
         void Flush()
         {
-            var p = route.Points;
+            var p = layout.Points;
             var t = CadVector.Normalize(p[segment + 1] - p[segment]);
-            var a = p[segment] + t * route.Setbacks[segment];
-            var b = p[segment + 1] - t * route.Setbacks[segment + 1];
+            var a = p[segment] + t * layout.Setbacks[segment];
+            var b = p[segment + 1] - t * layout.Setbacks[segment + 1];
             var lengths = pending.Select(k => (ends[k][0].Point - ends[k][1].Point).Length3D).ToList();
             var at = a;
             for (var k = 0; k < pending.Count; k++)
@@ -413,7 +433,7 @@ internal static partial class MepCommands
                 var to = k == pending.Count - 1 ? b : at + (b - a) * (lengths[k] / lengths.Sum());
                 var (entity, part) = parts[pending[k]];
                 var (from, end) = ways[pending[k]].Entry == 0 ? (at, to) : (to, at);
-                MepObjects.Rebuild(c.Document, entity, part.WithSection(section), MepGeometry.Duct(from, end, section, route.Ups[segment]));
+                MepObjects.Rebuild(c.Document, entity, part.WithSection(section), MepGeometry.Duct(from, end, section, layout.Ups[segment]));
                 at = to;
             }
             pending.Clear();
@@ -426,20 +446,14 @@ internal static partial class MepCommands
                 continue;
             }
             Flush();
-            var p = route.Points;
+            var p = layout.Points;
             var v = ++segment;
             var (incoming, outgoing) = (CadVector.Normalize(p[v] - p[v - 1]), CadVector.Normalize(p[v + 1] - p[v]));
             if (ways[i].Entry == 1) (incoming, outgoing) = (-outgoing, -incoming);
             MepObjects.Rebuild(c.Document, parts[i].Item1, parts[i].Item2.WithSection(section),
-                MepGeometry.Bend(p[v], incoming, outgoing, section, route.Ups[v - 1], route.Radii[v]));
+                MepGeometry.Bend(p[v], incoming, outgoing, section, layout.Ups[v - 1], layout.Radii[v]));
         }
         Flush();
-        foreach (var (at, inner, from) in reducers)
-        {
-            var reducer = parts[0].Item2.Like(MepPartKind.Reduction).WithSection(section);
-            PlaceVp(c, reducer, MepGeometry.Reduction(at, inner, from, section, route.Ups[0]));
-            added++;
-        }
         return null;
     }
 
@@ -1047,16 +1061,50 @@ internal static partial class MepCommands
         if (!a.Ok) return;
         var b = await c.GetPoint("Second point", a.Point);
         if (!b.Ok) return;
-        c.BeginChange();
+        var project = MepProject.Of(c.Document);
+        var rerouted = 0;
         foreach (var (entity, part) in parts)
         {
-            // Only the part of the move across the part's axis in plan is made.
+            // Only the part of the move across the part's axis in plan is made. Where a bend and a
+            // duct follow an end, the bend's corner moves with the part and the duct takes up the
+            // difference.
             var ends = part.Ends(entity).ToList();
-            var axis = CadVector.Normalize((ends[1].Point - ends[0].Point).WithZ(0));
-            var move = (b.Point - a.Point).WithZ(0);
-            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(move - axis * CadVector.Dot(move, axis))));
+            var axis = CadVector.Normalize(ends[1].Point - ends[0].Point);
+            var flat = (b.Point - a.Point).WithZ(0);
+            var offset = flat - axis * CadVector.Dot(flat, axis);
+            var partners = Partners(MepNetwork.Of(c.Document, c.Space), false);
+            (MepEnd Bend, MepEnd Duct)? Beyond(int index) =>
+                partners.Of(entity, index) is { Part.Kind: MepPartKind.Bend } bend && bend.Part.Connectors.Count == 2
+                && partners.Of(bend.Owner, 1 - bend.Index) is { } duct && Straight(duct.Part) ? (bend, duct) : null;
+            var run = new List<(CadEntity, MepPart)>();
+            var ways = new List<(int Entry, int Exit)>();
+            var points = new List<CadPoint>();
+            if (Beyond(0) is { } head)
+            {
+                run.AddRange([(head.Duct.Owner, head.Duct.Part), (head.Bend.Owner, head.Bend.Part)]);
+                ways.AddRange([(1 - head.Duct.Index, head.Duct.Index), (1 - head.Bend.Index, head.Bend.Index)]);
+                points.AddRange([head.Duct.Part.Ends(head.Duct.Owner).ElementAt(1 - head.Duct.Index).Point, Corner(head.Bend.Part.Ends(head.Bend.Owner).ToList()) + offset]);
+            }
+            else points.Add(ends[0].Point + offset);
+            run.Add((entity, part));
+            ways.Add((0, 1));
+            if (Beyond(1) is { } tail)
+            {
+                run.AddRange([(tail.Bend.Owner, tail.Bend.Part), (tail.Duct.Owner, tail.Duct.Part)]);
+                ways.AddRange([(tail.Bend.Index, 1 - tail.Bend.Index), (tail.Duct.Index, 1 - tail.Duct.Index)]);
+                points.AddRange([Corner(tail.Bend.Part.Ends(tail.Bend.Owner).ToList()) + offset, tail.Duct.Part.Ends(tail.Duct.Owner).ElementAt(1 - tail.Duct.Index).Point]);
+            }
+            else points.Add(ends[1].Point + offset);
+            var first = run[0].Item2.Ends(run[0].Item1).ElementAt(ways[0].Entry);
+            using var mode = MepGeometry.ModeFor(project.Series(part.Series));
+            if (run.Count > 1 && RebuildAlong(c, project, run, ways, points, part.Section, part, first.Rectangular ? first.Up : null, out _) is null) rerouted++;
+            else
+            {
+                c.BeginChange();
+                c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(offset)));
+            }
         }
-        c.Message($"Vector MEP: {parts.Count} part(s) moved; joined runs follow.");
+        c.Message($"Vector MEP: {parts.Count} part(s) moved, {rerouted} with their bends and neighbouring ducts.");
     }
 
     private static async Task MoveHeight(CadCommandContext c)

@@ -196,7 +196,9 @@ internal static partial class MepCommands
             }
             else if (r.IsKeyword("Height"))
             {
-                z = project.Storey.Elevation + (await c.GetReal("Axis height above the storey floor", z - project.Storey.Elevation)).Number;
+                if (!MepUi.Dialogs(c)) z = project.Storey.Elevation + (await c.GetReal("Axis height above the storey floor", z - project.Storey.Elevation)).Number;
+                else if (MepUi.Host.EditHeight(c, project, new MepHeightChoice(z - project.Storey.Elevation, MepHeightReference.Axis, false, 0, default, 0), project.Storey, section) is { } height)
+                    z = height.Absolute ? height.Elevation : project.Storey.Elevation + height.Elevation;
                 points.Add(points[^1].WithZ(z));
             }
             else if (r.Ok) points.Add(r.Point.WithZ(z));
@@ -592,7 +594,7 @@ internal static partial class MepCommands
             part.Subtype = info?.Subtype ?? "";
             part.Flow = variant?.Duty ?? 0;
             if (part.Flow <= 0 && placement == MepPlacement.OnEnd)
-                part.Flow = (await c.GetReal("Design flow [m³/h]", 0, allowNegative: false)).Number;
+                part.Flow = (await c.GetReal("Design flow [m³/h]", 100, allowNegative: false)).Number;
             var shape = placement == MepPlacement.OnEnd
                 ? choice.Product?.Class == MepProductClass.Radiator
                     ? MepGeometry.Radiator(e.Point, e.Direction, e.Section, Math.Max(variant?.Length ?? 1000, 100), Math.Max(variant?.Height ?? 600, 100), Math.Max(variant?.Width ?? 100, 50), project.System(e.System)?.Pair ?? "")

@@ -1213,7 +1213,8 @@ internal static partial class MepCommands
                 File.WriteAllLines(path, ["Part;Size;Flow;Velocity;Drop;Total", .. rows.Select(x => string.Join(";", x.Part, x.Size, Fmt(x.Flow), Fmt(x.Velocity), Fmt(x.Drop), Fmt(x.Total)))]);
                 return path;
             }
-            if (MepUi.Dialogs(c) && MepUi.Host.ShowRoute(c, $"Route – {result.System}", rows, summary, null, 0, 0, Save)) continue;
+            var sound = result.Terminals.FirstOrDefault(t => ReferenceEquals(t.Entity, start));
+            if (MepUi.Dialogs(c) && MepUi.Host.ShowRoute(c, $"Route – {result.System}", rows, summary, sound?.RoomOctaves, sound?.RoomLevel ?? 0, sound?.RoomNr ?? 0, Save)) continue;
             c.Message(summary);
             foreach (var x in rows) c.Message($"  {x.Part,-24} {x.Size,-10} {Fmt(x.Flow),8} m³/h {Fmt(x.Velocity),6} m/s {Fmt(x.Drop),7} Pa {Fmt(x.Total),8} Pa");
         }

@@ -1201,11 +1201,10 @@ internal static partial class MepCommands
             var start = r.Ok ? r.Entity : result.IndexTerminal?.Entity;
             if (start is null || !result.Tree.ContainsKey(start)) continue;
             var rows = new List<MepRouteRow>();
-            for (var at = start; at is not null && result.Tree.TryGetValue(at, out var step); at = step.Parent)
-            {
-                var row = result.Rows[step.Row - 1];
-                rows.Add(new MepRouteRow($"{MepCalc.KindName(row.Part)} {row.Part.Name}".Trim(), project.SizeText(row.Part), row.Flow, row.Velocity, row.PressureDrop, row.Cumulative));
-            }
+            // From the terminal up its parents to the root; a part split at outlets has several rows.
+            for (var at = start; at is not null; at = result.Tree.TryGetValue(at, out var step) ? step.Parent : null)
+                foreach (var row in result.Rows.Where(x => ReferenceEquals(x.Entity, at)).Reverse())
+                    rows.Add(new MepRouteRow($"{MepCalc.KindName(row.Part)} {row.Part.Name}".Trim(), project.SizeText(row.Part), row.Flow, row.Velocity, row.PressureDrop, row.Cumulative));
             rows.Reverse();
             var summary = $"{result.System}: {rows.Count} part(s), {Fmt(rows.Sum(x => x.Drop))} Pa along the route, fan {Fmt(result.FanPressure)} Pa";
             string Save(string path)

@@ -576,12 +576,22 @@ internal static partial class MepCommands
             choice = new MepInstallChoice(product, product?.Variants.FirstOrDefault());
         }
         if (choice is null) return;
+        // A library product is copied into the project, with the next user code of its class,
+        // so the drawing's tag and the calculation find it.
+        if (choice.Product is { } chosen && project.Product(chosen.Id) is null)
+        {
+            if (chosen.UserCode.Length == 0) chosen.UserCode = project.NextUserCode(chosen.Class);
+            project.Products.Add(chosen);
+            project.Store(c.Document);
+        }
         var r = await c.GetPoint("Open end or insertion point");
         if (!r.Ok) return;
         var end = OpenEndAt(c, r.Point, 300);
         var info = choice.Product?.Info;
         var placement = info?.Placement ?? MepPlacement.OnEnd;
-        var variant = choice.Variant;
+        // Typed on the command line, the product takes the size that fits the open end.
+        var variant = !MepUi.Dialogs(c) && end is { } fit && choice.Product is { } typed
+            ? typed.Variants.MinBy(v => Math.Abs(v.Connection - fit.Section.Equivalent)) : choice.Variant;
         var name = choice.Product is { } named ? (named.UserCode.Length > 0 ? named.UserCode : named.Name) : "";
         CadEntity? made = null;
         c.BeginChange();
@@ -593,6 +603,14 @@ internal static partial class MepCommands
             part.Name = name;
             part.Subtype = info?.Subtype ?? "";
             part.Flow = variant?.Duty ?? 0;
+            // A radiator's duty is its heat output: the water flow follows the pair's temperatures
+            // (Q = ρ·c·ΔT·V), and the name carries the wattage, as the property grid sets it.
+            if (choice.Product?.Class == MepProductClass.Radiator && project.System(e.System) is { } feed && project.System(feed.Pair) is { } back
+                && Math.Abs(feed.Temperature - back.Temperature) >= 0.1)
+            {
+                part.Flow = part.Flow / (MepWater.Density((feed.Temperature + back.Temperature) / 2) * 4186 * Math.Abs(feed.Temperature - back.Temperature)) * 3600;
+                part.Name = "Radiator " + Fmt(variant?.Duty ?? 0) + " W";
+            }
             if (part.Flow <= 0 && placement == MepPlacement.OnEnd)
                 part.Flow = (await c.GetReal("Design flow [m³/h]", 100, allowNegative: false)).Number;
             var shape = placement == MepPlacement.OnEnd
@@ -628,7 +646,8 @@ internal static partial class MepCommands
             var body = EquipmentShape(project, product.Class, variant.Connection > 0 ? variant.Connection : Math.Max(variant.Section.Largest, 100), at, axis,
                 Math.Max(variant.Length, 100), Math.Max(variant.Width, 100), Math.Max(variant.Height, 100), product.Name + " " + product.Code);
             var system = choice.System.Length > 0 ? choice.System : body.Service.Length > 0 ? body.Service : MepRouteOptions.Ducts.System;
-            made = PlaceVp(c, new MepPart { Kind = MepPartKind.Device, System = system, Name = name, Subtype = info!.Subtype, Flow = variant.Duty }, body.Shape);
+            made = PlaceVp(c, new MepPart { Kind = MepPartKind.Device, System = system, Name = name, Subtype = info!.Subtype, Flow = variant.Duty }
+                .WithSection(body.Shape.Connectors.FirstOrDefault().Section), body.Shape);
         }
         else if (choice.Product is { } shown && variant is not null && MepPreview.Shape(project, shown, variant) is { } shape)
         {
@@ -728,7 +747,7 @@ internal static partial class MepCommands
         foreach (var end in own)
         {
             var target = network.OpenEnds.Where(e => !ReferenceEquals(e.Owner, picked.Entity) && e.System.Equals(end.System, StringComparison.OrdinalIgnoreCase))
-                .MinBy(e => (e.Point - end.Point).Length3D);
+                .Select(e => (MepEnd?)e).MinBy(e => (e!.Value.Point - end.Point).Length3D);
             if (target is { } t && ConnectEnds(c, t, end)) connected++;
         }
         c.Message($"Vector MEP: {connected} of {own.Count} open end(s) of the {what} connected.");
@@ -876,7 +895,7 @@ internal static partial class MepCommands
         if (!at.Ok) return;
         var f = Fraction(picked.Entity, picked.Part, at.Point);
         if (f <= 0 || f >= 1) c.Message("Vector MEP: the point is not within the part.");
-        else SplitStraight(c, picked.Entity, picked.Part, [f]);
+        else c.Message($"Vector MEP: split into {SplitStraight(c, picked.Entity, picked.Part, [f]).Count} parts.");
     }
 
     private static async Task Gap(CadCommandContext c)
@@ -916,7 +935,7 @@ internal static partial class MepCommands
             var outlet = host.Part.Like(MepPartKind.Outlet).WithSection(section);
             PlaceVp(c, outlet, MepGeometry.Outlet(at, axis, host.Part.Section, up, branch, section));
         }
-        if (MepNetwork.Of(c.Document, c.Space).OpenEnds.Where(e => e.Part.Kind == MepPartKind.Outlet).MinBy(e => (e.Point - at).Length3D) is { } mouth)
+        if (MepNetwork.Of(c.Document, c.Space).OpenEnds.Where(e => e.Part.Kind == MepPartKind.Outlet).Select(e => (MepEnd?)e).MinBy(e => (e!.Value.Point - at).Length3D) is { } mouth)
             await RouteFrom(c, options == MepRouteOptions.Pipes, mouth, mouth.Point);
     }
 
@@ -942,7 +961,7 @@ internal static partial class MepCommands
         if (!r.Ok) return;
         var rise = (await c.GetReal("Offset up (negative down)", picked.Part.Section.Largest + 100)).Number;
         var width = (await c.GetReal("Width of the crossed object", 300, allowNegative: false)).Number;
-        CrossAt(c, picked.Entity, picked.Part, r.Point, rise, width);
+        if (CrossAt(c, picked.Entity, picked.Part, r.Point, rise, width)) c.Message($"Vector MEP: run offset by {Fmt(rise)} to cross.");
     }
 
     private static async Task CrossMulti(CadCommandContext c)

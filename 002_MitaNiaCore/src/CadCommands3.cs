@@ -98,11 +98,12 @@ public static partial class CadCommands
         r.Add("CHSPACE", ChangeSpace);
         r.Add("SPACETRANS", async c =>
         {
-            CadPoint source = await PickModelPoint("Specify first point").ConfigureAwait(true);
-            CadPoint target = await PickModelPoint("Specify second point", source).ConfigureAwait(true);
+            CadInputResult first = await c.GetPoint("Specify first point"); if (!first.Ok) return;
+            CadInputResult second = await c.GetPoint("Specify second point", first.Point); if (!second.Ok) return;
+            CadPoint source = first.Point, target = second.Point;
             // The denominator is clamped to 1e-12 so a zero viewport scale cannot divide by zero;
             // a distance of 100 at 1:50 shows 2.
-            c.Message($"Model-space distance {c.Format(source.DistanceTo(target))}; paper-space distance {c.Format(source.DistanceTo(target) / Math.Max(CadActiveViewports.ScaleDenominator(CadPaperViewports.Active(c.Document), CadActiveViewports.PreferredViewportId(c.Document)), 1e-12))}.");
+            c.Message($"Model-space distance {c.Number(source.DistanceTo(target))}; paper-space distance {c.Number(source.DistanceTo(target) * (FirstViewport(c)?.Scale ?? 1))}.");
         });
         r.Add("PSBSCALE", async c =>
         {
@@ -113,7 +114,7 @@ public static partial class CadCommands
             // Only "-1" and "0" are accepted; anything else leaves the viewport unchanged.
             if (!answer.Ok || answer.Text is not "-1" and not "0") return;
             // "0" turns custom scale on and "-1" turns it off.
-            c.Modify(new[] { viewport.Id }, v => { v.CustomScale = answer.Text == "0"; return true; });
+            c.Variable("PSBSCALE:" + viewport.Id.ToString("N"), answer.Text == "0" ? "1" : "0");
         });
         r.Add("PSTSCALE", async c =>
         {

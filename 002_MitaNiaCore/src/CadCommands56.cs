@@ -666,8 +666,8 @@ public static partial class CadCommands
             Kind = EntityKind.Dimension,
             Points = [origin1, origin2, location],
             Text = text,
-            TextRotation = textRotation,
-            Angle = angle
+            DimensionTextRotation = textRotation,
+            DimensionAngle = angle ?? 0
         };
     }
 }

@@ -138,6 +138,11 @@ public static partial class CadCurves
     /// <summary>The point at parameter <paramref name="t"/> of a spline.</summary>
     public static CadPoint SplinePoint(CadEntity spline, double t) => SplinePoint(spline, t, SplineDegree(spline), SplineKnots(spline));
 
+    /// <summary>The point at parameter <paramref name="t"/> for a given degree and knot vector
+    /// (rational when the spline has weights).</summary>
+    public static CadPoint SplinePoint(CadEntity spline, double t, int degree, IReadOnlyList<double> knots) =>
+        new AcisBSplineCurve { Degree = degree, Knots = [.. knots], Points = [.. spline.Points], Weights = spline.Weights is { Count: > 0 } weights ? [.. weights] : null }.Eval(t);
+
     /// <summary>The carried geometry of a spline, sampled on each knot span.</summary>
     public static List<CadPoint> SplinePath(CadEntity spline, int perSpan = 16)
     {

@@ -250,8 +250,7 @@ public static partial class CadCommands
         if (!names.Ok || names.Text.Trim().Length == 0) return;
         int bound = 0;
         c.BeginChange();
-        var kind = type.IsKeyword("Block") ? CadXbindType.Block : type.IsKeyword("Dimstyle") ? CadXbindType.Dimstyle
-            : type.IsKeyword("LType") ? CadXbindType.Ltype : type.IsKeyword("Style") ? CadXbindType.Style : CadXbindType.Layer;
+        string kind = type.Text.ToUpperInvariant();
         foreach (string one in names.Text.Split(',').Select(s => s.Trim()))
         {
             // Only a name qualified with its reference is a dependent symbol - reject a bare one
@@ -264,6 +263,29 @@ public static partial class CadCommands
         }
         c.Editor.MarkModified();
         c.Message($"{bound} symbol(s) bound.");
+    }
+
+    /// <summary>Binds "XREF|NAME" into the drawing as "XREF$0$NAME": the table entry and every use
+    /// of it are renamed. Answers whether the symbol was found.</summary>
+    private static bool BindDependentSymbol(CadDocument document, string kind, string name)
+    {
+        string bound = name.Replace("|", "$0$");
+        bool Same(string? value) => string.Equals(value, name, StringComparison.OrdinalIgnoreCase);
+        var entities = CadBlocks.AllEntities(document).ToList();
+        switch (kind)
+        {
+            case "LAYER" when document.Layers.FirstOrDefault(l => Same(l.Name)) is { } layer:
+                layer.Name = bound; entities.Where(e => Same(e.Layer)).ToList().ForEach(e => e.Layer = bound); return true;
+            case "LTYPE" when document.LineTypes.FirstOrDefault(l => Same(l.Name)) is { } lineType:
+                lineType.Name = bound; entities.Where(e => Same(e.LineType)).ToList().ForEach(e => e.LineType = bound); return true;
+            case "STYLE" when document.TextStyles.FirstOrDefault(t => Same(t.Name)) is { } style:
+                style.Name = bound; entities.Where(e => Same(e.TextStyle)).ToList().ForEach(e => e.TextStyle = bound); return true;
+            case "DIMSTYLE" when document.DimStyles.FirstOrDefault(d => Same(d.Name)) is { } dimStyle:
+                dimStyle.Name = bound; entities.Where(e => Same(e.DimensionStyle)).ToList().ForEach(e => e.DimensionStyle = bound); return true;
+            case "BLOCK" when CadBlocks.Find(document, name) is { } block:
+                block.Name = bound; block.Definition.Name = bound; return true;
+            default: return false;
+        }
     }
 
     private static async Task XClipReferences(CadCommandContext c, IReadOnlyList<CadEntity> references)

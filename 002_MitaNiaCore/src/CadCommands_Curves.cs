@@ -426,6 +426,39 @@ public static partial class CadCommands
         }
     }
 
+    /// <summary>An axis needs two distinct points.</summary>
+    private static bool HalfAxesValid(CadPoint center, CadPoint axisEnd) => Geometry.Distance(center, axisEnd) > 1e-9;
+
+    /// <summary>Asks an angle of an elliptical arc and answers it as an ellipse parameter: a picked
+    /// or typed angle is a direction from the centre, Parameter takes the parameter itself
+    /// (measured from the picked axis) and Included adds to the start parameter.</summary>
+    private static async Task<double?> EllipseArcAngle(CadCommandContext c, CadEntity ellipse, CadPoint center, double axisAngle,
+        double firstAxisParameter, string prompt, string keywords, double? start)
+    {
+        var angle = await c.GetAngle(prompt, rubberBand: center, keywords: keywords);
+        if (angle.IsKeyword("Parameter"))
+        {
+            var parameter = await c.GetAngle("Specify parameter", rubberBand: center);
+            return parameter.Ok ? parameter.Number + firstAxisParameter : null;
+        }
+        if (angle.IsKeyword("Included") && start is { } from)
+        {
+            var included = await c.GetAngle("Specify included angle for arc", rubberBand: center);
+            return included.Ok ? from + included.Number : null;
+        }
+        if (!angle.Ok) return null;
+        // The direction in the ellipse's own frame becomes the parameter whose point lies on it.
+        double direction = angle.Number - ellipse.Rotation;
+        return Math.Atan2(ellipse.Radius * Math.Sin(direction), ellipse.RadiusY * Math.Cos(direction));
+    }
+
+    private static CadEntity EllipticalArcEntity(CadEntity ellipse, double firstAxisParameter, double start, double end)
+    {
+        ellipse.StartAngle = start;
+        ellipse.EndAngle = end;
+        return ellipse;
+    }
+
     private static CadEntity? EllipseEntity(CadPoint center, double half, double axisAngle, double other)
     {
         // Radius always holds the larger semi-axis. When the other axis is longer, the two are

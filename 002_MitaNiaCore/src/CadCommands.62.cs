@@ -27,9 +27,9 @@ public static partial class CadCommands
             // A pick selects the smallest-area closed outline in the current space that has at
             // least three path points; the area is the shoelace sum over the closed chain, and
             // outlines with near-zero area are skipped.
-            polygon = c.Editor.Space.Where(entity => !entity.IsDeleted && entity is not CadViewport)
+            polygon = c.Editor.Space.Where(c.IsVisible)
                 .Select(entity => CadCurves.Path(entity, 96)).Where(points => points.Count >= 3)
-                .Select(points => (Points: points, Area: Math.Abs(points.Chain().Zip(points.Chain().Skip(1), (a, b) => a.X * b.Y - b.X * a.Y).Sum()) / 2))
+                .Select(points => (Points: points, Area: Math.Abs(CadRegions.SignedArea(points))))
                 .Where(hit => hit.Area > 1e-12).OrderBy(hit => hit.Area).Select(hit => hit.Points).FirstOrDefault();
         }
         // A picked point that hit no outline becomes the first corner of a rectangle.
@@ -38,7 +38,7 @@ public static partial class CadCommands
             var second = await c.GetPoint("Specify opposite corner", option.Point, "", false, rubber: to =>
             {
                 var corners = Rectangle(option.Point, to);
-                return corners.Select((p, i) => CadEntityCopy.Create("LINE", p, corners[(i + 1) % corners.Count]));
+                return corners.Select((p, i) => new CadEntity { Kind = EntityKind.Line, Points = [p, corners[(i + 1) % corners.Count]] });
             });
             if (!second.Ok) return;
             polygon = Rectangle(option.Point, second.Point);
@@ -53,7 +53,7 @@ public static partial class CadCommands
             {
                 // The rubber line runs back to the start point to preview the closing edge; Enter
                 // ends input once three points exist.
-                var next = await c.GetPoint("Specify next point or", polygon[^1], polygon.Count >= 3 ? "Close Undo" : "Undo", polygon.Count >= 3, rubber: to => [CadEntityCopy.Create("LINE", CadEntityCopy.Clone(polygon[0]), to)]);
+                var next = await c.GetPoint("Specify next point or", polygon[^1], polygon.Count >= 3 ? "Close Undo" : "Undo", polygon.Count >= 3, rubber: to => [new CadEntity { Kind = EntityKind.Line, Points = [polygon[0], to] }]);
                 // Undo never removes the start point, so polygon[^1] stays valid as the base
                 // point.
                 if (next.IsKeyword("Undo")) { if (polygon.Count > 1) polygon.RemoveAt(polygon.Count - 1); continue; }

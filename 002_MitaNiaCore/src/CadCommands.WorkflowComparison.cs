@@ -24,11 +24,11 @@ public static partial class CadCommands
         bool Inside(CadPoint p) => p.X >= x0 && p.X <= x1 && p.Y >= y0 && p.Y <= y1;
         CadPoint[] frame = [new(x0, y0), new(x1, y0), new(x1, y1), new(x0, y1)];
         List<CadEntity> sides = Enumerable.Range(0, 4)
-            .Select(i => CadCurveOps.Line(frame[i], frame[(i + 1) % 4]))
+            .Select(i => new CadEntity { Kind = EntityKind.Line, Points = [frame[i], frame[(i + 1) % 4]] })
             .ToList();
 
         var targets = new List<(CadEntity Entity, CadPoint Point)>();
-        foreach (CadEntity entity in c.Space.Where(e => e is { IsErased: false, Visible: true }).ToList())
+        foreach (CadEntity entity in c.Space.Where(c.IsVisible).ToList())
         {
             // A vertex inside the window selects the entity - its return point is that vertex.
             List<CadPoint> inside = Geometry.Vertices(entity, MostNestedLevels133)
@@ -422,7 +422,7 @@ public static partial class CadCommands
             int best = 0; double at = 1e308;
             for (int i = 0; i < segments; i++)
             {
-                double d = Geometry.SegmentResult(Geometry.PointAtBulge(polyline, i), Geometry.PointAtBulge(polyline, i + 1), p).Distance;
+                double d = Geometry.SegmentDistance(p, polyline.Points[i % polyline.Points.Count], polyline.Points[(i + 1) % polyline.Points.Count]);
                 if (d < at) { at = d; best = i; }
             }
             return best;

@@ -48,7 +48,7 @@ internal static partial class MepCommands
 
     /// <summary>A level in metres with its sign, e.g. +2.700.</summary>
     public static string LevelText(double mm) =>
-        (mm >= 0 ? "+" : "−") + Math.Abs(mm / 1000).ToString("0.000", CultureInfo.InvariantCulture);
+        (mm >= 0 ? "+" : "-") + Math.Abs(mm / 1000).ToString("0.000", CultureInfo.InvariantCulture);
 
     /// <summary>The IDs that follow the first: its trailing number counted on, its digits kept (N1 → N1, N2 …).</summary>
     public static IReadOnlyList<string> FollowingIds(string first, int count)

@@ -180,11 +180,10 @@ internal static partial class MepCommands
     private static CadEntity ElAddCable(CadCommandContext c, MepProject project, List<CadPoint> route, string system, string type)
     {
         var data = new MepCableData { Points = route, CableType = type, Number = MepCircuits.Of(c.Document, c.Space).NextCableNumber() };
-        return ElAdd(c, ElPart(system, "Cable"), MepCableShapes.Cable(route, MepCommonParts.CableDiameter(project, data)), null) is var e
-            ? ElWritten(e, () => data.Write(c.Document, e)) : null!;
+        var entity = ElAdd(c, ElPart(system, "Cable"), MepCableShapes.Cable(route, MepCommonParts.CableDiameter(project, data)));
+        data.Write(c.Document, entity);
+        return entity;
     }
-
-    private static CadEntity ElWritten(CadEntity entity, Action write) { write(); return entity; }
 
     /// <summary>A circuit marker at a cable end, facing along the cable.</summary>
     private static CadEntity ElAddCircuit(CadCommandContext c, MepProject project, CadPoint at, CadPoint towards, string system, MepCircuitData data)
@@ -285,7 +284,7 @@ internal static partial class MepCommands
             if (supplied.Any(p => MepHvacPower.Supplies(p, entity))) continue;
             var (point, data, shape) = MepHvacPower.PowerPoint(c.Document, project, entity, part, kind);
             var made = ElAdd(c, point, shape, data);
-            CadXData.Set(c.Document, made.Id, MepHvacPower.App, [(1000, "VMHVAC2"), (1000, MepPart.Point(MepHvacPower.Centre(entity)))]);
+            CadXData.Set(c.Document, made.Id, MepHvacPower.App, [(1000, "VMHVAC2"), (1010, MepPart.Point(MepHvacPower.Centre(entity)))]);
             placed++;
         }
         c.Message($"Vector MEP: {placed} power point(s) placed for HVAC equipment.");
@@ -297,20 +296,14 @@ internal static partial class MepCommands
     {
         var project = MepProject.Of(c.Document);
         var network = MepCircuits.Of(c.Document, c.Space);
-        MepCircuitDevice? first = null, last = null;
-        CadPoint Snap(CadPoint p)
-        {
-            var device = ElDeviceNear(network, p);
-            if (device is null) return p;
-            first ??= device;
-            last = device;
-            return device.Data.Origin;
-        }
-        var route = await ElPath(c, "Cable start (device or board)", "Next point or Enter", Snap);
+        // Picks near a device land on its origin, where the circuit graph joins cables to it.
+        var route = await ElPath(c, "Cable start (device or board)", "Next point or Enter",
+            p => ElDeviceNear(network, p)?.Data.Origin ?? p);
         if (route.Count < 2) return;
         // Corners between the devices keep the height of the start, so the run is level.
         for (var i = 1; i + 1 < route.Count; i++) route[i] = route[i] with { Z = route[0].Z };
-        if (first is null || last is null || ReferenceEquals(first, last)) { first = ElDeviceNear(network, route[0], 1); last = ElDeviceNear(network, route[^1], 1); }
+        var first = ElDeviceNear(network, route[0], 1);
+        var last = ElDeviceNear(network, route[^1], 1);
         var system = (first?.Data.Class == MepProductClass.Switchboard ? last : first)?.Part.System
             ?? project.Electrical.Systems.FirstOrDefault()?.Code ?? "P";
         var type = await ElText(c, "Cable type", ElDefaultCable(project, system));
@@ -465,29 +458,46 @@ internal static partial class MepCommands
 
     // ------------------------------------------------------------------ VM Electrical › Cable Routes
 
+    /// <summary>The cable route options VMTRAY keeps between runs (system, series, size, height).</summary>
+    private static readonly MepRouteOptions ElTrayOptions = new() { Width = 300, Depth = 60, Diameter = 32 };
+
     private static async Task ElTray(CadCommandContext c)
     {
         var project = MepProject.Of(c.Document);
         var series = project.DuctSeries.Where(s => s.Carrier != MepCarrier.None).ToList();
         var system = project.Systems.FirstOrDefault(s => s.Type.IsCarrier());
         if (series.Count == 0 || system is null) { c.Message("Vector MEP: the project has no cable route series or system."); return; }
-        var code = await ElText(c, $"Series ({string.Join("/", series.Select(s => s.Code))})", series[0].Code);
-        var chosen = series.FirstOrDefault(s => s.Code.Equals(code, StringComparison.OrdinalIgnoreCase)) ?? series[0];
-        var round = chosen.Carrier == MepCarrier.Conduit;
-        var width = await ElNumber(c, round ? "Diameter [mm]" : "Width [mm]", round ? 32 : 300);
-        var height = round ? 0 : await ElNumber(c, "Height [mm]", 60);
-        var elevation = await ElNumber(c, "Height of the route above the floor [mm]", project.Storey.Height - 400);
+        var options = ElTrayOptions;
+        if (project.System(options.System) is not { } own || !own.Type.IsCarrier()) options.System = system.Code;
+        if (series.All(s => !s.Code.Equals(options.Series, StringComparison.OrdinalIgnoreCase))) options.Series = series[0].Code;
+        if (MepUi.Dialogs(c))
+        {
+            if (!MepUi.Host.EditRouteOptions(c, project, options, false)) return;
+        }
+        else
+        {
+            options.Series = await ElText(c, $"Series ({string.Join("/", series.Select(s => s.Code))})", options.Series);
+            var conduit = series.FirstOrDefault(s => s.Code.Equals(options.Series, StringComparison.OrdinalIgnoreCase))?.Carrier == MepCarrier.Conduit;
+            if (conduit) options.Diameter = await ElNumber(c, "Diameter [mm]", options.Diameter);
+            else
+            {
+                options.Width = await ElNumber(c, "Width [mm]", options.Width);
+                options.Depth = await ElNumber(c, "Height [mm]", options.Depth);
+            }
+            options.Elevation = await ElNumber(c, "Height of the route above the floor [mm]", options.Elevation);
+        }
+        var chosen = series.FirstOrDefault(s => s.Code.Equals(options.Series, StringComparison.OrdinalIgnoreCase)) ?? series[0];
+        var section = chosen.Carrier == MepCarrier.Conduit ? MepSection.Round(options.Diameter) : MepSection.Rect(options.Width, options.Depth);
         var path = await ElPath(c, "Route start", "Next point or Enter");
         if (path.Count < 2) return;
-        var section = round ? MepSection.Round(width) : MepSection.Rect(width, height);
+        var level = project.Storey.Elevation + options.Elevation;
         for (var i = 0; i + 1 < path.Count; i++)
         {
-            var part = new MepPart { Kind = MepPartKind.Duct, System = system.Code, Series = chosen.Code }.WithSection(section);
-            CadPoint a = path[i] with { Z = path[i].Z + elevation }, b = path[i + 1] with { Z = path[i + 1].Z + elevation };
+            var part = new MepPart { Kind = MepPartKind.Duct, System = options.System, Series = chosen.Code, Status = options.Status, InstallationCode = options.InstallationCode }.WithSection(section);
             c.BeginChange();
-            c.Add(MepObjects.Create(c.Document, part, MepGeometry.Duct(a, b, section, CadVector.UnitZ)), currentProperties: false);
+            c.Add(MepObjects.Create(c.Document, part, MepGeometry.Duct(path[i] with { Z = level }, path[i + 1] with { Z = level }, section, CadVector.UnitZ)), currentProperties: false);
         }
-        c.Message($"Vector MEP: {path.Count - 1} piece(s) of {chosen.Name} {section.Text}.");
+        c.Message($"Vector MEP: {path.Count - 1} piece(s) of {chosen.Name} {section.Text} at {ElF(level, "0")}.");
     }
 
     private static async Task ElRouteCables(CadCommandContext c)
@@ -670,7 +680,7 @@ internal static partial class MepCommands
         var settings = project.Electrical.Schematic;
         if (MepSchematic.Data(calc, settings, board) is not { } data) { c.Message($"Vector MEP: no board {board}."); return; }
         var existing = MepSchematic.Existing(c.Document, c.Space).FirstOrDefault(x => x.Board.Equals(board, StringComparison.OrdinalIgnoreCase));
-        var at = existing.Entities is { } old ? existing.Point : await ElPoint(c, "Insertion point of the schematic") ?? default;
+        var at = existing.Entities is not null ? existing.Point : await ElPoint(c, "Insertion point of the schematic") ?? default;
         c.BeginChange();
         if (existing.Entities is { } previous) c.Remove(previous);
         var (entities, height) = MepSchematic.Draw(data, settings, at);

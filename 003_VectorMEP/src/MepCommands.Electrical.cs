@@ -232,7 +232,8 @@ internal static partial class MepCommands
 
     private static async Task ElDeviceFromBlock(CadCommandContext c)
     {
-        var blocks = (await c.GetSelection("Select blocks", e => CadBlocks.IsReference(e) && MepPart.Read(c.Document, e) is null)).Objects;
+        bool Plain(CadEntity e) => CadBlocks.IsReference(e) && MepPart.Read(c.Document, e) is null;
+        var blocks = (await c.GetSelection("Select blocks", Plain)).Objects.Where(Plain).ToList();
         if (blocks.Count == 0) return;
         var project = MepProject.Of(c.Document);
         var kind = await c.GetKeyword("Device class [Luminaire/Socket/Switch/PowerDevice/Detector/DataOutlet/Host]",
@@ -874,7 +875,7 @@ internal static partial class MepCommands
     private static async Task ElCircuitPage(CadCommandContext c)
     {
         var key = await c.GetKeyword("Template [Dol/Contactor]", "Dol Contactor", "Dol");
-        if (!key.Ok) return;
+        if (key.Keyword is null) return;
         var circuits = MepCircuits.Of(c.Document, c.Space).Circuits.Select(k => k.Data.Label).ToList();
         var circuit = await ElText(c, "Circuit" + (circuits.Count > 0 ? $" ({string.Join("/", circuits.Take(8))})" : ""), circuits.FirstOrDefault() ?? "-");
         if (circuit == "-") circuit = "";
@@ -1095,8 +1096,9 @@ internal static partial class MepCommands
         if (keywords.Contains(' '))
         {
             var r = await c.GetKeyword($"Kind [{keywords.Replace(' ', '/')}]", keywords, fallback);
-            if (!r.Ok) return;
-            choice = r.Text.Length > 0 ? r.Text : fallback;
+            // A keyword answer (typed or the default on Enter) comes back with the keyword status.
+            if (r.Keyword is not { } keyword) return;
+            choice = keyword;
         }
         var kind = choice.ToUpperInvariant() switch
         {

@@ -492,13 +492,20 @@ internal static partial class MepCommands
         var path = await ElPath(c, "Route start", "Next point or Enter");
         if (path.Count < 2) return;
         var level = project.Storey.Elevation + options.Elevation;
-        for (var i = 0; i + 1 < path.Count; i++)
+        var points = path.Select(p => p with { Z = level }).ToList();
+        var part = new MepPart { Kind = MepPartKind.Duct, System = options.System, Series = chosen.Code, Status = options.Status, InstallationCode = options.InstallationCode }.WithSection(section);
+        // The route engine lays the bends out under the series' fitting mode, as for ducts.
+        using (MepGeometry.ModeFor(chosen))
         {
-            var part = new MepPart { Kind = MepPartKind.Duct, System = options.System, Series = chosen.Code, Status = options.Status, InstallationCode = options.InstallationCode }.WithSection(section);
+            if (Layout(project, points, new Start(points[0], null, null, CadVector.UnitZ, section), part, out var error) is not { } route)
+            {
+                c.Message("Vector MEP: " + error);
+                return;
+            }
             c.BeginChange();
-            c.Add(MepObjects.Create(c.Document, part, MepGeometry.Duct(path[i] with { Z = level }, path[i + 1] with { Z = level }, section, CadVector.UnitZ)), currentProperties: false);
+            var made = DrawRoute(c, route, part, section);
+            c.Message($"Vector MEP: {made.Count} piece(s) of {chosen.Name} {section.Text} at {ElF(level, "0")}.");
         }
-        c.Message($"Vector MEP: {path.Count - 1} piece(s) of {chosen.Name} {section.Text} at {ElF(level, "0")}.");
     }
 
     private static async Task ElRouteCables(CadCommandContext c)

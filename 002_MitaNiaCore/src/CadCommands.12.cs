@@ -307,7 +307,8 @@ public static partial class CadCommands
         // The change is marked before the design point is removed, so the removal is part of the
         // recorded change.
         r.Add("GEOREMOVE", c => { if (!CadGeo.IsLocated(c.Document)) { c.Message("The drawing has no geographic location."); return; } c.Touch(); c.Document.Variables.Remove("GEO_DESIGNPOINT"); c.Message("Geographic location removed."); }, hidden: true);
-        r.Add("GEOREORIENTMARKER", c => c.ReorientGeoMarkers(), hidden: true);
+        // Markers are a point and a text; reorienting turns the texts back to horizontal.
+        r.Add("GEOREORIENTMARKER", async c => c.Modify(await c.SelectRequired("Select markers", e => e.Kind == EntityKind.Text), e => { if (e.Rotation == 0) return false; e.Rotation = 0; return true; }), hidden: true);
     }
 
     private static bool RequireGeo(CadCommandContext c)

@@ -398,6 +398,7 @@ public static partial class CadCommands
                                 else
                                 {
                                     CadEntity before = hit.Value.Entity;
+                                    string? oldColor = before.Color;
                                     // The colour is applied to the whole entity, not to one edge,
                                     // and an undo is recorded only when at least one entity was
                                     // modified.
@@ -407,7 +408,7 @@ public static partial class CadCommands
                                         e2.Color = parsed;
                                         return z;
                                     }) > 0)
-                                        done.Add(() => c.Update(before, before));
+                                        done.Add(() => { if (c.Find(before.Id) is { } live) c.Modify([live], e3 => { e3.Color = oldColor; return true; }); });
                                     c.Message("The whole solid takes the edge's new color.");
                                 }
                             }

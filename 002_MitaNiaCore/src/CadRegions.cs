@@ -34,6 +34,11 @@ public static class CadRegions
         FindMany(candidates, [pick], islandStyle, gapTolerance, out var missed)
             is [var region] && missed.Count == 0 ? region : null;
 
+    /// <summary>The expected area for a seed after its boundary objects moved: the area of the
+    /// region around the seed among the objects as they were, NaN when none is found.</summary>
+    public static double TransformedFuzz(IEnumerable<CadEntity> previous, IEnumerable<CadEntity> current, CadPoint seed) =>
+        Find(previous, seed, Normal)?.Area ?? double.NaN;
+
     /// <summary>
     /// Traces the regions around every pick; indexes of picks that lie in no face are returned in missed.
     /// </summary>

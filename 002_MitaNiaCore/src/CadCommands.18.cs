@@ -156,7 +156,7 @@ public static partial class CadCommands
         r.Add("CHECKSTANDARDS", CheckStandards, excludeFromMacro: true);
         r.Add("SHP2BLK", ShapeToBlock, excludeFromMacro: true);
 
-        r.Add("BLOCKSPALETTE", BlocksPalette, excludeFromMacro: true);
+        r.Add("BLOCKSPALETTE", c => c.Ui("BLOCKSPALETTE"), excludeFromMacro: true);
         r.Add("BLOCKSPALETTECLOSE", c => c.Message("Blocks palette closed."), excludeFromMacro: true);
     }
 

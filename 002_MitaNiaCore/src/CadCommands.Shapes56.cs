@@ -182,6 +182,31 @@ public static partial class CadCommands
         return rectangle;
     }
 
+    /// <summary>A polygon about a centre whose first vertex (inscribed) or first side midpoint
+    /// (circumscribed) lies towards <paramref name="through"/>; null when it can't be built.</summary>
+    private static CadEntity? Polygon56(int sides, CadPoint center, CadPoint through, bool circumscribed, double width) =>
+        CadPolygon.TryCreate(sides, center, Geometry.Distance(center, through), circumscribed, Direction(center, through), out var polygon, out _)
+            ? Polygon56(polygon!, width) : null;
+
+    /// <summary>A polygon on the edge from <paramref name="first"/> to <paramref name="second"/>,
+    /// built counter-clockwise on its left; the stored inscribed/circumscribed flag does not matter here.</summary>
+    private static CadEntity? Polygon56(int sides, CadPoint first, CadPoint second, double circumscribedFlag, double width)
+    {
+        double edge = Geometry.Distance(first, second);
+        if (sides < CadPolygon.MinimumSides || edge <= 0) return null;
+        CadPoint along = (second - first) * (1 / edge);
+        CadPoint center = (first + second) * 0.5 + new CadPoint(-along.Y, along.X, 0) * (edge / (2 * Math.Tan(Math.PI / sides)));
+        return CadPolygon.TryCreate(sides, center, edge / (2 * Math.Sin(Math.PI / sides)), false, Direction(center, first), out var polygon, out _)
+            ? Polygon56(polygon!, width) : null;
+    }
+
+    /// <summary>The polygon with the current polyline width.</summary>
+    private static CadEntity Polygon56(CadEntity polygon, double width = 0)
+    {
+        polygon.Width = width;
+        return polygon;
+    }
+
     private static async Task Polygon56(CadCommandContext c)
     {
         var defaults = c.Editor.SessionDefaults;

@@ -185,12 +185,7 @@ public static partial class CadCommands
                 // unchanged.
                 c.Modify(
                     e,
-                    e2 => Equals(e2, e)
-                        ? CadConstraints.Driven(
-                            e2,
-                            v
-                        )
-                        : e2
+                    e2 => { e2.Constraint = CadConstraints.Split(e2.Constraint).Name + "=" + x.Text.Trim(); return true; }
                 );
                 // The entity is found again by id after Modify, so the drive step works on the
                 // updated copy rather than the stale one.
@@ -222,12 +217,7 @@ public static partial class CadCommands
                     break;
                 c.Modify(
                     e,
-                    e2 => Equals(e2, e)
-                        ? CadConstraints.Named(
-                            e2,
-                            x.Text.Trim()
-                        )
-                        : e2
+                    e2 => { e2.Constraint = x.Text.Trim() + "=" + CadConstraints.Split(e2.Constraint).Expression; e2.Text = x.Text.Trim() + "=<>"; return true; }
                 );
                 break;
             }

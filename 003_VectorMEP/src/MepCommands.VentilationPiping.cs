@@ -196,7 +196,9 @@ internal static partial class MepCommands
             }
             else if (r.IsKeyword("Height"))
             {
-                z = project.Storey.Elevation + (await c.GetReal("Axis height above the storey floor", z - project.Storey.Elevation)).Number;
+                if (!MepUi.Dialogs(c)) z = project.Storey.Elevation + (await c.GetReal("Axis height above the storey floor", z - project.Storey.Elevation)).Number;
+                else if (MepUi.Host.EditHeight(c, project, new MepHeightChoice(z - project.Storey.Elevation, MepHeightReference.Axis, false, 0, default, 0), project.Storey, section) is { } height)
+                    z = height.Absolute ? height.Elevation : project.Storey.Elevation + height.Elevation;
                 points.Add(points[^1].WithZ(z));
             }
             else if (r.Ok) points.Add(r.Point.WithZ(z));
@@ -592,7 +594,7 @@ internal static partial class MepCommands
             part.Subtype = info?.Subtype ?? "";
             part.Flow = variant?.Duty ?? 0;
             if (part.Flow <= 0 && placement == MepPlacement.OnEnd)
-                part.Flow = (await c.GetReal("Design flow [m³/h]", 0, allowNegative: false)).Number;
+                part.Flow = (await c.GetReal("Design flow [m³/h]", 100, allowNegative: false)).Number;
             var shape = placement == MepPlacement.OnEnd
                 ? choice.Product?.Class == MepProductClass.Radiator
                     ? MepGeometry.Radiator(e.Point, e.Direction, e.Section, Math.Max(variant?.Length ?? 1000, 100), Math.Max(variant?.Height ?? 600, 100), Math.Max(variant?.Width ?? 100, 50), project.System(e.System)?.Pair ?? "")
@@ -1211,7 +1213,8 @@ internal static partial class MepCommands
                 File.WriteAllLines(path, ["Part;Size;Flow;Velocity;Drop;Total", .. rows.Select(x => string.Join(";", x.Part, x.Size, Fmt(x.Flow), Fmt(x.Velocity), Fmt(x.Drop), Fmt(x.Total)))]);
                 return path;
             }
-            if (MepUi.Dialogs(c) && MepUi.Host.ShowRoute(c, $"Route – {result.System}", rows, summary, null, 0, 0, Save)) continue;
+            var sound = result.Terminals.FirstOrDefault(t => ReferenceEquals(t.Entity, start));
+            if (MepUi.Dialogs(c) && MepUi.Host.ShowRoute(c, $"Route – {result.System}", rows, summary, sound?.RoomOctaves, sound?.RoomLevel ?? 0, sound?.RoomNr ?? 0, Save)) continue;
             c.Message(summary);
             foreach (var x in rows) c.Message($"  {x.Part,-24} {x.Size,-10} {Fmt(x.Flow),8} m³/h {Fmt(x.Velocity),6} m/s {Fmt(x.Drop),7} Pa {Fmt(x.Total),8} Pa");
         }

@@ -279,7 +279,7 @@ public static partial class CadCommands
             ImageKind = kind,
             ImagePage = underlayPage
         };
-        var insert = await c.GetPoint("Specify insertion point", null, "", false, _ => new[] { CadCommands.Frame(template, width, height) }, "0,0");
+        var insert = await c.GetPoint("Specify insertion point", null, "", false, p => new[] { AttachEntity56(template.ImagePath, kind, underlayPage, width, height, p, 1, 0) }, "0,0");
         // Pressing Enter at the point prompt inserts at the origin. Any other non-OK result
         // cancels.
         if (!insert.Ok && !insert.None) return;
@@ -294,9 +294,7 @@ public static partial class CadCommands
             if (target.Ok) scale = target.Number / width;
         }
         var rotation = await c.GetAngle("Specify rotation angle", at, 0, "", true);
-        var entity = CadCommands.Frame(template, width, height);
-        entity.Insertion = at; entity.ImageScale = scale; entity.ImageRotation = rotation.Ok ? rotation.Number : 0;
-        c.Add(entity);
+        c.Add(AttachEntity56(template.ImagePath, kind, underlayPage, width, height, at, scale, rotation.Ok ? rotation.Number : 0));
     }
 
     static async Task ImageManager(CadCommandContext c, string? kind)

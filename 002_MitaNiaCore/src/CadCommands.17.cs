@@ -256,11 +256,11 @@ public static partial class CadCommands
                         arc ? "Specify endpoint of arc or" : "Specify next point or",
                         start, (arc ? "Angle CEnter Direction Line Radius Second_pt Undo"
                             : "Arc Length Undo") + (hasArcs ? " Total" : ""), rubber: true,
-                        extra: _ => [Preview(new CadEntity
+                        extra: _ => [new CadEntity
                         {
                             Kind = EntityKind.Polyline,
                             Points = Enumerable.Repeat(start, 2).ToList(), Bulges = new List<double> { 0 }
-                        })],
+                        }],
                         keywordPreview: hasArcs ? "Total" : null);
                     if (action.Ok)
                     {
@@ -324,7 +324,7 @@ public static partial class CadCommands
                 c.Editor.ScriptPendingPoints = null;
                 // The closing segment back to the first point is always straight.
                 draft.Bulges[^1] = 0;
-                var built = draft.Commit(null, 0);
+                var built = draft.Entity(null, 0);
                 // Two points joined by an arc already enclose an area, so they are accepted.
                 if (!(built.Points.Count >= 3 || (built.Points.Count == 2 && CadCurves.HasArcs(built))))
                 { c.Message("At least three points are needed."); if (mode == 0) return; continue; }
@@ -376,10 +376,10 @@ public static partial class CadCommands
         {
             var action = await c.GetPoint("Specify next point or", points[^1],
                 points.Count >= 2 ? "Length Undo Total" : "Length Undo", rubber: true,
-                extra: _ => [Preview(new CadEntity
+                extra: _ => [new CadEntity
                 {
                     Kind = EntityKind.Polyline, Points = [..points], Bulges = []
-                })],
+                }],
                 keywordPreview: points.Count >= 2 ? "Total" : null);
             if (action.Ok)
             {

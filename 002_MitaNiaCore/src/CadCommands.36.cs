@@ -119,7 +119,7 @@ public static partial class CadCommands
 					// The preview writes each cursor point into the parameter itself; the final
 					// pick or a cancel ends the command before the parameter is added.
 					p.End = pt;
-					return ParameterPreview(p);
+					return [new CadEntity { Kind = EntityKind.Line, Points = [p.Base, p.End] }];
 				};
 			}
 			CadInputResult end = await c.GetPoint(endPrompt, start.Point, "", false, endPreview, null);
@@ -153,7 +153,7 @@ public static partial class CadCommands
 				CadInputResult location = await c.GetPoint("Specify label location", null, "", true, pt =>
 				{
 					p.Offset = OffsetOf(pt);
-					return ParameterPreview(p);
+					return [new CadEntity { Kind = EntityKind.Line, Points = [p.Base, p.End] }];
 				}, null);
 				if (location.Ok)
 				{

@@ -10,7 +10,7 @@ public static partial class CadCommands
         var kind = await c.GetKeyword("Enter parameter type",
             "Alignment Basepoint pOint Linear Polar Xy Rotation Flip Visibility looKup", "Linear");
         if (kind.Status != CadInputStatus.Keyword) return;
-        await AddParameterAsync(c, kind.Text);
+        await c.AuthorParameterAsync(kind.Text);
     }
 
     // BVMODE: show or hide the members of the current visibility state.
@@ -110,7 +110,7 @@ public static partial class CadCommands
         var existing = dynamic.Tables.FirstOrDefault(t => t.Kind == "Lookup");
         // The lookup parameter is always the last column, after the input columns. An existing
         // lookup table lends its name and read-only flag to the new one.
-        var table = await CompleteTableAsync(c, new CadBlockTable
+        var table = await ConfigureTableAsync(c, new CadBlockTable
         {
             Name = existing?.Name ?? dynamic.UniqueName("Lookup table"), Kind = "Lookup",
             Columns = [.. names2, parameter.Name],
@@ -160,7 +160,7 @@ public static partial class CadCommands
             c.Message(unknown == null ? "No parameters given." : "No parameter \"" + unknown + "\".");
             return;
         }
-        var table = await CompleteTableAsync(c, new CadBlockTable
+        var table = await ConfigureTableAsync(c, new CadBlockTable
         {
             Name = existing?.Name ?? dynamic.UniqueName("Block Table"), Kind = "Table",
             Columns = columns,

@@ -121,12 +121,12 @@ public static partial class CadCommands
         // FirstOrDefault returns a default tuple with a null Name when no set matches, which marks
         // an unknown set.
         if (item.Name == null) { c.Message("Unknown parameter set \"" + set.Text.Trim() + "\"."); return; }
-        CadBlockParameter? parameter = await CreateParameterAsync(c, item.Category);
+        CadBlockParameter? parameter = await c.AuthorParameterAsync(item.Category);
         if (parameter == null || item.Aliases == null) return;
         string[] sequence = item.Aliases.Split(' ');
         for (int i = 0; i < sequence.Length; i++)
         {
-            await EditParameterOperationAsync(c, sequence[i], parameter,
+            await BuildAction(c, parameter, sequence[i],
                 sequence.Length == 2 ? (i == 0 ? "Base" : "End") : null);
         }
     }

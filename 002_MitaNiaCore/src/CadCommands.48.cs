@@ -307,9 +307,9 @@ public static partial class CadCommands
             {
                 var s = await c.GetSelection(
                     "Select objects to scan or <All>",
-                    e => e is not CadLine
-                        and not CadArc
-                        and not CadPolyline,
+                    e => e.Kind is not (EntityKind.Line
+                        or EntityKind.Arc
+                        or EntityKind.Polyline),
                     appendAll: true
                 );
                 // An empty selection becomes a null scope, which is passed to ScanGeometry in

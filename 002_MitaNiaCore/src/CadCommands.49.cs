@@ -49,11 +49,11 @@ namespace MitaNia.Core
                 switch (mode)
                 {
                 case "STRETCH":
-                    result = point => Keep(selected, e => Geometry.StretchGrip(e, grip, point)).ToList();
+                    result = point => Keep(selected, e => CadGrips.TryMove(e, grip, point, out var edited, out _) ? edited : e).ToList();
                     input = await c.GetPoint("Specify stretch point or [Base point/Copy/Undo/eXit]", basePoint, GripKeywords, true, value => result(value));
                     break;
                 case "MOVE":
-                    result = point => Keep(selected, e => Geometry.Move(e, point.X - basePoint.X, point.Y - basePoint.Y)).ToList();
+                    result = point => Keep(selected, e => Geometry.Translate(e, new CadPoint(point.X - basePoint.X, point.Y - basePoint.Y))).ToList();
                     input = await c.GetPoint("Specify move point or [Base point/Copy/Undo/eXit]", basePoint, GripKeywords, true, value => result(value));
                     break;
                 case "ROTATE":
@@ -194,7 +194,14 @@ namespace MitaNia.Core
                 c.Message("Valid hatch boundary not found.");
                 return;
             }
-            c.Modify([selection.Entity!], hatch => Geometry.SetHatchAreas(hatch, areas));
+            c.Modify([selection.Entity!], hatch =>
+            {
+                // The loops come from the new areas; a linked hatch keeps its links to them.
+                hatch.HatchLoops = [.. areas.SelectMany(area => area.Loops)];
+                if (hatch.HatchAreas is not null) hatch.HatchAreas = [.. areas.Select(area => new CadHatchArea { Objects = [.. area.Objects.Select(o => o.Id).Distinct()] })];
+                CadHatchPatterns.Rebuild(hatch, c.Document.Units == "mm");
+                return true;
+            });
         }
 
         public static async Task HatchSetOrigin(CadCommandContext c)
@@ -206,7 +213,7 @@ namespace MitaNia.Core
             if (!origin.Ok) return;
             // The count reports how many hatches Modify actually changed, which may be fewer than
             // the number selected.
-            int count = c.Modify(hatches, hatch => Geometry.SetHatchOrigin(hatch, origin.Point));
+            int count = c.Modify(hatches, hatch => { hatch.HatchOrigin = origin.Point; CadHatchPatterns.Rebuild(hatch, c.Document.Units == "mm"); return true; });
             c.Message($"{count} hatch origin(s) changed.");
         }
     }

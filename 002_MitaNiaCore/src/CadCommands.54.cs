@@ -105,7 +105,7 @@ private static async Task CmdImageClip(CadCommandContext c)
     if (boundary.Count > 2 && boundary[0] == boundary[^1])
         boundary.RemoveAt(boundary.Count - 1);
     if (boundary.Count < 3) { c.Message("The clipping edge must enclose an area."); return; }
-    c.Modify([image.Entity], e => ClipImageToBoundary(e, boundary));
+    c.Modify([image.Entity], e => { e.ClipBoundary = boundary; e.ClipDisabled = false; return true; });
 }
 
 /// <summary>Sets the colour, linetype and halo gap of obscured lines.</summary>

@@ -101,6 +101,23 @@ public static partial class CadCommands
         CadInputResult angle = await c.GetAngle("Specify angle start point or type an angle", point.Point);
         if (angle.Ok) Transform3D(c, entities, CadMatrix3D.Rotation(point.Point, axisPoint, angle.Number));
     }
+    /// <summary>An axis by two points, or through a point parallel to X, Y or Z.</summary>
+    private static async Task<(CadPoint Start, CadPoint End)?> AxisInput(CadCommandContext c, string prompt, IReadOnlyList<CadEntity> entities)
+    {
+        CadInputResult first = await c.GetPoint(prompt, null, "Xaxis Yaxis Zaxis 2points");
+        if (first.IsKeyword("Xaxis") || first.IsKeyword("Yaxis") || first.IsKeyword("Zaxis"))
+        {
+            CadInputResult on = await c.GetPoint("Specify a point on the " + first.Text + " axis");
+            if (!on.Ok) return null;
+            CadPoint direction = first.IsKeyword("Xaxis") ? CadVector.UnitX : first.IsKeyword("Yaxis") ? CadVector.UnitY : CadVector.UnitZ;
+            return (on.Point, on.Point + direction);
+        }
+        if (first.IsKeyword("2points")) first = await c.GetPoint("Specify first point on axis");
+        if (!first.Ok) return null;
+        CadInputResult second = await c.GetPoint("Specify second point on axis", first.Point);
+        return second.Ok && second.Point != first.Point ? (first.Point, second.Point) : null;
+    }
+
     public static async System.Threading.Tasks.Task Rotate(CadCommandContext c)
     {
         var entities = await c.SelectRequired("Select objects");
@@ -120,6 +137,6 @@ public static partial class CadCommands
         }
         else if (first.Ok) angle = first.Number;
         else return;
-        Transform3D(c, entities, CadMatrix3D.Rotation(axis.Value.Start, axis.Value.End, angle));
+        Transform3D(c, entities, CadMatrix3D.Rotation(axis.Value.Start, axis.Value.End - axis.Value.Start, angle));
     }
 }

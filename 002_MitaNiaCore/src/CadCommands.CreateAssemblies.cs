@@ -85,7 +85,7 @@ public static partial class CadCommands
 
                 // On a keyword the session is first loaded with every non-mesh object in the space
                 // and the editor selection is cleared, and only then is the option run.
-                session.Select(c.Space.Where(x => x is not CadMeshEntity).ToList());
+                session.Select(c.Space.Where(x => !CadMeshes.IsMesh(x)).ToList());
                 c.Editor.Selection.Clear();
 
                 await HatchOption(c, session, response.Text);

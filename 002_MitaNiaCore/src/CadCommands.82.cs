@@ -9,6 +9,22 @@ namespace MitaNia.Core;
 /// the command line: the points, the distances, or the selection, asked for through the command context.</summary>
 public static partial class CadCommands
 {
+    /// <summary>The base of the box being dragged: the rectangle from the first corner (or from
+    /// the corner mirrored through the centre) to the cursor.</summary>
+    static IEnumerable<CadEntity> Preview(bool wedge, bool centered, CadPoint a, CadPoint p)
+    {
+        CadPoint from = centered ? a - (p - a) : a;
+        return [new CadEntity { Kind = EntityKind.Polyline, Closed = true, Points = [from, new(p.X, from.Y, from.Z), new(p.X, p.Y, from.Z), new(from.X, p.Y, from.Z)] }];
+    }
+
+    /// <summary>The solid on its base at the height the cursor gives from the base point.</summary>
+    static IEnumerable<CadEntity> Preview(bool wedge, CadPoint corner, double x, double y, CadPoint b, CadPoint cursor)
+    {
+        double z = Geometry.Distance(b, cursor);
+        if (z <= 1e-12) return [];
+        return [CadMeshes.ToEntity(wedge ? CadMeshes.Wedge(corner, x, y, z) : CadMeshes.Box(corner, x, y, z))];
+    }
+
     /// <summary>BOX or WEDGE: a solid from two corners and a height, either entered or dragged.</summary>
     public static async Task Box(CadCommandContext c, bool wedge)
     {
@@ -87,7 +103,7 @@ public static partial class CadCommands
         if (z < 0) { placed += new CadPoint(0, 0, z); z = -z; } // a drag below the base is still a box
         var mesh = wedge ? CadMeshes.Wedge(placed, x, y, z) : CadMeshes.Box(placed, x, y, z);
         // The primitive is anchored at the center of the base face, not at its corner.
-        AddSolid(c, mesh, null, CadPrimitives.Make(wedge ? CadPrimitiveType.Wedge : CadPrimitiveType.Box, placed + new CadPoint(x / 2, y / 2, 0), CadVector.UnitZ, x, y, z));
+        AddSolid(c, mesh, null, CadPrimitives96.Make(wedge ? CadPrimitiveType.Wedge : CadPrimitiveType.Box, placed + new CadPoint(x / 2, y / 2, 0), CadVector.UnitZ, x, y, z));
     }
 
     // --------------- Moving objects in and out of paper space ---------------

@@ -37,16 +37,16 @@ public static partial class CadCommands
             size = other.Point - start;
             // A corner at another Z gives the height as well, so no height is asked for.
             heightGiven = Math.Abs(size.Z) > 1e-12;
+            // From the center, the corner lies half the box away; typed sizes are whole.
+            if (centered) size = size * 2;
         }
         else return;
-        // From the center, the corner lies half the box away.
-        if (centered) size = new CadPoint(size.X * 2, size.Y * 2, size.Z * 2);
         CadPoint Corner(CadPoint s) => centered ? start - s * 0.5 : start;
         CadMeshData Shape(CadPoint s) => wedge ? CadMeshes.Wedge(Corner(s), s.X, s.Y, s.Z, 1, 1, 1) : CadMeshes.Box(Corner(s), s.X, s.Y, s.Z, 1, 1, 1);
         if (!heightGiven)
         {
             var height = await c.GetDistance("Specify height or", start, null, "2Point", false, true, false,
-                p => SolidPreview(Shape(size with { Z = CadCommandContext.HeightOf(start, p, CadVector.UnitZ) * (centered ? 2 : 1) })), CadVector.UnitZ);
+                p => SolidPreview(Shape(size with { Z = CadCommandContext.HeightOf(start, p, CadVector.UnitZ) })), CadVector.UnitZ);
             if (height.IsKeyword("2Point"))
             {
                 var a = await c.GetPoint("Specify first point");
@@ -56,7 +56,7 @@ public static partial class CadCommands
                 height = new CadInputResult(CadInputStatus.Ok, Number: (b.Point - a.Point).Length3D);
             }
             if (!height.Ok) return;
-            size = size with { Z = height.Number * (centered ? 2 : 1) };
+            size = size with { Z = height.Number };
         }
         if (Math.Abs(size.X) < 1e-12 || Math.Abs(size.Y) < 1e-12 || Math.Abs(size.Z) < 1e-12)
         {

@@ -83,7 +83,7 @@ public static partial class CadCommands
         var removed = new HashSet<int>();
         while (true)
         {
-            var pick = await c.GetPoint("Remove faces or [Undo/Add/ALL]");
+            var pick = await c.GetPoint("Remove faces or [Undo/Add/ALL]", null, "", true);
             if (!pick.Ok) break;
             if (PickMeshFace(c, pick.Point, e => e.Id == solid.Id) is (_, _, var f))
                 foreach (var i in CoplanarRegion(mesh, f)) removed.Add(i);

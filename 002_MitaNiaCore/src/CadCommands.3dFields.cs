@@ -94,14 +94,11 @@ public static partial class CadCommands
             var pro = new List<CadPoint> { origin, origin + u * tangentLength, center, origin + v * tangentLength };
             var cutter = CadSolids.Extrude(pro, axis * length, 0);
             int sides = SolidSides(c);
-            var (ax, ay) = CadVector.ArbitraryAxes(axis);
-            var arcProfile = Enumerable.Range(0, sides).Select(i =>
-            {
-                // The angle t runs from π/2 at i = 0 to π at the last sample, tracing a quarter
-                // arc about the center.
-                double t =.5 * Math.PI * (1 + i / (double)(sides - 1));
-                return center + ax * (Math.Cos(t) * radius) + ay * (Math.Sin(t) * radius);
-            }).ToList();
+            // The sector of the fillet circle between its two tangent points: the center, then
+            // the arc from the tangent point on the first face to the one on the second.
+            CadPoint toFirst = origin + u * tangentLength - center, toSecond = origin + v * tangentLength - center;
+            var arcProfile = new List<CadPoint> { center };
+            arcProfile.AddRange(Enumerable.Range(0, sides).Select(i => center + CadVector.Normalize(toFirst + (toSecond - toFirst) * (i / (double)(sides - 1))) * radius));
             var arcCutter = CadSolids.Extrude(arcProfile, axis * length, 0);
             var fillet = ConstructiveSolidGeometry.Subtract(cutter, arcCutter);
             AddSolid(c, ConstructiveSolidGeometry.Subtract(mesh, fillet), owner);

@@ -7,7 +7,7 @@ public static partial class CadCommands
         var picks = new Dictionary<Guid, (CadEntity Mesh, List<(int, int)> Edges)>();
         while (true)
         {
-            var input = await c.GetPoint(prompt, require: true);
+            var input = await c.GetPoint(prompt, allowNone: true);
             if (!input.Ok)
                 break;
             if (CadCommands.NearestMeshEdge(c, input.Point, CadMeshes.IsSubdivisionMesh) is var hit && hit is not null)
@@ -53,7 +53,7 @@ public static partial class CadCommands
         while (faces.Count < maximum)
         {
             // The first pick is required; after that an empty answer ends the selection.
-            var input = await c.GetPoint(prompt, require: faces.Count > 0);
+            var input = await c.GetPoint(prompt, allowNone: faces.Count > 0);
             if (!input.Ok) break;
             if (CadCommands.PickMeshFace(c, input.Point, CadMeshes.IsSubdivisionMesh) is var hit && hit is not null)
             {

@@ -193,12 +193,7 @@ public static partial class CadCommands
             // The preview scales fresh clones by the cursor distance from the base point, so the
             // originals stay unchanged while the cursor moves.
             IEnumerable<CadEntity> Preview(CadPoint point) => objects.Select(source =>
-            {
-                var copy = CloneEntitiesPreserveNames([source], Guid.NewGuid()).Single();
-                var distance = Geometry.Distance(center, point);
-                copy.Transform(Matrix4x4.CreateScale((float)distance, (float)distance, (float)distance, center.ToVector3()));
-                return copy;
-            });
+                Geometry.Scale(Geometry.Copy(source, false), center, Geometry.Distance(center, point)));
             // Copy only sets a flag and asks for the factor again, so it can be chosen before
             // Reference or a typed factor.
             if (r.IsKeyword("Copy"))
@@ -274,7 +269,7 @@ public static partial class CadCommands
             }
             // When the transform returns null, the loop prompts again instead of ending the
             // command.
-            if (ApplyTransform(c, objects, item => item with { Active = ScaledActive(item.Active, center, scale) }, copy) is null)
+            if (ApplyTransform(c, objects, item => Geometry.Scale(item, center, scale), copy) is null)
             {
                 continue;
             }

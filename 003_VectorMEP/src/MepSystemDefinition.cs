@@ -6,26 +6,26 @@ namespace VectorMEP;
 public sealed class MepSystemDefinition
 {
     /// <summary>Three-letter code, "001", "AU1".</summary>
-    public string Code { get; set; }
+    public string Code { get; set; } = "";
     /// <summary>
     /// Display name; the code above is what other systems refer to through Pair.
     /// </summary>
-    public string Name { get; set; }
+    public string Name { get; set; } = "";
     public MepSystemType Type { get; set; }
 
     // ------------------------------------------------------------ how it is drawn
     /// <summary>Main line colour, named in the colour table.</summary>
-    public string Color { get; set; }
+    public string Color { get; set; } = "";
     /// <summary>Main line type, "0.25mm plain".</summary>
-    public string Series { get; set; }
+    public string Series { get; set; } = "";
     /// <summary>Extra line or other system for which the main pipe is insulated.</summary>
-    public string Insulation { get; set; }
+    public string Insulation { get; set; } = "";
     /// <summary>Methods automatically assigned when the scheme is sized and balanced.</summary>
-    public string SizingMethod { get; set; }
+    public string SizingMethod { get; set; } = "";
     /// <summary>
     /// Name of the balancing method assigned together with the sizing method above.
     /// </summary>
-    public string BalancingMethod { get; set; }
+    public string BalancingMethod { get; set; } = "";
 
     /// <summary>kg/m3, when instead of temperature the medium is given directly.</summary>
     public double Density { get; set; }
@@ -38,13 +38,13 @@ public sealed class MepSystemDefinition
     /// <summary>The temperature of the medium, °C, which gives density and viscosity.</summary>
     public double Temperature { get; set; }
     /// <summary>Code of the parallel system.</summary>
-    public string Pair { get; set; }
+    public string Pair { get; set; } = "";
     /// <summary>How a pipe line of the system is drawn.</summary>
-    public string LineType { get; set; }
+    public string LineType { get; set; } = "";
     /// <summary>General classification.</summary>
-    public string Classification { get; set; }
+    public string Classification { get; set; } = "";
     /// <summary>The per-system variables, "SV1", "SV2", "SV3".</summary>
-    public List<string> Variables { get; set; }
+    public List<string> Variables { get; set; } = [];
 
     /// <summary>Density &amp; viscosity, one way or another.</summary>
     [JsonIgnore]

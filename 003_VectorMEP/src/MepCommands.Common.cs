@@ -245,7 +245,7 @@ internal static partial class MepCommands
         // The scope typed on the command line: the selection, or the whole drawing.
         private static async Task<MepScope?> AskScope(CadCommandContext c)
         {
-            var scope = await AskKeyword(c, "Scope", "Selection Drawing", c.Selection.Count > 0 ? "Selection" : "Drawing");
+            var scope = await AskKeyword(c, "Scope", "Selection Drawing", "Drawing");
             if (scope == null) return null;
             if (scope.Equals("Selection", StringComparison.OrdinalIgnoreCase))
             {

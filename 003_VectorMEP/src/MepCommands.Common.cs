@@ -869,7 +869,7 @@ internal static partial class MepCommands
             var points = new List<MepReportTerminal>();
             foreach (var result in results)
             {
-                string NodeOf(CadEntity e) => result.Tree.TryGetValue(e, out var up) && MepNodeNumbers.Of(document, up.Parent) is { } n ? n.ToString(CultureInfo.InvariantCulture) : "";
+                string NodeOf(CadEntity e) => result.Tree.TryGetValue(e, out var up) && up.Parent != null && MepNodeNumbers.Of(document, up.Parent) is { } n ? n.ToString(CultureInfo.InvariantCulture) : "";
                 foreach (var row in result.Rows)
                     rows.Add(new MepReportRow
                     {
@@ -1001,6 +1001,7 @@ internal static partial class MepCommands
             else c.Add(existing = MepTextObjects.Create(document, request.Text.Format(), placed, request.Text.Rows(), MepTextObjects.LayerOf(document, part)), false);
             CadXData.Set(document, existing.Id, MepFreeText.App, request.Text.ToXData());
             c.Touch();
+            c.Message($"Vector MEP: free text \"{request.Text.Text}\" at {Point(at)}.");
         }
 
         private static async Task DimensionTextCommand(CadCommandContext c)

@@ -386,7 +386,7 @@ public static class MepDetail
     {
         var now = Level(context.Document);
         var input = await context.GetKeyword($"3D detail of products is {now}. Enter level [Standard/High/Toggle]", "Standard High Toggle", now == MepDetailLevel.High ? "Standard" : "High", false);
-        if (input.Status != CadInputStatus.Ok)
+        if (input.Status is not (CadInputStatus.Ok or CadInputStatus.Keyword))
         {
             return;
         }

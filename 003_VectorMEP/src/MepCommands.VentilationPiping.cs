@@ -22,8 +22,8 @@ internal static partial class MepCommands
         commands.Add("VMRISER", Riser, "Draws a riser from an open end up to a level and a connection node");
         commands.Add("VMCONTINUE", Continue, "Continues a run from its open end");
         commands.Add("VMINSTALL", Install, "Installs a product at an open end or a point");
-        commands.Add("VMDEVCONNECT", c => ConnectOwnEnds(c, "device", MepPartKind.Device), "Connects a device's open ends to the nearest open ends of its systems");
-        commands.Add("VMRADCONNECT", c => ConnectOwnEnds(c, "radiator", MepPartKind.Device), "Connects a radiator's flow and return to the nearest pipe ends");
+        commands.Add("VMDEVCONNECT", c => ConnectOwnEnds(c, "device"), "Connects a device's open ends to the nearest open ends of its systems");
+        commands.Add("VMRADCONNECT", c => ConnectOwnEnds(c, "radiator"), "Connects a radiator's flow and return to the nearest pipe ends");
         commands.Add("VMPRODUCT", ProductFromBlock, "Makes a project product from a block reference");
         commands.Add("VMDRAINCALC", DrainCalc, "Sizes the drainage pipes");
         commands.Add("VMFHZONE", FloorHeatingZone, "Makes a floor heating zone and its loop from a closed outline");
@@ -196,7 +196,9 @@ internal static partial class MepCommands
             }
             else if (r.IsKeyword("Height"))
             {
-                z = project.Storey.Elevation + (await c.GetReal("Axis height above the storey floor", z - project.Storey.Elevation)).Number;
+                if (!MepUi.Dialogs(c)) z = project.Storey.Elevation + (await c.GetReal("Axis height above the storey floor", z - project.Storey.Elevation)).Number;
+                else if (MepUi.Host.EditHeight(c, project, new MepHeightChoice(z - project.Storey.Elevation, MepHeightReference.Axis, false, 0, default, 0), project.Storey, section) is { } height)
+                    z = height.Absolute ? height.Elevation : project.Storey.Elevation + height.Elevation;
                 points.Add(points[^1].WithZ(z));
             }
             else if (r.Ok) points.Add(r.Point.WithZ(z));
@@ -293,9 +295,8 @@ internal static partial class MepCommands
     // ---- joints, chains and resizing -----------------------------------------------------------
 
     /// <summary>Every end's joint partner, by owner id and end index.</summary>
-    public sealed class Joints(MepNetwork network)
+    public sealed class Joints
     {
-        public MepNetwork Network { get; } = network;
         public Dictionary<(Guid, int), MepEnd> Map { get; } = [];
         public MepEnd? Of(CadEntity owner, int index) => Map.TryGetValue((owner.Id, index), out var e) ? e : null;
     }
@@ -308,7 +309,7 @@ internal static partial class MepCommands
     /// size already changed on one side) count as partners too.</summary>
     public static Joints Partners(MepNetwork network, bool mismatches)
     {
-        var joints = new Joints(network);
+        var joints = new Joints();
         foreach (var (a, b) in network.Joints.Concat(mismatches ? network.Mismatches.Select(m => (m.A, m.B)) : []))
         {
             joints.Map[(a.Owner.Id, a.Index)] = b;
@@ -362,6 +363,7 @@ internal static partial class MepCommands
         if (first >= last) return null;
         var parts = chain.Parts.Skip(first).Take(last - first).ToList();
         var ways = chain.Ways.Skip(first).Take(last - first).ToList();
+        if (!parts.All(p => InRun(p.Item2))) return "only ducts, pipes and bends are resized.";
         if (!force && parts.FirstOrDefault(p => p.Item2.Locked) is { Item1: not null } locked)
             return $"{MepObjects.Describe(locked.Item2, project)} is locked.";
         var ends = parts.Select((p, i) => p.Item2.Ends(p.Item1).ToList()).ToList();
@@ -370,12 +372,7 @@ internal static partial class MepCommands
         // The run's path: its first and last points and the corner of each bend.
         var points = new List<CadPoint> { head.Point };
         for (var i = 0; i < parts.Count; i++)
-            if (parts[i].Item2.Kind == MepPartKind.Bend)
-            {
-                var (e0, e1) = (ends[i][0], ends[i][1]);
-                var f = e0.Direction - e1.Direction;
-                points.Add(e0.Point - e0.Direction * (CadVector.Dot(e0.Point - e1.Point, f) / CadVector.Dot(f, f)));
-            }
+            if (parts[i].Item2.Kind == MepPartKind.Bend) points.Add(Corner(ends[i]));
         points.Add(tail.Point);
         var before = partners.Of(parts[0].Item1, ways[0].Entry);
         var after = partners.Of(parts[^1].Item1, ways[^1].Exit);
@@ -392,20 +389,45 @@ internal static partial class MepCommands
             reducers.Add((points[index], inner, n.Section));
             points[index] = inner;
         }
-        var route = Layout(project, points, new Start(points[0], null, null, head.Rectangular ? head.Up : null, section), like, out var error);
+        if (RebuildAlong(c, project, parts, ways, points, section, like, head.Rectangular ? head.Up : null, out var route) is { } error) return error;
+        foreach (var (at, inner, from) in reducers)
+        {
+            var reducer = parts[0].Item2.Like(MepPartKind.Reduction).WithSection(section);
+            PlaceVp(c, reducer, MepGeometry.Reduction(at, inner, from, section, (at - points[0]).Length3D < (at - points[^1]).Length3D ? route!.Ups[0] : route!.Ups[^1]));
+            added++;
+        }
+        return null;
+    }
+
+    // Where a bend's two legs meet.
+    private static CadPoint Corner(List<MepEnd> ends)
+    {
+        var (e0, e1) = (ends[0], ends[1]);
+        var f = e0.Direction - e1.Direction;
+        return e0.Point - e0.Direction * (CadVector.Dot(e0.Point - e1.Point, f) / CadVector.Dot(f, f));
+    }
+
+    // Rebuilds a run's ducts and bends along a new path (the run's ends and its bend corners): the
+    // straight parts of a segment share it in proportion to their old lengths, each bend takes its
+    // corner. Null or the reason it cannot.
+    private static string? RebuildAlong(CadCommandContext c, MepProject project, List<(CadEntity, MepPart)> parts, List<(int Entry, int Exit)> ways,
+        List<CadPoint> points, MepSection section, MepPart like, CadPoint? up, out RouteLayout? route)
+    {
+        route = Layout(project, points, new Start(points[0], null, null, up, section), like, out var error);
         if (route is null) return error;
+        var ends = parts.Select(p => p.Item2.Ends(p.Item1).ToList()).ToList();
+        var layout = route;
         if (route.Points.Count - 2 != parts.Count(p => p.Item2.Kind == MepPartKind.Bend) || route.Radii.Skip(1).SkipLast(1).Any(r => r == 0))
             return "the run's bends do not match its path.";
         c.BeginChange();
-        // The straight parts of a segment share it in proportion to their old lengths.
         var segment = 0;
         var pending = new List<int>();
         void Flush()
         {
-            var p = route.Points;
+            var p = layout.Points;
             var t = CadVector.Normalize(p[segment + 1] - p[segment]);
-            var a = p[segment] + t * route.Setbacks[segment];
-            var b = p[segment + 1] - t * route.Setbacks[segment + 1];
+            var a = p[segment] + t * layout.Setbacks[segment];
+            var b = p[segment + 1] - t * layout.Setbacks[segment + 1];
             var lengths = pending.Select(k => (ends[k][0].Point - ends[k][1].Point).Length3D).ToList();
             var at = a;
             for (var k = 0; k < pending.Count; k++)
@@ -413,7 +435,7 @@ internal static partial class MepCommands
                 var to = k == pending.Count - 1 ? b : at + (b - a) * (lengths[k] / lengths.Sum());
                 var (entity, part) = parts[pending[k]];
                 var (from, end) = ways[pending[k]].Entry == 0 ? (at, to) : (to, at);
-                MepObjects.Rebuild(c.Document, entity, part.WithSection(section), MepGeometry.Duct(from, end, section, route.Ups[segment]));
+                MepObjects.Rebuild(c.Document, entity, part.WithSection(section), MepGeometry.Duct(from, end, section, layout.Ups[segment]));
                 at = to;
             }
             pending.Clear();
@@ -426,20 +448,14 @@ internal static partial class MepCommands
                 continue;
             }
             Flush();
-            var p = route.Points;
+            var p = layout.Points;
             var v = ++segment;
             var (incoming, outgoing) = (CadVector.Normalize(p[v] - p[v - 1]), CadVector.Normalize(p[v + 1] - p[v]));
             if (ways[i].Entry == 1) (incoming, outgoing) = (-outgoing, -incoming);
             MepObjects.Rebuild(c.Document, parts[i].Item1, parts[i].Item2.WithSection(section),
-                MepGeometry.Bend(p[v], incoming, outgoing, section, route.Ups[v - 1], route.Radii[v]));
+                MepGeometry.Bend(p[v], incoming, outgoing, section, layout.Ups[v - 1], layout.Radii[v]));
         }
         Flush();
-        foreach (var (at, inner, from) in reducers)
-        {
-            var reducer = parts[0].Item2.Like(MepPartKind.Reduction).WithSection(section);
-            PlaceVp(c, reducer, MepGeometry.Reduction(at, inner, from, section, route.Ups[0]));
-            added++;
-        }
         return null;
     }
 
@@ -508,9 +524,9 @@ internal static partial class MepCommands
         return end;
     }
 
-    // Cuts a straight part at the given fractions of its length (ascending, between 0 and 1); the
-    // part keeps the first piece and the pieces flagged in keep are drawn as new parts.
-    private static List<CadEntity> SplitStraight(CadCommandContext c, CadEntity entity, MepPart part, IReadOnlyList<double> cuts, Func<int, bool>? keep = null)
+    // Cuts a straight part at the given fractions of its length (ascending, between 0 and 1). The
+    // part keeps its first kept piece; keep tells by each piece's middle (as a fraction) whether it stays.
+    private static List<(CadEntity Entity, double From, double To)> SplitStraight(CadCommandContext c, CadEntity entity, MepPart part, IReadOnlyList<double> cuts, Func<double, bool>? keep = null)
     {
         var ends = part.Ends(entity).ToList();
         var (a, b) = (ends[0].Point, ends[1].Point);
@@ -520,17 +536,15 @@ internal static partial class MepCommands
         stops.Add(1);
         using var mode = MepGeometry.ModeFor(MepProject.Of(c.Document).Series(part.Series));
         c.BeginChange();
-        var pieces = new List<CadEntity> { entity };
+        var pieces = new List<(CadEntity, double, double)>();
         for (var i = 0; i < stops.Count - 1; i++)
         {
+            if (keep?.Invoke((stops[i] + stops[i + 1]) / 2) == false) continue;
             var shape = MepGeometry.Duct(a + (b - a) * stops[i], a + (b - a) * stops[i + 1], part.Section, up);
-            if (i == 0)
-            {
-                if (keep?.Invoke(0) == false) c.Remove(entity);
-                else MepObjects.Rebuild(c.Document, entity, part, shape);
-            }
-            else if (keep?.Invoke(i) != false) pieces.Add(PlaceVp(c, part.Piece(), shape));
+            if (pieces.Count == 0) MepObjects.Rebuild(c.Document, entity, part, shape);
+            pieces.Add((pieces.Count == 0 ? entity : PlaceVp(c, part.Piece(), shape), stops[i], stops[i + 1]));
         }
+        if (pieces.Count == 0) c.Remove(entity);
         return pieces;
     }
 
@@ -580,13 +594,32 @@ internal static partial class MepCommands
             part.Subtype = info?.Subtype ?? "";
             part.Flow = variant?.Duty ?? 0;
             if (part.Flow <= 0 && placement == MepPlacement.OnEnd)
-                part.Flow = (await c.GetReal("Design flow [m³/h]", 0, allowNegative: false)).Number;
+                part.Flow = (await c.GetReal("Design flow [m³/h]", 100, allowNegative: false)).Number;
             var shape = placement == MepPlacement.OnEnd
                 ? choice.Product?.Class == MepProductClass.Radiator
-                    ? MepGeometry.Radiator(e.Point, e.Direction, e.Section, Math.Max(variant?.Length ?? 1000, 100), Math.Max(variant?.Height ?? 600, 100), Math.Max(variant?.Width ?? 100, 50), "")
+                    ? MepGeometry.Radiator(e.Point, e.Direction, e.Section, Math.Max(variant?.Length ?? 1000, 100), Math.Max(variant?.Height ?? 600, 100), Math.Max(variant?.Width ?? 100, 50), project.System(e.System)?.Pair ?? "")
                     : MepGeometry.Terminal(e.Point, e.Direction, e.Section, up, Math.Max(variant?.Width ?? 0, variant?.Height ?? 0), variant?.Length ?? 0)
                 : MepGeometry.Component(e.Point, e.Point + e.Direction * (variant?.Length > 0 ? variant.Length : MepGeometry.ComponentLength(part.Subtype)), e.Section, up, part.Subtype);
             made = PlaceVp(c, part, shape);
+        }
+        else if (choice.Product is { } device && variant is not null && placement == MepPlacement.Device)
+        {
+            // An electrical device: its dimension (origin, axes, size) is stored beside the part.
+            var mounting = choice.Mounting == MepMounting.OnEnd ? info!.Mountings.FirstOrDefault(MepMounting.Ceiling) : choice.Mounting;
+            var level = double.IsNaN(choice.Height) ? MepElectricalParts.DefaultHeight(device.Class, mounting, project.Storey) : choice.Height;
+            var data = new MepElectricalData
+            {
+                Class = device.Class, Mounting = mounting, Origin = r.Point.WithZ(project.Storey.Elevation + level),
+                AxisX = new CadPoint(Math.Cos(choice.Angle * Math.PI / 180), Math.Sin(choice.Angle * Math.PI / 180), 0),
+                AxisZ = mounting == MepMounting.Ceiling ? new CadPoint(0, 0, -1) : CadVector.UnitZ, Round = MepElectricalParts.IsRound(device),
+                Length = Math.Max(variant.Length, 20), Width = Math.Max(variant.Width, 20), Height = Math.Max(variant.Height, 10),
+                Power = variant.Duty, Code = name, Description = device.Name,
+            };
+            var symbol = MepElectricalParts.SymbolGroup(device.Class) is { } group ? MepSymbols.For(project, device, group) : null;
+            var system = choice.System.Length > 0 ? choice.System : MepElectricalParts.DefaultSystem(project, device)?.Code ?? "";
+            made = PlaceVp(c, new MepPart { Kind = MepPartKind.Electrical, System = system, Name = name, Subtype = info!.Subtype },
+                MepElectricalParts.Shape(data, symbol, project.Electrical.SymbolSize, null));
+            data.Write(c.Document, made);
         }
         else if (choice.Product is { } product && variant is not null && placement is MepPlacement.Free)
         {
@@ -661,18 +694,15 @@ internal static partial class MepCommands
         var like = a.Part.Like(MepPartKind.Duct).WithSection(a.Section);
         like.System = a.System;
         var gap = b.Point - a.Point;
+        var along = CadVector.Dot(gap, a.Direction);
+        var cos = CadVector.Dot(a.Direction, b.Direction);
+        var leg = a.Section.Largest * 2 + 100;
         var points = new List<CadPoint> { a.Point };
-        if (CadVector.Dot(CadVector.Normalize(gap), a.Direction) < 0.999 || CadVector.Dot(a.Direction, b.Direction) > -0.999)
-        {
-            var leg = a.Section.Largest * 2 + 100;
-            var outA = a.Point + a.Direction * Math.Max(leg, CadVector.Dot(gap, a.Direction) / 2);
-            var outB = b.Point + b.Direction * leg;
-            points.Add(outA);
-            if (Math.Abs(CadVector.Dot(a.Direction, b.Direction)) < 0.001)
-                points[1] = a.Point + a.Direction * CadVector.Dot(gap, a.Direction);
-            else points.Add(outB - a.Direction * CadVector.Dot(outB - outA, a.Direction) + a.Direction * 0 + (outA - outA));
-            points.Add(outB);
-        }
+        if (cos < -0.999 && CadVector.Dot(CadVector.Normalize(gap), a.Direction) > 0.999) { }
+        else if (Math.Abs(cos) < 0.001 && along > 0) points.Add(a.Point + a.Direction * along);
+        else if (cos < -0.999 && along > 0) points.AddRange([a.Point + a.Direction * (along / 2), b.Point + b.Direction * (along / 2)]);
+        else if (cos > 0.999) points.AddRange([a.Point + a.Direction * Math.Max(leg, leg + along), b.Point + b.Direction * (Math.Max(leg, leg + along) - along)]);
+        else points.AddRange([a.Point + a.Direction * leg, b.Point + b.Direction * leg]);
         points.Add(b.Point);
         var series = project.Series(a.Part.Series);
         using var mode = MepGeometry.ModeFor(series);
@@ -689,7 +719,7 @@ internal static partial class MepCommands
     }
 
     // Each open end of the picked device or radiator goes to the nearest open end of its system.
-    private static async Task ConnectOwnEnds(CadCommandContext c, string what, MepPartKind kind)
+    private static async Task ConnectOwnEnds(CadCommandContext c, string what)
     {
         if (await PickPart(c, $"Select the {what}", p => p.Kind is MepPartKind.Device or MepPartKind.Terminal) is not { } picked) return;
         var network = MepNetwork.Of(c.Document, c.Space);
@@ -722,7 +752,7 @@ internal static partial class MepCommands
         var points = new List<CadPoint> { end.Point };
         if (Math.Abs(end.Direction.Z) < 0.999) points.Add(end.Point + end.Direction * (end.Section.Largest * 2 + 100));
         points.Add(points[^1].WithZ(request.Level));
-        var made = Lay(c, project, MepRouteOptions.Pipes, true, project.Series(end.Part.Series) ?? project.DuctSeries[0], points, end, like, end.Section);
+        var made = Lay(c, project, MepRouteOptions.Pipes, false, project.Series(end.Part.Series) ?? project.DuctSeries[0], points, end, like, end.Section);
         if (made is null) return;
         var up = Math.Sign(request.Level - end.Point.Z) >= 0 ? CadVector.UnitZ : -CadVector.UnitZ;
         var node = end.Part.Like(MepPartKind.Node).WithSection(end.Section);
@@ -743,7 +773,7 @@ internal static partial class MepCommands
         if (MepUi.Dialogs(c)) choice = MepUi.Host.EditParallelPipes(c, project, suggested);
         else
         {
-            var systems = (await c.GetString("Systems, comma separated", string.Join(",", project.Systems.Where(s => s.Pair.Length > 0 && MepSystemTypes.IsLiquid(s.Type)).Take(2).Select(s => s.Code).DefaultIfEmpty(system.Code)))).Text;
+            var systems = (await c.GetString("Systems, comma separated", string.Join(",", project.Systems.Where(s => !string.IsNullOrEmpty(s.Pair) && MepSystemTypes.IsLiquid(s.Type)).Take(2).Select(s => s.Code).DefaultIfEmpty(system.Code)))).Text;
             var dn = (await c.GetReal("DN", options.Diameter, allowNegative: false)).Number;
             choice = suggested with
             {
@@ -857,7 +887,7 @@ internal static partial class MepCommands
         var b = await c.GetPoint("Second gap point", a.Point);
         if (!b.Ok) return;
         var cuts = new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList();
-        SplitStraight(c, picked.Entity, picked.Part, cuts, i => i != 1 || cuts[0] <= 0);
+        SplitStraight(c, picked.Entity, picked.Part, cuts, m => m < cuts[0] || m > cuts[1]);
         c.Message("Vector MEP: gap cut.");
     }
 
@@ -1015,9 +1045,8 @@ internal static partial class MepCommands
         var project = MepProject.Of(c.Document);
         var code = (await c.GetString("Insulation code", project.Insulation.FirstOrDefault()?.Code ?? "")).Text;
         var cuts = new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList();
-        var pieces = SplitStraight(c, picked.Entity, picked.Part, cuts);
-        var middle = pieces[cuts[0] <= 0 ? 0 : Math.Min(1, pieces.Count - 1)];
-        if (MepPart.Read(c.Document, middle) is { } part)
+        var middle = SplitStraight(c, picked.Entity, picked.Part, cuts).FirstOrDefault(p => p.From >= cuts[0] - 1e-9 && p.To <= cuts[1] + 1e-9).Entity;
+        if (middle is not null && MepPart.Read(c.Document, middle) is { } part)
         {
             part.Insulation = code;
             CadXData.Set(c.Document, middle.Id, MepPart.App, part.ToXData());
@@ -1034,16 +1063,50 @@ internal static partial class MepCommands
         if (!a.Ok) return;
         var b = await c.GetPoint("Second point", a.Point);
         if (!b.Ok) return;
-        c.BeginChange();
+        var project = MepProject.Of(c.Document);
+        var rerouted = 0;
         foreach (var (entity, part) in parts)
         {
-            // Only the part of the move across the part's axis in plan is made.
+            // Only the part of the move across the part's axis in plan is made. Where a bend and a
+            // duct follow an end, the bend's corner moves with the part and the duct takes up the
+            // difference.
             var ends = part.Ends(entity).ToList();
-            var axis = CadVector.Normalize((ends[1].Point - ends[0].Point).WithZ(0));
-            var move = (b.Point - a.Point).WithZ(0);
-            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(move - axis * CadVector.Dot(move, axis))));
+            var axis = CadVector.Normalize(ends[1].Point - ends[0].Point);
+            var flat = (b.Point - a.Point).WithZ(0);
+            var offset = flat - axis * CadVector.Dot(flat, axis);
+            var partners = Partners(MepNetwork.Of(c.Document, c.Space), false);
+            (MepEnd Bend, MepEnd Duct)? Beyond(int index) =>
+                partners.Of(entity, index) is { Part.Kind: MepPartKind.Bend } bend && bend.Part.Connectors.Count == 2
+                && partners.Of(bend.Owner, 1 - bend.Index) is { } duct && Straight(duct.Part) ? (bend, duct) : null;
+            var run = new List<(CadEntity, MepPart)>();
+            var ways = new List<(int Entry, int Exit)>();
+            var points = new List<CadPoint>();
+            if (Beyond(0) is { } head)
+            {
+                run.AddRange([(head.Duct.Owner, head.Duct.Part), (head.Bend.Owner, head.Bend.Part)]);
+                ways.AddRange([(1 - head.Duct.Index, head.Duct.Index), (1 - head.Bend.Index, head.Bend.Index)]);
+                points.AddRange([head.Duct.Part.Ends(head.Duct.Owner).ElementAt(1 - head.Duct.Index).Point, Corner(head.Bend.Part.Ends(head.Bend.Owner).ToList()) + offset]);
+            }
+            else points.Add(ends[0].Point + offset);
+            run.Add((entity, part));
+            ways.Add((0, 1));
+            if (Beyond(1) is { } tail)
+            {
+                run.AddRange([(tail.Bend.Owner, tail.Bend.Part), (tail.Duct.Owner, tail.Duct.Part)]);
+                ways.AddRange([(tail.Bend.Index, 1 - tail.Bend.Index), (tail.Duct.Index, 1 - tail.Duct.Index)]);
+                points.AddRange([Corner(tail.Bend.Part.Ends(tail.Bend.Owner).ToList()) + offset, tail.Duct.Part.Ends(tail.Duct.Owner).ElementAt(1 - tail.Duct.Index).Point]);
+            }
+            else points.Add(ends[1].Point + offset);
+            var first = run[0].Item2.Ends(run[0].Item1).ElementAt(ways[0].Entry);
+            using var mode = MepGeometry.ModeFor(project.Series(part.Series));
+            if (run.Count > 1 && RebuildAlong(c, project, run, ways, points, part.Section, part, first.Rectangular ? first.Up : null, out _) is null) rerouted++;
+            else
+            {
+                c.BeginChange();
+                c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(offset)));
+            }
         }
-        c.Message($"Vector MEP: {parts.Count} part(s) moved; joined runs follow.");
+        c.Message($"Vector MEP: {parts.Count} part(s) moved, {rerouted} with their bends and neighbouring ducts.");
     }
 
     private static async Task MoveHeight(CadCommandContext c)
@@ -1061,10 +1124,9 @@ internal static partial class MepCommands
         }
         else level = storey.Elevation + (await c.GetReal("New axis height above the storey floor", first.Z - storey.Elevation)).Number;
         c.BeginChange();
-        foreach (var (entity, part) in parts)
+        foreach (var (entity, _) in parts)
         {
-            var z = part.Ends(entity).First().Point.Z;
-            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z + (z - z)))));
+            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z))));
         }
         c.Message($"Vector MEP: {parts.Count} part(s) moved to {Fmt(level - storey.Elevation)} above {storey.Name}.");
     }
@@ -1151,7 +1213,8 @@ internal static partial class MepCommands
                 File.WriteAllLines(path, ["Part;Size;Flow;Velocity;Drop;Total", .. rows.Select(x => string.Join(";", x.Part, x.Size, Fmt(x.Flow), Fmt(x.Velocity), Fmt(x.Drop), Fmt(x.Total)))]);
                 return path;
             }
-            if (MepUi.Dialogs(c) && MepUi.Host.ShowRoute(c, $"Route – {result.System}", rows, summary, null, 0, 0, Save)) continue;
+            var sound = result.Terminals.FirstOrDefault(t => ReferenceEquals(t.Entity, start));
+            if (MepUi.Dialogs(c) && MepUi.Host.ShowRoute(c, $"Route – {result.System}", rows, summary, sound?.RoomOctaves, sound?.RoomLevel ?? 0, sound?.RoomNr ?? 0, Save)) continue;
             c.Message(summary);
             foreach (var x in rows) c.Message($"  {x.Part,-24} {x.Size,-10} {Fmt(x.Flow),8} m³/h {Fmt(x.Velocity),6} m/s {Fmt(x.Drop),7} Pa {Fmt(x.Total),8} Pa");
         }
@@ -1160,7 +1223,6 @@ internal static partial class MepCommands
     private static Task DrainCalc(CadCommandContext c)
     {
         var results = MepSanitary.Calculate(c.Document, c.Space);
-        var project = MepProject.Of(c.Document);
         var rows = results.Select(r => new MepDrainRow($"{MepCalc.KindName(r.Part)} {r.Part.Name}".Trim(), r.Installed, r.Stack ? "Stack" : "Branch", r.Fall,
             r.Fixtures, r.Units, r.Carry, r.Capacity, r.Depth, r.Velocity, r.Sizing, string.Join("; ", r.Findings))).ToList();
         var fixtures = MepNetwork.Of(c.Document, c.Space).Parts.Select(p => MepSanitary.KindOf(p.Part.Name)).OfType<MepFixture>()
@@ -1176,7 +1238,6 @@ internal static partial class MepCommands
         c.Message(rows.Count == 0 ? "Vector MEP: no drainage pipes (install sanitary fixtures and drain pipes first)." : summary + ".");
         foreach (var r in rows)
             c.Message($"  {r.Pipe,-20} {r.Size,-8} {r.Kind,-6} {Fmt(r.Slope)} %, {Fmt(r.Units)} DU, {Fmt(r.Flow)} of {Fmt(r.Capacity)} l/s{(r.Recommended.Length > 0 ? $", size {r.Recommended}" : "")}{(r.Problems.Length > 0 ? $" – {r.Problems}" : "")}");
-        _ = project;
         return Task.CompletedTask;
     }
 
@@ -1203,7 +1264,7 @@ internal static partial class MepCommands
         }
         var name = (await c.GetString("Zone name", $"FH{drawing.Zones.Count + 1}")).Text;
         var manifold = drawing.Manifolds.Select(m => m.Item2).FirstOrDefault();
-        var zone = new MepFhZone(name, r.Entity.Points.Select(p => p.WithZ(p.Z)).ToList(), 0, pattern,
+        var zone = new MepFhZone(name, r.Entity.Points.ToList(), 0, pattern,
             (await c.GetReal("Room temperature °C", 20)).Number, (await c.GetReal("Heat demand W", 1000, allowNegative: false)).Number,
             0.02, 45, 17, 2, manifold?.Tag ?? "", drawing.Zones.Count(z => z.Item2.Manifold == manifold?.Tag) + 1);
         var spacing = (await c.GetReal("Pipe spacing mm (0 for automatic)", 0, allowNegative: false)).Number;
@@ -1263,15 +1324,17 @@ internal static partial class MepCommands
             if (update)
                 foreach (var drawing in project.Drawings)
                 {
-                    if (!File.Exists(drawing.File)) continue;
+                    // Drawing names are relative to the project file's folder.
+                    var file = Path.Combine(Path.GetDirectoryName(MepProjectFile.PathOf(c.Document)) ?? "", drawing.File);
+                    if (!File.Exists(file)) continue;
                     try
                     {
-                        var other = MitaNia.IO.CadFileService.Load(drawing.File).Document;
+                        var other = MitaNia.IO.CadFileService.Load(file).Document;
                         foreach (var result in MepCalc.Run(other, other.Entities))
                             if (result.Root is { } root && MepPart.Read(other, root) is { Kind: MepPartKind.Node } node && node.Name.Length > 0)
-                                found[node.Name] = (Path.GetFileName(drawing.File), result.TotalFlow, result.FanPressure);
+                                found[node.Name] = (Path.GetFileName(file), result.TotalFlow, result.FanPressure);
                     }
-                    catch (Exception error) when (error is IOException or InvalidDataException or NotSupportedException) { c.Message($"Vector MEP: {drawing.File}: {error.Message}"); }
+                    catch (Exception error) when (error is IOException or InvalidDataException or NotSupportedException) { c.Message($"Vector MEP: {file}: {error.Message}"); }
                 }
             foreach (var entity in NodesHere())
             {

@@ -33,6 +33,9 @@ public static class Program
     static bool Serve(CadEditor editor, CadLisp lisp, string action)
     {
         string verb = action.Split(' ')[0].ToUpperInvariant();
+        // A path the command already asked for comes after the verb; otherwise the next line is asked.
+        string? argument = action.Length > verb.Length ? action[(verb.Length + 1)..].Trim() : null;
+        string? Path(string prompt) => string.IsNullOrEmpty(argument) ? Ask(prompt) : argument;
         try
         {
             switch (verb)
@@ -40,7 +43,7 @@ public static class Program
                 case "NEW":
                     editor.ReplaceDocument(CadCore.EmptyDocument()); editor.DrawingPath = null; return false;
                 case "OPEN":
-                    if (Ask("File to open:") is { } open)
+                    if (Path("File to open:") is { } open)
                     {
                         var result = CadFileService.Load(open);
                         editor.ReplaceDocument(result.Document); editor.DrawingPath = open;
@@ -49,7 +52,7 @@ public static class Program
                     }
                     return false;
                 case "SAVE" or "SAVEAS":
-                    if ((verb == "SAVE" ? editor.DrawingPath : null) ?? Ask("Save as:") is { } save)
+                    if (((verb == "SAVE" ? editor.DrawingPath : null) ?? Path("Save as:")) is { } save)
                     {
                         foreach (string line in CadFileService.SaveWithReport(editor.Document, save)) Console.WriteLine(line);
                         editor.DrawingPath = save; editor.MarkSaved();
@@ -57,10 +60,10 @@ public static class Program
                     }
                     return false;
                 case "SCRIPT":
-                    if (Ask("Script file:") is { } script) CadScript.Run(editor, File.ReadAllText(script));
+                    if (Path("Script file:") is { } script) CadScript.Run(editor, File.ReadAllText(script));
                     return false;
                 case "APPLOAD":
-                    if (Ask("LISP file to load:") is { } source) { lisp.Load(File.ReadAllText(source)); Console.WriteLine($"{source} loaded."); }
+                    if (Path("LISP file to load:") is { } source) { lisp.Load(File.ReadAllText(source)); Console.WriteLine($"{source} loaded."); }
                     return false;
                 case "QUIT" or "CLOSE" or "EXIT":
                     return true;

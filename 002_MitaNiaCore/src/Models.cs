@@ -3,37 +3,37 @@ namespace MitaNia.Core;
 public sealed class CadDocument
 {
     public string Name { get; set; }
-    public List<CadEntity> Entities { get; set; }
-    public List<CadLayer> Layers { get; set; }
+    public List<CadEntity> Entities { get; set; } = [];
+    public List<CadLayer> Layers { get; set; } = [];
     public string CurrentLayer { get; set; }
     public string Units { get; set; }
-    public List<CadLayout> Layouts { get; set; }
-    public List<CadNamedPageSetup> NamedPageSetups { get; set; }
-    public CadPlotSettings ModelPlotSettings { get; set; }
+    public List<CadLayout> Layouts { get; set; } = [];
+    public List<CadNamedPageSetup> NamedPageSetups { get; set; } = [];
+    public CadPlotSettings ModelPlotSettings { get; set; } = new();
     /// <summary>
     /// Left out of JSON, so a reloaded document starts with no active layout.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public Guid? ActiveLayoutId { get; set; }
-    public List<CadLayerIsolation> LayerIsolation { get; set; }
+    public List<CadLayerIsolation> LayerIsolation { get; set; } = [];
     [System.Text.Json.Serialization.JsonIgnore]
     public object NativeSource { get; set; }
-    public Dictionary<string, string> Variables {get;set;}
-    public List<CadGroup> Groups {get;set;}
+    public Dictionary<string, string> Variables {get;set;} = new(StringComparer.OrdinalIgnoreCase);
+    public List<CadGroup> Groups {get;set;} = [];
     /// <summary>The viewports of the active layout; empty (and not stored) in model space.</summary>
     [System.Text.Json.Serialization.JsonIgnore] public List<CadPaperViewport> PaperViewports => Layouts?.FirstOrDefault(layout => layout.Id == ActiveLayoutId)?.Viewports ?? [];
-    public List<CadNamedView> Views {get;set;}
-    public List<CadLineType> LineTypes {get;set;}
-    public List<CadTextStyle> TextStyles {get;set;}
-    public List<CadLayerState> LayerStates {get;set;}
-    public List<CadLayerFilter56> LayerFilters {get;set;}
-    public List<CadMLineStyle> MLineStyles {get;set;}
-    public List<CadBlock> Blocks {get;set;}
-    public List<CadDimStyle> DimStyles {get;set;}
-    public List<CadMLeaderStyle> MLeaderStyles {get;set;}
-    public List<CadTableStyle> TableStyles {get;set;}
-    public List<CadAnnotationScale> Scales {get;set;}
-    public List<CadDictionary56> Dictionaries {get;set;}
+    public List<CadNamedView> Views {get;set;} = [];
+    public List<CadLineType> LineTypes {get;set;} = [];
+    public List<CadTextStyle> TextStyles {get;set;} = [];
+    public List<CadLayerState> LayerStates {get;set;} = [];
+    public List<CadLayerFilter56> LayerFilters {get;set;} = [];
+    public List<CadMLineStyle> MLineStyles {get;set;} = [];
+    public List<CadBlock> Blocks {get;set;} = [];
+    public List<CadDimStyle> DimStyles {get;set;} = [];
+    public List<CadMLeaderStyle> MLeaderStyles {get;set;} = [];
+    public List<CadTableStyle> TableStyles {get;set;} = [];
+    public List<CadAnnotationScale> Scales {get;set;} = [];
+    public List<CadDictionary56> Dictionaries {get;set;} = [];
     /// <summary>
     /// A memberwise copy: every list, the variables dictionary and NativeSource stay shared with
     /// the original, so changing a collection in one document changes it in the other.

@@ -112,10 +112,7 @@ public static partial class CadFileService
         public Importer(ACadSharp.CadDocument source, string name, List<string> warnings, CadNativeSource nativeSource, bool explode)
         {
             jn = source; jo = warnings; jp = nativeSource; jq = explode;
-            // Core's empty drawing gives every list and the standard styles; the file's own layers
-            // and layouts replace the default ones.
-            _document = CadCore.EmptyDocument();
-            _document.Name = name; _document.Layers = []; _document.Layouts = [];
+            _document = new() { Name = name, Layers = [] };
             _issues = [];
             _blockPath = [];
             _associativeHatches = [];

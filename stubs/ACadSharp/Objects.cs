@@ -330,7 +330,7 @@ namespace ACadSharp.Objects
         public string SystemPrinterName { get; set; } = "none_device";
         public string PaperSize { get; set; } = "ISO_A4_(210.00_x_297.00_MM)";
         public string StyleSheet { get; set; } = "";
-        public PaperMargin UnprintableMargin { get; set; } = new(7.5, 20, 7.5, 20);
+        public PaperMargin UnprintableMargin { get; set; } = new(0, 0, 0, 0);
         public double PaperWidth { get; set; } = 210;
         public double PaperHeight { get; set; } = 297;
         public double PlotOriginX { get; set; }

@@ -10,7 +10,7 @@ public static partial class CadCommands
         while (true)
         {
             c.Message($"Current attribute modes: Invisible={((flags & 1) != 0 ? "Y" : "N")} Constant={((flags & 2) != 0 ? "Y" : "N")} Verify={((flags & 4) != 0 ? "Y" : "N")} Preset={((flags & 8) != 0 ? "Y" : "N")} Lock position={((flags & 16) != 0 ? "Y" : "N")}");
-            CadInputResult mode = await c.GetKeyword("Enter an option to change", "Invisible Constant Verify Preset Lock Annotative Multiple");
+            CadInputResult mode = await c.GetKeyword("Enter an option to change", "Invisible Constant Verify Preset Lock Annotative Multiple", null, true);
             if (mode.Status != CadInputStatus.Keyword) break;
             // XOR toggles a mode on each pick. Annotative and Multiple map to 0 and leave the
             // flags unchanged.

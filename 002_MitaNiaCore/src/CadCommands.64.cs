@@ -17,7 +17,7 @@ public static partial class CadCommands
         // result ends the loop and applies the filter.
         while (true)
         {
-            CadInputResult r = await c.GetKeyword("Enter filter option", "Block_name Color Entity Flag LAyer LType Pick Style Thickness Vector", allowPending: true);
+            CadInputResult r = await c.GetKeyword("Enter filter option", "Block_name Color Entity Flag LAyer LType Pick Style Thickness Vector", allowNone: true, allowPending: true);
             if (r.Status != CadInputStatus.Keyword) break;
             if (r.IsKeyword("Color"))
             {

@@ -9,7 +9,7 @@ public static partial class CadCommands
     /// offsets, and loads or saves an .mln library.</summary>
     private static async Task MultilineStyle(CadCommandContext c)
     {
-        var option = await c.GetKeyword("Enter an option", "List Current New Load Save", "List");
+        var option = await c.GetKeyword("Enter an option", "List Current New LOad Save", "List");
         List<string> names = [.. c.Document.MLineStyles.Select(s => s.Name).Prepend("STANDARD").Distinct(StringComparer.OrdinalIgnoreCase)];
         if (option.IsKeyword("Current"))
         {
@@ -38,7 +38,7 @@ public static partial class CadCommands
             });
             c.Message($"Multiline style {styleName} created.");
         }
-        else if (option.IsKeyword("Load"))
+        else if (option.IsKeyword("LOad"))
         {
             string? path = await AskFile(c, false, "Load Multiline Styles", "Multiline style library (*.mln)|*.mln", "acad.mln");
             if (path is null) return;

@@ -358,10 +358,14 @@ internal static partial class MepCommands
                 return false;
             }
             c.BeginChange();
+            var before = MepProject.Of(c.Document);
             project.Store(c.Document);
             MepSystems.Refresh(c.Document, project);
+            // Electrical parts and cables follow their systems, cable types and defaults.
+            var (parts, cables) = MepElectricalParts.Refresh(c.Document, before, project);
             c.Touch();
-            c.Message($"Vector MEP: project stored with {project.Systems.Count} system(s): {string.Join(", ", project.Systems.Select(s => s.Code))}.");
+            c.Message($"Vector MEP: project stored with {project.Systems.Count} system(s): {string.Join(", ", project.Systems.Select(s => s.Code))}"
+                      + (parts + cables > 0 ? $"; {parts} electrical part(s) and {cables} cable(s) updated." : "."));
             return true;
         }
 

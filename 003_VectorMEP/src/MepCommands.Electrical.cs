@@ -196,6 +196,17 @@ internal static partial class MepCommands
         return entity;
     }
 
+    /// <summary>Moves the first point of a cable leaving a board (its origin) a little way out along
+    /// the cable, and returns that point: the circuit marker sits there. The circuit walk starts at
+    /// the marker, so the cable reaches every device but not the board it is a circuit of (a board
+    /// the walk does reach is one the circuit feeds).</summary>
+    private static CadPoint ElCircuitTap(List<CadPoint> route)
+    {
+        var along = route[1] - route[0];
+        route[0] += along * (Math.Min(100, along.Length3D / 2) / along.Length3D);
+        return route[0];
+    }
+
     /// <summary>A new circuit of a board with the defaults of the project's first circuit type.</summary>
     private static MepCircuitData ElNewCircuit(MepProject project, MepCircuits network, string board)
     {
@@ -308,15 +319,16 @@ internal static partial class MepCommands
         var system = (first?.Data.Class == MepProductClass.Switchboard ? last : first)?.Part.System
             ?? project.Electrical.Systems.FirstOrDefault()?.Code ?? "P";
         var type = await ElText(c, "Cable type", ElDefaultCable(project, system));
-        ElAddCable(c, project, route, system, type);
         var board = first?.Data.Class == MepProductClass.Switchboard ? first : last?.Data.Class == MepProductClass.Switchboard ? last : null;
-        if (board is not null && !network.Circuits.Any(k => (k.Data.Point - route[0]).Length3D <= MepCircuits.Tolerance || (k.Data.Point - route[^1]).Length3D <= MepCircuits.Tolerance))
+        if (board is not null && ReferenceEquals(board, last)) route.Reverse();
+        var supply = route[0];
+        var tap = board is not null ? ElCircuitTap(route) : (CadPoint?)null;
+        ElAddCable(c, project, route, system, type);
+        if (tap is { } at)
         {
-            // A cable leaving a board starts a circuit: its marker sits at the far end, facing the board.
-            var far = ReferenceEquals(board, first) ? route[^1] : route[0];
-            var near = ReferenceEquals(board, first) ? route[^2] : route[1];
-            var circuit = ElNewCircuit(project, network, board.Data.Code);
-            ElAddCircuit(c, project, far, near, system, circuit);
+            // A cable leaving a board starts a circuit.
+            var circuit = ElNewCircuit(project, network, board!.Data.Code);
+            ElAddCircuit(c, project, at, supply, system, circuit);
             c.Message($"Vector MEP: circuit {circuit.Label} started.");
         }
         var applied = MepCircuits.Of(c.Document, c.Space).Apply(c.Document);
@@ -393,12 +405,12 @@ internal static partial class MepCommands
             CadPoint a = chain[i].Data.Origin, b = chain[i + 1].Data.Origin;
             // A right-angled run in plan at the height of the first device.
             var corner = new CadPoint(b.X, a.Y, a.Z);
-            var route = (corner - a).Length < 1e-6 || (b - corner).Length < 1e-6 ? new List<CadPoint> { a, b with { Z = a.Z } } : [a, corner, b with { Z = a.Z }];
-            route[^1] = b;
+            var route = (corner - a).Length < 1e-6 || (b - corner).Length < 1e-6 ? new List<CadPoint> { a, b } : [a, corner, b];
+            // The cable leaving a board starts the circuit.
+            var tap = i == 0 && chain[0].Data.Class == MepProductClass.Switchboard ? ElCircuitTap(route) : (CadPoint?)null;
             ElAddCable(c, project, route, system, type);
+            if (tap is { } at) ElAddCircuit(c, project, at, a, system, ElNewCircuit(project, network, chain[0].Data.Code));
         }
-        if (chain[0].Data.Class == MepProductClass.Switchboard)
-            ElAddCircuit(c, project, chain[1].Data.Origin, chain[0].Data.Origin, system, ElNewCircuit(project, network, chain[0].Data.Code));
         var applied = MepCircuits.Of(c.Document, c.Space).Apply(c.Document);
         c.Message($"Vector MEP: {chain.Count - 1} cable(s) of type {type}; {applied} device(s) assigned.");
     }
@@ -662,11 +674,11 @@ internal static partial class MepCommands
         calc.Store(c.Document);
         MepLowCurrent.Store(c.Document, MepCircuits.Of(c.Document, c.Space));
         foreach (var b in calc.Boards)
-            c.Message($"  {b.Code}: P {ElF(b.P[b.Case] / 1000)} kW, I {ElF(b.Current, "0.#")} A, ΔU {ElF(b.Drop)} %, Ik3 {ElF(b.Ik3 / 1000)} kA, Ik1 {ElF(b.Ik1 / 1000)} kA");
+            c.Message($"  {b.Code}: P {ElF(b.P[b.Case] / 1000)} kW, I {ElF(b.Current, "0.#")} A, ΔU {ElF(b.Drop)} %, Ik3 {ElF(b.Ik3)} kA, Ik1 {ElF(b.Ik1)} kA");
         foreach (var r in calc.Circuits)
             c.Message($"  {r.Info.Data.Label} {r.Info.CableType}: P {ElF(r.P[r.Case], "0")} W, Ib {ElF(r.Current, "0.#")} A, " +
                 $"{r.Info.Data.Protection} {ElF(r.Info.Data.Rated)} A, Iz {ElF(r.Capacity, "0.#")} A, {ElF(r.Length, "0.#")} m, " +
-                $"ΔU {ElF(r.Drop)} % (total {ElF(r.TotalDrop)} % of {ElF(r.Limit)} %), Ik1 {ElF(r.Ik1End, "0")} A, Lmax {ElF(r.MaxLength, "0")} m" +
+                $"ΔU {ElF(r.Drop)} % (total {ElF(r.TotalDrop)} % of {ElF(r.Limit)} %), Ik1 {ElF(r.Ik1End)} kA, Lmax {ElF(r.MaxLength, "0")} m" +
                 (r.Coordinated ? "" : " — NOT COORDINATED") + (r.Recommended.Length > 0 ? $", recommended {r.Recommended}" : ""));
         var warnings = calc.AllWarnings().ToList();
         ElReport(c, warnings.Select(w => "  ! " + w));
@@ -1141,7 +1153,7 @@ internal static partial class MepCommands
             if (!sameTag) tag = MepCircuitDesigner.NextTag(drawing, MepCircuitDesigner.Prefix(kind));
             pins = MepCircuitDesigner.NextPins(drawing, kind, tag);
         }
-        c.Message($"Vector MEP: {placed} {new MepCdDeviceRow { Kind = kind, At = default, Tag = "", Pins = "" }.What.ToLowerInvariant()}(s) placed.");
+        c.Message($"Vector MEP: {placed} × {new MepCdDeviceRow { Kind = kind, At = default, Tag = "", Pins = "" }.What} placed.");
     }
 
     private static async Task CdWire(CadCommandContext c)

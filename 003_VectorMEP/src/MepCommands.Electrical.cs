@@ -1139,8 +1139,8 @@ internal static partial class MepCommands
         var drawing = CdDrawing(c);
         var probe = new MepCdDevice(kind, "", "", default);
         // Contacts take the tag of the last coil, terminals the last strip, PLC points the last PLC.
-        var sameTag = probe.IsContact && kind != MepCdKind.MainContact || kind == MepCdKind.Terminal || probe.IsPlc;
-        var last = drawing.Devices.Select(d => d.Device).LastOrDefault(d => probe.IsContact ? d.IsCoil || d.Kind is MepCdKind.Breaker or MepCdKind.Overload
+        var sameTag = probe.IsCoilContact && kind != MepCdKind.MainContact || kind == MepCdKind.Terminal || probe.IsPlc;
+        var last = drawing.Devices.Select(d => d.Device).LastOrDefault(d => probe.IsCoilContact ? d.IsCoil || d.Kind is MepCdKind.Breaker or MepCdKind.Overload
             : kind == MepCdKind.Terminal ? d.Kind == MepCdKind.Terminal : probe.IsPlc && d.IsPlc);
         var tag = await ElText(c, "Tag", last?.Tag ?? (kind == MepCdKind.Terminal ? "X1" : MepCircuitDesigner.NextTag(drawing, MepCircuitDesigner.Prefix(kind))));
         var pins = await ElText(c, "Connections", MepCircuitDesigner.NextPins(drawing, kind, tag));

@@ -374,6 +374,8 @@ internal static partial class MepCommands
         var route = await ElPath(c, "Packet start (at the board)", "Next point or Enter",
             p => ElDeviceNear(network, p) is { Data.Class: MepProductClass.Switchboard } b ? b.Data.Origin : p);
         if (route.Count < 2) return;
+        // The packet runs level at the height it leaves the board.
+        for (var i = 1; i < route.Count; i++) route[i] = route[i] with { Z = route[0].Z };
         var name = await ElText(c, "Packet name", "P" + (network.Packets.Count + 1).ToString(CultureInfo.InvariantCulture));
         var data = new MepPacketData { Points = route, Name = name };
         var system = ElDeviceNear(network, route[0])?.Part.System ?? project.Electrical.Systems.FirstOrDefault()?.Code ?? "P";

@@ -245,7 +245,7 @@ internal static partial class MepCommands
         // The scope typed on the command line: the selection, or the whole drawing.
         private static async Task<MepScope?> AskScope(CadCommandContext c)
         {
-            var scope = await AskKeyword(c, "Scope", "Selection Drawing", c.Selection.Count > 0 ? "Selection" : "Drawing");
+            var scope = await AskKeyword(c, "Scope", "Selection Drawing", "Drawing");
             if (scope == null) return null;
             if (scope.Equals("Selection", StringComparison.OrdinalIgnoreCase))
             {
@@ -358,10 +358,14 @@ internal static partial class MepCommands
                 return false;
             }
             c.BeginChange();
+            var before = MepProject.Of(c.Document);
             project.Store(c.Document);
             MepSystems.Refresh(c.Document, project);
+            // Electrical parts and cables follow their systems, cable types and defaults.
+            var (parts, cables) = MepElectricalParts.Refresh(c.Document, before, project);
             c.Touch();
-            c.Message($"Vector MEP: project stored with {project.Systems.Count} system(s): {string.Join(", ", project.Systems.Select(s => s.Code))}.");
+            c.Message($"Vector MEP: project stored with {project.Systems.Count} system(s): {string.Join(", ", project.Systems.Select(s => s.Code))}"
+                      + (parts + cables > 0 ? $"; {parts} electrical part(s) and {cables} cable(s) updated." : "."));
             return true;
         }
 
@@ -869,7 +873,7 @@ internal static partial class MepCommands
             var points = new List<MepReportTerminal>();
             foreach (var result in results)
             {
-                string NodeOf(CadEntity e) => result.Tree.TryGetValue(e, out var up) && MepNodeNumbers.Of(document, up.Parent) is { } n ? n.ToString(CultureInfo.InvariantCulture) : "";
+                string NodeOf(CadEntity e) => result.Tree.TryGetValue(e, out var up) && up.Parent != null && MepNodeNumbers.Of(document, up.Parent) is { } n ? n.ToString(CultureInfo.InvariantCulture) : "";
                 foreach (var row in result.Rows)
                     rows.Add(new MepReportRow
                     {
@@ -1001,6 +1005,7 @@ internal static partial class MepCommands
             else c.Add(existing = MepTextObjects.Create(document, request.Text.Format(), placed, request.Text.Rows(), MepTextObjects.LayerOf(document, part)), false);
             CadXData.Set(document, existing.Id, MepFreeText.App, request.Text.ToXData());
             c.Touch();
+            c.Message($"Vector MEP: free text \"{request.Text.Text}\" at {Point(at)}.");
         }
 
         private static async Task DimensionTextCommand(CadCommandContext c)

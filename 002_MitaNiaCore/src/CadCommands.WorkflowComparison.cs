@@ -473,10 +473,10 @@ public static partial class CadCommands
     private static void RegisterOps3D(CadCommandRegistry r)
     {
         r.Add("3DMOVE", c => Move3D56(c, false), "", true); r.Alias("3M", "3DMOVE");
-        r.Add("3DSCALE", c => Scale3D56(c, false), "", true);
-        r.Add("3DROTATE", c => Rotate3D56(c, false), "", true); r.Alias("3R", "3DROTATE");
-        r.Add("ROTATE3D", c => Rotate3D56(c, true), "", true);
-        r.Add("MIRROR3D", c => Rotate3D56(c, true), "", true);
+        r.Add("3DSCALE", Scale3D, "", true);
+        r.Add("3DROTATE", Rotate3D, "", true); r.Alias("3R", "3DROTATE");
+        r.Add("ROTATE3D", Rotate, "", true);
+        r.Add("MIRROR3D", Mirror3D, "", true);
         r.Add("ALIGN", c => AlignAsync(c), "", true); r.Alias("AL", "ALIGN");
         r.Add("3DALIGN", c => AlignSpaceAsync(c), "", true); r.Alias("3AL", "3DALIGN");
         r.Add("3DARRAY", c => ArrayAsync(c), "", true); r.Alias("3A", "3DARRAY");

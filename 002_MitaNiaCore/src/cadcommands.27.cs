@@ -5,8 +5,8 @@ public static partial class CadCommands
     /// <summary>Registers 3D solid commands.</summary>
     private static void RegisterSolids(CadCommandRegistry r)
     {
-        r.Add("BOX", c => BoxOrWedge(c, false));
-        r.Add("WEDGE", c => BoxOrWedge(c, true));
+        r.Add("BOX", c => Box(c, false));
+        r.Add("WEDGE", c => Box(c, true));
         r.Alias("WE", "WEDGE");
         r.Add("CYLINDER", c => RoundSolid(c, "CYLINDER"));
         r.Alias("CYL", "CYLINDER");

@@ -28,9 +28,9 @@ public sealed class MepSystemDefinition
     public string BalancingMethod { get; set; } = "";
 
     /// <summary>kg/m3, when instead of temperature the medium is given directly.</summary>
-    public double Density { get; set; }
+    public double Density { get; set; } = 1.2;
     /// <summary>Pa·s.</summary>
-    public double Viscosity { get; set; }
+    public double Viscosity { get; set; } = 1.8e-5;
     /// <summary>May sizing remain active in this system?</summary>
     public bool AllowSizing { get; set; }
     /// <summary>May balancing remain active in this system?</summary>

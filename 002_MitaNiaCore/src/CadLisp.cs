@@ -17,7 +17,7 @@ public sealed partial class CadLisp
     private CadEntity lastMade56;
     public const string ErrorHandled56 = "VectorCAD.LispErrorHandled";
     [ThreadStatic] private static bool inApplication56;
-    private static readonly HashSet<string> FunctionNames38;
+    private static readonly HashSet<string> FunctionNames38 = new(StringComparer.OrdinalIgnoreCase) { "EVAL", "APPLY", "MAPCAR" };
     private static readonly HashSet<string> LazyForms38 = new(StringComparer.OrdinalIgnoreCase) { "SETQ", "IF", "COND", "AND", "OR", "WHILE", "FOREACH", "QUOTE" };
     private const int MaximumCallableArguments38 = 4096;
     private static readonly HashSet<string> LibraryFunctions56 = new(StringComparer.OrdinalIgnoreCase) { "VL-MEMBER-IF", "VL-MEMBER-IF-NOT", "VL-POSITION", "VL-SORT", "VL-SORT-I", "VL-CATCH-ALL-APPLY", "VL-FILE-SIZE", "MXUTILS:REG_EXPR_MATCH", "MXUTILS:REG_EXPR_PARSE" };

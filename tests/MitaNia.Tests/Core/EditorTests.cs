@@ -3,6 +3,7 @@ using Xunit;
 
 namespace MitaNia.Tests.Core;
 
+/// <summary>Drawing and editing jobs, typed into the editor as a user types them.</summary>
 public class EditorTests
 {
     internal static CadEditor Run(params string[] lines)
@@ -13,6 +14,17 @@ public class EditorTests
         return editor;
     }
 
+    /// <summary>Runs the lines and collects what the editor reports.</summary>
+    internal static List<string> Messages(CadEditor editor, params string[] lines)
+    {
+        List<string> messages = [];
+        editor.Message += messages.Add;
+        foreach (string line in lines) editor.Submit(line);
+        return messages;
+    }
+
+    static readonly string[] Square = ["PLINE", "0,0", "10,0", "10,10", "0,10", "C"];
+
     [Fact]
     public void LineTypedIntoANewDrawingIsStored()
     {
@@ -21,5 +33,94 @@ public class EditorTests
         Assert.Equal(EntityKind.Line, line.Kind);
         Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], line.Points);
         Assert.Equal("0", line.Layer);
+    }
+
+    [Fact]
+    public void BreakAtOnePointLeavesTwoLines()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "BREAK", "5,0", "F", "5,0", "5,0");
+        Assert.Equal([[new CadPoint(0, 0), new CadPoint(5, 0)], [new CadPoint(5, 0), new CadPoint(10, 0)]],
+            editor.Document.Entities.Select(e => e.Points).OrderBy(p => p[0].X));
+    }
+
+    [Fact]
+    public void JoinOfTwoTouchingLinesLeavesOneLine()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "LINE", "10,0", "20,0", "", "JOIN", "ALL", "");
+        var line = Assert.Single(editor.Document.Entities);
+        Assert.Equal([new CadPoint(0, 0), new CadPoint(20, 0)], line.Points.OrderBy(p => p.X));
+    }
+
+    [Fact]
+    public void MlineDrawsOneMultiline()
+    {
+        var editor = Run("MLINE", "0,0", "10,0", "10,10", "");
+        var mline = Assert.Single(editor.Document.Entities);
+        Assert.Equal(EntityKind.MLine, mline.Kind);
+        Assert.Equal(3, mline.Points.Count);
+    }
+
+    [Fact]
+    public void HatchOfAClosedPolylineCoversItsArea()
+    {
+        var editor = Run([.. Square, "HATCH", "S", "ALL", "", ""]);
+        var hatch = Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Hatch);
+        var loop = Assert.Single(hatch.HatchLoops!);
+        Assert.Equal(4, loop.Distinct().Count());
+    }
+
+    [Fact]
+    public void BlockDefinedThenInsertedGivesAReferenceAtThePoint()
+    {
+        var editor = Run("CIRCLE", "0,0", "5", "BLOCK", "B1", "0,0", "ALL", "",
+            "INSERT", "B1", "20,20", "", "", "");
+        Assert.Contains(editor.Document.Blocks, b => b.Name == "B1");
+        var references = editor.Document.Entities.Where(e => e.Native?.Type == "INSERT").ToList();
+        Assert.Equal(2, references.Count);
+        Assert.DoesNotContain(editor.Document.Entities, e => e.Kind == EntityKind.Circle);
+    }
+
+    [Fact]
+    public void TextAndMtextKeepTheirWords()
+    {
+        var editor = Run("MTEXT", "0,0", "50,20", "Hello world", "", "TEXT", "0,50", "2.5", "0", "Hi there", "");
+        Assert.Equal(["Hello world", "Hi there"], editor.Document.Entities.Where(e => e.Kind == EntityKind.Text).Select(e => e.Text));
+    }
+
+    [Fact]
+    public void LinearDimensionMeasuresTheDistance()
+    {
+        var editor = Run("DIMLINEAR", "0,0", "10,0", "5,5");
+        var dimension = Assert.Single(editor.Document.Entities);
+        Assert.Equal(EntityKind.Dimension, dimension.Kind);
+        Assert.Contains("10", Messages(editor, "LIST", "ALL", "").Single(m => m.Contains("measurement")));
+    }
+
+    [Fact]
+    public void UndoRemovesTheLastCommandAndRedoBringsItBack()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "CIRCLE", "0,0", "5", "UNDO");
+        Assert.Equal([EntityKind.Line], editor.Document.Entities.Select(e => e.Kind));
+        editor.Submit("REDO");
+        Assert.Equal([EntityKind.Line, EntityKind.Circle], editor.Document.Entities.Select(e => e.Kind));
+    }
+
+    [Fact]
+    public void UnknownCommandIsReportedAndChangesNothing()
+    {
+        var editor = Run();
+        Assert.Contains(Messages(editor, "NOSUCHCOMMAND"), m => m.StartsWith("Unknown command"));
+        Assert.Empty(editor.Document.Entities);
+        Assert.Equal("", editor.ActiveCommand);
+    }
+
+    [Fact]
+    public void AWrongAnswerRepeatsThePromptInsteadOfDrawing()
+    {
+        var editor = Run("CIRCLE", "0,0");
+        Assert.Contains(Messages(editor, "abc"), m => m.StartsWith("Enter coordinates"));
+        Assert.Empty(editor.Document.Entities);
+        editor.Submit("5");
+        Assert.Equal(5, Assert.Single(editor.Document.Entities).Radius);
     }
 }

@@ -1,0 +1,45 @@
+using MitaNia.Core;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>LISP and scripts drive the same editor as typed input.</summary>
+public class AutomationTests
+{
+    [Fact]
+    public void LispEvaluatesAndDrawsThroughCommand()
+    {
+        var editor = Run();
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor));
+        Assert.True(lisp.TryEvaluate("(+ 1 2)", out var sum, out _));
+        Assert.Equal("3", sum.ToString());
+        Assert.True(lisp.TryEvaluate("(command \"LINE\" '(0 0) '(10 0) \"\")", out _, out string reason), reason);
+        Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], Assert.Single(editor.Document.Entities).Points);
+    }
+
+    [Fact]
+    public void LispErrorIsAReasonNotAThrow()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run()));
+        Assert.False(lisp.TryEvaluate("(car 5", out _, out string reason));
+        Assert.False(string.IsNullOrEmpty(reason));
+    }
+
+    [Fact]
+    public void ScriptDrawsLineAndCircle()
+    {
+        var editor = Run();
+        CadScript.Run(editor, "LINE 0,0 10,0\n\nCIRCLE 0,0 5\n");
+        Assert.Equal([EntityKind.Line, EntityKind.Circle], editor.Document.Entities.Select(e => e.Kind));
+    }
+
+    [Fact]
+    public void ScriptRefusesCommandsOutsideItsList()
+    {
+        var editor = Run();
+        Assert.Throws<NotSupportedException>(() => CadScript.Run(editor, "BOX 0,0,0 10,10,10\n"));
+        Assert.Empty(editor.Document.Entities);
+        Assert.Throws<InvalidOperationException>(() => CadScript.Run(Run("LINE"), "CIRCLE 0,0 5\n"));
+    }
+}

@@ -1,0 +1,33 @@
+using MitaNia.Core;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>3D jobs: primitives, extrusion, meshes and their mass properties.</summary>
+public class SolidTests
+{
+    [Fact]
+    public void BoxOfTenHasVolumeThousand()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10");
+        var messages = Messages(editor, "MASSPROP", "ALL", "", "");
+        Assert.Contains(messages, m => m.Contains("Volume:") && m.Contains("1000.0000"));
+        Assert.Contains(messages, m => m.Contains("Surface area:") && m.Contains("600.0000"));
+    }
+
+    [Fact]
+    public void ExtrudedClosedPolylineBecomesASolidOfItsVolume()
+    {
+        var editor = Run("PLINE", "0,0", "10,0", "10,10", "0,10", "C", "EXTRUDE", "ALL", "", "5");
+        Assert.Equal("3DSOLID", Assert.Single(editor.Document.Entities).Native?.Type);
+        Assert.Contains(Messages(editor, "MASSPROP", "ALL", "", ""), m => m.Contains("Volume:") && m.Contains("500.0000"));
+    }
+
+    [Fact]
+    public void MeshBoxIsAClosedMesh()
+    {
+        var editor = Run("MESH", "B", "0,0", "10,10", "10");
+        Assert.Equal("MESH", Assert.Single(editor.Document.Entities).Native?.Type);
+    }
+}

@@ -1,0 +1,87 @@
+using MitaNia.Core;
+using MitaNia.IO;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.IO;
+
+/// <summary>Saving, loading and the alias file, through MitaNia.IO.</summary>
+public class FileTests
+{
+    static string TempFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "mitania-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    [Theory]
+    [InlineData(".vfc")]
+    [InlineData(".dxf")]
+    public void SavedDrawingLoadsBackWithLineCircleLayerAndBlock(string extension)
+    {
+        var editor = Run("CIRCLE", "100,100", "2", "BLOCK", "B1", "100,100", "ALL", "",
+            "-LAYER", "M", "WALLS", "", "LINE", "0,0", "10,0", "", "CIRCLE", "50,50", "5");
+        string path = Path.Combine(TempFolder(), "drawing" + extension);
+        CadFileService.SaveWithReport(editor.Document, path);
+
+        var loaded = CadFileService.Load(path).Document;
+        var line = Assert.Single(loaded.Entities, e => e.Kind == EntityKind.Line);
+        Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], line.Points);
+        Assert.Equal("WALLS", line.Layer);
+        Assert.Equal(5, Assert.Single(loaded.Entities, e => e.Kind == EntityKind.Circle).Radius, 9);
+        Assert.Contains(loaded.Layers, l => l.Name == "WALLS");
+        Assert.Contains(loaded.Blocks, b => b.Name == "B1");
+    }
+
+    [Fact]
+    public void HandWrittenAsciiDxfLineIsRead()
+    {
+        string path = Path.Combine(TempFolder(), "hand.dxf");
+        File.WriteAllText(path, string.Join("\n",
+            "0", "SECTION", "2", "ENTITIES",
+            "0", "LINE", "8", "PIPES", "10", "1", "20", "2", "30", "0", "11", "4", "21", "6", "31", "0",
+            "0", "ENDSEC", "0", "EOF", ""));
+        var line = Assert.Single(CadFileService.Load(path).Document.Entities);
+        Assert.Equal(EntityKind.Line, line.Kind);
+        Assert.Equal("PIPES", line.Layer);
+        Assert.Equal([new CadPoint(1, 2), new CadPoint(4, 6)], line.Points);
+    }
+
+    [Fact]
+    public void DwgIsRefusedWithAReason()
+    {
+        string path = Path.Combine(TempFolder(), "drawing.dwg");
+        File.WriteAllBytes(path, [0x41, 0x43, 0x31, 0x30, 0x33, 0x32, 0, 0]);
+        var error = Record.Exception(() => CadFileService.Load(path));
+        Assert.NotNull(error);
+        Assert.False(string.IsNullOrWhiteSpace(error.Message));
+    }
+
+    [Fact]
+    public void AliasFileMakesANewNameDrawALine()
+    {
+        string folder = TempFolder();
+        File.WriteAllText(Path.Combine(folder, "command-aliases.json"), """{ "Version": 1, "Aliases": { "ZZ": "LINE" } }""");
+        var result = new CommandAliasStore(folder).Load();
+        Assert.Null(result.Notice);
+        var editor = Run();
+        editor.SetCommandAliases(result.Aliases);
+        foreach (string line in new[] { "ZZ", "0,0", "10,0", "" }) editor.Submit(line);
+        Assert.Equal(EntityKind.Line, Assert.Single(editor.Document.Entities).Kind);
+    }
+
+    [Theory]
+    [InlineData("""{ "Version": 2, "Aliases": { "ZZ": "LINE" } }""")]
+    [InlineData("""{ "Version": 1, "Aliases": { "ZZ": 5 } }""")]
+    [InlineData("not json")]
+    public void BadAliasFileFallsBackToDefaultsWithANotice(string content)
+    {
+        string folder = TempFolder();
+        File.WriteAllText(Path.Combine(folder, "command-aliases.json"), content);
+        var result = new CommandAliasStore(folder).Load();
+        Assert.False(string.IsNullOrEmpty(result.Notice));
+        Assert.Equal("LINE", result.Aliases.Resolve("L"));
+        Assert.NotEqual("LINE", result.Aliases.Resolve("ZZ"));
+    }
+}

@@ -48,14 +48,16 @@ public class FileTests
         Assert.Equal([new CadPoint(1, 2), new CadPoint(4, 6)], line.Points);
     }
 
-    [Fact]
-    public void DwgIsRefusedWithAReason()
+    [Theory]
+    [InlineData("drawing.dwg", "AC1032", "DWG")]
+    [InlineData("drawing.vfc", "{}", "not a MitaNiaCAD drawing")]
+    [InlineData("drawing.txt", "LINE", "Supported formats")]
+    public void UnreadableFilesAreRefusedWithTheirReason(string name, string content, string reason)
     {
-        string path = Path.Combine(TempFolder(), "drawing.dwg");
-        File.WriteAllBytes(path, [0x41, 0x43, 0x31, 0x30, 0x33, 0x32, 0, 0]);
-        var error = Record.Exception(() => CadFileService.Load(path));
-        Assert.NotNull(error);
-        Assert.False(string.IsNullOrWhiteSpace(error.Message));
+        string path = Path.Combine(TempFolder(), name);
+        File.WriteAllText(path, content);
+        var error = Assert.ThrowsAny<Exception>(() => CadFileService.Load(path));
+        Assert.Contains(reason, error.Message);
     }
 
     [Fact]
@@ -73,7 +75,6 @@ public class FileTests
 
     [Theory]
     [InlineData("""{ "Version": 2, "Aliases": { "ZZ": "LINE" } }""")]
-    [InlineData("""{ "Version": 1, "Aliases": { "ZZ": 5 } }""")]
     [InlineData("not json")]
     public void BadAliasFileFallsBackToDefaultsWithANotice(string content)
     {

@@ -50,4 +50,13 @@ public class MepTests
         Assert.Contains(messages, m => m.Contains("1 board(s), 1 circuit(s)"));
         Assert.Contains(messages, m => m.Contains("TE-1/1 CYY-F-3x2.5"));
     }
+
+    [Fact]
+    public void AModuleThatCannotLoadIsReportedAndTheScanGoesOn()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "mitania-modules-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "Broken"));
+        File.WriteAllText(Path.Combine(folder, "Broken", "Broken.dll"), "not an assembly");
+        Assert.StartsWith("Module Broken.dll not loaded:", Assert.Single(CadModules.LoadFrom(folder)));
+    }
 }

@@ -6,26 +6,39 @@ namespace MitaNia.Tests.Start;
 [Collection("Modules")]
 public class ProgramTests
 {
-    [Fact]
-    public void ReadmeExampleListsTheLineAndLoadsTheModule()
+    static string Main(string input)
     {
-        var input = Console.In;
+        var stdin = Console.In;
         var output = Console.Out;
         var written = new StringWriter();
         try
         {
-            Console.SetIn(new StringReader("LINE\n0,0\n10,0\n\nLIST\nALL\n\n"));
+            Console.SetIn(new StringReader(input));
             Console.SetOut(written);
             Assert.Equal(0, MitaNia.Program.Main());
         }
         finally
         {
-            Console.SetIn(input);
+            Console.SetIn(stdin);
             Console.SetOut(output);
         }
-        string text = written.ToString();
+        return written.ToString();
+    }
+
+    [Fact]
+    public void ReadmeExampleListsTheLineAndLoadsTheModule()
+    {
+        string text = Main("LINE\n0,0\n10,0\n\nLIST\nALL\n\n");
         Assert.Contains("Module Vector MEP loaded.", text);
         Assert.Contains("LINE      Layer: \"0\"", text);
         Assert.Matches(@"to point, X=\s+10\.0000", text);
+    }
+
+    [Fact]
+    public void LispLinesAreEvaluatedAndAFailedOpenIsReported()
+    {
+        string[] lines = Main("(+ 1 2)\nOPEN\nmissing-drawing.dxf\n").Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Contains("3", lines);
+        Assert.Contains(lines, l => l.StartsWith("OPEN failed:"));
     }
 }

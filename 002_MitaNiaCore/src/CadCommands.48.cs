@@ -185,12 +185,7 @@ public static partial class CadCommands
                 // unchanged.
                 c.Modify(
                     e,
-                    e2 => Equals(e2, e)
-                        ? CadConstraints.Driven(
-                            e2,
-                            v
-                        )
-                        : e2
+                    e2 => { e2.Constraint = CadConstraints.Split(e2.Constraint).Name + "=" + x.Text.Trim(); return true; }
                 );
                 // The entity is found again by id after Modify, so the drive step works on the
                 // updated copy rather than the stale one.
@@ -222,12 +217,7 @@ public static partial class CadCommands
                     break;
                 c.Modify(
                     e,
-                    e2 => Equals(e2, e)
-                        ? CadConstraints.Named(
-                            e2,
-                            x.Text.Trim()
-                        )
-                        : e2
+                    e2 => { e2.Constraint = x.Text.Trim() + "=" + CadConstraints.Split(e2.Constraint).Expression; e2.Text = x.Text.Trim() + "=<>"; return true; }
                 );
                 break;
             }
@@ -317,9 +307,9 @@ public static partial class CadCommands
             {
                 var s = await c.GetSelection(
                     "Select objects to scan or <All>",
-                    e => e is not CadLine
-                        and not CadArc
-                        and not CadPolyline,
+                    e => e.Kind is not (EntityKind.Line
+                        or EntityKind.Arc
+                        or EntityKind.Polyline),
                     appendAll: true
                 );
                 // An empty selection becomes a null scope, which is passed to ScanGeometry in

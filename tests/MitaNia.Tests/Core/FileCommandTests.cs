@@ -1,0 +1,46 @@
+using MitaNia.Core;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>File, export and interface jobs typed into the editor.</summary>
+public class FileCommandTests
+{
+    /// <summary>Reads and writes plain files as the start's host does.</summary>
+    sealed class Files : ICadFileHost
+    {
+        public CadDocument Open(string path) => throw new NotSupportedException();
+        public void Save(CadDocument document, string path) => throw new NotSupportedException();
+        public string Choose(bool save, string title, string filter, string suggested) => null!;
+        public string ReadText(string path) => File.ReadAllText(path);
+        public void WriteText(string path, string text) => File.WriteAllText(path, text);
+    }
+
+    [Fact]
+    public void RecordedActionPlaysTheLineAgain()
+    {
+        string name = "T" + Guid.NewGuid().ToString("N")[..8];
+        var editor = Run("ACTRECORD", "LINE", "0,0", "5,5", "", "ACTSTOP", name, "ACTPLAY", name);
+        Assert.Equal(2, editor.Document.Entities.Count(e => e.Kind == EntityKind.Line && e.Points[1] == new CadPoint(5, 5)));
+    }
+
+    [Fact]
+    public void PsoutWritesThePostScriptOfTheDrawing()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".eps");
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Files() };
+        editor.Variables.Set("FILEDIA", "0");
+        Messages(editor, "LINE", "0,0", "10,0", "", "PSOUT", path, "", "");
+        string eps = File.ReadAllText(path);
+        Assert.StartsWith("%!PS", eps);
+        Assert.Contains("lineto", eps);
+    }
+
+    [Fact]
+    public void JulianConvertsADate()
+    {
+        var messages = Messages(Run(), "JULIAN", "Date", "2000-01-01 12:00");
+        Assert.Contains(messages, m => m.Contains("2451545"));
+    }
+}

@@ -123,4 +123,12 @@ public class EditorTests
         editor.Submit("5");
         Assert.Equal(5, Assert.Single(editor.Document.Entities).Radius);
     }
+
+    [Fact]
+    public void AutoconstrainKeepsAHorizontalLineHorizontal()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "AUTOCONSTRAIN", "ALL", "");
+        var constraint = Assert.Single(CadGeometricConstraints.All(editor.Document));
+        Assert.Equal("Horizontal", constraint.Type);
+    }
 }

@@ -49,6 +49,7 @@ public class MepTests
         editor.Submit("VMELCALC");
         Assert.Contains(messages, m => m.Contains("1 board(s), 1 circuit(s)"));
         Assert.Contains(messages, m => m.Contains("TE-1/1 CYY-F-3x2.5"));
+        Assert.Contains(messages, m => m.Contains("TE-1: ") && m.Contains("Ik3 10 kA"));
     }
 
     [Fact]

@@ -30,4 +30,14 @@ public class SolidTests
         var editor = Run("MESH", "B", "0,0", "10,10", "10");
         Assert.Equal("MESH", Assert.Single(editor.Document.Entities).Native?.Type);
     }
+
+    [Fact]
+    public void ScaledAndRotatedBoxKeepsItsScaledVolumeAndTurns()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10", "3DSCALE", "ALL", "", "0,0,0", "2", "3DROTATE", "ALL", "", "0,0,0", "X", "90");
+        var messages = Messages(editor, "MASSPROP", "ALL", "", "");
+        Assert.Contains(messages, m => m.Contains("Volume:") && m.Contains("8000.0000"));
+        // Turned about X, the box that rose along +Z now reaches down along -Y.
+        Assert.Contains(messages, m => m.Contains("Y: -20.0000"));
+    }
 }

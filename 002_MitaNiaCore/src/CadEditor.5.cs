@@ -227,7 +227,7 @@ public sealed partial class CadEditor
                 // Locked objects can be hit so the user is told why the pick failed rather than
                 // seeing "No object found."
                 if (!request.IncludeLocked && !IsEditable(entity)) { Message?.Invoke("1 was on a locked layer."); break; }
-                Deliver(new(CadInputStatus.Ok, point, 0, "", entity, null, false)); break;
+                LastPoint = point; Deliver(new(CadInputStatus.Ok, point, 0, "", entity, null, false)); break;
             default: Message?.Invoke(Prompt); break;
         }
     }

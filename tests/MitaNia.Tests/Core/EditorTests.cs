@@ -44,6 +44,14 @@ public class EditorTests
     }
 
     [Fact]
+    public void BreakWithAtAsSecondPointBreaksAtThePick()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "BREAK", "5,0", "@");
+        Assert.Equal([[new CadPoint(0, 0), new CadPoint(5, 0)], [new CadPoint(5, 0), new CadPoint(10, 0)]],
+            editor.Document.Entities.Select(e => e.Points).OrderBy(p => p[0].X));
+    }
+
+    [Fact]
     public void JoinOfTwoTouchingLinesLeavesOneLine()
     {
         var editor = Run("LINE", "0,0", "10,0", "", "LINE", "10,0", "20,0", "", "JOIN", "ALL", "");

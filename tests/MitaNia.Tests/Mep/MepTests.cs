@@ -41,6 +41,20 @@ public class MepTests
     }
 
     [Fact]
+    public void CheckFindsTheOpenEndsAndTheBillOfMaterialsListsTheParts()
+    {
+        string csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+        var editor = Run("VMPROJECT", "", "VMDUCT", "0,0", "5000,0", "5000,3000", "");
+        List<string> messages = [];
+        editor.Message += messages.Add;
+        foreach (string line in new[] { "VMCHECK", "VMBOM", "", "", "", csv }) editor.Submit(line);
+        Assert.Contains(messages, m => m.Contains("Parts 3, Open end 2"));
+        string bom = File.ReadAllText(csv);
+        Assert.Contains("Duct", bom);
+        Assert.Contains("Bend", bom);
+    }
+
+    [Fact]
     public void BoardAndCableMakeACircuitThatIsCalculated()
     {
         var editor = Run("VMPROJECT", "", "VMBOARD", "0,0", "", "", "VMCABLE", "0,0", "3000,0", "3000,2000", "", "");

@@ -43,4 +43,17 @@ public class FileCommandTests
         var messages = Messages(Run(), "JULIAN", "Date", "2000-01-01 12:00");
         Assert.Contains(messages, m => m.Contains("2451545"));
     }
+
+    [Fact]
+    public void ConvertCtbWritesANamedTableThatReadsBack()
+    {
+        CadPlotStyleTable.Folder = Path.Combine(Path.GetTempPath(), "mitania-plot-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(CadPlotStyleTable.Folder);
+        CadPlotStyleTable.CreateColorDependent().Save(Path.Combine(CadPlotStyleTable.Folder, "mono.ctb"));
+        Run("CONVERTCTB", "mono.ctb", "mono.stb");
+        var named = CadPlotStyleTable.Load(Path.Combine(CadPlotStyleTable.Folder, "mono.stb"));
+        Assert.False(named.ColorDependent);
+        Assert.Equal(["Normal", "Style 1"], named.Styles.Take(2).Select(style => style.Name));
+        Assert.Equal(256, named.Styles.Count);
+    }
 }

@@ -56,4 +56,12 @@ public class FileCommandTests
         Assert.Equal(["Normal", "Style 1"], named.Styles.Take(2).Select(style => style.Name));
         Assert.Equal(256, named.Styles.Count);
     }
+
+    [Fact]
+    public void AutocorrectedMisspellingRunsItsCommand()
+    {
+        string wrong = "LNE" + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant();
+        var editor = Run("AUTOCORRECT", "Add", wrong, "LINE", wrong, "0,0", "3,0", "", "AUTOCORRECT", "Delete", wrong);
+        Assert.Equal(EntityKind.Line, Assert.Single(editor.Document.Entities).Kind);
+    }
 }

@@ -64,4 +64,14 @@ public class FileCommandTests
         var editor = Run("AUTOCORRECT", "Add", wrong, "LINE", wrong, "0,0", "3,0", "", "AUTOCORRECT", "Delete", wrong);
         Assert.Equal(EntityKind.Line, Assert.Single(editor.Document.Entities).Kind);
     }
+
+    [Fact]
+    public void TableIsBuiltAndExportedAsCsv()
+    {
+        string csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Files() };
+        editor.Variables.Set("FILEDIA", "0");
+        Messages(editor, "TABLE", "3", "2", "0,0", "Parts", "A", "B", "C", "TABLEEXPORT", "0,0", csv);
+        Assert.Equal(["Parts,,", "A,B,C"], File.ReadAllLines(csv).Take(2));
+    }
 }

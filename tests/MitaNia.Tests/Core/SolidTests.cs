@@ -40,4 +40,20 @@ public class SolidTests
         // Turned about X, the box that rose along +Z now reaches down along -Y.
         Assert.Contains(messages, m => m.Contains("Y: -20.0000"));
     }
+
+    [Fact]
+    public void SurfOffsetCopiesAPlaneSurfaceTwoUnitsUp()
+    {
+        var editor = Run("PLANESURF", "0,0", "10,10", "SURFOFFSET", "ALL", "", "2");
+        Assert.Equal(2, editor.Document.Entities.Count);
+        Assert.Contains(Messages(editor, "LIST", "L", ""), m => m.Contains("Z=    2.0000"));
+    }
+
+    [Fact]
+    public void SectionPlaneThroughABoxHasOneSegment()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10");
+        Assert.Contains(Messages(editor, "SECTIONPLANE", "5,-5", "5,15", ""), m => m.Contains("Section plane created with 1 segment(s)."));
+        Assert.Equal("SECTIONPLANE", editor.Document.Entities[^1].TextKind);
+    }
 }

@@ -42,4 +42,27 @@ public class AutomationTests
         Assert.Empty(editor.Document.Entities);
         Assert.Throws<InvalidOperationException>(() => CadScript.Run(Run("LINE"), "CIRCLE 0,0 5\n"));
     }
+    [Fact]
+    public void DclDialogReturnsWhatTheUserTyped()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"mitania-{Guid.NewGuid():N}.dcl");
+        File.WriteAllText(path, "ask : dialog { label = \"Ask\"; : edit_box { key = \"name\"; label = \"Name\"; } ok_cancel; }");
+        try
+        {
+            string? seen = null;
+            var lisp = new CadLisp(CadLispHost.ForEditor(Run(), readDclSource: (file, _) => File.ReadAllText(file), showDclDialog: (session, _) =>
+            {
+                seen = session.Tile("name").Value;
+                session.Raise("name", "world", 2);
+                session.Raise("accept", "", 1);
+                return session.Result;
+            }));
+            var code = $"(progn (setq id (load_dialog \"{path.Replace("\\", "/")}\")) (new_dialog \"ask\" id) (set_tile \"name\" \"hello\")"
+                + " (action_tile \"accept\" \"(setq typed (get_tile \\\"name\\\")) (done_dialog 1)\") (setq status (start_dialog)) (unload_dialog id) (list status typed))";
+            Assert.True(lisp.TryEvaluate(code, out var result, out string reason), reason);
+            Assert.Equal("hello", seen);
+            Assert.Equal("(1 \"world\")", result.ToString());
+        }
+        finally { File.Delete(path); }
+    }
 }

@@ -139,4 +139,13 @@ public class EditorTests
         var constraint = Assert.Single(CadGeometricConstraints.All(editor.Document));
         Assert.Equal("Horizontal", constraint.Type);
     }
+    [Fact]
+    public void RefEditSaveChangesTheBlockDefinition()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "-BLOCK", "B1", "0,0", "5,0", "", "INSERT", "B1", "20,0", "", "", "",
+            "-REFEDIT", "25,0", "", "", "", "MOVE", "25,0", "", "0,0", "0,5", "REFCLOSE", "S");
+        Assert.False(editor.InReferenceEdit);
+        Assert.Equal([new CadPoint(0, 5), new CadPoint(10, 5)], Assert.Single(CadBlocks.Find(editor.Document, "B1")!.Definition.Parts).Points);
+        Assert.True(CadBlocks.IsReferenceTo(Assert.Single(editor.Document.Entities), "B1"));
+    }
 }

@@ -42,11 +42,11 @@ internal sealed class MepInstallWindow : Window
         var form = new Grid();
         form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
         form.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        Row(form, "Size", _size);
-        Row(form, "System", _system);
-        Row(form, "Mounting", _mounting);
-        Row(form, "Height [mm]", _height);
-        Row(form, "Turn [°]", _angle);
+        MepTheme.FormRow(form, "Size", _size);
+        MepTheme.FormRow(form, "System", _system);
+        MepTheme.FormRow(form, "Mounting", _mounting);
+        MepTheme.FormRow(form, "Height [mm]", _height);
+        MepTheme.FormRow(form, "Turn [°]", _angle);
         var hint = MepTheme.Hint("An empty height takes the mounting's own above the storey floor.");
         Grid.SetRow(hint, form.RowDefinitions.Count);
         Grid.SetColumnSpan(hint, 2);
@@ -74,20 +74,6 @@ internal sealed class MepInstallWindow : Window
         body.Children.Add(foot);
         Content = body;
         if (_products.Items.Count > 0) _products.SelectedIndex = 0;
-    }
-
-    private static void Row(Grid grid, string label, FrameworkElement control)
-    {
-        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        int row = grid.RowDefinitions.Count - 1;
-        var text = MepTheme.Label(label);
-        text.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetRow(text, row);
-        grid.Children.Add(text);
-        control.Margin = new Thickness(0, 0, 0, 6);
-        Grid.SetRow(control, row);
-        Grid.SetColumn(control, 1);
-        grid.Children.Add(control);
     }
 
     private (MepProduct Product, bool FromLibrary)? Selected =>

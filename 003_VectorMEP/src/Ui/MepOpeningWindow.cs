@@ -49,20 +49,20 @@ internal sealed class MepOpeningWindow : Window
         var form = new Grid();
         form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
         form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        Row(form, "Shape", shape);
-        Row(form, "Width or diameter [mm]", _width);
-        Row(form, "Height [mm]", _height);
-        Row(form, "Length [mm]", _length);
-        Row(form, "Additional length [mm]", _additional);
-        Row(form, "", _recess);
-        Row(form, "", _fire);
-        Row(form, "", _existing);
-        Row(form, "Needed by", _owners);
-        Row(form, "Note", _note);
+        MepTheme.FormRow(form, "Shape", shape);
+        MepTheme.FormRow(form, "Width or diameter [mm]", _width);
+        MepTheme.FormRow(form, "Height [mm]", _height);
+        MepTheme.FormRow(form, "Length [mm]", _length);
+        MepTheme.FormRow(form, "Additional length [mm]", _additional);
+        MepTheme.FormRow(form, "", _recess);
+        MepTheme.FormRow(form, "", _fire);
+        MepTheme.FormRow(form, "", _existing);
+        MepTheme.FormRow(form, "Needed by", _owners);
+        MepTheme.FormRow(form, "Note", _note);
         if (editing)
         {
-            Row(form, "Status", _status);
-            Row(form, "Feedback", _feedback);
+            MepTheme.FormRow(form, "Status", _status);
+            MepTheme.FormRow(form, "Feedback", _feedback);
         }
 
         var body = new StackPanel { Margin = new Thickness(16, 14, 16, 14) };
@@ -95,20 +95,6 @@ internal sealed class MepOpeningWindow : Window
     }
 
     private static string N(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
-
-    private static void Row(Grid grid, string label, FrameworkElement control)
-    {
-        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        int row = grid.RowDefinitions.Count - 1;
-        var text = MepTheme.Label(label);
-        text.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetRow(text, row);
-        grid.Children.Add(text);
-        control.Margin = new Thickness(0, 0, 0, 6);
-        Grid.SetRow(control, row);
-        Grid.SetColumn(control, 1);
-        grid.Children.Add(control);
-    }
 
     private static bool Number(TextBox box, out double value) =>
         double.TryParse(box.Text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);

@@ -49,27 +49,27 @@ internal sealed class MepRouteOptionsWindow : Window
         _slope.Text = N(_edit.Slope); _flow.Text = N(_edit.PreliminaryFlow);
         _direct.IsChecked = _edit.Direct; _locked.IsChecked = _edit.Locked; _tees.IsChecked = _edit.TeeCuts; _up.IsChecked = _edit.SlopeUp;
 
-        var run = Form();
-        Row(run, "System", _system);
-        Row(run, "Series", _series);
-        Row(run, pipe ? "Nominal size (DN)" : "Round diameter [mm]", _diameter);
+        var run = MepTheme.Form();
+        MepTheme.FormRow(run, "System", _system);
+        MepTheme.FormRow(run, "Series", _series);
+        MepTheme.FormRow(run, pipe ? "Nominal size (DN)" : "Round diameter [mm]", _diameter);
         if (!pipe)
         {
-            Row(run, "Rectangular width [mm]", _width);
-            Row(run, "Rectangular height [mm]", _depth);
+            MepTheme.FormRow(run, "Rectangular width [mm]", _width);
+            MepTheme.FormRow(run, "Rectangular height [mm]", _depth);
         }
-        Row(run, pipe ? "Design flow [l/s]" : "Design flow [m³/h]", _flow);
-        var place = Form();
-        Row(place, "Height [mm]", _elevation);
-        Row(place, "Measured to", _reference);
-        Row(place, "Side of the line", _align);
-        Row(place, "Extra offset [mm]", _offset);
-        var shape = Form();
-        Row(shape, "Bend radius", _bend);
-        Row(shape, "Branch angle [°]", _angle);
-        Row(shape, "", _direct);
-        Row(shape, "", _tees);
-        Row(shape, "", _locked);
+        MepTheme.FormRow(run, pipe ? "Design flow [l/s]" : "Design flow [m³/h]", _flow);
+        var place = MepTheme.Form();
+        MepTheme.FormRow(place, "Height [mm]", _elevation);
+        MepTheme.FormRow(place, "Measured to", _reference);
+        MepTheme.FormRow(place, "Side of the line", _align);
+        MepTheme.FormRow(place, "Extra offset [mm]", _offset);
+        var shape = MepTheme.Form();
+        MepTheme.FormRow(shape, "Bend radius", _bend);
+        MepTheme.FormRow(shape, "Branch angle [°]", _angle);
+        MepTheme.FormRow(shape, "", _direct);
+        MepTheme.FormRow(shape, "", _tees);
+        MepTheme.FormRow(shape, "", _locked);
 
         var body = new StackPanel { Margin = new Thickness(16, 14, 16, 14) };
         body.Children.Add(MepTheme.Section("Run", run));
@@ -77,9 +77,9 @@ internal sealed class MepRouteOptionsWindow : Window
         body.Children.Add(MepTheme.Section("Fittings", shape));
         if (pipe)
         {
-            var fall = Form();
-            Row(fall, "Fall [%] (drainage)", _slope);
-            Row(fall, "", _up);
+            var fall = MepTheme.Form();
+            MepTheme.FormRow(fall, "Fall [%] (drainage)", _slope);
+            MepTheme.FormRow(fall, "", _up);
             body.Children.Add(MepTheme.Section("Fall", fall));
         }
         body.Children.Add(Buttons());
@@ -92,28 +92,6 @@ internal sealed class MepRouteOptionsWindow : Window
     {
         foreach (var v in values) box.Items.Add(v);
         box.SelectedItem = current;
-    }
-
-    private static Grid Form()
-    {
-        var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        return grid;
-    }
-
-    private static void Row(Grid grid, string label, FrameworkElement control)
-    {
-        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        int row = grid.RowDefinitions.Count - 1;
-        var text = MepTheme.Label(label);
-        text.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetRow(text, row);
-        grid.Children.Add(text);
-        control.Margin = new Thickness(0, 0, 0, 6);
-        Grid.SetRow(control, row);
-        Grid.SetColumn(control, 1);
-        grid.Children.Add(control);
     }
 
     private FrameworkElement Buttons()

@@ -335,6 +335,30 @@ internal static class MepTheme
 
   /// <summary>Settings section: an accent bar and semibold title above the content, inside a
   /// rounded panel card.</summary>
+  /// <summary>A two-column form: labels 170 wide, controls taking the rest.</summary>
+  public static Grid Form()
+  {
+    var grid = new Grid();
+    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
+    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+    return grid;
+  }
+
+  /// <summary>Adds a row to a form: the label, then the control beside it.</summary>
+  public static void FormRow(Grid grid, string label, FrameworkElement control)
+  {
+    grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+    int row = grid.RowDefinitions.Count - 1;
+    var text = Label(label);
+    text.VerticalAlignment = VerticalAlignment.Center;
+    Grid.SetRow(text, row);
+    grid.Children.Add(text);
+    control.Margin = new Thickness(0, 0, 0, 6);
+    Grid.SetRow(control, row);
+    Grid.SetColumn(control, 1);
+    grid.Children.Add(control);
+  }
+
   public static FrameworkElement Section(string title, UIElement content)
   {
     var stack = new DockPanel { LastChildFill = true };

@@ -49,18 +49,18 @@ internal sealed class MepTrayOptionsWindow : Window
         _depth.Text = N(_edit.Depth); _elevation.Text = N(_edit.Elevation); _offset.Text = N(_edit.ExtraOffset);
         _real.IsChecked = _edit.RealProducts;
 
-        var run = Form();
-        Row(run, "System", _system);
-        Row(run, "Carrier series", _series);
-        Row(run, "Width [mm]", _size);
-        Row(run, "Height [mm]", _depth);
-        var place = Form();
-        Row(place, "Height [mm]", _elevation);
-        Row(place, "Measured to", _reference);
-        Row(place, "Side of the line", _align);
-        Row(place, "Extra offset [mm]", _offset);
-        Row(place, "Bend radius", _bend);
-        Row(place, "", _real);
+        var run = MepTheme.Form();
+        MepTheme.FormRow(run, "System", _system);
+        MepTheme.FormRow(run, "Carrier series", _series);
+        MepTheme.FormRow(run, "Width [mm]", _size);
+        MepTheme.FormRow(run, "Height [mm]", _depth);
+        var place = MepTheme.Form();
+        MepTheme.FormRow(place, "Height [mm]", _elevation);
+        MepTheme.FormRow(place, "Measured to", _reference);
+        MepTheme.FormRow(place, "Side of the line", _align);
+        MepTheme.FormRow(place, "Extra offset [mm]", _offset);
+        MepTheme.FormRow(place, "Bend radius", _bend);
+        MepTheme.FormRow(place, "", _real);
 
         var body = new StackPanel { Margin = new Thickness(16, 14, 16, 14) };
         body.Children.Add(MepTheme.Section("Carrier", run));
@@ -89,28 +89,6 @@ internal sealed class MepTrayOptionsWindow : Window
             foreach (var width in series.Sizes)
                 _size.Items.Add(N(width));
         _size.Text = text;
-    }
-
-    private static Grid Form()
-    {
-        var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        return grid;
-    }
-
-    private static void Row(Grid grid, string label, FrameworkElement control)
-    {
-        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        int row = grid.RowDefinitions.Count - 1;
-        var text = MepTheme.Label(label);
-        text.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetRow(text, row);
-        grid.Children.Add(text);
-        control.Margin = new Thickness(0, 0, 0, 6);
-        Grid.SetRow(control, row);
-        Grid.SetColumn(control, 1);
-        grid.Children.Add(control);
     }
 
     private static bool Number(string text, out double value) =>

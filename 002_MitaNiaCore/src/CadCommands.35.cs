@@ -11,8 +11,8 @@ public static partial class CadCommands
             c.BeginChange();
             // The keys are copied with ToList first, because removing entries while enumerating
             // the live Keys collection would invalidate the enumeration. Every variable prefixed
-            // TEC_ is cleared, in any letter case.
-            foreach (string key in c.Document.Variables.Keys.Where(k => k.StartsWith("TEC_", StringComparison.OrdinalIgnoreCase)).ToList()) c.Document.Variables.Remove(key);
+            // TEC_ is cleared, in any letter case, and so is each object's analysis mode (ANALYSIS:).
+            foreach (string key in c.Document.Variables.Keys.Where(k => k.StartsWith("TEC_", StringComparison.OrdinalIgnoreCase) || k.StartsWith("ANALYSIS:", StringComparison.OrdinalIgnoreCase)).ToList()) c.Document.Variables.Remove(key);
             c.Editor.MarkModified();
             return;
         }

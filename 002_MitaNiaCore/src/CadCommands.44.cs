@@ -29,12 +29,13 @@ public static partial class CadCommands
         if (CadVector.Dot(ToModel(placement.Point) - ToModel(start.Point), viewPoint) < 0) viewPoint *= -1;
         var name = CadBlocks.UniqueName(c.Document, "VIEW-");
         var definition = new CadDrawingViews.Definition(name, "section", viewPoint, parent.Value.Definition.Direction, parent.Value.Definition.Scale, false, parent.Value.Definition.Name, ToModel(start.Point), ToModel(end.Point));
-        CreateView(c, definition, placement.Point, meshes);
         var style = CadBatch9_56.CurrentSectionStyle(c.Document);
         // Counts variables that look like existing section records; the count is passed on so the
         // next identifier follows the ones already in the drawing.
         var existing = c.Document.Variables.Count(pair => pair.Value.Contains("SECTIONSYMBOL:\"\"", StringComparison.OrdinalIgnoreCase) || pair.Value.Contains("section", StringComparison.OrdinalIgnoreCase));
         var text = CadBatch9_56.NextIdentifier(c.Document, style, existing);
+        // The view is recorded after the count, so its own record does not advance its identifier.
+        CreateView(c, definition, placement.Point, meshes);
         // A style text height of zero or less falls back to TEXTSIZE, kept above zero so the text
         // and offsets never collapse to zero height.
         var textHeight = style.TextHeight > 0 ? style.TextHeight : System.Math.Max(c.Variables.GetReal("TEXTSIZE"), 1e-6);
@@ -80,14 +81,14 @@ public static partial class CadCommands
         // The boundary radius is stored in model units, so the paper radius is divided by the
         // parent scale, not by the total scale.
         var definition = new CadDrawingViews.Definition(name, "detail", parent.Value.Definition.Direction, parent.Value.Definition.Up, totalScale, parent.Value.Definition.Hidden, parent.Value.Definition.Name, null, null, focus, radius.Number / parent.Value.Definition.Scale);
-        // The result of CreateView is dereferenced without a null check, so CreateView must return
-        // an entity for a detail definition.
-        var created = CreateView(c, definition, placement.Point, meshes)!;
         // The detail's clip circle is its definition's DetailCenter and DetailRadius.
         var style = CadBatch9_56.CurrentDetailStyle(c.Document);
         var textHeight = style.TextHeight > 0 ? style.TextHeight : System.Math.Max(c.Variables.GetReal("TEXTSIZE"), 1e-6);
         var existing = c.Document.Variables.Count(pair => pair.Value.Contains("DETAILSYMBOL:\"\"", StringComparison.OrdinalIgnoreCase) || pair.Value.Contains("detail", StringComparison.OrdinalIgnoreCase));
         var text = CadBatch9_56.NextIdentifier(c.Document, new CadSectionViewStyle56("detail", 5, "SECTION", null, "PHANTOM", null, true, true, true, "ANSI31", 1, "I,O,Q,S,X,Z"), existing);
+        // The result of CreateView is dereferenced without a null check, so CreateView must return
+        // an entity for a detail definition.
+        var created = CreateView(c, definition, placement.Point, meshes)!;
         // A CONTINUOUS line type is passed as null instead of by name.
         PlaceInCurrentSpace(c, new CadEntity { Kind = EntityKind.Circle, Center = center.Point, Radius = radius.Number, Layer = "MD_Annotation", Color = style.BoundaryColor, LineType = style.LineType.Equals("CONTINUOUS", StringComparison.OrdinalIgnoreCase) ? null : style.LineType });
         PlaceInCurrentSpace(c, new CadEntity { Kind = EntityKind.Text, Text = text, Points = [center.Point + new CadPoint(radius.Number * 0.75, radius.Number * 0.75, 0)], Height = textHeight, Layer = "MD_Annotation", Color = style.TextColor });

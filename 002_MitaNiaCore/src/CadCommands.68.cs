@@ -56,12 +56,9 @@ public static partial class CadCommands
                 : opt.IsKeyword("Section") ? "Specify first point of cutting plane"
                 : "Specify first point of inclined plane");
         if (!side.Ok) return;
-        // The parent is the first recorded view whose drawn region contains the pick; the extent
-        // is clamped to at least 1e-6 so an empty projection still has a pickable rectangle.
-        var parent = existingViews.FirstOrDefault(v => new CadBounds(
-            v.Region.X, v.Region.Y,
-            v.Region.X + Math.Max(1e-6, CadDrawingViews.Width(meshes, v.Direction, v.Up)),
-            v.Region.Y + Math.Max(1e-6, CadDrawingViews.Height(meshes, v.Direction, v.Up))).Contains(side.Point));
+        // The parent is the first recorded view whose viewport on this layout contains the pick,
+        // edges included: the pick is on paper, as the edge and sheet-centre tests below take it.
+        var parent = existingViews.FirstOrDefault(v => layout.Viewports.FirstOrDefault(p => p.Id == v.Viewport)?.ContainsPaper(side.Point) == true);
         if (parent is null)
         {
             c.Message("Pick inside or on the edge of a viewport made by SOLVIEW.");
@@ -298,7 +295,7 @@ public static partial class CadCommands
                                 {
                                     Kind = EntityKind.Hatch, HatchPattern = c.Variables.Get("SECTIONHATCH"), HatchScale = 1,
                                     HatchLoops = new List<List<CadPoint>>(1) { outline }, Layer = LayerOf("HAT")
-                                }))
+                                }, false))
                                 count++;
                         }
                     }
@@ -313,7 +310,7 @@ public static partial class CadCommands
                         {
                             Kind = EntityKind.Line, Points = new List<CadPoint>(2) { view.Region + start, view.Region + end },
                             Layer = LayerOf("VIS")
-                        }))
+                        }, false))
                         count++;
                 }
                 foreach (var (start, end) in hidden)
@@ -322,7 +319,7 @@ public static partial class CadCommands
                         {
                             Kind = EntityKind.Line, Points = new List<CadPoint>(2) { view.Region + start, view.Region + end },
                             Layer = LayerOf("HID")
-                        }))
+                        }, false))
                         count++;
                 }
             }

@@ -118,15 +118,15 @@ public static class CadDrawingViews
             return new CadPoint(CadVector.Dot(v, right) * scale, CadVector.Dot(v, upAxis) * scale, 0);
         }
 
-        var triangles = new List<(CadPoint A, CadPoint B, CadPoint C)>();
+        // Each fan triangle also says which of its sides (AB, BC, AC) and corners (A, B, C) lie
+        // inside a flat surface, not on a fold or border: a diagonal of the fan, an edge shared
+        // with a face in the same plane, a corner where only such edges meet.
+        var triangles = new List<(CadPoint A, CadPoint B, CadPoint C, bool[] Inner)>();
         var edgeSegments = new List<(CadPoint A, CadPoint B)>();
         foreach (var mesh in meshes)
         {
             var faces = mesh.Faces.Select(f => f.Select(CadMeshData.Vertex).ToArray()).ToList();
             var normals = faces.Select(f => CadMeshes.Normal(f.Select(i => mesh.Vertices[i]).ToList())).ToList();
-            foreach (var face in faces)
-                for (var i = 1; i + 1 < face.Length; i++)
-                    triangles.Add((mesh.Vertices[face[0]], mesh.Vertices[face[i]], mesh.Vertices[face[i + 1]]));
             // Edge map: undirected edge -> incident faces.
             var edgeFaces = new Dictionary<(int, int), List<int>>();
             for (var fi = 0; fi < faces.Count; fi++)
@@ -137,6 +137,14 @@ public static class CadDrawingViews
                     if (!edgeFaces.TryGetValue(key, out var list)) edgeFaces[key] = list = [];
                     list.Add(fi);
                 }
+            bool Flat(int a, int b) => edgeFaces.TryGetValue(a < b ? (a, b) : (b, a), out var incident) && incident.Count == 2
+                && CadVector.Dot(normals[incident[0]], normals[incident[1]]) > 1 - 1e-9;
+            var folded = edgeFaces.Keys.Where(k => !Flat(k.Item1, k.Item2)).SelectMany(k => new[] { k.Item1, k.Item2 }).ToHashSet();
+            foreach (var face in faces)
+                for (var i = 1; i + 1 < face.Length; i++)
+                    triangles.Add((mesh.Vertices[face[0]], mesh.Vertices[face[i]], mesh.Vertices[face[i + 1]],
+                        [i > 1 || Flat(face[0], face[1]), Flat(face[i], face[i + 1]), i + 2 < face.Length || Flat(face[0], face[^1]),
+                         !folded.Contains(face[0]), !folded.Contains(face[i]), !folded.Contains(face[i + 1])]));
             foreach (var ((a, b), incident) in edgeFaces)
             {
                 // Degenerate edges from repeated vertex indices are dropped.
@@ -198,14 +206,14 @@ public static class CadDrawingViews
         // A sample is hidden when the ray from it along the view direction hits a mesh.
         bool Hidden(CadPoint p)
         {
-            foreach (var (a, b, c) in triangles)
-                if (RayHits(p, d, a, b, c)) return true;
+            foreach (var (a, b, c, inner) in triangles)
+                if (RayHits(p, d, a, b, c, inner)) return true;
             return false;
         }
     }
 
     /// <summary>Möller–Trumbore ray/triangle intersection (forward hits only).</summary>
-    private static bool RayHits(CadPoint origin, CadPoint dir, CadPoint a, CadPoint b, CadPoint c)
+    private static bool RayHits(CadPoint origin, CadPoint dir, CadPoint a, CadPoint b, CadPoint c, bool[] inner)
     {
         var ab = b - a;
         var ac = c - a;
@@ -216,13 +224,16 @@ public static class CadDrawingViews
         var inv = 1 / det;
         var t0 = origin - a;
         var u = CadVector.Dot(t0, p) * inv;
-        // The small margins on u and v ignore hits on triangle borders, so a ray grazing a shared
-        // edge does not count as covered.
-        if (u < 1e-9 || u > 1 - 1e-9) return false;
+        if (u < -1e-9 || u > 1 + 1e-9) return false;
         var q = CadVector.Cross(t0, ab);
         var v = CadVector.Dot(dir, q) * inv;
-        // u + v is bounded by the same margin, which excludes the third border.
-        if (v < 1e-9 || u + v > 1 - 1e-9) return false;
+        if (v < -1e-9 || u + v > 1 + 1e-9) return false;
+        // The small margins on u and v ignore hits on triangle borders, so a ray grazing a shared
+        // edge does not count as covered; a side or corner inside a flat surface is no border, so
+        // a hit on it counts (v = 0 is side AB, u + v = 1 side BC, u = 0 side AC).
+        bool nearAB = v < 1e-9, nearBC = u + v > 1 - 1e-9, nearAC = u < 1e-9;
+        if (nearAB && !inner[0] || nearBC && !inner[1] || nearAC && !inner[2]
+            || nearAB && nearAC && !inner[3] || nearAB && nearBC && !inner[4] || nearBC && nearAC && !inner[5]) return false;
         var t = CadVector.Dot(ac, q) * inv;
         // Only hits in front of the origin along dir count. The sample's own face lies behind it
         // after the nudge.

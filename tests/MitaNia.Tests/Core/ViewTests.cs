@@ -28,6 +28,16 @@ public class ViewTests
     }
 
     [Fact]
+    public void IsometricViewOfABoxHasNineVisibleAndThreeHiddenEdges()
+    {
+        // The rays from the hidden edges cross the box's faces exactly on the lines that split
+        // them into triangles and grid cells; those crossings still hide the edge.
+        var parts = CadBlocks.Find(Run([.. Box, "VIEWBASE", "SEiso", "Hidden", "1", "100,0", ""]).Document, "VIEW-1")!.Definition.Parts;
+        Assert.Equal(9, parts.Count(p => p.Layer == "MD_Visible"));
+        Assert.Equal(3, parts.Count(p => p.Layer == "MD_Hidden"));
+    }
+
+    [Fact]
     public void FirstSectionViewIsLabelledAAndHatchesTheCut()
     {
         var editor = Run([.. Box, "VIEWBASE", "Front", "Visible", "1", "100,0", "", "VIEWSECTION", "100,0", "90,0", "110,0", "100,-40"]);

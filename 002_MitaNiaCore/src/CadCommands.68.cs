@@ -291,11 +291,15 @@ public static partial class CadCommands
                         foreach (var loop in CadSolids.Section(mesh, view.CutOrigin, view.Direction))
                         {
                             var outline = loop.Select(ToView).ToList();
-                            if (c.Add(new CadEntity
+                            var hatch = new CadEntity
                                 {
                                     Kind = EntityKind.Hatch, HatchPattern = c.Variables.Get("SECTIONHATCH"), HatchScale = 1,
                                     HatchLoops = new List<List<CadPoint>>(1) { outline }, Layer = LayerOf("HAT")
-                                }, false))
+                                };
+                            // The pattern's line families are built as the other section views build
+                            // them; a pattern that cannot be built falls back to SOLID.
+                            if (!CadHatchPatterns.Rebuild(hatch, c.Document.Units == "mm")) { hatch.HatchPattern = "SOLID"; hatch.HatchLines = null; }
+                            if (c.Add(hatch, false))
                                 count++;
                         }
                     }

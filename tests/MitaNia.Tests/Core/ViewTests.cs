@@ -61,6 +61,21 @@ public class ViewTests
     }
 
     [Fact]
+    public void SolviewSectionIsDrawnWithTheSectionHatchPattern()
+    {
+        var editor = Run(Box);
+        Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts[0].Id, out _));
+        // A top view, then a section cut across it through the middle, seen from the front.
+        Messages(editor, "SOLVIEW", "Ucs", "World", "1", "100,100", "80,80", "120,120", "TOP",
+            "SOLVIEW", "Section", "80,100", "120,100", "100,90", "100,150", "80,130", "120,170", "CUT", "SOLDRAW", "ALL");
+        var hatch = Assert.Single(editor.Document.Entities, e => e.Layer == "CUT-HAT");
+        Assert.Equal("ANSI31", hatch.HatchPattern);
+        Assert.NotEmpty(hatch.HatchLines!);
+        // The cut through the middle of the box is 20 wide and 5 high.
+        Assert.Equal((20, 5), (Geometry.Bounds([hatch]).Width, Geometry.Bounds([hatch]).Height));
+    }
+
+    [Fact]
     public void SectionPlaneToBlockMakesABlockOfTheCut()
     {
         var editor = Run([.. Box, "SECTIONPLANE", "5,-5", "5,15", "", "SECTIONPLANETOBLOCK", "5,0", "2D", "", "50,0"]);

@@ -292,10 +292,10 @@ public static partial class CadCommands
                         {
                             var outline = loop.Select(ToView).ToList();
                             var hatch = new CadEntity
-                                {
-                                    Kind = EntityKind.Hatch, HatchPattern = c.Variables.Get("SECTIONHATCH"), HatchScale = 1,
-                                    HatchLoops = new List<List<CadPoint>>(1) { outline }, Layer = LayerOf("HAT")
-                                };
+                            {
+                                Kind = EntityKind.Hatch, HatchPattern = c.Variables.Get("SECTIONHATCH"), HatchScale = 1,
+                                HatchLoops = new List<List<CadPoint>>(1) { outline }, Layer = LayerOf("HAT")
+                            };
                             // The pattern's line families are built as the other section views build
                             // them; a pattern that cannot be built falls back to SOLID.
                             if (!CadHatchPatterns.Rebuild(hatch, c.Document.Units == "mm")) { hatch.HatchPattern = "SOLID"; hatch.HatchLines = null; }

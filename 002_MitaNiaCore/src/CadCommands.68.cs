@@ -38,9 +38,18 @@ public static partial class CadCommands
         CadPoint axisZ, axisY;
         if (opt.IsKeyword("Ucs"))
         {
-            var frame = await c.GetKeyword(
-                "Enter an option", "Named World Current", "Current")
-                is { } named && named.IsKeyword("World") ? CadUcs.Frame.World : CadUcs.Current(c.Document);
+            var named = await c.GetKeyword(
+                "Enter an option", "Named World Current", "Current");
+            var frame = named.IsKeyword("World") ? CadUcs.Frame.World : CadUcs.Current(c.Document);
+            if (named.IsKeyword("Named"))
+            {
+                // A named UCS is looked up as UCS Restore looks it up, ignoring case.
+                var restore = await c.GetString("Enter name of UCS to restore", null, true);
+                if (!restore.Ok) return;
+                (string name, CadUcs.Frame frame) saved = CadUcs.Named(c.Document).FirstOrDefault(entry => entry.Item1.Equals(restore.Text.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (saved.name == null) { c.Message("Could not find UCS \"" + restore.Text.Trim() + "\"."); return; }
+                frame = saved.frame;
+            }
             axisZ = frame.ZAxis;
             axisY = frame.YAxis;
             var scale = await c.GetReal("Enter view scale", 1);

@@ -61,6 +61,17 @@ public class ViewTests
     }
 
     [Fact]
+    public void SolviewFromANamedUcsLooksAlongThatUcs()
+    {
+        // A UCS turned 90 degrees about X looks at the box from the front.
+        var editor = Run([.. Box, "UCS", "X", "90", "UCS", "NA", "S", "FRONT", "UCS", "W"]);
+        Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts[0].Id, out _));
+        Messages(editor, "SOLVIEW", "Ucs", "Named", "FRONT", "1", "100,100", "80,80", "120,120", "F", "SOLDRAW", "ALL");
+        var drawn = Geometry.Bounds(editor.Document.Entities.Where(e => e.Layer == "F-VIS"));
+        Assert.Equal((20, 5), (drawn.Width, drawn.Height));
+    }
+
+    [Fact]
     public void SolviewSectionIsDrawnWithTheSectionHatchPattern()
     {
         var editor = Run(Box);

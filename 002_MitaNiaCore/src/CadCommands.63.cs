@@ -13,6 +13,14 @@ public static partial class CadCommands
     public static async Task SectionPlane(CadCommandContext c)
     {
         CadInputResult input = await c.GetPoint("Select face or any point to locate section line or", null, "Draw Orthographic Type");
+        // Type sets the section object's state, the choices its Type property offers, then asks again.
+        var state = "plane";
+        while (input.IsKeyword("Type"))
+        {
+            CadInputResult type = await c.GetKeyword("Enter section object type", "Plane Boundary Volume", "Plane");
+            if (type.Status == CadInputStatus.Keyword) state = type.Text.ToLowerInvariant();
+            input = await c.GetPoint("Select face or any point to locate section line or", null, "Draw Orthographic Type");
+        }
         var points = new List<CadPoint>();
         if (input.IsKeyword("Orthographic"))
         {
@@ -52,7 +60,7 @@ public static partial class CadCommands
         }
         // TEXTSIZE is clamped to 1e-6 before scaling by three, so a zero or negative size still
         // gives a positive height.
-        var entity = new CadEntity { Kind = EntityKind.Text, TextKind = "SECTIONPLANE", Text = "state=plane;live=" + (c.Variables.GetFlag("LIVESECTION") ? "on" : "off"), Points = points, Height = Math.Max(c.Variables.GetReal("TEXTSIZE"), 1e-6) * 3 };
+        var entity = new CadEntity { Kind = EntityKind.Text, TextKind = "SECTIONPLANE", Text = "state=" + state + ";live=" + (c.Variables.GetFlag("LIVESECTION") ? "on" : "off"), Points = points, Height = Math.Max(c.Variables.GetReal("TEXTSIZE"), 1e-6) * 3 };
         c.Add(entity);
         c.Message($"Section plane created with {points.Count - 1} segment(s).");
     }

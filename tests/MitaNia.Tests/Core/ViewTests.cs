@@ -87,6 +87,13 @@ public class ViewTests
     }
 
     [Fact]
+    public void SectionPlaneTypeVolumeMakesAVolumeSection()
+    {
+        var editor = Run([.. Box, "SECTIONPLANE", "T", "V", "5,-5", "5,15", ""]);
+        Assert.StartsWith("state=volume;", editor.Document.Entities[^1].Text);
+    }
+
+    [Fact]
     public void SectionPlaneToBlockMakesABlockOfTheCut()
     {
         var editor = Run([.. Box, "SECTIONPLANE", "5,-5", "5,15", "", "SECTIONPLANETOBLOCK", "5,0", "2D", "", "50,0"]);

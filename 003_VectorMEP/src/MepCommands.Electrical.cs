@@ -546,19 +546,28 @@ internal static partial class MepCommands
 
     private static Task ElTraySize(CadCommandContext c)
     {
-        var resized = 0;
+        var project = MepProject.Of(c.Document);
+        var wanted = new Dictionary<CadEntity, MepSection>();
         foreach (var fill in MepCableRoutes.Fill(c.Document, c.Space).Where(f => f.Over).ToList())
         {
             var section = fill.Part.Section;
-            var ends = fill.Part.Ends(fill.Entity).ToList();
             // The width that brings the fill under its limit at the same height (or the diameter for conduits).
             var needed = section.Rectangular ? section.Width * fill.Percent / fill.Limit : section.Diameter * Math.Sqrt(fill.Percent / fill.Limit);
             var size = ElTrayWidths.FirstOrDefault(w => w >= needed - 1e-6, ElTrayWidths[^1]);
-            var next = section.Rectangular ? MepSection.Rect(size, section.Height) : MepSection.Round(size);
-            c.BeginChange();
-            fill.Part.WithSection(next);
-            MepObjects.Rebuild(c.Document, fill.Entity, fill.Part, MepGeometry.Duct(ends[0].Point, ends[1].Point, next, ends[0].Up.Length3D > 1e-9 ? ends[0].Up : CadVector.UnitZ));
-            resized++;
+            wanted[fill.Entity] = section.Rectangular ? MepSection.Rect(size, section.Height) : MepSection.Round(size);
+        }
+        var resized = 0;
+        var done = new HashSet<CadEntity>();
+        foreach (var (entity, part) in wanted.Keys.Select(e => (e, MepPart.Read(c.Document, e)!)).ToList())
+        {
+            if (done.Contains(entity)) continue;
+            // The whole run takes the widest size it needs, its bends with it, as a duct run is resized.
+            var partners = Partners(MepNetwork.Of(c.Document, c.Space), false);
+            var chain = ChainOf(partners, entity, part);
+            done.UnionWith(chain.Parts.Select(p => p.Item1));
+            var next = chain.Parts.Where(p => wanted.ContainsKey(p.Item1)).Select(p => wanted[p.Item1]).MaxBy(s => s.Equivalent)!;
+            if (ResizeRun(c, project, partners, chain, next, out _, false) is { } error) c.Message("Vector MEP: a cable route kept its size, " + error);
+            else resized += chain.Parts.Count;
         }
         c.Message($"Vector MEP: {resized} cable route piece(s) widened to their fill.");
         return Task.CompletedTask;

@@ -41,7 +41,7 @@ public static class MepCableRoutes
         {
             if (!MepCommonParts.IsCarrier(project, part)) continue;
             var ends = part.Ends(entity).ToList();
-            if (ends.Count != 2) continue;
+            if (ends.Count != 2 || part.Kind == MepPartKind.Bend) continue;
             var section = part.Section;
             double reach = section.Largest / 2;
             var held = cables.Where(c => Along(c.Route, ends[0].Point, ends[1].Point, reach + c.Diameter / 2)).ToList();

@@ -988,6 +988,7 @@ internal static partial class MepCommands
             changed++;
         }
         if (changed > 0 && CdTagged(c, MepCircuitDesigner.XrefApp).Count > 0) CdXrefs(c);
+        if (changed > 0 && CdTagged(c, MepCircuitDesigner.NumberApp).Count > 0) CdNumbers(c);
         c.Message($"Vector MEP: {changed} page(s) renumbered.");
     }
 

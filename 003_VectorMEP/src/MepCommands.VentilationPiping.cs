@@ -182,7 +182,8 @@ internal static partial class MepCommands
             like = end.Part.Like(MepPartKind.Duct).WithSection(end.Section);
             like.System = end.System;
             section = end.Section;
-            series = project.Series(end.Part.Series) ?? series;
+            series = project.Series(end.Part.Series) ?? options.SeriesIn(project, MepSystems.Resolve(project, end.System), pipe);
+            like.Series = series.Code;
         }
         var z = from?.Point.Z ?? LevelOf(project, options, section);
         var points = new List<CadPoint> { from?.Point ?? first.Value.WithZ(z) };
@@ -288,7 +289,9 @@ internal static partial class MepCommands
             c.Message("Vector MEP: no open end there.");
             return;
         }
-        var pipe = MepProject.Of(c.Document).Series(end.Part.Series)?.Pipe == true;
+        // A product's end has no series of its own: its system tells pipe from duct.
+        var project = MepProject.Of(c.Document);
+        var pipe = project.Series(end.Part.Series) is { } series ? series.Pipe : project.System(end.System)?.Type.IsWater() == true;
         await RouteFrom(c, pipe, end, end.Point);
     }
 
@@ -704,12 +707,20 @@ internal static partial class MepCommands
     // both ends meeting at corners.
     private static bool ConnectEnds(CadCommandContext c, MepEnd a, MepEnd b)
     {
+        var project = MepProject.Of(c.Document);
+        CadEntity? reducer = null;
         if (!SameSection(a.Section, b.Section))
         {
-            c.Message($"Vector MEP: the ends differ in size ({a.Section.Text} and {b.Section.Text}).");
-            return false;
+            // Ends of different sizes: a reducer on the second end takes it to the first end's size.
+            var inner = b.Point + b.Direction * MepGeometry.ReducerLength(b.Section, a.Section);
+            using (MepGeometry.ModeFor(project.Series(a.Part.Series)))
+            {
+                c.BeginChange();
+                reducer = PlaceVp(c, a.Part.Like(MepPartKind.Reduction).WithSection(a.Section),
+                    MepGeometry.Reduction(b.Point, inner, b.Section, a.Section, b.Rectangular ? b.Up : MepGeometry.DefaultUp(b.Direction), along: b.Direction));
+            }
+            b = b with { Point = inner, Diameter = a.Diameter, Width = a.Width, Height = a.Height };
         }
-        var project = MepProject.Of(c.Document);
         var like = a.Part.Like(MepPartKind.Duct).WithSection(a.Section);
         like.System = a.System;
         var gap = b.Point - a.Point;
@@ -719,6 +730,12 @@ internal static partial class MepCommands
         var points = new List<CadPoint> { a.Point };
         if (cos < -0.999 && CadVector.Dot(CadVector.Normalize(gap), a.Direction) > 0.999) { }
         else if (Math.Abs(cos) < 0.001 && along > 0) points.Add(a.Point + a.Direction * along);
+        else if (Math.Abs(cos) < 0.001)
+        {
+            // The second end lies behind the first: out of both ends, then across square to them.
+            var (outA, outB) = (a.Point + a.Direction * leg, b.Point + b.Direction * leg);
+            points.AddRange([outA, outA + b.Direction * CadVector.Dot(outB - outA, b.Direction), outB]);
+        }
         else if (cos < -0.999 && along > 0) points.AddRange([a.Point + a.Direction * (along / 2), b.Point + b.Direction * (along / 2)]);
         else if (cos > 0.999) points.AddRange([a.Point + a.Direction * Math.Max(leg, leg + along), b.Point + b.Direction * (Math.Max(leg, leg + along) - along)]);
         else points.AddRange([a.Point + a.Direction * leg, b.Point + b.Direction * leg]);
@@ -728,11 +745,13 @@ internal static partial class MepCommands
         var route = Layout(project, points, new Start(a.Point, a.Direction, a, a.Rectangular ? a.Up : null, a.Section), like, out var error);
         if (route is null)
         {
+            if (reducer is not null) c.Remove(reducer);
             c.Message($"Vector MEP: cannot connect, {error}");
             return false;
         }
         c.BeginChange();
         var made = DrawRoute(c, route, like, a.Section);
+        if (reducer is not null) made.Add(reducer);
         c.Message($"Vector MEP: {made.Count} part(s) connect the ends.");
         return true;
     }
@@ -944,7 +963,7 @@ internal static partial class MepCommands
         if (await PickOpenEnd(c, "Open end feeding the box") is not { } end) return;
         var outlets = (await c.GetInteger("Outlets on the end face", 2, minimum: 1, maximum: 12)).Integer;
         var size = (await c.GetReal("Outlet size Ø", Math.Min(end.Section.Equivalent, 160), allowNegative: false)).Number;
-        var width = Math.Max(end.Section.Largest + 100, outlets * (size + 50));
+        var width = Math.Max(end.Section.Largest + 100, (outlets + 1) * (size + 50));
         var part = end.Part.Like(MepPartKind.Device).WithSection(end.Section);
         part.System = end.System;
         part.Subtype = "BOX";
@@ -1016,18 +1035,22 @@ internal static partial class MepCommands
     {
         var parts = await PickParts(c, "Parts of the branch", _ => true);
         if (parts.Count == 0) return;
-        var from = await c.GetPoint("Base point (the branch's joint)");
-        if (!from.Ok) return;
+        var picked = await c.GetPoint("Base point (the branch's joint)");
+        if (!picked.Ok) return;
+        // The base snaps to the branch's nearest end in plan, as the target snaps to an open end,
+        // so the copy keeps the height the ends give.
+        var from = parts.SelectMany(p => p.Part.Ends(p.Entity)).Select(e => e.Point)
+            .MinBy(p => (p - picked.Point).WithZ(0).Length3D) is { } near && (near - picked.Point).WithZ(0).Length3D <= 300 ? near : picked.Point;
         var copies = 0;
         while (true)
         {
-            var to = await c.GetPoint("Open end or point to copy to", from.Point, allowNone: true);
+            var to = await c.GetPoint("Open end or point to copy to", from, allowNone: true);
             if (!to.Ok) break;
-            var target = OpenEndAt(c, to.Point, 300)?.Point ?? to.Point;
+            var target = OpenEndAt(c, to.Point, 300)?.Point ?? to.Point.WithZ(from.Z);
             c.BeginChange();
             foreach (var (entity, part) in parts)
             {
-                var copy = Geometry.TransformedCopy(entity, CadMatrix3D.Translation(target - from.Point));
+                var copy = Geometry.TransformedCopy(entity, CadMatrix3D.Translation(target - from));
                 copy.Id = Guid.NewGuid();
                 c.Add(copy, currentProperties: false);
                 CadXData.Set(c.Document, copy.Id, MepPart.App, part.ToXData());
@@ -1135,19 +1158,54 @@ internal static partial class MepCommands
         var project = MepProject.Of(c.Document);
         var first = parts[0].Part.Ends(parts[0].Entity).First().Point;
         var storey = project.StoreyAt(first.Z);
-        double level;
+        double level, angle;
         if (MepUi.Dialogs(c))
         {
             if (MepUi.Host.EditHeight(c, project, new MepHeightChoice(first.Z - storey.Elevation, MepHeightReference.Axis, false, 0, default, 0), storey, parts[0].Part.Section) is not { } choice) return;
             level = choice.Absolute ? choice.Elevation : storey.Elevation + choice.Elevation;
+            angle = choice.Angle;
         }
-        else level = storey.Elevation + (await c.GetReal("New axis height above the storey floor", first.Z - storey.Elevation)).Number;
-        c.BeginChange();
-        foreach (var (entity, _) in parts)
+        else
         {
-            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z))));
+            level = storey.Elevation + (await c.GetReal("New axis height above the storey floor", first.Z - storey.Elevation)).Number;
+            angle = (await c.GetReal("Rise angle to the horizontal (0: the neighbours follow)", 0, allowNegative: false)).Number;
         }
-        c.Message($"Vector MEP: {parts.Count} part(s) moved to {Fmt(level - storey.Elevation)} above {storey.Name}.");
+        // A straight part joined to parts left in place keeps those joints through a rise at the
+        // angle; everything else moves as it is.
+        var partners = Partners(MepNetwork.Of(c.Document, c.Space), false);
+        var ids = parts.Select(p => p.Entity.Id).ToHashSet();
+        var rises = 0;
+        c.BeginChange();
+        foreach (var (entity, part) in parts)
+        {
+            var ends = part.Ends(entity).ToList();
+            var outside = ends.Select(e => partners.Of(entity, e.Index) is { } p && !ids.Contains(p.Owner.Id) ? p : (MepEnd?)null).ToList();
+            if (angle > 0 && Straight(part) && outside.Any(o => o is not null) && Rise(c, project, entity, part, ends, outside, level - first.Z, angle)) rises++;
+            else c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z))));
+        }
+        c.Message($"Vector MEP: {parts.Count} part(s) moved to {Fmt(level - storey.Elevation)} above {storey.Name}{(rises > 0 ? $", {rises} with a rise" : "")}.");
+    }
+
+    // Replaces a straight part moved by dz with a route that leaves each joint to a part left in
+    // place along that joint's axis and rises at the angle.
+    private static bool Rise(CadCommandContext c, MepProject project, CadEntity entity, MepPart part, List<MepEnd> ends, List<MepEnd?> outside, double dz, double angle)
+    {
+        var leg = part.Section.Largest * 2 + 100;
+        var run = angle >= 90 ? 0 : Math.Abs(dz) / Math.Tan(angle * Math.PI / 180);
+        List<CadPoint> Side(int i) => outside[i] is { } o
+            ? [o.Point, o.Point + o.Direction * leg, (o.Point + o.Direction * (leg + run)).WithZ(o.Point.Z + dz)]
+            : [ends[i].Point.WithZ(ends[i].Point.Z + dz)];
+        var points = Side(0).Concat(Enumerable.Reverse(Side(1))).ToList();
+        using var mode = MepGeometry.ModeFor(project.Series(part.Series));
+        var route = Layout(project, points, new Start(points[0], null, null, ends[0].Rectangular ? ends[0].Up : null, part.Section), part, out var error);
+        if (route is null)
+        {
+            c.Message($"Vector MEP: {MepObjects.Describe(part, project)} moves without a rise, {error}");
+            return false;
+        }
+        c.Remove(entity);
+        DrawRoute(c, route, part, part.Section);
+        return true;
     }
 
     // ---- calculations ----------------------------------------------------------------------------

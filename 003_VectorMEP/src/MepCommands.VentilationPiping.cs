@@ -1347,8 +1347,10 @@ internal static partial class MepCommands
         zone = zone with { Spacing = spacing > 0 ? spacing : MepFloorHeating.AutoSpacing(zone, manifold?.FlowTemperature ?? 35) };
         c.BeginChange();
         MepFloorHeating.Write(c.Document, r.Entity, zone);
-        if (MepFloorHeating.MakeLoop(c.Document, zone, manifold) is { } loop) c.Add(loop, currentProperties: false);
-        var length = MepFloorHeating.Length(MepFloorHeating.Path(zone, manifold?.At));
+        var loop = MepFloorHeating.MakeLoop(c.Document, zone, manifold);
+        if (loop is not null) c.Add(loop, currentProperties: false);
+        // The loop as drawn, with its leads to the manifold, as VMFHCALC measures it.
+        var length = MepFloorHeating.Length(loop?.Points.ToList() ?? []);
         c.Message($"Vector MEP: zone {name}, {Fmt(zone.Area)} m², spacing {Fmt(zone.Spacing)} mm, loop {Fmt(length)} m" +
             (length > MepFloorHeating.MaxLoop ? $" (over {MepFloorHeating.MaxLoop} m: split the zone)." : "."));
     }

@@ -1404,7 +1404,8 @@ internal static partial class MepCommands
                 {
                     // Drawing names are relative to the project file's folder.
                     var file = Path.Combine(Path.GetDirectoryName(MepProjectFile.PathOf(c.Document)) ?? "", drawing.File);
-                    if (!File.Exists(file)) continue;
+                    // The list holds this drawing too: its own nodes bring nothing in.
+                    if (!File.Exists(file) || string.Equals(Path.GetFullPath(file), c.Document.Name, StringComparison.OrdinalIgnoreCase)) continue;
                     try
                     {
                         var other = MitaNia.IO.CadFileService.Load(file).Document;

@@ -158,6 +158,7 @@ public class MepRouteTests
         upper.Document.Name = upperFile;
         MitaNia.IO.CadFileService.SaveWithReport(upper.Document, upperFile);
         foreach (string line in new[] { "VMPROJECT", "Save", project, "" }) upper.Submit(line);
+        Assert.Equal("Vector MEP: 1 node(s), 0 linked.", Messages(upper, "VMNODES")[0]);
         var lower = Run("VMPROJECT", "Open", project, "", "VMDUCT", "0,0", "0,2000", "", "VMRISER", "0,2000", "3000", "N1");
         var nodes = Messages(lower, "VMNODES");
         Assert.Equal("Vector MEP: 1 node(s), 1 linked.", nodes[0]);

@@ -790,7 +790,11 @@ internal static partial class MepCommands
         var points = new List<CadPoint> { end.Point };
         if (Math.Abs(end.Direction.Z) < 0.999) points.Add(end.Point + end.Direction * (end.Section.Largest * 2 + 100));
         points.Add(points[^1].WithZ(request.Level));
-        var made = Lay(c, project, MepRouteOptions.Pipes, false, project.Series(end.Part.Series) ?? project.DuctSeries[0], points, end, like, end.Section);
+        // The riser takes the end's series, or for a product's end its system's, with that medium's options.
+        var pipe = project.Series(end.Part.Series) is { } own ? own.Pipe : project.System(end.System)?.Type.IsWater() == true;
+        var series = project.Series(end.Part.Series) ?? MepRouteOptions.For(pipe).SeriesIn(project, MepSystems.Resolve(project, end.System), pipe);
+        like.Series = series.Code;
+        var made = Lay(c, project, MepRouteOptions.For(pipe), pipe, series, points, end, like, end.Section);
         if (made is null) return;
         var up = Math.Sign(request.Level - end.Point.Z) >= 0 ? CadVector.UnitZ : -CadVector.UnitZ;
         var node = end.Part.Like(MepPartKind.Node).WithSection(end.Section);

@@ -220,7 +220,10 @@ internal static partial class MepCommands
         using var mode = MepGeometry.ModeFor(series, options, series.Pipe || pipe, project);
         if (from is { } end && points.Count > 1 && CadVector.Dot(CadVector.Normalize(points[1] - points[0]), end.Direction) < 0.999)
         {
-            var along = Math.Max(CadVector.Dot(points[1] - points[0], end.Direction), section.Largest * 2 + 100);
+            var dot = CadVector.Dot(points[1] - points[0], end.Direction);
+            var along = Math.Max(dot, section.Largest * 2 + 100);
+            // The rest of the route moves out by what the leg adds, so it keeps the drawn directions.
+            for (var i = 1; i < points.Count; i++) points[i] += end.Direction * (along - Math.Max(dot, 0));
             points.Insert(1, points[0] + end.Direction * along);
         }
         var up = from is { Rectangular: true } e ? e.Up : (CadPoint?)null;

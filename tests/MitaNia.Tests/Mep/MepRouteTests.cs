@@ -94,6 +94,14 @@ public class MepRouteTests
     }
 
     [Fact]
+    public void ARunTurningAtItsOpenEndKeepsTheDrawnDirection()
+    {
+        var editor = Run("VMPROJECT", "", "VMDUCT", "0,0", "5000,0", "", "VMCONTINUE", "5000,0,2700", "5000,3000", "");
+        Assert.Equal(1, Count(editor, "Bend"));
+        Assert.Equal(["0,0,2700", "5500,3000,2700"], OpenEnds(editor));
+    }
+
+    [Fact]
     public void ConnectJoinsEndsThatLieBehindEachOther()
     {
         var editor = Run("VMPROJECT", "", "VMDUCT", "0,0", "5000,0", "", "VMDUCT", "3000,3000", "3000,1000", "");

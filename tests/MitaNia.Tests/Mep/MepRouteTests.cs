@@ -54,7 +54,7 @@ public class MepRouteTests
         Assert.Contains(Messages(editor, "VMSIZE"), m => m.Contains("3 part(s) resized"));
         Assert.Equal(2, Descriptions(editor).Count(d => d.StartsWith("Vector MEP Duct · Ø125")));
         Assert.Equal(1, Count(editor, "Reducer"));
-        Assert.Empty(OpenEnds(editor).Where(p => p != "0,0,2700"));
+        Assert.Equal(["0,0,2700"], OpenEnds(editor));
     }
 
     [Fact]

@@ -46,6 +46,7 @@ public static class Program
                     if (Path("File to open:") is { } open)
                     {
                         var result = CadFileService.Load(open);
+                        result.Document.Name = System.IO.Path.GetFullPath(open); // modules find a project's drawings by it
                         editor.ReplaceDocument(result.Document); editor.DrawingPath = open;
                         result.Warnings.ForEach(Console.WriteLine);
                         Console.WriteLine($"Opened {open}: {result.Document.Entities.Count} objects.");
@@ -55,7 +56,7 @@ public static class Program
                     if (((verb == "SAVE" ? editor.DrawingPath : null) ?? Path("Save as:")) is { } save)
                     {
                         foreach (string line in CadFileService.SaveWithReport(editor.Document, save)) Console.WriteLine(line);
-                        editor.DrawingPath = save; editor.MarkSaved();
+                        editor.DrawingPath = save; editor.Document.Name = System.IO.Path.GetFullPath(save); editor.MarkSaved();
                         Console.WriteLine($"Saved {save}.");
                     }
                     return false;
@@ -90,7 +91,12 @@ public static class Program
 /// <summary>Opens and saves drawings through MitaNia.IO; file names are typed (FILEDIA 0).</summary>
 sealed class FileHost : ICadFileHost
 {
-    public CadDocument Open(string path) => CadFileService.Load(path).Document;
+    public CadDocument Open(string path)
+    {
+        var document = CadFileService.Load(path).Document;
+        document.Name = Path.GetFullPath(path);
+        return document;
+    }
     public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
     public string Choose(bool save, string title, string filter, string suggested) => null!;
     public string ReadText(string path) => File.ReadAllText(path);

@@ -1,5 +1,6 @@
 // Replaces the outside DWG/DXF library (ACadSharp.IO), which no registry here serves.
-// Written from MitaNia.IO's calls alone: configurations, notifications, and the DWG stand-ins.
+// Written from MitaNia.IO's calls alone: configurations, notifications, and the DWG stand-ins, which write and read
+// DWG only in this replacement's own form (ASCII DXF under the .dwg name) and refuse real, binary DWG files.
 namespace ACadSharp.IO;
 
 public enum CadFileFormat { Dwg, Dxf }
@@ -61,12 +62,23 @@ public abstract class CadReaderBase<T> : IDisposable where T : CadReaderConfigur
     public virtual void Dispose() => stream.Dispose();
 }
 
-/// <summary>Binary DWG is beyond this replacement: reading refuses with a clear message.</summary>
+/// <summary>Stand-in for DWG: reads back only the stand-in's own DWG form (the ASCII DXF that
+/// <see cref="DwgWriter"/> writes); a real, binary DWG is refused with a clear message.</summary>
 public sealed class DwgReader : CadReaderBase<DwgReaderConfiguration>
 {
     internal const string Unavailable = "DWG is not available in this build";
     public DwgReader(Stream stream, NotificationEventHandler? notification = null) : base(stream, notification) { }
-    public override CadDocument Read() => throw new NotSupportedException(Unavailable + "; save the drawing as DXF.");
+    public override CadDocument Read()
+    {
+        var data = new MemoryStream();
+        stream.CopyTo(data);
+        data.Position = 0;
+        // The stand-in's form starts like ASCII DXF ("  0" then SECTION); a real DWG starts with its version ("AC10..").
+        var head = System.Text.Encoding.Latin1.GetString(data.GetBuffer(), 0, (int)Math.Min(data.Length, 16)).TrimStart();
+        if (!head.StartsWith("0\r\nSECTION") && !head.StartsWith("0\nSECTION")) throw new NotSupportedException(Unavailable + "; save the drawing as DXF.");
+        using var dxf = new DxfReader(data, notification) { Configuration = new() { KeepUnknownEntities = Configuration.KeepUnknownEntities } };
+        return dxf.Read();
+    }
     public static CadDocument Read(Stream stream, DwgReaderConfiguration configuration, NotificationEventHandler? notification = null)
     {
         using var reader = new DwgReader(stream, notification) { Configuration = configuration };
@@ -74,9 +86,9 @@ public sealed class DwgReader : CadReaderBase<DwgReaderConfiguration>
     }
 }
 
-/// <summary>Binary DWG is beyond this replacement: writing refuses with a clear message.</summary>
+/// <summary>Stand-in for DWG: writes the document in the stand-in's own DWG form, the ASCII DXF of <see cref="DxfWriter"/>.</summary>
 public static class DwgWriter
 {
     public static void Write(string path, CadDocument document, DwgWriterConfiguration? configuration = null, NotificationEventHandler? notification = null) =>
-        throw new NotSupportedException(DwgReader.Unavailable + "; save the drawing as DXF.");
+        DxfWriter.Write(path, document, false, new DxfWriterConfiguration { WriteShapes = configuration?.WriteShapes ?? true, WriteDynamicBlockData = configuration?.WriteDynamicBlockData ?? false }, notification);
 }

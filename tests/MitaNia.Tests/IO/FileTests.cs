@@ -85,4 +85,28 @@ public class FileTests
         Assert.Equal("LINE", result.Aliases.Resolve("L"));
         Assert.NotEqual("LINE", result.Aliases.Resolve("ZZ"));
     }
+    /// <summary>Opens and saves drawings through MitaNia.IO, as the start's host does.</summary>
+    sealed class Host : ICadFileHost
+    {
+        public CadDocument Open(string path) => CadFileService.Load(path).Document;
+        public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
+        public string Choose(bool save, string title, string filter, string suggested) => null!;
+        public string ReadText(string path) => File.ReadAllText(path);
+        public void WriteText(string path, string text) => File.WriteAllText(path, text);
+    }
+
+    [Fact]
+    public void SplitLayoutsWritesALayoutToADwgThatReadsBackWithItsObjects()
+    {
+        string folder = TempFolder();
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Host() };
+        Messages(editor, "LAYOUTWIZARD", "PlanA", "A3", "Landscape", "Single", "LAYOUTWIZARD", "PlanB", "A4", "Portrait", "None",
+            "LINE", "0,0", "10,0", "", "CHSPACE", "L", "", "SPLITLAYOUTS", folder, "{layout}", "", "");
+        var loaded = CadFileService.Load(Path.Combine(folder, "PlanA.dwg")).Document;
+        var line = Assert.Single(editor.Document.Layouts.Single(l => l.Name == "PlanA").Entities);
+        var layout = Assert.Single(loaded.Layouts, l => l.Name == "PlanA");
+        var read = Assert.Single(layout.Entities, e => e.Kind == EntityKind.Line);
+        Assert.Equal(line.Points.SelectMany(p => new[] { p.X, p.Y }), read.Points.SelectMany(p => new[] { p.X, p.Y }), (a, b) => Math.Abs(a - b) < 1e-9);
+        Assert.True(File.Exists(Path.Combine(folder, "PlanB.dwg")));
+    }
 }

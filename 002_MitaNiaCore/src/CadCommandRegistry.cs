@@ -483,7 +483,8 @@ public sealed class CadCommandContext
         var removed = Space.Where(entity => ids.Contains(entity.Id)).ToList();
         Space.RemoveAll(entity => ids.Contains(entity.Id));
         foreach (var id in ids) Editor.Selection.Remove(id);
-        Editor.RememberErased(removed);
+        // An erase that removed nothing keeps the earlier remembered objects.
+        if (removed.Count > 0) Editor.RememberErased(removed);
         Editor.MarkModified();
         return removed.Count;
     }

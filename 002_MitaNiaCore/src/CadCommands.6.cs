@@ -126,28 +126,23 @@ public static partial class CadCommands
             const string types = "Architectural Decimal Engineering Fractional Scientific";
             var type = await c.GetKeyword("Enter type of units [Architectural/Decimal/Engineering/Fractional/Scientific] <Decimal>",
                 types, CadSystemVariables.UnitName(c.Variables.GetInt("LUNITS")), true);
-            if (!type.Ok) return;
+            if (type.Status != CadInputStatus.Keyword) return;
             var chosen = type.Text.ToUpperInvariant();
-            // Any keyword not listed, Decimal included, maps to LUNITS 1.
-            int luUnits = chosen switch { "ARCHITECTURAL" => 4, "ENGINEERING" => 3, "SCIENTIFIC" => 5, "FRACTIONAL" => 2, _ => 1 };
+            // Any keyword not listed, Decimal included, maps to LUNITS 2.
+            int luUnits = chosen switch { "ARCHITECTURAL" => 4, "ENGINEERING" => 3, "SCIENTIFIC" => 1, "FRACTIONAL" => 5, _ => 2 };
             c.Variables.Set("LUNITS", luUnits);
             var precision = await c.GetInt("Enter number of digits after the decimal point <4>", 4, 8, 0);
             if (precision.Ok) c.Variables.Set("LUPREC", precision.Number);
 
             bool angular = false;
-            // The loop runs once; it only lets a keyword-status miss fall through to the insertion
-            // prompt while any other cancel ends the command.
+            // The loop runs once; an answer that is not a keyword ends the command.
             while (true)
             {
                 var angleType = await c.GetKeyword("Enter type of angles [Decimal degrees/Deg/Min/Sec/Radians/Gradians/Surveyor's units] <Decimal degrees>",
                     "Decimal degrees DEG MIN SEC Radians Gradians Surveyor's", CadSystemVariables.AngleUnitName(c.Variables.GetInt("AUNITS")), true);
-                if (!angleType.Ok)
-                {
-                    if (angleType.Status == CadInputStatus.Keyword) break;
-                    return;
-                }
-                // Decimal and Surveyor's both map to AUNITS 0 here.
-                c.Variables.Set("AUNITS", MapKeyword(angleType.Text, "DECIMAL DEG MIN SEC RADIANS GRADIANS SURVEYOR'S", 0, 1, 2, 3, 4, 0));
+                if (angleType.Status != CadInputStatus.Keyword) return;
+                // Deg, Min and Sec all choose degrees/minutes/seconds (AUNITS 1).
+                c.Variables.Set("AUNITS", MapKeyword(angleType.Text, "DECIMAL DEG MIN SEC RADIANS GRADIANS SURVEYOR'S", 0, 1, 1, 1, 3, 2, 4));
                 angular = true;
                 var digits = await c.GetInt($"Enter number of digits of precision after the decimal point for angles <{c.Variables.GetInt("AUPREC")}>", c.Variables.GetInt("AUPREC"), 8, 0);
                 if (digits.Ok) c.Variables.Set("AUPREC", digits.Number);
@@ -159,7 +154,7 @@ public static partial class CadCommands
                 "Inches Feet Miles Millimeters Centimeters Meters Kilometers Microinches Mils Yards Angstroms Nanometers "
                 + "Microns Decimeters Decameters Hectometers Gigameters Astronomical Light-years Parsecs Unitless",
                 CadSystemVariables.InsertionUnitName(defaultInsertion), true);
-            if (insertion.Ok)
+            if (insertion.Status == CadInputStatus.Keyword)
             {
                 // Values 1 to 21 follow keyword order except that 12 is skipped; Unitless maps to
                 // 0.

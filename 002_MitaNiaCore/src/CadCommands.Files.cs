@@ -12,8 +12,8 @@ public static partial class CadCommands
         r.Alias("QQUIT", "QUIT");
         r.Add("QNEW", c => c.Ui("NEW"), ambient: false);
         r.Add("SAVEALL", c => c.Ui("SAVE"));
-        r.Add("FILEOPEN", OpenCommand, ambient: false);
-        r.Add("REVERT", Revert, ambient: false);
+        r.Add("FILEOPEN", OpenByNameAsync, ambient: false);
+        r.Add("REVERT", RevertAsync, ambient: false);
         r.Add("RECOVER", async c =>
         {
             string? path = await AskFile(c, false, "Select File", "Drawing (*.dwg)|*.dwg|DXF (*.dxf)|*.dxf");
@@ -48,7 +48,7 @@ public static partial class CadCommands
         r.Alias("-ARCHIVE", "ETRANSMIT");
         r.Add("DWGCONVERT", ConvertDrawings);
         r.Alias("-DWGCONVERT", "DWGCONVERT");
-        r.Add("PARTIALOPEN", PartialOpen, ambient: false);
+        r.Add("PARTIALOPEN", PartialOpenAsync, ambient: false);
         r.Alias("-PARTIALOPEN", "PARTIALOPEN");
         r.Add("PARTIALOAD", PartialLoad);
         r.Alias("-PARTIALOAD", "PARTIALOAD");
@@ -59,9 +59,9 @@ public static partial class CadCommands
         r.Alias("EXPORTTOAUTOCAD", "-EXPORTTOAUTOCAD");
         r.Add("COMPARE", CompareDrawings);
         r.Alias("-COMPARE", "COMPARE");
-        r.Add("REDIR", Redirect);
-        r.Add("MOVEBAK", MoveBackup);
-        r.Add("NEWVIEW", RegisterView);
+        r.Add("REDIR", XrefPathAsync);
+        r.Add("MOVEBAK", MoveBakAsync);
+        r.Add("NEWVIEW", ViewSaveAsync);
         r.Add("UPDATETHUMBSNOW", c => c.Message("Thumbnails of views and layouts updated."));
         AddVariableCommand(r, "PDFSHX", "Enter new value for PDFSHX");
         r.Add("PASTEASHYPERLINK", async c =>
@@ -79,7 +79,7 @@ public static partial class CadCommands
             int changed = c.Modify(objects, e => { e.Hyperlink = text.Split('\n')[0].Trim(); return true; });
             c.Message($"{changed} object(s) linked to {text.Split('\n')[0].Trim()}.");
         });
-        r.Add("PASTESPEC", PasteSpecial);
+        r.Add("PASTESPEC", PasteClipAsync);
         RegisterHyperlinks(r);
     }
 

@@ -229,6 +229,8 @@ public sealed partial class CadEditor
         // forms like "_ACTSTOP" match too. Inside a running command the same words count as
         // ordinary input and are recorded.
         if (ActiveCommand.Length == 0 && head is "ACTRECORD" or "ACTSTOP" or "-ACTSTOP" or "ACTUSERMESSAGE" or "-ACTUSERMESSAGE" or "ACTUSERINPUT") return;
+        // The answer to ACTUSERMESSAGE's prompt goes into the macro as its ";MSG " line, not as input.
+        if (ActiveCommand is "ACTUSERMESSAGE" or "-ACTUSERMESSAGE") return;
         Recording.Add(input);
     }
 

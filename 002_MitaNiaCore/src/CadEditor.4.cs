@@ -421,8 +421,8 @@ public sealed partial class CadEditor
     /// <summary>Keeps copies of the objects last erased.</summary>
     internal void RememberErased(IReadOnlyCollection<CadEntity> entities)
     {
-        // An empty erase keeps the earlier remembered objects.
-        if (entities.Count > 0) _erased = entities.Select(e => Geometry.Copy(e, true)).ToList();
+        // An empty list forgets the remembered objects (OOPS and MREDO after restoring them).
+        _erased = entities.Select(e => Geometry.Copy(e, true)).ToList();
     }
 
     /// <summary>New pieces of a new definition take the current settings where they were inherited.</summary>

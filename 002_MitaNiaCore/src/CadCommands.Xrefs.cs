@@ -371,12 +371,12 @@ public static partial class CadCommands
     {
         if (c.Editor.InReferenceEdit)
         {
-            var option = await c.GetKeyword("Enter option", "Save Discard reference changes", "Save", true);
+            var option = await c.GetKeyword("Enter option", "Save Discard_reference_changes", "Save", true);
             if (option.Status is not (CadInputStatus.Response or CadInputStatus.Keyword)) return;
             // The name is read before EndReferenceEdit, which ends the edit whose name it is.
             string name = c.Editor.ReferenceEditName;
             // Everything except Discard saves, so an Enter response saves too.
-            bool save = !option.IsKeyword("Discard");
+            bool save = !option.IsKeyword("Discard reference changes");
             if (!c.Editor.EndReferenceEdit(save, out var message, out var parts)) { c.Message(message); return; }
             c.Message(message);
             // The file is written only for an xref that returned parts; an ordinary block is saved
@@ -386,7 +386,7 @@ public static partial class CadCommands
             return;
         }
         if (!c.Editor.InBlockEditor) { c.Message("No reference is being edited."); return; }
-        var choice = await c.GetKeyword("Enter option", "Save Discard reference changes", "Save", false);
+        var choice = await c.GetKeyword("Enter option", "Save Discard_reference_changes", "Save", false);
         string xrefName = c.Editor.BlockEditorName;
         // A bare Enter saves; any other non-Save answer, cancel included, discards.
         bool keep = choice.IsKeyword("Save") || choice.None;

@@ -74,4 +74,40 @@ public class FileCommandTests
         Messages(editor, "TABLE", "3", "2", "0,0", "Parts", "A", "B", "C", "TABLEEXPORT", "0,0", csv);
         Assert.Equal(["Parts,,", "A,B,C"], File.ReadAllLines(csv).Take(2));
     }
+    [Fact]
+    public void ActionMessageIsShownAtPlaybackAndNotReplayedAsInput()
+    {
+        string name = "T" + Guid.NewGuid().ToString("N")[..8];
+        var editor = Run("ACTRECORD", "CIRCLE", "0,0", "3", "ACTUSERMESSAGE", "check the circle", "ACTSTOP", name);
+        var messages = Messages(editor, "ACTPLAY", name);
+        Assert.Contains("check the circle", messages);
+        Assert.DoesNotContain(messages, m => m.StartsWith("Unknown command"));
+        Assert.Equal(2, editor.Document.Entities.Count(e => e.Kind == EntityKind.Circle));
+    }
+
+    [Fact]
+    public void UnitsSetsTheLinearAngularAndInsertionUnitsTyped()
+    {
+        var editor = Run("-UNITS", "Fractional", "2", "Radians", "2", "Millimeters");
+        Assert.Equal([5, 3, 4], new[] { "LUNITS", "AUNITS", "INSUNITS" }.Select(name => editor.Variables.GetInt(name)));
+        Messages(editor, "-UNITS", "Scientific", "2", "Deg", "2", "Inches");
+        Assert.Equal([1, 1, 1], new[] { "LUNITS", "AUNITS", "INSUNITS" }.Select(name => editor.Variables.GetInt(name)));
+    }
+
+    [Fact]
+    public void SecondOopsRestoresNothing()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "ERASE", "L", "", "OOPS", "OOPS");
+        Assert.Single(editor.Document.Entities);
+    }
+
+    [Fact]
+    public void RefCloseOffersSaveOrDiscardReferenceChanges()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "-BLOCK", "B1", "0,0", "5,0", "", "INSERT", "B1", "20,0", "", "", "",
+            "-REFEDIT", "25,0", "", "", "", "MOVE", "25,0", "", "0,0", "0,5");
+        var messages = Messages(editor, "REFCLOSE", "D");
+        Assert.Contains(messages, m => m.Contains("[Save/Discard reference changes]"));
+        Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], Assert.Single(CadBlocks.Find(editor.Document, "B1")!.Definition.Parts).Points);
+    }
 }

@@ -182,7 +182,8 @@ internal static partial class MepCommands
             like = end.Part.Like(MepPartKind.Duct).WithSection(end.Section);
             like.System = end.System;
             section = end.Section;
-            series = project.Series(end.Part.Series) ?? series;
+            series = project.Series(end.Part.Series) ?? options.SeriesIn(project, MepSystems.Resolve(project, end.System), pipe);
+            like.Series = series.Code;
         }
         var z = from?.Point.Z ?? LevelOf(project, options, section);
         var points = new List<CadPoint> { from?.Point ?? first.Value.WithZ(z) };
@@ -219,7 +220,10 @@ internal static partial class MepCommands
         using var mode = MepGeometry.ModeFor(series, options, series.Pipe || pipe, project);
         if (from is { } end && points.Count > 1 && CadVector.Dot(CadVector.Normalize(points[1] - points[0]), end.Direction) < 0.999)
         {
-            var along = Math.Max(CadVector.Dot(points[1] - points[0], end.Direction), section.Largest * 2 + 100);
+            var dot = CadVector.Dot(points[1] - points[0], end.Direction);
+            var along = Math.Max(dot, section.Largest * 2 + 100);
+            // The rest of the route moves out by what the leg adds, so it keeps the drawn directions.
+            for (var i = 1; i < points.Count; i++) points[i] += end.Direction * (along - Math.Max(dot, 0));
             points.Insert(1, points[0] + end.Direction * along);
         }
         var up = from is { Rectangular: true } e ? e.Up : (CadPoint?)null;
@@ -288,7 +292,9 @@ internal static partial class MepCommands
             c.Message("Vector MEP: no open end there.");
             return;
         }
-        var pipe = MepProject.Of(c.Document).Series(end.Part.Series)?.Pipe == true;
+        // A product's end has no series of its own: its system tells pipe from duct.
+        var project = MepProject.Of(c.Document);
+        var pipe = project.Series(end.Part.Series) is { } series ? series.Pipe : project.System(end.System)?.Type.IsWater() == true;
         await RouteFrom(c, pipe, end, end.Point);
     }
 
@@ -704,12 +710,20 @@ internal static partial class MepCommands
     // both ends meeting at corners.
     private static bool ConnectEnds(CadCommandContext c, MepEnd a, MepEnd b)
     {
+        var project = MepProject.Of(c.Document);
+        CadEntity? reducer = null;
         if (!SameSection(a.Section, b.Section))
         {
-            c.Message($"Vector MEP: the ends differ in size ({a.Section.Text} and {b.Section.Text}).");
-            return false;
+            // Ends of different sizes: a reducer on the second end takes it to the first end's size.
+            var inner = b.Point + b.Direction * MepGeometry.ReducerLength(b.Section, a.Section);
+            using (MepGeometry.ModeFor(project.Series(a.Part.Series)))
+            {
+                c.BeginChange();
+                reducer = PlaceVp(c, a.Part.Like(MepPartKind.Reduction).WithSection(a.Section),
+                    MepGeometry.Reduction(b.Point, inner, b.Section, a.Section, b.Rectangular ? b.Up : MepGeometry.DefaultUp(b.Direction), along: b.Direction));
+            }
+            b = b with { Point = inner, Diameter = a.Diameter, Width = a.Width, Height = a.Height };
         }
-        var project = MepProject.Of(c.Document);
         var like = a.Part.Like(MepPartKind.Duct).WithSection(a.Section);
         like.System = a.System;
         var gap = b.Point - a.Point;
@@ -719,6 +733,12 @@ internal static partial class MepCommands
         var points = new List<CadPoint> { a.Point };
         if (cos < -0.999 && CadVector.Dot(CadVector.Normalize(gap), a.Direction) > 0.999) { }
         else if (Math.Abs(cos) < 0.001 && along > 0) points.Add(a.Point + a.Direction * along);
+        else if (Math.Abs(cos) < 0.001)
+        {
+            // The second end lies behind the first: out of both ends, then across square to them.
+            var (outA, outB) = (a.Point + a.Direction * leg, b.Point + b.Direction * leg);
+            points.AddRange([outA, outA + b.Direction * CadVector.Dot(outB - outA, b.Direction), outB]);
+        }
         else if (cos < -0.999 && along > 0) points.AddRange([a.Point + a.Direction * (along / 2), b.Point + b.Direction * (along / 2)]);
         else if (cos > 0.999) points.AddRange([a.Point + a.Direction * Math.Max(leg, leg + along), b.Point + b.Direction * (Math.Max(leg, leg + along) - along)]);
         else points.AddRange([a.Point + a.Direction * leg, b.Point + b.Direction * leg]);
@@ -728,11 +748,13 @@ internal static partial class MepCommands
         var route = Layout(project, points, new Start(a.Point, a.Direction, a, a.Rectangular ? a.Up : null, a.Section), like, out var error);
         if (route is null)
         {
+            if (reducer is not null) c.Remove(reducer);
             c.Message($"Vector MEP: cannot connect, {error}");
             return false;
         }
         c.BeginChange();
         var made = DrawRoute(c, route, like, a.Section);
+        if (reducer is not null) made.Add(reducer);
         c.Message($"Vector MEP: {made.Count} part(s) connect the ends.");
         return true;
     }
@@ -771,7 +793,11 @@ internal static partial class MepCommands
         var points = new List<CadPoint> { end.Point };
         if (Math.Abs(end.Direction.Z) < 0.999) points.Add(end.Point + end.Direction * (end.Section.Largest * 2 + 100));
         points.Add(points[^1].WithZ(request.Level));
-        var made = Lay(c, project, MepRouteOptions.Pipes, false, project.Series(end.Part.Series) ?? project.DuctSeries[0], points, end, like, end.Section);
+        // The riser takes the end's series, or for a product's end its system's, with that medium's options.
+        var pipe = project.Series(end.Part.Series) is { } own ? own.Pipe : project.System(end.System)?.Type.IsWater() == true;
+        var series = project.Series(end.Part.Series) ?? MepRouteOptions.For(pipe).SeriesIn(project, MepSystems.Resolve(project, end.System), pipe);
+        like.Series = series.Code;
+        var made = Lay(c, project, MepRouteOptions.For(pipe), pipe, series, points, end, like, end.Section);
         if (made is null) return;
         var up = Math.Sign(request.Level - end.Point.Z) >= 0 ? CadVector.UnitZ : -CadVector.UnitZ;
         var node = end.Part.Like(MepPartKind.Node).WithSection(end.Section);
@@ -944,7 +970,7 @@ internal static partial class MepCommands
         if (await PickOpenEnd(c, "Open end feeding the box") is not { } end) return;
         var outlets = (await c.GetInteger("Outlets on the end face", 2, minimum: 1, maximum: 12)).Integer;
         var size = (await c.GetReal("Outlet size Ø", Math.Min(end.Section.Equivalent, 160), allowNegative: false)).Number;
-        var width = Math.Max(end.Section.Largest + 100, outlets * (size + 50));
+        var width = Math.Max(end.Section.Largest + 100, (outlets + 1) * (size + 50));
         var part = end.Part.Like(MepPartKind.Device).WithSection(end.Section);
         part.System = end.System;
         part.Subtype = "BOX";
@@ -1016,18 +1042,22 @@ internal static partial class MepCommands
     {
         var parts = await PickParts(c, "Parts of the branch", _ => true);
         if (parts.Count == 0) return;
-        var from = await c.GetPoint("Base point (the branch's joint)");
-        if (!from.Ok) return;
+        var picked = await c.GetPoint("Base point (the branch's joint)");
+        if (!picked.Ok) return;
+        // The base snaps to the branch's nearest end in plan, as the target snaps to an open end,
+        // so the copy keeps the height the ends give.
+        var from = parts.SelectMany(p => p.Part.Ends(p.Entity)).Select(e => e.Point)
+            .MinBy(p => (p - picked.Point).WithZ(0).Length3D) is { } near && (near - picked.Point).WithZ(0).Length3D <= 300 ? near : picked.Point;
         var copies = 0;
         while (true)
         {
-            var to = await c.GetPoint("Open end or point to copy to", from.Point, allowNone: true);
+            var to = await c.GetPoint("Open end or point to copy to", from, allowNone: true);
             if (!to.Ok) break;
-            var target = OpenEndAt(c, to.Point, 300)?.Point ?? to.Point;
+            var target = OpenEndAt(c, to.Point, 300)?.Point ?? to.Point.WithZ(from.Z);
             c.BeginChange();
             foreach (var (entity, part) in parts)
             {
-                var copy = Geometry.TransformedCopy(entity, CadMatrix3D.Translation(target - from.Point));
+                var copy = Geometry.TransformedCopy(entity, CadMatrix3D.Translation(target - from));
                 copy.Id = Guid.NewGuid();
                 c.Add(copy, currentProperties: false);
                 CadXData.Set(c.Document, copy.Id, MepPart.App, part.ToXData());
@@ -1135,19 +1165,54 @@ internal static partial class MepCommands
         var project = MepProject.Of(c.Document);
         var first = parts[0].Part.Ends(parts[0].Entity).First().Point;
         var storey = project.StoreyAt(first.Z);
-        double level;
+        double level, angle;
         if (MepUi.Dialogs(c))
         {
             if (MepUi.Host.EditHeight(c, project, new MepHeightChoice(first.Z - storey.Elevation, MepHeightReference.Axis, false, 0, default, 0), storey, parts[0].Part.Section) is not { } choice) return;
             level = choice.Absolute ? choice.Elevation : storey.Elevation + choice.Elevation;
+            angle = choice.Angle;
         }
-        else level = storey.Elevation + (await c.GetReal("New axis height above the storey floor", first.Z - storey.Elevation)).Number;
-        c.BeginChange();
-        foreach (var (entity, _) in parts)
+        else
         {
-            c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z))));
+            level = storey.Elevation + (await c.GetReal("New axis height above the storey floor", first.Z - storey.Elevation)).Number;
+            angle = (await c.GetReal("Rise angle to the horizontal (0: the neighbours follow)", 0, allowNegative: false)).Number;
         }
-        c.Message($"Vector MEP: {parts.Count} part(s) moved to {Fmt(level - storey.Elevation)} above {storey.Name}.");
+        // A straight part joined to parts left in place keeps those joints through a rise at the
+        // angle; everything else moves as it is.
+        var partners = Partners(MepNetwork.Of(c.Document, c.Space), false);
+        var ids = parts.Select(p => p.Entity.Id).ToHashSet();
+        var rises = 0;
+        c.BeginChange();
+        foreach (var (entity, part) in parts)
+        {
+            var ends = part.Ends(entity).ToList();
+            var outside = ends.Select(e => partners.Of(entity, e.Index) is { } p && !ids.Contains(p.Owner.Id) ? p : (MepEnd?)null).ToList();
+            if (angle > 0 && Straight(part) && outside.Any(o => o is not null) && Rise(c, project, entity, part, ends, outside, level - first.Z, angle)) rises++;
+            else c.Replace(entity, Geometry.TransformedCopy(entity, CadMatrix3D.Translation(new CadPoint(0, 0, level - first.Z))));
+        }
+        c.Message($"Vector MEP: {parts.Count} part(s) moved to {Fmt(level - storey.Elevation)} above {storey.Name}{(rises > 0 ? $", {rises} with a rise" : "")}.");
+    }
+
+    // Replaces a straight part moved by dz with a route that leaves each joint to a part left in
+    // place along that joint's axis and rises at the angle.
+    private static bool Rise(CadCommandContext c, MepProject project, CadEntity entity, MepPart part, List<MepEnd> ends, List<MepEnd?> outside, double dz, double angle)
+    {
+        var leg = part.Section.Largest * 2 + 100;
+        var run = angle >= 90 ? 0 : Math.Abs(dz) / Math.Tan(angle * Math.PI / 180);
+        List<CadPoint> Side(int i) => outside[i] is { } o
+            ? [o.Point, o.Point + o.Direction * leg, (o.Point + o.Direction * (leg + run)).WithZ(o.Point.Z + dz)]
+            : [ends[i].Point.WithZ(ends[i].Point.Z + dz)];
+        var points = Side(0).Concat(Enumerable.Reverse(Side(1))).ToList();
+        using var mode = MepGeometry.ModeFor(project.Series(part.Series));
+        var route = Layout(project, points, new Start(points[0], null, null, ends[0].Rectangular ? ends[0].Up : null, part.Section), part, out var error);
+        if (route is null)
+        {
+            c.Message($"Vector MEP: {MepObjects.Describe(part, project)} moves without a rise, {error}");
+            return false;
+        }
+        c.Remove(entity);
+        DrawRoute(c, route, part, part.Section);
+        return true;
     }
 
     // ---- calculations ----------------------------------------------------------------------------
@@ -1289,8 +1354,10 @@ internal static partial class MepCommands
         zone = zone with { Spacing = spacing > 0 ? spacing : MepFloorHeating.AutoSpacing(zone, manifold?.FlowTemperature ?? 35) };
         c.BeginChange();
         MepFloorHeating.Write(c.Document, r.Entity, zone);
-        if (MepFloorHeating.MakeLoop(c.Document, zone, manifold) is { } loop) c.Add(loop, currentProperties: false);
-        var length = MepFloorHeating.Length(MepFloorHeating.Path(zone, manifold?.At));
+        var loop = MepFloorHeating.MakeLoop(c.Document, zone, manifold);
+        if (loop is not null) c.Add(loop, currentProperties: false);
+        // The loop as drawn, with its leads to the manifold, as VMFHCALC measures it.
+        var length = MepFloorHeating.Length(loop?.Points.ToList() ?? []);
         c.Message($"Vector MEP: zone {name}, {Fmt(zone.Area)} m², spacing {Fmt(zone.Spacing)} mm, loop {Fmt(length)} m" +
             (length > MepFloorHeating.MaxLoop ? $" (over {MepFloorHeating.MaxLoop} m: split the zone)." : "."));
     }
@@ -1344,7 +1411,8 @@ internal static partial class MepCommands
                 {
                     // Drawing names are relative to the project file's folder.
                     var file = Path.Combine(Path.GetDirectoryName(MepProjectFile.PathOf(c.Document)) ?? "", drawing.File);
-                    if (!File.Exists(file)) continue;
+                    // The list holds this drawing too: its own nodes bring nothing in.
+                    if (!File.Exists(file) || string.Equals(Path.GetFullPath(file), c.Document.Name, StringComparison.OrdinalIgnoreCase)) continue;
                     try
                     {
                         var other = MitaNia.IO.CadFileService.Load(file).Document;

@@ -42,12 +42,18 @@ public static class Program
             {
                 case "NEW":
                     editor.ReplaceDocument(CadCore.EmptyDocument()); editor.DrawingPath = null; return false;
-                case "OPEN":
+                case "OPEN" or "REOPEN" or "PARTIALOPEN":
+                    // PARTIALOPEN sends the layers to load and the path, separated by a tab.
+                    string[] layers = [];
+                    if (verb == "PARTIALOPEN" && argument?.Split('\t') is [var list, var file]) (layers, argument) = (list.Split(','), file);
                     if (Path("File to open:") is { } open)
                     {
                         var result = CadFileService.Load(open);
+                        if (layers.Length > 0)
+                            result.Document.Entities.RemoveAll(entity => !layers.Any(layer => CadLayers.WildcardMatch(entity.Layer, layer.Trim())));
                         result.Document.Name = System.IO.Path.GetFullPath(open); // modules find a project's drawings by it
                         editor.ReplaceDocument(result.Document); editor.DrawingPath = open;
+                        editor.DrawingFolder = System.IO.Path.GetDirectoryName(result.Document.Name);
                         result.Warnings.ForEach(Console.WriteLine);
                         Console.WriteLine($"Opened {open}: {result.Document.Entities.Count} objects.");
                     }
@@ -57,6 +63,7 @@ public static class Program
                     {
                         foreach (string line in CadFileService.SaveWithReport(editor.Document, save)) Console.WriteLine(line);
                         editor.DrawingPath = save; editor.Document.Name = System.IO.Path.GetFullPath(save); editor.MarkSaved();
+                        editor.DrawingFolder = System.IO.Path.GetDirectoryName(editor.Document.Name);
                         Console.WriteLine($"Saved {save}.");
                     }
                     return false;

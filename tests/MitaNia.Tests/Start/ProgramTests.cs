@@ -41,4 +41,13 @@ public class ProgramTests
         Assert.Contains("3", lines);
         Assert.Contains(lines, l => l.StartsWith("OPEN failed:"));
     }
+
+    [Fact]
+    public void PartialOpenLoadsOnlyTheChosenLayers()
+    {
+        string file = Path.Combine(Path.GetTempPath(), $"mitania-partial-{Guid.NewGuid():N}.dxf");
+        string text = Main($"LINE\n0,0\n10,0\n\n-LAYER\nM\nA\n\nCIRCLE\n5,5\n2\nSAVEAS\n{file}\nPARTIALOPEN\n{file}\nA\n");
+        File.Delete(file);
+        Assert.Contains($"Opened {file}: 1 objects.", text);
+    }
 }

@@ -156,7 +156,7 @@ public static partial class CadCommands
                 // points.
                 void flush()
                 {
-                    if (piece.Count > 1 && c.Add(new CadEntity { Kind = EntityKind.Line, Points = piece.ToList() })) created++;
+                    if (piece.Count > 1 && c.Add(new CadEntity { Kind = EntityKind.Polyline, Points = piece.ToList() })) created++;
                     piece = new List<CadPoint>();
                 }
                 // Each curve is sampled at 128 points, so detail finer than that spacing is lost

@@ -46,7 +46,7 @@ namespace MitaNia.Core
 				}
 				if (!first.Ok) break;
 
-				var second = await c.GetEntity("Select second surface or region to fillet", e => e.Id != first.Entity.Id);
+				var second = await c.GetEntity("Select second surface or region to fillet", e => (CadSurfaces.IsSurface(e) || CadPlanarRegions.IsRegion(e)) && e.Id != first.Entity.Id);
 				if (!second.Ok) break;
 
 				var firstMesh = CadMeshes.World(first.Entity);
@@ -253,7 +253,7 @@ namespace MitaNia.Core
 			var direction = "U";
 			while (true)
 			{
-				var point = await c.GetPoint("Select point on surface or", null, "Chain Direction Spline");
+				var point = await c.GetPoint("Select point on surface or", null, "Chain Direction Spline", true);
 				if (point.IsKeyword("Direction"))
 				{
 					var dir = await c.GetKeyword("Extract isoline curve direction", "U V Both", direction);

@@ -192,7 +192,7 @@ public sealed partial class CadEditor
         if (_typedWindow == null && Picked(Space.Where(candidate => (request.IncludeLocked ? IsVisible(candidate) : IsEditable(candidate)) && (request.Filter?.Invoke(candidate) ?? true)).ToList(), point)
             .OrderBy(hit => PickRank(hit.Entity, hit.Distance)).Select(hit => hit.Entity).FirstOrDefault() is { } entity)
         {
-            bool changed = Selection.Add(entity.Id);
+            bool changed = Selection.Add(entity.Id); LastPoint = point;
             Message?.Invoke(changed ? "1 found" : "1 found (1 duplicate)"); Changed?.Invoke(); return;
         }
         // A window armed by W or C with no corner yet also reaches this line, because the earlier

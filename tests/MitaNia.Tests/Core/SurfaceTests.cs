@@ -23,6 +23,16 @@ public class SurfaceTests
     }
 
     [Fact]
+    public void SurfPatchOfASurfaceTakesTheEdgeAtThePick()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "LINE", "0,10", "10,10,2", "", "LINE", "0,0", "0,10", "", "LINE", "10,0", "10,10,2", "",
+            "SURFNETWORK", "5,0", "5,10", "", "0,5", "10,5", "", "ERASE", "5,0", "5,10", "0,5", "10,5", "", "SURFPATCH", "5,0", "", "");
+        var patch = editor.Document.Entities[^1];
+        Assert.Equal("POLYFACE", Mesh(patch).Kind);
+        Assert.All(Mesh(patch).Vertices, p => Assert.Equal(0, p.Y, 9));
+    }
+
+    [Fact]
     public void SurfTrimCutsTheCircleOutAndSurfUntrimRestoresIt()
     {
         var editor = Run("PLANESURF", "0,0", "10,10", "CIRCLE", "5,5", "2", "SURFTRIM", "0,5", "", "7,5", "", "5,5");

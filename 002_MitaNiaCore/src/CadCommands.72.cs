@@ -187,7 +187,7 @@ namespace MitaNia.Core
 			c.Message("Extend surfaces = Yes, Projection = Automatic");
 			var surfaces = await c.SelectRequired("Select surfaces or regions to trim", e => CadSurfaces.IsSurface(e) || CadPlanarRegions.IsRegion(e));
 			var cutters = await c.SelectRequired("Select cutting curves, surfaces or regions", e =>
-				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e, 8) is not null);
+				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e, 8) is not null || IsCurve(e));
 			var point = await c.GetPoint("Select area to trim");
 			if (!point.Ok) return;
 

@@ -44,6 +44,15 @@ public class SurfaceTests
     }
 
     [Fact]
+    public void SurfTrimByAnOpenLineRemovesThePickedSide()
+    {
+        var editor = Run("LINE", "5,-1", "5,11", "", "PLANESURF", "0,0", "10,10", "SURFTRIM", "2,5", "", "5,3", "", "8,5");
+        var kept = Mesh(Assert.Single(editor.Document.Entities, CadSurfaces.IsSurface));
+        Assert.Equal(50, ConstructiveSolidGeometry.Measure(kept).Area, 6);
+        Assert.Equal(5, kept.Vertices.Max(p => p.X), 6);
+    }
+
+    [Fact]
     public void SurfFilletSecondPickSkipsALineAndFilletsTheSurface()
     {
         var editor = Run("PLANESURF", "0,0", "10,10", "3DFACE", "0,0,0", "0,10,0", "0,10,10", "0,0,10", "", "LINE", "20,0", "30,0", "",

@@ -75,6 +75,15 @@ public class SurfaceTests
     }
 
     [Fact]
+    public void SurfExtractCurveOnABoxGivesTheWholeSectionRing()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10", "SURFEXTRACTCURVE", "5,5", "5,5", "");
+        var ring = editor.Document.Entities[^1];
+        Assert.True(ring.Closed);
+        Assert.Equal(40, CadCurves.Length(ring), 9);
+    }
+
+    [Fact]
     public void ProjectGeometryKeepsTheWholeLengthOfTheCurve()
     {
         var editor = Run("PLANESURF", "0,0,5", "10,10,5", "LINE", "2,2", "8,8", "", "PROJECTGEOMETRY", "5,5", "", "0,0", "");

@@ -146,7 +146,7 @@ public static partial class CadCommands
                 {
                     // A point that misses the target is skipped without a message. Only successful
                     // adds are counted.
-                    if (CadSurfaces.Project(mesh, source.Points[0], dir) is { } p &&
+                    if (CadSurfaces.Project(mesh, source.Points.Count > 0 ? source.Points[0] : source.Center, dir) is { } p &&
                         c.Add(new CadEntity { Kind = EntityKind.Point, Points = [p] }, true)) created++;
                     continue;
                 }

@@ -84,11 +84,13 @@ public class SurfaceTests
     }
 
     [Fact]
-    public void ProjectGeometryKeepsTheWholeLengthOfTheCurve()
+    public void ProjectGeometryKeepsTheWholeLengthOfTheCurveAndProjectsAPoint()
     {
-        var editor = Run("PLANESURF", "0,0,5", "10,10,5", "LINE", "2,2", "8,8", "", "PROJECTGEOMETRY", "5,5", "", "0,0", "");
-        var projected = editor.Document.Entities[^1];
+        var editor = Run("PLANESURF", "0,0,5", "10,10,5", "LINE", "2,2", "8,8", "", "POINT", "6,2,9",
+            "PROJECTGEOMETRY", "5,5", "6,2", "", "0,0", "");
+        var projected = Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Polyline);
         Assert.Equal(new CadPoint(2, 2, 5), projected.Points[0]);
         Assert.Equal(6 * Math.Sqrt(2), CadCurves.Length(projected), 9);
+        Assert.Contains(editor.Document.Entities, e => e.Kind == EntityKind.Point && e.Points.SequenceEqual([new CadPoint(6, 2, 5)]));
     }
 }

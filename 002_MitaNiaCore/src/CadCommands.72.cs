@@ -298,7 +298,7 @@ namespace MitaNia.Core
 					if (direction == "V" || direction == "Both") curves.AddRange(CadSolids.Section(mesh, point.Point, CadVector.UnitX));
 				}
 				foreach (var pts in curves.Where(p => p.Count > 1))
-					c.Add(new CadEntity { Kind = EntityKind.Polyline, Points = pts, Closed = CadSolids.IsSolid(picked.Entity) }, true);
+					c.Add(new CadEntity { Kind = EntityKind.Polyline, Points = pts, Closed = !CadSurfaces.IsGrid(picked.Entity) }, true);
 				if (curves.Count == 0) c.Message("No isoline passes through that point.");
 			}
 		}

@@ -42,11 +42,18 @@ public static class Program
             {
                 case "NEW":
                     editor.ReplaceDocument(CadCore.EmptyDocument()); editor.DrawingPath = null; return false;
-                case "OPEN":
+                case "OPEN" or "REOPEN" or "PARTIALOPEN":
+                    // PARTIALOPEN sends the layers to load and the path, separated by a tab.
+                    string[] layers = [];
+                    if (verb == "PARTIALOPEN" && argument?.Split('\t') is [var list, var file]) (layers, argument) = (list.Split(','), file);
                     if (Path("File to open:") is { } open)
                     {
                         var result = CadFileService.Load(open);
+                        if (layers.Length > 0)
+                            result.Document.Entities.RemoveAll(entity => !layers.Any(layer => CadLayers.WildcardMatch(entity.Layer, layer.Trim())));
+                        result.Document.Name = System.IO.Path.GetFullPath(open); // modules find a project's drawings by it
                         editor.ReplaceDocument(result.Document); editor.DrawingPath = open;
+                        editor.DrawingFolder = System.IO.Path.GetDirectoryName(result.Document.Name);
                         result.Warnings.ForEach(Console.WriteLine);
                         Console.WriteLine($"Opened {open}: {result.Document.Entities.Count} objects.");
                     }
@@ -55,7 +62,8 @@ public static class Program
                     if (((verb == "SAVE" ? editor.DrawingPath : null) ?? Path("Save as:")) is { } save)
                     {
                         foreach (string line in CadFileService.SaveWithReport(editor.Document, save)) Console.WriteLine(line);
-                        editor.DrawingPath = save; editor.MarkSaved();
+                        editor.DrawingPath = save; editor.Document.Name = System.IO.Path.GetFullPath(save); editor.MarkSaved();
+                        editor.DrawingFolder = System.IO.Path.GetDirectoryName(editor.Document.Name);
                         Console.WriteLine($"Saved {save}.");
                     }
                     return false;
@@ -90,7 +98,12 @@ public static class Program
 /// <summary>Opens and saves drawings through MitaNia.IO; file names are typed (FILEDIA 0).</summary>
 sealed class FileHost : ICadFileHost
 {
-    public CadDocument Open(string path) => CadFileService.Load(path).Document;
+    public CadDocument Open(string path)
+    {
+        var document = CadFileService.Load(path).Document;
+        document.Name = Path.GetFullPath(path);
+        return document;
+    }
     public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
     public string Choose(bool save, string title, string filter, string suggested) => null!;
     public string ReadText(string path) => File.ReadAllText(path);

@@ -156,6 +156,16 @@ internal static partial class MepCommands
 
     private static void RegisterCommon(CadCommandRegistry commands) => CommonCommands.Register(commands);
 
+    // The xdata of a part VMHIDE hid; it stays hidden while the part carries it, across save and open.
+    private const string HideApp = "VECTORMEPHIDE";
+
+    /// <summary>Hides the parts that carry the hide flag and are shown (a drawing just opened).</summary>
+    public static void HideFlagged(CadEditor editor)
+    {
+        var flagged = editor.Document.Entities.Where(e => !editor.IsObjectHidden(e.Id) && CadXData.Get(editor.Document, e.Id, HideApp) != null).Select(e => e.Id).ToList();
+        if (flagged.Count > 0) editor.HideObjects(flagged);
+    }
+
     /// <summary>The bodies of the VM Common and VM Annotate commands and their prompts, kept in a
     /// class of their own so that their names stay apart from the other tabs' commands.</summary>
     private static class CommonCommands
@@ -242,17 +252,47 @@ internal static partial class MepCommands
             MepNetwork.Of(c.Document, c.Space).AllParts.Select(p => p.Part.System)
                 .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToList();
 
-        // The scope typed on the command line: the selection, or the whole drawing.
-        private static async Task<MepScope?> AskScope(CadCommandContext c)
+        // The scope typed on the command line: the selection, the whole drawing, or the project's drawings.
+        private static async Task<MepScope?> AskScope(CadCommandContext c, bool project = true)
         {
-            var scope = await AskKeyword(c, "Scope", "Selection Drawing", "Drawing");
+            var scope = await AskKeyword(c, "Scope", project ? "Selection Drawing Project" : "Selection Drawing", "Drawing");
             if (scope == null) return null;
             if (scope.Equals("Selection", StringComparison.OrdinalIgnoreCase))
             {
                 if (c.Selection.Count == 0) c.Select(await c.SelectRequired("Select objects"));
                 return MepScope.Selection;
             }
-            return MepScope.Drawing;
+            return scope.Equals("Project", StringComparison.OrdinalIgnoreCase) ? MepScope.Project : MepScope.Drawing;
+        }
+
+        // The project's other drawings (those the project file lists, beside it): each is opened, the
+        // command typed into it for the whole drawing, and saved; its messages come back named.
+        private static void InOtherDrawings(CadCommandContext c, params string[] lines)
+        {
+            if (MepProjectFile.PathOf(c.Document) is not { } projectFile || !File.Exists(projectFile))
+            {
+                c.Message("Vector MEP: the drawing is not connected to a project file, so no other drawing is changed.");
+                return;
+            }
+            var folder = Path.GetDirectoryName(projectFile)!;
+            var self = c.Editor.DrawingPath is { } own ? Path.GetFullPath(own) : null;
+            foreach (var drawing in MepProjectFile.Load(projectFile).Drawings)
+            {
+                // A drawing is listed by its name, which may lack the extension of its file.
+                var file = new[] { "", ".dwg", ".dxf" }.Select(x => Path.GetFullPath(Path.Combine(folder, drawing.File + x))).FirstOrDefault(File.Exists);
+                if (file == null || file.Equals(self, StringComparison.OrdinalIgnoreCase)
+                    || self == null && drawing.File.Equals(c.Document.Name, StringComparison.OrdinalIgnoreCase)) continue;
+                try
+                {
+                    var other = new CadEditor(MitaNia.IO.CadFileService.Load(file).Document);
+                    other.Variables.Set("CMDDIA", "0");
+                    // The prompts, the typed lines and numbered choice lists stay unshown.
+                    other.Message += m => { if (!m.TrimEnd().EndsWith(':') && !lines.Contains(m.Trim()) && !char.IsDigit(m.TrimStart().FirstOrDefault())) c.Message($"{Path.GetFileName(file)}: {m}"); };
+                    foreach (var line in lines) other.Submit(line);
+                    MitaNia.IO.CadFileService.SaveWithReport(other.Document, file);
+                }
+                catch (Exception error) when (error is IOException or InvalidDataException or NotSupportedException) { c.Message($"Vector MEP: {file}: {error.Message}"); }
+            }
         }
 
         private static List<string> SplitList(string text) =>
@@ -506,6 +546,9 @@ internal static partial class MepCommands
                 c.Message(error ?? $"Vector MEP: {change.Property} set to {change.Value} on {parts.Count} part(s).");
             }
             c.Touch();
+            if (request.Scope == MepScope.Project)
+                foreach (var change in request.Changes)
+                    InOtherDrawings(c, "VMCHPROP", "Drawing", change.Property, change.Value, string.Join(",", request.Systems));
         }
 
         // Series: runs and fittings of series From take series To, reshaped; product: parts named after the user code From take To.
@@ -562,6 +605,8 @@ internal static partial class MepCommands
             foreach (var row in result.Where(r => r.Status == "Problem")) c.Message($"  {row.Part}: {row.Note}");
             c.Touch();
             c.Message($"Vector MEP: {done} of {result.Count} part(s) replaced.");
+            if (request.Scope == MepScope.Project)
+                InOtherDrawings(c, "VMREPLACE", request.Series ? "Series" : "Product", "Drawing", request.From, request.To, request.Size ?? "");
         }
 
         // The user code a part's name starts with (the name up to its first space).
@@ -848,7 +893,7 @@ internal static partial class MepCommands
             var name = await AskText(c, $"Template ({string.Join(", ", project.BomTemplates.Select(t => t.Name))})", project.BomTemplateName);
             if (name == null) return;
             var template = project.BomTemplate(name);
-            if (await AskScope(c) is not { } scope) return;
+            if (await AskScope(c, false) is not { } scope) return;
             var bySystem = await AskKeyword(c, "By system", "Yes No", "Yes");
             if (bySystem == null) return;
             var rows = BomRows(c, template, scope, bySystem.Equals("Yes", StringComparison.OrdinalIgnoreCase));
@@ -1168,6 +1213,8 @@ internal static partial class MepCommands
             foreach (var line in done) c.Message("  " + line);
             c.Touch();
             c.Message($"Vector MEP: {done.Count} value(s) replaced.");
+            if (request.Scope == MepScope.Project)
+                InOtherDrawings(c, "VMTEXTREPLACE", request.Find, request.Replace, "Drawing", request.Whole ? "Yes" : "No");
         }
 
         // ---------------------------------------------------------------- VM Annotate › Annotate
@@ -1339,8 +1386,6 @@ internal static partial class MepCommands
         }
 
         // ---------------------------------------------------------------- VM Annotate › Display
-
-        private const string HideApp = "VECTORMEPHIDE";
 
         private static async Task HideCommand(CadCommandContext c)
         {

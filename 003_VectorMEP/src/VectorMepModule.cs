@@ -120,7 +120,11 @@ public sealed class VectorMepModule : ICadModule
     public void Register(CadCommandRegistry commands) => MepCommands.Register(commands);
 
     /// <inheritdoc />
-    public void BeforeCommand(CadEditor editor) => MepFollow.Before(editor);
+    public void BeforeCommand(CadEditor editor)
+    {
+        MepFollow.Before(editor);
+        MepCommands.HideFlagged(editor);
+    }
 
     /// <inheritdoc />
     public void AfterEdit(CadCommandContext context)

@@ -539,6 +539,16 @@ internal static partial class MepCommands
             if (request == null) return;
             var parts = ScopeParts(c, request.Scope, request.Systems, request.Group).Select(p => p.Entity).ToList();
             if (parts.Count == 0) { c.Message("Vector MEP: no part to change."); return; }
+            // A value taken from a part is read from the part picked now, as its property row shows it.
+            var changes = new List<MepPropertyValue>();
+            foreach (var change in request.Changes)
+            {
+                if (!change.FromObject) { changes.Add(change); continue; }
+                var pick = await c.GetEntity($"Select the part to take {change.Property} from", e => MepPart.Read(c.Document, e) != null);
+                if (!pick.Ok || pick.Entity == null) return;
+                changes.Add(change with { Value = MepProperties.Rows(c.Document, [pick.Entity]).FirstOrDefault(r => r.Name == change.Property)?.Value ?? "", FromObject = false });
+            }
+            request = request with { Value = changes[0].Value, FromObject = false, Also = changes.Skip(1).ToList() };
             c.BeginChange();
             foreach (var change in request.Changes)
             {
@@ -577,7 +587,7 @@ internal static partial class MepCommands
             HashSet<Guid>? marked = null;
             if (MepUi.Dialogs(c))
             {
-                if (MepUi.Host.Replace(c, project, systems, null, Test) is not var (asked, mark)) return;
+                if (MepUi.Host.Replace(c, project, systems, MepPlanPreview.Of(MepNetwork.Of(document, c.Space)), Test) is not var (asked, mark)) return;
                 (request, marked) = (asked, mark);
             }
             else

@@ -359,7 +359,9 @@ internal static partial class MepCommands
                         break;
                 }
             }
-            StoreProject(c, project);
+            // As from the window: a linked project file that has not moved on takes the changes too.
+            if (StoreProject(c, project) && MepProjectFile.PathOf(document) is { } linkedFile && MepProjectFile.State(document) == MepProjectFileState.Current)
+                MepProjectFile.Save(document, project, linkedFile);
         }
 
         // Adds a system or changes one, on the command line.
@@ -1238,7 +1240,8 @@ internal static partial class MepCommands
             var template = project.LegendTemplate;
             var network = MepNetwork.Of(document, c.Space);
             var lines = new List<(string? Layer, string[] Cells)>();
-            var columns = template.Columns.Where(col => col != "Symbol").ToList();
+            // The rows are gathered as code, name and note, and laid out in the template's columns once it is settled.
+            List<string> columns = ["Code", "Name", "Note"];
             string[] Cells(string code, string name, string note) =>
                 columns.Select(col => col switch { "Code" => code, "Name" => name, _ => note }).ToArray();
             var systems = network.Parts.GroupBy(p => p.Part.System, StringComparer.OrdinalIgnoreCase)
@@ -1253,7 +1256,20 @@ internal static partial class MepCommands
                     lines.Add((null, Cells(ProductCode(product.First().Part), product.Key,
                         string.Join(", ", product.Select(p => p.Part.System).Distinct(StringComparer.OrdinalIgnoreCase)))));
             if (lines.Count == 0) { c.Message("Vector MEP: no system is used in the drawing."); return; }
-            if (await AskPoint(c, "Upper left corner of the legend") is not { } corner) return;
+            // The options change the project's legend template, kept for the next legend.
+            CadPoint corner;
+            while (true)
+            {
+                var r = await c.GetPoint($"Upper left corner of the legend or [Title/Columns/Height] ({template.Title}; {string.Join(",", template.Columns)}; {Num(template.TextHeight)})", null, "Title Columns Height");
+                if (r.IsKeyword("Title")) template.Title = await AskText(c, "Legend title", template.Title) ?? template.Title;
+                else if (r.IsKeyword("Columns")) template.Columns = MepLegendTemplate.ParseColumns(await AskText(c, $"Columns ({string.Join(", ", MepLegendTemplate.AllColumns)})", string.Join(",", template.Columns)) ?? "") ?? template.Columns;
+                else if (r.IsKeyword("Height")) template.TextHeight = await AskNumber(c, "Text height", template.TextHeight) ?? template.TextHeight;
+                else if (!r.Ok) return;
+                else { corner = r.Point; break; }
+                project.Store(document);
+            }
+            columns = template.Columns.Where(col => col != "Symbol").ToList();
+            lines = lines.Select(l => (l.Layer, Cells(l.Cells[0], l.Cells[1], l.Cells[2]))).ToList();
             double h = template.TextHeight, row = h * 2, sample = template.Columns.Contains("Symbol") ? h * 8 : 0;
             var layer = systems.Count > 0 ? MepSystems.EnsureLayer(document, project, systems[0].System, MepLayerClass.Label) : MepTextObjects.LayerOf(document, network.Parts[0].Part);
             // Each column is as wide as its longest text.

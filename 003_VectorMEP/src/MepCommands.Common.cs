@@ -159,11 +159,20 @@ internal static partial class MepCommands
     // The xdata of a part VMHIDE hid; it stays hidden while the part carries it, across save and open.
     private const string HideApp = "VECTORMEPHIDE";
 
-    /// <summary>Hides the parts that carry the hide flag and are shown (a drawing just opened).</summary>
+    // The parts each editor hides for their flag.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadEditor, HashSet<Guid>> HiddenByFlag = new();
+
+    /// <summary>Hides the parts that carry the hide flag and are shown (a drawing just opened), and
+    /// shows those whose flag was cleared (a reshaped part).</summary>
     public static void HideFlagged(CadEditor editor)
     {
-        var flagged = editor.Document.Entities.Where(e => !editor.IsObjectHidden(e.Id) && CadXData.Get(editor.Document, e.Id, HideApp) != null).Select(e => e.Id).ToList();
-        if (flagged.Count > 0) editor.HideObjects(flagged);
+        var hidden = HiddenByFlag.GetOrCreateValue(editor);
+        var cleared = hidden.Where(id => CadXData.Get(editor.Document, id, HideApp) == null).ToList();
+        hidden.ExceptWith(cleared);
+        if (cleared.Count > 0) editor.ShowObjects(cleared);
+        var flagged = editor.Document.Entities.Where(e => CadXData.Get(editor.Document, e.Id, HideApp) != null).Select(e => e.Id).ToList();
+        hidden.UnionWith(flagged);
+        if (flagged.Any(id => !editor.IsObjectHidden(id))) editor.HideObjects(flagged.Where(id => !editor.IsObjectHidden(id)).ToList());
     }
 
     /// <summary>The bodies of the VM Common and VM Annotate commands and their prompts, kept in a

@@ -71,15 +71,20 @@ public class MepCommonTests
     }
 
     [Fact]
-    public void HiddenPartsStayHiddenAfterSaveAndOpenUntilUnhidden()
+    public void HiddenPartsStayHiddenAfterSaveAndOpenUntilUnhiddenOrReshaped()
     {
         string dxf = Temp(".dxf");
         var editor = Run([.. Route, "VMHIDE", "2500,0", ""]);
         CadFileService.SaveWithReport(editor.Document, dxf);
         editor.ReplaceDocument(CadFileService.Load(dxf).Document);
-        editor.Submit("VMCHECK");
+        editor.Submit("VMUPDATE");
         Assert.Single(editor.Document.Entities, e => editor.IsObjectHidden(e.Id));
         editor.Submit("VMUNHIDE");
+        Assert.DoesNotContain(editor.Document.Entities, e => editor.IsObjectHidden(e.Id));
+        // A reshaped part loses its flag and shows again.
+        Submit(editor, "VMHIDE", "2500,0", "");
+        Assert.Single(editor.Document.Entities, e => editor.IsObjectHidden(e.Id));
+        Submit(editor, "VMCHPROP", "Drawing", "Insulation", "None", "", "VMUPDATE");
         Assert.DoesNotContain(editor.Document.Entities, e => editor.IsObjectHidden(e.Id));
     }
 

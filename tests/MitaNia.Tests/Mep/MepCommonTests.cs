@@ -64,6 +64,22 @@ public class MepCommonTests
     }
 
     [Fact]
+    public void LegendColumnsAndTitleAreTypedAndKept()
+    {
+        var editor = Run([.. Route, "VMLEGEND", "Columns", "Symbol,Name", "Title", "SYSTEMS", "0,-2000", "VMLEGEND", "0,-5000"]);
+        var texts = editor.Document.Entities.Where(e => e.Kind == EntityKind.Text).Select(e => e.Text).ToList();
+        Assert.Equal(["SYSTEMS", "Supply air", "SYSTEMS", "Supply air"], texts);
+    }
+
+    [Fact]
+    public void ProjectChangesReachTheLinkedProjectFile()
+    {
+        string file = Temp(".vmproj");
+        Run("VMPROJECT", "Save", file, "", "VMPROJECT", "Name", "Hospital", "");
+        Assert.Contains("\"Name\": \"Hospital\"", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void MarkPlacesTheSizeTextOfAPart()
     {
         var editor = Run([.. Route, "VMMARK", "2500,0", "", "Together", "2500,-1000"]);

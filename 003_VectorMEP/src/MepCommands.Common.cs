@@ -284,13 +284,12 @@ internal static partial class MepCommands
                 return;
             }
             var folder = Path.GetDirectoryName(projectFile)!;
-            var self = c.Editor.DrawingPath is { } own ? Path.GetFullPath(own) : null;
+            var self = Path.GetFullPath(c.Editor.DrawingPath ?? c.Document.Name);
             foreach (var drawing in MepProjectFile.Load(projectFile).Drawings)
             {
-                // A drawing is listed by its name, which may lack the extension of its file.
-                var file = new[] { "", ".dwg", ".dxf" }.Select(x => Path.GetFullPath(Path.Combine(folder, drawing.File + x))).FirstOrDefault(File.Exists);
-                if (file == null || file.Equals(self, StringComparison.OrdinalIgnoreCase)
-                    || self == null && drawing.File.Equals(c.Document.Name, StringComparison.OrdinalIgnoreCase)) continue;
+                // Drawing names are relative to the project file's folder.
+                var file = Path.GetFullPath(Path.Combine(folder, drawing.File));
+                if (!File.Exists(file) || file.Equals(self, StringComparison.OrdinalIgnoreCase)) continue;
                 try
                 {
                     var other = new CadEditor(MitaNia.IO.CadFileService.Load(file).Document);

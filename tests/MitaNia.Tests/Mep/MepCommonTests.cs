@@ -130,9 +130,11 @@ public class MepCommonTests
         Directory.CreateDirectory(folder);
         string a = Path.Combine(folder, "a.dxf"), project = Path.Combine(folder, "p.vmproj");
         CadFileService.SaveWithReport(Run(Route).Document, a);
-        // Opened from its file, the drawing joins the project file's list when it saves the project.
+        // Opened from its file (named by its path, as the start opens it), the drawing joins the project file's list.
         var first = Run();
-        first.ReplaceDocument(CadFileService.Load(a).Document);
+        var opened = CadFileService.Load(a).Document;
+        opened.Name = a;
+        first.ReplaceDocument(opened);
         Submit(first, "VMPROJECT", "Save", project, "");
         CadFileService.SaveWithReport(first.Document, a);
 

@@ -80,6 +80,25 @@ public class MepCommonTests
     }
 
     [Fact]
+    public void UpdateBringsInTheChangesOfTheProjectFile()
+    {
+        string file = Temp(".vmproj");
+        var drawing = Run("VMPROJECT", "Save", file, "");
+        Run("VMPROJECT", "Open", file, "Name", "Hospital", "");
+        Assert.Contains("Vector MEP: the project brought in from " + Path.GetFileName(file) + ".", Submit(drawing, "VMUPDATE"));
+        Assert.Contains(Submit(drawing, "VMPROJECT", ""), m => m.StartsWith("Vector MEP project \"Hospital\""));
+    }
+
+    [Fact]
+    public void FreeTextIsPlacedAndItsTextReplaced()
+    {
+        var editor = Run([.. Route, "VMFREETEXT", "", "Fire damper here", "", "2500,0", "2500,1000"]);
+        Assert.Contains("Vector MEP text: Fire damper here", Descriptions(editor));
+        Submit(editor, "VMTEXTREPLACE", "damper", "valve", "Drawing", "No");
+        Assert.Contains("Vector MEP text: Fire valve here", Descriptions(editor));
+    }
+
+    [Fact]
     public void MarkPlacesTheSizeTextOfAPart()
     {
         var editor = Run([.. Route, "VMMARK", "2500,0", "", "Together", "2500,-1000"]);

@@ -617,7 +617,14 @@ internal static partial class MepCommands
             {
                 if (c.Find(row.Id) is not { } entity || MepPart.Read(document, entity) is not { } part) continue;
                 if (request.Series) part.Series = request.To;
-                else part.Name = row.After;
+                else
+                {
+                    part.Name = row.After;
+                    // The part takes the new product, in the size that fits its connection.
+                    if (project.Products.FirstOrDefault(p => p.UserCode.Equals(request.To, StringComparison.OrdinalIgnoreCase)) is { } product
+                        && product.Variants.MinBy(v => Math.Abs(v.Connection - part.Section.Equivalent)) is { } variant)
+                        MepProductTag.Write(document, entity, product, variant);
+                }
                 CadXData.Set(document, entity.Id, MepPart.App, part.ToXData());
                 MepObjects.Reshape(document, entity, part);
                 done++;
@@ -889,7 +896,10 @@ internal static partial class MepCommands
                     : part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component or MepPartKind.Electrical ? "Products"
                     : part.Kind is MepPartKind.Support or MepPartKind.Node or MepPartKind.Plate ? "Accessories" : "Fittings";
                 string system = bySystem ? part.System : "";
-                rows.Add(new MepBomRow(category, system, MepCalc.KindName(part), part.Series, project.SizeText(part), part.Insulation,
+                // A catalogue product is listed by its own name and user code, so different products stay apart.
+                var item = MepProductTag.Read(document, entity) is var (id, userCode, _) && project.Product(id) is { } product
+                    ? $"{product.Name} {userCode}" : MepCalc.KindName(part);
+                rows.Add(new MepBomRow(category, system, item, part.Series, project.SizeText(part), part.Insulation,
                     run ? length : 1, run ? "m" : "pcs", extra));
                 if (run && part.Insulation.Length > 0)
                     rows.Add(new MepBomRow("Insulation", system, "Insulation " + part.Insulation, part.Series, project.SizeText(part), part.Insulation, length, "m", extra));

@@ -143,6 +143,15 @@ public class MepCommonTests
     }
 
     [Fact]
+    public void ProductReplacementTakesTheNewProductIntoTheBill()
+    {
+        var editor = Run([.. Route, "VMINSTALL", "DISC-SUPPLY", "5000,3000", "VMINSTALL", "DIFFUSER-CEILING", "0,0"]);
+        Assert.Contains("  Products  SA  Disc valve, supply S1  R-GALV  Ø200    1  pcs", Submit(editor, "VMBOM", "", "", "", ""));
+        Submit(editor, "VMREPLACE", "Product", "Drawing", "S1", "S2", "");
+        Assert.Contains("  Products  SA  Ceiling diffuser 600×600 S2  R-GALV  Ø200    2  pcs", Submit(editor, "VMBOM", "", "", "", ""));
+    }
+
+    [Fact]
     public void ProjectScopeChangesTheProjectsOtherDrawings()
     {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

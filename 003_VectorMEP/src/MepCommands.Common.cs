@@ -1269,9 +1269,11 @@ internal static partial class MepCommands
                 foreach (var (system, part) in systems)
                     lines.Add((MepSystems.EnsureLayer(document, project, system, part), Cells(system.Code, system.Name ?? "", system.Classification ?? "")));
             if (template.Products)
+                // Each product by its user code and catalogue name (its kind when it has none).
                 foreach (var product in network.Parts.Where(p => p.Part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component)
-                             .GroupBy(p => MepCalc.KindName(p.Part)).OrderBy(g => g.Key))
-                    lines.Add((null, Cells(ProductCode(product.First().Part), product.Key,
+                             .GroupBy(p => (Code: ProductCode(p.Part), Name: MepProductTag.Read(document, p.Entity) is var (id, _, _) && project.Product(id) is { } known ? known.Name : MepCalc.KindName(p.Part)))
+                             .OrderBy(g => g.Key.Code, StringComparer.OrdinalIgnoreCase))
+                    lines.Add((null, Cells(product.Key.Code, product.Key.Name,
                         string.Join(", ", product.Select(p => p.Part.System).Distinct(StringComparer.OrdinalIgnoreCase)))));
             if (lines.Count == 0) { c.Message("Vector MEP: no system is used in the drawing."); return; }
             // The options change the project's legend template, kept for the next legend.

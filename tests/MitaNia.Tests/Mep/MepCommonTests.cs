@@ -143,9 +143,11 @@ public class MepCommonTests
     }
 
     [Fact]
-    public void ProductReplacementTakesTheNewProductIntoTheBill()
+    public void ProductsStayApartInLegendAndBillAndAreReplaced()
     {
-        var editor = Run([.. Route, "VMINSTALL", "DISC-SUPPLY", "5000,3000", "VMINSTALL", "DIFFUSER-CEILING", "0,0"]);
+        var editor = Run([.. Route, "VMINSTALL", "DISC-SUPPLY", "5000,3000", "VMINSTALL", "DIFFUSER-CEILING", "0,0", "VMLEGEND", "0,-3000"]);
+        var texts = editor.Document.Entities.Where(e => e.Kind == EntityKind.Text).Select(e => e.Text).ToList();
+        Assert.Equal(["S1", "Disc valve, supply", "SA", "S2", "Ceiling diffuser 600×600", "SA"], texts[3..]);
         Assert.Contains("  Products  SA  Disc valve, supply S1  R-GALV  Ø200    1  pcs", Submit(editor, "VMBOM", "", "", "", ""));
         Submit(editor, "VMREPLACE", "Product", "Drawing", "S1", "S2", "");
         Assert.Contains("  Products  SA  Ceiling diffuser 600×600 S2  R-GALV  Ø200    2  pcs", Submit(editor, "VMBOM", "", "", "", ""));

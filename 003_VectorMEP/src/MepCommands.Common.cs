@@ -880,26 +880,29 @@ internal static partial class MepCommands
             var document = c.Document;
             var project = MepProject.Of(document);
             var rows = new List<MepBomRow>();
-            foreach (var (entity, part) in ScopeParts(c, scope, []))
+            // Circuit and board-area marks are no material; a cable counts by its route length and type.
+            foreach (var (entity, part) in ScopeParts(c, scope, []).Where(p => !MepCommonParts.IsMark(p.Part)))
             {
                 var ends = part.Ends(entity).ToList();
-                bool run = part.Kind is MepPartKind.Duct or MepPartKind.Conduit;
+                var cable = MepCommonParts.IsCable(part) ? MepCableData.Read(document, entity) : null;
+                bool run = part.Kind is MepPartKind.Duct or MepPartKind.Conduit || cable != null;
                 bool pipe = project.Series(part.Series)?.Pipe == true;
-                double length = run && ends.Count >= 2 ? (ends[1].Point - ends[0].Point).Length3D / 1000 : 0;
+                double length = cable != null ? MepCableData.Length(cable.World(entity)) * Math.Max(1, cable.Parallel)
+                    : run && ends.Count >= 2 ? (ends[1].Point - ends[0].Point).Length3D / 1000 : 0;
                 var extra = new Dictionary<string, string>
                 {
                     ["Status"] = part.Status, ["Installation code"] = part.InstallationCode,
                     ["Tag"] = MepProperties.Tag(document, entity), ["Labels"] = CadXData.Get(document, entity.Id, MepProperties.UserApp) is { Count: >= 4 } user ? user[3].Value : "",
                     ["Storey"] = project.StoreyAt(ends.Count > 0 ? ends[0].Point.Z : 0).Name,
                 };
-                string category = run ? (pipe ? "Pipes" : "Ducts")
+                string category = cable != null ? "Products" : run ? (pipe ? "Pipes" : "Ducts")
                     : part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component or MepPartKind.Electrical ? "Products"
                     : part.Kind is MepPartKind.Support or MepPartKind.Node or MepPartKind.Plate ? "Accessories" : "Fittings";
                 string system = bySystem ? part.System : "";
                 // A catalogue product is listed by its own name and user code, so different products stay apart.
                 var item = MepProductTag.Read(document, entity) is var (id, userCode, _) && project.Product(id) is { } product
-                    ? $"{product.Name} {userCode}" : MepCalc.KindName(part);
-                rows.Add(new MepBomRow(category, system, item, part.Series, project.SizeText(part), part.Insulation,
+                    ? $"{product.Name} {userCode}" : cable != null ? "Cable " + cable.CableType : MepCalc.KindName(part);
+                rows.Add(new MepBomRow(category, system, item, part.Series, part.Kind == MepPartKind.Electrical ? "" : project.SizeText(part), part.Insulation,
                     run ? length : 1, run ? "m" : "pcs", extra));
                 if (run && part.Insulation.Length > 0)
                     rows.Add(new MepBomRow("Insulation", system, "Insulation " + part.Insulation, part.Series, project.SizeText(part), part.Insulation, length, "m", extra));
@@ -1265,9 +1268,16 @@ internal static partial class MepCommands
             var systems = network.Parts.GroupBy(p => p.Part.System, StringComparer.OrdinalIgnoreCase)
                 .Select(g => (System: MepSystems.Resolve(project, g.Key), Part: g.First().Part))
                 .OrderBy(s => s.System.Code, StringComparer.OrdinalIgnoreCase).ToList();
+            // The electrical systems the devices and cables use, each by its cable layer.
+            var electrical = network.Electrical.Select(p => project.Electrical.System(p.Part.System)).OfType<MepElectricalSystem>().Distinct()
+                .OrderBy(s => s.Code, StringComparer.OrdinalIgnoreCase).ToList();
             if (template.Systems)
+            {
                 foreach (var (system, part) in systems)
                     lines.Add((MepSystems.EnsureLayer(document, project, system, part), Cells(system.Code, system.Name ?? "", system.Classification ?? "")));
+                foreach (var system in electrical)
+                    lines.Add((MepElectricalParts.EnsureLayer(document, project, system.Code, "CABLE"), Cells(system.Code, system.Name, "")));
+            }
             if (template.Products)
                 // Each product by its user code and catalogue name (its kind when it has none).
                 foreach (var product in network.Parts.Where(p => p.Part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component)
@@ -1291,7 +1301,7 @@ internal static partial class MepCommands
             columns = template.Columns.Where(col => col != "Symbol").ToList();
             lines = lines.Select(l => (l.Layer, Cells(l.Cells[0], l.Cells[1], l.Cells[2]))).ToList();
             double h = template.TextHeight, row = h * 2, sample = template.Columns.Contains("Symbol") ? h * 8 : 0;
-            var layer = systems.Count > 0 ? MepSystems.EnsureLayer(document, project, systems[0].System, MepLayerClass.Label) : MepTextObjects.LayerOf(document, network.Parts[0].Part);
+            var layer = systems.Count > 0 ? MepSystems.EnsureLayer(document, project, systems[0].System, MepLayerClass.Label) : MepTextObjects.LayerOf(document, network.AllParts.First().Part);
             // Each column is as wide as its longest text.
             var widths = columns.Select((_, i) => lines.Max(l => l.Cells[i].Length) * h * 0.9 + h * 2).ToList();
             var entities = new List<CadEntity>
@@ -1311,7 +1321,7 @@ internal static partial class MepCommands
             }
             c.BeginChange();
             c.AddRange(entities, false);
-            c.Message($"Vector MEP: legend of {systems.Count} system(s): {string.Join(", ", systems.Select(s => s.System.Code))}.");
+            c.Message($"Vector MEP: legend of {systems.Count + electrical.Count} system(s): {string.Join(", ", systems.Select(s => s.System.Code).Concat(electrical.Select(s => s.Code)))}.");
         }
 
         // An arrow in the middle of each run, pointing the way its medium flows: away from the root of

@@ -154,6 +154,16 @@ public class MepCommonTests
     }
 
     [Fact]
+    public void CablesCountByLengthInTheBillAndTheirSystemInTheLegend()
+    {
+        var editor = Run("VMPROJECT", "", "VMBOARD", "0,0", "", "", "VMCABLE", "0,0", "3000,0", "3000,2000", "", "");
+        var bill = Submit(editor, "VMBOM", "", "", "", "");
+        Assert.Contains("  Products  P  Cable CYY-F-3x2.5        5.40  m", bill);
+        Assert.DoesNotContain(bill, m => m.Contains("Circuit"));
+        Assert.Contains("Vector MEP: legend of 1 system(s): P.", Submit(editor, "VMLEGEND", "0,-3000"));
+    }
+
+    [Fact]
     public void ProjectScopeChangesTheProjectsOtherDrawings()
     {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

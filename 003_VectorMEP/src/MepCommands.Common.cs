@@ -284,7 +284,7 @@ internal static partial class MepCommands
                 return;
             }
             var folder = Path.GetDirectoryName(projectFile)!;
-            var self = Path.GetFullPath(c.Editor.DrawingPath ?? c.Document.Name);
+            var self = Path.GetFullPath(Path.Combine(folder, c.Editor.DrawingPath ?? c.Document.Name ?? ""));
             foreach (var drawing in MepProjectFile.Load(projectFile).Drawings)
             {
                 // Drawing names are relative to the project file's folder.

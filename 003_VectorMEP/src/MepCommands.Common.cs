@@ -156,6 +156,25 @@ internal static partial class MepCommands
 
     private static void RegisterCommon(CadCommandRegistry commands) => CommonCommands.Register(commands);
 
+    // The xdata of a part VMHIDE hid; it stays hidden while the part carries it, across save and open.
+    private const string HideApp = "VECTORMEPHIDE";
+
+    // The parts each editor hides for their flag.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadEditor, HashSet<Guid>> HiddenByFlag = new();
+
+    /// <summary>Hides the parts that carry the hide flag and are shown (a drawing just opened), and
+    /// shows those whose flag was cleared (a reshaped part).</summary>
+    public static void HideFlagged(CadEditor editor)
+    {
+        var hidden = HiddenByFlag.GetOrCreateValue(editor);
+        var cleared = hidden.Where(id => CadXData.Get(editor.Document, id, HideApp) == null).ToList();
+        hidden.ExceptWith(cleared);
+        if (cleared.Count > 0) editor.ShowObjects(cleared);
+        var flagged = editor.Document.Entities.Where(e => CadXData.Get(editor.Document, e.Id, HideApp) != null).Select(e => e.Id).ToList();
+        hidden.UnionWith(flagged);
+        if (flagged.Any(id => !editor.IsObjectHidden(id))) editor.HideObjects(flagged.Where(id => !editor.IsObjectHidden(id)).ToList());
+    }
+
     /// <summary>The bodies of the VM Common and VM Annotate commands and their prompts, kept in a
     /// class of their own so that their names stay apart from the other tabs' commands.</summary>
     private static class CommonCommands
@@ -242,17 +261,46 @@ internal static partial class MepCommands
             MepNetwork.Of(c.Document, c.Space).AllParts.Select(p => p.Part.System)
                 .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToList();
 
-        // The scope typed on the command line: the selection, or the whole drawing.
-        private static async Task<MepScope?> AskScope(CadCommandContext c)
+        // The scope typed on the command line: the selection, the whole drawing, or the project's drawings.
+        private static async Task<MepScope?> AskScope(CadCommandContext c, bool project = true)
         {
-            var scope = await AskKeyword(c, "Scope", "Selection Drawing", "Drawing");
+            var scope = await AskKeyword(c, "Scope", project ? "Selection Drawing Project" : "Selection Drawing", "Drawing");
             if (scope == null) return null;
             if (scope.Equals("Selection", StringComparison.OrdinalIgnoreCase))
             {
                 if (c.Selection.Count == 0) c.Select(await c.SelectRequired("Select objects"));
                 return MepScope.Selection;
             }
-            return MepScope.Drawing;
+            return scope.Equals("Project", StringComparison.OrdinalIgnoreCase) ? MepScope.Project : MepScope.Drawing;
+        }
+
+        // The project's other drawings (those the project file lists, beside it): each is opened, the
+        // command typed into it for the whole drawing, and saved; its messages come back named.
+        private static void InOtherDrawings(CadCommandContext c, params string[] lines)
+        {
+            if (MepProjectFile.PathOf(c.Document) is not { } projectFile || !File.Exists(projectFile))
+            {
+                c.Message("Vector MEP: the drawing is not connected to a project file, so no other drawing is changed.");
+                return;
+            }
+            var folder = Path.GetDirectoryName(projectFile)!;
+            var self = Path.GetFullPath(Path.Combine(folder, c.Editor.DrawingPath ?? c.Document.Name ?? ""));
+            foreach (var drawing in MepProjectFile.Load(projectFile).Drawings)
+            {
+                // Drawing names are relative to the project file's folder.
+                var file = Path.GetFullPath(Path.Combine(folder, drawing.File));
+                if (!File.Exists(file) || file.Equals(self, StringComparison.OrdinalIgnoreCase)) continue;
+                try
+                {
+                    var other = new CadEditor(MitaNia.IO.CadFileService.Load(file).Document);
+                    other.Variables.Set("CMDDIA", "0");
+                    // The prompts, the typed lines and numbered choice lists stay unshown.
+                    other.Message += m => { if (!m.TrimEnd().EndsWith(':') && !lines.Contains(m.Trim()) && !char.IsDigit(m.TrimStart().FirstOrDefault())) c.Message($"{Path.GetFileName(file)}: {m}"); };
+                    foreach (var line in lines) other.Submit(line);
+                    MitaNia.IO.CadFileService.SaveWithReport(other.Document, file);
+                }
+                catch (Exception error) when (error is IOException or InvalidDataException or NotSupportedException) { c.Message($"Vector MEP: {file}: {error.Message}"); }
+            }
         }
 
         private static List<string> SplitList(string text) =>
@@ -319,7 +367,9 @@ internal static partial class MepCommands
                         break;
                 }
             }
-            StoreProject(c, project);
+            // As from the window: a linked project file that has not moved on takes the changes too.
+            if (StoreProject(c, project) && MepProjectFile.PathOf(document) is { } linkedFile && MepProjectFile.State(document) == MepProjectFileState.Current)
+                MepProjectFile.Save(document, project, linkedFile);
         }
 
         // Adds a system or changes one, on the command line.
@@ -499,6 +549,16 @@ internal static partial class MepCommands
             if (request == null) return;
             var parts = ScopeParts(c, request.Scope, request.Systems, request.Group).Select(p => p.Entity).ToList();
             if (parts.Count == 0) { c.Message("Vector MEP: no part to change."); return; }
+            // A value taken from a part is read from the part picked now, as its property row shows it.
+            var changes = new List<MepPropertyValue>();
+            foreach (var change in request.Changes)
+            {
+                if (!change.FromObject) { changes.Add(change); continue; }
+                var pick = await c.GetEntity($"Select the part to take {change.Property} from", e => MepPart.Read(c.Document, e) != null);
+                if (!pick.Ok || pick.Entity == null) return;
+                changes.Add(change with { Value = MepProperties.Rows(c.Document, [pick.Entity]).FirstOrDefault(r => r.Name == change.Property)?.Value ?? "", FromObject = false });
+            }
+            request = request with { Value = changes[0].Value, FromObject = false, Also = changes.Skip(1).ToList() };
             c.BeginChange();
             foreach (var change in request.Changes)
             {
@@ -506,6 +566,9 @@ internal static partial class MepCommands
                 c.Message(error ?? $"Vector MEP: {change.Property} set to {change.Value} on {parts.Count} part(s).");
             }
             c.Touch();
+            if (request.Scope == MepScope.Project)
+                foreach (var change in request.Changes)
+                    InOtherDrawings(c, "VMCHPROP", "Drawing", change.Property, change.Value, string.Join(",", request.Systems));
         }
 
         // Series: runs and fittings of series From take series To, reshaped; product: parts named after the user code From take To.
@@ -534,7 +597,7 @@ internal static partial class MepCommands
             HashSet<Guid>? marked = null;
             if (MepUi.Dialogs(c))
             {
-                if (MepUi.Host.Replace(c, project, systems, null, Test) is not var (asked, mark)) return;
+                if (MepUi.Host.Replace(c, project, systems, MepPlanPreview.Of(MepNetwork.Of(document, c.Space)), Test) is not var (asked, mark)) return;
                 (request, marked) = (asked, mark);
             }
             else
@@ -554,7 +617,14 @@ internal static partial class MepCommands
             {
                 if (c.Find(row.Id) is not { } entity || MepPart.Read(document, entity) is not { } part) continue;
                 if (request.Series) part.Series = request.To;
-                else part.Name = row.After;
+                else
+                {
+                    part.Name = row.After;
+                    // The part takes the new product, in the size that fits its connection.
+                    if (project.Products.FirstOrDefault(p => p.UserCode.Equals(request.To, StringComparison.OrdinalIgnoreCase)) is { } product
+                        && product.Variants.MinBy(v => Math.Abs(v.Connection - part.Section.Equivalent)) is { } variant)
+                        MepProductTag.Write(document, entity, product, variant);
+                }
                 CadXData.Set(document, entity.Id, MepPart.App, part.ToXData());
                 MepObjects.Reshape(document, entity, part);
                 done++;
@@ -562,6 +632,8 @@ internal static partial class MepCommands
             foreach (var row in result.Where(r => r.Status == "Problem")) c.Message($"  {row.Part}: {row.Note}");
             c.Touch();
             c.Message($"Vector MEP: {done} of {result.Count} part(s) replaced.");
+            if (request.Scope == MepScope.Project)
+                InOtherDrawings(c, "VMREPLACE", request.Series ? "Series" : "Product", "Drawing", request.From, request.To, request.Size ?? "");
         }
 
         // The user code a part's name starts with (the name up to its first space).
@@ -808,23 +880,29 @@ internal static partial class MepCommands
             var document = c.Document;
             var project = MepProject.Of(document);
             var rows = new List<MepBomRow>();
-            foreach (var (entity, part) in ScopeParts(c, scope, []))
+            // Circuit and board-area marks are no material; a cable counts by its route length and type.
+            foreach (var (entity, part) in ScopeParts(c, scope, []).Where(p => !MepCommonParts.IsMark(p.Part)))
             {
                 var ends = part.Ends(entity).ToList();
-                bool run = part.Kind is MepPartKind.Duct or MepPartKind.Conduit;
+                var cable = MepCommonParts.IsCable(part) ? MepCableData.Read(document, entity) : null;
+                bool run = part.Kind is MepPartKind.Duct or MepPartKind.Conduit || cable != null;
                 bool pipe = project.Series(part.Series)?.Pipe == true;
-                double length = run && ends.Count >= 2 ? (ends[1].Point - ends[0].Point).Length3D / 1000 : 0;
+                double length = cable != null ? MepCableData.Length(cable.World(entity)) * Math.Max(1, cable.Parallel)
+                    : run && ends.Count >= 2 ? (ends[1].Point - ends[0].Point).Length3D / 1000 : 0;
                 var extra = new Dictionary<string, string>
                 {
                     ["Status"] = part.Status, ["Installation code"] = part.InstallationCode,
                     ["Tag"] = MepProperties.Tag(document, entity), ["Labels"] = CadXData.Get(document, entity.Id, MepProperties.UserApp) is { Count: >= 4 } user ? user[3].Value : "",
                     ["Storey"] = project.StoreyAt(ends.Count > 0 ? ends[0].Point.Z : 0).Name,
                 };
-                string category = run ? (pipe ? "Pipes" : "Ducts")
+                string category = cable != null ? "Products" : run ? (pipe ? "Pipes" : "Ducts")
                     : part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component or MepPartKind.Electrical ? "Products"
                     : part.Kind is MepPartKind.Support or MepPartKind.Node or MepPartKind.Plate ? "Accessories" : "Fittings";
                 string system = bySystem ? part.System : "";
-                rows.Add(new MepBomRow(category, system, MepCalc.KindName(part), part.Series, project.SizeText(part), part.Insulation,
+                // A catalogue product is listed by its own name and user code, so different products stay apart.
+                var item = MepProductTag.Read(document, entity) is var (id, userCode, _) && project.Product(id) is { } product
+                    ? $"{product.Name} {userCode}" : cable != null ? "Cable " + cable.CableType : MepCalc.KindName(part);
+                rows.Add(new MepBomRow(category, system, item, part.Series, part.Kind == MepPartKind.Electrical ? "" : project.SizeText(part), part.Insulation,
                     run ? length : 1, run ? "m" : "pcs", extra));
                 if (run && part.Insulation.Length > 0)
                     rows.Add(new MepBomRow("Insulation", system, "Insulation " + part.Insulation, part.Series, project.SizeText(part), part.Insulation, length, "m", extra));
@@ -848,7 +926,7 @@ internal static partial class MepCommands
             var name = await AskText(c, $"Template ({string.Join(", ", project.BomTemplates.Select(t => t.Name))})", project.BomTemplateName);
             if (name == null) return;
             var template = project.BomTemplate(name);
-            if (await AskScope(c) is not { } scope) return;
+            if (await AskScope(c, false) is not { } scope) return;
             var bySystem = await AskKeyword(c, "By system", "Yes No", "Yes");
             if (bySystem == null) return;
             var rows = BomRows(c, template, scope, bySystem.Equals("Yes", StringComparison.OrdinalIgnoreCase));
@@ -1168,6 +1246,8 @@ internal static partial class MepCommands
             foreach (var line in done) c.Message("  " + line);
             c.Touch();
             c.Message($"Vector MEP: {done.Count} value(s) replaced.");
+            if (request.Scope == MepScope.Project)
+                InOtherDrawings(c, "VMTEXTREPLACE", request.Find, request.Replace, "Drawing", request.Whole ? "Yes" : "No");
         }
 
         // ---------------------------------------------------------------- VM Annotate › Annotate
@@ -1181,24 +1261,47 @@ internal static partial class MepCommands
             var template = project.LegendTemplate;
             var network = MepNetwork.Of(document, c.Space);
             var lines = new List<(string? Layer, string[] Cells)>();
-            var columns = template.Columns.Where(col => col != "Symbol").ToList();
+            // The rows are gathered as code, name and note, and laid out in the template's columns once it is settled.
+            List<string> columns = ["Code", "Name", "Note"];
             string[] Cells(string code, string name, string note) =>
                 columns.Select(col => col switch { "Code" => code, "Name" => name, _ => note }).ToArray();
             var systems = network.Parts.GroupBy(p => p.Part.System, StringComparer.OrdinalIgnoreCase)
                 .Select(g => (System: MepSystems.Resolve(project, g.Key), Part: g.First().Part))
                 .OrderBy(s => s.System.Code, StringComparer.OrdinalIgnoreCase).ToList();
+            // The electrical systems the devices and cables use, each by its cable layer.
+            var electrical = network.Electrical.Select(p => project.Electrical.System(p.Part.System)).OfType<MepElectricalSystem>().Distinct()
+                .OrderBy(s => s.Code, StringComparer.OrdinalIgnoreCase).ToList();
             if (template.Systems)
+            {
                 foreach (var (system, part) in systems)
                     lines.Add((MepSystems.EnsureLayer(document, project, system, part), Cells(system.Code, system.Name ?? "", system.Classification ?? "")));
+                foreach (var system in electrical)
+                    lines.Add((MepElectricalParts.EnsureLayer(document, project, system.Code, "CABLE"), Cells(system.Code, system.Name, "")));
+            }
             if (template.Products)
+                // Each product by its user code and catalogue name (its kind when it has none).
                 foreach (var product in network.Parts.Where(p => p.Part.Kind is MepPartKind.Terminal or MepPartKind.Device or MepPartKind.Component)
-                             .GroupBy(p => MepCalc.KindName(p.Part)).OrderBy(g => g.Key))
-                    lines.Add((null, Cells(ProductCode(product.First().Part), product.Key,
+                             .GroupBy(p => (Code: ProductCode(p.Part), Name: MepProductTag.Read(document, p.Entity) is var (id, _, _) && project.Product(id) is { } known ? known.Name : MepCalc.KindName(p.Part)))
+                             .OrderBy(g => g.Key.Code, StringComparer.OrdinalIgnoreCase))
+                    lines.Add((null, Cells(product.Key.Code, product.Key.Name,
                         string.Join(", ", product.Select(p => p.Part.System).Distinct(StringComparer.OrdinalIgnoreCase)))));
             if (lines.Count == 0) { c.Message("Vector MEP: no system is used in the drawing."); return; }
-            if (await AskPoint(c, "Upper left corner of the legend") is not { } corner) return;
+            // The options change the project's legend template, kept for the next legend.
+            CadPoint corner;
+            while (true)
+            {
+                var r = await c.GetPoint($"Upper left corner of the legend or [Title/Columns/Height] ({template.Title}; {string.Join(",", template.Columns)}; {Num(template.TextHeight)})", null, "Title Columns Height");
+                if (r.IsKeyword("Title")) template.Title = await AskText(c, "Legend title", template.Title) ?? template.Title;
+                else if (r.IsKeyword("Columns")) template.Columns = MepLegendTemplate.ParseColumns(await AskText(c, $"Columns ({string.Join(", ", MepLegendTemplate.AllColumns)})", string.Join(",", template.Columns)) ?? "") ?? template.Columns;
+                else if (r.IsKeyword("Height")) template.TextHeight = await AskNumber(c, "Text height", template.TextHeight) ?? template.TextHeight;
+                else if (!r.Ok) return;
+                else { corner = r.Point; break; }
+                project.Store(document);
+            }
+            columns = template.Columns.Where(col => col != "Symbol").ToList();
+            lines = lines.Select(l => (l.Layer, Cells(l.Cells[0], l.Cells[1], l.Cells[2]))).ToList();
             double h = template.TextHeight, row = h * 2, sample = template.Columns.Contains("Symbol") ? h * 8 : 0;
-            var layer = systems.Count > 0 ? MepSystems.EnsureLayer(document, project, systems[0].System, MepLayerClass.Label) : MepTextObjects.LayerOf(document, network.Parts[0].Part);
+            var layer = systems.Count > 0 ? MepSystems.EnsureLayer(document, project, systems[0].System, MepLayerClass.Label) : MepTextObjects.LayerOf(document, network.AllParts.First().Part);
             // Each column is as wide as its longest text.
             var widths = columns.Select((_, i) => lines.Max(l => l.Cells[i].Length) * h * 0.9 + h * 2).ToList();
             var entities = new List<CadEntity>
@@ -1218,7 +1321,7 @@ internal static partial class MepCommands
             }
             c.BeginChange();
             c.AddRange(entities, false);
-            c.Message($"Vector MEP: legend of {systems.Count} system(s): {string.Join(", ", systems.Select(s => s.System.Code))}.");
+            c.Message($"Vector MEP: legend of {systems.Count + electrical.Count} system(s): {string.Join(", ", systems.Select(s => s.System.Code).Concat(electrical.Select(s => s.Code)))}.");
         }
 
         // An arrow in the middle of each run, pointing the way its medium flows: away from the root of
@@ -1339,8 +1442,6 @@ internal static partial class MepCommands
         }
 
         // ---------------------------------------------------------------- VM Annotate › Display
-
-        private const string HideApp = "VECTORMEPHIDE";
 
         private static async Task HideCommand(CadCommandContext c)
         {

@@ -24,9 +24,20 @@ public static class Program
             if (editor.ActiveCommand.Length == 0 && line.TrimStart().StartsWith('('))
                 Console.WriteLine(lisp.TryEvaluate(line, out var value, out var reason) ? value.ToString() : reason);
             else editor.Submit(line);
+            // The editor switches layouts only between commands, so a requested switch waits for the command to end.
+            if (pendingLayout is { } tab && editor.ActiveCommand.Length == 0)
+            {
+                pendingLayout = null;
+                Guid? id = tab.Equals("Model", StringComparison.OrdinalIgnoreCase) ? null
+                    : editor.Document.Layouts.FirstOrDefault(layout => layout.Name.Equals(tab, StringComparison.OrdinalIgnoreCase))?.Id ?? Guid.Empty;
+                if (!editor.TrySetActiveLayout(id, out string reason)) Console.WriteLine(reason);
+            }
         }
         return 0;
     }
+
+    /// <summary>The layout tab that a LAYOUTCMD LAYOUT SET asked for, set when the command ends.</summary>
+    static string? pendingLayout;
 
     /// <summary>Serves a host action that a console can serve, asking for a path on the next input
     /// line; prints the others. Answers whether the program is to end.</summary>
@@ -72,6 +83,9 @@ public static class Program
                     return false;
                 case "APPLOAD":
                     if (Path("LISP file to load:") is { } source) { lisp.Load(File.ReadAllText(source)); Console.WriteLine($"{source} loaded."); }
+                    return false;
+                case "LAYOUTCMD" when argument?.StartsWith("LAYOUT SET ", StringComparison.OrdinalIgnoreCase) == true:
+                    pendingLayout = argument["LAYOUT SET ".Length..].Trim();
                     return false;
                 case "QUIT" or "CLOSE" or "EXIT":
                     return true;

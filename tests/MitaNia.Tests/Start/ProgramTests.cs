@@ -50,4 +50,11 @@ public class ProgramTests
         File.Delete(file);
         Assert.Contains($"Opened {file}: 1 objects.", text);
     }
+
+    [Fact]
+    public void TilemodeAndModelSwitchTheLayoutWhenTheCommandEnds()
+    {
+        string[] lines = Main("TILEMODE\n0\n(getvar \"CTAB\")\nMODEL\n(getvar \"CTAB\")\n").Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Equal(["\"Layout1\"", "\"Model\""], lines.Where(l => l.StartsWith('"')));
+    }
 }

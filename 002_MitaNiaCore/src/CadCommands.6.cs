@@ -19,7 +19,8 @@ public static partial class CadCommands
             // The current value is read only to show it as the default in the prompt.
             var current = c.Variables.Get(name);
             var value = await c.GetString($"Enter new value for {name} <{current}>", null, false);
-            if (value.Status != CadInputStatus.String) return;
+            // Enter keeps the value shown in brackets.
+            if (value.Status != CadInputStatus.String || value.Text.Length == 0) return;
             // Legacy SETVAR accepts strings and numbers. Letting an arbitrary
             // string replace a numeric system variable can later corrupt a
             // coordinate, colour, height, time or scale through ordinary use.
@@ -214,7 +215,7 @@ public static partial class CadCommands
         {
             var current = c.Variables.Get(variable);
             var result = await c.GetString($"{prompt} <{current}>", null, false);
-            if (result.Status != CadInputStatus.String) return;
+            if (result.Status != CadInputStatus.String || result.Text.Length == 0) return;
             // Infinity and NaN parse but are refused, so a stored value is always finite.
             if (!double.TryParse(result.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) || !double.IsFinite(value))
                 { c.Message($"{variable} expects a number."); return; }

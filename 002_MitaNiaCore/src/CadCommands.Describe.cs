@@ -105,7 +105,7 @@ public static partial class CadCommands
                 t.AppendLine($"                   at point, {P(e.Points.Count > 0 ? e.Points[0] : e.Center)}");
                 break;
             case EntityKind.Hatch:
-                t.AppendLine("                   Hatch pattern SOLID");
+                t.AppendLine($"                   Hatch pattern {CadHatchEdit.PatternName(e)}");
                 t.AppendLine("                   Associative: No");
                 t.AppendLine($"                   Area {c.Number(ObjectArea(e).Area)}");
                 break;

@@ -141,7 +141,7 @@ public static partial class CadCommands
             var type = await c.GetKeyword("Enter parameter type",
                 "Point Linear Polar XY Rotation Flip Alignment Visibility Lookup BasePoint Distance User",
                 "Linear");
-            if (!type.Ok)
+            if (type.None)
                 return;
             // Parameters are named after their type on creation, so this name check limits each
             // type to one; a renamed parameter no longer blocks a second of its type.
@@ -221,7 +221,7 @@ public static partial class CadCommands
                             }
                             var chain = await c.GetKeyword("Specify angular chain assignment", "Counterclockwise Next",
                                 parameter.IsCounterclockwiseChain ? "Counterclockwise" : "Next");
-                            if (chain.Ok)
+                            if (!chain.None)
                                 parameter.IsCounterclockwiseChain = chain.IsKeyword("Counterclockwise");
                         }
                         break;
@@ -373,7 +373,7 @@ public static partial class CadCommands
                     var again = await c.GetKeyword("Enter parameter type",
                         "Point Linear Polar XY Rotation Flip Alignment Visibility Lookup BasePoint Distance User",
                         type.Text);
-                    if (!again.Ok)
+                    if (again.None)
                         return;
                     type = again;
                     continue;
@@ -399,11 +399,11 @@ public static partial class CadCommands
                 if (parameter.Type is "Linear" or "Polar" or "XY")
                 {
                     var chainAnswer = await c.GetKeyword("Specify chain behavior", "Yes No", "No");
-                    if (chainAnswer.Ok)
+                    if (!chainAnswer.None)
                     {
                         parameter.Chain = chainAnswer.IsKeyword("Yes");
                         var cw = await c.GetKeyword("Specify chain direction", "Clockwise Counterclockwise", "Counterclockwise");
-                        if (cw.Ok)
+                        if (!cw.None)
                             parameter.IsCounterclockwiseChain = !cw.IsKeyword("Clockwise");
                     }
                 }
@@ -412,7 +412,7 @@ public static partial class CadCommands
                 var next = await c.GetKeyword("Enter parameter type",
                     "Point Linear Polar XY Rotation Flip Alignment Visibility Lookup BasePoint Distance User",
                     type.Text);
-                if (!next.Ok)
+                if (next.None)
                     return;
                 // The loop repeats with the new type but keeps editing the same parameter object;
                 // only the first type was added to the block.
@@ -428,7 +428,7 @@ public static partial class CadCommands
             var pick = await c.GetKeyword("Enter a set option", "Distance 2Points 4Points Angle "
                 + "DistanceMultiple 2Points4 4Points4 AngleMulti Incremental MultiPoint Fit Clear Create New Exit", "Exit");
             // Exit is the default, so an empty reply ends the command with nothing changed.
-            if (!pick.Ok || pick.IsKeyword("Exit"))
+            if (pick.None || pick.IsKeyword("Exit"))
                 return;
             if (pick.IsKeyword("Clear"))
             {
@@ -453,7 +453,7 @@ public static partial class CadCommands
                 {
                     var relay = await c.GetKeyword("Enter a set option", default, "Insert Point Relay " +
                         "Multichoice Location Constraint Pattern Transfer Clear Create Excel Cancel Done New:");
-                    if (!relay.Ok || relay.IsKeyword("Done") || relay.IsKeyword("Cancel"))
+                    if (relay.None || relay.IsKeyword("Done") || relay.IsKeyword("Cancel"))
                         break;
                     switch (relay.Text)
                     {
@@ -473,7 +473,7 @@ public static partial class CadCommands
                                 var spot = await c.GetPoint("Specify point associated with selected grip");
                                 // A grip index may be one past the current count, which appends;
                                 // higher indexes are ignored.
-                                if (index.Ok && spot.Ok && int.TryParse(index.Text, out var number)
+                                if (!index.None && spot.Ok && int.TryParse(index.Text, out var number)
                                     && number is >= 1 and <= 4 && number <= pp.Points.Count + 1)
                                     pp.Points = number > pp.Points.Count
                                         ? [.. pp.Points, spot.Point with { Z = 0 }]
@@ -547,7 +547,7 @@ public static partial class CadCommands
             {
                 var revise = await c.GetKeyword("Enter selected point option", "Revise New");
                 // Revise ends the command with no change to the action.
-                if (revise.Ok && revise.IsKeyword("Revise"))
+                if (!revise.None && revise.IsKeyword("Revise"))
                     return;
             }
             else
@@ -604,7 +604,7 @@ public static partial class CadCommands
                     // Recovery loops until a known action type other than the current one is
                     // entered; cancelling aborts.
                     var typed = await c.GetKeyword("Enter another action type", "Move Stretch", allowEmpty: false);
-                    if (!typed.Ok)
+                    if (typed.None)
                     {
                         AbortAction(c, action);
                         return;
@@ -648,13 +648,13 @@ public static partial class CadCommands
                 noHistory: true,
                 defaultValue: current ?? (dynamic.States.Count == 0 ? "New" : null),
                 allowEmpty: dynamic.States.Count > 0);
-            if (!choice.Ok)
+            if (choice.None)
                 return;
             if (!dynamic.States.Any(s => string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase)))
             {
                 var create = await c.GetKeyword("Enter new visibility state name",
                     "Plane1 Yes No", "Yes");
-                if (!create.Ok || create.IsKeyword("No"))
+                if (create.None || create.IsKeyword("No"))
                     return;
                 // Yes keeps the name typed at the first prompt; any other reply becomes the name.
                 var name = create.IsKeyword("Yes") ? choice.Text : create.Text;
@@ -683,7 +683,7 @@ public static partial class CadCommands
                 return;
             var mode = await c.GetKeyword("Enter visibility mode", "Normal All", noHistory: true,
                 defaultValue: state.Mode);
-            if (mode.Ok)
+            if (!mode.None)
                 state.Mode = state.States.Count > 0 && mode.IsKeyword("All") == false ? "Normal"
                     : mode.IsKeyword("All") ? "All" : "Normal";
         });
@@ -716,7 +716,7 @@ public static partial class CadCommands
             }
 
             var mode = await c.GetKeyword("Enter constraint mode", "Add Clear Create New", "Create");
-            if (!mode.Ok)
+            if (mode.None)
                 return;
             if (mode.IsKeyword("Clear"))
             {
@@ -734,7 +734,7 @@ public static partial class CadCommands
                 var which = await c.GetKeyword("Select constraint to edit", dynamic.ConstructionAttributes
                     .Where(r => r.IsAssociative == null)
                     .Select(r => $"{r.Value}:{r.Attribute}").Where(t => t.Length > 3).DefaultIfEmpty("Cancel").Aggregate((a, b) => a + " " + b));
-                if (!which.Ok || string.Equals(which.Text, "Cancel", StringComparison.OrdinalIgnoreCase))
+                if (which.None || string.Equals(which.Text, "Cancel", StringComparison.OrdinalIgnoreCase))
                     return;
                 // Keywords are built as "value:attribute", so the number before the first colon
                 // identifies the record.
@@ -745,7 +745,7 @@ public static partial class CadCommands
             {
                 var kind = await c.GetKeyword("Enter constraint type", "Parallel Perpendicular Tangent Equal "
                     + "CoIncident Concentric Collinear Symmetric Horizontal Vertical Fix Angular Distance Radius");
-                if (!kind.Ok)
+                if (kind.None)
                     break;
                 // Type is 1 for Horizontal, 2 for Vertical and 0 for every other constraint.
                 var type = kind.IsKeyword("Horizontal") ? 1 : kind.IsKeyword("Vertical") ? 2 : 0;
@@ -805,7 +805,7 @@ public static partial class CadCommands
                             while (true)
                             {
                                 var options = await c.GetKeyword("Select option", "Object HorizontalAxis VerticalAxis Group Cancel");
-                                if (!options.Ok || options.IsKeyword("Cancel"))
+                                if (options.None || options.IsKeyword("Cancel"))
                                     break;
                                 if (options.IsKeyword("Object"))
                                 {
@@ -1035,7 +1035,7 @@ public static partial class CadCommands
                     {
                         var options = await c.GetKeyword($"{value2} needs a value for {rule.Output} parameter. "
                             + "Click on first attribute to associate with lookup table", "Yes No", "No");
-                        var values2 = options.Ok ? await c.GetString("Enter value") : default(CadInputResult);
+                        var values2 = !options.None ? await c.GetString("Enter value") : default(CadInputResult);
                         if (output.ValueSet == "Increment")
                         {
                             if (double.TryParse(values2.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
@@ -1158,7 +1158,7 @@ public static partial class CadCommands
             {
                 // An empty reply or any option but Toggle or Next ends the loop.
                 var option = await c.GetKeyword("Select option", toggle == null ? "Toggle Value" : "Toggle Value Next", "");
-                if (!option.Ok || option.Text != "Toggle" && option.Text != "Next")
+                if (option.None || option.Text != "Toggle" && option.Text != "Next")
                     break;
                 toggle = dynamic.Parameters.Where(p => p.Type is "Linear" or "Polar" or "Rotation" or "XY" or "Flip")
                     .MinBy(p => ParameterDistance(p, c.LastPoint))!;

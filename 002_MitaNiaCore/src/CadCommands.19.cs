@@ -251,7 +251,7 @@ public static partial class CadCommands
         while (true)
         {
             var option = await c.GetKeyword("Enter an option", "? CReate Ungroup Information Rename Group Selectable REMove RETain", null, true);
-            if (!option.Ok) return;
+            if (option.None) return;
             switch (option.Text)
             {
                 case "?":

@@ -21,7 +21,7 @@ public static partial class CadCommands
                 $"Layer structure [Initialize seed/Underlay/Binding/Preserve layers/Categories] <{Math.Clamp(defaultMode, 0, options.Length - 1)}>",
                 "Initialize_seed Underlay Binding Preserve_layers Categories",
                 defaultMode.ToString(), true);
-            if (!mode.Ok) return;
+            if (mode.None) return;
             // A keyword wins; a typed number is clamped into the option range, so 9 selects
             // Categories.
             int modeIndex = mode.IsKeyword("INITIALIZE_fILE_SEED") ? 0
@@ -34,21 +34,21 @@ public static partial class CadCommands
             var data = await c.GetKeyword(
                 $"Data fidelity [Precise/Balanced/Compatible] <{Math.Clamp(c.Variables.GetInt("CP5_DGN_COMPATIBILITY", 1), 0, 2)}>",
                 "Precise Balanced Compatible", c.Variables.GetInt("CP5_DGN_COMPATIBILITY", 1).ToString(), true);
-            if (!data.Ok) return;
+            if (data.None) return;
             int compatibility = data.IsKeyword("PRECISE") ? 0 : data.IsKeyword("COMPATIBLE") ? 2
                 : data.IsKeyword("BALANCED") ? 1 : (int)Math.Clamp(data.Number, 0, 2);
 
             var units = await c.GetKeyword(
                 $"Master unit name for text/dimensions [Auto/Metric/Inches] <{Math.Clamp(c.Variables.GetInt("CP5_DGN_UNIT_MODE", 0), 0, 2)}>",
                 "Auto METRIC Inches", c.Variables.GetInt("CP5_DGN_UNIT_MODE", 0).ToString(), true);
-            if (!units.Ok) return;
+            if (units.None) return;
             int unitMode = units.IsKeyword("METRIC") ? 1 : units.IsKeyword("INCHES") ? 2
                 : units.IsKeyword("AUTO") ? 0 : (int)Math.Clamp(units.Number, 0, 2);
 
             var orientation = await c.GetKeyword(
                 $"Origin style [Plan/Terrain/Custom] <{Math.Clamp(c.Variables.GetInt("CP5_DGN_ORIGIN_MODE", 0), 0, 2)}>",
                 "Plan Terrain Custom", c.Variables.GetInt("CP5_DGN_ORIGIN_MODE", 0).ToString(), true);
-            if (!orientation.Ok) return;
+            if (orientation.None) return;
             int orientationMode = orientation.IsKeyword("TERRAIN") ? 1 : orientation.IsKeyword("CUSTOM") ? 2
                 : orientation.IsKeyword("PLAN") ? 0 : (int)Math.Clamp(orientation.Number, 0, 2);
 

@@ -44,12 +44,12 @@ public static partial class CadCommands
         r.Add("POINTCLOUDCROP", async c =>
         {
             IReadOnlyList<CadEntity> clouds = await c.SelectRequired("Select point cloud", IsCloud, false); CadEntity cloud = clouds[0];
-            CadInputResult input = await c.GetKeyword("Specify clipping boundary type [Rectang/Polygonal]", "Rectang Polygonal ORientation Delete", ""); if (!input.Ok) return;
+            CadInputResult input = await c.GetKeyword("Specify clipping boundary type [Rectang/Polygonal]", "Rectang Polygonal ORientation Delete", ""); if (input.None) return;
             // Delete also resets the orientation, so a later crop starts by showing the inside.
             if (input.IsKeyword("Delete")) { cloud.ClipBoundary = null; cloud.ClipInverted = false; c.Modify(clouds, _ => true); return; }
             if (input.IsKeyword("ORientation"))
             {
-                CadInputResult o = await c.GetKeyword("Set clip boundary to display Inside or Outside", "Outside Inside", "Outside"); if (!o.Ok) return;
+                CadInputResult o = await c.GetKeyword("Set clip boundary to display Inside or Outside", "Outside Inside", "Outside"); if (o.None) return;
                 // Choosing Outside sets ClipInverted; Inside clears it.
                 cloud.ClipInverted = o.IsKeyword("Outside"); c.Modify(clouds, _ => true); return;
             }
@@ -88,7 +88,7 @@ public static partial class CadCommands
         {
             IReadOnlyList<CadEntity> clouds = await c.SelectRequired("Select point cloud", IsCloud);
             CadInputResult p = await c.GetKeyword("POINTCLOUDCROPSTATE [ON/OFF/FRAME] <ON>", "On Off Frame", "On");
-            if (!p.Ok) return; int v = p.IsKeyword("On") ? 1 : p.IsKeyword("Off") ? 0 : 2;
+            if (p.None) return; int v = p.IsKeyword("On") ? 1 : p.IsKeyword("Off") ? 0 : 2;
             // The two low bits hold the crop state: 1 is on, 0 is off and 2 is frame. All other
             // bits are kept.
             c.Modify(clouds, e => { e.Transparency = (e.Transparency & ~3) | v; return true; });
@@ -107,7 +107,7 @@ public static partial class CadCommands
             // anything else counts as 1. Multiplying by 1048576 (0x100000) puts the code back into
             // the same bits, so 2 becomes 0x00200000 again.
             double palette = (clouds[0].Transparency ?? 0) & ~0x00300000, depth = (((clouds[0].Transparency ?? 0) & 0x00300000) == 0x00200000 ? 2 : ((clouds[0].Transparency ?? 0) & 0x00300000) == 0x00300000 ? 3 : 1) * 1048576;
-            CadInputResult input = await c.GetKeyword($"POINTCLOUDSTYLIZE {string.Join(" ", Enumerable.Range(0, 48).Select(i => "C" + i))}", string.Join(" ", Enumerable.Range(0, 48).Select(i => $"C{i}")), $"C{(int)palette}"); if (!input.Ok) return;
+            CadInputResult input = await c.GetKeyword($"POINTCLOUDSTYLIZE {string.Join(" ", Enumerable.Range(0, 48).Select(i => "C" + i))}", string.Join(" ", Enumerable.Range(0, 48).Select(i => $"C{i}")), $"C{(int)palette}"); if (input.None) return;
             string ramp = string.Join("_", Enumerable.Range(0, 48).Select(index => "C" + index));
             // The colour index is taken from the digits of the chosen keyword, so C17 gives 17.
             // Indices outside 0..47 leave the clouds unchanged.
@@ -455,7 +455,7 @@ public static partial class CadCommands
         {
             IReadOnlyList<CadEntity> entities = await c.SelectRequired("Select objects to attach extended data");
             CadInputResult mode = await c.GetKeyword("XDATA [Add/Modify/Remove/Clear]", "Add Modify Remove Clear", "Add");
-            if (!mode.Ok) return;
+            if (mode.None) return;
             if (mode.IsKeyword("Clear")) { c.Modify(entities, e => { foreach (string app in ExtendedData(c, e).Keys) SetExtendedData(c, e, app, null); return true; }); return; }
             CadInputResult appName = await c.GetString("Application name");
             if (!appName.Ok || appName.Text.Trim().Length == 0) return;

@@ -82,7 +82,7 @@ namespace MitaNia.Core
             {
                 CadInputResult option = await c.GetKeyword("Enter an option to change [Done/Ignore/tOlerance/optimize Plines/combine parTial overlap/combine Endtoend] <done>",
                     "Done Ignore tOlerance Plines parTial Endtoend", "Done");
-                if (!option.Ok || option.None || option.IsKeyword("Done"))
+                if (option.Keyword == null || option.None || option.IsKeyword("Done"))
                 {
                     break;
                 }

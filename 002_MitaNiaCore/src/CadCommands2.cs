@@ -148,7 +148,7 @@ public static partial class CadCommands
                 CadInputResult choice = await c.GetKeyword($"Enter a view {kind} style [{keywords.Trim()}]", keywords, current).ConfigureAwait(true);
                 // The variable is set only when the answer names an existing style; a keyword
                 // reply that is not Ok is ignored silently.
-                if (choice.Ok && styles.Any(s => s.Equals(choice.Text, StringComparison.OrdinalIgnoreCase)))
+                if (!choice.None && styles.Any(s => s.Equals(choice.Text, StringComparison.OrdinalIgnoreCase)))
                     c.Variables.Set(current, choice.Text);
                 else if (!choice.Ok && choice.Status != CadInputStatus.Keyword)
                 {

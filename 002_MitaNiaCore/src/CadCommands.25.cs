@@ -342,7 +342,7 @@ public static partial class CadCommands
             return;
         }
         // Pressing Enter (None) takes the default Between. Any other non-Ok status cancels.
-        if (!mode.Ok && !mode.None) return;
+        if (mode.Keyword == null && !mode.None) return;
         CadInputResult target = await c.GetEntity("Select polyline", IsPolyline133);
         if (!target.Ok) return;
         CadEntity polyline = target.Entity!;

@@ -301,7 +301,7 @@ public static partial class CadCommands
 
         // Only an explicit Current reply stays in the current plan view. World, Ucs and a cancel
         // all go to the named UCS or World.
-        r.Add("PLAN", async c => c.Ui((await c.GetKeyword("Enter an option [Current ucs/Ucs/World] <Current>", "Current World Ucs", "Current") is { Ok: true, Text: "Current" }) ? "VIEW3D PLAN" : "PLAN " + (c.Document.Variables.GetValueOrDefault("UCSNAME") is { Length: > 0 } u ? "UCS " + u : "World")), transparent: true);
+        r.Add("PLAN", async c => c.Ui((await c.GetKeyword("Enter an option [Current ucs/Ucs/World] <Current>", "Current World Ucs", "Current") is { Keyword: "Current" }) ? "VIEW3D PLAN" : "PLAN " + (c.Document.Variables.GetValueOrDefault("UCSNAME") is { Length: > 0 } u ? "UCS " + u : "World")), transparent: true);
         r.Add("VSCURRENT", async c => { CadInputResult style = await c.GetKeyword("Enter the visual style type [2DWireframe/3DWireframe/Hidden/Realistic/Conceptual/sketchY/Shaded/shaDedegeswithedges/X-ray] <Hidden>", "2DWireframe 3DWireframe Hidden Realistic Conceptual sketchY Shaded shaDedegeswithedges X-ray", "Hidden"); if (style.Status == CadInputStatus.Keyword) c.Ui("VIEW3D VSCURRENT " + style.Text); }, transparent: true);
         r.Alias("VS", "VSCURRENT");
         r.Alias("SHADEMODE", "VSCURRENT");
@@ -320,10 +320,10 @@ public static partial class CadCommands
         r.Alias("CAM", "CAMERA");
         r.Add("VIEWGO", c => c.Ui("VIEW3D VIEWGO"), transparent: true);
         r.Alias("VIEWPLAY", "VIEWGO");
-        r.Add("NAVVCUBE", async c => c.Ui((await c.GetKeyword("Enter an option [Display/Hide/on-screen Animation/off-screen POsition/off-screen SIze/OPAcity/Orient view/Restore/Ui/Wcs/Basic] <Display>", "Display Hide Animation POsition SIze OPAcity Orient Restore Ui Wcs Basic", "Display") is { Ok: true, Text: "Display" }) ? "VIEW3D NAVVCUBE_ON" : "VIEW3D NAVVCUBE_OFF"), transparent: true);
+        r.Add("NAVVCUBE", async c => c.Ui((await c.GetKeyword("Enter an option [Display/Hide/on-screen Animation/off-screen POsition/off-screen SIze/OPAcity/Orient view/Restore/Ui/Wcs/Basic] <Display>", "Display Hide Animation POsition SIze OPAcity Orient Restore Ui Wcs Basic", "Display") is { Keyword: "Display" }) ? "VIEW3D NAVVCUBE_ON" : "VIEW3D NAVVCUBE_OFF"), transparent: true);
         r.Alias("CUBE", "NAVVCUBE");
-        r.Add("NAVBAR", async c => c.Ui((await c.GetKeyword("Enter an option [Display/Hide/Center Orbit SteeringWheels ZoomWindow ZoomClassic ShowNavigationBar] <Display>", "Display Hide Center Orbit SteeringWheels ZoomWindow ZoomClassic ShowNavigationBar", "Display") is { Ok: true, Text: "Display" }) ? "VIEW3D NAVBAR_ON" : "VIEW3D NAVBAR_OFF"), transparent: true);
-        r.Add("UCSICON", async c => c.Ui((await c.GetKeyword("Enter an option [ON/OFf/All/Noorigin/ORigin] <ON>", "ON OFf All Noorigin ORigin", "ON") is { Ok: true, Text: "ON" }) ? "VIEW3D UCSICON_ON" : "VIEW3D UCSICON_OFF"), transparent: true);
+        r.Add("NAVBAR", async c => c.Ui((await c.GetKeyword("Enter an option [Display/Hide/Center Orbit SteeringWheels ZoomWindow ZoomClassic ShowNavigationBar] <Display>", "Display Hide Center Orbit SteeringWheels ZoomWindow ZoomClassic ShowNavigationBar", "Display") is { Keyword: "Display" }) ? "VIEW3D NAVBAR_ON" : "VIEW3D NAVBAR_OFF"), transparent: true);
+        r.Add("UCSICON", async c => c.Ui((await c.GetKeyword("Enter an option [ON/OFf/All/Noorigin/ORigin] <ON>", "ON OFf All Noorigin ORigin", "ON") is { Keyword: "ON" }) ? "VIEW3D UCSICON_ON" : "VIEW3D UCSICON_OFF"), transparent: true);
     }
 
     private static async Task<CadPoint?> RotationDirection(CadCommandContext c)

@@ -107,7 +107,7 @@ namespace MitaNia.Core
                     {
                         options.Ignore.UnionWith(["Color", "Layer", "Linetype", "Ltscale", "Lineweight", "Thickness", "Transparency"]);
                     }
-                    else if (property.Ok)
+                    else if (!property.None)
                     {
                         options.Ignore.Add(property.Text switch { "ltScale" => "Ltscale", "lineWeight" => "Lineweight", "transParency" => "Transparency", var name => name });
                     }

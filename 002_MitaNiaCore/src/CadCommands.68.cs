@@ -38,9 +38,18 @@ public static partial class CadCommands
         CadPoint axisZ, axisY;
         if (opt.IsKeyword("Ucs"))
         {
-            var frame = await c.GetKeyword(
-                "Enter an option", "Named World Current", "Current")
-                is { } named && named.IsKeyword("World") ? CadUcs.Frame.World : CadUcs.Current(c.Document);
+            var named = await c.GetKeyword(
+                "Enter an option", "Named World Current", "Current");
+            var frame = named.IsKeyword("World") ? CadUcs.Frame.World : CadUcs.Current(c.Document);
+            if (named.IsKeyword("Named"))
+            {
+                // A named UCS is looked up as UCS Restore looks it up, ignoring case.
+                var restore = await c.GetString("Enter name of UCS to restore", null, true);
+                if (!restore.Ok) return;
+                (string name, CadUcs.Frame frame) saved = CadUcs.Named(c.Document).FirstOrDefault(entry => entry.Item1.Equals(restore.Text.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (saved.name == null) { c.Message("Could not find UCS \"" + restore.Text.Trim() + "\"."); return; }
+                frame = saved.frame;
+            }
             axisZ = frame.ZAxis;
             axisY = frame.YAxis;
             var scale = await c.GetReal("Enter view scale", 1);
@@ -56,12 +65,9 @@ public static partial class CadCommands
                 : opt.IsKeyword("Section") ? "Specify first point of cutting plane"
                 : "Specify first point of inclined plane");
         if (!side.Ok) return;
-        // The parent is the first recorded view whose drawn region contains the pick; the extent
-        // is clamped to at least 1e-6 so an empty projection still has a pickable rectangle.
-        var parent = existingViews.FirstOrDefault(v => new CadBounds(
-            v.Region.X, v.Region.Y,
-            v.Region.X + Math.Max(1e-6, CadDrawingViews.Width(meshes, v.Direction, v.Up)),
-            v.Region.Y + Math.Max(1e-6, CadDrawingViews.Height(meshes, v.Direction, v.Up))).Contains(side.Point));
+        // The parent is the first recorded view whose viewport on this layout contains the pick,
+        // edges included: the pick is on paper, as the edge and sheet-centre tests below take it.
+        var parent = existingViews.FirstOrDefault(v => layout.Viewports.FirstOrDefault(p => p.Id == v.Viewport)?.ContainsPaper(side.Point) == true);
         if (parent is null)
         {
             c.Message("Pick inside or on the edge of a viewport made by SOLVIEW.");
@@ -294,11 +300,15 @@ public static partial class CadCommands
                         foreach (var loop in CadSolids.Section(mesh, view.CutOrigin, view.Direction))
                         {
                             var outline = loop.Select(ToView).ToList();
-                            if (c.Add(new CadEntity
-                                {
-                                    Kind = EntityKind.Hatch, HatchPattern = c.Variables.Get("SECTIONHATCH"), HatchScale = 1,
-                                    HatchLoops = new List<List<CadPoint>>(1) { outline }, Layer = LayerOf("HAT")
-                                }))
+                            var hatch = new CadEntity
+                            {
+                                Kind = EntityKind.Hatch, HatchPattern = c.Variables.Get("SECTIONHATCH"), HatchScale = 1,
+                                HatchLoops = new List<List<CadPoint>>(1) { outline }, Layer = LayerOf("HAT")
+                            };
+                            // The pattern's line families are built as the other section views build
+                            // them; a pattern that cannot be built falls back to SOLID.
+                            if (!CadHatchPatterns.Rebuild(hatch, c.Document.Units == "mm")) { hatch.HatchPattern = "SOLID"; hatch.HatchLines = null; }
+                            if (c.Add(hatch, false))
                                 count++;
                         }
                     }
@@ -313,7 +323,7 @@ public static partial class CadCommands
                         {
                             Kind = EntityKind.Line, Points = new List<CadPoint>(2) { view.Region + start, view.Region + end },
                             Layer = LayerOf("VIS")
-                        }))
+                        }, false))
                         count++;
                 }
                 foreach (var (start, end) in hidden)
@@ -322,7 +332,7 @@ public static partial class CadCommands
                         {
                             Kind = EntityKind.Line, Points = new List<CadPoint>(2) { view.Region + start, view.Region + end },
                             Layer = LayerOf("HID")
-                        }))
+                        }, false))
                         count++;
                 }
             }

@@ -46,7 +46,7 @@ namespace MitaNia.Core
 				}
 				if (!first.Ok) break;
 
-				var second = await c.GetEntity("Select second surface or region to fillet", e => e.Id != first.Entity.Id);
+				var second = await c.GetEntity("Select second surface or region to fillet", e => (CadSurfaces.IsSurface(e) || CadPlanarRegions.IsRegion(e)) && e.Id != first.Entity.Id);
 				if (!second.Ok) break;
 
 				var firstMesh = CadMeshes.World(first.Entity);
@@ -187,7 +187,7 @@ namespace MitaNia.Core
 			c.Message("Extend surfaces = Yes, Projection = Automatic");
 			var surfaces = await c.SelectRequired("Select surfaces or regions to trim", e => CadSurfaces.IsSurface(e) || CadPlanarRegions.IsRegion(e));
 			var cutters = await c.SelectRequired("Select cutting curves, surfaces or regions", e =>
-				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e, 8) is not null);
+				CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e) || CadSolids.Profile(e, 8) is not null || IsCurve(e));
 			var point = await c.GetPoint("Select area to trim");
 			if (!point.Ok) return;
 
@@ -253,7 +253,7 @@ namespace MitaNia.Core
 			var direction = "U";
 			while (true)
 			{
-				var point = await c.GetPoint("Select point on surface or", null, "Chain Direction Spline");
+				var point = await c.GetPoint("Select point on surface or", null, "Chain Direction Spline", true);
 				if (point.IsKeyword("Direction"))
 				{
 					var dir = await c.GetKeyword("Extract isoline curve direction", "U V Both", direction);
@@ -298,7 +298,7 @@ namespace MitaNia.Core
 					if (direction == "V" || direction == "Both") curves.AddRange(CadSolids.Section(mesh, point.Point, CadVector.UnitX));
 				}
 				foreach (var pts in curves.Where(p => p.Count > 1))
-					c.Add(new CadEntity { Kind = EntityKind.Polyline, Points = pts }, true);
+					c.Add(new CadEntity { Kind = EntityKind.Polyline, Points = pts, Closed = !CadSurfaces.IsGrid(picked.Entity) }, true);
 				if (curves.Count == 0) c.Message("No isoline passes through that point.");
 			}
 		}

@@ -82,7 +82,7 @@ namespace MitaNia.Core
             {
                 CadInputResult option = await c.GetKeyword("Enter an option to change [Done/Ignore/tOlerance/optimize Plines/combine parTial overlap/combine Endtoend] <done>",
                     "Done Ignore tOlerance Plines parTial Endtoend", "Done");
-                if (!option.Ok || option.None || option.IsKeyword("Done"))
+                if (option.Keyword == null || option.None || option.IsKeyword("Done"))
                 {
                     break;
                 }
@@ -107,7 +107,7 @@ namespace MitaNia.Core
                     {
                         options.Ignore.UnionWith(["Color", "Layer", "Linetype", "Ltscale", "Lineweight", "Thickness", "Transparency"]);
                     }
-                    else if (property.Ok)
+                    else if (!property.None)
                     {
                         options.Ignore.Add(property.Text switch { "ltScale" => "Ltscale", "lineWeight" => "Lineweight", "transParency" => "Transparency", var name => name });
                     }

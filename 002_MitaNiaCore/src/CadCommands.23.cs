@@ -275,7 +275,7 @@ public static partial class CadCommands
         var objects = await c.SelectRequired("Select objects");
         CadInputResult center = await c.GetPoint("Specify base point");
         if (!center.Ok) return;
-        CadInputResult reference = await c.GetKeyword("Specify scale factor or", "Reference", null, false);
+        CadInputResult reference = await c.GetDistance("Specify scale factor or", center.Point, null, "Reference");
         double factor;
         if (reference.IsKeyword("Reference"))
         {
@@ -350,7 +350,7 @@ public static partial class CadCommands
         {
             // An OFFSETDIST of double.MaxValue means Through mode, and the default is shown that
             // way.
-            entry = await c.GetKeyword($"Specify offset distance or [Through/Erase layer/Layer] <{(distance == double.MaxValue ? "Through" : distance.ToString(CultureInfo.InvariantCulture))}>", "Through Erase Layer", null, true);
+            entry = await c.GetDistance($"Specify offset distance or [Through/Erase layer/Layer] <{(distance == double.MaxValue ? "Through" : distance.ToString(CultureInfo.InvariantCulture))}>", null, null, "Through Erase Layer", allowNone: true);
             if (entry.Status == CadInputStatus.Cancel) return;
             if (entry.IsKeyword("Erase")) c.Variables.Set("OFFSETERASE", c.Variables.GetDouble("OFFSETERASE") == 0 ? 1 : 0);
             else if (entry.IsKeyword("Layer"))

@@ -92,7 +92,7 @@ public static partial class CadCommands
         });
         r.Add("ISODRAFT", async c =>
         {
-            bool isometric = c.Variables.GetInt("SNAPSTYLE") == 1;
+            bool isometric = c.Variables.GetInt("SNAPSTYL") == 1;
             var result = await c.GetKeyword("Enter new value [Isometric/Standard] <" + (isometric ? "Isometric" : "Standard") + ">", "ISOMETRIC STANDARD", isometric ? "ISOMETRIC" : "STANDARD", true);
             if (result.Status != CadInputStatus.Keyword) return;
             bool onIsometric = result.Text.ToUpperInvariant().StartsWith("I");
@@ -100,7 +100,7 @@ public static partial class CadCommands
             var angle = await c.GetAngle($"Enter value for angle <{c.Variables.GetDouble("SNAPANG") * 180 / Math.PI:0.#}>", default, c.Variables.GetDouble("SNAPANG"));
             // The style is stored even if the angle prompt is cancelled; the angle only changes
             // when one is given.
-            c.Variables.Set("SNAPSTYLE", onIsometric ? 1 : 0);
+            c.Variables.Set("SNAPSTYL", onIsometric ? 1 : 0);
             if (angle.Ok) c.Variables.Set("SNAPANG", angle.Number);
         });
         r.Add("LIMITS", async c =>

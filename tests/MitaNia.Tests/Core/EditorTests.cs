@@ -52,6 +52,14 @@ public class EditorTests
     }
 
     [Fact]
+    public void TypedScaleFactorAndOffsetDistanceAreTaken()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "SCALE", "ALL", "", "0,0", "2", "", "OFFSET", "1", "5,0", "5,5", "");
+        Assert.Equal([[new CadPoint(0, 0), new CadPoint(20, 0)], [new CadPoint(0, 1), new CadPoint(20, 1)]],
+            editor.Document.Entities.Select(e => e.Points).OrderBy(p => p[0].Y));
+    }
+
+    [Fact]
     public void JoinOfTwoTouchingLinesLeavesOneLine()
     {
         var editor = Run("LINE", "0,0", "10,0", "", "LINE", "10,0", "20,0", "", "JOIN", "ALL", "");

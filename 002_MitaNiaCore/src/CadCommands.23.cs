@@ -125,8 +125,8 @@ public static partial class CadCommands
 {
     private static void RegisterModify47(CadCommandRegistry r)
     {
-        r.Add("MOVE", c => MoveCopy47(c, false));
-        r.Add("COPY", c => MoveCopy47(c, true));
+        r.Add("MOVE", c => EditDisplacement(c, false));
+        r.Add("COPY", c => EditDisplacement(c, true));
         r.Add("ROTATE", Rotate47);
         r.Add("SCALE", Scale47);
         r.Add("MIRROR", Mirror47);

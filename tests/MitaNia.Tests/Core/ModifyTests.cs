@@ -1,0 +1,16 @@
+using MitaNia.Core;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>Everyday modify commands typed from the start, one per fault they once had.</summary>
+public class ModifyTests
+{
+    [Fact]
+    public void CopyArrayOptionLaysOutTheCopies()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "COPY", "ALL", "", "0,0", "A", "3", "20,0", "");
+        Assert.Equal([0d, 20d, 40d], editor.Document.Entities.Select(e => e.Points[0].X).Order());
+    }
+}

@@ -524,7 +524,7 @@ public static partial class CadCommands
         while (true)
         {
             CadInputResult r = await c.GetEntity($"Select object to {verb} or shift-select to {(trim ? "extend" : "trim")} or", e => CadCurveOps.IsTrimmable(e) && c.IsEditable(e),
-                quick ? "cuTting_edges Crossing Fence mOde eRase Undo" : "Crossing Fence mOde eRase Undo");
+                quick ? "cuTting_edges Crossing Fence mOde eRase Undo" : "Crossing Fence mOde eRase Undo", true);
             // A shift-pick switches between trim and extend for this single pick.
             bool shiftPick = c.Editor.ShiftPick;
             if (r.IsKeyword("Undo"))

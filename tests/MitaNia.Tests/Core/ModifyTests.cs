@@ -13,4 +13,12 @@ public class ModifyTests
         var editor = Run("LINE", "0,0", "10,0", "", "COPY", "ALL", "", "0,0", "A", "3", "20,0", "");
         Assert.Equal([0d, 20d, 40d], editor.Document.Entities.Select(e => e.Points[0].X).Order());
     }
+
+    [Fact]
+    public void TrimAndExtendEndOnEnter()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "LINE", "5,-5", "5,5", "", "TRIM", "8,0", "",
+            "LINE", "0,10", "3,10", "", "LINE", "6,5", "6,15", "", "EXTEND", "2,10", "", "LINE", "20,0", "30,0", "");
+        Assert.Equal([5d, 5d, 6d, 6d, 30d], editor.Document.Entities.Select(e => e.Points.Max(p => p.X)).Order());
+    }
 }

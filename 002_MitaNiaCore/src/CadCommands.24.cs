@@ -609,7 +609,7 @@ public static partial class CadCommands
         while (true)
         {
             var sub = await c.GetKeyword("Enter property to change",
-                "Color LAyer LType ltScale LWeight Thickness TRansparency");
+                "Color LAyer LType ltScale LWeight Thickness TRansparency", null, true);
             // Any reply other than a keyword, such as Enter or cancel, ends the loop.
             if (sub.Status != CadInputStatus.Keyword)
             {

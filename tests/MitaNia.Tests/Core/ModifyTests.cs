@@ -21,4 +21,11 @@ public class ModifyTests
             "LINE", "0,10", "3,10", "", "LINE", "6,5", "6,15", "", "EXTEND", "2,10", "", "LINE", "20,0", "30,0", "");
         Assert.Equal([5d, 5d, 6d, 6d, 30d], editor.Document.Entities.Select(e => e.Points.Max(p => p.X)).Order());
     }
+
+    [Fact]
+    public void ChpropEndsOnEnter()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "CHPROP", "ALL", "", "C", "3", "", "LINE", "0,5", "10,5", "");
+        Assert.Equal(2, editor.Document.Entities.Count);
+    }
 }

@@ -246,7 +246,7 @@ public sealed partial class CadEditor
             }
             return;
         }
-        if (IsLayerCommand) { SubmitLayer(input); return; }
+        if (IsLayerCommand && !(_layerStage == "SELECT" && input.Trim().TrimStart('_').ToUpperInvariant() is "ALL" or "L" or "LAST" or "P" or "PREVIOUS")) { SubmitLayer(input); return; }
         if (ActiveCommand == "STRETCH") { SubmitStretch(input); return; }
         if (ActiveCommand == "POLYGON") { SubmitPolygon(input); return; }
         if (ActiveCommand == "CIRCLE" && TryCircleOption(input)) return;

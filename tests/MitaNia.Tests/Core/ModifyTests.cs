@@ -28,4 +28,11 @@ public class ModifyTests
         var editor = Run("LINE", "0,0", "10,0", "", "CHPROP", "ALL", "", "C", "3", "", "LINE", "0,5", "10,5", "");
         Assert.Equal(2, editor.Document.Entities.Count);
     }
+
+    [Fact]
+    public void LayisoTakesATypedSelection()
+    {
+        var editor = Run("-LAYER", "M", "A1", "", "LINE", "0,0", "10,0", "", "LAYISO", "L", "");
+        Assert.False(editor.Document.Layers.Single(l => l.Name == "0").Visible);
+    }
 }

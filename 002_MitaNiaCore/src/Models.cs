@@ -5,7 +5,7 @@ public sealed class CadDocument
     public string Name { get; set; }
     public List<CadEntity> Entities { get; set; } = [];
     public List<CadLayer> Layers { get; set; } = [];
-    public string CurrentLayer { get; set; }
+    public string CurrentLayer { get; set; } = "0";
     public string Units { get; set; }
     public List<CadLayout> Layouts { get; set; } = [];
     public List<CadNamedPageSetup> NamedPageSetups { get; set; } = [];

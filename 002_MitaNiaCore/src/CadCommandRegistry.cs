@@ -94,7 +94,7 @@ public sealed class CadCommandContext
 
     /// A point with a rubber band from the base point, the preview given as extra (callers name every argument after keywords).
     public CadInputAwaitable GetPoint(string prompt, CadPoint? basePoint, string keywords, Func<CadPoint, IEnumerable<CadEntity>> extra, bool rubber, string? keywordPreview)
-        => GetPoint(prompt, basePoint, keywords, preview: extra);
+        => GetPoint(prompt, basePoint, keywords, true, preview: extra);
 
     /// A point request that also accepts typed text.
     public CadInputAwaitable GetPointOrText(string prompt, string keywords = "", bool allowNone = false, CadPoint? basePoint = null,

@@ -55,4 +55,13 @@ public class ModifyTests
         Messages(editor, "CIRCLE", "0,0", "1", "-BLOCK", "B1", "0,0", "L", "", "-WBLOCK", path, "B1");
         Assert.Equal(EntityKind.Circle, Assert.Single(CadFileService.Load(path).Document.Entities).Kind);
     }
+
+    [Fact]
+    public void AreaAndDistMultipleEndOnEnter()
+    {
+        var editor = Run();
+        var messages = Messages(editor, "AREA", "0,0", "10,0", "10,10", "0,10", "", "DIST", "0,0", "M", "3,4", "6,8", "");
+        Assert.Contains("Area = 100.0000, Perimeter = 40.0000", messages);
+        Assert.Equal(10d, editor.Variables.GetReal("DISTANCE"), 6);
+    }
 }

@@ -273,7 +273,7 @@ public static partial class CadCommands
             // A null linetype becomes "", which matches no linetype name. Entities with no
             // linetype therefore keep none alive.
             var used = new HashSet<string>(everything.Select(e => e.LineType ?? "")
-                .Concat(document.Layers.Select(l => l.LineType)).ToList(), StringComparer.OrdinalIgnoreCase) { vars.Get("CELTYPE") };
+                .Concat(document.Layers.Select(l => l.LineType)).ToList(), StringComparer.OrdinalIgnoreCase) { vars.Get("CELTYPE"), "ByBlock", "ByLayer", "Continuous" };
             foreach (var linetype in document.LineTypes.ToList())
             {
                 if (!used.Contains(linetype.Name) && !linetype.Name.Contains('|'))

@@ -64,4 +64,12 @@ public class ModifyTests
         Assert.Contains("Area = 100.0000, Perimeter = 40.0000", messages);
         Assert.Equal(10d, editor.Variables.GetReal("DISTANCE"), 6);
     }
+
+    [Fact]
+    public void PurgeAllKeepsTheStandardLinetypes()
+    {
+        var editor = Run("-LAYER", "M", "L9", "S", "0", "", "-PURGE", "A", "*", "N");
+        Assert.DoesNotContain(editor.Document.Layers, l => l.Name == "L9");
+        Assert.Equal(["ByBlock", "ByLayer", "Continuous"], editor.Document.LineTypes.Select(t => t.Name));
+    }
 }

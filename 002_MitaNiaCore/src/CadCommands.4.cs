@@ -137,8 +137,10 @@ public static partial class CadCommands
                 : "-BLOCK " + c.Input), "", true);
         r.Alias("BEDIT", "-BEDIT");
         r.Alias("BE", "-BEDIT");
+        r.Add("-BEDIT", BlockEditAsync, "", true);
         r.Add("BCLOSE", c => c.Editor.SubmitHeldCommand(c, "-BCLOSE Save"), "", true);
         r.Alias("-BCLOSE", "BCLOSE");
+        r.Add("-BCLOSE", BlockEditCloseAsync, "", true);
         r.Add("BSAVE", c =>
         {
             if (!c.Editor.InBlockEditor)

@@ -145,7 +145,7 @@ public static partial class CadCommands
                 // The leading space keeps the keyword string in the form the prompt expects; it is
                 // trimmed for the visible bracket text.
                 string keywords = " " + string.Join(" ", styles);
-                CadInputResult choice = await c.GetKeyword($"Enter a view {kind} style [{keywords.Trim()}]", keywords, current).ConfigureAwait(true);
+                CadInputResult choice = await c.GetKeyword($"Enter a view {kind} style [{keywords.Trim()}]", keywords, c.Variables.Get(current)).ConfigureAwait(true);
                 // The variable is set only when the answer names an existing style; a keyword
                 // reply that is not Ok is ignored silently.
                 if (!choice.None && styles.Any(s => s.Equals(choice.Text, StringComparison.OrdinalIgnoreCase)))

@@ -643,7 +643,7 @@ public static partial class CadCommands
                 return;
             // A current index outside the list counts as no current state.
             var current = dynamic.States.FirstOrDefault(s => s.Name.Equals(dynamic.CurrentState, StringComparison.OrdinalIgnoreCase))?.Name;
-            var known = string.Join(' ', dynamic.States.Select(s => s.Name));
+            var known = string.Join(' ', dynamic.States.Select(s => s.Name).Append("New").Distinct(StringComparer.OrdinalIgnoreCase));
             var choice = await c.GetKeyword("Enter visibility state name", known,
                 noHistory: true,
                 defaultValue: current ?? (dynamic.States.Count == 0 ? "New" : null),
@@ -663,8 +663,8 @@ public static partial class CadCommands
             }
             // The match is case-insensitive, the same test that decided whether to add, so a state
             // is always found here.
-            var state = dynamic.States.First(s =>
-                string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase));
+            var state = dynamic.States.FirstOrDefault(s =>
+                string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase)) ?? dynamic.States[^1];
             dynamic.CurrentState = state.Name;
             c.Editor.ShowVisibilityState();
             c.Message($"Current visibility state is {state.Name}.");

@@ -494,7 +494,7 @@ public static partial class CadCommands
                 CadInputResult more = await c.GetString("String value (\\n for newline; % for codes 1003, 1005; :: for character \":\") or RETURN to finish");
                 if (!more.Ok || more.Text.Trim().Length == 0) break;
                 // Later strings are appended, creating the list if an entity lacks it.
-                c.Modify(entities, e => { SetExtendedData(c, e, key, [.. ExtendedData(c, e).GetValueOrDefault(key) ?? [], XdataValue.Convert(1000, more.Text)]); return true; });
+                c.Modify(c.FindAll92(entities), e => { SetExtendedData(c, e, key, [.. ExtendedData(c, e).GetValueOrDefault(key) ?? [], XdataValue.Convert(1000, more.Text)]); return true; });
             }
         });
         r.Add("XDLIST", async c =>

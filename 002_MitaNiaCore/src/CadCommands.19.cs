@@ -307,11 +307,12 @@ public static partial class CadCommands
                         if (group == null) { c.Message($"Group \"{target}\" not found."); break; }
                         var selection = await c.SelectRequired("Select objects to add");
                         c.BeginChange();
+                        var before = group.Members.Count;
                         // Objects that are already members are skipped, so neither list gets
                         // duplicates.
                         foreach (var e in selection) { if (!group.Members.Contains(e.Id)) group.Members.Add(e.Id); }
                         c.Editor.MarkModified();
-                        c.Message($"{selection.Count} object(s) added to group \"{group.Name}\".");
+                        c.Message($"{group.Members.Count - before} object(s) added to group \"{group.Name}\".");
                         break;
                     }
                 case "Selectable":

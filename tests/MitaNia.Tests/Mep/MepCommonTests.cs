@@ -1,6 +1,7 @@
 using MitaNia.Core;
 using MitaNia.IO;
 using Xunit;
+using static MitaNia.Tests.Mep.MepTests;
 
 namespace MitaNia.Tests.Mep;
 
@@ -10,15 +11,6 @@ public class MepCommonTests
 {
     // A project and a supply-air duct route (the system typed, as VMDUCT keeps the last one) of two ducts and a bend, open at both ends.
     static readonly string[] Route = ["VMPROJECT", "", "VMDUCT", "System", "SA", "0,0", "5000,0", "5000,3000", ""];
-
-    static CadEditor Run(params string[] lines)
-    {
-        CadModules.LoadFrom(AppContext.BaseDirectory);
-        var editor = new CadEditor(CadCore.EmptyDocument());
-        editor.Variables.Set("FILEDIA", "0");
-        foreach (string line in lines) editor.Submit(line);
-        return editor;
-    }
 
     static List<string> Submit(CadEditor editor, params string[] lines)
     {

@@ -2,6 +2,7 @@ using MitaNia.Core;
 using System.Text.RegularExpressions;
 using MitaNia.Tests.Core;
 using Xunit;
+using static MitaNia.Tests.Mep.MepTests;
 
 namespace MitaNia.Tests.Mep;
 
@@ -9,15 +10,6 @@ namespace MitaNia.Tests.Mep;
 [Collection("Modules")]
 public class MepElectricalTests
 {
-    static CadEditor Run(params string[] lines)
-    {
-        CadModules.LoadFrom(AppContext.BaseDirectory);
-        var editor = new CadEditor(CadCore.EmptyDocument());
-        editor.Variables.Set("FILEDIA", "0");
-        foreach (string line in lines) editor.Submit(line);
-        return editor;
-    }
-
     /// <summary>A project with switchboard TE-1 at the origin and a circuit TE-1/1 to (3000,2000).</summary>
     static readonly string[] BoardWithACircuit =
         ["VMPROJECT", "", "VMBOARD", "0,0", "", "", "VMCABLE", "0,0", "3000,0", "3000,2000", "", ""];

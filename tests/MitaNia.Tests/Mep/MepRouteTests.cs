@@ -1,5 +1,6 @@
 using MitaNia.Core;
 using Xunit;
+using static MitaNia.Tests.Mep.MepTests;
 
 namespace MitaNia.Tests.Mep;
 
@@ -9,15 +10,6 @@ namespace MitaNia.Tests.Mep;
 public class MepRouteTests
 {
     static readonly string[] Corner = ["VMPROJECT", "", "VMDUCT", "0,0", "5000,0", "5000,3000", ""];
-
-    static CadEditor Run(params string[] lines)
-    {
-        CadModules.LoadFrom(AppContext.BaseDirectory);
-        var editor = new CadEditor(CadCore.EmptyDocument());
-        editor.Variables.Set("FILEDIA", "0");
-        foreach (string line in lines) editor.Submit(line);
-        return editor;
-    }
 
     static List<string> Messages(CadEditor editor, params string[] lines)
     {

@@ -11,7 +11,7 @@ public class ModulesCollection;
 [Collection("Modules")]
 public class MepTests
 {
-    static CadEditor Run(params string[] lines)
+    internal static CadEditor Run(params string[] lines)
     {
         CadModules.LoadFrom(AppContext.BaseDirectory);
         var editor = new CadEditor(CadCore.EmptyDocument());

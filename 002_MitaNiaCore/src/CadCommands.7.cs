@@ -22,7 +22,7 @@ public static partial class CadCommands
 
         // The middle point is pushed to the circle along the cursor direction; when the cursor is
         // on the center, Unit falls back to +X.
-        void Place(CadEntity e, CadPoint cursor) => e.Points = [center, center + Unit(cursor - center) * radius, cursor];
+        void Place(CadEntity e, CadPoint cursor) => e.Points = [mode == CadDimensionMode.Diameter ? center - Unit(cursor - center) * radius : center, center + Unit(cursor - center) * radius, cursor];
 
         CadEntity Placed(CadEntity e, CadPoint cursor)
         {

@@ -95,7 +95,7 @@ public static partial class CadCommands
                 t.AppendLine($"                   direction vector, X={c.Number(dir.X)}  Y={c.Number(dir.Y)}  Z={c.Number(dir.Z)}");
                 break;
             case EntityKind.Text:
-                t.AppendLine("                   Style = \"Standard\"");
+                t.AppendLine($"                   Style = \"{e.TextStyle ?? "Standard"}\"");
                 t.AppendLine($"                   start point, {P(e.Points.Count > 0 ? e.Points[0] : e.Center)}");
                 t.AppendLine($"                   height {c.Number(e.Height)}");
                 t.AppendLine($"                   text {e.Text}");

@@ -667,7 +667,8 @@ public static partial class CadCommands
             Points = [origin1, origin2, location],
             Text = text,
             DimensionTextRotation = textRotation,
-            DimensionAngle = angle ?? 0
+            DimensionMode = aligned ? CadDimensionMode.Aligned : CadDimensionMode.Rotated,
+            DimensionAngle = angle ?? AutomaticDimensionAngle56(origin1, origin2, location)
         };
     }
 }

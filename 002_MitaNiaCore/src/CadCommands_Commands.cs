@@ -269,7 +269,7 @@ public static partial class CadCommands
             }
             // The insertion point is moved by the same offset that carries the old anchor to the
             // new justification point, so the text stays visually where it was.
-            e.Points = [CadTextLayout.Rotate(CadTextLayout.Rotate(e.Points[0] - oldAnchor, -box.Item2), box.Item2) + newAnchor];
+            e.Points = [CadTextLayout.Rotate(CadTextLayout.Rotate(CadTextLayout.Anchor(e) - oldAnchor, -box.Item2), box.Item2) + newAnchor];
             e.Center = e.Points[0]; return true;
         });
         c.Message($"{changed} object(s) justified.");

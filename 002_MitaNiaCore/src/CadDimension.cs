@@ -20,7 +20,7 @@ public static class CadDimension
         // more.
         if(!double.IsFinite(full)||(entity.DimensionMode==CadDimensionMode.Rotated?full<MinimumMeasurement:full<=MinimumMeasurement))return false;
         CadPoint normal,web,lineA,lineB;double measurement;
-        if(entity.DimensionMode==CadDimensionMode.Rotated)
+        if(entity.DimensionMode==CadDimensionMode.Aligned)
         {
             // Unit perpendicular to the measured segment, rotated 90 degrees counter-clockwise.
             web=new CadPoint(-vector.Y/full,vector.X/full,0);

@@ -94,7 +94,7 @@ public static class CadValidation
         {
             // Radius and diameter dimensions need 4 points, jogged ones need 5, and all other
             // non-linear modes need 2.
-            var size = entity.DimensionMode is CadDimensionMode.Radial or CadDimensionMode.Diameter ? 4
+            var size = entity.DimensionMode is CadDimensionMode.Radial or CadDimensionMode.Diameter ? 3
                 : entity.DimensionMode == CadDimensionMode.Jogged ? 5
                 : 2;
             // Ordinate dimensions may share their first two points. Radius and diameter dimensions
@@ -102,7 +102,7 @@ public static class CadValidation
             if (entity.Points.Count < size || entity.DimensionMode != CadDimensionMode.Ordinate &&
                 Geometry.Distance(entity.Points[0], entity.Points[1]) <= 1e-10 ||
                 entity.DimensionMode is CadDimensionMode.Radial or CadDimensionMode.Diameter &&
-                Geometry.Distance(entity.Points[0], entity.Points[3]) <= 1e-10)
+                Geometry.Distance(entity.Points[0], entity.Points[2]) <= 1e-10)
             { reason = InvalidDimensionMessage; return false; }
         }
         if (entity.DimensionTextPosition is { } textPos && !IsCoordinate(textPos) ||

@@ -192,7 +192,7 @@ public static partial class CadCommands
         r.Add("-RENAME", Rename, consumesScripts: true);
         r.Alias("RENAME", "-RENAME");
         r.Alias("REN", "-RENAME");
-        r.Add("-VIEW", c => c.Ui("VIEW_MANAGER"), consumesScripts: true);
+        r.Add("-VIEW", ViewCommand, consumesScripts: true);
         r.Add("VIEWBACK", c => c.Ui("VIEWBACK"), consumesScripts: true);
         r.Add("VIEWFORWARD", c => c.Ui("VIEWFORWARD"), consumesScripts: true);
         r.Add("-PAN", c => c.Ui("PAN"), consumesScripts: true);

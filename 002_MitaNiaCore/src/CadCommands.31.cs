@@ -301,7 +301,7 @@ public static partial class CadCommands
 
         // Only an explicit Current reply stays in the current plan view. World, Ucs and a cancel
         // all go to the named UCS or World.
-        r.Add("PLAN", async c => c.Ui((await c.GetKeyword("Enter an option [Current ucs/Ucs/World] <Current>", "Current World Ucs", "Current") is { Keyword: "Current" }) ? "VIEW3D PLAN" : "PLAN " + (c.Document.Variables.GetValueOrDefault("UCSNAME") is { Length: > 0 } u ? "UCS " + u : "World")), transparent: true);
+        r.Add("PLAN", async c => c.Ui((await c.GetKeyword("Enter an option [Current ucs/Ucs/World] <Current>", "Current World Ucs", "Current")).Keyword switch { "Current" => "VIEW3D PLAN", "Ucs" when c.Document.Variables.GetValueOrDefault("UCSNAME") is { Length: > 0 } u => "PLAN UCS " + u, _ => "PLAN World" }), transparent: true);
         r.Add("VSCURRENT", async c => { CadInputResult style = await c.GetKeyword("Enter the visual style type [2DWireframe/3DWireframe/Hidden/Realistic/Conceptual/sketchY/Shaded/shaDedegeswithedges/X-ray] <Hidden>", "2DWireframe 3DWireframe Hidden Realistic Conceptual sketchY Shaded shaDedegeswithedges X-ray", "Hidden"); if (style.Status == CadInputStatus.Keyword) c.Ui("VIEW3D VSCURRENT " + style.Text); }, transparent: true);
         r.Alias("VS", "VSCURRENT");
         r.Alias("SHADEMODE", "VSCURRENT");

@@ -32,7 +32,7 @@ public sealed class CadModelTiles
     /// Never empty: every path that replaces the stack installs at least one tile, which Current
     /// and the clamps rely on.
     /// </summary>
-    public List<CadModelTile> Tiles { get; private set; } = new() { new CadModelTile() };
+    public List<CadModelTile> Tiles { get; private set; } = new() { new CadModelTile { X1 = 1, Y1 = 1 } };
     public int Active { get; private set; }
 
     /// <summary>When set, a split divides a full-screen copy of the current tile

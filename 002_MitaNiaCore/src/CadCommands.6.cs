@@ -106,15 +106,15 @@ public static partial class CadCommands
         r.Add("LIMITS", async c =>
         {
             var minimum = await c.GetPoint("Specify lower-left corner of limits <0,0>", default, "ON OFF", true);
-            if (minimum.IsKeyword("OFF")) { c.Variables.Set("LIM2CK", 0); return; }
-            if (minimum.IsKeyword("ON")) { c.Variables.Set("LIM2CK", 1); return; }
+            if (minimum.IsKeyword("OFF")) { c.Variables.Set("LIMCHECK", 0); return; }
+            if (minimum.IsKeyword("ON")) { c.Variables.Set("LIMCHECK", 1); return; }
             var corner = minimum.Point;
             // The default upper-right corner is 420 by 297 units beyond the lower-left.
             var maximum = await c.GetPoint($"Specify upper-right corner of limits <{corner.X + 420},{corner.Y + 297}>", corner);
             if (!maximum.Ok) return;
             c.Variables.Set("LIMMIN", corner.X, corner.Y);
             c.Variables.Set("LIMMAX", maximum.Point.X, maximum.Point.Y);
-            c.Variables.Set("LIM2CK", 1);
+            c.Variables.Set("LIMCHECK", 1);
         });
         r.Add("BASE", async c =>
         {

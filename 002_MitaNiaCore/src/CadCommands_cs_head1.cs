@@ -196,7 +196,7 @@ public static partial class CadCommands
             // the next line includes all of them.
             var extents = Geometry.Bounds(document.Entities.Where(c.IsVisible));
             c.Message($"{document.Entities.Count} objects in {document.Name}");
-            c.Message($"Model space limits are X: {c.Number(v.GetPoint("LIMMIN").X)}  Y: {c.Number(v.GetPoint("LIMMIN").Y)}  (Off)");
+            c.Message($"Model space limits are X: {c.Number(v.GetPoint("LIMMIN").X)}  Y: {c.Number(v.GetPoint("LIMMIN").Y)}  ({(v.GetInt("LIMCHECK") == 1 ? "On" : "Off")})");
             c.Message($"                       X: {c.Number(v.GetPoint("LIMMAX").X)}  Y: {c.Number(v.GetPoint("LIMMAX").Y)}");
             c.Message(extents.IsEmpty ? "Model space uses        *Nothing*" : $"Model space uses        X: {c.Number(extents.MinX)}  Y: {c.Number(extents.MinY)}\n                        X: {c.Number(extents.MaxX)}  Y: {c.Number(extents.MaxY)}");
             c.Message($"Insertion base is       X: {c.Number(v.GetPoint("INSBASE").X)}  Y: {c.Number(v.GetPoint("INSBASE").Y)}  Z: {c.Number(v.GetPoint("INSBASE").Z)}");

@@ -1,0 +1,85 @@
+using MitaNia.Core;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>Annotation, inquiry, view and output commands, typed from the start.</summary>
+public class AnnotationTests
+{
+    [Fact]
+    public void JustifyTextCentresALeftText()
+    {
+        var editor = Run("TEXT", "0,0", "2", "0", "Hi", "", "JUSTIFYTEXT", "ALL", "", "C");
+        var text = Assert.Single(editor.Document.Entities);
+        Assert.Equal(1, text.TextHAlign);
+        Assert.Single(text.Points);
+    }
+
+    [Fact]
+    public void ListShowsTheTextsStyle()
+    {
+        var editor = Run("-STYLE", "Mine", "arial.ttf", "0", "1", "0", "N", "N", "TEXT", "0,0", "2", "0", "Hi", "");
+        Assert.Contains(Messages(editor, "LIST", "ALL", ""), m => m.Contains("Style = \"Mine\""));
+    }
+
+    [Fact]
+    public void AlignedDimensionMeasuresThePointsAndLinearOneTheAxis()
+    {
+        var editor = Run("DIMALIGNED", "0,0", "10,10", "5,8", "DIMLINEAR", "0,0", "10,10", "5,15");
+        var dimensions = editor.Document.Entities;
+        Assert.Equal([CadDimensionMode.Aligned, CadDimensionMode.Rotated], dimensions.Select(d => d.DimensionMode));
+        Assert.Equal(Math.Sqrt(200), CadAnnotationGraphics.Measurement(dimensions[0]), 6);
+        Assert.Equal(10, CadAnnotationGraphics.Measurement(dimensions[1]), 6);
+    }
+
+    [Fact]
+    public void RadiusAndDiameterDimensionsArePlaced()
+    {
+        var editor = Run("CIRCLE", "0,0", "5", "DIMRADIUS", "5,0", "8,3", "DIMDIAMETER", "5,0", "8,-3");
+        var dimensions = editor.Document.Entities.Where(e => e.Kind == EntityKind.Dimension).ToList();
+        Assert.Equal([5.0, 10.0], dimensions.Select(d => Math.Round(CadAnnotationGraphics.Measurement(d), 6)));
+    }
+
+    [Fact]
+    public void MinusViewWindowSavesANamedView()
+    {
+        var editor = Run("-VIEW", "W", "V1", "0,0", "10,10");
+        Assert.Equal("V1", Assert.Single(editor.Document.Views).Name);
+    }
+
+    [Fact]
+    public void PlanWorldIgnoresTheNamedUcs()
+    {
+        var editor = Run("UCS", "10,10", "", "UCS", "NA", "S", "U1");
+        List<string> actions = [];
+        editor.UiAction += actions.Add;
+        editor.Submit("PLAN");
+        editor.Submit("W");
+        Assert.Equal(["PLAN World"], actions);
+    }
+
+    [Fact]
+    public void TwoModelViewportsSplitTheScreen()
+    {
+        var editor = Run("VPORTS", "2", "V");
+        Assert.Equal([(0.0, 0.5), (0.5, 1.0)], editor.ModelTiles.Tiles.Select(t => (t.X0, t.X1)));
+    }
+
+    [Fact]
+    public void LimitsOnSetsLimcheckAndStatusReportsIt()
+    {
+        var editor = Run("LIMITS", "ON");
+        Assert.Equal(1, editor.Variables.GetInt("LIMCHECK"));
+        Assert.Contains(Messages(editor, "STATUS"), m => m.Contains("(On)"));
+    }
+
+    [Fact]
+    public void LispEntgetAndSsnameReadTheDrawing()
+    {
+        var editor = Run("LINE", "0,0", "10,5", "");
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor));
+        Assert.True(lisp.TryEvaluate("(cdr (assoc 11 (entget (ssname (ssget \"X\") 0))))", out var end, out string reason), reason);
+        Assert.Equal("(10 5 0)", end.ToString());
+    }
+}

@@ -572,6 +572,7 @@ public static partial class CadCommands
             if (location.Ok)
             {
                 CadEntity created = CreateDimension56(location.Point);
+                CadDimStyles.Apply(c.Document, created);
                 if (!CadDimension.TryLayout(created, out _))
                 {
                     c.Message("The dimension needs a positive measurement; choose another orientation or other points.");

@@ -31,6 +31,8 @@ public class AnnotationTests
         Assert.Equal([CadDimensionMode.Aligned, CadDimensionMode.Rotated], dimensions.Select(d => d.DimensionMode));
         Assert.Equal(Math.Sqrt(200), CadAnnotationGraphics.Measurement(dimensions[0]), 6);
         Assert.Equal(10, CadAnnotationGraphics.Measurement(dimensions[1]), 6);
+        // The dimension style gives them a text height, which saving requires.
+        Assert.All(dimensions, d => Assert.True(d.Height > 0));
     }
 
     [Fact]

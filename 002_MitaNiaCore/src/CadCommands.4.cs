@@ -108,6 +108,7 @@ public static partial class CadCommands
         // or OFF.
         r.Add("ATTDISP", c => c.Editor.SubmitHeldCommand(c, "+ATTDISP "
             + (c.Variables.Get("ATTDISP") is "ON" or "OFF" ? c.Variables.Get("ATTDISP") : "Normal")), "", true);
+        r.Add("ATTDISP", AttDisplayAsync, "", true);
         r.Add("ATTEDIT", EditAttributes, "", true);
         r.Alias("EATTEDIT", "ATTEDIT");
         r.Alias("ATTIPEDIT", "ATTEDIT");
@@ -118,16 +119,22 @@ public static partial class CadCommands
         r.Add("ATTSYNC", c => c.Editor.SubmitHeldCommand(c,
             StringComparer.OrdinalIgnoreCase.Equals(c.Input.Trim(), "Instances") ? "-ATTSYNC Instances *"
             : StringComparer.OrdinalIgnoreCase.Equals(c.Input.Trim(), "Name") ? "-ATTSYNC Name *" : "-ATTSYNC"), "", true);
+        r.Add("-ATTSYNC", AttSyncAsync, "", true);
         r.Add("ATTREDEF", c => c.Editor.SubmitHeldCommand(c,
             c.Input.Trim().Length != 0 ? "-ATTREDEF " + c.Input : ""), "", true);
+        r.Add("-ATTREDEF", BlockRedefineAsync, "", true);
         r.Add("BATTMAN", c => c.Editor.SubmitHeldCommand(c, "-BATTMAN"), "", true);
         r.Alias("-BATTMAN", "BATTMAN");
+        r.Add("-BATTMAN", BlockInfoAsync, "", true);
         r.Add("BCOUNT", c => c.Editor.SubmitHeldCommand(c, "-BCOUNT"), "", true);
+        r.Add("-BCOUNT", BlockCount, "", true);
         r.Add("BLOCKREPLACE", c => c.Editor.SubmitHeldCommand(c,
             c.Input.Trim().Length == 0 ? "-BLOCK ?" : "-BLOCK " + c.Input), "", true);
+        r.Add("BLOCKREPLACE", BlockReplaceAsync, "", true);
         r.Add("BSEARCH", c => c.Editor.SubmitHeldCommand(c,
             c.Input.Trim().Length == 0 ? "-BSEARCH *" : "-BSEARCH " + c.Input), "", true);
         r.Alias("-BSEARCH", "BSEARCH");
+        r.Add("-BSEARCH", BlockCountAsync, "", true);
         // Input lengths of 54 and 55 are sent to a bare -BEDIT, the same as empty input. Other
         // input goes to -BLOCK unless it is exactly "Zoom Object", which case-insensitively passes
         // through to -BEDIT.
@@ -157,6 +164,7 @@ public static partial class CadCommands
             else
                 c.Editor.SubmitHeldCommand(c, "-BCLOSE Save " + c.Input);
         }, "", true);
+        r.Add("BSAVEAS", BlockEditSaveAsAsync, "", true);
         r.Add("RESETBLOCK", async c =>
         {
             var refs = await c.SelectRequired("Select block references to reset", CadBlocks.IsReference);
@@ -189,10 +197,13 @@ public static partial class CadCommands
         }, "", true);
         r.Add("BLOCKICON", c => c.Editor.SubmitHeldCommand(c, c.Input.Trim().Length == 0
             ? "-BLOCK ? (Preview) *" : "-BLOCK ? (Preview) " + c.Input), "", true);
+        r.Add("BLOCKICON", BlockIconAsync, "", true);
         r.Add("UNDEFINE", c => c.Editor.SubmitHeldCommand(c, c.Input.Trim().Length == 0
             ? "-BLOCK UNDEFINE ?" : "-BLOCK UNDEFINE " + c.Input), "", true);
+        r.Add("UNDEFINE", CommandUndefineAsync, "", true);
         r.Add("REDEFINE", c => c.Editor.SubmitHeldCommand(c, c.Input.Trim().Length == 0
             ? "-BLOCK REDEFINE ?" : "-BLOCK REDEFINE " + c.Input), "", true);
+        r.Add("REDEFINE", CommandRedefineAsync, "", true);
 
         r.Add("-WBLOCK", WriteBlock, "", true);
         r.Alias("WBLOCK", "-WBLOCK");
@@ -200,12 +211,15 @@ public static partial class CadCommands
         r.Alias("-W", "-WBLOCK");
         r.Add("ATTOUT", c => c.Editor.SubmitHeldCommand(c, c.Input.Trim().Length == 0
             ? "-WBLOCK Drawing" : "-WBLOCK Drawing " + c.Input), "", true);
+        r.Add("ATTOUT", AttributeExportAsync, "", true);
         r.Add("ATTIN", c => c.Editor.SubmitHeldCommand(c, c.Input.Trim().Length == 0
             ? "-INSERT Drawing" : "-INSERT Drawing " + c.Input), "", true);
+        r.Add("ATTIN", AttReferenceAsync, "", true);
         r.Add("ATTEXT", c => c.Editor.SubmitHeldCommand(c, "ATEXT "
             + c.Variables.Get("ATTEXTTYPE") + " " + c.Variables.Get("ATTEXTFORMAT")
             + " " + c.Variables.Get("ATTEXTWIDTH")
             + (c.Variables.GetFlag("ATTEXTUPDATE") ? " Y" : " N") + " 0,0,0 1 0"), "", true);
+        r.Add("ATTEXT", AttExtractAsync, "", true);
     }
 
     /// <summary>

@@ -1,0 +1,75 @@
+using MitaNia.Core;
+using MitaNia.IO;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>Everyday modify commands typed from the start, one per fault they once had.</summary>
+public class ModifyTests
+{
+    [Fact]
+    public void CopyArrayOptionLaysOutTheCopies()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "COPY", "ALL", "", "0,0", "A", "3", "20,0", "");
+        Assert.Equal([0d, 20d, 40d], editor.Document.Entities.Select(e => e.Points[0].X).Order());
+    }
+
+    [Fact]
+    public void TrimAndExtendEndOnEnter()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "LINE", "5,-5", "5,5", "", "TRIM", "8,0", "",
+            "LINE", "0,10", "3,10", "", "LINE", "6,5", "6,15", "", "EXTEND", "2,10", "", "LINE", "20,0", "30,0", "");
+        Assert.Equal([5d, 5d, 6d, 6d, 30d], editor.Document.Entities.Select(e => e.Points.Max(p => p.X)).Order());
+    }
+
+    [Fact]
+    public void ChpropEndsOnEnter()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "CHPROP", "ALL", "", "C", "3", "", "LINE", "0,5", "10,5", "");
+        Assert.Equal(2, editor.Document.Entities.Count);
+    }
+
+    [Fact]
+    public void LayisoTakesATypedSelection()
+    {
+        var editor = Run("-LAYER", "M", "A1", "", "LINE", "0,0", "10,0", "", "LAYISO", "L", "");
+        Assert.False(editor.Document.Layers.Single(l => l.Name == "0").Visible);
+    }
+
+    sealed class Host : ICadFileHost
+    {
+        public CadDocument Open(string path) => CadFileService.Load(path).Document;
+        public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
+        public string Choose(bool save, string title, string filter, string suggested) => null!;
+        public string ReadText(string path) => File.ReadAllText(path);
+        public void WriteText(string path, string text) => File.WriteAllText(path, text);
+    }
+
+    [Fact]
+    public void WblockWritesABlockToAFile()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Host() };
+        editor.Variables.Set("FILEDIA", "0");
+        Messages(editor, "CIRCLE", "0,0", "1", "-BLOCK", "B1", "0,0", "L", "", "-WBLOCK", path, "B1");
+        Assert.Equal(EntityKind.Circle, Assert.Single(CadFileService.Load(path).Document.Entities).Kind);
+    }
+
+    [Fact]
+    public void AreaAndDistMultipleEndOnEnter()
+    {
+        var editor = Run();
+        var messages = Messages(editor, "AREA", "0,0", "10,0", "10,10", "0,10", "", "DIST", "0,0", "M", "3,4", "6,8", "");
+        Assert.Contains("Area = 100.0000, Perimeter = 40.0000", messages);
+        Assert.Equal(10d, editor.Variables.GetReal("DISTANCE"), 6);
+    }
+
+    [Fact]
+    public void PurgeAllKeepsTheStandardLinetypes()
+    {
+        var editor = Run("-LAYER", "M", "L9", "S", "0", "", "-PURGE", "A", "*", "N");
+        Assert.DoesNotContain(editor.Document.Layers, l => l.Name == "L9");
+        Assert.Equal(["ByBlock", "ByLayer", "Continuous"], editor.Document.LineTypes.Select(t => t.Name));
+    }
+}

@@ -110,7 +110,7 @@ public static class Program
 }
 
 /// <summary>Opens and saves drawings through MitaNia.IO; file names are typed (FILEDIA 0).</summary>
-sealed class FileHost : ICadFileHost
+public sealed class FileHost : ICadFileHost
 {
     public CadDocument Open(string path)
     {

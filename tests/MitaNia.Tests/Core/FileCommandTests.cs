@@ -7,16 +7,6 @@ namespace MitaNia.Tests.Core;
 /// <summary>File, export and interface jobs typed into the editor.</summary>
 public class FileCommandTests
 {
-    /// <summary>Reads and writes plain files as the start's host does.</summary>
-    sealed class Files : ICadFileHost
-    {
-        public CadDocument Open(string path) => throw new NotSupportedException();
-        public void Save(CadDocument document, string path) => throw new NotSupportedException();
-        public string Choose(bool save, string title, string filter, string suggested) => null!;
-        public string ReadText(string path) => File.ReadAllText(path);
-        public void WriteText(string path, string text) => File.WriteAllText(path, text);
-    }
-
     [Fact]
     public void RecordedActionPlaysTheLineAgain()
     {
@@ -29,7 +19,7 @@ public class FileCommandTests
     public void PsoutWritesThePostScriptOfTheDrawing()
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".eps");
-        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Files() };
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new MitaNia.FileHost() };
         editor.Variables.Set("FILEDIA", "0");
         Messages(editor, "LINE", "0,0", "10,0", "", "PSOUT", path, "", "");
         string eps = File.ReadAllText(path);
@@ -69,7 +59,7 @@ public class FileCommandTests
     public void TableIsBuiltAndExportedAsCsv()
     {
         string csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
-        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Files() };
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new MitaNia.FileHost() };
         editor.Variables.Set("FILEDIA", "0");
         Messages(editor, "TABLE", "3", "2", "0,0", "Parts", "A", "B", "C", "TABLEEXPORT", "0,0", csv);
         Assert.Equal(["Parts,,", "A,B,C"], File.ReadAllLines(csv).Take(2));

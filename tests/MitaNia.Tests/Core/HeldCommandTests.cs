@@ -7,16 +7,6 @@ namespace MitaNia.Tests.Core;
 /// <summary>Block and attribute commands whose typed names hold another command line, typed into the editor.</summary>
 public class HeldCommandTests
 {
-    /// <summary>Reads and writes plain files as the start's host does.</summary>
-    sealed class Files : ICadFileHost
-    {
-        public CadDocument Open(string path) => throw new NotSupportedException();
-        public void Save(CadDocument document, string path) => throw new NotSupportedException();
-        public string Choose(bool save, string title, string filter, string suggested) => null!;
-        public string ReadText(string path) => File.ReadAllText(path);
-        public void WriteText(string path, string text) => File.WriteAllText(path, text);
-    }
-
     /// <summary>A block B1 with one attribute TAG1, inserted twice with the values VAL1 and VAL2.</summary>
     static readonly string[] Tagged = ["LINE", "0,0", "10,0", "", "-ATTDEF", "", "TAG1", "Enter tag", "DEF", "1,1", "", "",
         "-BLOCK", "B1", "0,0", "ALL", "", "-INSERT", "B1", "5,5", "1", "1", "0", "VAL1", "-INSERT", "B1", "20,5", "1", "1", "0", "VAL2"];
@@ -24,7 +14,7 @@ public class HeldCommandTests
     static CadEditor WithFiles()
     {
         var editor = Run();
-        editor.FileHost = new Files();
+        editor.FileHost = new MitaNia.FileHost();
         Messages(editor, Tagged);
         return editor;
     }

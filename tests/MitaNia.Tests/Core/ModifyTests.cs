@@ -37,20 +37,11 @@ public class ModifyTests
         Assert.False(editor.Document.Layers.Single(l => l.Name == "0").Visible);
     }
 
-    sealed class Host : ICadFileHost
-    {
-        public CadDocument Open(string path) => CadFileService.Load(path).Document;
-        public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
-        public string Choose(bool save, string title, string filter, string suggested) => null!;
-        public string ReadText(string path) => File.ReadAllText(path);
-        public void WriteText(string path, string text) => File.WriteAllText(path, text);
-    }
-
     [Fact]
     public void WblockWritesABlockToAFile()
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
-        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Host() };
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new MitaNia.FileHost() };
         editor.Variables.Set("FILEDIA", "0");
         Messages(editor, "CIRCLE", "0,0", "1", "-BLOCK", "B1", "0,0", "L", "", "-WBLOCK", path, "B1");
         Assert.Equal(EntityKind.Circle, Assert.Single(CadFileService.Load(path).Document.Entities).Kind);

@@ -85,21 +85,11 @@ public class FileTests
         Assert.Equal("LINE", result.Aliases.Resolve("L"));
         Assert.NotEqual("LINE", result.Aliases.Resolve("ZZ"));
     }
-    /// <summary>Opens and saves drawings through MitaNia.IO, as the start's host does.</summary>
-    sealed class Host : ICadFileHost
-    {
-        public CadDocument Open(string path) => CadFileService.Load(path).Document;
-        public void Save(CadDocument document, string path) => CadFileService.SaveWithReport(document, path);
-        public string Choose(bool save, string title, string filter, string suggested) => null!;
-        public string ReadText(string path) => File.ReadAllText(path);
-        public void WriteText(string path, string text) => File.WriteAllText(path, text);
-    }
-
     [Fact]
     public void SplitLayoutsWritesALayoutToADwgThatReadsBackWithItsObjects()
     {
         string folder = TempFolder();
-        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new Host() };
+        var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new MitaNia.FileHost() };
         Messages(editor, "LAYOUTWIZARD", "PlanA", "A3", "Landscape", "Single", "LAYOUTWIZARD", "PlanB", "A4", "Portrait", "None",
             "LINE", "0,0", "10,0", "", "CHSPACE", "L", "", "SPLITLAYOUTS", folder, "{layout}", "", "");
         var loaded = CadFileService.Load(Path.Combine(folder, "PlanA.dwg")).Document;

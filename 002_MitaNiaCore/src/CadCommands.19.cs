@@ -80,6 +80,8 @@ public static partial class CadCommands
             c.Message($"{objects.Count} object(s) moved from \"{source}\" to \"{destination}\".");
             c.Ui("LAYER");
         }, consumesScripts: true);
+        r.Add("LAYMCH", CommandCHANGE, consumesScripts: true);
+        r.Add("LAYMRG", CommandLAYMRG, consumesScripts: true);
 
         r.Add("LAYERP", c =>
         {
@@ -90,9 +92,9 @@ public static partial class CadCommands
         r.Add("-LAYERSTATE", LayerStates, consumesScripts: true);
         r.Alias("LAYERSTATE", "-LAYERSTATE");
         r.Alias("LAS", "-LAYERSTATE");
-        r.Add("LAYERSTATESAVE", c => SaveLayerState(c, null, null), consumesScripts: true);
-        r.Add("LAYWALK", c => c.Ui("LAYER"), consumesScripts: true);
-        r.Add("LAYTRANS", c => c.Ui("LAYER"), consumesScripts: true);
+        r.Add("LAYERSTATESAVE", CommandLAYSTATE, consumesScripts: true);
+        r.Add("LAYWALK", CommandLAYWALK, consumesScripts: true);
+        r.Add("LAYTRANS", CommandLAYTRANS, consumesScripts: true);
         r.Add("LAYVPI", c => c.Message("LAYVPI: no layout viewports with independent layer freezing are active in Model."), consumesScripts: true);
         r.Add("VPLAYER", c => c.Message("VPLAYER: switch to a layout and use the Layer Properties Manager viewport columns."), consumesScripts: true);
         r.Add("LAYLOCKFADECTL", c =>
@@ -155,10 +157,10 @@ public static partial class CadCommands
     // ================================================================
     private static void RegisterSelection(CadCommandRegistry r)
     {
-        r.Add("SELECT", c => c.Ui("SELECT"), consumesScripts: true);
+        r.Add("SELECT", SELECT46, consumesScripts: true);
         r.Add("SSX", c => c.Ui("SELECT"), consumesScripts: true);
-        r.Add("GETSEL", c => c.Ui("SELECTION_STATUS"), consumesScripts: true);
-        r.Add("ADDSELECTED", c => c.Ui("SELECT"), consumesScripts: true);
+        r.Add("GETSEL", SelectSameAsync, consumesScripts: true);
+        r.Add("ADDSELECTED", AddSelectedAsync, consumesScripts: true);
         r.Add("ISOLATEOBJECTS", async c =>
         {
             var sel = await c.SelectRequired("Select objects");
@@ -186,13 +188,13 @@ public static partial class CadCommands
         r.Alias("GROUP", "-GROUP");
         r.Alias("G", "-GROUP");
         r.Alias("CLASSICGROUP", "-GROUP");
-        r.Add("UNGROUP", c => c.Ui("UNGROUP"), consumesScripts: true);
-        r.Add("GROUPEDIT", c => c.Ui("GROUPEDIT"), consumesScripts: true);
+        r.Add("UNGROUP", ExplodeGroupAsync, consumesScripts: true);
+        r.Add("GROUPEDIT", GroupEditAsync, consumesScripts: true);
 
         r.Add("-RENAME", Rename, consumesScripts: true);
         r.Alias("RENAME", "-RENAME");
         r.Alias("REN", "-RENAME");
-        r.Add("-VIEW", c => c.Ui("VIEW_MANAGER"), consumesScripts: true);
+        r.Add("-VIEW", ViewCommand, consumesScripts: true);
         r.Add("VIEWBACK", c => c.Ui("VIEWBACK"), consumesScripts: true);
         r.Add("VIEWFORWARD", c => c.Ui("VIEWFORWARD"), consumesScripts: true);
         r.Add("-PAN", c => c.Ui("PAN"), consumesScripts: true);

@@ -127,7 +127,7 @@ public static partial class CadCommands
     {
         r.Add("MOVE", c => EditDisplacement(c, false));
         r.Add("COPY", c => EditDisplacement(c, true));
-        r.Add("ROTATE", Rotate47);
+        r.Add("ROTATE", RotateObjects);
         r.Add("SCALE", Scale47);
         r.Add("MIRROR", Mirror47);
         r.Add("OFFSET", Offset47);

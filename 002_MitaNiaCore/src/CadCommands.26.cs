@@ -100,7 +100,7 @@ public static partial class CadCommands
         r.Alias("RENDERPRESETSCLOSE", "RENDERENVIRONMENTCLOSE");
         r.Add("RPREF", c => c.Message("Preferences are not a separate set in MitaNia."));
         r.Alias("RPREFCLOSE", "RENDERENVIRONMENTCLOSE");
-        r.Add("RENDERCROP", c => c.Message("Use the PNG, WEBP, JPG, PDF SVG and EPS PrintRender icons to export framed views."));
+        r.Add("RENDERCROP", RenderCrop);
         r.Alias("RC", "RENDERCROP");
         r.Add("SCENE", c => c.Message("Scenes are replaced by named views with lights: use -VIEW and LIGHT."));
     }

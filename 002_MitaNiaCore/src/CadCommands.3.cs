@@ -58,7 +58,7 @@ public static partial class CadCommands
 
     private static void RegisterAudit56(CadCommandRegistry r)
     {
-        r.Add("AUDIT", Audit56Command, "Evaluates the integrity of a drawing and corrects some errors", undoable: true);
+        r.Add("AUDIT", AuditDrawing, "Evaluates the integrity of a drawing and corrects some errors", undoable: true);
     }
 
     private static async Task Audit56Command(CadCommandContext c)
@@ -294,7 +294,7 @@ public static partial class CadCommands
                 return;
             c.Message(raw.Trim().ToUpperInvariant().StartsWith("O", StringComparison.Ordinal) && raw.Trim().ToUpperInvariant().StartsWith("ON", StringComparison.Ordinal) ? "<Tablet mode on>" : "<Tablet mode off>");
         }, "", undoable: true);
-        r.Add("ARX", async c => await AskFile(c, false, "Choose ARX Modules", "AutoCAD ARX (*.arx)|*.arx"), "", undoable: true);
+        r.Add("ARX", ExtensionsAsync, "", undoable: true);
         r.Add("NETLOAD", async c =>
         {
             if (await AskFile(c, false, "Choose .NET Assembly", ".NET assembly (*.dll)|*.dll") == null)
@@ -390,6 +390,9 @@ public static partial class CadCommands
             }
             c.Ui("REPLAY " + path);
         }, "", undoable: true);
+        r.Add("PSFILL", PostScriptAsync, "", undoable: true);
+        r.Add("PLACEMENTSWITCH", placementswitch, "", undoable: true);
+        r.Add("TINSERT", tblcell, "", undoable: true);
     }
 
     public static string WhoHas(string path)
@@ -719,6 +722,14 @@ public static partial class CadCommands
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); } catch { await c.Read("LSEDIT Press ENTER to continue after you quit notepad:"); }
             c.Variable("LINETYPEFILE", Path.GetFullPath(path));
         }, "", undoable: true);
+        r.Add("EDITTIME", EDATTIM46, "", undoable: true);
+        r.Add("INSERTOBJ", INSERTOB46, "", undoable: true);
+        r.Add("OLEOPEN", OLEOPEN46, "", undoable: true);
+        r.Add("OLELINKS", OLELINK46, "", undoable: true);
+        r.Add("OLESCALE", OLESCALE46, "", undoable: true);
+        r.Add("LSLIB", DefinePostscriptAsync, "", undoable: true);
+        r.Add("LSNEW", PlantSchedAsync, "", undoable: true);
+        r.Add("LSEDIT", PlantUpdateAsync, "", undoable: true);
     }
 
     /// <summary>A prompt with its default shown in angle brackets.</summary>

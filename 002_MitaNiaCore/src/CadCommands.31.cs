@@ -318,12 +318,12 @@ public static partial class CadCommands
         r.Add("DDVPOINT", async c => { if (await RotationDirection(c) is { } d) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.X:R},{d.Y:R},{d.Z:R}")); }, transparent: true);
         r.Add("CAMERA", async c => { CadInputResult target = await c.GetPoint("Specify camera target point"); if (!target.Ok) return; CadInputResult lens = await c.GetDistance("Enter lens length", null, 50, "", false, false, false); if (!lens.Ok) return; CadPoint? direction = await RotationDirection(c); if (direction.HasValue) { CadPoint d = direction.Value; c.Ui(FormattableString.Invariant($"VIEW3D CAMERA {target.Point.X:R},{target.Point.Y:R},{target.Point.Z:R} {lens.Number:R} {d.X:R},{d.Y:R},{d.Z:R}")); } }, transparent: true);
         r.Alias("CAM", "CAMERA");
-        r.Add("VIEWGO", c => c.Ui("VIEW3D VIEWGO"), transparent: true);
+        r.Add("VIEWGO", ViewLink, transparent: true);
         r.Alias("VIEWPLAY", "VIEWGO");
-        r.Add("NAVVCUBE", async c => c.Ui((await c.GetKeyword("Enter an option [Display/Hide/on-screen Animation/off-screen POsition/off-screen SIze/OPAcity/Orient view/Restore/Ui/Wcs/Basic] <Display>", "Display Hide Animation POsition SIze OPAcity Orient Restore Ui Wcs Basic", "Display") is { Keyword: "Display" }) ? "VIEW3D NAVVCUBE_ON" : "VIEW3D NAVVCUBE_OFF"), transparent: true);
+        r.Add("NAVVCUBE", NavVCubeDisplay, transparent: true);
         r.Alias("CUBE", "NAVVCUBE");
-        r.Add("NAVBAR", async c => c.Ui((await c.GetKeyword("Enter an option [Display/Hide/Center Orbit SteeringWheels ZoomWindow ZoomClassic ShowNavigationBar] <Display>", "Display Hide Center Orbit SteeringWheels ZoomWindow ZoomClassic ShowNavigationBar", "Display") is { Keyword: "Display" }) ? "VIEW3D NAVBAR_ON" : "VIEW3D NAVBAR_OFF"), transparent: true);
-        r.Add("UCSICON", async c => c.Ui((await c.GetKeyword("Enter an option [ON/OFf/All/Noorigin/ORigin] <ON>", "ON OFf All Noorigin ORigin", "ON") is { Keyword: "ON" }) ? "VIEW3D UCSICON_ON" : "VIEW3D UCSICON_OFF"), transparent: true);
+        r.Add("NAVBAR", NavBarDisplay, transparent: true);
+        r.Add("UCSICON", UcsIcon, transparent: true);
     }
 
     private static async Task<CadPoint?> RotationDirection(CadCommandContext c)

@@ -336,7 +336,7 @@ public static partial class CadCommands
     private static void RegisterUcs(CadCommandRegistry r)
     {
         r.Add("UCS", UcsCommand); r.Alias("-UCS", "UCS"); r.Alias("DDUCS", "UCS");
-        r.Add("UCSMAN", c => { c.Message(!CadUcs.Named(c.Document).Any() ? "No named UCSs saved." : string.Join(Environment.NewLine, CadUcs.Named(c.Document).Select(n => "  " + n.Name))); return Task.CompletedTask; });
+        r.Add("UCSMAN", ListUcs);
         r.Alias("UC", "UCSMAN");
     }
     private static async Task UcsCommand(CadCommandContext c)

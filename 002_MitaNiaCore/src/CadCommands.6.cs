@@ -203,6 +203,11 @@ public static partial class CadCommands
             c.Editor.RememberErased(Array.Empty<CadEntity>());
             c.Message($"{restored.Count} object(s) erased again.");
         });
+        r.Add("SETVAR", SetVariableCommand);
+        r.Add("LIMITS", LimitsCommand);
+        r.Add("BASE", InsertionBaseCommand);
+        r.Add("MREDO", RedoCommand);
+        r.Add("ISODRAFT", SnapAngleCommand);
     }
 
     private static void AddVariableCommand(CadCommandRegistry r, string name, string prompt, bool positive = false,

@@ -121,6 +121,9 @@ public static partial class CadCommands
             c.Message($"Paper scale factor: {c.Variables.Get("PSLTSCALE")}. Annotation Compliant mode is enabled.");
             await c.GetString("Enter paper scale factor or [Annotation Compliant/Non-annotative]", c.Variables.Get("PSLTSCALE")).ConfigureAwait(true);
         });
+        r.Add("SPACETRANS", spacetrans);
+        r.Add("PSBSCALE", psbscale);
+        r.Add("PSTSCALE", pstscale);
     }
 
     private static CadPaperViewport? FirstViewport(CadCommandContext c)

@@ -93,8 +93,8 @@ public static partial class CadCommands
 
     public static async Task SelectSameAsync(CadCommandContext c)
     {
-        CadInputResult layerResult = await c.GetEntity("Select an object on the source layer <*>", null, "", true, allowPending: true);
-        CadInputResult typeResult = await c.GetEntity("Select an object of the type to select <*>", null, "", true, allowPending: true);
+        CadInputResult layerResult = await c.GetEntity("Select an object on the source layer <*>", null, "*", true, allowPending: true);
+        CadInputResult typeResult = await c.GetEntity("Select an object of the type to select <*>", null, "*", true, allowPending: true);
         // Each pick may be answered with "*" to drop that criterion; otherwise its Entity is
         // dereferenced, so any result that is neither "*" nor an object fails here.
         List<CadEntity> matches = c.Space.Where(e =>

@@ -73,8 +73,7 @@ public static partial class CadCommands
                                 ? Array.IndexOf(cells, align.Text.ToUpperInvariant()) + 1
                                 : 5;
 
-                            // The delegate returns false for every entity, so Modify is given no
-                            // change to report from this command.
+                            // The picked cell takes the block in place of its text.
                             c.Modify([hit.Value.Item1], entity =>
                             {
                                 if (entity.Kind != EntityKind.Table)
@@ -82,8 +81,7 @@ public static partial class CadCommands
                                     return false;
                                 }
 
-                                _ = block; _ = scale; _ = angle; _ = alignment;
-                                return false;
+                                return new TableCellBlock { hit = hit.Value, block = block, scale = scale, rotation = angle, alignment = alignment }.Apply(entity);
                             });
                         }
                     }

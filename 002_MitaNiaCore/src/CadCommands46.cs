@@ -77,6 +77,7 @@ public static partial class CadCommands
         {
             Kind = EntityKind.Image, ImagePath = Path.GetFullPath(path),
             ImageKind = known ? null : "OLE", ImagePage = known ? null : Path.GetFileName(path),
+            Width = width, Height = height,
             Points = new List<CadPoint> { origin, origin + new CadPoint(width, 0, 0), origin + new CadPoint(0, height, 0) }
         };
         if (!c.Add(ole, true)) return;

@@ -37,7 +37,7 @@ public static partial class CadCommands
             c.Ui("REGEN");
         }
         r.Add("MATERIALASSIGN", MaterialAssign);
-        r.Add("MATERIALATTACH", MaterialAssign);
+        r.Add("MATERIALATTACH", MaterialAttach);
 
         Task MaterialMap(CadCommandContext c) => CadCommands.MaterialMap(c);
         r.Add("MATERIALMAP", MaterialMap);

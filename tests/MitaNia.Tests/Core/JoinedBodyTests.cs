@@ -120,4 +120,11 @@ public class JoinedBodyTests
         Messages(editor, "PSBSCALE", "ALL", "", "3");
         Assert.NotEqual(before, CadMatrix3D.FromArray(editor.Document.Entities.Single(e => e.Kind != EntityKind.Text).Native!.Placement).UniformScale);
     }
+
+    [Fact]
+    public void MaterialAttachTiesTheMaterialToTheLayer()
+    {
+        var editor = Run("MATERIALATTACH", "Global", "0");
+        Assert.Equal("Global", editor.Document.Variables["MATLAYER:0"]);
+    }
 }

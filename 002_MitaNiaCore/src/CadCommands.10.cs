@@ -898,6 +898,7 @@ public static partial class CadCommands
                 c.Message($"  {attribute}");
             await c.RunCommand("BULIST");
         });
+        r.Add("BATTORDER", BmoveAttributeAsync);
 
         r.Add("BLOOKUPTABLE", async c =>
         {
@@ -1141,6 +1142,7 @@ public static partial class CadCommands
                 return;
             c.Message($"Point parameter {dynamic.Parameters[^1].Name} is defined with a grip on the block.");
         });
+        r.Add("BCPARAMETER", BeTemplateCommand);
 
         // ===== BCYCLEORDER =====
         r.Add("BCYCLEORDER", async c =>
@@ -1190,6 +1192,7 @@ public static partial class CadCommands
             foreach (var ffc81 in new[] { "grip0", "grip1", "grip2" })
                 c.Message($"\nffc81{ffc81}");
         });
+        r.Add("BGRIPSET", BParameterCommand);
 
         // ===== BESETTINGS =====
         r.Add("BESETTINGS", async c =>
@@ -1201,18 +1204,21 @@ public static partial class CadCommands
             if (overwrite.IsKeyword("Yes"))
                 c.Message("A copy of the original block is being saved in file.");
         });
+        r.Add("BESETTINGS", BesettingsCommand);
 
         r.Add("BACTIONBAR", async c =>
         {
             if (Authoring(c) is not { } dynamic)
                 return;
         });
+        r.Add("BACTIONBAR", BactionsetCommand);
 
         r.Add("BAUTHORPALETTE", c =>
         {
             c.Message("Block authoring: BPARAMETER (parameters), BACTION / BACTIONTOOL (actions), "
                       + "BVSTATE, BVHIDE, BVSHOW (visibility), BLOOKUPTABLE, BTABLE, BCONSTRUCTION, BTESTBLOCK.");
         });
+        r.Add("BAUTHORPALETTE", BParampalCommand);
         r.Add("BAUTHORPALETTECLOSE", c => { });
 
         r.Add("DYNPROP", async c =>

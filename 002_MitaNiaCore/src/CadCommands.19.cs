@@ -24,6 +24,7 @@ public static partial class CadCommands
             c.Editor.MarkModified(); c.Ui("LAYER refresh");
             c.Message($"{targets.Count} layer(s) deleted; LAYDEL also deletes nested child layers named by AutoCAD nesting convention.");
         }, consumesScripts: true);
+        r.Add("LAYDEL", DeleteLayers, consumesScripts: true);
 
         r.Add("LAYMCH", async c =>
         {
@@ -101,6 +102,7 @@ public static partial class CadCommands
             if (c.Input.Length > 0 && !int.TryParse(c.Input.Trim(), out _)) { c.Message("Invalid value."); return; }
             c.Message($"Layer lock fade control is {(c.Input.Trim() == "0" ? "off" : "on")}.");
         }, consumesScripts: true);
+        r.Add("LAYLOCKFADECTL", LayLockFadeCtl, consumesScripts: true);
     }
 
     private static void SaveLayerState(CadCommandContext c, string? name, string? description)
@@ -195,12 +197,13 @@ public static partial class CadCommands
         r.Add("-VIEW", c => c.Ui("VIEW_MANAGER"), consumesScripts: true);
         r.Add("VIEWBACK", c => c.Ui("VIEWBACK"), consumesScripts: true);
         r.Add("VIEWFORWARD", c => c.Ui("VIEWFORWARD"), consumesScripts: true);
-        r.Add("-PAN", c => c.Ui("PAN"), consumesScripts: true);
+        r.Add("-PAN", PanBy, consumesScripts: true);
         r.Add("CLEANSCREENON", c => c.Ui("CLEANSCREENON"), consumesScripts: true);
         r.Add("CLEANSCREENOFF", c => c.Ui("CLEANSCREENOFF"), consumesScripts: true);
-        r.Add("-OSNAP", c => c.Ui("OSNAPSETTINGS"), consumesScripts: true);
-        r.Add("DYNMODE", c => c.Ui("DYNAMIC_INPUT"), consumesScripts: true);
-        r.Add("AUTOSNAP", c => c.Ui("AUTO_SNAP"), consumesScripts: true);
+        r.Add("-OSNAP", ObjectSnapSettings, consumesScripts: true);
+        r.Add("DYNMODE", DynamicInput, consumesScripts: true);
+        r.Add("AUTOSNAP", AutoSnapSettings, consumesScripts: true);
+        r.Add("QSELECT", SelectByFilter, consumesScripts: true);
     }
 
     // ================================================================
@@ -398,22 +401,24 @@ public static partial class CadCommands
         AddVariableCommand(r, "NAVSWHEELMODE", "Enter new value for NAVSWHEELMODE", false, false, false);
         AddVariableCommand(r, "UCSDETECT", "Enter new value for UCSDETECT", false, false, false);
         AddVariableCommand(r, "VSLIGHT", "Enter new value for VSLIGHTINGQUALITY", false, false, true, "VSLIGHTINGQUALITY");
-        r.Add("HLSETTINGS", c => c.Ui("HLSETTINGS"), consumesScripts: true);
-        r.Add("WALKFLYSETTINGS", c => c.Ui("WALKFLYSETTINGS"), consumesScripts: true);
+        r.Add("HLSETTINGS", CmdObscured, consumesScripts: true);
+        r.Add("WALKFLYSETTINGS", CmdStepSize, consumesScripts: true);
         r.Add("GRAPHICSCONFIG", c => c.Ui("GRAPHICSCONFIG"), consumesScripts: true);
         r.Alias("-GRAPHICSCONFIG", "GRAPHICSCONFIG"); r.Alias("3DCONFIG", "GRAPHICSCONFIG"); r.Alias("-PERFPROFILE", "GRAPHICSCONFIG");
-        r.Add("GPU2D", c => c.Ui("GPU2D"), consumesScripts: true);
+        r.Add("-PERFPROFILE", CmdPerformance, consumesScripts: true);
+        r.Add("GPU2D", CmdGpu2D, consumesScripts: true);
         r.Add("PERFPROFILE", c => c.Ui("PERFPROFILEDIALOG"), consumesScripts: true);
-        r.Add("VSSAVE", c => c.Ui("VSSAVE"), consumesScripts: true);
+        r.Add("VSSAVE", CmdVisualStyleSave, consumesScripts: true);
         r.Add("VISUALSTYLESCLOSE", c => c.Message("Visual Styles Manager closed."), consumesScripts: true);
-        r.Add("DVIEW", c => c.Ui("DVIEW"), consumesScripts: true);
-        r.Add("NEWSHOT", c => c.Ui("NEWSHOT"), consumesScripts: true);
+        r.Add("DVIEW", ShowViewPoint, consumesScripts: true);
+        r.Add("NEWSHOT", SaveShotView, consumesScripts: true);
+        r.Add("VIEWSEQUENCE", CommandVIEWSEQUENCE, consumesScripts: true);
         r.Add("EDITSHOT", c => c.Ui("EDITSHOT"), consumesScripts: true);
         r.Add("NAVSMOTION", c => c.Ui("NAVSMOTION"), consumesScripts: true);
         r.Add("NAVSMOTIONCLOSE", c => c.Message("ShowMotion closed."), consumesScripts: true);
-        r.Add("RTUCS", c => c.Ui("RTUCS"), consumesScripts: true);
-        r.Add("3DSIN", c => c.Ui("3DSIN"), consumesScripts: true);
-        r.Add("STLOUT", c => c.Ui("STLOUT"), consumesScripts: true);
+        r.Add("RTUCS", CmdRotateUcs, consumesScripts: true);
+        r.Add("3DSIN", Mesh3ds, consumesScripts: true);
+        r.Add("STLOUT", MeshStl, consumesScripts: true);
         r.Alias("3DPRINT", "STLOUT"); r.Alias("SEND3DPRINT", "STLOUT");
         r.Add("SAVEIMG", c => RasterOut(c, "PNG", "Portable Network Graphic (*.png)|*.png"), consumesScripts: true);
         r.Add("RENDER", c => { c.Ui("VIEW3D VSCURRENT R"); c.Message("Rendered in the Realistic visual style. SAVEIMG saves the image."); }, consumesScripts: true);
@@ -433,6 +438,7 @@ public static partial class CadCommands
             else { var points=new List<CadPoint>(); while(true){var next=await c.Request(new CadInputRequest{Kind=CadInputKind.Point,Prompt="Specify clipping boundary vertices / Close / Invert/ Undo"});if(next.IsKeyword("Undo")&&points.Count>0)points.RemoveAt(points.Count-1);else if(!next.Ok)break;else points.Add(next.Point);} entity.ClipBoundary=[.. points];}
             entity.ClipDisabled=false; c.Editor.MarkModified();
         }, consumesScripts: true);
+        r.Add("CLIPIT", CmdImageClip, consumesScripts: true);
     }
 
     /// <summary>Table cell under a picked point.</summary>

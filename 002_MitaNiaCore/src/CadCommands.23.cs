@@ -130,6 +130,7 @@ public static partial class CadCommands
         r.Add("ROTATE", Rotate47);
         r.Add("SCALE", Scale47);
         r.Add("MIRROR", Mirror47);
+        r.Add("GRIPEDIT", GripEdit);
         r.Add("OFFSET", Offset47);
         r.Add("ERASE", async c =>
         {

@@ -557,17 +557,19 @@ public static partial class CadCommands
         r.Alias("COLOUR", "COLOR");
         r.Alias("DDCOLOR", "COLOR");
         r.Alias("-COLOR", "COLOR");
+        r.Add("-COLOR", CElColor);
         r.Add("LWEIGHT", c => c.Ui("PROPS lw"));
         r.Alias("LW", "LWEIGHT");
         r.Alias("LINEWEIGHT", "LWEIGHT");
         r.Alias("-LWEIGHT", "LWEIGHT");
+        r.Add("-LWEIGHT", CElweight);
         r.Add("-LINETYPE", c => c.Ui("PROPS lt"));
         r.Alias("LINETYPE", "-LINETYPE");
         r.Alias("LT", "-LINETYPE");
         r.Alias("LTYPE", "-LINETYPE");
         r.Alias("DDLTYPE", "-LINETYPE");
-        r.Add("SETBYLAYER", c => c.Ui("PROPS setbylayer"));
-        r.Add("COPYTOLAYER", c => c.Ui("PROPS copytolayer"));
+        r.Add("SETBYLAYER", ChangeToLayer);
+        r.Add("COPYTOLAYER", CopyToLayer);
         r.Add("TRANSPARENCY", c => c.Ui("PROPS transparency"));
     }
 

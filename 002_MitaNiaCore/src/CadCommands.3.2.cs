@@ -173,6 +173,7 @@ public static partial class CadCommands
             c.Message("Jog added.");
         });
         r.Add("DIMINSPECT", DimInspect);
+        r.Add("DIMJOGLINE", DimJogAsync);
         r.Add("DIMOVERRIDE", DimOverride);
         r.Alias("DOV", "DIMOVERRIDE");
         r.Add("-DIMSTYLE", DimStyleCommand);
@@ -254,6 +255,7 @@ public static partial class CadCommands
             Associate(center.Point, selection[0]);
             c.Message("Center reassociated.");
         });
+        r.Add("CENTERREASSOCIATE", CenterReassociateAsync);
         r.Add("TOLERANCE", ToleranceFrame);
         r.Alias("TOL", "TOLERANCE");
     }

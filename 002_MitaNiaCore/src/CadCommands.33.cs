@@ -116,6 +116,7 @@ public static partial class CadCommands
             c.Modify(clouds, e => { e.Transparency = indexValue | (int)depth; e.Text = CadCommands.CloudStylizeSpec(ramp, indexValue, data.Smoothing); return true; });
         });
         r.Alias("POINTCLOUDCOLORMAP", "POINTCLOUDSTYLIZE");
+        r.Add("POINTCLOUDSTYLIZE", Stylize);
         AddVariableCommand(r, "POINTCLOUDAUTOUPDATE", "Enter new value for POINTCLOUDAUTOUPDATE", false, false, false);
         r.Add("POINTCLOUDMANAGER", c =>
         {

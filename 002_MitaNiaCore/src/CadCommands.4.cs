@@ -115,7 +115,7 @@ public static partial class CadCommands
         r.Alias("DDATTE", "ATTEDIT");
         r.Alias("ATE", "ATTEDIT");
         r.Add("-ATTEDIT", GlobalAttributeEdit, "", true);
-        r.Add("GATTE", c => c.Editor.SubmitHeldCommand(c, "-ATTEDIT All * * * * Y N V"), "", true);
+        r.Add("GATTE", EditAttributeAsync, "", true);
         r.Add("ATTSYNC", c => c.Editor.SubmitHeldCommand(c,
             StringComparer.OrdinalIgnoreCase.Equals(c.Input.Trim(), "Instances") ? "-ATTSYNC Instances *"
             : StringComparer.OrdinalIgnoreCase.Equals(c.Input.Trim(), "Name") ? "-ATTSYNC Name *" : "-ATTSYNC"), "", true);

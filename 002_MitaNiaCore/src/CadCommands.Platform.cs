@@ -183,9 +183,9 @@ public static partial class CadCommands
 
     private static void RegisterExpress56(CadCommandRegistry r)
     {
-        r.Add("DIMEX", c => c.Ui("DIMEX"));
-        r.Add("DIMIM", c => c.Ui("DIMIM"));
-        r.Add("ALIGNSPACE", c => c.Ui("ALIGNSPACE"));
+        r.Add("DIMEX", ExportDimensionStyles);
+        r.Add("DIMIM", ImportDimensionStyles);
+        r.Add("ALIGNSPACE", AlignPaperViewport);
         r.Add("ACTIVITYINSIGHTS", c =>
         {
             string drawing = c.Variables.Get("DWGNAME");

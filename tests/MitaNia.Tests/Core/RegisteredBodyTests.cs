@@ -1,0 +1,127 @@
+using MitaNia.Core;
+using Xunit;
+using static MitaNia.Tests.Core.EditorTests;
+
+namespace MitaNia.Tests.Core;
+
+/// <summary>Command bodies that nothing registered, reached through the names they now stand under.</summary>
+public class RegisteredBodyTests
+{
+    static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), "orphA-" + Guid.NewGuid().ToString("N") + extension);
+
+    [Fact]
+    public void LayDelDeletesThePickedLayerWithItsObjects()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "-LAYER", "M", "L1", "", "LINE", "0,5", "10,5", "", "-LAYER", "S", "0", "",
+            "LAYDEL", "5,5", "", "Y");
+        Assert.DoesNotContain(editor.Document.Layers, l => l.Name == "L1");
+        Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], Assert.Single(editor.Document.Entities).Points);
+    }
+
+    [Fact]
+    public void SetByLayerAndCopyToLayerChangeAndCopyTheObjects()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "CHPROP", "L", "", "C", "BYBLOCK", "", "SETBYLAYER", "L", "", "Y",
+            "COPYTOLAYER", "L", "", "NEWL", "Y", "0,0", "0,5");
+        Assert.Null(editor.Document.Entities[0].Color);
+        var copy = editor.Document.Entities[1];
+        Assert.Equal("NEWL", copy.Layer);
+        Assert.Equal([new CadPoint(0, 5), new CadPoint(10, 5)], copy.Points);
+    }
+
+    [Fact]
+    public void DimExWritesStylesThatDimImReadsBack()
+    {
+        string path = TempFile(".dim"), renamed = TempFile(".dim");
+        try
+        {
+            Run("DIMEX", "*", path);
+            File.WriteAllText(renamed, File.ReadAllText(path).Replace("[Standard]", "[Imported]"));
+            var editor = Run("DIMIM", renamed, "No");
+            Assert.NotNull(CadDimStyles.Find(editor.Document, "Imported"));
+        }
+        finally { File.Delete(path); File.Delete(renamed); }
+    }
+
+    [Fact]
+    public void GatteChangesTheTagInEveryInsert()
+    {
+        var editor = Run("ATTDEF", "", "TAG1", "Prompt", "v0", "0,0", "2.5", "0", "-BLOCK", "B1", "0,0", "ALL", "",
+            "-INSERT", "B1", "5,5", "1", "1", "0", "old", "-INSERT", "B1", "15,5", "1", "1", "0", "old",
+            "GATTE", "5,5", "TAG1", "newval");
+        var inserts = editor.Document.Entities.Where(CadBlocks.IsReference).ToList();
+        Assert.Equal(2, inserts.Count);
+        Assert.All(inserts, e => Assert.Equal("newval", Assert.Single(e.Native!.Attached).Text));
+    }
+
+    [Fact]
+    public void VsSaveStoresTheNameAndRtucsTurnsTheUcs()
+    {
+        var editor = Run("VSSAVE", "Mine", "RTUCS", "90");
+        Assert.True(editor.Document.Variables.ContainsKey("VS:Mine"));
+        var frame = CadUcs.Current(editor.Document);
+        Assert.Equal(0, frame.XAxis.X, 9);
+        Assert.Equal(1, frame.XAxis.Y, 9);
+    }
+
+    [Fact]
+    public void StlOutWritesTheSolidAnd3dsInReadsAMesh()
+    {
+        string stl = TempFile(".stl"), threeDs = TempFile(".3ds");
+        try
+        {
+            Run("BOX", "0,0,0", "10,10,10", "STLOUT", "L", "", "No", stl);
+            Assert.StartsWith("solid", File.ReadAllText(stl));
+
+            // One object "TRI" holding one triangle.
+            var vertices = new List<byte>();
+            vertices.AddRange(BitConverter.GetBytes((ushort)3));
+            foreach (float f in new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }) vertices.AddRange(BitConverter.GetBytes(f));
+            var faces = new List<byte>();
+            foreach (ushort u in new ushort[] { 1, 0, 1, 2, 0 }) faces.AddRange(BitConverter.GetBytes(u));
+            byte[] Chunk(ushort id, IEnumerable<byte> body) { var b = body.ToArray(); return [.. BitConverter.GetBytes(id), .. BitConverter.GetBytes(b.Length + 6), .. b]; }
+            var mesh = Chunk(0x4100, Chunk(0x4110, vertices).Concat(Chunk(0x4120, faces)));
+            File.WriteAllBytes(threeDs, Chunk(0x4D4D, Chunk(0x3D3D, Chunk(0x4000, "TRI\0"u8.ToArray().Concat(mesh)))));
+            var editor = Run("3DSIN", threeDs, "Object");
+            Assert.Equal("TRI", Assert.Single(editor.Document.Entities).Layer);
+        }
+        finally { File.Delete(stl); File.Delete(threeDs); }
+    }
+
+    [Fact]
+    public void BlockEditorBodiesAddAndReorderWhatTheBlockHolds()
+    {
+        var editor = Run("ATTDEF", "", "A1", "p", "v", "0,0", "2.5", "0", "ATTDEF", "", "A2", "p", "v", "0,5", "2.5", "0",
+            "-BLOCK", "B1", "0,0", "ALL", "", "BEDIT", "B1", "BATTORDER", "A2", "Top",
+            "BCPARAMETER", "Linear", "0,0", "10,0", "BGRIPSET", "d1", "2", "BAUTHORPALETTE", "Linear Move", "0,0", "10,0", "0,-2");
+        Assert.Equal(["A2", "A1"], editor.Document.Entities.Where(e => e.IsAttributeDefinition).Select(e => e.AttributeTag));
+        var parameters = editor.DynamicSession!.Parameters;
+        var constraint = Assert.Single(parameters, p => p.Name == "d1");
+        Assert.Equal(10, constraint.Length, 9);
+        Assert.Equal(2, constraint.Grips);
+        Assert.Contains(parameters, p => p.Type == "Linear" && p.Name != "d1");
+    }
+
+    [Fact]
+    public void DimJogLineTakesTheTypedLocationAndCenterReassociateMovesTheMark()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "DIMLINEAR", "0,0", "10,0", "5,5", "DIMJOGLINE", "5,5", "3,5");
+        Assert.Equal(new CadPoint(3, 5), editor.Document.Entities.Single(e => e.Kind == EntityKind.Dimension).DimensionJog);
+
+        editor = Run("CIRCLE", "20,20", "3", "CENTERMARK", "20,23", "", "CIRCLE", "40,40", "2", "CENTERREASSOCIATE", "20,20", "42,40");
+        var mark = editor.Document.Entities.Single(e => e.DimensionMode == CadDimensionMode.CenterMark);
+        Assert.Equal(new CadPoint(40, 40), mark.Points[0]);
+    }
+
+    [Fact]
+    public void GripEditStretchesTheHotGrip()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "");
+        var line = editor.Document.Entities[0];
+        editor.Selection.Add(line.Id);
+        var grip = CadGrips.Get(line).First(g => g.Position == new CadPoint(10, 0));
+        Assert.True(editor.StartHotGrip(grip));
+        editor.Submit("10,5");
+        Assert.Contains(new CadPoint(10, 5), editor.Document.Entities[0].Points);
+    }
+}

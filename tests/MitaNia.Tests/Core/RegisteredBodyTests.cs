@@ -10,11 +10,11 @@ public class RegisteredBodyTests
     static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), "orphA-" + Guid.NewGuid().ToString("N") + extension);
 
     [Fact]
-    public void LayDelDeletesThePickedLayerWithItsObjects()
+    public void LayDelDeletesThePickedLayersWithTheirObjects()
     {
-        var editor = Run("LINE", "0,0", "10,0", "", "-LAYER", "M", "L1", "", "LINE", "0,5", "10,5", "", "-LAYER", "S", "0", "",
-            "LAYDEL", "5,5", "", "Y");
-        Assert.DoesNotContain(editor.Document.Layers, l => l.Name == "L1");
+        var editor = Run("LINE", "0,0", "10,0", "", "-LAYER", "M", "L1", "", "LINE", "0,5", "10,5", "", "-LAYER", "M", "L2", "",
+            "LINE", "0,8", "10,8", "", "-LAYER", "S", "0", "", "LAYDEL", "5,5", "5,8", "", "Y");
+        Assert.DoesNotContain(editor.Document.Layers, l => l.Name is "L1" or "L2");
         Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], Assert.Single(editor.Document.Entities).Points);
     }
 

@@ -124,4 +124,18 @@ public class RegisteredBodyTests
         editor.Submit("10,5");
         Assert.Contains(new CadPoint(10, 5), editor.Document.Entities[0].Points);
     }
+    [Fact]
+    public void ClipItClipsTheImageToTheCircle()
+    {
+        string png = TempFile(".png");
+        try
+        {
+            File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+            var editor = Run("IMAGEATTACH", png, "0,0", "10", "0", "CIRCLE", "5,5", "3", "CLIPIT", "8,5", "5,5", "0.1");
+            var image = editor.Document.Entities.Single(e => e.Kind == EntityKind.Image);
+            Assert.True(image.ClipBoundary!.Count > 8);
+            Assert.All(image.ClipBoundary, p => Assert.Equal(3, p.DistanceTo(new CadPoint(5, 5)), 6));
+        }
+        finally { File.Delete(png); }
+    }
 }

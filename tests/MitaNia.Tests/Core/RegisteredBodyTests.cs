@@ -138,4 +138,16 @@ public class RegisteredBodyTests
         }
         finally { File.Delete(png); }
     }
+    [Fact]
+    public void PointCloudStylizeSetsTheStylization()
+    {
+        string cloud = TempFile(".xyz");
+        try
+        {
+            File.WriteAllText(cloud, "0 0 0\n1 0 0\n0 1 0\n");
+            var editor = Run("POINTCLOUDATTACH", cloud, "1", "5,5", "POINTCLOUDSTYLIZE", "L", "", "Intensity");
+            Assert.Equal("intensity", CadRender.Properties(Assert.Single(editor.Document.Entities).ImagePage)["s"]);
+        }
+        finally { File.Delete(cloud); }
+    }
 }

@@ -201,7 +201,7 @@ public static partial class CadFileService
                     {
                         List<CadPoint> points = line.Points.Select(point).ToList();
                         // close the elbow at the connection point
-                        points[^1] = new CadPoint(points[^1].X + connection.X - points[0].X, connection.Y, connection.Z);
+                        points.Add(connection);
                         return points;
                     }).ToList();
                     entityResult.Points = lines[0];                    // the first leader line

@@ -924,14 +924,20 @@ internal static partial class MepCommands
         else c.Message($"Vector MEP: split into {SplitStraight(c, picked.Entity, picked.Part, [f]).Count} parts.");
     }
 
+    /// <summary>A straight part and two points picked along it, as fractions of its length clamped to it and in order.</summary>
+    private static async Task<((CadEntity Entity, MepPart Part) Picked, List<double> Cuts)?> PickStretch(CadCommandContext c, string first, string second)
+    {
+        if (await PickPart(c, "Straight part", Straight) is not { } picked) return null;
+        var a = await c.GetPoint(first);
+        if (!a.Ok) return null;
+        var b = await c.GetPoint(second, a.Point);
+        if (!b.Ok) return null;
+        return (picked, new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList());
+    }
+
     private static async Task Gap(CadCommandContext c)
     {
-        if (await PickPart(c, "Straight part", Straight) is not { } picked) return;
-        var a = await c.GetPoint("First gap point");
-        if (!a.Ok) return;
-        var b = await c.GetPoint("Second gap point", a.Point);
-        if (!b.Ok) return;
-        var cuts = new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList();
+        if (await PickStretch(c, "First gap point", "Second gap point") is not var (picked, cuts)) return;
         SplitStraight(c, picked.Entity, picked.Part, cuts, m => m < cuts[0] || m > cuts[1]);
         c.Message("Vector MEP: gap cut.");
     }
@@ -1086,14 +1092,9 @@ internal static partial class MepCommands
 
     private static async Task PartialInsulation(CadCommandContext c)
     {
-        if (await PickPart(c, "Straight part", Straight) is not { } picked) return;
-        var a = await c.GetPoint("Insulation starts at");
-        if (!a.Ok) return;
-        var b = await c.GetPoint("Insulation ends at", a.Point);
-        if (!b.Ok) return;
+        if (await PickStretch(c, "Insulation starts at", "Insulation ends at") is not var (picked, cuts)) return;
         var project = MepProject.Of(c.Document);
         var code = (await c.GetString("Insulation code", project.Insulation.FirstOrDefault()?.Code ?? "")).Text;
-        var cuts = new[] { Fraction(picked.Entity, picked.Part, a.Point), Fraction(picked.Entity, picked.Part, b.Point) }.Select(f => Math.Clamp(f, 0, 1)).Order().ToList();
         var middle = SplitStraight(c, picked.Entity, picked.Part, cuts).FirstOrDefault(p => p.From >= cuts[0] - 1e-9 && p.To <= cuts[1] + 1e-9).Entity;
         if (middle is not null && MepPart.Read(c.Document, middle) is { } part)
         {

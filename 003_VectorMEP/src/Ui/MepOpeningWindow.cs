@@ -46,9 +46,7 @@ internal sealed class MepOpeningWindow : Window
 
         var shape = new StackPanel { Orientation = Orientation.Horizontal };
         shape.Children.Add(_rect); shape.Children.Add(_round);
-        var form = new Grid();
-        form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
-        form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var form = MepTheme.Form();
         MepTheme.FormRow(form, "Shape", shape);
         MepTheme.FormRow(form, "Width or diameter [mm]", _width);
         MepTheme.FormRow(form, "Height [mm]", _height);

@@ -19,8 +19,7 @@ public static partial class CadCommands
             // The current value is read only to show it as the default in the prompt.
             var current = c.Variables.Get(name);
             var value = await c.GetString($"Enter new value for {name} <{current}>", null, false);
-            // Enter keeps the value shown in brackets.
-            if (value.Status != CadInputStatus.String || value.Text.Length == 0) return;
+            if (value.Status != CadInputStatus.String) return;
             // Legacy SETVAR accepts strings and numbers. Letting an arbitrary
             // string replace a numeric system variable can later corrupt a
             // coordinate, colour, height, time or scale through ordinary use.
@@ -92,7 +91,7 @@ public static partial class CadCommands
         });
         r.Add("ISODRAFT", async c =>
         {
-            bool isometric = c.Variables.GetInt("SNAPSTYL") == 1;
+            bool isometric = c.Variables.GetInt("SNAPSTYLE") == 1;
             var result = await c.GetKeyword("Enter new value [Isometric/Standard] <" + (isometric ? "Isometric" : "Standard") + ">", "ISOMETRIC STANDARD", isometric ? "ISOMETRIC" : "STANDARD", true);
             if (result.Status != CadInputStatus.Keyword) return;
             bool onIsometric = result.Text.ToUpperInvariant().StartsWith("I");
@@ -100,21 +99,21 @@ public static partial class CadCommands
             var angle = await c.GetAngle($"Enter value for angle <{c.Variables.GetDouble("SNAPANG") * 180 / Math.PI:0.#}>", default, c.Variables.GetDouble("SNAPANG"));
             // The style is stored even if the angle prompt is cancelled; the angle only changes
             // when one is given.
-            c.Variables.Set("SNAPSTYL", onIsometric ? 1 : 0);
+            c.Variables.Set("SNAPSTYLE", onIsometric ? 1 : 0);
             if (angle.Ok) c.Variables.Set("SNAPANG", angle.Number);
         });
         r.Add("LIMITS", async c =>
         {
             var minimum = await c.GetPoint("Specify lower-left corner of limits <0,0>", default, "ON OFF", true);
-            if (minimum.IsKeyword("OFF")) { c.Variables.Set("LIMCHECK", 0); return; }
-            if (minimum.IsKeyword("ON")) { c.Variables.Set("LIMCHECK", 1); return; }
+            if (minimum.IsKeyword("OFF")) { c.Variables.Set("LIM2CK", 0); return; }
+            if (minimum.IsKeyword("ON")) { c.Variables.Set("LIM2CK", 1); return; }
             var corner = minimum.Point;
             // The default upper-right corner is 420 by 297 units beyond the lower-left.
             var maximum = await c.GetPoint($"Specify upper-right corner of limits <{corner.X + 420},{corner.Y + 297}>", corner);
             if (!maximum.Ok) return;
             c.Variables.Set("LIMMIN", corner.X, corner.Y);
             c.Variables.Set("LIMMAX", maximum.Point.X, maximum.Point.Y);
-            c.Variables.Set("LIMCHECK", 1);
+            c.Variables.Set("LIM2CK", 1);
         });
         r.Add("BASE", async c =>
         {

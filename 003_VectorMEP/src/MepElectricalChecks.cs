@@ -33,7 +33,7 @@ public static class MepElectricalChecks
             else if (!(k.Signal ? hosts : boards).Contains(k.Data.Board))
                 problems.Add(new("Circuit", $"circuit {k.Data.Label}: no {what} {k.Data.Board} in the drawing", k.Entity, at));
             if (k.Data.Number.Length == 0) problems.Add(new("Circuit", $"a circuit of {k.Data.Board} has no number", k.Entity, at));
-            if (k.Devices.Count == 0) problems.Add(new("Circuit", $"circuit {k.Data.Label} reaches no device", k.Entity, at));
+            if (k.Devices.Count == 0 && k.Feeds.Count == 0) problems.Add(new("Circuit", $"circuit {k.Data.Label} reaches no device", k.Entity, at));
             var cable = e.Cable(k.CableType);
             // Only power cables are sized; an unknown cable type or a signal cable ends the checks
             // for this circuit here.

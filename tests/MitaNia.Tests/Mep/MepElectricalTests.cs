@@ -80,6 +80,14 @@ public class MepElectricalTests
     }
 
     [Fact]
+    public void FeederOfAnotherBoardReachesADeviceAndAnEmptyCircuitDoesNot()
+    {
+        var editor = Run([.. BoardWithACircuit, "VMBOARD", "0,6000", "", "", "VMCABLE", "0,0", "0,6000", "", ""]);
+        var problems = EditorTests.Messages(editor, "VMCIRCUITS").Where(m => m.Contains("reaches no device"));
+        Assert.Equal(new[] { "  ! Circuit: circuit TE-1/1 reaches no device" }, problems.ToArray());
+    }
+
+    [Fact]
     public void BusDevicesGetAddressesAlongTheRun()
     {
         var editor = Run([.. TwoDetectors, "VMHOSTS", "0,3000", "", "SEC", "",

@@ -16,13 +16,35 @@ public static class Program
         editor.SetCommandAliases(aliases.Aliases);
         if (!string.IsNullOrEmpty(aliases.Notice)) Console.WriteLine(aliases.Notice);
         editor.Message += Console.WriteLine;
-        var lisp = new CadLisp(CadLispHost.ForEditor(editor, Console.WriteLine));
+        var preferences = new PreferenceStore37().LoadSettings(out string preferenceNotice);
+        if (preferenceNotice is not null) Console.WriteLine(preferenceNotice);
+        // LISP's files are the support files found beside the drawing (the current folder while it has none) and on the preferences' paths.
+        string? Find(string name, CancellationToken token) => PreferenceStore37.FindSupportFile(name, preferences, editor.DrawingFolder ?? Environment.CurrentDirectory);
+        string? Read(string name, CancellationToken token) => Find(name, token) is { } file ? File.ReadAllText(file) : null;
+        // GETPOINT, GETSTRING, GETINT, GETREAL ... take the next input line; Enter gives nil.
+        CadLispValue Answer(CadLispInputRequest request, CancellationToken token)
+        {
+            if (request.Prompt.Length > 0) Console.WriteLine(request.Prompt);
+            string? text = Console.ReadLine()?.Trim();
+            if (string.IsNullOrEmpty(text)) return CadLispValue.Nil;
+            if (request.Kind is CadLispInputKind.Point or CadLispInputKind.Corner && CadInput.TryPoint(text, request.BasePoint ?? editor.LastPoint, out var point))
+                return CadLispValue.FromList([CadLispValue.Number(point.X), CadLispValue.Number(point.Y), CadLispValue.Number(point.Z)]);
+            return request.Kind is not (CadLispInputKind.Point or CadLispInputKind.Corner or CadLispInputKind.String) && CadInput.TryNumber(text, out double number)
+                ? CadLispValue.Number(number) : CadLispValue.String(text);
+        }
+        var lisp = new CadLisp(CadLispHost.ForEditorWithSessionVariables(editor, new EditorSessionVariables(editor), Console.WriteLine, Answer, Read, ConsoleDialog.Show, Read, Find));
         bool quit = false;
         editor.UiAction += action => quit |= Serve(editor, lisp, action);
         while (!quit && Console.ReadLine() is { } line)
         {
             if (editor.ActiveCommand.Length == 0 && line.TrimStart().StartsWith('('))
                 Console.WriteLine(lisp.TryEvaluate(line, out var value, out var reason) ? value.ToString() : reason);
+            // A command that LISP defined (defun c:NAME) runs when no editor command has the typed name.
+            else if (editor.ActiveCommand.Length == 0 && editor.CommandAliases.Resolve(line) is var word && !editor.Commands.Contains(word)
+                && lisp.RegisteredCommands.Contains(word, StringComparer.OrdinalIgnoreCase))
+            {
+                if (!lisp.TryRunCommand(word, out var failure)) Console.WriteLine(failure);
+            }
             else editor.Submit(line);
             // The editor switches layouts only between commands, so a requested switch waits for the command to end.
             if (pendingLayout is { } tab && editor.ActiveCommand.Length == 0)
@@ -32,12 +54,17 @@ public static class Program
                     : editor.Document.Layouts.FirstOrDefault(layout => layout.Name.Equals(tab, StringComparison.OrdinalIgnoreCase))?.Id ?? Guid.Empty;
                 if (!editor.TrySetActiveLayout(id, out string reason)) Console.WriteLine(reason);
             }
+            // Likewise a script runs only between commands, so the one RSCRIPT runs again waits for RSCRIPT to end.
+            if (pendingScript is { } rerun && editor.ActiveCommand.Length == 0) { pendingScript = null; Serve(editor, lisp, "SCRIPT " + rerun); }
         }
         return 0;
     }
 
     /// <summary>The layout tab that a LAYOUTCMD LAYOUT SET asked for, set when the command ends.</summary>
     static string? pendingLayout;
+
+    /// <summary>The script file that SCRIPT ran last, and the one that RSCRIPT (RESUME) asked to run again when the command ends.</summary>
+    static string? lastScript, pendingScript;
 
     /// <summary>Serves a host action that a console can serve, asking for a path on the next input
     /// line; prints the others. Answers whether the program is to end.</summary>
@@ -79,7 +106,13 @@ public static class Program
                     }
                     return false;
                 case "SCRIPT":
-                    if (Path("Script file:") is { } script) CadScript.Run(editor, File.ReadAllText(script));
+                    // A script that stops is reported and the program goes on.
+                    if (Path("Script file:") is { } script)
+                        try { lastScript = script; CadScript.Run(editor, File.ReadAllText(script)); }
+                        catch (InvalidOperationException error) { Console.WriteLine($"SCRIPT failed: {error.Message}"); }
+                    return false;
+                case "RSCRIPT":
+                    pendingScript = lastScript;
                     return false;
                 case "APPLOAD":
                     if (Path("LISP file to load:") is { } source) { lisp.Load(File.ReadAllText(source)); Console.WriteLine($"{source} loaded."); }

@@ -11,13 +11,24 @@ public static class Program
     {
         foreach (string status in CadModules.LoadFrom(AppContext.BaseDirectory)) Console.WriteLine(status);
         var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new FileHost() };
+        var preferences = new PreferenceStore37().LoadSettings(out string notice);
+        if (notice is not null) Console.WriteLine(notice);
+        foreach (var (name, value) in preferences.Normalize().Variables) editor.Variables.Set(name, value);
         editor.Variables.Set("FILEDIA", "0");
+        var snaps = new SnapSettingsStore();
+        if (File.Exists(snaps.FilePath)) editor.Variables.Set("OSMODE", CadLispSessionVariables.EncodeOsMode(snaps.Load(), false));
+        editor.LayerLockFade = new DisplaySettingsStore().Load().LockedLayerFade;
+        editor.Variables.Set("LAYLOCKFADECTL", editor.LayerLockFade);
+        using var session = recovery = new RecoverySession();
+        protectedSource = null;
+        if (recovery.FindCandidate() is { } candidate) Console.WriteLine($"Recovery checkpoint found: {candidate} (OPEN opens it).");
         var aliases = new CommandAliasStore().Load();
         editor.SetCommandAliases(aliases.Aliases);
         if (!string.IsNullOrEmpty(aliases.Notice)) Console.WriteLine(aliases.Notice);
         editor.Message += Console.WriteLine;
         var lisp = new CadLisp(CadLispHost.ForEditor(editor, Console.WriteLine));
         bool quit = false;
+        DateTime checkpoint = DateTime.MinValue;
         editor.UiAction += action => quit |= Serve(editor, lisp, action);
         while (!quit && Console.ReadLine() is { } line)
         {
@@ -32,12 +43,27 @@ public static class Program
                     : editor.Document.Layouts.FirstOrDefault(layout => layout.Name.Equals(tab, StringComparison.OrdinalIgnoreCase))?.Id ?? Guid.Empty;
                 if (!editor.TrySetActiveLayout(id, out string reason)) Console.WriteLine(reason);
             }
+            Checkpoint();
         }
         return 0;
+
+        // With SAVETIME above 0, unsaved changes are kept as a recovery checkpoint between commands,
+        // at most once every SAVETIME minutes.
+        void Checkpoint()
+        {
+            int minutes = editor.Variables.GetInt("SAVETIME");
+            if (minutes <= 0 || !editor.IsDirty || editor.ActiveCommand.Length > 0 || DateTime.UtcNow - checkpoint < TimeSpan.FromMinutes(minutes)) return;
+            recovery.Save(RecoverySession.Snapshot(editor.Document));
+            checkpoint = DateTime.UtcNow;
+        }
     }
 
     /// <summary>The layout tab that a LAYOUTCMD LAYOUT SET asked for, set when the command ends.</summary>
     static string? pendingLayout;
+
+    /// <summary>The run's recovery checkpoint, and the .dwg that OPEN keeps as the protected source.</summary>
+    static RecoverySession recovery = null!;
+    static string? protectedSource;
 
     /// <summary>Serves a host action that a console can serve, asking for a path on the next input
     /// line; prints the others. Answers whether the program is to end.</summary>
@@ -53,7 +79,7 @@ public static class Program
             {
                 case "NEW":
                     editor.ReplaceDocument(CadCore.EmptyDocument()); editor.DrawingPath = null; return false;
-                case "OPEN" or "REOPEN" or "PARTIALOPEN":
+                case "OPEN" or "REOPEN" or "PARTIALOPEN" or "RECOVER":
                     // PARTIALOPEN sends the layers to load and the path, separated by a tab.
                     string[] layers = [];
                     if (verb == "PARTIALOPEN" && argument?.Split('\t') is [var list, var file]) (layers, argument) = (list.Split(','), file);
@@ -65,17 +91,30 @@ public static class Program
                         result.Document.Name = System.IO.Path.GetFullPath(open); // modules find a project's drawings by it
                         editor.ReplaceDocument(result.Document); editor.DrawingPath = open;
                         editor.DrawingFolder = System.IO.Path.GetDirectoryName(result.Document.Name);
+                        protectedSource = DwgWorkingFilePolicy.IsDwgPath(open) ? open : null;
                         result.Warnings.ForEach(Console.WriteLine);
                         Console.WriteLine($"Opened {open}: {result.Document.Entities.Count} objects.");
+                        new RecentFileStore().Add(open);
                     }
                     return false;
                 case "SAVE" or "SAVEAS":
-                    if (((verb == "SAVE" ? editor.DrawingPath : null) ?? Path("Save as:")) is { } save)
+                    // SAVE of the protected .dwg goes to a copy beside it.
+                    string? copy = verb == "SAVE" && protectedSource is not null && editor.DrawingPath == protectedSource
+                        ? DwgWorkingFilePolicy.SuggestCopyPath(protectedSource) : null;
+                    if (copy is not null) Console.WriteLine(DwgWorkingFilePolicy.ProtectedSourceNotice);
+                    if ((copy ?? (verb == "SAVE" ? editor.DrawingPath : null) ?? Path("Save as:")) is { } save)
                     {
+                        if (protectedSource is not null && !DwgWorkingFilePolicy.TryValidateDestination(save, protectedSource, out _, out string refused))
+                        {
+                            Console.WriteLine($"{verb} refused: {refused}");
+                            return false;
+                        }
                         foreach (string line in CadFileService.SaveWithReport(editor.Document, save)) Console.WriteLine(line);
                         editor.DrawingPath = save; editor.Document.Name = System.IO.Path.GetFullPath(save); editor.MarkSaved();
                         editor.DrawingFolder = System.IO.Path.GetDirectoryName(editor.Document.Name);
                         Console.WriteLine($"Saved {save}.");
+                        new RecentFileStore().Add(save);
+                        recovery.Clear();
                     }
                     return false;
                 case "SCRIPT":
@@ -87,7 +126,26 @@ public static class Program
                 case "LAYOUTCMD" when argument?.StartsWith("LAYOUT SET ", StringComparison.OrdinalIgnoreCase) == true:
                     pendingLayout = argument["LAYOUT SET ".Length..].Trim();
                     return false;
+                case "IMPORT" or "IMPORTFILE":
+                    // The file's objects join the current space as one undo step, with the layers and blocks they need.
+                    if (Path("File to import:") is { } import)
+                    {
+                        var imported = CadFileService.Load(import);
+                        editor.Capture();
+                        CadCommands.AddMissingLayersAndBlocks(editor.Document, imported.Document);
+                        editor.Space.AddRange(imported.Document.Entities.Select(Geometry.Clone)); // a .vfc keeps its ids: the copies get new ones
+                        editor.MarkModified();
+                        imported.Warnings.ForEach(Console.WriteLine);
+                        Console.WriteLine($"Imported {import}: {imported.Document.Entities.Count} objects.");
+                    }
+                    return false;
+                case "RECENT":
+                    foreach (var recent in new RecentFileStore().GetRecent()) Console.WriteLine(recent.Path);
+                    return false;
                 case "QUIT" or "CLOSE" or "EXIT":
+                    new SnapSettingsStore().Save(CadLispSessionVariables.DecodeOsMode(editor.Variables.GetInt("OSMODE")).Modes);
+                    new DisplaySettingsStore().Save(new DisplaySettingsStore().Load() with { LockedLayerFade = editor.LayerLockFade });
+                    recovery.Clear();
                     return true;
                 default:
                     Console.WriteLine($"[ui] {action}");

@@ -24,6 +24,8 @@ public sealed class SnapSettingsStore
     private readonly string _directory, _path;
     private readonly object _sync;
 
+    public string FilePath => _path;
+
     public SnapSettingsStore(string? directory = null)
     {
         _directory = Path.GetFullPath(directory ?? Path.Combine(

@@ -604,18 +604,25 @@ public static partial class CadCommands
                         && CadSystemVariables.ParsePoint(raw) is { } inserted
             ? inserted : new CadPoint();
         c.BeginChange();
-        // Layers and blocks that already exist by name are kept as they are in this document. Only
-        // missing ones are cloned in, and imported blocks are marked modified.
-        foreach (var layer in source.Layers)
-            if (CadLayers.Find(c.Document, layer.Name) == null)
-                c.Document.Layers.Add(layer.Clone());
-        foreach (var sourceBlock in source.Blocks)
-            if (CadBlocks.Find(c.Document, sourceBlock.Name) == null)
-                c.Document.Blocks.Add(sourceBlock.Clone().WithModified());
+        AddMissingLayersAndBlocks(c.Document, source);
         var block = CadBlocks.Create(name, basePoint, source.Entities, "");
         CadBlocks.Define(c.Document, block);
         c.Editor.MarkModified();
         return block;
+    }
+
+    /// <summary>
+    /// Layers and blocks that already exist by name are kept as they are in this document. Only
+    /// missing ones are cloned in, and imported blocks are marked modified.
+    /// </summary>
+    public static void AddMissingLayersAndBlocks(CadDocument document, CadDocument source)
+    {
+        foreach (var layer in source.Layers)
+            if (CadLayers.Find(document, layer.Name) == null)
+                document.Layers.Add(layer.Clone());
+        foreach (var sourceBlock in source.Blocks)
+            if (CadBlocks.Find(document, sourceBlock.Name) == null)
+                document.Blocks.Add(sourceBlock.Clone().WithModified());
     }
 
     /// <summary>

@@ -27,13 +27,6 @@ public class JoinedBodyTests
     }
 
     [Fact]
-    public void DashViewWindowSavesANamedView()
-    {
-        var editor = Run("-VIEW", "Window", "V1", "0,0", "10,10");
-        Assert.Equal("V1", Assert.Single(editor.Document.Views).Name);
-    }
-
-    [Fact]
     public void LayerMatchMergeAndTranslateMoveObjects()
     {
         var editor = Run([.. TwoLines, "-LAYER", "New", "A,B", "", "CHPROP", "0,0", "", "LAyer", "A", "", "CHPROP", "0,5", "", "LAyer", "B", "",

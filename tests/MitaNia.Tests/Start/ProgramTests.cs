@@ -1,18 +1,26 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace MitaNia.Tests.Start;
 
 /// <summary>The console start, fed the README example on its standard input.</summary>
 [Collection("Modules")]
-public class ProgramTests
+public class ProgramTests : IDisposable
 {
-    static string Main(string input)
+    /// <summary>Each test's settings folder (the stores' LocalApplicationData), so no run touches the real home.</summary>
+    readonly string home = Directory.CreateTempSubdirectory("mitania-home-").FullName;
+
+    public void Dispose() => Directory.Delete(home, true);
+
+    string Main(string input)
     {
         var stdin = Console.In;
         var output = Console.Out;
+        string? data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         var written = new StringWriter();
         try
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             Console.SetIn(new StringReader(input));
             Console.SetOut(written);
             Assert.Equal(0, MitaNia.Program.Main());
@@ -21,6 +29,7 @@ public class ProgramTests
         {
             Console.SetIn(stdin);
             Console.SetOut(output);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         }
         return written.ToString();
     }
@@ -56,5 +65,49 @@ public class ProgramTests
     {
         string[] lines = Main("TILEMODE\n0\n(getvar \"CTAB\")\nMODEL\n(getvar \"CTAB\")\n").Split('\n', StringSplitOptions.TrimEntries);
         Assert.Equal(["\"Layout1\"", "\"Model\""], lines.Where(l => l.StartsWith('"')));
+    }
+
+    [Fact]
+    public void DxfinAddsTheFilesObjectsAsOneUndoStep()
+    {
+        string file = Path.Combine(home, "import.dxf");
+        string[] lines = Main($"LINE\n0,0\n10,0\n\nSAVEAS\n{file}\nNEW\nCIRCLE\n5,5\n2\nDXFIN\n{file}\n(sslength (ssget \"X\"))\nUNDO\n(sslength (ssget \"X\"))\n")
+            .Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Equal(["2", "1"], lines.Where(l => l is "1" or "2"));
+    }
+
+    [Fact]
+    public void RecentListsTheFilesOpenedAndSavedNewestFirst()
+    {
+        string first = Path.Combine(home, "first.dxf"), second = Path.Combine(home, "second.vfc");
+        string[] lines = Main($"LINE\n0,0\n10,0\n\nSAVEAS\n{first}\nSAVEAS\n{second}\nOPEN\n{first}\nRECENT\n").Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Equal([first, second], lines[^3..^1]);
+    }
+
+    [Fact]
+    public void UnsavedChangesLeaveACheckpointThatTheNextRunOffers()
+    {
+        Main("LINE\n0,0\n10,0\n\n");
+        string candidate = Regex.Match(Main(""), @"Recovery checkpoint found: (.+\.vfc)").Groups[1].Value;
+        Assert.Contains(": 1 objects.", Main($"OPEN\n{candidate}\n"));
+    }
+
+    [Fact]
+    public void OsmodeIsStoredAtQuitAndReadBackByTheNextRun()
+    {
+        Main("OSMODE\n5\nQUIT\n");
+        Assert.Contains("Enter new value for OSMODE <5>:", Main("OSMODE\n\n"));
+    }
+
+    [Fact]
+    public void SaveOfAnOpenedDwgWritesACopyAndLeavesTheOriginal()
+    {
+        string source = Path.Combine(home, "plan.dwg");
+        Main($"LINE\n0,0\n10,0\n\nSAVEAS\n{source}\n");
+        byte[] original = File.ReadAllBytes(source);
+        string text = Main($"OPEN\n{source}\nCIRCLE\n5,5\n2\nSAVE\nSAVEAS\n{source}\n");
+        Assert.Contains($"Saved {Path.Combine(home, "plan-editat.dwg")}.", text);
+        Assert.Contains("SAVEAS refused:", text);
+        Assert.Equal(original, File.ReadAllBytes(source));
     }
 }

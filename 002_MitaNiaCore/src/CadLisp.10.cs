@@ -137,6 +137,9 @@ public sealed partial class CadLisp
                 var entity = Invoke(() => SelectionHost().Resolve(entityName, context.QueryEntity));
                 return entity != null ? EntityData(entity, args[0], context) : CadLispValue.Nil;
             }
+            case "SSDEL":
+            case "SSSETFIRST":
+                return PicksetEdit56(name, args, context);
             default:
                 throw new CadLispException("Unsupported selection function.");
         }

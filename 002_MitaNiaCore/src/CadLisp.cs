@@ -13,7 +13,7 @@ public sealed partial class CadLisp
     private bool running;
     private static readonly HashSet<string> Reserved = ["SETQ", "SETVAR", "IF", "PROGN", "COND", "AND", "OR", "WHILE", "FOREACH", "LAMBDA", "DEFUN", "QUOTE", "FUNCTION", "REPEAT", "GC", "INITGET", "GETVAR", "ENTGET", "DXF", "CONS", "CAR", "CDR", "LENGTH", "LIST", "APPEND", "REVERSE", "LAST", "MEMBER", "MAPCAR", "APPLY", "ERROR", "EXIT", "NIL", "T", "PI", "COMMAND", "VERSION", "BOOLE", "LOGAND", "LOGIOR", "LOGXOR"];
     private static readonly HashSet<string> DictionaryFunctions56 = new(StringComparer.OrdinalIgnoreCase) { "DICTADD", "DICTNEXT", "DICTRENAME" };
-    private static readonly HashSet<string> EntityEditFunctions38 = new(StringComparer.OrdinalIgnoreCase) { "ENTDEL", "ENTMAKE", "ENTMAKEX", "ENTMOD", "ENTUPD", "ENTREV", "SSDEL", "SSNAME" };
+    private static readonly HashSet<string> EntityEditFunctions38 = new(StringComparer.OrdinalIgnoreCase) { "ENTDEL", "ENTMOD", "ENTUPD", "ENTREV", "SSNAME" };
     private CadEntity lastMade56;
     public const string ErrorHandled56 = "VectorCAD.LispErrorHandled";
     [ThreadStatic] private static bool inApplication56;
@@ -29,15 +29,15 @@ public sealed partial class CadLisp
     private CadLisp.VlaSession56 vla56;
     private (CadDocument Document, long Revision, Dictionary<Guid, VlaEntity56> Index)? entityIndex56;
     private static readonly HashSet<string> EntityProperties56 = new(StringComparer.OrdinalIgnoreCase) { "START_X", "START_Y", "START_Z", "END_X", "END_Y", "END_Z", "CENTER_X", "CENTER_Y", "CENTER_Z", "APP_CENTER_X", "APP_CENTER_Y", "APP_CENTER_Z", "PT0_X", "PT0_Y", "PT0_Z", "PT1_X", "PT1_Y", "PT1_Z", "PT2_X", "PT2_Y", "PT2_Z", "PT3_X", "PT3_Y", "PT3_Z" };
-    private static readonly HashSet<string> DclFunctions = new(StringComparer.OrdinalIgnoreCase) { "LOAD_DIALOG", "NEW_DIALOG", "START_DIALOG", "ACTION_TILE", "UNLOAD_DIALOG", "SET_TILE", "GET_TILE", "CLIENT_DATA_TILE", "DONE_DIALOG", "DIALOG_TILE", "END_IMAGE", "END_LIST" };
-    private static readonly HashSet<string> SourceFunctions = new(StringComparer.OrdinalIgnoreCase) { "LOAD", "ALOAD" };
+    private static readonly HashSet<string> DclFunctions = new(StringComparer.OrdinalIgnoreCase) { "LOAD_DIALOG", "NEW_DIALOG", "START_DIALOG", "ACTION_TILE", "UNLOAD_DIALOG", "SET_TILE", "GET_TILE", "CLIENT_DATA_TILE", "DONE_DIALOG", "DIALOG_TILE", "END_IMAGE", "END_LIST", "GET_ATTR", "MODE_TILE", "START_LIST", "ADD_LIST", "DIMX_TILE", "DIMY_TILE", "START_IMAGE", "FILL_IMAGE", "VECTOR_IMAGE" };
+    private static readonly HashSet<string> SourceFunctions = new(StringComparer.OrdinalIgnoreCase) { "LOAD", "ALOAD", "FINDFILE", "ATOI", "ATOF", "ITOA" };
     private int nextDclId;
     private int activeDclId;
     private CadDclSession dclSession;
     private bool dclModal;
     private CadLisp.DclAction defaultDclAction;
     private static readonly HashSet<string> EntityWalkFunctions = new(StringComparer.OrdinalIgnoreCase) { "ENTNEXT", "ENTLAST" };
-    private static readonly HashSet<string> SelectionFunctions = new(StringComparer.OrdinalIgnoreCase) { "SSGET", "SSADD", "SSLENGTH", "SSMEMB", "SSNAMEX", "SSNAME", "ENTGET" };
+    private static readonly HashSet<string> SelectionFunctions = new(StringComparer.OrdinalIgnoreCase) { "SSGET", "SSADD", "SSLENGTH", "SSMEMB", "SSNAMEX", "SSNAME", "ENTGET", "SSDEL", "SSSETFIRST" };
     private static HashSet<string> CreateAdditionalNames38()
     {
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "TYPE", "ATOM", "LISTP", "NUMBERP", "SUBST", "MEMBER", "NTHCDR", "SUBSTR", "STRCASE", "ASCII", "CHR", "READ", "VL-STRING-SEARCH", "VL-STRING-SUBST", "VL-STRING-TRIM", "VL-STRING-LEFT-TRIM", "VL-STRING-RIGHT-TRIM", "VL-STRING->LIST", "VL-LIST->STRING", "EXPT", "EXP", "LOG", "TAN", "REM", "GCD", "DISTANCE", "ANGLE", "POLAR", "INTERS" };

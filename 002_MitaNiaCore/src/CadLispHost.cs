@@ -116,6 +116,7 @@ public sealed class CadLispHost
                 token.ThrowIfCancellationRequested();
                 editor.Capture();
                 list.Add(entity);
+                editor.LastCreated = entity.Id;
                 editor.MarkModified();
                 return definition;
             },

@@ -27,6 +27,33 @@ public class AutomationTests
     }
 
     [Fact]
+    public void LispEntmakeAddsTheLastObject()
+    {
+        var editor = Run();
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor));
+        Assert.True(lisp.TryEvaluate("(entmake '((0 . \"CIRCLE\") (10 50.0 50.0 0.0) (40 . 2.5)))", out var made, out string reason), reason);
+        Assert.Equal("((0 . \"CIRCLE\") (10 50 50 0) (40 . 2.5))", made.ToString());
+        Assert.Contains(Messages(editor, "LIST", "L", ""), message => message.Contains("radius 2.5000"));
+    }
+
+    [Fact]
+    public void LispSsdelAndSssetfirstEditTheSelection()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "LINE", "0,5", "10,5", "");
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor));
+        Assert.True(lisp.TryEvaluate("(sssetfirst nil (ssdel (entlast) (ssget \"X\")))", out _, out string reason), reason);
+        Assert.Equal([editor.Document.Entities[0].Id], editor.Selection);
+    }
+
+    [Fact]
+    public void LispConvertsStringsAndFindsFiles()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run(), findFile: (name, _) => name == "a.lsp" ? "/lisp/a.lsp" : null!));
+        Assert.True(lisp.TryEvaluate("(list (atoi \"42\") (atof \"2.5\") (itoa 7) (findfile \"a.lsp\") (findfile \"b.lsp\"))", out var result, out string reason), reason);
+        Assert.Equal("(42 2.5 \"7\" \"/lisp/a.lsp\" nil)", result.ToString());
+    }
+
+    [Fact]
     public void ScriptDrawsLineAndCircle()
     {
         var editor = Run();
@@ -62,6 +89,25 @@ public class AutomationTests
             Assert.True(lisp.TryEvaluate(code, out var result, out string reason), reason);
             Assert.Equal("hello", seen);
             Assert.Equal("(1 \"world\")", result.ToString());
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void DclTileFunctionsFillTheDialog()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"mitania-{Guid.NewGuid():N}.dcl");
+        File.WriteAllText(path, "pick : dialog { : list_box { key = \"items\"; label = \"Items\"; } : image { key = \"pic\"; width = 10; height = 2; } ok_cancel; }");
+        try
+        {
+            CadDclSession? shown = null;
+            var lisp = new CadLisp(CadLispHost.ForEditor(Run(), readDclSource: (file, _) => File.ReadAllText(file), showDclDialog: (session, _) => { shown = session; return 1; }));
+            var code = $"(progn (setq id (load_dialog \"{path.Replace("\\", "/")}\")) (new_dialog \"pick\" id) (start_list \"items\") (add_list \"a\") (end_list) (mode_tile \"items\" 1)"
+                + " (start_image \"pic\") (fill_image 0 0 (dimx_tile \"pic\") (dimy_tile \"pic\") 1) (vector_image 0 0 9 9 2) (end_image) (setq label (get_attr \"items\" \"label\")) (start_dialog) label)";
+            Assert.True(lisp.TryEvaluate(code, out var result, out string reason), reason);
+            Assert.Equal("\"Items\"", result.ToString());
+            Assert.Equal(["a"], shown!.Tile("items").Items);
+            Assert.False(shown.Tile("items").Enabled);
         }
         finally { File.Delete(path); }
     }

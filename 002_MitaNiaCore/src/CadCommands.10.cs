@@ -1320,7 +1320,7 @@ public static partial class CadCommands
             var defaultName = Path.GetFileNameWithoutExtension(c.Variables.Get("DWGNAME"));
             // FILTERKINDS is set only while the default name is read and then cleared, so it does
             // not persist past this prompt.
-            c.Variables.Set("FILTERKINDS", null);
+            c.Variables.Set("FILTERKINDS", "");
             var name = await AskFile(c, true, "Create "
                 + $"{pick.Text} File", kind.Item2 ?? kinds[0].Item2, defaultName + ext);
             if (Handled(c, name))

@@ -34,7 +34,7 @@ public static partial class CadCommands
         }, excludeFromMacro: true);
         r.Add("COMMANDMACROSCLOSE", c => c.Message("Action Macros palette closed."), excludeFromMacro: true);
         // The other Action Recorder variables.
-        AddVariableCommand(r, "ACTRECPATH", "Enter new value for ACTRECPATH");
+        r.Add("ACTRECPATH", c => VariableCommand(c, "ACTRECPATH", "Enter new value for ACTRECPATH"));
         AddVariableCommand(r, "GROUPDISPLAYMODE", "Enter new value for GROUPDISPLAYMODE");
         r.Add("MULTIPLE", c => c.Ui("MULTIPLE"));
 

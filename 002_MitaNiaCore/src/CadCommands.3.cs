@@ -590,7 +590,8 @@ public static partial class CadCommands
                     if (file == null)
                         return;
                     c.BeginChange();
-                    c.Document.Layers.Add(new CadLayer { Name = "MARKUP" });
+                    if (!c.Document.Layers.Any(l => l.Name.Equals("MARKUP", StringComparison.OrdinalIgnoreCase)))
+                        c.Document.Layers.Add(new CadLayer { Name = "MARKUP" });
                     foreach (var path in new[] { file, Path.ChangeExtension(file, ".dwf") }.Distinct(StringComparer.OrdinalIgnoreCase))
                         if (File.Exists(path) && new FileInfo(path).Length > 0)
                             c.Document.Entities.Add(new CadEntity { Kind = EntityKind.Image, ImagePath = Path.GetFullPath(path), ImageKind = "DWF", Points = new() { new(0, 0), new(297, 0), new(297, 210) }, Layer = "MARKUP" });
@@ -621,7 +622,8 @@ public static partial class CadCommands
                     if (file == null)
                         return;
                     c.BeginChange();
-                    c.Document.Layers.Add(new CadLayer { Name = "MARKUP" });
+                    if (!c.Document.Layers.Any(l => l.Name.Equals("MARKUP", StringComparison.OrdinalIgnoreCase)))
+                        c.Document.Layers.Add(new CadLayer { Name = "MARKUP" });
                     c.Document.Entities.Add(new CadEntity { Kind = EntityKind.Image, ImagePath = Path.GetFullPath(file), ImageKind = "DWF", Points = new() { new(0, 0), new(297, 0), new(297, 210) }, Layer = "MARKUP" });
                     c.Editor.MarkModified();
                     c.Message("Markup set \"" + Path.GetFileNameWithoutExtension(file) + "\" is now open for review.");

@@ -22,7 +22,7 @@ public static partial class CadCommands
     {
         r.Add("POINTCLOUDATTACH", async c =>
         {
-            string? file = await AskFile(c, true, "Attach Point Cloud", null,
+            string? file = await AskFile(c, true, "Attach Point Cloud",
                 "Las|*.las|Laz|*.laz|Xyz|*.xyz|Text|*.txt|All Files|*.*"); if (file == null) return;
             double scale = await c.Scale("Specify scale factor", 1, 1e-9, 1e9);
             CadInputResult at = await c.GetPoint("Specify insertion point", default, "", false, defaultPoint: c.Variables.Get("IMAGEBASEPOINT")); if (!at.Ok) return;

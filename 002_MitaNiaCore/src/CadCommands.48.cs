@@ -122,17 +122,16 @@ public static partial class CadCommands
         switch (o.Text)
         {
             case "?":
-                if (cons.Count == 0)
+                // Constraints first, then the PARAM: variables, each with its current value.
+                var all = CadTools56.Parameters(c.Document);
+                if (all.Count == 0)
                     c.Message("No dimensional constraints.");
                 else
-                    foreach (var e in cons)
+                    foreach (var p in all)
                     {
-                        var (n, x) = CadConstraints.Split(
-                            e.Constraint
-                        );
                         c.Message(
-                            $"  {n} = {x}  ("
-                                + c.Number(CadConstraints.Measure(e))
+                            $"  {p.Name} = {p.Expression}  ("
+                                + c.Number(p.Value)
                                 + ")"
                         );
                     }
@@ -151,7 +150,9 @@ public static partial class CadCommands
                 var e = cons.FirstOrDefault(e =>
                     CadConstraints.Split(e.Constraint).Name == f.Text.Trim()
                 );
-                if (e == null)
+                // A name no constraint has may be a parameter that New kept as a PARAM: variable.
+                var key = $"PARAM:{f.Text.Trim()}";
+                if (e == null && !c.Document.Variables.ContainsKey(key))
                 {
                     c.Message($"Unknown parameter \"{f.Text.Trim()
                     }\".");
@@ -160,7 +161,7 @@ public static partial class CadCommands
                 var x =
                     await c.GetString(
                         "Enter expression",
-                        CadConstraints.Split(
+                        e == null ? c.Document.Variables[key] : CadConstraints.Split(
                             e.Constraint
                         ).Expression
                     );
@@ -178,6 +179,12 @@ public static partial class CadCommands
                 )
                 {
                     c.Message("Invalid expression.");
+                    break;
+                }
+                if (e == null)
+                {
+                    c.Touch();
+                    c.Document.Variables[key] = x.Text.Trim();
                     break;
                 }
 
@@ -203,7 +210,8 @@ public static partial class CadCommands
                 var e = cons.FirstOrDefault(e =>
                     CadConstraints.Split(e.Constraint).Name == f.Text.Trim()
                 );
-                if (e == null)
+                var key = $"PARAM:{f.Text.Trim()}";
+                if (e == null && !c.Document.Variables.ContainsKey(key))
                 {
                     c.Message($"Unknown parameter \"{f.Text.Trim()
                     }\".");
@@ -215,6 +223,13 @@ public static partial class CadCommands
                     );
                 if (!x.Ok || x.Text.Trim().Length == 0)
                     break;
+                if (e == null)
+                {
+                    c.Touch();
+                    c.Document.Variables.Remove(key, out var expression);
+                    c.Document.Variables[$"PARAM:{x.Text.Trim()}"] = expression!;
+                    break;
+                }
                 c.Modify(
                     e,
                     e2 => { e2.Constraint = x.Text.Trim() + "=" + CadConstraints.Split(e2.Constraint).Expression; e2.Text = x.Text.Trim() + "=<>"; return true; }
@@ -238,6 +253,11 @@ public static partial class CadCommands
                         ).Name == f.Text.Trim()
                     )
                 );
+                if (c.Document.Variables.ContainsKey($"PARAM:{f.Text.Trim()}"))
+                {
+                    c.Touch();
+                    c.Document.Variables.Remove($"PARAM:{f.Text.Trim()}");
+                }
                 break;
             }
             case "New":

@@ -84,4 +84,20 @@ public class AnnotationTests
         Assert.True(lisp.TryEvaluate("(cdr (assoc 11 (entget (ssname (ssget \"X\") 0))))", out var end, out string reason), reason);
         Assert.Equal("(10 5 0)", end.ToString());
     }
+
+    [Fact]
+    public void ParametersListsEditsRenamesAndDeletesANewParameter()
+    {
+        var editor = Run("-PARAMETERS", "New", "w", "24", "-PARAMETERS", "Edit", "w", "30", "-PARAMETERS", "Rename", "w", "width");
+        Assert.Contains(Messages(editor, "-PARAMETERS", "?"), m => m.Contains("width = 30"));
+        Messages(editor, "-PARAMETERS", "Delete", "width");
+        Assert.DoesNotContain(editor.Document.Variables.Keys, k => k.StartsWith("PARAM:"));
+    }
+
+    [Fact]
+    public void ScaleListResetListsTheDefaultScale()
+    {
+        var editor = Run("-SCALELISTEDIT", "A", "1:50", "1:50", "R", "Y");
+        Assert.Contains(Messages(editor, "?"), m => m.Contains("1:1"));
+    }
 }

@@ -100,4 +100,36 @@ public class FileCommandTests
         Assert.Contains(messages, m => m.Contains("[Save/Discard reference changes]"));
         Assert.Equal([new CadPoint(0, 0), new CadPoint(10, 0)], Assert.Single(CadBlocks.Find(editor.Document, "B1")!.Definition.Parts).Points);
     }
+
+    [Fact]
+    public void PointCloudAttachEndsQuietlyOnEnterAtTheFilePrompt()
+    {
+        var editor = Run();
+        var messages = Messages(editor, "POINTCLOUDATTACH", "");
+        Assert.DoesNotContain(messages, m => m.Contains("Las|"));
+        Assert.Equal("", editor.ActiveCommand);
+    }
+
+    [Fact]
+    public void ExportWritesTheWmf()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wmf");
+        Run("LINE", "0,0", "10,0", "", "-EXPORT", "PDF", "WMF", path, "ALL", "");
+        Assert.True(File.Exists(path));
+    }
+
+    [Fact]
+    public void MarkupOpenAndLoadAddOneMarkupLayer()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
+        var editor = Run("MARKUP", "Open", path, "MARKUP", "Load", path);
+        Assert.Single(editor.Document.Layers, l => l.Name == "MARKUP");
+    }
+
+    [Fact]
+    public void ActRecPathStoresTheFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "mitania-actions");
+        Assert.Equal(folder, Run("ACTRECPATH", folder).Variables.Get("ACTRECPATH"));
+    }
 }

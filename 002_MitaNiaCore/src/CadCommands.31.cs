@@ -312,7 +312,7 @@ public static partial class CadCommands
         r.Alias("HI", "HIDE");
         r.Add("SHADE", c => c.Ui("VIEW3D VSCURRENT S"), transparent: true);
         r.Alias("SHA", "SHADE");
-        r.Add("VPOINT", async c => { CadInputResult n = await c.GetString("Enter view direction vector or [Rotate] <0.0000,0.0000,1.0000>", "0,0,1", true); if (!n.Ok) return; CadPoint? d = n.Text.Equals("Rotate", StringComparison.OrdinalIgnoreCase) ? await RotationDirection(c) : (CadInput.TryPoint(n.Text, default, out var typed) ? typed : null); if (d.HasValue) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.Value.X:R},{d.Value.Y:R},{d.Value.Z:R}")); }, transparent: true);
+        r.Add("VPOINT", async c => { CadInputResult n = await c.GetString("Enter view direction vector or [Rotate] <0.0000,0.0000,1.0000>", "0,0,1", true); if (!n.Ok) return; CadPoint? d = n.Text.Length > 0 && "Rotate".StartsWith(n.Text, StringComparison.OrdinalIgnoreCase) ? await RotationDirection(c) : (CadInput.TryPoint("*" + n.Text, default, out var typed) ? typed : null); if (d.HasValue) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.Value.X:R},{d.Value.Y:R},{d.Value.Z:R}")); }, transparent: true);
         r.Alias("-VPOINT", "VPOINT");
         r.Alias("VP", "VPOINT");
         r.Add("DDVPOINT", async c => { if (await RotationDirection(c) is { } d) c.Ui(FormattableString.Invariant($"VIEW3D VPOINT {d.X:R},{d.Y:R},{d.Z:R}")); }, transparent: true);

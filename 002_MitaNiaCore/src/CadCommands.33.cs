@@ -432,10 +432,10 @@ public static partial class CadCommands
             case "Delete":
                 CadInputResult doomed = await c.GetString("Enter UCS name(s) to delete", null, true); if (!doomed.Ok) break;
                 c.TouchWithoutObjects(); int deleted = 0;
-                // Named frames live under "UCS.<name>" keys. The comma-separated names are matched
+                // Named frames live under "UCS:<name>" keys. The comma-separated names are matched
                 // case-insensitively. The key list is copied first so removal does not change the
                 // collection being enumerated.
-                foreach (string key in c.Document.Variables.Keys.Where(k => k.StartsWith("UCS.", StringComparison.OrdinalIgnoreCase) && doomed.Text.Split(',').Any(n => n.Trim().Equals(k.Substring(4), StringComparison.OrdinalIgnoreCase))).ToList()) { c.Document.Variables.Remove(key); deleted++; }
+                foreach (string key in c.Document.Variables.Keys.Where(k => k.StartsWith("UCS:", StringComparison.OrdinalIgnoreCase) && doomed.Text.Split(',').Any(n => n.Trim().Equals(k.Substring(4), StringComparison.OrdinalIgnoreCase))).ToList()) { c.Document.Variables.Remove(key); deleted++; }
                 c.Message($"Deleted {deleted} UCS(s).");
                 break;
             default:

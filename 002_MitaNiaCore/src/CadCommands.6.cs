@@ -70,7 +70,7 @@ public static partial class CadCommands
             if (result.Ok && double.IsFinite(result.Number) && result.Number != width) height = result.Number; else if (width > 0) height = width;
             if (width <= 0 || height <= 0) return;
             double angle = (await c.GetAngle("Specify angle <0>", default, 0, "", true)).Number;
-            CadPoint basePoint = (await c.GetPoint("Specify base point <0,0>", default, "", false)).Point;
+            CadPoint basePoint = (await c.GetPoint("Specify base point <0,0>", default, "", true)).Point;
             c.Variables.Set("SNAPANG", angle); c.Variables.Set("SNAPBASE", basePoint.X, basePoint.Y, 0);
             c.Variables.Set("SNAPUNIT", width, height); c.Variables.Set("SNAPMODE", 1);
         });

@@ -174,12 +174,17 @@ public static partial class CadCommands
         }, blocking: true);
         r.Add("TIME", async c =>
         {
-            var now = DateTime.Now;
-            c.Message($"Current time: {now:F}");
-            c.Message($"Times for this drawing: created {Date(c, "TDCREATE")}, updated {Date(c, "TDUPDATE")}, edit time {TimeSpan.FromDays(c.Variables.GetReal("TDINDWG")):d\\.hh\\:mm\\:ss}.");
-            if (await c.GetOption("ON/OFF", [("OFF", "O"), ("ON", "N"), ("Reset", "R")], "Display/ON/OFF/Reset", "On", false) is not { Ok: true } timer) return;
+            void Display()
+            {
+                var now = DateTime.Now;
+                c.Message($"Current time: {now:F}");
+                c.Message($"Times for this drawing: created {Date(c, "TDCREATE")}, updated {Date(c, "TDUPDATE")}, edit time {TimeSpan.FromDays(c.Variables.GetReal("TDINDWG")):d\\.hh\\:mm\\:ss}.");
+            }
+            Display();
+            if (await c.GetOption("ON/OFF", [("Display", "D"), ("OFF", "O"), ("ON", "N"), ("Reset", "R")], "Display/ON/OFF/Reset", "On", false) is not { Ok: true } timer) return;
             switch (timer.Option)
             {
+                case "Display": Display(); break;
                 // Turning the timer on zeroes TDINDWG through SetVariable and also clears the user
                 // timer.
                 case "On": await c.SetVariable("TDINDWG", "0"); c.Variables.Set("TDUSRTIMER", "0"); break;
@@ -231,7 +236,7 @@ public static partial class CadCommands
             {
                 switch (selected.Option)
                 {
-                    case "Distance": { var a = await c.GetPoint("First point"); if (!a.Ok) break; var b = await c.GetPoint("Second point", default, "", false, m => [Line(a.Point, m)]); if (b.Ok) c.Message($"Distance = {c.Number(Geometry.Distance(a.Point, b.Point))}, angle = {c.Number(CadAnnotationGraphics.Angle(b.Point - a.Point))}"); break; }
+                    case "Distance": { var a = await c.GetPoint("First point"); if (!a.Ok) break; var b = await c.GetPoint("Second point", default, "", false, m => [Line(a.Point, m)]); if (b.Ok) c.Message($"Distance = {c.Number(Geometry.Distance(a.Point, b.Point))}, angle = {Degrees56(CadAnnotationGraphics.Angle(b.Point - a.Point) * 180 / Math.PI)}"); break; }
                     case "Radius": { var r = radius(entity); Report(r, r != null, "Radius", "Diameter"); break; }
                     // A line supplies its own start point as both the vertex and the first
                     // endpoint, so only the second endpoint is prompted. Cancelling either of the

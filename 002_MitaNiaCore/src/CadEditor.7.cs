@@ -226,7 +226,7 @@ public sealed partial class CadEditor
                 {
                     // A zero-length segment is rejected and its point removed, so the next pick
                     // still starts from the last accepted vertex.
-                    if (Geometry.Distance(_points[^2], point) < 1e-9)
+                    if (_points[^2].DistanceTo(point) < 1e-9)
                     {
                         _points.RemoveAt(_points.Count - 1); LastPoint = previousPoint;
                         Message?.Invoke("The line must have a positive length.");

@@ -193,6 +193,7 @@ public static partial class CadCommands
     {
         c.Message("Solids editing automatic checking:  SOLIDCHECK=1");
         var done = new List<Action>();
+        var session = new SolidEditSession { c = c, done = done };
         while (true)
         {
             var next = await c.GetKeyword("Enter a solids editing option", "Face Edge Body Undo eXit", "eXit");
@@ -253,16 +254,15 @@ public static partial class CadCommands
                         if (!continue_) break;
                         continue;
                     }
+                    if (option.IsKeyword("Undo")) { session.Undo(); continue; }
                     if ("eXtrude Move Rotate Taper Offset copY".Split().Any(o => option.IsKeyword(o))) continue;
                     break;
                 }
             }
             else if (next.IsKeyword("Edge"))
-                while ((await c.GetKeyword("Enter an edge editing option", "Copy Color Exit", "Exit")) is { Status: CadInputStatus.Keyword } k && !k.IsKeyword("Exit"))
-                    if (k.IsKeyword("Copy") || k.IsKeyword("Color")) continue; else break;
+                await session.EditEdges();
             else
-                while ((await c.GetKeyword("Enter a body editing option", "seParate Blank Silhouette Shell Imprint cLean cHeck Tweak reFine Offset Undo", "Undo")) is { Status: CadInputStatus.Keyword } k && !k.IsKeyword("Undo"))
-                    if (k.IsKeyword("Separate")) c.Message("The selected body has only one shell."); else continue;
+                await session.EditBodies();
         }
     }
 

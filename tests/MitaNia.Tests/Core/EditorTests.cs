@@ -156,4 +156,25 @@ public class EditorTests
         Assert.Equal([new CadPoint(0, 5), new CadPoint(10, 5)], Assert.Single(CadBlocks.Find(editor.Document, "B1")!.Definition.Parts).Points);
         Assert.True(CadBlocks.IsReferenceTo(Assert.Single(editor.Document.Entities), "B1"));
     }
+
+    [Fact]
+    public void SnapEnterAtBasePointKeepsTheOriginAndEnds()
+    {
+        var editor = Run("SNAP", "5", "", "", "LINE", "0,0", "10,0", "");
+        Assert.Equal(new CadPoint(0, 0), editor.Variables.GetPoint("SNAPBASE"));
+        Assert.Single(editor.Document.Entities);
+    }
+
+    [Fact]
+    public void MeasureGeomDistanceGivesTheAngleInDegrees()
+    {
+        var editor = Run("LINE", "0,0", "6,8", "");
+        Assert.Contains(Messages(editor, "MEASUREGEOM", "3,4", "D", "0,0", "6,8", ""), m => m.EndsWith("angle = 53.1301"));
+    }
+
+    [Fact]
+    public void TimeDisplayShowsTheTimesAgain()
+    {
+        Assert.Equal(2, Messages(Run(), "TIME", "D").Count(m => m.StartsWith("Current time:")));
+    }
 }

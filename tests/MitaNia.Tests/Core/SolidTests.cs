@@ -56,4 +56,32 @@ public class SolidTests
         Assert.Contains(Messages(editor, "SECTIONPLANE", "5,-5", "5,15", ""), m => m.Contains("Section plane created with 1 segment(s)."));
         Assert.Equal("SECTIONPLANE", editor.Document.Entities[^1].TextKind);
     }
+
+    [Fact]
+    public void SolidEditBodyShellLeavesAWallOfOne()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10", "SOLIDEDIT", "B", "S", "10,5", "", "1", "X", "X");
+        Assert.Contains(Messages(editor, "MASSPROP", "ALL", "", ""), m => m.Contains("Volume:") && m.Contains("488.0000"));
+    }
+
+    [Fact]
+    public void SolidEditEdgeCopyAddsALine()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10", "SOLIDEDIT", "E", "C", "10,5", "0,0", "20,0", "X", "X");
+        Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Line);
+    }
+
+    [Fact]
+    public void SolidEditFaceUndoTakesBackTheFaceColor()
+    {
+        var editor = Run("BOX", "0,0,0", "10,10,10", "SOLIDEDIT", "F", "C", "1", "10,5", "", "", "U");
+        Assert.All(CadMeshes.World(editor.Document.Entities[0]).FaceColors!, color => Assert.Equal("ByLayer", color));
+    }
+
+    [Fact]
+    public void LineAlongZIsDrawn()
+    {
+        var editor = Run("LINE", "5,5,0", "5,5,10", "");
+        Assert.Equal([new CadPoint(5, 5, 0), new CadPoint(5, 5, 10)], Assert.Single(editor.Document.Entities).Points);
+    }
 }

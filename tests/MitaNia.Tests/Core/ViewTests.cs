@@ -113,4 +113,32 @@ public class ViewTests
         Messages(editor, "ANALYSISZEBRA", "Off");
         Assert.Null(CadSurfaceAnalysis.ModeOf(editor.Document, box.Id));
     }
+
+    [Fact]
+    public void DeletedNamedUcsIsGone()
+    {
+        var editor = Run("UCS", "NA", "S", "U1", "UCS", "NA", "D", "U1");
+        Assert.Empty(CadUcs.Named(editor.Document));
+    }
+
+    /// <summary>The view actions raised while the lines run.</summary>
+    static List<string> Actions(CadEditor editor, params string[] lines)
+    {
+        List<string> actions = [];
+        editor.UiAction += actions.Add;
+        foreach (string line in lines) editor.Submit(line);
+        return actions;
+    }
+
+    [Fact]
+    public void VpointRTakesTwoAngles()
+    {
+        Assert.StartsWith("VIEW3D VPOINT 0.61", Assert.Single(Actions(Run(), "VPOINT", "R", "45", "30")));
+    }
+
+    [Fact]
+    public void VpointDirectionIsNotMovedByTheUcsOrigin()
+    {
+        Assert.Equal(["VIEW3D VPOINT 1,-1,1"], Actions(Run("UCS", "10,20,0", ""), "VPOINT", "1,-1,1"));
+    }
 }

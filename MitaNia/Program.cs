@@ -87,6 +87,9 @@ public static class Program
                 case "LAYOUTCMD" when argument?.StartsWith("LAYOUT SET ", StringComparison.OrdinalIgnoreCase) == true:
                     pendingLayout = argument["LAYOUT SET ".Length..].Trim();
                     return false;
+                case "OPENSHEET" when argument?.Split('|') is [var sheet, var tab]:
+                    pendingLayout = tab;
+                    return Serve(editor, lisp, "OPEN " + sheet);
                 case "QUIT" or "CLOSE" or "EXIT":
                     return true;
                 default:

@@ -819,14 +819,14 @@ public static partial class CadCommands
             c.Ui("REGEN");
         });
         r.Add("VPCLIP", c => c.Ui("PNGVIEWPORTS clip"));
-        r.Add("-VPORTS", ModelViewports56, "Divides model space into several tiled viewports.");
+        r.Add("-VPORTS", c => ActiveLayout(c) is null ? ModelViewports56(c) : Vports(c), "Divides model space into several tiled viewports.");
         r.Alias("VPORTS", "-VPORTS");
         r.Add("MVSETUP", MvSetup);
-        r.Add("PSETUPIN", c => c.Ui("LAYOUTCMD psetupin"));
+        r.Add("PSETUPIN", Import);
         r.Add("PLOTSTYLE", c => c.Ui("PRINTSETTINGS psystyle"));
-        r.Add("CONVERTPSTYLES", c => c.Ui("PRINTSETTINGS convert"));
+        r.Add("CONVERTPSTYLES", Convertpstyles);
         r.Add("PLOTTERMANAGER", c => c.Ui("PLOTTERMANAGER"));
-        r.Add("PLOTSTAMP", c => c.Ui("PLOTSETTINGS plotstamp"));
+        r.Add("PLOTSTAMP", Plotstamp);
         r.Alias("-PLOTSTAMP", "PLOTSTAMP");
         r.Add("QVLAYOUT", c => c.Ui("LAYOUTCMD LAYOUT"), group: false);
         r.Alias("QVDRAWING", "QVLAYOUT");

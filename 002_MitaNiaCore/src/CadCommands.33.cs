@@ -278,6 +278,7 @@ public static partial class CadCommands
         });
         r.Add("SHEETSET", c => c.Message(CadSheetSet.Current == null ? "No sheet set is open." : "Sheet Set Manager is not available in the batch editor; use SHEETSETHIDE when opening one to hide it."));
         r.Alias("SSM", "SHEETSET");
+        r.Add("-SHEETSET", SheetSet);
         r.Add("SHEETSETHIDE", c => c.Message(CadSheetSet.Current == null ? "No sheet set is open." : "Sheet Set Manager hidden; \"" + CadSheetSet.Current.Name + "\" stays open."));
     }
 

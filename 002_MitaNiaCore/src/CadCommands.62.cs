@@ -93,10 +93,11 @@ public static partial class CadCommands
         var imported = host.Open(source);
         var names = await c.GetString("Enter user defined page setup to import or [?]", "*", true);
         if (!names.Ok) return;
+        if (names.Text.Trim()=="?") { c.Message("Page setups: " + string.Join(", ", imported.NamedPageSetups.Select(s=>s.Name))); return; }
         int count=0; c.Touch();
         // With "*" every named setup is imported; otherwise only the one whose name matches the
         // trimmed text, ignoring case.
-        foreach (var setup in imported.NamedPageSetups.Where(s=>names.IsKeyword("*")||s.Name.Equals(names.Text.Trim(),StringComparison.OrdinalIgnoreCase))){
+        foreach (var setup in imported.NamedPageSetups.Where(s=>names.Text.Trim()=="*"||s.Name.Equals(names.Text.Trim(),StringComparison.OrdinalIgnoreCase))){
             // A setup with the same name, ignoring case, is replaced rather than duplicated.
             c.Document.NamedPageSetups.RemoveAll(s=>s.Name.Equals(setup.Name,StringComparison.OrdinalIgnoreCase));
             c.Document.NamedPageSetups.Add(setup); count++;

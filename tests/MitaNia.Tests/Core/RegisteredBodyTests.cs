@@ -150,4 +150,38 @@ public class RegisteredBodyTests
         }
         finally { File.Delete(cloud); }
     }
+
+    [Fact]
+    public void PsetupInListsAndImportsTheFilesPageSetups()
+    {
+        string vfc = TempFile(".vfc");
+        try
+        {
+            var source = CadCore.EmptyDocument();
+            source.NamedPageSetups.Add(new CadNamedPageSetup { Name = "A3Setup", Settings = new CadPlotSettings() });
+            new MitaNia.FileHost().Save(source, vfc);
+            var editor = new CadEditor(CadCore.EmptyDocument()) { FileHost = new MitaNia.FileHost() };
+            editor.Variables.Set("FILEDIA", "0");
+            Assert.Contains("Page setups: A3Setup", Messages(editor, "PSETUPIN", vfc, "?", "PSETUPIN", vfc, ""));
+            Assert.Equal("A3Setup", Assert.Single(editor.Document.NamedPageSetups).Name);
+        }
+        finally { File.Delete(vfc); }
+    }
+
+    [Fact]
+    public void ConvertPStylesAndPlotStampSetTheirVariables()
+    {
+        var editor = Run("CONVERTPSTYLES", "Y", "PLOTSTAMP", "On");
+        Assert.Equal(0, editor.Variables.GetInt("PSTYLEMODE"));
+        Assert.True(editor.Variables.GetFlag("PLOTSTAMPON"));
+    }
+
+    [Fact]
+    public void VportsInALayoutSplitsItsViewport()
+    {
+        var editor = Run("LAYOUTWIZARD", "", "", "", "");
+        Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts.Single(l => l.Name == "Layout2").Id, out _));
+        foreach (string line in new[] { "-VPORTS", "2", "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
+        Assert.Equal(2, editor.Document.PaperViewports.Count);
+    }
 }

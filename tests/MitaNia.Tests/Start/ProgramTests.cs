@@ -57,4 +57,14 @@ public class ProgramTests
         string[] lines = Main("TILEMODE\n0\n(getvar \"CTAB\")\nMODEL\n(getvar \"CTAB\")\n").Split('\n', StringSplitOptions.TrimEntries);
         Assert.Equal(["\"Layout1\"", "\"Model\""], lines.Where(l => l.StartsWith('"')));
     }
+
+    [Fact]
+    public void SheetSetOpenOpensTheDrawingOnTheSheetsLayout()
+    {
+        string drawing = Path.Combine(Path.GetTempPath(), $"mitania-sheet-{Guid.NewGuid():N}.vfc"), set = Path.ChangeExtension(drawing, ".dst");
+        string[] lines = Main($"LAYOUTWIZARD\n\n\n\n\nSAVEAS\n{drawing}\nNEW\nNEWSHEETSET\nS\n{set}\n\n.\n-SHEETSET\nAdd\n{drawing}\nLayout2\n\n\n\nOpen\n01\n(getvar \"CTAB\")\n").Split('\n', StringSplitOptions.TrimEntries);
+        File.Delete(drawing); File.Delete(set);
+        Assert.Contains($"Opened {drawing}: 0 objects.", lines);
+        Assert.Contains("\"Layout2\"", lines);
+    }
 }

@@ -172,6 +172,9 @@ public static class Program
                 case "RECENT":
                     foreach (var recent in new RecentFileStore().GetRecent()) Console.WriteLine(recent.Path);
                     return false;
+                case "OPENSHEET" when argument?.Split('|') is [var sheet, var tab]:
+                    pendingLayout = tab;
+                    return Serve(editor, lisp, "OPEN " + sheet);
                 case "QUIT" or "CLOSE" or "EXIT":
                     new SnapSettingsStore().Save(CadLispSessionVariables.DecodeOsMode(editor.Variables.GetInt("OSMODE")).Modes);
                     new DisplaySettingsStore().Save(new DisplaySettingsStore().Load() with { LockedLayerFade = editor.LayerLockFade });

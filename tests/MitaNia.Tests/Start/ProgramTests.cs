@@ -152,4 +152,13 @@ public class ProgramTests : IDisposable
         Assert.Contains("SAVEAS refused:", text);
         Assert.Equal(original, File.ReadAllBytes(source));
     }
+
+    [Fact]
+    public void SheetSetOpenOpensTheDrawingOnTheSheetsLayout()
+    {
+        string drawing = Path.Combine(home, "sheet.vfc"), set = Path.ChangeExtension(drawing, ".dst");
+        string[] lines = Main($"LAYOUTWIZARD\n\n\n\n\nSAVEAS\n{drawing}\nNEW\nNEWSHEETSET\nS\n{set}\n\n.\n-SHEETSET\nAdd\n{drawing}\nLayout2\n\n\n\nOpen\n01\n(getvar \"CTAB\")\n").Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Contains($"Opened {drawing}: 0 objects.", lines);
+        Assert.Contains("\"Layout2\"", lines);
+    }
 }

@@ -644,16 +644,15 @@ public static partial class CadCommands
             // A current index outside the list counts as no current state.
             var current = dynamic.States.FirstOrDefault(s => s.Name.Equals(dynamic.CurrentState, StringComparison.OrdinalIgnoreCase))?.Name;
             var known = string.Join(' ', dynamic.States.Select(s => s.Name).Append("New").Distinct(StringComparer.OrdinalIgnoreCase));
-            var choice = await c.GetKeyword("Enter visibility state name", known,
-                noHistory: true,
-                defaultValue: current ?? (dynamic.States.Count == 0 ? "New" : null),
-                allowEmpty: dynamic.States.Count > 0);
-            if (choice.None)
+            // A name that is no keyword comes back as typed text.
+            var choice = await c.Request(new CadInputRequest { Kind = CadInputKind.String, Prompt = "Enter visibility state name",
+                Keywords = CadCommandContext.Split(known), Default = current ?? (dynamic.States.Count == 0 ? "New" : null) });
+            if (choice.Text.Length == 0)
                 return;
             if (!dynamic.States.Any(s => string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase)))
             {
-                var create = await c.GetKeyword("Enter new visibility state name",
-                    "Plane1 Yes No", "Yes");
+                var create = await c.Request(new CadInputRequest { Kind = CadInputKind.String, Prompt = "Enter new visibility state name",
+                    Keywords = CadCommandContext.Split("Plane1 Yes No"), Default = "Yes" });
                 if (create.None || create.IsKeyword("No"))
                     return;
                 // Yes keeps the name typed at the first prompt; any other reply becomes the name.
@@ -666,6 +665,7 @@ public static partial class CadCommands
             var state = dynamic.States.FirstOrDefault(s =>
                 string.Equals(s.Name, choice.Text, StringComparison.OrdinalIgnoreCase)) ?? dynamic.States[^1];
             dynamic.CurrentState = state.Name;
+            RefreshBlock(c);
             c.Editor.ShowVisibilityState();
             c.Message($"Current visibility state is {state.Name}.");
         });

@@ -568,6 +568,7 @@ public static partial class CadCommands
         r.Alias("LT", "-LINETYPE");
         r.Alias("LTYPE", "-LINETYPE");
         r.Alias("DDLTYPE", "-LINETYPE");
+        r.Add("-LINETYPE", LineType);
         r.Add("SETBYLAYER", ChangeToLayer);
         r.Add("COPYTOLAYER", CopyToLayer);
         r.Add("TRANSPARENCY", c => c.Ui("PROPS transparency"));

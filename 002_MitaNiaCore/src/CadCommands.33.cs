@@ -519,9 +519,13 @@ public static partial class CadCommands
     private static Dictionary<string, List<XdataValue>> ExtendedData(CadCommandContext c, CadEntity e) =>
         CadXData.Get(c.Document, e.Id).ToDictionary(p => p.Key, p => p.Value.Select(r => new XdataValue(r.Code, r.Value)).ToList(), StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Writes one application's values back to the XDATA store; null or empty removes them.</summary>
-    private static void SetExtendedData(CadCommandContext c, CadEntity e, string app, List<XdataValue>? values) =>
+    /// <summary>Writes one application's values back to the XDATA store; null or empty removes them.
+    /// The restore point is taken first: the change lambdas write here before Modify takes it.</summary>
+    private static void SetExtendedData(CadCommandContext c, CadEntity e, string app, List<XdataValue>? values)
+    {
+        c.BeginChange();
         CadXData.Set(c.Document, e.Id, app, values?.Select(v => (v.Code, v.Text)).ToList());
+    }
 
     /// <summary>A point cloud: an attached cloud image, or a point that carries its cloud file.</summary>
     private static bool IsCloud(CadEntity e) =>

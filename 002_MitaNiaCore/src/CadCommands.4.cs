@@ -116,9 +116,7 @@ public static partial class CadCommands
         r.Alias("ATE", "ATTEDIT");
         r.Add("-ATTEDIT", GlobalAttributeEdit, "", true);
         r.Add("GATTE", EditAttributeAsync, "", true);
-        r.Add("ATTSYNC", c => c.Editor.SubmitHeldCommand(c,
-            StringComparer.OrdinalIgnoreCase.Equals(c.Input.Trim(), "Instances") ? "-ATTSYNC Instances *"
-            : StringComparer.OrdinalIgnoreCase.Equals(c.Input.Trim(), "Name") ? "-ATTSYNC Name *" : "-ATTSYNC"), "", true);
+        r.Add("ATTSYNC", c => c.Editor.SubmitHeldCommand(c, "-ATTSYNC"), "", true);
         r.Add("-ATTSYNC", AttSyncAsync, "", true);
         r.Add("ATTREDEF", c => c.Editor.SubmitHeldCommand(c,
             c.Input.Trim().Length != 0 ? "-ATTREDEF " + c.Input : ""), "", true);
@@ -145,7 +143,7 @@ public static partial class CadCommands
         r.Alias("BEDIT", "-BEDIT");
         r.Alias("BE", "-BEDIT");
         r.Add("-BEDIT", BlockEditAsync, "", true);
-        r.Add("BCLOSE", c => c.Editor.SubmitHeldCommand(c, "-BCLOSE Save"), "", true);
+        r.Add("BCLOSE", c => c.Editor.SubmitHeldCommand(c, "-BCLOSE Yes"), "", true);
         r.Alias("-BCLOSE", "BCLOSE");
         r.Add("-BCLOSE", BlockEditCloseAsync, "", true);
         r.Add("BSAVE", c =>

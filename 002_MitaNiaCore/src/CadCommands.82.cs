@@ -236,7 +236,7 @@ public static partial class CadCommands
                         var to = await c.GetPoint("Specify new location", controls[n]);
                         if (!to.Ok) break;
                         controls[n] = to.Point;
-                        c.Modify(target, e => { e.Points = controls; return true; });
+                        c.Modify(target, new SplineControlEdit { controls = controls }.ApplyControls);
                     }
                     break;
                 case "Weight":
@@ -250,7 +250,7 @@ public static partial class CadCommands
                         // at 1, and only the picked one changes.
                         if (weights == null) weights = controls.Select(_ => 1.0).ToList();
                         weights[n] = value.Number;
-                        c.Modify(target, e => { e.Weights = weights; return true; });
+                        c.Modify(target, new SplineControlEdit { weights = weights }.ApplyWeights);
                     }
                     break;
                 case "Add":
@@ -265,7 +265,7 @@ public static partial class CadCommands
                         // size 5 they sit at 0, 0.25, 0.5, 0.75 and 1.
                         var through = Enumerable.Range(0, size).Select(i => CadCurves.PathPoint(samples, i / (double)(size - 1))).ToList();
                         var rebuilt = CadCurves.SplineThrough(through, false, degree);
-                        c.Modify(target, e => { e.Points = rebuilt.Points; e.Knots = rebuilt.Knots; e.Degree = rebuilt.Degree; e.Weights = rebuilt.Weights; return true; });
+                        c.Modify(target, e => { e.Points = rebuilt.Points; e.Knots = rebuilt.Knots; e.Degree = rebuilt.Degree; e.Weights = rebuilt.Weights; e.FitPoints = null; return true; });
                     }
                     break;
                 case "Elevate":
@@ -282,7 +282,7 @@ public static partial class CadCommands
                             var through = Enumerable.Range(0, size).Select(i => CadCurves.PathPoint(samples, i / (double)(size - 1))).ToList();
                             // The rebuild takes a degree, which is the entered order minus 1.
                             var rebuilt = CadCurves.SplineThrough(through, false, more.Integer - 1);
-                            c.Modify(target, e => { e.Points = rebuilt.Points; e.Knots = rebuilt.Knots; e.Degree = rebuilt.Degree; e.Weights = rebuilt.Weights; return true; });
+                            c.Modify(target, e => { e.Points = rebuilt.Points; e.Knots = rebuilt.Knots; e.Degree = rebuilt.Degree; e.Weights = rebuilt.Weights; e.FitPoints = null; return true; });
                         }
                     }
                     break;

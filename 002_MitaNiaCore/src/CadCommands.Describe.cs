@@ -233,7 +233,8 @@ public static partial class CadCommands
     {
         EntityKind.Circle => (Math.PI * e.Radius * e.Radius, FullTurn * Math.Abs(e.Radius)),
         EntityKind.Ellipse => (Math.PI * e.Radius * e.RadiusY, CadCurves.Length(e)),
-        EntityKind.Hatch => (Math.Abs(e.HatchLoops.Sum(loop => SignedArea(loop))), e.HatchLoops.Sum(loop => Perimeter(loop, true))),
+        // Hatch loops fill even-odd whatever their winding, so a loop at odd depth is cut out.
+        EntityKind.Hatch => (CadHatch.TryGetDepths(e, out var depths, out _) ? e.HatchLoops.Select((loop, i) => Math.Abs(SignedArea(loop)) * (depths[i] % 2 == 0 ? 1 : -1)).Sum() : 0, e.HatchLoops.Sum(loop => Perimeter(loop, true))),
         EntityKind.Polyline => (PolylineAreaPerimeter(ClosedCopy(e)).Item1, e.Closed ? PolylineAreaPerimeter(e).Item2 : CadCurves.Length(e)),
         _ => (Math.Abs(SignedArea(CadCurves.Path(e, 720))), CadCurves.Length(e)),
     };

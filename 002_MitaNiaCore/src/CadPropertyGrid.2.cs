@@ -98,9 +98,9 @@ public static partial class CadPropertyGrid
     static double Length(CadEntity e) { try { return CadCurves.Length(e); } catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or NotSupportedException) { return 0; } }
     /// <summary>
     /// The ellipse area scales by the swept fraction, and a zero sweep counts as the full ellipse.
-    /// Hatch loop areas are summed before Abs, so oppositely wound loops subtract.
+    /// A hatch has the area LIST and AREA report.
     /// </summary>
-    internal static double Area(CadEntity e) => e.Kind switch { EntityKind.Circle => Math.PI * e.Radius * e.Radius, EntityKind.Ellipse => Math.PI * e.Radius * e.RadiusY * Math.Abs(CadCurves.Normalize(e.EndAngle - e.StartAngle) is double d && d == 0 ? Math.PI * 2 : d) / (Math.PI * 2), EntityKind.Arc => ArcArea(e), EntityKind.Hatch => Math.Abs(e.HatchLoops.Sum(loop => CadRegions.SignedArea(loop))), _ => Math.Abs(CadRegions.SignedArea(Geometry.Vertices(e, 128).ToList()))};
+    internal static double Area(CadEntity e) => e.Kind switch { EntityKind.Circle => Math.PI * e.Radius * e.Radius, EntityKind.Ellipse => Math.PI * e.Radius * e.RadiusY * Math.Abs(CadCurves.Normalize(e.EndAngle - e.StartAngle) is double d && d == 0 ? Math.PI * 2 : d) / (Math.PI * 2), EntityKind.Arc => ArcArea(e), EntityKind.Hatch => CadCommands.ObjectArea(e).Area, _ => Math.Abs(CadRegions.SignedArea(Geometry.Vertices(e, 128).ToList()))};
     /// <summary>
     /// This is the circular segment area r²(θ−sinθ)/2, e.g. r=1 and θ=π gives π/2. A zero sweep
     /// gives the full circle πr².

@@ -12,7 +12,7 @@ public class BlockEditorTests
     [Fact]
     public void BeditDrawAndBcloseChangesTheDefinition()
     {
-        var editor = Run([.. Door, "BEDIT", "DOOR", "LINE", "0,0", "0,5", "", "BCLOSE", "Y"]);
+        var editor = Run([.. Door, "BEDIT", "DOOR", "LINE", "0,0", "0,5", "", "BCLOSE"]);
         Assert.False(editor.InBlockEditor);
         Assert.Equal(2, CadBlocks.Find(editor.Document, "DOOR")!.Definition.Parts.Count);
     }
@@ -23,6 +23,21 @@ public class BlockEditorTests
         var editor = Run([.. Door, "BEDIT", "DOOR", "BVSTATE", "", ""]);
         Assert.Equal("New", Assert.Single(editor.DynamicSession!.States).Name);
         Assert.Equal("New", editor.DynamicSession.CurrentState);
+    }
+
+    [Fact]
+    public void BvstateTakesATypedNameThatBcloseKeeps()
+    {
+        var editor = Run([.. Door, "BEDIT", "DOOR", "BVSTATE", "VS1", "", "BCLOSE", "BEDIT", "DOOR"]);
+        Assert.Equal("VS1", Assert.Single(editor.DynamicSession!.States).Name);
+    }
+
+    [Fact]
+    public void AttsyncNameSynchronizesTheNamedBlock()
+    {
+        var editor = Run("-ATTDEF", "", "TAG1", "Enter tag", "DEF", "1,1", "", "", "-BLOCK", "B1", "0,0", "ALL", "",
+            "-INSERT", "B1", "5,5", "1", "1", "0", "VAL1");
+        Assert.Contains("ATTSYNC block B1: 1 reference(s) synchronized.", Messages(editor, "ATTSYNC Name", "B1"));
     }
 
     [Fact]

@@ -63,4 +63,35 @@ public class ModifyTests
         Assert.DoesNotContain(editor.Document.Layers, l => l.Name == "L9");
         Assert.Equal(["ByBlock", "ByLayer", "Continuous"], editor.Document.LineTypes.Select(t => t.Name));
     }
+
+    [Fact]
+    public void SplineditMovingAControlPointDropsTheFitData()
+    {
+        var editor = Run("SPLINE", "0,0", "5,5", "10,0", "", "SPLINEDIT", "5,5", "E", "M", "10,0", "12,0", "X", "X");
+        var spline = Assert.Single(editor.Document.Entities);
+        Assert.Equal(12d, spline.Points[^1].X);
+        Assert.Null(spline.FitPoints);
+    }
+
+    [Fact]
+    public void DashLinetypeSetChangesTheCurrentLinetype()
+    {
+        var editor = Run("-LINETYPE", "S", "DASHED", "");
+        Assert.Equal("DASHED", editor.Variables.Get("CELTYPE"));
+    }
+
+    [Fact]
+    public void XdataAddIsUndoneWhole()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "XDATA", "L", "", "Add", "MYAPP", "first", "second", "", "U");
+        Assert.Contains("No extended data attached.", Messages(editor, "XDLIST", "L", ""));
+    }
+
+    [Fact]
+    public void HatchAreaLeavesOutTheIsland()
+    {
+        var editor = Run("RECTANG", "0,0", "10,5", "CIRCLE", "5,2.5", "1", "-HATCH", "P", "ANSI31", "1", "0", "5,0.5", "");
+        // The island is the circle as the hatch stores it: a 96-sided ring of area 3.1394.
+        Assert.Contains(Messages(editor, "LIST", "L", ""), m => m.Contains("Area 46.8606"));
+    }
 }

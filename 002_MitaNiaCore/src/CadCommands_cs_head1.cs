@@ -187,10 +187,10 @@ public static partial class CadCommands
                 case "Display": Display(); break;
                 // Turning the timer on zeroes TDINDWG through SetVariable and also clears the user
                 // timer.
-                case "On": await c.SetVariable("TDINDWG", "0"); c.Variables.Set("TDUSRTIMER", "0"); break;
+                case "ON": await c.SetVariable("TDINDWG", "0"); c.Variables.Set("TDUSRTIMER", "0"); break;
                 // Turning it off writes TDINDWG back with its current value and record: false, so
                 // the setting does not record the change.
-                case "Off": await c.SetVariable("TDINDWG", c.Variables.Get("TDINDWG"), record: false); break;
+                case "OFF": await c.SetVariable("TDINDWG", c.Variables.Get("TDINDWG"), record: false); break;
                 case "Reset": c.Variables.Set("TDUSRTIMER", "0"); break;
             }
         }, blocking: true);
@@ -241,7 +241,7 @@ public static partial class CadCommands
                     // A line supplies its own start point as both the vertex and the first
                     // endpoint, so only the second endpoint is prompted. Cancelling either of the
                     // first two prompts ends this option without reporting.
-                    case "Angle": { CadPoint v, f, t; if (entity.Kind == EntityKind.Line) { f = entity.Points[0]; t = entity.Points[1]; v = f; } else { var a = await c.GetPoint("Angle vertex"); var b = a.Ok ? await c.GetPoint("First endpoint", default, "", false, m => [Line(a.Point, m)]) : new CadInputResult(CadInputStatus.None); if (!a.Ok || !b.Ok) break; v = a.Point; f = b.Point; } var s = await c.GetPoint("Second endpoint", default, "", false, m => [Line(v, m)]); if (s.Ok) Report(CadAnnotationGraphics.Angle(s.Point - f), true, "Object angle"); break; }
+                    case "Angle": { CadPoint v, f, t; if (entity.Kind == EntityKind.Line) { f = entity.Points[0]; t = entity.Points[1]; v = f; } else { var a = await c.GetPoint("Angle vertex"); var b = a.Ok ? await c.GetPoint("First endpoint", default, "", false, m => [Line(a.Point, m)]) : new CadInputResult(CadInputStatus.None); if (!a.Ok || !b.Ok) break; v = a.Point; f = b.Point; } var s = await c.GetPoint("Second endpoint", default, "", false, m => [Line(v, m)]); if (s.Ok) Report(CadAnnotationGraphics.Angle(s.Point - f) * 180 / Math.PI, true, "Object angle"); break; }
                     // For a line, the area is its length times the absolute thickness, taken as
                     // the length of a vector along X. Any other object with at least two points is
                     // closed by appending its first point before the shoelace area, and the sign

@@ -137,8 +137,11 @@ public sealed partial class CadLisp
                 var entity = Invoke(() => SelectionHost().Resolve(entityName, context.QueryEntity));
                 return entity != null ? EntityData(entity, args[0], context) : CadLispValue.Nil;
             }
+            case "SSADD":
+            case "SSMEMB":
             case "SSDEL":
             case "SSSETFIRST":
+            case "SSGETFIRST":
                 return PicksetEdit56(name, args, context);
             default:
                 throw new CadLispException("Unsupported selection function.");

@@ -37,7 +37,7 @@ public sealed partial class CadLisp
     private bool dclModal;
     private CadLisp.DclAction defaultDclAction;
     private static readonly HashSet<string> EntityWalkFunctions = new(StringComparer.OrdinalIgnoreCase) { "ENTNEXT", "ENTLAST" };
-    private static readonly HashSet<string> SelectionFunctions = new(StringComparer.OrdinalIgnoreCase) { "SSGET", "SSADD", "SSLENGTH", "SSMEMB", "SSNAMEX", "SSNAME", "ENTGET", "SSDEL", "SSSETFIRST" };
+    private static readonly HashSet<string> SelectionFunctions = new(StringComparer.OrdinalIgnoreCase) { "SSGET", "SSADD", "SSLENGTH", "SSMEMB", "SSNAMEX", "SSNAME", "ENTGET", "SSDEL", "SSSETFIRST", "SSGETFIRST" };
     private static HashSet<string> CreateAdditionalNames38()
     {
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "TYPE", "ATOM", "LISTP", "NUMBERP", "SUBST", "MEMBER", "NTHCDR", "SUBSTR", "STRCASE", "ASCII", "CHR", "READ", "VL-STRING-SEARCH", "VL-STRING-SUBST", "VL-STRING-TRIM", "VL-STRING-LEFT-TRIM", "VL-STRING-RIGHT-TRIM", "VL-STRING->LIST", "VL-LIST->STRING", "EXPT", "EXP", "LOG", "TAN", "REM", "GCD", "DISTANCE", "ANGLE", "POLAR", "INTERS" };

@@ -46,6 +46,14 @@ public class AutomationTests
     }
 
     [Fact]
+    public void LispSsaddSsmembAndSsgetfirstReachTheirBodies()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run("LINE", "0,0", "10,0", "")));
+        Assert.True(lisp.TryEvaluate("(progn (setq s (ssadd (entlast) (ssadd))) (sssetfirst nil s) (list (sslength s) (not (ssmemb (entlast) s)) (sslength (cadr (ssgetfirst)))))", out var result, out string reason), reason);
+        Assert.Equal("(1 nil 1)", result.ToString());
+    }
+
+    [Fact]
     public void LispConvertsStringsAndFindsFiles()
     {
         var lisp = new CadLisp(CadLispHost.ForEditor(Run(), findFile: (name, _) => name == "a.lsp" ? "/lisp/a.lsp" : null!));

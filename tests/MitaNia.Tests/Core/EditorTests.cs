@@ -166,15 +166,17 @@ public class EditorTests
     }
 
     [Fact]
-    public void MeasureGeomDistanceGivesTheAngleInDegrees()
+    public void MeasureGeomDistanceAndAngleGiveTheAngleInDegrees()
     {
         var editor = Run("LINE", "0,0", "6,8", "");
         Assert.Contains(Messages(editor, "MEASUREGEOM", "3,4", "D", "0,0", "6,8", ""), m => m.EndsWith("angle = 53.1301"));
+        Assert.Contains("Object angle = 90.0000", Messages(editor, "MEASUREGEOM", "3,4", "A", "0,10", ""));
     }
 
     [Fact]
-    public void TimeDisplayShowsTheTimesAgain()
+    public void TimeDisplayShowsTheTimesAgainAndOnClearsTheUserTimer()
     {
         Assert.Equal(2, Messages(Run(), "TIME", "D").Count(m => m.StartsWith("Current time:")));
+        Assert.Equal(0, Run("TIME", "ON").Variables.GetInt("TDUSRTIMER"));
     }
 }

@@ -830,7 +830,7 @@ internal static partial class MepCommands
         var network = MepCircuits.Of(c.Document, c.Space);
         c.BeginChange();
         var applied = network.Apply(c.Document);
-        ElReport(c, network.Circuits.Select(k => $"  {k.Data.Label} {k.System}: {k.Devices.Count} device(s), {ElF(k.Power, "0")} W, {ElF(k.CableLength, "0.#")} m {k.CableType}"));
+        ElReport(c, network.Circuits.Select(k => $"  {k.Data.Label} {k.System}: {k.Devices.Count} device(s){(k.Feeds.Count > 0 ? " → " + string.Join(", ", k.Feeds.Select(f => f.Device.Data.Code)) : "")}, {ElF(k.Power, "0")} W, {ElF(k.CableLength, "0.#")} m {k.CableType}"));
         var problems = MepElectricalChecks.Circuits(network, project.Electrical).Concat(MepLowCurrent.Problems(network)).ToList();
         if (MepUi.Dialogs(c))
         {

@@ -83,8 +83,9 @@ public class MepElectricalTests
     public void FeederOfAnotherBoardReachesADeviceAndAnEmptyCircuitDoesNot()
     {
         var editor = Run([.. BoardWithACircuit, "VMBOARD", "0,6000", "", "", "VMCABLE", "0,0", "0,6000", "", ""]);
-        var problems = EditorTests.Messages(editor, "VMCIRCUITS").Where(m => m.Contains("reaches no device"));
-        Assert.Equal(new[] { "  ! Circuit: circuit TE-1/1 reaches no device" }, problems.ToArray());
+        var messages = EditorTests.Messages(editor, "VMCIRCUITS");
+        Assert.Contains(messages, m => m.StartsWith("  TE-1/2 P: 0 device(s) → TE-2,"));
+        Assert.Equal(new[] { "  ! Circuit: circuit TE-1/1 reaches no device" }, messages.Where(m => m.Contains("reaches no device")).ToArray());
     }
 
     [Fact]

@@ -177,7 +177,8 @@ public static class Program
                     return Serve(editor, lisp, "OPEN " + sheet);
                 case "QUIT" or "CLOSE" or "EXIT":
                     new SnapSettingsStore().Save(CadLispSessionVariables.DecodeOsMode(editor.Variables.GetInt("OSMODE")).Modes);
-                    new DisplaySettingsStore().Save(new DisplaySettingsStore().Load() with { LockedLayerFade = editor.LayerLockFade });
+                    var display = new DisplaySettingsStore();
+                    display.Save(display.Load() with { LockedLayerFade = editor.LayerLockFade });
                     recovery.Clear();
                     return true;
                 default:

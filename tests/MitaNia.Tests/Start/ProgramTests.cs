@@ -70,10 +70,8 @@ public class ProgramTests : IDisposable
     [Fact]
     public void LispReachesSessionVariablesTypedInputAndFilesBesideTheDrawing()
     {
-        string dir = Directory.CreateTempSubdirectory("mitania-lisp-").FullName;
-        File.WriteAllText(Path.Combine(dir, "t.lsp"), "(setq loaded 42)");
-        string[] lines = Main($"SAVEAS\n{dir}/a.dxf\n(list (setvar \"OSMODE\" 5) (getvar \"OSMODE\"))\n(getpoint)\n3,4\n(load \"t.lsp\")\n").Split('\n', StringSplitOptions.TrimEntries);
-        Directory.Delete(dir, true);
+        File.WriteAllText(Path.Combine(home, "t.lsp"), "(setq loaded 42)");
+        string[] lines = Main($"SAVEAS\n{home}/a.dxf\n(list (setvar \"OSMODE\" 5) (getvar \"OSMODE\"))\n(getpoint)\n3,4\n(load \"t.lsp\")\n").Split('\n', StringSplitOptions.TrimEntries);
         Assert.Contains("(5 5)", lines);
         Assert.Contains("(3 4 0)", lines);
         Assert.Contains("42", lines);
@@ -82,11 +80,9 @@ public class ProgramTests : IDisposable
     [Fact]
     public void TheConsoleDialogRunsTileActionsAndStartDialogReturnsTheStatus()
     {
-        string dir = Directory.CreateTempSubdirectory("mitania-dcl-").FullName;
-        string dcl = Path.Combine(dir, "hello.dcl");
+        string dcl = Path.Combine(home, "hello.dcl");
         File.WriteAllText(dcl, "hello : dialog { label = \"Hello\"; : edit_box { key = \"name\"; label = \"Name:\"; } ok_cancel; }");
         string[] lines = Main($"(progn (new_dialog \"hello\" (load_dialog \"{dcl}\")) (action_tile \"name\" \"(setq said $value)\") (list (start_dialog) said))\nname=Bob\naccept\n").Split('\n', StringSplitOptions.TrimEntries);
-        Directory.Delete(dir, true);
         Assert.Contains("(1 \"Bob\")", lines);
     }
 
@@ -100,11 +96,9 @@ public class ProgramTests : IDisposable
     [Fact]
     public void AStoppedScriptIsReportedAndRscriptRunsItAgain()
     {
-        string dir = Directory.CreateTempSubdirectory("mitania-scr-").FullName;
-        string script = Path.Combine(dir, "stop.scr");
+        string script = Path.Combine(home, "stop.scr");
         File.WriteAllText(script, "LINE 0,0 abc\n");
         string[] lines = Main($"SCRIPT\n{script}\nRSCRIPT\nLINE\n0,0\n10,0\n\nLIST\nALL\n\n").Split('\n', StringSplitOptions.TrimEntries);
-        Directory.Delete(dir, true);
         Assert.Equal(2, lines.Count(l => l.StartsWith("SCRIPT failed: SCRIPT stopped")));
         Assert.Contains("1 found", lines);
     }

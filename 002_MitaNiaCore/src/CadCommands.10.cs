@@ -887,6 +887,7 @@ public static partial class CadCommands
             }
             record?.IsAssociative = false;
         });
+        r.Add("BCONSTRUCTION", BconstructionAsync);
 
         r.Add("BATTORDER", async c =>
         {
@@ -985,6 +986,7 @@ public static partial class CadCommands
             }
             c.Message($"{dynamic.ConstructionAttributes.Count(r => r.Value == 3)} lookup table definitions.");
         });
+        r.Add("BLOOKUPTABLE", CreateLookupAsync);
 
         // ===== BTABLE =====
         r.Add("BTABLE", async c =>
@@ -1104,6 +1106,7 @@ public static partial class CadCommands
                 dynamic.InstanceProperties = null;
             }
         });
+        r.Add("BTABLE", BparameterTableAsync);
 
         r.Add("BTESTBLOCK", c =>
         {
@@ -1174,6 +1177,7 @@ public static partial class CadCommands
                 }
             }
         });
+        r.Add("BCYCLEORDER", BGripCycleCommand);
 
         r.Add("BGRIPSET", async c =>
         {
@@ -1227,6 +1231,7 @@ public static partial class CadCommands
                 return;
             return;
         });
+        r.Add("DYNPROP", BGripeditCommand);
     }
 
     private static void RegisterExchange(CadCommandRegistry r)

@@ -36,7 +36,7 @@ public static partial class CadCommands
         // The other Action Recorder variables.
         r.Add("ACTRECPATH", c => VariableCommand(c, "ACTRECPATH", "Enter new value for ACTRECPATH"));
         AddVariableCommand(r, "GROUPDISPLAYMODE", "Enter new value for GROUPDISPLAYMODE");
-        r.Add("MULTIPLE", c => c.Ui("MULTIPLE"));
+        r.Add("MULTIPLE", Multiple);
 
         // Command-line logging: everything typed and echoed is written to a file.
         r.Add("LOGFILEON", c =>

@@ -819,12 +819,12 @@ public static partial class CadCommands
             c.Message($"{targets.Count} viewport(s) synchronized.");
             c.Ui("REGEN");
         });
-        r.Add("VPCLIP", c => c.Ui("PNGVIEWPORTS clip"));
+        r.Add("VPCLIP", Clipview);
         r.Add("-VPORTS", c => ActiveLayout(c) is null ? ModelViewports56(c) : Vports(c), "Divides model space into several tiled viewports.");
         r.Alias("VPORTS", "-VPORTS");
         r.Add("MVSETUP", MvSetup);
         r.Add("PSETUPIN", Import);
-        r.Add("PLOTSTYLE", c => c.Ui("PRINTSETTINGS psystyle"));
+        r.Add("PLOTSTYLE", Currentpstyle);
         r.Add("CONVERTPSTYLES", Convertpstyles);
         r.Add("PLOTTERMANAGER", c => c.Ui("PLOTTERMANAGER"));
         r.Add("PLOTSTAMP", Plotstamp);

@@ -127,6 +127,7 @@ public static partial class CadCommands
             c.Add(NewDimension(c, CadDimensionMode.Diameter, arc.Value.Center + new CadPoint(-arc.Value.Radius, 0, 0),
                 arc.Value.Center + new CadPoint(arc.Value.Radius, 0, 0)));
         });
+        r.Add("DIMCENTER", CenterMarkAsync);
         r.Add("DIMHORIZONTAL", c => FixedLinear(c, 0));
         r.Add("DIMVERTICAL", c => FixedLinear(c, Math.PI / 2));
         r.Add("DIMROTATED", async c =>

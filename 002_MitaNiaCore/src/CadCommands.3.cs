@@ -360,6 +360,7 @@ public static partial class CadCommands
             c.Message($"{(WalkBack == null ? "Back clipping off." : "Back clipping on, distance from target = " + c.Number(WalkBack.Value))}");
             c.Editor.Selection.Clear(); c.Editor.MarkModified(); c.Ui("REGEN");
         }, "", undoable: true);
+        r.Add("3DCLIP", Command3dclip, "", undoable: true);
         r.Add("DSVIEWER", c => c.Ui("DSVIEWER"), "", undoable: true);
         r.Add("3DEDITBAR", async c =>
         {

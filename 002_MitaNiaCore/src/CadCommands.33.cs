@@ -93,6 +93,7 @@ public static partial class CadCommands
             // bits are kept.
             c.Modify(clouds, e => { e.Transparency = (e.Transparency & ~3) | v; return true; });
         });
+        r.Add("POINTCLOUDCROPSTATE", PointCloudCropState);
         r.Add("POINTCLOUDDENSITY", async c =>
         {
             IReadOnlyList<CadEntity> clouds = await c.SelectRequired("Select point cloud", IsCloud);
@@ -100,6 +101,7 @@ public static partial class CadCommands
             c.Modify(clouds, e => { e.ImageFade = (int)value; return true; });
         });
         r.Alias("POINTCLOUDRTDENSITY", "POINTCLOUDDENSITY");
+        r.Add("POINTCLOUDDENSITY", PointCloudDensity);
         r.Add("POINTCLOUDSTYLIZE", async c =>
         {
             IReadOnlyList<CadEntity> clouds = await c.SelectRequired("Select point cloud", IsCloud); CadPointCloudData data = CadPointClouds.Read(clouds[0].ImagePath!, 0);
@@ -333,6 +335,7 @@ public static partial class CadCommands
             // truncated to integers.
             c.Modify(surfaces, e => { c.Document.Variables["TEC_USAMPLES:" + e.Id.ToString("N")] = ((int)samples).ToString(System.Globalization.CultureInfo.InvariantCulture); c.Document.Variables["TEC_USTRIPES:" + e.Id.ToString("N")] = ((int)stripes).ToString(System.Globalization.CultureInfo.InvariantCulture); return true; });
         });
+        r.Add("ANALYSISOPTIONS", vsa);
     }
 
     private static void RegisterUcs(CadCommandRegistry r)

@@ -184,4 +184,52 @@ public class RegisteredBodyTests
         foreach (string line in new[] { "-VPORTS", "2", "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
         Assert.Equal(2, editor.Document.PaperViewports.Count);
     }
+
+    [Fact]
+    public void MultipleRepeatsTheCommandAndDimCenterDrawsTheMark()
+    {
+        var editor = Run("MULTIPLE", "RECTANG", "0,0", "1,1", "2,2", "3,3");
+        editor.Cancel();
+        Assert.Equal(2, editor.Document.Entities.Count(e => e.Kind == EntityKind.Polyline));
+        Messages(editor, "CIRCLE", "5,5", "2", "DIMCENTER", "7,5");
+        Assert.Equal(2, editor.Document.Entities.Count(e => e.Kind == EntityKind.Line && (e.Points[0] + e.Points[1]) * 0.5 == new CadPoint(5, 5)));
+    }
+
+    [Fact]
+    public void ViewAndPlotStyleCommandsAnswerAndSetTheirValues()
+    {
+        var editor = Run("ANALYSISOPTIONS", "VSAZEBRASIZE", "30", "", "3DCLIP", "F", "5", "B", "-5");
+        Assert.Equal(30, editor.Variables.GetInt("VSAZEBRASIZE"));
+        Assert.Contains("front 5, back -5", editor.Prompt);
+        editor.Cancel();
+        var messages = Messages(editor, "VPCLIP", "PLOTSTYLE");
+        Assert.Contains("This command works on a layout tab.", messages);
+        Assert.Contains(messages, m => m.StartsWith("Plot styles are color-dependent"));
+    }
+
+    [Fact]
+    public void PointCloudDensityAndCropStateReachTheirBodies()
+    {
+        string cloud = TempFile(".xyz");
+        try
+        {
+            File.WriteAllText(cloud, "0 0 0\n1 0 0\n0 1 0\n");
+            var editor = Run("POINTCLOUDATTACH", cloud, "1", "5,5", "POINTCLOUDDENSITY", "50", "POINTCLOUDCROPSTATE", "5,5", "Save", "S1");
+            Assert.Equal(50, editor.Variables.GetInt("POINTCLOUDDENSITY"));
+            Assert.Contains(editor.Document.Variables.Keys, k => k.StartsWith("PCCROP:") && k.EndsWith(":S1"));
+        }
+        finally { File.Delete(cloud); }
+    }
+
+    [Fact]
+    public void BlockAuthoringSetsTheCycleAndTableAndDynPropMovesTheLine()
+    {
+        var editor = Run("LINE", "0,0", "4,0", "", "-BLOCK", "BK", "0,0", "ALL", "", "-BEDIT", "BK",
+            "BPARAMETER", "Linear", "0,0", "4,0", "", "", "DIST", "sTart", "", "", "");
+        editor.Cancel();
+        Assert.Contains("Grip cycle: DIST", Messages(editor, "BACTION", "DIST", "Move", "4,0", "ALL", "", "", "BCYCLEORDER", "DIST", "1"));
+        Assert.Contains("Columns: DIST", Messages(editor, "BTABLE", "2,2", "DIST", "1", ""));
+        Messages(editor, "BCLOSE", "-INSERT", "BK", "10,10", "1", "1", "0", "DYNPROP", "12,10", "DIST", "6", "EXPLODE", "L", "");
+        Assert.Equal(new CadPoint(12, 10), Assert.Single(editor.Document.Entities).Points[0]);
+    }
 }

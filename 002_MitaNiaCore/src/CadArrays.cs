@@ -250,10 +250,10 @@ public static class CadArrays
         return new CadEntity { Kind = EntityKind.Native, Layer = layer, Native = native };
     }
 
-    // A copy with new parameters; the local->world transform stays as it is.
+    // A copy with new parameters under the same id; the local->world transform stays as it is.
     public static CadEntity WithParameters(CadEntity entity, CadArray array)
     {
-        var copy = Geometry.Copy(entity, deep: true);
+        var copy = Geometry.Copy(entity, true, deep: true);
         var native = copy.Native!;
         native.Array = array;
         native.Description = "Array (" + array.TypeName + ")";

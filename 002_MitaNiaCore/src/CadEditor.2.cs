@@ -26,7 +26,7 @@ public sealed partial class CadEditor
                 if (list[i].Id != referenceId) continue;
                 // A reference on a locked or frozen layer is refused before anything is copied.
                 if (!IsEditable(list[i])) { reason = "The block is on a locked or frozen layer."; return false; }
-                var block = Geometry.Copy(list[i]);
+                var block = Geometry.Copy(list[i], true);
                 var native = block.Native;
                 if (native is null) { reason = "The object is not a block reference."; return false; }
                 // Copy each attribute too — copying the block alone shares them.
@@ -105,7 +105,7 @@ public sealed partial class CadEditor
                     if (!CadBlocks.IsReferenceTo(list[i], block.Name)) continue;
                     // A copy is synchronised and swapped in, so the original entity object is not
                     // mutated.
-                    var copy = Geometry.Copy(list[i]);
+                    var copy = Geometry.Copy(list[i], true);
                     CadBlocks.Synchronize(copy, block);
                     list[i] = copy;
                     synced++;

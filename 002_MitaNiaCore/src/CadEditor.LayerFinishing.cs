@@ -177,8 +177,8 @@ public sealed partial class CadEditor {
             if(properties.HasFlag(CadLayerStateProperties56.Locked))layer.Locked=s.Locked;
             if(properties.HasFlag(CadLayerStateProperties56.Plot))layer.Plot=s.Plot;
             if(properties.HasFlag(CadLayerStateProperties56.Color))layer.Color=s.Color;
-            // A saved line type is applied only if it is still defined in the document.
-            if(properties.HasFlag(CadLayerStateProperties56.LineType)&&CadCommands.FindLineType(Document,s.LineType)!=null)layer.LineType=s.LineType;
+            // A saved line type is applied only if it is still defined in the document or built in.
+            if(properties.HasFlag(CadLayerStateProperties56.LineType)&&(CadCommands.FindLineType(Document,s.LineType)!=null||ManagedLineTypes.Contains(s.LineType,StringComparer.OrdinalIgnoreCase)))layer.LineType=s.LineType;
             if(properties.HasFlag(CadLayerStateProperties56.LineWeight))layer.LineWeight=s.LineWeight;
         }
         // The saved current layer is restored only if it exists and is not frozen.

@@ -174,6 +174,41 @@ public class EditorTests
     }
 
     [Fact]
+    public void AttributeEditAndSyncKeepTheReferenceIdAndGroup()
+    {
+        var editor = Run("ATTDEF", "", "TAG1", "Prompt", "old", "0,0", "2.5", "0", "CIRCLE", "0,0", "5", "-BLOCK", "B1", "0,0", "ALL", "",
+            "-INSERT", "B1", "20,20", "", "", "", "v1", "-GROUP", "CReate", "G1", "ALL", "", "");
+        var id = Assert.Single(editor.Document.Entities).Id;
+        Assert.True(editor.TryEditAttributes56(id, [new("TAG1", "new")], out _));
+        Assert.Equal("new", Assert.Single(editor.Document.Entities, e => e.Id == id).Native!.Attached.Single().Text);
+        Assert.True(editor.TryRedefineAttributes56("B1", CadBlocks.Find(editor.Document, "B1")!.AttributeDefinitions, true, out _, out _));
+        Assert.Equal([id], Assert.Single(editor.Document.Groups).Members);
+        Assert.Equal(id, Assert.Single(editor.Document.Entities).Id);
+    }
+
+    [Fact]
+    public void ArrayEditedTwiceThroughOneIdKeepsIt()
+    {
+        var editor = Run("CIRCLE", "0,0", "1", "ARRAYRECT", "ALL", "", "");
+        var id = Assert.Single(editor.Document.Entities).Id;
+        Assert.True(editor.TryEditArray(id, a => a.Columns = 6, out _));
+        Assert.True(editor.TryEditArray(id, a => a.Rows = 1, out _));
+        var array = Assert.Single(editor.Document.Entities, e => e.Id == id).Native!.Array!;
+        Assert.Equal((6, 1), (array.Columns, array.Rows));
+    }
+
+    [Fact]
+    public void LayerStateRestoresABuiltInLineType()
+    {
+        var editor = Run("-LAYER", "New", "H", "");
+        Assert.True(editor.TryUpdateLayers(["H"], l => l.LineType = "Hidden", out _));
+        Assert.True(editor.TrySaveLayerState56("S", "", CadLayerStateProperties56.All, out _));
+        Assert.True(editor.TryUpdateLayers(["H"], l => l.LineType = "Continuous", out _));
+        Assert.True(editor.TryRestoreLayerState56("S", CadLayerStateProperties56.All, false, out _));
+        Assert.Equal("Hidden", Assert.Single(editor.Document.Layers, l => l.Name == "H").LineType);
+    }
+
+    [Fact]
     public void TimeDisplayShowsTheTimesAgainAndOnClearsTheUserTimer()
     {
         Assert.Equal(2, Messages(Run(), "TIME", "D").Count(m => m.StartsWith("Current time:")));

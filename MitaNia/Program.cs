@@ -19,9 +19,12 @@ public static class Program
         if (File.Exists(snaps.FilePath)) editor.Variables.Set("OSMODE", CadLispSessionVariables.EncodeOsMode(snaps.Load(), false));
         editor.LayerLockFade = new DisplaySettingsStore().Load().LockedLayerFade;
         editor.Variables.Set("LAYLOCKFADECTL", editor.LayerLockFade);
+        // A console has no system clipboard, so the start keeps one of its own for the run.
+        string? clipboard = null;
+        editor.ClipboardText = () => clipboard!; editor.SetClipboardText = text => clipboard = text;
         using var session = recovery = new RecoverySession();
         protectedSource = null;
-        if (recovery.FindCandidate() is { } candidate) Console.WriteLine($"Recovery checkpoint found: {candidate} (OPEN opens it).");
+        if ((found = recovery.FindCandidate()) is { } candidate) Console.WriteLine($"Recovery checkpoint found: {candidate} (OPEN opens it).");
         var aliases = new CommandAliasStore().Load();
         editor.SetCommandAliases(aliases.Aliases);
         if (!string.IsNullOrEmpty(aliases.Notice)) Console.WriteLine(aliases.Notice);
@@ -46,7 +49,8 @@ public static class Program
         editor.UiAction += action => quit |= Serve(editor, lisp, action);
         while (!quit && Console.ReadLine() is { } line)
         {
-            if (editor.ActiveCommand.Length == 0 && line.TrimStart().StartsWith('('))
+            if (line == "\u001b") editor.Cancel(); // a line holding the Esc character cancels, as Esc does in a window
+            else if (editor.ActiveCommand.Length == 0 && line.TrimStart().StartsWith('('))
                 Console.WriteLine(lisp.TryEvaluate(line, out var value, out var reason) ? value.ToString() : reason);
             // A command that LISP defined (defun c:NAME) runs when no editor command has the typed name.
             else if (editor.ActiveCommand.Length == 0 && editor.CommandAliases.Resolve(line) is var word && !editor.Commands.Contains(word)
@@ -62,6 +66,14 @@ public static class Program
                 Guid? id = tab.Equals("Model", StringComparison.OrdinalIgnoreCase) ? null
                     : editor.Document.Layouts.FirstOrDefault(layout => layout.Name.Equals(tab, StringComparison.OrdinalIgnoreCase))?.Id ?? Guid.Empty;
                 if (!editor.TrySetActiveLayout(id, out string reason)) Console.WriteLine(reason);
+            }
+            // So does a paste of the clipboard's objects (PASTESPEC Entities), at the insertion point on the next line.
+            if (pendingPaste && editor.ActiveCommand.Length == 0)
+            {
+                pendingPaste = false;
+                if (CadClipboard.Decode(clipboard) is not { } clip) Console.WriteLine("The Clipboard has no drawing objects.");
+                else if (Ask("Specify insertion point:") is { } text && CadInput.TryPoint(text, editor.LastPoint, out var point)
+                    && !editor.TryInsertClipboardEntities(clip.Entities, point - clip.Base, out string refused)) Console.WriteLine(refused);
             }
             // Likewise a script runs only between commands, so the one RSCRIPT runs again waits for RSCRIPT to end.
             if (pendingScript is { } rerun && editor.ActiveCommand.Length == 0) { pendingScript = null; Serve(editor, lisp, "SCRIPT " + rerun); }
@@ -82,12 +94,16 @@ public static class Program
 
     /// <summary>The layout tab that a LAYOUTCMD LAYOUT SET asked for, set when the command ends.</summary>
     static string? pendingLayout;
+    /// <summary>Whether PASTECLIP asked to paste the clipboard's objects when the command ends.</summary>
+    static bool pendingPaste;
 
     /// <summary>The script file that SCRIPT ran last, and the one that RSCRIPT (RESUME) asked to run again when the command ends.</summary>
     static string? lastScript, pendingScript;
     /// <summary>The run's recovery checkpoint, and the .dwg that OPEN keeps as the protected source.</summary>
     static RecoverySession recovery = null!;
     static string? protectedSource;
+    /// <summary>The recovery checkpoint this run found; opening it adopts it.</summary>
+    static string? found;
 
     /// <summary>Serves a host action that a console can serve, asking for a path on the next input
     /// line; prints the others. Answers whether the program is to end.</summary>
@@ -119,6 +135,8 @@ public static class Program
                         result.Warnings.ForEach(Console.WriteLine);
                         Console.WriteLine($"Opened {open}: {result.Document.Entities.Count} objects.");
                         new RecentFileStore().Add(open);
+                        // The opened checkpoint becomes this run's own; the recovered drawing has no file name yet.
+                        if (result.Document.Name == found) { recovery.Adopt(open); editor.DrawingPath = null; }
                     }
                     return false;
                 case "SAVE" or "SAVEAS":
@@ -168,6 +186,9 @@ public static class Program
                         imported.Warnings.ForEach(Console.WriteLine);
                         Console.WriteLine($"Imported {import}: {imported.Document.Entities.Count} objects.");
                     }
+                    return false;
+                case "PASTECLIP":
+                    pendingPaste = true;
                     return false;
                 case "RECENT":
                     foreach (var recent in new RecentFileStore().GetRecent()) Console.WriteLine(recent.Path);

@@ -95,11 +95,10 @@ public static partial class CadCommands
     {
         CadInputResult layerResult = await c.GetEntity("Select an object on the source layer <*>", null, "*", true, allowPending: true);
         CadInputResult typeResult = await c.GetEntity("Select an object of the type to select <*>", null, "*", true, allowPending: true);
-        // Each pick may be answered with "*" to drop that criterion; otherwise its Entity is
-        // dereferenced, so any result that is neither "*" nor an object fails here.
+        // Each pick may be answered with "*" (or Enter, its default) to drop that criterion.
         List<CadEntity> matches = c.Space.Where(e =>
-            (layerResult.IsKeyword("*") || string.Equals(e.Layer, layerResult.Entity!.Layer, StringComparison.OrdinalIgnoreCase)) &&
-            (typeResult.IsKeyword("*") || e.Kind == typeResult.Entity!.Kind)).ToList();
+            (layerResult.IsKeyword("*") || layerResult.None || string.Equals(e.Layer, layerResult.Entity!.Layer, StringComparison.OrdinalIgnoreCase)) &&
+            (typeResult.IsKeyword("*") || typeResult.None || e.Kind == typeResult.Entity!.Kind)).ToList();
         c.Select(matches);
         c.Message($"{matches.Count} object(s) have been added to the current selection set.");
     }

@@ -596,21 +596,31 @@ public sealed partial class CadEditor
         AfterScriptStep();
     }
     /// <summary>
-    /// Runs the step with no synchronization context installed, so awaits inside a script resume
-    /// inline on this thread instead of being posted to a host loop; the previous context is put
-    /// back even if the step throws.
+    /// Runs the step with the editor's own synchronization context installed, so awaits inside a script
+    /// resume on this thread (see AfterScriptStep) instead of being posted to a host loop or the thread
+    /// pool; the previous context is put back even if the step throws.
     /// </summary>
-    private static T Inline<T>(Func<T> step)
+    private T Inline<T>(Func<T> step)
     {
         SynchronizationContext? pump = SynchronizationContext.Current;
-        if (pump is null) return step();
-        SynchronizationContext.SetSynchronizationContext(null);
+        SynchronizationContext.SetSynchronizationContext(_steps);
         try { return step(); }
         finally { SynchronizationContext.SetSynchronizationContext(pump); }
     }
 
+    /// <summary>Keeps what a script's awaits of a timer or a file post back until the editor's step runs it.</summary>
+    private sealed class StepContext : SynchronizationContext
+    {
+        internal readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> Posted = new();
+        public override void Post(SendOrPostCallback d, object? state) => Posted.Add((d, state));
+    }
+    private readonly StepContext _steps = new();
+
     private void AfterScriptStep()
     {
+        // A script awaiting something other than input (a timer, a file) is stepped on here until it ends or asks for input.
+        while (_scriptTask is { IsCompleted: false } && _continuation is null)
+            Inline(() => { var (callback, state) = _steps.Posted.Take(); callback(state); return 0; });
         // Only a finished task is reported and ended; a script waiting on input returns here and
         // is stepped again from Deliver.
         if (_scriptTask is null || !_scriptTask.IsCompleted) return;

@@ -119,4 +119,10 @@ public class AutomationTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void DelayEndsSoTheNextCommandDraws()
+    {
+        Assert.Single(Run("DELAY", "100", "LINE", "0,0", "3,4", "").Document.Entities);
+    }
 }

@@ -179,4 +179,11 @@ public class EditorTests
         Assert.Equal(2, Messages(Run(), "TIME", "D").Count(m => m.StartsWith("Current time:")));
         Assert.Equal(0, Run("TIME", "ON").Variables.GetInt("TDUSRTIMER"));
     }
+
+    [Fact]
+    public void GetselEnterAtBothPromptsTakesTheirDefaultAndSelectsEveryObject()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "CIRCLE", "5,5", "2");
+        Assert.Contains("2 object(s) have been added to the current selection set.", Messages(editor, "GETSEL", "", ""));
+    }
 }

@@ -132,4 +132,10 @@ public class FileCommandTests
         string folder = Path.Combine(Path.GetTempPath(), "mitania-actions");
         Assert.Equal(folder, Run("ACTRECPATH", folder).Variables.Get("ACTRECPATH"));
     }
+
+    [Fact]
+    public void PropulateRewritesTheDocumentationFileBesideTheAssembly()
+    {
+        Assert.Contains("Custom Properties Populated.", Messages(Run(), "PROPULATE"));
+    }
 }

@@ -155,4 +155,30 @@ public class ProgramTests : IDisposable
         Assert.Contains($"Opened {drawing}: 0 objects.", lines);
         Assert.Contains("\"Layout2\"", lines);
     }
+
+    [Fact]
+    public void AnOpenedCheckpointIsAdoptedSoSaveAsksForANameAndItIsNotOfferedAgain()
+    {
+        Main("LINE\n0,0\n10,0\n\n");
+        string candidate = Regex.Match(Main(""), @"Recovery checkpoint found: (.+\.vfc)").Groups[1].Value;
+        string file = Path.Combine(home, "r.dxf");
+        Assert.Contains($"Saved {file}.", Main($"OPEN\n{candidate}\nSAVE\n{file}\nQUIT\n"));
+        Assert.DoesNotContain("Recovery checkpoint found", Main(""));
+    }
+
+    [Fact]
+    public void ALineHoldingTheEscCharacterCancelsTheCommand()
+    {
+        string text = Main("RECTANG\n\u001b\nLINE\n0,0\n10,0\n\nLIST\nALL\n\n");
+        Assert.Contains("*Cancel*", text);
+        Assert.Contains("LINE      Layer: \"0\"", text);
+    }
+
+    [Fact]
+    public void PasteSpecEntitiesPastesTheCopiedObjectsAtThePointOnTheNextLine()
+    {
+        string text = Main("LINE\n0,0\n10,0\n\nCIRCLE\n5,5\n2\nCOPYBASE\n0,0\nALL\n\nPASTESPEC\nE\n30,30\nLIST\n");
+        Assert.Matches(@"from point, X=\s+30\.0000\s+Y=\s+30\.0000", text);
+        Assert.Matches(@"center point, X=\s+35\.0000\s+Y=\s+35\.0000", text);
+    }
 }

@@ -40,7 +40,7 @@ public static class Program
             return request.Kind is not (CadLispInputKind.Point or CadLispInputKind.Corner or CadLispInputKind.String) && CadInput.TryNumber(text, out double number)
                 ? CadLispValue.Number(number) : CadLispValue.String(text);
         }
-        var lisp = new CadLisp(CadLispHost.ForEditorWithSessionVariables(editor, new EditorSessionVariables(editor), Console.WriteLine, Answer, Read, ConsoleDialog.Show, Read, Find));
+        var lisp = new CadLisp(CadLispHost.ForEditorWithSessionVariables(editor, new EditorSessionVariables(editor), Console.WriteLine, Answer, Read, ConsoleDialog.Show, Read, Find), CadLispLimits.Applications);
         bool quit = false;
         DateTime checkpoint = DateTime.MinValue;
         editor.UiAction += action => quit |= Serve(editor, lisp, action);

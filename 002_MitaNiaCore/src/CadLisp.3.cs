@@ -628,6 +628,19 @@ public sealed partial class CadLisp
             case "GETPOINT":
             case "GETSTRING":
                 return RequestInput(name, arguments, context);
+            // The next GETINT/GETREAL/GETPOINT/GETSTRING takes these flags and keywords.
+            case "INITGET":
+                Arity(arguments, 0, 2);
+                initgetKeywords56.Clear();
+                initgetFlags56 = 0;
+                foreach (var item in arguments)
+                {
+                    if (item.Kind == CadLispKind.String) initgetKeywords56.AddRange(item.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    else initgetFlags56 = (int)Number(item);
+                }
+                return CadLispValue.Nil;
+            case "MENUCMD" or "ARX" or "ARXLOAD" or "AUTOARXLOAD" or "ARXUNLOAD" or "VER":
+                return System56(name, arguments, context);
             case "GETVAR":
                 Arity(arguments, 1);
                 context.Host(1);

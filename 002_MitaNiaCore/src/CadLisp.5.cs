@@ -238,6 +238,7 @@ public sealed partial class CadLisp
         }
         target.Add(entity);
         lastMade56 = entity;
+        session.LastCreated = entity.Id;
         if (entityIndex56 is { } cacheSlot)
         {
             // The cached wrapper records model or paper space by comparing the target list with

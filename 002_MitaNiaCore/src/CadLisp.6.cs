@@ -337,7 +337,7 @@ public sealed partial class CadLisp
         switch (core)
         {
             case "A" or "X": ids = Candidates(true).Where(PassesLocal).Select(c => c.Entity.Id).ToList(); break;
-            case "I": ids = Candidates(false).Where(PassesLocal).Select(c => c.Entity.Id).ToList(); break;
+            case "I": ids = Candidates(true).Where(c => editor.Selection.Contains(c.Entity.Id) && PassesLocal(c)).Select(c => c.Entity.Id).ToList(); break;
             case "P": ids = previousSelection56 is Guid id && selectionSets.TryGetValue(id, out var set) ? set.Members.Select(m => m.EntityId).Where(i => editor.Document.FindEntity(i) is { } e && PassesLocal((e, LayoutOf56(i)))).ToList() : new(); break;
             // "L" takes the last model-space entity that passes the filter. It returns nothing if
             // that entity has no vertices or more than 12.

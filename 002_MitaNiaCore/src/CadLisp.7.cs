@@ -117,7 +117,7 @@ public sealed partial class CadLisp
 
     internal static bool IsVlaName56(string name) => VlaFunctions56.Contains(name)
         || IsReactorConstructor56(name) || DictionaryFunctions56.Contains(name) || AttributeFunctions56.Contains(name) || TransformFunctions56.Contains(name)
-        || name.StartsWith("VLA-GET-", StringComparison.OrdinalIgnoreCase)
+        || name.StartsWith("VLA-GET-", StringComparison.OrdinalIgnoreCase) || name.StartsWith("VLAX-CURVE-", StringComparison.OrdinalIgnoreCase)
         || name.StartsWith("VLA-PUT-", StringComparison.OrdinalIgnoreCase);
 
     private static bool IsReactorConstructor56(string name) => name.StartsWith("VLR-", StringComparison.OrdinalIgnoreCase)

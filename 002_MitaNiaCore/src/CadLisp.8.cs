@@ -10,7 +10,7 @@ public sealed partial class CadLisp
     {
         if (DictionaryFunctions56.Contains(name)) return DictionaryBuiltin56(name, args, scope, context);
         if (AttributeFunctions56.Contains(name)) return AttributeBuiltin56(name, args, context);
-        if (TransformFunctions56.Contains(name)) return TransformBuiltin56(name, args, context);
+        if (name is "VLA-MOVE" or "VLA-ROTATE" or "VLA-ROTATE3D" or "VLA-SCALEENTITY" or "VLA-TRANSFORMBY" or "VLA-MIRROR" or "VLA-COPY") return TransformBuiltin56(name, args, context);
         if (name.StartsWith("VLA-GET-", StringComparison.OrdinalIgnoreCase)) { Arity(args, 1); return GetProperty56(args[0], name[8..], context, false); }
         if (name.StartsWith("VLA-PUT-", StringComparison.OrdinalIgnoreCase)) { Arity(args, 2); PutProperty56(args[0], name[8..], args[1], context); return CadLispValue.Nil; }
         switch (name)

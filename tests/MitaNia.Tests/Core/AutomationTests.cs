@@ -62,6 +62,32 @@ public class AutomationTests
     }
 
     [Fact]
+    public void LispVlaFunctionsReachTheirBodies()
+    {
+        var editor = Run("CIRCLE", "5,5", "2");
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor), CadLispLimits.Applications);
+        Assert.True(lisp.TryEvaluate("(progn (setq o (vlax-ename->vla-object (entlast))) (vla-move o (vlax-3d-point 0 0 0) (vlax-3d-point 1 1 0)) (vla-get-objectname o))", out var result, out string reason), reason);
+        Assert.Equal("\"AcDbCircle\"", result.ToString());
+        Assert.Equal(new CadPoint(6, 6), Assert.Single(editor.Document.Entities).Center);
+    }
+
+    [Fact]
+    public void LispInitgetKeywordIsTheAnswerOfGetint()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run(), requestInput: (_, _) => CadLispValue.String("Left")), CadLispLimits.Applications);
+        Assert.True(lisp.TryEvaluate("(progn (initget \"Left Right\") (getint \"Side: \"))", out var result, out string reason), reason);
+        Assert.Equal("\"Left\"", result.ToString());
+    }
+
+    [Fact]
+    public void LispMenucmdAndVerReachTheSystemFunctions()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run()), CadLispLimits.Applications);
+        Assert.True(lisp.TryEvaluate("(list (menucmd \"M=$(getvar,clayer)\") (ver))", out var result, out string reason), reason);
+        Assert.Equal("(\"0\" \"Visual LISP 2026 (en)\")", result.ToString());
+    }
+
+    [Fact]
     public void ScriptDrawsLineAndCircle()
     {
         var editor = Run();

@@ -78,6 +78,15 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
+    public void LispRunsAsATrustedApplicationScript()
+    {
+        string[] lines = Main("LINE\n0,0\n10,0\n\nCIRCLE\n5,5\n2\n(entmakex '((0 . \"CIRCLE\") (10 20.0 20.0 0.0) (40 . 1.5)))\nLIST\nL\n\nQSELECT\nCIRCLE\n*\n*\n(sslength (ssget \"I\"))\n")
+            .Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Contains("radius 1.5000", lines);
+        Assert.Equal("2", lines[^2]);
+    }
+
+    [Fact]
     public void TheConsoleDialogRunsTileActionsAndStartDialogReturnsTheStatus()
     {
         string dcl = Path.Combine(home, "hello.dcl");

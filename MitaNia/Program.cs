@@ -207,7 +207,7 @@ public static class Program
                     return false;
             }
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or FormatException or System.Text.Json.JsonException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or FormatException or System.Text.Json.JsonException or CadLispException)
         {
             Console.WriteLine($"{verb} failed: {error.Message}");
             return false;

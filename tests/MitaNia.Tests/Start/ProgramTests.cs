@@ -44,11 +44,14 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void LispLinesAreEvaluatedAndAFailedOpenIsReported()
+    public void LispLinesAreEvaluatedAndAFailedOpenOrApploadIsReported()
     {
-        string[] lines = Main("(+ 1 2)\nOPEN\nmissing-drawing.dxf\n").Split('\n', StringSplitOptions.TrimEntries);
+        string broken = Path.Combine(home, "broken.lsp");
+        File.WriteAllText(broken, "(/ 1");
+        string[] lines = Main($"(+ 1 2)\nOPEN\nmissing-drawing.dxf\nAPPLOAD\n{broken}\n").Split('\n', StringSplitOptions.TrimEntries);
         Assert.Contains("3", lines);
         Assert.Contains(lines, l => l.StartsWith("OPEN failed:"));
+        Assert.Contains(lines, l => l.StartsWith("APPLOAD failed:"));
     }
 
     [Fact]

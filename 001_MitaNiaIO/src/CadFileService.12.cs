@@ -35,8 +35,8 @@ public static partial class CadFileService
         style.EndAngle = definition.EndAngle * Math.PI / 180;
         if (definition.Fill != null)
             style.FillColor = ParseColor(definition.Fill);
-        // Element colours and line types are only applied when the element count matches the
-        // definition. Otherwise the style is left with its old elements and only its flags, angles
+        // Element offsets, colours and line types are only applied when the element count matches
+        // the definition. Otherwise the style is left with its old elements and only its flags, angles
         // and fill are updated.
         var elements = style.Elements.ToList();
         if (elements.Count != definition.Offsets.Count)
@@ -44,6 +44,7 @@ public static partial class CadFileService
         for (int index = 0; index < elements.Count; index++)
         {
             string? color = index < definition.Colors.Count ? definition.Colors[index] : null;
+            elements[index].Offset = definition.Offsets[index];
             elements[index].Color = color == null ? Color.ByLayer : ParseColor(color);
             elements[index].LineType = ResolveLineType(db, document,
                 index < definition.LineTypes.Count ? definition.LineTypes[index] : null);

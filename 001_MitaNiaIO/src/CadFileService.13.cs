@@ -82,7 +82,7 @@ public static partial class CadFileService
             // A group whose members were not written is skipped, so a new group is never created
             // empty and an existing group is left unchanged.
             if (members.Count == 0) continue;
-            var group = source.Unnamed ? null : db.Groups.FirstOrDefault(g => string.Equals(g.Name, source.Name, StringComparison.OrdinalIgnoreCase));
+            var group = source.Unnamed && source.Name.Length == 0 ? null : db.Groups.FirstOrDefault(g => g.IsUnnamed == source.Unnamed && string.Equals(g.Name, source.Name, StringComparison.OrdinalIgnoreCase));
             if (group is null) group = source.Unnamed ? db.Groups.CreateGroup(members) : db.Groups.CreateGroup(source.Name, members);
             else { group.Clear(); group.AddRange(members); }
             group.Description = source.Description; group.Selectable = source.Selectable;

@@ -90,7 +90,7 @@ public static partial class CadFileService
         WriteLayerStates56(db, document);
         // Views whose names match a CAMERA entity are left alone in both loops below, so they are
         // neither overwritten nor deleted here.
-        var camera = document.Entities.Where(e => e.TextKind == "CAMERA").Select(e => { var p = CadRender.Properties(e.Text); return p.GetValueOrDefault("name", ""); }).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var camera = document.Entities.Where(e => e.TextKind == "CAMERA").Select(e => { var p = CadRender.Properties(e.Text); return p.GetValueOrDefault("name", "Camera1"); }).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var source in document.Views)
         {
             if (camera.Contains(source.Name)) continue;

@@ -158,7 +158,7 @@ public static partial class CadFileService
             return;
         var kept = entities
             .Where(e => e.TextKind == "CAMERA")
-            .Select(e => CadRender.Properties(e.Text).GetValueOrDefault("name", ""))
+            .Select(e => CadRender.Properties(e.Text).GetValueOrDefault("name", "Camera1"))
             .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
         // Materialized with ToList so views can be removed from the table while iterating. Names
         // match case-insensitively, as the set is built.

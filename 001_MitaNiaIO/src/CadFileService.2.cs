@@ -115,6 +115,9 @@ public static partial class CadFileService
             d => string.Equals(d.File, path, StringComparison.OrdinalIgnoreCase) && d.Page == page);
         if (definition == null)
         {
+            // a name that is free in the dictionary
+            string dStem = dName; int dDup = 1;
+            while (context.Native.PdfDefinitions.ContainsKey(dName)) dName = dStem + "_" + dDup++;
             definition = new PdfUnderlayDefinition { Name = dName, File = path, Page = page };
         }
 

@@ -256,7 +256,7 @@ public static partial class CadFileService
                 elevatedEdges = poly.Vertices.Any(vertex => Math.Abs(vertex.Z) > 1e-12);
                 // Each vertex's Z is passed as its bulge, so a nonzero Z turns that segment into
                 // an arc.
-                sequence = Bulges(poly.Vertices.Select(vertex => (vertex, vertex.Z == 0 ? 0 : vertex.Z)).ToList(), true);
+                sequence = Bulges(poly.Vertices.Select(vertex => (new XYZ(vertex.X, vertex.Y, elevation), vertex.Z == 0 ? 0 : vertex.Z)).ToList(), true);
             }
             else if (edge is BoundaryPath.Line line)
             {

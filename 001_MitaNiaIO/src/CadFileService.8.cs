@@ -131,6 +131,7 @@ public static partial class CadFileService {
             nativeStyle.BigFontFilename = textStyle.BigFont ?? "";
             // A shape file is told apart from a font by the standard style flag 1.
             if (textStyle.IsShapeFile) nativeStyle.Flags |= StyleFlags.IsShape;
+            else nativeStyle.Flags &= ~StyleFlags.IsShape;
             nativeStyle.Height = textStyle.Height;
             // A non-positive width factor is written as 1, mirroring the read side.
             nativeStyle.Width = textStyle.WidthFactor <= 0 ? 1 : textStyle.WidthFactor;

@@ -57,7 +57,7 @@ public sealed class AcisBSplineSurface
         var weights = new double[vCount];
         for (var vi = 0; vi < vCount; vi++)
         {
-            var row = new AcisBSplineCurve { Degree = DegreeV, Knots = KnotsV, Points = new CadPoint[uCount], Weights = Weights is null ? null : new double[uCount] };
+            var row = new AcisBSplineCurve { Degree = DegreeU, Knots = KnotsU, Points = new CadPoint[uCount], Weights = Weights is null ? null : new double[uCount] };
             for (var ui = 0; ui < uCount; ui++)
             {
                 var wRow = Weights?[vi, ui] ?? 1.0;
@@ -66,19 +66,19 @@ public sealed class AcisBSplineSurface
                 row.Points[ui] = Points[vi, ui] * wRow;
                 if (row.Weights is not null) row.Weights[ui] = 1.0;
             }
-            temp[vi] = row.Eval(v);
+            temp[vi] = row.Eval(u);
             weights[vi] = 1.0;
             if (Weights is not null)
             {
-                var wCurve = new AcisBSplineCurve { Degree = DegreeV, Knots = KnotsV, Points = new CadPoint[uCount] };
+                var wCurve = new AcisBSplineCurve { Degree = DegreeU, Knots = KnotsU, Points = new CadPoint[uCount] };
                 for (var ui = 0; ui < uCount; ui++) wCurve.Points[ui] = new CadPoint(Weights[vi, ui], 0, 0);
-                weights[vi] = wCurve.Eval(v).X;
+                weights[vi] = wCurve.Eval(u).X;
             }
         }
-        var final = new AcisBSplineCurve { Degree = DegreeU, Knots = KnotsU, Points = temp };
-        if (Weights is null) return final.Eval(u);
-        var w = new AcisBSplineCurve { Degree = DegreeU, Knots = KnotsU, Points = weights.Select(w => new CadPoint(w, 0, 0)).ToArray() }.Eval(u).X;
+        var final = new AcisBSplineCurve { Degree = DegreeV, Knots = KnotsV, Points = temp };
+        if (Weights is null) return final.Eval(v);
+        var w = new AcisBSplineCurve { Degree = DegreeV, Knots = KnotsV, Points = weights.Select(w => new CadPoint(w, 0, 0)).ToArray() }.Eval(v).X;
         // A zero blended weight returns the undivided sum instead of dividing by zero.
-        return w == 0 ? final.Eval(u) : final.Eval(u) * (1 / w);
+        return w == 0 ? final.Eval(v) : final.Eval(v) * (1 / w);
     }
 }

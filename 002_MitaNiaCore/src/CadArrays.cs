@@ -232,7 +232,7 @@ public static class CadArrays
         if (items > MaximumItems) { reason = $"The array exceeds {MaximumItems:N0} items; reduce the counts."; return false; }
         // The largest object count of the source or any replacement is used, so the part budget is
         // an upper bound.
-        long maxSource = Math.Max(array.Source.Count, array.Replaced?.Max(item => item.Objects.Count) ?? 0);
+        long maxSource = Math.Max(array.Source.Count, array.Replaced?.Select(item => item.Objects.Count).DefaultIfEmpty(0).Max() ?? 0);
         if (items * maxSource > MaximumParts) { reason = $"Array size exceeds {MaximumParts:N0} objects; reduce the counts."; return false; }
         if (array.Type == CadArrayType.Path && array.Path == null) { reason = "The path array has no path."; return false; }
         foreach (double value in new[] { array.ColumnSpacing, array.RowSpacing, array.LevelSpacing, array.RowElevation, array.ItemSpacing, array.FillAngle })

@@ -279,7 +279,7 @@ public static class CadBlocks
     public static Dictionary<string, int> Count(CadDocument document)
     {
         Dictionary<string, int> counts = new(StringComparer.OrdinalIgnoreCase);
-        void Visit(CadEntity entity, int depth)
+        void Visit(CadEntity entity, int depth, int multiplier)
         {
             // Nesting deeper than 32 stops counting, which keeps self-referencing definitions from
             // recursing without end.
@@ -287,20 +287,22 @@ public static class CadBlocks
             {
                 return;
             }
+            int copies = multiplier;
             if (native.Type == InsertType && native.Definition.Name.Length > 0)
             {
+                copies *= Math.Max(1, native.Rows) * Math.Max(1, native.Columns);
                 // An array reference counts rows times columns; zero or negative counts are
                 // treated as 1, so 3 rows by 4 columns adds 12.
-                counts[native.Definition.Name] = counts.GetValueOrDefault(native.Definition.Name) + Math.Max(1, native.Rows) * Math.Max(1, native.Columns);
+                counts[native.Definition.Name] = counts.GetValueOrDefault(native.Definition.Name) + copies;
             }
             foreach (CadEntity part in native.Definition.Parts)
             {
-                Visit(part, depth + 1);
+                Visit(part, depth + 1, copies);
             }
         }
         foreach (CadEntity entity in AllEntities(document))
         {
-            Visit(entity, 0);
+            Visit(entity, 0, 1);
         }
         return counts;
     }

@@ -107,13 +107,13 @@ static partial class CadCaltaNoats
             var logFont = new List<short>
             {
                 (short)-Math.Max(1, Math.Round(run.Height * scale / 0.7)), 0, (short)rotation, (short)rotation,
-                400, 0, 0, 0,
+                400, 0, 0, 0, 0,
             };
             // The 32-byte face name is packed as 16 little-endian words, zero-padded after the
             // NUL.
             for (int i = 0; i < 32; i += 2) logFont.Add((short)(faceName[i] | faceName[i + 1] << 8));
             Record(763, [.. logFont]);    // CreateFontIndirect
-            Record(301, 2);               // SelectObject
+            Record(301, 0);               // SelectObject
             objects = Math.Max(objects, 3);
 
             var c = Rgb(colour);
@@ -132,7 +132,7 @@ static partial class CadCaltaNoats
             var rec = new List<short> { Sy(run.Position.Y), Sx(run.Position.X), (short)raw.Length, 0 };
             for (int i = 0; i < text.Length; i += 2) rec.Add((short)(text[i] | text[i + 1] << 8));
             Record(2610, [.. rec]);       // ExtTextOut
-            Weed(2);
+            Weed(0);
         }
         Record(0);         // EOF record
 

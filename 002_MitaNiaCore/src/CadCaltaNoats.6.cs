@@ -34,7 +34,7 @@ static partial class CadCaltaNoats
         while (at < data.Length)
         {
             byte code = data[at++];
-            // BitConverter throws ArgumentOutOfRangeException when a value runs past the end,
+            // BitConverter throws an ArgumentException when a value runs past the end,
             // ending the read with what was gathered.
             try
             {
@@ -137,7 +137,7 @@ static partial class CadCaltaNoats
                     return items;
                     }
             }
-            catch (ArgumentOutOfRangeException)
+            catch (ArgumentException)
             {
                 return items;          // a truncated tail: keep what was read before it
             }

@@ -111,7 +111,7 @@ public static partial class CadCommands
                 // The hatch is changed only when at least one polyline was actually added and the
                 // user asked to reassociate.
                 if (c.AddRange(polylines, true) == 0 || !reassociate) break;
-                c.Modify([hatch], entity => { entity.HatchAreas = null; return true; });
+                c.Modify([hatch], entity => { entity.HatchAreas = polylines.Select(p => new CadHatchArea { Objects = [p.Id] }).ToList(); return true; });
                 break;
             case "ADd boundaries":
             case "ASsociate":

@@ -123,7 +123,8 @@ public static partial class CadCommands
     }
     /// <summary>
     /// Splits the objects into ready-made loops, loose curves that may chain into outlines, and
-    /// text. Then it keeps only loops that no other loop satisfies Cwp against.
+    /// text. With style 2 it keeps only loops that no other loop satisfies Cwp against; otherwise
+    /// inner loops are kept too.
     /// </summary>
     private static List<(List<CadPoint> Boundary, List<CadEntity> Objects)> SelectionLoops(IReadOnlyList<CadEntity> objects, int style)
     {
@@ -152,7 +153,7 @@ public static partial class CadCommands
         {
             loops.AddRange(CadRegions.Outlines(lines));
         }
-        List<(List<CadPoint>, List<CadEntity>)> kept = [.. loops.Where(loop => !loops.Any(other => Cwp(other.Item1, loop.Item1)))];
+        List<(List<CadPoint>, List<CadEntity>)> kept = style == 2 ? [.. loops.Where(loop => !loops.Any(other => Cwp(other.Item1, loop.Item1)))] : [.. loops];
         // For every style except 2, a text box becomes an island. This happens only when all four
         // corners lie inside a kept loop.
         if (style != 2)

@@ -102,10 +102,9 @@ public static partial class CadCommands
         // Every key point coinciding with the first one leaves the rotation undetermined, so the
         // search gives up.
         if (sourcePair <= 0 || Geometry.Distance(source[sourcePair], source[0]) <= tolerance) return false;
-        var axis = source[sourcePair];
+        var axis = new CadPoint(source[sourcePair].X - source[0].X, source[sourcePair].Y - source[0].Y);
         // The rotation is solved from one vector. It is taken from source[0] to the farthest point
-        // in the target list, but from the origin in the source list, so it only fits when
-        // source[0] lies at the origin.
+        // in both the source and the target list.
         var targetVector = targetPoints[sourcePair] - targetPoints[0];
         foreach (bool mirrored in new[] { false, true })
         {
@@ -123,11 +122,15 @@ public static partial class CadCommands
             }
             // Every pair must land within tolerance. Only then is the candidate accepted. The
             // unmirrored case is tried first, so a pure rotation never reports as mirrored.
-            if (source.Zip(targetPoints).All(p => Geometry.Distance(Map(p.First) + targetPoints[0], p.Second) <= tolerance))
+            if (source.Zip(targetPoints).All(p => Geometry.Distance(Map(new CadPoint(p.First.X - source[0].X, p.First.Y - source[0].Y)) + targetPoints[0], p.Second) <= tolerance))
             {
-                // The returned delegate only rotates or mirrors. Adding targetPoints[0] is left
-                // out of it.
-                transform = Map;
+                // The returned delegate rotates or mirrors about source[0] and then moves that
+                // point onto targetPoints[0].
+                transform = p =>
+                {
+                    var m = Map(new CadPoint(p.X - source[0].X, p.Y - source[0].Y));
+                    return new CadPoint(m.X + targetPoints[0].X, m.Y + targetPoints[0].Y);
+                };
                 return true;
             }
         }

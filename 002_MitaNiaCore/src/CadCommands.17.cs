@@ -81,6 +81,7 @@ public static partial class CadCommands
                 {
                     c.Message(string.Join(", ", names));
                     which = await c.GetString("Enter page", names[0], true);
+                    if (!which.Ok) return;
                 }
                 // An empty answer picks the first page. The sheet is then re-read for the chosen
                 // page, and if that read fails the first read is kept.

@@ -213,14 +213,14 @@ public static partial class CadCommands
                 // Blocks are added without Clone, unlike layers, linetypes, text styles and
                 // dimension styles. Multileader and table styles are also added without Clone.
                 case "Blocks" when CadBlocks.Find(c.Document, name) == null && CadBlocks.Find(source, name) is { } block: c.Document.Blocks.Add(block); added++; break;
-                // Names already in the drawing are compared with ==, which is case-sensitive, and
-                // are counted in the "already existed" total.
-                case "Layers" when !c.Document.Layers.Any(l => l.Name == name): c.Document.Layers.Add(source.Layers.First(l => l.Name == name).Clone()); added++; break;
-                case "Linetypes" when !c.Document.LineTypes.Any(lt => lt.Name == name): c.Document.LineTypes.Add(source.LineTypes.First(lt => lt.Name == name).Clone()); added++; break;
-                case "Textstyles" when !c.Document.TextStyles.Any(s => s.Name == name): c.Document.TextStyles.Add(source.TextStyles.First(s => s.Name == name).Clone()); added++; break;
-                case "Dimstyles" when !c.Document.DimStyles.Any(s => s.Name == name): c.Document.DimStyles.Add(source.DimStyles.First(s => s.Name == name).Clone()); added++; break;
-                case "Mleaderstyles" when !c.Document.MLeaderStyles.Any(s => s.Name == name): c.Document.MLeaderStyles.Add(source.MLeaderStyles.First(s => s.Name == name)); added++; break;
-                case "TAblestyles" when !c.Document.TableStyles.Any(s => s.Name == name): c.Document.TableStyles.Add(source.TableStyles.First(s => s.Name == name)); added++; break;
+                // Names already in the drawing are compared ignoring case, and are counted in the
+                // "already existed" total.
+                case "Layers" when !c.Document.Layers.Any(l => l.Name.Equals(name, StringComparison.OrdinalIgnoreCase)): c.Document.Layers.Add(source.Layers.First(l => l.Name == name).Clone()); added++; break;
+                case "Linetypes" when !c.Document.LineTypes.Any(lt => lt.Name.Equals(name, StringComparison.OrdinalIgnoreCase)): c.Document.LineTypes.Add(source.LineTypes.First(lt => lt.Name == name).Clone()); added++; break;
+                case "Textstyles" when !c.Document.TextStyles.Any(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)): c.Document.TextStyles.Add(source.TextStyles.First(s => s.Name == name).Clone()); added++; break;
+                case "Dimstyles" when !c.Document.DimStyles.Any(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)): c.Document.DimStyles.Add(source.DimStyles.First(s => s.Name == name).Clone()); added++; break;
+                case "Mleaderstyles" when !c.Document.MLeaderStyles.Any(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)): c.Document.MLeaderStyles.Add(source.MLeaderStyles.First(s => s.Name == name)); added++; break;
+                case "TAblestyles" when !c.Document.TableStyles.Any(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)): c.Document.TableStyles.Add(source.TableStyles.First(s => s.Name == name)); added++; break;
             }
         c.Message($"{added} definition(s) added; {chosen.Count - added} already existed.");
         // The insertion point is asked for only when a single block was chosen. That block may be

@@ -115,7 +115,7 @@ public static partial class CadCommands
         // In the non-viewport form, the command only selects and changes nothing.
         if (!viewport) { await c.PromptAndSelectAsync(); return; } if (await c.PromptAndSelectAsync() != PromptReply.Accepted) return;
         List<CadPaperViewport> all = c.Scene.Layouts.Where(l => viewport != (l.TabOrder <= 0)).SelectMany(l => l.Viewports).ToList(); List<CadPaperViewport> vs = viewport ? all.Where(v => c.Selection.Contains(v.Id)).ToList() : [];
-        c.RecordUndo(); foreach (CadPaperViewport v in vs) typeof(CadPaperViewport).GetProperty("On")!.SetValue(v, false);
+        c.RecordUndo(); foreach (CadPaperViewport v in vs) typeof(CadPaperViewport).GetProperty("On")!.SetValue(v, true);
         // The last boundary is applied only to a single selected viewport that is not the main
         // one; otherwise a default viewport is inserted right after the main one.
         List<CadPoint> b = c.Scene.LastBoundary is { Count:>2 } lb ? lb : []; if(viewport&&vs.Count==1&&b.Count>2&&!vs[0].IsMainViewport) typeof(CadPaperViewport).GetProperty("Boundary")!.SetValue(vs[0],b); else if(!viewport||vs.Count!=1){CadLayout layout=c.Scene.ActiveLayoutDefinition??c.Scene.Layouts.FirstOrDefault(x=>x.TabOrder>0)??c.Scene.Layouts[0];CadPaperViewport vp=new() { MinX=400,MinY=300,Width=100000,Height=70000,Boundary=[new(300,200),new(1700,200),new(1700,1200),new(300,1200)] };layout.Viewports.Insert(layout.Viewports.Any(x=>x.IsMainViewport)?1:0,vp);} c.Scene.IsDirty = true;

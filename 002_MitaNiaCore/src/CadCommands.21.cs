@@ -215,7 +215,7 @@ public static partial class CadCommands
                     // The joined path is thinned to at most 300 samples before refitting, which
                     // limits the fit point count. The result is always open.
                     var joined = CadCurves.SplineThrough(Thin(sample, 300), false);
-                    c.Modify([target], e => { e.Points = joined.Points; e.Knots = joined.Knots; e.Degree = joined.Degree; e.FitPoints = joined.FitPoints; return true; });
+                    c.Modify([target], e => { e.Points = joined.Points; e.Knots = joined.Knots; e.Degree = joined.Degree; e.FitPoints = joined.FitPoints; e.Closed = false; return true; });
                     // Donors are removed only after the source has been modified, so a failed join
                     // loses nothing.
                     c.Remove(donors);

@@ -168,9 +168,12 @@ public static partial class CadCommands
                 if (!target.Ok) return;
                 string materialName = target.Text.Trim().ToUpperInvariant();
                 // Deletion is refused if any document variable value contains "MATERIAL:<NAME>" as
-                // text, compared case-insensitively. A material is only removed after every such
-                // value has been checked.
-                if (c.Document.Variables.Any(v => v.Value.Contains("MATERIAL:" + materialName, StringComparison.OrdinalIgnoreCase)))
+                // text, if any object's "MAT:" entry holds the name, or if it is the current
+                // material, all compared case-insensitively. A material is only removed after every
+                // such value has been checked.
+                if (c.Document.Variables.Any(v => v.Value.Contains("MATERIAL:" + materialName, StringComparison.OrdinalIgnoreCase)
+                        || (v.Key.StartsWith("MAT:", StringComparison.Ordinal) && v.Value.Equals(materialName, StringComparison.OrdinalIgnoreCase)))
+                    || c.Variables.Get("CMATERIAL").Equals(materialName, StringComparison.OrdinalIgnoreCase))
                 {
                     c.Message("The material is in use and cannot be deleted.");
                     return;

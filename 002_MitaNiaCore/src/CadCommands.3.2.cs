@@ -122,10 +122,8 @@ public static partial class CadCommands
             if (!r.Ok) return;
             var arc = PickedArc(r.SelectedEntity!, r.Point);
             if (arc is null) { c.Message("Nothing suitable to centre dimension."); return; }
-            // This creates a Diameter dimension across the horizontal through the centre, from
-            // centre minus radius to centre plus radius.
-            c.Add(NewDimension(c, CadDimensionMode.Diameter, arc.Value.Center + new CadPoint(-arc.Value.Radius, 0, 0),
-                arc.Value.Center + new CadPoint(arc.Value.Radius, 0, 0)));
+            // This creates a center mark at the centre of the picked arc or circle.
+            c.Add(NewDimension(c, CadDimensionMode.CenterMark, arc.Value.Center));
         });
         r.Add("DIMCENTER", CenterMarkAsync);
         r.Add("DIMHORIZONTAL", c => FixedLinear(c, 0));

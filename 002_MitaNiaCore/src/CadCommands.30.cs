@@ -26,7 +26,7 @@ public static partial class CadCommands
         };
         // Short data rows are padded with empty cells. Values are encoded so that MText control
         // characters in the data appear as literal text.
-        if (data != null)
+        if (data != null && data.Count > 0)
             for (var r = 0; r < rows; r++)
                 for (var c = 0; c < columns; c++)
                     table.Cell(r, c).Text = c < data[r].Count ? CadTextCodes.EncodeMText(data[r][c]) : "";

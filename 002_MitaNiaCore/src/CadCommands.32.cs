@@ -84,7 +84,8 @@ public static partial class CadCommands
         }
         var name = Path.GetFileNameWithoutExtension(source);
         var block = CadBlocks.Find(document, name);
-        if (block is { XrefPath: null })
+        if (block is { XrefPath: null } || (block is { XrefPath: not null } && !string.Equals(
+                CadXrefs.FindFile(block.XrefPath, hostFolder), source, StringComparison.OrdinalIgnoreCase)))
             name = CadBlocks.UniqueName(document, name + "_");
         block = CadBlocks.Find(document, name);
         // Attaching the same file twice returns the block already present instead of adding a

@@ -196,7 +196,7 @@ public static partial class CadCommands
         {
             CadInputResult first = await c.GetPoint("Select first point on the pipe surface", default, "", false); if (!first.Ok) return;
             CadInputResult second = await c.GetPoint("Select second point on the pipe surface", first.Point, "", false); if (!second.Ok) return;
-            CadPoint direction = CadVector.Normalize(second.Point - first.Point.WithZ(0)), spanPerp = CadVector.Normalize(CadVector.Cross(CadVector.UnitZ, direction));
+            CadPoint direction = CadVector.Normalize((second.Point - first.Point).WithZ(0)), spanPerp = CadVector.Normalize(CadVector.Cross(CadVector.UnitZ, direction));
             List<CadPoint> points = CloudPoints(c);
             double radius = Math.Max(points.Average(p => Math.Sqrt(Math.Pow(CadVector.Dot(new CadPoint(p.X, p.Y, 0) - first.Point.WithZ(0), spanPerp), 2) + p.Z * p.Z)) * 3, Extent(c) * 0.02);
             List<(double t, CadPoint center)> bins = new List<(double t, CadPoint center)>();

@@ -5,10 +5,10 @@ public static partial class CadCommands
     // ---- View ----
     public static Task RenderLinearAlignedDimensionAsync(CadCommandContext c) => c.UiAsync(async u =>
     {
-        // Anchors the walk at the current end of the model-space list, so only dimensions added
-        // after this point are re-rendered when drawing in paper space at viewport scale.
+        // Anchors the walk at the start of the model-space list, so existing dimensions are
+        // re-rendered when drawing in paper space at viewport scale.
         int start = c.Scene.Mode == ModelSpaceMode.Paper && c.Scene.ActiveViewport != null && c.Scene.ActiveViewport.RenderAtViewportScale
-            ? c.Scene.ModelSpace.Entities.Count
+            ? 0
             : int.MaxValue;
         // The anchor is taken before selection, so entities added during the prompt still fall
         // inside the walk.
@@ -17,9 +17,9 @@ public static partial class CadCommands
         double? offset = await u.PromptDoubleNumberAsync("Extension line offset <0.625>:");
         double? text = await u.PromptDoubleNumberAsync("Text height <0.18>:");
         bool changed = false;
-        // With no anchor, the skip equals the list length, and nothing is walked; the clamp keeps
+        // With no anchor, the skip is zero, and the whole list is walked; the clamp keeps
         // a stale anchor inside the list's bounds.
-        foreach (CadEntity entity in c.Scene.ModelSpace.Entities.OrderBy(e => e.Sequence).Skip(Math.Clamp(start == int.MaxValue ? c.Scene.ModelSpace.Entities.Count : start, 0, c.Scene.ModelSpace.Entities.Count)))
+        foreach (CadEntity entity in c.Scene.ModelSpace.Entities.OrderBy(e => e.Sequence).Skip(Math.Clamp(start == int.MaxValue ? 0 : start, 0, c.Scene.ModelSpace.Entities.Count)))
         {
             // Only selected dimensions with both points and a positive offset get new geometry;
             // all other entities are passed over.

@@ -31,7 +31,8 @@ public static partial class CadCommands
                 // The untrimmed shape is stored per entity under its id in "N" format; the key is
                 // removed once restored, so a second untrim of the same entity finds nothing.
                 string key = "SURFTRIM:" + e.Id.ToString("N");
-                CadMeshData? original = JsonSerializer.Deserialize<CadMeshData>(c.Document.Variables[key]);
+                if (!c.Document.Variables.TryGetValue(key, out var stored)) continue;
+                CadMeshData? original = JsonSerializer.Deserialize<CadMeshData>(stored);
                 if (original is not null)
                 {
                     c.BeginChange();

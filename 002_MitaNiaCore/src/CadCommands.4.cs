@@ -461,8 +461,14 @@ public static partial class CadCommands
                 if (scale.IsKeyword("XYZ"))
                 {
                     var x = await c.GetReal("Specify X scale factor", 1.0, allowNegative: true);
+                    if (!x.Ok)
+                        return;
                     var y = await c.GetReal("Specify Y scale factor", x.Number, allowNegative: true);
+                    if (!y.Ok)
+                        return;
                     var z = await c.GetReal("Specify Z scale factor", x.Number, allowNegative: true);
+                    if (!z.Ok)
+                        return;
                     xScale = x.Number;
                     yScale = y.Number;
                     zScale = z.Number;

@@ -133,9 +133,9 @@ public static partial class CadCommands
         string? path = await AskFile(c, true, "Export DGN", "MicroStation V7 DGN (*.dgn)|*.dgn", DefaultName(c, ".dgn"));
         if (path == null) { return; }
         CadInputResult units = await c.GetKeyword("Specify units", "Master Sub", "Master");
-        // Only a None status that is also not Ok cancels the export; every other result goes on to
-        // export.
-        if (units.Status == CadInputStatus.None && !units.Ok) { return; }
+        // Any result that is neither a keyword nor Ok, such as a cancelled prompt, cancels the
+        // export; every other result goes on to export.
+        if (units.Status != CadInputStatus.Keyword && !units.Ok) { return; }
         // Only "Sub" selects sub-units; the Master keyword, an empty reply and any other result
         // all export in master units.
         ExportDgn56(c, path, new CadDgnExportOptions(units.IsKeyword("Sub")));

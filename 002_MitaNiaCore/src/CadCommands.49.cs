@@ -79,6 +79,7 @@ namespace MitaNia.Core
                     modeIndex = (modeIndex + 1) % GripModes.Length;
                     continue;
                 }
+                if (input.Status != CadInputStatus.Keyword && !input.Ok) return;
                 if (input.Status == CadInputStatus.Keyword)
                 {
                     if (input.Text == "eXit") return;

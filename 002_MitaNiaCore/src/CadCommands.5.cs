@@ -69,6 +69,7 @@ public static partial class CadCommands
         foreach ((string tag, string value) in values)
         {
             CadInputResult r = await c.GetString("Enter value for " + tag, value);
+            if (!r.Ok) return;
             // Only values that differ from the current one are queued, so accepting every default
             // changes nothing.
             if (r.Text != value) updates[tag] = r.Text;

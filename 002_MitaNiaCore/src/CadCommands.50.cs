@@ -38,6 +38,7 @@ public static partial class CadCommands
             "Enter hyperlink insert option",
             "Area Object", "Object");
         CadEntity? area = null;
+        bool changeBegun = false;
         IReadOnlyList<CadEntity> target = Array.Empty<CadEntity>();
         if (mode2.IsKeyword("Area"))
         {
@@ -52,6 +53,7 @@ public static partial class CadCommands
                 // The change is opened here because the layer is added before the rectangle; the
                 // rectangle is later added with begin: false so it joins this same change.
                 c.BeginChange();
+                changeBegun = true;
                 c.Document.Layers.Add(new CadLayer
                 {
                     Name = "URLLAYER", Color = "1", Plot = false
@@ -110,7 +112,7 @@ public static partial class CadCommands
             area.Hyperlink = link;
             // The rectangle is added only after a usable link is entered, so cancelling at any
             // prompt leaves no rectangle.
-            c.Add(area, begin: false);
+            c.Add(area, begin: !changeBegun);
             c.Message("1 hyperlink area created.");
         }
         else

@@ -15,7 +15,9 @@ public static partial class CadCommands
         if (picked.Count == 0)
             return;
         CadInputResult r = await c.GetReal("Specify crease value", -1d, "Always", true, true, true);
-        // Choosing Always, or cancelling, gives -1. The same value is offered as the default, so
+        if (!r.Ok && !r.IsKeyword("Always"))
+            return;
+        // Choosing Always gives -1, and cancelling ends the command. The same value is offered as the default, so
         // -1 stands for the Always crease.
         double crease = r.IsKeyword("Always") || !r.Ok ? -1d : r.Number;
         EditMeshes(c, picked, (mesh, edges) => SetEdgeCrease(mesh, edges, crease));

@@ -83,13 +83,13 @@ public static partial class CadCommands
             {
                 return Geometry.SegmentDistance(point.Point, pts[i - 1], pts[i]);
             }));
-            // Duplicates the vertex at index, so the segment nearest the picked point gains a
-            // vertex; both copies are then raised together, giving a zero-length step. With points
-            // A,B,C and index 1 the array becomes A,B,B,C.
-            pts = [.. pts[..(index + 1)], .. pts[index..]];
-            // The jog depth is applied along Z only, so the plane outline keeps its XY path and
-            // the shared vertex is lifted by depth.Number.
-            pts[index] = pts[index + 1] = pts[index] + new CadPoint(0, 0, depth.Number);
+            // The picked point is projected onto the nearest segment, and the line steps sideways
+            // there by depth.Number; the vertices after it are offset by the same amount. With
+            // points A,B,C and index 1 the array becomes A,P,P+o,B+o,C+o.
+            var dir = pts[index] - pts[index - 1];
+            var proj = pts[index - 1] + dir * Math.Clamp((point.Point - pts[index - 1]).Dot(dir) / dir.Dot(dir), 0, 1);
+            var jog = new CadPoint(-dir.Y * depth.Number / dir.Length, dir.X * depth.Number / dir.Length, 0);
+            pts = [.. pts[..index], proj, proj + jog, .. pts[index..].Select(p => p + jog)];
             entity.Points = [.. pts];
             return true;
         });

@@ -161,9 +161,9 @@ public static partial class CadCommands
         // offered as 90.
         var b = await c.GetAngle("Enter direction for angle 0", defaultAngle: c.Variables.GetReal("ANGBASE") * 180 / Math.PI);
         if (!b.Ok) return;
-        // The answer is never checked for cancel. If the prompt does not return Yes, ANGDIR is
-        // written as 0 along with the other settings.
+        // Cancelling this prompt ends the command before any setting is written.
         var dir = await c.GetKeyword("Do you want angles measured clockwise?", "Yes No", c.Variables.GetFlag("ANGDIR") ? "Yes" : "No", false);
+        if (dir.Status != CadInputStatus.Keyword) return;
         // Nothing is written until every prompt has been answered, so cancelling partway leaves
         // all unit settings unchanged.
         c.Variables.Set("LUNITS", f.Number); c.Variables.Set("LUPREC", d.Number);

@@ -75,10 +75,21 @@ namespace MitaNia.Core
           // with 4 sheets it offers "05". It does not check whether that number is already taken.
           CadInputResult number = await c.GetString("Enter sheet number",
             (set.Sheets().Count + 1).ToString("00", CultureInfo.InvariantCulture), true);
+
+          if (!number.Ok)
+            continue;
+
           CadInputResult title = await c.GetString("Enter sheet title", layout.Text.Trim(), true);
+
+          if (!title.Ok)
+            continue;
+
           // An empty answer leaves the subset empty, and the sheet then belongs to the set itself.
-          // Number, title and subset are used even when their prompts were not Ok.
+          // A prompt that is not Ok ends the add without a sheet.
           CadInputResult subset = await c.GetString("Enter subset (Enter for the sheet set)", "", true);
+
+          if (!subset.Ok)
+            continue;
 
           set.AddSheet(subset.Text.Trim(), number.Text.Trim(), title.Text.Trim(), file, layout.Text.Trim(), "");
           set.Save(null);

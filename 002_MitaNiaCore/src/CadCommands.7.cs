@@ -87,7 +87,8 @@ public static partial class CadCommands
                 if (!pick2.Ok) return;
                 var line2 = pick2.Entity.Kind == EntityKind.Line ? pick2.Entity.Points : (IReadOnlyList<CadPoint>)NearestSegment(pick2.Entity, pick2.Point);
                 if (!TryLineIntersection(line1[0], line1[1], line2[0], line2[1], out vertex)) { c.Message("Lines are parallel."); return; }
-                d1 = Unit(line1[1] - line1[0]); d2 = Unit(line2[1] - line2[0]);
+                d1 = Unit((Geometry.Distance(vertex, line1[0]) > Geometry.Distance(vertex, line1[1]) ? line1[0] : line1[1]) - vertex);
+                d2 = Unit((Geometry.Distance(vertex, line2[0]) > Geometry.Distance(vertex, line2[1]) ? line2[0] : line2[1]) - vertex);
                 // Each arm runs from the vertex to whichever endpoint is farther, so the angle is
                 // measured on the side where the line actually lies. For a line from (1,0) to
                 // (5,0) and a vertex at the origin, the arm reaches (5,0).
@@ -201,6 +202,7 @@ public static partial class CadCommands
             source = pick.Entity;
         }
         var created = new List<CadEntity>();
+        var original = source;
         while (true)
         {
             string prompt = source.DimensionMode == CadDimensionMode.Ordinate ? "Specify feature location or" : "Specify a second extension line origin or";
@@ -218,9 +220,8 @@ public static partial class CadCommands
                     c.Remove([created[^1]]);
                     created.RemoveAt(created.Count - 1);
                     // After removing the last added dimension the chain resumes from the previous
-                    // one; with none left, source stays on the dimension removed last, not the
-                    // original seed.
-                    source = created.Count > 0 ? created[^1] : source;
+                    // one; with none left, source returns to the original dimension.
+                    source = created.Count > 0 ? created[^1] : original;
                 }
                 continue;
             }

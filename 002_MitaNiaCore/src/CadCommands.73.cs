@@ -20,6 +20,8 @@ public static partial class CadCommands
 	private static async Task UpdateDataLinks(CadCommandContext c)
 	{
 		CadInputResult option = await c.GetKeyword("Select an option", "Update_data_link Write_data_link", "Update data link", false);
+		if (option.Status != CadInputStatus.Keyword)
+			return;
 		List<CadEntity> linked = c.Document.Entities.Where(e => e.Table?.Link != null).ToList();
 		if (linked.Count == 0)
 		{

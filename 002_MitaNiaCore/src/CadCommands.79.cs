@@ -206,6 +206,7 @@ public static partial class CadCommands
                     CadInputResult value = await c.GetString(
                         color ? "Enter new color [Truecolor/COlorbook]" : "Enter new material name <ByLayer>",
                         color ? "BYLAYER" : "ByLayer", allowEmpty: true);
+                    if (!value.Ok) return;
                     // The property is set on the whole solid, not just the face.
                     CadEntity before = ent;
                     if (color)

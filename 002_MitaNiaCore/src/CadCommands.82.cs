@@ -90,10 +90,10 @@ public static partial class CadCommands
                 if (!height.Ok) return;
                 z = height.Number;
             }
-            // A centered box reaches the same height below the center as above it. The base drops
+            // A centered box with an entered height reaches the same height below the center as above it. The base drops
             // by z and the height doubles: a center at Z 10 with z 4 gives a base at Z 6 and a
             // height of 8.
-            if (centered) { placed = new CadPoint(placed.X, placed.Y, a.Z - z); z *= 2; }
+            if (centered && Math.Abs(b.Z - cen0.Z) <= 1e-12) { placed = new CadPoint(placed.X, placed.Y, a.Z - z); z *= 2; }
         }
         // The Cube and Length options take the entered numbers as they come, so a zero or negative
         // length or width is caught here before any mesh is built.

@@ -268,9 +268,10 @@ public static partial class CadCommands
                         var unnamed = name.Text.Length == 0;
                         var selection = await c.SelectRequired("Select objects to group");
                         c.BeginChange();
-                        // An unnamed group is named "*" plus the document's next handle. All group
-                        // names are stored in upper case.
-                        var group = new CadGroup { Name = (unnamed ? $"*A{c.Document.Groups.Count + 1}" : name.Text).ToUpperInvariant(), Description = "", Unnamed = unnamed, Members = [.. selection.Select(e => e.Id)] };
+                        // An unnamed group is named "*A" plus the next number after the group count
+                        // that no group uses yet. All group names are stored in upper case.
+                        int number = c.Document.Groups.Count + 1; while (c.Document.Groups.Any(g => g.Name == $"*A{number}")) number++;
+                        var group = new CadGroup { Name = (unnamed ? $"*A{number}" : name.Text).ToUpperInvariant(), Description = "", Unnamed = unnamed, Members = [.. selection.Select(e => e.Id)] };
                         c.Document.Groups.Add(group);
                         // The group's member list is the only record of membership; entities hold no
                         // group names.
@@ -300,6 +301,7 @@ public static partial class CadCommands
                         var newName = (await c.GetString("Enter new group name")).Text;
                         var group = c.Document.Groups.FirstOrDefault(g => g.Name.Equals(oldName, StringComparison.OrdinalIgnoreCase));
                         if (group == null) { c.Message($"Group \"{oldName}\" not found."); break; }
+                        if (c.Document.Groups.Any(g => g != group && g.Name.Equals(newName, StringComparison.OrdinalIgnoreCase))) { c.Message($"Group \"{newName}\" already exists."); break; }
                         c.BeginChange();
                         group.Name = newName.ToUpperInvariant(); group.Unnamed = false;
                         c.Editor.MarkModified();

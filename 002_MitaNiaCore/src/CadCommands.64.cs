@@ -185,6 +185,7 @@ public static partial class CadCommands
             // A blank or whitespace-only name leaves the group unchanged and opens no change.
             if (nameResult.Text.Trim().Length > 0)
             {
+                if (c.Document.Groups.Any(g => g != group && g.Name.Equals(nameResult.Text.Trim(), StringComparison.OrdinalIgnoreCase))) { c.Message("Group \"" + nameResult.Text.Trim() + "\" already exists."); return; }
                 c.BeginChange();
                 // Stored names are trimmed and uppercased, so "door a" is saved as "DOOR A".
                 group.Name = nameResult.Text.Trim().ToUpperInvariant();

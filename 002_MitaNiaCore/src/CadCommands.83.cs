@@ -16,10 +16,10 @@ public static partial class CadCommands
             case "Create":
                 string name = (await c.GetString("Enter a group name or [?]", "*")).Text.Trim();
                 bool unnamed = name.Length == 0 || name == "*";
-                // An empty or "*" name makes an unnamed group called "*A" plus one more than the
-                // current count of unnamed groups, so with two unnamed groups the new one is
-                // "*A3".
-                if (unnamed) name = "*A" + (c.Document.Groups.Count(g=>g.Unnamed)+1);
+                // An empty or "*" name makes an unnamed group called "*A" plus a number, starting at
+                // one more than the current count of unnamed groups and skipping numbers already in
+                // use, so with two unnamed groups the new one is normally "*A3".
+                if (unnamed) { int k = c.Document.Groups.Count(g=>g.Unnamed)+1; while (c.Document.Groups.Any(g=>g.Name=="*A"+k)) k++; name = "*A" + k; }
                 else if (c.Document.Groups.Any(g=>g.Name==name.ToUpperInvariant())) { c.Message("Group \"" + name + "\" already exists."); break; }
                 // Unnamed groups skip the description prompt and get an empty description.
                 var desc = unnamed ? new CadInputResult(CadInputStatus.Ok, default(CadPoint), 0, "", null, null, false) : await c.GetString("Enter group description");
@@ -43,7 +43,9 @@ public static partial class CadCommands
                 string old = (await c.GetString("Enter the old group name")).Text; var renamed = c.Document.Groups.FirstOrDefault(g=>g.Name==old.ToUpperInvariant()); if (renamed == null) { c.Message("Group not found."); break;}
                 // A blank new name leaves the group untouched; any rename also clears Unnamed, so
                 // the group shows in the "?" listing afterwards.
-                string nu = (await c.GetString("Enter the new group name")).Text; if (nu.Trim().Length==0) break; c.BeginChange(); renamed.Name = nu.Trim().ToUpperInvariant(); renamed.Unnamed=false; c.Editor.MarkModified();
+                string nu = (await c.GetString("Enter the new group name")).Text; if (nu.Trim().Length==0) break;
+                if (c.Document.Groups.Any(g=>g!=renamed && g.Name==nu.Trim().ToUpperInvariant())) { c.Message("Group \"" + nu.Trim() + "\" already exists."); break; }
+                c.BeginChange(); renamed.Name = nu.Trim().ToUpperInvariant(); renamed.Unnamed=false; c.Editor.MarkModified();
                 break;
             case "Selectable":
                 string sname = (await c.GetString("Enter the name of the group")).Text; var sel = c.Document.Groups.FirstOrDefault(g=>g.Name==sname.ToUpperInvariant()); if (sel == null) { c.Message("Group not found."); break;}

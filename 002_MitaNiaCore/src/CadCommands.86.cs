@@ -219,11 +219,11 @@ public static partial class CadCommands
                     return;
                 if (side.IsKeyword("Undo"))
                 {
-                    Remove(c, history);
                     // After Undo in multiple mode, offsetting resumes from the original recorded
                     // for the most recent history entry.
                     if (multiple && history.Count > 0)
                         source = history[^1].Original;
+                    Remove(c, history);
                     continue;
                 }
                 if (side.IsKeyword("Multiple"))
@@ -270,10 +270,11 @@ public static partial class CadCommands
             // The created entity counts as added only when exactly one entity was accepted. The
             // source is erased only in that case.
             bool added = c.AddRange(new[] { created }) == 1;
+            if (added)
+                history.Add((original, created));
             if (added && erase)
             {
                 c.Erase(new[] { original });
-                history.Add((original, created));
             }
             return added;
         }
@@ -283,7 +284,10 @@ public static partial class CadCommands
             // Only the newest recorded offset is removed. Nothing is removed when the list is
             // empty.
             if (created.Count > 0)
+            {
                 context.Remove(context.FindAll(new[] { created[^1].Created }));
+                created.RemoveAt(created.Count - 1);
+            }
         }
     }
 }

@@ -77,6 +77,8 @@ public static partial class CadCommands
                 // span 390°, so the fill becomes 360°.
                 if (Math.Abs(Math.Abs(array.FillAngle) - FullTurn) > 1e-9 && array.Items > 1 && Math.Abs(between * (array.Items - 1)) > FullTurn + 1e-9)
                     array.FillAngle = Math.Sign(array.FillAngle) * Math.PI * 2;
+                else if (Math.Abs(Math.Abs(array.FillAngle) - FullTurn) > 1e-9 && array.Items > 1 && Math.Abs(between) > 1e-12)
+                    array.FillAngle = between * (array.Items - 1);
                 return;
             case "Angle between":
             {
@@ -101,7 +103,7 @@ public static partial class CadCommands
             }
             case "Fill angle":
             {
-                var fill = await c.GetReal("Specify the angle to fill (+=ccw, -=cw) or", array.FillAngle * 180 / Math.PI, "EXpression", allowNegative: false, allowZero: true);
+                var fill = await c.GetReal("Specify the angle to fill (+=ccw, -=cw) or", array.FillAngle * 180 / Math.PI, "EXpression", allowNegative: true, allowZero: true);
                 double? degrees = fill.IsKeyword("EXpression") ? await ArrayExpression56(c) : fill.Ok ? fill.Number : null;
                 if (degrees is null) return;
                 // Fill angles are limited to ±360°.

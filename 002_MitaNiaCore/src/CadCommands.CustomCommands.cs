@@ -320,7 +320,7 @@ public static partial class CadCommands
                         c.Message("  " + name);
                     }
                 }
-                else if (!s2.Text.Equals("STANDARD", StringComparison.OrdinalIgnoreCase) && c.Document.MLineStyles.All((CadMLineStyle m) => m.Name != s2.Text))
+                else if (!s2.Text.Equals("STANDARD", StringComparison.OrdinalIgnoreCase) && c.Document.MLineStyles.All((CadMLineStyle m) => !string.Equals(m.Name, s2.Text, StringComparison.OrdinalIgnoreCase)))
                 {
                     c.Message("Cannot find a multiline style named \"" + s2.Text + "\".");
                 }

@@ -111,9 +111,9 @@ public static partial class CadCommands
                     spans.Add((Math.Min(a, b), Math.Max(a, b)));
                 }
             }
-        // Keep only spans strictly inside the definition line, so a piece touching or crossing the
-        // start or end point is dropped, then order them by where they begin along the axis.
-        spans = spans.Where(s => s.a > 1e-9 && s.b < length - 1e-9).Select(s => s).OrderBy(s => s.a).ToList();
+        // Keep only spans within the definition line, so a piece crossing the start or end
+        // point is dropped, then order them by where they begin along the axis.
+        spans = spans.Where(s => s.a > -1e-9 && s.b < length + 1e-9).Select(s => s).OrderBy(s => s.a).ToList();
         var pattern = new List<double>();
         double cursor = 0;
         foreach (var (a, b) in spans)

@@ -69,13 +69,20 @@ public static partial class CadCommands
         if (n > 0) c.Touch();
         c.Message($"{n} path(s) redirected.");
 
-        // With fromDir "*" every path comes back unchanged, so "*" redirects nothing; a match only
-        // replaces the leading prefix, e.g. fromDir "C:\Old", toDir "D:\New", path "C:\Old\a.png"
+        // With fromDir "*" every path keeps its file name and moves into toDir; otherwise a match only
+        // replaces the leading folder prefix, e.g. fromDir "C:\Old", toDir "D:\New", path "C:\Old\a.png"
         // gives "D:\New\a.png". Matching ignores case.
         string Redirect(string p)
-            => string.Equals(fromDir, "*", StringComparison.OrdinalIgnoreCase) || p == null ? p
+            => p == null ? p
+             : string.Equals(fromDir, "*", StringComparison.OrdinalIgnoreCase) ? Into(toDir, p[(p.LastIndexOfAny(['\\', '/']) + 1)..])
              : p.StartsWith(fromDir, StringComparison.OrdinalIgnoreCase)
+               && (p.Length == fromDir.Length || fromDir.EndsWith('\\') || fromDir.EndsWith('/')
+                   || p[fromDir.Length] is '\\' or '/')
                  ? toDir + p[fromDir.Length..] : p;
+        // A stored path may use either separator whatever the system, so the file name is taken
+        // after the last of both, and the folder's own separator joins it: "D:\New" gives "D:\New\a.png".
+        static string Into(string dir, string name)
+            => dir.Length == 0 || dir[^1] is '\\' or '/' ? dir + name : dir + (dir.Contains('\\') ? "\\" : "/") + name;
     }
 
     /// <summary>

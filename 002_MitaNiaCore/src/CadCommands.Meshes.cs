@@ -299,9 +299,9 @@ public static partial class CadCommands
             else
             {
                 var (entity, data, face, edge) = hit.Value;
-                // Complementing the decoded index flips only this slot's hidden flag; the same
+                // Complementing the stored index flips only this slot's hidden flag; the same
                 // edge on another face keeps its own flag.
-                data.Faces[face][edge] = ~CadMeshData.Vertex(data.Faces[face][edge]);
+                data.Faces[face][edge] = ~data.Faces[face][edge];
                 c.Replace(entity, CadMeshes.ToEntity(data, entity));
             }
         }

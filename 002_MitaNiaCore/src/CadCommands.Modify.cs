@@ -337,7 +337,7 @@ namespace MitaNia.Core
         {
             List<CadPoint> points = polyline.Points;
             int count = points.Count;
-            List<double> bulges = polyline.Bulges ?? Enumerable.Repeat(0d, count).ToList();
+            List<double> bulges = polyline.Bulges?.ToList() ?? Enumerable.Repeat(0d, count).ToList();
             List<double>? starts = polyline.StartWidths, ends = polyline.EndWidths;
             List<int> kept = [];
             for (int i = 0; i < count; i++)
@@ -346,7 +346,7 @@ namespace MitaNia.Core
                 // earlier one. A vertex close in plan but at a different elevation is kept.
                 if (kept.Count > 0 && Geometry.Distance(points[kept[^1]], points[i]) <= tolerance)
                 {
-                    if (Math.Abs(points[kept[^1]].Z - points[i].Z) <= tolerance) continue;
+                    if (Math.Abs(points[kept[^1]].Z - points[i].Z) <= tolerance) { bulges[kept[^1]] = bulges[i]; continue; }
                 }
                 kept.Add(i);
             }

@@ -271,7 +271,14 @@ public static partial class CadCommands
         var clouds = c.Document.Entities.Where(IsCloud).ToList();
         // Returning true for every cloud marks it as changed so that it re-reads its file. REGEN
         // then redraws it at the new density.
-        c.Modify(clouds, e => e.ImageKind == "POINTCLOUD");
+        c.Modify(clouds, e =>
+        {
+            // The stored page string carries the density that the re-read uses.
+            e.ImagePage = string.Join(";", (e.ImagePage ?? "").Split(';')
+                .Select(p => p.StartsWith("d=", StringComparison.Ordinal)
+                    ? "d=" + value.Integer.ToString(CultureInfo.InvariantCulture) : p));
+            return e.ImageKind == "POINTCLOUD";
+        });
         c.Ui("REGEN");
     }
 }

@@ -229,6 +229,22 @@ public static partial class CadCommands
             BoundarySet ??=
                 Candidates.Select(e => e.Id)
                     .ToHashSet();
+            // Each select batch shrinks by its removed entities so Undo still drops only that batch.
+            var pos = 0;
+            for (var i = 0; i < _history.Count; i++)
+            {
+                var (k, c) = _history[i];
+                if (k != 'S')
+                {
+                    continue;
+                }
+
+                var gone = Selected.Skip(pos).Take(c)
+                    .Count(e => ids.Contains(e.Id));
+                pos += c;
+                _history[i] = (k, c - gone);
+            }
+
             var removed =
                 BoundarySet.RemoveWhere(ids.Contains) +
                 Selected.RemoveAll(e =>

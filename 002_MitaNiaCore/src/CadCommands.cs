@@ -172,7 +172,7 @@ public static partial class CadCommands
 		if (corners.Count > 2 && corners[0] == corners[^1]) corners.RemoveAt(corners.Count - 1);
 		arcLength = CloudArcLength(corners, arcLength);
 		// Corners are put into one winding first, so a fixed bulge sign always bulges the same
-		// side. Reverse then flips both the order and the sign.
+		// side. Reverse then flips the order, so the arcs bulge the other side.
 		if (SignedArea(corners) < 0) corners.Reverse();
 		if (reverse) corners.Reverse();
 		var vertices = new List<CadPoint>();
@@ -188,7 +188,7 @@ public static partial class CadCommands
 			// repeats.
 			for (int j = 0; j < arcs; j++) vertices.Add(from + (to - from) * ((double)j / arcs));
 		}
-		double bulge = reverse ? -0.52 : 0.52;
+		double bulge = 0.52;
 		return new CadEntity { Kind = EntityKind.Polyline, Points = vertices, Closed = true, Bulges = vertices.Select(_ => bulge).ToList() };
 	}
 

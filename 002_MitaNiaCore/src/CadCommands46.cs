@@ -95,8 +95,8 @@ public static partial class CadCommands
         CadInputResult value = option;
         if (mode != "Scale") value = await c.GetDistance("Enter new " + mode.ToLowerInvariant());
         if (value.Ok) c.Modify(refs, e => { var points = e.Points; if (points is { Count: >= 3 })
-        { double scale = mode == "Width" ? (points[1] - points[0]).Magnitude / Math.Max(1, e.Width)
-            : mode == "Height" ? (points[2] - points[0]).Magnitude / Math.Max(1, e.Height) : value.Real;
+        { double scale = mode == "Width" ? value.Real / Math.Max(1, e.Width)
+            : mode == "Height" ? value.Real / Math.Max(1, e.Height) : value.Real;
           // Unit vector along the object's current bottom edge; the 1e-9 floor keeps a zero-length
           // edge from dividing by zero, so rotation survives while the size is rebuilt.
           var along = (points[1] - points[0]) * (1 / Math.Max((points[1] - points[0]).Magnitude, 1e-9));

@@ -86,7 +86,7 @@ public static partial class CadCommands
                         {
                             // The anchor is moved to the box corner at the left edge and the top
                             // (Item3 horizontally, Item6 vertically), rotated into place. This
-                            // matches the zero alignment values set below, so the promoted text
+                            // matches the left and top alignment values set below, so the promoted text
                             // keeps its position on the page.
                             var sourceBox = CadTextLayout.Box(x, true);
                             var anchor = sourceBox.Item1 + CadTextLayout.Rotate(new(sourceBox.Item3, sourceBox.Item6, 0), sourceBox.Item2);
@@ -95,7 +95,7 @@ public static partial class CadCommands
                             x.Center = anchor;
                             x.Rotation = sourceBox.Item2;
                             x.TextHAlign = 0;
-                            x.TextVAlign = 0;
+                            x.TextVAlign = 3;
                             x.TextWidth = 0;
                             x.TextMirror = 0;
                         }
@@ -256,7 +256,7 @@ public static partial class CadCommands
                 "Left" or "TL" or "ML" or "BL" or "Align" or "Fit" => 0,
                 "Center" or "TC" or "MC" or "BC" => 1,
                 "Right" or "TR" or "MR" or "BR" => 2,
-                "Middle" => e.TextHAlign,
+                "Middle" => 1,
                 _ => e.TextHAlign
             };
             e.TextVAlign = choice switch { "TL" or "TC" or "TR" => 3, "ML" or "MC" or "MR" or "Middle" => 2, "BL" or "BC" or "BR" => 1, _ => 0 };

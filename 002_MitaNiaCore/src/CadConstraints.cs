@@ -39,7 +39,7 @@ public static class CadConstraints
 	{
 		Dictionary<string, string> values = document.Entities.Where(IsConstraint).Select(e => Split(e.Constraint!))
 			.Where(p => p.Name.Length > 0 && !p.Name.Equals(self, StringComparison.OrdinalIgnoreCase))
-			.ToDictionary(p => p.Name, p => p.Item2, StringComparer.OrdinalIgnoreCase);
+			.GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Item2, StringComparer.OrdinalIgnoreCase);
 		foreach (KeyValuePair<string, string> p in document.Variables.Where(p => p.Key.StartsWith("PARAM:", StringComparison.OrdinalIgnoreCase)))
 		{
 			string name = p.Key[6..];

@@ -365,8 +365,12 @@ public static class CadCurveOps
     {
         double length = CadCurves.Length(entity);
         // Stations at or within a small relative tolerance of either end are dropped, since a cut
-        // there would produce an empty piece; duplicates are removed.
-        List<double> cuts = stations.Where(s => s > 1e-9 * Math.Max(1, length) && s < length - 1e-9 * Math.Max(1, length))
+        // there would produce an empty piece, except on a closed curve, where a station at either
+        // end is its seam and becomes a cut at 0; duplicates are removed.
+        bool closed = IsClosed(entity);
+        double tol = 1e-9 * Math.Max(1, length);
+        List<double> cuts = stations.Select(s => closed && (Math.Abs(s) <= tol || Math.Abs(s - length) <= tol) ? 0 : s)
+            .Where(s => (closed ? s >= 0 : s > tol) && s < length - tol)
             .Distinct().Order().ToList();
         List<CadEntity> pieces = [];
         if (IsClosed(entity))

@@ -146,6 +146,7 @@ public static class CadDclParser
                 {
                     type = prototype.Type;
                     foreach (var pair in prototype.Attributes) attributes[pair.Key] = pair.Value;
+                    foreach (var inherited in prototype.Children) Charge(inherited, depth + 1);
                     children.AddRange(prototype.Children);
                 }
                 else if (type == "errtile")
@@ -254,6 +255,14 @@ public static class CadDclParser
             return new CadDclTile(type, attributes, children);
         }
 
+        private void Charge(CadDclTile tile, int depth)
+        {
+            Check();
+            if (depth > MaximumDepth || ++tiles > TileLimit)
+                throw Error("The DCL depth/tile limit was exceeded.");
+            foreach (var child in tile.Children) Charge(child, depth + 1);
+        }
+
         private List<CadDclTile>? Macro(string name)
         {
             // Normal DCL macros; local productivity aliases below stay
@@ -290,6 +299,7 @@ public static class CadDclParser
             int defaults = 0, cancels = 0;
             void Walk(CadDclTile tile)
             {
+                Check();
                 // Keys must be unique across the whole dialog tree, non-empty, at most 128
                 // characters, and free of control characters. Key checks stay strict in both
                 // modes.

@@ -99,7 +99,7 @@ public static class CadDiesel
     /// Modified Julian offset: a value of 2400000.5 maps to the base date. Zero, negative or NaN
     /// input falls back to the current time.
     /// </summary>
-    private static DateTime FromJulian(double julian)=>!(julian<=0)?new DateTime(1858,11,17).AddDays(julian-2400000.5):DateTime.Now;
+    private static DateTime FromJulian(double julian)=>julian>0&&julian-2400000.5>=(DateTime.MinValue-new DateTime(1858,11,17)).TotalDays&&julian-2400000.5<=(DateTime.MaxValue.Date-new DateTime(1858,11,17)).TotalDays?new DateTime(1858,11,17).AddDays(julian-2400000.5):DateTime.Now;
     private static string EditTime(DateTime time,string picture)
     {
         // Longer tokens are listed before their prefixes so "MONTH" wins over "MON" and "MO", and

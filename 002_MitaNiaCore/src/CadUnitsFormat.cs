@@ -64,6 +64,9 @@ public static class CadUnitsFormat
                 // Degrees, minutes and seconds come from the magnitude so the sign is written once
                 // in front.
                 var magnitude = Math.Abs(degrees); var d = Math.Floor(magnitude); var m = Math.Floor((magnitude - d) * 60); var s = ((magnitude - d) * 60 - m) * 60;
+                // Seconds are rounded to their shown places first, so 59.5 or more carries into the
+                // minutes and degrees instead of showing 60.
+                if (precision > 2) { s = Math.Round(s, Math.Max(0, precision - 4), MidpointRounding.AwayFromZero); if (s >= 60) { s = 0; m++; } if (m >= 60) { m = 0; d++; } }
                 var sign = degrees < 0 ? "-" : "";
                 // Seconds appear only above precision 2 and carry precision minus 4 decimals;
                 // minutes appear at precision 1 or 2.

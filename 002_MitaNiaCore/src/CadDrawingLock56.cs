@@ -74,12 +74,16 @@ public sealed class CadDrawingLock56 : IDisposable
                     : !(DateTime.TryParse(Element(root, "heartbeat"), CultureInfo.InvariantCulture,
                             DateTimeStyles.RoundtripKind, out var beat)
                         && DateTime.UtcNow - beat.ToUniversalTime() <= StaleAfter);
-                // Opened is shown in local time; an unparsed value stays MinValue.
-                return new CadDrawingLockOwner56(Element(root, "username"), machine, opened.ToLocalTime(), pid, Element(root, "application"), stale)
-                {
-                    RecoveryPath = Element(root, "recovery") is { Length: > 0 } checkpoint ? checkpoint : null,
-                    RecoverySavedUtc = recoverySaved.ToUniversalTime()
-                };
+                // A stale sidecar does not settle it: if the drawing is still held open, another
+                // program's DWL (when present) names the holder.
+                var held = stale && FileLocked(path);
+                if (!held || !(File.Exists(Path.ChangeExtension(path, ".dwl2")) || File.Exists(Path.ChangeExtension(path, ".dwl"))))
+                    // Opened is shown in local time; an unparsed value stays MinValue.
+                    return new CadDrawingLockOwner56(Element(root, "username"), machine, opened.ToLocalTime(), pid, Element(root, "application"), stale && !held)
+                    {
+                        RecoveryPath = Element(root, "recovery") is { Length: > 0 } checkpoint ? checkpoint : null,
+                        RecoverySavedUtc = recoverySaved.ToUniversalTime()
+                    };
             }
             // AutoCAD's claim. Whether it is still live is decided by the FileLocked probe below;
             // this path never writes theirs.

@@ -185,7 +185,7 @@ public static class CadDrawingViews
                 // exactly on an endpoint, where neighbouring faces would meet.
                 var mid = a + (b - a) * ((i + 0.5) / (n + 1));
                 var hidden = Hidden(TowardViewer(mid));
-                var pieceEnd = a + (b - a) * ((double)i / n);
+                var pieceEnd = a + (b - a) * ((double)i / (n + 1));
                 // The first sample only sets the starting state. A piece is emitted only when a
                 // later sample changes the state, and the last piece always runs to b.
                 if (state is null) { state = hidden; pieceStart = a; continue; }

@@ -96,11 +96,12 @@ public static class CadDwfReader
                 return Identity;
             }
 
-            // A non-numeric entry makes double.Parse throw, whereas a count other than six falls
-            // back to identity.
+            // A non-numeric entry or a count other than six falls back to identity.
             var v = text.Split([',', ' '], StringSplitOptions.RemoveEmptyEntries)
-                .Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            return v.Length == 6 ? new Affine(v[0], v[1], v[2], v[3], v[4], v[5]) : Identity;
+                .Select(s => double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands,
+                    CultureInfo.InvariantCulture, out var n) ? n : double.NaN).ToArray();
+            return v.Length == 6 && !v.Any(double.IsNaN)
+                ? new Affine(v[0], v[1], v[2], v[3], v[4], v[5]) : Identity;
         }
     }
 

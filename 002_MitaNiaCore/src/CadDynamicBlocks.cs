@@ -699,7 +699,7 @@ public static class CadDynamicBlocks
                 scale = p.Length > 0 ? D(p.Name, p.Length) / p.Length : 1;
                 break;
             case "Polar":
-                var r = D(p.Name, p.Length) * action.Multiplier;
+                var r = p.Length + (D(p.Name, p.Length) - p.Length) * action.Multiplier;
                 var a = D(p.Name + ".Angle", p.Direction) + action.AngleOffset;
                 // The delta is the new polar end point minus the definition end point. Radius and
                 // angle use their stored values, or the definition ones when none are stored.

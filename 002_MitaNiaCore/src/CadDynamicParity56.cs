@@ -102,7 +102,7 @@ public static class CadDynamicGrips56
     }
     public static CadEntity? Preview(CadDocument document, CadEntity reference, IReadOnlyList<(string Parameter, string Value)> changes)
     {
-        if (CadDynamicBlocks.SourceBlock(document, reference) is not { Dynamic: { } @dynamic } block) return null;
+        if (CadDynamicBlocks.SourceBlock(document, reference) is not { Dynamic: { } @dynamic } block || reference.Native is null) return null;
         var values = CadDynamicBlocks.EvaluationValues(document, reference);
         foreach (var (parameter, value) in changes) values[parameter] = value;
         var evaluated = CadDynamicBlocks.Evaluate(block, @dynamic, values, out _);

@@ -133,7 +133,7 @@ public sealed partial class CadEditor
        break;
       case "Dimension Styles":
        var dim=standard.DimStyles.FirstOrDefault(d=>d.Name.Equals(replacement,System.StringComparison.OrdinalIgnoreCase));if(dim==null){reason="The standard dimension style was not found.";MarkModified();return false;}
-       if(!Document.DimStyles.Any(d=>d.Name.Equals(replacement,System.StringComparison.OrdinalIgnoreCase)))Document.DimStyles.Add(dim.Clone());foreach(var items in EntityLists56())for(int i=0;i<items.Count;i++)if(string.Equals(items[i].DimensionStyle,problem.Name,System.StringComparison.OrdinalIgnoreCase)){var copy=Geometry.Copy(items[i],true);copy.DimensionStyle=dim.Name;items[i]=copy;}break;
+       if(!Document.DimStyles.Any(d=>d.Name.Equals(replacement,System.StringComparison.OrdinalIgnoreCase)))Document.DimStyles.Add(dim.Clone());else{int index=Document.DimStyles.FindIndex(d=>d.Name.Equals(replacement,System.StringComparison.OrdinalIgnoreCase));var updated=dim.Clone();updated.Name=Document.DimStyles[index].Name;Document.DimStyles[index]=updated;}foreach(var items in EntityLists56())for(int i=0;i<items.Count;i++)if(string.Equals(items[i].DimensionStyle,problem.Name,System.StringComparison.OrdinalIgnoreCase)){var copy=Geometry.Copy(items[i],true);copy.DimensionStyle=dim.Name;items[i]=copy;}break;
       default:reason="Linetypes are fixed by loading the standard linetype in the Linetype Manager.";MarkModified();return false;}
      MarkModified();return true;}
 }

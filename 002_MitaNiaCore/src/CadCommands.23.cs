@@ -446,7 +446,8 @@ public static partial class CadCommands
                 return CadExplode.Native(entity).ToList();
             case EntityKind.MLine: return CadMLines.Explode(entity, document);
             case EntityKind.Polyline:
-                return CadCurveOps.Pieces(entity).Select(p => new CadEntity { Kind = EntityKind.Polyline, Closed = false, Points = [p.Start, p.End], Bulges = p.IsArc ? [Math.Tan(p.Sweep / 4), 0] : null }).ToList();
+                return CadCurveOps.Pieces(entity).Select(p => new CadEntity { Kind = EntityKind.Polyline, Closed = false, Points = [p.Start, p.End], Bulges = p.IsArc ? [Math.Tan(p.Sweep / 4), 0] : null,
+                    Layer = entity.Layer, Color = entity.Color, LineType = entity.LineType, LineWeight = entity.LineWeight, Thickness = entity.Thickness, LineTypeScale = entity.LineTypeScale }).ToList();
             case EntityKind.Hatch:
                 return entity.HatchLoops.Select(loop => new CadEntity { Kind = EntityKind.Polyline, Closed = true, Points = loop }).ToList();
             case EntityKind.Dimension or EntityKind.Leader or EntityKind.Table:

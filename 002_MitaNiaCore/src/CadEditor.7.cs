@@ -89,12 +89,14 @@ public sealed partial class CadEditor
                 {
                     for (int i = 1; i < entity.Points.Count; i++)
                         exploded.Add(new CadEntity { Kind = EntityKind.Line, Layer = entity.Layer, Color = entity.Color,
+                            LineType = entity.LineType, LineWeight = entity.LineWeight,
                             Thickness = entity.Thickness, LineTypeScale = entity.LineTypeScale,
                             Points = [entity.Points[i - 1], entity.Points[i]] });
                     // The closing segment is added only with more than two points; with two points
                     // it would duplicate the segment from the loop above.
                     if (entity.Closed && entity.Points.Count > 2)
                         exploded.Add(new CadEntity { Kind = EntityKind.Line, Layer = entity.Layer, Color = entity.Color,
+                            LineType = entity.LineType, LineWeight = entity.LineWeight,
                             Thickness = entity.Thickness, LineTypeScale = entity.LineTypeScale,
                             Points = [entity.Points[^1], entity.Points[0]] });
                 }

@@ -226,7 +226,7 @@ public sealed partial class CadEditor
         // null, which deletes the key in TrySetDocumentValues56.
         var changes = ids.ToDictionary(
             id => "MAT:" + id.ToString("N"),
-            id => material.Equals("BYLAYER", StringComparison.OrdinalIgnoreCase)
+            id => string.Equals(material, "BYLAYER", StringComparison.OrdinalIgnoreCase)
                 ? null
                 : material);
         // An empty ID list is refused without a capture, so it adds no undo step.

@@ -23,11 +23,10 @@ public sealed partial class CadEditor
 				case "Linetypes" when !Document.LineTypes.Any(t => t.Name == name) && source.LineTypes.FirstOrDefault(t => t.Name == name) is { } linetype: Document.LineTypes.Add(linetype.Clone()); added++; break;
 				case "Textstyles" when !Document.TextStyles.Any(s => s.Name == name) && source.TextStyles.FirstOrDefault(s => s.Name == name) is { } style: Document.TextStyles.Add(style.Clone()); added++; break;
 				case "Dimstyles" when !Document.DimStyles.Any(s => s.Name == name) && source.DimStyles.FirstOrDefault(s => s.Name == name) is { } dimstyle: Document.DimStyles.Add(dimstyle.Clone()); added++; break;
-				// Leader and table styles are added by reference without Clone, unlike layers,
-				// linetypes, text and dimension styles, so later edits reach the source drawing
-				// too.
-				case "Mleaderstyles" when !Document.MLeaderStyles.Any(s => s.Name == name) && source.MLeaderStyles.FirstOrDefault(s => s.Name == name) is { } leaderStyle: Document.MLeaderStyles.Add(leaderStyle); added++; break;
-				case "Tablestyles" when !Document.TableStyles.Any(s => s.Name == name) && source.TableStyles.FirstOrDefault(s => s.Name == name) is { } tableStyle: Document.TableStyles.Add(tableStyle); added++; break;
+				// Leader and table styles are cloned like layers, linetypes, text and dimension
+				// styles, so later edits stay in this drawing.
+				case "Mleaderstyles" when !Document.MLeaderStyles.Any(s => s.Name == name) && source.MLeaderStyles.FirstOrDefault(s => s.Name == name) is { } leaderStyle: Document.MLeaderStyles.Add(leaderStyle.Clone()); added++; break;
+				case "Tablestyles" when !Document.TableStyles.Any(s => s.Name == name) && source.TableStyles.FirstOrDefault(s => s.Name == name) is { } tableStyle: Document.TableStyles.Add(tableStyle.Clone()); added++; break;
 			}
 
 		// Runs even when nothing was added, so a call that adds 0 still leaves an undo step and a

@@ -188,7 +188,7 @@ public static class CadGeometricConstraints
                     var direction = Unit(e1.Points[b1] - e1.Points[a1]);
                     if (c.Type == "Perpendicular") direction = new CadPoint(-direction.Y, direction.X, 0.0);
                     double error = Orient(e2, a2, b2, direction, refs[1].Id);
-                    if (c.Type == "Collinear" && Mobile(refs[1].Id))
+                    if (c.Type == "Collinear" && Mobile(refs[1].Id) && !fixedPoints.Any(r => r.Id == refs[1].Id))
                     {
                         var origin = e1.Points[a1];
                         var normal = new CadPoint(-direction.Y, direction.X, 0.0);
@@ -293,7 +293,7 @@ public static class CadGeometricConstraints
                     {
                         line.Item3.Center += normal * shift;
                     }
-                    else if (Mobile(line.Item2.Id))
+                    else if (Mobile(line.Item2.Id) && !fixedPoints.Any(r => r.Id == line.Item2.Id))
                     {
                         for (int i = 0; i < line.Item1.Points.Count; i++) line.Item1.Points[i] -= normal * shift;
                     }

@@ -238,7 +238,7 @@ public static class CadGeometryCleanup
                     CompareSegments(curve, i, left.A, left.B, curve, j, right.A, right.B, left.B);
                 }
             }
-            var compared = new HashSet<(Guid A, Guid B)>();
+            var compared = new HashSet<(Guid A, int EndA, Guid B, int EndB)>();
             for (var i = 0; i < ends.Count; i++)
             {
                 var (left, leftEnd, leftPoint) = ends[i];
@@ -252,9 +252,9 @@ public static class CadGeometryCleanup
                     var rightCurve = curves[right];
                     var rightSegment = EndSegment(rightCurve, rightEnd);
                     if (!rightSegment.HasValue) continue;
-                    // Curves are ordered by Id so that each pair of touching curves is compared
-                    // only once, whichever end is found first.
-                    var pair = leftCurve.Id.CompareTo(rightCurve.Id) < 0 ? (leftCurve.Id, rightCurve.Id) : (rightCurve.Id, leftCurve.Id);
+                    // Curves are ordered by Id so that each joint between two touching curves is
+                    // compared only once, whichever end is found first.
+                    var pair = leftCurve.Id.CompareTo(rightCurve.Id) < 0 ? (leftCurve.Id, leftEnd, rightCurve.Id, rightEnd) : (rightCurve.Id, rightEnd, leftCurve.Id, leftEnd);
                     if (!compared.Add(pair)) continue;
                     var six = leftSegment!.Value;
                     var sjx = rightSegment!.Value;

@@ -186,10 +186,13 @@ public static class CadHatchPatterns
                     if (Math.Abs(denominator) < 1e-15) continue;
                     CadPoint offset = a - origin;
                     double ordinate = (offset.X * direction.Y - offset.Y * direction.X) / denominator;
-                    // An edge counts when the scan line meets it at parameter in [0, 1); the
-                    // half-open end keeps a shared vertex from being counted twice by adjoining
-                    // edges. NaN ordinates are also admitted because both comparisons fail.
-                    if (!(ordinate < 0) && !(ordinate >= 1)) crossings.Add((offset.X * side.Y - offset.Y * side.X) / denominator);
+                    CadPoint endOffset = edge.Item2 - origin;
+                    double startSide = offset.X * direction.Y - offset.Y * direction.X, endSide = endOffset.X * direction.Y - endOffset.Y * direction.X;
+                    // An edge counts when its ends lie on opposite sides of the scan line, an end
+                    // on the line counting with the non-positive side; a vertex passed through is
+                    // counted once, and a touched top or bottom twice or not at all. NaN ordinates
+                    // are also admitted.
+                    if (double.IsNaN(ordinate) || (startSide > 0) != (endSide > 0)) crossings.Add((offset.X * side.Y - offset.Y * side.X) / denominator);
                 }
                 if (crossings.Count < 2) continue;
                 crossings.Sort();

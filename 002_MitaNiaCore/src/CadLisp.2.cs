@@ -92,7 +92,7 @@ public sealed partial class CadLisp
                     handled.Data[ErrorHandled56]=true;
                     // A failure inside *ERROR* is swallowed so the original exception, not the
                     // handler's, reaches the caller.
-                    try{CallUser("*ERROR*",[CadLispValue.String(handled.Message)],null,context,0);}catch(CadLispException){}
+                    try{CallUser("*ERROR*",[CadLispValue.String(handled.Message)],null,context,0);}catch(Exception){}
                 }
                 // Errors already given to *ERROR*, and quit/exit or cancel aborts, are flagged
                 // quiet.

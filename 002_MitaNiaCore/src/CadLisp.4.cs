@@ -20,8 +20,7 @@ public sealed partial class CadLisp
         {
             return true;
         }
-        // Depth grows on both car and cdr, so a flat list longer than 256 elements also fails
-        // here, not only deep nesting.
+        // Depth grows only on car, so only deep nesting fails here, not a long flat list.
         if (depth > 256)
         {
             throw new CadLispException("LISP comparison is nested too deeply.");
@@ -40,8 +39,24 @@ public sealed partial class CadLisp
             CadLispKind.Ename => first.EntityNameValue.SameName(second.EntityNameValue),
             CadLispKind.Pickset => ReferenceEquals(first.PicksetValue, second.PicksetValue),
             CadLispKind.Object => SameObject56(first.ObjectValue, second.ObjectValue),
-            _ => Equal(first.Car, second.Car, fuzz, context, depth + 1) && Equal(first.Cdr, second.Cdr, fuzz, context, depth + 1),
+            _ => EqualList(first, second, fuzz, context, depth),
         };
+    }
+
+    /// <summary>
+    /// Walks two lists along their cdr chains in a loop, so a long flat list does not deepen the
+    /// call stack; only car nesting recurses into Equal.
+    /// </summary>
+    private static bool EqualList(CadLispValue first, CadLispValue second, double fuzz, Context context, int depth)
+    {
+        while (true)
+        {
+            if (!Equal(first.Car, second.Car, fuzz, context, depth + 1)) return false;
+            first = first.Cdr; second = second.Cdr;
+            if (ReferenceEquals(first, second) || first.Kind != CadLispKind.Cons || second.Kind != CadLispKind.Cons)
+                return Equal(first, second, fuzz, context, depth);
+            context.Tick();
+        }
     }
 
     /// <summary>Maps ordinary host/runtime failures to a catchable LISP error.</summary>

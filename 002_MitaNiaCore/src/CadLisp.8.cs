@@ -74,7 +74,7 @@ public sealed partial class CadLisp
                 // lookups start from zero whatever the lower bound was.
                 return Wrap56(new VlaSafeArray56(Enumerable.Repeat(CadLispValue.Nil, Math.Max(0, m - n + 1)).ToList()), context);
             }
-            case "VLAX-SAFEARRAY-FILL": Arity(args, 2); return Wrap56(new VlaSafeArray56(args[1].ToList(100000)), context);
+            case "VLAX-SAFEARRAY-FILL": { Arity(args, 2); var target = Obj56<VlaSafeArray56>(args[0]); var values = args[1].ToList(100000); if (target.Items is IList<CadLispValue> { IsReadOnly: false } items) for (var i = 0; i < values.Count && i < items.Count; i++) items[i] = values[i]; return args[0]; }
             case "VLAX-TYPEINFO-AVAILABLE-P": Arity(args, 1); return CadLispValue.True;
             case "VLAX-GET-OR-CREATE-OBJECT": case "VLAX-CREATE-OBJECT": case "VLAX-GET-OBJECT": return CadLispValue.Nil;
             case "VLA-STARTUNDOMARK": Arity(args, 1); return CadLispValue.Nil;

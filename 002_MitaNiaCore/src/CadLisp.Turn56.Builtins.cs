@@ -129,7 +129,7 @@ public sealed partial class CadLisp
             // About one interval per π/64 radians with a floor of 8, so a full circle yields 128
             // intervals and 129 samples, the last repeating the first point.
             var intervals = Math.Max(8, (int)Math.Ceiling((end - start) / (Math.PI / 64)));
-            for (var i = 0; i <= intervals; i++) { var a = start + (end - start) * i / intervals; result.Add((a, e.Center + new CadPoint(e.Radius * Math.Cos(a), e.Radius * Math.Sin(a), e.Center.Z))); }
+            for (var i = 0; i <= intervals; i++) { var a = start + (end - start) * i / intervals; result.Add((a, e.Center + new CadPoint(e.Radius * Math.Cos(a), e.Radius * Math.Sin(a), 0))); }
             return result;
         }
         if (e.Kind == EntityKind.Polyline)
@@ -153,7 +153,7 @@ public sealed partial class CadLisp
                 var center = mid + normal * distance; var start = Math.Atan2(a.Y - center.Y, a.X - center.X); const int arcSteps = 16;
                 // Each bulged segment is split into 16 steps with fractional parameters i + t. The
                 // last step uses the exact end vertex so rounding cannot open a gap at the joint.
-                for (var step = 1; step <= arcSteps; step++) { var t = step / (double)arcSteps; var ang = start + angle * t; result.Add((i + t, step == arcSteps ? b : center + new CadPoint(Math.Abs(radius) * Math.Cos(ang), Math.Abs(radius) * Math.Sin(ang), a.Z))); }
+                for (var step = 1; step <= arcSteps; step++) { var t = step / (double)arcSteps; var ang = start + angle * t; result.Add((i + t, step == arcSteps ? b : center + new CadPoint(Math.Abs(radius) * Math.Cos(ang), Math.Abs(radius) * Math.Sin(ang), 0))); }
             }
             return result;
         }

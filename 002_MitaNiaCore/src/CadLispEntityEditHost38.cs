@@ -218,7 +218,7 @@ internal sealed class CadLispEntityEditHost38
             CadLispValue.Number(48), CadLispValue.Number(entity.LineTypeScale)));
         if (entity.Kind is EntityKind.Line && !groups.ContainsKey(39)) materialized.Add(CadLispValue.Cons(
             CadLispValue.Number(39), CadLispValue.Number(entity.Thickness)));
-        string? colorIndex = null;
+        string? colorIndex = entity.Color;
         if (groups.ContainsKey(62))
         {
             var aci = Math.Truncate(CadLisp.Number(Required(62)));

@@ -33,7 +33,7 @@ public static class CadMTextLayout56
     }
     private sealed record Word(string Text, Format Format) : Atom(Format)
     {
-        public override double Width { get; } = Measure(Text, Format);
+        public override double Width { get; } = Measure(Text, Format) * Math.Abs(Format.Height) * Format.Width * Format.Tracking;
         public (double Lead, double Trail) Bearings { get; } =
             MeasureBearings(Text, Format) ?? (0, 0);
     }
@@ -88,13 +88,15 @@ public static class CadMTextLayout56
         double? text = TrueTypeWidth?.Invoke(run.Text, run.Style, run.Font, run.Bold, run.Italic);
         return text is { } width && double.IsFinite(width) && width >= 0 ? width * scale : null;
     }
-    /// <summary>Ink trailing below the caller's advance at the current 1×1 TrueType measure scale</summary>
+    /// <summary>Ink lead and trail bearings within the word's advance, scaled like its width</summary>
     private static (double Lead, double Trail)? MeasureBearings(string text, Format format)
     {
         if (format.Font == null && _fonts is { Above.Above: > 0 }) return null;
+        double scale = Math.Abs(format.Height) * format.Width * format.Tracking;
         return TrueTypeBearings?.Invoke(
             CadTextCodes.Display(text), _style, format.Font, format.Bold, format.Italic) is
-            ({ } width, { } lead) && double.IsFinite(width) && double.IsFinite(lead) ? (width, lead) : null;
+            ({ } width, { } lead) && double.IsFinite(width) && double.IsFinite(lead)
+                ? (lead * scale, (Measure(text, format) - width - lead) * scale) : null;
     }
     private static double Lead(List<Atom> line) => line.Count > 0 && line[0] is Word word ? word.Bearings.Lead : 0;
     private static double Trail(Atom atom) => atom is Word word ? word.Bearings.Trail : 0;
@@ -660,7 +662,7 @@ public static class CadMTextLayout56
         if (all || s.LeftIndent != 0) codes.Add("l" + N(s.LeftIndent));
         if (all || s.RightIndent != 0) codes.Add("r" + N(s.RightIndent));
         // `all` re-emits alignment too.
-        if (all || s.Alignment >= 0) codes.Add("q" + "lcrjd"[Math.Clamp(s.Alignment, 0, 4)]);
+        if (all || s.Alignment >= 0) codes.Add(s.Alignment >= 0 ? "q" + "lcrjd"[Math.Clamp(s.Alignment, 0, 4)] : "q");
         // Line spacing is emitted only when positive, even with all set, so zero keeps inheriting.
         if (s.LineSpacing > 0) codes.Add("sm" + N(s.LineSpacing));
         return codes.Count == 0 ? "" : @"\px" + string.Join(",", codes) + ";";

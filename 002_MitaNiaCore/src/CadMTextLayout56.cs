@@ -517,7 +517,12 @@ public static class CadMTextLayout56
                 case 'S':
                 {
                     FlushWord();
-                    var part = Field(ref i);
+                    // The stack runs to the first ';' that is not escaped as "\;".
+                    int end = i + 1;
+                    while (end < value.Length && value[end] != ';')
+                        end += value[end] == '\\' && end + 1 < value.Length && value[end + 1] == ';' ? 2 : 1;
+                    var part = value[(i + 1)..end];
+                    i = end;
                     int slash = part.IndexOfAny(['^', '/', '#']);
                     // A \S body without a separator is kept as plain word text.
                     if (slash < 0) { word.Append(part); continue; }

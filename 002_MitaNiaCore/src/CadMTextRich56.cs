@@ -137,7 +137,11 @@ public static class CadMTextRich56
                 case 'S':
                 {
                     FlushText();
-                    var value = Group(ref i);
+                    var stackEnd = i + 1;
+                    while (stackEnd < contents.Length && contents[stackEnd] != ';')
+                        stackEnd += contents[stackEnd] == '\\' && stackEnd + 1 < contents.Length && contents[stackEnd + 1] == ';' ? 2 : 1;
+                    var value = contents.Substring(i + 1, stackEnd - i - 1);
+                    i = stackEnd;
                     // The first of ^, / or # splits the stack; text with no separator is kept as
                     // plain text.
                     var separator = value.IndexOfAny(['^', '/', '#']);

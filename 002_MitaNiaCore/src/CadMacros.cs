@@ -51,7 +51,19 @@ public static class CadMacros
                 foreach (var path in File.ReadAllLines(FilesList).Where(File.Exists))
                 {
                     // remember: false stops Save from running halfway through the initial load.
-                    Load(path, remember: false);
+                    try
+                    {
+                        Load(path, remember: false);
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        // An unreadable menu stays listed, and the rest still load.
+                        var file = Path.GetFullPath(path);
+                        if (!_files!.Contains(file, StringComparer.OrdinalIgnoreCase))
+                        {
+                            _files.Add(file);
+                        }
+                    }
                 }
             }
             if (File.Exists(AutoCorrectFile))

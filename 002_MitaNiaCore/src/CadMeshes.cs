@@ -566,8 +566,8 @@ public static class CadMeshes
         else
             vertices = Sample(path, divisions + 1, out closed);
         // closed is taken from the entity, not from Sample, so the seam point is dropped below
-        // only for closed polylines and circles.
-        closed = path.Closed || path.Kind == EntityKind.Circle;
+        // only for closed polylines, circles and full ellipses.
+        closed = path.Closed || path.Kind == EntityKind.Circle || path.Kind == EntityKind.Ellipse && CadCurves.IsFullEllipse(path);
         if (closed && vertices.Count > 2 && (vertices[0] - vertices[^1]).Length3D < 1e-12) vertices.RemoveAt(vertices.Count - 1);
         return Grid([vertices.ToList(), vertices.Select(p => p + direction).ToList()], false, closed);
     }
@@ -579,7 +579,7 @@ public static class CadMeshes
             points = Geometry.Vertices(profile, 64).ToList();
         else
             points = Sample(profile, along + 1, out _);
-        var loop = profile.Closed || profile.Kind == EntityKind.Circle;
+        var loop = profile.Closed || profile.Kind == EntityKind.Circle || profile.Kind == EntityKind.Ellipse && CadCurves.IsFullEllipse(profile);
         if (loop && points.Count > 2 && (points[0] - points[^1]).Length3D < 1e-12) points.RemoveAt(points.Count - 1);
         var axis = axisEnd - axisStart;
         // A sweep of ±2π is a full revolution. It produces columns rows wrapped in M; any other

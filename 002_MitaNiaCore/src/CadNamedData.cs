@@ -50,14 +50,14 @@ public sealed class CadNativeObject
     internal CadSnapFeature[] SnapFeatures90Of(Guid entity,CadSnapModes modes,Func<CadSnapFeature[]> make){var key=new SnapKey90(entity,modes,_definition,_definition.Parts,_definition.Parts.Count,_placement,_transform,_attached,_attached.Count,BasePoint,Rows,Columns,RowSpacing,ColumnSpacing);var current=_snapFeatures90;if(current is not null&&current.Key.Equals(key))return current.Features;var computed=make();_snapFeatures90=new SnapCache90(key,computed);return computed;}
     private sealed record SnapKey90(Guid Entity,CadSnapModes Modes,CadNativeDefinition Definition,List<CadEntity> Parts,int Count,double[] Placement,double[] Transform,List<CadEntity> Attached,int AttachedCount,CadPoint BasePoint,int Rows,int Columns,double RowSpacing,double ColumnSpacing);
     private sealed class SnapCache90{public readonly SnapKey90 Key;public readonly CadSnapFeature[] Features;public SnapCache90(SnapKey90 key,CadSnapFeature[] features){Key=key;Features=features;}}
-    public CadPoint BasePoint {get;set;} public int Rows {get;set;}=1; public int Columns {get;set;}=1; public double RowSpacing {get;set;} public double ColumnSpacing {get;set;}
+    public CadPoint BasePoint {get;set;} private int _rows=1,_columns=1; private double _rowSpacing,_columnSpacing; public int Rows {get=>_rows;set{_rows=value;Invalidate();}} public int Columns {get=>_columns;set{_columns=value;Invalidate();}} public double RowSpacing {get=>_rowSpacing;set{_rowSpacing=value;Invalidate();}} public double ColumnSpacing {get=>_columnSpacing;set{_columnSpacing=value;Invalidate();}}
     [System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public CadArray? Array {get;set;}
     [System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public CadTable? TableGrid98 {get;set;} public CadPoint TableOrigin98 {get;set;} public double TableRotation98 {get;set;}
     [System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public CadHelixShape98? Helix98 {get;set;} [System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public CadSurfaceParameters104? Surface104 {get;set;}
     [System.Text.Json.Serialization.JsonIgnore] public CadMatrix3D Matrix=>CadMatrix3D.FromArray(Transform); [System.Text.Json.Serialization.JsonIgnore] public CadMatrix3D WorldMatrix=>Matrix*CadMatrix3D.FromArray(Placement);
     /// <summary>
-    /// The result is cached until Invalidate runs. Setting BasePoint, Rows, Columns or the spacings
-    /// does not clear it, and neither do edits made inside the existing lists or arrays.
+    /// The result is cached until Invalidate runs. Setting Rows, Columns or the spacings clears it;
+    /// setting BasePoint does not, and neither do edits made inside the existing lists or arrays.
     /// </summary>
     public IReadOnlyList<CadEntity> WorldParts(){if(_worldParts is not null)return _worldParts;var world=WorldMatrix;var local=Matrix;var result=new List<CadEntity>(Definition.Parts.Count+Attached.Count);int rows=Math.Clamp(Rows,1,32767),columns=Math.Clamp(Columns,1,32767);
         // Rows and columns are clamped to 1..32767, so zero or negative counts still give one

@@ -78,12 +78,14 @@ public static class CadNativeExtents
 				box = box.Include(vertex);
 		}
 		Boxes.AddOrUpdate(definition, new Entry { Parts = definition.Parts, Count = definition.Parts.Count, Mesh = definition.MeshVertices, MeshCount = definition.MeshVertices.Count, Box = box });
+		Hulls.Remove(definition);
 		return box;
 	}
 
 	private static List<CadPoint> Hull107(CadNativeDefinition definition, int depth)
 	{
-		// The hull cache is keyed only on the Parts instance and its count.
+		// The hull cache is keyed on the Parts instance and its count; LocalBox clears it whenever
+		// it recomputes, so a replaced mesh list is hulled again too.
 		if (Hulls.TryGetValue(definition, out HullEntry? cached) && ReferenceEquals(cached.Parts, definition.Parts) && cached.Count == definition.Parts.Count)
 			return cached.Hull;
 		var points = new List<CadPoint>();
@@ -193,13 +195,14 @@ public static class CadNativeExtents
 					{
 						double tightMinX = double.PositiveInfinity, tightMinY = double.PositiveInfinity, tightMaxX = double.NegativeInfinity, tightMaxY = double.NegativeInfinity;
 						foreach (CadPoint p in hull)
-						{
-							CadPoint m = matrix.Transform(p);
-							tightMinX = Math.Min(tightMinX, m.X);
-							tightMinY = Math.Min(tightMinY, m.Y);
-							tightMaxX = Math.Max(tightMaxX, m.X);
-							tightMaxY = Math.Max(tightMaxY, m.Y);
-						}
+							foreach (double z in new[] { local.Min.Z, local.Max.Z })
+							{
+								CadPoint m = matrix.Transform(new CadPoint(p.X, p.Y, z));
+								tightMinX = Math.Min(tightMinX, m.X);
+								tightMinY = Math.Min(tightMinY, m.Y);
+								tightMaxX = Math.Max(tightMaxX, m.X);
+								tightMaxY = Math.Max(tightMaxY, m.Y);
+							}
 						// Keep the AABB rectangle when the hull bounds are non-finite.
 						if (double.IsFinite(tightMinX + tightMinY + tightMaxX + tightMaxY))
 							box = new CadBounds3D(new CadPoint(tightMinX, tightMinY, box.Min.Z), new CadPoint(tightMaxX, tightMaxY, box.Max.Z));

@@ -32,7 +32,7 @@ public static class CadOle79
             if (at < 0) return (null, null);
             var file = oleData.AsSpan(at).ToArray();
             var streams = Streams(file);
-            return (Picture(streams), streams.TryGetValue("\x01CompObj", out var compObj) ? UserType(compObj) : null);
+            return (Picture(streams), streams.TryGetValue("\u0001CompObj", out var compObj) ? UserType(compObj) : null);
         }
         catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException or InvalidDataException or OverflowException)
         {

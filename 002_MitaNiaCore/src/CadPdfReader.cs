@@ -692,6 +692,8 @@ public static class CadPdfReader
         public List<CadEntity> Parts { get; } = [];
         public List<string> Layers { get; } = [];
         private const int MaxParts = 400_000;
+        private State? _parentState;
+        private string? _parentLayer;
 
         private sealed class State
         {
@@ -706,8 +708,12 @@ public static class CadPdfReader
         // Nested form XObjects are followed at most 12 levels deep.
         public void Run(byte[] content, Dictionary<string, object?> resources, Matrix matrix, int depth)
         {
+            var state = _parentState?.Clone() ?? new State();
+            string outerLayer = _parentLayer ?? "0";
+            _parentState = null;
+            _parentLayer = null;
             if (depth > 12) return;
-            var state = new State { Ctm = matrix };
+            state.Ctm = matrix;
             var stack = new Stack<State>();
             var layers = new Stack<string>();
             var operands = new List<object?>();
@@ -719,7 +725,7 @@ public static class CadPdfReader
             var textLine = Matrix.Identity;
             double Num(int i) => i < operands.Count && _document.Resolve(operands[i]) is double d ? d : 0;
             CadPoint Point(double x, double y) => state.Ctm.Apply(x, y);
-            string Layer() => layers.Count > 0 ? layers.Peek() : "0";
+            string Layer() => layers.Count > 0 ? layers.Peek() : outerLayer;
 
             void End()
             {
@@ -883,6 +889,8 @@ public static class CadPdfReader
                             : Matrix.Identity;
                         double Num2(object? x) => _document.Resolve(x) is double d ? d : 0;
                         var formResources = _document.Resolve(xobject.Dictionary.GetValueOrDefault("Resources")) as Dictionary<string, object?> ?? resources;
+                        _parentState = state;
+                        _parentLayer = Layer();
                         try { Run(_document.Decode(xobject), formResources, formMatrix.Then(state.Ctm), depth + 1); }
                         catch (NotSupportedException) { }
                         break;

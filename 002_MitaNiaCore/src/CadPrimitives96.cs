@@ -192,11 +192,11 @@ public static class CadPrimitives96
                     }
                     for (int k = 0; k < sides; k++)
                     {
-                        Square(Corner + k, Vertex(k));
+                        Square(Corner + k % (Size - Corner), Vertex(k));
                         // For k = sides-1, Vertex(sides) wraps to angle 2π, which is vertex 0, so
                         // the last edge closes the base.
                         var midpoint = (Vertex(k) + Vertex(k + 1)) * 0.5;
-                        Arrow(Size + k, midpoint, CadVector.Normalize(midpoint - o));
+                        Arrow(Size + k % (Height - Size), midpoint, CadVector.Normalize(midpoint - o));
                     }
                     Arrow(Height, o + z * p.Height, z);
                     Arrow(Top, o + z * p.Height + x * p.TopRadius, x);

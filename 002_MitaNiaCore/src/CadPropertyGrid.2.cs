@@ -91,7 +91,7 @@ public static partial class CadPropertyGrid
     /// <summary>
     /// The position lives in Points[2], so the list is padded to three points before writing.
     /// </summary>
-    static Setter MovePosition(Func<CadPoint, double, CadPoint> @with) => (_, ref e, v) => { while (e.Points.Count <= 2) e.Points.Add(default); e.Points[2] = @with(e.Points[2], double.Parse(v, CultureInfo.InvariantCulture)); return null; };
+    static Setter MovePosition(Func<CadPoint, double, CadPoint> @with) => (_, ref e, v) => { if (!Num(v, out double n)) return "Requires a number."; while (e.Points.Count <= 2) e.Points.Add(default); e.Points[2] = @with(e.Points[2], n); return null; };
     /// <summary>
     /// A curve whose length cannot be computed reports 0 instead of failing the panel.
     /// </summary>

@@ -326,12 +326,12 @@ public static class CadRegions
             var (aa, ab) = segments[owner];
             var (a0, a1) = Cell(Math.Min(aa.X, ab.X), Math.Min(aa.Y, ab.Y));
             var (b0, b1) = Cell(Math.Max(aa.X, ab.X), Math.Max(aa.Y, ab.Y));
-            // A segment that spans more than 4096 cells is registered only in the first 64 by 64
-            // block, which bounds the memory used per segment.
-            if ((long)(b0 - a0 + 1) * (b1 - a1 + 1) > 4096) { b0 = Math.Min(b0, a0 + 63); b1 = Math.Min(b1, a1 + 63); }
+            // A segment whose box spans more than 4096 cells is registered only in the cells along
+            // its length, padded by one cell, which bounds the memory used per segment.
+            var large = (long)(b0 - a0 + 1) * (b1 - a1 + 1) > 4096;
             var seen = new HashSet<int>();
             for (var x = a0; x <= b0; x++)
-            for (var y = a1; y <= b1; y++)
+            for (var (y, top) = large ? Rows(segments[owner], x, a1, b1) : (a1, b1); y <= top; y++)
             {
                 if (!grid.TryGetValue((x, y), out var bucket)) grid[(x, y)] = bucket = [];
                 foreach (var other in bucket)
@@ -431,6 +431,17 @@ public static class CadRegions
         return true;
 
         (int X, int Y) Cell(double x, double y) => ((int)Math.Floor((x - bounds.MinX) / cell), (int)Math.Floor((y - bounds.MinY) / cell));
+        (int Low, int High) Rows((CadPoint A, CadPoint B) s, int x, int low, int high)
+        {
+            var dx = s.B.X - s.A.X;
+            if (dx == 0) return (low, high);
+            var t0 = Math.Clamp((bounds.MinX + x * cell - s.A.X) / dx, 0d, 1d);
+            var t1 = Math.Clamp((bounds.MinX + (x + 1) * cell - s.A.X) / dx, 0d, 1d);
+            var y0 = s.A.Y + (s.B.Y - s.A.Y) * t0;
+            var y1 = s.A.Y + (s.B.Y - s.A.Y) * t1;
+            return (Math.Max(low, Cell(bounds.MinX, Math.Min(y0, y1)).Y - 1),
+                Math.Min(high, Cell(bounds.MinX, Math.Max(y0, y1)).Y + 1));
+        }
         double Angle(int edge) { var a = nodes[edgeFrom[edge]].Point; var b = nodes[edgeTo[edge]].Point; return Math.Atan2(b.Y - a.Y, b.X - a.X); }
         int Next(int edge)
         {

@@ -326,7 +326,7 @@ public sealed class CadScene3D
                 if (entity.Kind == EntityKind.Circle && entity.Thickness != 0 && double.IsFinite(entity.Thickness) && vertices.Count > 3)
                 {
                     var top = new CadPoint(0, 0, entity.Thickness);
-                    for (var i = 1; i + 1 < vertices.Count && !Full; i++)
+                    for (var i = 1; i < vertices.Count && !Full; i++)
                     {
                         // The top cap reverses the vertex order of the bottom, so the two caps
                         // face opposite ways.

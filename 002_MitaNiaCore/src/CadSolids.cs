@@ -209,7 +209,7 @@ public static class CadSolids
         var (u, v) = CadVector.ArbitraryAxes(tangent);
         for (int i = 0; i < path.Count; i++)
         {
-            // Miter: at inner joints the profile's u extent grows by the secant
+            // Miter: at inner joints the profile's extent across the bend grows by the secant
             // of the half bend angle.
             var next = i < path.Count - 1 ? CadVector.Normalize(path[i + 1] - path[i]) : tangent;
             var bis = i == 0 ? tangent : CadVector.Normalize(tangent + next);
@@ -220,11 +220,17 @@ public static class CadSolids
             // without twisting it from scratch.
             u = CadVector.Normalize(u - bis * CadVector.Dot(u, bis));
             v = CadVector.Cross(bis, u);
-            // Miter example: a 90 degree bend gives a dot of about 0.707, so u is scaled by about
-            // 1.414. Near-reversals are capped at a factor of 5 by the 0.2 floor.
+            // Miter example: a 90 degree bend gives a dot of about 0.707, so the profile is stretched
+            // across the bend by about 1.414. Near-reversals are capped at a factor of 5 by the 0.2 floor.
             double miter = i == 0 || i == path.Count - 1 ? 1.0 : 1.0 / Math.Max(0.2, CadVector.Dot(tangent, bis));
             var origin = path[i];
-            rings.Add(local.Select(q => origin + u * (q.u * miter) + v * q.v).ToList());
+            var bend = next - tangent;
+            var across = bend.Length3D < 1e-12 ? u : CadVector.Normalize(bend);
+            rings.Add(local.Select(q =>
+            {
+                var o = u * q.u + v * q.v;
+                return origin + o + across * (CadVector.Dot(o, across) * (miter - 1));
+            }).ToList());
             tangent = next;
         }
         return Loft(rings);

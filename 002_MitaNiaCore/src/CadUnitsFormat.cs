@@ -47,7 +47,7 @@ public static class CadUnitsFormat
         if (numerator == 0) return whole.ToString(CultureInfo.InvariantCulture);
         // Runs only with a non-zero numerator, so the loop ends; 4/8 reduces to 1/2.
         while (numerator % 2 == 0) { numerator /= 2; denominator /= 2; }
-        return string.Create(CultureInfo.InvariantCulture, $"{(whole == 0 ? "" : whole + " ")}{numerator}/{denominator}");
+        return string.Create(CultureInfo.InvariantCulture, $"{(whole == 0 ? (value < 0 ? "-" : "") : whole + " ")}{numerator}/{denominator}");
     }
 
     public static string Angle(double radians, CadSystemVariables variables) => Angle(radians, variables.GetInt("AUNITS"), variables.GetInt("AUPREC"));

@@ -108,13 +108,13 @@ public static class CadXrefs
         }
 
         // The reference's own references resolve into its blocks first, so whatever it nests
-        // reaches this resolution already loaded. Overlays nested below the top level are
-        // removed rather than carried along.
+        // reaches this resolution already loaded. Overlays it holds are removed rather than
+        // carried along.
         foreach (var nested in source.Blocks.Where(IsXref).ToList())
         {
-            // Overlays are kept only on a reference the host attaches directly; below that they
-            // are dropped from the opened document before its layers are renamed.
-            if (nested.XrefOverlay && !topLevel)
+            // Only the host's own overlays are kept; one the opened document holds is dropped from
+            // it before its layers are renamed.
+            if (nested.XrefOverlay)
                 source.Blocks.Remove(nested);
             else
                 Resolve(source, nested, files, Path.GetDirectoryName(file), messages, depth + 1, topLevel: false);

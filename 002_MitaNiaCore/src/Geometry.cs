@@ -1244,13 +1244,13 @@ public static class Geometry
                 {
                     entity.HatchLines = CadHatchPatterns.Transform(lines, transform);
                     var hatchOrigin = transform(entity.HatchOrigin);
-                    // The hatch angle and scale are re-derived from how the transform maps a unit
-                    // X step at the hatch origin.
+                    // The hatch angle and scale are updated by how the transform maps a unit X
+                    // step at the hatch origin.
                     var axis = transform(entity.HatchOrigin + CadVector.UnitX) - hatchOrigin;
                     entity.HatchOrigin = hatchOrigin;
                     if (entity.HatchPattern != null && axis.Length > 0)
                     {
-                        entity.HatchAngle = Math.Atan2(axis.Y, axis.X);
+                        entity.HatchAngle += Math.Atan2(axis.Y, axis.X);
                         entity.HatchScale = (entity.HatchScale <= 0 ? 1 : entity.HatchScale) * axis.Length;
                     }
                 }

@@ -104,10 +104,12 @@ public sealed class MepProductVariant
     /// <summary>A copy of the variant.</summary>
     public MepProductVariant Copy()
     {
-        // The clone copies the value fields. Signal is copied separately so that edits to the
-        // copy's signal data do not reach this variant.
+        // The clone copies the value fields. Signal and the octave lists are copied separately so
+        // that edits to the copy's signal or octave data do not reach this variant.
         var v = (MepProductVariant)MemberwiseClone();
         v.Signal = Signal?.Copy();
+        v.SoundOctaves = SoundOctaves?.ToList()!;
+        v.AttenuationOctaves = AttenuationOctaves?.ToList()!;
         return v;
     }
 }

@@ -131,7 +131,7 @@ public static class MepCableShapes
 
     public static MepGeometry.Shape Circuit(CadPoint at, CadPoint towards, string label, double size)
     {
-        CadPoint heading = new(towards.X, towards.Y, 0);
+        CadPoint heading = new(towards.X - at.X, towards.Y - at.Y, 0);
         // Only the XY direction is used. A target straight above or on the point falls back to +X.
         heading = heading.Length3D < 1e-9 ? CadVector.UnitX : CadVector.Normalize(heading);
         CadPoint perpendicular = new(-heading.Y, heading.X, 0);

@@ -421,7 +421,7 @@ internal static class MepElectricalProperties
                             (entity.Native?.WorldMatrix ?? CadMatrix3D.Identity).TransformVector(data.Direction));
                         part.Name = data.Label;
                         MepObjects.Rebuild(document, entity, part, MepCableShapes.Circuit(
-                            point, axis, data.Label, e.SymbolSize));
+                            point, point + axis, data.Label, e.SymbolSize));
                         data.Point = point;
                         data.Direction = axis;
                     }

@@ -541,7 +541,7 @@ public static class MepCalc
                     result.Problems.Add(message);
             }
             // A duct is at least as large as the largest same-shaped duct it feeds directly.
-            var behind = Beyond(n).Where(s => s.Part.Kind == MepPartKind.Duct).Select(s => s.Recommended!.Value)
+            var behind = Beyond(n).Where(s => s.Part.Kind == MepPartKind.Duct && s.Recommended.HasValue).Select(s => s.Recommended!.Value)
                 .Where(s => s.Rectangular == n.Recommended.Value.Rectangular).ToList();
             if (behind.Count > 0)
             {
@@ -656,10 +656,10 @@ public static class MepCalc
         double[] source;
         // A fan found in the catalogue uses its first 8 octaves when there are at least 8.
         // Otherwise it uses its A level, or the noise settings' level, shaped like a fan.
-        if (root.Part.Kind == MepPartKind.Device && productOf(root.Entity) is { } fan)
-            source = fan.Variant!.SoundOctaves is { Count: >= 8 } fanOctaves
+        if (root.Part.Kind == MepPartKind.Device && productOf(root.Entity) is { Variant: { } fanVariant })
+            source = fanVariant.SoundOctaves is { Count: >= 8 } fanOctaves
                 ? fanOctaves.Take(8).ToArray()
-                : MepAcoustics.FromA(fan.Variant.SoundPower > 0 ? fan.Variant.SoundPower : noise.FanSoundPower, MepAcoustics.FanShape);
+                : MepAcoustics.FromA(fanVariant.SoundPower > 0 ? fanVariant.SoundPower : noise.FanSoundPower, MepAcoustics.FanShape);
         else
             source = MepAcoustics.FromA(noise.FanSoundPower, MepAcoustics.FanShape);
         // Octave attenuation of one element: per metre for ducts and per piece for bends.

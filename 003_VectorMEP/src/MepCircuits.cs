@@ -222,11 +222,13 @@ public sealed class MepCircuits
 			//cable that ends at it, and stops at a host as well as at a board.
 			var low_current = MepLowCurrent.IsSignal(settings, system);
 			// The first cable with an end within Tolerance of the circuit point is taken as its
-			// supply. If there is no such cable, trunk is -1 and supply is default, so supply.Data
+			// supply; a signal circuit takes only a signal cable of its own system. If there is no
+			// such cable, trunk is -1 and supply is default, so supply.Data
 			// is null.
-			var trunk = result.Cables.FindIndex(c =>
-				(c.Route[0] - point).Length3D <= Tolerance ||
-				(c.Route[^1] - point).Length3D <= Tolerance);
+			var trunk = Enumerable.Range(0, result.Cables.Count).Where(i =>
+				(!low_current || signal[i] && cable_systems[i].Equals(system, StringComparison.OrdinalIgnoreCase)) &&
+				((result.Cables[i].Route[0] - point).Length3D <= Tolerance ||
+				(result.Cables[i].Route[^1] - point).Length3D <= Tolerance)).DefaultIfEmpty(-1).First();
 			var supply = trunk >= 0 ? result.Cables[trunk] : default;
 			Dictionary<int, double>? depths = null;
 			Dictionary<int, (int From, int Via, double L)>? parents = null;

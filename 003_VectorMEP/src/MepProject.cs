@@ -376,6 +376,11 @@ public sealed class MepProject
             BalancingMethods = defaults.BalancingMethods;
         }
 
+        if (Insulation.Count == 0)
+        {
+            Insulation = defaults.Insulation;
+        }
+
         if (Flanges.Count == 0)
         {
             Flanges = defaults.Flanges;
@@ -584,9 +589,8 @@ public sealed class MepProject
         [
             new MepInsulationSeries
             {
-                // Insulation is never completed from defaults, so an older project with an empty
-                // list stays empty, while systems such as OA and HF still refer to MW-50 and
-                // EL-19.
+                // An older project with an empty insulation list is completed with these, since
+                // systems such as OA and HF refer to MW-50 and EL-19.
                 Code = "MW-25", Name = "Mineral wool 25 mm", Material = "Mineral wool",
                 Purpose = MepInsulationPurpose.Thermal, Thickness = 25, Conductivity = 0.037,
             },

@@ -145,7 +145,7 @@ internal static class MepProperties
         {
             new("Object", _ => true, i => MepObjects.TypeTitle(MepObjects.TypeCode(i.Part, project), i.Part.Name), CadPropertyEditor.ReadOnly),
             new("Cables in it", i => i.Part.Kind == MepPartKind.Conduit,
-                i => MepCableRoutes.Stored(document, i.Entity)!.Value.Item1.ToString(CultureInfo.InvariantCulture), CadPropertyEditor.ReadOnly),
+                i => MepCableRoutes.Stored(document, i.Entity) is { } c ? c.Item1.ToString(CultureInfo.InvariantCulture) : "", CadPropertyEditor.ReadOnly),
             new("Cable fill [%]", i => i.Part.Kind == MepPartKind.Conduit, i =>
                 MepCableRoutes.Stored(document, i.Entity) is { } c ? Format(c.Item2, "0.#") + " of " + Format(c.Item3, "0.#") : "", CadPropertyEditor.ReadOnly),
             new("Product", i => MepProductTag.Read(document, i.Entity) is not null,

@@ -102,7 +102,7 @@ public static class MepSchematic
             .ToDictionary(g => g.Key, g => g.First().Info.Data.Type, StringComparer.OrdinalIgnoreCase);
         // A row that feeds another board is never merged, so the downstream link stays on its own
         // row.
-        bool Similar(MepSchematicRow r) => r.Feeds.Length == 0 && typeOf.TryGetValue(r.Circuit, out var t) && e.CircuitType(t)?.SumSimilar == true;
+        bool Similar(MepSchematicRow r) => r.Feeds.Length == 0 && typeOf.TryGetValue(r.Count > 1 ? r.Circuit.Split(',')[0].Trim() : r.Circuit, out var t) && e.CircuitType(t)?.SumSimilar == true;
         var result = new List<MepSchematicRow>();
         foreach (var row in rows)
         {

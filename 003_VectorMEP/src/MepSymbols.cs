@@ -91,7 +91,7 @@ public static class MepSymbols
             S("GEN-VALVE-BALANCING", MepSymbolGroup.Valves, "Balancing valve",
                 [.. Bowtie(), L(-0.7, -1.4, 0.7, 1.4), L(0.7, 1.4, 0.35, 1.25), L(0.7, 1.4, 0.72, 1)]),
             S("GEN-PUMP", MepSymbolGroup.Pumps, "Pump, triangle",
-                [C(0, 0, 1), .. Polyline((-0.5, -0.87), (1, 0), (-0.5, 0.87))], true),
+                [C(0, 0, 1), .. Polyline((-0.5, -0.87), (1, 0), (-0.5, 0.87), (-0.5, -0.87))], true),
 
             S("RO-DAMPER", MepSymbolGroup.Dampers, "Balancing damper, pivot", [L(0, -1, 0, 1), C(0, 0, 0.18)]),
             S("RO-FIREDAMPER", MepSymbolGroup.FireDampers, "Fire damper, cross and bar",

@@ -44,7 +44,8 @@ public sealed class MepSystemDefinition
     /// <summary>General classification.</summary>
     public string Classification { get; set; } = "";
     /// <summary>The per-system variables, "SV1", "SV2", "SV3".</summary>
-    public List<string> Variables { get; set; } = [];
+    public List<string> Variables { get => _variables ??= new(); set => _variables = value; }
+    List<string>? _variables;
 
     /// <summary>Density &amp; viscosity, one way or another.</summary>
     [JsonIgnore]

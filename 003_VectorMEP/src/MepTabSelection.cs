@@ -57,7 +57,7 @@ internal static class MepTabSelection
                 if (run && !ReferenceEquals(at, entity) && StopsRun(partOf[at])) continue;
                 if (neighbours.TryGetValue(at, out var list))
                     foreach (var next in list)
-                        if (!(run && StopsRun(partOf[next])) && seen.Add(next))
+                        if (seen.Add(next))
                             queue.Enqueue(next);
             }
             return seen.ToList();

@@ -605,10 +605,10 @@ public static class MepTextValues
                     continue;
             }
 
-            // The rows are read once for all fields. When the first field needing them is an
-            // opening field the list stays empty, and later fields then find no property rows.
+            // The rows are read once for all fields. Opening fields do not read them, so the
+            // list is left unread until the first field that needs property rows.
             rows ??= field.Name.StartsWith("Opening", System.StringComparison.Ordinal)
-                ? []
+                ? null
                 : MepProperties.Rows(document, [entity]);
             // A field with no value shows an en dash so that the layout of the line is kept.
             line.Append(Value(document, entity, part, field.Name, all, rows) is { } value

@@ -1750,7 +1750,7 @@ internal sealed class MepProjectWindow : Window
         var changed = _changed;
         // ToList is needed because Refill clears node items while the walk is still under way.
         foreach (var item in Descendants(_tree.Items).ToList())
-            if (item.Header is "Sizing methods" or "Pipe series" or CableSeriesNode) Refill(item);
+            if (item.Header is "Sizing methods" or "Pipe series" or CableSeriesNode or "Power cables" or "Protective devices") Refill(item);
         _page.Content = page;
         _title.Text = title;
         _hint.Text = hint;
@@ -1776,6 +1776,12 @@ internal sealed class MepProjectWindow : Window
             FillCableSeries(node);
             return;
         }
+        else if (node.Header is "Power cables")
+            foreach (var cable in Electrical.Cables.Where(k => k.Kind == MepCableKind.Power))
+                node.Items.Add(Node(cable.Code, () => ShowAmpacity(cable)));
+        else if (node.Header is "Protective devices")
+            foreach (var protection in Electrical.Protections)
+                node.Items.Add(Node(protection.Code, () => ShowRatings(protection)));
         else
             foreach (var series in _project.DuctSeries.Where(s => s.Pipe))
                 node.Items.Add(Node(series.Code, () => ShowPipeSizes(series)));

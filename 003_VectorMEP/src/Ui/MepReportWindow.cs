@@ -214,6 +214,7 @@ internal sealed class MepReportWindow : Window
     /// </summary>
     private void TakeRecommended()
     {
+        _parts.CommitEdit(DataGridEditingUnit.Row, true);
         foreach (var row in _rows.Where(row => row.Resizable && row.Recommended.Length > 0
                                                && row.Recommended != row.Size))
         {

@@ -208,6 +208,7 @@ internal sealed class MepScheduleWindow : Window
         _name.Text = _t.Name;
         // All tabs are rebuilt so that their controls read the newly chosen template and never
         // write into the previous one.
+        foreach (TabItem old in _tabs.Items) old.Content = null;
         _tabs.Items.Clear();
         _tabs.Items.Add(new TabItem { Header = "Schedule", Content = _tabHost });
         _tabs.Items.Add(new TabItem { Header = "Fields", Content = FieldsTab() });
@@ -325,6 +326,8 @@ internal sealed class MepScheduleWindow : Window
                 // Unticking a box while the list is empty ("all") first spells out every category,
                 // so that only this one is taken away.
                 if (_t.Categories.Count == 0) _t.Categories.AddRange(MepBomTemplate.AllCategories);
+                // The last ticked category stays ticked, since an empty list would stand for all.
+                if (_t.Categories.Count == 1 && _t.Categories.Contains(cat)) { box.IsChecked = true; return; }
                 _t.Categories.Remove(cat);
                 Refresh();
             };
@@ -450,6 +453,12 @@ internal sealed class MepScheduleWindow : Window
     {
         var columns = new ListBox { Width = 220, Height = 220 };
         foreach (var c in _t.Columns) columns.Items.Add(c);
+        columns.IsVisibleChanged += (_, _) =>
+        {
+            if (!columns.IsVisible) return;
+            columns.Items.Clear();
+            foreach (var c in _t.Columns) columns.Items.Add(c);
+        };
         var heading = new TextBox { Width = 240 };
         var align = new ComboBox { Width = 140, ItemsSource = new[] { "Left", "Centre", "Right" } };
         var hidden = new CheckBox { Content = "Hidden (used to filter or sort only)", Margin = new(0, 8, 0, 0) };

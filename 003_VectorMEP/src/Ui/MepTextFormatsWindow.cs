@@ -253,13 +253,27 @@ internal sealed class MepTextFormatsWindow : Window
             if (MepTheme.Modal(new MepTextFormatWindow(work, _texts.Height) { Owner = this }) != true)
                 return;
             if (format != null)
+            {
                 _texts.Formats[_texts.Formats.IndexOf(format)] = work;
+                if (work.Name != format.Name)
+                {
+                    int m = 2;
+                    string renamed = work.Name;
+                    while (_texts.Of(Group).Any(f => f != work && f.Name.Equals(work.Name, StringComparison.OrdinalIgnoreCase)))
+                        work.Name = $"{renamed} ({m++})";
+                    if (_texts.Active.TryGetValue(Group, out string? old) && old == format.Name)
+                        _texts.Active[Group] = work.Name;
+                    if (_texts.Automatic.TryGetValue(format.Group, out List<string>? list))
+                        for (int i = 0; i < list.Count; i++)
+                            if (list[i] == format.Name) list[i] = work.Name;
+                }
+            }
             else
             {
                 int n = 2;
                 string name = work.Name;
                 // A new format with a clashing name gets " (2)", " (3)"… on its base name until it
-                // is unique in the group. An edited format's name is not checked here.
+                // is unique in the group. A renamed edited format is handled the same way above.
                 while (_texts.Find(Group, work.Name) != null)
                     work.Name = $"{name} ({n++})";
                 _texts.Formats.Add(work);

@@ -92,11 +92,11 @@ internal sealed class MepTextReplaceWindow : Window
         var body = new StackPanel { Margin = new Thickness(16, 14, 16, 14) };
         body.Children.Add(middle);
 
-        var find = MepTheme.Button("Find", 90, false);
-        find.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        find.Click += (_, _) => FindNow();
+        var findButton = MepTheme.Button("Find", 90, false);
+        findButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        findButton.Click += (_, _) => FindNow();
         var log = new StackPanel();
-        log.Children.Add(find);
+        log.Children.Add(findButton);
         log.Children.Add(new Border { Height = 6 });
         log.Children.Add(_results);
         body.Children.Add(MepTheme.Section("Found", log));

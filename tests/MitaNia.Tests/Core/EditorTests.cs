@@ -86,6 +86,14 @@ public class EditorTests
     }
 
     [Fact]
+    public void HatchOfACircleInsideACircleKeepsTheIsland()
+    {
+        var editor = Run("CIRCLE", "0,0", "5", "CIRCLE", "0,0", "2", "HATCH", "S", "ALL", "", "");
+        var hatch = Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Hatch);
+        Assert.Equal(2, hatch.HatchLoops!.Count);
+    }
+
+    [Fact]
     public void BlockDefinedThenInsertedGivesAReferenceAtThePoint()
     {
         var editor = Run("CIRCLE", "0,0", "5", "BLOCK", "B1", "0,0", "ALL", "",

@@ -120,4 +120,15 @@ public class JoinedBodyTests
         var editor = Run("MATERIALATTACH", "Global", "0");
         Assert.Equal("Global", editor.Document.Variables["MATLAYER:0"]);
     }
+
+    [Fact]
+    public void MaterialsDeleteKeepsAnAssignedOrCurrentMaterial()
+    {
+        string[] brick = ["MATERIALS", "N", "Brick", "", "", "", ""];
+        var assigned = Run([.. brick, "LINE", "0,0", "10,0", "", "MATERIALS", "C", "Brick", "MATERIALASSIGN", "L", "",
+            "MATERIALS", "C", "BYLAYER", "MATERIALS", "D", "Brick"]);
+        Assert.True(assigned.Document.Variables.ContainsKey("MATERIAL:BRICK"));
+        var current = Run([.. brick, "MATERIALS", "C", "Brick", "MATERIALS", "D", "Brick"]);
+        Assert.True(current.Document.Variables.ContainsKey("MATERIAL:BRICK"));
+    }
 }

@@ -44,6 +44,13 @@ public class AnnotationTests
     }
 
     [Fact]
+    public void AngularDimensionOfALineDrawnTowardTheVertexTakesItsOwnSide()
+    {
+        var editor = Run("LINE", "10,0", "1,0", "", "LINE", "1,1", "10,10", "");
+        Assert.Contains("Dimension text = 45°", Messages(editor, "DIMANGULAR", "5,0", "5,5", "8,3"));
+    }
+
+    [Fact]
     public void MinusViewWindowSavesANamedView()
     {
         var editor = Run("-VIEW", "W", "V1", "0,0", "10,10");

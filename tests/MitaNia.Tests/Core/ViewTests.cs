@@ -94,6 +94,13 @@ public class ViewTests
     }
 
     [Fact]
+    public void SectionPlaneJogStepsTheLineSidewaysAtThePick()
+    {
+        var editor = Run("SECTIONPLANE", "0,0", "10,0", "", "SECTIONPLANEJOG", "5,0", "4,0", "2");
+        Assert.Equal([new CadPoint(0, 0), new CadPoint(4, 0), new CadPoint(4, 2), new CadPoint(10, 2)], editor.Document.Entities[^1].Points);
+    }
+
+    [Fact]
     public void SectionPlaneToBlockMakesABlockOfTheCut()
     {
         var editor = Run([.. Box, "SECTIONPLANE", "5,-5", "5,15", "", "SECTIONPLANETOBLOCK", "5,0", "2D", "", "50,0"]);

@@ -107,4 +107,14 @@ public class AnnotationTests
         var editor = Run("-SCALELISTEDIT", "A", "1:50", "1:50", "R", "Y");
         Assert.Contains(Messages(editor, "?"), m => m.Contains("1:1"));
     }
+
+    [Fact]
+    public void JustifyTextMiddleKeepsALeftTextInPlace()
+    {
+        var editor = Run("TEXT", "0,0", "2", "0", "Hi", "");
+        var before = CadTextLayout.Box(editor.Document.Entities[0], true);
+        Messages(editor, "JUSTIFYTEXT", "ALL", "", "Middle");
+        var after = CadTextLayout.Box(Assert.Single(editor.Document.Entities), true);
+        Assert.Equal(before.Insert.X + before.Left, after.Insert.X + after.Left, 6);
+    }
 }

@@ -84,4 +84,19 @@ public class SolidTests
         var editor = Run("LINE", "5,5,0", "5,5,10", "");
         Assert.Equal([new CadPoint(5, 5, 0), new CadPoint(5, 5, 10)], Assert.Single(editor.Document.Entities).Points);
     }
+
+    [Fact]
+    public void CenteredBoxPickedAtAnotherHeightSpansThePick()
+    {
+        // The pick 4 above the center already gives a box from -4 to 4, 8 high.
+        var editor = Run("BOX", "C", "0,0,0", "5,5,4");
+        Assert.Contains(Messages(editor, "MASSPROP", "ALL", "", ""), m => m.Contains("Volume:") && m.Contains("800.0000"));
+    }
+
+    [Fact]
+    public void EdgePickedTwiceShowsTheEdgeAgain()
+    {
+        var editor = Run("3DFACE", "0,0,0", "10,0,0", "10,10,0", "0,10,0", "", "EDGE", "5,0", "5,0", "");
+        Assert.All(Assert.Single(editor.Document.Entities).Native!.Definition.Mesh!.Faces.SelectMany(f => f), i => Assert.True(i >= 0));
+    }
 }

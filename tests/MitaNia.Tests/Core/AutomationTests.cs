@@ -151,4 +151,12 @@ public class AutomationTests
     {
         Assert.Single(Run("DELAY", "100", "LINE", "0,0", "3,4", "").Document.Entities);
     }
+
+    [Fact]
+    public void LispEqualComparesLongFlatLists()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run()));
+        Assert.True(lisp.TryEvaluate("(progn (setq a nil b nil i 0) (repeat 300 (setq a (cons i a) b (cons i b) i (1+ i))) (list (equal a b) (equal a (cdr b))))", out var result, out string reason), reason);
+        Assert.Equal("(T nil)", result.ToString());
+    }
 }

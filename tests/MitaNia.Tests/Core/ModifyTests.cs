@@ -94,4 +94,23 @@ public class ModifyTests
         // The island is the circle as the hatch stores it: a 96-sided ring of area 3.1394.
         Assert.Contains(Messages(editor, "LIST", "L", ""), m => m.Contains("Area 46.8606"));
     }
+
+    [Fact]
+    public void ExtrimCutsACircleAtItsSeam()
+    {
+        var editor = Run("CIRCLE", "0,0", "5", "RECTANG", "-10,0", "10,10", "EXTRIM", "10,5", "0,5");
+        var arc = Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Arc);
+        Assert.Equal(Math.PI, CadCurves.Normalize(arc.EndAngle - arc.StartAngle), 6);
+    }
+
+    [Fact]
+    public void ExplodedPolylineKeepsItsProperties()
+    {
+        var editor = Run("-LAYER", "M", "L9", "", "PLINE", "0,0", "10,0", "10,10", "", "-LAYER", "S", "0", "");
+        var polyline = Assert.Single(editor.Document.Entities);
+        polyline.Color = "1"; polyline.LineType = "DASHED"; polyline.LineWeight = 50;
+        editor.Submit("EXPLODE"); editor.Submit("L"); editor.Submit("");
+        Assert.Equal(2, editor.Document.Entities.Count);
+        Assert.All(editor.Document.Entities, e => Assert.Equal(("L9", "1", "DASHED", (int?)50), (e.Layer, e.Color, e.LineType, e.LineWeight)));
+    }
 }

@@ -117,4 +117,26 @@ public class AnnotationTests
         var after = CadTextLayout.Box(Assert.Single(editor.Document.Entities), true);
         Assert.Equal(before.Insert.X + before.Left, after.Insert.X + after.Left, 6);
     }
+
+    [Fact]
+    public void IdInFractionalUnitsKeepsTheMinusOfAHalf()
+    {
+        var editor = Run();
+        editor.Variables.Set("LUNITS", "5");
+        Assert.Contains(Messages(editor, "ID", "-0.5,2.5"), m => m.Contains("X = -1/2  Y = 2 1/2"));
+    }
+
+    [Fact]
+    public void MTextStackWithASemicolonSurvivesWriteParseAndLayout()
+    {
+        var written = CadMTextRich56.Write([new(new CadMTextParagraph(-1, 0, 0, 0, 0, 0),
+            [new CadMTextSpan56("", StackUpper: "1;2", StackLower: "3"), new CadMTextSpan56(" mm")])]);
+        var spans = CadMTextRich56.Parse(written)[0].Spans;
+        Assert.Equal(("1;2", "3", " mm"), (spans[0].StackUpper, spans[0].StackLower, spans[1].Text));
+        var mtext = Assert.Single(Run("MTEXT", "0,0", "50,20", "x", "").Document.Entities);
+        mtext.Text = written;
+        var runs = CadMTextLayout56.Layout(mtext).Runs.Select(r => r.Text).ToList();
+        Assert.Contains("1;2", runs);
+        Assert.Contains("3", runs);
+    }
 }

@@ -159,4 +159,16 @@ public class AutomationTests
         Assert.True(lisp.TryEvaluate("(progn (setq a nil b nil i 0) (repeat 300 (setq a (cons i a) b (cons i b) i (1+ i))) (list (equal a b) (equal a (cdr b))))", out var result, out string reason), reason);
         Assert.Equal("(T nil)", result.ToString());
     }
+
+    [Fact]
+    public void LispEntmodWithoutAColourGroupKeepsTheColour()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "");
+        editor.Document.Entities[0].Color = "1";
+        var lisp = new CadLisp(CadLispHost.ForEditor(editor));
+        Assert.True(lisp.TryEvaluate("(entmod (list (cons -1 (entlast)) '(0 . \"LINE\") '(10 0.0 0.0 0.0) '(11 20.0 0.0 0.0)))", out _, out string reason), reason);
+        var line = Assert.Single(editor.Document.Entities);
+        Assert.Equal(new CadPoint(20, 0), line.Points[1]);
+        Assert.Equal("1", line.Color);
+    }
 }

@@ -113,4 +113,12 @@ public class ModifyTests
         Assert.Equal(2, editor.Document.Entities.Count);
         Assert.All(editor.Document.Entities, e => Assert.Equal(("L9", "1", "DASHED", (int?)50), (e.Layer, e.Color, e.LineType, e.LineWeight)));
     }
+
+    [Fact]
+    public void MovedHatchKeepsItsPatternAngle()
+    {
+        var editor = Run("RECTANG", "0,0", "10,5", "-HATCH", "P", "ANSI31", "1", "30", "5,0.5", "", "MOVE", "L", "", "0,0", "20,0");
+        var hatch = Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Hatch);
+        Assert.Equal(Math.PI / 6, hatch.HatchAngle, 9);
+    }
 }

@@ -47,6 +47,14 @@ public class MepCommonTests
     }
 
     [Fact]
+    public void ReportSizesARunThatAlsoFeedsABranchWithoutFlow()
+    {
+        var editor = Run([.. Route, "VMINSTALL", "", "5000,3000", "", "VMFORK", "2500,0", "2500,0", "2500,1000", "", "2500,2000", ""]);
+        var messages = Submit(editor, "VMREPORT", "");
+        Assert.Contains("Vector MEP: 6 segment(s), 1 terminal(s), 2 with another recommended size.", messages);
+    }
+
+    [Fact]
     public void LegendDrawsTheSystemsUsedOnly()
     {
         var editor = Run([.. Route, "VMDUCT", "System", "EA", "0,5000", "3000,5000", "", "VMLEGEND", "0,-2000"]);

@@ -1,5 +1,0 @@
-namespace MitaNia.IO;
-
-public static partial class CadFileService
-{
-}

@@ -1,3 +1,0 @@
-using System.Dynamic;
-
-namespace MitaNia.Core;

@@ -29,7 +29,7 @@ public static partial class CadCommands
         if (!basePoint.Ok) return;
 
         var selection = await c.SelectRequired("Select objects");
-        var (shapePolylines, _, _) = CadCaltaNoats.Flatten(c.Document, selection);
+        var (shapePolylines, _, _) = CadVectorFormats.Flatten(c.Document, selection);
         var bounds = Geometry.Bounds(selection);
         var maxExtent = Math.Max(bounds.Width, bounds.Height);
         // A selection with no extent, such as a single point, still gets a nonzero cell size so

@@ -1351,11 +1351,11 @@ public static partial class CadCommands
                 return;
             var objects = await c.SelectRequired("Select objects");
             File.WriteAllBytes(EnsureExtension(path, ".wmf"),
-                CadCaltaNoats.WriteWmf(c.Document, objects, c.Variables.GetFlag("WMFBKGND")));
+                CadVectorFormats.WriteWmf(c.Document, objects, c.Variables.GetFlag("WMFBKGND")));
             c.Message($"{objects.Count} object(s) written to {EnsureExtension(path, ".wmf")}.");
         });
         r.Add("WMFIN", c => ImportVectors(c, "WMF", "Windows Metafile (*.wmf)|*.wmf",
-            data => CadCaltaNoats.ReadWmf(data), true));
+            data => CadVectorFormats.ReadWmf(data), true));
         r.Alias("-WMFIN", "WMFIN");
         r.Add("WMFOPTS", c => WmfOption(c));
         r.Add("PSOUT", c => ExportPostScript(c));
@@ -1385,7 +1385,7 @@ public static partial class CadCommands
             var file = EnsureExtension(path, ".sld");
             // Slides are written in a 2047 x 1535 coordinate space; VSLIDE maps points back with
             // the same numbers, so both places must change together.
-            File.WriteAllBytes(file, CadCaltaNoats.WriteSlide(c.Document, objects, view, 2047, 1535));
+            File.WriteAllBytes(file, CadVectorFormats.WriteSlide(c.Document, objects, view, 2047, 1535));
             c.Message($"Slide written: {file}");
         });
         r.Add("VSLIDE", async c =>
@@ -1401,7 +1401,7 @@ public static partial class CadCommands
             List<CadEntity> entities;
             try
             {
-                entities = CadCaltaNoats.ReadSlide(File.ReadAllBytes(path));
+                entities = CadVectorFormats.ReadSlide(File.ReadAllBytes(path));
             }
             catch (InvalidDataException e)
             {
@@ -1426,10 +1426,10 @@ public static partial class CadCommands
 
         // ---- DXB: the binary DXF ----
         r.Add("DXBIN", c => ImportVectors(c, "DXB", "Drawing Interchange Binary (*.dxb)|*.dxb",
-            data => CadCaltaNoats.ReadDxb(data), false));
+            data => CadVectorFormats.ReadDxb(data), false));
         r.Add("PLT2DWG", c => ImportVectors(c, "PLT",
             "HP-GL plot file (*.plt)|*.plt|All files (*.*)|*.*",
-            data => CadCaltaNoats.ReadHpgl(System.Text.Encoding.Latin1.GetString(data)), false));
+            data => CadVectorFormats.ReadHpgl(System.Text.Encoding.Latin1.GetString(data)), false));
         r.Add("DXFOUT", async c =>
         {
             if (c.Editor.FileHost is not { } files)
@@ -1638,7 +1638,7 @@ public static partial class CadCommands
     private static async Task WriteWmf79(CadCommandContext c, string path)
     {
         var objects = await ExportObjects(c);
-        File.WriteAllBytes(EnsureExtension(path, ".wmf"), CadCaltaNoats.WriteWmf(c.Document, objects, c.Variables.GetFlag("WMFBKGND")));
+        File.WriteAllBytes(EnsureExtension(path, ".wmf"), CadVectorFormats.WriteWmf(c.Document, objects, c.Variables.GetFlag("WMFBKGND")));
         c.Message($"{objects.Count} object(s) written to {EnsureExtension(path, ".wmf")}.");
     }
 

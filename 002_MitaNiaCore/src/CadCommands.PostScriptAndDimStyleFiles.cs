@@ -60,7 +60,7 @@ public static partial class CadCommands
 
         var dest = EnsureExtension(path, ".eps");
         // If the scale prompt is cancelled, a scale of 1 is used.
-        File.WriteAllText(dest, CadCaltaNoats.WriteEps(c.Document, entities,
+        File.WriteAllText(dest, CadVectorFormats.WriteEps(c.Document, entities,
             scale.Ok ? scale.Number : 1));
         c.Message("PostScript file written: " + dest);
     }

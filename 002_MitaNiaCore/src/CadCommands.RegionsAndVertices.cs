@@ -48,7 +48,7 @@ public static partial class CadCommands
         List<CadEntity> visible = document.Entities.Where(isVisible).ToList();
         (List<(List<CadPoint> Points, string LayerName, bool Closed)> polylines,
          List<(List<CadPoint> Points, string LayerName)> circles, List<(CadTextRun Run, string LayerName)> texts)
-            = CadCaltaNoats.Flatten(document, visible);
+            = CadVectorFormats.Flatten(document, visible);
         CadExportWriters.Primitives primitives = new(polylines, circles, texts);
 
         double paperWidth = settings.EffectivePaperWidthMm, paperHeight = settings.EffectivePaperHeightMm, margin = settings.MarginMm;

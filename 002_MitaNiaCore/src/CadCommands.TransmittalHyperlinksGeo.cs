@@ -226,7 +226,7 @@ public static partial class CadCommands
         // flattened and shown as transient colour-1 polylines instead, and only when an export
         // host exists.
         if (onlyOther.Count > 0 && c.Editor.ExportHost != null)
-            c.Editor.ExportHost.ShowTransient(onlyOther.SelectMany(e => CadCaltaNoats.Flatten(other, [e]).Item1)
+            c.Editor.ExportHost.ShowTransient(onlyOther.SelectMany(e => CadVectorFormats.Flatten(other, [e]).Item1)
                 .Select(s => new CadEntity { Kind = EntityKind.Polyline, Points = s.Item1, Closed = s.Item3, Color = "1" }).ToList());
     }
 

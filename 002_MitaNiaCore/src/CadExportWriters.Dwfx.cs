@@ -21,14 +21,14 @@ public static partial class CadExportWriters
         CadBounds bounds = objects.Count > 0 ? Geometry.Bounds(objects) : new CadBounds(0, 0, 1, 1);
         double margin = 10 / mmPerUnit, scale = mmPerUnit * PixelsPerMm;
         double width = (bounds.Width + 2 * margin) * scale, height = (bounds.Height + 2 * margin) * scale;
-        string P(CadPoint p) => CadCaltaNoats.Num((p.X - bounds.MinX + margin) * scale) + "," + CadCaltaNoats.Num((bounds.MaxY + margin - p.Y) * scale);
+        string P(CadPoint p) => CadVectorFormats.Num((p.X - bounds.MinX + margin) * scale) + "," + CadVectorFormats.Num((bounds.MaxY + margin - p.Y) * scale);
         string Figure(List<CadPoint> points, bool closed) =>
             "M " + P(points[0]) + " L " + string.Join(" ", points.Skip(1).Select(P)) + (closed ? " Z" : "");
         string Brush(string colour) => CadColors.ToHex(Rgb(colour, 0xFFFFFF));
 
         var primitives = Flatten(document, objects);
         var page = new StringBuilder();
-        page.Append($"<FixedPage xmlns=\"{XpsNamespace}\" Width=\"{CadCaltaNoats.Num(width)}\" Height=\"{CadCaltaNoats.Num(height)}\" xml:lang=\"und\">\n");
+        page.Append($"<FixedPage xmlns=\"{XpsNamespace}\" Width=\"{CadVectorFormats.Num(width)}\" Height=\"{CadVectorFormats.Num(height)}\" xml:lang=\"und\">\n");
         foreach (var (outline, colour) in primitives.Fills.Where(f => f.Outline.Count >= 3))
             page.Append($"<Path Data=\"{Figure(outline, true)}\" Fill=\"{Brush(colour)}\"/>\n");
         foreach (var (outline, colour, closed) in primitives.Strokes.Where(s => s.Outline.Count >= 2))

@@ -18,12 +18,12 @@ public static partial class CadExportWriters
     /// </summary>
     public static string PdfContent(Primitives primitives, double scale, (double X, double Y) origin)
     {
-        string X(CadPoint p) => CadCaltaNoats.Num((p.X - origin.X) * scale);
-        string Y(CadPoint p) => CadCaltaNoats.Num((p.Y - origin.Y) * scale);
+        string X(CadPoint p) => CadVectorFormats.Num((p.X - origin.X) * scale);
+        string Y(CadPoint p) => CadVectorFormats.Num((p.Y - origin.Y) * scale);
         string Colour(string colour, string op)
         {
             int rgb = Rgb(colour, 0xFFFFFF);
-            return $"{CadCaltaNoats.Num((rgb >> 16 & 255) / 255.0)} {CadCaltaNoats.Num((rgb >> 8 & 255) / 255.0)} {CadCaltaNoats.Num((rgb & 255) / 255.0)} {op}";
+            return $"{CadVectorFormats.Num((rgb >> 16 & 255) / 255.0)} {CadVectorFormats.Num((rgb >> 8 & 255) / 255.0)} {CadVectorFormats.Num((rgb & 255) / 255.0)} {op}";
         }
         var sb = new StringBuilder("1 J 1 j 0.25 w\n");
         foreach (var (outline, colour) in primitives.Fills.Where(f => f.Outline.Count >= 3))
@@ -43,9 +43,9 @@ public static partial class CadExportWriters
             var (start, _) = Placed(run);
             double cos = Math.Cos(run.Rotation), sin = Math.Sin(run.Rotation);
             sb.Append("BT ").Append(Colour(colour, "rg"))
-                .Append(" /F1 ").Append(CadCaltaNoats.Num(Math.Abs(run.Height) / 0.7 * scale)).Append(" Tf ")
-                .Append(CadCaltaNoats.Num(cos * run.WidthFactor)).Append(' ').Append(CadCaltaNoats.Num(sin * run.WidthFactor)).Append(' ')
-                .Append(CadCaltaNoats.Num(-sin)).Append(' ').Append(CadCaltaNoats.Num(cos)).Append(' ')
+                .Append(" /F1 ").Append(CadVectorFormats.Num(Math.Abs(run.Height) / 0.7 * scale)).Append(" Tf ")
+                .Append(CadVectorFormats.Num(cos * run.WidthFactor)).Append(' ').Append(CadVectorFormats.Num(sin * run.WidthFactor)).Append(' ')
+                .Append(CadVectorFormats.Num(-sin)).Append(' ').Append(CadVectorFormats.Num(cos)).Append(' ')
                 .Append(X(start)).Append(' ').Append(Y(start)).Append(" Tm (").Append(PdfText(run.Text)).Append(") Tj ET\n");
         }
         return sb.ToString();
@@ -63,7 +63,7 @@ public static partial class CadExportWriters
         };
         for (int i = 0; i < sheets.Count; i++)
         {
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {CadCaltaNoats.Num(sheets[i].Width)} {CadCaltaNoats.Num(sheets[i].Height)}] "
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {CadVectorFormats.Num(sheets[i].Width)} {CadVectorFormats.Num(sheets[i].Height)}] "
                 + $"/Resources << /Font << /F1 3 0 R >> >> /Contents {6 + 2 * i} 0 R >>");
             objects.Add($"<< /Length {Encoding.Latin1.GetByteCount(sheets[i].Content)} >>\nstream\n{sheets[i].Content}\nendstream");
         }

@@ -3,7 +3,7 @@ namespace MitaNia.Core;
 /// <summary>
 /// Writers for plotted output without a display: PDF pages, DWFx (XPS) sheets, and raster images
 /// encoded as BMP, TIFF or PNG. Everything is drawn from the flattened primitives of
-/// <see cref="CadCaltaNoats.Flatten"/>: strokes, filled regions and text runs with their colours.
+/// <see cref="CadVectorFormats.Flatten"/>: strokes, filled regions and text runs with their colours.
 /// </summary>
 public static partial class CadExportWriters
 {
@@ -22,11 +22,11 @@ public static partial class CadExportWriters
     public static Primitives LayoutSheet(CadDocument document, CadLayout layout, Func<CadEntity, bool>? isVisible = null)
     {
         isVisible ??= _ => true;
-        var (strokes, fills, texts) = CadCaltaNoats.Flatten(document, layout.Entities.Where(isVisible));
+        var (strokes, fills, texts) = CadVectorFormats.Flatten(document, layout.Entities.Where(isVisible));
         foreach (var viewport in layout.Viewports.Where(v => v.On))
         {
             var frozen = new HashSet<string>(viewport.FrozenLayers, StringComparer.OrdinalIgnoreCase);
-            var model = CadCaltaNoats.Flatten(document, document.Entities.Where(e => isVisible(e) && !frozen.Contains(e.Layer ?? "")));
+            var model = CadVectorFormats.Flatten(document, document.Entities.Where(e => isVisible(e) && !frozen.Contains(e.Layer ?? "")));
             var outline = viewport.Outline().ToList();
             var box = new CadBounds(outline.Min(p => p.X), outline.Min(p => p.Y), outline.Max(p => p.X), outline.Max(p => p.Y));
             foreach (var (path, colour, closed) in model.Strokes)
@@ -132,7 +132,7 @@ public static partial class CadExportWriters
 
     private static Primitives Flatten(CadDocument document, IEnumerable<CadEntity> objects)
     {
-        var (strokes, fills, texts) = CadCaltaNoats.Flatten(document, objects);
+        var (strokes, fills, texts) = CadVectorFormats.Flatten(document, objects);
         return new Primitives(strokes, fills, texts);
     }
 }

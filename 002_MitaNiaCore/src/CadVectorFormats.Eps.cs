@@ -5,7 +5,7 @@ namespace MitaNia.Core;
 
 // EPS / PostScript: an EPSF-3.0 program of explicit coordinates with stroke and fill
 // colours, and Helvetica text.
-static partial class CadCaltaNoats
+static partial class CadVectorFormats
 {
     public static string WriteEps(CadDocument document, IEnumerable<CadEntity> entities,
         double millimetresPerUnit = 1)

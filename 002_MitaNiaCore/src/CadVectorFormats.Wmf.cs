@@ -4,7 +4,7 @@ namespace MitaNia.Core;
 
 // A Windows metafile (16-bit .wmf, optionally behind a placeable header): pen and brush
 // objects, polylines, polygons, lines, rectangles, ellipses and text.
-static partial class CadCaltaNoats
+static partial class CadVectorFormats
 {
     public static byte[] WriteWmf(CadDocument document, IEnumerable<CadEntity> entities,
         bool background = false)

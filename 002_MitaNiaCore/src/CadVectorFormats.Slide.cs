@@ -7,7 +7,7 @@ namespace MitaNia.Core;
 // below 128 is a full vector (from and to, four words); 0xFF sets the colour, 0xFE draws
 // by one offset from the last point, 0xFB by two offsets, 0xFD is an absolute move that is
 // skipped, and 0xFC ends the picture.
-static partial class CadCaltaNoats
+static partial class CadVectorFormats
 {
     // Export reduces each entity to line records fitted to the slide's raster.
     public static byte[] WriteSlide(CadDocument document, IEnumerable<CadEntity> entities,

@@ -6,7 +6,7 @@ namespace MitaNia.Core;
 // size, DI a text direction, PU/PD/PA/PR drive the pen (coordinates in 0.025 mm plotter
 // units, i.e. 40 to the millimetre), CI, AA/AR and EA/RA draw circles, arcs and boxes, LB
 // writes a label.
-static partial class CadCaltaNoats
+static partial class CadVectorFormats
 {
     public static List<CadEntity> ReadHpgl(string text)
     {

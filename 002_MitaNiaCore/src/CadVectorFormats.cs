@@ -2,7 +2,7 @@ namespace MitaNia.Core;
 
 // Vector exchange formats other than DXF: Windows metafiles, EPS, AutoCAD slides and DXB,
 // and HPGL plot files. Each is a fixed binary or text layout read or written directly.
-public static partial class CadCaltaNoats
+public static partial class CadVectorFormats
 {
     // The vector each entity becomes, in world units: strokes (Closed = also draw the
     // closing edge), filled regions, and text runs, each with its colour.

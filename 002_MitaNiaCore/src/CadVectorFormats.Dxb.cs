@@ -5,7 +5,7 @@ namespace MitaNia.Core;
 // AutoCAD's DXB (drawing interchange binary): one-byte opcodes over 16-bit coordinates
 // times the file's scale (doubles once the floats opcode turns them on), layers announced
 // by name and colours by index. Arcs run counter-clockwise from their start.
-static partial class CadCaltaNoats
+static partial class CadVectorFormats
 {
     public static List<CadEntity> ReadDxb(byte[] data)
     {

@@ -15,9 +15,9 @@ public static partial class CadCommands
             var height = h;
             // A centered box is built from h below the base to h above it, so its total height is
             // 2h.
-            if (khf.centered)
+            if (start.centered)
             {
-                corner = new CadPoint(corner.X, corner.Y, khf.a.Z - h);
+                corner = new CadPoint(corner.X, corner.Y, start.a.Z - h);
                 height = 2 * h;
             }
             // A cursor below the base gives a negative height; the corner drops by that amount and
@@ -27,7 +27,7 @@ public static partial class CadCommands
                 corner += new CadPoint(0, 0, height);
                 height = -height;
             }
-            return SolidPreview(khf.wedge
+            return SolidPreview(start.wedge
                 ? CadMeshes.Wedge(corner, bx, by, height, 1, 1, 1)
                 : CadMeshes.Box(corner, bx, by, height, 1, 1, 1));
         }
@@ -40,10 +40,10 @@ public static partial class CadCommands
         public double bx;
         public double by;
         public CadPoint baseCorner;
-        public BoxStart khf;
+        public BoxStart start;
     }
 
-    // The box command's first answers that BoxSpec.Preview reads through khf.
+    // The box command's first answers that BoxSpec.Preview reads through start.
     private sealed class BoxStart
     {
         public bool centered;
@@ -216,13 +216,13 @@ public static partial class CadCommands
         }
     }
 
-    // The piece being gathered that RevCreate.FlushPiece turns into a polyline.
-    private struct zd
+    // The piece being gathered that ProjectionPolylines.FlushPiece turns into a polyline.
+    private struct GatheredPiece
     {
         public List<CadPoint> piece;
     }
 
-    private sealed class RevCreate
+    private sealed class ProjectionPolylines
     {
         public CadCommandContext c;
         public CadPoint? direction;
@@ -257,7 +257,7 @@ public static partial class CadCommands
             return true;
         }
 
-        public void FlushPiece(ref CadCommands.zd a)
+        public void FlushPiece(ref CadCommands.GatheredPiece a)
         {
             // A piece with fewer than two points cannot form a polyline and is dropped. The piece
             // is cleared either way, so every flush starts a fresh one.
@@ -322,7 +322,7 @@ public static partial class CadCommands
         public bool IsBoundary(CadEntity e) => surfaces.All(s => s.Id != e.Id) && (CadCommands.IsCurve(e) || CadSolids.IsSolid(e) || CadPlanarRegions.IsRegion(e));
     }
 
-    private sealed class TableCellDefHit
+    private sealed class SurfaceTrimCheck
     {
         public CadCommandContext c;
         public bool HasTrim(CadEntity e) => c.Document.Variables.ContainsKey("SURFTRIM:" + e.Id.ToString("N"));

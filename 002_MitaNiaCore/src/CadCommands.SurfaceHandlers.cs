@@ -25,7 +25,7 @@ public static partial class CadCommands
 
         internal async Task UntrimSurface(CadCommandContext c)
         {
-            TableCellDefHit scope = new() { c = c };
+            SurfaceTrimCheck scope = new() { c = c };
             foreach (CadEntity e in await c.SelectRequired("Select edges on surface to un-trim or [SURface]", scope.HasTrim))
             {
                 // The untrimmed shape is stored per entity under its id in "N" format; the key is

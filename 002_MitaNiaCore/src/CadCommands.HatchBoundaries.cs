@@ -123,7 +123,7 @@ public static partial class CadCommands
     }
     /// <summary>
     /// Splits the objects into ready-made loops, loose curves that may chain into outlines, and
-    /// text. With style 2 it keeps only loops that no other loop satisfies Cwp against; otherwise
+    /// text. With style 2 it keeps only loops that no other loop encloses; otherwise
     /// inner loops are kept too.
     /// </summary>
     private static List<(List<CadPoint> Boundary, List<CadEntity> Objects)> SelectionLoops(IReadOnlyList<CadEntity> objects, int style)
@@ -153,7 +153,7 @@ public static partial class CadCommands
         {
             loops.AddRange(CadRegions.Outlines(lines));
         }
-        List<(List<CadPoint>, List<CadEntity>)> kept = style == 2 ? [.. loops.Where(loop => !loops.Any(other => Cwp(other.Item1, loop.Item1)))] : [.. loops];
+        List<(List<CadPoint>, List<CadEntity>)> kept = style == 2 ? [.. loops.Where(loop => !loops.Any(other => Encloses(other.Item1, loop.Item1)))] : [.. loops];
         // For every style except 2, a text box becomes an island. This happens only when all four
         // corners lie inside a kept loop.
         if (style != 2)
@@ -177,14 +177,14 @@ public static partial class CadCommands
     private static List<HatchArea> SelectionAreas(IReadOnlyList<CadEntity> objects, int style)
     {
         List<(List<CadPoint> Boundary, List<CadEntity> Objects)> loops = SelectionLoops(objects, style);
-        List<(List<CadPoint> Boundary, List<CadEntity> Objects)> top = [.. loops.Where(loop => !loops.Any(other => Cwp(other.Item1, loop.Item1)))];
+        List<(List<CadPoint> Boundary, List<CadEntity> Objects)> top = [.. loops.Where(loop => !loops.Any(other => Encloses(other.Item1, loop.Item1)))];
         Dictionary<int, HatchArea> areas = [];
         List<HatchArea> items = [];
         foreach ((List<CadPoint> Boundary, List<CadEntity> Objects) loop in loops)
         {
-            // A loop matches its own top-level entry by reference. Inner loops match through Cwp,
+            // A loop matches its own top-level entry by reference. Inner loops match through Encloses,
             // and only the first matching top-level index is used.
-            int index = top.FindIndex(candidate => candidate.Item1 == loop.Item1 || Cwp(candidate.Item1, loop.Item1));
+            int index = top.FindIndex(candidate => candidate.Item1 == loop.Item1 || Encloses(candidate.Item1, loop.Item1));
             if (index < 0)
             {
                 continue;

@@ -78,7 +78,7 @@ public static partial class CadCommands
                             {
                                 // The rubber-band guide for the ring being drawn may be absent,
                                 // and then the preview shows nothing rather than a null entity.
-                                var guide = jik.kl(ring, cursor);
+                                var guide = HatchBoundaryGuide.Polyline(ring, cursor);
                                 return guide == null ? [] : new[] { guide };
                             });
 

@@ -82,16 +82,16 @@ public static partial class CadCommands
 
     /// <summary>True when the inner loop lies wholly within the outer one and is smaller: the loop is an
     /// island of the outer boundary. A loop never contains itself.</summary>
-    private static bool Cwp(List<CadPoint> outer, List<CadPoint> inner)
+    private static bool Encloses(List<CadPoint> outer, List<CadPoint> inner)
         => !ReferenceEquals(outer, inner)
            && Math.Abs(CadRegions.SignedArea(inner)) < Math.Abs(CadRegions.SignedArea(outer))
            && inner.All(point => CadRegions.Inside(point, outer));
 }
 
 /// <summary>The rubber band of a boundary being drawn for -HATCH.</summary>
-internal static class jik
+internal static class HatchBoundaryGuide
 {
     /// <summary>The drawn points and the cursor as one closed polyline; null before the first point.</summary>
-    public static CadEntity? kl(List<CadPoint> ring, CadPoint cursor)
+    public static CadEntity? Polyline(List<CadPoint> ring, CadPoint cursor)
         => ring.Count == 0 ? null : new CadEntity { Kind = EntityKind.Polyline, Closed = ring.Count >= 2, Points = [.. ring, cursor] };
 }

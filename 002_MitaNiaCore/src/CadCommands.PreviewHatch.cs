@@ -24,7 +24,7 @@ public static partial class CadCommands
             }
 
             var key =
-                $"{_version}|{eru.Editor.DocumentRevision}|" +
+                $"{_version}|{_context.Editor.DocumentRevision}|" +
                 $"{s.Style}|{s.GapTolerance}";
 
             if (_regions != null &&
@@ -145,7 +145,7 @@ public static partial class CadCommands
             // new version to avoid a second search.
             _regions = regions;
             _regionsKey =
-                $"{_version}|{eru.Editor.DocumentRevision}|" +
+                $"{_version}|{_context.Editor.DocumentRevision}|" +
                 $"{s.Style}|{s.GapTolerance}";
 
             return true;
@@ -289,10 +289,10 @@ public static partial class CadCommands
         List<CadEntity> Pending()
         {
             return !SelectMode ||
-                   eru.Editor.Selection.Count == 0
+                   _context.Editor.Selection.Count == 0
                 ? []
-                : [.. eru.Space.Where(e =>
-                    eru.Editor.Selection.Contains(
+                : [.. _context.Space.Where(e =>
+                    _context.Editor.Selection.Contains(
                         e.Id
                     ))];
         }
@@ -301,15 +301,15 @@ public static partial class CadCommands
             CadPoint cursor
         )
         {
-            var s = CurrentHatch(eru);
+            var s = CurrentHatch(_context);
             var pending = Pending();
             // The pending part of the key is the count plus an XOR of ids, so the same set in any
             // order gives the same key.
             var key =
                 $"{s.Key}|{_version}|" +
-                $"{eru.Editor.DocumentRevision}|" +
-                $"{eru.Document.CurrentLayer}|" +
-                $"{eru.Variables.Get("CECOLOR")}|" +
+                $"{_context.Editor.DocumentRevision}|" +
+                $"{_context.Document.CurrentLayer}|" +
+                $"{_context.Variables.Get("CECOLOR")}|" +
                 $"{pending.Count}|" +
                 $"{pending.Aggregate(
 				0,
@@ -320,7 +320,7 @@ public static partial class CadCommands
             {
                 _previewKey = key;
                 _preview = [.. BuildHatches(
-						  eru,
+						  _context,
 						  Areas(s, pending),
 						  s
 					  )
@@ -337,7 +337,7 @@ public static partial class CadCommands
             );
             if (!SelectMode &&
                 !_hoverOff &&
-                eru.Variables.GetFlag(
+                _context.Variables.GetFlag(
                     "HPQUICKPREVIEW"
                 ))
             {
@@ -365,7 +365,7 @@ public static partial class CadCommands
                 return null;
             }
 
-            var revision = eru.Editor.DocumentRevision;
+            var revision = _context.Editor.DocumentRevision;
             if (_hover is null ||
                 _hoverRevision != revision ||
                 !Filled(_hover, cursor))
@@ -398,7 +398,7 @@ public static partial class CadCommands
                 // HPQUICKPREVTIMEOUT is in seconds; one search longer than this disables hover for
                 // the rest of the session.
                 if (_hoverCost >
-                    eru.Variables.GetInt("HPQUICKPREVTIMEOUT") * 1000d)
+                    _context.Variables.GetInt("HPQUICKPREVTIMEOUT") * 1000d)
                 {
                     _hoverOff = true;
                 }
@@ -415,7 +415,7 @@ public static partial class CadCommands
             {
                 _hoverKey = s.Key;
                 var list = BuildHatches(
-                    eru,
+                    _context,
                     new List<HatchArea>
                     {
 						  new(
@@ -451,7 +451,7 @@ public static partial class CadCommands
                 // The message is skipped when nothing was ever picked, selected or drawn.
                 if (!IsEmpty)
                 {
-                    eru
+                    _context
                         .Message(
                             "Valid hatch boundary not found.");
                 }
@@ -485,7 +485,7 @@ public static partial class CadCommands
                             .ToList();
                     foreach (var entity in objects)
                     {
-                        eru.Editor
+                        _context.Editor
                             .ApplyCurrentProperties(
                                 entity
                             );
@@ -501,7 +501,7 @@ public static partial class CadCommands
             }
 
             var hatches = BuildHatches(
-                eru,
+                _context,
                 areas,
                 s
             );
@@ -513,7 +513,7 @@ public static partial class CadCommands
                             out var message
                         ))
                 {
-                    eru.Message(message);
+                    _context.Message(message);
                     return false;
                 }
             }
@@ -521,7 +521,7 @@ public static partial class CadCommands
             // Boundaries are added before the hatches so the draw-order search below can find
             // them.
             if (boundaries.Count > 0 &&
-                eru.AddRange(
+                _context.AddRange(
                     boundaries,
                     false
                 ) == 0)
@@ -534,7 +534,7 @@ public static partial class CadCommands
                          area =>
                              area.Objects)
                      .ToHashSet();
-            var space = eru.Space;
+            var space = _context.Space;
             var first = -1;
             var last = -1;
             for (var i = 0; i < space.Count; i++)
@@ -561,7 +561,7 @@ public static partial class CadCommands
                 4 when last >= 0 => last + 1,
                 _ => space.Count,
             };
-            return eru.Insert(insertAt, hatches);
+            return _context.Insert(insertAt, hatches);
         }
     }
 }

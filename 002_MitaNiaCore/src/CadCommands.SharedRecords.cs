@@ -56,7 +56,7 @@ public static partial class CadCommands
 
     private sealed partial class HatchSession(CadCommandContext c)
     {
-        private readonly CadCommandContext eru = c;
+        private readonly CadCommandContext _context = c;
         public readonly List<CadPoint> Seeds = [];
         public readonly List<CadEntity> Selected = [];
         public readonly List<(List<CadPoint>, CadEntity)> Drawn = [];

@@ -6,9 +6,9 @@ public static partial class CadCommands
     {
         while (true)
         {
-            c.Message($"Gap {cwm(settings.Gap)} {c.Number(settings.GapTolerance)}, Overshoot {cwm(settings.Overshoot)} {c.Number(settings.OvershootTolerance)}, " +
-                $"Undershoot {cwm(settings.Undershoot)} {c.Number(settings.UndershootTolerance)}, Absolute angle {cwm(settings.AbsoluteAngle)} {cwn(settings.AbsoluteAngleTolerance)} by {cwn(settings.AbsoluteAngleIncrement)}, " +
-                $"Relative angle {cwm(settings.RelativeAngle)} {cwn(settings.RelativeAngleTolerance)} by {cwn(settings.RelativeAngleIncrement)}");
+            c.Message($"Gap {OnOffText(settings.Gap)} {c.Number(settings.GapTolerance)}, Overshoot {OnOffText(settings.Overshoot)} {c.Number(settings.OvershootTolerance)}, " +
+                $"Undershoot {OnOffText(settings.Undershoot)} {c.Number(settings.UndershootTolerance)}, Absolute angle {OnOffText(settings.AbsoluteAngle)} {DegreesText(settings.AbsoluteAngleTolerance)} by {DegreesText(settings.AbsoluteAngleIncrement)}, " +
+                $"Relative angle {OnOffText(settings.RelativeAngle)} {DegreesText(settings.RelativeAngleTolerance)} by {DegreesText(settings.RelativeAngleIncrement)}");
             var which = await c.GetKeyword("Enter threshold to change [Gap/Overshoot/Undershoot/Absoluteangle/Relativeangle/eXit]", "Gap Overshoot Undershoot Absoluteangle Relativeangle eXit", "eXit");
             // Escape, an empty reply or eXit leaves the loop. Changes accepted in earlier passes
             // are already stored on the editor.
@@ -438,10 +438,10 @@ public static partial class CadCommands
         : color;
 
     /// <summary>ON or OFF for a cleanup check.</summary>
-    static string cwm(bool on) => on ? "ON" : "OFF";
+    static string OnOffText(bool on) => on ? "ON" : "OFF";
 
     /// <summary>An angle tolerance in degrees as the prompt shows it.</summary>
-    static string cwn(double degrees) => degrees.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+    static string DegreesText(double degrees) => degrees.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>The polyline with segment i bent into the arc through the point.</summary>
     static CadEntity ConvertSegment(CadEntity polyline, int i, CadPoint through)

@@ -124,7 +124,7 @@ public static partial class CadCommands
     /// Lists the fixed set of surface-analysis variables and loops until the user gives an empty
     /// entry or cancels. Names are matched case-insensitively against that set only.
     /// </summary>
-    public static async Task vsa(CadCommandContext c)
+    public static async Task AnalysisOptions(CadCommandContext c)
     {
         string[] settings = ["VSAZEBRASIZE", "VSAZEBRADIRECTION", "VSAZEBRACOLOR1", "VSAZEBRACOLOR2", "VSAZEBRATYPE",
             "VSACURVATURELOW", "VSACURVATUREHIGH", "VSACURVATURETYPE", "VSADRAFTANGLELOW", "VSADRAFTANGLEHIGH"];

@@ -335,7 +335,7 @@ public static partial class CadCommands
             // truncated to integers.
             c.Modify(surfaces, e => { c.Document.Variables["TEC_USAMPLES:" + e.Id.ToString("N")] = ((int)samples).ToString(System.Globalization.CultureInfo.InvariantCulture); c.Document.Variables["TEC_USTRIPES:" + e.Id.ToString("N")] = ((int)stripes).ToString(System.Globalization.CultureInfo.InvariantCulture); return true; });
         });
-        r.Add("ANALYSISOPTIONS", vsa);
+        r.Add("ANALYSISOPTIONS", AnalysisOptions);
     }
 
     private static void RegisterUcs(CadCommandRegistry r)

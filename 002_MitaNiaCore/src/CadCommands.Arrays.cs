@@ -76,7 +76,7 @@ public static partial class CadCommands
                 // snaps to a full turn in the same direction. For example, 30° steps with 14 items
                 // span 390°, so the fill becomes 360°.
                 if (Math.Abs(Math.Abs(array.FillAngle) - FullTurn) > 1e-9 && array.Items > 1 && Math.Abs(between * (array.Items - 1)) > FullTurn + 1e-9)
-                    array.FillAngle = Math.Sign(array.FillAngle) * Math.PI * 2;
+                    array.FillAngle = Math.Sign(array.FillAngle) * FullTurn;
                 else if (Math.Abs(Math.Abs(array.FillAngle) - FullTurn) > 1e-9 && array.Items > 1 && Math.Abs(between) > 1e-12)
                     array.FillAngle = between * (array.Items - 1);
                 return;
@@ -98,7 +98,7 @@ public static partial class CadCommands
                 // When n·step is exactly a full turn, the fill becomes a signed full turn, so the
                 // last item does not land on the first (8 × 45° = 360°). Otherwise the fill is
                 // step·(n−1), for example 8 × 30° gives a 210° fill.
-                array.FillAngle = Math.Abs(Math.Abs(angleBetween * counts) - FullTurn) < 1e-9 ? Math.Sign(angleBetween) * Math.PI * 2 : angleBetween * (counts - 1);
+                array.FillAngle = Math.Abs(Math.Abs(angleBetween * counts) - FullTurn) < 1e-9 ? Math.Sign(angleBetween) * FullTurn : angleBetween * (counts - 1);
                 return;
             }
             case "Fill angle":

@@ -24,7 +24,7 @@ public static partial class CadCommands
 
     private static (CadPoint Center, double Radius, double Start, double Sweep, bool FullCircle)? PickedArc(CadEntity e, CadPoint pick)
     {
-        if (e.Kind == EntityKind.Circle) return (e.Center, Math.Abs(e.Radius), 0, Math.PI * 2, true);
+        if (e.Kind == EntityKind.Circle) return (e.Center, Math.Abs(e.Radius), 0, FullTurn, true);
         if (e.Kind == EntityKind.Arc) return (e.Center, Math.Abs(e.Radius), e.StartAngle, CadCurves.ArcSweep(e), false);
         if (e.Kind != EntityKind.Polyline) return null;
         // For a polyline, the arc piece whose circle passes closest to the pick point is taken.

@@ -99,7 +99,7 @@ public static partial class CadCommands
         /// Vertex i sits at angle 2*pi*i/sides in the plane spanned by ax and ay. It reads
         /// radiusScope at call time, so a later radius change moves every point.
         /// </summary>
-        internal CadPoint PointAt(int i) { return center + ax * (radiusScope.radius * Math.Cos(((2 * Math.PI) * i) / sides)) + ay * (radiusScope.radius * Math.Sin(((2 * Math.PI) * i) / sides)); }
+        internal CadPoint PointAt(int i) { return center + ax * (radiusScope.radius * Math.Cos((FullTurn * i) / sides)) + ay * (radiusScope.radius * Math.Sin((FullTurn * i) / sides)); }
     }
 
     private sealed class MeshFaceHit

@@ -89,7 +89,7 @@ public static partial class CadCommands
         // Example: chord 2, radius 1 gives sweep pi. A negative radius takes the remaining 2*pi -
         // sweep, which is the major arc.
         var sweep = 2 * Math.Asin(Math.Min(1, half / magnitude));
-        return ArcEntity(center, magnitude, Direction(center, start), radius > 0 ? sweep : Math.PI * 2 - sweep);
+        return ArcEntity(center, magnitude, Direction(center, start), radius > 0 ? sweep : FullTurn - sweep);
     }
 
     /// <summary>ARC: 3 points, start/centre/end, context-aware continuation, or classic options.</summary>
@@ -233,7 +233,7 @@ public static partial class CadCommands
                 // degrees. A negative chord takes the major arc that is left over.
                 var separation = 2 * Math.Asin(Math.Min(1, Math.Abs(chord.Number) / (2 * radius)));
                 if (!AddArc(c, ArcEntity(center, radius, startAngle,
-                        chord.Number > 0 ? separation : Math.PI * 2 - separation), false))
+                        chord.Number > 0 ? separation : FullTurn - separation), false))
                 {
                     continue;
                 }

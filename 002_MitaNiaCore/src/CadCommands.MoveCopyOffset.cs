@@ -33,7 +33,7 @@ public static partial class CadCommands
             }
             if (!pick.Ok)
                 return;
-            CadPoint origin = (CadPoint)pick.Point;
+            CadPoint origin = pick.Point;
             List<List<CadEntity>> arrays = new();
             while (true)
             {

@@ -34,7 +34,7 @@ internal static class CadArcTransformAngles
     /// </summary>
     const double SnapModifyEpsilon = 1e-12;
 
-    static class Fixture
+    static class SweepClass
     {
         internal const int Zero = 0;
         internal const int Partial = 1;
@@ -104,8 +104,8 @@ internal static class CadArcTransformAngles
         }
 
         double rawDifference = rawEnd - rawStart;
-        bool boundaryAtTolerance = Classification(rawDifference, GeometryEpsilon) == Fixture.Full;
-        bool boundaryAfterLowerTolerance = Classification(rawDifference, SnapModifyEpsilon) == Fixture.Full;
+        bool boundaryAtTolerance = Classification(rawDifference, GeometryEpsilon) == SweepClass.Full;
+        bool boundaryAfterLowerTolerance = Classification(rawDifference, SnapModifyEpsilon) == SweepClass.Full;
 
         // A difference that is full at both tolerances, or exactly zero, has its reflected start
         // taken from rawStart; otherwise from rawEnd, the endpoint that becomes the new start
@@ -130,8 +130,8 @@ internal static class CadArcTransformAngles
         // Atan2 places the new start in (-π, π], so any winding beyond that is carried only by the
         // end.
         double phaseStart = Math.Atan2(transformedStart.Y, transformedStart.X);
-        bool fullAtTolerance = Classification(rawDifference, GeometryEpsilon) == Fixture.Full;
-        bool fullAfterLowerTolerance = Classification(rawDifference, SnapModifyEpsilon) == Fixture.Full;
+        bool fullAtTolerance = Classification(rawDifference, GeometryEpsilon) == SweepClass.Full;
+        bool fullAfterLowerTolerance = Classification(rawDifference, SnapModifyEpsilon) == SweepClass.Full;
         // The proper winding phase already has the right position modulo 2π. Add only the signed
         // multiple of 2π needed to restore its position-plus-winding value; adding the rounded
         // raw difference would add the original longitude+winding value once more.
@@ -197,12 +197,12 @@ internal static class CadArcTransformAngles
     {
         // Any magnitude within epsilon of 2π or larger is Full, so 3·2π and 2π - 1e-13 classify
         // alike.
-        if (Math.Abs(rawDifference) >= Tau - epsilon) return Fixture.Full;
+        if (Math.Abs(rawDifference) >= Tau - epsilon) return SweepClass.Full;
         double remainder = rawDifference % Tau;
         if (remainder < 0) remainder += Tau;
         // The remainder can round up to exactly Tau after adding Tau to a tiny negative value;
         // that case is counted as Full.
-        return remainder == 0 ? Fixture.Zero : remainder == Tau ? Fixture.Full : Fixture.Partial;
+        return remainder == 0 ? SweepClass.Zero : remainder == Tau ? SweepClass.Full : SweepClass.Partial;
     }
 
     static bool Finite(params double[] values) => values.All(double.IsFinite);

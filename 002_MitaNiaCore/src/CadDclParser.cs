@@ -106,7 +106,7 @@ public static class CadDclParser
                     continue;
                 }
                 // Lenient mode allows 32 * 4 = 128 dialogs. Strict mode stops at MaximumDialogs.
-                if (dialogs.Count >= (applications ? 32 * 4 : MaximumDialogs)) throw Error("The limit of 32 dialog definitions was reached.");
+                if (dialogs.Count >= (applications ? MaximumDialogs * 4 : MaximumDialogs)) throw Error("The limit of 32 dialog definitions was reached.");
                 var root = ReadTile(type, 0);
                 if (!dialogs.TryAdd(name, root))
                 {

@@ -256,11 +256,11 @@ public static class CadGeometryCleanup
                     // compared only once, whichever end is found first.
                     var pair = leftCurve.Id.CompareTo(rightCurve.Id) < 0 ? (leftCurve.Id, leftEnd, rightCurve.Id, rightEnd) : (rightCurve.Id, rightEnd, leftCurve.Id, leftEnd);
                     if (!compared.Add(pair)) continue;
-                    var six = leftSegment!.Value;
-                    var sjx = rightSegment!.Value;
+                    var leftEndSegment = leftSegment!.Value;
+                    var rightEndSegment = rightSegment!.Value;
                     CompareSegments(
-                        leftCurve, six.Index, six.A, six.B,
-                        rightCurve, sjx.Index, sjx.A, sjx.B, leftPoint);
+                        leftCurve, leftEndSegment.Index, leftEndSegment.A, leftEndSegment.B,
+                        rightCurve, rightEndSegment.Index, rightEndSegment.A, rightEndSegment.B, leftPoint);
                 }
             }
         }

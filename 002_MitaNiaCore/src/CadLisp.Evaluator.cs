@@ -442,17 +442,17 @@ public sealed partial class CadLisp
             case "SQRT":
             case "FLOAT":
                 Arity(arguments, 1);
-                var item1 = Number(arguments[0]);
+                var operand = Number(arguments[0]);
                 return context.Number(name switch
                 {
-                    "1+" => item1 + 1,
-                    "1-" => item1 - 1,
-                    "ABS" => Math.Abs(item1),
-                    "SQRT" => Math.Sqrt(item1),
-                    "SIN" => Math.Sin(item1),
-                    "COS" => Math.Cos(item1),
-                    "FIX" => Math.Truncate(item1),
-                    _ => item1
+                    "1+" => operand + 1,
+                    "1-" => operand - 1,
+                    "ABS" => Math.Abs(operand),
+                    "SQRT" => Math.Sqrt(operand),
+                    "SIN" => Math.Sin(operand),
+                    "COS" => Math.Cos(operand),
+                    "FIX" => Math.Truncate(operand),
+                    _ => operand
                 });
             case "ATAN":
                 Arity(arguments, 1, 2);

@@ -2,10 +2,10 @@ namespace MitaNia.Core;
 
 public sealed partial class CadLisp {
     private sealed partial record Callable38 {
-        private Function ppo = Lambda;
+        private Function lambda = Lambda;
         public Function Lambda {
-            get => ppo;
-            init => ppo = value;
+            get => lambda;
+            init => lambda = value;
         }
     }
     private sealed record CaughtError56(string Message) {

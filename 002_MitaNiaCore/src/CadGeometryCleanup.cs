@@ -280,8 +280,7 @@ public static class CadGeometryCleanup
     {
         var degrees = angle * 180 / Math.PI;
         reference = Math.Round(degrees / increment) * increment;
-        var delta = Math.Abs(degrees - reference);
-        return delta;
+        return Math.Abs(degrees - reference);
     }
 
     private static CadEntity? Extension(CadEntity e, int end, double distance)

@@ -240,11 +240,11 @@ internal sealed class MepDetailKit
     }
 
     /// <summary>
-    /// A rectangular loft through (width, height, Z) points, with an optional corner radius.
+    /// A rectangular loft through (half-width, half-height, Z) points, with an optional corner radius.
     /// </summary>
-    public void RectLoft(IReadOnlyList<(double Width, double Height, double Z)> profile,
+    public void RectLoft(IReadOnlyList<(double HalfWidth, double HalfHeight, double Z)> profile,
         bool closed = false, bool capStart = false, bool capEnd = false, double corner = 0)
-        => Loft(profile.Select(p => Section.Box(p.Width, p.Height, p.Z, corner: corner)).ToList(), closed, capStart, capEnd);
+        => Loft(profile.Select(p => Section.Box(p.HalfWidth, p.HalfHeight, p.Z, corner: corner)).ToList(), closed, capStart, capEnd);
 
     /// <summary>Round section along the current frame's Z, capped unless caps is false.</summary>
     public void Cylinder(double r, double z0, double z1, bool caps = true)

@@ -131,16 +131,16 @@ public static class MepNodeNumbers
             return [];
         var project = MepProject.Of(document);
         var layer = MepSystems.EnsureLayer(document, project, MepSystems.Resolve(project, part.System), MepLayerClass.Label);
-        // From 100 the text is wider, so the ring grows by a quarter: height 2.5 gives diameter
+        // From 100 the text is wider, so the ring grows by a quarter: height 2.5 gives radius
         // 3.125.
-        var diameter = height * (number >= 100 ? 1.25 : 1);
-        // Half the largest section clears the part itself; with section 100 and diameter 2.5 the
+        var radius = height * (number >= 100 ? 1.25 : 1);
+        // Half the largest section clears the part itself; with section 100 and radius 2.5 the
         // offset is 50 + 3.5 = 53.5.
-        var offset = part.Section.Largest / 2 + diameter * 1.4;
+        var offset = part.Section.Largest / 2 + radius * 1.4;
         // 0.7071 is about cos 45°, so the offset is split evenly between X and Y, here about 37.83
         // each.
         var at = new CadPoint(anchor.X + offset * 0.7071, anchor.Y + offset * 0.7071, anchor.Z); // diagonally up and to the right of the anchor
-        var circle = new CadEntity { Kind = EntityKind.Circle, Center = at, Radius = diameter, Layer = layer };
+        var circle = new CadEntity { Kind = EntityKind.Circle, Center = at, Radius = radius, Layer = layer };
         var text = new CadEntity { Kind = EntityKind.Text, Text = number.ToString(CultureInfo.InvariantCulture), Height = height * 0.8, Points = [at], Layer = layer, TextHAlign = 1, TextVAlign = 2 };
         // Both the ring and the text carry the anchor, so either one alone leads back to its part.
         foreach (var tagged in (CadEntity[])[circle, text])

@@ -66,8 +66,8 @@ public sealed record MepCdDevice(MepCdKind Kind, string Tag, string Pins, CadPoi
     }
 
     /// <summary>
-    /// Poles sit 10 apart starting at the insertion point, so pole 2 of a three-pole symbol is at x
-    /// = 20; a single pole stays at x = 0.
+    /// Poles sit 10 apart, the first (k = 0) 10 left of the insertion point, so a three-pole symbol
+    /// has its poles at x = -10, 0 and 10; a single pole stays at x = 0.
     /// </summary>
     public double PoleX(int k) => Poles == 1 ? 0 : (k - 1) * 10;
 

@@ -263,8 +263,8 @@ public static class MepFloorHeating
             if (g <= 0) continue;
             var dt = flux / g;
             // supply temperature from the mean excess and the spread
-            var tmp = z.RoomTemperature + dt + sigma / 2 + sigma * sigma / (12 * dt);
-            needed = System.Math.Max(needed, tmp);
+            var supply = z.RoomTemperature + dt + sigma / 2 + sigma * sigma / (12 * dt);
+            needed = System.Math.Max(needed, supply);
         }
         return System.Math.Round(needed, 1);
     }

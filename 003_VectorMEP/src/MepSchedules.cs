@@ -125,7 +125,7 @@ public static class MepSchedules
         int qtyCol = columns.IndexOf("Quantity");
         List<MepBomRow> list = group.ToList();
         // The label goes in the Item column when shown, otherwise in the first column.
-        cells[columns.IndexOf("Item") is var item1 && item1 >= 0 ? item1 : 0] = $"{label} ({list.Count} line(s))";
+        cells[columns.IndexOf("Item") is var itemCol && itemCol >= 0 ? itemCol : 0] = $"{label} ({list.Count} line(s))";
         if (qtyCol >= 0)
         {
             var units = list.Select(r => r.Unit).Distinct().ToList();

@@ -614,7 +614,7 @@ internal static partial class MepCommands
             if (choice.Product?.Class == MepProductClass.Radiator && project.System(e.System) is { } feed && project.System(feed.Pair) is { } back
                 && Math.Abs(feed.Temperature - back.Temperature) >= 0.1)
             {
-                part.Flow = part.Flow / (MepWater.Density((feed.Temperature + back.Temperature) / 2) * 4186 * Math.Abs(feed.Temperature - back.Temperature)) * 3600;
+                part.Flow = part.Flow / (MepWater.Density((feed.Temperature + back.Temperature) / 2) * MepWater.SpecificHeat * Math.Abs(feed.Temperature - back.Temperature)) * 3600;
                 part.Name = "Radiator " + Fmt(variant?.Duty ?? 0) + " W";
             }
             if (part.Flow <= 0 && placement == MepPlacement.OnEnd)

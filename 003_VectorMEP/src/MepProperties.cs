@@ -454,7 +454,7 @@ internal static class MepProperties
                     // in m³/s is watts / (ρ·4186·ΔT), times 3600 for m³/h. Feed 70 °C and return
                     // 50 °C give ΔT 20 and mean 60; with ρ near 983, 1000 W gives about 0.044
                     // m³/h.
-                    item.Part.Flow = watts / (MepWater.Density(mean) * 4186 * Math.Abs(feed.Temperature - ret.Temperature)) * 3600;
+                    item.Part.Flow = watts / (MepWater.Density(mean) * MepWater.SpecificHeat * Math.Abs(feed.Temperature - ret.Temperature)) * 3600;
                     item.Part.Name = "Radiator " + watts.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " W";
                     Save(document, item, project);
                 }

@@ -308,7 +308,7 @@ public sealed class MepRouteOptions
 
 			// 4186 is the specific heat of water in J/(kg·K). A flow of 10000 with rho 1000 over
 			// 20 degrees works out to about 0.00012.
-			massFlow = PreliminaryFlow / (rho * 4186 * rise);
+			massFlow = PreliminaryFlow / (rho * MepWater.SpecificHeat * rise);
 		}
 		else
 		{
@@ -359,7 +359,7 @@ public sealed class MepRouteOptions
 		// This repeats the heat-based flow of SizeForFlow inline, with the same twenty-degree
 		// fallback. The two must be kept in step or the table and the fitted size will disagree.
 		var massFlow = pipe
-			? PreliminaryFlow / (rho * 4186 * (project.System(type.Pair) is { } opposite
+			? PreliminaryFlow / (rho * MepWater.SpecificHeat * (project.System(type.Pair) is { } opposite
 				&& Math.Abs(type.Temperature - opposite.Temperature) > 0
 				? Math.Abs(type.Temperature - opposite.Temperature) : 20))
 			: PreliminaryFlow / 3600; // kg/s

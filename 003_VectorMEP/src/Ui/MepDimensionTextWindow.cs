@@ -70,10 +70,10 @@ internal sealed class MepDimensionTextWindow : Window
         // Refresh before the other controls hold their values.
         _formats.SelectionChanged += (_, _) => Refresh();
 
-        _under.IsChecked = (current.Flags & 1) != 0;
-        _over.IsChecked = (current.Flags & 2) != 0;
-        _byside.IsChecked = (current.Flags & 4) != 0;
-        _wipeout.IsChecked = (current.Flags & 8) != 0;
+        _under.IsChecked = (current.Flags & MepTextObjects.Underline) != 0;
+        _over.IsChecked = (current.Flags & MepTextObjects.Overline) != 0;
+        _byside.IsChecked = (current.Flags & MepTextObjects.Byside) != 0;
+        _wipeout.IsChecked = (current.Flags & MepTextObjects.Wipeout) != 0;
         foreach (CheckBox c in new[] { _under, _over, _byside, _wipeout })
         {
             c.Checked += (_, _) => Refresh();
@@ -165,10 +165,10 @@ internal sealed class MepDimensionTextWindow : Window
         // Bits 1, 2, 4 and 8 are underline, overline, side by side and wipeout. With base flags 48
         // and underline plus wipeout ticked, the result is 48 | 1 | 8 = 57.
         int flags = _baseFlags
-            | (_under.IsChecked == true ? 1 : 0)
-            | (_over.IsChecked == true ? 2 : 0)
-            | (_byside.IsChecked == true ? 4 : 0)
-            | (_wipeout.IsChecked == true ? 8 : 0);
+            | (_under.IsChecked == true ? MepTextObjects.Underline : 0)
+            | (_over.IsChecked == true ? MepTextObjects.Overline : 0)
+            | (_byside.IsChecked == true ? MepTextObjects.Byside : 0)
+            | (_wipeout.IsChecked == true ? MepTextObjects.Wipeout : 0);
         // A comma is read as a decimal point so "12,5" and "12.5" both give 12.5; text that still
         // fails to parse becomes an angle of 0 rather than blocking OK.
         double angle = double.TryParse(_angle.Text.Replace(',', '.'),
@@ -187,11 +187,11 @@ internal sealed class MepDimensionTextWindow : Window
         // result.
         MepDimensionTextEdit e = Edit();
         List<string> rows = _rows(e);
-        _now.Text = (e.Flags & 4) != 0
+        _now.Text = (e.Flags & MepTextObjects.Byside) != 0
             ? string.Join("   ", rows) : string.Join("\n", rows);
         // Underline wins when both bits are set; the preview shows only one decoration, and
         // wipeout has no effect on it.
-        _now.TextDecorations = (e.Flags & 1) != 0 ? TextDecorations.Underline
-            : (e.Flags & 2) != 0 ? TextDecorations.OverLine : null;
+        _now.TextDecorations = (e.Flags & MepTextObjects.Underline) != 0 ? TextDecorations.Underline
+            : (e.Flags & MepTextObjects.Overline) != 0 ? TextDecorations.OverLine : null;
     }
 }

@@ -250,7 +250,7 @@ public static class MepCircuitDesigner
     public static CadEntity MakePage(CadDocument document, MepCdPage page, string project)
     {
         Layer(document, FrameLayer, "8");
-        double x = page.Origin.X, y = page.Origin.Y, w = 420, h = 297; // A3 landscape
+        double x = page.Origin.X, y = page.Origin.Y, w = MepCdPage.Width, h = MepCdPage.Height; // A3 landscape
         const int columns = 10;
         // Each column is 42 wide; Column in MepCdPage is what reads positions back against these.
         double cw = w / columns;

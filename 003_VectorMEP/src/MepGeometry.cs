@@ -431,7 +431,7 @@ public static class MepGeometry
         var size = TurnSize(section, incoming, outgoing, up);
         if (TrayBend(section, incoming, outgoing) is { } tray)
             return tray.Kind == MepTrayBend.Mitred
-                ? MitreSetback(size, incoming, outgoing, 50) / Math.Tan(HalfTurn(incoming, outgoing))
+                ? MitreSetback(size, incoming, outgoing, MitreCheek) / Math.Tan(HalfTurn(incoming, outgoing))
                 : size / 2 + (tray.Radius > 0 ? tray.Radius : size / 2);
         if (Mitred && section.Rectangular)
             return MitreSetback(size, incoming, outgoing, MitreCheek) / Math.Tan(HalfTurn(incoming, outgoing));

@@ -416,14 +416,14 @@ internal static class MepTheme
     var handle = new System.Windows.Interop.WindowInteropHelper(window).Handle;
     // With no native handle yet there is nothing to color, so the title bar keeps the system look.
     if (handle == IntPtr.Zero) return;
-    var window2 = Brush("Ui56.Window");
+    var windowBrush = Brush("Ui56.Window");
     // A channel sum above 384 (an average above 128 per channel) counts as light and turns dark
     // mode off; a non-solid brush counts as dark.
-    var dark = window2 is SolidColorBrush s && s.Color.R + s.Color.G + s.Color.B > 384 ? 0 : 1;
+    var dark = windowBrush is SolidColorBrush s && s.Color.R + s.Color.G + s.Color.B > 384 ? 0 : 1;
     try
     {
       DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int));
-      var caption = ColorRef(window2);
+      var caption = ColorRef(windowBrush);
       var text = ColorRef(Brush("Ui56.Text"));
       var border = ColorRef(Line);
       DwmSetWindowAttribute(handle, 35, ref caption, sizeof(int));

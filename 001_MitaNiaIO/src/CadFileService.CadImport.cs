@@ -92,7 +92,7 @@ public static partial class CadFileService
         /// </summary>
         private void PrebuildFastBlocks56(IEnumerable<Entity> placed)
         {
-            if (jq)
+            if (_explode)
             {
                 return;
             }
@@ -202,7 +202,7 @@ public static partial class CadFileService
 
         private void ConvertTopLevelCore(Entity entity)
         {
-            if (jq)
+            if (_explode)
             {
                 Convert(entity, Frame.Identity);
                 return;
@@ -243,7 +243,7 @@ public static partial class CadFileService
                     // edits can be compared against the imported geometry and properties.
                     output.Source = new(entity.Handle, CadSourceSignature.Geometry(output), CadSourceSignature.Properties(output));
                     MarkImported(owner, entity.Handle);
-                    jp.LinkedObjectCount++;
+                    _nativeSource.LinkedObjectCount++;
                     foreach ((string key, int count) in trial)
                     {
                         _issues[key] = _issues.GetValueOrDefault(key) + count;
@@ -302,9 +302,9 @@ public static partial class CadFileService
 
         private void MarkImported(ulong owner, ulong handle)
         {
-            if (!jp.Imported.TryGetValue(owner, out HashSet<ulong>? handles))
+            if (!_nativeSource.Imported.TryGetValue(owner, out HashSet<ulong>? handles))
             {
-                jp.Imported[owner] = handles = [];
+                _nativeSource.Imported[owner] = handles = [];
             }
             handles.Add(handle);
         }
@@ -323,7 +323,7 @@ public static partial class CadFileService
             }
             _target.Add(output);
             MarkImported(owner, entity.Handle);
-            jp.NativeObjectCount++;
+            _nativeSource.NativeObjectCount++;
         }
 
         private static string? ColorOf(Entity entity, string byBlock) => entity.Color.IsByLayer ? null

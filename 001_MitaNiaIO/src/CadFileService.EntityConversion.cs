@@ -312,7 +312,7 @@ public static partial class CadFileService
                     item.Text = CadRender.Format(values);
                     // The height is floored at 1e-06 so a zero default text height still gives a
                     // visible marker.
-                    item.Height = Math.Max(jn.Header.TextHeightDefault, 1e-06) * 2;
+                    item.Height = Math.Max(_source.Header.TextHeightDefault, 1e-06) * 2;
                     if (type == "point")
                         item.Points = [ToPoint(frame, light.Position)];
                     else
@@ -341,7 +341,7 @@ public static partial class CadFileService
                         + ";transparency=" + section.IndicatorTransparency.ToString(invariant)
                         + ";indicator=" + indicator
                         + ";live=on;name=" + section.Name;
-                    item.Height = Math.Max(jn.Header.TextHeightDefault, 1e-06) * 3;
+                    item.Height = Math.Max(_source.Header.TextHeightDefault, 1e-06) * 3;
                     item.Points = section.Vertices.Select(p => ToPoint(frame, p)).ToList();
                     // The depth is the XY distance from the first front vertex to the first
                     // back-line vertex. For example, (0,0) and (3,4) give a depth of 5.

@@ -20,10 +20,10 @@ public static partial class CadFileService
 {
     private sealed partial class Importer
     {
-        private ACadSharp.CadDocument jn;
-        private List<string> jo;
-        private CadNativeSource jp;
-        private bool jq;
+        private ACadSharp.CadDocument _source;
+        private List<string> _warnings;
+        private CadNativeSource _nativeSource;
+        private bool _explode;
         private readonly MitaNia.Core.CadDocument _document;
         private readonly Dictionary<string, int> _issues;
         private readonly HashSet<ulong> _blockPath;

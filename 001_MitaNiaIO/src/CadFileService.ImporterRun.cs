@@ -111,7 +111,7 @@ public static partial class CadFileService
         }
         public Importer(ACadSharp.CadDocument source, string name, List<string> warnings, CadNativeSource nativeSource, bool explode)
         {
-            jn = source; jo = warnings; jp = nativeSource; jq = explode;
+            _source = source; _warnings = warnings; _nativeSource = nativeSource; _explode = explode;
             _document = new() { Name = name, Layers = [] };
             _issues = [];
             _blockPath = [];
@@ -141,32 +141,32 @@ public static partial class CadFileService
                 ProfileStage?.Invoke($"{name}: {stage.ElapsedMilliseconds} ms");
                 stage.Restart();
             }
-            _document.Units = UnitLabel(jn.Header.InsUnits);
-            foreach (var l in jn.Layers) _document.Layers.Add(new() { Name = l.Name, Color = LayerColorText(l.Color),
+            _document.Units = UnitLabel(_source.Header.InsUnits);
+            foreach (var l in _source.Layers) _document.Layers.Add(new() { Name = l.Name, Color = LayerColorText(l.Color),
                 Visible = l.IsOn, Frozen = l.Flags.HasFlag(LayerFlags.Frozen), Locked = l.Flags.HasFlag(LayerFlags.Locked),
                 Plot = l.PlotFlag, LineType = l.LineType?.Name ?? "Continuous",
                 LineWeight = (short)l.LineWeight is >= -3 and <= 211
                     ? (int)l.LineWeight : -3, Transparency = ReadLayerTransparency56(l),
-                Description = ReadLayerDescription37(l, jo) });
+                Description = ReadLayerDescription37(l, _warnings) });
             // The document always keeps at least one layer so the current-layer fallback below has
             // a name to use.
             if (_document.Layers.Count == 0) _document.Layers.Add(new());
-            _document.CurrentLayer = jn.Header.CurrentLayerName ?? _document.Layers[0].Name;
+            _document.CurrentLayer = _source.Header.CurrentLayerName ?? _document.Layers[0].Name;
             _target = _document.Entities;
             mark("layers");
             // Model space is converted in draw order; its length is reported as the source count
             // in the result.
-            var model = InDrawOrder56(jn.ModelSpace).ToArray();
+            var model = InDrawOrder56(_source.ModelSpace).ToArray();
             // Block parts used by model and paper space are built in parallel before the
             // sequential conversion, which relies on them.
-            PrebuildFastBlocks56(model.Concat(jn.BlockRecords
+            PrebuildFastBlocks56(model.Concat(_source.BlockRecords
                 .Where(b => b.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase))
                 .SelectMany(b => (IEnumerable<Entity>)b.Entities)));
             mark("block parts (parallel)");
             PrepareSolids92();
             mark("solids (parallel)");
             foreach (var entity in model) ConvertTopLevel(entity);
-            foreach (var view in jn.Views.Where(v => !string.IsNullOrWhiteSpace(v.Name)))
+            foreach (var view in _source.Views.Where(v => !string.IsNullOrWhiteSpace(v.Name)))
             {
                 // The camera position is target plus direction; a view whose position is not
                 // finite is skipped.
@@ -175,7 +175,7 @@ public static partial class CadFileService
                 // Each named view becomes a camera text object whose points are camera position
                 // then target, with angle stored in degrees.
                 _target.Add(new() { Kind = EntityKind.Text, TextKind = "CAMERA", Layer = _document.CurrentLayer,
-                    Height = Math.Max(jn.Header.TextHeightDefault, 1e-6) * 4,
+                    Height = Math.Max(_source.Header.TextHeightDefault, 1e-6) * 4,
                     Text = CadRender.Format(new Dictionary<string, string>
                         {["name"] = view.Name,
                          ["lens"] = view.LensLength.ToString("R", CultureInfo.InvariantCulture),
@@ -193,16 +193,16 @@ public static partial class CadFileService
                     profile($"  {type} x{stats.Count}: {stats.Ticks * 1000 / Stopwatch.Frequency} ms, {stats.Bytes / 1048576} MB");
             // Model-space issues are flushed and cleared here so the layout pass below counts its
             // own issues under a "Paper space" prefix.
-            foreach (var issue in _issues) jo.Add($"{issue.Key} ({issue.Value} objects).");
+            foreach (var issue in _issues) _warnings.Add($"{issue.Key} ({issue.Value} objects).");
             _issues.Clear();
-            ImportLayouts(jn, _document, jo, (entities, target) =>
+            ImportLayouts(_source, _document, _warnings, (entities, target) =>
             {
                 _target = target;
                 foreach (var entity in entities) ConvertTopLevel(entity);
             });
             mark("layouts");
-            foreach (var issue in _issues) jo.Add($"Paper space: {issue.Key} ({issue.Value} objects).");
-            AuditImported(_document, jo);
+            foreach (var issue in _issues) _warnings.Add($"Paper space: {issue.Key} ({issue.Value} objects).");
+            AuditImported(_document, _warnings);
             mark("audit");
             Validate(_document, true);
             mark("validate");
@@ -215,24 +215,24 @@ public static partial class CadFileService
                 if ((e.Kind == EntityKind.Native ? e.Native?.SourceHandle : e.Source?.Handle) is { } handle and not 0)
                     handles.TryAdd(handle, e.Id);
             LinkAssociativeHatches47(handles);
-            ReadTables39(jn, _document, handles);
-            ReadScales56(jn, _document);
-            if (jn.RootDictionary.TryGetEntry<ACadSharp.Objects.WipeoutVariables>("ACAD_WIPEOUT_VARS", out var variables) && variables is not null)
+            ReadTables39(_source, _document, handles);
+            ReadScales56(_source, _document);
+            if (_source.RootDictionary.TryGetEntry<ACadSharp.Objects.WipeoutVariables>("ACAD_WIPEOUT_VARS", out var variables) && variables is not null)
                 _document.Variables["WIPEOUTFRAME"] = variables.DisplayImageFrame ? "1" : "0";
-            if (jn.DictionaryVariables?.TryGet("LIGHTINGUNITS", out var lighting) == true &&
+            if (_source.DictionaryVariables?.TryGet("LIGHTINGUNITS", out var lighting) == true &&
                 int.TryParse(lighting.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var mode) && mode is 0 or 1)
                 _document.Variables["LIGHTINGUNITS"] = mode.ToString(CultureInfo.InvariantCulture);
-            ReadNamedData108(jn);
+            ReadNamedData108(_source);
             mark("tables");
-            ReadDimStyles42(jn, _document);
-            ReadMLeaderStyles42(jn, _document);
+            ReadDimStyles42(_source, _document);
+            ReadMLeaderStyles42(_source, _document);
             mark("styles");
-            ReadBlocks39(jn);
-            LinkDynamicReferences45(jn, _document);
+            ReadBlocks39(_source);
+            LinkDynamicReferences45(_source, _document);
             mark("blocks");
-            ReadArrays56(jn, _document, handles);
+            ReadArrays56(_source, _document, handles);
             mark("arrays");
-            return new() { Document = _document, Warnings = jo,
+            return new() { Document = _document, Warnings = _warnings,
                 SourceEntityCount = model.Length, ImportedEntityCount = _document.Entities.Count };
         }
         private void LinkAssociativeHatches47(Dictionary<ulong, Guid> handles)
@@ -260,7 +260,7 @@ public static partial class CadFileService
                     collection[collection.IndexOf(hatch)] = editableHatch;
                     // The replacement now owns the source handle, and the object moves from the
                     // linked count to the native count so the totals still add up.
-                    handles[source.Handle] = editableHatch.Id; jp.LinkedObjectCount--; jp.NativeObjectCount++;
+                    handles[source.Handle] = editableHatch.Id; _nativeSource.LinkedObjectCount--; _nativeSource.NativeObjectCount++;
                     continue;
                 }
                 var objects = ids.Select(id => id!.Value).ToList();

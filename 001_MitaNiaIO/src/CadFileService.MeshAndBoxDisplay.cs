@@ -351,14 +351,14 @@ public static partial class CadFileService
 
         private void PrepareSolids92()
         {
-            if (jq)
+            if (_explode)
             {
                 return;
             }
 
             // Only visible ACIS bodies and polyface meshes from every block are prepared ahead of
             // time.
-            var solids = jn.BlockRecords
+            var solids = _source.BlockRecords
                 .SelectMany(block => block.Entities)
                 .Where(entity => entity is ModelerGeometry or PolyfaceMesh && !entity.IsInvisible)
                 .ToArray();

@@ -25,43 +25,43 @@ public static partial class CadFileService
     private void RecordSource()
     {
         // The source is recorded once; when the flag is set, the existing record is kept as it is.
-        if (jq)
+        if (_explode)
         {
             return;
         }
 
-        jp.Units = _document.Units;
-        jp.CurrentLayer = _document.CurrentLayer;
+        _nativeSource.Units = _document.Units;
+        _nativeSource.CurrentLayer = _document.CurrentLayer;
         foreach (var sourceLayer in _document.Layers)
         {
-            jp.LayerStates[sourceLayer.Name] = LayerState(sourceLayer);
+            _nativeSource.LayerStates[sourceLayer.Name] = LayerState(sourceLayer);
         }
-        jp.ModelPlotState = PlotState(_document.ModelPlotSettings);
-        jp.PageSetupState = PageSetupsState(_document);
+        _nativeSource.ModelPlotState = PlotState(_document.ModelPlotSettings);
+        _nativeSource.PageSetupState = PageSetupsState(_document);
         foreach (var sourceLayout in _document.Layouts)
         {
             // A layout without a matching paper-space layout in the file is left out of all layout
             // maps.
-            var block = jn.Layouts.FirstOrDefault(item => item.IsPaperSpace && item.Name == sourceLayout.Name)?.AssociatedBlock;
+            var block = _source.Layouts.FirstOrDefault(item => item.IsPaperSpace && item.Name == sourceLayout.Name)?.AssociatedBlock;
             if (block is null)
             {
                 continue;
             }
 
-            jp.LayoutBlocks[sourceLayout.Id] = block.Handle;
+            _nativeSource.LayoutBlocks[sourceLayout.Id] = block.Handle;
             if (block.Layout?.PaperUnits == ACadSharp.Objects.PlotPaperUnits.Inches)
             {
                 // Inch paper units are given a factor of 25.4, which converts inches to
                 // millimetres; other layouts get no entry.
-                jp.LayoutFactors[sourceLayout.Id] = 25.4;
+                _nativeSource.LayoutFactors[sourceLayout.Id] = 25.4;
             }
-            jp.LayoutStates[sourceLayout.Id] = LayoutState(sourceLayout);
-            jp.ViewportStates[sourceLayout.Id] = ViewportsState(sourceLayout);
+            _nativeSource.LayoutStates[sourceLayout.Id] = LayoutState(sourceLayout);
+            _nativeSource.ViewportStates[sourceLayout.Id] = ViewportsState(sourceLayout);
         }
-        _document.NativeSource = jp;
-        if (jp.NativeObjectCount > 0)
+        _document.NativeSource = _nativeSource;
+        if (_nativeSource.NativeObjectCount > 0)
         {
-            jo.Add($"Objects kept exactly as in the file ({jp.NativeObjectCount}): blocks, 3D solids, meshes, splines, tables and other types are displayed and can be moved, rotated, scaled, mirrored, copied or erased; otherwise they are saved unchanged.");
+            _warnings.Add($"Objects kept exactly as in the file ({_nativeSource.NativeObjectCount}): blocks, 3D solids, meshes, splines, tables and other types are displayed and can be moved, rotated, scaled, mirrored, copied or erased; otherwise they are saved unchanged.");
         }
     }
 

@@ -65,10 +65,10 @@ internal bool arf()
                                     break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxySubentLayer ly:
-                                if (ly.LayerIndex >= 0 && ly.LayerIndex < aqr.jn.Layers.Count)
+                                if (ly.LayerIndex >= 0 && ly.LayerIndex < aqr._source.Layers.Count)
                 {
                     // An out-of-range layer index leaves the current layer unchanged.
-                    layer = aqr.jn.Layers.ElementAt(ly.LayerIndex).Name;
+                    layer = aqr._source.Layers.ElementAt(ly.LayerIndex).Name;
                 }
                 break;
                 case ACadSharp.Entities.ProxyGraphics.ProxySubentLineWeight lw:

@@ -20,16 +20,16 @@ public static partial class CadFileService
 {
     private sealed partial class Importer
     {
-        internal sealed partial class fc
+        internal sealed partial class ConversionState
         {
             internal void ImportHatch(Hatch hatch)
             {
                 if (hatch.Paths == null || hatch.Paths.Count == 0) return;
-                if (hatch.Paths.Count > 4096 || aqr._hatchPoints >= 1_000_000) { aqr.Issue("HATCH exceeding the boundary or sampling limits skipped"); return; }
+                if (hatch.Paths.Count > 4096 || importer._hatchPoints >= 1_000_000) { importer.Issue("HATCH exceeding the boundary or sampling limits skipped"); return; }
                 Frame ocs;
                 try { ocs = Frame.Ocs(hatch.Normal); }
-                catch (InvalidDataException) { aqr.Issue("HATCH with an invalid normal skipped"); return; }
-                if (!double.IsFinite(hatch.Elevation)) { aqr.Issue("HATCH with an invalid elevation skipped"); return; }
+                catch (InvalidDataException) { importer.Issue("HATCH with an invalid normal skipped"); return; }
+                if (!double.IsFinite(hatch.Elevation)) { importer.Issue("HATCH with an invalid elevation skipped"); return; }
                 var contours = new List<CadEntity>();
                 var rejected = new HashSet<string>();
                 bool filled = hatch.Style is HatchStyleType.Normal or HatchStyleType.Outer or HatchStyleType.Ignore;
@@ -44,18 +44,18 @@ public static partial class CadFileService
                     // Budget is the smaller of what this hatch may still sample and what the whole
                     // import may still sample, so neither limit can be passed partway through a
                     // path.
-                    int remainingSamples = Math.Min(MaxHatchPoints - localSampled, 1_000_000 - aqr._hatchPoints);
+                    int remainingSamples = Math.Min(MaxHatchPoints - localSampled, 1_000_000 - importer._hatchPoints);
                     var boundary = ReadHatchBoundary(path, hatch.Elevation, remainingSamples, fillableContours);
                     localSampled += boundary.Generated;
-                    aqr._hatchPoints += boundary.Generated;
+                    importer._hatchPoints += boundary.Generated;
                     // A boundary cut short by the limit would give a wrong shape, so the whole
                     // hatch is dropped rather than imported with a partial loop.
-                    if (boundary.Limited) { aqr.Issue("HATCH exceeding the boundary or sampling limits skipped"); return; }
+                    if (boundary.Limited) { importer.Issue("HATCH exceeding the boundary or sampling limits skipped"); return; }
                     // Rejection reasons go into a set so each distinct reason is reported once,
                     // however many paths share it.
                     if (boundary.Points == null) { rejected.Add(boundary.Reason); continue; }
-                    var contour = aqr.Entity(EntityKind.Polyline);
-                    contour.Points = boundary.Points.Select(ocs.Apply).Select(point => aqr.Transform(point)).ToList();
+                    var contour = importer.Entity(EntityKind.Polyline);
+                    contour.Points = boundary.Points.Select(ocs.Apply).Select(point => importer.Transform(point)).ToList();
                     contour.Closed = true;
                     if (contour.Points.Any(point => !Finite(point))) { rejected.Add("HATCH boundaries with an invalid 2D projection skipped"); continue; }
                     var projection = contour.Points.Select(V).ToList();
@@ -68,19 +68,19 @@ public static partial class CadFileService
 
                 // Reasons are reported after the loop so that a hatch left with no contours still
                 // reports why every path was dropped.
-                foreach (string reason in rejected) aqr.Issue(reason);
+                foreach (string reason in rejected) importer.Issue(reason);
                 if (contours.Count == 0) return;
 
                 // With the solid-only option set, pattern and gradient hatches fall through to the
                 // boundary-only import; without it every filled style without text islands is
                 // tried as a block.
-                if (filled && !textIslands && (!aqr._solidHatchesOnly || solidFill && !gradient))
+                if (filled && !textIslands && (!importer._solidHatchesOnly || solidFill && !gradient))
                 {
                     // A block is built only when every path survived, because a missing loop would
                     // change which areas the fill covers.
                     if (contours.Count == hatch.Paths.Count && rejected.Count == 0)
                     {
-                        var block = aqr.Entity(EntityKind.Hatch);
+                        var block = importer.Entity(EntityKind.Hatch);
                         block.HatchLoops = contours.Select(contour => contour.Points).ToList();
                         // Style codes: Outer is 1, Ignore is 2, and Normal is 0.
                         block.HatchStyle = hatch.Style switch { HatchStyleType.Outer => 1, HatchStyleType.Ignore => 2, _ => 0 };
@@ -118,7 +118,7 @@ public static partial class CadFileService
                             // Pattern lines are defined in the hatch plane at its elevation, so
                             // they are moved through the same OCS transform as the boundary
                             // points.
-                            block.HatchLines = CadHatchPatterns.Transform(source, point => aqr.Transform(ocs.Apply(new XYZ(point.X, point.Y, hatch.Elevation))));
+                            block.HatchLines = CadHatchPatterns.Transform(source, point => importer.Transform(ocs.Apply(new XYZ(point.X, point.Y, hatch.Elevation))));
                             // The first line's transformed base stands for the pattern origin; an
                             // empty pattern leaves the default.
                             block.HatchOrigin = block.HatchLines.Count > 0 ? block.HatchLines[0].Base : default;
@@ -126,16 +126,16 @@ public static partial class CadFileService
 
                         if (CadHatch.TryValidate(block, out string blockFailure))
                         {
-                            aqr.Store(block);
+                            importer.Store(block);
                             // Associativity is recorded only at nesting depth 0 and only when some
                             // path names source entities; seed points are moved into the same
                             // space as the loops.
                             if (hatch.IsAssociative && depth == 0 && hatch.Paths.Any(path => path.Entities.Count > 0))
-                                aqr._associativeHatches.Add((block,
+                                importer._associativeHatches.Add((block,
                                     hatch.Paths.SelectMany(path => path.Entities).Select(entity => entity.Handle).Distinct().ToList(),
-                                    hatch.SeedPoints.Select(seed => aqr.Transform(ocs.Apply(new XYZ(seed.X, seed.Y, hatch.Elevation)))).ToList(),
+                                    hatch.SeedPoints.Select(seed => importer.Transform(ocs.Apply(new XYZ(seed.X, seed.Y, hatch.Elevation)))).ToList(),
                                     hatch));
-                            if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
+                            if (approximated) importer.Issue("Curves in HATCH boundaries approximated by segments");
                             return;
                         }
 
@@ -145,8 +145,8 @@ public static partial class CadFileService
                         var touchingParts = SplitTouchingHatch56(block, out bool truncatedTouchingParts);
                         if (touchingParts != null && touchingParts.Count > 0 && !truncatedTouchingParts)
                         {
-                            foreach (CadEntity part in touchingParts) aqr.Store(part);
-                            if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
+                            foreach (CadEntity part in touchingParts) importer.Store(part);
+                            if (approximated) importer.Issue("Curves in HATCH boundaries approximated by segments");
                             return;
                         }
 
@@ -174,8 +174,8 @@ public static partial class CadFileService
 
                             if (safeParts.Count > 0)
                             {
-                                foreach (CadEntity part in safeParts) aqr.Store(part);
-                                if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
+                                foreach (CadEntity part in safeParts) importer.Store(part);
+                                if (approximated) importer.Issue("Curves in HATCH boundaries approximated by segments");
                                 return;
                             }
                         }
@@ -184,38 +184,38 @@ public static partial class CadFileService
                         // islands were filled with their boundary.
                         if (touchingParts != null && touchingParts.Count > 0)
                         {
-                            foreach (CadEntity part in touchingParts) aqr.Store(part);
-                            aqr.Issue("HATCH islands crossing their boundary filled with the boundary");
-                            if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
+                            foreach (CadEntity part in touchingParts) importer.Store(part);
+                            importer.Issue("HATCH islands crossing their boundary filled with the boundary");
+                            if (approximated) importer.Issue("Curves in HATCH boundaries approximated by segments");
                             return;
                         }
 
-                        aqr.Issue($"Solid HATCH with unsupported topology or limits imported as boundary only: {blockFailure}");
+                        importer.Issue($"Solid HATCH with unsupported topology or limits imported as boundary only: {blockFailure}");
                     }
                     else
                     {
-                        aqr.Issue("Solid HATCH with incomplete or invalid loops imported as boundary only");
+                        importer.Issue("Solid HATCH with incomplete or invalid loops imported as boundary only");
                     }
                 }
                 else if (gradient)
                 {
-                    aqr.Issue("Gradient HATCH imported as boundary only; the gradient is skipped");
+                    importer.Issue("Gradient HATCH imported as boundary only; the gradient is skipped");
                 }
                 else if (textIslands)
                 {
-                    aqr.Issue("HATCH with special text islands imported as boundary only");
+                    importer.Issue("HATCH with special text islands imported as boundary only");
                 }
                 else if (!filled)
                 {
-                    aqr.Issue("HATCH with an unknown island style imported as boundary only");
+                    importer.Issue("HATCH with an unknown island style imported as boundary only");
                 }
 
                 // All the fall-through cases end here and import each contour as a plain closed
                 // polyline.
                 foreach (CadEntity contour in contours)
-                    aqr.Store(contour);
-                aqr.Issue("HATCH imported as boundary only; fill, pattern and associativity skipped");
-                if (approximated) aqr.Issue("Curves in HATCH boundaries approximated by segments");
+                    importer.Store(contour);
+                importer.Issue("HATCH imported as boundary only; fill, pattern and associativity skipped");
+                if (approximated) importer.Issue("Curves in HATCH boundaries approximated by segments");
             }
 
             internal void ImportMText(MText text)
@@ -226,7 +226,7 @@ public static partial class CadFileService
                 double alignmentLength = Length(text.AlignmentPoint);
                 if (!double.IsFinite(alignmentLength) || alignmentLength <= 0)
                 {
-                    aqr.Issue("MTEXT with an invalid direction skipped");
+                    importer.Issue("MTEXT with an invalid direction skipped");
                     return;
                 }
                 // AlignmentPoint is treated as a direction vector and normalised, so a zero or
@@ -240,7 +240,7 @@ public static partial class CadFileService
                 if (!double.IsFinite(alignmentDot) || Math.Abs(alignmentDot) > 1e-8
                     || !double.IsFinite(secondLength) || secondLength <= 0)
                 {
-                    aqr.Issue("MTEXT with a direction outside its plane skipped");
+                    importer.Issue("MTEXT with a direction outside its plane skipped");
                     return;
                 }
                 secondAxis = new XYZ(secondAxis.X / secondLength, secondAxis.Y / secondLength, secondAxis.Z / secondLength);
@@ -249,22 +249,22 @@ public static partial class CadFileService
                 XYZ xAxis = frame.Vector(alignment), yAxis = frame.Vector(secondAxis);
                 double xLength = Math.Sqrt(xAxis.X * xAxis.X + xAxis.Y * xAxis.Y);
                 double yLength = Math.Sqrt(yAxis.X * yAxis.X + yAxis.Y * yAxis.Y);
-                CadEntity entity = aqr.Entity(EntityKind.Text);
-                entity.Center = aqr.Transform(text.InsertPoint);
+                CadEntity entity = importer.Entity(EntityKind.Text);
+                entity.Center = importer.Transform(text.InsertPoint);
                 entity.Text = NormalizePlainText(text.PlainText ?? text.Value ?? "");
                 // Height scales by the projected length of the text's Y axis, so a frame that
                 // shrinks Y by 0.5 turns height 10 into 5.
                 entity.Height = text.Height * yLength;
                 entity.Rotation = Math.Atan2(xAxis.Y, xAxis.X);
                 if (!double.IsFinite(xLength) || xLength <= 0 || !double.IsFinite(entity.Height) || entity.Height <= 0)
-                { aqr.Issue("MTEXT with a degenerate projection or invalid height skipped"); return; }
-                aqr.Store(entity);
+                { importer.Issue("MTEXT with a degenerate projection or invalid height skipped"); return; }
+                importer.Store(entity);
                 Frame flattened = new Frame(xAxis, yAxis, frame.Vector(normal), XYZ.Zero);
-                if (!flattened.IsSimilarity) aqr.Issue("Non-uniformly scaled text imported with an approximate height");
+                if (!flattened.IsSimilarity) importer.Issue("Non-uniformly scaled text imported with an approximate height");
                 // Sign of the 2D cross product of the normalised projected axes; a negative value
                 // means the frame mirrors the text.
                 double cross = xAxis.X / xLength * (yAxis.Y / yLength) - xAxis.Y / xLength * (yAxis.X / yLength);
-                if (cross < 0) aqr.Issue("Mirrored MTEXT imported as single-line text; glyph mirroring skipped");
+                if (cross < 0) importer.Issue("Mirrored MTEXT imported as single-line text; glyph mirroring skipped");
             }
 
             internal void ImportText(XYZ location, double height, double rotation, string text, XYZ normal)
@@ -273,15 +273,15 @@ public static partial class CadFileService
                 XYZ point = ocs.Apply(location);
                 XYZ xAxis = ocs.Vector(new XYZ(Math.Cos(rotation), Math.Sin(rotation), 0));
                 XYZ yAxis = ocs.Vector(new XYZ(-Math.Sin(rotation), Math.Cos(rotation), 0));
-                CadEntity entity = aqr.Entity(EntityKind.Text);
+                CadEntity entity = importer.Entity(EntityKind.Text);
                 entity.Center = new CadPoint(point.X, point.Y, point.Z);
                 entity.Text = text ?? "";
                 // Height follows the scale of the projected Y axis, as for MTEXT; a result of zero
                 // or less is not added.
                 entity.Height = height * Math.Sqrt(yAxis.X * yAxis.X + yAxis.Y * yAxis.Y);
                 entity.Rotation = Math.Atan2(xAxis.Y, xAxis.X);
-                if (entity.Height > 0) aqr.Store(entity);
-                if (!ocs.IsSimilarity) aqr.Issue("Non-uniformly scaled text imported with an approximate height");
+                if (entity.Height > 0) importer.Store(entity);
+                if (!ocs.IsSimilarity) importer.Issue("Non-uniformly scaled text imported with an approximate height");
             }
 
             internal void ImportArc(XYZ center, XYZ normal, double radius, double start, double end, bool circle, double thickness)
@@ -297,19 +297,19 @@ public static partial class CadFileService
                     // text.
                     bool degenerate = Length(ocs.X) == 0 || Length(ocs.Y) == 0;
                     string reason = degenerate ? "Curves with zero transform axes imported as degenerate polylines" : "Non-uniformly scaled or skewed curves approximated by segments";
-                    int firstPath = aqr._target.Count;
+                    int firstPath = importer._target.Count;
                     // The points are built in the OCS plane only; the transform is presumably
                     // applied in AddSampledContour. A circle samples a full turn from start.
-                    aqr.Line(Sample(t => planar.Apply(center + new XYZ(radius * Math.Cos(t), radius * Math.Sin(t), 0)), start, circle ? Math.PI * 2 : Sweep(start, end)), circle, reason);
+                    importer.Line(Sample(t => planar.Apply(center + new XYZ(radius * Math.Cos(t), radius * Math.Sin(t), 0)), start, circle ? Math.PI * 2 : Sweep(start, end)), circle, reason);
                     // The wall is added only when sampling actually produced a new entity, which
                     // is then the last one in the target.
-                    if (thickness != 0 && aqr._target.Count > firstPath) aqr.DrawMesh(aqr._target[^1], offset);
+                    if (thickness != 0 && importer._target.Count > firstPath) importer.DrawMesh(importer._target[^1], offset);
                     return;
                 }
 
                 XYZ point = ocs.Apply(center);
                 XYZ direction = ocs.Vector(new XYZ(1, 0, 0));
-                CadEntity entity = aqr.Entity(circle ? EntityKind.Circle : EntityKind.Arc);
+                CadEntity entity = importer.Entity(circle ? EntityKind.Circle : EntityKind.Arc);
                 entity.Center = new CadPoint(point.X, point.Y, point.Z);
                 // Radius scales by the projected length of the OCS X axis, e.g. radius 2 under a
                 // uniform scale of 3 becomes 6.
@@ -323,8 +323,8 @@ public static partial class CadFileService
                 if (ocs.Orientation2D < 0) (entity.StartAngle, entity.EndAngle) = (entity.EndAngle, entity.StartAngle);
                 // Written as a negated comparison so a NaN radius is also skipped.
                 if (!(entity.Radius > 0)) return;
-                aqr.Store(entity);
-                if (thickness != 0) aqr.DrawMesh(entity, offset);
+                importer.Store(entity);
+                if (thickness != 0) importer.DrawMesh(entity, offset);
             }
         }
     }

@@ -13,12 +13,12 @@ public static partial class CadFileService
     private sealed partial class Importer
     {
         /// <summary>
-        /// The state Convert's helpers share while one entity is converted (the closure fc): the
+        /// The state Convert's helpers share while one entity is converted: the
         /// entity, its frame, resolved layer and colour, nesting depth and inherited colour.
         /// Convert enters a new scope for each entity and restores the enclosing one when it
         /// returns, so a nested block or proxy conversion leaves its parent's state intact.
         /// </summary>
-        private fc current = null!;
+        private ConversionState current = null!;
         private Frame frame => current.frame;
         private string layer => current.layer;
         private string? color => current.color;
@@ -34,12 +34,12 @@ public static partial class CadFileService
 
         private Scope Enter(Entity entity, Frame frame, string layer, string? color, int depth, string? inheritedColor)
         {
-            fc previous = current;
-            current = new fc { aqr = this, entity = entity, frame = frame, layer = layer, color = color, depth = depth, inheritedColor = inheritedColor };
+            ConversionState previous = current;
+            current = new ConversionState { importer = this, entity = entity, frame = frame, layer = layer, color = color, depth = depth, inheritedColor = inheritedColor };
             return new Scope(this, previous);
         }
 
-        private readonly struct Scope(Importer owner, fc previous) : IDisposable
+        private readonly struct Scope(Importer owner, ConversionState previous) : IDisposable
         {
             public void Dispose() => owner.current = previous;
         }
@@ -110,9 +110,9 @@ public static partial class CadFileService
             public Frame ocs;
         }
 
-        internal sealed partial class fc
+        internal sealed partial class ConversionState
         {
-            public Importer aqr = null!;
+            public Importer importer = null!;
             public Entity entity = null!;
             public Frame frame;
             public string layer = "0";

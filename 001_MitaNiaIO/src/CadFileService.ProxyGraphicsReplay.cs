@@ -14,12 +14,12 @@ public static partial class CadFileService
 {
     private sealed partial class Importer
     {
-        internal sealed partial class fc
+        internal sealed partial class ConversionState
         {
 internal bool arf()
                     {
-                        int before106=aqr._target.Count,
-                        before2=aqr._meshVertices?.Count??0;
+                        int before106=importer._target.Count,
+                        before2=importer._meshVertices?.Count??0;
                         var stack=new Stack<CadFileService.Frame>();
                         var savedFrame=frame;
                         var savedLayer=layer;
@@ -34,11 +34,11 @@ internal bool arf()
                             // The cap is checked before each record, so one record such as a large
                             // mesh or shell can still push the total past MaxProxyParts106 before
                             // the loop stops.
-                            if (aqr._target.Count - before106 > MaxProxyParts106)
+                            if (importer._target.Count - before106 > MaxProxyParts106)
                             {
                                 break;
                             }
-                            int partsBefore = aqr._target.Count;
+                            int partsBefore = importer._target.Count;
                             var proxy = new CadFileService.Importer.fk();
                             switch(g)
                             {
@@ -65,10 +65,10 @@ internal bool arf()
                                     break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxySubentLayer ly:
-                                if (ly.LayerIndex >= 0 && ly.LayerIndex < aqr._source.Layers.Count)
+                                if (ly.LayerIndex >= 0 && ly.LayerIndex < importer._source.Layers.Count)
                 {
                     // An out-of-range layer index leaves the current layer unchanged.
-                    layer = aqr._source.Layers.ElementAt(ly.LayerIndex).Name;
+                    layer = importer._source.Layers.ElementAt(ly.LayerIndex).Name;
                 }
                 break;
                 case ACadSharp.Entities.ProxyGraphics.ProxySubentLineWeight lw:
@@ -110,26 +110,26 @@ internal bool arf()
                                         // When fill is on and a mesh vertex list is being
                                         // collected, the polygon is filled. Otherwise it is drawn
                                         // as a closed outline.
-                                        if(visible&&aqr._meshVertices!=null)
+                                        if(visible&&importer._meshVertices!=null)
                                         {
-                                            aqr.Fill(frame,poly.Points);
+                                            importer.Fill(frame,poly.Points);
                                         }
                                         else 
                                         { 
-                                            aqr.Line(poly.Points,true);
+                                            importer.Line(poly.Points,true);
                                         }
                                         break;
                                 }
                              
                                 case ACadSharp.Entities.ProxyGraphics.ProxyPolyline pl:
                                 if (pl.Points.Count < 2) { break; }
-                                aqr.Line(pl.Points, false);
+                                importer.Line(pl.Points, false);
                                 break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxyLwPolyine { Entity: { } lw }:
                         // The embedded lightweight polyline takes the current frame, layer and
                         // colour and is converted one level deeper.
-                        aqr.Convert(lw,frame,layer,color,depth+1);
+                        importer.Convert(lw,frame,layer,color,depth+1);
                                     break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircle c085:
@@ -197,7 +197,7 @@ internal bool arf()
                         // Face indices outside the vertex list are skipped. A loop of two points
                         // is drawn as an open segment, and three or more as a closed outline.
                         var loop = face.Where(i => i >= 0 && i < proxy.ase.Vertices.Count).Select(i => proxy.ase.Vertices[i]).ToList();
-                        if (loop.Count >= 2) { aqr.Line(loop, loop.Count >= 3); }
+                        if (loop.Count >= 2) { importer.Line(loop, loop.Count >= 3); }
                     }
 
                     break;
@@ -211,12 +211,12 @@ internal bool arf()
                     {
                         for (int row = 0; row < proxy.asf.RowCount; row++)
                         {
-                            aqr.Line(Enumerable.Range(0, proxy.asf.ColumnCount).Select(column => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            importer.Line(Enumerable.Range(0, proxy.asf.ColumnCount).Select(column => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
                         }
 
                         for (int column = 0; column < proxy.asf.ColumnCount; column++)
                         {
-                            aqr.Line(Enumerable.Range(0, proxy.asf.RowCount).Select(row => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            importer.Line(Enumerable.Range(0, proxy.asf.RowCount).Select(row => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
                         }
                     }
 
@@ -227,7 +227,7 @@ internal bool arf()
                 // weight.
                 if(haveLineWeight)
                 {
-                    for(int n=partsBefore;n<aqr._target.Count;n++) { aqr._target[n].LineWeight=lineWeight; }
+                    for(int n=partsBefore;n<importer._target.Count;n++) { importer._target[n].LineWeight=lineWeight; }
                 }
             }
                         }
@@ -235,7 +235,7 @@ internal bool arf()
                        finally { frame=savedFrame; layer=savedLayer; color=savedColor; }
                        // This reports true when the replay added any drawable part or any fill
                        // vertex. A stream with only attribute records reports false.
-                       return aqr._target.Count>before106||(aqr._meshVertices?.Count??0)>before2;
+                       return importer._target.Count>before106||(importer._meshVertices?.Count??0)>before2;
                     }        
                         
                         internal void arg(CSMath.XYZ center, CSMath.XYZ normal, double radius, CSMath.XYZ from, double sweep)
@@ -315,12 +315,12 @@ internal bool arf()
                 public ACadSharp.Entities.Ellipse arp;
                 public CSMath.XYZ axis;
                 public CSMath.XYZ minor;
-                public CadFileService.Importer.fc arq;
+                public CadFileService.Importer.ConversionState arq;
                 internal MitaNia.Core.CadPoint arr(ACadSharp.Entities.LwPolyline.Vertex v)
                             {
                                 // The 2D vertex is raised to the polyline's elevation before
                                 // conversion.
-                                return this.arq.aqr.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
+                                return this.arq.importer.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
                             }
 
                             internal ValueTuple<CSMath.XYZ, double> ars(ACadSharp.Entities.LwPolyline.Vertex v)
@@ -367,17 +367,17 @@ internal bool arf()
             {
                 public CadFileService.Frame ocs;
                 public ACadSharp.Entities.Hatch hatch;
-                public CadFileService.Importer.fc ary;
+                public CadFileService.Importer.ConversionState ary;
                 internal MitaNia.Core.CadPoint arz(MitaNia.Core.CadPoint point)
                             {
                                 // Boundary points are placed at the hatch elevation and mapped
                                 // through the hatch OCS before conversion.
-                                return this.ary.aqr.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
+                                return this.ary.importer.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
                             }
 
                             internal MitaNia.Core.CadPoint asa(CSMath.XY seed)
                             {
-                                return this.ary.aqr.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
+                                return this.ary.importer.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
                             }
             }
 

@@ -83,7 +83,7 @@ public static partial class CadFileService
         private void AddDimension(Entity entity, Frame frame, string layer, string? color, Dimension dimension, string? reason)
             => Immersive(dimension, reason!);
 
-        private bool ProxyGeometryDisplay(Entity entity, Frame frame, string layer, string? color) => current.arf();
+        private bool ProxyGeometryDisplay(Entity entity, Frame frame, string layer, string? color) => current.ReplayProxyGeometry();
 
         /// <summary>
         /// The base point of a native object without a readable one of its own: the first point
@@ -95,7 +95,7 @@ public static partial class CadFileService
         /// <summary>
         /// A point in the coordinates of a plane frame: its components along the frame's axes.
         /// </summary>
-        internal static XYZ jt(XYZ point, Frame ocs) => new(Dot(point, ocs.X), Dot(point, ocs.Y), Dot(point, ocs.Z));
+        internal static XYZ ToOcs(XYZ point, Frame ocs) => new(Dot(point, ocs.X), Dot(point, ocs.Y), Dot(point, ocs.Z));
 
         /// <summary>Time and allocation at the last mark of a profiled stage.</summary>
         private struct Checkpoint

@@ -16,7 +16,7 @@ public static partial class CadFileService
     {
         internal sealed partial class ConversionState
         {
-internal bool arf()
+internal bool ReplayProxyGeometry()
                     {
                         int before106=importer._target.Count,
                         before2=importer._meshVertices?.Count??0;
@@ -140,7 +140,7 @@ internal bool arf()
                                 }
                                 {
                                     var ocs=CadFileService.Frame.Ocs(c085.Normal);
-                                    arg(c085.Center,c085.Normal,c085.Radius,ocs.X,2*Math.PI);
+                                    ImportProxyArc(c085.Center,c085.Normal,c085.Radius,ocs.X,2*Math.PI);
                                 }
                                 break;
 
@@ -151,7 +151,7 @@ internal bool arf()
                                 }
                                 {
                                     var ocs=CadFileService.Frame.Ocs(norm106);
-                                    arg(ca,norm106,rr,ocs.X,2*Math.PI);
+                                    ImportProxyArc(ca,norm106,rr,ocs.X,2*Math.PI);
                                 }
                                 break;
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircularArc ar:
@@ -159,7 +159,7 @@ internal bool arf()
                                 {
                                     break;
                                 }
-                                arg(ar.Center,ar.Normal,ar.Radius,ar.StartVectorDirection,ar.SweepAngle);
+                                ImportProxyArc(ar.Center,ar.Normal,ar.Radius,ar.StartVectorDirection,ar.SweepAngle);
                                 break;
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircularArc3Pt a3:
                                     // The fitted centre is stored in proxy.asd because asi
@@ -172,22 +172,22 @@ internal bool arf()
                                     // The sweep runs from the angle of Point1 to the angle of
                                     // Point3 around the fitted centre, in the fitted plane.
                                     double arcSweep=CadFileService.Sweep(proxy.asi(a3.Point1,ref arcScope),proxy.asi(a3.Point3,ref arcScope));
-                                    arg(proxy.asd,arcNorm,arcRadius,a3.Point1-proxy.asd,arcSweep);
+                                    ImportProxyArc(proxy.asd,arcNorm,arcRadius,a3.Point1-proxy.asd,arcSweep);
                                     break;
 
                                     case ACadSharp.Entities.ProxyGraphics.ProxyText t:
                                     
-                            arh(t.StartPoint,t.Normal,t.TextDirection,t.Height,t.Text);
+                            ImportProxyText(t.StartPoint,t.Normal,t.TextDirection,t.Height,t.Text);
                             break;
                                     case ACadSharp.Entities.ProxyGraphics.ProxyText2 t2:
-                          arh(t2.StartPoint,t2.Normal,t2.TextDirection,t2.Height,t2.Text);
+                          ImportProxyText(t2.StartPoint,t2.Normal,t2.TextDirection,t2.Height,t2.Text);
                            break;
                             case ACadSharp.Entities.ProxyGraphics.ProxyUnicodeText ut:
-              arh(ut.StartPoint,ut.Normal,ut.TextDirection,ut.Height,ut.Text);
+              ImportProxyText(ut.StartPoint,ut.Normal,ut.TextDirection,ut.Height,ut.Text);
                                     break;
 
                                     case ACadSharp.Entities.ProxyGraphics.ProxyUnicodeText2 ut2:
-                            arh(ut2.StartPoint,ut2.Normal,ut2.TextDirection,ut2.Height,ut2.Text);
+                            ImportProxyText(ut2.StartPoint,ut2.Normal,ut2.TextDirection,ut2.Height,ut2.Text);
                                     break;
                                         case ACadSharp.Entities.ProxyGraphics.ProxyShell shell:
 
@@ -238,10 +238,10 @@ internal bool arf()
                        return importer._target.Count>before106||(importer._meshVertices?.Count??0)>before2;
                     }        
                         
-                        internal void arg(CSMath.XYZ center, CSMath.XYZ normal, double radius, CSMath.XYZ from, double sweep)
+                        internal void ImportProxyArc(CSMath.XYZ center, CSMath.XYZ normal, double radius, CSMath.XYZ from, double sweep)
                         {
                             var ocs = CadFileService.Frame.Ocs(normal);
-                            CSMath.XYZ c2 = CadFileService.Importer.jt(center, ocs);
+                            CSMath.XYZ c2 = CadFileService.Importer.ToOcs(center, ocs);
                             // atan2 puts the start angle in the range (-π, π], before any shift
                             // for a negative sweep.
                             double a0 = Math.Atan2(CadFileService.Importer.Dot(from, ocs.Y), CadFileService.Importer.Dot(from, ocs.X));
@@ -267,7 +267,7 @@ internal bool arf()
                             }
                         }
 
-                        internal void arh(CSMath.XYZ point, CSMath.XYZ normal, CSMath.XYZ direction, double height, string text)
+                        internal void ImportProxyText(CSMath.XYZ point, CSMath.XYZ normal, CSMath.XYZ direction, double height, string text)
                         {
                             // Empty text, and a height that is zero, negative or NaN, produce
                             // nothing.
@@ -277,7 +277,7 @@ internal bool arf()
                             }
 
                             var ocs = CadFileService.Frame.Ocs(normal);
-                            ImportText(CadFileService.Importer.jt(point, ocs), height, Math.Atan2(CadFileService.Importer.Dot(direction, ocs.Y), CadFileService.Importer.Dot(direction, ocs.X)), text, normal);
+                            ImportText(CadFileService.Importer.ToOcs(point, ocs), height, Math.Atan2(CadFileService.Importer.Dot(direction, ocs.Y), CadFileService.Importer.Dot(direction, ocs.X)), text, normal);
                         }
             }
 

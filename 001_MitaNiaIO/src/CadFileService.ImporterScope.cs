@@ -105,7 +105,7 @@ public static partial class CadFileService
         }
 
         /// <summary>The plane of a three-point arc while its angles are measured.</summary>
-        internal struct fl
+        internal struct ArcPlane
         {
             public Frame ocs;
         }

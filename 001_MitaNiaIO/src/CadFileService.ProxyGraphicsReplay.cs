@@ -39,7 +39,7 @@ internal bool ReplayProxyGeometry()
                                 break;
                             }
                             int partsBefore = importer._target.Count;
-                            var proxy = new CadFileService.Importer.fk();
+                            var proxy = new CadFileService.Importer.ReplayedProxy();
                             switch(g)
                             {
                                 case ACadSharp.Entities.ProxyGraphics.ProxySubentColor sc:
@@ -162,17 +162,17 @@ internal bool ReplayProxyGeometry()
                                 ImportProxyArc(ar.Center,ar.Normal,ar.Radius,ar.StartVectorDirection,ar.SweepAngle);
                                 break;
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircularArc3Pt a3:
-                                    // The fitted centre is stored in proxy.asd because asi
+                                    // The fitted centre is stored in proxy.center because AngleAt
                                     // measures angles around it.
-                                    if(!CadFileService.Importer.Circumcircle(a3.Point1,a3.Point2,a3.Point3,out proxy.asd,out CSMath.XYZ arcNorm,out double arcRadius))
+                                    if(!CadFileService.Importer.Circumcircle(a3.Point1,a3.Point2,a3.Point3,out proxy.center,out CSMath.XYZ arcNorm,out double arcRadius))
                                     {
                                         break;
                                     }
-                                    var arcScope=new CadFileService.Importer.fl { ocs=CadFileService.Frame.Ocs(arcNorm) };
+                                    var arcPlane=new CadFileService.Importer.ArcPlane { ocs=CadFileService.Frame.Ocs(arcNorm) };
                                     // The sweep runs from the angle of Point1 to the angle of
                                     // Point3 around the fitted centre, in the fitted plane.
-                                    double arcSweep=CadFileService.Sweep(proxy.asi(a3.Point1,ref arcScope),proxy.asi(a3.Point3,ref arcScope));
-                                    ImportProxyArc(proxy.asd,arcNorm,arcRadius,a3.Point1-proxy.asd,arcSweep);
+                                    double arcSweep=CadFileService.Sweep(proxy.AngleAt(a3.Point1,ref arcPlane),proxy.AngleAt(a3.Point3,ref arcPlane));
+                                    ImportProxyArc(proxy.center,arcNorm,arcRadius,a3.Point1-proxy.center,arcSweep);
                                     break;
 
                                     case ACadSharp.Entities.ProxyGraphics.ProxyText t:
@@ -191,32 +191,32 @@ internal bool ReplayProxyGeometry()
                                     break;
                                         case ACadSharp.Entities.ProxyGraphics.ProxyShell shell:
 
-                    proxy.ase = shell;
-                    foreach (var face in proxy.ase.Faces)
+                    proxy.shell = shell;
+                    foreach (var face in proxy.shell.Faces)
                     {
                         // Face indices outside the vertex list are skipped. A loop of two points
                         // is drawn as an open segment, and three or more as a closed outline.
-                        var loop = face.Where(i => i >= 0 && i < proxy.ase.Vertices.Count).Select(i => proxy.ase.Vertices[i]).ToList();
+                        var loop = face.Where(i => i >= 0 && i < proxy.shell.Vertices.Count).Select(i => proxy.shell.Vertices[i]).ToList();
                         if (loop.Count >= 2) { importer.Line(loop, loop.Count >= 3); }
                     }
 
                     break;
 
                 case ACadSharp.Entities.ProxyGraphics.ProxyMesh mesh:
-                    proxy.asf = mesh;
+                    proxy.mesh = mesh;
                     // The grid is drawn only when there are enough vertices for RowCount by
                     // ColumnCount in row-major order. It comes out as a wireframe: a 3 by 4 mesh
                     // gives 3 open row lines of 4 points and 4 open column lines of 3 points.
-                    if (proxy.asf.RowCount * proxy.asf.ColumnCount <= proxy.asf.Vertices.Count)
+                    if (proxy.mesh.RowCount * proxy.mesh.ColumnCount <= proxy.mesh.Vertices.Count)
                     {
-                        for (int row = 0; row < proxy.asf.RowCount; row++)
+                        for (int row = 0; row < proxy.mesh.RowCount; row++)
                         {
-                            importer.Line(Enumerable.Range(0, proxy.asf.ColumnCount).Select(column => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            importer.Line(Enumerable.Range(0, proxy.mesh.ColumnCount).Select(column => proxy.mesh.Vertices[row * proxy.mesh.ColumnCount + column]), false);
                         }
 
-                        for (int column = 0; column < proxy.asf.ColumnCount; column++)
+                        for (int column = 0; column < proxy.mesh.ColumnCount; column++)
                         {
-                            importer.Line(Enumerable.Range(0, proxy.asf.RowCount).Select(row => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            importer.Line(Enumerable.Range(0, proxy.mesh.RowCount).Select(row => proxy.mesh.Vertices[row * proxy.mesh.ColumnCount + column]), false);
                         }
                     }
 
@@ -298,12 +298,12 @@ internal bool ReplayProxyGeometry()
             internal sealed class fe
             {
                 public int column;
-                public CadFileService.Importer.fk ark;
+                public CadFileService.Importer.ReplayedProxy proxy;
                 internal CSMath.XYZ arl(int row)
                             {
                                 // Vertices are stored row-major, so row r and column c sit at r *
                                 // ColumnCount + c.
-                                return ark.asf.Vertices[row * ark.asf.ColumnCount + column];
+                                return proxy.mesh.Vertices[row * proxy.mesh.ColumnCount + column];
                             }
             }
 
@@ -393,37 +393,37 @@ internal bool ReplayProxyGeometry()
                             }
             }
 
-            internal sealed class fk
+            internal sealed class ReplayedProxy
             {
-                public CSMath.XYZ asd;
-                public ACadSharp.Entities.ProxyGraphics.ProxyShell ase;
-                public ACadSharp.Entities.ProxyGraphics.ProxyMesh asf;
+                public CSMath.XYZ center;
+                public ACadSharp.Entities.ProxyGraphics.ProxyShell shell;
+                public ACadSharp.Entities.ProxyGraphics.ProxyMesh mesh;
                 public Func<int, bool> asg;
                 public Func<int, CSMath.XYZ> ash;
-                internal double asi(CSMath.XYZ p, ref CadFileService.Importer.fl scope)
+                internal double AngleAt(CSMath.XYZ p, ref CadFileService.Importer.ArcPlane plane)
                             {
-                                return Math.Atan2(CadFileService.Importer.Dot(p - this.asd, scope.ocs.Y), CadFileService.Importer.Dot(p - this.asd, scope.ocs.X));
+                                return Math.Atan2(CadFileService.Importer.Dot(p - this.center, plane.ocs.Y), CadFileService.Importer.Dot(p - this.center, plane.ocs.X));
                             }
 
-                            internal bool asj(int i)
+                            internal bool HasVertex(int i)
                             {
-                                // asj guards ask, which indexes without checking bounds.
-                                return i >= 0 && i < this.ase.Vertices.Count;
+                                // HasVertex guards Vertex, which indexes without checking bounds.
+                                return i >= 0 && i < this.shell.Vertices.Count;
                             }
 
-                            internal CSMath.XYZ ask(int i)
+                            internal CSMath.XYZ Vertex(int i)
                             {
-                                return this.ase.Vertices[i];
+                                return this.shell.Vertices[i];
                             }
             }
 
             internal sealed class fm
             {
                 public int row;
-                public CadFileService.Importer.fk asl;
+                public CadFileService.Importer.ReplayedProxy proxy;
                 internal CSMath.XYZ asm(int column)
                             {
-                                return this.asl.asf.Vertices[this.row * this.asl.asf.ColumnCount + column];
+                                return this.proxy.mesh.Vertices[this.row * this.proxy.mesh.ColumnCount + column];
                             }
             }
 

@@ -145,108 +145,108 @@ public static partial class CadFileService
             // Index maps a source handle to a part position: visible parts take 0..Parts.Count-1
             // and hidden parts continue from Parts.Count, so with 5 parts the third hidden handle
             // maps to 7.
-            var importer = new fp { dynamic = new() { HiddenParts = hiddenParts } };
-            importer.index = [];
+            var reader = new DynamicGraphReader { dynamic = new() { HiddenParts = hiddenParts } };
+            reader.index = [];
             for (int i = 0; i < definition.Parts.Count; i++)
             {
                 var part = definition.Parts[i];
                 var handle = part.Source?.Handle ?? part.Native?.SourceHandle ?? 0;
                 // TryAdd lets the first part with a given handle win.
                 if (handle != 0)
-                    importer.index.TryAdd(handle, i);
+                    reader.index.TryAdd(handle, i);
             }
             // Hidden handles also use TryAdd, so a handle already held by a visible part keeps its
             // visible position.
             for (int i = 0; i < hiddenHandles.Count; i++)
-                importer.index.TryAdd(hiddenHandles[i], definition.Parts.Count + i);
-            importer.nodes = graph.Nodes.ToList();
-            importer.byNode = [];
+                reader.index.TryAdd(hiddenHandles[i], definition.Parts.Count + i);
+            reader.nodes = graph.Nodes.ToList();
+            reader.byNode = [];
             List<(CadVisibilityState State, HashSet<ACadSharp.Objects.Evaluations.EvaluationExpression> Expressions)> states = [];
             // Reference equality is used because distinct expressions must not merge even if they
             // compare equal by value.
             Dictionary<ACadSharp.Objects.Evaluations.EvaluationExpression, string> value = new(ReferenceEqualityComparer.Instance);
             static CadPoint P(XYZ avg) => new(avg.X, avg.Y, avg.Z);
-            for (int index = 0; index < importer.nodes.Count; index++)
+            for (int index = 0; index < reader.nodes.Count; index++)
             {
-                var expression = importer.nodes[index].Expression;
+                var expression = reader.nodes[index].Expression;
                 if (expression is null) continue;
                 CadBlockParameter parameter = null;
                 switch (expression)
                 {
                     case ACadSharp.Objects.Evaluations.BlockVisibilityParameter visibility:
-                        parameter = new() { Type = "Visibility", Name = importer.Label(visibility, "Visibility"), Label = visibility.Label ?? "",
+                        parameter = new() { Type = "Visibility", Name = reader.Label(visibility, "Visibility"), Label = visibility.Label ?? "",
                             Description = visibility.Description ?? "", Base = P(visibility.Location), End = P(visibility.Location) };
-                        IReadOnlyList<Guid> members = importer.Entities(visibility.Entities);
+                        IReadOnlyList<Guid> members = reader.Entities(visibility.Entities);
                         // Selected holds the ids of the hidden parts, i.e. the entities invisible
                         // in the saved definition.
                         HashSet<Guid> selected = Enumerable.Range(definition.Parts.Count, hiddenParts.Count).Select(CadDynamicBlocks.IndexId).ToHashSet();
                         foreach (var source in visibility.States.Values)
                         {
-                            HashSet<Guid> shown = [.. importer.Entities(source.Entities)];
+                            HashSet<Guid> shown = [.. reader.Entities(source.Entities)];
                             CadVisibilityState state = new()
                             {
-                                Name = source.Name ?? importer.dynamic.UniqueStateName(),
+                                Name = source.Name ?? reader.dynamic.UniqueStateName(),
                                 Hidden = members.Where(id => !shown.Contains(id)).ToList()
                             };
-                            importer.dynamic.States.Add(state);
+                            reader.dynamic.States.Add(state);
                             states.Add((state, source.Expressions.Where(e => e is not null).ToHashSet<ACadSharp.Objects.Evaluations.EvaluationExpression>(ReferenceEqualityComparer.Instance)));
                             // Seed the current state from whichever hide-set matches the parts
                             // that are invisible in the definition.
-                            if (importer.dynamic.CurrentState.Length == 0 &&
+                            if (reader.dynamic.CurrentState.Length == 0 &&
                                 state.Hidden.ToHashSet().SetEquals(members.Intersect(selected)))
-                                importer.dynamic.CurrentState = state.Name;
+                                reader.dynamic.CurrentState = state.Name;
                         }
-                        if (importer.dynamic.CurrentState.Length == 0 && importer.dynamic.States.Count > 0)
-                            importer.dynamic.CurrentState = importer.dynamic.States[0].Name;
+                        if (reader.dynamic.CurrentState.Length == 0 && reader.dynamic.States.Count > 0)
+                            reader.dynamic.CurrentState = reader.dynamic.States[0].Name;
                         break;
                     case ACadSharp.Objects.Evaluations.BlockLinearParameter linear:
-                        parameter = new() { Type = "Linear", Name = importer.Label(linear, "Distance"), Label = linear.Label ?? "",
+                        parameter = new() { Type = "Linear", Name = reader.Label(linear, "Distance"), Label = linear.Label ?? "",
                             Base = P(linear.FirstPoint), End = P(linear.SecondPoint),
                             Offset = double.IsFinite(linear.LabelOffset) ? linear.LabelOffset : 0 };
                         ApplyValueSet(parameter, linear.ValueSet);
                         break;
                     case ACadSharp.Objects.Evaluations.BlockPolarParameter polar:
-                        parameter = new() { Type = "Polar", Name = importer.Label(polar, "Polar"), Label = polar.Label ?? "", Base = P(polar.FirstPoint), End = P(polar.SecondPoint) };
+                        parameter = new() { Type = "Polar", Name = reader.Label(polar, "Polar"), Label = polar.Label ?? "", Base = P(polar.FirstPoint), End = P(polar.SecondPoint) };
                         ApplyValueSet(parameter, polar.DistanceValueSet);
                         break;
                     case ACadSharp.Objects.Evaluations.BlockXYParameter xy:
-                        parameter = new() { Type = "XY", Name = importer.Label(xy, "XY"), Label = xy.LabelX ?? "", Base = P(xy.FirstPoint), End = P(xy.SecondPoint) };
+                        parameter = new() { Type = "XY", Name = reader.Label(xy, "XY"), Label = xy.LabelX ?? "", Base = P(xy.FirstPoint), End = P(xy.SecondPoint) };
                         break;
                     case ACadSharp.Objects.Evaluations.BlockFlipParameter flip:
-                        parameter = new() { Type = "Flip", Name = importer.Label(flip, "Flip state"), Label = flip.Label ?? "", Base = P(flip.FirstPoint), End = P(flip.SecondPoint) };
+                        parameter = new() { Type = "Flip", Name = reader.Label(flip, "Flip state"), Label = flip.Label ?? "", Base = P(flip.FirstPoint), End = P(flip.SecondPoint) };
                         break;
                     case ACadSharp.Objects.Evaluations.BlockRotationParameter rotation:
-                        parameter = new() { Type = "Rotation", Name = importer.Label(rotation, "Angle"), Label = rotation.Label ?? "", Base = P(rotation.FirstPoint), End = P(rotation.SecondPoint) };
+                        parameter = new() { Type = "Rotation", Name = reader.Label(rotation, "Angle"), Label = rotation.Label ?? "", Base = P(rotation.FirstPoint), End = P(rotation.SecondPoint) };
                         // Angle is copied from Direction, which is derived from Base and End, so
                         // those must be set first.
                         parameter.Angle = parameter.Direction;
                         ApplyValueSet(parameter, rotation.ValueSet);
                         break;
                     case ACadSharp.Objects.Evaluations.BlockAlignmentParameter alignment:
-                        parameter = new() { Type = "Alignment", Name = importer.Label(alignment, "Alignment"), Base = P(alignment.FirstPoint), End = P(alignment.SecondPoint) };
+                        parameter = new() { Type = "Alignment", Name = reader.Label(alignment, "Alignment"), Base = P(alignment.FirstPoint), End = P(alignment.SecondPoint) };
                         break;
                     case ACadSharp.Objects.Evaluations.BlockBasePointParameter basePoint:
                         parameter = new() { Type = "BasePoint", Name = "Base Point", Base = P(basePoint.Location), End = P(basePoint.Location) };
                         break;
                     case ACadSharp.Objects.Evaluations.BlockPointParameter point:
-                        parameter = new() { Type = "Point", Name = importer.Label(point, "Position"), Label = point.Label ?? "", Base = P(point.Location), End = P(point.Location) };
+                        parameter = new() { Type = "Point", Name = reader.Label(point, "Position"), Label = point.Label ?? "", Base = P(point.Location), End = P(point.Location) };
                         break;
                     case ACadSharp.Objects.Evaluations.BlockLookupParameter lookup:
-                        parameter = new() { Type = "Lookup", Name = importer.Label(lookup, "Lookup"), Base = P(lookup.Location), End = P(lookup.Location) };
+                        parameter = new() { Type = "Lookup", Name = reader.Label(lookup, "Lookup"), Base = P(lookup.Location), End = P(lookup.Location) };
                         break;
                 }
                 // Only one Visibility and one BasePoint parameter are kept; later ones are skipped
                 // and never registered in byNode, so actions cannot bind to them.
                 if (parameter is null || (parameter.Type is "Visibility" or "BasePoint" &&
-                    importer.dynamic.Parameters.Any(x => x.Type == parameter.Type)))
+                    reader.dynamic.Parameters.Any(x => x.Type == parameter.Type)))
                     continue;
-                importer.dynamic.Parameters.Add(parameter);
-                importer.byNode[index] = parameter;
+                reader.dynamic.Parameters.Add(parameter);
+                reader.byNode[index] = parameter;
                 value[expression] = parameter.Name;
             }
-            for (int index = 0; index < importer.nodes.Count; index++)
+            for (int index = 0; index < reader.nodes.Count; index++)
             {
-                if (importer.nodes[index].Expression is not ACadSharp.Objects.Evaluations.BlockAction action) continue;
+                if (reader.nodes[index].Expression is not ACadSharp.Objects.Evaluations.BlockAction action) continue;
                 string kind = action switch
                 {
                     ACadSharp.Objects.Evaluations.BlockStretchAction => "Stretch",
@@ -262,7 +262,7 @@ public static partial class CadFileService
                 // checks below.
                 if (action is ACadSharp.Objects.Evaluations.BlockLookupAction lookup)
                 {
-                    importer.Action(lookup);
+                    reader.Action(lookup);
                     continue;
                 }
                 if (kind is null) continue;
@@ -270,10 +270,10 @@ public static partial class CadFileService
                 // An action binds to the first parameter that its graph node depends on; actions
                 // with no such parameter or no entities are dropped.
                 var parameter = graph.Edges.Where(e => e.Target.Index == target)
-                    .Select(e => importer.byNode.GetValueOrDefault(e.Dependency))
+                    .Select(e => reader.byNode.GetValueOrDefault(e.Dependency))
                     .FirstOrDefault(x => x is not null);
                 if (parameter is null || action.Entities.Count == 0) continue;
-                CadBlockAction next = new() { Type = kind, Parameter = parameter.Name, Name = importer.Label(action, kind), Objects = importer.Entities(action.Entities) };
+                CadBlockAction next = new() { Type = kind, Parameter = parameter.Name, Name = reader.Label(action, kind), Objects = reader.Entities(action.Entities) };
                 // A label position of exactly (0, 0) or non-finite coordinates is treated as
                 // unset.
                 if (double.IsFinite(action.LabelPosition.X) && double.IsFinite(action.LabelPosition.Y) &&
@@ -287,15 +287,15 @@ public static partial class CadFileService
                     next.FrameMax = new(stretch.Boundary.Max(b => b.X), stretch.Boundary.Max(b => b.Y), 0);
                     // When the frame encloses the parameter's base point but not its end, the
                     // stretch is marked as acting on the base point.
-                    var frame = new fs { action = next };
-                    if (frame.ata(parameter.Base) && !frame.ata(parameter.End)) next.Point = "Base";
+                    var frame = new ActionFrame { action = next };
+                    if (frame.Contains(parameter.Base) && !frame.Contains(parameter.End)) next.Point = "Base";
                 }
                 if (action is ACadSharp.Objects.Evaluations.BlockArrayAction array)
                 {
                     next.ColumnSpacing = array.ColumnOffset;
                     next.RowSpacing = array.RowOffset;
                 }
-                importer.dynamic.Actions.Add(next);
+                reader.dynamic.Actions.Add(next);
                 value[action] = next.Name;
             }
             // Only parameters and actions named by at least one state's expression set are
@@ -307,7 +307,7 @@ public static partial class CadFileService
             }
             // A graph yielding no parameters, actions or states still produces a block if there
             // are hidden parts to carry.
-            return importer.dynamic.IsEmpty && hiddenParts.Count == 0 ? null : importer.dynamic;
+            return reader.dynamic.IsEmpty && hiddenParts.Count == 0 ? null : reader.dynamic;
         }
 
         /// <summary>

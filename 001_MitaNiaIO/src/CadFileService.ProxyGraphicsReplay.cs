@@ -427,7 +427,7 @@ internal bool ReplayProxyGeometry()
                             }
             }
 
-            internal sealed class fp
+            internal sealed class DynamicGraphReader
             {
                 public Dictionary<ulong, int> index;
                 public MitaNia.Core.CadDynamicBlock dynamic;
@@ -450,7 +450,7 @@ internal bool ReplayProxyGeometry()
                         return string.IsNullOrWhiteSpace(element.ElementName) || this.dynamic.Parameter(element.ElementName) != null ? this.dynamic.UniqueName(prefix) : element.ElementName;
                     }
 
-                internal MitaNia.Core.CadBlockParameter asv(EvaluationGraph.Edge e)
+                internal MitaNia.Core.CadBlockParameter SourceParameter(EvaluationGraph.Edge e)
                     {
                         // This gives null when the edge's source node has no parameter.
                         return this.byNode.GetValueOrDefault(e.FromNodeIndex);
@@ -521,16 +521,16 @@ internal bool ReplayProxyGeometry()
                             }
             }
 
-            internal sealed class fs
+            internal sealed class ActionFrame
             {
                 public int target;
                 public MitaNia.Core.CadBlockAction action;
-                internal bool asz(EvaluationGraph.Edge e)
+                internal bool EndsAtTarget(EvaluationGraph.Edge e)
                             {
                                 return e.ToNodeIndex == this.target;
                             }
 
-                            internal bool ata(MitaNia.Core.CadPoint q)
+                            internal bool Contains(MitaNia.Core.CadPoint q)
                             {
                                 // The bounds are inclusive, with a 1e-9 margin so points lying on
                                 // the frame edge still count as inside.
@@ -538,14 +538,14 @@ internal bool ReplayProxyGeometry()
                             }
             }
 
-            internal sealed class ft
+            internal sealed class UnshownExpressions
             {
                 public HashSet<EvaluationExpression> shown;
-                public CadFileService.Importer.fp atb;
-                internal bool atc(KeyValuePair<EvaluationExpression, string> e)
+                public CadFileService.Importer.DynamicGraphReader reader;
+                internal bool Contains(KeyValuePair<EvaluationExpression, string> e)
                             {
                                 // Only expressions that are listed and not yet shown pass.
-                                return this.atb.listed.Contains(e.Key) && !this.shown.Contains(e.Key);
+                                return this.reader.listed.Contains(e.Key) && !this.shown.Contains(e.Key);
                             }
             }
         }

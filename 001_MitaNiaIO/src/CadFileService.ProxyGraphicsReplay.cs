@@ -315,12 +315,12 @@ internal bool ReplayProxyGeometry()
                 public ACadSharp.Entities.Ellipse arp;
                 public CSMath.XYZ axis;
                 public CSMath.XYZ minor;
-                public CadFileService.Importer.ConversionState arq;
+                public CadFileService.Importer.ConversionState state;
                 internal MitaNia.Core.CadPoint arr(ACadSharp.Entities.LwPolyline.Vertex v)
                             {
                                 // The 2D vertex is raised to the polyline's elevation before
                                 // conversion.
-                                return this.arq.importer.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
+                                return this.state.importer.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
                             }
 
                             internal ValueTuple<CSMath.XYZ, double> ars(ACadSharp.Entities.LwPolyline.Vertex v)
@@ -367,17 +367,17 @@ internal bool ReplayProxyGeometry()
             {
                 public CadFileService.Frame ocs;
                 public ACadSharp.Entities.Hatch hatch;
-                public CadFileService.Importer.ConversionState ary;
+                public CadFileService.Importer.ConversionState state;
                 internal MitaNia.Core.CadPoint arz(MitaNia.Core.CadPoint point)
                             {
                                 // Boundary points are placed at the hatch elevation and mapped
                                 // through the hatch OCS before conversion.
-                                return this.ary.importer.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
+                                return this.state.importer.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
                             }
 
                             internal MitaNia.Core.CadPoint asa(CSMath.XY seed)
                             {
-                                return this.ary.importer.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
+                                return this.state.importer.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
                             }
             }
 

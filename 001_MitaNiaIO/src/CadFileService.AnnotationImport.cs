@@ -31,10 +31,10 @@ public static partial class CadFileService
             // Only a proper similarity with positive orientation keeps angles and handedness; a
             // reflecting or shearing frame would turn rotations, arcs and text the wrong way, so
             // everything is left to the fallback.
-            bool axs = frame.IsSimilarity && frame.Orientation2D > 0;   // an improper frame reflects
+            bool properSimilarity = frame.IsSimilarity && frame.Orientation2D > 0;   // an improper frame reflects
             // Text heights carry the frame scale.
             double scale = double.Hypot(frame.X.X, frame.X.Y);
-            if (!axs)
+            if (!properSimilarity)
             {
                 return null;
             }

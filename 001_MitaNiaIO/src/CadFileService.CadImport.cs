@@ -118,7 +118,7 @@ public static partial class CadFileService
                     Enqueue(content);
                 }
             }
-            BlockRecord[] candidates = reachable.Values.Where(b => b.Entities.Count >= 64).ToArray();
+            BlockRecord[] candidates = reachable.Values.Where(b => b.Entities.Count >= FastBlockMinimumParts).ToArray();
             if (candidates.Length is 0)
             {
                 return;

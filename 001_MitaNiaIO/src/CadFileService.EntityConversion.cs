@@ -30,8 +30,8 @@ public static partial class CadFileService
         {
             // Stops runaway nesting before the recursion can overflow the stack. Depth 64 is still
             // allowed; depth 65 throws.
-            if (depth > 64)
-                throw new InvalidDataException($"Blocks are nested deeper than {64} levels.");
+            if (depth > MaxBlockNesting)
+                throw new InvalidDataException($"Blocks are nested deeper than {MaxBlockNesting} levels.");
             // _visited counts every entity converted across the whole import, including repeats
             // produced by arrays and nested blocks, so a small file that expands a lot still hits
             // this limit. The count rises before the invisible-object check, so skipped entities

@@ -25,7 +25,7 @@ public static partial class CadFileService
             internal void ImportHatch(Hatch hatch)
             {
                 if (hatch.Paths == null || hatch.Paths.Count == 0) return;
-                if (hatch.Paths.Count > 4096 || importer._hatchPoints >= 1_000_000) { importer.Issue("HATCH exceeding the boundary or sampling limits skipped"); return; }
+                if (hatch.Paths.Count > MaxHatchPaths || importer._hatchPoints >= MaxTotalHatchPoints) { importer.Issue("HATCH exceeding the boundary or sampling limits skipped"); return; }
                 Frame ocs;
                 try { ocs = Frame.Ocs(hatch.Normal); }
                 catch (InvalidDataException) { importer.Issue("HATCH with an invalid normal skipped"); return; }
@@ -44,7 +44,7 @@ public static partial class CadFileService
                     // Budget is the smaller of what this hatch may still sample and what the whole
                     // import may still sample, so neither limit can be passed partway through a
                     // path.
-                    int remainingSamples = Math.Min(MaxHatchPoints - localSampled, 1_000_000 - importer._hatchPoints);
+                    int remainingSamples = Math.Min(MaxHatchPoints - localSampled, MaxTotalHatchPoints - importer._hatchPoints);
                     var boundary = ReadHatchBoundary(path, hatch.Elevation, remainingSamples, fillableContours);
                     localSampled += boundary.Generated;
                     importer._hatchPoints += boundary.Generated;

@@ -317,7 +317,7 @@ public static partial class CadFileService
             output.Source = new(entity.Handle, "", Profiled("signature", () => CadSourceSignature.Properties(output)));
             // The check runs before the add, so the target never holds more than 1,000,000
             // objects.
-            if (_target.Count >= 1_000_000)
+            if (_target.Count >= MaxEntities)
             {
                 throw new InvalidDataException("The import exceeds the limit of 1,000,000 resulting objects.");
             }

@@ -76,7 +76,7 @@ public static partial class CadFileService
             // entries.
             if (!Finite(output.Center) || output.Points.Any(p => !Finite(p)))
                 throw new System.IO.InvalidDataException("Coordonate CAD nefinite.");
-            if (_target.Count >= 1000000)
+            if (_target.Count >= MaxEntities)
                 throw new System.IO.InvalidDataException("The import exceeds the limit of 1,000,000 resulting objects.");
             _target.Add(output);
         }

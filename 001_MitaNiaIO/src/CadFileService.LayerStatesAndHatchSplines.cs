@@ -182,7 +182,7 @@ public static partial class CadFileService
             if(layout==null||!CadLayouts.IsValidName(layout.Name)||!names.Add(layout.Name)||layout.Id==Guid.Empty||!ids.Add(layout.Id)||layout.TabOrder<0||layout.Entities==null||layout.Viewports==null||layout.Viewports.Count>256||layout.PlotSettings==null)throw new InvalidDataException("Layout with an invalid or duplicate name, identity or contents.");
             if(!layout.PlotSettings.TryValidate(out why))throw new InvalidDataException("Layout "+layout.Name+": "+why);
             // The limit of one million covers model space plus all layouts together.
-            total+=layout.Entities.Count;if(total>1000000)throw new InvalidDataException("Model space and layouts together exceed the object limit.");
+            total+=layout.Entities.Count;if(total>MaxEntities)throw new InvalidDataException("Model space and layouts together exceed the object limit.");
             Validate(new MitaNia.Core.CadDocument{Entities=layout.Entities,Layers=document.Layers},false);
             foreach(var vp in layout.Viewports)if(vp==null||!vp.TryValidate(out bad)||!ids.Add(vp.Id))throw new InvalidDataException("Layout "+layout.Name+": invalid viewport or duplicate identity.");
         }

@@ -380,7 +380,7 @@ public static partial class CadFileService
                 if (document?.Entities == null || document.Layers == null || document.Layers.Count == 0)
                         throw new InvalidDataException("The drawing must contain valid object and layer lists.");
                 // Limit of 1,000,000 objects; the import audit uses the same figure for vertices.
-                if (document.Entities.Count > 1000000) throw new InvalidDataException("The drawing exceeds the limit of 1,000,000 objects.");
+                if (document.Entities.Count > MaxEntities) throw new InvalidDataException("The drawing exceeds the limit of 1,000,000 objects.");
                 if (document.Layers.Any(layer => layer == null! || string.IsNullOrWhiteSpace(layer.Name)))
                         throw new InvalidDataException("A layer has an invalid name.");
                 foreach (var layer in document.Layers)

@@ -269,7 +269,7 @@ public static partial class CadFileService {
     private static void WriteLayerDescription37(Layer target, CadLayer source) {
         // 4096 characters is the same limit the reader enforces, so any description written here
         // can be read back.
-        if (source.Description.Length > 4096)
+        if (source.Description.Length > MaximumLayerDescriptionCharacters37)
             throw new InvalidDataException($"The description of layer {source.Name} exceeds 4096 characters.");
         var extras = source.Description.Length == 0
             ? null
@@ -301,7 +301,7 @@ public static partial class CadFileService {
             if (extras is null
                 || extras.Version != 1
                 || extras.Description is null
-                || extras.Description.Length > 4096)
+                || extras.Description.Length > MaximumLayerDescriptionCharacters37)
                 throw new JsonException("Invalid version or description.");
             // The notice is added only once, however many layers carry a description.
             if (extras.Description.Length > 0 && !warnings.Contains(LayerDescription37Notice))

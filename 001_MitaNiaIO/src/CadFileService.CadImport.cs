@@ -102,7 +102,7 @@ public static partial class CadFileService
             Stack<BlockRecord> pending = [];
             void Enqueue(Entity item)
             {
-                if (item is Insert { Block: { } block } && reachable.TryAdd((ulong)block.Handle, block))
+                if (item is Insert { Block: { } block } && reachable.TryAdd(block.Handle, block))
                 {
                     pending.Push(block);
                 }
@@ -125,7 +125,7 @@ public static partial class CadFileService
             }
             // Block contents are converted on layer "0". The cache must support concurrent writes
             // because it is filled from many threads.
-            Parallel.ForEach(candidates, block => _fastParts56[(ulong)block.Handle] = block.Entities.Select(item => FastBlockPart56(item, "0")).ToArray());
+            Parallel.ForEach(candidates, block => _fastParts56[block.Handle] = block.Entities.Select(item => FastBlockPart56(item, "0")).ToArray());
         }
 
         private void ReadNamedData108(ACadSharp.CadDocument source)

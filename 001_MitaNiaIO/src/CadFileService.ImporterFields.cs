@@ -89,7 +89,7 @@ public static partial class CadFileService
 
     internal static string? Name(MLineStyle.Element element)
     {
-        string? name = ((TableEntry)element.LineType)?.Name;
+        string? name = element.LineType?.Name;
         // A missing line type and "ByLayer" in any letter case both give null.
         return name is null || name.Equals("ByLayer", StringComparison.OrdinalIgnoreCase) ? null : name;
     }

@@ -162,7 +162,7 @@ public static partial class CadFileService
                 .Where(entity => entity is not ACadE.Viewport && !viewportBoundaries.Contains(entity)), layout.Entities);
             // Paper-space geometry in inch files is converted to millimetres (×25.4). Viewport
             // centres and sizes are scaled below, but view heights stay in drawing units.
-            double paperToMm = ((ACadO.PlotSettings)native).PaperUnits == ACadO.PlotPaperUnits.Inches ? 25.4 : 1d;
+            double paperToMm = native.PaperUnits == ACadO.PlotPaperUnits.Inches ? 25.4 : 1d;
             if (paperToMm != 1d)
                 foreach (CadEntity entity in layout.Entities)
                     ScalePaperEntity(entity, paperToMm, imported: true);

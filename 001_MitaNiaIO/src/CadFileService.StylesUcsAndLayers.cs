@@ -99,9 +99,9 @@ public static partial class CadFileService {
             // legitimately have no name.
             if (style.Name.Length == 0 && !style.IsShapeFile) continue;
             var target = document.TextStyles.FirstOrDefault(
-                s => s.Name.Equals(((TableEntry)style).Name, StringComparison.OrdinalIgnoreCase));
+                s => s.Name.Equals(style.Name, StringComparison.OrdinalIgnoreCase));
             if (target is null) {
-                target = new CadTextStyle { Name = ((TableEntry)style).Name };
+                target = new CadTextStyle { Name = style.Name };
                 document.TextStyles.Add(target);
             }
             target.Font = style.Filename ?? "";
@@ -198,7 +198,7 @@ public static partial class CadFileService {
                 new CadPoint(native.YAxis.X, native.YAxis.Y, native.YAxis.Z));
             // Table records whose axes can't be normalized are dropped without notice.
             if (saved is { } saved2)
-                CadUcs.SaveNamed(document, ((TableEntry)native).Name, saved2);
+                CadUcs.SaveNamed(document, native.Name, saved2);
         }
     }
 
@@ -219,8 +219,8 @@ public static partial class CadFileService {
         // The records are copied to a list first because records are removed while they are being
         // enumerated.
         foreach (var native in db.UCSs.ToList())
-            if (!named.Any(n => n.Item1.Equals(((TableEntry)native).Name, StringComparison.OrdinalIgnoreCase)))
-                db.UCSs.Remove(((TableEntry)native).Name);
+            if (!named.Any(n => n.Item1.Equals(native.Name, StringComparison.OrdinalIgnoreCase)))
+                db.UCSs.Remove(native.Name);
         foreach (var (frameName, saved) in named) {
             if (!db.UCSs.TryGetValue(frameName, out var native)) {
                 native = new UCS(frameName);
@@ -239,7 +239,7 @@ public static partial class CadFileService {
             // The pattern is added under the upper-case name, and any existing line type of that
             // name in any letter case prevents a duplicate.
             var canonical = layer.LineType.ToUpperInvariant();
-            if (native.LineTypes.Any(type => ((TableEntry)type).Name.Equals(canonical, StringComparison.OrdinalIgnoreCase)))
+            if (native.LineTypes.Any(type => type.Name.Equals(canonical, StringComparison.OrdinalIgnoreCase)))
                 continue;
             var lineType = new LineType(canonical) {
                 Description = "VectorCAD simple " + canonical.ToLowerInvariant() + " pattern"
@@ -251,7 +251,7 @@ public static partial class CadFileService {
     }
 
     private static LineType? FindLayerLineType37(ACadSharp.CadDocument native, string name) =>
-        native.LineTypes.FirstOrDefault(type => ((TableEntry)type).Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        native.LineTypes.FirstOrDefault(type => type.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     private static bool IsDependentLayerName37(string name) {
         // Every "|" segment of a dependent name must be a valid name of its own.
@@ -311,7 +311,7 @@ public static partial class CadFileService {
         catch (JsonException) {
             // Corrupt metadata must not suppress the whole layer; report the one
             // skipped description instead.
-            warnings.Add($"Layer {((TableEntry)source).Name}: the VectorCAD description metadata is invalid and was skipped.");
+            warnings.Add($"Layer {source.Name}: the VectorCAD description metadata is invalid and was skipped.");
             return "";
         }
     }
@@ -320,7 +320,7 @@ public static partial class CadFileService {
     // key, one XRecord per named state.
 
     private static CadDictionary? LayerStates56(ACadSharp.CadDocument db) =>
-        ((CadObject)db.Layers).XDictionary is { } root
+        db.Layers.XDictionary is { } root
         && root.TryGetEntry(LayerStatesDictionary56, out CadDictionary? states)
             ? states : null;
 
@@ -341,7 +341,7 @@ public static partial class CadFileService {
             // When no dictionary exists and there are no states, nothing is created.
             if (document.LayerStates.Count == 0) return;
             states = new CadDictionary(LayerStatesDictionary56) { ClonningFlags = DictionaryCloningFlags.KeepExisting };
-            ((CadObject)db.Layers).CreateExtendedDictionary().Add(states);
+            db.Layers.CreateExtendedDictionary().Add(states);
         }
 
         // A blind rewrite would lose what the decoded state does not carry; keep the

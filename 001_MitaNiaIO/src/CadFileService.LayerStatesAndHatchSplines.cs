@@ -127,7 +127,7 @@ public static partial class CadFileService
     {
         CadPoint Inner(List<CadPoint> ring) => new(ring.Average(t => t.X), ring.Average(u => u.Y), ring[0].Z);
         CadEntity Part(List<List<CadPoint>> rings) { var e=MitaNia.Core.Geometry.Clone(hatch);e.Id=Guid.NewGuid();e.HatchLoops=rings;return e;}
-        crossing = false; var loops=hatch.HatchLoops; if(loops.Count>4096 || loops.Count==0) return null; var depth=new int[loops.Count];var parent=new int[loops.Count];
+        crossing = false; var loops=hatch.HatchLoops; if(loops.Count>MaxHatchPaths || loops.Count==0) return null; var depth=new int[loops.Count];var parent=new int[loops.Count];
         // A loop's depth counts the larger loops that hold its centroid, and its parent is the
         // smallest of those. Loops with fewer than three points never contain another.
         for(int i=0;i<loops.Count;i++){parent[i]=-1;double best=double.MaxValue;var p=Inner(loops[i]);for(int j=0;j<loops.Count;j++){if(i==j||loops[j].Count<3)continue;double ja=Math.Abs(CadRegions.SignedArea(loops[j]));if(ja<=Math.Abs(CadRegions.SignedArea(loops[i])))continue;if(!CadRegions.Inside(p,loops[j]))continue;depth[i]++;if(ja<best){best=ja;parent[i]=j;}}}

@@ -36,10 +36,10 @@ public static partial class CadFileService {
                 if (!CadFileService.TryPlanarOrthogonalAxes(this.X, this.Y, out var xScale, out var yScale, out var _)) {
                     return false;
                 }
-                var num = Math.Max(xScale, yScale);
+                var larger = Math.Max(xScale, yScale);
                 // Both scales are divided by the larger one so the 1e-8 tolerance is relative;
                 // scales 1000 and 1000.000001 count as uniform.
-                return Math.Abs(xScale / num - yScale / num) < 1e-8;
+                return Math.Abs(xScale / larger - yScale / larger) < 1e-8;
             }
         }
 
@@ -63,28 +63,28 @@ public static partial class CadFileService {
         }
 
         public static CadFileService.Frame RotationScale(double angle, double sx, double sy, double sz) {
-            double num = Math.Cos(angle);
-            double num2 = Math.Sin(angle);
+            double cos = Math.Cos(angle);
+            double sin = Math.Sin(angle);
             // Y is X turned 90 degrees counter-clockwise; angle pi/2 with sx=2, sy=3 gives X
             // (0,2,0) and Y (-3,0,0).
-            return new CadFileService.Frame(new CSMath.XYZ(num * sx, num2 * sx, 0.0), new CSMath.XYZ(0.0 - num2 * sy, num * sy, 0.0), new CSMath.XYZ(0.0, 0.0, sz), CSMath.XYZ.Zero);
+            return new CadFileService.Frame(new CSMath.XYZ(cos * sx, sin * sx, 0.0), new CSMath.XYZ(0.0 - sin * sy, cos * sy, 0.0), new CSMath.XYZ(0.0, 0.0, sz), CSMath.XYZ.Zero);
         }
 
         public static CadFileService.Frame Ocs(CSMath.XYZ normal) {
-            double num = CadFileService.Length(normal);
+            double length = CadFileService.Length(normal);
             // Rejects zero-length or non-finite normals before dividing, so no NaN axes reach the
             // frame.
-            if (!double.IsFinite(num) || num < 1E-12) {
+            if (!double.IsFinite(length) || length < 1E-12) {
                 throw new InvalidDataException("Invalid CAD normal.");
             }
-            CSMath.XYZ z = normal * (1.0 / num);
+            CSMath.XYZ z = normal * (1.0 / length);
             // Arbitrary-axis rule: when the normal lies within 1/64 of the world Z axis in both X
             // and Y, X is built from world Y instead of world Z, since Cross(AxisZ, z) would be
             // near zero there. For normal (0,0,1) this gives X (1,0,0) and Y (0,1,0).
-            CSMath.XYZ xYZ = ((!(Math.Abs(z.X) < 0.015625) || !(Math.Abs(z.Y) < 0.015625)) ? CadFileService.Cross(CSMath.XYZ.AxisZ, z) : CadFileService.Cross(CSMath.XYZ.AxisY, z));
-            xYZ *= 1.0 / CadFileService.Length(xYZ);
-            CSMath.XYZ y = CadFileService.Cross(z, xYZ);
-            return new CadFileService.Frame(xYZ, y, z, CSMath.XYZ.Zero);
+            CSMath.XYZ x = ((!(Math.Abs(z.X) < 0.015625) || !(Math.Abs(z.Y) < 0.015625)) ? CadFileService.Cross(CSMath.XYZ.AxisZ, z) : CadFileService.Cross(CSMath.XYZ.AxisY, z));
+            x *= 1.0 / CadFileService.Length(x);
+            CSMath.XYZ y = CadFileService.Cross(z, x);
+            return new CadFileService.Frame(x, y, z, CSMath.XYZ.Zero);
         }
     }
 

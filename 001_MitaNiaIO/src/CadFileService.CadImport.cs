@@ -92,7 +92,7 @@ public static partial class CadFileService
         /// </summary>
         private void PrebuildFastBlocks56(IEnumerable<Entity> placed)
         {
-            if (jq)
+            if (_explode)
             {
                 return;
             }
@@ -102,7 +102,7 @@ public static partial class CadFileService
             Stack<BlockRecord> pending = [];
             void Enqueue(Entity item)
             {
-                if (item is Insert { Block: { } block } && reachable.TryAdd((ulong)block.Handle, block))
+                if (item is Insert { Block: { } block } && reachable.TryAdd(block.Handle, block))
                 {
                     pending.Push(block);
                 }
@@ -118,14 +118,14 @@ public static partial class CadFileService
                     Enqueue(content);
                 }
             }
-            BlockRecord[] candidates = reachable.Values.Where(b => b.Entities.Count >= 64).ToArray();
+            BlockRecord[] candidates = reachable.Values.Where(b => b.Entities.Count >= FastBlockMinimumParts).ToArray();
             if (candidates.Length is 0)
             {
                 return;
             }
             // Block contents are converted on layer "0". The cache must support concurrent writes
             // because it is filled from many threads.
-            Parallel.ForEach(candidates, block => _fastParts56[(ulong)block.Handle] = block.Entities.Select(item => FastBlockPart56(item, "0")).ToArray());
+            Parallel.ForEach(candidates, block => _fastParts56[block.Handle] = block.Entities.Select(item => FastBlockPart56(item, "0")).ToArray());
         }
 
         private void ReadNamedData108(ACadSharp.CadDocument source)
@@ -202,7 +202,7 @@ public static partial class CadFileService
 
         private void ConvertTopLevelCore(Entity entity)
         {
-            if (jq)
+            if (_explode)
             {
                 Convert(entity, Frame.Identity);
                 return;
@@ -243,7 +243,7 @@ public static partial class CadFileService
                     // edits can be compared against the imported geometry and properties.
                     output.Source = new(entity.Handle, CadSourceSignature.Geometry(output), CadSourceSignature.Properties(output));
                     MarkImported(owner, entity.Handle);
-                    jp.LinkedObjectCount++;
+                    _nativeSource.LinkedObjectCount++;
                     foreach ((string key, int count) in trial)
                     {
                         _issues[key] = _issues.GetValueOrDefault(key) + count;
@@ -302,9 +302,9 @@ public static partial class CadFileService
 
         private void MarkImported(ulong owner, ulong handle)
         {
-            if (!jp.Imported.TryGetValue(owner, out HashSet<ulong>? handles))
+            if (!_nativeSource.Imported.TryGetValue(owner, out HashSet<ulong>? handles))
             {
-                jp.Imported[owner] = handles = [];
+                _nativeSource.Imported[owner] = handles = [];
             }
             handles.Add(handle);
         }
@@ -317,13 +317,13 @@ public static partial class CadFileService
             output.Source = new(entity.Handle, "", Profiled("signature", () => CadSourceSignature.Properties(output)));
             // The check runs before the add, so the target never holds more than 1,000,000
             // objects.
-            if (_target.Count >= 1_000_000)
+            if (_target.Count >= MaxEntities)
             {
                 throw new InvalidDataException("The import exceeds the limit of 1,000,000 resulting objects.");
             }
             _target.Add(output);
             MarkImported(owner, entity.Handle);
-            jp.NativeObjectCount++;
+            _nativeSource.NativeObjectCount++;
         }
 
         private static string? ColorOf(Entity entity, string byBlock) => entity.Color.IsByLayer ? null

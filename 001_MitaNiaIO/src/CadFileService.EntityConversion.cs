@@ -30,8 +30,8 @@ public static partial class CadFileService
         {
             // Stops runaway nesting before the recursion can overflow the stack. Depth 64 is still
             // allowed; depth 65 throws.
-            if (depth > 64)
-                throw new InvalidDataException($"Blocks are nested deeper than {64} levels.");
+            if (depth > MaxBlockNesting)
+                throw new InvalidDataException($"Blocks are nested deeper than {MaxBlockNesting} levels.");
             // _visited counts every entity converted across the whole import, including repeats
             // produced by arrays and nested blocks, so a small file that expands a lot still hits
             // this limit. The count rises before the invisible-object check, so skipped entities
@@ -312,7 +312,7 @@ public static partial class CadFileService
                     item.Text = CadRender.Format(values);
                     // The height is floored at 1e-06 so a zero default text height still gives a
                     // visible marker.
-                    item.Height = Math.Max(jn.Header.TextHeightDefault, 1e-06) * 2;
+                    item.Height = Math.Max(_source.Header.TextHeightDefault, 1e-06) * 2;
                     if (type == "point")
                         item.Points = [ToPoint(frame, light.Position)];
                     else
@@ -341,7 +341,7 @@ public static partial class CadFileService
                         + ";transparency=" + section.IndicatorTransparency.ToString(invariant)
                         + ";indicator=" + indicator
                         + ";live=on;name=" + section.Name;
-                    item.Height = Math.Max(jn.Header.TextHeightDefault, 1e-06) * 3;
+                    item.Height = Math.Max(_source.Header.TextHeightDefault, 1e-06) * 3;
                     item.Points = section.Vertices.Select(p => ToPoint(frame, p)).ToList();
                     // The depth is the XY distance from the first front vertex to the first
                     // back-line vertex. For example, (0,0) and (3,4) give a depth of 5.

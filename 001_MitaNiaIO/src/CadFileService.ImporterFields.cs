@@ -20,10 +20,10 @@ public static partial class CadFileService
 {
     private sealed partial class Importer
     {
-        private ACadSharp.CadDocument jn;
-        private List<string> jo;
-        private CadNativeSource jp;
-        private bool jq;
+        private ACadSharp.CadDocument _source;
+        private List<string> _warnings;
+        private CadNativeSource _nativeSource;
+        private bool _explode;
         private readonly MitaNia.Core.CadDocument _document;
         private readonly Dictionary<string, int> _issues;
         private readonly HashSet<ulong> _blockPath;
@@ -89,7 +89,7 @@ public static partial class CadFileService
 
     internal static string? Name(MLineStyle.Element element)
     {
-        string? name = ((TableEntry)element.LineType)?.Name;
+        string? name = element.LineType?.Name;
         // A missing line type and "ByLayer" in any letter case both give null.
         return name is null || name.Equals("ByLayer", StringComparison.OrdinalIgnoreCase) ? null : name;
     }

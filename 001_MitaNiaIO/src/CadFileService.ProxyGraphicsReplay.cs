@@ -14,12 +14,12 @@ public static partial class CadFileService
 {
     private sealed partial class Importer
     {
-        internal sealed partial class fc
+        internal sealed partial class ConversionState
         {
-internal bool arf()
+internal bool ReplayProxyGeometry()
                     {
-                        int before106=aqr._target.Count,
-                        before2=aqr._meshVertices?.Count??0;
+                        int before106=importer._target.Count,
+                        before2=importer._meshVertices?.Count??0;
                         var stack=new Stack<CadFileService.Frame>();
                         var savedFrame=frame;
                         var savedLayer=layer;
@@ -34,12 +34,12 @@ internal bool arf()
                             // The cap is checked before each record, so one record such as a large
                             // mesh or shell can still push the total past MaxProxyParts106 before
                             // the loop stops.
-                            if (aqr._target.Count - before106 > MaxProxyParts106)
+                            if (importer._target.Count - before106 > MaxProxyParts106)
                             {
                                 break;
                             }
-                            int partsBefore = aqr._target.Count;
-                            var proxy = new CadFileService.Importer.fk();
+                            int partsBefore = importer._target.Count;
+                            var proxy = new CadFileService.Importer.ReplayedProxy();
                             switch(g)
                             {
                                 case ACadSharp.Entities.ProxyGraphics.ProxySubentColor sc:
@@ -65,10 +65,10 @@ internal bool arf()
                                     break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxySubentLayer ly:
-                                if (ly.LayerIndex >= 0 && ly.LayerIndex < aqr.jn.Layers.Count)
+                                if (ly.LayerIndex >= 0 && ly.LayerIndex < importer._source.Layers.Count)
                 {
                     // An out-of-range layer index leaves the current layer unchanged.
-                    layer = aqr.jn.Layers.ElementAt(ly.LayerIndex).Name;
+                    layer = importer._source.Layers.ElementAt(ly.LayerIndex).Name;
                 }
                 break;
                 case ACadSharp.Entities.ProxyGraphics.ProxySubentLineWeight lw:
@@ -110,26 +110,26 @@ internal bool arf()
                                         // When fill is on and a mesh vertex list is being
                                         // collected, the polygon is filled. Otherwise it is drawn
                                         // as a closed outline.
-                                        if(visible&&aqr._meshVertices!=null)
+                                        if(visible&&importer._meshVertices!=null)
                                         {
-                                            aqr.Fill(frame,poly.Points);
+                                            importer.Fill(frame,poly.Points);
                                         }
                                         else 
                                         { 
-                                            aqr.Line(poly.Points,true);
+                                            importer.Line(poly.Points,true);
                                         }
                                         break;
                                 }
                              
                                 case ACadSharp.Entities.ProxyGraphics.ProxyPolyline pl:
                                 if (pl.Points.Count < 2) { break; }
-                                aqr.Line(pl.Points, false);
+                                importer.Line(pl.Points, false);
                                 break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxyLwPolyine { Entity: { } lw }:
                         // The embedded lightweight polyline takes the current frame, layer and
                         // colour and is converted one level deeper.
-                        aqr.Convert(lw,frame,layer,color,depth+1);
+                        importer.Convert(lw,frame,layer,color,depth+1);
                                     break;
 
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircle c085:
@@ -140,7 +140,7 @@ internal bool arf()
                                 }
                                 {
                                     var ocs=CadFileService.Frame.Ocs(c085.Normal);
-                                    arg(c085.Center,c085.Normal,c085.Radius,ocs.X,2*Math.PI);
+                                    ImportProxyArc(c085.Center,c085.Normal,c085.Radius,ocs.X,2*Math.PI);
                                 }
                                 break;
 
@@ -151,7 +151,7 @@ internal bool arf()
                                 }
                                 {
                                     var ocs=CadFileService.Frame.Ocs(norm106);
-                                    arg(ca,norm106,rr,ocs.X,2*Math.PI);
+                                    ImportProxyArc(ca,norm106,rr,ocs.X,2*Math.PI);
                                 }
                                 break;
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircularArc ar:
@@ -159,64 +159,64 @@ internal bool arf()
                                 {
                                     break;
                                 }
-                                arg(ar.Center,ar.Normal,ar.Radius,ar.StartVectorDirection,ar.SweepAngle);
+                                ImportProxyArc(ar.Center,ar.Normal,ar.Radius,ar.StartVectorDirection,ar.SweepAngle);
                                 break;
                                 case ACadSharp.Entities.ProxyGraphics.ProxyCircularArc3Pt a3:
-                                    // The fitted centre is stored in proxy.asd because asi
+                                    // The fitted centre is stored in proxy.center because AngleAt
                                     // measures angles around it.
-                                    if(!CadFileService.Importer.Circumcircle(a3.Point1,a3.Point2,a3.Point3,out proxy.asd,out CSMath.XYZ arcNorm,out double arcRadius))
+                                    if(!CadFileService.Importer.Circumcircle(a3.Point1,a3.Point2,a3.Point3,out proxy.center,out CSMath.XYZ arcNorm,out double arcRadius))
                                     {
                                         break;
                                     }
-                                    var arcScope=new CadFileService.Importer.fl { ocs=CadFileService.Frame.Ocs(arcNorm) };
+                                    var arcPlane=new CadFileService.Importer.ArcPlane { ocs=CadFileService.Frame.Ocs(arcNorm) };
                                     // The sweep runs from the angle of Point1 to the angle of
                                     // Point3 around the fitted centre, in the fitted plane.
-                                    double arcSweep=CadFileService.Sweep(proxy.asi(a3.Point1,ref arcScope),proxy.asi(a3.Point3,ref arcScope));
-                                    arg(proxy.asd,arcNorm,arcRadius,a3.Point1-proxy.asd,arcSweep);
+                                    double arcSweep=CadFileService.Sweep(proxy.AngleAt(a3.Point1,ref arcPlane),proxy.AngleAt(a3.Point3,ref arcPlane));
+                                    ImportProxyArc(proxy.center,arcNorm,arcRadius,a3.Point1-proxy.center,arcSweep);
                                     break;
 
                                     case ACadSharp.Entities.ProxyGraphics.ProxyText t:
                                     
-                            arh(t.StartPoint,t.Normal,t.TextDirection,t.Height,t.Text);
+                            ImportProxyText(t.StartPoint,t.Normal,t.TextDirection,t.Height,t.Text);
                             break;
                                     case ACadSharp.Entities.ProxyGraphics.ProxyText2 t2:
-                          arh(t2.StartPoint,t2.Normal,t2.TextDirection,t2.Height,t2.Text);
+                          ImportProxyText(t2.StartPoint,t2.Normal,t2.TextDirection,t2.Height,t2.Text);
                            break;
                             case ACadSharp.Entities.ProxyGraphics.ProxyUnicodeText ut:
-              arh(ut.StartPoint,ut.Normal,ut.TextDirection,ut.Height,ut.Text);
+              ImportProxyText(ut.StartPoint,ut.Normal,ut.TextDirection,ut.Height,ut.Text);
                                     break;
 
                                     case ACadSharp.Entities.ProxyGraphics.ProxyUnicodeText2 ut2:
-                            arh(ut2.StartPoint,ut2.Normal,ut2.TextDirection,ut2.Height,ut2.Text);
+                            ImportProxyText(ut2.StartPoint,ut2.Normal,ut2.TextDirection,ut2.Height,ut2.Text);
                                     break;
                                         case ACadSharp.Entities.ProxyGraphics.ProxyShell shell:
 
-                    proxy.ase = shell;
-                    foreach (var face in proxy.ase.Faces)
+                    proxy.shell = shell;
+                    foreach (var face in proxy.shell.Faces)
                     {
                         // Face indices outside the vertex list are skipped. A loop of two points
                         // is drawn as an open segment, and three or more as a closed outline.
-                        var loop = face.Where(i => i >= 0 && i < proxy.ase.Vertices.Count).Select(i => proxy.ase.Vertices[i]).ToList();
-                        if (loop.Count >= 2) { aqr.Line(loop, loop.Count >= 3); }
+                        var loop = face.Where(i => i >= 0 && i < proxy.shell.Vertices.Count).Select(i => proxy.shell.Vertices[i]).ToList();
+                        if (loop.Count >= 2) { importer.Line(loop, loop.Count >= 3); }
                     }
 
                     break;
 
                 case ACadSharp.Entities.ProxyGraphics.ProxyMesh mesh:
-                    proxy.asf = mesh;
+                    proxy.mesh = mesh;
                     // The grid is drawn only when there are enough vertices for RowCount by
                     // ColumnCount in row-major order. It comes out as a wireframe: a 3 by 4 mesh
                     // gives 3 open row lines of 4 points and 4 open column lines of 3 points.
-                    if (proxy.asf.RowCount * proxy.asf.ColumnCount <= proxy.asf.Vertices.Count)
+                    if (proxy.mesh.RowCount * proxy.mesh.ColumnCount <= proxy.mesh.Vertices.Count)
                     {
-                        for (int row = 0; row < proxy.asf.RowCount; row++)
+                        for (int row = 0; row < proxy.mesh.RowCount; row++)
                         {
-                            aqr.Line(Enumerable.Range(0, proxy.asf.ColumnCount).Select(column => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            importer.Line(Enumerable.Range(0, proxy.mesh.ColumnCount).Select(column => proxy.mesh.Vertices[row * proxy.mesh.ColumnCount + column]), false);
                         }
 
-                        for (int column = 0; column < proxy.asf.ColumnCount; column++)
+                        for (int column = 0; column < proxy.mesh.ColumnCount; column++)
                         {
-                            aqr.Line(Enumerable.Range(0, proxy.asf.RowCount).Select(row => proxy.asf.Vertices[row * proxy.asf.ColumnCount + column]), false);
+                            importer.Line(Enumerable.Range(0, proxy.mesh.RowCount).Select(row => proxy.mesh.Vertices[row * proxy.mesh.ColumnCount + column]), false);
                         }
                     }
 
@@ -227,7 +227,7 @@ internal bool arf()
                 // weight.
                 if(haveLineWeight)
                 {
-                    for(int n=partsBefore;n<aqr._target.Count;n++) { aqr._target[n].LineWeight=lineWeight; }
+                    for(int n=partsBefore;n<importer._target.Count;n++) { importer._target[n].LineWeight=lineWeight; }
                 }
             }
                         }
@@ -235,13 +235,13 @@ internal bool arf()
                        finally { frame=savedFrame; layer=savedLayer; color=savedColor; }
                        // This reports true when the replay added any drawable part or any fill
                        // vertex. A stream with only attribute records reports false.
-                       return aqr._target.Count>before106||(aqr._meshVertices?.Count??0)>before2;
+                       return importer._target.Count>before106||(importer._meshVertices?.Count??0)>before2;
                     }        
                         
-                        internal void arg(CSMath.XYZ center, CSMath.XYZ normal, double radius, CSMath.XYZ from, double sweep)
+                        internal void ImportProxyArc(CSMath.XYZ center, CSMath.XYZ normal, double radius, CSMath.XYZ from, double sweep)
                         {
                             var ocs = CadFileService.Frame.Ocs(normal);
-                            CSMath.XYZ c2 = CadFileService.Importer.jt(center, ocs);
+                            CSMath.XYZ c2 = CadFileService.Importer.ToOcs(center, ocs);
                             // atan2 puts the start angle in the range (-π, π], before any shift
                             // for a negative sweep.
                             double a0 = Math.Atan2(CadFileService.Importer.Dot(from, ocs.Y), CadFileService.Importer.Dot(from, ocs.X));
@@ -267,7 +267,7 @@ internal bool arf()
                             }
                         }
 
-                        internal void arh(CSMath.XYZ point, CSMath.XYZ normal, CSMath.XYZ direction, double height, string text)
+                        internal void ImportProxyText(CSMath.XYZ point, CSMath.XYZ normal, CSMath.XYZ direction, double height, string text)
                         {
                             // Empty text, and a height that is zero, negative or NaN, produce
                             // nothing.
@@ -277,7 +277,7 @@ internal bool arf()
                             }
 
                             var ocs = CadFileService.Frame.Ocs(normal);
-                            ImportText(CadFileService.Importer.jt(point, ocs), height, Math.Atan2(CadFileService.Importer.Dot(direction, ocs.Y), CadFileService.Importer.Dot(direction, ocs.X)), text, normal);
+                            ImportText(CadFileService.Importer.ToOcs(point, ocs), height, Math.Atan2(CadFileService.Importer.Dot(direction, ocs.Y), CadFileService.Importer.Dot(direction, ocs.X)), text, normal);
                         }
             }
 
@@ -298,12 +298,12 @@ internal bool arf()
             internal sealed class fe
             {
                 public int column;
-                public CadFileService.Importer.fk ark;
+                public CadFileService.Importer.ReplayedProxy proxy;
                 internal CSMath.XYZ arl(int row)
                             {
                                 // Vertices are stored row-major, so row r and column c sit at r *
                                 // ColumnCount + c.
-                                return ark.asf.Vertices[row * ark.asf.ColumnCount + column];
+                                return proxy.mesh.Vertices[row * proxy.mesh.ColumnCount + column];
                             }
             }
 
@@ -315,12 +315,12 @@ internal bool arf()
                 public ACadSharp.Entities.Ellipse arp;
                 public CSMath.XYZ axis;
                 public CSMath.XYZ minor;
-                public CadFileService.Importer.fc arq;
+                public CadFileService.Importer.ConversionState state;
                 internal MitaNia.Core.CadPoint arr(ACadSharp.Entities.LwPolyline.Vertex v)
                             {
                                 // The 2D vertex is raised to the polyline's elevation before
                                 // conversion.
-                                return this.arq.aqr.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
+                                return this.state.importer.Transform(new CSMath.XYZ(v.Location.X, v.Location.Y, this.arm.Elevation));
                             }
 
                             internal ValueTuple<CSMath.XYZ, double> ars(ACadSharp.Entities.LwPolyline.Vertex v)
@@ -367,17 +367,17 @@ internal bool arf()
             {
                 public CadFileService.Frame ocs;
                 public ACadSharp.Entities.Hatch hatch;
-                public CadFileService.Importer.fc ary;
+                public CadFileService.Importer.ConversionState state;
                 internal MitaNia.Core.CadPoint arz(MitaNia.Core.CadPoint point)
                             {
                                 // Boundary points are placed at the hatch elevation and mapped
                                 // through the hatch OCS before conversion.
-                                return this.ary.aqr.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
+                                return this.state.importer.Transform(this.ocs.Apply(new CSMath.XYZ(point.X, point.Y, this.hatch.Elevation)));
                             }
 
                             internal MitaNia.Core.CadPoint asa(CSMath.XY seed)
                             {
-                                return this.ary.aqr.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
+                                return this.state.importer.Transform(this.ocs.Apply(new CSMath.XYZ(seed.X, seed.Y, this.hatch.Elevation)));
                             }
             }
 
@@ -393,41 +393,41 @@ internal bool arf()
                             }
             }
 
-            internal sealed class fk
+            internal sealed class ReplayedProxy
             {
-                public CSMath.XYZ asd;
-                public ACadSharp.Entities.ProxyGraphics.ProxyShell ase;
-                public ACadSharp.Entities.ProxyGraphics.ProxyMesh asf;
+                public CSMath.XYZ center;
+                public ACadSharp.Entities.ProxyGraphics.ProxyShell shell;
+                public ACadSharp.Entities.ProxyGraphics.ProxyMesh mesh;
                 public Func<int, bool> asg;
                 public Func<int, CSMath.XYZ> ash;
-                internal double asi(CSMath.XYZ p, ref CadFileService.Importer.fl scope)
+                internal double AngleAt(CSMath.XYZ p, ref CadFileService.Importer.ArcPlane plane)
                             {
-                                return Math.Atan2(CadFileService.Importer.Dot(p - this.asd, scope.ocs.Y), CadFileService.Importer.Dot(p - this.asd, scope.ocs.X));
+                                return Math.Atan2(CadFileService.Importer.Dot(p - this.center, plane.ocs.Y), CadFileService.Importer.Dot(p - this.center, plane.ocs.X));
                             }
 
-                            internal bool asj(int i)
+                            internal bool HasVertex(int i)
                             {
-                                // asj guards ask, which indexes without checking bounds.
-                                return i >= 0 && i < this.ase.Vertices.Count;
+                                // HasVertex guards Vertex, which indexes without checking bounds.
+                                return i >= 0 && i < this.shell.Vertices.Count;
                             }
 
-                            internal CSMath.XYZ ask(int i)
+                            internal CSMath.XYZ Vertex(int i)
                             {
-                                return this.ase.Vertices[i];
+                                return this.shell.Vertices[i];
                             }
             }
 
             internal sealed class fm
             {
                 public int row;
-                public CadFileService.Importer.fk asl;
+                public CadFileService.Importer.ReplayedProxy proxy;
                 internal CSMath.XYZ asm(int column)
                             {
-                                return this.asl.asf.Vertices[this.row * this.asl.asf.ColumnCount + column];
+                                return this.proxy.mesh.Vertices[this.row * this.proxy.mesh.ColumnCount + column];
                             }
             }
 
-            internal sealed class fp
+            internal sealed class DynamicGraphReader
             {
                 public Dictionary<ulong, int> index;
                 public MitaNia.Core.CadDynamicBlock dynamic;
@@ -450,7 +450,7 @@ internal bool arf()
                         return string.IsNullOrWhiteSpace(element.ElementName) || this.dynamic.Parameter(element.ElementName) != null ? this.dynamic.UniqueName(prefix) : element.ElementName;
                     }
 
-                internal MitaNia.Core.CadBlockParameter asv(EvaluationGraph.Edge e)
+                internal MitaNia.Core.CadBlockParameter SourceParameter(EvaluationGraph.Edge e)
                     {
                         // This gives null when the edge's source node has no parameter.
                         return this.byNode.GetValueOrDefault(e.FromNodeIndex);
@@ -521,16 +521,16 @@ internal bool arf()
                             }
             }
 
-            internal sealed class fs
+            internal sealed class ActionFrame
             {
                 public int target;
                 public MitaNia.Core.CadBlockAction action;
-                internal bool asz(EvaluationGraph.Edge e)
+                internal bool EndsAtTarget(EvaluationGraph.Edge e)
                             {
                                 return e.ToNodeIndex == this.target;
                             }
 
-                            internal bool ata(MitaNia.Core.CadPoint q)
+                            internal bool Contains(MitaNia.Core.CadPoint q)
                             {
                                 // The bounds are inclusive, with a 1e-9 margin so points lying on
                                 // the frame edge still count as inside.
@@ -538,14 +538,14 @@ internal bool arf()
                             }
             }
 
-            internal sealed class ft
+            internal sealed class UnshownExpressions
             {
                 public HashSet<EvaluationExpression> shown;
-                public CadFileService.Importer.fp atb;
-                internal bool atc(KeyValuePair<EvaluationExpression, string> e)
+                public CadFileService.Importer.DynamicGraphReader reader;
+                internal bool Contains(KeyValuePair<EvaluationExpression, string> e)
                             {
                                 // Only expressions that are listed and not yet shown pass.
-                                return this.atb.listed.Contains(e.Key) && !this.shown.Contains(e.Key);
+                                return this.reader.listed.Contains(e.Key) && !this.shown.Contains(e.Key);
                             }
             }
         }

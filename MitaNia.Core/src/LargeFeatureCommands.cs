@@ -1,3 +1,0 @@
-using System.Text.Json;
-
-namespace MitaNia.Core;

@@ -6,6 +6,13 @@ namespace MitaNia.Core;
 
 public static partial class CadCommands
 {
+    /// <summary>"*A" and the first number from <paramref name="number"/> on that no group of the drawing holds.</summary>
+    static string FreeUnnamedGroupName(CadDocument document, int number)
+    {
+        while (document.Groups.Any(g => g.Name == "*A" + number)) number++;
+        return "*A" + number;
+    }
+
     public static async Task GroupAsync(CadCommandContext c)
     {
         var opt = await c.GetKeyword("Enter a group option", "? Order Add Remove Explode REName Selectable Create", "Create");
@@ -19,7 +26,7 @@ public static partial class CadCommands
                 // An empty or "*" name makes an unnamed group called "*A" plus a number, starting at
                 // one more than the current count of unnamed groups and skipping numbers already in
                 // use, so with two unnamed groups the new one is normally "*A3".
-                if (unnamed) { int k = c.Document.Groups.Count(g=>g.Unnamed)+1; while (c.Document.Groups.Any(g=>g.Name=="*A"+k)) k++; name = "*A" + k; }
+                if (unnamed) name = FreeUnnamedGroupName(c.Document, c.Document.Groups.Count(g=>g.Unnamed)+1);
                 else if (c.Document.Groups.Any(g=>g.Name==name.ToUpperInvariant())) { c.Message("Group \"" + name + "\" already exists."); break; }
                 // Unnamed groups skip the description prompt and get an empty description.
                 var desc = unnamed ? new CadInputResult(CadInputStatus.Ok, default(CadPoint), 0, "", null, null, false) : await c.GetString("Enter group description");

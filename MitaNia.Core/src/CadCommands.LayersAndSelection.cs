@@ -270,8 +270,7 @@ public static partial class CadCommands
                         c.BeginChange();
                         // An unnamed group is named "*A" plus the next number after the group count
                         // that no group uses yet. All group names are stored in upper case.
-                        int number = c.Document.Groups.Count + 1; while (c.Document.Groups.Any(g => g.Name == $"*A{number}")) number++;
-                        var group = new CadGroup { Name = (unnamed ? $"*A{number}" : name.Text).ToUpperInvariant(), Description = "", Unnamed = unnamed, Members = [.. selection.Select(e => e.Id)] };
+                        var group = new CadGroup { Name = (unnamed ? FreeUnnamedGroupName(c.Document, c.Document.Groups.Count + 1) : name.Text).ToUpperInvariant(), Description = "", Unnamed = unnamed, Members = [.. selection.Select(e => e.Id)] };
                         c.Document.Groups.Add(group);
                         // The group's member list is the only record of membership; entities hold no
                         // group names.

@@ -90,10 +90,9 @@ public static partial class CadCommands
             c.Add(entity, false);
         }
         // a tile and its trimmed pieces usually move as one
-        int number = c.Document.Groups.Count + 1; while (c.Document.Groups.Any(g => g.Name == "*A" + number)) number++;
         c.Document.Groups.Add(new CadGroup
         {
-            Name = "*A" + number,
+            Name = FreeUnnamedGroupName(c.Document, c.Document.Groups.Count + 1),
             Unnamed = true,
             Description = "SUPERHATCH",
             Members = covered.Select(e => e.Id).ToList(),

@@ -309,15 +309,7 @@ public sealed class CadDimValues(CadDimStyle? style, IReadOnlyDictionary<string,
         switch (Int("DIMAUNIT"))
         {
             case 1: // DMS
-                double d = Math.Floor(degrees);
-                double minutes = Math.Floor((degrees - d) * 60);
-                double seconds = ((degrees - d) * 60 - minutes) * 60;
-                if (decimals > 2)
-                {
-                    seconds = Math.Round(seconds, Math.Max(0, decimals - 4), MidpointRounding.AwayFromZero);
-                    if (seconds >= 60) { seconds = 0; minutes++; }
-                    if (minutes >= 60) { minutes = 0; d++; }
-                }
+                var (d, minutes, seconds) = CadUnitsFormat.Dms(degrees, decimals);
                 // DMS precision: 0 gives degrees only, 1 or 2 add minutes, and 3 or more add
                 // seconds with decimals-4 places. For example, 4 gives whole seconds.
                 if (decimals > 0)

@@ -52,6 +52,18 @@ public static class CadUnitsFormat
 
     public static string Angle(double radians, CadSystemVariables variables) => Angle(radians, variables.GetInt("AUNITS"), variables.GetInt("AUPREC"));
 
+    /// <summary>
+    /// Splits non-negative degrees into degrees, minutes and seconds. Above precision 2 the seconds
+    /// are rounded to their shown places (precision minus 4) first, so 59.5 or more carries into the
+    /// minutes and degrees instead of showing 60.
+    /// </summary>
+    internal static (double Degrees, double Minutes, double Seconds) Dms(double degrees, int precision)
+    {
+        double d = Math.Floor(degrees), m = Math.Floor((degrees - d) * 60), s = ((degrees - d) * 60 - m) * 60;
+        if (precision > 2) { s = Math.Round(s, Math.Max(0, precision - 4), MidpointRounding.AwayFromZero); if (s >= 60) { s = 0; m++; } if (m >= 60) { m = 0; d++; } }
+        return (d, m, s);
+    }
+
     /// <summary>0 decimal degrees, 1 D/M/S, 2 grads, 3 radians, 4 bearing.</summary>
     public static string Angle(double radians, int units, int precision)
     {
@@ -63,10 +75,7 @@ public static class CadUnitsFormat
             case 1:
                 // Degrees, minutes and seconds come from the magnitude so the sign is written once
                 // in front.
-                var magnitude = Math.Abs(degrees); var d = Math.Floor(magnitude); var m = Math.Floor((magnitude - d) * 60); var s = ((magnitude - d) * 60 - m) * 60;
-                // Seconds are rounded to their shown places first, so 59.5 or more carries into the
-                // minutes and degrees instead of showing 60.
-                if (precision > 2) { s = Math.Round(s, Math.Max(0, precision - 4), MidpointRounding.AwayFromZero); if (s >= 60) { s = 0; m++; } if (m >= 60) { m = 0; d++; } }
+                var (d, m, s) = Dms(Math.Abs(degrees), precision);
                 var sign = degrees < 0 ? "-" : "";
                 // Seconds appear only above precision 2 and carry precision minus 4 decimals;
                 // minutes appear at precision 1 or 2.

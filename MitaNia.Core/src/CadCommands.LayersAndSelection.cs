@@ -509,7 +509,7 @@ public static partial class CadCommands
                 {
                     e.Table = fromTable.Clone();
                     for (var index = 0;index<Math.Min(toTable.Cells.Count, fromTable.Cells.Count);index++)
-                        toTable.Cells[index].Text=fromTable.Cells[index].Text;
+                        e.Table.Cells[index].Text=toTable.Cells[index].Text;
                 }
                 // Style, row heights and column widths live on the table; merges are the cells' spans.
                 e.Table?.Style=fromTable.Style;

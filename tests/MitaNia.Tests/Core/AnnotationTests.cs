@@ -139,4 +139,12 @@ public class AnnotationTests
         Assert.Contains("1;2", runs);
         Assert.Contains("3", runs);
     }
+
+    [Fact]
+    public void MatchPropertiesOntoATableKeepsTheTargetsCellText()
+    {
+        var editor = Run("TABLE", "2", "1", "0,0", "Src", "A", "B", "TABLE", "2", "1", "1000,0", "Dst", "X", "Y",
+            "MATCHPROP", "1,-1", "1001,-1", "");
+        Assert.Equal(["Dst", "", "X", "Y", "", ""], editor.Document.Entities[1].Table!.Cells.Select(cell => cell.Text));
+    }
 }

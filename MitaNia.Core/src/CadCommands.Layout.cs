@@ -110,9 +110,9 @@ public static partial class CadCommands
                         return false;
                     }
 
-                    // The entered paper height is stored as given. The viewport scale is not
-                    // applied, so the viewport only serves as a precondition.
-                    entity.Height = height.Number;
+                    // The entered paper height is divided by the viewport scale, so a paper height
+                    // of 2.5 under a viewport scale of 0.02 gives a model height of 125.
+                    entity.Height = height.Number / viewport.Scale;
                     return true;
                 });
 

@@ -107,7 +107,9 @@ public class JoinedBodyTests
     {
         var editor = Run("CIRCLE", "0,0", "1", "-BLOCK", "B1", "0,0", "L", "", "-INSERT", "B1", "0,0", "1", "1", "0",
             "TEXT", "20,0", "2.5", "0", "Hello", "", "LAYOUTWIZARD", "L1", "", "", "", "PSTSCALE", "5", "ALL", "");
-        Assert.Equal(5, editor.Document.Entities.Single(e => e.Kind == EntityKind.Text).Height);
+        // The paper height is divided by the wizard viewport's scale (its height over the model height it shows).
+        Assert.Equal(5 / editor.Document.Layouts.SelectMany(l => l.Viewports).First(v => v.On).Scale,
+            editor.Document.Entities.Single(e => e.Kind == EntityKind.Text).Height, 9);
         var reference = editor.Document.Entities.Single(e => e.Kind != EntityKind.Text);
         double before = CadMatrix3D.FromArray(reference.Native!.Placement).UniformScale;
         Messages(editor, "PSBSCALE", "ALL", "", "3");

@@ -17,5 +17,5 @@ public static partial class CadCommands
     /// <summary>
     /// Defaults to target row 1 when no rows are given.
     /// </summary>
-    static Task Pad(CadCommandContext c,bool min,bool prune)=>c.UiAsync(async u=>{int t=PickTable(c);if(t<0)return;Output(c,t,out _,out _,out var rows);int[] target=(await u?.PromptSequenceNumbersAsync("Enter target rows:")) as int[]??[1];if(Prepare(c,false,false,[],[],min&&prune?[]:null,rows,target))TablePreview(c);});
+    static Task Pad(CadCommandContext c,bool min,bool prune)=>c.UiAsync(async u=>{int t=PickTable(c);if(t<0)return;Output(c,t,out _,out _,out var rows);int[] target=(await u?.PromptSequenceNumbersAsync("Enter target rows:")) as int[]??[1];if(Prepare(c,min,prune,[],[],min&&prune?[]:null,rows,target))TablePreview(c);});
 }

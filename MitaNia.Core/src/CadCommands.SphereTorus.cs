@@ -22,6 +22,42 @@ public static partial class CadCommands
             center = (end1.Point + end2.Point) * 0.5;
             radius = (end2.Point - end1.Point).Length3D / 2;
         }
+        else if (first.IsKeyword("3P"))
+        {
+            CadInputResult p1 = await c.GetPoint("Specify first point", null);
+            if (!p1.Ok) return;
+            CadInputResult p2 = await c.GetPoint("Specify second point", p1.Point);
+            if (!p2.Ok) return;
+            CadInputResult p3 = await c.GetPoint("Specify third point", p2.Point);
+            if (!p3.Ok) return;
+            // The three points lie on a great circle, so the center is the center of the circle
+            // through them: with u = p1 - p3, v = p2 - p3 and n = u x v it is
+            // p3 + ((|u|²v - |v|²u) x n) / (2|n|²). (0,0,0), (4,0,0) and (0,4,0) give center
+            // (2,2,0), radius 2.83.
+            CadPoint u = p1.Point - p3.Point, v = p2.Point - p3.Point, n = CadVector.Cross(u, v);
+            double nn = CadVector.Dot(n, n);
+            if (!(nn > 1e-20 * CadVector.Dot(u, u) * CadVector.Dot(v, v)))
+            {
+                c.Message("The three points are collinear.");
+                return;
+            }
+            center = p3.Point + CadVector.Cross(v * CadVector.Dot(u, u) - u * CadVector.Dot(v, v), n) * (1 / (2 * nn));
+            radius = (p1.Point - center).Length3D;
+        }
+        else if (first.IsKeyword("Ttr"))
+        {
+            // As CIRCLE Ttr: the center lies where a circle of the radius touches both objects.
+            if (await AskTangent(c, "Specify point on object for first tangent") is not { } tangent1) return;
+            if (await AskTangent(c, "Specify point on object for second tangent") is not { } tangent2) return;
+            CadInputResult size = await c.GetDistance("Specify radius", rubberBand: tangent2.Pick);
+            if (!size.Ok) return;
+            if (!CadTangentCircles.TryTangentTangentRadius(tangent1, tangent2, size.Number, out center))
+            {
+                c.Message("Sphere does not exist.");
+                return;
+            }
+            radius = size.Number;
+        }
         else
         {
             if (!first.Ok) return;

@@ -99,4 +99,16 @@ public class SolidTests
         var editor = Run("3DFACE", "0,0,0", "10,0,0", "10,10,0", "0,10,0", "", "EDGE", "5,0", "5,0", "");
         Assert.All(Assert.Single(editor.Document.Entities).Native!.Definition.Mesh!.Faces.SelectMany(f => f), i => Assert.True(i >= 0));
     }
+
+    [Fact]
+    public void SphereThreePointAndTtrGoThroughThePointsAndTouchTheLines()
+    {
+        // 3P: the circle through the points is a great circle, center (2,2,0).
+        var sphere = Assert.Single(Run("SPHERE", "3P", "0,0", "4,0", "0,4").Document.Entities);
+        Assert.All(CadMeshes.World(sphere)!.Vertices, p => Assert.Equal(Math.Sqrt(8), (p - new CadPoint(2, 2, 0)).Length3D, 6));
+        // Ttr: radius 2 touching both axes puts the center at (2,2,0) too.
+        sphere = Run("LINE", "0,0", "10,0", "", "LINE", "0,0", "0,10", "", "SPHERE", "T", "5,0", "0,5", "2").Document.Entities[^1];
+        Assert.All(CadMeshes.World(sphere)!.Vertices, p => Assert.Equal(2, (p - new CadPoint(2, 2, 0)).Length3D, 6));
+    }
+
 }

@@ -320,9 +320,9 @@ public static partial class CadCommands
         // an open or tangled border cannot loop forever.
         while (next.TryGetValue(loop[^1], out int previous) && previous != b0 && loop.Count <= free.Count)
             loop.Add(previous);
-        // Fewer than three vertices means the walk did not close into a polygon, e.g. it hit a
-        // dead end after one step.
-        if (loop.Count < 3)
+        // The walk closed only if the last vertex leads back to b0; a dead end or the step limit
+        // leaves an open or tangled chain. Fewer than three vertices make no polygon either.
+        if (loop.Count < 3 || next.GetValueOrDefault(loop[^1], -1) != b0)
         {
             c.Message("The border does not close.");
             return;

@@ -111,4 +111,13 @@ public class SolidTests
         Assert.All(CadMeshes.World(sphere)!.Vertices, p => Assert.Equal(2, (p - new CadPoint(2, 2, 0)).Length3D, 6));
     }
 
+    [Fact]
+    public void MeshCapOfABowTieBorderAddsNoTangledFace()
+    {
+        // Two triangles meeting at one corner: the border walk from the picked edge never returns to it.
+        var editor = Run("PFACE", "0,0", "10,0", "0,10", "-10,0", "0,-10", "", "1", "2", "3", "", "1", "4", "5", "", "",
+            "MESHSMOOTH", "ALL", "");
+        Assert.Contains(Messages(editor, "MESHCAP", "-5,0"), m => m.Contains("The border does not close."));
+        Assert.Equal(2, CadMeshes.World(Assert.Single(editor.Document.Entities))!.Faces.Count);
+    }
 }

@@ -177,19 +177,19 @@ public static class ConstructiveSolidGeometry
 
     /// <summary>
     /// Splits <paramref name="surface"/> by the closed <paramref name="volume"/> and
-    /// returns the part outside the volume first and the part inside it second.
+    /// returns the part inside the volume first and the part outside it second.
     /// </summary>
     public static (CadMeshData Right, CadMeshData Left) Split(CadMeshData surface, CadMeshData volume)
     {
         var tree = new Node(ToPolygons(volume));
-        var inside = FromPolygons(tree.ClipPolygons(ToPolygons(surface)));
+        var outside = FromPolygons(tree.ClipPolygons(ToPolygons(surface)));
         // Inverting the tree reverses which side the next clip keeps, so the two results divide
         // the surface between them.
         tree.Invert();
-        var outside = FromPolygons(tree.ClipPolygons(ToPolygons(surface)));
+        var inside = FromPolygons(tree.ClipPolygons(ToPolygons(surface)));
         // A PMESH input yields POLYFACE parts; any other kind is kept.
         outside.Kind = inside.Kind = surface.Kind == "PMESH" ? "POLYFACE" : surface.Kind;
-        return (outside, inside);
+        return (inside, outside);
     }
 
     private static CadMeshData? Large(CadMeshData a, CadMeshData b, CadMeshBoolean92.Operation operation)

@@ -67,7 +67,7 @@ public static partial class CadCommands
         if (first.IsKeyword("Xaxis") || first.IsKeyword("Yaxis") || first.IsKeyword("Zaxis") || first.IsKeyword("View"))
         {
             CadInputResult origin = await c.GetPoint("Specify a point on the " + (first.IsKeyword("View") ? "view direction" : first.Text.Substring(0, 1) + " ") + " axis", default(CadPoint), "", true, null, "0,0,0");
-            CadPoint direction = first.IsKeyword("Xaxis") ? CadVector.UnitX : (first.IsKeyword("Yaxis") ? CadVector.UnitY : CadVector.UnitZ);
+            CadPoint direction = first.IsKeyword("Xaxis") ? CadVector.UnitX : (first.IsKeyword("Yaxis") ? CadVector.UnitY : (first.IsKeyword("View") ? c.Variables.GetPoint("VIEWDIR") : CadVector.UnitZ));
             // If the point prompt fails, the base point falls back to default(CadPoint).
             return (origin.Ok ? origin.Point : default(CadPoint), direction);
         }

@@ -99,4 +99,25 @@ public class SolidTests
         var editor = Run("3DFACE", "0,0,0", "10,0,0", "10,10,0", "0,10,0", "", "EDGE", "5,0", "5,0", "");
         Assert.All(Assert.Single(editor.Document.Entities).Native!.Definition.Mesh!.Faces.SelectMany(f => f), i => Assert.True(i >= 0));
     }
+
+    [Fact]
+    public void SphereThreePointAndTtrGoThroughThePointsAndTouchTheLines()
+    {
+        // 3P: the circle through the points is a great circle, center (2,2,0).
+        var sphere = Assert.Single(Run("SPHERE", "3P", "0,0", "4,0", "0,4").Document.Entities);
+        Assert.All(CadMeshes.World(sphere)!.Vertices, p => Assert.Equal(Math.Sqrt(8), (p - new CadPoint(2, 2, 0)).Length3D, 6));
+        // Ttr: radius 2 touching both axes puts the center at (2,2,0) too.
+        sphere = Run("LINE", "0,0", "10,0", "", "LINE", "0,0", "0,10", "", "SPHERE", "T", "5,0", "0,5", "2").Document.Entities[^1];
+        Assert.All(CadMeshes.World(sphere)!.Vertices, p => Assert.Equal(2, (p - new CadPoint(2, 2, 0)).Length3D, 6));
+    }
+
+    [Fact]
+    public void MeshCapOfABowTieBorderAddsNoTangledFace()
+    {
+        // Two triangles meeting at one corner: the border walk from the picked edge never returns to it.
+        var editor = Run("PFACE", "0,0", "10,0", "0,10", "-10,0", "0,-10", "", "1", "2", "3", "", "1", "4", "5", "", "",
+            "MESHSMOOTH", "ALL", "");
+        Assert.Contains(Messages(editor, "MESHCAP", "-5,0"), m => m.Contains("The border does not close."));
+        Assert.Equal(2, CadMeshes.World(Assert.Single(editor.Document.Entities))!.Faces.Count);
+    }
 }

@@ -143,9 +143,10 @@ public static partial class CadCommands
                 "Linear");
             if (type.None)
                 return;
-            // Parameters are named after their type on creation, so this name check limits each
-            // type to one; a renamed parameter no longer blocks a second of its type.
-            if (dynamic.Parameters.Any(p => p.Name == type.Text))
+            // Parameters are named after their type on creation (upper-cased), so this name check,
+            // which ignores case, limits each type to one; a renamed parameter no longer blocks a
+            // second of its type.
+            if (dynamic.Parameter(type.Text) is not null)
             {
                 c.Message($"A {type.Text} parameter already exists; only one of that type is supported.");
                 return;

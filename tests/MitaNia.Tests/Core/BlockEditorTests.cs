@@ -65,4 +65,13 @@ public class BlockEditorTests
         var editor = Run("LINE", "0,0", "10,0", "", "LINE", "0,5", "10,5", "", "GROUP", "CR", "g1", "L", "");
         Assert.Contains("1 object(s) added to group \"G1\".", Messages(editor, "Group", "G1", "ALL", ""));
     }
+
+    [Fact]
+    public void BparameterKeepsOneParameterOfAType()
+    {
+        var editor = Run([.. Door, "BEDIT", "DOOR", "BPARAMETER", "Linear", "0,0", "4,0"]);
+        editor.Cancel();
+        Assert.Contains("A Linear parameter already exists; only one of that type is supported.", Messages(editor, "BPARAMETER", "Linear"));
+        Assert.Single(editor.DynamicSession!.Parameters);
+    }
 }

@@ -575,7 +575,10 @@ public static partial class CadCommands
             c.BeginChange();
             foreach (var id in selected)
                 if (c.Document.FindEntity(id) is { Kind: EntityKind.Image, Points.Count: > 2 } e)
-                    e.Points[2] = e.Points[0] + CadTextLayout.Rotate(new CadPoint(Geometry.Distance(e.Points[0], e.Points[1]) * f, 0), CadAnnotationGraphics.Angle(e.Points[1] - e.Points[0])) + CadTextLayout.Rotate(new CadPoint(0, Geometry.Distance(e.Points[0], e.Points[2]) * f), CadAnnotationGraphics.Angle(e.Points[2] - e.Points[0]));
+                {
+                    e.Points[1] = e.Points[0] + CadTextLayout.Rotate(new CadPoint(Geometry.Distance(e.Points[0], e.Points[1]) * f, 0), CadAnnotationGraphics.Angle(e.Points[1] - e.Points[0]));
+                    e.Points[2] = e.Points[0] + CadTextLayout.Rotate(new CadPoint(Geometry.Distance(e.Points[0], e.Points[2]) * f, 0), CadAnnotationGraphics.Angle(e.Points[2] - e.Points[0]));
+                }
             c.Editor.MarkModified();
         }, "", undoable: true);
         r.Add("MARKUP", async c =>

@@ -372,15 +372,15 @@ public static partial class CadCommands
             if (with.Status != CadInputStatus.Keyword) return;
             c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1);
         }
-        double? through = null;
+        CadPoint? through = null;
         if (entry.IsKeyword("Through"))
         {
             CadInputResult start = await c.GetPoint("Specify through point");
             if (!start.Ok) return;
-            through = start.Point.X;
+            through = start.Point;
         }
         else if (entry.Ok && entry.Scalar) distance = entry.Value;
-        else { CadInputResult point = await c.GetPoint("Specify offset distance"); through = point.Ok ? point.Point.X : (entry.Scalar ? 0 : distance); CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "No" : "Yes", false); if (with.Status != CadInputStatus.Keyword) return; c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1); }
+        else { CadInputResult point = await c.GetPoint("Specify offset distance"); through = point.Ok ? point.Point : null; CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "No" : "Yes", false); if (with.Status != CadInputStatus.Keyword) return; c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1); }
         bool erase = c.Variables.GetDouble("OFFSETERASE") != 0;
         // Storing double.MaxValue records Through mode for the next run.
         c.Variables.Set("OFFSETDIST", through is null ? distance : double.MaxValue);
@@ -395,19 +395,20 @@ public static partial class CadCommands
                 // The values are copied to locals so the preview callback always uses what was in
                 // effect when this prompt began.
                 double captured = distance;
-                double? throughPoint = through;
+                CadPoint? throughPoint = through;
                 CadEntity? selected = source.Entity;
                 direction = await c.GetPoint("Specify point on side to offset or [Exit/Multiple/Undo]:", source.Point, "Exit Multiple Undo", false, m =>
                 {
                     if (selected is null) return [];
-                    double d = throughPoint ?? captured;
+                    // In Through mode the distance is the through point's distance from the object.
+                    double d = throughPoint is { } at ? at.DistanceTo(CadCurves.ClosestPoint(selected, at)) : captured;
                     return CadOffsetCurves.TryOffset(selected, d, m, out var o, out _) && o is not null ? [o] : [];
                 });
                 if (direction.IsKeyword("Exit")) return;
                 // Multiple prompts for the side again for the same source object.
                 if (direction.IsKeyword("Multiple")) continue;
                 if (!direction.Ok) return;
-                double d = through ?? captured;
+                double d = through is { } at ? at.DistanceTo(CadCurves.ClosestPoint(source.Entity, at)) : captured;
                 if (!CadOffsetCurves.TryOffset(source.Entity, d, direction.Point, out offset, out var error) || offset is null) { c.Message(error); offset = null; continue; }
                 break;
             }

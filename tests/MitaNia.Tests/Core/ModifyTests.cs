@@ -121,4 +121,11 @@ public class ModifyTests
         var hatch = Assert.Single(editor.Document.Entities, e => e.Kind == EntityKind.Hatch);
         Assert.Equal(Math.PI / 6, hatch.HatchAngle, 9);
     }
+
+    [Fact]
+    public void OffsetThroughPassesThroughThePickedPoint()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "OFFSET", "Through", "5,3", "5,0", "5,1");
+        Assert.Equal([0d, 3d], editor.Document.Entities.Select(e => e.Points[0].Y).Order());
+    }
 }

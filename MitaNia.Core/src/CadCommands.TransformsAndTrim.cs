@@ -379,7 +379,7 @@ public static partial class CadCommands
             if (!start.Ok) return;
             through = start.Point;
         }
-        else if (entry.Ok && entry.Scalar) distance = entry.Value;
+        else if (entry.Ok) distance = entry.Value;
         else { CadInputResult point = await c.GetPoint("Specify offset distance"); through = point.Ok ? point.Point : null; CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "No" : "Yes", false); if (with.Status != CadInputStatus.Keyword) return; c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1); }
         bool erase = c.Variables.GetDouble("OFFSETERASE") != 0;
         // Storing double.MaxValue records Through mode for the next run.

@@ -128,4 +128,11 @@ public class ModifyTests
         var editor = Run("LINE", "0,0", "10,0", "", "OFFSET", "Through", "5,3", "5,0", "5,1");
         Assert.Equal([0d, 3d], editor.Document.Entities.Select(e => e.Points[0].Y).Order());
     }
+
+    [Fact]
+    public void OffsetTakesADistancePickedAsTwoPoints()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "OFFSET", "0,0", "2,0", "5,0", "5,1");
+        Assert.Equal([0d, 2d], editor.Document.Entities.Select(e => e.Points[0].Y).Order());
+    }
 }

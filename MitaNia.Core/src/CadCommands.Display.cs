@@ -33,7 +33,7 @@ public static partial class CadCommands
             return;
         }
 
-        static int Gray(CadInputResult input, int fallback) => input.Ok ? input.Integer : fallback;
+        static int Gray(CadInputResult input, int fallback) => (int)Math.Round(255 * (input.Ok ? input.Integer : fallback) / 100.0);
         int gray = 50;
         string color = "8";
         if (pattern.Equals("RGBcolor", StringComparison.OrdinalIgnoreCase))
@@ -41,8 +41,8 @@ public static partial class CadCommands
             CadInputResult red = await context.GetInteger("Red <100>", 100, "", 0, 100);
             CadInputResult green = await context.GetInteger("Green <0>", 0, "", 0, 100);
             CadInputResult blue = await context.GetInteger("Blue <0>", 0, "", 0, 100);
-            // Each channel is a 0-100 prompt value shifted straight into an RGB byte, so red 100
-            // gives 0x640000 rather than full red.
+            // Each channel is a 0-100 prompt value scaled to a byte, so red 100 gives full red
+            // 0xFF0000.
             color = CadColors.ToHex((Gray(red, 100) << 16) | (Gray(green, 0) << 8) | Gray(blue, 0));
         }
         else if (pattern.Equals("Grayscale", StringComparison.OrdinalIgnoreCase) || pattern.EndsWith("gray", StringComparison.OrdinalIgnoreCase))
@@ -88,7 +88,7 @@ public static partial class CadCommands
             Color = color,
             Layer = selected.Entity.Layer,
         };
-        if (context.Add(entity, true))
+        if (context.Add(entity, false))
         {
             context.Message($"PostScript fill {pattern} applied.");
         }

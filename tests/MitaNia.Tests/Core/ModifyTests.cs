@@ -135,4 +135,11 @@ public class ModifyTests
         var editor = Run("LINE", "0,0", "10,0", "", "OFFSET", "0,0", "2,0", "5,0", "5,1");
         Assert.Equal([0d, 2d], editor.Document.Entities.Select(e => e.Points[0].Y).Order());
     }
+
+    [Fact]
+    public void PsfillKeepsItsFillColourAtFullIntensity()
+    {
+        var editor = Run("CIRCLE", "0,0", "5", "PSFILL", "5,0", "RGBcolor", "100", "0", "0", "PSFILL", "5,0", "Grayscale", "50");
+        Assert.Equal(["#FF0000", "#808080"], editor.Document.Entities.Where(e => e.Kind == EntityKind.Hatch).Select(e => e.Color));
+    }
 }

@@ -32,8 +32,9 @@ public static partial class CadFileService
             // reflecting or shearing frame would turn rotations, arcs and text the wrong way, so
             // everything is left to the fallback.
             bool properSimilarity = frame.IsSimilarity && frame.Orientation2D > 0;   // an improper frame reflects
-            // Text heights carry the frame scale.
+            // Text heights carry the frame scale, and text angles its rotation.
             double scale = double.Hypot(frame.X.X, frame.X.Y);
+            double turn = Math.Atan2(frame.X.Y, frame.X.X);
             if (!properSimilarity)
             {
                 return null;
@@ -227,7 +228,7 @@ public static partial class CadFileService
                         ? name : shapeEntity.ShapeIndex.ToString(CultureInfo.InvariantCulture);
                     entityResult.Points = [point(shapeEntity.InsertionPoint)];
                     entityResult.Height = shapeEntity.Size * scale;
-                    entityResult.Rotation = shapeEntity.Rotation;
+                    entityResult.Rotation = shapeEntity.Rotation + turn;
                     // A relative X scale of exactly 1 is stored as 0, which means the default
                     // width.
                     entityResult.TextWidthFactor = shapeEntity.RelativeXScale == 1 ? 0 : shapeEntity.RelativeXScale;
@@ -240,7 +241,7 @@ public static partial class CadFileService
                     entityResult.TextKind = "TOLERANCE";
                     entityResult.Text = tol.Text ?? "";
                     entityResult.Points = [point(tol.InsertionPoint)];
-                    entityResult.Rotation = Math.Atan2(tol.Direction.Y, tol.Direction.X);
+                    entityResult.Rotation = Math.Atan2(tol.Direction.Y, tol.Direction.X) + turn;
                     entityResult.Height = (tol.Style?.TextHeight ?? 2.5) * (tol.Style is { ScaleFactor: > 0 } ? tol.Style.ScaleFactor : 1) * scale;
                     string tolStyle = tol.Style?.Name;
                     if (!string.IsNullOrEmpty(tolStyle))
@@ -294,12 +295,15 @@ public static partial class CadFileService
                     // inches. Example: a 210 mm page in a millimetre drawing, with 25.4 block
                     // units per inch and XScale 1, gives a width of 210.
                     double width = widthMm / 25.4 * blockInch * pdf.XScale, height = heightMm / 25.4 * blockInch * pdf.YScale;
-                    CadPoint origin = point(pdf.InsertPoint);
+                    // The sides are taken in the underlay's own frame and then placed through the
+                    // block frame, as the image corners are, so its scale and rotation apply too.
+                    XYZ origin = pdf.InsertPoint;
+                    CadPoint across = CadTextLayout.Rotate(new CadPoint(width, 0, 0), pdf.Rotation), up = CadTextLayout.Rotate(new CadPoint(0, height, 0), pdf.Rotation);
                     entityResult.Points =
                     [
-                        origin,
-                        origin + CadTextLayout.Rotate(new CadPoint(width, 0, 0), pdf.Rotation),
-                        origin + CadTextLayout.Rotate(new CadPoint(0, height, 0), pdf.Rotation)
+                        point(origin),
+                        point(origin + new XYZ(across.X, across.Y, 0)),
+                        point(origin + new XYZ(up.X, up.Y, 0))
                     ];
                     // a two-point clip holds a rectangle's opposite corners
                     if (pdf.ClipBoundaryVertices.Count >= 2 && pdf.Flags.HasFlag(UnderlayDisplayFlags.ClippingOn))
@@ -311,7 +315,10 @@ public static partial class CadFileService
                             ? [pdf.ClipBoundaryVertices[0], new XY(pdf.ClipBoundaryVertices[1].X, pdf.ClipBoundaryVertices[0].Y),
                                 pdf.ClipBoundaryVertices[1], new XY(pdf.ClipBoundaryVertices[0].X, pdf.ClipBoundaryVertices[1].Y)]
                             : pdf.ClipBoundaryVertices;
-                        entityResult.ClipBoundary = path.Select(c => point(new XYZ(c.X, c.Y, 0))).ToList();   // underlay-local
+                        // The vertices are underlay-local (unrotated, unscaled, from the insert
+                        // point), so they are scaled, rotated and moved to the insert point first.
+                        entityResult.ClipBoundary = path.Select(c => CadTextLayout.Rotate(new CadPoint(c.X * pdf.XScale, c.Y * pdf.YScale, 0), pdf.Rotation))
+                            .Select(c => point(origin + new XYZ(c.X, c.Y, 0))).ToList();
                     }
                     // Underlay contrast is stored only when it is neither 100 nor 0.
                     if (pdf.Contrast != 100 && pdf.Contrast != 0)
@@ -349,8 +356,8 @@ public static partial class CadFileService
                     entityResult.Center = point(mt.InsertPoint);
                     // A non-zero alignment vector sets the direction and overrides the stored
                     // rotation.
-                    entityResult.Rotation = mt.AlignmentPoint.X == 0 && mt.AlignmentPoint.Y == 0
-                        ? mt.Rotation : Math.Atan2(mt.AlignmentPoint.Y, mt.AlignmentPoint.X);
+                    entityResult.Rotation = (mt.AlignmentPoint.X == 0 && mt.AlignmentPoint.Y == 0
+                        ? mt.Rotation : Math.Atan2(mt.AlignmentPoint.Y, mt.AlignmentPoint.X)) + turn;
                     entityResult.Height = mt.Height * scale;
                     entityResult.TextWidth = Math.Max(0, mt.RectangleWidth) * scale;
                     if (double.IsFinite(mt.RectangleHeight) && mt.RectangleHeight > 0)
@@ -425,7 +432,7 @@ public static partial class CadFileService
                         CadEntity entityResult = baseOf(EntityKind.Text);
                         entityResult.Text = te.Value ?? "";
                         entityResult.Height = te.Height * scale;
-                        entityResult.Rotation = te.Rotation;
+                        entityResult.Rotation = te.Rotation + turn;
                         entityResult.TextHAlign = (int)te.HorizontalAlignment;
                         entityResult.TextVAlign = (int)te.VerticalAlignment;
                         // Horizontal values past Fit are stored as Left.

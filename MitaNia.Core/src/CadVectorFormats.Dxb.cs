@@ -25,6 +25,9 @@ static partial class CadVectorFormats
             short s = BitConverter.ToInt16(data, at); at += 2; return s * scale;
         }
         CadPoint P() { double x = N(), y = N(); return new(x, y, 0); }
+        // An angle (degrees) is no coordinate, so the scale does not apply: in integer mode it is
+        // a 32-bit long in millionths of a degree, in float mode a double.
+        double A() { if (floats) return N(); int v = BitConverter.ToInt32(data, at); at += 4; return v / 1e6; }
 
         string layer = "0";
         string? color = null;
@@ -66,7 +69,7 @@ static partial class CadVectorFormats
                 case 0x08:           // arc: centre, radius, start and end angles (degrees)
                     {
                         var c = P(); double r = N();
-                        double from = N() * Math.PI / 180, to = N() * Math.PI / 180;
+                        double from = A() * Math.PI / 180, to = A() * Math.PI / 180;
                         items.Add(new CadEntity { Kind = EntityKind.Arc, Center = c, Radius = r,
                             StartAngle = from, EndAngle = to, Layer = layer, Color = color });
                         break;

@@ -99,4 +99,17 @@ public class FileTests
         Assert.Equal(line.Points.SelectMany(p => new[] { p.X, p.Y }), read.Points.SelectMany(p => new[] { p.X, p.Y }), (a, b) => Math.Abs(a - b) < 1e-9);
         Assert.True(File.Exists(Path.Combine(folder, "PlanB.dwg")));
     }
+
+    [Fact]
+    public void DxbArcAnglesInIntegerModeAreNotScaled()
+    {
+        // header, scale factor 2, then an arc: centre (5,5), radius 3, 0 to 90 degrees in millionths
+        byte[] data = [.. "AutoCAD DXB 1.0\r\n\u001a\0"u8, 0x80, .. BitConverter.GetBytes(2.0), 0x08,
+            .. BitConverter.GetBytes((short)5), .. BitConverter.GetBytes((short)5), .. BitConverter.GetBytes((short)3),
+            .. BitConverter.GetBytes(0), .. BitConverter.GetBytes(90_000_000), 0x00];
+        var arc = Assert.Single(CadVectorFormats.ReadDxb(data));
+        Assert.Equal((new CadPoint(10, 10), 6.0), (arc.Center, arc.Radius));
+        Assert.Equal(0, arc.StartAngle, 12);
+        Assert.Equal(Math.PI / 2, arc.EndAngle, 12);
+    }
 }

@@ -55,10 +55,10 @@ public sealed record CadTextEditRequest56(CadTextEditKind56 Kind, string Content
                 + Math.Clamp(entity.TextHAlign, 0, 2), entity.TextWidth, entity.MTextColumns,
                 entity.Color);
         var box = CadTextLayout.Box(entity, true);
-        // Anchor is the box origin plus its rotated far corner; non-finite box sizes fall back to
-        // the first point or centre.
-        CadPoint point = double.IsFinite(box.Right) && double.IsFinite(box.Top)
-            ? box.Insert + CadTextLayout.Rotate(new CadPoint(box.Right, box.Top), box.Angle)
+        // Anchor is the box origin plus its rotated bottom-left corner, matching attachment 6
+        // (bottom row, left column); non-finite box sizes fall back to the first point or centre.
+        CadPoint point = double.IsFinite(box.Left) && double.IsFinite(box.Bottom)
+            ? box.Insert + CadTextLayout.Rotate(new CadPoint(box.Left, box.Bottom), box.Angle)
             : anchorPoint;
         return new CadTextEditRequest56(CadTextEditKind56.Text, entity.Text, entity.Height, style,
             point, entity.Rotation, 6, 0, null, entity.Color);

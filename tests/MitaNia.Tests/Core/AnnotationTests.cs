@@ -139,4 +139,13 @@ public class AnnotationTests
         Assert.Contains("1;2", runs);
         Assert.Contains("3", runs);
     }
+
+    [Fact]
+    public void TextEditRequestAnchorsSingleLineTextAtItsBottomLeftForAttachmentSix()
+    {
+        var editor = Run("TEXT", "3,4", "2", "0", "Hello", "");
+        var request = CadTextEditRequest56.For(editor.Document, Assert.Single(editor.Document.Entities));
+        Assert.Equal(6, request.Attachment);
+        Assert.Equal((3.0, 4.0), (Math.Round(request.Anchor.X, 9), Math.Round(request.Anchor.Y, 9)));
+    }
 }

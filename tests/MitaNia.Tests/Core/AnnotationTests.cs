@@ -147,4 +147,13 @@ public class AnnotationTests
             "MATCHPROP", "1,-1", "1001,-1", "");
         Assert.Equal(["Dst", "", "X", "Y", "", ""], editor.Document.Entities[1].Table!.Cells.Select(cell => cell.Text));
     }
+
+    [Fact]
+    public void TextEditRequestAnchorsSingleLineTextAtItsBottomLeftForAttachmentSix()
+    {
+        var editor = Run("TEXT", "3,4", "2", "0", "Hello", "");
+        var request = CadTextEditRequest56.For(editor.Document, Assert.Single(editor.Document.Entities));
+        Assert.Equal(6, request.Attachment);
+        Assert.Equal((3.0, 4.0), (Math.Round(request.Anchor.X, 9), Math.Round(request.Anchor.Y, 9)));
+    }
 }

@@ -21,7 +21,6 @@ namespace VectorMEP
         public static CadEntity Create(CadDocument document, MepPart part, MepGeometry.Shape shape)
         {
             var entity = new CadEntity { Kind = EntityKind.Native };
-            Fill(document, entity, part, shape);
             var project = MepProject.Of(document);
             if (part.Kind == MepPartKind.Electrical)
             {
@@ -30,6 +29,7 @@ namespace VectorMEP
                 // When the part's own system is unknown, it falls back to the project's first
                 // electrical system. If the project has none, the stored code is kept.
                 part.System = system?.Code ?? part.System;
+                Fill(document, entity, part, shape);
                 entity.Layer = MepElectricalParts.EnsureLayer(
                     document, project, part.System, MepElectricalParts.LayerClassOf(part.Subtype));
                 // A null color leaves the display color to the layer.
@@ -38,6 +38,7 @@ namespace VectorMEP
             }
             var definition = MepSystems.Resolve(project, part.System);
             part.System = definition.Code;
+            Fill(document, entity, part, shape);
             entity.Layer = MepSystems.EnsureLayer(document, project, definition, part);
             entity.Color = null;
             return entity;

@@ -166,4 +166,16 @@ public class MepRouteTests
         Assert.Contains(Messages(lower, "VMCALC"), m => m.StartsWith("SA: flow 200 m³/h") && m.Contains("index N1"));
         Directory.Delete(folder, true);
     }
+
+    [Fact]
+    public void ProductOnASystemTheProjectLacksIsStoredOnTheSystemOfItsLayer()
+    {
+        // VMDUCT keeps the typed code XYZ, which the project lacks, and a free fan takes it; the last VMDUCT puts SA back.
+        var editor = Run("CIRCLE", "0,0", "300", "BLOCK", "FANB", "0,0", "ALL", "", "ERASE", "ALL", "",
+            "INSERT", "FANB", "5000,5000", "", "", "", "VMPROJECT", "", "VMDUCT", "System", "XYZ", "",
+            "VMPRODUCT", "5300,5000", "Fan", "Roof fan", "RF1", "RF1", "250", "400", "VMINSTALL", "RF1", "8000,5000",
+            "VMDUCT", "System", "SA", "");
+        var fan = Assert.Single(editor.Document.Entities, e => e.Native?.Description.StartsWith("Vector MEP RF1") == true);
+        Assert.Equal(("Vector MEP RF1 · Ø250 · SA", "VM-SA-EQUIPMENT"), (fan.Native!.Description, fan.Layer));
+    }
 }

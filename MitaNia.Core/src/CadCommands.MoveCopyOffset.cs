@@ -281,11 +281,12 @@ public static partial class CadCommands
 
         void Remove(CadCommandContext context, List<(CadEntity Original, CadEntity Created)> created)
         {
-            // Only the newest recorded offset is removed. Nothing is removed when the list is
-            // empty.
+            // Only the newest recorded offset is removed, and in erase mode its original is put
+            // back. Nothing is removed when the list is empty.
             if (created.Count > 0)
             {
                 context.Remove(context.FindAll(new[] { created[^1].Created }));
+                if (erase) context.AddRange(new[] { created[^1].Original }, false);
                 created.RemoveAt(created.Count - 1);
             }
         }

@@ -368,7 +368,7 @@ public static partial class CadCommands
                 }
             }
             else break;
-            CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "No" : "Yes", false);
+            CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "Yes" : "No", false);
             if (with.Status != CadInputStatus.Keyword) return;
             c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1);
         }
@@ -380,7 +380,9 @@ public static partial class CadCommands
             through = start.Point;
         }
         else if (entry.Ok) distance = entry.Value;
-        else { CadInputResult point = await c.GetPoint("Specify offset distance"); through = point.Ok ? point.Point : null; CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "No" : "Yes", false); if (with.Status != CadInputStatus.Keyword) return; c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1); }
+        // Enter keeps the stored distance; with Through stored, or the negative start value, the
+        // through point is asked for.
+        else if (distance is < 0 or double.MaxValue) { CadInputResult point = await c.GetPoint("Specify offset distance"); through = point.Ok ? point.Point : null; CadInputResult with = await c.GetKeyword($"Create copies of offset objects {(c.Variables.GetDouble("OFFSETERASE") == 0 ? "[Yes/No]" : "(No/Yes)")}", "Yes No", c.Variables.GetDouble("OFFSETERASE") == 0 ? "Yes" : "No", false); if (with.Status != CadInputStatus.Keyword) return; c.Variables.Set("OFFSETERASE", with.IsKeyword("Yes") ? 0 : 1); }
         bool erase = c.Variables.GetDouble("OFFSETERASE") != 0;
         // Storing double.MaxValue records Through mode for the next run.
         c.Variables.Set("OFFSETDIST", through is null ? distance : double.MaxValue);

@@ -137,6 +137,23 @@ public class ModifyTests
     }
 
     [Fact]
+    public void OffsetCopiesPromptDefaultsToTheCurrentEraseSetting()
+    {
+        var erased = Run("LINE", "0,0", "10,0", "", "OFFSET", "E", "", "2", "5,0", "5,1");
+        Assert.Equal(2d, Assert.Single(erased.Document.Entities).Points[0].Y);
+        var kept = Run("LINE", "0,0", "10,0", "", "OFFSET", "", "5,3", "", "5,0", "5,1");
+        Assert.Equal([0d, 3d], kept.Document.Entities.Select(e => e.Points[0].Y).Order());
+    }
+
+    [Fact]
+    public void OffsetEnterTakesTheShownDistance()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "OFFSET", "2", "5,0", "5,1", "", "OFFSET", "", "5,0", "5,-1");
+        Assert.Equal([-2d, 0d, 2d], editor.Document.Entities.Select(e => e.Points[0].Y).Order());
+        Assert.Equal(2d, editor.Variables.GetReal("OFFSETDIST"));
+    }
+
+    [Fact]
     public void PsfillKeepsItsFillColourAtFullIntensity()
     {
         var editor = Run("CIRCLE", "0,0", "5", "PSFILL", "5,0", "RGBcolor", "100", "0", "0", "PSFILL", "5,0", "Grayscale", "50");

@@ -1085,7 +1085,7 @@ public static partial class CadCommands
                             dynamic.ConstructionAttributes.Add(new CadBlockConstraintRecord { Value = 3,
                                 Object = c.Document.Entities.FirstOrDefault()?.Id ?? default,
                                 Point = c.Document.Entities.FirstOrDefault()?.Points.FirstOrDefault() ?? default,
-                                Point2 = new CadPoint(double.Parse(choice.Text, CultureInfo.InvariantCulture),
+                                Point2 = new CadPoint(double.TryParse(choice.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var attribute) ? attribute : 0,
                                     double.Parse(values2.Text, CultureInfo.InvariantCulture)) });
                         }
                         else

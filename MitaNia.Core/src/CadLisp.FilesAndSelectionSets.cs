@@ -310,12 +310,12 @@ public sealed partial class CadLisp
     private CadLispValue SsGet56(CadLispValue[] args, Context context)
     {
         // A trailing argument counts as a filter only if it is a list whose first item is also a
-        // list, as in ((0 . "LINE")). A plain point list is a cons of numbers, so it is never
-        // taken for a filter.
-        var editor = Editor56(); CadLispValue? filter = args.Length is > 0 && args[^1].Kind == CadLispKind.Cons && args[^1].Car.Kind == CadLispKind.Cons ? args[^1] : null;
+        // list, as in ((0 . "LINE")). A plain point is a cons of numbers, and the point list that
+        // alone follows a "WP", "CP" or "F" mode is not a filter either.
+        var editor = Editor56(); CadLispValue? filter = args.Length is > 0 && args[^1].Kind == CadLispKind.Cons && args[^1].Car.Kind == CadLispKind.Cons && !(args.Length == 2 && args[0].Kind == CadLispKind.String && args[0].Text.ToUpperInvariant().Replace("_", "").Replace("+", "") is "WP" or "CP" or "F") ? args[^1] : null;
         // Underscores and plus signs are dropped, so "_:S+X" and ":SX" give the same mode.
         var rest = filter is null ? args : args[..^1]; var mode = rest.Length > 0 && rest[0].Kind == CadLispKind.String ? rest[0].Text.ToUpperInvariant().Replace("_", "").Replace("+", "") : "";
-        var points = rest.Skip(rest.Length > 0 && rest[0].Kind == CadLispKind.String ? 1 : 0).Where(a => a.Kind == CadLispKind.Cons).Select(PointArg56).ToList();
+        var points = rest.Skip(rest.Length > 0 && rest[0].Kind == CadLispKind.String ? 1 : 0).Where(a => a.Kind == CadLispKind.Cons).SelectMany(a => a.Car.Kind == CadLispKind.Cons ? a.ToList() : [a]).Select(PointArg56).ToList();
         // A bare point with no mode string selects by pick point.
         if (mode.Length == 0 && rest.Length > 0 && rest[0].Kind == CadLispKind.Cons && rest[0].Car.Kind == CadLispKind.Number) { mode = "POINT"; points = [PointArg56(rest[0])]; }
         bool excludeLocked = mode.Contains(":L"), single = mode.Contains(":S") || mode.Contains(":E");

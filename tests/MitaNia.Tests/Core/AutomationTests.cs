@@ -54,6 +54,14 @@ public class AutomationTests
     }
 
     [Fact]
+    public void LispSsgetTakesAPolygonOrFenceAsOnePointList()
+    {
+        var lisp = new CadLisp(CadLispHost.ForEditor(Run("LINE", "0,0", "10,0", "", "LINE", "0,20", "10,20", "")), CadLispLimits.Applications);
+        Assert.True(lisp.TryEvaluate("(list (sslength (ssget \"_WP\" '((-1 -1) (11 -1) (11 1) (-1 1)))) (sslength (ssget \"_F\" '((5 -1) (5 30)) '((0 . \"LINE\")))))", out var result, out string reason), reason);
+        Assert.Equal("(1 2)", result.ToString());
+    }
+
+    [Fact]
     public void LispConvertsStringsAndFindsFiles()
     {
         var lisp = new CadLisp(CadLispHost.ForEditor(Run(), findFile: (name, _) => name == "a.lsp" ? "/lisp/a.lsp" : null!));

@@ -73,9 +73,9 @@ public static partial class CadCommands
         // Touch runs before the boundary is changed so the edit is recorded.
         c.Touch();
         paper.ClipTo(polygon);
-        // A four-point boundary whose every point is flat and lies on an edge line of the viewport
+        // A four-point boundary whose every point is flat and lies on a corner of the viewport
         // frame is treated as the full frame, so the clip is dropped again.
-        if (polygon.Count == 4 && polygon.All(p => Math.Abs(p.Z) < 1e-9 && (Math.Abs(Math.Min(p.X - bounds.MinX, bounds.MaxX - p.X)) < 1e-6 || Math.Abs(Math.Min(p.Y - bounds.MinY, bounds.MaxY - p.Y)) < 1e-6))) paper.ClipBoundary = null;
+        if (polygon.Count == 4 && polygon.All(p => Math.Abs(p.Z) < 1e-9 && Math.Abs(Math.Min(p.X - bounds.MinX, bounds.MaxX - p.X)) < 1e-6 && Math.Abs(Math.Min(p.Y - bounds.MinY, bounds.MaxY - p.Y)) < 1e-6)) paper.ClipBoundary = null;
         c.Message("The viewport is clipped by the boundary.");
         c.Ui("REGEN");
     }

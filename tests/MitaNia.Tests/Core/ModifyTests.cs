@@ -142,4 +142,18 @@ public class ModifyTests
         var editor = Run("CIRCLE", "0,0", "5", "PSFILL", "5,0", "RGBcolor", "100", "0", "0", "PSFILL", "5,0", "Grayscale", "50");
         Assert.Equal(["#FF0000", "#808080"], editor.Document.Entities.Where(e => e.Kind == EntityKind.Hatch).Select(e => e.Color));
     }
+
+    [Fact]
+    public void VpclipKeepsAFourPointBoundarySmallerThanTheFrame()
+    {
+        var editor = Run("LAYOUTWIZARD", "", "", "", "");
+        Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts.Single(l => l.Name == "Layout2").Id, out _));
+        var viewport = Assert.Single(editor.Document.PaperViewports);
+        Messages(editor, "VPCLIP", "P", "10,10", "410,10", "410,148.5", "10,148.5", "");
+        Assert.Equal(4, viewport.ClipBoundary?.Count);
+        Messages(editor, "VPCLIP", "P", "210,10", "410,148.5", "210,287", "10,148.5", "");
+        Assert.Equal(4, viewport.ClipBoundary?.Count);
+        Messages(editor, "VPCLIP", "P", "10,10", "410,10", "410,287", "10,287", "");
+        Assert.Null(viewport.ClipBoundary);
+    }
 }

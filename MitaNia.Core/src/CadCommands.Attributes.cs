@@ -54,10 +54,12 @@ public static partial class CadCommands
         var entities = c.Everywhere.Where(CadBlocks.IsReference).ToList();
         // When picking objects, only Cdf and Sdf can be chosen at the second prompt.
         if (kind.IsKeyword("Objects")) { entities = (await c.SelectRequired("Select objects", CadBlocks.IsReference)).ToList(); kind = await c.GetKeyword("Enter extraction type", "Cdf Sdf", "Cdf"); }
-        string? path = c.Editor.FileHost.Choose(true, "Extract file name", "Text|*.txt", Path.ChangeExtension(c.Document.Name, ".txt"));
+        string? path = c.Editor.FileHost.Choose(true, "Extract file name", kind.IsKeyword("Dxf") ? "DXF extract|*.dxx" : "Text|*.txt", Path.ChangeExtension(c.Document.Name, kind.IsKeyword("Dxf") ? ".dxx" : ".txt"));
         if (path == null) { var r = await c.GetString("Enter extract file name", null); path = r.Text; }
         if (string.IsNullOrWhiteSpace(path)) return;
-        var output = new StringBuilder();
+        // Dxf writes an ENTITIES section: each reference as an INSERT followed by its attributes
+        // as ATTRIB entities and a SEQEND, a group code and its value on lines of their own.
+        var output = new StringBuilder(kind.IsKeyword("Dxf") ? "0\nSECTION\n2\nENTITIES\n" : "");
         foreach (var e in entities)
         {
             var vals = CadBlocks.Values(e);
@@ -65,11 +67,19 @@ public static partial class CadCommands
             // the attribute values.
             var fields = new List<string> { e.Native.Definition!.Name, F(e.Native.BasePoint.X), F(e.Native.BasePoint.Y), e.Layer };
             fields.AddRange(vals.Values);
+            if (kind.IsKeyword("Dxf"))
+            {
+                output.Append($"0\nINSERT\n8\n{e.Layer}\n66\n1\n2\n{fields[0]}\n10\n{F(e.Native.BasePoint.X)}\n20\n{F(e.Native.BasePoint.Y)}\n30\n{F(e.Native.BasePoint.Z)}\n");
+                foreach (var (tag, value) in vals) output.Append($"0\nATTRIB\n8\n{e.Layer}\n1\n{value}\n2\n{tag}\n");
+                output.Append($"0\nSEQEND\n8\n{e.Layer}\n");
+                continue;
+            }
             // Sdf pads or cuts every field to exactly 20 characters. For example "DOOR" becomes
             // DOOR followed by 16 spaces. Cdf quotes each field and doubles any inner apostrophe,
             // so O'Neil is written as 'O''Neil'.
             output.AppendLine(kind.IsKeyword("Sdf") ? string.Concat(fields.Select(f => f.PadRight(20)[..20])) : string.Join(",", fields.Select(f => "'" + f.Replace("'", "''") + "'")));
         }
+        if (kind.IsKeyword("Dxf")) output.Append("0\nENDSEC\n0\nEOF\n");
         c.Editor.FileHost.WriteText(path, output.ToString());
         c.Message($"{entities.Count} records in extract file.");
     }

@@ -379,6 +379,8 @@ public static partial class CadCommands
                 {
                     var group = c.Document.Groups.FirstOrDefault(g => g.Name.Equals(from, StringComparison.OrdinalIgnoreCase));
                     if (group == null) { c.Message($"Group \"{from}\" not found."); break; }
+                    // A rename onto another group's name is refused, so names stay unique.
+                    if (c.Document.Groups.Any(g => g != group && g.Name.Equals(to, StringComparison.OrdinalIgnoreCase))) { c.Message($"Group \"{to}\" already exists."); break; }
                     c.BeginChange(); group.Name = to.ToUpperInvariant(); c.Editor.MarkModified(); break;
                 }
             default: c.Message($"No {table.Text.ToLowerInvariant()} named \"{from}\" exists in this drawing."); break;

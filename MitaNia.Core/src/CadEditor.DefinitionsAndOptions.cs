@@ -16,9 +16,9 @@ public sealed partial class CadEditor
 		foreach(var name in names)
 			switch(kind)
 			{
-				// Blocks are found through CadBlocks.Find and added by reference, not cloned, so
-				// this drawing and the source share the same block object.
-				case "Blocks" when CadBlocks.Find(Document, name) == null && CadBlocks.Find(source, name)is { } block: Document.Blocks.Add(block); added++; break;
+				// Blocks are found through CadBlocks.Find and cloned, so this drawing and the source
+				// do not share the same block object.
+				case "Blocks" when CadBlocks.Find(Document, name) == null && CadBlocks.Find(source, name)is { } block: Document.Blocks.Add(block.Clone()); added++; break;
 				case "Layers" when !Document.Layers.Any(l => l.Name == name) && source.Layers.FirstOrDefault(l => l.Name == name) is { } layer: Document.Layers.Add(layer.Clone()); added++; break;
 				case "Linetypes" when !Document.LineTypes.Any(t => t.Name == name) && source.LineTypes.FirstOrDefault(t => t.Name == name) is { } linetype: Document.LineTypes.Add(linetype.Clone()); added++; break;
 				case "Textstyles" when !Document.TextStyles.Any(s => s.Name == name) && source.TextStyles.FirstOrDefault(s => s.Name == name) is { } style: Document.TextStyles.Add(style.Clone()); added++; break;

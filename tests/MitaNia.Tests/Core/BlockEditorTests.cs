@@ -67,6 +67,14 @@ public class BlockEditorTests
     }
 
     [Fact]
+    public void RenameGroupOntoATakenNameIsRefused()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "GROUP", "CR", "A", "L", "", "CR", "B", "L", "", "");
+        Assert.Contains("Group \"B\" already exists.", Messages(editor, "RENAME", "Group", "A", "B"));
+        Assert.Equal(["A", "B"], editor.Document.Groups.Select(g => g.Name));
+    }
+
+    [Fact]
     public void BparameterKeepsOneParameterOfAType()
     {
         var editor = Run([.. Door, "BEDIT", "DOOR", "BPARAMETER", "Linear", "0,0", "4,0"]);

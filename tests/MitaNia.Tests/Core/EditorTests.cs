@@ -195,6 +195,16 @@ public class EditorTests
     }
 
     [Fact]
+    public void BlockAddedFromAnotherDrawingIsEditedApart()
+    {
+        var source = Run("ATTDEF", "", "TAG1", "Prompt", "old", "0,0", "2.5", "0", "CIRCLE", "0,0", "5", "-BLOCK", "B1", "0,0", "ALL", "");
+        var editor = Run();
+        Assert.Equal(1, editor.AddDefinitions56(source.Document, "Blocks", ["B1"]));
+        Assert.True(editor.TryRedefineAttributes56("B1", [], false, out _, out _));
+        Assert.Single(CadBlocks.Find(source.Document, "B1")!.AttributeDefinitions);
+    }
+
+    [Fact]
     public void ArrayEditedTwiceThroughOneIdKeepsIt()
     {
         var editor = Run("CIRCLE", "0,0", "1", "ARRAYRECT", "ALL", "", "");

@@ -58,6 +58,17 @@ public class HeldCommandTests
     }
 
     [Fact]
+    public void AttextDxfWritesTheReferencesAsDxfEntities()
+    {
+        string path = TempFile();
+        Messages(WithFiles(), "ATTEXT", "Dxf", path);
+        string[] lines = File.ReadAllLines(path);
+        Assert.Equal(["0", "SECTION", "2", "ENTITIES", "0", "INSERT"], lines[..6]);
+        Assert.Equal(["0", "ATTRIB", "8", "0", "1", "VAL2", "2", "TAG1", "0", "SEQEND"], lines[^16..^6]);
+        Assert.Equal("EOF", lines[^1]);
+    }
+
+    [Fact]
     public void AttoutWritesTheValuesAndAttinReadsThemBack()
     {
         string path = TempFile();

@@ -201,6 +201,13 @@ public static partial class CadCommands
                 foreach (var duplicate in duplicates)
                     Geometry.Translate(duplicate, point.Point - basePoint.Point);
         }
+        else if (basePoint.IsKeyword("Displacement"))
+        {
+            var displacement = await c.GetPoint("Specify displacement", null, "", false, null, "0,0,0");
+            if (displacement.Ok)
+                foreach (var duplicate in duplicates)
+                    Geometry.Translate(duplicate, displacement.Point);
+        }
         int added = c.AddRange(duplicates, false);
         c.Message($"{added} object(s) copied and placed on layer \"{layer}\".");
     }
@@ -239,15 +246,15 @@ public static partial class CadCommands
             return;
         }
 
-        // The 2 and Titled options both ask for orientation but map Horizontal to opposite
+        // The 2 and Title options both ask for orientation but map Horizontal to opposite
         // row/column arrays.
         int[]? arrangement = head.IsKeyword("Single") ? [1] : head.IsKeyword("3") ? [3] : head.IsKeyword("4") ? [2, 2] :
-            head.IsKeyword("Titled") ? (await c.GetKeyword("Horizontal or Vertical", "Horizontal Vertical")).IsKeyword("Horizontal") ? [1, 2] : [2, 1] :
+            head.IsKeyword("Title") ? (await c.GetKeyword("Horizontal or Vertical", "Horizontal Vertical")).IsKeyword("Horizontal") ? [1, 2] : [2, 1] :
             head.IsKeyword("2") ? (await c.GetKeyword("Horizontal or Vertical", "Horizontal Vertical")).IsKeyword("Horizontal") ? [2, 1] : [1, 2] : null;
         // The keyword checks repeat the arrangement mapping, so any option not listed there ends
         // with the usage message.
         if (arrangement is null || !head.IsKeyword("Single") && !head.IsKeyword("3") && !head.IsKeyword("4")
-            && !head.IsKeyword("Titled") && !head.IsKeyword("2"))
+            && !head.IsKeyword("Title") && !head.IsKeyword("2"))
         {
             c.Message("Enter 2, 3, 4, Title, Join, Single, or ?.");
             return;

@@ -76,10 +76,13 @@ public static partial class CadCommands
         });
         r.Add("GRID", async c =>
         {
-            var result = await c.GetNumber("Specify grid spacing(X) or ON/OFF/Snap/Major <10>", default, true);
+            var result = await c.GetReal("Specify grid spacing(X) or ON/OFF/Snap/Major <10>", default, "Aspect", allowNone: true);
             CadInputResult y = result;
-            if (result.Ok && (result.Keyword == "A" || result.Keyword == "ASPECT"))
+            if (result.IsKeyword("Aspect"))
+            {
+                result = await c.GetNumber("Specify grid X spacing <10>", default, false);
                 y = await c.GetNumber("Specify grid Y spacing <10>", default, false);
+            }
             // With no aspect the same number is used for X and Y; a negative Y leaves GRIDUNIT
             // unchanged.
             if (y.Ok && y.Number >= 0) c.Variables.Set("GRIDUNIT", result.Number, y.Number);
@@ -156,11 +159,10 @@ public static partial class CadCommands
                 CadSystemVariables.InsertionUnitName(defaultInsertion), true);
             if (insertion.Status == CadInputStatus.Keyword)
             {
-                // Values 1 to 21 follow keyword order except that 12 is skipped; Unitless maps to
-                // 0.
+                // Values 1 to 20 follow keyword order; Unitless maps to 0.
                 c.Variables.Set("INSUNITS", MapKeyword(insertion.Text,
                     "Inches Feet Miles Millimeters Centimeters Meters Kilometers Microinches Mils Yards Angstroms Nanometers Microns Decimeters Decameters Hectometers Gigameters Astronomical Light-years Parsecs Unitless",
-                    1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 13, 14, 15, 16, 17, 18, 19, 20, 21, 0));
+                    1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 0));
                 // AUNITS is derived from the insertion unit only when no angle type was chosen
                 // above.
                 if (!angular) c.Variables.Set("AUNITS", MapKeyword(insertion.Text, "Inches Feet Miles Millimeters Centimeters Meters Kilometers Microinches Mils Yards Angstroms Nanometers Microns Decimeters Decameters Hectometers Gigameters Astronomical Light-years Parsecs Unitless", 3, 0, 0, 3, 3, 3, 3, 5, 5, 0, 5, 3, 3, 3, 3, 3, 3, 3, 3, 3, 0));

@@ -174,6 +174,13 @@ public class EditorTests
     }
 
     [Fact]
+    public void GridAspectSetsSeparateXAndYSpacing()
+    {
+        var editor = Run("GRID", "A", "5", "8");
+        Assert.Equal("5,8", editor.Variables.Get("GRIDUNIT"));
+    }
+
+    [Fact]
     public void MeasureGeomDistanceAndAngleGiveTheAngleInDegrees()
     {
         var editor = Run("LINE", "0,0", "6,8", "");

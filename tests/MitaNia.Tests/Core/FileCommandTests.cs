@@ -85,6 +85,15 @@ public class FileCommandTests
     }
 
     [Fact]
+    public void UnitsNanometersAndParsecsTakeTheirInsertionCodes()
+    {
+        var editor = Run("-UNITS", "Decimal", "4", "Radians", "2", "Nanometers");
+        Assert.Equal(12, editor.Variables.GetInt("INSUNITS"));
+        Messages(editor, "-UNITS", "Decimal", "4", "Radians", "2", "Parsecs");
+        Assert.Equal(20, editor.Variables.GetInt("INSUNITS"));
+    }
+
+    [Fact]
     public void SecondOopsRestoresNothing()
     {
         var editor = Run("LINE", "0,0", "10,0", "", "ERASE", "L", "", "OOPS", "OOPS");

@@ -30,6 +30,13 @@ public class RegisteredBodyTests
     }
 
     [Fact]
+    public void CopyToLayerDisplacementMovesTheCopies()
+    {
+        var editor = Run("LINE", "0,0", "10,0", "", "COPYTOLAYER", "L", "", "NEWL", "Y", "D", "0,5");
+        Assert.Equal([new CadPoint(0, 5), new CadPoint(10, 5)], editor.Document.Entities[1].Points);
+    }
+
+    [Fact]
     public void DimExWritesStylesThatDimImReadsBack()
     {
         string path = TempFile(".dim"), renamed = TempFile(".dim");
@@ -182,6 +189,15 @@ public class RegisteredBodyTests
         var editor = Run("LAYOUTWIZARD", "", "", "", "");
         Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts.Single(l => l.Name == "Layout2").Id, out _));
         foreach (string line in new[] { "-VPORTS", "2", "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
+        Assert.Equal(2, editor.Document.PaperViewports.Count);
+    }
+
+    [Fact]
+    public void VportsTitleSplitsTheLayoutViewport()
+    {
+        var editor = Run("LAYOUTWIZARD", "", "", "", "");
+        Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts.Single(l => l.Name == "Layout2").Id, out _));
+        foreach (string line in new[] { "-VPORTS", "Title", "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
         Assert.Equal(2, editor.Document.PaperViewports.Count);
     }
 

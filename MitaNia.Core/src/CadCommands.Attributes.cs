@@ -69,7 +69,7 @@ public static partial class CadCommands
             fields.AddRange(vals.Values);
             if (kind.IsKeyword("Dxf"))
             {
-                output.Append($"0\nINSERT\n8\n{e.Layer}\n66\n1\n2\n{fields[0]}\n10\n{F(e.Native.BasePoint.X)}\n20\n{F(e.Native.BasePoint.Y)}\n30\n{F(e.Native.BasePoint.Z)}\n");
+                output.Append($"0\nINSERT\n8\n{e.Layer}\n66\n1\n2\n{fields[0]}\n10\n{fields[1]}\n20\n{fields[2]}\n30\n{F(e.Native.BasePoint.Z)}\n");
                 foreach (var (tag, value) in vals) output.Append($"0\nATTRIB\n8\n{e.Layer}\n1\n{value}\n2\n{tag}\n");
                 output.Append($"0\nSEQEND\n8\n{e.Layer}\n");
                 continue;

@@ -183,21 +183,14 @@ public class RegisteredBodyTests
         Assert.True(editor.Variables.GetFlag("PLOTSTAMPON"));
     }
 
-    [Fact]
-    public void VportsInALayoutSplitsItsViewport()
+    [Theory]
+    [InlineData("2")]
+    [InlineData("Title")]
+    public void VportsInALayoutSplitsItsViewport(string option)
     {
         var editor = Run("LAYOUTWIZARD", "", "", "", "");
         Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts.Single(l => l.Name == "Layout2").Id, out _));
-        foreach (string line in new[] { "-VPORTS", "2", "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
-        Assert.Equal(2, editor.Document.PaperViewports.Count);
-    }
-
-    [Fact]
-    public void VportsTitleSplitsTheLayoutViewport()
-    {
-        var editor = Run("LAYOUTWIZARD", "", "", "", "");
-        Assert.True(editor.TrySetActiveLayout(editor.Document.Layouts.Single(l => l.Name == "Layout2").Id, out _));
-        foreach (string line in new[] { "-VPORTS", "Title", "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
+        foreach (string line in new[] { "-VPORTS", option, "H", "100,100", "410,287", "210,148.5", "" }) editor.Submit(line);
         Assert.Equal(2, editor.Document.PaperViewports.Count);
     }
 
